@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using Gardezo.Platform;
+
+namespace Gardezo.BpimBackEnd.Production.Reports;
+
+/// <summary>
+/// Swept report step; each Tx sweep range is passed as a one-element list.
+/// </summary>
+public class PimModeModel : ReportItemModel
+{
+    public Range Tx1SweepRange_kHz { get; set; }
+    public Range Tx2SweepRange_kHz { get; set; }
+    public List<Range> RxRanges_kHz { get; set; }
+}

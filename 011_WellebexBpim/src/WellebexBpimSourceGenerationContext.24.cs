@@ -1,0 +1,131 @@
+using System.Text.Json.Serialization;
+
+namespace Wellebex.Bpim;
+
+// Source-generated JSON context. The generator fills in this partial class at build time. Only the
+// types listed below, and the types reachable from their members, get serialization metadata. If
+// you serialize an unlisted type through this context, it fails at run time and does not fall back
+// to reflection. When you add a new payload type, register it here.
+[JsonSourceGenerationOptions(Converters = new System.Type[] { },
+    NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals, PropertyNameCaseInsensitive = true,
+    WriteIndented = true)]
+[JsonSerializable(typeof(Gardezo.BpimCommon.AISGData))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.AISGModemPowerChannel))]
+
+[JsonSerializable(typeof(System.DateTime))]
+[JsonSerializable(typeof(System.Collections.Generic.Dictionary<Gardezo.Platform.Pim.FrontPort,
+    System.Collections.Generic.Dictionary<Gardezo.BpimCommon.PimPal.CalStepId, Gardezo.BpimCommon.PimPal.PimPalStep>>))]
+[JsonSerializable(typeof(System.Collections.Generic.Dictionary<Gardezo.Platform.Pim.FrontPort,
+    System.Collections.Generic.List<Gardezo.PimPalClient.Sweep>>))]
+[JsonSerializable(typeof(System.Collections.Generic.Dictionary<Gardezo.BpimCommon.ModeId,
+    Gardezo.BpimCommon.MeasurementData>))]
+[JsonSerializable(typeof(System.Collections.Generic.Dictionary<int, int>))]
+
+[JsonSerializable(typeof(Gardezo.Platform.Pim.FrontPort))]
+
+[JsonSerializable(typeof(Gardezo.BpimCommon.GroupPollData))]
+
+[JsonSerializable(typeof(Gardezo.BpimCommon.InstrumentConfiguration))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.InstrumentGroupConfiguration))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.InstrumentGroupMode))]
+
+[JsonSerializable(typeof(Gardezo.BpimCommon.PimPal.CalStepId))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.PimPal.CalibrationState))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.PimPal.StepProgressEventArgs))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.PimPal.StepsUpdatedEventArgs))]
+
+[JsonSerializable(typeof(Gardezo.BpimCommon.SystemConfiguration))]
+
+[JsonSerializable(typeof(Gardezo.PimPalClient.AnalyserBandpassResult),
+    TypeInfoPropertyName = "PimPalAnalyserBandpassResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.AnalyserBandpassResult.Point),
+    TypeInfoPropertyName = "PimPalAnalyserBandpassResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.CharacterisationConfiguration),
+    TypeInfoPropertyName = "PimPalCharacterisationConfiguration")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.CharacterisationConfiguration.Band),
+    TypeInfoPropertyName = "PimPalCharacterisationConfigurationBand")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.CharacterisationConfiguration.Point),
+    TypeInfoPropertyName = "PimPalCharacterisationConfigurationPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.DtfResult), TypeInfoPropertyName = "PimPalDtfResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.DtfResult.Point), TypeInfoPropertyName = "PimPalDtfResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.DtpResult), TypeInfoPropertyName = "PimPalDtpResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.DtpResult.Point), TypeInfoPropertyName = "PimPalDtpResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.NoiseFloorResult), TypeInfoPropertyName = "PimPalNoiseFloorResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.NoiseFloorResult.Point),
+    TypeInfoPropertyName = "PimPalNoiseFloorResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.ResidualPimResult),
+    TypeInfoPropertyName = "PimPalResidualPimResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.ResidualPimResult.Point),
+    TypeInfoPropertyName = "PimPalResidualPimResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.RtfPimBandpassResult),
+    TypeInfoPropertyName = "PimPalRtfPimBandpassResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.RtfPimBandpassResult.Point),
+    TypeInfoPropertyName = "PimPalRtfPimBandpassResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.RtfRlBandpassResult), TypeInfoPropertyName = "PimPalRtfRlBandpassResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.RtfRlBandpassResult.Point),
+    TypeInfoPropertyName = "PimPalRtfRlBandpassResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.StandardPimResult), TypeInfoPropertyName = "PimPalStandardPimResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.StandardPimResult.Point),
+    TypeInfoPropertyName = "PimPalStandardPimResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.StandardRlResult), TypeInfoPropertyName = "PimPalStandardRlResult")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.StandardRlResult.Point),
+    TypeInfoPropertyName = "PimPalStandardRlResultPoint")]
+[JsonSerializable(typeof(Gardezo.PimPalClient.Sweep))]
+[JsonSerializable(typeof(Gardezo.PimPalClient.SweepProgressEventArgs))]
+[JsonSerializable(typeof(Gardezo.PimPalClient.SweepResultEventArgs))]
+[JsonSerializable(typeof(Gardezo.PimPalClient.SweepType))]
+[JsonSerializable(typeof(Gardezo.PimPalClient.Verification))]
+
+[JsonSerializable(typeof(Gardezo.Platform.Range))]
+
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.AnalyserBandpassResult.Point>),
+    TypeInfoPropertyName = "PimPalAnalyserBandpassResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.CharacterisationConfiguration.Point>),
+    TypeInfoPropertyName = "PimPalCharacterisationConfigurationPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.DtfResult.Point>),
+    TypeInfoPropertyName = "PimPalDtfResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.DtpResult.Point>),
+    TypeInfoPropertyName = "PimPalDtpResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.NoiseFloorResult.Point>),
+    TypeInfoPropertyName = "PimPalNoiseFloorResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.ResidualPimResult.Point>),
+    TypeInfoPropertyName = "PimPalResidualPimResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.RtfPimBandpassResult.Point>),
+    TypeInfoPropertyName = "PimPalRtfPimBandpassResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.RtfRlBandpassResult.Point>),
+    TypeInfoPropertyName = "PimPalRtfRlBandpassResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.StandardPimResult.Point>),
+    TypeInfoPropertyName = "PimPalStandardPimResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.PimPalClient.StandardRlResult.Point>),
+    TypeInfoPropertyName = "PimPalStandardRlResultPointList")]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.BpimCommon.Notification>))]
+[JsonSerializable(typeof(System.Collections.Generic.List<Gardezo.Platform.Pim.Product>))]
+[JsonSerializable(typeof(System.Collections.Generic.List<int>))]
+[JsonSerializable(typeof(System.Collections.Generic.List<object>))]
+[JsonSerializable(typeof(System.Collections.Generic.List<string>))]
+
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.Metadata))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.ModeConfiguration))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.ModeConfigurationResult))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.ModeId))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Notification))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.PollData))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.ProductionState))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.ResultEventArgs))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.StepConfiguration))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.StepEvent))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.SystemConfiguration))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.SystemConfiguration.Instrument))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.SystemConfiguration.InstrumentGroup))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.TestResult))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Production.TestStepEvent))]
+[JsonSerializable(typeof(Gardezo.Platform.Pim.TransmitterID))]
+[JsonSerializable(typeof(Gardezo.BpimCommon.Use))]
+
+[JsonSerializable(typeof(bool))]
+[JsonSerializable(typeof(byte))]
+[JsonSerializable(typeof(double))]
+[JsonSerializable(typeof(int))]
+[JsonSerializable(typeof(string))]
+[JsonSerializable(typeof(uint))]
+internal partial class WellebexBpimSourceGenerationContext : JsonSerializerContext;

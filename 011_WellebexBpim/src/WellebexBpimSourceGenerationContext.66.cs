@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+namespace Wellebex.Bpim
+{
+    // The generator fills in this partial class at compile time, and the options in this attribute
+    // become the settings of its generated Default instance. Callers that pass this context or its
+    // type info get these settings without building their own JsonSerializerOptions.
+    [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(
+        Converters = new global::System.Type[] {
+        },
+        NumberHandling = global::System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals,
+        PropertyNameCaseInsensitive = true,
+        WriteIndented = true)]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.AISGData))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.AISGModemPowerChannel))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.DateTime))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.Dictionary<global::Gardezo.Platform.Pim.FrontPort, global::System.Collections.Generic.Dictionary<global::Gardezo.BpimCommon.PimPal.CalStepId, global::Gardezo.BpimCommon.PimPal.PimPalStep>>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.Dictionary<global::Gardezo.Platform.Pim.FrontPort, global::System.Collections.Generic.List<global::Gardezo.PimPalClient.Sweep>>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.Dictionary<global::Gardezo.BpimCommon.ModeId, global::Gardezo.BpimCommon.MeasurementData>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.Dictionary<int, int>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.Platform.Pim.FrontPort))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.GroupPollData))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.InstrumentConfiguration))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.InstrumentGroupConfiguration))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.InstrumentGroupMode))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.PimPal.CalStepId))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.PimPal.CalibrationState))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.PimPal.StepProgressEventArgs))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.PimPal.StepsUpdatedEventArgs))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.SystemConfiguration))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.AnalyserBandpassResult), TypeInfoPropertyName = "PimPalAnalyserBandpassResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.AnalyserBandpassResult.Point), TypeInfoPropertyName = "PimPalAnalyserBandpassResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.CharacterisationConfiguration), TypeInfoPropertyName = "PimPalCharacterisationConfiguration")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.CharacterisationConfiguration.Band), TypeInfoPropertyName = "PimPalCharacterisationConfigurationBand")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.CharacterisationConfiguration.Point), TypeInfoPropertyName = "PimPalCharacterisationConfigurationPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.DtfResult), TypeInfoPropertyName = "PimPalDtfResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.DtfResult.Point), TypeInfoPropertyName = "PimPalDtfResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.DtpResult), TypeInfoPropertyName = "PimPalDtpResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.DtpResult.Point), TypeInfoPropertyName = "PimPalDtpResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.NoiseFloorResult), TypeInfoPropertyName = "PimPalNoiseFloorResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.NoiseFloorResult.Point), TypeInfoPropertyName = "PimPalNoiseFloorResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.ResidualPimResult), TypeInfoPropertyName = "PimPalResidualPimResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.ResidualPimResult.Point), TypeInfoPropertyName = "PimPalResidualPimResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.RtfPimBandpassResult), TypeInfoPropertyName = "PimPalRtfPimBandpassResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.RtfPimBandpassResult.Point), TypeInfoPropertyName = "PimPalRtfPimBandpassResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.RtfRlBandpassResult), TypeInfoPropertyName = "PimPalRtfRlBandpassResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.RtfRlBandpassResult.Point), TypeInfoPropertyName = "PimPalRtfRlBandpassResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.StandardPimResult), TypeInfoPropertyName = "PimPalStandardPimResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.StandardPimResult.Point), TypeInfoPropertyName = "PimPalStandardPimResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.StandardRlResult), TypeInfoPropertyName = "PimPalStandardRlResult")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.StandardRlResult.Point), TypeInfoPropertyName = "PimPalStandardRlResultPoint")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.Sweep))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.SweepProgressEventArgs))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.SweepResultEventArgs))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.SweepType))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.PimPalClient.Verification))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.Platform.Range))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.AnalyserBandpassResult.Point>), TypeInfoPropertyName = "PimPalAnalyserBandpassResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.CharacterisationConfiguration.Point>), TypeInfoPropertyName = "PimPalCharacterisationConfigurationPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.DtfResult.Point>), TypeInfoPropertyName = "PimPalDtfResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.DtpResult.Point>), TypeInfoPropertyName = "PimPalDtpResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.NoiseFloorResult.Point>), TypeInfoPropertyName = "PimPalNoiseFloorResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.ResidualPimResult.Point>), TypeInfoPropertyName = "PimPalResidualPimResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.RtfPimBandpassResult.Point>), TypeInfoPropertyName = "PimPalRtfPimBandpassResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.RtfRlBandpassResult.Point>), TypeInfoPropertyName = "PimPalRtfRlBandpassResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.StandardPimResult.Point>), TypeInfoPropertyName = "PimPalStandardPimResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.PimPalClient.StandardRlResult.Point>), TypeInfoPropertyName = "PimPalStandardRlResultPointList")]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.BpimCommon.Notification>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<global::Gardezo.Platform.Pim.Product>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<int>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<object>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::System.Collections.Generic.List<string>))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.Metadata))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.ModeConfiguration))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.ModeConfigurationResult))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.ModeId))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Notification))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.PollData))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.ProductionState))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.ResultEventArgs))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.StepConfiguration))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.StepEvent))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.SystemConfiguration))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.SystemConfiguration.Instrument))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.SystemConfiguration.InstrumentGroup))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.TestResult))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Production.TestStepEvent))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.Platform.Pim.TransmitterID))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Gardezo.BpimCommon.Use))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(bool))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(byte))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(double))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(int))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(string))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(uint))]
+    internal partial class WellebexBpimSourceGenerationContext : JsonSerializerContext, IJsonTypeInfoResolver
+    {
+    }
+}

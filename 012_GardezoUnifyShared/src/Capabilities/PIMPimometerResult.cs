@@ -1,0 +1,35 @@
+using Gardezo.Platform;
+using System.Collections.Generic;
+
+namespace Gardezo.UnifyShared.Capabilities
+{
+    /// <summary>Result for a message containing the results of an analyzer sweep</summary>
+    public class PIMPimometerResult
+    {
+        /// <summary>Constructor</summary>
+        /// <param name="sweepRange_kHz">Frequency range of the sweep</param>
+        /// <param name="complete">True if the sweep completed normally</param>
+        /// <param name="sweepIteration">Numbering of sweeps (0...n)</param>
+        /// <param name="points">Frequency response points</param>
+        public PIMPimometerResult(Range sweepRange_kHz, bool complete, uint sweepIteration, SortedList<double, ComplexNumber> points)
+        {
+            // The range and points are kept by reference, not copied.
+            SweepRange_kHz = sweepRange_kHz;
+            Complete = complete;
+            SweepIteration = sweepIteration;
+            Points = points;
+        }
+
+        /// <summary>Frequency range of the sweep</summary>
+        public Range SweepRange_kHz { get; private set; }
+
+        /// <summary>True if the sweep completed normally</summary>
+        public bool Complete { get; private set; }
+
+        /// <summary>Numbering of sweeps (0...n)</summary>
+        public uint SweepIteration { get; private set; }
+
+        /// <summary>Frequency response points</summary>
+        public SortedList<double, ComplexNumber> Points { get; private set; }
+    }
+}

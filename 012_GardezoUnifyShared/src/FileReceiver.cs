@@ -1,0 +1,9 @@
+namespace Gardezo.UnifyShared
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class FileReceiver
+    {
+    }
+}

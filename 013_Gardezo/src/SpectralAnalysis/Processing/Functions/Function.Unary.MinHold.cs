@@ -1,0 +1,26 @@
+using Gardezo.Platform;
+
+namespace Gardezo.SpectralAnalysis.Processing.Functions
+{
+   public class MinHoldFunction : HoldFunction
+   {
+      public MinHoldFunction()
+      {
+      }
+
+      /// <summary>
+      /// Scalar traces compare real parts; otherwise magnitudes. Ties keep the held value a.
+      /// </summary>
+      protected override ComplexNumber Select(ComplexNumber a, ComplexNumber b)
+      {
+         if (m_input.Value.Scalar)
+         {
+            return a.Real <= b.Real ? a : b;
+         }
+         else
+         {
+            return ComplexMath.Mag(a) <= ComplexMath.Mag(b) ? a : b;
+         }
+      }
+   }
+}

@@ -1,0 +1,21 @@
+namespace Mirotix.Platform.Calibration
+{
+  public enum OSLStandard
+  {
+    Open,
+    Short,
+    Load
+  }
+
+  /// <summary>
+  /// Standards are numbered, not named, so their meaning comes from the kit definition.
+  /// </summary>
+  public enum FiveCalStandard
+  {
+    Standard_1,
+    Standard_2,
+    Standard_3,
+    Standard_4,
+    Standard_5
+  }
+}

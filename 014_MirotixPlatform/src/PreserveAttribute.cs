@@ -1,0 +1,11 @@
+using System;
+
+namespace Mirotix.Platform {
+    /// <summary>
+    /// Marker attribute; it only carries the two flags and has no behaviour of its own.
+    /// </summary>
+    public sealed class PreserveAttribute : System.Attribute {
+        public bool AllMembers;
+        public bool Conditional;
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Gardezo.PimPalClient
+{
+    [JsonSourceGenerationOptions(Converters = new[] { typeof(global::Gardezo.Platform.UtcDateTimeJsonConverter) }, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals, PropertyNameCaseInsensitive = true, WriteIndented = true)]
+    [JsonSerializable(typeof(Dictionary<global::RlStandardType, List<string>>))]
+    [JsonSerializable(typeof(List<string>))]
+    [JsonSerializable(typeof(global::Verification))]
+    internal partial class SourceGenerationContext : JsonSerializerContext
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Gardezo.UnifyApi
+{
+    public enum CalStatus
+    {
+        NotCalibrated,
+        Calibrated,
+        TempInvalid,
+        TimeInvalid,
+        Expired
+    }
+}

@@ -1,0 +1,10 @@
+namespace Gardezo.UnifyApi
+{
+    public enum CalibrationType
+    {
+        ChannelPower,
+        DTP,
+        OSL,
+        Transmission
+    }
+}

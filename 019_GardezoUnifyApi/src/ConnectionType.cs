@@ -1,0 +1,10 @@
+namespace Gardezo.UnifyApi
+{
+    public enum ConnectionType
+    {
+        USB,
+        Bluetooth,
+        WiFi,
+        Simulation
+    }
+}

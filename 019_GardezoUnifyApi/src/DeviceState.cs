@@ -1,0 +1,10 @@
+namespace Gardezo.UnifyApi
+{
+    public enum DeviceState
+    {
+        Disconnecting,
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}

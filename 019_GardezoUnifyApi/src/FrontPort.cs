@@ -1,0 +1,8 @@
+namespace Gardezo.UnifyApi
+{
+    public enum FrontPort
+    {
+        Port1,
+        Port2
+    }
+}

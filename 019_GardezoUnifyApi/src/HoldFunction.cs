@@ -1,0 +1,9 @@
+namespace Gardezo.UnifyApi
+{
+    public enum HoldFunction
+    {
+        None,
+        Min,
+        Max
+    }
+}

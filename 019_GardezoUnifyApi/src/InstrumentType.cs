@@ -1,0 +1,8 @@
+namespace Gardezo.UnifyApi
+{
+    public enum InstrumentType
+    {
+        IPA,
+        IVA,
+    }
+}

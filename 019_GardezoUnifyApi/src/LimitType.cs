@@ -1,0 +1,10 @@
+namespace Gardezo.UnifyApi
+{
+    public enum LimitType
+    {
+        Minimum,
+        Maximum,
+        Tolerance,
+        Ripple
+    }
+}

@@ -1,0 +1,9 @@
+namespace Gardezo.UnifyApi
+{
+    public enum MarkerSearchType
+    {
+        EntireTrace,
+        NearestToTarget,
+        BetweenMarkers
+    }
+}

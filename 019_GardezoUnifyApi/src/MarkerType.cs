@@ -1,0 +1,11 @@
+namespace Gardezo.UnifyApi
+{
+    public enum MarkerType
+    {
+        Value,
+        Peak,
+        Valley,
+        Absolute,
+        Offset
+    }
+}

@@ -1,0 +1,10 @@
+namespace Gardezo.UnifyApi
+{
+    /// <summary>
+    /// Error text returned in place of a measurement.
+    /// </summary>
+    public class MeasurementError
+    {
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Gardezo.UnifyApi
+{
+    public enum MeasurementType
+    {
+        DTF,
+        ReturnLoss,
+        CableLoss,
+        Spectrum,
+        Transmission,
+        PIM,
+        DTP,
+        PIMFinder,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Gardezo.UnifyApi
+{
+    public enum Orientation
+    {
+        Portrait,
+        Landscape
+    }
+}

@@ -1,0 +1,15 @@
+namespace Gardezo.UnifyApi
+{
+    public enum UnitCategory
+    {
+        Complex,
+        Power,
+        Loss,
+        Phase,
+        Distance,
+        Frequency,
+        Real,
+        Imaginary,
+        Time
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+
+namespace Wellebex.IpaHub
+{
+    public class ProtocolException : Exception
+    {
+        public string ClientProtocolName { get; private set; }
+        public string ServerProtocolName { get; private set; }
+        public string ClientProtocolVersion { get; private set; }
+        public string ServerProtocolVersion { get; private set; }
+
+        /// <summary>
+        /// The format places name and version side by side per party, so client "a" 1 and server
+        /// "b" 2 read "(a 1/b 2)".
+        /// </summary>
+        public ProtocolException(string clientProtocolName, string serverProtocolName, string clientProtocolVersion, string serverProtocolVersion)
+            : base(string.Format("Client/Server protocols are incompatible ({0} {2}/{1} {3})", clientProtocolName, serverProtocolName, clientProtocolVersion, serverProtocolVersion))
+        {
+            ClientProtocolName = clientProtocolName;
+            ServerProtocolName = serverProtocolName;
+            ClientProtocolVersion = clientProtocolVersion;
+            ServerProtocolVersion = serverProtocolVersion;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+
+namespace Gardezo.Platform.Pim;
+
+/// <summary>
+/// Stored in JSON by name, so renaming a member changes the stored data.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<EstimatorResultsType>))]
+public enum EstimatorResultsType
+{
+	Periodogram,
+	Prony,
+	ModifiedCovariance
+}

@@ -1,0 +1,35 @@
+namespace Gardezo.Platform.Units;
+
+/// <summary>
+/// Implicit numbering; reordering members changes any stored integer values.
+/// </summary>
+public enum Unit
+{
+    dBc,
+    dBm,
+
+    mW,
+    W,
+
+    dB,
+    VSWR,
+    Mag,
+
+    m,
+    ft,
+
+    Hz,
+    kHz,
+    MHz,
+    GHz,
+
+    deg,
+    rad,
+
+    Real,
+    Imaginary,
+
+    ms,
+    s,
+    min
+}

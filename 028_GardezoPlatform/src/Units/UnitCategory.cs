@@ -1,0 +1,17 @@
+namespace Gardezo.Platform.Units;
+
+/// <summary>
+/// Implicit numbering; append new categories to keep existing values.
+/// </summary>
+public enum UnitCategory
+{
+    Complex,
+    Power,
+    Loss,
+    Phase,
+    Distance,
+    Frequency,
+    Real,
+    Imaginary,
+    Time,
+}

@@ -1,0 +1,48 @@
+namespace Gardezo.AisgLibrary.Hdlc.Parameters.Hdlc
+{
+	/// <summary>
+	/// The maximum transmit I-field length as a uint. On the wire it uses 1, 2 or 4 bytes.
+	/// </summary>
+	public class MaxTXInfoFieldLength : HDLCParameterBase
+	{
+        public MaxTXInfoFieldLength()
+            : base(HDLCParameter.MaxTXIFieldLength)
+        {
+        }
+        public MaxTXInfoFieldLength(uint length)
+            : base(HDLCParameter.MaxTXIFieldLength)
+        {
+            _Value = length;
+        }
+
+        internal MaxTXInfoFieldLength(byte[] rawData)
+            : base(HDLCParameter.MaxTXIFieldLength)
+        {
+            this.RawData = rawData;
+        }
+        private uint _Value;
+
+        public uint Value { get { return _Value; } set { _Value = value; } }
+        internal override byte[] RawData
+        {
+            get
+            {
+                return BytesFromUInt(_Value);
+            }
+            set
+            {
+                _Value = 0;
+                // Raw data longer than four bytes, or null, leaves the value at 0.
+                if (value != null && value.Length <= 4)
+                {
+                    _Value = UIntFromBytes(value);
+                }
+            }
+        }
+
+        public override string ToString()
+        {
+            return "MaxTXInfoFieldLength=" + _Value.ToString();
+        }
+	}
+}
