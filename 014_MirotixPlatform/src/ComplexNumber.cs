@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Serializer = Gardezo.Platform.Serializer;
 
 namespace Mirotix.Platform {
     /// <summary>
     /// Value type: copies are independent, and the public fields can be changed in place, as the
     /// division operators do on their result.
     /// </summary>
-    [Preserve(AllMembers = true)]
+    [Gardezo.Platform.Preserve(AllMembers = true)]
     public struct ComplexNumber : Serializer.ISerializable, IEquatable<ComplexNumber> {
         public double Real, Imag;
 

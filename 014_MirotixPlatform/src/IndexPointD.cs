@@ -1,7 +1,7 @@
 using Mirotix.Platform;
 
 namespace Mirotix.Platform {
-    [Preserve(AllMembers = true)]
+    [Gardezo.Platform.Preserve(AllMembers = true)]
     public struct IndexPointD : IPointD {
         public int Index;
         public double X { get; set; }

@@ -1,3 +1,4 @@
+using PointD = Gardezo.Platform.PointD;
 using Mirotix.Platform.Units;
 using System;
 using System.Collections.Generic;

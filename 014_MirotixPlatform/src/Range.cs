@@ -231,7 +231,7 @@ namespace Mirotix.Platform {
         }
     }
 
-    [Preserve(AllMembers = true)]
+    [Gardezo.Platform.Preserve(AllMembers = true)]
     public class RangeJsonConverter : JsonConverter {
         private const string START = "Start";
         private const string END = "End";

@@ -1,3 +1,4 @@
+using ConnectionParameters = Gardezo.Platform.ProtoMan.ConnectionParameters;
 using System.IO;
 
 namespace Mirotix.Platform.ProtoMan

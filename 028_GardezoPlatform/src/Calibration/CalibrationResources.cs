@@ -97,7 +97,7 @@ namespace Gardezo.Platform.Calibration
 
         private static string SearchForCalKit(IResourceProvider provider, string root, string name)
         {
-            string[] calKitLocations = provider.GetDirectories(root);
+            string[] calKitLocations = provider.GetDirectories(root).ToArray();
             foreach (string path in calKitLocations)
             {
                 if (GetCalKitName(provider, path) == name)

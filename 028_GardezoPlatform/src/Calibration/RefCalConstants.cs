@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Serializer;
+using static Gardezo.Platform.Serializer;
 
 namespace Gardezo.Platform.Calibration
 {
@@ -31,9 +31,9 @@ namespace Gardezo.Platform.Calibration
 			}
 			
 			List<byte> bytes = new List<byte>();	
-			bytes.AddRange(Serializer.Serializer.Serialize(A, new Queue<Precision>(precisions)));
-			bytes.AddRange(Serializer.Serializer.Serialize(B, new Queue<Precision>(precisions)));
-			bytes.AddRange(Serializer.Serializer.Serialize(C, new Queue<Precision>(precisions)));
+			bytes.AddRange(Serializer.Serialize(A, new Queue<Precision>(precisions)));
+			bytes.AddRange(Serializer.Serialize(B, new Queue<Precision>(precisions)));
+			bytes.AddRange(Serializer.Serialize(C, new Queue<Precision>(precisions)));
 			return bytes.ToArray();
 		}
 
@@ -46,9 +46,9 @@ namespace Gardezo.Platform.Calibration
 				precisions = new Precision[] { precision.Dequeue(), precision.Dequeue() };
 			}
 			
-			A = Serializer.Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Precision>(precisions), 0);
-			B = Serializer.Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Precision>(precisions), 0);
-			C = Serializer.Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Precision>(precisions), 0);
+			A = Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Precision>(precisions), 0);
+			B = Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Precision>(precisions), 0);
+			C = Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Precision>(precisions), 0);
 		}
 	}
 }

@@ -33,19 +33,19 @@ namespace Gardezo.Platform.Calibration
 			{
 				foreach (var b in a)
 				{
-					bytes.AddRange(Serializer.Serializer.Serialize(b, precision));
+					bytes.AddRange(Serializer.Serialize(b, precision));
 				}
 			}
 			
 			// Add the calibration pwr
-			bytes.AddRange(Serializer.Serializer.Serialize(Kpwr, precision));
+			bytes.AddRange(Serializer.Serialize(Kpwr, precision));
 			
 			// Finally add A and rhoRef
 			for (int i = 0; i < A.Length; ++i)
 			{
-				bytes.AddRange(Serializer.Serializer.Serialize(A[i], new Queue<Serializer.Precision>(precision2)));
+				bytes.AddRange(Serializer.Serialize(A[i], new Queue<Serializer.Precision>(precision2)));
 			}
-			bytes.AddRange(Serializer.Serializer.Serialize(RhoRef, new Queue<Serializer.Precision>(precision2)));
+			bytes.AddRange(Serializer.Serialize(RhoRef, new Queue<Serializer.Precision>(precision2)));
 			
 			return bytes.ToArray();
 		}
@@ -63,19 +63,19 @@ namespace Gardezo.Platform.Calibration
 			{
 				for (int i = 0; i < a.Length; ++i)
 				{
-					a[i] = Serializer.Serializer.Deserialize<double>(bytes, ref index, precision);
+					a[i] = Serializer.Deserialize<double>(bytes, ref index, precision);
 				}
 			}
 			
 			// Read the calibration pwr
-			Kpwr = Serializer.Serializer.Deserialize<double>(bytes, ref index, precision);
+			Kpwr = Serializer.Deserialize<double>(bytes, ref index, precision);
 			
 			// Finally read A and rhoRef
 			for (int i = 0; i < A.Length; ++i)
 			{
-				A[i] = Serializer.Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Serializer.Precision>(precision2), version);
+				A[i] = Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Serializer.Precision>(precision2), version);
 			}
-			RhoRef = Serializer.Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Serializer.Precision>(precision2), version);
+			RhoRef = Serializer.Deserialize<ComplexNumber>(bytes, ref index, new Queue<Serializer.Precision>(precision2), version);
 		}
 		
 		

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 
 namespace Gardezo.Platform.Collections;
 

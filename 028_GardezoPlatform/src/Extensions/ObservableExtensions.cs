@@ -16,7 +16,7 @@ public static class ObservableExtensions
                   {
                       case NotificationKind.OnNext:
                           return notification;
-                      case NotificationKind.OnError:
+                      case NotificationKind.OnErrorResume:
                       case NotificationKind.OnCompleted:
                           await action();
                           return notification;

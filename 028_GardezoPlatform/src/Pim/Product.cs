@@ -45,7 +45,7 @@ public class Product
         this.C2 = c2;
         // Both coefficients nonzero makes an intermodulation product; otherwise it is the second
         // harmonic of whichever tone has a nonzero coefficient.
-        this.Type = this.C1 != 0 ? (this.C2 != 0 ? ProductType.IM : ProductType.F1H2) : ProductType.F2H2;
+        this.Type = this.C1 != 0 ? (this.C2 != 0 ? ProductType.IM : ProductType.F1H) : ProductType.F2H;
         // Odd orders take their side from the sign of C2 and even orders from the sign of C1, so
         // IM3L (C2=-1) is Low and IM2H is High.
         this.Side = (this.Order % 2 != 0) ? (this.C2 < 0 ? ProductSide.Low : ProductSide.High) : (this.C1 < 0 ? ProductSide.Low : ProductSide.High);

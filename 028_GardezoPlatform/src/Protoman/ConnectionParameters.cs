@@ -131,6 +131,14 @@ namespace Gardezo.Platform.ProtoMan
             return ipAddress;
         }
 
+        public string GetString(string key) => GetString(key, false, null);
+
+        public int GetInt32(string key) => GetInt32(key, false, 0);
+
+        public UInt64 GetUInt64(string key) => GetUInt64(key, false, 0);
+
+        public IPAddress GetIPAddress(string key) => GetIPAddress(key, false, null);
+
         private Dictionary<string, string> m_dictionary;
     }
 }

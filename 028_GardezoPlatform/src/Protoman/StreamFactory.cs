@@ -13,7 +13,7 @@ public abstract class StreamFactory : IStreamFactory
 	//-----------
 	// private properties and variables
 	//-----------
-	private static readonly Logger _logger = LogManager.GetLogger("StreamFactory");
+	private static readonly NLog.Logger _logger = LogManager.GetLogger("StreamFactory");
 
 	private string m_name;
 

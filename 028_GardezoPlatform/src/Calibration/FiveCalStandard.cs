@@ -1,6 +1,6 @@
-namespace Mirotix.Platform.Calibration
+namespace Gardezo.Platform.Calibration
 {
-  public enum OSLStandard
+  public enum OslStandard
   {
     Open,
     Short,

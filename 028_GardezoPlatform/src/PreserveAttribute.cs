@@ -1,6 +1,6 @@
 using System;
 
-namespace Mirotix.Platform {
+namespace Gardezo.Platform {
     /// <summary>
     /// Marker attribute; it only carries the two flags and has no behaviour of its own.
     /// </summary>

@@ -2,12 +2,12 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 
-namespace Mirotix.Platform {
+namespace Gardezo.Platform {
     /// <summary>
-    /// Turns a PointD into text and back, via PointD.Parse and ToString. All other source and
+    /// Turns a Location into text and back, via Location.Parse and ToString. All other source and
     /// target types go to the base converter.
     /// </summary>
-    public class PointDConverter : TypeConverter {
+    public class LocationConverter : TypeConverter {
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) {
             if (sourceType == typeof(string))
                 return true;
@@ -15,15 +15,15 @@ namespace Mirotix.Platform {
         }
 
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value) {
-            // The culture argument is not passed on to PointD.Parse.
+            // The culture argument is not passed on to Location.Parse.
             if (value is string)
-                return PointD.Parse((string)value);
+                return Location.Parse((string)value);
             return base.ConvertFrom(context, culture, value);
         }
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) {
             if (destinationType == typeof(string))
-                return ((PointD)value).ToString();
+                return ((Location)value).ToString();
             return base.ConvertTo(context, culture, value, destinationType);
         }
     }

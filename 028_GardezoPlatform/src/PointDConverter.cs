@@ -2,12 +2,12 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 
-namespace Mirotix.Platform {
+namespace Gardezo.Platform {
     /// <summary>
-    /// Turns a Location into text and back, via Location.Parse and ToString. All other source and
+    /// Turns a PointD into text and back, via PointD.Parse and ToString. All other source and
     /// target types go to the base converter.
     /// </summary>
-    public class LocationConverter : TypeConverter {
+    public class PointDConverter : TypeConverter {
         public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) {
             if (sourceType == typeof(string))
                 return true;
@@ -15,15 +15,15 @@ namespace Mirotix.Platform {
         }
 
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value) {
-            // The culture argument is not passed on to Location.Parse.
+            // The culture argument is not passed on to PointD.Parse.
             if (value is string)
-                return Location.Parse((string)value);
+                return PointD.Parse((string)value);
             return base.ConvertFrom(context, culture, value);
         }
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) {
             if (destinationType == typeof(string))
-                return ((Location)value).ToString();
+                return ((PointD)value).ToString();
             return base.ConvertTo(context, culture, value, destinationType);
         }
     }

@@ -1,4 +1,4 @@
-namespace Mirotix.Platform.Calibration
+namespace Gardezo.Platform.Calibration
 {
   public interface ICalKit<T>
   {
