@@ -18,7 +18,8 @@ namespace Gardezo.NimbusCommon.Models
 		Theremin,
 		Experimental,
 		MultiIbaTesting,
-		DocumentsPortal
+		DocumentsPortal,
+		BasicAcquisition
 	}
 
 	/// <summary>

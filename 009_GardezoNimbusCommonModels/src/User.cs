@@ -16,6 +16,7 @@ namespace Gardezo.NimbusCommon.Models
 		public string Email { get; set; }
 		public bool IsNotificationEmailsDisabled { get; set; }
 		public string Roles { get; set; }
+		public string ServiceAdminRoles { get; set; }
 		/// <summary>
 		/// A removed user keeps its row.
 		/// </summary>

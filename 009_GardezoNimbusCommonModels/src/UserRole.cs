@@ -292,6 +292,7 @@ namespace Gardezo.NimbusCommon.Models
 				UserPermission.UseSalesPortal => "Use the sales portal",
 				UserPermission.UseServicePortal => "Use the service portal",
 				UserPermission.UploadDocuments => "Upload documents",
+				UserPermission.BetaTester => "Use beta software features",
 				_ => throw new ArgumentOutOfRangeException(nameof(permission), permission, "Invalid UserPermission"),
 			};
 		}
@@ -319,6 +320,7 @@ namespace Gardezo.NimbusCommon.Models
 		UseDiagnosticTools,
 		UseSalesPortal,
 		UseServicePortal,
-		UploadDocuments
+		UploadDocuments,
+		BetaTester
 	}
 }

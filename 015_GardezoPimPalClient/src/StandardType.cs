@@ -1,5 +1,4 @@
 using Gardezo.Platform;
-using Common.Language;
 
 
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.PimPalClient;
 
