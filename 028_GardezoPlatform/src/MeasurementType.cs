@@ -16,5 +16,7 @@ public enum MeasurementType
 	PIM,
 	SweptPIM,
 	DTP,
-	PIMFinder
+	PIMFinder,
+	Raw,
+	Undefined
 }

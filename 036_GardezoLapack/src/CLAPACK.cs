@@ -39,7 +39,7 @@ namespace Gardezo.Lapack
 		/// Solves A*X = B in place. On return A holds the LU factors and b holds the solution, so
 		/// callers pass copies.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_dgesv_([In] int N,
 			[In] int nrhs,
 			[In] double[] A,
@@ -53,7 +53,7 @@ namespace Gardezo.Lapack
 		/// Complex form of dgesv. ComplexNumber must have the same memory layout as a native double
 		/// complex, because arrays of it are marshalled directly.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_zgesv_([In] int N,
 			[In] int nrhs,
 			[In] ComplexNumber[] A,
@@ -67,7 +67,7 @@ namespace Gardezo.Lapack
 		/// AB is overwritten with the band LU factors and b is overwritten with the solution. ldab
 		/// must be at least 2*KL+KU+1, because the top KL rows are workspace for fill-in.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_dgbsv_([In] int N,
 			[In] int KL,
 			[In] int KU,
@@ -80,7 +80,7 @@ namespace Gardezo.Lapack
 			int info);
 
 		// C = LU where L is unit lower triangular and U is an upper triangular banded matrix (eventually tri-diagonal). Here A = [sub-diagonal|main-diagonal|super-diagonal].
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_dgtsv_([In] int N,
 			[In] int nrhs,
 			[In, Out] double[] dl,
@@ -94,7 +94,7 @@ namespace Gardezo.Lapack
 		/// zgesdd destroys a on exit. The work, rwork and iwork sizes are set by the caller, and
 		/// they must be at least the minimum needed for the chosen jobz.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_zgesdd_([In] char jobz,
 			[In] int m,
 			[In] int n,
@@ -115,7 +115,7 @@ namespace Gardezo.Lapack
 		/// b must have room for max(M,N) rows, because the N-by-nrhs solution is written back into
 		/// it. rank receives the effective rank found from rcond.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_zgelsd_([In] int m,
 			[In] int n,
 			[In] int nrhs,
@@ -887,7 +887,7 @@ namespace Gardezo.Lapack
 		/// a is destroyed on exit. vl and vr may be empty arrays when the matching job is 'N', and
 		/// LAPACK does not read them in that case.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		private extern static int gardezo_zgeev_([In] char jobvl,
 			[In] char jobvr,
 			[In] int n,
@@ -1062,7 +1062,7 @@ namespace Gardezo.Lapack
 		/// <summary>
 		/// c is overwritten with alpha*op(a)*op(b) + beta*c. a and b are not modified.
 		/// </summary>
-		[DllImport("clapack_cpp_wrap.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("clapack_cpp_wrap", CallingConvention = CallingConvention.Cdecl)]
 		extern static int gardezo_zgemm_([In] char transa,
 			[In] char transb,
 			[In] int m,

@@ -506,7 +506,7 @@ namespace Gardezo.Maths.SpectralAnalysis
             // blown-up prediction, above 20 dBm for PIM or above +5 dB for return loss, aborts the
             // analysis instead of producing a misleading profile.
             foreach(Gardezo.Platform.ComplexNumber vv in Vext)
-                if (Settings.MeasDataType == DataType.LogMag)
+                if (Settings.MeasDataType == DataType.PIM)
                 {
                     double result = 10.0 * Math.Log10( (1000.0 * ComplexMath.Norm(vv)) / 2.0 / Settings.Zo );
                     if (result > 20.0)

@@ -270,10 +270,10 @@ namespace Gardezo.Maths.SpectralAnalysis
             for (int j = 0; j < m_freqExtrap_kHz.Length; ++j)
             {
                 freqExtrap_kHz[j] = m_freqExtrap_kHz[j];
-                // The conversion matches the checks used in the estimator. LogMag data is turned
+                // The conversion matches the checks used in the estimator. PIM data is turned
                 // into dBm using power = |v|^2 / (2 * Zo) in milliwatts. Other data types use 20 *
                 // log10 of the magnitude.
-                if (m_measDataType == DataType.LogMag)
+                if (m_measDataType == DataType.PIM)
                     logMag[j] = 10.0 * Math.Log10((1000.0 * ComplexMath.Norm(m_vcplxExtrap[j])) / 2.0 / m_zo);
                 else
                     logMag[j] = 20.0 * Math.Log10(ComplexMath.Mag(m_vcplxExtrap[j]));

@@ -8,7 +8,6 @@ using System.Numerics;
 using System.Reflection;
 using System.IO;
 using System.Collections;
-using Gardezo.Platform.Pim.LowLevel;
 using System.Linq;
 using System.Globalization;
 
@@ -172,9 +171,9 @@ namespace Gardezo.Maths.SpectralAnalysis
             Y = new ComplexMatrix(row, col);
             for (int j = 0; j < row; j++)
             {
-                for (int k = 0; k < col; k++)
+                for (int l = 0; l < col; l++)
                 {
-                    Y[j, k] = data[filterOrder + j - k];
+                    Y[j, l] = data[filterOrder + j - l];
                 }
             }
 

@@ -258,7 +258,7 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
       public static bool IsMathCompatible(Unit? a, Unit? b)
       {
          // Watt or no unit on A counts as compatible with anything dB can convert to.
-         if ((a == Unit.Watt || a == Unit.None) && Unit.dB.CanConvert(b) || a.HasValue && a.CanConvert(b))
+         if ((a == Unit.W || a == null) && Unit.dB.CanConvert(b) || a.HasValue && a.CanConvert(b))
          {
             return true;
          }
@@ -274,7 +274,7 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
          {
             return a.Convert(value, b);
          }
-         else if ((a == Unit.Watt || a == Unit.None) && Unit.dB.CanConvert(b))
+         else if ((a == Unit.W || a == null) && Unit.dB.CanConvert(b))
          {
             return Unit.dB.Convert(value, b);
          }

@@ -92,7 +92,7 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
                   double y = Units.Convert(m_yUnit, inputTrace.Points.Values[i], inputTrace.YUnit, inputTrace.P1_dBm, inputTrace.P2_dBm).Real;
 
                   // An SWR below 1 cannot come from a real reflection, so it is shown as infinite.
-                  if (m_yUnit == Unit.SWR && y < 1.0) // Invalid reflection.
+                  if (m_yUnit == Unit.VSWR && y < 1.0) // Invalid reflection.
                   {
                      y = Double.PositiveInfinity;
                   }

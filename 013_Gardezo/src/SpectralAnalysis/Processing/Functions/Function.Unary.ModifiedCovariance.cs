@@ -174,7 +174,7 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
                   var modifiedCovariance = m_estimator.GetRangeProfile(inputTrace.Points.Keys, inputTrace.Points.Values);
 
                   // Y unit is left null and the trace is marked as a complete sweep.
-                  var outputTrace = new TraceData(MeasurementType.Raw, Unit.Meter, null, new SortedList<double, ComplexNumber>(modifiedCovariance.ComplexPoints), new SortedList<double, ComplexNumber>(), true, true);
+                  var outputTrace = new TraceData(MeasurementType.Raw, Unit.m, null, new SortedList<double, ComplexNumber>(modifiedCovariance.ComplexPoints), new SortedList<double, ComplexNumber>(), true, true);
                   
                   m_output.OnNext(outputTrace);
                }
