@@ -78,7 +78,7 @@ namespace Gardezo.AceDriver
                 m_mcpUsbDriver.Open(device);
                 // The sensor is only initialised after the bus runs at 400 kHz. If that fails, the
                 // device is closed again so IsOpen stays false before the exception.
-                if (m_mcpUsbDriver.I2c.SetSpeed(Mcp2221I2cSpeed.Fast_400k))
+                if (m_mcpUsbDriver.I2c.SetSpeed(Mcp2221I2cSpeed.Mcp2221I2cSpeedFm))
                 {
                     // Init can throw an AceException. In that case the device stays open and
                     // Opened is not raised.

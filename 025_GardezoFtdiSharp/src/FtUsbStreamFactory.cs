@@ -20,7 +20,7 @@ namespace Gardezo.FtdiSharp
 		public FtUsbStreamFactory(
 			string name,
 			DeviceType deviceType,
-			int deviceId,
+			int deviceId = -1,
 			int baudRate = -1,
 			int scanningPeriod_ms = 0) :
 			base(name)

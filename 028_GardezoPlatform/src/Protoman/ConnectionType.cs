@@ -8,5 +8,6 @@ public enum ConnectionType
     Usb,
     Bluetooth,
     Network,
-    Simulation
+    Simulation,
+    Unknown
 }
