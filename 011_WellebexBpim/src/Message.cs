@@ -1,4 +1,3 @@
-using Wellebex.Core;
 
 using System;
 using System.Collections.Generic;

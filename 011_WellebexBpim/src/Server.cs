@@ -9,6 +9,8 @@ using Gardezo.BpimCommon.Production;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
+using Sweep = Gardezo.PimPalClient.Sweep;
+using SweepProgressEventArgs = Gardezo.PimPalClient.SweepProgressEventArgs;
 
 namespace Wellebex.Bpim {
 /// <summary>
@@ -420,42 +422,42 @@ public abstract class Server {
         // Every argument is deserialized through the source-generated
         // WellebexBpimSourceGenerationContext. Any type passed to typeof here has to be registered
         // in that context, or the call fails at run time instead of at compile time.
-        r = AddInstrument(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[3], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        r = AddInstrument(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[3], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AddIqa":
-        r = AddIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        r = AddIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RenameInstrument":
-        RenameInstrument(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        RenameInstrument(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetIqaModel":
-        r = GetIqaModel(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        r = GetIqaModel(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RemoveIqa":
-        RemoveIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        RemoveIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RemoveInstrument":
-        RemoveInstrument(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        RemoveInstrument(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "LinkRtf":
-        LinkRtf(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        LinkRtf(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AddInstrumentGroup":
         // The group mode and the id list are deserialized in the same positional order as the
         // AddInstrumentGroup parameters.
-        r = AddInstrumentGroup(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (InstrumentGroupMode) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(InstrumentGroupMode), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.Int32>) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.Collections.Generic.List<System.Int32>), WellebexBpimSourceGenerationContext.Default));
+        r = AddInstrumentGroup(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (InstrumentGroupMode) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(InstrumentGroupMode), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.Int32>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.Collections.Generic.List<System.Int32>), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AddInstrumentToGroup":
-        AddInstrumentToGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        AddInstrumentToGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RemoveInstrumentFromGroup":
-        RemoveInstrumentFromGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        RemoveInstrumentFromGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RemoveInstrumentGroup":
-        RemoveInstrumentGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        RemoveInstrumentGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RenameInstrumentGroup":
-        RenameInstrumentGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        RenameInstrumentGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetInstrumentGroupConfiguration":
         r = GetInstrumentGroupConfiguration(connectionId);
@@ -464,7 +466,7 @@ public abstract class Server {
         StartInstruments(connectionId);
         break;
       case "Attach":
-        r = Attach(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        r = Attach(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "Detach":
         Detach(connectionId);
@@ -473,10 +475,10 @@ public abstract class Server {
         r = Poll(connectionId);
         break;
       case "SetTxOn":
-        SetTxOn(connectionId, (TransmitterID) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(TransmitterID), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetTxOn(connectionId, (TransmitterID) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(TransmitterID), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetTonesOn":
-        SetTonesOn(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetTonesOn(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "CalibrateDTP":
         r = CalibrateDTP(connectionId);
@@ -485,7 +487,7 @@ public abstract class Server {
         CancelRTFSweep(connectionId);
         break;
       case "SetPaused":
-        SetPaused(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetPaused(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetMeasurements":
         r = GetMeasurements(connectionId);
@@ -497,7 +499,7 @@ public abstract class Server {
         ResetPeaks(connectionId);
         break;
       case "Trigger":
-        Trigger(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        Trigger(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "StopMeasurement":
         StopMeasurement(connectionId);
@@ -506,52 +508,52 @@ public abstract class Server {
         ResetState(connectionId);
         break;
       case "SetMaster":
-        r = SetMaster(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        r = SetMaster(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetUse":
-        r = SetUse(connectionId, (Use) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(Use), WellebexBpimSourceGenerationContext.Default));
+        r = SetUse(connectionId, (Use) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Use), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetLocked":
-        SetLocked(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetLocked(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetLowNoiseSpectrumMode":
-        SetLowNoiseSpectrumMode(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetLowNoiseSpectrumMode(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetMode":
-        SetMode(connectionId, (ModeId) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(ModeId), WellebexBpimSourceGenerationContext.Default));
+        SetMode(connectionId, (ModeId) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(ModeId), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetMode":
         r = GetMode(connectionId);
         break;
       case "Configure":
-        r = Configure(connectionId, (ModeConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(ModeConfiguration), WellebexBpimSourceGenerationContext.Default));
+        r = Configure(connectionId, (ModeConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(ModeConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetProducts":
         r = GetProducts(connectionId);
         break;
       case "ExportPlotData":
-        ExportPlotData(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        ExportPlotData(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetInstrumentConfiguration":
         r = GetInstrumentConfiguration(connectionId);
         break;
       case "SetAllInstrumentsTonesOn":
-        SetAllInstrumentsTonesOn(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetAllInstrumentsTonesOn(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GroupPoll":
         r = GroupPoll(connectionId);
         break;
       case "GetGroupedMeasurements":
-        r = GetGroupedMeasurements(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        r = GetGroupedMeasurements(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetNotifications":
         r = GetNotifications(connectionId);
         break;
       case "AddNotification":
-        AddNotification(connectionId, (Notification) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(Notification), WellebexBpimSourceGenerationContext.Default));
+        AddNotification(connectionId, (Notification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Notification), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RemoveNotification":
-        RemoveNotification(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        RemoveNotification(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "ClearNotifications":
         ClearNotifications(connectionId);
@@ -560,43 +562,43 @@ public abstract class Server {
         r = GetProductionState(connectionId);
         break;
       case "NewTest":
-        NewTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        NewTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "DeleteTest":
-        DeleteTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        DeleteTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SelectTest":
-        SelectTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        SelectTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetTestPimUnits":
-        SetTestPimUnits(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        SetTestPimUnits(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetTestMetadata":
-        SetTestMetadata(connectionId, (Gardezo.BpimCommon.Production.Metadata) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(Gardezo.BpimCommon.Production.Metadata), WellebexBpimSourceGenerationContext.Default));
+        SetTestMetadata(connectionId, (Gardezo.BpimCommon.Production.Metadata) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Gardezo.BpimCommon.Production.Metadata), WellebexBpimSourceGenerationContext.Default));
         break;
       case "NewTestStep":
-        NewTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
+        NewTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "NewStep":
-        NewStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
+        NewStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "DeleteTestStep":
-        DeleteTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        DeleteTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "DeleteStep":
-        DeleteStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        DeleteStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "MoveTestStep":
-        MoveTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        MoveTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "ConfigureTestStep":
-        ConfigureTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
+        ConfigureTestStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "ConfigureStep":
-        ConfigureStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
+        ConfigureStep(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (Gardezo.BpimCommon.Production.StepConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(Gardezo.BpimCommon.Production.StepConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetTesting":
-        SetTesting(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        SetTesting(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "NextTestStep":
         NextTestStep(connectionId);
@@ -605,7 +607,7 @@ public abstract class Server {
         ContinueStepMeasurement(connectionId);
         break;
       case "PrintTestReport":
-        PrintTestReport(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize(message.Args[3], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        PrintTestReport(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[3], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "CheckConnectedPimPal":
         CheckConnectedPimPal(connectionId);
@@ -617,27 +619,27 @@ public abstract class Server {
         r = GetConnectedAceModel(connectionId);
         break;
       case "GetPimPalFactorySweeps":
-        r = GetPimPalFactorySweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
+        r = GetPimPalFactorySweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetPimPalFieldSweeps":
-        r = GetPimPalFieldSweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
+        r = GetPimPalFieldSweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       // The band list may be null if the client sends JSON null. It is passed through to the
       // subclass unchanged.
       case "SetSupportedAceBands":
-        SetSupportedAceBands(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.String>) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Collections.Generic.List<System.String>), WellebexBpimSourceGenerationContext.Default));
+        SetSupportedAceBands(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.String>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Collections.Generic.List<System.String>), WellebexBpimSourceGenerationContext.Default));
         break;
       case "InitialisePimPalFieldSteps":
-        r = InitialisePimPalFieldSteps(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (Verification) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
+        r = InitialisePimPalFieldSteps(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (Verification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetPimPalFieldSteps":
         r = GetPimPalFieldSteps(connectionId);
         break;
       case "StartPimPalSweep":
-        StartPimPalSweep(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default), (Sweep) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(Sweep), WellebexBpimSourceGenerationContext.Default), (SweepType) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(SweepType), WellebexBpimSourceGenerationContext.Default));
+        StartPimPalSweep(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default), (Sweep) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(Sweep), WellebexBpimSourceGenerationContext.Default), (SweepType) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(SweepType), WellebexBpimSourceGenerationContext.Default));
         break;
       case "StartPimPalStep":
-        StartPimPalStep(connectionId, (FrontPort) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(FrontPort), WellebexBpimSourceGenerationContext.Default), (CalStepId) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(CalStepId), WellebexBpimSourceGenerationContext.Default));
+        StartPimPalStep(connectionId, (FrontPort) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(FrontPort), WellebexBpimSourceGenerationContext.Default), (CalStepId) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(CalStepId), WellebexBpimSourceGenerationContext.Default));
         break;
       case "StopPimPalSweep":
         StopPimPalSweep(connectionId);
@@ -652,11 +654,11 @@ public abstract class Server {
         ClearPimPalFieldResultCollection(connectionId);
         break;
       case "UpdateVerificationResult":
-        r = UpdateVerificationResult(connectionId, (Verification) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
+        r = UpdateVerificationResult(connectionId, (Verification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetCalibrationInfo":
         // The fourth argument is read with typeof(System.Int32) and then cast to a nullable int.
-        SetCalibrationInfo(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Nullable<System.Int32>) System.Text.Json.JsonSerializer.Deserialize(message.Args[3], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        SetCalibrationInfo(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Nullable<System.Int32>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[3], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetTransceiverCalibration":
         r = GetTransceiverCalibration(connectionId);
@@ -665,13 +667,13 @@ public abstract class Server {
         r = GetFrontEndCalibration(connectionId);
         break;
       case "SetRtfCalibrationDate":
-        r = SetRtfCalibrationDate(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        r = SetRtfCalibrationDate(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AISGModemOpened":
         r = AISGModemOpened(connectionId);
         break;
       case "SetAISGModemPower":
-        SetAISGModemPower(connectionId, (AISGModemPowerChannel) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(AISGModemPowerChannel), WellebexBpimSourceGenerationContext.Default));
+        SetAISGModemPower(connectionId, (AISGModemPowerChannel) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(AISGModemPowerChannel), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAISGModemPower":
         r = GetAISGModemPower(connectionId);
@@ -689,7 +691,7 @@ public abstract class Server {
         r = GetAISGDevices(connectionId);
         break;
       case "ConnectAISGNode":
-        r = ConnectAISGNode(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        r = ConnectAISGNode(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "DisconnectAISGNode":
         r = DisconnectAISGNode(connectionId);
@@ -700,19 +702,19 @@ public abstract class Server {
       case "SetAntennaTilt":
         // The antenna index must fit in a byte. A JSON number outside 0 to 255 fails to
         // deserialize and is returned to the client as a CallError.
-        r = SetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
+        r = SetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAntennaTilt":
-        r = GetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
+        r = GetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAntennaTiltRange":
-        r = GetAntennaTiltRange(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
+        r = GetAntennaTiltRange(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetTMAGain":
-        r = SetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize(message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
+        r = SetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetTMAGain":
-        r = GetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize(message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
+        r = GetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAISGInfo":
         r = GetAISGInfo(connectionId);

@@ -1,4 +1,5 @@
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Pim;
 using System;
 using System.Collections.Generic;

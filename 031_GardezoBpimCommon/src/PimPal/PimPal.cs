@@ -2,7 +2,6 @@ using Gardezo.Platform.Pim;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Gardezo.PimPalClient.PimPalClientWrapper;
 
 namespace Gardezo.BpimCommon.PimPal
 {
@@ -43,7 +42,7 @@ namespace Gardezo.BpimCommon.PimPal
             // Only the result lists matching the standard are created. A residual step leaves the
             // standard and noise floor lists null, and any other step leaves the residual list
             // null.
-            if (Standard == StandardType.Residual)
+            if (Standard == StandardType.Calibration)
             {
                 Results.ResidualPimResults = new List<PimPalClient.ResidualPimResult> { };
             }

@@ -1,5 +1,6 @@
 using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
+using Sweep = Gardezo.PimPalClient.Sweep;
 
 namespace Gardezo.BpimCommon.PimPal;
 

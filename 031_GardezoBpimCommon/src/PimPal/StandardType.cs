@@ -15,5 +15,13 @@ public enum StandardType
     /// <summary>
     /// Source standard.
     /// </summary>
-    Source
+    Source,
+    /// <summary>
+    /// Residual PIM step: collects residual PIM results.
+    /// </summary>
+    Calibration,
+    /// <summary>
+    /// No standard fitted (noise floor steps).
+    /// </summary>
+    None
 }

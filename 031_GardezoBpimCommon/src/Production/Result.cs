@@ -1,4 +1,5 @@
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
