@@ -115,8 +115,8 @@ namespace Gardezo.Report.Original
 				fontHeader = new Font(baseFontBody, 18);
 				fontBody = new Font(baseFontBody, 12);
 				fontLight = new Font(baseFontBody, 14);
-				fontLine = new Font(baseFontBody, 14, Font.NORMAL, new iTextSharp.text.Color(164, 165, 167));
-				fontLineDark = new Font(baseFontBody, 22, Font.NORMAL, new iTextSharp.text.Color(164, 165, 167));
+				fontLine = new Font(baseFontBody, 14, Font.NORMAL, new iTextSharp.text.BaseColor(164, 165, 167));
+				fontLineDark = new Font(baseFontBody, 22, Font.NORMAL, new iTextSharp.text.BaseColor(164, 165, 167));
 				fontMain = new Font(baseFontBody, 12);
 				fontTable = new Font(baseFontBody, 12);
 				fontMicro = new Font(baseFontBody, 8);
@@ -127,9 +127,9 @@ namespace Gardezo.Report.Original
 				fontTitle = new Font(baseFontBody, 22, Font.BOLD);
 				fontHeader = new Font(baseFontBody, 18, Font.ITALIC);
 				fontBody = new Font(baseFontBody, 12, Font.ITALIC);
-				fontLight = new Font(baseFontBody, 14, Font.BOLD, iTextSharp.text.Color.BLACK);
-				fontLine = new Font(baseFontBody, 14, Font.BOLD, new iTextSharp.text.Color(164, 165, 167));
-				fontLineDark = new Font(baseFontBody, 22, Font.BOLD, new iTextSharp.text.Color(164, 165, 167));
+				fontLight = new Font(baseFontBody, 14, Font.BOLD, iTextSharp.text.BaseColor.Black);
+				fontLine = new Font(baseFontBody, 14, Font.BOLD, new iTextSharp.text.BaseColor(164, 165, 167));
+				fontLineDark = new Font(baseFontBody, 22, Font.BOLD, new iTextSharp.text.BaseColor(164, 165, 167));
 				fontMain = new Font(baseFontBody, 12, Font.BOLD);
 				fontTable = new Font(baseFontBody, 12);
 				fontMicro = new Font(baseFontBody, 8);
@@ -185,7 +185,7 @@ namespace Gardezo.Report.Original
 				tableSite = new PdfPTable(new float[] { 40, 40 });
 			}
 			tableSite.DefaultCell.Padding = 2;
-			tableSite.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+			tableSite.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
 			tableSite.DefaultCell.BorderWidth = 1;
 			tableSite.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
 
@@ -254,7 +254,7 @@ namespace Gardezo.Report.Original
 					}
 					tableParams.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
 					tableParams.DefaultCell.Padding = 2;
-					tableParams.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+					tableParams.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
 					tableParams.DefaultCell.BorderWidth = 1;
 
 					// Add table headers
@@ -308,7 +308,7 @@ namespace Gardezo.Report.Original
 					}
 					table.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
 					table.DefaultCell.Padding = 2;
-					table.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+					table.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
 					table.DefaultCell.BorderWidth = 1;
 
 					// Add headers
@@ -400,13 +400,13 @@ namespace Gardezo.Report.Original
 
 				// Add page numbers
 				content.BeginText();
-				content.SetColorFill(new iTextSharp.text.Color(0, 0, 0));
+				content.SetColorFill(new iTextSharp.text.BaseColor(0, 0, 0));
 				content.SetFontAndSize(baseFontBody, 8);
 				// Page numbers sit at 85 pt from the bottom, roughly centred; they need the total
 				// page count, hence the second pass.
 				content.SetTextMatrix(reader.GetPageSize(pageNumber).Width / 2f - 30f, 85f);
 				content.ShowText(string.Format(Strings.T("Report_PageNumber"), pageNumber, reader.NumberOfPages));
-				content.SetColorFill(new iTextSharp.text.Color(66, 166, 42));
+				content.SetColorFill(new iTextSharp.text.BaseColor(66, 166, 42));
 				content.SetFontAndSize(baseFontBody, 11);
 				content.SetTextMatrix(reader.GetPageSize(pageNumber).Width - 135f, 85f);
 				content.ShowText("www.gardezo.example");
@@ -420,7 +420,7 @@ namespace Gardezo.Report.Original
 				PdfPTable tableInst = new PdfPTable(new float[] { 90, 90, 160, 110 });
 				tableInst.TotalWidth = 450f;
 				tableInst.DefaultCell.Padding = 2;
-				tableInst.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+				tableInst.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
 				tableInst.DefaultCell.BorderWidth = 1;
 				tableInst.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
 				tableInst.AddCell(new Phrase(Strings.T("Report_Model"), fontMain));
@@ -439,7 +439,7 @@ namespace Gardezo.Report.Original
 					tableInst.AddCell(new Phrase(reportModel.SoftwareVersion, fontTable));
 				}
 
-				content.SetColorFill(new iTextSharp.text.Color(0, 0, 0));
+				content.SetColorFill(new iTextSharp.text.BaseColor(0, 0, 0));
 				content.SetFontAndSize(baseFontBody, 12);
 				// Writes both rows with their top-left corner at (80, 75), inside the 100 pt
 				// bottom margin.

@@ -38,9 +38,9 @@ namespace Gardezo.Report.Version2
 		public static readonly int THUMBNAIL_HEIGHT_PX = 100;
 		public static readonly int LOGO_MAX_WIDTH_PX = 300;
 		public static readonly int LOGO_MAX_HEIGHT_PX = 100;
-		public static readonly Unit BaseTimeUnit = Unit.Second;
-		public static readonly Unit BaseFreqUnit = Unit.MegaHertz;
-		public static readonly Unit BaseDistUnit = Unit.Feet;
+		public static readonly Unit BaseTimeUnit = Unit.s;
+		public static readonly Unit BaseFreqUnit = Unit.MHz;
+		public static readonly Unit BaseDistUnit = Unit.ft;
 		public static readonly string THUMBNAIL_DIR = ".thumbnail";
 
 		static readonly byte[] ZipSignature1 = new byte[] { 0x50, 0x4B, 0x03, 0x04 };
@@ -1804,7 +1804,7 @@ namespace Gardezo.Report.Version2
 			// TryConvert leaves version untouched on failure, which is why it is overwritten with
 			// 1 below.
 			int version = 0;
-			if (!element.Element("Version").TryConvert(ref version))
+			if (!element.Element("Version").TryConvert(out version))
 				version = 1; // assume version 1 if no version value
 
 			switch (version)
@@ -1912,7 +1912,7 @@ namespace Gardezo.Report.Version2
 									{
 										// Parse failures are swallowed and plotData stays null.
 										// The Test is still created, only without data.
-										plotData = UpgradeUtils.ReadCsv(org, testType.Value, Platform.Units.Unit.Foot, plotImage.State.RTFRange_m, p1Setpoint, p2Setpoint);
+										plotData = UpgradeUtils.ReadCsv(org, testType.Value, Platform.Units.Unit.ft, plotImage.State.RTFRange_m, p1Setpoint, p2Setpoint);
 									}
 									catch { }
 

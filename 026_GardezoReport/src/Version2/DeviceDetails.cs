@@ -16,7 +16,7 @@ namespace Gardezo.Report.Version2
         public DateTime? CalibrationDate;
         public string Signature;
 
-        public DeviceDetails(string softwareVersions, DateTime? calDue, DateTime? calDate, string signature)
+        public DeviceDetails(string softwareVersions, DateTime? calDue, DateTime? calDate, string signature = null)
         {
             // Each new record gets a fresh Id. Matches ignores Id, so records with different Ids
             // can still match.
@@ -51,9 +51,9 @@ namespace Gardezo.Report.Version2
             if (element.Name.LocalName != "DeviceDetails") throw new ArgumentException();
             this.Id = element.Attribute("ID").Convert<Guid>();
             this.SoftwareVersions = element.Attribute("SWVersions").Convert<string>();
-            element.TryConvertValue("CalDue", ref this.CalibrationDue);
-            element.TryConvertValue("CalDate", ref this.CalibrationDate);
-            element.TryConvertValue("Signature", ref this.Signature);
+            element.TryConvertValue("CalDue", out this.CalibrationDue);
+            element.TryConvertValue("CalDate", out this.CalibrationDate);
+            element.TryConvertValue("Signature", out this.Signature);
         }
 
         public XElement Serialize()

@@ -69,8 +69,7 @@ namespace Gardezo.Report.Version2
                 maxWidth,
                 maxHeight,
                 "jpg", IMAGE_JPEG_QUALITY,
-                maintainAspectRatio: true,
-                ensureJpeg: true
+                keepAspectRatio: true
             );
 
             // Sizes are logged in thousands of bytes, so a 1,250,000-byte result prints as 1250

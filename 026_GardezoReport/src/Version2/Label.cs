@@ -23,6 +23,7 @@ namespace Gardezo.Report.Version2
         Peak,
         Comment,
         ChannelPower,
-        Attenuator
+        Attenuator,
+        Offset
     }
 }

@@ -43,11 +43,11 @@ namespace Gardezo.Report.Version2
             // The MeasurementType attribute written by Serialize is ignored on read and derived
             // from the unit again.
             this.MeasurementType = this.Unit.GetMeasurementType();
-            element.TryConvertValue("Name"     , ref this.Name);
-            element.TryConvertValue("Range"    , ref this.Range);
-            element.TryConvertValue("Reference", ref this.Reference);
-            element.TryConvertValue("Tolerance", ref this.Tolerance);
-            element.TryConvertValue("Ripple"   , ref this.Ripple);
+            element.TryConvertValue("Name"     , out this.Name);
+            element.TryConvertValue("Range"    , out this.Range);
+            element.TryConvertValue("Reference", out this.Reference);
+            element.TryConvertValue("Tolerance", out this.Tolerance);
+            element.TryConvertValue("Ripple"   , out this.Ripple);
             // A ripple limit that carries only a Tolerance value has it moved into Ripple, and
             // Tolerance is cleared.
             if ((this.Type == LimitType.Ripple) && (!this.Ripple.HasValue) && (this.Tolerance.HasValue))
@@ -171,17 +171,15 @@ namespace Gardezo.Report.Version2
             {
                 case Unit.dBm:
                 case Unit.mW:
-                case Unit.V:
                 case Unit.W:
                     return MeasurementType.Power;
 
                 case Unit.dB:
-                case Unit.ratio:
-                case Unit.percentage:
+                case Unit.VSWR:
+                case Unit.Mag:
                     return MeasurementType.LossGain;
 
                 case Unit.dBc:
-                case Unit.dBc_Hz:
                     return MeasurementType.Complex;
 
                 case Unit.deg:

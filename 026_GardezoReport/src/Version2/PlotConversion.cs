@@ -7,8 +7,6 @@ using System.Text.RegularExpressions;
 using Gardezo.Platform;
 using Gardezo.Platform.Units;
 using Gardezo.Platform.Plots;
-using Gardezo.Platform.TestProcedures;
-using Gardezo.Platform.Controls;
 using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.Report.Version2
@@ -101,11 +99,11 @@ namespace Gardezo.Report.Version2
                 Platform.MeasurementType measurementType;
                 switch (testType)
                 {
-                    case TestType.CableLoss: measurementType = Platform.MeasurementType.Loss; break;
+                    case TestType.CableLoss: measurementType = Platform.MeasurementType.CableLoss; break;
                     case TestType.DTF: measurementType = Platform.MeasurementType.DTF; break;
-                    case TestType.RL: measurementType = Platform.MeasurementType.RL; break;
-                    case TestType.Tx: measurementType = Platform.MeasurementType.Tx; break;
-                    case TestType.Rx: measurementType = Platform.MeasurementType.Rx; break;
+                    case TestType.RL: measurementType = Platform.MeasurementType.ReturnLoss; break;
+                    case TestType.Tx: measurementType = Platform.MeasurementType.Transmission; break;
+                    case TestType.Rx: measurementType = Platform.MeasurementType.Spectrum; break;
                     case TestType.PIM: measurementType = Platform.MeasurementType.PIM; break;
                     case TestType.SweptPIM: measurementType = Platform.MeasurementType.SweptPIM; break;
                     // RTF files mix traces; the title prefix picks the type, and a trace with any
@@ -114,7 +112,7 @@ namespace Gardezo.Report.Version2
                         var titleTrim = (trace.Title ?? "").Trim();
                         if (titleTrim.StartsWith("PIM"))
                         {
-                            measurementType = Platform.MeasurementType.RTFPIM;
+                            measurementType = Platform.MeasurementType.DTP;
                         }
                         else if (titleTrim.StartsWith("RL"))
                         {
@@ -130,18 +128,18 @@ namespace Gardezo.Report.Version2
 
                 // Do not trust the unit cell in the CSV, determine units manually
                 Unit xUnit;
-                if (measurementType == Platform.MeasurementType.DTF || measurementType == Platform.MeasurementType.RTFPIM)
+                if (measurementType == Platform.MeasurementType.DTF || measurementType == Platform.MeasurementType.DTP)
                 {
                     // may be meters or feet, choose the one that is closest
                     var end_m = trace.Points.LastOrDefault().X;
                     var d_m = distance_m ?? 0;
                     // Example: a distance of 100 m is about 328 ft. A last point at 320 is closer
                     // to 328, so the axis is feet.
-                    var d_ft = Unit.feet.Convert(d_m, Unit.m);
+                    var d_ft = Unit.ft.Convert(d_m, Unit.m);
 
                     var dErr_m = Math.Abs(end_m - d_m);
                     var dErr_ft = Math.Abs(end_m - d_ft);
-                    xUnit = dErr_m <= dErr_ft ? Unit.m : Unit.feet;
+                    xUnit = dErr_m <= dErr_ft ? Unit.m : Unit.ft;
                 }
                 else
                 {
@@ -149,7 +147,7 @@ namespace Gardezo.Report.Version2
                     if (frequency_MHz == 0)
                     {
                         // nothing to go on
-                        xUnit = Unit.None;
+                        xUnit = Unit.MHz;
                     }
                     else
                     {
@@ -170,7 +168,7 @@ namespace Gardezo.Report.Version2
                         }
                         else
                         {
-                            xUnit = Unit.THz;
+                            xUnit = Unit.GHz;
                         }
                     }
                 }
@@ -195,7 +193,7 @@ namespace Gardezo.Report.Version2
 
                 var data = new TraceData(measurementType, xUnit, yTrueUnit, points, new SortedList<double, ComplexNumber>(), true, true, p1_dBm, p2_dBm);
 
-                result.Traces.Add(new Trace(data)
+                result.Traces.Add(new Trace(data, null, null)
                 {
                     ZoomX = xRange,
                     ZoomY = yRange
@@ -222,8 +220,8 @@ namespace Gardezo.Report.Version2
                 {
                     points.Add(GetRandomFrequency_MHz(random), GetRandomLoss_dB(random));
                 }
-                var data = new TraceData(Platform.MeasurementType.RL, Unit.MHz, Unit.dB, points, new SortedList<double, ComplexNumber>(), true, true);
-                plotData.Traces.Add(new Trace(data));
+                var data = new TraceData(Platform.MeasurementType.ReturnLoss, Unit.MHz, Unit.dB, points, new SortedList<double, ComplexNumber>(), true, true);
+                plotData.Traces.Add(new Trace(data, null, null));
             }
 
             var sb = new StringBuilder();

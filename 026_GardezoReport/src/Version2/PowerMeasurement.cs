@@ -30,7 +30,7 @@ namespace Gardezo.Report.Version2
             this.Type = element.Attribute("Type").Convert<PowerMeasurementType>();
             this.Unit = element.Attribute("Unit").Convert<Gardezo.Platform.Units.Unit>();
             // Range is optional and stays null when absent.
-            element.TryConvertValue("Range", ref this.Range);
+            element.TryConvertValue("Range", out this.Range);
         }
 
         public XElement Serialize()

@@ -143,38 +143,38 @@ namespace Gardezo.Report.Version2
 
             // A stored ID is kept unchanged; a new one is created only when the element lacks a
             // readable ID.
-            if (!element.TryConvertValue("ID", ref ID))
+            if (!element.TryConvertValue("ID", out ID))
             {
                 ID = Guid.NewGuid();
             }
 
-            element.TryConvertValue("Site", ref Site);
-            element.TryConvertValue("Operator", ref Operator);
-            element.TryConvertValue("Description", ref Description);
-            element.TryConvertValue("Comment", ref Comment);
-            element.TryConvertValue("Location", ref Location);
-            element.TryConvertValue("LocationDescription", ref LocationDescription);
-            element.TryConvertValue("Contractor", ref Contractor);
-            element.TryConvertValue("ContractorDetails", ref ContractorDetails);
-            element.TryConvertValue("ContractorLogo", ref ContractorLogo);
-            element.TryConvertValue("TestName", ref TestName);
-            element.TryConvertValue("DUTModel", ref DUTModel);
-            element.TryConvertValue("DUTSerialNumber", ref DUTSerialNumber);
+            element.TryConvertValue("Site", out Site);
+            element.TryConvertValue("Operator", out Operator);
+            element.TryConvertValue("Description", out Description);
+            element.TryConvertValue("Comment", out Comment);
+            element.TryConvertValue("Location", out Location);
+            element.TryConvertValue("LocationDescription", out LocationDescription);
+            element.TryConvertValue("Contractor", out Contractor);
+            element.TryConvertValue("ContractorDetails", out ContractorDetails);
+            element.TryConvertValue("ContractorLogo", out ContractorLogo);
+            element.TryConvertValue("TestName", out TestName);
+            element.TryConvertValue("DUTModel", out DUTModel);
+            element.TryConvertValue("DUTSerialNumber", out DUTSerialNumber);
             // Date is written in UTC without any zone marker, so after parsing it is marked as
             // UTC; otherwise it would be read as unspecified and shift when converted to local
             // time.
-            if (element.TryConvertValue("Date", ref Date))
+            if (element.TryConvertValue("Date", out Date))
             {
                 Date = DateTime.SpecifyKind(Date.Value, DateTimeKind.Utc);
             }
 
-            element.TryConvertValue("PeakPim_dBm", ref PeakPim_dBm);
-            element.TryConvertValue("PeakPimPowerSetPoint_dBm", ref PeakPimPowerSetPoint_dBm);
-            element.TryConvertValue("TestPassed", ref TestPassed);
+            element.TryConvertValue("PeakPim_dBm", out PeakPim_dBm);
+            element.TryConvertValue("PeakPimPowerSetPoint_dBm", out PeakPimPowerSetPoint_dBm);
+            element.TryConvertValue("TestPassed", out TestPassed);
 			// A record without a ReportType element is treated as an older one: it counts as a
 			// production report when either the DUT model or the serial number is set, and as a
 			// site report otherwise. This rule matches the one used when upgrading from Version1.
-			if (!element.TryConvertValue("ReportType", ref ReportType))//Comparaison with old report type based on DUT field to add the good report type
+			if (!element.TryConvertValue("ReportType", out ReportType))//Comparaison with old report type based on DUT field to add the good report type
 			{
 				//Check if Model & S/N exist: "Production Test Report"
 				//else "Site Test Report"

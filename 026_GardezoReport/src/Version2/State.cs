@@ -52,15 +52,15 @@ namespace Gardezo.Report.Version2
 
         #region Constructors
         public State(
-            TestType testType,
-            IEnumerable<Range> f1_kHz = null,
-            IEnumerable<Range> f2_kHz = null,
+            TestType type,
+            IEnumerable<Range> f1Range_kHz = null,
+            IEnumerable<Range> f2Range_kHz = null,
             double? p1SP_dBm = null,
             double? p2SP_dBm = null,
             string txPort = null,
             string band = null,
             Product product = null,
-            IEnumerable<Range> rx_kHz = null,
+            IEnumerable<Range> rxRange_kHz = null,
             string rxPort = null,
             int? points = null,
             double? step_kHz = null,
@@ -74,15 +74,15 @@ namespace Gardezo.Report.Version2
             // Every new state gets a fresh Id, so states built here match each other only when
             // their settings match.
             this.Id = Guid.NewGuid();
-            this.TestType = testType;
+            this.TestType = type;
 
             // Null collection arguments leave the lists empty rather than null, so later code can
             // use Count without a null check.
-            if (f1_kHz != null)
-                this.F1_kHz.AddRange(f1_kHz);
+            if (f1Range_kHz != null)
+                this.F1_kHz.AddRange(f1Range_kHz);
 
-            if (f2_kHz != null)
-                this.F2_kHz.AddRange(f2_kHz);
+            if (f2Range_kHz != null)
+                this.F2_kHz.AddRange(f2Range_kHz);
 
             this.P1SP_dBm = p1SP_dBm;
             this.P2SP_dBm = p2SP_dBm;
@@ -92,8 +92,8 @@ namespace Gardezo.Report.Version2
             this.Band = band;
             this.Product = product;
 
-            if (rx_kHz != null)
-                this.Rx_kHz.AddRange(rx_kHz);
+            if (rxRange_kHz != null)
+                this.Rx_kHz.AddRange(rxRange_kHz);
 
             this.RxPort = rxPort;
 
@@ -124,19 +124,19 @@ namespace Gardezo.Report.Version2
             this.TestType = element.Attribute("TestType").Convert<TestType>();
             this.F1_kHz = this.DeserializeRanges(element.Attribute("F1_kHz"));
             this.F2_kHz = this.DeserializeRanges(element.Attribute("F2_kHz"));
-            element.TryConvertValue<double?>("P1SP_dBm", ref this.P1SP_dBm);
-            element.TryConvertValue<double?>("P2SP_dBm", ref this.P2SP_dBm);
-            element.TryConvertValue<string>("TxPort", ref this.TxPort);
-            element.TryConvertValue<string>("Band", ref this.Band);
-            element.TryConvertValue<Product>("Product", ref this.Product);
+            element.TryConvertValue<double?>("P1SP_dBm", out this.P1SP_dBm);
+            element.TryConvertValue<double?>("P2SP_dBm", out this.P2SP_dBm);
+            element.TryConvertValue<string>("TxPort", out this.TxPort);
+            element.TryConvertValue<string>("Band", out this.Band);
+            element.TryConvertValue<Product>("Product", out this.Product);
             this.Rx_kHz = this.DeserializeRanges(element.Attribute("Rx_kHz"));
-            element.TryConvertValue<string>("RxPort", ref this.RxPort);
-            element.TryConvertValue<int?>("Points", ref this.Points);
-            element.TryConvertValue<double?>("Step_kHz", ref this.Step_kHz);
-            element.TryConvertValue<double?>("Distance_m", ref this.Distance_m);
-            element.TryConvertValue<double?>("VF", ref this.VF);
-            element.TryConvertValue<string>("Window", ref this.Window);
-            element.TryConvertValue<double?>("CableLoss_dB_per_m", ref this.CableLoss_dB_per_m);
+            element.TryConvertValue<string>("RxPort", out this.RxPort);
+            element.TryConvertValue<int?>("Points", out this.Points);
+            element.TryConvertValue<double?>("Step_kHz", out this.Step_kHz);
+            element.TryConvertValue<double?>("Distance_m", out this.Distance_m);
+            element.TryConvertValue<double?>("VF", out this.VF);
+            element.TryConvertValue<string>("Window", out this.Window);
+            element.TryConvertValue<double?>("CableLoss_dB_per_m", out this.CableLoss_dB_per_m);
             // Limits and PowerMeasurements are appended in document order, so the order Matches
             // relies on survives a save and load.
             if (element.Element("Limits") != null)
@@ -150,7 +150,7 @@ namespace Gardezo.Report.Version2
         /// </summary>
         /// <param name="state"></param>
         /// <param name="testPoint"></param>
-        public State(Version1.State state, TestPoint testPoint) : this(state, testPoint, testPoint.Mode, null) { }
+        public State(Version1.State state, Version1.TestPoint testPoint) : this(state, testPoint, testPoint.Mode, null) { }
 
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace Gardezo.Report.Version2
                     // An IM frequency below Tx1 gives a low side product; equal or above counts as
                     // high side.
                     this.Product = Product.ByOrderAndSide(state.Product,
-                        state.IMFrequency_kHz < state.Tx1Frequency_kHz ? ProductSide.LowSide : ProductSide.HighSide);
+                        state.IMFrequency_kHz < state.Tx1Frequency_kHz ? ProductSide.Low : ProductSide.High);
 
                     // The legacy PIM threshold is read from the item's own state, not from the
                     // state argument.
@@ -214,7 +214,7 @@ namespace Gardezo.Report.Version2
                         // range against the start of the first F1 range, so a receive band
                         // starting below F1 counts as low side. Without at least one F1 and one
                         // receive range, Product stays null.
-                        ProductSide side = this.Rx_kHz.First().Start < this.F1_kHz.First().Start ? ProductSide.LowSide : ProductSide.HighSide;
+                        ProductSide side = this.Rx_kHz.First().Start < this.F1_kHz.First().Start ? ProductSide.Low : ProductSide.High;
                         this.Product = Product.ByOrderAndSide(state.Product, side);
                     }
 

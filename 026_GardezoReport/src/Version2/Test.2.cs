@@ -7,7 +7,6 @@ using Gardezo.Platform.Units;
 using Gardezo.Platform.Xml;
 using System.Collections.Generic;
 using Gardezo.Report.Version1;
-using Gardezo.Platform.TestProcedures;
 using NodaTime;
 
 namespace Gardezo.Report.Version2

@@ -23,7 +23,7 @@ namespace Gardezo.Report.Version2
         public readonly List<double> PowerMeasurementResults = new List<double>();
         public double? Offset_dB = null;
 
-        public Test(Guid id, IDictionary<string, string> assets, DateTime time, Location location, string comment, IEnumerable<string> tags, Guid stateId, IList<Guid> devices, TimeSpan? calibrated, string traceMath, IEnumerable<TestResult> results, IEnumerable<double> powerMeasurementResults = null, double? offset_dB = null) :
+        public Test(Guid id, IDictionary<string, string> assets, DateTime time, Location location, string comment, IEnumerable<string> tags, Guid stateId, IList<Guid> devices, TimeSpan? calibrated = null, string traceMath = null, IEnumerable<TestResult> results = null, IEnumerable<double> powerMeasurements = null, double? offset_dB = null) :
             base(id, assets, time, location, comment, tags)
         {
             StateId = stateId;
@@ -36,8 +36,8 @@ namespace Gardezo.Report.Version2
 
             if (results != null)
                 Results.AddRange(results);
-            if (powerMeasurementResults != null)
-                PowerMeasurementResults.AddRange(powerMeasurementResults);
+            if (powerMeasurements != null)
+                PowerMeasurementResults.AddRange(powerMeasurements);
 
             Offset_dB = offset_dB;
         }
@@ -57,9 +57,9 @@ namespace Gardezo.Report.Version2
             // is required on read. Serialize always writes it, even when empty.
             DeviceIds.AddRange(element.Element("Devices").Elements().Select(el => el.Attribute("ID").Convert<Guid>()));
 
-            element.TryConvertValue("Calibrated", ref Calibrated);
-            element.TryConvertValue("TraceMath", ref TraceMath);
-            element.TryConvertValue("Offset_dB", ref Offset_dB);
+            element.TryConvertValue("Calibrated", out Calibrated);
+            element.TryConvertValue("TraceMath", out TraceMath);
+            element.TryConvertValue("Offset_dB", out Offset_dB);
 
             Results.Clear();
 
@@ -142,11 +142,11 @@ namespace Gardezo.Report.Version2
                     {
                         // Only the first trace of each type is used. If a type has no trace, its
                         // result has no Maximum and is left out of the Peak label.
-                        Trace traceDistance = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.Complex);
+                        Trace traceDistance = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.DTP);
                         if (traceDistance != null)
                             resultDistance.Maximum = traceDistance.Maximum;
 
-                        Trace traceMagnitude = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.LossGain);
+                        Trace traceMagnitude = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.DTF);
                         if (traceMagnitude != null)
                             resultMagnitude.Maximum = traceMagnitude.Maximum;
                     }
@@ -215,10 +215,10 @@ namespace Gardezo.Report.Version2
                     labels[Label.ToneFrequencies] = string.Format("{0} / {1} {2}", f1, f2, format.T(format.FrequencyUnit.ToString()));
                 }
 
-                // A missing or unitless power unit falls back to dBm, so the setpoints always get
+                // A missing or dBc power unit falls back to dBm, so the setpoints always get
                 // a real power unit.
                 var unit = format.PowerUnit ?? Unit.dBm;
-                if (unit == Unit.UNITLESS)
+                if (unit == Unit.dBc)
                     unit = Unit.dBm;
 
                 // Setpoints are stored in dBm and converted to the display unit. A missing
@@ -255,11 +255,11 @@ namespace Gardezo.Report.Version2
 
             if (state.Distance_m.HasValue)
             {
-                labels[Label.Distance] = format.DistanceUnit.ConvertAndFormat(state.Distance_m.Value, Unit.M, GetDecimalPlaces(format.DistanceUnit, format), format.T, format.Culture);
+                labels[Label.Distance] = format.DistanceUnit.ConvertAndFormat(state.Distance_m.Value, Unit.m, GetDecimalPlaces(format.DistanceUnit, format), format.T, format.Culture);
             }
 
             if (state.VF != null)
-                labels[Label.VF] = "" + state.VF.Value.ToString("N" + GetDecimalPlaces(null, format));
+                labels[Label.VelocityFactor] = "" + state.VF.Value.ToString("N" + GetDecimalPlaces(null, format));
 
             if (state.Window != null)
                 labels[Label.Window] = state.Window;
@@ -268,7 +268,7 @@ namespace Gardezo.Report.Version2
                 labels[Label.CableLoss] = string.Format("{0} {1}/{2}",
                     state.CableLoss_dB_per_m.Value.ToString("0." + new string('#', GetDecimalPlaces(Unit.dB, format))),
                     format.T(Unit.dB.ToString()),
-                    format.T(Unit.M.ToString()));
+                    format.T(Unit.m.ToString()));
 
             if (state.PowerMeasurements.Count > 0)
             {
@@ -322,11 +322,11 @@ namespace Gardezo.Report.Version2
                         {
                             case MeasurementType.Power:
                                 // Power readings taken with tone powers set use the PIM unit.
-                                // Otherwise they use the power unit, unless that unit is unitless,
+                                // Otherwise they use the power unit, unless that unit is dBc,
                                 // in which case the result's own unit is kept.
                                 if (result.P1_dBm.HasValue || result.P2_dBm.HasValue)
                                     unit = format.PIMUnit ?? result.Unit;
-                                else if (format.PowerUnit != Unit.UNITLESS)
+                                else if (format.PowerUnit != Unit.dBc)
                                     unit = format.PowerUnit ?? result.Unit;
                                 else
                                     unit = result.Unit;
@@ -342,10 +342,10 @@ namespace Gardezo.Report.Version2
                                 throw new NotSupportedException("Unsupported measurement type " + result.MeasurementType);
                         }
 
-                        // When either side is unitless, the tone powers are passed along so the
+                        // When either side is dBc, the tone powers are passed along so the
                         // value can be converted relative to them. If they are null, that overload
                         // receives nulls.
-                        if (unit == Unit.UNITLESS || result.Unit == Unit.UNITLESS)
+                        if (unit == Unit.dBc || result.Unit == Unit.dBc)
                             strings.Add(unit.ConvertAndFormat(result.Maximum.Value.Y, result.Unit,
                                 result.P1_dBm, result.P2_dBm, GetDecimalPlaces(unit, format), format.T, format.Culture));
                         else
@@ -387,7 +387,7 @@ namespace Gardezo.Report.Version2
                         // is keyed on state setpoints, not on result tone powers.
                         if (state.P1SP_dBm.HasValue || state.P2SP_dBm.HasValue)
                             unit = format.PIMUnit ?? limit.Unit;
-                        else if (format.PowerUnit != Unit.UNITLESS)
+                        else if (format.PowerUnit != Unit.dBc)
                             unit = format.PowerUnit ?? limit.Unit;
                         else
                             unit = limit.Unit;
@@ -411,7 +411,7 @@ namespace Gardezo.Report.Version2
                 {
                     case TestType.PIM:
                     case TestType.PIMFinder:
-                        freqUnit = Unit.MS;
+                        freqUnit = Unit.ms;
                         inFreqUnit = Bundle.BaseTimeUnit;
                         break;
                     case TestType.SweptPIM:
@@ -447,7 +447,7 @@ namespace Gardezo.Report.Version2
 
                         // Min and Max limits need a Reference value; a null Reference throws
                         // InvalidOperationException at .Value.
-                        if (limit.Unit == Unit.UNITLESS || unit == Unit.UNITLESS)
+                        if (limit.Unit == Unit.dBc || unit == Unit.dBc)
                             value = unit.ConvertAndFormat(limit.Reference.Value, limit.Unit,
                                 state.P1SP_dBm, state.P2SP_dBm, GetDecimalPlaces(limit.Unit, format), format.T, format.Culture);
                         else
@@ -503,7 +503,7 @@ namespace Gardezo.Report.Version2
             {
                 case UnitCategory.Power:
                     return format.PowerDecimalPlaces ?? format.DecimalPlaces;
-                case UnitCategory.LossGain:
+                case UnitCategory.Loss:
                     return format.LossDecimalPlaces ?? format.DecimalPlaces;
                 case UnitCategory.Distance:
                     return format.DistanceDecimalPlaces ?? format.DecimalPlaces;
@@ -513,10 +513,10 @@ namespace Gardezo.Report.Version2
                     return format.TimeDecimalPlaces ?? format.DecimalPlaces;
                 case UnitCategory.Phase:
                     return format.PhaseDecimalPlaces ?? format.DecimalPlaces;
-                // Unitless, voltage and current all share the complex-value precision.
-                case UnitCategory.Unitless:
-                case UnitCategory.Voltage:
-                case UnitCategory.Current:
+                // Complex, real and imaginary values share the complex-value precision.
+                case UnitCategory.Complex:
+                case UnitCategory.Real:
+                case UnitCategory.Imaginary:
                     return format.ComplexDecimalPlaces ?? format.DecimalPlaces;
                 default:
                     return format.DecimalPlaces;

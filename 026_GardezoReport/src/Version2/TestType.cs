@@ -14,6 +14,8 @@ namespace Gardezo.Report.Version2
         Tx,
         CableLoss,
         DTP,
-        PIMFinder
+        PIMFinder,
+        VSWR,
+        VSWRLoss
     }
 }

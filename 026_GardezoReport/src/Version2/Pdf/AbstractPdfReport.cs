@@ -7,6 +7,8 @@ using iTextSharp.text.pdf;
 
 namespace Gardezo.Report.Version2.Pdf
 {
+    using Image = iTextSharp.text.Image;
+
     public abstract class AbstractPdfReport
     {
         /// <summary>

@@ -21,9 +21,10 @@ namespace Gardezo.Report.Version2.Pdf
 
 		protected abstract Tuple<object[], float[]> GetTestColumns(State state, PdfStyle style, StringFormatter sf, List<TestPoint> testPoints);
 
-		protected abstract Tuple<object[], float[]> GetPowerMeasurementColumns(State state, PdfStyle style, StringFormatter sf);
+		// Only Rx tests carry power measurements; the other renderers have no columns for them.
+		protected virtual Tuple<object[], float[]> GetPowerMeasurementColumns(State state, PdfStyle style, StringFormatter sf) => Tuple.Create(new object[0], new float[0]);
 
-		protected abstract object[] GetPowerMeasurementData(State state, PdfStyle style, StringFormatter sf, PowerMeasurement powerMeaseurement, int index, object[] columns);
+		protected virtual object[] GetPowerMeasurementData(State state, PdfStyle style, StringFormatter sf, PowerMeasurement powerMeaseurement, int index, object[] columns) => new object[0];
 
 		protected abstract object[] GetTestData(State state, PdfStyle style, StringFormatter sf, Test test, object[] columns);
 
@@ -123,7 +124,7 @@ namespace Gardezo.Report.Version2.Pdf
 				// reports, so that column is hidden there.
 				var test_column_widths_portrait = new float[tc_array_portrait.Length];
 
-				if (style.TestReportType == TestReportType.Cert)
+				if (style.TestReportType == ReportType.Cert)
 				{
 					test_column_widths_portrait[0] = 1f;
 				}
@@ -187,7 +188,7 @@ namespace Gardezo.Report.Version2.Pdf
 							if (hasPlot)
 							{
 								var img = iTextSharp.text.Image.GetInstance(Path.Combine(assetPath, testPoint.Assets["Plot"]));
-								if (style.TestReportType == TestReportType.Cert)
+								if (style.TestReportType == ReportType.Cert)
 								{
 									// Certificate reports use a narrower plot, presumably to fit
 									// beside the visible location column.
@@ -203,7 +204,7 @@ namespace Gardezo.Report.Version2.Pdf
 								} else {
 									phrase.Add(new Chunk(img, 0f, 0f, true));
 								}
-								phrase.Add(Chunk.NEWLINE);
+								phrase.Add(Chunk.Newline);
 							}
 							var helpers = new List<string>();
 							if (!String.IsNullOrWhiteSpace(tp.TraceMath))

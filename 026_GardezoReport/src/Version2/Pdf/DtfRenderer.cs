@@ -23,7 +23,7 @@ namespace Gardezo.Report.Version2.Pdf
             return sf.T(Report.TestTypeName[TestType.DTF]).ToUpper(sf.Culture);
         }
 
-        public override void Render(PdfWriter writer, Document document, PdfStyle style, StringFormatter sf, Models.Bundle bundle, State state, List<TestPoint> testPoints, string assetPath, List<HashSet<Unit>> limitUnits)
+        public override void Render(PdfWriter writer, Document document, PdfStyle style, StringFormatter sf, Bundle bundle, State state, List<TestPoint> testPoints, string assetPath, List<HashSet<Unit>> limitUnits)
         {
             // Starts a new page when less than a third of the page height remains, so the tables
             // do not begin at the very bottom of a page.
@@ -137,7 +137,7 @@ namespace Gardezo.Report.Version2.Pdf
             {
                 // With no results, an empty TestResult in unit Z stands in so the peak cell still
                 // renders.
-                var maximumResult = test.Results.FirstOrDefault() ?? new TestResult(Unit.Z);
+                var maximumResult = test.Results.FirstOrDefault() ?? new TestResult(Unit.dB);
                 data = new List<object>()
                 {
                     sf.FormatDateTime(test.Time),
@@ -257,7 +257,7 @@ namespace Gardezo.Report.Version2.Pdf
             var data = new object[rows, cols];
             var row = 0;
             var col = 0;
-            var result = test.Results.FirstOrDefault() ?? new TestResult(Unit.Z);
+            var result = test.Results.FirstOrDefault() ?? new TestResult(Unit.dB);
             data[row, col++] = sf.FormatDateTime(test.Time);
             data[row, col++] = sf.FormatRxFrequency(null, state);
             if (state.CableLoss_dB_per_m.HasValue)

@@ -22,7 +22,7 @@ namespace Gardezo.Report.Version2.Pdf
             return sf.T(Report.TestTypeName[TestType.DTP]).ToUpper(sf.Culture);
         }
 
-        public override void Render(PdfWriter writer, Document document, PdfStyle style, StringFormatter sf, Models.Bundle bundle, State state, List<TestPoint> testPoints, string assetPath, List<HashSet<Unit>> limitUnits)
+        public override void Render(PdfWriter writer, Document document, PdfStyle style, StringFormatter sf, Bundle bundle, State state, List<TestPoint> testPoints, string assetPath, List<HashSet<Unit>> limitUnits)
         {
             // Starts a new page when less than a third of the page height remains.
             if (writer.GetVerticalPosition(true) < (document.PageSize.Height / 3))

@@ -9,6 +9,8 @@ using Gardezo.Platform;
 
 namespace Gardezo.Report.Version2.Pdf
 {
+    using Image = iTextSharp.text.Image;
+
     /// <summary>
     /// Shared styling for PDF reports: page margins, table and cell defaults, and one set of fonts
     /// built from a single embedded font chosen by culture.
@@ -43,14 +45,14 @@ namespace Gardezo.Report.Version2.Pdf
                 cb.Rectangle(x, y, w, h);
                 // The fill and stroke share one rectangle path, so the path is built twice because
                 // Fill consumes the first one.
-                cb.SetRGBColorFill(88, 172, 37);
+                cb.SetRgbColorFill(88, 172, 37);
                 cb.Fill();
 
                 cb.Rectangle(x, y, w, h);
                 cb.SetLineWidth(0.5f);
                 // This sets the fill colour, not the stroke colour, so the outline keeps the
                 // current stroke colour.
-                cb.SetRGBColorFill(0, 0, 0);
+                cb.SetRgbColorFill(0, 0, 0);
                 cb.Stroke();
 
                 cb.RestoreState();
@@ -67,8 +69,8 @@ namespace Gardezo.Report.Version2.Pdf
             TableCellPadding = 2;
             TableBorderWidth = 0.5f;
 
-            BorderColor = Color.BLACK;
-            FooterColor = new Color(0x42, 0xA6, 0x2A);
+            BorderColor = BaseColor.Black;
+            FooterColor = new BaseColor(0x42, 0xA6, 0x2A);
 
             // recursively search parent cultures for Chinese, as language may be #CN_Traditional
             bool isChinese = false;
@@ -90,7 +92,7 @@ namespace Gardezo.Report.Version2.Pdf
                 Header = new Font(BaseFont, 14);
                 Footer = new Font(BaseFont, 14);
                 H1 = new Font(BaseFont, 22);
-                H2 = new Font(BaseFont, 14, Font.NORMAL, Color.WHITE);
+                H2 = new Font(BaseFont, 14, Font.NORMAL, BaseColor.White);
                 P = new Font(BaseFont, 12);
                 I = new Font(BaseFont, 12);
                 TH = new Font(BaseFont, 12);
@@ -108,7 +110,7 @@ namespace Gardezo.Report.Version2.Pdf
                 Header = new Font(BaseFont, 14, Font.ITALIC);
                 Footer = new Font(BaseFont, 14, Font.ITALIC);
                 H1 = new Font(BaseFont, 22, Font.BOLD);
-                H2 = new Font(BaseFont, 14, Font.BOLD, Color.WHITE);
+                H2 = new Font(BaseFont, 14, Font.BOLD, BaseColor.White);
                 P = new Font(BaseFont, 12);
                 I = new Font(BaseFont, 12, Font.ITALIC);
                 TH = new Font(BaseFont, 12, Font.BOLD);
@@ -132,8 +134,8 @@ namespace Gardezo.Report.Version2.Pdf
 
         public ReportType TestReportType;
 
-        public Color BorderColor;
-        public Color FooterColor;
+        public BaseColor BorderColor;
+        public BaseColor FooterColor;
 
         public BaseFont BaseFont;
         public Font Header;
@@ -220,7 +222,7 @@ namespace Gardezo.Report.Version2.Pdf
 				// A Phrase passed as a header is used as is, and anything else is rendered with
 				// ToString in the TH font. A null entry throws.
 				PdfPCell cell = CreateCell(o is Phrase ? o as Phrase : new Phrase(o.ToString(), TH));
-                cell.BackgroundColor = new Color(220,220,220);
+                cell.BackgroundColor = new BaseColor(220,220,220);
                 t.AddCell(cell);
             }
 	        // Only one header row repeats on each page. When a title is present, that row is the
@@ -358,7 +360,7 @@ namespace Gardezo.Report.Version2.Pdf
             Phrase phrase = new Phrase(description, P);
 			if(location != null)
 			{
-				phrase.Add(Chunk.NEWLINE);
+				phrase.Add(Chunk.Newline);
 				// N6 uses the current thread culture, so the shown coordinates may use a comma as
 				// the decimal separator. The link below uses default formatting, which also
 				// follows that culture.
@@ -378,9 +380,9 @@ namespace Gardezo.Report.Version2.Pdf
 
             PdfAnnotation annotation = PdfAnnotation.CreateFileAttachment(writer, null, null, null, path, Path.GetFileName(path));
         	var appearance = writer.DirectContent.CreateAppearance(image.ScaledWidth, image.ScaledHeight);
-            annotation.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, appearance);
-            annotation.SetAppearance(PdfAnnotation.APPEARANCE_DOWN, appearance);
-            annotation.SetAppearance(PdfAnnotation.APPEARANCE_ROLLOVER, appearance);
+            annotation.SetAppearance(PdfAnnotation.AppearanceNormal, appearance);
+            annotation.SetAppearance(PdfAnnotation.AppearanceDown, appearance);
+            annotation.SetAppearance(PdfAnnotation.AppearanceRollover, appearance);
 
             imageChunk.SetAnnotation(annotation);
             return imageChunk;
@@ -391,7 +393,7 @@ namespace Gardezo.Report.Version2.Pdf
 			Phrase p = new Phrase(super, P);
 			if(!string.IsNullOrWhiteSpace(sub))
 			{
-				p.Add(Chunk.NEWLINE);
+				p.Add(Chunk.Newline);
 				Chunk c = new Chunk(sub, Subscript);
 				p.Add(c);
 			}
@@ -410,14 +412,14 @@ namespace Gardezo.Report.Version2.Pdf
 				{
 					Chunk c = new Chunk(super[i], P);
 					phrase.Add(c);
-					phrase.Add(Chunk.NEWLINE);
+					phrase.Add(Chunk.Newline);
 				}
 
 				if(i < sub.Length && !string.IsNullOrWhiteSpace(sub[i]))
 				{
 					Chunk c = new Chunk(sub[i], Subscript);
 					phrase.Add(c);
-					phrase.Add(Chunk.NEWLINE);
+					phrase.Add(Chunk.Newline);
 				}
 			}
 			return phrase;
@@ -426,7 +428,7 @@ namespace Gardezo.Report.Version2.Pdf
 		public Paragraph CreateComment(string comment)
         {
             // A leading of 11.5 with the trailing newline gives a blank line below the comment.
-            Paragraph paragraph = new Paragraph(11.5f) { new Phrase(comment, I), Chunk.NEWLINE };
+            Paragraph paragraph = new Paragraph(11.5f) { new Phrase(comment, I), Chunk.Newline };
             paragraph.IndentationLeft = 60;
             paragraph.IndentationRight = 60;
             paragraph.SpacingBefore = 5;

@@ -4,12 +4,10 @@ using System.Linq;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Gardezo.Platform;
-using Gardezo.Platform.Decoders;
 using Gardezo.Platform.Units;
 
 namespace Gardezo.Report.Version2.Pdf
 {
-	using Test = Gardezo.Report.Test;
 
 	public class PimRenderer : AbstractTestRenderer
 	{
@@ -44,8 +42,8 @@ namespace Gardezo.Report.Version2.Pdf
             // Set-point power cannot be shown in dBc, so a dBc limit unit is swapped for dBm. The
             // original set is left unchanged for the threshold cell.
             var units = new HashSet<Unit>(limitUnits);
-            if (units.Remove(Unit.Dbc))
-                units.Add(Unit.Dbm);
+            if (units.Remove(Unit.dBc))
+                units.Add(Unit.dBm);
 
             var cells = new List<object>() { state.Band, 
                 sf.FormatToneFrequencies(state, "\n"),  

@@ -48,9 +48,9 @@ namespace Gardezo.Report.Version2.Pdf
       var units = new HashSet<Unit>(limitUnits);
       // Absolute limits are shown as dBm in the power setpoint column; the threshold column still
       // receives the original unit set.
-      if (units.Remove(Unit.Absolute))
+      if (units.Remove(Unit.dBc))
       {
-        units.Add(Unit.DecibelMilliwatt);
+        units.Add(Unit.dBm);
       }
       return new object[]
       {

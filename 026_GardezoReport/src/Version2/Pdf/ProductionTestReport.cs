@@ -186,7 +186,7 @@ namespace Gardezo.Report.Version2.Pdf
       bool passed = true;
       int? pimOrder = null;
       double? maxPIM = null;
-      var maxResult = new TestResult(Unit.DecibelMilliwatt);
+      var maxResult = new TestResult(Unit.dBm);
       var maxState = new State(TestType.PIM);
       foreach (var item in m_report.Items)
       {
@@ -244,11 +244,11 @@ namespace Gardezo.Report.Version2.Pdf
         }
       }
 
-      object t1maxPower = m_sf.FormatPower(maxP1, Unit.DecibelMilliwatt, TestType.PIM, Unit.DecibelMilliwatt, true);
-      object t2maxPower = m_sf.FormatPower(maxP2, Unit.DecibelMilliwatt, TestType.PIM, Unit.DecibelMilliwatt, true);
+      object t1maxPower = m_sf.FormatPower(maxP1, Unit.dBm, TestType.PIM, Unit.dBm, true);
+      object t2maxPower = m_sf.FormatPower(maxP2, Unit.dBm, TestType.PIM, Unit.dBm, true);
       // Dashes appear when no test was found.
       object pim = !pimOrder.HasValue ? (object)"---" : pimOrder.Value.ToString();
-      object peak = !maxPIM.HasValue ? (object)"---" : m_sf.FormatPim(maxPIM.Value, Unit.DecibelMilliwatt, maxState, Unit.DecibelMilliwatt, true, maxResult);
+      object peak = !maxPIM.HasValue ? (object)"---" : m_sf.FormatPim(maxPIM.Value, Unit.dBm, maxState, Unit.dBm, true, maxResult);
 
       var summaryTable = m_style.CreateTable(m_sf.T("Report_TestSummary").ToUpper(m_sf.Culture), 2);
       m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_NumberOfTestSteps"), m_style.TH), count.ToString() });

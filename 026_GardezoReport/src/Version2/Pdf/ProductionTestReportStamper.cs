@@ -3,6 +3,8 @@ using iTextSharp.text.pdf;
 
 namespace Gardezo.Report.Version2.Pdf
 {
+	using Image = iTextSharp.text.Image;
+
 	/// <summary>
 	/// Page event handler: writes the contractor heading once when the document opens and stamps
 	/// logos, page number, web address and footer rule on every page.
@@ -84,7 +86,7 @@ namespace Gardezo.Report.Version2.Pdf
 			}
 
 			over.BeginText();			
-			over.SetColorFill(Color.BLACK);			
+			over.SetColorFill(BaseColor.Black);			
 			
 			// Footer Text:
 			over.SetFontAndSize(m_style.BaseFont, 8);

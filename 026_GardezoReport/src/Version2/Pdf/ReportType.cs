@@ -7,5 +7,6 @@ namespace Gardezo.Report.Version2.Pdf
     {
         SiteTestReport,
         ProductionTestReport,
+        Cert,
     }
 }

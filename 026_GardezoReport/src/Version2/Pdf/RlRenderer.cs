@@ -121,12 +121,12 @@ namespace Gardezo.Report.Version2.Pdf
 			{
 				// With no results, a placeholder return-loss result with all values null is
 				// formatted instead.
-				TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.RL, null, null, null, null, null, null, null, null );
+				TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.dB, null, null, null, null, null, null, null, null );
 				values.Add(style.CreateSuperSub(sf.FormatRefCo(result.Maximum, result.Unit, state.TestType, result.Unit, true).Split('\n'), (IsTimeMode(state) ? sf.FormatTime(result.Maximum) : sf.FormatFrequency(result.Maximum)).Split('\n')));
 			}
 			else
 			{
-				var table = style.CreateTable(2, 1.5f);
+				var table = style.CreateTable(new float[] { 2f, 1.5f });
 				
 				// Assumes test.Results and state.Limits are index-aligned, and that there are no
 				// more results than limits.
@@ -239,7 +239,7 @@ namespace Gardezo.Report.Version2.Pdf
 					if (ShowBandColumn( state ))
 						values[row, col++] = state.Band;
 					values[row, col++] = sf.FormatRxFrequency(null, state, null);
-					TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.RL, null, null, null, null, null, null, null, null );
+					TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.dB, null, null, null, null, null, null, null, null );
 					values[row, col++] = style.CreateSuperSub( sf.FormatRefCo(result.Maximum, result.Unit, state.TestType, result.Unit, true).Split('\n'), (IsTimeMode(state) ? sf.FormatTime(result.Maximum) : sf.FormatFrequency(result.Maximum)).Split('\n'));
 				}
 				else

@@ -9,7 +9,6 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 
 using Gardezo.Platform;
-using Gardezo.Platform.Compression;
 using Gardezo.Platform.Units;
 using Gardezo.Report;
 
@@ -164,7 +163,7 @@ namespace Gardezo.Report.Version2.Pdf
                         Test t = tp as Test;
                         if (t != null)
                         {
-                            Guid[] deviceIds = t.DeviceIds;
+                            Guid[] deviceIds = t.DeviceIds.ToArray();
                             foreach (Guid deviceId in deviceIds)
                             {
                                 Tuple<Device, DeviceDetails> pair = m_bundle.FindDevice(deviceId);

@@ -1,11 +1,12 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using Gardezo.Core.Utility;
 using Gardezo.GettextSharp;
 using SkiaSharp;
 
 
 namespace Gardezo.Report.Version2.Pdf;
+
+using Image = iTextSharp.text.Image;
 
 public class SiteTestReportStamper : PdfPageEventHelper
 {
@@ -90,7 +91,7 @@ public class SiteTestReportStamper : PdfPageEventHelper
 
         over.BeginText();
 
-        over.SetColorFill(iTextSharp.text.Color.BLACK);
+        over.SetColorFill(iTextSharp.text.BaseColor.Black);
 
 
         // Show page number at bottom.

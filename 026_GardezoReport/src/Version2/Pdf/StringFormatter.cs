@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using NodaTime;
 using Gardezo.Platform.Extensions;
 using Gardezo.Platform.Units;
@@ -134,7 +135,7 @@ namespace Gardezo.Report.Version2.Pdf
         {
             if (value.HasValue)
             {
-                return value.Value.ConvertAndFormat(m_timeUnit, Bundle.BaseTimeUnit, m_timeDecimalPlaces, this.T, m_culture, WHITE_SPACE);
+                return m_timeUnit.ConvertAndFormat(value.Value, Bundle.BaseTimeUnit, m_timeDecimalPlaces, this.T, m_culture, WHITE_SPACE);
             }
             else
             {
@@ -175,7 +176,7 @@ namespace Gardezo.Report.Version2.Pdf
         {
             if (value.HasValue)
             {
-                return value.Value.ConvertAndFormat(m_freqUnit, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
+                return m_freqUnit.ConvertAndFormat(value.Value, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
             }
             else
             {
@@ -201,7 +202,7 @@ namespace Gardezo.Report.Version2.Pdf
                 {
                     // The range is printed as start and end joined by "-", converted to the
                     // configured frequency unit.
-                    return value.ConvertAndFormat(m_freqUnit, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, RANGE_SEPERATOR, WHITE_SPACE);
+                    return m_freqUnit.ConvertAndFormat(value, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, RANGE_SEPERATOR, WHITE_SPACE);
                 }
             }
             else
@@ -279,10 +280,10 @@ namespace Gardezo.Report.Version2.Pdf
                 }
                 else
                 {
-                    unit = Unit.mHz;
+                    unit = Unit.Hz;
                 }
 
-                return frequency.ConvertAndFormat(unit, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
+                return unit.ConvertAndFormat(frequency, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
             }
             else
             {
@@ -316,16 +317,10 @@ namespace Gardezo.Report.Version2.Pdf
 	    public string FormatPower(double? value, Unit inputUnit, TestType testType, Unit? requestedUnit, bool allowForcedUnit)
 	    {
 	        var measUnit = GetMeasUnit(testType, inputUnit, requestedUnit, allowForcedUnit);
-            // If the resolved unit is Unknown, the value is shown in its input unit so that the
-            // text never carries an Unknown unit label.
-            if (measUnit == Unit.Unknown)
-            {
-                measUnit = inputUnit;
-            }
 	        
 	        if (value.HasValue)
 	        {
-	            return value.Value.ConvertAndFormat(measUnit, inputUnit,
+	            return measUnit.ConvertAndFormat(value.Value, inputUnit,
 	                m_powerDecimalPlaces, this.T, m_culture, WHITE_SPACE);
 	        }
 	        else
@@ -400,27 +395,18 @@ namespace Gardezo.Report.Version2.Pdf
             // plain unit conversion is used instead.
             bool powerIsNull = p1_dBm == null || p2_dBm == null;
 
-            if (powerIsNull && measUnit == Unit.Unknown)
-            {
-                measUnit = requestedUnit ?? inputUnit;
-            }
-
-            if (powerIsNull && measUnit == Unit.Unknown)
-            {
-                measUnit = inputUnit;
-            }
 
             if (value.HasValue)
             {
                 if (powerIsNull)
                 {
-                    return value.Value.ConvertAndFormat(measUnit, inputUnit,
+                    return measUnit.ConvertAndFormat(value.Value, inputUnit,
                         m_powerDecimalPlaces, this.T, m_culture, WHITE_SPACE);
                 }
                 else
                 {
                     // Both powers are known to be non-null here because powerIsNull is false.
-                    return value.Value.ConvertAndFormat(measUnit, inputUnit,
+                    return measUnit.ConvertAndFormat(value.Value, inputUnit,
                         p1_dBm.Value, p2_dBm.Value,
                         m_powerDecimalPlaces, this.T, m_culture, WHITE_SPACE);
                 }
@@ -444,7 +430,7 @@ namespace Gardezo.Report.Version2.Pdf
         
         private string FormatPim(PointD? value, Unit inputUnit, State state, bool tx1Enabled, bool tx2Enabled, Unit? requestedUnit, bool allowForcedUnit)
         {
-	        return value != null ? FormatPim(value.Value.Y, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit) : FormatPim(null, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit);
+	        return value != null ? FormatPim(value.Value.Y, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit) : FormatPim((double?)null, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit);
         }
 
         public string FormatPim(double? value, Unit inputUnit, State state, Unit? requestedUnit, bool allowForcedUnit, TestResult testResult)
@@ -459,7 +445,7 @@ namespace Gardezo.Report.Version2.Pdf
         
         public string FormatPim(PointD? value, Unit inputUnit, State state, Unit? requestedUnit, bool allowForcedUnit, TestResult testResult)
         {
-	        return value != null ? FormatPim(value.Value.Y, inputUnit, state, requestedUnit, allowForcedUnit, testResult) : FormatPim(null, inputUnit, state, requestedUnit, allowForcedUnit, testResult);
+	        return value != null ? FormatPim(value.Value.Y, inputUnit, state, requestedUnit, allowForcedUnit, testResult) : FormatPim((double?)null, inputUnit, state, requestedUnit, allowForcedUnit, testResult);
         }
 
         public string FormatPimThreshold(State state, Limit limit, Unit requestedUnit)
@@ -540,7 +526,7 @@ namespace Gardezo.Report.Version2.Pdf
 
             if (value.HasValue)
             {
-                return value.Value.ConvertAndFormat(measUnit, inputUnit, m_decimalPlaces, this.T, m_culture, WHITE_SPACE);
+                return measUnit.ConvertAndFormat(value.Value, inputUnit, m_decimalPlaces, this.T, m_culture, WHITE_SPACE);
             }
             else
             {
@@ -677,7 +663,7 @@ namespace Gardezo.Report.Version2.Pdf
         {
             if (value.HasValue)
             {
-                return (value.Value.ConvertAndFormat(m_distUnit, Bundle.BaseDistUnit, m_distanceDecimalPlaces, this.T, m_culture, WHITE_SPACE));
+                return (m_distUnit.ConvertAndFormat(value.Value, Bundle.BaseDistUnit, m_distanceDecimalPlaces, this.T, m_culture, WHITE_SPACE));
             }
             else
             {
@@ -695,7 +681,7 @@ namespace Gardezo.Report.Version2.Pdf
                 }
                 else
                 {
-                    return (value.ConvertAndFormat(m_distUnit, Bundle.BaseDistUnit, m_distanceDecimalPlaces, this.T, m_culture, RANGE_SEPERATOR, WHITE_SPACE));
+                    return (m_distUnit.ConvertAndFormat(value, Bundle.BaseDistUnit, m_distanceDecimalPlaces, this.T, m_culture, RANGE_SEPERATOR, WHITE_SPACE));
                 }
             }
             else

@@ -1,6 +1,5 @@
 using System.IO;
 using Gardezo.Report.Version2.Pdf;
-using Gardezo.Report.Version2.Xml;
 using OfficeOpenXml;
 using Unit = Gardezo.Platform.Units.Unit;
 
@@ -47,7 +46,8 @@ namespace Gardezo.Report.Version2.SpreadSheet
             // attribute is reset only after saving.
             reportsPackage.Save();
 
-            // set the fileinfo back to read only
+            // set the fileinfo back to read only; Refresh drops the "missing" state cached before Save
+            fileInfo.Refresh();
             fileInfo.Attributes = FileAttributes.ReadOnly;
         }
     }

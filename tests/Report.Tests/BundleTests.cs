@@ -1,0 +1,62 @@
+using Gardezo.Report.Version2;
+using Gardezo.Report.Version2.Pdf;
+using Gardezo.Report.Version2;
+
+namespace Report.Tests;
+
+public class BundleTests
+{
+    [Fact]
+    public async Task BundleWithPimRlAndImage_SurvivesZipAndReopen()
+    {
+        using var dir = new TempDir();
+        var bundle = Fixtures.SiteBundle(dir["a"]);
+        bundle.Zip(dir["site.zip"]);
+
+        var reopened = new Bundle(dir["b"]);
+        Directory.CreateDirectory(reopened.Root);
+        Assert.True(await reopened.OpenAsync(dir["site.zip"]));
+
+        var items = reopened.Report.Items;
+        Assert.Equal(3, items.Count);
+        var pim = Assert.IsType<Test>(items[0]);
+        Assert.Equal(TestType.PIM, reopened.FindState(pim.StateId).TestType);
+        Assert.Equal(-161.5, pim.Results[0].Maximum.Value.Y);
+        Assert.Equal(TestType.RL, reopened.FindState(((Test)items[1]).StateId).TestType);
+        var image = Assert.IsType<Image>(items[2]);
+        Assert.True(File.Exists(Path.Combine(reopened.Root, image.FileName)));
+        Assert.True(File.Exists(Path.Combine(reopened.Root, Bundle.THUMBNAIL_DIR, image.FileName)));
+        Assert.True(File.Exists(Path.Combine(reopened.Root, pim.Assets["Plot"])));
+        Assert.Equal("Hilltop 7", reopened.Report.Site);
+        Assert.NotNull(reopened.FindPlotData(reopened.Report, items[1].ID));
+    }
+
+    [Fact]
+    public void SiteTestReport_WritesPdfWithResults()
+    {
+        using var dir = new TempDir();
+        var bundle = Fixtures.SiteBundle(dir["a"]);
+        bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
+
+        string text = Fixtures.PdfText(dir["site.pdf"]);
+        Assert.Contains("Site Test Report", text);
+        Assert.Contains("Hilltop 7", text);
+        Assert.Contains("SN1001", text);
+    }
+}
+
+public class SignatureTests
+{
+    [Fact]
+    public void SiteTestReport_IpaWithSignatureThatDoesNotVerify_ShowsInvalidCalibration()
+    {
+        using var dir = new TempDir();
+        string forged = Convert.ToBase64String(new byte[128]);
+        var bundle = Fixtures.SiteBundle(dir["a"], forged);
+        bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
+
+        string text = Fixtures.PdfText(dir["site.pdf"]);
+        Assert.Contains("Invalid calibration", text);
+        Assert.DoesNotContain("2026-03-04", text);
+    }
+}
