@@ -8,7 +8,6 @@ using Gardezo.Platform.Collections;
 using Gardezo.Platform.Pim;
 using Gardezo.Platform.Xml;
 using System.IO;
-using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.IqaCore
 {

@@ -97,7 +97,7 @@ namespace Gardezo.IqaCore
             // default only port 1 is available.
             Version = LATEST_VERSION;
             Model = "";
-            Ports = new List<FrontPort> { FrontPort.FRONT_PORT_1 };
+            Ports = new List<FrontPort> { FrontPort.Port1 };
             Synth = new SynthData();
             Tx = new TxData();
             Rx = new RxData();
@@ -823,7 +823,7 @@ namespace Gardezo.IqaCore
                 AttSwitchPower_dBm = -70.0;
                 AttSwitchHyst_dBm = 2.0;
                 MaxAttenuatorLevel_dB = 23;
-                ProductSide = ProductSide.Above;
+                ProductSide = ProductSide.High;
                 SweepDamping_dB = 5.0;
                 AttSettlingTime_ms = 40;
                 MonitorPortRange_kHz = Range.Empty;

@@ -104,7 +104,7 @@ namespace Gardezo.IqaCore {
     {
       this.m_iqa = iqa;
       this.m_rtf = rtf;
-      this.m_rtf.AddStreamFactory(new FtUsbStreamFactory("RtfUsb", Gardezo.Platform.Protoman.DeviceType.RTF4G_USB));
+      this.m_rtf.AddStreamFactory(new FtUsbStreamFactory("RtfUsb", Gardezo.Platform.Protoman.DeviceType.Rtf));
       this.m_rtf.AddStreamFactory(new PdpStreamFactory("RtfPdp"));
       this.m_iqa.MessageQueue.L1CoreMessage += this.OnL1CoreMessage;
       this.m_iqa.MessageQueue.ApplicationMessage += this.OnApplicationMessage;
@@ -112,8 +112,8 @@ namespace Gardezo.IqaCore {
       this.m_rtf.Closed += new RTF.ClosedHandler(this.OnClosed);
       this.m_rtf.Error += new RTF.ErrorHandler(this.OnError);
       this.m_rtf.StatusUpdate += new RTF.StatusUpdateHandler(this.OnRtfStatusUpdate);
-      this.m_rtf.Calibration.TransferComplete += new Calibration.TransferCompleteEventHandler(this.OnCalibrationTransferComplete);
-      this.m_rtf.Calibration.VerifyComplete += new Calibration.VerifyCompleteEventHandler(this.OnCalibrationVerifyComplete);
+      this.m_rtf.Calibration.TransferComplete += new RtfCore.Calibration.TransferCompleteEventHandler(this.OnCalibrationTransferComplete);
+      this.m_rtf.Calibration.VerifyComplete += new RtfCore.Calibration.VerifyCompleteEventHandler(this.OnCalibrationVerifyComplete);
     }
 
     public ReadOnlyDictionary<RangerAlarmId, Alarm> Alarms
@@ -297,15 +297,15 @@ namespace Gardezo.IqaCore {
           throw new Exception("The connected RTF (" + sender.SerialNumber + ") is not supported by this instrument.");
         switch (this.m_rtf.PowerStatus)
         {
-          case RTF.PowerState.PowerOn:
+          case RTF.PowerState.On:
             this.Status = Ranger.State.PowerOn;
             break;
-          case RTF.PowerState.PowerOff:
+          case RTF.PowerState.Off:
             // EnablePower sets Status only on failure; on success the PowerOn state comes from the
             // PowerChanged event.
             this.EnablePower();
             break;
-          case RTF.PowerState.PowerDisconnected:
+          case RTF.PowerState.Floating:
             this.Status = Ranger.State.PowerDisconnected;
             break;
         }
@@ -325,10 +325,10 @@ namespace Gardezo.IqaCore {
     {
       switch (powerState)
       {
-        case RTF.PowerState.PowerOn:
+        case RTF.PowerState.On:
           this.Status = Ranger.State.PowerOn;
           break;
-        case RTF.PowerState.PowerOff:
+        case RTF.PowerState.Off:
           // Losing power while on counts as a failure and cuts the 12 V. From PowerFail or
           // Disconnected the state is left as it is.
           if (this.Status == Ranger.State.PowerOn)
@@ -344,7 +344,7 @@ namespace Gardezo.IqaCore {
             break;
           }
           break;
-        case RTF.PowerState.PowerDisconnected:
+        case RTF.PowerState.Floating:
           if (this.Status == Ranger.State.PowerOn)
             this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
           this.Status = Ranger.State.PowerDisconnected;
@@ -366,8 +366,8 @@ namespace Gardezo.IqaCore {
       {
         Thread.Sleep(50);
       }
-      while (this.m_rtf.PowerStatus == RTF.PowerState.PowerOff && Environment.TickCount - tickCount < POWER_TIMEOUT_ms);
-      if (this.m_rtf.PowerStatus != RTF.PowerState.PowerOff)
+      while (this.m_rtf.PowerStatus == RTF.PowerState.Off && Environment.TickCount - tickCount < POWER_TIMEOUT_ms);
+      if (this.m_rtf.PowerStatus != RTF.PowerState.Off)
         return true;
       this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
       this.Status = Ranger.State.PowerFail;
@@ -545,7 +545,7 @@ namespace Gardezo.IqaCore {
         if ((num & 1L) != 0L)
         {
           flag = true;
-          if ((alarmFlags & RangerAlarmId.Iqa12vLow) != RangerAlarmId.NoAlarms)
+          if ((alarmFlags & RangerAlarmId.Iqa12vLow) != RangerAlarmId.None)
             alarms1.Add(RangerAlarmId.Iqa12vLow, Alarm.Null);
           else
             alarms1.Remove(RangerAlarmId.Iqa12vLow);
@@ -553,7 +553,7 @@ namespace Gardezo.IqaCore {
         if ((num & 2L) != 0L)
         {
           flag = true;
-          if ((alarmFlags & RangerAlarmId.Iqa12vHigh) != RangerAlarmId.NoAlarms)
+          if ((alarmFlags & RangerAlarmId.Iqa12vHigh) != RangerAlarmId.None)
             alarms1.Add(RangerAlarmId.Iqa12vHigh, Alarm.Null);
           else
             alarms1.Remove(RangerAlarmId.Iqa12vHigh);
@@ -561,7 +561,7 @@ namespace Gardezo.IqaCore {
         if ((num & 4L) != 0L)
         {
           flag = true;
-          if ((alarmFlags & RangerAlarmId.SwitchFail) != RangerAlarmId.NoAlarms)
+          if ((alarmFlags & RangerAlarmId.SwitchFail) != RangerAlarmId.None)
             alarms1.Add(RangerAlarmId.SwitchFail, Alarm.Null);
           else
             alarms1.Remove(RangerAlarmId.SwitchFail);
@@ -569,7 +569,7 @@ namespace Gardezo.IqaCore {
         if ((num & 8L) != 0L)
         {
           flag = true;
-          if ((alarmFlags & RangerAlarmId.Temperature) != RangerAlarmId.NoAlarms)
+          if ((alarmFlags & RangerAlarmId.Temperature) != RangerAlarmId.None)
           {
             double? nullable1 = new double?();
             double? nullable2 = new double?(alarms.MaxTemperature_degC);
@@ -658,21 +658,21 @@ namespace Gardezo.IqaCore {
       calibrationUpdated(this, result);
     }
 
-    private void OnCalibrationTransferComplete(object sender, Calibration.TransferMode mode, Exception exception)
+    private void OnCalibrationTransferComplete(object sender, RtfCore.Calibration.TransferMode mode, Exception exception)
     {
       if (exception != null)
         this.m_iqa.Logger.LogError("RTF Calibration Transfer Exception.", exception);
       this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Transfer Complete. Mode: {0}", (object) mode));
-      // Only a VERIFY-mode transfer during an update moves on to the verify phase; other transfers
+      // Only a Store transfer during an update moves on to the verify phase; other transfers
       // are only logged.
-      if (!this.m_updatingCalibration || mode != Calibration.TransferMode.VERIFY)
+      if (!this.m_updatingCalibration || mode != RtfCore.Calibration.TransferMode.Store)
         return;
       this.m_verifyingCalibration = true;
       this.m_updatingCalibration = false;
       this.m_rtf.Calibration.Verify();
     }
 
-    public Calibration Calibration => this.m_rtf.Calibration;
+    public RtfCore.Calibration Calibration => this.m_rtf.Calibration;
 
     public Gardezo.RtfCore.Configuration Configuration => this.m_rtf.Configuration;
 

@@ -279,8 +279,8 @@ namespace Gardezo.IqaCore
         public double SetFrequency_kHz(Product product)
         {
             return Frequency_kHz = product.GetRxFrequency_kHz(
-                m_iqa.Transmitter[TransmitterID.Txa].Frequency_kHz,
-                m_iqa.Transmitter[TransmitterID.Txb].Frequency_kHz);
+                m_iqa.Transmitter[TransmitterID.Tx1].Frequency_kHz,
+                m_iqa.Transmitter[TransmitterID.Tx2].Frequency_kHz);
         }
 
         public bool IsSpurGenerated (double tone1Freq_kHz, double tone2Freq_kHz, double rxFreq_kHz)

@@ -239,7 +239,7 @@ public class Synth
         {
         // Reading Frequency_kHz throws while no status has arrived or the connection is closed.
         // Only tuning upward past the threshold is stepped; tuning downward is a single set.
-        return m_iqa.Configuration.Synth.UseSynthHack && (ID == SynthId.TxLo || ID == SynthId.Tx2) && freq_kHz > SYNTH_HACK_START_kHz && freq_kHz > Frequency_kHz;
+        return m_iqa.Configuration.Synth.UseSynthHack && (ID == SynthId.Tx1 || ID == SynthId.Tx2) && freq_kHz > SYNTH_HACK_START_kHz && freq_kHz > Frequency_kHz;
         }
     
     private void SetSingleFrequency(double freq_kHz, Boolean checkLock)

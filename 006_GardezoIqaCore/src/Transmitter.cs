@@ -1,8 +1,8 @@
 using Gardezo.Platform;
 using Gardezo.Platform.Collections;
 using Gardezo.Platform.Pim;
-using Gardezo.IqaCore.Calibration;
-using Gardezo.IqaCore.Configuration;
+using static Gardezo.IqaCore.Calibration;
+using static Gardezo.IqaCore.Configuration;
 using Gardezo.IqaCore.Sweeping;
 using System;
 using System.Collections.Generic;

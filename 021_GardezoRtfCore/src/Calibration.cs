@@ -24,7 +24,7 @@ namespace Gardezo.RtfCore
         public RefRxData RefRx = new RefRxData();
         public PhaseDetectorData PhaseDet = new PhaseDetectorData();
         public PhaseOffsetData PhaseOffset = new PhaseOffsetData();
-        public Dictionary<FrontPort, ReflectometerData> Reflectometer = new Dictionary<FrontPort, ReflectometerData>() { { FrontPort.PRIMARY, new ReflectometerData() }, { FrontPort.AUXILIARY, new ReflectometerData() } };
+        public Dictionary<FrontPort, ReflectometerData> Reflectometer = new Dictionary<FrontPort, ReflectometerData>() { { FrontPort.Port1, new ReflectometerData() }, { FrontPort.Port2, new ReflectometerData() } };
         public CalStandardsData CalStandards = new CalStandardsData();
 
         private readonly RTF m_rtf;
@@ -185,7 +185,7 @@ namespace Gardezo.RtfCore
                 sp.Clear();
 
                 // Reflectometer Port 1
-                sp.AddRange(Serializer.Serialize(Reflectometer[FrontPort.PRIMARY]));
+                sp.AddRange(Serializer.Serialize(Reflectometer[FrontPort.Port1]));
                 sp.InsertRange(0, Serializer.Serialize((uint)sp.Count));
                 outStream.Write(sp.ToArray(), 0, sp.Count);
                 sp.Clear();
@@ -220,7 +220,7 @@ namespace Gardezo.RtfCore
                 sp.Clear();
 
                 // Reflectometer Port 2
-                sp.AddRange(Serializer.Serialize(Reflectometer[FrontPort.AUXILIARY]));
+                sp.AddRange(Serializer.Serialize(Reflectometer[FrontPort.Port2]));
                 sp.InsertRange(0, Serializer.Serialize((uint)sp.Count));
                 outStream.Write(sp.ToArray(), 0, sp.Count);
                 sp.Clear();
@@ -376,7 +376,7 @@ namespace Gardezo.RtfCore
                 inStream.Read(data, 0, data.Length);
                 if (index < size)
                 {
-                    Reflectometer[FrontPort.PRIMARY] = Serializer.Deserialize<ReflectometerData>(data, ref index);
+                    Reflectometer[FrontPort.Port1] = Serializer.Deserialize<ReflectometerData>(data, ref index);
                 }
 
                 // Empty block, read regardless of version.
@@ -439,7 +439,7 @@ namespace Gardezo.RtfCore
                 inStream.Read(data, 0, data.Length);
                 if (index < size)
                 {
-                    Reflectometer[FrontPort.AUXILIARY] = Serializer.Deserialize<ReflectometerData>(data, ref index);
+                    Reflectometer[FrontPort.Port2] = Serializer.Deserialize<ReflectometerData>(data, ref index);
                 }
 
                 // Update the calibration version to the current version after a load.
@@ -512,9 +512,9 @@ namespace Gardezo.RtfCore
             PhaseOffset.Dump(w);
 
             w.WriteLine("Port 1");
-            Reflectometer[FrontPort.PRIMARY].Dump(w);
+            Reflectometer[FrontPort.Port1].Dump(w);
             w.WriteLine("Port 2");
-            Reflectometer[FrontPort.AUXILIARY].Dump(w);
+            Reflectometer[FrontPort.Port2].Dump(w);
 
             CalStandards.Dump(w);
 
@@ -540,8 +540,8 @@ namespace Gardezo.RtfCore
                 && RefRx.Equals( other.RefRx )
                 && PhaseDet.Equals( other.PhaseDet )
                 && PhaseOffset.Equals( other.PhaseOffset )
-                && Reflectometer[FrontPort.PRIMARY].Equals( other.Reflectometer[FrontPort.PRIMARY] )
-                && Reflectometer[FrontPort.AUXILIARY].Equals( other.Reflectometer[FrontPort.AUXILIARY] )
+                && Reflectometer[FrontPort.Port1].Equals( other.Reflectometer[FrontPort.Port1] )
+                && Reflectometer[FrontPort.Port2].Equals( other.Reflectometer[FrontPort.Port2] )
                 && LORefOscCorrection_ppm == other.LORefOscCorrection_ppm
                 && RLRefOscCorrection_ppm == other.RLRefOscCorrection_ppm
                 && FilterOffset_kHz == other.FilterOffset_kHz;
@@ -680,6 +680,21 @@ namespace Gardezo.RtfCore
             #endregion
 
             #region Serializer.ISerializable Support
+
+            /// <summary>
+            /// Mirrors Deserialize: each member is preceded by the precision array it is written with.
+            /// </summary>
+            public byte[] Serialize( Queue<Precision> precisions )
+            {
+                var result = new List<byte>();
+                var precision = new[] { Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_powers, new Queue<Precision>( precision ) ) );
+                precision = new[] { Precision.AsIs, Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_data, new Queue<Precision>( precision ) ) );
+                return result.ToArray();
+            }
 
             /// <summary>
             /// Each member is preceded by its own precision array, which controls how the following
@@ -821,6 +836,21 @@ namespace Gardezo.RtfCore
 
             #region Serializer.ISerializable Support
 
+            /// <summary>
+            /// Mirrors Deserialize: each member is preceded by the precision array it is written with.
+            /// </summary>
+            public byte[] Serialize( Queue<Precision> precisions )
+            {
+                var result = new List<byte>();
+                var precision = new[] { Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_powers, new Queue<Precision>( precision ) ) );
+                precision = new[] { Precision.AsIs, Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_data, new Queue<Precision>( precision ) ) );
+                return result.ToArray();
+            }
+
             public void Deserialize( byte[] bytes, ref int index, Queue<Precision> precisions, int version )
             {
                 var precision = Serializer.Deserialize<Precision[]>( bytes, ref index );
@@ -925,6 +955,18 @@ namespace Gardezo.RtfCore
             #endregion
 
             #region Serializer.ISerializable Support
+
+            /// <summary>
+            /// Mirrors Deserialize: each member is preceded by the precision array it is written with.
+            /// </summary>
+            public byte[] Serialize( Queue<Precision> precisions )
+            {
+                var result = new List<byte>();
+                var precision = new[] { Precision.AsIs, Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_data, new Queue<Precision>( precision ) ) );
+                return result.ToArray();
+            }
 
             public void Deserialize( byte[] bytes, ref int index, Queue<Precision> precisions, int version )
             {
@@ -1091,6 +1133,18 @@ namespace Gardezo.RtfCore
             #region Serializer.ISerializable Support
 
             /// <summary>
+            /// Mirrors Deserialize: each member is preceded by the precision array it is written with.
+            /// </summary>
+            public byte[] Serialize( Queue<Precision> precisions )
+            {
+                var result = new List<byte>();
+                var precision = new[] { Precision.AsIs, Precision.AsIs, Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_data, new Queue<Precision>( precision ) ) );
+                return result.ToArray();
+            }
+
+            /// <summary>
             /// The array is replaced by the one read from the bytes, and its length comes from the
             /// data.
             /// </summary>
@@ -1247,6 +1301,18 @@ namespace Gardezo.RtfCore
 
             #region Serializer.ISerializable Support
 
+            /// <summary>
+            /// Mirrors Deserialize: each member is preceded by the precision array it is written with.
+            /// </summary>
+            public byte[] Serialize( Queue<Precision> precisions )
+            {
+                var result = new List<byte>();
+                var precision = new[] { Precision.AsIs, Precision.AsIs, Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_data, new Queue<Precision>( precision ) ) );
+                return result.ToArray();
+            }
+
             public void Deserialize( byte[] bytes, ref int index, Queue<Precision> precisions, int version )
             {
                 var precision = Serializer.Deserialize<Precision[]>( bytes, ref index );
@@ -1343,6 +1409,18 @@ namespace Gardezo.RtfCore
             #endregion
 
             #region Serializer.ISerializable Support
+
+            /// <summary>
+            /// Mirrors Deserialize: each member is preceded by the precision array it is written with.
+            /// </summary>
+            public byte[] Serialize( Queue<Precision> precisions )
+            {
+                var result = new List<byte>();
+                var precision = new[] { Precision.AsIs, Precision.AsIs };
+                result.AddRange( Serializer.Serialize( precision ) );
+                result.AddRange( Serializer.Serialize( m_data, new Queue<Precision>( precision ) ) );
+                return result.ToArray();
+            }
 
             public void Deserialize( byte[] bytes, ref int index, Queue<Precision> precisions, int version )
             {

@@ -159,18 +159,18 @@ namespace Gardezo.RtfCore
                 ushort averaging = m_rtf.Configuration.Rx.Averaging;
                 m_rtf.Receiver.Averaging = averaging;
 
-                m_rtf.Mode = Platform.Pim.RtfMode.FILTER_ALIGNMENT;
+                m_rtf.Mode = Platform.Pim.RtfMode.PCAL_1;
 
                 //  Enable the TX and RX LOs
-                m_rtf.Synth[Synth.Type.PRIMARY_LO1].Mode = SynthMode.Enabled;
-                m_rtf.Synth[Synth.Type.PRIMARY_LO1].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+                m_rtf.Synth[Synth.Type.LO].Mode = SynthMode.Enabled;
+                m_rtf.Synth[Synth.Type.LO].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
                 
-                m_rtf.Synth[Synth.Type.REFLECT_LO2].Mode = SynthMode.Enabled;
-                m_rtf.Synth[Synth.Type.REFLECT_LO2].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+                m_rtf.Synth[Synth.Type.RL].Mode = SynthMode.Enabled;
+                m_rtf.Synth[Synth.Type.RL].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
 
                 // RL frequency is rounded to a whole kHz, and a negative value would wrap when
                 // cast to uint.
-                m_rtf.Synth[Synth.Type.REFLECT_LO2].RxFrequency_kHz = (uint)Math.Round(RLFreq);
+                m_rtf.Synth[Synth.Type.RL].RxFrequency_kHz = (uint)Math.Round(RLFreq);
 
                 //single sweep if not defined as continuous
                 do
@@ -188,7 +188,7 @@ namespace Gardezo.RtfCore
                         // any filter correction.
                         m_rtf.Calibration.FilterOffset_kHz = 0.0;
                         
-                        m_rtf.Synth[Synth.Type.PRIMARY_LO1].Frequency_kHz = (uint)Math.Round(freq);
+                        m_rtf.Synth[Synth.Type.LO].Frequency_kHz = (uint)Math.Round(freq);
 
                         ReceiverInfo receiverInfo = m_rtf.Receiver.GetInfo(500);
 
@@ -239,12 +239,12 @@ namespace Gardezo.RtfCore
             // outcome.
             try
             {
-                m_rtf.Mode = Platform.Pim.RtfMode.FREE_TEST;
-                m_rtf.Synth[Synth.Type.PRIMARY_LO1].Mode = SynthMode.Off;
-                m_rtf.Synth[Synth.Type.REFLECT_LO2].Mode = SynthMode.Off;
+                m_rtf.Mode = Platform.Pim.RtfMode.Default;
+                m_rtf.Synth[Synth.Type.LO].Mode = SynthMode.Off;
+                m_rtf.Synth[Synth.Type.RL].Mode = SynthMode.Off;
                 m_rtf.Receiver.Averaging = m_rtf.Configuration.Rx.Averaging;
-                m_rtf.Synth[Synth.Type.PRIMARY_LO1].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
-                m_rtf.Synth[Synth.Type.REFLECT_LO2].Power_dBm = m_rtf.Configuration.Rx.RLPower_dBm;
+                m_rtf.Synth[Synth.Type.LO].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+                m_rtf.Synth[Synth.Type.RL].Power_dBm = m_rtf.Configuration.Rx.RLPower_dBm;
             }
             catch
             {

@@ -9,8 +9,8 @@ using System.Threading;
 using Gardezo.FtdiSharp;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
-using Gardezo.Platform.ProtoMan;
-using Gardezo.RtfCore.ProtoMan.Rtf;
+using Gardezo.Platform.Protoman;
+using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
@@ -59,7 +59,7 @@ namespace Gardezo.RtfCore
 
 		#endregion Stream Management
 
-		internal global::Gardezo.RtfCore.ProtoMan.Rtf.Client m_client;
+		internal global::Gardezo.RtfCore.Protoman.Rtf.Client m_client;
 
 		private readonly Receiver m_receiver;
 		private ReadOnlyDictionary<Synth.Type, Synth> m_synths;
@@ -425,17 +425,17 @@ namespace Gardezo.RtfCore
 				try
 				{
 					Logger? logger = null;
-					ConnectionParameters connectionParameters =
-						new ConnectionParameters(connectionString);
+					Gardezo.Platform.ProtoMan.ConnectionParameters connectionParameters =
+						new Gardezo.Platform.ProtoMan.ConnectionParameters(connectionString);
 
 					m_serialNumber = connectionParameters.GetString("SerialNumber", true, null);
 					string streamName = connectionParameters.GetString("Stream", false, null);
 					bool debug = connectionParameters.GetBoolean("Debug", true, false);
 					int loopSleep = connectionParameters.GetInt32("MainLoopSleepTime_ms", true, 0);
 
-					Gardezo.Platform.ProtoMan.Stream connection = GetStreamFactory(streamName).Create(connectionParameters);
+					Gardezo.Platform.Protoman.Stream connection = GetStreamFactory(streamName).Create(connectionString);
 
-					m_client = new global::Gardezo.RtfCore.ProtoMan.Rtf.Client(connection, debug, loopSleep, logger);
+					m_client = new global::Gardezo.RtfCore.Protoman.Rtf.Client(connection, debug, loopSleep, logger);
 					m_client.Closed += this.OnProtomanClosed;
 
 					VersionInfo? remoteVersion = m_client.Open(); 
@@ -485,7 +485,7 @@ namespace Gardezo.RtfCore
 					// Operate mode is forced on every connect. This must run after m_opened is
 					// set, because IsRtx reads Model, which queries the unit only when the
 					// connection is open.
-					Mode = RtfMode.Operate;
+					Mode = RtfMode.Default;
 					m_infoException = null;
 
 					// The first poll runs synchronously, so Info and PowerStatus hold valid data
@@ -645,51 +645,51 @@ namespace Gardezo.RtfCore
 
 		private static readonly Dictionary<RtfMode, SwitchState> m_modes = new Dictionary<RtfMode, SwitchState>
 		{
-			{ RtfMode.Operate, new SwitchState(
-				FtLeftNp: false, FtLeftT: true, FrExt: true, FtCommon: true, FtRightEq1: false, FtRightEq2: false, 
-				FrInt: true, RtFilter: false, RtDet2: false, RtDet1: false) },
-			{ RtfMode.IL1, new SwitchState(
-				FtLeftNp: true, FtLeftT: false, FrExt: true, FtCommon: false, FtRightEq1: false, FtRightEq2: false, 
-				FrInt: true, RtFilter: true, RtDet2: false, RtDet1: false) },
-			{ RtfMode.IL2, new SwitchState(
-				FtLeftNp: true, FtLeftT: true, FrExt: false, FtCommon: false, FtRightEq1: false, FtRightEq2: false, 
-				FrInt: true, RtFilter: true, RtDet2: false, RtDet1: false) },
-			{ RtfMode.RL, new SwitchState(
-				FtLeftNp: false, FtLeftT: true, FrExt: false, FtCommon: true, FtRightEq1: true, FtRightEq2: false, 
-				FrInt: false, RtFilter: false, RtDet2: true, RtDet1: true) },
-			{ RtfMode.RLH, new SwitchState(
-				FtLeftNp: false, FtLeftT: true, FrExt: false, FtCommon: true, FtRightEq1: true, FtRightEq2: true, 
-				FrInt: false, RtFilter: false, RtDet2: true, RtDet1: true) },
-			{ RtfMode.Cal, new SwitchState(
-				FtLeftNp: true, FtLeftT: false, FrExt: true, FtCommon: false, FtRightEq1: false, FtRightEq2: false, 
-				FrInt: false, RtFilter: false, RtDet2: false, RtDet1: false) },
-			{ RtfMode.Receive, new SwitchState(
-				FtLeftNp: true, FtLeftT: true, FrExt: false, FtCommon: false, FtRightEq1: false, FtRightEq2: false, 
-				FrInt: false, RtFilter: false, RtDet2: false, RtDet1: false) }
+			{ RtfMode.Default, new SwitchState(
+				sw1: false, sw2: true, sw3a: true, sw3b: true, sw4: false, sw5: false, 
+				sw6: true, sw7: false, swRL: false, swRLBias: false) },
+			{ RtfMode.PIM_1, new SwitchState(
+				sw1: true, sw2: false, sw3a: true, sw3b: false, sw4: false, sw5: false, 
+				sw6: true, sw7: true, swRL: false, swRLBias: false) },
+			{ RtfMode.PIM_2, new SwitchState(
+				sw1: true, sw2: true, sw3a: false, sw3b: false, sw4: false, sw5: false, 
+				sw6: true, sw7: true, swRL: false, swRLBias: false) },
+			{ RtfMode.RL_1, new SwitchState(
+				sw1: false, sw2: true, sw3a: false, sw3b: true, sw4: true, sw5: false, 
+				sw6: false, sw7: false, swRL: true, swRLBias: true) },
+			{ RtfMode.RL_2, new SwitchState(
+				sw1: false, sw2: true, sw3a: false, sw3b: true, sw4: true, sw5: true, 
+				sw6: false, sw7: false, swRL: true, swRLBias: true) },
+			{ RtfMode.PCAL_1, new SwitchState(
+				sw1: true, sw2: false, sw3a: true, sw3b: false, sw4: false, sw5: false, 
+				sw6: false, sw7: false, swRL: false, swRLBias: false) },
+			{ RtfMode.PCAL_2, new SwitchState(
+				sw1: true, sw2: true, sw3a: false, sw3b: false, sw4: false, sw5: false, 
+				sw6: false, sw7: false, swRL: false, swRLBias: false) }
 		};
         private static readonly Dictionary<RtfMode, SwitchState> m_ixaModes = new Dictionary<RtfMode, SwitchState>
         {
-            { RtfMode.Operate, new SwitchState(
-                FtLeftNp: false, FtLeftT: true, FrExt: true, FtCommon: true, FtRightEq1: true, FtRightEq2: false,
-                FrInt: true, RtFilter: false, RtDet2: false, RtDet1: false) },
-            { RtfMode.IL1, new SwitchState(
-                FtLeftNp: true, FtLeftT: false, FrExt: true, FtCommon: false, FtRightEq1: true, FtRightEq2: false,
-                FrInt: true, RtFilter: true, RtDet2: false, RtDet1: false) },
-            { RtfMode.IL2, new SwitchState(
-                FtLeftNp: true, FtLeftT: true, FrExt: false, FtCommon: false, FtRightEq1: true, FtRightEq2: false,
-                FrInt: true, RtFilter: true, RtDet2: false, RtDet1: false) },
-            { RtfMode.RL, new SwitchState(
-                FtLeftNp: false, FtLeftT: true, FrExt: false, FtCommon: true, FtRightEq1: false, FtRightEq2: false,
-                FrInt: false, RtFilter: false, RtDet2: true, RtDet1: true) },
-            { RtfMode.RLH, new SwitchState(
-                FtLeftNp: false, FtLeftT: true, FrExt: false, FtCommon: true, FtRightEq1: false, FtRightEq2: true,
-                FrInt: false, RtFilter: false, RtDet2: true, RtDet1: true) },
-            { RtfMode.Cal, new SwitchState(
-                FtLeftNp: true, FtLeftT: false, FrExt: true, FtCommon: false, FtRightEq1: true, FtRightEq2: false,
-                FrInt: false, RtFilter: false, RtDet2: false, RtDet1: false) },
-            { RtfMode.Receive, new SwitchState(
-                FtLeftNp: true, FtLeftT: true, FrExt: false, FtCommon: false, FtRightEq1: true, FtRightEq2: false,
-                FrInt: false, RtFilter: false, RtDet2: false, RtDet1: false) }
+            { RtfMode.Default, new SwitchState(
+                sw1: false, sw2: true, sw3a: true, sw3b: true, sw4: true, sw5: false,
+                sw6: true, sw7: false, swRL: false, swRLBias: false) },
+            { RtfMode.PIM_1, new SwitchState(
+                sw1: true, sw2: false, sw3a: true, sw3b: false, sw4: true, sw5: false,
+                sw6: true, sw7: true, swRL: false, swRLBias: false) },
+            { RtfMode.PIM_2, new SwitchState(
+                sw1: true, sw2: true, sw3a: false, sw3b: false, sw4: true, sw5: false,
+                sw6: true, sw7: true, swRL: false, swRLBias: false) },
+            { RtfMode.RL_1, new SwitchState(
+                sw1: false, sw2: true, sw3a: false, sw3b: true, sw4: false, sw5: false,
+                sw6: false, sw7: false, swRL: true, swRLBias: true) },
+            { RtfMode.RL_2, new SwitchState(
+                sw1: false, sw2: true, sw3a: false, sw3b: true, sw4: false, sw5: true,
+                sw6: false, sw7: false, swRL: true, swRLBias: true) },
+            { RtfMode.PCAL_1, new SwitchState(
+                sw1: true, sw2: false, sw3a: true, sw3b: false, sw4: true, sw5: false,
+                sw6: false, sw7: false, swRL: false, swRLBias: false) },
+            { RtfMode.PCAL_2, new SwitchState(
+                sw1: true, sw2: true, sw3a: false, sw3b: false, sw4: true, sw5: false,
+                sw6: false, sw7: false, swRL: false, swRLBias: false) }
         };
         internal RtfMode GetMode(SwitchState switchState)
 		{			
@@ -749,13 +749,13 @@ namespace Gardezo.RtfCore
 			uint LOFreq_kHz = (uint)Math.Round(freq_kHz + m_configuration.Rx.LOFrequencyOffset_kHz);
 			uint RlFreq_kHz = (uint)Math.Round(freq_kHz + m_configuration.Rx.RLFrequencyOffset_kHz);
 
-			m_synths[Synth.Type.LowOffset].StoreFrequency(LOFreq_kHz);
-			m_synths[Synth.Type.HighOffset].StoreFrequency(RlFreq_kHz);
+			m_synths[RtfCore.Synth.Type.LO].StoreFrequency(LOFreq_kHz);
+			m_synths[RtfCore.Synth.Type.RL].StoreFrequency(RlFreq_kHz);
 
 			// The synth correction is added after storing the uncorrected frequency, so only the
 			// frequency sent to the unit includes it.
-			uint RxLoFreq_kHz = LOFreq_kHz + (uint)m_synths[Synth.Type.LowOffset].GetFrequencyCorrection_kHz((int)LOFreq_kHz);
-			uint RxRlFreq_kHz = RlFreq_kHz + (uint)m_synths[Synth.Type.HighOffset].GetFrequencyCorrection_kHz((int)RlFreq_kHz);
+			uint RxLoFreq_kHz = LOFreq_kHz + (uint)m_synths[RtfCore.Synth.Type.LO].GetFrequencyCorrection_kHz((int)LOFreq_kHz);
+			uint RxRlFreq_kHz = RlFreq_kHz + (uint)m_synths[RtfCore.Synth.Type.RL].GetFrequencyCorrection_kHz((int)RlFreq_kHz);
 			m_client.SetSweepPoint(RxLoFreq_kHz, RxRlFreq_kHz, samples);
 		}
 

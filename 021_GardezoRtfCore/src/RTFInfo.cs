@@ -1,4 +1,4 @@
-using Gardezo.RtfCore.ProtoMan.Rtf;
+using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {

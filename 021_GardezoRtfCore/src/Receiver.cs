@@ -3,7 +3,7 @@ using System;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.Maths.SpectralAnalysis;
-using Gardezo.RtfCore.ProtoMan.Rtf;
+using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
@@ -35,8 +35,8 @@ namespace Gardezo.RtfCore
         void OnRTFOpened(RTF sender, string remoteVersion)
         {
             Averaging = m_rtf.Configuration.Rx.Averaging;
-            m_rtf.Synth[Synth.Type.TriLo].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
-            m_rtf.Synth[Synth.Type.QuadLo].Power_dBm = m_rtf.Configuration.Rx.RLPower_dBm;
+            m_rtf.Synth[Synth.Type.LO].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+            m_rtf.Synth[Synth.Type.RL].Power_dBm = m_rtf.Configuration.Rx.RLPower_dBm;
             return;
         }
 
@@ -55,29 +55,29 @@ namespace Gardezo.RtfCore
                 // High primary power in Reflection mode tries Monotonic, but keeps the new reading
                 // only if it is still above PIMSwitchPoint_dBm; otherwise the first reading is
                 // returned while the instrument stays in Monotonic.
-                if (info.Mode == RtfMode.Reflection && info.PowerPrimary_dBm > m_rtf.Configuration.Rx.PIMMonotonicLimit_dBm)
+                if (info.Mode == RtfMode.PIM_1 && info.PowerPrimary_dBm > m_rtf.Configuration.Rx.PIMMonotonicLimit_dBm)
                 {
-                    m_rtf.Mode = RtfMode.Monotonic;
+                    m_rtf.Mode = RtfMode.PIM_2;
                     ReceiverInfo info2 = GetCalibratedInfo(timeout_ms);
                     if (info2.PowerPrimary_dBm > m_rtf.Configuration.Rx.PIMSwitchPoint_dBm)
                     {
                         info = info2;
                     }
                 }
-                else if (info.Mode == RtfMode.Monotonic && info.PowerPrimary_dBm <= m_rtf.Configuration.Rx.PIMSwitchPoint_dBm)
+                else if (info.Mode == RtfMode.PIM_2 && info.PowerPrimary_dBm <= m_rtf.Configuration.Rx.PIMSwitchPoint_dBm)
                 {
-                    m_rtf.Mode = RtfMode.Reflection;
+                    m_rtf.Mode = RtfMode.PIM_1;
                     info = GetCalibratedInfo(timeout_ms);
                 }
-                else if (info.Mode == RtfMode.ReflectionReference && info.PowerPrimary_dBm <= m_rtf.Configuration.Rx.RLThreshold_dB)
+                else if (info.Mode == RtfMode.RL_1 && info.PowerPrimary_dBm <= m_rtf.Configuration.Rx.RLThreshold_dB)
                 {
-                    m_rtf.Mode = RtfMode.ReflectionPrimary;
+                    m_rtf.Mode = RtfMode.RL_2;
                     ReceiverInfo info2 = GetCalibratedInfo(timeout_ms);
                     // Keeps whichever of the two modes gave the higher primary power, and puts the
                     // instrument back into ReflectionReference if the first reading wins.
                     if (info.PowerPrimary_dBm > info2.PowerPrimary_dBm)
                     {
-                        m_rtf.Mode = RtfMode.ReflectionReference;
+                        m_rtf.Mode = RtfMode.RL_1;
                     }
                     else
                     {
@@ -95,9 +95,9 @@ namespace Gardezo.RtfCore
             }
             // ReflectionPrimary is only held for the readings above; with ModeControl on, the
             // instrument is left in ReflectionReference for the next call.
-            if (ModeControl && info.Mode == RtfMode.ReflectionPrimary)
+            if (ModeControl && info.Mode == RtfMode.RL_2)
             {
-                m_rtf.Mode = RtfMode.ReflectionReference;
+                m_rtf.Mode = RtfMode.RL_1;
             }
             // If the spread is still too wide after the retries, the phase is taken 15 units
             // inside the min or max edge nearest the averaged reading. Example: min 100, max 300,
@@ -115,7 +115,7 @@ namespace Gardezo.RtfCore
             }
             // The frequency-dependent phase offset applies only in Reflection mode, and is skipped
             // when either the calibrated phase or the offset is null.
-            if (info.Mode == RtfMode.Reflection)
+            if (info.Mode == RtfMode.PIM_1)
             {
                 double? phase = m_rtf.Calibration.PhaseOffset.GetPhaseOffset_deg(info.Frequency_kHz);
                 if (info.Phase_deg != null && phase != null)
@@ -188,7 +188,7 @@ namespace Gardezo.RtfCore
 
             Mode = rtf.GetMode(new SwitchState(info.State));
 
-            Frequency_kHz = rtf.Synth[Synth.Type.TriLo].RxFrequency_kHz;
+            Frequency_kHz = rtf.Synth[Synth.Type.LO].RxFrequency_kHz;
 
 
         }

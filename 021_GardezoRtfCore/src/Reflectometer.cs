@@ -28,9 +28,9 @@ namespace Gardezo.RtfCore
         internal Reflectometer(RTF rtf)
         {
             m_rtf = rtf;
-            m_periodogramEstimator = new PeriodogramEstimator(DataType.ReflectionCoefficient, 0.82);
-            m_modCovarianceEstimator = new ModifiedCovarianceEstimator(DataType.ReflectionCoefficient, 0.82);
-            m_pronyEstimator = new PronyEstimator(DataType.ReflectionCoefficient, 0.82);
+            m_periodogramEstimator = new PeriodogramEstimator(DataType.RETURN_LOSS, 0.82);
+            m_modCovarianceEstimator = new ModifiedCovarianceEstimator(DataType.RETURN_LOSS, 0.82);
+            m_pronyEstimator = new PronyEstimator(DataType.RETURN_LOSS, 0.82);
         }
 
         public PeriodogramEstimator PeriodogramEstimator
@@ -272,7 +272,7 @@ namespace Gardezo.RtfCore
 
                 // Built after the distance estimates. An exception here (e.g. mismatched list
                 // lengths) turns into an error result even if the estimators succeeded.
-                FrequencyResult freqResult = new FrequencyResult(DataType.LogMagPhase, PeriodogramEstimator.Settings.Zo, freqs_kHz, power_dBm, phase_deg);
+                FrequencyResult freqResult = new FrequencyResult(DataType.PIM, PeriodogramEstimator.Settings.Zo, freqs_kHz, power_dBm, phase_deg);
 
                 return new ReflectometerResult(results, freqResult, rtfSweepPoints); 
             }
@@ -293,7 +293,7 @@ namespace Gardezo.RtfCore
                     // Settings are shared by the estimator instance, so the data type is set
                     // before every call. PIM and RL processing may interleave on the same
                     // estimators.
-                    PronyEstimator.Settings.MeasDataType = DataType.LogMagPhase;
+                    PronyEstimator.Settings.MeasDataType = DataType.PIM;
                     results[EstimatorResultsType.Prony] = PronyEstimator.GetRangeProfile(freqs_kHz, power_dBm, phase_deg);
                 }
                 catch (Exception ex)
@@ -306,7 +306,7 @@ namespace Gardezo.RtfCore
             //modified covariance (same interface as periodogram estimator)
             try
             {
-                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.LogMagPhase;
+                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.PIM;
                 // The zero-pad factor depends on the frequency list and the configured maximum
                 // distance step, so it is recomputed for every sweep rather than once in the
                 // constructor.
@@ -323,9 +323,9 @@ namespace Gardezo.RtfCore
             // measured periodogram estimate
             try
             {
-                PeriodogramEstimator.Settings.MeasDataType = DataType.LogMagPhase;
+                PeriodogramEstimator.Settings.MeasDataType = DataType.PIM;
                 PeriodogramEstimator.Settings.SetOptimalZeroPadFactor(freqs_kHz, m_rtf.Configuration.Reflectometer.MaxDistStep_m);
-                results[EstimatorResultsType.MeasPeriodogram] = PeriodogramEstimator.GetRangeProfile(freqs_kHz, power_dBm, phase_deg);
+                results[EstimatorResultsType.Periodogram] = PeriodogramEstimator.GetRangeProfile(freqs_kHz, power_dBm, phase_deg);
 
                 return results;
             }
@@ -358,7 +358,7 @@ namespace Gardezo.RtfCore
                 if (calcDistance)
                     results = CalculateRLDistanceResults(freqs_kHz, complexValues, logger);
 
-                FrequencyResult freqResult = new FrequencyResult(DataType.ReflectionCoefficient, PeriodogramEstimator.Settings.Zo, freqs_kHz, complexValues);
+                FrequencyResult freqResult = new FrequencyResult(DataType.RETURN_LOSS, PeriodogramEstimator.Settings.Zo, freqs_kHz, complexValues);
 
                 return new ReflectometerResult(results, freqResult, rtfSweepPoints); 
             }
@@ -376,7 +376,7 @@ namespace Gardezo.RtfCore
             {
                 try
                 {
-                    PronyEstimator.Settings.MeasDataType = DataType.ReflectionCoefficient;
+                    PronyEstimator.Settings.MeasDataType = DataType.RETURN_LOSS;
                     results[EstimatorResultsType.Prony] = PronyEstimator.GetRangeProfile(freqs_kHz, complexValues);
                 }
                 catch (Exception ex)
@@ -389,7 +389,7 @@ namespace Gardezo.RtfCore
             //modified covariance (same interface as periodogram estimator)
             try
             {
-                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.ReflectionCoefficient;
+                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.RETURN_LOSS;
                 ModifiedCovarianceEstimator.Settings.SetOptimalZeroPadFactor(freqs_kHz, m_rtf.Configuration.Reflectometer.MaxDistStep_m);
                 results[EstimatorResultsType.ModifiedCovariance] = ModifiedCovarianceEstimator.GetRangeProfile(freqs_kHz, complexValues);
             }
@@ -402,9 +402,9 @@ namespace Gardezo.RtfCore
             // measured periodogram estimate
             try
             {
-                PeriodogramEstimator.Settings.MeasDataType = DataType.ReflectionCoefficient;
+                PeriodogramEstimator.Settings.MeasDataType = DataType.RETURN_LOSS;
                 PeriodogramEstimator.Settings.SetOptimalZeroPadFactor(freqs_kHz, m_rtf.Configuration.Reflectometer.MaxDistStep_m);
-                results[EstimatorResultsType.MeasPeriodogram] = PeriodogramEstimator.GetRangeProfile(freqs_kHz, complexValues);
+                results[EstimatorResultsType.Periodogram] = PeriodogramEstimator.GetRangeProfile(freqs_kHz, complexValues);
 
                 return results;
             }
@@ -528,7 +528,7 @@ namespace Gardezo.RtfCore
                 ushort averaging = m_rtf.Configuration.Reflectometer.Averaging;
                 m_rtf.Receiver.Averaging = averaging;
 
-                m_rtf.Mode = RtfMode.RL;
+                m_rtf.Mode = RtfMode.RL_1;
                 m_rtf.Synth[0].Mode = SynthMode.Enabled;
                 m_rtf.Synth[0].Power_dBm = m_rtf.Configuration.Reflectometer.LOPower_dBm;
 
@@ -647,7 +647,7 @@ namespace Gardezo.RtfCore
             {
                 // Restoring defaults is done separately and its errors are swallowed so that a
                 // hardware fault here cannot stop the log from closing or Stopped from firing.
-                m_rtf.Mode = RtfMode.Off;
+                m_rtf.Mode = RtfMode.Default;
                 m_rtf.Synth[0].Mode = SynthMode.Off;
                 m_rtf.Synth[Synth.Type.RL].Mode = SynthMode.Off;
                 m_rtf.Receiver.Averaging = m_rtf.Configuration.Rx.Averaging;
@@ -713,7 +713,7 @@ namespace Gardezo.RtfCore
                 return;
 
             EstimatorResultsType[] selectors = new EstimatorResultsType[] { 
-                EstimatorResultsType.MeasPeriodogram, 
+                EstimatorResultsType.Periodogram, 
                 EstimatorResultsType.ModifiedCovariance, 
                 EstimatorResultsType.Prony
             };

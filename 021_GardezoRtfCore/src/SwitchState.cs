@@ -1,4 +1,4 @@
-using Gardezo.RtfCore.ProtoMan.Rtf;
+using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
@@ -24,7 +24,7 @@ namespace Gardezo.RtfCore
         /// Field-by-field copy, so later changes to the protocol object do not affect this
         /// instance.
         /// </summary>
-        internal SwitchState(ProtoMan.Rtf.SwitchState info)
+        internal SwitchState(Protoman.Rtf.SwitchState info)
         {
             Switch1 = info.Switch1;
             Switch2 = info.Switch2;
@@ -37,9 +37,9 @@ namespace Gardezo.RtfCore
             SwitchRL = info.SwitchRL;
             SwitchRLBias = info.SwitchRLBias;
         }
-        internal ProtoMan.Rtf.SwitchState ToProtoman()
+        internal Protoman.Rtf.SwitchState ToProtoman()
         {
-            ProtoMan.Rtf.SwitchState state = new ProtoMan.Rtf.SwitchState()
+            Protoman.Rtf.SwitchState state = new Protoman.Rtf.SwitchState()
             {
                 Switch1 = Switch1,
                 Switch2 = Switch2,

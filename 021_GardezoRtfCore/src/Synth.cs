@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Gardezo.RtfCore.ProtoMan.Rtf;
+using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
@@ -21,7 +21,7 @@ namespace Gardezo.RtfCore
             get
             {
                 // Every read sends a protocol poll, so each access is a round trip to the device.
-                return new SynthInfo(this, m_client.SynthPoll((ProtoMan.Rtf.Synth)m_synth));
+                return new SynthInfo(this, m_client.SynthPoll((Protoman.Rtf.Synth)m_synth));
             }
         }
         public UInt32 Frequency_kHz
@@ -38,21 +38,21 @@ namespace Gardezo.RtfCore
                 // Adds the reference and filter correction, e.g. 1,000,000 kHz at 2 ppm with no
                 // filter offset is sent as 1,000,002 kHz.
                 UInt32 freq_kHz = (UInt32)(value + GetFrequencyCorrection_kHz((int)value));
-                m_client.SetFrequency((ProtoMan.Rtf.Synth)m_synth, freq_kHz);
+                m_client.SetFrequency((Protoman.Rtf.Synth)m_synth, freq_kHz);
 
                 // Polls for lock in a busy loop for about 100 ms of TickCount; the subtraction
                 // still works when TickCount wraps.
                 int t = Environment.TickCount;
                 while (Environment.TickCount - t < 100)
                 {
-                    if (m_client.SynthPoll((ProtoMan.Rtf.Synth)m_synth).Lock)
+                    if (m_client.SynthPoll((Protoman.Rtf.Synth)m_synth).Lock)
                     {
                         return;
                     }
                 }
                 throw new CoreException(
                     "Failed to lock synth " +
-                    ((ProtoMan.Rtf.Synth)m_synth).ToString() +
+                    ((Protoman.Rtf.Synth)m_synth).ToString() +
                     " @ " + freq_kHz.ToString() + " kHz");
             }
         }
@@ -96,7 +96,7 @@ namespace Gardezo.RtfCore
                     default: throw new ArgumentOutOfRangeException(
                         "Unsupported output power (" + value.ToString() + ")");
                 }
-                m_client.SetOutputPower((ProtoMan.Rtf.Synth)m_synth, power);
+                m_client.SetOutputPower((Protoman.Rtf.Synth)m_synth, power);
             }
         }
         public int FrequencyOffset_kHz
@@ -143,7 +143,7 @@ namespace Gardezo.RtfCore
         {
             set
             {
-                m_client.SetMode((ProtoMan.Rtf.Synth)m_synth, (ProtoMan.Rtf.SynthMode)value);
+                m_client.SetMode((Protoman.Rtf.Synth)m_synth, (Protoman.Rtf.SynthMode)value);
             }
         }
         public enum Type : byte
@@ -152,7 +152,7 @@ namespace Gardezo.RtfCore
             RL = 0x01
         }
         private RTF m_rtf;
-        private ProtoMan.Rtf.Client m_client;
+        private Protoman.Rtf.Client m_client;
         private Synth.Type m_synth;
         private UInt32 m_frequency_kHz;
     }

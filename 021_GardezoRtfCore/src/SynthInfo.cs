@@ -1,4 +1,4 @@
-using Gardezo.RtfCore.ProtoMan.Rtf;
+using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
@@ -7,7 +7,7 @@ namespace Gardezo.RtfCore
     /// </summary>
     public class SynthInfo
     {
-        internal SynthInfo(Synth synth, ProtoMan.Rtf.SynthInfo info)
+        internal SynthInfo(Synth synth, Protoman.Rtf.SynthInfo info)
         {
             Frequency_kHz = synth.Frequency_kHz;
             RxFrequency_kHz = synth.RxFrequency_kHz;

@@ -138,12 +138,12 @@ namespace Gardezo.Platform
         /// <param name="index">Index in byte array to begin deserializing and returns the index immediately following the deserialized item</param>
         /// <param name="precision">Precision to deserialize using</param>
         /// <returns>Deserialzed version of passed byte array</returns>
-        public static T Deserialize<T>(byte[] bytes, ref int index, int version=0) where T : new() { return Deserialize<T>(bytes, ref index, DEFAULT_PRECISION, version); }
-        public static T Deserialize<T>(byte[] bytes, ref int index, Precision precision, int version = 0) where T : new()
+        public static T Deserialize<T>(byte[] bytes, ref int index, int version=0) { return Deserialize<T>(bytes, ref index, DEFAULT_PRECISION, version); }
+        public static T Deserialize<T>(byte[] bytes, ref int index, Precision precision, int version = 0)
         {
             return Deserialize<T>(bytes, ref index, new Queue<Precision>(new[] { precision }), version);
         }
-        public static T Deserialize<T>(byte[] bytes, ref int index, Queue<Precision> precisions, int version = 0) where T : new()
+        public static T Deserialize<T>(byte[] bytes, ref int index, Queue<Precision> precisions, int version = 0)
         {
             object item;
             if (typeof(T) == typeof(bool))
@@ -242,9 +242,24 @@ namespace Gardezo.Platform
                     throw new ArgumentException($"Cannot deserialize type '{typeof(T)}'");
                 item = Enum.ToObject(typeof(T), item);
             }
+            else if (typeof(T).IsArray)
+            {
+                // Mirrors SerializeArray: a uint count, then each element with its own copy of the queue.
+                var size = Deserialize<uint>(bytes, ref index);
+                var elementType = typeof(T).GetElementType();
+                var array = Array.CreateInstance(elementType, size);
+                var method = typeof(Serializer).GetMethod(nameof(Deserialize), [typeof(byte[]), typeof(int).MakeByRefType(), typeof(Queue<Precision>), typeof(int)]).MakeGenericMethod(elementType);
+                for (var i = 0; i < (long)size; i++)
+                {
+                    var args = new object[] { bytes, index, new Queue<Precision>(precisions), version };
+                    array.SetValue(method.Invoke(null, args), i);
+                    index = (int)args[1];
+                }
+                item = array;
+            }
             else if (typeof(ISerializable).IsAssignableFrom(typeof(T)))
             {
-                item = new T();
+                item = Activator.CreateInstance<T>();
                 ((ISerializable)item).Deserialize(bytes, ref index, precisions, version);
             }
             else

@@ -15,13 +15,13 @@ internal class DtpSweepInfo : CoreEvent
     {
         SweepNumber = sweepNumber;
         DtpSweep = dtpSweep;
-        RtfInfos = new List<ReceiverInfo>();
+        RtfInfos = new List<RtfCore.ReceiverInfo>();
         IqaPowers = new List<double>();
     }
 
     // Properties
     public int SweepNumber { get; }
     public DtpSweep DtpSweep { get; }
-    public List<ReceiverInfo> RtfInfos { get; }
+    public List<RtfCore.ReceiverInfo> RtfInfos { get; }
     public List<double> IqaPowers { get; }
 }

@@ -268,10 +268,10 @@ namespace Gardezo.IqaCore.Sweeping
                         }
 
                         // Configure RTF for DTP
-                        m_rtf.Mode = RtfMode.DTP;
-                        m_rtf.Synth[Synth.Type.Tx].Mode = SynthMode.Off;
-                        m_rtf.Synth[Synth.Type.Rx].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
-                        m_rtf.Synth[Synth.Type.Rx].Mode = SynthMode.Sweep;
+                        m_rtf.Mode = RtfMode.PIM_1;
+                        m_rtf.Synth[RtfCore.Synth.Type.RL].Mode = SynthMode.Off;
+                        m_rtf.Synth[RtfCore.Synth.Type.LO].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+                        m_rtf.Synth[RtfCore.Synth.Type.LO].Mode = SynthMode.Enabled;
                         m_rtf.Receiver.ModeControl = true;
 
                         // Check the transmitter powers match the powers requested by the sweep
@@ -630,7 +630,7 @@ namespace Gardezo.IqaCore.Sweeping
                                 // the branches above.
                                 PimSweepEventArgs pimSweepEventArgs = (PimSweepEventArgs)sweepEventArgs;
 
-                                ReceiverInfo rtfInfo;
+                                RtfCore.ReceiverInfo rtfInfo;
 
                                 try
                                 {
@@ -717,7 +717,7 @@ namespace Gardezo.IqaCore.Sweeping
                                         m_dtpCalibration.Add(dtpSweep, m_dtpSweepCalibration);
                                         m_iqa.MessageQueue.QueueApplicationMessage(new DtpCalibrationEventArgs(
                                             m_sweepNumber,
-                                            null));
+                                            (Exception)null));
                                     }
                                 }
                                 else
@@ -742,9 +742,9 @@ namespace Gardezo.IqaCore.Sweeping
                                 {
                                     if (m_rtf != null && m_rtf.IsOpened)
                                     {
-                                        m_rtf.Mode = RtfMode.Off;
-                                        m_rtf.Synth[Synth.Type.Rx].Mode = SynthMode.Off;
-                                        m_rtf.Synth[Synth.Type.Tx].Mode = SynthMode.Off;
+                                        m_rtf.Mode = RtfMode.Default;
+                                        m_rtf.Synth[RtfCore.Synth.Type.LO].Mode = SynthMode.Off;
+                                        m_rtf.Synth[RtfCore.Synth.Type.RL].Mode = SynthMode.Off;
                                     }
                                 }
                                 catch (Exception) { }
@@ -852,13 +852,13 @@ namespace Gardezo.IqaCore.Sweeping
 
                                 for (int i = 0; i < dtpSweepInfo.RtfInfos.Count; i++)
                                 {
-                                    ReceiverInfo rtfInfo = dtpSweepInfo.RtfInfos[i];
+                                    RtfCore.ReceiverInfo rtfInfo = dtpSweepInfo.RtfInfos[i];
                                     // Each result point is corrected with the calibration point
                                     // for its frequency: the phase offset is subtracted and
                                     // wrapped, and the power offset is subtracted.
                                     DtpCalibration.Point calPoint = m_dtpSweepCalibration.GetPoint(rtfInfo.Frequency_kHz);
 
-                                    double phase_deg = Maths.ReducePhase(rtfInfo.Phase_deg.Value - calPoint.PhaseOffset_deg);
+                                    double phase_deg = Platform.Maths.ReducePhase(rtfInfo.Phase_deg.Value - calPoint.PhaseOffset_deg);
                                     double power_dBm = rtfInfo.PowerPrimary_dBm.Value - calPoint.PowerOffset_dB;
 
                                     rtfFreqs_kHz.Add(rtfInfo.Frequency_kHz);
@@ -900,7 +900,7 @@ namespace Gardezo.IqaCore.Sweeping
                                     m_rtf.Reflectometer.ModifiedCovarianceEstimator.Settings.InterpolatePeaks =
                                         dtpSweepInfo.DtpSweep.InterpolatePeaks;
 
-                                    PimSweepResult sweepResult = m_rtf.Reflectometer.ProcessPIMSweepResults(
+                                    Reflectometer.ReflectometerResult sweepResult = m_rtf.Reflectometer.ProcessPIMSweepResults(
                                         rtfFreqs_kHz, 
                                         rtfPowers_dBm, 
                                         rtfPhases_deg, 
@@ -979,9 +979,9 @@ namespace Gardezo.IqaCore.Sweeping
             {
                 try
                 {
-                    m_rtf.Mode = RtfMode.Off;
-                    m_rtf.Synth[Synth.Type.Rx].Mode = SynthMode.Off;
-                    m_rtf.Synth[Synth.Type.Tx].Mode = SynthMode.Off;
+                    m_rtf.Mode = RtfMode.Default;
+                    m_rtf.Synth[RtfCore.Synth.Type.LO].Mode = SynthMode.Off;
+                    m_rtf.Synth[RtfCore.Synth.Type.RL].Mode = SynthMode.Off;
                 }
                 catch (Exception) { }
 

@@ -11,7 +11,6 @@ namespace Gardezo.Platform.Collections;
 /// <typeparam name="TValue"></typeparam>
 public class SerializableSortedDictionary<TKey, TValue> : SortedDictionary<TKey, TValue>, ISerializable
 where TKey : new()
-where TValue : new()
 {
 	public SerializableSortedDictionary() { }
 

@@ -15,5 +15,12 @@ public enum RtfMode : byte
 	RL_2,
 	PCAL_1,
 	PCAL_2,
-	Custom
+	Custom,
+	INTERMOD,
+	COWMOD,
+	SPEC_FRT_1_LOW,
+	SPEC_FRT_1_HIGH,
+	SPEC_FRT_2_LOW,
+	SPEC_FRT_2_HIGH,
+	RlMonotonic
 }

@@ -15,9 +15,9 @@ using System.Reflection;
 // understand to fully work with this class is SO (stream open), which is 
 // similar to TCP's PUSH flag.
 //--------------------------------------------------------------------------------
-namespace Gardezo.RtfCore.ProtoMan.Rtf
+namespace Gardezo.Platform.Protoman
 {
-    internal class Link
+    public class Link
     {
         private const byte PRE_CONNECT = 0xA5;
         private const byte LARGE_PACKETS = 0x80;
@@ -63,7 +63,7 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
         private const int MAX_PKT_SIZE = 3 + LENGTH_BYTES + MAX_LENGTH + 2;
 
         // Envelope wrapping for messages
-        private Gardezo.Platform.ProtoMan.Stream _Stream;
+        private Gardezo.Platform.Protoman.Stream _Stream;
         private ILogger _Logger;
 
         private enum ProtocolState { LISTEN, SYN_SENT, SYN_RECEIVED,
@@ -97,7 +97,7 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
 
         private int _MainLoopSleepTime_ms;
 
-        public readonly Gardezo.Platform.ProtoMan.VersionInfo VersionInfo = new Gardezo.Platform.ProtoMan.VersionInfo("2;RTF;1;" +
+        public readonly Gardezo.Platform.Protoman.VersionInfo VersionInfo = new Gardezo.Platform.Protoman.VersionInfo("2;RTF;1;" +
             Assembly.GetExecutingAssembly().GetName().Version.ToString());
 
         // _TxBuffer stores the flags, length, data, and checksum of the packet
@@ -120,12 +120,12 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
         private bool _SeqNumber = false;
         private bool _AckNumber = false;
 
-        internal delegate void MessageReceivedEventhandler( byte[] message );
+        public delegate void MessageReceivedEventhandler( byte[] message );
 
-        public event EventHandler<Gardezo.Platform.ProtoMan.ClosedEventArgs> Closed;
+        public event EventHandler<Gardezo.Platform.Protoman.ClosedEventArgs> Closed;
         public event MessageReceivedEventhandler MessageReceived;
 
-        public Link( Gardezo.Platform.ProtoMan.Stream stream, int mainLoopSleepTime_ms, ILogger logger )
+        public Link( Gardezo.Platform.Protoman.Stream stream, int mainLoopSleepTime_ms, ILogger logger )
         {
             _Stream = stream;
             _Stream.DataReceived += new EventHandler( _Stream_DataReceived );
@@ -196,7 +196,7 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
                 // the ProtoMan version could not be resolved or was invalid
                 // this happens when the device is not powered, the device is bricked, or the implemented ProtoMan version is incompatible
                 _Stream.Close();
-                throw new Gardezo.Platform.ProtoMan.VersionException( failureDetails, protomanVersion );
+                throw new Gardezo.Platform.Protoman.VersionException( failureDetails, protomanVersion );
             }
 
             Open(true);
@@ -362,7 +362,7 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
                 _OpenCloseResetEvent.Set();
 
                 if( Closed != null )
-                    Closed( this, new Gardezo.Platform.ProtoMan.ClosedEventArgs( message, !_UserClose ) );
+                    Closed( this, new Gardezo.Platform.Protoman.ClosedEventArgs( message, !_UserClose ) );
             }
         }
 
