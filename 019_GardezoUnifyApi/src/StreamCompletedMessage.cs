@@ -26,7 +26,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.StreamCompleted,
+                (int)MessageType.StreamCompleted,
                 StreamId,
             };
         }

@@ -35,7 +35,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.StreamError,
+                (int)MessageType.StreamError,
                 StreamId,
                 Type,
                 Summary,

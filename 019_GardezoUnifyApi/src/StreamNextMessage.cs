@@ -29,7 +29,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.StreamNext,
+                (int)MessageType.StreamNext,
                 StreamId,
                 Value,
             };

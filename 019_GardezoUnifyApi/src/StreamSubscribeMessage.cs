@@ -26,7 +26,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.StreamSubscribe,
+                (int)MessageType.StreamSubscribe,
                 StreamId,
             };
         }

@@ -26,7 +26,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.StreamUnsubscribe,
+                (int)MessageType.StreamUnsubscribe,
                 StreamId,
             };
         }

@@ -26,7 +26,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.Subscribe,
+                (int)MessageType.Subscribe,
                 Name,
             };
         }

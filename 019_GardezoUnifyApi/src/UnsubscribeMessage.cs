@@ -25,7 +25,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.Unsubscribe,
+                (int)MessageType.Unsubscribe,
                 Name,
             };
         }

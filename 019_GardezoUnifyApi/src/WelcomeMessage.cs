@@ -35,7 +35,7 @@ namespace Gardezo.UnifyApi
         {
             return new object[]
             {
-                MessageType.Welcome,
+                (int)MessageType.Welcome,
                 SessionId,
                 ProtocolName,
                 ProtocolVersion,

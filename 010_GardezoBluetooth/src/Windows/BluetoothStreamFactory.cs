@@ -71,7 +71,7 @@ public class BluetoothStreamFactory : StreamFactory
                         // The serial is a semicolon-separated key=value list that the stream
                         // constructors later parse back through ConnectionParameters.
                         var serial = $"{STREAM}={Name};{BluetoothStream.DEVICE_ADDRESS}={device.DeviceAddress};{BluetoothStream.SERVICE_UUID}={_serviceUuid};{BluetoothStream.DEVICE_NAME}={name}";
-                        FireDeviceDiscovered(name, DeviceType.ATAK, ConnectionType.BLUETOOTH_SPP, serial);
+                        FireDeviceDiscovered(name, DeviceType.ATAK, ConnectionType.Bluetooth, serial);
                     }
                 }
             }
@@ -94,7 +94,7 @@ public class BluetoothStreamFactory : StreamFactory
         var deviceName = parameters.GetString(BluetoothStream.DEVICE_NAME);
         if (_discovered.Remove(deviceName))
         {
-            FireDeviceUndiscovered(deviceName, ConnectionType.BLUETOOTH_SPP);
+            FireDeviceUndiscovered(deviceName, ConnectionType.Bluetooth);
             return true;
         }
         return false;

@@ -25,7 +25,8 @@ namespace Gardezo.Platform.ProtoMan
         Iva,
         Iwa,
         Rtf,
-        Iqa
+        Iqa,
+        ATAK
     }
 
     /// <summary>
@@ -36,7 +37,8 @@ namespace Gardezo.Platform.ProtoMan
         Usb,
         Bluetooth,
         Network,
-        Simulation
+        Simulation,
+        Wifi
     }
 
     /// <summary>

@@ -7,6 +7,14 @@ namespace Gardezo.Platform.Xml
 	public static class LinqXmlExtensions
 	{
 		/// <summary>
+		/// Deserialises an XmlElement into an instance of T, as XmlUtilities.Deserialise does.
+		/// </summary>
+		public static T Deserialise<T>(this System.Xml.XmlElement element)
+		{
+			return XmlUtilities.Deserialise<T>(element);
+		}
+
+		/// <summary>
 		/// Load an XML attribute into an instance of T. Throws an exception unless
 		/// the XAttribute is not null and it's value is defined (ie non-null).
 		/// </summary>

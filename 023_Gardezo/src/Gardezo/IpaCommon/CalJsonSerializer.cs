@@ -7,6 +7,7 @@ using Gardezo.Platform.Pim;
 namespace Gardezo.IpaCommon
 {
     using System;
+    using Range = Gardezo.Platform.Range;
 
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -175,7 +176,7 @@ namespace Gardezo.IpaCommon
                 // Version 2 has transmitters calibrated for only one port path, so we just port
                 // version 2 to our new structures.
                 var txData = (JObject)datajObject["Tx"];
-                var txIDs = new[] { TransmitterID.One, TransmitterID.Two };
+                var txIDs = new[] { TransmitterID.Tx1, TransmitterID.Tx2 };
                 foreach (var txID in txIDs)
                 {
                     var txIdString = $"{txID}";
@@ -193,7 +194,7 @@ namespace Gardezo.IpaCommon
                 var rxData = (JObject)datajObject["Rx"];
                 var newRx = new JObject();
                 var newFreqOffsetRx = new JObject();
-                var ports = new[] { FrontPort.One, FrontPort.Two };
+                var ports = new[] { FrontPort.Port1, FrontPort.Port2 };
                 foreach (var frontPort in ports)
                 {
                     var oldRxName = $"{frontPort},Rx";
@@ -257,7 +258,7 @@ namespace Gardezo.IpaCommon
                                 Signature = (string)datajObject["Signature"],
                             };
 
-                foreach (var txid in new[] { TransmitterID.One, TransmitterID.Two })
+                foreach (var txid in new[] { TransmitterID.Tx1, TransmitterID.Tx2 })
                 {
                     var tx1Name = CalStrings.TxName(trId.Value, txid);
                     // The transmitter path uses the same port for both transmitters, for example

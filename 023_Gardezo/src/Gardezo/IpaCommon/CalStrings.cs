@@ -12,7 +12,7 @@ namespace Gardezo.IpaCommon
         /// existing calibrations.
         /// </summary>
         public static string TxName(TransceiverId trId, TransmitterID txId) => string.Format("{0},{1}", trId, txId);
-        public static string TxCal(IDictionary<TransmitterID, FrontPort> txPorts) => TxCal(txPorts[TransmitterID.One], txPorts[TransmitterID.Two]);
+        public static string TxCal(IDictionary<TransmitterID, FrontPort> txPorts) => TxCal(txPorts[TransmitterID.Tx1], txPorts[TransmitterID.Tx2]);
         public static string TxCal(FrontPort tx1Port, FrontPort tx2Port) => string.Format("{0},{1}", tx1Port, tx2Port);
 
         public static string RxName(TransceiverId trId) => string.Format("{0},Rx", trId);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Xml;
 using System.Xml;
 using System.IO;
@@ -365,8 +366,8 @@ namespace Gardezo.IpaCommon
           SwitchPosition = BandSwitchPostion.None;
           FrequencyBand_kHz = Range.Empty;
           FrequencyStep_kHz = 1;
-          IMSide = ProductSide.HB;
-          IFSide = ProductSide.HB;
+          IMSide = ProductSide.High;
+          IFSide = ProductSide.High;
           MonitorPortMode = MonitorPortMode.Off;
         }
 
@@ -427,7 +428,7 @@ namespace Gardezo.IpaCommon
           InputFrequencyBand_kHz = Range.Empty;
           OutputFrequencyBand_kHz = Range.Empty;
           FrequencyStep_kHz = 1;
-          IFSide = ProductSide.HB;
+          IFSide = ProductSide.High;
         }
 
         public Range InputFrequencyBand_kHz { get; set; }

@@ -27,7 +27,7 @@ namespace Gardezo.IpaCommon
 					// so the same list serves the Rx and Tx entries.
 					var ports = configuration.PortConfigurations.Values
 						.Where(pc => pc.Transceiver == tr.Key && pc.BandNames.Contains(bandName))
-						.Where(pc => pc.Tx[TransmitterID.A] == pc.Rx && pc.Tx[TransmitterID.B] == pc.Rx)
+						.Where(pc => pc.Tx[TransmitterID.Tx1] == pc.Rx && pc.Tx[TransmitterID.Tx2] == pc.Rx)
 						.Select(pc => pc.Rx)
 						.ToList();
 					// Dictionary.Add throws if two transceivers define the same band name, so band
@@ -42,8 +42,8 @@ namespace Gardezo.IpaCommon
 					// indexer throws KeyNotFoundException.
 					t.TxBands.Add(bandName, new Transceiver.TxBand
 					{
-						FrequencyRange1_kHz = tr.Value.Tx[TransmitterID.A].Bands[bandName].FrequencyBand_kHz,
-						FrequencyRange2_kHz = tr.Value.Tx[TransmitterID.B].Bands[bandName].FrequencyBand_kHz,
+						FrequencyRange1_kHz = tr.Value.Tx[TransmitterID.Tx1].Bands[bandName].FrequencyBand_kHz,
+						FrequencyRange2_kHz = tr.Value.Tx[TransmitterID.Tx2].Bands[bandName].FrequencyBand_kHz,
 						Ports = ports
 					});
 				}

@@ -55,7 +55,7 @@ namespace Gardezo.IpaCommon
 			fields.TryGetValue("Model", out var model);
 			// The same instrument is reported again on every scan, so ConnectionAdded handlers
 			// must cope with duplicates.
-			ConnectionAdded?.Invoke(new ConnectionInfo(ConnectionType.LAN, endpoint, identifier, model,
+			ConnectionAdded?.Invoke(new ConnectionInfo(ConnectionType.Network, endpoint, identifier, model,
 				new WebSocketClientTransport
 				{
 					Host = endpoint,

@@ -1,4 +1,5 @@
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
 using System;
@@ -335,11 +336,11 @@ namespace Gardezo.IpaCommon
                 var currentPortConfig = m_configuration.PortConfigurations[value];
                 // Settings are pushed from the new port's RTF state, since RTF values are stored
                 // per receive port.
-                this.m_settings.RTFProduct = this.RTF[currentPortConfig.Rx].Product;
-                this.m_settings.RTFBandName = this.RTF[currentPortConfig.Rx].BandName;
-                this.m_settings.RTFRange_m = this.RTF[currentPortConfig.Rx].Range_m;
-                this.m_settings.RTFRLThreshold_dB = this.RTF[currentPortConfig.Rx].RLThreshold_dB;
-                this.m_settings.RTFVelocityFactor = this.RTF[currentPortConfig.Rx].VelocityFactor;
+                this.m_settings.RtfProduct = this.RTF[currentPortConfig.Rx].Product;
+                this.m_settings.RtfBandName = this.RTF[currentPortConfig.Rx].BandName;
+                this.m_settings.RtfRange_m = this.RTF[currentPortConfig.Rx].Range_m;
+                this.m_settings.RtfRlThreshold_dB = this.RTF[currentPortConfig.Rx].RLThreshold_dB;
+                this.m_settings.RtfVelocityFactor = this.RTF[currentPortConfig.Rx].VelocityFactor;
             }
         }
 
@@ -541,10 +542,10 @@ namespace Gardezo.IpaCommon
             /// <returns>Fixed Frequency for Sweeps in kHz</returns>
             public double GetSweepFixedFrequency_kHz(string bandName)
             {
-                // When no fixed frequency is stored, Below12 uses the start of the sweep range and
+                // When no fixed frequency is stored, Tx1 uses the start of the sweep range and
                 // the other transmitters use its end.
                 return m_props.Get<double>("_" + ReplaceInvalidCharacters(bandName) + "_SweepFixedFrequency_kHz",
-                                            () => ( m_txId == TransmitterID.Below12 ?
+                                            () => ( m_txId == TransmitterID.Tx1 ?
                                                         GetSweepRange_kHz(bandName).Start :
                                                         GetSweepRange_kHz(bandName).End
                                                   ) );
@@ -628,25 +629,25 @@ namespace Gardezo.IpaCommon
             public double Range_m
             {
                 get { return m_props.Get<double>("Range_m", 100.0); }
-                set { m_props.Set<double>("Range_m", value); m_settings.RTFRange_m = value; }
+                set { m_props.Set<double>("Range_m", value); m_settings.RtfRange_m = value; }
             }
 
             public double RLThreshold_dB
             {
                 get { return m_props.Get<double>("RLThreshold_dB", -15); }
-                set { m_props.Set<double>("RLThreshold_dB", value); m_settings.RTFRLThreshold_dB = value; }
+                set { m_props.Set<double>("RLThreshold_dB", value); m_settings.RtfRlThreshold_dB = value; }
             }
 
             public double VelocityFactor
             {
                 get { return m_props.Get<double>("VelocityFactor", 0.82); }
-                set { m_props.Set<double>("VelocityFactor", value); m_settings.RTFVelocityFactor = value; }
+                set { m_props.Set<double>("VelocityFactor", value); m_settings.RtfVelocityFactor = value; }
             }
 
             public int Product
             {
                 get { return m_props.Get<int>("Product", 3); }
-                set { m_props.Set<int>("Product", value); m_settings.RTFProduct = value; }
+                set { m_props.Set<int>("Product", value); m_settings.RtfProduct = value; }
             }
 
             public string BandName
@@ -654,7 +655,7 @@ namespace Gardezo.IpaCommon
                 get { return m_props.Get<string>("Band", ""); }
                 set { 
                     m_props.Set<string>("Band", value); 
-                    m_settings.RTFBandName = value;
+                    m_settings.RtfBandName = value;
                     Console.WriteLine("Setting RTF Band to " + value); 
                 }
             }

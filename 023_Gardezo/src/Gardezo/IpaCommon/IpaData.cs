@@ -1,5 +1,6 @@
 using System;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Pim;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Pim;
 
 namespace Gardezo.IpaCommon
@@ -57,7 +58,7 @@ namespace Gardezo.IpaCommon
             // With no stored value, TX1 defaults to the start of the sweep range and the other
             // transmitter to its end.
             return m_props.Get("_" + ReplaceInvalidCharacters(bandName) + "_SweepFixedFrequency_kHz",
-                () => (m_txId == TransmitterID.TX1) ?
+                () => (m_txId == TransmitterID.Tx1) ?
                   GetSweepRange_kHz(bandName).Start : GetSweepRange_kHz(bandName).End);
          }
 

@@ -10,7 +10,7 @@ namespace Gardezo.IpaCommon
       {
          // Despite the name, the pair holds the TX1 and TX2 ports; the receive port is not
          // considered.
-         var rxtx = (portConfiguration.Tx[TransmitterID.TX1], portConfiguration.Tx[TransmitterID.TX2]);
+         var rxtx = (portConfiguration.Tx[TransmitterID.Tx1], portConfiguration.Tx[TransmitterID.Tx2]);
          // Only three pairs are accepted; any other pair, such as TX1 on Port2 with TX2 on Port1,
          // throws.
          if (rxtx == (FrontPort.Port1, FrontPort.Port1))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Newtonsoft.Json;
 
 namespace Gardezo.IpaCommon

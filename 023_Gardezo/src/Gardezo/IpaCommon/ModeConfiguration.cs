@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Pim;
 using Newtonsoft.Json;
 

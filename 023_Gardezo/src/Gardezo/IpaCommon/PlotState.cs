@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.IpaCommon
 {

@@ -1,4 +1,5 @@
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using System;
 
 namespace Gardezo.IpaCommon

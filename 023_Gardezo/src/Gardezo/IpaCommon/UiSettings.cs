@@ -1,5 +1,6 @@
 using System;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.IpaCommon
 {

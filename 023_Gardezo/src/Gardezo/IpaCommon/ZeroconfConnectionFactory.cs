@@ -41,7 +41,7 @@ namespace Gardezo.IpaCommon
                                 // The event can fire more than once for the same hub, and
                                 // ConnectionRemoved is never raised here.
                                 ConnectionAdded?.Invoke(new ConnectionInfo(
-                                    ConnectionType.WIFI, host.IPAddress, serial_no, bonjourPort,
+                                    ConnectionType.Wifi, host.IPAddress, serial_no, bonjourPort,
                                     new WebSocketClientTransport
                                     {
                                         Host = host.IPAddress,

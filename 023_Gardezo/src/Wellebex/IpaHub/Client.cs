@@ -1,7 +1,10 @@
 using Gardezo.IpaCommon;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
+using Sweep = Gardezo.PimPalClient.Sweep;
+using SweepProgressEventArgs = Gardezo.PimPalClient.SweepProgressEventArgs;
 using Newtonsoft.Json.Linq;
 
 using System;

@@ -5,6 +5,7 @@ using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Range = Gardezo.Platform.Range;
 using Gardezo.PimPalClient;
+using Sweep = Gardezo.PimPalClient.Sweep;
 
 namespace Wellebex.IpaHub
 {
