@@ -1,6 +1,5 @@
 using Duende.IdentityModel.OidcClient;
 using Gardezo.NimbusCommon.Models;
-using Gardezo.NimbusCommon.Models.Lookup;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -47,7 +47,7 @@ namespace Gardezo.AisgLibrary
 		{
 			// Consumers can only be added while started; before Start or after Stop _Scheduler is
 			// null.
-			_Scheduler.AddConsumer(consumer);
+			_Scheduler.AddComsumer(consumer);
 		}
 
 		/// <summary>	Removes the communication consumer described by consumer. </summary>

@@ -53,7 +53,7 @@ namespace Gardezo.AisgLibrary
 
         private StreamWriter m_logFile = null;
 
-        private USBDetector m_usbDetector = null;
+        private USBDetector m_usbDetector; // no initializer: storing to it in the constructor would load Windows Forms
         private FtUsbStreamFactory m_usbStreamFactory = null;
         private DevicePort m_openedDevice = null;
         private Dictionary<String, AISG20Node> _aisg20Nodes = new Dictionary<string, AISG20Node>(1);
@@ -69,20 +69,30 @@ namespace Gardezo.AisgLibrary
         {
             if (initUSB)
             {
-                m_usbDetector = new USBDetector();
-                m_usbDetector.DevicesChanged += OnUSBDevicesChanged;
+                StartUSBDetector();
                 // Called once at startup with null arguments so that serial ports already present
                 // are listed. Every port counts as new, so DevicePortAdded fires for each one.
                 OnUSBDevicesChanged(this, null);
             }
             if (initFTDI)
             {
-                m_usbStreamFactory = new FtUsbStreamFactory("AisgUsb", DeviceType.iTestAisg_USBModem, 559480839, -1, 1000);
+                m_usbStreamFactory = new FtUsbStreamFactory("AisgUsb", DeviceType.AisgModem, 559480839, -1, 1000);
                 m_usbStreamFactory.DeviceDiscovered += OnFTDIDeviceAdded;
                 m_usbStreamFactory.DeviceUndiscovered += OnFTDIDeviceRemoved;
                 m_usbStreamFactory.StartDiscovery();
             }
         }
+        /// <summary>
+        /// USBDetector is a Windows Forms window. Made in its own method so that building an
+        /// AISGInterface without initUSB never loads Windows Forms (the back end runs without it).
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void StartUSBDetector()
+        {
+            m_usbDetector = new USBDetector();
+            m_usbDetector.DevicesChanged += OnUSBDevicesChanged;
+        }
+
         #region Properties
         public State Status
         {

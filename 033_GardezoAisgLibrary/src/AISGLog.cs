@@ -1,6 +1,6 @@
 using System;
 
-namespace Mirotix.AISG.Library
+namespace Gardezo.AisgLibrary
 {
     /// <summary>
     /// The AISGLog class is responsible for receiving all log messages and dispatching 

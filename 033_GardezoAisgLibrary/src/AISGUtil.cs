@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 
-namespace Mirotix.AISG.Library
+namespace Gardezo.AisgLibrary
 {
     /// <summary>
     /// Utility routines for formatting data and converting unique identifiers.

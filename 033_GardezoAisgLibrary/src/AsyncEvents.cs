@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 
-namespace Mirotix.AISG.Library
+namespace Gardezo.AisgLibrary
 {
     /// <summary>
     /// This holds a delegate and its arguments together so they pass as the single state object of

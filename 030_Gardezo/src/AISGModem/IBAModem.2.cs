@@ -96,7 +96,7 @@ namespace Gardezo.AisgModem
 			m_port.Open(1000);
 
 			m_port.SetBaudRate(9600);
-			m_port.SetDataCharacteristics(FTUSB.FT_DATA_BITS.BITS_8, FTUSB.FT_STOP_BITS.STOP_BITS_1, FTUSB.FT_PARITY.PARITY_NONE);
+			m_port.SetDataCharacteristics(FTUSB.FT_DATA_BITS.FT_BITS_8, FTUSB.FT_STOP_BITS.FT_STOP_BITS_1, FTUSB.FT_PARITY.FT_PARITY_NONE);
 			m_port.SetFlowControl(FTUSB.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
 
 			m_port.PollingEvent += OnPollingEvent;
@@ -152,7 +152,7 @@ namespace Gardezo.AisgModem
 			if ((m_dcEnabled & Channel.RF) == Channel.RF)
 				ioMap |= CBUS_EN2_PIN;
 
-			m_port.SetBitMode(ioMap, FTUSB.FT_BIT_MODES.FT_BITMODE_CBUS_BITBANG); 
+			m_port.SetBitMode(ioMap, FTUSB.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG); 
 
 			PowerStateChanged?.Invoke(this, null);
 		}

@@ -13,6 +13,7 @@ namespace Gardezo.AisgLibrary.Aisg11
 public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationConsumer
 {
     protected const int CMD_TIMEOUT = 1000; // ms
+    protected const int CMD_LONGTIMEOUT = 240000; // ms, as AISG20Node: calibration and self test move the actuator
 
     protected readonly object _CommandLock = new object();
     protected readonly object _MessageLock = new object();
@@ -101,13 +102,13 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
 
     protected void ThrowExceptionIfBadReturnCode(byte returnCode)
     {
-        if (returnCode == (int)AISG11ReturnCode.RejectedByDevice)
+        if (returnCode == (int)AISG11ReturnCode.FAIL)
         {
             // The reason byte comes after the return code, so the exception text holds the
             // device's reason and not the code itself.
             throw new AISGException(string.Format("Command failed: ReturnCode = {0}", ((AISG11ReturnCode)ReadByte()).ToString()));
         }
-        if (returnCode != (int)AISG11ReturnCode.NoErrors)
+        if (returnCode != (int)AISG11ReturnCode.OK)
         {
             throw new AISGException(string.Format("Command failed: Invalid ReturnCode = {0}", returnCode));
         }
@@ -123,10 +124,10 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 _Error = null;
 
-                WriteMessageBegin((byte)AISG11Commands.ResetSW);
+                WriteMessageBegin((byte)AISG11Command.Reset);
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.ResetSW;
+                _ResponseID = (byte)AISG11Command.Reset;
                 _CommandEvent.Reset();
             }
             try
@@ -165,10 +166,10 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 _Error = null;
 
-                WriteMessageBegin((byte)AISG11Commands.GetInfo);
+                WriteMessageBegin((byte)AISG11Command.GetInfo);
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.GetInfo;
+                _ResponseID = (byte)AISG11Command.GetInfo;
                 _CommandEvent.Reset();
             }
             try
@@ -217,7 +218,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
                 byte offSetLsb = (byte)offSet;
                 byte offSetMsb = (byte)(offSet >> 8);
 
-                WriteMessageBegin((byte)AISG11Commands.ReadUserData);
+                WriteMessageBegin((byte)AISG11Command.ReadUserData);
 
                 WriteByte(offSetLsb);
                 WriteByte(offSetMsb);
@@ -225,7 +226,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
 
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.ReadUserData;
+                _ResponseID = (byte)AISG11Command.ReadUserData;
                 _CommandEvent.Reset();
             }
 
@@ -270,7 +271,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
                 byte offSetLsb = (byte)offSet;
                 byte offSetMsb = (byte)(offSet >> 8);
 
-                WriteMessageBegin((byte)AISG11Commands.WriteUserData);
+                WriteMessageBegin((byte)AISG11Command.WriteUserData);
 
                 WriteByte(offSetLsb);
                 WriteByte(offSetMsb);
@@ -283,7 +284,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
 
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.WriteUserData;
+                _ResponseID = (byte)AISG11Command.WriteUserData;
                 _CommandEvent.Reset();
             }
 
@@ -370,11 +371,11 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 _Error = null;
 
-                WriteMessageBegin((byte)AISG11Commands.DownloadStart);
+                WriteMessageBegin((byte)AISG11Command.DownloadStart);
                 WriteByte((byte)1);
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.DownloadStart;
+                _ResponseID = (byte)AISG11Command.DownloadStart;
                 _CommandEvent.Reset();
             }
             try
@@ -410,14 +411,14 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 _Error = null;
 
-                WriteMessageBegin((byte)AISG11Commands.StoreDataStart);
+                WriteMessageBegin((byte)AISG11Command.StoreDataStart);
 
                 WriteUInt16(blockNumber);
                 WriteUInt16(blockLength);
 
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.StoreDataStart;
+                _ResponseID = (byte)AISG11Command.StoreDataStart;
                 _CommandEvent.Reset();
             }
 
@@ -438,13 +439,13 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
 
                 // RetCode
                 byte returnCode = ReadByte();
-                if (returnCode == (int)AISG11ReturnCode.RejectedByDevice)
+                if (returnCode == (int)AISG11ReturnCode.FAIL)
                 {
                     // A rejection carries the block number and then a reason byte.
                     ushort blockNbr = ReadUInt16();
                     throw new AISGException(string.Format("Command failed: BlockNumber = {0}, ReturnCode = {1}", blockNbr, ((AISG11ReturnCode)ReadByte()).ToString()));
                 }
-                if (returnCode != (int)AISG11ReturnCode.NoErrors)
+                if (returnCode != (int)AISG11ReturnCode.OK)
                 {
                     throw new AISGException(string.Format("Command failed: Invalid ReturnCode = {0}", returnCode));
                 }
@@ -464,13 +465,13 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 _Error = null;
 
-                WriteMessageBegin((byte)AISG11Commands.StoreDataBlockSegment);
+                WriteMessageBegin((byte)AISG11Command.StoreDataBlockSegment);
                 WriteByte(segmentNumber);
                 for (int i = 0; i < length; i++)
                 { WriteByte(data[offset + i]); }
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.StoreDataBlockSegment;
+                _ResponseID = (byte)AISG11Command.StoreDataBlockSegment;
                 _CommandEvent.Reset();
             }
 
@@ -489,7 +490,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
                         {
                             Console.WriteLine("StoreDataBlockSegment TIMED OUT");
                             _Error = null;
-                            _ResponseID = (byte)AISG11Commands.StoreDataBlockSegment;
+                            _ResponseID = (byte)AISG11Command.StoreDataBlockSegment;
                             _CommandEvent.Reset();
                             continue;
                         }
@@ -531,11 +532,11 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 _Error = null;
 
-                WriteMessageBegin((byte)AISG11Commands.DownloadEnd);
+                WriteMessageBegin((byte)AISG11Command.DownloadEnd);
                 WriteByte((byte)1);
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISG11Commands.DownloadEnd;
+                _ResponseID = (byte)AISG11Command.DownloadEnd;
                 _CommandEvent.Reset();
             }
             try

@@ -119,5 +119,162 @@ namespace Gardezo.AisgLibrary.Aisg11
                 }
             }
         }
+
+        /// <summary>
+        /// Runs the RET's calibration procedure (a full movement over its tilt range).
+        /// </summary>
+        public void Calibrate()
+        {
+            lock (_CommandLock)
+            {
+                lock (_MessageLock)
+                {
+                    _Error = null;
+                    WriteMessageBegin((byte)AISG11Command.Calibrate);
+                    WriteMessageEnd();
+
+                    _ResponseID = (byte)AISG11Command.Calibrate;
+                    _CommandEvent.Reset();
+                }
+                try
+                {
+                    if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
+                    {
+                        throw new AISGException("Command timeout.");
+                    }
+                    ThrowExceptionIfErrorReceived();
+
+                    ReadByte();
+                    ReadByte();
+                    ThrowExceptionIfBadReturnCode(ReadByte());
+                }
+                finally
+                {
+                    _MessageEvent.Set();
+                }
+            }
+        }
+        /// <summary>
+        /// Asks the RET to test itself and returns the result bytes that follow the return code.
+        /// </summary>
+        public byte[] PerformSelfTest()
+        {
+            lock (_CommandLock)
+            {
+                lock (_MessageLock)
+                {
+                    _Error = null;
+                    WriteMessageBegin((byte)AISG11Command.SelfTest);
+                    WriteMessageEnd();
+
+                    _ResponseID = (byte)AISG11Command.SelfTest;
+                    _CommandEvent.Reset();
+                }
+                try
+                {
+                    if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
+                    {
+                        throw new AISGException("Command timeout.");
+                    }
+                    ThrowExceptionIfErrorReceived();
+
+                    // The length counts the return code and the result bytes after it.
+                    int length = ReadByte();
+                    length |= ReadByte() << 8;
+                    ThrowExceptionIfBadReturnCode(ReadByte());
+                    byte[] data = new byte[length - 1];
+                    for (int i = 0; i < data.Length; i++)
+                    {
+                        data[i] = ReadByte();
+                    }
+                    return data;
+                }
+                finally
+                {
+                    _MessageEvent.Set();
+                }
+            }
+        }
+        /// <summary>
+        /// Writes one device data field: the field code followed by its data.
+        /// </summary>
+        public void SetDeviceData(AISGDeviceDataField field, byte[] data)
+        {
+            lock (_CommandLock)
+            {
+                lock (_MessageLock)
+                {
+                    _Error = null;
+                    WriteMessageBegin((byte)AISG11Command.SetDeviceData);
+                    WriteByte((byte)field);
+                    for (int i = 0; i < data.Length; i++)
+                    {
+                        WriteByte(data[i]);
+                    }
+                    WriteMessageEnd();
+
+                    _ResponseID = (byte)AISG11Command.SetDeviceData;
+                    _CommandEvent.Reset();
+                }
+                try
+                {
+                    if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
+                    {
+                        throw new AISGException("Command timeout.");
+                    }
+                    ThrowExceptionIfErrorReceived();
+
+                    ReadByte();
+                    ReadByte();
+                    ThrowExceptionIfBadReturnCode(ReadByte());
+                }
+                finally
+                {
+                    _MessageEvent.Set();
+                }
+            }
+        }
+        /// <summary>
+        /// Reads one device data field and returns the data bytes that follow the return code.
+        /// </summary>
+        public byte[] GetDeviceData(AISGDeviceDataField field)
+        {
+            lock (_CommandLock)
+            {
+                lock (_MessageLock)
+                {
+                    _Error = null;
+                    WriteMessageBegin((byte)AISG11Command.GetDeviceData);
+                    WriteByte((byte)field);
+                    WriteMessageEnd();
+
+                    _ResponseID = (byte)AISG11Command.GetDeviceData;
+                    _CommandEvent.Reset();
+                }
+                try
+                {
+                    if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
+                    {
+                        throw new AISGException("Command timeout.");
+                    }
+                    ThrowExceptionIfErrorReceived();
+
+                    // The length counts the return code and the field data after it.
+                    int length = ReadByte();
+                    length |= ReadByte() << 8;
+                    ThrowExceptionIfBadReturnCode(ReadByte());
+                    byte[] data = new byte[length - 1];
+                    for (int i = 0; i < data.Length; i++)
+                    {
+                        data[i] = ReadByte();
+                    }
+                    return data;
+                }
+                finally
+                {
+                    _MessageEvent.Set();
+                }
+            }
+        }
     }
 }

@@ -2,8 +2,6 @@
 
 using System;
 using System.Runtime.CompilerServices;
-using Gardezo.AisgLibrary.InterfaceDevices;
-using Gardezo.AisgLibrary.Internal.UtilityElements;
 
 #endregion
 
@@ -1026,6 +1024,86 @@ public class AISG11TMA : AISG11Node, ITMANode
             }
         }
     } // GetGain
+
+    /// <summary>
+    /// Like SetGain, the subunit is not sent: an AISG 1.1 TMA answers for its one subunit.
+    /// </summary>
+    public void SetDeviceData(byte subunit, AISGDeviceDataField field, byte[] data)
+    {
+        lock (_CommandLock)
+        {
+            lock (_MessageLock)
+            {
+                _Error = null;
+                WriteMessageBegin((byte)AISG11Command.SetDeviceData);
+                WriteByte((byte)field);
+                for (int i = 0; i < data.Length; i++)
+                    WriteByte(data[i]);
+                WriteMessageEnd();
+                _ResponseID = (byte)AISG11Command.SetDeviceData;
+                _CommandEvent.Reset();
+            }
+
+            try
+            {
+                if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
+                    throw new AISGException("Command timeout.");
+
+                ThrowExceptionIfErrorReceived();
+                ReadByte(); // Command ID
+                ReadByte(); // Device Type
+                ThrowExceptionIfBadReturnCode(ReadByte());
+            }
+            finally
+            {
+                _MessageEvent.Set();
+            }
+        }
+    } // SetDeviceData
+
+    public byte[] GetDeviceData(byte subunit, AISGDeviceDataField field)
+    {
+        lock (_CommandLock)
+        {
+            lock (_MessageLock)
+            {
+                _Error = null;
+                WriteMessageBegin((byte)AISG11Command.GetDeviceData);
+                WriteByte((byte)field);
+                WriteMessageEnd();
+                _ResponseID = (byte)AISG11Command.GetDeviceData;
+                _CommandEvent.Reset();
+            }
+
+            try
+            {
+                if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
+                    throw new AISGException("Command timeout.");
+
+                ThrowExceptionIfErrorReceived();
+                ReadByte(); // Command ID
+                ReadByte(); // Device Type
+                ThrowExceptionIfBadReturnCode(ReadByte());
+                // The field data is the rest of the reply.
+                var data = new byte[BytesRemaining];
+                for (int i = 0; i < data.Length; i++)
+                    data[i] = ReadByte();
+                return data;
+            }
+            finally
+            {
+                _MessageEvent.Set();
+            }
+        }
+    } // GetDeviceData
+
+    /// <summary>
+    /// AISG 1.1 has no layer-2 reset exchange; the device is reset by its reset procedure.
+    /// </summary>
+    public void XID_Reset()
+    {
+        ResetSoftware();
+    } // XID_Reset
 
     public void SetMode(byte subunit, AISGTMAMode mode)
     {

@@ -131,7 +131,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -164,7 +164,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -198,7 +198,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -273,7 +273,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -320,7 +320,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -362,7 +362,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -402,7 +402,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -443,7 +443,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -483,7 +483,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -525,7 +525,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -562,7 +562,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -597,7 +597,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -628,7 +628,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -668,7 +668,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -723,7 +723,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -775,7 +775,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -810,7 +810,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -852,7 +852,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -883,7 +883,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -929,7 +929,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -974,7 +974,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1002,7 +1002,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1040,7 +1040,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1088,7 +1088,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     }
                     try
                     {
-                        if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                        if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                         {
                             throw new AISGException("Command timeout.");
                         }
@@ -1124,7 +1124,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1164,7 +1164,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1197,7 +1197,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1236,7 +1236,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1269,7 +1269,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1325,7 +1325,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }
@@ -1359,7 +1359,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 }
                 try
                 {
-                    if (_CommandEvent.WaitOne(Node.CMD_TIMEOUT) == false)
+                    if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
                         throw new AISGException("Command timeout.");
                     }

@@ -1,6 +1,7 @@
 using System;
 using Gardezo.AisgLibrary.Hdlc.Frames;
 using Gardezo.AisgLibrary.Hdlc.Parameters;
+using AisgUser = Gardezo.AisgLibrary.Hdlc.Parameters.AisgUser;
 
 namespace Gardezo.AisgLibrary.Aisg20.FrameBuilders
 {

@@ -1,5 +1,6 @@
 using Gardezo.AisgLibrary.Hdlc.Frames;
 using Gardezo.AisgLibrary.Hdlc.Parameters;
+using AisgUser = Gardezo.AisgLibrary.Hdlc.Parameters.AisgUser;
 
 namespace Gardezo.AisgLibrary.Aisg20.FrameBuilders
 {

@@ -5,6 +5,7 @@ using Gardezo.AisgLibrary.Hdlc;
 using System;
 using System.Collections.Generic;
 using System.Text;
+using AisgUser = Gardezo.AisgLibrary.Hdlc.Parameters.AisgUser;
 
 namespace Gardezo.AisgLibrary.Aisg20.Scanner
 {

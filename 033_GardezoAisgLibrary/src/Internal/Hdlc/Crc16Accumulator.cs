@@ -1,4 +1,4 @@
-namespace Mirotix.AISG.Library.Internal.HDLC
+namespace Gardezo.AisgLibrary.Internal.Hdlc
 {
 	/// <summary>
 	/// CRC編集クラス

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Gardezo.AISGModem;
-using Mirotix.AISG.Library.Internal.HDLC;
+using Gardezo.AisgModem;
+using Gardezo.AisgLibrary.Internal.Hdlc;
 
-namespace Mirotix.AISG.Library.Internal.Scheduler
+namespace Gardezo.AisgLibrary.Internal.Scheduler
 {
     /// <summary>
     /// The scheduler class 
@@ -69,8 +69,8 @@ namespace Mirotix.AISG.Library.Internal.Scheduler
 
             // Handlers are attached in the constructor and never detached, so the port delivers to
             // this scheduler for its whole lifetime.
-            _Port.DataAvailable += new AISGModem.DataAvailableHandler(OnPortDataAvailable);
-            _Port.ReceiveError += new AISGModem.ReceiveErrorDelegate(OnPortReceiveError);
+            _Port.DataReceived += new AISGModem.DataReceivedDelegate(OnPortDataAvailable);
+            _Port.ReceiveFramingError += new AISGModem.ReceiveFramingErrorDelegate(OnPortReceiveError);
 
             _FrameReceiver.HDLCFrameReceived += new FrameReceiver.HDLCFrameReceivedDelegate(FrameDispatcher);
 
@@ -86,13 +86,10 @@ namespace Mirotix.AISG.Library.Internal.Scheduler
             _FrameReceiver.DataFramingErrorReceived();
         }
 
-        void OnPortDataAvailable(AISGModem sender)
+        void OnPortDataAvailable(byte[] buffer, int actuallyRead)
         {
-            int actuallyRead;
-            int readLength = 1024;
-            byte[] buffer = new byte[readLength];
-
-            actuallyRead = sender.Stream.Read(buffer, 0, readLength);
+            // The modem has read its stream into a 1024-byte buffer; actuallyRead bytes are valid.
+            int readLength = buffer.Length;
 
             if (actuallyRead > 0)
             {
