@@ -5,7 +5,7 @@ using System.Data;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Mirotix.Platform;
+using Gardezo.Platform;
 using System.Data.SQLite;
 
 namespace Gardezo.DLog
@@ -406,7 +406,7 @@ namespace Gardezo.DLog
             ILog sessionLog = GetLog("Session", new string[] { "Modified", "Machine Name", "IP Address", "Current User", "Application Domain", "Assembly Codebase", "Assembly Name", "Assembly Version", "Assembly Build Date" }, new DataType[] { DataType.INTEGER, DataType.TEXT });
             SessionInfo sessionInfo = new SessionInfo();
             // The Modified value 0 is written as an INTEGER.
-            sessionLog.Append(0, sessionInfo.MachineName, sessionInfo.IPAddress, sessionInfo.CurrentUser, sessionInfo.ApplicationDomain, sessionInfo.AssemblyCodebase, sessionInfo.AssemblyFullName, sessionInfo.AssemblyVersion, sessionInfo.AssemblyBuildDate);
+            sessionLog.Append(0, sessionInfo.MachineName, sessionInfo.IPAddress, sessionInfo.CurrentUser, sessionInfo.ApplicationDomain, sessionInfo.AssemblyLocation, sessionInfo.AssemblyFullName, sessionInfo.AssemblyVersion, sessionInfo.AssemblyBuildDate);
         }
 
         private void CreateTable(Log log)
@@ -678,7 +678,7 @@ namespace Gardezo.DLog
                             // The archive is sorted by last access time, so the least recently
                             // accessed files are removed first until the total is back under the
                             // limit.
-                            Array.Sort(fileInfo, new FileInfoComparer(CompareBy.LastAccessTimeUtc));
+                            Array.Sort(fileInfo, new FileInfoComparer(CompareBy.AccessedTime));
 
                             for (int index = 0; index < fileInfo.Length && totalSize > MaxArchiveSize_megabytes; index++)
                             {

@@ -207,10 +207,10 @@ namespace Gardezo.IqaLogger
             // the per-transmitter log arrays, so only Tx1 and Tx2 can be handled here.
             int id = (int)info.ID;
 
-            if (info.State == TxState.Failure)
+            if (info.State == TxState.Off)
             {
                 // The ON/OFF event is written only on a transition, or on the first reading when
-                // the state is still unknown. Any state other than Failure counts as ON.
+                // the state is still unknown. Any state other than Off counts as ON.
                 if ((!m_hpaState[id].HasValue) || m_hpaState[id].Value)
                 {
                     m_hpaState[id] = false;
@@ -226,7 +226,7 @@ namespace Gardezo.IqaLogger
                 }
             }
 
-            // The state log records every change of TxState, including changes between non-failure
+            // The state log records every change of TxState, including changes between non-Off
             // states that produce no ON/OFF event.
             if ((!m_hpaPrevState[id].HasValue) || (m_hpaPrevState[id] != info.State))
             {
@@ -261,7 +261,7 @@ namespace Gardezo.IqaLogger
                 ((info.RawPower_mV - 204.8) * (50 - 15)) / (1024.0 - 204.8) + 20;
 
             m_transmitterLog[id].TimeStampedAppend(info.TimeStamp,
-                info.State == TxState.OK,
+                info.State == TxState.RFOn,
                 info.AttenuatorValue_mV,
                 info.AttenuatorFeedback_mV / 1000.0,
                 info.PreAmp1Bias_mV / 1000.0,
@@ -386,7 +386,7 @@ namespace Gardezo.IqaLogger
                 info.TxAttenuator_mV.TryGetValue(TransmitterID.Tx2, out ushort txAttenuator_mV_Tx2);
                 info.Frequency_kHz.TryGetValue(SynthId.Tx1, out double txFrequency_kHz_Tx1);
                 info.Frequency_kHz.TryGetValue(SynthId.Tx2, out double txFrequency_kHz_Tx2);
-                info.Frequency_kHz.TryGetValue(SynthId.Rx2, out double rxFrequency_kHz_Rx2);
+                info.Frequency_kHz.TryGetValue(SynthId.RxLo2, out double rxFrequency_kHz_Rx2);
 
                 m_sweeperLog.TimeStampedAppend(info.TimeStamp,
                     info.RxFrequency_kHz / 1000.0,

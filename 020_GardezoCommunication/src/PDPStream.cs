@@ -93,7 +93,7 @@ namespace Gardezo.Communication
         /// Only touched under m_lock, because the receive thread writes to it while callers read
         /// from it.
         /// </summary>
-        private RingBuffer<byte> m_receiveBuffer = new RingBuffer<byte>();
+        private Gardezo.Platform.RingBuffer<byte> m_receiveBuffer = new Gardezo.Platform.RingBuffer<byte>();
 
         private Thread m_ReceiveThread;
 

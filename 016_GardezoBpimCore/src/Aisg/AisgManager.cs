@@ -58,7 +58,7 @@ namespace Gardezo.BpimCore.Aisg
                 usbInstruments = m_ftdiMonitor.UsbInstruments;
                 foreach (KeyValuePair<string, FTDIDeviceInfo> productInfo in usbInstruments)
                 {
-                    if (productInfo.Value.DeviceType == FTDIDevices.DEVICE_TYPE.AISG_USB)
+                    if (productInfo.Value.DeviceType == FTDIDevices.DEVICE_TYPE.AISG_MODEM)
                     {
                         AisgModule aisgModule;
                         // check if existing module is in the list

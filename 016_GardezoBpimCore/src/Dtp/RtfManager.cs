@@ -86,7 +86,7 @@ namespace Gardezo.BpimCore.Dtp
                 // refresh RTF USB devices
                 foreach (var instrument in m_ftdiMonitor.UsbInstruments)
                 {
-                    if (instrument.Value.DeviceType == FTDIDevices.DEVICE_TYPE.RTF_USB)
+                    if (instrument.Value.DeviceType == FTDIDevices.DEVICE_TYPE.RTF)
                     {
 
                         RtfModule rtfModule;
@@ -189,7 +189,7 @@ namespace Gardezo.BpimCore.Dtp
         {
             string model = "";
             RTF rtf = new RTF(m_rtfConfigFile, null, m_ftdiMonitor);
-            rtf.AddStreamFactory(new FtUsbStreamFactory("RtfUsb", Gardezo.Platform.Protoman.DeviceType.RTF, -1, -1, 0));
+            rtf.AddStreamFactory(new FtUsbStreamFactory("RtfUsb", Gardezo.Platform.Protoman.DeviceType.Rtf, -1, -1, 0));
             try
             {
                 rtf.Connect(RtfConnectionStrings.Usb("RtfUsb", serialNumber));
@@ -225,7 +225,7 @@ namespace Gardezo.BpimCore.Dtp
                 string product = "";
                 foreach (var instrument in m_ftdiMonitor.UsbInstruments)
                 {
-                    if (instrument.Value.DeviceType == FTDIDevices.DEVICE_TYPE.RTF_USB)
+                    if (instrument.Value.DeviceType == FTDIDevices.DEVICE_TYPE.RTF)
                     {
                         product = "";
 

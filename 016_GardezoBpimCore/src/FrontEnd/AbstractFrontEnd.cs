@@ -63,8 +63,8 @@ namespace Gardezo.BpimCore.FrontEnd
             if (!Configuration.RxBands.TryGetValue(name, out band))
             {
                 band = new FrontEndConfiguration.RxBand();
-                band.Ports.Add(FrontPort.Front);
-                band.Switch = RxSwitch.RearPort;
+                band.Ports.Add(FrontPort.Port1);
+                band.Switch = RxSwitch.None;
                 Configuration.RxBands.Add(name, band);
             }
             return band;
@@ -79,7 +79,7 @@ namespace Gardezo.BpimCore.FrontEnd
             if (!Configuration.TxBands.TryGetValue(name, out band))
             {
                 band = new FrontEndConfiguration.TxBand();
-                band.Ports.Add(FrontPort.Front);
+                band.Ports.Add(FrontPort.Port1);
                 Configuration.TxBands.Add(name, band);
             }
             return band;

@@ -200,14 +200,14 @@ namespace Gardezo.BpimCore.FrontEnd
             // Only the BPIM switch has tracked state; RxPort writes it only while RxSwitch is
             // BPIM.
             RxSwitchState = new Dictionary<RxSwitch, FrontPort>() {
-                { RxSwitch.BPIM, FrontPort.Front }
+                { RxSwitch.Switch1, FrontPort.Port1 }
             };
 
             // TxPort and RxPort must come after the writers are created, and RxSwitch must be set
             // before RxPort, which reads it.
-            TxPort = FrontPort.Front;
-            RxSwitch = RxSwitch.BPIM;
-            RxPort = FrontPort.Front;
+            TxPort = FrontPort.Port1;
+            RxSwitch = RxSwitch.Switch1;
+            RxPort = FrontPort.Port1;
 
             // RfOn writes the old value, so this pair leaves the LED on for about 100 ms and then
             // off.
@@ -227,7 +227,7 @@ namespace Gardezo.BpimCore.FrontEnd
             {
                 lock (m_lock)
                 {
-                    if (value == FrontPort.Front)
+                    if (value == FrontPort.Port1)
                     {
                         LED(m_txDirWriter, false);
                         Switch(m_tx1P1Writer);
@@ -255,14 +255,14 @@ namespace Gardezo.BpimCore.FrontEnd
             {
                 lock (m_lock)
                 {
-                    bool isAvailableSwitch = RxSwitch == RxSwitch.BPIM;
+                    bool isAvailableSwitch = RxSwitch == RxSwitch.Switch1;
 
-                    if (value == FrontPort.Front)
+                    if (value == FrontPort.Port1)
                     {
                         LED(m_rxDirWriter, false);
                         if (isAvailableSwitch)
                         {
-                            RxSwitchState[RxSwitch] = FrontPort.Front;
+                            RxSwitchState[RxSwitch] = FrontPort.Port1;
                             Switch(m_rxP1Writer);
                         }
                     }
@@ -271,7 +271,7 @@ namespace Gardezo.BpimCore.FrontEnd
                         LED(m_rxDirWriter, true);
                         if (isAvailableSwitch)
                         {
-                            RxSwitchState[RxSwitch] = FrontPort.Rear;
+                            RxSwitchState[RxSwitch] = FrontPort.Port2;
                             Switch(m_rxP2Writer);
                         }
                     }

@@ -207,21 +207,21 @@ namespace Gardezo.BpimCore.FrontEnd
             {
                 if (rxBand.Ports.Count == 0)
                 {
-                    rxBand.Ports.Add(FrontPort.Front);
+                    rxBand.Ports.Add(FrontPort.Port1);
                     if (optionF || optionD)
                     {
-                        rxBand.Ports.Add(FrontPort.Rear);
+                        rxBand.Ports.Add(FrontPort.Port2);
                     }
                 }
-                if (rxBand.Switch == RxSwitch.None)
+                if (rxBand.Switch == RxSwitch.Unspecified)
                 {
                     if (optionF || optionD)
                     {
-                        rxBand.Switch = RxSwitch.BPIM;
+                        rxBand.Switch = RxSwitch.Switch1;
                     }
                     else
                     {
-                        rxBand.Switch = RxSwitch.RearPort;
+                        rxBand.Switch = RxSwitch.None;
                     }
                 }
             }
@@ -232,16 +232,16 @@ namespace Gardezo.BpimCore.FrontEnd
                 {
                     // With option B both branches share one range, from branch 1 start to branch 2
                     // end.
-                    Range range = new Range(txBand.FrequencyRange_kHz[TransmitterID.Branch1].Start, txBand.FrequencyRange_kHz[TransmitterID.Branch2].End);
-                    txBand.FrequencyRange_kHz[TransmitterID.Branch1] = range;
-                    txBand.FrequencyRange_kHz[TransmitterID.Branch2] = range;
+                    Range range = new Range(txBand.FrequencyRange_kHz[TransmitterID.Tx1].Start, txBand.FrequencyRange_kHz[TransmitterID.Tx2].End);
+                    txBand.FrequencyRange_kHz[TransmitterID.Tx1] = range;
+                    txBand.FrequencyRange_kHz[TransmitterID.Tx2] = range;
                 }
                 if (txBand.Ports.Count == 0)
                 {
-                    txBand.Ports.Add(FrontPort.Front);
+                    txBand.Ports.Add(FrontPort.Port1);
                     if (optionD)
                     {
-                        txBand.Ports.Add(FrontPort.Rear);
+                        txBand.Ports.Add(FrontPort.Port2);
                     }
                 }
             }
@@ -330,21 +330,21 @@ namespace Gardezo.BpimCore.FrontEnd
                             {
                                 if (rxBand.Ports.Count == 0)
                                 {
-                                    rxBand.Ports.Add(FrontPort.Front);
+                                    rxBand.Ports.Add(FrontPort.Port1);
                                     if (frontEnd.OptionF || frontEnd.OptionD)
                                     {
-                                        rxBand.Ports.Add(FrontPort.Rear);
+                                        rxBand.Ports.Add(FrontPort.Port2);
                                     }
                                 }
-                                if (rxBand.Switch == RxSwitch.None)
+                                if (rxBand.Switch == RxSwitch.Unspecified)
                                 {
                                     if (frontEnd.OptionF || frontEnd.OptionD)
                                     {
-                                        rxBand.Switch = RxSwitch.BPIM;
+                                        rxBand.Switch = RxSwitch.Switch1;
                                     }
                                     else
                                     {
-                                        rxBand.Switch = RxSwitch.RearPort;
+                                        rxBand.Switch = RxSwitch.None;
                                     }
                                 }
                             }
@@ -353,16 +353,16 @@ namespace Gardezo.BpimCore.FrontEnd
                             {
                                 if (frontEnd.OptionB)
                                 {
-                                    Range range = new Range(txBand.FrequencyRange_kHz[TransmitterID.Branch1].Start, txBand.FrequencyRange_kHz[TransmitterID.Branch2].End);
-                                    txBand.FrequencyRange_kHz[TransmitterID.Branch1] = range;
-                                    txBand.FrequencyRange_kHz[TransmitterID.Branch2] = range;
+                                    Range range = new Range(txBand.FrequencyRange_kHz[TransmitterID.Tx1].Start, txBand.FrequencyRange_kHz[TransmitterID.Tx2].End);
+                                    txBand.FrequencyRange_kHz[TransmitterID.Tx1] = range;
+                                    txBand.FrequencyRange_kHz[TransmitterID.Tx2] = range;
                                 }
                                 if (txBand.Ports.Count == 0)
                                 {
-                                    txBand.Ports.Add(FrontPort.Front);
+                                    txBand.Ports.Add(FrontPort.Port1);
                                     if (frontEnd.OptionD)
                                     {
-                                        txBand.Ports.Add(FrontPort.Rear);
+                                        txBand.Ports.Add(FrontPort.Port2);
                                     }
                                 }
                             }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
-using Gardezo.Platform.Pim.FrontEndLosses;
+using static Gardezo.Platform.Pim.FrontEndLosses;
 using Microsoft.VisualBasic;
 
 namespace Gardezo.BpimCore.FrontEnd
@@ -685,7 +685,7 @@ namespace Gardezo.BpimCore.FrontEnd
                 var txBand = frontEndConfiguration.TxBands.First();
                 FrontPort[] txFrontPorts = txBand.Value.Ports.ToArray();
 
-                foreach (BackPort backPort in new[] { BackPort.D1, BackPort.D2 })
+                foreach (BackPort backPort in new[] { BackPort.Tx1, BackPort.Tx2 })
                 {
                     BandData[] bandDataArray = new BandData[txFrontPorts.Length];
 
@@ -699,7 +699,7 @@ namespace Gardezo.BpimCore.FrontEnd
                         pathData.Bands.Add(txBand.Key, bandDataArray[i]);
                     }
 
-                    string sectionName = string.Format("{0} LOSS VS FREQUENCY", backPort == BackPort.D1 ? "D1" : "D2");
+                    string sectionName = string.Format("{0} LOSS VS FREQUENCY", backPort == BackPort.Tx1 ? "D1" : "D2");
                     // Read Data
                     foreach (var entry in sections[sectionName])
                     {
@@ -814,10 +814,10 @@ namespace Gardezo.BpimCore.FrontEnd
                 }
 
                 // Forward and Reverse
-                foreach (BackPort port in new[] { BackPort.D1, BackPort.D2 })
+                foreach (BackPort port in new[] { BackPort.Tx1, BackPort.Tx2 })
                 {
                     writer.WriteLine();
-                    writer.WriteLine("[{0} LOSS VS FREQUENCY]", port == BackPort.D1 ? "D1" : "D2");
+                    writer.WriteLine("[{0} LOSS VS FREQUENCY]", port == BackPort.Tx1 ? "D1" : "D2");
 
                     PathData pathData;
                     // A D1 or D2 section is filled only when Port1 data exists. Only the first

@@ -8,6 +8,7 @@ namespace Gardezo.BpimCore.FrontEnd
     using Gardezo.Platform;
     using Gardezo.Platform.Pim;
     using Gardezo.Platform.Xml;
+    using Range = Gardezo.Platform.Range;
 
     /// <summary>
     /// Front-end description held as public fields and persisted as XML. Read merges a file into
@@ -165,13 +166,13 @@ namespace Gardezo.BpimCore.FrontEnd
                     // Only transmitters with an element get an entry. Code that indexes the
                     // dictionary by F1 or F2 throws KeyNotFoundException for a band lacking
                     // Tx1_kHz or Tx2_kHz.
-                    band.FrequencyRange_kHz[TransmitterID.F1] = Range.Deserialize(el);
+                    band.FrequencyRange_kHz[TransmitterID.Tx1] = Range.Deserialize(el);
                 }
 
                 el = (System.Xml.XmlElement)band_xml.SelectSingleNode("Tx2_kHz");
                 if (el != null)
                 {
-                    band.FrequencyRange_kHz[TransmitterID.F2] = Range.Deserialize(el);
+                    band.FrequencyRange_kHz[TransmitterID.Tx2] = Range.Deserialize(el);
                 }
 
                 el = (System.Xml.XmlElement)band_xml.SelectSingleNode("Ports");
@@ -272,11 +273,11 @@ namespace Gardezo.BpimCore.FrontEnd
                 xml = cfg.CreateElement("Tx1_kHz");
                 // Both transmitter ranges are always indexed, so writing a TxBand that is missing
                 // F1 or F2 throws KeyNotFoundException.
-                XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.F1], xml);
+                XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.Tx1], xml);
                 band_xml.AppendChild(xml);
 
                 xml = cfg.CreateElement("Tx2_kHz");
-                XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.F2], xml);
+                XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.Tx2], xml);
                 band_xml.AppendChild(xml);
 
                 xml = cfg.CreateElement("Ports");
@@ -310,14 +311,14 @@ namespace Gardezo.BpimCore.FrontEnd
                     {
                         break;
                     }
-                    Range range_t1 = f1band.Value.FrequencyRange_kHz[TransmitterID.F1];
+                    Range range_t1 = f1band.Value.FrequencyRange_kHz[TransmitterID.Tx1];
                     foreach (KeyValuePair<string, TxBand> f2band in TxBands)
                     {
                         if (addededProduct)
                         {
                             break;
                         }
-                        Range range_t2 = f2band.Value.FrequencyRange_kHz[TransmitterID.F2];
+                        Range range_t2 = f2band.Value.FrequencyRange_kHz[TransmitterID.Tx2];
 
                         foreach (KeyValuePair<string, RxBand> rxBand in RxBands)
                         {

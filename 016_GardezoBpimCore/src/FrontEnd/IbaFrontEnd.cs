@@ -7,6 +7,7 @@ namespace Gardezo.BpimCore.FrontEnd
     using Gardezo.IqaCore;
     using Gardezo.Platform;
     using Gardezo.Platform.Pim;
+    using Range = Gardezo.Platform.Range;
 
     /// <summary>
     /// Front end driven through an FTDI chip's CBUS bit-bang pins. Port and RTF-power state live in
@@ -110,17 +111,17 @@ namespace Gardezo.BpimCore.FrontEnd
             // match m_rxPort.
             if (iba.Ports.Count > 1)
             {
-                RxSwitch = RxSwitch.Switch0;
-                RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort> { { RxSwitch.Switch0, FrontPort.P1 } };
+                RxSwitch = RxSwitch.Switch1;
+                RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort> { { RxSwitch.Switch1, FrontPort.Port1 } };
             }
             else
             {
                 RxSwitch = RxSwitch.None;
-                RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort> { { RxSwitch.None, FrontPort.P1 } };
+                RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort> { { RxSwitch.None, FrontPort.Port1 } };
             }
 
-            m_txPort = FrontPort.P1;
-            m_rxPort = FrontPort.P1;
+            m_txPort = FrontPort.Port1;
+            m_rxPort = FrontPort.Port1;
             m_rtfPowerOn = false;
 
             // Called last so the hardware matches the fields set above: both ports on P1 and RTF
@@ -152,11 +153,11 @@ namespace Gardezo.BpimCore.FrontEnd
                         // 0xF9.
                         byte bitMask = 0xF0;
 
-                        if (m_txPort == FrontPort.P2)
+                        if (m_txPort == FrontPort.Port2)
                         {
                             bitMask |= 0x01 /*PortTxMask*/;
                         }
-                        if (m_rxPort == FrontPort.P2)
+                        if (m_rxPort == FrontPort.Port2)
                         {
                             bitMask |= 0x02 /*PortRxMask*/;
                         }
@@ -227,7 +228,7 @@ namespace Gardezo.BpimCore.FrontEnd
             {
                 m_rxPort = value;
 
-                if (RxSwitch == RxSwitch.Switch0)
+                if (RxSwitch == RxSwitch.Switch1)
                 {
                     // RxSwitchState tracks the port only when a real switch exists; with
                     // RxSwitch.None it stays at P1.

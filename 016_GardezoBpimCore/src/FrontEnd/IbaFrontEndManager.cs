@@ -70,7 +70,7 @@ namespace Gardezo.BpimCore.FrontEnd
                 {
                     foreach (KeyValuePair<string, FTDIDeviceInfo> deviceInfo in m_ftdiMonitor.UsbInstruments)
                     {
-                        if (deviceInfo.Value.DeviceType == FTDIDevices.DEVICE_TYPE.DT_FT232R)
+                        if (deviceInfo.Value.DeviceType == FTDIDevices.DEVICE_TYPE.IBA)
                         {
                             var d = new FTDIUtil.DeviceInfo
                             {

@@ -5,6 +5,7 @@ namespace Gardezo.BpimCore.FrontEnd
     using Gardezo.IqaCore;
     using Gardezo.Platform;
     using Gardezo.Platform.Pim;
+    using Range = Gardezo.Platform.Range;
 
     /// <summary>
     /// Fixed single-port front end: ports are always P1, there is no Rx switch and RTF power cannot
@@ -51,12 +52,12 @@ namespace Gardezo.BpimCore.FrontEnd
             // Must follow band setup, since Products are derived from the bands.
             Configuration.UpdateSupportedProducts();
 
-            RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort> { { RxSwitch.None, FrontPort.P1 } };
+            RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort> { { RxSwitch.None, FrontPort.Port1 } };
 
             // These assignments only validate; P1 is the sole accepted value and is what the
             // getters always return.
-            TxPort = FrontPort.P1;
-            RxPort = FrontPort.P1;
+            TxPort = FrontPort.Port1;
+            RxPort = FrontPort.Port1;
             RxSwitch = RxSwitch.None;
         }
 
@@ -64,12 +65,12 @@ namespace Gardezo.BpimCore.FrontEnd
         {
             get
             {
-                return FrontPort.P1;
+                return FrontPort.Port1;
             }
             // Any port other than P1 throws, so callers cannot select a port this unit lacks.
             set
             {
-                if (value != FrontPort.P1)
+                if (value != FrontPort.Port1)
                 {
                     throw new InvalidOperationException();
                 }
@@ -80,11 +81,11 @@ namespace Gardezo.BpimCore.FrontEnd
         {
             get
             {
-                return FrontPort.P1;
+                return FrontPort.Port1;
             }
             set
             {
-                if (value != FrontPort.P1)
+                if (value != FrontPort.Port1)
                 {
                     throw new InvalidOperationException();
                 }

@@ -31,7 +31,7 @@ namespace Gardezo.BpimCore.FrontEnd
 
             // The same port list is merged into every band that has a frequency range. The
             // Contains check keeps a band that is reached twice from getting duplicate ports.
-            if (!config.Rx.LowBand_kHz.IsNullOrEmpty())
+            if (!Platform.Range.IsNullOrEmpty(config.Rx.LowBand_kHz))
             {
                 var band = GetRxBand(config.Rx.LowBandName);
                 foreach (var port in config.Ports)
@@ -44,7 +44,7 @@ namespace Gardezo.BpimCore.FrontEnd
                 band.FrequencyRange_kHz = config.Rx.LowBand_kHz;
             }
 
-            if (!config.Rx.HighBand_kHz.IsNullOrEmpty())
+            if (!Platform.Range.IsNullOrEmpty(config.Rx.HighBand_kHz))
             {
                 var band = GetRxBand(config.Rx.HighBandName);
                 foreach (var port in config.Ports)
@@ -61,7 +61,7 @@ namespace Gardezo.BpimCore.FrontEnd
             // fetched once per TransmitterID and each entry is filled separately.
             foreach (TransmitterID transmitterID in Enum.GetValues(typeof(TransmitterID)))
             {
-                if (!config.Tx.LowBand_kHz[transmitterID].IsNullOrEmpty())
+                if (!Platform.Range.IsNullOrEmpty(config.Tx.LowBand_kHz[transmitterID]))
                 {
                     var band = GetTxBand(config.Tx.LowBandName);
                     foreach (var port in config.Ports)
@@ -74,7 +74,7 @@ namespace Gardezo.BpimCore.FrontEnd
                     band.FrequencyRange_kHz[transmitterID] = config.Tx.LowBand_kHz[transmitterID];
                 }
 
-                if (!config.Tx.HighBand_kHz[transmitterID].IsNullOrEmpty())
+                if (!Platform.Range.IsNullOrEmpty(config.Tx.HighBand_kHz[transmitterID]))
                 {
                     var band = GetTxBand(config.Tx.HighBandName);
                     foreach (var port in config.Ports)
@@ -95,16 +95,16 @@ namespace Gardezo.BpimCore.FrontEnd
             // single port uses a direct connection.
             if (config.Ports.Count > 1)
             {
-                RxSwitch = RxSwitch.External;
-                RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.External, FrontPort.Rx1 } };
+                RxSwitch = RxSwitch.Switch1;
+                RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.Switch1, FrontPort.Port1 } };
             }
             else
             {
-                RxSwitch = RxSwitch.Direct;
-                RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.Direct, FrontPort.Rx1 } };
+                RxSwitch = RxSwitch.None;
+                RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.None, FrontPort.Port1 } };
             }
-            m_txPort = FrontPort.Tx1;
-            m_rxPort = FrontPort.Rx1;
+            m_txPort = FrontPort.Port1;
+            m_rxPort = FrontPort.Port1;
         }
 
         public override FrontPort TxPort
@@ -132,7 +132,7 @@ namespace Gardezo.BpimCore.FrontEnd
             set
             {
                 m_rxPort = value;
-                if (RxSwitch == RxSwitch.External)
+                if (RxSwitch == RxSwitch.Switch1)
                 {
                     RxSwitchState[RxSwitch] = value;
                 }

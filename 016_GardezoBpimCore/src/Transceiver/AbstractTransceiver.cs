@@ -1,8 +1,8 @@
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.MeasurementPoint;
+using static Gardezo.BpimCommon.MeasurementPoint;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
-using Gardezo.RtfCore.Calibration;
+using static Gardezo.RtfCore.Calibration;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1004,7 +1004,7 @@ namespace Gardezo.BpimCore.Transceiver
             // offsets of 0 and -100 for an H product.
             if (Math.Abs(tone1Freq_kHz - tone2Freq_kHz) == 180000)
             {
-                if (imProduct.Side == ProductSide.H)
+                if (imProduct.Side == ProductSide.High)
                 {
                     offset2Khz = -100;
                 }

@@ -134,7 +134,7 @@ public class SynthAlarmDefinition : AlarmDefinition
     /// <summary>
     /// Both receive synthesizers count as the Rx path.
     /// </summary>
-    public override bool IsRx => SynthId == SynthId.Rx1 || SynthId == SynthId.Rx2;
+    public override bool IsRx => SynthId == SynthId.RxLo1 || SynthId == SynthId.RxLo2;
 }
 
 public class TxAlarmDefinition : AlarmDefinition
@@ -185,12 +185,11 @@ public class TxAlarmDefinition : AlarmDefinition
     }
 
     /// <summary>
-    /// Only the TX1_I and TX2_I identifiers are mapped to a path, so any other TransmitterID
-    /// reports false for both.
+    /// Tx1 and Tx2 map to their own path; no transmitter is on the Rx path.
     /// </summary>
-    public override bool IsTx1 => TransmitterId == TransmitterID.TX1_I;
+    public override bool IsTx1 => TransmitterId == TransmitterID.Tx1;
 
-    public override bool IsTx2 => TransmitterId == TransmitterID.TX2_I;
+    public override bool IsTx2 => TransmitterId == TransmitterID.Tx2;
 
     public override bool IsRx => false;
 }

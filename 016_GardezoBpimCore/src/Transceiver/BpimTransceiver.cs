@@ -1,4 +1,3 @@
-using Gardezo.BpimCore.Config;
 using Gardezo.BpimCore;
 using Gardezo.FtdiSharp;
 using Gardezo.IqaCore;
@@ -108,7 +107,7 @@ public class BpimTransceiver : AbstractTransceiver
 
         SupportedRtfModels = new List<string>();
         Ranger = null;
-        RangerStatus = Gardezo.IqaCore.Ranger.State.Disabled;
+        RangerStatus = Gardezo.IqaCore.Ranger.State.Disconnected;
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using Gardezo.BpimCore.Config;
 using Gardezo.FtdiSharp;
 using Gardezo.Platform;
 using System;
@@ -182,7 +181,7 @@ public class BpimTransceiverManager
             {
                 foreach (var instrument in m_ftdiMonitor.UsbInstruments)
                 {
-                    if (instrument.Value.DeviceType == DEVICE_TYPE.BPIM_TRANSCEIVER || instrument.Value.DeviceType == DEVICE_TYPE.BPIM_TRANSCEIVER_2)
+                    if (instrument.Value.DeviceType == DEVICE_TYPE.BPIM_F_TR || instrument.Value.DeviceType == DEVICE_TYPE.BPIM_E_TR)
                     {
                         var device = new FTDIUtil.DeviceInfo
                         {

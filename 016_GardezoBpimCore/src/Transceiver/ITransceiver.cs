@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
-using Gardezo.RtfCore.Reflectometer;
+using static Gardezo.RtfCore.Reflectometer;
 
 namespace Gardezo.BpimCore.Transceiver
 {
@@ -115,12 +115,12 @@ namespace Gardezo.BpimCore.Transceiver
         /// <summary>
         /// Enables or disables the RF synthesizers in the transceiver.
         /// </summary>
-        void EnableSynths(bool enabled);
+        void EnableSynths(bool enabled = true);
 
         /// <summary>
         /// Disables the RF synthesizer in the receiver leaving the transmitter synthesizers enabled.
         /// </summary>
-        void EnableRxSynths(bool enabled);
+        void EnableRxSynths(bool enabled = true);
 
 
         /// <summary>

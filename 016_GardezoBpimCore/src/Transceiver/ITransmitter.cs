@@ -109,7 +109,7 @@ namespace Gardezo.BpimCore.Transceiver
         /// </summary>
         /// <param name="dutTargetPower_dBm">Target power level in dBm at the DUT.</param>
         /// <param name="cableLoss_dB">The expected test port cable and coupler loss in dB.</param>
-        void SetTargetPower(double dutTargetPower_dBm, double cableLoss_dB);
+        void SetTargetPower(double dutTargetPower_dBm, double cableLoss_dB = 0);
 
         /// <summary>
         /// Sets the frequency and applies a spur avoidance offset. Calls SetToneOn if required.

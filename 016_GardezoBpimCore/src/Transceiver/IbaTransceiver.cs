@@ -9,7 +9,7 @@ using Gardezo.IqaCore;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.RtfCore;
-using Gardezo.RtfCore.Calibration;
+using static Gardezo.RtfCore.Calibration;
 using NLog;
 
 namespace Gardezo.BpimCore.Transceiver
@@ -73,7 +73,7 @@ namespace Gardezo.BpimCore.Transceiver
 
             Alarms = new List<AlarmDefinition>();
 
-            Iqa.Ranger.Mode = Ranger.OperatingMode.Online;
+            Iqa.Ranger.Mode = Ranger.OperatingMode.PimServerMode;
             Iqa.Configuration = Configuration;
             Iqa.MeasurementComplete += OnMeasurementComplete;
             Iqa.Sweeper.Info += delegate (Gardezo.IqaCore.Sweeping.Sweeper sweeper, Gardezo.IqaCore.Sweeping.SweepInfo info) {UpdateRfOn(); };
@@ -119,7 +119,7 @@ namespace Gardezo.BpimCore.Transceiver
             // Ranger
             if (rtfSupported)
             {
-                foreach (KeyValuePair<string, Configuration.RTFData> p in Configuration.RTF)
+                foreach (KeyValuePair<string, IqaCore.Configuration.RTFData> p in Configuration.RTF)
                 {
                     SupportedRtfModels.Add(p.Key);
                 }
@@ -568,14 +568,14 @@ namespace Gardezo.BpimCore.Transceiver
                     // The RET reference reading becomes the lower bound of the range and the
                     // external reference reading becomes the upper bound. Nothing here checks that
                     // min does not exceed max.
-                    data = node.GetDeviceData(antenna, AISGDeviceDataField.TILT_RETREFERENCE);
+                    data = node.GetDeviceData(antenna, AISGDeviceDataField.MinimumElectricalTilt);
                     // Two bytes, low byte first, give an unsigned count of tenths of a degree. For
                     // example, data[0]=0x2C and data[1]=0x01 give 300, which is 30.0 degrees. The
                     // UInt16 casts keep the value in 0 to 65535, so it can never come out
                     // negative.
                     min = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
                     
-                    data = node.GetDeviceData(antenna, AISGDeviceDataField.TILT_EXTREFERENCE);
+                    data = node.GetDeviceData(antenna, AISGDeviceDataField.MaximumElectricalTilt);
                     // Decoded the same way as the lower bound, in tenths of a degree, low byte
                     // first. For example, bytes 0x64 and 0x00 give 100, which is 10.0 degrees.
                     max = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
@@ -591,12 +591,12 @@ namespace Gardezo.BpimCore.Transceiver
                     double max = 0;
                     double min = 0;
 
-                    data = node.GetDeviceData(AISGDeviceDataField.TILT_RETREFERENCE);
+                    data = node.GetDeviceData(AISGDeviceDataField.MinimumElectricalTilt);
                     // Same little-endian, tenths-of-a-degree decoding as the multi-antenna branch.
                     // A single-antenna node takes no antenna index.
                     min = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
 
-                    data = node.GetDeviceData(AISGDeviceDataField.TILT_EXTREFERENCE);
+                    data = node.GetDeviceData(AISGDeviceDataField.MaximumElectricalTilt);
                     max = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
 
                     return new Gardezo.Platform.Range(min, max);
@@ -650,7 +650,7 @@ namespace Gardezo.BpimCore.Transceiver
                 return AISGInterface.ConnectedNode.DeviceType;
             }
 
-            return AISGDeviceType.UNKNOWN_DEVICE_TYPE;
+            return AISGDeviceType.UNKNOWN;
         }
 
         public String GetConnectedAISGNode()

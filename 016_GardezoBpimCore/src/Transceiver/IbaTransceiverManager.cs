@@ -257,7 +257,7 @@ namespace Gardezo.BpimCore.Transceiver
                 {
                     foreach (KeyValuePair<string, FTDIDeviceInfo> entry in m_ftdiMonitor.UsbInstruments)
                     {
-                        if (entry.Value.DeviceType == FTDIDevices.DEVICE_TYPE.DEVICE_BPIMNODE)
+                        if (entry.Value.DeviceType == FTDIDevices.DEVICE_TYPE.IBA)
                         {
                             var deviceInfo = new FTDIUtil.DeviceInfo
                             {
@@ -403,13 +403,13 @@ namespace Gardezo.BpimCore.Transceiver
                                                 // Get the Feature Licence file to copy to the feature file folder
                                                 // Try to find the standard name with the iBA serial number
                                                 string usbFeatureSignedFileName = Path.Combine(d.RootDirectory.ToString(), serial + "-License.xml");
-                                                // Falls back to the "<serial>_<Feature.Lead>.xml"
+                                                // Falls back to the "<serial>_<Feature.MultiIbaTesting>.xml"
                                                 // name; either source is stored locally as
                                                 // "<serial>-License.xml".
                                                 if (!File.Exists(usbFeatureSignedFileName))
                                                 {
                                                     // Try using the feature name pattern for Lead
-                                                    usbFeatureSignedFileName = Path.Combine(d.RootDirectory.ToString(), $@"{serial}_" + $"{Feature.Lead}.xml");
+                                                    usbFeatureSignedFileName = Path.Combine(d.RootDirectory.ToString(), $@"{serial}_" + $"{Feature.MultiIbaTesting}.xml");
                                                 }
 
                                                 if (File.Exists(usbFeatureSignedFileName))

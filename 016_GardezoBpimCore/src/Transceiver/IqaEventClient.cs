@@ -25,7 +25,7 @@ namespace Gardezo.BpimCore.Transceiver
 
         private IPAddress m_ipAddress;
         private uint m_port;
-        private Protoman.Stream m_clientStream;
+        private Platform.Protoman.Stream m_clientStream;
         /// <summary>
         /// Port used by the short constructor; the command connection in IqaTransceiver uses 9999.
         /// </summary>

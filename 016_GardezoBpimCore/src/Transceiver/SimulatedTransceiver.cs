@@ -1,12 +1,11 @@
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
-using static Gardezo.Platform.Pim.PimConstants;
-using Gardezo.BpimCommon.MeasurementPoint;
-using Gardezo.BpimCommon.SpurCheck;
+using Gardezo.BpimCommon;
+using static Gardezo.BpimCommon.MeasurementPoint;
 using Gardezo.IqaCore;
 using Gardezo.AisgLibrary;
 using Gardezo.RtfCore;
-using Gardezo.RtfCore.Reflectometer;
+using static Gardezo.RtfCore.Reflectometer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,8 +49,8 @@ namespace Gardezo.BpimCore.Transceiver
 			Tx = new Dictionary<TransmitterID, ITransmitter>
 			{
 #pragma warning disable CA2214 // Do not call overridable methods in constructors
-				{ TransmitterID.One, new SimulatedTransmitter() },
-				{ TransmitterID.Two, new SimulatedTransmitter() }
+				{ TransmitterID.Tx1, new SimulatedTransmitter() },
+				{ TransmitterID.Tx2, new SimulatedTransmitter() }
 #pragma warning restore CA2214 // Do not call overridable methods in constructors
 			};
 			Sweeper = new SimulatedSweeper(this);
@@ -83,7 +82,7 @@ namespace Gardezo.BpimCore.Transceiver
 				try
 				{
 					Thread.Sleep(50);
-					double power_dBm = (Tx[TransmitterID.One].DutPower_dBm.Value + Tx[TransmitterID.Two].DutPower_dBm.Value) / 2.0;
+					double power_dBm = (Tx[TransmitterID.Tx1].DutPower_dBm.Value + Tx[TransmitterID.Tx2].DutPower_dBm.Value) / 2.0;
 					double nf = -130 + (power_dBm * 1.5) + rand.NextDouble();
 					Dictionary<TransmitterID, MeasurementTxData> txState = new Dictionary<TransmitterID, MeasurementTxData>();
 					// Assumes every TransmitterID value has an entry in Tx; any other value would
@@ -126,15 +125,15 @@ namespace Gardezo.BpimCore.Transceiver
         public string LinkedRtfSerial { get => "SIMRTF2000A"; set { } }
         public string LinkedRtfIpAddress { get => ""; set { } }
         public string RangerModel => "RTF-2000B";
-        public Ranger.State RangerStatus => Ranger.State.READY;
+        public Ranger.State RangerStatus => Ranger.State.PowerOn;
         public bool IsOpen => m_isOpen;
         public double ReceiverFrequency_kHz { get; set; }
 		public double RxTestPortCableLoss_dB { get; set; }
 		public bool EnableFastRxPoll { get; set; }
 		public bool RxAttennuatorControlEnabled { get; set; }
 		public bool InterlockModuleFitted => true;
-		public bool RfOn { get => Tx[TransmitterID.One].On || Tx[TransmitterID.Two].On; }
-		public bool RfCommandedOn { get => Tx[TransmitterID.One].CommandedOnState || Tx[TransmitterID.Two].CommandedOnState; }
+		public bool RfOn { get => Tx[TransmitterID.Tx1].On || Tx[TransmitterID.Tx2].On; }
+		public bool RfCommandedOn { get => Tx[TransmitterID.Tx1].CommandedOnState || Tx[TransmitterID.Tx2].CommandedOnState; }
 		public List<AlarmDefinition> Alarms { get; private set; }
         bool m_rxSynthsEnabled = true;
         bool m_txSynthsEnabled = true;
@@ -152,9 +151,9 @@ namespace Gardezo.BpimCore.Transceiver
         {
             // Spur test uses exact equality on doubles, so a spacing of 180000.0001 kHz counts as
             // no spur.
-            return (Math.Abs(Tx[TransmitterID.One].Frequency_kHz - Tx[TransmitterID.Two].Frequency_kHz) == 180000.0) ||
-                   (Math.Abs(rxFreq_kHz - Tx[TransmitterID.One].Frequency_kHz) == 180000.0) ||
-                   (Math.Abs(rxFreq_kHz - Tx[TransmitterID.Two].Frequency_kHz) == 180000.0);
+            return (Math.Abs(Tx[TransmitterID.Tx1].Frequency_kHz - Tx[TransmitterID.Tx2].Frequency_kHz) == 180000.0) ||
+                   (Math.Abs(rxFreq_kHz - Tx[TransmitterID.Tx1].Frequency_kHz) == 180000.0) ||
+                   (Math.Abs(rxFreq_kHz - Tx[TransmitterID.Tx2].Frequency_kHz) == 180000.0);
 
         }
         public bool IsSpurGenerated(double tone1Freq_kHz, double tone2Freq_kHz, double rxFreq_kHz)
@@ -182,8 +181,8 @@ namespace Gardezo.BpimCore.Transceiver
                 m_logger?.LogDebug($"No {imProduct} spur generated at Tx: ({tone1Freq_kHz}, {tone2Freq_kHz}) Offsets set to 0");
                 return new Dictionary<TransmitterID, double>
                 {
-                    { TransmitterID.One, offset1_kHz },
-                    { TransmitterID.Two, offset2_kHz }
+                    { TransmitterID.Tx1, offset1_kHz },
+                    { TransmitterID.Tx2, offset2_kHz }
                 };
             }
             if (!Configuration.Rx.LowBand_kHz.Contains(rxFreq_kHz) && !Configuration.Rx.HighBand_kHz.Contains(rxFreq_kHz))
@@ -191,8 +190,8 @@ namespace Gardezo.BpimCore.Transceiver
                 m_logger?.LogDebug($"Rx frequency {rxFreq_kHz} generated at Tx: ({tone1Freq_kHz}, {tone2Freq_kHz}) is not in band. Offsets set to 0");
                 return new Dictionary<TransmitterID, double>
                 {
-                    { TransmitterID.One, offset1_kHz },
-                    { TransmitterID.Two, offset2_kHz }
+                    { TransmitterID.Tx1, offset1_kHz },
+                    { TransmitterID.Tx2, offset2_kHz }
                 };
             }
             // When the two tones are exactly 180000 kHz apart, only one tone is moved. For a lower
@@ -200,7 +199,7 @@ namespace Gardezo.BpimCore.Transceiver
             // 1800000 and 1980000 with a lower product give offsets (0, -100).
             if (Math.Abs(tone1Freq_kHz - tone2Freq_kHz) == 180000.0)
             {
-                if (imProduct.Side == ProductSide.Lower)
+                if (imProduct.Side == ProductSide.Low)
                 {
                     offset2_kHz = -100.0;
                 }
@@ -219,32 +218,32 @@ namespace Gardezo.BpimCore.Transceiver
             }
             // If the shifted tone would leave the Tx band it started in, the offset is flipped to
             // the other direction. A tone in neither band keeps its offset unchanged.
-            if (Configuration.Tx.LowBand_kHz[TransmitterID.One].Contains(tone1Freq_kHz))
+            if (Configuration.Tx.LowBand_kHz[TransmitterID.Tx1].Contains(tone1Freq_kHz))
             {
-                if (!Configuration.Tx.LowBand_kHz[TransmitterID.One].Contains(tone1Freq_kHz + offset1_kHz))
+                if (!Configuration.Tx.LowBand_kHz[TransmitterID.Tx1].Contains(tone1Freq_kHz + offset1_kHz))
                 {
                     offset1_kHz = -offset1_kHz;
                 }
             }
-            else if (Configuration.Tx.HighBand_kHz[TransmitterID.One].Contains(tone1Freq_kHz))
+            else if (Configuration.Tx.HighBand_kHz[TransmitterID.Tx1].Contains(tone1Freq_kHz))
             {
                 tone1IsHigh = true;
-                if (!Configuration.Tx.HighBand_kHz[TransmitterID.One].Contains(tone1Freq_kHz + offset1_kHz))
+                if (!Configuration.Tx.HighBand_kHz[TransmitterID.Tx1].Contains(tone1Freq_kHz + offset1_kHz))
                 {
                     offset1_kHz = -offset1_kHz;
                 }
             }
-            if (Configuration.Tx.LowBand_kHz[TransmitterID.Two].Contains(tone2Freq_kHz))
+            if (Configuration.Tx.LowBand_kHz[TransmitterID.Tx2].Contains(tone2Freq_kHz))
             {
-                if (!Configuration.Tx.LowBand_kHz[TransmitterID.Two].Contains(tone2Freq_kHz + offset2_kHz))
+                if (!Configuration.Tx.LowBand_kHz[TransmitterID.Tx2].Contains(tone2Freq_kHz + offset2_kHz))
                 {
                     offset2_kHz = -offset2_kHz;
                 }
             }
-            else if (Configuration.Tx.HighBand_kHz[TransmitterID.Two].Contains(tone2Freq_kHz))
+            else if (Configuration.Tx.HighBand_kHz[TransmitterID.Tx2].Contains(tone2Freq_kHz))
             {
                 tone2IsHigh = true;
-                if (!Configuration.Tx.HighBand_kHz[TransmitterID.Two].Contains(tone2Freq_kHz + offset2_kHz))
+                if (!Configuration.Tx.HighBand_kHz[TransmitterID.Tx2].Contains(tone2Freq_kHz + offset2_kHz))
                 {
                     offset2_kHz = -offset2_kHz;
                 }
@@ -262,8 +261,8 @@ namespace Gardezo.BpimCore.Transceiver
                 // and if it is in neither band both offsets fall back to zero.
                 if (offset1_kHz != 0)
                 {
-                    if ((tone2IsHigh && Configuration.Tx.HighBand_kHz[TransmitterID.Two].Contains(tone2Freq_kHz + offset1_kHz)) ||
-                        (!tone2IsHigh && Configuration.Tx.LowBand_kHz[TransmitterID.Two].Contains(tone2Freq_kHz + offset1_kHz)))
+                    if ((tone2IsHigh && Configuration.Tx.HighBand_kHz[TransmitterID.Tx2].Contains(tone2Freq_kHz + offset1_kHz)) ||
+                        (!tone2IsHigh && Configuration.Tx.LowBand_kHz[TransmitterID.Tx2].Contains(tone2Freq_kHz + offset1_kHz)))
                     {
                         offset2_kHz = offset1_kHz;
                         offset1_kHz = 0;
@@ -272,8 +271,8 @@ namespace Gardezo.BpimCore.Transceiver
                 }
                 else if (offset2_kHz != 0)
                 {
-                    if ((tone1IsHigh && Configuration.Tx.HighBand_kHz[TransmitterID.One].Contains(tone1Freq_kHz + offset2_kHz)) ||
-                        (!tone1IsHigh && Configuration.Tx.LowBand_kHz[TransmitterID.One].Contains(tone1Freq_kHz + offset2_kHz)))
+                    if ((tone1IsHigh && Configuration.Tx.HighBand_kHz[TransmitterID.Tx1].Contains(tone1Freq_kHz + offset2_kHz)) ||
+                        (!tone1IsHigh && Configuration.Tx.LowBand_kHz[TransmitterID.Tx1].Contains(tone1Freq_kHz + offset2_kHz)))
                     {
                         offset1_kHz = offset2_kHz;
                         offset2_kHz = 0;
@@ -289,8 +288,8 @@ namespace Gardezo.BpimCore.Transceiver
             }
             return new Dictionary<TransmitterID, double>
             {
-                { TransmitterID.One, offset1_kHz },
-                { TransmitterID.Two, offset2_kHz }
+                { TransmitterID.Tx1, offset1_kHz },
+                { TransmitterID.Tx2, offset2_kHz }
             };
         }
 
@@ -363,7 +362,7 @@ namespace Gardezo.BpimCore.Transceiver
         {
         }
 
-        ModemPowerChannel m_AISGModemPower = ModemPowerChannel.Short;
+        ModemPowerChannel m_AISGModemPower = ModemPowerChannel.Off;
 		protected class SimulatedTransmitter : ITransmitter
 		{
 			bool m_commandedOnState;
@@ -383,7 +382,7 @@ namespace Gardezo.BpimCore.Transceiver
 			public event EventHandler<EventArgs<TxState>> StateChanged;
 			public TxState State
 			{
-				get => On ? TxState.On : Enabled ? TxState.Enabled : TxState.Disabled;
+				get => On ? TxState.RFOn : Enabled ? TxState.Biased : TxState.Off;
 			}
 
 			public void SetTargetPower(double dutTargetPower_dBm, double cableLoss_dB)
@@ -535,27 +534,27 @@ namespace Gardezo.BpimCore.Transceiver
 						m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] Creating PIM sweep: {pimSweep}");
 						// The swept transmitter moves away from the fixed one: Tx One starts at
 						// the range start and steps up, Tx Two starts at the end and steps down.
-						var fixedTxId = pimSweep.TxSweepID == TransmitterID.One ? TransmitterID.Two : TransmitterID.One;
+						var fixedTxId = pimSweep.TxSweepID == TransmitterID.Tx1 ? TransmitterID.Tx2 : TransmitterID.Tx1;
 						var fixedTxFreq = pimSweep.TxFixed_kHz;
-						var sweptTxFreq = pimSweep.TxSweepID == TransmitterID.One ? pimSweep.TxRange_kHz.Start : pimSweep.TxRange_kHz.End;
+						var sweptTxFreq = pimSweep.TxSweepID == TransmitterID.Tx1 ? pimSweep.TxRange_kHz.Start : pimSweep.TxRange_kHz.End;
 						var finished = false;
 						var txFreqs_kHz_in = new Dictionary<TransmitterID, double>() { { pimSweep.TxSweepID, sweptTxFreq }, { fixedTxId, fixedTxFreq } };
-						var txPowers_dBm =  new Dictionary<TransmitterID, double>() { { TransmitterID.One, m_transceiver.Tx[TransmitterID.One].DutPower_dBm.Value },
-							{ TransmitterID.Two, m_transceiver.Tx[TransmitterID.Two].DutPower_dBm.Value } };
+						var txPowers_dBm =  new Dictionary<TransmitterID, double>() { { TransmitterID.Tx1, m_transceiver.Tx[TransmitterID.Tx1].DutPower_dBm.Value },
+							{ TransmitterID.Tx2, m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value } };
 						m_transceiver.Tx[fixedTxId].Frequency_kHz = fixedTxFreq;
 						m_transceiver.Tx[pimSweep.TxSweepID].Frequency_kHz = sweptTxFreq;
-						double rxFreq_kHz = pimSweep.Measurement.Product.GetRxFrequency_kHz(txFreqs_kHz_in[TransmitterID.One], txFreqs_kHz_in[TransmitterID.Two]);
+						double rxFreq_kHz = pimSweep.Measurement.Product.GetRxFrequency_kHz(txFreqs_kHz_in[TransmitterID.Tx1], txFreqs_kHz_in[TransmitterID.Tx2]);
 						int pointIndex = 1;
 						try
 						{
 							while (m_running)
 							{
-								m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] PIM Sweep point: {txFreqs_kHz_in[TransmitterID.One]}, {txFreqs_kHz_in[TransmitterID.Two]}, {rxFreq_kHz}");
+								m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] PIM Sweep point: {txFreqs_kHz_in[TransmitterID.Tx1]}, {txFreqs_kHz_in[TransmitterID.Tx2]}, {rxFreq_kHz}");
 								Thread.Sleep(100);
 								var progPC = ((double)pointIndex / ((Sweep)pimSweep).PointCount) * 100.0;
-								double power = (m_transceiver.Tx[TransmitterID.One].DutPower_dBm.Value + m_transceiver.Tx[TransmitterID.Two].DutPower_dBm.Value) / 2.0;
+								double power = (m_transceiver.Tx[TransmitterID.Tx1].DutPower_dBm.Value + m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value) / 2.0;
 								double nf = -130 + (power * 1.5) + rand.NextDouble();
-								sweptTxFreq = pimSweep.TxSweepID == TransmitterID.One ? sweptTxFreq + pimSweep.TxStep_kHz : sweptTxFreq - pimSweep.TxStep_kHz;
+								sweptTxFreq = pimSweep.TxSweepID == TransmitterID.Tx1 ? sweptTxFreq + pimSweep.TxStep_kHz : sweptTxFreq - pimSweep.TxStep_kHz;
 								// The final point's result is reported with finished set and the
 								// last in-range frequencies; the out-of-range step is never
 								// applied.
@@ -576,7 +575,7 @@ namespace Gardezo.BpimCore.Transceiver
 
                                 txFreqs_kHz_in[pimSweep.TxSweepID] = sweptTxFreq;
                                 m_transceiver.Tx[pimSweep.TxSweepID].Frequency_kHz = sweptTxFreq;
-                                rxFreq_kHz = pimSweep.Measurement.Product.GetRxFrequency_kHz(txFreqs_kHz_in[TransmitterID.One], txFreqs_kHz_in[TransmitterID.Two]);
+                                rxFreq_kHz = pimSweep.Measurement.Product.GetRxFrequency_kHz(txFreqs_kHz_in[TransmitterID.Tx1], txFreqs_kHz_in[TransmitterID.Tx2]);
                                 pointIndex +=1;
 							}
 						}
@@ -597,10 +596,10 @@ namespace Gardezo.BpimCore.Transceiver
 							double nf = -130;
 							double power = 0;
 							int pointCount = 0;
-							Dictionary<TransmitterID, double> txPowers_dBm = new Dictionary<TransmitterID, double>() { { TransmitterID.One, m_transceiver.Tx[TransmitterID.One].DutPower_dBm.Value },
-							{ TransmitterID.Two, m_transceiver.Tx[TransmitterID.Two].DutPower_dBm.Value } };
-							Dictionary<TransmitterID, double> txFreqs = new Dictionary<TransmitterID, double>() {{TransmitterID.One, multiSweep.Tx1Freq_kHz},
-							 {TransmitterID.Two, multiSweep.Tx2Freq_kHz}};
+							Dictionary<TransmitterID, double> txPowers_dBm = new Dictionary<TransmitterID, double>() { { TransmitterID.Tx1, m_transceiver.Tx[TransmitterID.Tx1].DutPower_dBm.Value },
+							{ TransmitterID.Tx2, m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value } };
+							Dictionary<TransmitterID, double> txFreqs = new Dictionary<TransmitterID, double>() {{TransmitterID.Tx1, multiSweep.Tx1Freq_kHz},
+							 {TransmitterID.Tx2, multiSweep.Tx2Freq_kHz}};
 							// The MultiSweep runs every repetition without checking m_running, so
 							// StopSweep does not cut it short. It reports finished only on the
 							// last point of the last repetition.
@@ -609,7 +608,7 @@ namespace Gardezo.BpimCore.Transceiver
 								pointCount = 0;
 								foreach (double freq in ((RxSweep)multiSweep).Points_kHz)
 								{
-									power = (m_transceiver.Tx[TransmitterID.One].DutPower_dBm.Value + m_transceiver.Tx[TransmitterID.Two].DutPower_dBm.Value) / 2.0;
+									power = (m_transceiver.Tx[TransmitterID.Tx1].DutPower_dBm.Value + m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value) / 2.0;
 									nf = -130.0 + (power * 1.5) + rand.NextDouble();
 									// Progress restarts from 0 each repetition. Example: 4 points
 									// give 25, 50, 75, 100 in every repetition.
@@ -697,10 +696,10 @@ namespace Gardezo.BpimCore.Transceiver
 					m_sweepNumber++;
 					m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] Starting Sweep {m_sweepNumber}");
 					m_sweep = sweep;
-					if (m_transceiver.Tx[TransmitterID.One].On || m_transceiver.Tx[TransmitterID.Two].On)
+					if (m_transceiver.Tx[TransmitterID.Tx1].On || m_transceiver.Tx[TransmitterID.Tx2].On)
 					{
 						int iterations = 0;
-						while (!m_transceiver.Tx[TransmitterID.One].PowerOk || !m_transceiver.Tx[TransmitterID.Two].PowerOk)
+						while (!m_transceiver.Tx[TransmitterID.Tx1].PowerOk || !m_transceiver.Tx[TransmitterID.Tx2].PowerOk)
 						{
 							Thread.Sleep(100);
 							if (iterations++ > 20)

@@ -10,6 +10,7 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 
 using Mirotix.Platform.Units;
+using Strings = Gardezo.Report.Strings;
 
 namespace Mirotix.Shared.Report.Original
 {
@@ -50,7 +51,7 @@ namespace Mirotix.Shared.Report.Original
         private static string FormatPIM(int decimalPlaces, string pimUnits, double pim_dBm, double p1_dBm, double p2_dBm, bool tx1Enabled, bool tx2Enabled)
         {
             bool dBM = "dBm".Equals(pimUnits) || !tx1Enabled || !tx2Enabled;
-            return string.Format("{0:N" + decimalPlaces + "} {1}", dBM ? pim_dBm : Platform.PIM.PIMUnitConverter.ToDBc(pim_dBm, p1_dBm, p2_dBm), dBM ? "dBm" : "dBc");
+            return string.Format("{0:N" + decimalPlaces + "} {1}", dBM ? pim_dBm : Gardezo.Platform.Pim.PimUnitConverter.ToDBc(pim_dBm, p1_dBm, p2_dBm), dBM ? "dBm" : "dBc");
         }
 
         public static string GenerateHtml(ReportModel reportModel, string imageDir, string pimUnits, int decimalPlaces, CultureInfo culture, string timeZoneString)

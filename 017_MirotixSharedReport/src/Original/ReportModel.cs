@@ -10,6 +10,7 @@ using Mirotix.Platform;
 
 using Mirotix.Platform.Units;
 using Mirotix.Platform.PIM;
+using PIMUnitConverter = Gardezo.Platform.Pim.PimUnitConverter;
 
 namespace Mirotix.Shared.Report.Original
 {
@@ -145,7 +146,7 @@ namespace Mirotix.Shared.Report.Original
         public Result AddResult(double? rlThreshold_dB, double pimThreshold_dBm,
                 double tx1Frequency_kHz, double tx2Frequency_kHz, double rxFrequency_kHz, int product,
                 List<string> tags, DateTime time, double p1Setpoint_dBm, double p2Setpoint_dBm, double p1_dBm, double p2_dBm,
-                double? rl1_dB, double? rl2_dB, double pim_dBm, double pimPeak_dBm, bool pass, Mirotix.Platform.Location location, bool tx1Enabled, bool tx2Enabled)
+                double? rl1_dB, double? rl2_dB, double pim_dBm, double pimPeak_dBm, bool pass, Gardezo.Platform.Location location, bool tx1Enabled, bool tx2Enabled)
         {
             if (Tests == null)
             {
@@ -221,7 +222,7 @@ namespace Mirotix.Shared.Report.Original
         }
         public Result(List<string> tags, DateTime time, 
             double p1Setpoint_dBm, double p2Setpoint_dBm, double p1_dBm, double p2_dBm,
-            double? rl1_dB, double? rl2_dB, double pim_dBm, double pimPeak_dBm, bool pass, Mirotix.Platform.Location location, bool tx1Enabled, bool tx2Enabled) : this()
+            double? rl1_dB, double? rl2_dB, double pim_dBm, double pimPeak_dBm, bool pass, Gardezo.Platform.Location location, bool tx1Enabled, bool tx2Enabled) : this()
         {
             Tags = tags ?? new List<string>();
             Time = time;
@@ -302,7 +303,7 @@ namespace Mirotix.Shared.Report.Original
 
         public bool Pass { get; set; }
 
-        public Mirotix.Platform.Location Location { get; set; }
+        public Gardezo.Platform.Location Location { get; set; }
 
         public bool Tx1Enabled { get; set; }
         public bool Tx2Enabled { get; set; }

@@ -6,14 +6,15 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using NodaTime;
 using Mirotix.Platform;
-using Mirotix.Platform.Config;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.Recording;
-using Mirotix.Platform.Recording.Algorithm;
-using Mirotix.Platform.Recording.Sample;
+using Strings = Gardezo.Report.Strings;
+using DateTimeUtil = Gardezo.Report.DateTimeUtil;
+using PIMUnitConverter = Gardezo.Platform.Pim.PimUnitConverter;
 
 namespace Mirotix.Shared.Report.Version1
 {
+    using Gardezo.Report.Version1;
+
 
     /// <summary>
     /// Builds the PDF report in two passes: the body is laid out into memory first, then every page
@@ -146,7 +147,7 @@ namespace Mirotix.Shared.Report.Version1
 
             BaseFont bf;
             Font font_title, font_contractor, font_heading, font_text1, font_text2, font_subheading, font_subheading_highlight, font_partheading, font_partheading_highlight, font_smalltext1, font_passfail;
-            iTextSharp.text.Color highlight = new iTextSharp.text.Color(164, 165, 167);
+            iTextSharp.text.BaseColor highlight = new iTextSharp.text.BaseColor(164, 165, 167);
 
             // This is the parent of the system folder joined with "Fonts", which is the Windows
             // fonts folder on a standard install. The TTF files below must exist there, or
@@ -176,7 +177,7 @@ namespace Mirotix.Shared.Report.Version1
                 font_contractor = new Font(bf, 14, Font.ITALIC);
                 font_heading = new Font(bf, 12, Font.ITALIC);
                 font_text1 = new Font(bf, 12, Font.ITALIC);
-                font_text2 = new Font(bf, 14, Font.BOLD, Color.BLACK);
+                font_text2 = new Font(bf, 14, Font.BOLD, BaseColor.Black);
                 font_subheading = new Font(bf, 14, Font.BOLD, highlight);
                 font_subheading_highlight = new Font(bf, 22, Font.BOLD, highlight);
                 font_partheading = new Font(bf, 12, Font.BOLD);
@@ -1027,7 +1028,7 @@ namespace Mirotix.Shared.Report.Version1
 
                 // Page number
                 canvas.BeginText();
-                canvas.SetColorFill(new Color(0, 0, 0));
+                canvas.SetColorFill(new BaseColor(0, 0, 0));
                 canvas.SetFontAndSize(bf, 8);
                 // This is about halfway across the page. The Report_PageNumber string takes the
                 // current page as {0} and the total as {1}.
@@ -1035,7 +1036,7 @@ namespace Mirotix.Shared.Report.Version1
                 canvas.ShowText(string.Format(Strings.T("Report_PageNumber"), page, reader.NumberOfPages));
 
                 // Footer underline
-                canvas.SetColorFill(new Color(66, 166, 42));
+                canvas.SetColorFill(new BaseColor(66, 166, 42));
                 canvas.SetFontAndSize(bf, 11);
                 canvas.SetTextMatrix(reader.GetPageSize(page).Width - 135, 35);
                 canvas.ShowText("www.gardezo.com");
@@ -1045,7 +1046,7 @@ namespace Mirotix.Shared.Report.Version1
                 canvas.ShowText("________________________________________________");
 
                 canvas.EndText();
-                canvas.SetColorFill(new Color(0, 0, 0));
+                canvas.SetColorFill(new BaseColor(0, 0, 0));
                 canvas.SetFontAndSize(bf, 12);
             }
 

@@ -56,6 +56,9 @@ namespace FTD2XX_NET
         public class FT232R_EEPROM_STRUCTURE
         {
             public string SerialNumber = "";
+            public string Description = "";
+            public string Manufacturer = "";
+            public string ManufacturerID = "";
         }
 
         /// <summary>
