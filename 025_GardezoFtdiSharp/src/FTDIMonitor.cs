@@ -67,15 +67,6 @@ namespace Gardezo.FtdiSharp
         public FTDIMonitor()
         {
             ScanPerformed = false;
-            /* Monitor usb insertion */
-            var insertQuery = new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
-            m_usbInsertWatcher = new ManagementEventWatcher(insertQuery);
-            m_usbInsertWatcher.EventArrived += new EventArrivedEventHandler(DeviceInsertedEvent);
-
-            /* Monitor usb removal */
-            var removeQuery = new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
-            m_usbRemoveWatcher = new ManagementEventWatcher(removeQuery);
-            m_usbRemoveWatcher.EventArrived += new EventArrivedEventHandler(DeviceRemovedEvent);
 
             /* List of connected usb devices */
             m_usbDevices = new List<FTDIDeviceInfo>();
@@ -85,8 +76,20 @@ namespace Gardezo.FtdiSharp
 
         public void StartUSBMonitor()
         {
-            // The watchers are created in the constructor but deliver no events until started
-            // here.
+            // The watchers are created here, not in the constructor, because WMI exists only on
+            // Windows: elsewhere this throws and the monitor stays usable without hot-plug events.
+            if (m_usbInsertWatcher == null)
+            {
+                /* Monitor usb insertion */
+                var insertQuery = new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
+                m_usbInsertWatcher = new ManagementEventWatcher(insertQuery);
+                m_usbInsertWatcher.EventArrived += new EventArrivedEventHandler(DeviceInsertedEvent);
+
+                /* Monitor usb removal */
+                var removeQuery = new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
+                m_usbRemoveWatcher = new ManagementEventWatcher(removeQuery);
+                m_usbRemoveWatcher.EventArrived += new EventArrivedEventHandler(DeviceRemovedEvent);
+            }
             m_usbInsertWatcher.Start();
             m_usbRemoveWatcher.Start();
             USBMonitorRunning = true;

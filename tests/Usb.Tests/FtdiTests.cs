@@ -67,12 +67,17 @@ public class FtdiTests
     }
 
     [Fact]
-    public void Usb_monitors_need_windows_management()
+    public void Usb_monitors_start_only_where_windows_management_exists()
     {
         if (OperatingSystem.IsWindows())
             return;
-        // WMI (System.Management) throws on Linux: neither monitor can be created here.
-        Assert.Throws<PlatformNotSupportedException>(() => new FTDIMonitor());
-        Assert.Throws<PlatformNotSupportedException>(() => new Gardezo.AceDriver.Ace());
+        // WMI (System.Management) throws on Linux: the monitors are made, but hot-plug watching
+        // can't start, and stopping what never started is harmless.
+        var monitor = new FTDIMonitor();
+        Assert.Throws<PlatformNotSupportedException>(() => monitor.StartUSBMonitor());
+        monitor.StopUSBMonitor();
+        var ace = new Gardezo.AceDriver.Ace();
+        Assert.Throws<PlatformNotSupportedException>(() => ace.StartScanning());
+        ace.StopScanning();
     }
 }

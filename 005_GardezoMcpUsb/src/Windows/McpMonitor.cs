@@ -17,8 +17,8 @@ namespace Gardezo.McpUsb.Windows
         /// Keyed by serial number, so two devices reporting the same serial appear as one entry.
         /// </summary>
         private readonly ConcurrentDictionary<string, McpDevice> m_devices;
-        private readonly ManagementEventWatcher m_usbInsertWatcher;
-        private readonly ManagementEventWatcher m_usbRemoveWatcher;
+        private ManagementEventWatcher? m_usbInsertWatcher;
+        private ManagementEventWatcher? m_usbRemoveWatcher;
         
         public event EventHandler<McpDevice>? DeviceFound;
         public event EventHandler<McpDevice>? DeviceRemoved;
@@ -26,15 +26,6 @@ namespace Gardezo.McpUsb.Windows
         public McpMonitor()
         {
             m_devices = new ConcurrentDictionary<string, McpDevice>();
-            
-            // WITHIN 2 polls every two seconds, so plug events can arrive up to that much late.
-            var queryInsert = new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
-            m_usbInsertWatcher = new ManagementEventWatcher(queryInsert);
-            m_usbInsertWatcher.EventArrived += DeviceInsertedEvent;
-            
-            var queryRemove = new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
-            m_usbRemoveWatcher = new ManagementEventWatcher(queryRemove);
-            m_usbRemoveWatcher.EventArrived += DeviceRemovedEvent;       
         }
         
         /// <summary>
@@ -70,6 +61,19 @@ namespace Gardezo.McpUsb.Windows
         /// </summary>
         public void StartScanning()
         {
+            // The watchers are created here, not in the constructor, because WMI exists only on
+            // Windows: elsewhere this throws and the monitor can still be created.
+            if (m_usbInsertWatcher == null)
+            {
+                // WITHIN 2 polls every two seconds, so plug events can arrive up to that much late.
+                var queryInsert = new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
+                m_usbInsertWatcher = new ManagementEventWatcher(queryInsert);
+                m_usbInsertWatcher.EventArrived += DeviceInsertedEvent;
+
+                var queryRemove = new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_USBHub'");
+                m_usbRemoveWatcher = new ManagementEventWatcher(queryRemove);
+                m_usbRemoveWatcher.EventArrived += DeviceRemovedEvent;
+            }
             m_usbInsertWatcher.Start();
             m_usbRemoveWatcher.Start();
             Scan();
@@ -77,8 +81,8 @@ namespace Gardezo.McpUsb.Windows
 
         public void StopScanning()
         {
-            m_usbInsertWatcher.Stop();
-            m_usbRemoveWatcher.Stop();
+            m_usbInsertWatcher?.Stop();
+            m_usbRemoveWatcher?.Stop();
         }
         
         private void DeviceInsertedEvent(object sender, EventArrivedEventArgs e)
