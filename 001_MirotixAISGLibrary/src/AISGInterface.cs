@@ -4,17 +4,18 @@ using System.IO.Ports;
 using System.Collections.Generic;
 using System.Text;
 
-using Gardezo.AISGModem;
+using Gardezo.AisgModem;
 using Gardezo.Communication;
 using Mirotix.Platform;
 using Mirotix.Platform.ProtoMan;
 
-using Mirotix.AISG.Library.AISG11;
-using Mirotix.AISG.Library.AISG20;
-using Gardezo.Utility;
+using Gardezo.AisgLibrary;
+using Gardezo.AisgLibrary.Aisg11;
+using Gardezo.AisgLibrary.Aisg20;
+using Gardezo.UtilityCommon;
 
-using Mirotix.AISG.Library.AISG20.Scanner;
-using Mirotix.AISG.Library.AISG11.Scanner;
+using Gardezo.AisgLibrary.Aisg20.Scanner;
+using Gardezo.AisgLibrary.Aisg11.Scanner;
 
 namespace Mirotix.AISG.Library
 {
@@ -156,8 +157,7 @@ namespace Mirotix.AISG.Library
         {
             if (initUSB)
             {
-                m_usbDetector = new USBDetector();
-                m_usbDetector.DevicesChanged += OnUSBDevicesChanged;
+                StartUSBDetector();
                 // Called once by hand so serial ports that exist already are listed before the
                 // first change notification.
                 OnUSBDevicesChanged(this, null);
@@ -173,6 +173,17 @@ namespace Mirotix.AISG.Library
                 m_usbStreamFactory.DeviceUndiscovered += OnFTDIDeviceRemoved;
                 m_usbStreamFactory.StartDiscovery();
             }
+        }
+
+        /// <summary>
+        /// USBDetector is a Windows Forms window. Made in its own method so that building an
+        /// AISGInterface without initUSB never loads Windows Forms.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void StartUSBDetector()
+        {
+            m_usbDetector = new USBDetector();
+            m_usbDetector.DevicesChanged += OnUSBDevicesChanged;
         }
 
     
@@ -217,12 +228,12 @@ namespace Mirotix.AISG.Library
             if (device.Type == DevicePortType.Serial)
             {
                 // Serial modems always run at 9600 baud.
-                m_modem = new Gardezo.AISGModem.SerialModem(device.ID, 9600);
+                m_modem = new Gardezo.AisgModem.SerialModem(device.ID, 9600);
                 m_aisgController.Start(m_modem);
             }
             else //DevicePortType.USB
             {
-                m_modem = new Gardezo.AISGModem.IBAModem(device.ID);
+                m_modem = new Gardezo.AisgModem.IBAModem(device.ID);
                 (m_modem as IBAModem).OverCurrentStateChanged += OnIBAModemOverCurrentStateChanged;
                 (m_modem as IBAModem).PowerStateChanged += OnIBAModemPowerStateChanged;
                 m_aisgController.Start(m_modem);
@@ -245,7 +256,7 @@ namespace Mirotix.AISG.Library
         public void Close()
         {
             //Make sure to disconnected all the connected device
-            foreach (AISG11TMA anode in _aisg11Nodes.Values)
+            foreach (AISG11Node anode in _aisg11Nodes.Values)
             {
                 if (anode.IsConnected)
                 {
@@ -1049,9 +1060,9 @@ namespace Mirotix.AISG.Library
             {
                 m_deviceList.Add(device);
 
-                if (DevicePortRemoved != null)
+                if (DevicePortAdded != null)
                 {
-                    DevicePortRemoved(device);
+                    DevicePortAdded(device);
                 }
             }
         }
@@ -1075,9 +1086,9 @@ namespace Mirotix.AISG.Library
             {
                 m_deviceList.Remove(device);
 
-                if (DevicePortAdded != null)
+                if (DevicePortRemoved != null)
                 {
-                    DevicePortAdded(device);
+                    DevicePortRemoved(device);
                 }
             }
         }

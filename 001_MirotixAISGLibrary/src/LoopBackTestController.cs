@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Gardezo.AISGModem;
+using Gardezo.AisgLibrary;
 
 namespace Mirotix.AISG.Library
 {
@@ -64,11 +65,11 @@ namespace Mirotix.AISG.Library
                 switch (level)
                 {
                     case LoopBackTestController.TestLevel.Minus12dBm:
-                        rawPort.Mode = InterfaceMode.Minus12dBmLoopback;
+                        rawPort.Mode = InterfaceMode.Loop12dBm;
                         _Log.LogControllerMessage(DateTime.Now, "Loopback Test Level", "Performing AISG Loopback Test at -12dbm.");
                         break;
                     case LoopBackTestController.TestLevel.Minus18dBm:
-                        rawPort.Mode = InterfaceMode.Minus18dBmLoopback;
+                        rawPort.Mode = InterfaceMode.Loop18dBm;
                         _Log.LogControllerMessage(DateTime.Now, "Loopback Test Level", "Performing AISG Loopback Test at -18dbm.");
                         break;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using Gardezo.AISGModem;
+using Gardezo.AisgLibrary;
 
 namespace Mirotix.AISG.Library
 {

@@ -1,4 +1,5 @@
 using Gardezo.AISGModem;
+using Gardezo.AisgLibrary;
 
 namespace Mirotix.AISG.Library
 {

@@ -1,4 +1,4 @@
-using Gardezo.FTDISharp;
+using Gardezo.FtdiSharp;
 using System;
 namespace Gardezo.AISGModem
 {
@@ -96,7 +96,7 @@ namespace Gardezo.AISGModem
             m_port = FTUSB.CreateBySerialNumber(m_serialNumber);
             m_port.Open(1000);
             m_port.SetBaudRate(9600);
-            m_port.SetDataCharacteristics(FTUSB.FT_DATA_BITS.FT_DATA_BITS_8, FTUSB.FT_STOP_BITS.FT_STOP_BITS_1, FTUSB.FT_PARITY.FT_PARITY_NONE);
+            m_port.SetDataCharacteristics(FTUSB.FT_DATA_BITS.FT_BITS_8, FTUSB.FT_STOP_BITS.FT_STOP_BITS_1, FTUSB.FT_PARITY.FT_PARITY_NONE);
             m_port.SetFlowControl(FTUSB.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
             m_port.PollingEvent += new FTUSB.PollingEventHandler(OnPollingEvent);
             m_port.DataReceived += new EventHandler(OnDataReceived);
