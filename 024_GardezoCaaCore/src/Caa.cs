@@ -14,11 +14,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Xml;
-using Common;
 using Platform;
 using Platform.Collections;
 using Platform.ProtoMan;
 using Platform.Resources;
+using Stream = System.IO.Stream;
 
 /// <summary>
 /// Base for an analyzer connection. Subclasses supply the transport and device protocol. This class
@@ -851,7 +851,7 @@ public abstract class Caa
     /// Raises the StatusUpdate event.
     /// </summary>
     /// <param name="description">The user-friendly description.</param>
-    protected void FireStatusUpdate(string description, int progress)
+    protected void FireStatusUpdate(string description, int progress = 0)
     {
         Events.Add(() =>
         {

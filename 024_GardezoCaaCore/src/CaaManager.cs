@@ -239,7 +239,7 @@ namespace Gardezo.CaaCore
                         // bit mode is taken to mean an unknown peripheral rather than an error.
                         FtdiSharp.FTUSB ftdi = FtdiSharp.FTUSB.CreateBySerialNumber(caa.Identifier);
                         ftdi.Open(1000);
-                        ftdi.SetBitMode(0xF8, FtdiSharp.FTUSB.FT_BIT_MODES.FT_BITMODE_CBUS_BITBANG);
+                        ftdi.SetBitMode(0xF8, FtdiSharp.FTUSB.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                         ftdi.Close();
 
                         chargingMode = ChargingMode.Basic;

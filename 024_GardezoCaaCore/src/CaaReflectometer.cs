@@ -20,6 +20,9 @@ using Range = Gardezo.Platform.Range;
 
 using IO = System.IO;
 using Gardezo.Platform.Calibration;
+using InstrumentState = Gardezo.CaaCommon.InstrumentState;
+using MeasurementMode = Gardezo.CaaCore.Enums.MeasurementMode;
+using SynthOperation = Gardezo.CaaCore.Enums.SynthOperation;
 
 namespace Gardezo.CaaCore
 {
@@ -197,7 +200,7 @@ namespace Gardezo.CaaCore
                 }
 
                 await m_caa.Sweeper.SetupSweepAsync(            
-                    InstrumentState.RF_Measurement,
+                    InstrumentState.ReturnLoss,
                     new Dictionary<SynthType, SynthOperation>
                     {
                         [SynthType.Stimulus] = SynthOperation.Enabled,
@@ -210,7 +213,7 @@ namespace Gardezo.CaaCore
             else
             {
                 await m_caa.Sweeper.SetupSweepAsync(
-                    InstrumentState.RF_Measurement,
+                    InstrumentState.ReturnLoss,
                     new Dictionary<SynthType, SynthOperation>
                     {
                         [SynthType.Stimulus] = SynthOperation.Enabled,
@@ -288,7 +291,7 @@ namespace Gardezo.CaaCore
                     string.Join("\t",
                         freq_kHz,
                         20 * Math.Log10(ComplexMath.Mag(refCo)),
-                        ComplexMath.Phase(refCo).ToDegrees(),
+                        Gardezo.Platform.Maths.ToDegrees(ComplexMath.Phase(refCo)),
                         fwdPower.HasValue ? (double)fwdPower.Value : double.NaN,
                         rawADCValues[0],
                         rawADCValues[1],
@@ -322,7 +325,7 @@ namespace Gardezo.CaaCore
                     rcc != null ? rcc.C.Real : double.NaN,
                     rcc != null ? rcc.C.Imag : double.NaN,
                     refCoOSL.HasValue ? 20 * Math.Log10(ComplexMath.Mag(refCoOSL.Value)) : double.NaN,
-                    refCoOSL.HasValue ? ComplexMath.Phase(refCoOSL.Value).ToDegrees() : double.NaN
+                    refCoOSL.HasValue ? Gardezo.Platform.Maths.ToDegrees(ComplexMath.Phase(refCoOSL.Value)) : double.NaN
                     ))
                     );
             }
@@ -365,7 +368,7 @@ namespace Gardezo.CaaCore
                     string.Join("\t",
                     receiverTemp_C.GetValueOrDefault(double.NaN),
                      refCoOSL.HasValue ? 20 * Math.Log10(ComplexMath.Mag(refCoOSL.Value)) : double.NaN,
-                    refCoOSL.HasValue ? ComplexMath.Phase(refCoOSL.Value).ToDegrees() : double.NaN
+                    refCoOSL.HasValue ? Gardezo.Platform.Maths.ToDegrees(ComplexMath.Phase(refCoOSL.Value)) : double.NaN
                     ))
                     );
             }
@@ -400,7 +403,7 @@ namespace Gardezo.CaaCore
                 m_logger = new Logger(new IO.StreamWriter(logPath), true);
                 m_logger.Log("Reflectometer Sweep Log");
                 m_logger.Log("Date: " + DateTime.Now.ToString());
-                if (m_caa.DeviceType == Platform.ProtoMan.DeviceType.VNA_DUT)
+                if (m_caa.DeviceType == Platform.ProtoMan.DeviceType.Iva)
                 {
                     m_logger.Log(string.Join("\t",
                         "Freq (kHz)",
@@ -441,7 +444,7 @@ namespace Gardezo.CaaCore
                         "RefcoOSL_deg"
                         ));
                 }
-                else if (m_caa.DeviceType == Platform.ProtoMan.DeviceType.EcoCheckMini)
+                else if (m_caa.DeviceType == Platform.ProtoMan.DeviceType.Iwa)
                 {
                     m_logger.Log(string.Join("\t",
                         "Freq (kHz)",

@@ -31,8 +31,8 @@ namespace Gardezo.CaaCore
                 var firmware = new Dictionary<(DeviceType deviceType, string bootVersion), (string, System.Version)>();
                 var types = new[]
                 {
-                    (DeviceType : DeviceType.VNA_DUT, BootVersion : "iVA-0727"),
-                    (DeviceType : DeviceType.EcoCheckMini, BootVersion : "iWA-0140"),
+                    (DeviceType : DeviceType.Iva, BootVersion : "iVA-0727"),
+                    (DeviceType : DeviceType.Iwa, BootVersion : "iWA-0140"),
                 };
                 foreach (var (deviceType, bootVersion) in types)
                 {

@@ -3,9 +3,10 @@ using Gardezo.Platform;
 using Gardezo.CaaCore.Enums;
 using IO = System.IO;
 using Range = Gardezo.Platform.Range;
-using Gardezo.CaaCore.SerialSlots;
 using System.Reactive.Linq;
 using Gardezo.CaaCommon;
+using Gardezo.CaaCore.Iva;
+using Gardezo.CaaCore.Iwa;
 
 namespace Gardezo.CaaCore
 {
@@ -52,8 +53,8 @@ namespace Gardezo.CaaCore
             Alarms = data.Alarms;
             PollDataUpdated = data.PollDataUpdated;
             OutOfSync = data.OutOfSync;
-            State = data.State;
-			SwState = data.SwState;
+            State = data.State.FromIvaProtoman();
+			SwState = data.SwState.FromIvaProtoman();
             SweepDataPointsCount = data.SweepDataPointsCount;
             FirmwareWaitForData_ms = data.FirmwareWaitForData_ms;
         }
@@ -76,8 +77,8 @@ namespace Gardezo.CaaCore
             Alarms = data.Alarms;
             PollDataUpdated = data.PollDataUpdated;
             OutOfSync = data.OutOfSync;
-            State = data.State;
-			SwState = data.SwState;
+            State = data.State.FromIwaProtoman();
+			SwState = data.SwState.FromIwaProtoman();
             SweepDataPointsCount = data.SweepDataPointsCount;
             FirmwareWaitForData_ms = data.FirmwareWaitForData_ms;
         }

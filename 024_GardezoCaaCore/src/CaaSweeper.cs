@@ -267,12 +267,12 @@ public abstract class CaaSweeper
                 }
                 lastSweepDataCount = sweepData.SweepDataQueueCount;
 
-                if (sweepData.SwState == SweepState.ERROR)
+                if (sweepData.SwState == SweepState.Error)
                 {
                     throw new CaaException("CaaSweeper Failed: Error");
                 }
                 // IDLE ends the sweep, and the reading that reported it is not emitted.
-                if (sweepData.SwState == SweepState.IDLE)
+                if (sweepData.SwState == SweepState.Idle)
                 {
                     sweeping = false;
                 }

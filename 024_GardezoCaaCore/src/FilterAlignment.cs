@@ -8,6 +8,7 @@ using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.CaaCore
 {

@@ -1,6 +1,7 @@
 using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.Platform;
+using Gardezo.Platform.Plots;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.CaaCore
 {
@@ -73,7 +75,7 @@ namespace Gardezo.CaaCore
             List<Range> ranges_kHz;
             // Dwell ranges are only split out when every measurement is CW and there is more than
             // one point; mixing CW with modulated measurements throws below.
-            if (powerMeasurements != null && powerMeasurements.Count > 0 && powerMeasurements.All(p => p.Type == PowerMeasurementType.ContinuousWave) && numPoints > 1)
+            if (powerMeasurements != null && powerMeasurements.Count > 0 && powerMeasurements.All(p => p.Type == PowerMeasurementType.CW) && numPoints > 1)
             {
                 // CW Power Measurements require the spectrometer to launch a separate CW tone for each frequency present in the user
                 // specified power measurement. We break up this request into a series of admissible frequency ranges, where each range
@@ -134,7 +136,7 @@ namespace Gardezo.CaaCore
                     }
                 }
             }
-            else if (powerMeasurements != null && powerMeasurements.Count > 0 && powerMeasurements.Any(p => p.Type == PowerMeasurementType.ContinuousWave) && numPoints > 1)
+            else if (powerMeasurements != null && powerMeasurements.Count > 0 && powerMeasurements.Any(p => p.Type == PowerMeasurementType.CW) && numPoints > 1)
             {
                 throw new Exception("Currently not supporting both CW and Modulated power measurements in the same sweep");
             }

@@ -6,6 +6,7 @@ using System.IO;
 using Gardezo.CaaCore.Enums;
 using Gardezo.Platform;
 using System.Collections.Concurrent;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.CaaCore
 {

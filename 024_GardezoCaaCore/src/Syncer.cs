@@ -1,6 +1,6 @@
 using Gardezo.Platform.ProtoMan;
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -130,7 +130,7 @@ namespace Gardezo.CaaCore
                         }
                     }
                 }
-                else if (caas.All(caa => caa.Connection.Type == ConnectionType.USB))
+                else if (caas.All(caa => caa.Connection.Type == ConnectionType.Usb))
                 {
                     FastSync = true;
                     for (int syncAttempt = 1; !cancellationToken.IsCancellationRequested; syncAttempt++)

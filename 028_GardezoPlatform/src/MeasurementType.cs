@@ -18,5 +18,15 @@ public enum MeasurementType
 	DTP,
 	PIMFinder,
 	Raw,
-	Undefined
+	Undefined,
+	ReturnLoss_Log10,
+	ReturnLoss_Linear,
+	TransferLoss_Log10,
+	TransferLoss_Linear,
+	Absolute_dBm,
+	AuxInput1,
+	Reflection,
+	Full,
+	// PIM against time (the older BPIM server's time mode).
+	TIMEPIM
 }

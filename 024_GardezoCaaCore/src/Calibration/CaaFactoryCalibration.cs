@@ -5,7 +5,7 @@ using System.Linq;
 
 using Gardezo.Platform;
 using Gardezo.Platform.Collections;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 
 namespace Gardezo.CaaCore.Calibration
 {
@@ -170,7 +170,7 @@ namespace Gardezo.CaaCore.Calibration
             double inValue,
             double freq_kHz,
             SortedList<double, SerializableList<T>> data)
-            where T : CalPoint
+            where T : CalPoint, new()
         {
             // Returns null for missing data, so callers can tell "no calibration" apart from a
             // value of zero.
@@ -238,7 +238,7 @@ namespace Gardezo.CaaCore.Calibration
             CalPoint.Property inProperty,
             double inValue,
             List<T> points)
-            where T : CalPoint
+            where T : CalPoint, new()
         {
 
             // An empty list yields null, and a single point is returned as-is for any input value.

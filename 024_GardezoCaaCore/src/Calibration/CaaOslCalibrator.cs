@@ -7,7 +7,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Gardezo.CaaCore.Data;
 using Gardezo.CaaCommon;
 using Gardezo.Platform;
 using Gardezo.Platform.Calibration;

@@ -4,10 +4,9 @@ using System.Linq;
 using Gardezo.Platform;
 using Gardezo.Platform.Calibration;
 using Gardezo.Platform.Collections;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 
 using Gardezo.CaaCommon;
-using Gardezo.CaaCore.Data;
 
 namespace Gardezo.CaaCore.Calibration;
 

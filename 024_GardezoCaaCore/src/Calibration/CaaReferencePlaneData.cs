@@ -6,7 +6,7 @@ using Gardezo.CaaCommon;
 using System.IO;
 using System.Globalization;
 using Gardezo.Platform;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 using Gardezo.Platform.Calibration;
 using Gardezo.Platform.Collections;
 

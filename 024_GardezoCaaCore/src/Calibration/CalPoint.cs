@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gardezo.Platform;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 
 namespace Gardezo.CaaCore.Calibration
 {
@@ -29,6 +29,12 @@ namespace Gardezo.CaaCore.Calibration
         /// There is one slot per Property value, indexed by the enum's integer value. A property
         /// that has never been set stays null.
         /// </summary>
+        /// <summary>
+        /// Precision the calibration tables pass when they serialize lists of points; it applies
+        /// to the frequency keys, since the points write their own fields.
+        /// </summary>
+        public static readonly Precision DefaultSerializedPrecision = Precision.AsIs;
+
         internal Double?[] m_values = new Double?[Enum.GetValues(typeof(Property)).Length];
 
         public CalPoint()
@@ -91,7 +97,7 @@ namespace Gardezo.CaaCore.Calibration
         public virtual byte[] Serialize(Queue<Precision> precision)
         {
             List<byte> bytes = new List<byte>();
-            bytes.AddRange(Serializer.Serialize(Raw, Precision.BP26));
+            bytes.AddRange(Serializer.Serialize(Raw, Precision.Double));
             bytes.AddRange(Serializer.Serialize(Calibrated));
             return bytes.ToArray();
         }
@@ -102,7 +108,7 @@ namespace Gardezo.CaaCore.Calibration
         /// </summary>
         public virtual void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
-            Raw = Serializer.Deserialize<double>(bytes, ref index, Precision.BP26);
+            Raw = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
             Calibrated = Serializer.Deserialize<double>(bytes, ref index);
         }
 

@@ -14,10 +14,14 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using InstrumentState = Gardezo.CaaCommon.InstrumentState;
+using SyncRole = Gardezo.CaaCore.Enums.SyncRole;
+using TransometerSyncState = Gardezo.CaaCore.Enums.TransometerSyncState;
+using AlarmFlags = Gardezo.CaaCore.Enums.AlarmFlags;
 
 namespace Gardezo.CaaCore.Iva
 {
-    public class Iva : Caa, IIva
+    public partial class Iva : Caa, IIva
     {
         public static string ResourceDirectory { get; set; }
         private readonly SemaphoreSlim m_semaphore = new(1, 1);
@@ -1300,9 +1304,9 @@ namespace Gardezo.CaaCore.Iva
             List<double> points = sweepData.TimeMode ? sweepData.Times_ms : sweepData.Frequencies_kHz;
             for (int sweepPoint = 0; sweepPoint < points.Count; sweepPoint++)
             {
-                // Transmission_10 mode yields 4 port values per point, and every other mode yields
+                // AllPorts mode yields 4 port values per point, and every other mode yields
                 // 1.
-                var pointValues = new double[sweepData.Mode == Enums.MeasurementMode.Transmission_10 ? 4 : 1];
+                var pointValues = new double[sweepData.Mode == AdcMode.AllPorts ? 4 : 1];
                 for (int port = 0; port < pointValues.Length; port++)
                 {
                     pointValues[port] = data.GetCalibratedPointWithTemperatureCoeffcients(sweepData.LoInjectionSide[sweepPoint][port],

@@ -1,6 +1,7 @@
 using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IvaProtoMan;
+using InstrumentState = Gardezo.CaaCommon.InstrumentState;
 
 namespace Gardezo.CaaCore.Iva
 {

@@ -1,6 +1,7 @@
 using System;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IvaProtoMan;
+using SynthPower = Gardezo.CaaCore.Enums.SynthPower;
 
 namespace Gardezo.CaaCore.Iva
 {

@@ -2,6 +2,8 @@ using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IvaProtoMan;
 using System.Collections.Generic;
+using InstrumentState = Gardezo.CaaCommon.InstrumentState;
+using SynthMode = Gardezo.CaaCore.Enums.SynthMode;
 
 namespace Gardezo.CaaCore.Iva
 {

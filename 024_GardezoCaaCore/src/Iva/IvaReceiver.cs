@@ -48,7 +48,7 @@ namespace Gardezo.CaaCore.Iva
         {
             // Only the first local oscillator can be queried here; any other value throws before
             // the client is called.
-            if(localOsc != LocalOscillator.LocalOscillator_1)
+            if(localOsc != LocalOscillator.LocalOsc1)
             {
                 throw new ArgumentException("Invalid local oscillator for iVA", nameof(localOsc));
             }
@@ -57,7 +57,7 @@ namespace Gardezo.CaaCore.Iva
 
         public override Task SetLoInjectionSideAsync(LocalOscillator localOsc, LoInjectionSide injectionSide)
         {
-            if (localOsc != LocalOscillator.LocalOscillator_1)
+            if (localOsc != LocalOscillator.LocalOsc1)
             {
                 throw new ArgumentException("Invalid local oscillator for iVA", nameof(localOsc));
             }

@@ -4,7 +4,7 @@ using Gardezo.CaaCore.Iva.Calibration;
 using Gardezo.Platform;
 using Gardezo.Platform.Calibration;
 using Gardezo.Platform.Collections;
-using Gardezo.Platform.Calibration.SixPortUtilities;
+using static Gardezo.Platform.Calibration.SixPortUtilities;
 using System;
 using System.Collections.Generic;
 

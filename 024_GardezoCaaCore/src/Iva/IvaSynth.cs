@@ -1,6 +1,10 @@
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IvaProtoMan;
 using System.Threading.Tasks;
+using SynthAlgorithm = Gardezo.CaaCore.Enums.SynthAlgorithm;
+using SynthMode = Gardezo.CaaCore.Enums.SynthMode;
+using SynthPower = Gardezo.CaaCore.Enums.SynthPower;
+using SynthStatus = Gardezo.CaaCore.Enums.SynthStatus;
 
 namespace Gardezo.CaaCore.Iva
 {
@@ -8,7 +12,7 @@ namespace Gardezo.CaaCore.Iva
     /// One synthesizer of the instrument, chosen by type; most getters read from a single cached
     /// poll.
     /// </summary>
-    public class IvaSynth : CaaSynth
+    public partial class IvaSynth : CaaSynth
     {
         private readonly Iva m_iva;
         private readonly SynthType m_type;

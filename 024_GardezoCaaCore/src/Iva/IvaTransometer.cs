@@ -9,6 +9,7 @@ using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.Iva.Calibration;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.CaaCore.Iva
 {

@@ -24,9 +24,9 @@ namespace Gardezo.CaaCore.IvaProtoMan
         public event EventHandler<Gardezo.Platform.ProtoMan.ClosedEventArgs> Closed;
         internal AsyncClient(
                 Gardezo.Platform.ProtoMan.Stream stream,
-                bool debug, 
-                int mainLoopSleepTime_ms,
-                Gardezo.Platform.ILogger logger)
+                bool debug = false, 
+                int mainLoopSleepTime_ms = 1,
+                Gardezo.Platform.ILogger logger = null)
         {
             VersionInfo = new Gardezo.Platform.ProtoMan.VersionInfo("2;iVA;67;" + Assembly.GetExecutingAssembly().GetName().Version.ToString());
             _Stream = stream ?? throw new ArgumentNullException("stream");

@@ -4,6 +4,7 @@ using System;
 using System.Threading;
 using System.Reflection;
 using System.Text;
+using Stream = Gardezo.Platform.ProtoMan.Stream;
 namespace Gardezo.CaaCore.IvaProtoMan
 {
     /// <summary>

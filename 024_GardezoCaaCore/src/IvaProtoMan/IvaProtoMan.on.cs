@@ -3,6 +3,7 @@ using System.Threading;
 using System.Text;
 using Gardezo.Platform;
 using Gardezo.Platform.ProtoMan;
+using Stream = Gardezo.Platform.ProtoMan.Stream;
 
 namespace  Gardezo.CaaCore.IvaProtoMan
 {

@@ -2,6 +2,7 @@
 using System.Threading;
 using Gardezo.Platform;
 using Gardezo.Platform.ProtoMan;
+using Stream = Gardezo.Platform.ProtoMan.Stream;
 
 namespace Gardezo.CaaCore.IvaProtoMan
 {
@@ -408,6 +409,10 @@ namespace Gardezo.CaaCore.IvaProtoMan
 
                 lock (_Lock)
                 {
+                    // The wait timer can close the connection (and its stream) while this thread
+                    // sleeps; the stream is not read again once it is closed.
+                    if (_Stop) break;
+
                     var rxProcessed = ProcessRx ();
                     // ProcessRx returns true only when nothing was read. lastTicks tracks the last
                     // time data arrived, so transmission is held back for HALF_DUPLEX_TIMEOUT

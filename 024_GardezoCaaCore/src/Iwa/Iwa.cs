@@ -510,7 +510,7 @@ namespace Gardezo.CaaCore.Iwa
                     Log("Creating iWA client");
 
                     var parameters = new Gardezo.Platform.ProtoMan.ConnectionParameters(Connection.ConnectionString);
-                    string streamName = parameters.GetString("Stream", false);
+                    string streamName = parameters.GetString("Stream");
                     // The Stream value must match a registered factory name, or the indexer throws
                     // KeyNotFoundException. That is caught below and the state resets to
                     // Disconnected.

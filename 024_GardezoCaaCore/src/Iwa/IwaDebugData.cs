@@ -2,6 +2,7 @@ using System;
 using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IwaProtoMan;
+using InstrumentState = Gardezo.CaaCommon.InstrumentState;
 
 namespace Gardezo.CaaCore.Iwa
 {

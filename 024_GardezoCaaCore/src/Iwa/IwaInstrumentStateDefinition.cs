@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IwaProtoMan;
+using InstrumentState = Gardezo.CaaCommon.InstrumentState;
+using SynthMode = Gardezo.CaaCore.Enums.SynthMode;
 
 namespace Gardezo.CaaCore.Iwa
 {

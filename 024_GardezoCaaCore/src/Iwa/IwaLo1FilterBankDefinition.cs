@@ -1,6 +1,8 @@
 using System;
 using Gardezo.CaaCore.Enums;
 using Gardezo.CaaCore.IwaProtoMan;
+using SynthOutputChannel = Gardezo.CaaCore.Enums.SynthOutputChannel;
+using SynthPower = Gardezo.CaaCore.Enums.SynthPower;
 
 namespace Gardezo.CaaCore.Iwa
 {

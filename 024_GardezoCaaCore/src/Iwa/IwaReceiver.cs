@@ -3,6 +3,7 @@ using Gardezo.CaaCore.IwaProtoMan;
 using Gardezo.CaaCore.Enums;
 using System;
 using System.Threading.Tasks;
+using LocalOscillator = Gardezo.CaaCore.Enums.LocalOscillator;
 
 namespace Gardezo.CaaCore.Iwa
 {

@@ -3,6 +3,7 @@ using Gardezo.CaaCore.Enums;
 using Gardezo.Platform;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.CaaCore.Iwa
 {

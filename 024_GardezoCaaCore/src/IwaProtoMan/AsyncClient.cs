@@ -60,7 +60,7 @@ namespace Gardezo.CaaCore.IwaProtoMan
 		/// The stream is required; the logger is optional and replaces the default only when given.
 		/// The loop sleep time is passed unchanged to every Link that is created.
 		/// </summary>
-		internal AsyncClient(Stream stream, bool debug, int mainLoopSleepTime_ms, ILogger logger)
+		internal AsyncClient(Stream stream, bool debug = false, int mainLoopSleepTime_ms = 1, ILogger logger = null)
 		{
 			_Stream = stream ?? throw new ArgumentNullException(nameof(stream));
 			_Debug = debug;

@@ -18,7 +18,6 @@ using U32 = System.UInt32;
 using U16 = System.UInt16;
 using U8 = System.Byte;
 
-using BD_ADDR_t = Gardezo.CaaCore.BD_ADDR;
 
 namespace Gardezo.CaaCore.IwaProtoMan
 {

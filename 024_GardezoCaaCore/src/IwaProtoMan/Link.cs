@@ -513,6 +513,10 @@ namespace Gardezo.CaaCore.IwaProtoMan
 
                 lock (_Lock)
                 {
+                    // The wait timer can close the connection (and its stream) while this thread
+                    // sleeps; the stream is not read again once it is closed.
+                    if (_Stop) break;
+
                     bool rxDone = ProcessRx();
 
                     if (!rxDone)

@@ -38,7 +38,8 @@ namespace Gardezo.Platform.ProtoMan
         Bluetooth,
         Network,
         Simulation,
-        Wifi
+        Wifi,
+        BluetoothLowEnergy
     }
 
     /// <summary>

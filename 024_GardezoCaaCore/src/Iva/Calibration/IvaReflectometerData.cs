@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Gardezo.Platform;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 using Gardezo.Platform.Calibration;
 using Gardezo.CaaCommon;
 using System.IO;
@@ -14,7 +14,7 @@ namespace Gardezo.CaaCore.Iva.Calibration
 {
     [Serializable]
     [PreserveAttribute(AllMembers = true)]
-    public class IvaReflectometerData : ICalibrationData, ISerializable
+    public partial class IvaReflectometerData : ICalibrationData, ISerializable
     {
         private Dictionary<LoInjectionSide, SortedList<double, SixPortConstants>> m_cache;
         private Precision[] m_dataPrecisions;
@@ -176,8 +176,8 @@ namespace Gardezo.CaaCore.Iva.Calibration
         {
             var bytes = new List<byte>();
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Thousandths));
-            bytes.AddRange(Serializer.Serialize(ForwardPowerCalibrationTemperature, Precision.Thousandths));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Signed_32bit_3DP));
+            bytes.AddRange(Serializer.Serialize(ForwardPowerCalibrationTemperature, Precision.Signed_32bit_3DP));
             bytes.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             bytes.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             bytes.AddRange(Serializer.Serialize(Data[LoInjectionSide.High], new Queue<Precision>(m_dataPrecisions)));
@@ -195,8 +195,8 @@ namespace Gardezo.CaaCore.Iva.Calibration
             ForwardPowerCalibrationTemperature = CaaFactoryCalibration.DEFAULT_TEMPERATURE;
             if (version >= 3)
             {
-                CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Thousandths);
-                ForwardPowerCalibrationTemperature = Serializer.Deserialize<double>(bytes, ref index, Precision.Thousandths);
+                CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Signed_32bit_3DP);
+                ForwardPowerCalibrationTemperature = Serializer.Deserialize<double>(bytes, ref index, Precision.Signed_32bit_3DP);
             }
             if (version >= 5)
             {

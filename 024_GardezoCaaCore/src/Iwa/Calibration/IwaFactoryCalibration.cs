@@ -5,7 +5,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
     /// <summary>
     /// Class holding iWA calibration data.
     /// </summary>
-    public class IwaFactoryCalibration : CaaFactoryCalibration
+    public partial class IwaFactoryCalibration : CaaFactoryCalibration
     {
 
         /// File version where factory cal data files were updated with:

@@ -22,9 +22,9 @@ namespace Gardezo.CaaCore.Iwa.Calibration
 
             // Fields are written in a fixed order and precision (Raw precise, then Calibrated and
             // Attenuation medium), and Deserialize must read them back the same way.
-            bytes.AddRange(Serializer.Serialize(Raw, Serializer.Precision.Precise));
-            bytes.AddRange(Serializer.Serialize(Calibrated, Serializer.Precision.Medium));
-            bytes.AddRange(Serializer.Serialize(Attenuation, Serializer.Precision.Medium));
+            bytes.AddRange(Serializer.Serialize(Raw, Serializer.Precision.Double));
+            bytes.AddRange(Serializer.Serialize(Calibrated, Serializer.Precision.Single));
+            bytes.AddRange(Serializer.Serialize(Attenuation, Serializer.Precision.Single));
             return bytes.ToArray();
         }
 
@@ -40,9 +40,9 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         {
             // The supplied precision queue and the file version are ignored. Every supported
             // version uses this layout.
-            Raw = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Precise);
-            Calibrated = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Medium);
-            Attenuation = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Medium);
+            Raw = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Double);
+            Calibrated = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Single);
+            Attenuation = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Single);
         }
     }
 }

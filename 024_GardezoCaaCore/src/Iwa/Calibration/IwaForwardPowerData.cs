@@ -4,7 +4,7 @@ using System.Linq;
 using Gardezo.CaaCore.Calibration;
 using Gardezo.CaaCore.Enums;
 using Gardezo.Platform;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 using Gardezo.Platform.Collections;
 
 namespace Gardezo.CaaCore.Iwa.Calibration
@@ -15,17 +15,17 @@ namespace Gardezo.CaaCore.Iwa.Calibration
     /// </summary>
     [Serializable]
     [PreserveAttribute(AllMembers = true)]
-    public class IwaForwardPowerData : ICalibrationData, ISerializable
+    public partial class IwaForwardPowerData : ICalibrationData, ISerializable
     {
         /**************************************************************************/
         #region Constants
 
         protected  Precision[] m_temperatureCoefficientPrecisions = new Precision[]
         {
-            Precision.Nanos,
-            Precision.Nanos,
-            Precision.Nanos,
-            Precision.Nanos
+            Precision.Double,
+            Precision.Double,
+            Precision.Double,
+            Precision.Double
         };
 
         #endregion
@@ -133,7 +133,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
             List<byte> bytes = new List<byte>();
             // Field order here must match Deserialize exactly; the format carries no field tags.
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Millionths));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Double));
             bytes.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
 
             // The level count is written first so the reader knows how many key and table pairs
@@ -161,17 +161,17 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         /// </param>
         public void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
-            CalibrationDate = Deserializer.Deserialize<DateTime>(bytes, ref index);
-            CalibrationTemperature_C = Deserializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
-            TemperatureCoefficients = Deserializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
+            CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
+            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
+            TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
 
-            int count = Deserializer.Deserialize<int>(bytes, ref index);
+            int count = Serializer.Deserialize<int>(bytes, ref index);
             for (int i = 0; i < count; i++)
             {
-                SynthPower synthPower = (SynthPower) Deserializer.Deserialize<byte>(bytes, ref index);
+                SynthPower synthPower = (SynthPower) Serializer.Deserialize<byte>(bytes, ref index);
                 // Indexer assignment lets a repeated level in the stream overwrite an earlier one
                 // instead of throwing.
-                Data[synthPower] = Deserializer.Deserialize<SerializableSortedList<double, SerializableList<IwaForwardPowerCalPoint>>>(bytes, ref index, IwaForwardPowerCalPoint.DefaultSerializedPrecision);
+                Data[synthPower] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<IwaForwardPowerCalPoint>>>(bytes, ref index, IwaForwardPowerCalPoint.DefaultSerializedPrecision);
             }
         }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Gardezo.CaaCore.Calibration;
 using Gardezo.Platform;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 using Gardezo.Platform.Collections;
 
 namespace Gardezo.CaaCore.Iwa.Calibration
@@ -17,16 +17,16 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         public override byte[] Serialize(Queue<Precision> precision)
         {
             List<byte> bytes = new List<byte>();
-            bytes.AddRange(Serializer.Serialize(Raw, Precision.Tenths));
-            bytes.AddRange(Serializer.Serialize(Calibrated, Precision.Hundreds));
+            bytes.AddRange(Serializer.Serialize(Raw, Precision.Signed_32bit_1DP));
+            bytes.AddRange(Serializer.Serialize(Calibrated, Precision.Signed_32bit_2DP));
 
             return bytes.ToArray();
         }
 
         public override void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
-            Raw = Deserializer.Deserialize<double>(bytes, ref index, Precision.Tenths);
-            Calibrated = Deserializer.Deserialize<double>(bytes, ref index, Precision.Hundreds);
+            Raw = Serializer.Deserialize<double>(bytes, ref index, Precision.Signed_32bit_1DP);
+            Calibrated = Serializer.Deserialize<double>(bytes, ref index, Precision.Signed_32bit_2DP);
         }
     }
 
@@ -34,17 +34,17 @@ namespace Gardezo.CaaCore.Iwa.Calibration
     /// Phase calibration from a two-point line relating raw reading to degrees, with optional
     /// polynomial temperature correction of slope and intercept.
     /// </summary>
-    public class IwaPhaseData : ICalibrationData, ISerializable
+    public partial class IwaPhaseData : ICalibrationData, ISerializable
     {
         /**************************************************************************/
         #region Constants
 
         private Precision[] m_temperatureCoefficientPrecisions = new Precision[]
         {
-            Precision.Nanos,
-            Precision.Nanos,
-            Precision.Nanos,
-            Precision.Nanos
+            Precision.Double,
+            Precision.Double,
+            Precision.Double,
+            Precision.Double
         };
 
         #endregion
@@ -163,7 +163,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         {
             List<byte> bytes = new List<byte>();
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Millionths));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Double));
             bytes.AddRange(Serializer.Serialize(SlopeTemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             bytes.AddRange(Serializer.Serialize(InterceptTemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             bytes.AddRange(Serializer.Serialize(Data, IwaPhaseCalPoint.DefaultSerializedPrecision));
@@ -180,23 +180,23 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         /// Will be set to the position in the sequence of the first byte following the serification.</param>
         public void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
-            CalibrationDate = Deserializer.Deserialize<DateTime>(bytes, ref index);
-            CalibrationTemperature_C = Deserializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
+            CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
+            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
             // Streams before version 9 hold one sorted coefficient table; it is read only to
             // advance the index and is discarded, leaving both coefficient lists unchanged.
             if (version < 9)
             {
-                SerializableSortedList<double, double> old_TemperatureCoefficients = Deserializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions)); 
+                SerializableSortedList<double, double> old_TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions)); 
                 // no longer used
             }
             else
             {
                 // Slope coefficients precede intercept coefficients, matching the write order in
                 // Serialize.
-                SlopeTemperatureCoefficients = Deserializer.Deserialize<SerializableList<double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
-                InterceptTemperatureCoefficients = Deserializer.Deserialize<SerializableList<double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
+                SlopeTemperatureCoefficients = Serializer.Deserialize<SerializableList<double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
+                InterceptTemperatureCoefficients = Serializer.Deserialize<SerializableList<double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
             }
-            Data = Deserializer.Deserialize<SerializableList<IwaPhaseCalPoint>>(bytes, ref index, IwaPhaseCalPoint.DefaultSerializedPrecision);
+            Data = Serializer.Deserialize<SerializableList<IwaPhaseCalPoint>>(bytes, ref index, IwaPhaseCalPoint.DefaultSerializedPrecision);
         }
         #endregion
         /**************************************************************************/

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Gardezo.Platform;
-using Gardezo.Platform.Serializer;
+using static Gardezo.Platform.Serializer;
 using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Calibration;
 using Gardezo.Platform.Collections;
@@ -74,7 +74,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         {
             List<byte> bytes = new List<byte>();
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Millionths));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Double));
             bytes.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             // Low is always written before High, with no side marker; the reader depends on that
             // order.
@@ -97,13 +97,13 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         /// </param>
         public override void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
-            CalibrationDate = Deserializer.Deserialize<DateTime>(bytes, ref index);
-            CalibrationTemperature_C = Deserializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
-            TemperatureCoefficients = Deserializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
+            CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
+            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
+            TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
             // Replaces the tables created in the constructor, so both sides always exist after
             // reading.
-            Data[LoInjectionSide.Low] = Deserializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, CalPoint.DefaultSerializedPrecision);
-            Data[LoInjectionSide.High] = Deserializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, CalPoint.DefaultSerializedPrecision);
+            Data[LoInjectionSide.Low] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, CalPoint.DefaultSerializedPrecision);
+            Data[LoInjectionSide.High] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, CalPoint.DefaultSerializedPrecision);
         }
     }
 

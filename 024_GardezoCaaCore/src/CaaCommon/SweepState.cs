@@ -1,0 +1,13 @@
+namespace Gardezo.CaaCommon
+{
+    /// <summary>
+    /// State of the sweep engine of an analyser.
+    /// </summary>
+    public enum SweepState
+    {
+        Idle,
+        Sweeping,
+        DataReady,
+        Error
+    }
+}

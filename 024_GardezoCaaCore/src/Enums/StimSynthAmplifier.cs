@@ -1,0 +1,12 @@
+namespace Gardezo.CaaCore.Enums
+{
+    /// <summary>
+    /// Amplifier on the iWA stimulus path.
+    /// </summary>
+    public enum StimSynthAmplifier
+    {
+        Off,
+        Low,
+        High
+    }
+}

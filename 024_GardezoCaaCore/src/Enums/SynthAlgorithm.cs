@@ -1,0 +1,11 @@
+namespace Gardezo.CaaCore.Enums
+{
+    /// <summary>
+    /// Synthesizer frequency algorithm.
+    /// </summary>
+    public enum SynthAlgorithm
+    {
+        Standard,
+        MaxPhase
+    }
+}

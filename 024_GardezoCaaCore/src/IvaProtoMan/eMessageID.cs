@@ -1,0 +1,120 @@
+namespace Gardezo.CaaCore.IvaProtoMan
+{
+    /// <summary>
+    /// Request ids of the iVA protocol, as the Server decodes them; a reply carries the id of its
+    /// request, and id 0 is the error reply.
+    /// </summary>
+    internal enum eMessageID : short
+    {
+        IssueReset = 1,
+        A1_GetProgramPartition = 2,
+        A2_SendData = 3,
+        A3_VerifyData = 4,
+        A4_GetFirmwareBootVersion = 5,
+        BluetoothSync = 6,
+        ClearAlarms = 7,
+        DebugPoll = 8,
+        DiagnosticsPoll = 9,
+        GetADCMode = 10,
+        GetADCParams = 11,
+        GetBandwidthCalDate = 12,
+        GetBuildStandard = 13,
+        GetCalData = 14,
+        GetCalStorageSize = 15,
+        GetConfigVersions = 16,
+        GetData = 17,
+        GetEEPROMWriteCount = 18,
+        GetEnableState = 19,
+        GetFeatures = 20,
+        GetFilterBankDefinition = 21,
+        GetFilterBankSwitches = 22,
+        GetHPBW = 23,
+        GetIFBW = 24,
+        GetInstrumentState = 25,
+        GetInstrumentStateDefinition = 26,
+        GetLedState = 27,
+        GetMeasurementMode = 28,
+        GetPartNumber = 29,
+        GetPiconetClock = 30,
+        GetPowerMode = 31,
+        GetRawADCValues = 32,
+        GetReceiverFrequency = 33,
+        GetReceiverIFFilterFreqOffset = 34,
+        GetReceiverLOInjectionSide = 35,
+        GetSerialNumber = 36,
+        GetSimpleSweepData = 37,
+        GetSixPortSwitches = 38,
+        GetSweepData = 39,
+        GetSweepStatus = 40,
+        GetSwitchState = 41,
+        GetSyncGUID = 42,
+        GetSyncVerifyTicks = 43,
+        GetSynthCorrectionPPM = 44,
+        GetSynthRegVal = 45,
+        GetTransmitterFrequency = 46,
+        GetTransometerSyncState = 47,
+        Identify = 48,
+        Poll = 49,
+        SetADCMode = 50,
+        SetADCParams = 51,
+        SetBandwidthCalDate = 52,
+        SetBuildStandard = 53,
+        SetCalData = 54,
+        SetChargingMode = 55,
+        SetCommunicationMode = 56,
+        SetConfigVersions = 57,
+        SetEnableState = 58,
+        SetFeatures = 59,
+        SetFilterBankDefinition = 60,
+        SetFilterBankSwitches = 61,
+        SetHPBW = 62,
+        SetIFBW = 63,
+        SetInstrumentState = 64,
+        SetInstrumentStateDefinition = 65,
+        SetLedState = 66,
+        SetPartNumber = 67,
+        SetPowerMode = 68,
+        SetReceiverFrequency = 69,
+        SetReceiverIFFilterFreqOffset = 70,
+        SetReceiverLOInjectionSide = 71,
+        SetSerialNumber = 72,
+        SetSixPortSwitches = 73,
+        SetSwitchState = 74,
+        SetSyncGUID = 75,
+        SetSynthAlgorithm = 76,
+        SetSynthCorrectionPPM = 77,
+        SetSynthFrequency = 78,
+        SetSynthMode = 79,
+        SetSynthPower = 80,
+        SetSynthResolution = 81,
+        SetTransmitterFrequency = 82,
+        SetupCalibration = 83,
+        SetupRxSwitching = 84,
+        SetupSweep = 85,
+        SetupTransometerRX = 86,
+        SetupTransometerTX = 87,
+        StartMeasurement = 88,
+        StartRFSync = 89,
+        StopMeasurement = 90,
+        SyncAdjustTimer = 91,
+        SyncGetTimer = 92,
+        SyncSetTimer = 93,
+        SynthPoll = 94,
+        ThroughputTestReceive = 95,
+        ThroughputTestSend = 96,
+        TicksToMilliseconds = 97,
+        TurnOff = 98
+    }
+}
+
+namespace Gardezo.CaaCore.IvaProtoMan
+{
+    /// <summary>
+    /// Header ids that are not requests: id 0 is the error reply carrying a
+    /// ProtoManException.ExceptionType byte.
+    /// </summary>
+    internal enum eMessageHeader : byte
+    {
+        Exception = 0
+    }
+}

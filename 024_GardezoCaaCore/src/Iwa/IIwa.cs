@@ -1,0 +1,9 @@
+namespace Gardezo.CaaCore.Iwa
+{
+    /// <summary>
+    /// Marks an analyser as an iWA.
+    /// </summary>
+    public interface IIwa
+    {
+    }
+}

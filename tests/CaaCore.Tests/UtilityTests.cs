@@ -1,0 +1,56 @@
+using Gardezo.CaaCore;
+
+namespace CaaCore.Tests;
+
+public class UtilityTests
+{
+    [Fact]
+    public void Crc64CarriesStateAcrossUpdatesAndSeesOneBitChange()
+    {
+        byte[] data = System.Text.Encoding.ASCII.GetBytes("123456789");
+        var whole = new CRC64().Update(data, (ulong)data.Length);
+
+        var parts = new CRC64();
+        parts.Update(data, 4);
+        foreach (var b in data.Skip(4)) parts.Update(b);
+        Assert.Equal(whole, parts.CRC);
+
+        data[3] ^= 0x01;
+        Assert.NotEqual(whole, new CRC64().Update(data, (ulong)data.Length));
+        Assert.NotEqual(0UL, whole);
+    }
+
+    [Fact]
+    public void ActionQueueRunsInOrderAndReportsAThrowingActionWithoutStopping()
+    {
+        var queue = new ActionQueue();
+        var seen = new List<int>();
+        Exception? reported = null;
+        var done = new ManualResetEventSlim();
+        queue.UnhandledException += (s, e) => reported = (Exception)e.ExceptionObject;
+
+        queue.Add(() => seen.Add(1));
+        queue.Add(() => throw new InvalidOperationException("boom"));
+        queue.Add(() => seen.Add(2));
+        queue.Add(() => done.Set());
+
+        Assert.True(done.Wait(5000));
+        Assert.Equal(new[] { 1, 2 }, seen);
+        Assert.Equal("boom", reported?.Message);
+    }
+
+    [Fact]
+    public void MovingAverageDropsTheOldestSampleOnceFull()
+    {
+        var average = new MovingAverage(3);
+        average.AddSample(1);
+        average.AddSample(2);
+        Assert.False(average.Full);
+        Assert.Equal(1.5m, average.Average);
+        average.AddSample(3);
+        average.AddSample(10);
+        Assert.True(average.Full);
+        Assert.Equal(3, average.Count);
+        Assert.Equal(5m, average.Average);
+    }
+}
