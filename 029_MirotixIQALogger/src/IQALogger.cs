@@ -35,13 +35,13 @@ namespace Mirotix.IQALogger
             this.m_iqa.Info += new IQA.InfoEventHandler(this.OnIQAInfo);
             this.m_iqa.Exception += new IQA.ExceptionEventHandler(this.OnException);
             this.m_iqa.CommandInfo += new IQA.CommandInfoEventHandler(this.OnCommandInfo);
-            this.m_iqa.Transmitter[TransmitterID.A].Info += new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
-            this.m_iqa.Transmitter[TransmitterID.B].Info += new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
-            this.m_iqa.Transmitter[TransmitterID.A].DebugInfo += new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
-            this.m_iqa.Transmitter[TransmitterID.B].DebugInfo += new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx1].Info += new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx2].Info += new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx1].DebugInfo += new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx2].DebugInfo += new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
             this.m_iqa.Receiver.Info += new Receiver.InfoEventHandler(this.OnReceiverInfo);
-            this.m_iqa.Transmitter[TransmitterID.A].Synth.Info += new Synth.InfoEventHandler(this.OnSynthInfo);
-            this.m_iqa.Transmitter[TransmitterID.B].Synth.Info += new Synth.InfoEventHandler(this.OnSynthInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx1].Synth.Info += new Synth.InfoEventHandler(this.OnSynthInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx2].Synth.Info += new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Receiver.LO1.Info += new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Receiver.LO2.Info += new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Sweeper.Info += new Mirotix.IQACore.Sweeping.Sweeper.InfoEventHandler(this.OnSweepInfo);
@@ -67,13 +67,13 @@ namespace Mirotix.IQALogger
             this.m_iqa.Info -= new IQA.InfoEventHandler(this.OnIQAInfo);
             this.m_iqa.Exception -= new IQA.ExceptionEventHandler(this.OnException);
             this.m_iqa.CommandInfo -= new IQA.CommandInfoEventHandler(this.OnCommandInfo);
-            this.m_iqa.Transmitter[TransmitterID.A].Info -= new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
-            this.m_iqa.Transmitter[TransmitterID.B].Info -= new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
-            this.m_iqa.Transmitter[TransmitterID.A].DebugInfo -= new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
-            this.m_iqa.Transmitter[TransmitterID.B].DebugInfo -= new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx1].Info -= new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx2].Info -= new Transmitter.InfoEventHandler(this.OnTransmitterInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx1].DebugInfo -= new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx2].DebugInfo -= new Transmitter.DebugInfoEventHandler(this.OnTransmitterDebugInfo);
             this.m_iqa.Receiver.Info -= new Receiver.InfoEventHandler(this.OnReceiverInfo);
-            this.m_iqa.Transmitter[TransmitterID.A].Synth.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
-            this.m_iqa.Transmitter[TransmitterID.B].Synth.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx1].Synth.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
+            this.m_iqa.Transmitter[TransmitterID.Tx2].Synth.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Receiver.LO1.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Receiver.LO2.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Sweeper.Info -= new Mirotix.IQACore.Sweeping.Sweeper.InfoEventHandler(this.OnSweepInfo);
@@ -140,7 +140,7 @@ namespace Mirotix.IQALogger
 
             // Every state other than OFF counts as on here. Intermediate states therefore show as
             // ON in the event log, but each still gets its own line in the state log.
-            if (info.State == TxState.OFF)
+            if (info.State == TxState.Off)
             {
                 if (!m_hpaState[i].HasValue || m_hpaState[i].Value == true)
                 {
@@ -187,7 +187,7 @@ namespace Mirotix.IQALogger
             double rawpower_dBm = (info.RawPower_mV - 204.8) * 35 / 819.2 + 20 ;
             // A missing Power_dBm is written as 9999, so every row keeps the same column count.
             m_transmitterLog[i].TimeStampedAppend(info.TimeStamp, 
-                                                  info.State == TxState.ON, 
+                                                  info.State == TxState.RFOn, 
                                                   info.AttenuatorValue_mV, 
                                                   info.AttenuatorFeedback_mV/1000.0,
                                                   info.PreAmp1Bias_mV/1000.0,
@@ -305,13 +305,13 @@ namespace Mirotix.IQALogger
                   info.RxRawPower,
                   info.RxPower_dBm,
                   info.RxAttenuator_dB,
-                  info.TxPower_dBm[TransmitterID.A],
-                  info.TxPower_dBm[TransmitterID.B],
-                  info.TxAttenuator_mV[TransmitterID.A],
-                  info.TxAttenuator_mV[TransmitterID.B],
-                  (double)info.Frequency_kHz[SynthID.A] / 1000.0,
-                  (double)info.Frequency_kHz[SynthID.B] / 1000.0,
-                  (double)info.Frequency_kHz[SynthID.C] / 1000.0,
+                  info.TxPower_dBm[TransmitterID.Tx1],
+                  info.TxPower_dBm[TransmitterID.Tx2],
+                  info.TxAttenuator_mV[TransmitterID.Tx1],
+                  info.TxAttenuator_mV[TransmitterID.Tx2],
+                  (double)info.Frequency_kHz[SynthID.Tx1] / 1000.0,
+                  (double)info.Frequency_kHz[SynthID.Tx2] / 1000.0,
+                  (double)info.Frequency_kHz[SynthID.RxLO2] / 1000.0,
                   info.SampleCount,
                   info.PointTime_ms
                 );

@@ -10,5 +10,7 @@ public enum EstimatorResultsType
 {
 	Periodogram,
 	Prony,
-	ModifiedCovariance
+	ModifiedCovariance,
+	// The older iQA core (038) asks for a combined result first.
+	Combined
 }

@@ -6,9 +6,9 @@ using System.IO;
 using System.Globalization;
 
 using Mirotix.Platform;
-using Mirotix.Platform.Collections;
+using Gardezo.Platform.Collections;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.Xml;
+using Gardezo.Platform.Xml;
 
 namespace Mirotix.IQACore {
     public class Calibration {
@@ -108,7 +108,7 @@ namespace Mirotix.IQACore {
 
 
             // Older files have no Port elements. All their transmitter and receiver data goes to
-            // FrontPort.RF1, so the configuration must contain RF1 or the indexer throws.
+            // FrontPort.Port1, so the configuration must contain Port1 or the indexer throws.
             if (version < LATEST_VERSION) { 
                 // Read the cal file in an older format to current system as V3...
 
@@ -119,9 +119,9 @@ namespace Mirotix.IQACore {
 
                     // Parent and ID are not part of the serialised data. They must be set after
                     // every deserialise, or the loss lookups on this TxData have no owner.
-                    Port[FrontPort.RF1].Tx[id] = XmlUtilities.Deserialise<TxData>(el_tx);
-                    Port[FrontPort.RF1].Tx[id].ID = id;
-                    Port[FrontPort.RF1].Tx[id].Parent = this;
+                    Port[FrontPort.Port1].Tx[id] = XmlUtilities.Deserialise<TxData>(el_tx);
+                    Port[FrontPort.Port1].Tx[id].ID = id;
+                    Port[FrontPort.Port1].Tx[id].Parent = this;
 
                     // A version 1 transmitter is read a second time as TxDataV1. The TxData read
                     // above is then replaced by the converted txv2 at the end of this block.
@@ -168,16 +168,16 @@ namespace Mirotix.IQACore {
 
                             }
                         }
-                        Port[FrontPort.RF1].Tx[id] = txv2;
+                        Port[FrontPort.Port1].Tx[id] = txv2;
                     }
                 }
 
                 XmlElement el_rx = (XmlElement)el_calibration.SelectSingleNode("Receiver");
-                Port[FrontPort.RF1].Rx = XmlUtilities.Deserialise<RxData>(el_rx);
-                Port[FrontPort.RF1].Rx.Parent = this;
+                Port[FrontPort.Port1].Rx = XmlUtilities.Deserialise<RxData>(el_rx);
+                Port[FrontPort.Port1].Rx.Parent = this;
                 // Receiver tables are extrapolated on every load. The zero point added in memory
                 // is therefore also written back by Write.
-                Extrapolate(Port[FrontPort.RF1].Rx);
+                Extrapolate(Port[FrontPort.Port1].Rx);
 
             } else {
                 // Version 3
@@ -322,8 +322,8 @@ namespace Mirotix.IQACore {
                     el_calibration.AppendChild(p);
                 }
             } else if (version == 2) {
-                // The version 2 format has no Port element, so only RF1 is written, without a port
-                // wrapper. The configuration must contain RF1.
+                // The version 2 format has no Port element, so only Port1 is written, without a port
+                // wrapper. The configuration must contain Port1.
                 if (Port.Count > 1) { throw new ArgumentException("Cannot save a calibration file with more than one port in the v2 Cal file format"); }
 
                 XmlElement el = (XmlElement)document.CreateElement("Version");
@@ -344,15 +344,15 @@ namespace Mirotix.IQACore {
                     el_calibration.AppendChild(el);
                 }
 
-                foreach (TransmitterID id in Port[FrontPort.RF1].Tx.Keys) {
+                foreach (TransmitterID id in Port[FrontPort.Port1].Tx.Keys) {
                     XmlElement el_tx = (XmlElement)document.CreateElement("Transmitter");
                     el_tx.SetAttribute("ID", id.ToString());
-                    XmlUtilities.Serialise(Port[FrontPort.RF1].Tx[id], el_tx);
+                    XmlUtilities.Serialise(Port[FrontPort.Port1].Tx[id], el_tx);
                     el_calibration.AppendChild(el_tx);
                 }
 
                 XmlElement el_rx = (XmlElement)document.CreateElement("Receiver");
-                XmlUtilities.Serialise(Port[FrontPort.RF1].Rx, el_rx);
+                XmlUtilities.Serialise(Port[FrontPort.Port1].Rx, el_rx);
                 el_calibration.AppendChild(el_rx);
             }
 

@@ -9,7 +9,7 @@ using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 using Mirotix.IQACore.Sweeping;
 using Gardezo.FTDISharp;
-using Gardezo.RTFCore;
+using Gardezo.RtfCore;
 
 namespace Mirotix.IQACore
 {
@@ -49,7 +49,7 @@ namespace Mirotix.IQACore
 
         private Ranger m_ranger;
 
-        private ReadOnlyDictionary<Mirotix.Platform.PIM.TransmitterID, Transmitter> m_transmitters;
+        private ReadOnlyDictionary<TransmitterID, Transmitter> m_transmitters;
 
         private Receiver m_receiver;
 
@@ -79,7 +79,7 @@ namespace Mirotix.IQACore
 		{
 		}
 
-        public readonly Mirotix.Platform.Logger Logger = new Mirotix.Platform.Logger();
+        public readonly Gardezo.Platform.Logger Logger = new Logger();
 		private object m_iqacommunicationLock = new object();
 		private string m_firmwareVersion = "Unknown";
 
@@ -119,14 +119,14 @@ namespace Mirotix.IQACore
             m_client = null;
             m_rxPort = FrontPort.Port1;
             m_txPort = FrontPort.Port1;
-            Dictionary<Mirotix.Platform.PIM.TransmitterID, Transmitter> Transmitters = new Dictionary<Mirotix.Platform.PIM.TransmitterID, Transmitter>();
+            Dictionary<TransmitterID, Transmitter> Transmitters = new Dictionary<TransmitterID, Transmitter>();
             // One Transmitter is created for every TransmitterID value, so the dictionary always
             // covers the whole enum.
-            foreach (Mirotix.Platform.PIM.TransmitterID channel in Enum.GetValues(typeof(Mirotix.Platform.PIM.TransmitterID)))
+            foreach (TransmitterID channel in Enum.GetValues(typeof(TransmitterID)))
             {
 			    Transmitters.Add(channel, new Transmitter(this, channel));
 		    }
-            m_transmitters = new ReadOnlyDictionary<Mirotix.Platform.PIM.TransmitterID, Transmitter>(Transmitters);
+            m_transmitters = new ReadOnlyDictionary<TransmitterID, Transmitter>(Transmitters);
             m_receiver = new Receiver(this);
             // With no RTF configuration, the ranger stays null and the sweeper gets a null RTF.
             // Ranger then throws.
@@ -134,6 +134,8 @@ namespace Mirotix.IQACore
             if (!string.IsNullOrEmpty(rtfConfiguration))
             {
                 _rtf = new RTF(rtfConfiguration, Logger, ftdiMonitor);
+                _rtf.AddStreamFactory(new Gardezo.FtdiSharp.FtUsbStreamFactory("ftusb", Gardezo.Platform.Protoman.DeviceType.Rtf, -1, -1, 0));
+                _rtf.AddStreamFactory(new Gardezo.Pdp.PdpStreamFactory("pdp"));
                 m_ranger = new Ranger(this, _rtf);
             }
             m_sweeper = new Sweeper(this, _rtf);
@@ -256,7 +258,7 @@ namespace Mirotix.IQACore
                 FirmwareException firmwareException = (FirmwareException)o;
                 // Only HPA firmware exceptions become the pending exception. Exceptions from other
                 // components leave the state unchanged.
-                if (firmwareException.Component == Components.HPA)
+                if (firmwareException.Component == Component.Transmitter)
                 {
                     // A repeat of the held exception is marked handled instead of replacing it.
                     // Replacing it would drop the handled state and re-raise the same fault over
@@ -545,12 +547,12 @@ namespace Mirotix.IQACore
                 // closed again.
                 if (ftusb.IsOpen())
 				{
-					ftusb.SetBitMode(bitmask, FTUSB.FT_BIT_MODES.CBUSBB);
+					ftusb.SetBitMode(bitmask, FTUSB.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 				}
 				else
 				{
 					ftusb.Open(1000);
-					ftusb.SetBitMode(bitmask, FTUSB.FT_BIT_MODES.CBUSBB);
+					ftusb.SetBitMode(bitmask, FTUSB.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 					ftusb.Close();
 				}
 				return true;
@@ -613,7 +615,7 @@ namespace Mirotix.IQACore
         /// <summary>
         /// Gets the iQA Transmitter.
         /// </summary>
-        public ReadOnlyDictionary<Mirotix.Platform.PIM.TransmitterID, Transmitter> Transmitter
+        public ReadOnlyDictionary<TransmitterID, Transmitter> Transmitter
         {
             get { return m_transmitters; }
         }

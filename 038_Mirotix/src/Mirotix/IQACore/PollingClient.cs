@@ -95,7 +95,7 @@ namespace Mirotix.IQACore
 				// Appends the reported version in quotes to the message.
 				return new ConnectionException(( v.Message + " '" ) + v.Version + "'", e);
 			}
-			else if ( e is P.ProtoManException )
+			else if ( e is ProtoManException )
 			{
 				if (c == Component.Transmitter && o is TransmitterID)
 				{
@@ -135,9 +135,9 @@ namespace Mirotix.IQACore
 			switch ( from )
 			{
 			case P.Tx.Tx1:
-				return TransmitterID.HPA1;
+				return TransmitterID.Tx1;
 			case P.Tx.Tx2:
-				return TransmitterID.HPA2;
+				return TransmitterID.Tx2;
 			default:
 				throw new ArgumentException("[IQACore.PollingClient] Cannot map '" + from + "' to an IQA type.");
 			}
@@ -364,7 +364,7 @@ namespace Mirotix.IQACore
 								m_iqa.MessageQueue.QueueCoreMessage(ssweepInfo);
 							}
 						}
-						catch ( P.ProtoManException ex )
+						catch ( ProtoManException ex )
 						{
 							m_iqa.MessageQueue.QueueCoreMessage(new FirmwareException(ex.Message, ex, Component.IQA));
 						}
@@ -405,7 +405,7 @@ namespace Mirotix.IQACore
 								continue;
 							}
 						}
-						catch ( P.ProtoManException ex )
+						catch ( ProtoManException ex )
 						{
 							m_iqa.MessageQueue.QueueCoreMessage(new FirmwareException(
 								"Error retrieving iQA information", ex, Component.IQA));
@@ -430,7 +430,7 @@ namespace Mirotix.IQACore
 									MapRxInfo(rxInfo, m_client.RxPoll());
 									m_iqa.MessageQueue.QueueCoreMessage(rxInfo);
 								}
-								catch ( P.ProtoManException ex )
+								catch ( ProtoManException ex )
 								{
 									m_iqa.MessageQueue.QueueCoreMessage(new RxFirmwareException(
 										"Error retrieving receiver information", ex));
@@ -445,7 +445,7 @@ namespace Mirotix.IQACore
 								MapSynthInfo(synthInfo, m_client.SynthPoll(synth));
 								m_iqa.MessageQueue.QueueCoreMessage(synthInfo);
 							}
-							catch ( P.ProtoManException ex )
+							catch ( ProtoManException ex )
 							{
 								m_iqa.MessageQueue.QueueCoreMessage(new SynthFirmwareException(
 									string.Format("Error retrieving {0} synthesiser information", synthID),
@@ -468,7 +468,7 @@ namespace Mirotix.IQACore
 									MapRxInfo(rxInfo, m_client.RxPoll());
 									m_iqa.MessageQueue.QueueCoreMessage(rxInfo);
 								}
-								catch ( P.ProtoManException ex )
+								catch ( ProtoManException ex )
 								{
 									m_iqa.MessageQueue.QueueCoreMessage(new RxFirmwareException(
 										"Error retrieving receiver information", ex));
@@ -483,7 +483,7 @@ namespace Mirotix.IQACore
 								MapTxInfo(txInfo, m_client.TxPoll(Tx), m_iqa.Configuration.Tx.AlternateFETConfiguration);
 								m_iqa.MessageQueue.QueueCoreMessage(txInfo);
 							}
-							catch ( P.ProtoManException ex )
+							catch ( ProtoManException ex )
 							{
 								m_iqa.MessageQueue.QueueCoreMessage(new TxFirmwareException(
 									string.Format("Error retrieving {0} t information", txID), ex, txID));
@@ -497,7 +497,7 @@ namespace Mirotix.IQACore
 							MapRxInfo(rxInfo, m_client.RxPoll());
 							m_iqa.MessageQueue.QueueCoreMessage(rxInfo);
 						}
-						catch ( P.ProtoManException ex )
+						catch ( ProtoManException ex )
 						{
 							m_iqa.MessageQueue.QueueCoreMessage(new RxFirmwareException(
 								"Error retrieving receiver information", ex));
@@ -523,7 +523,7 @@ namespace Mirotix.IQACore
 						}
 					}
 
-					int mulTime = sw.ElapsedMilliseconds;
+					int mulTime = (int)sw.ElapsedMilliseconds;
 					if ( mulTime > longestLoopTime )
 					{
 						longestLoopTime = mulTime;
@@ -773,9 +773,9 @@ namespace Mirotix.IQACore
 		{
 			switch ( from )
 			{
-			case TransmitterID.HPA1:
+			case TransmitterID.Tx1:
 				return P.Tx.Tx1;
-			case TransmitterID.HPA2:
+			case TransmitterID.Tx2:
 				return P.Tx.Tx2;
 			default:
 				throw new ArgumentException("[IQACore.PollingClient] Cannot map '" + from + "' to a ProtoMan type.");
@@ -1012,9 +1012,9 @@ namespace Mirotix.IQACore
 			if ( obj is FirmwareException )
 			{
 				var f = ( FirmwareException )obj;
-				if ( f.InnerException is P.ProtoManException && InnerException is P.ProtoManException )
+				if ( f.InnerException is ProtoManException && InnerException is ProtoManException )
 				{
-					return ( (P.ProtoManException)f.InnerException ).Type == ( (P.ProtoManException)InnerException ).Type;
+					return ( (ProtoManException)f.InnerException ).Type == ( (ProtoManException)InnerException ).Type;
 				}
 			}
 			return base.Equals( obj );

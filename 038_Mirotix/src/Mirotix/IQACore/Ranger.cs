@@ -5,7 +5,7 @@ using System.IO.Ports;
 using System.Threading;
 
 using Gardezo.FTDISharp;
-using Gardezo.RTFCore;
+using Gardezo.RtfCore;
 
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
@@ -120,7 +120,7 @@ namespace Mirotix.IQACore
 
         // The ipaddress and port arguments are only logged; the open uses LinkedRTFIPaddress and
         // the fixed port 9997.
-        m_rtf.Open(LinkedRTFIPaddress, "9997");
+        m_rtf.Connect(RtfConnectionStrings.Pdp("pdp", System.Net.IPAddress.Parse(LinkedRTFIPaddress), 9997));
         // The handlers are attached after Open, so an Open that throws leaves them detached.
         m_rtf.DeviceDetection += OnDeviceDetection;
         m_rtf.PowerChanged += OnPowerChanged;
@@ -214,7 +214,7 @@ namespace Mirotix.IQACore
             // so this handler can block for about 9 s.
             for (int retryCount = 0; retryCount < 3; retryCount++)
             {
-              try { m_rtf.Open(devices[0]); }
+              try { m_rtf.Connect(RtfConnectionStrings.Usb("ftusb", devices[0])); }
               catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
               if (m_rtf.IsOpened) break;
               else
@@ -235,7 +235,7 @@ namespace Mirotix.IQACore
             m_iqa.Logger.Log("[Ranger] Open RTF {0}", LinkedRTFSerial);
             for (int retryCount = 0; retryCount < 3; retryCount++)
             {
-              try { m_rtf.Open(LinkedRTFSerial); }
+              try { m_rtf.Connect(RtfConnectionStrings.Usb("ftusb", LinkedRTFSerial)); }
               catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
               if (m_rtf.IsOpened) break;
               else
@@ -254,7 +254,7 @@ namespace Mirotix.IQACore
               m_iqa.Logger.Log("[Ranger] Opening RTF using IP address {0}.", LinkedRTFIPaddress);
               // The network fallback gets one attempt and no retry; the serial number is set
               // afterwards, which suggests the network open does not supply it.
-              m_rtf.Open(LinkedRTFIPaddress, "9997"); // Default COM port number is 9997
+              m_rtf.Connect(RtfConnectionStrings.Pdp("pdp", System.Net.IPAddress.Parse(LinkedRTFIPaddress), 9997)); // Default COM port number is 9997
               m_rtf.SerialNumber = LinkedRTFSerial;
             }
             catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
@@ -272,17 +272,17 @@ namespace Mirotix.IQACore
       {
         if (m_iqa.Configuration.RTF.ContainsKey(Model))
         {
-          // The branches are hardware-specific: OFF maps to PowerOn, FAIL tries to re-enable
-          // power, BYPASS is pass-through, and any other state leaves Status unchanged.
+          // The branches are hardware-specific: On maps to PowerOn, Off tries to re-enable
+          // power, Floating is pass-through, and any other state leaves Status unchanged.
           switch (m_rtf.PowerStatus) // There is no RTF power control without IQA at present
           {
-            case RTF.PowerState.OFF:
+            case RTF.PowerState.On:
               Status = State.PowerOn;
               break;
-            case RTF.PowerState.FAIL:
+            case RTF.PowerState.Off:
               EnablePower();
               break;
-            case RTF.PowerState.BYPASS:
+            case RTF.PowerState.Floating:
               Status = State.PowerDisconnected;
               break;
           }
@@ -305,7 +305,7 @@ namespace Mirotix.IQACore
     {
       switch (powerState)
       {
-        case RTF.PowerState.BYPASS:
+        case RTF.PowerState.Floating:
           // The 12 V supply is cut only when leaving PowerOn; from other states only Status
           // changes.
           if (Status == State.PowerOn) 
@@ -316,8 +316,8 @@ namespace Mirotix.IQACore
           }
           Status = State.PowerDisconnected;
           break;
-        case RTF.PowerState.FAIL:
-          // A FAIL while powered latches PowerFail, but a FAIL from pass-through retries power
+        case RTF.PowerState.Off:
+          // An Off while powered latches PowerFail, but an Off from pass-through retries power
           // once through EnablePower.
           if (Status == State.PowerOn)
           {
@@ -328,7 +328,7 @@ namespace Mirotix.IQACore
             EnablePower();
           break;
 
-        case RTF.PowerState.OFF:
+        case RTF.PowerState.On:
           Status = State.PowerOn;
           break;
       }
@@ -347,11 +347,11 @@ namespace Mirotix.IQACore
       XPandaControl(XPandaCommand.ON_12V);
 
       // Polls every 50 ms for up to POWER_TIMEOUT_ms (200 ms, so about four checks) while the RTF
-      // still reports FAIL.
-      do{ Thread.Sleep(50); } while ((m_rtf.PowerStatus == RTF.PowerState.FAIL)
+      // still reports Off.
+      do{ Thread.Sleep(50); } while ((m_rtf.PowerStatus == RTF.PowerState.Off)
               && ((Environment.TickCount - start) < POWER_TIMEOUT_ms));
 
-      if (m_rtf.PowerStatus == RTF.PowerState.FAIL)
+      if (m_rtf.PowerStatus == RTF.PowerState.Off)
       {
         // If the fault remains, the supply is switched off again and PowerFail is latched; success
         // leaves Status for OnPowerChanged to set.
@@ -496,7 +496,7 @@ namespace Mirotix.IQACore
     {
       // Throws KeyNotFoundException if the model is not configured; OnOpened does not raise Opened
       // for such models, but polling still reaches here.
-      IQACore.Configuration.RTFAlarmData alarms = m_iqa.Configuration.RTF[m_rtf.Model].Alarms;
+      Configuration.RTFAlarmData alarms = m_iqa.Configuration.RTF[m_rtf.Model].Alarms;
 
       if (oldInfo == null) oldInfo = new RangerInfo();
       RangerAlarmID a = m_info.AlarmFlags;
@@ -540,7 +540,7 @@ namespace Mirotix.IQACore
     }
 
     // Calibration
-    public Gardezo.RTFCore.Calibration Calibration
+    public Gardezo.RtfCore.Calibration Calibration
     {
       get
       {
@@ -549,7 +549,7 @@ namespace Mirotix.IQACore
     }
 
     // Configuration
-    public Gardezo.RTFCore.Configuration Configuration
+    public Gardezo.RtfCore.Configuration Configuration
     {
       get
       {

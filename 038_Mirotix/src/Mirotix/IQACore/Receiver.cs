@@ -49,7 +49,7 @@ namespace Mirotix.IQACore
 
 		private byte m_attenuator_dB;
 		private bool m_attControl = true;
-        private Platform.Stopwatch m_attTimer = new Platform.Stopwatch();
+        private Stopwatch m_attTimer = new Stopwatch();
         private double? m_powerCache;
 
         private bool m_highBand;
@@ -306,8 +306,8 @@ namespace Mirotix.IQACore
 			// Tunes to the receive frequency the product derives from the master and slave
 			// transmitter frequencies, and returns the tuned value.
 			return ( this.Frequency_kHz =
-				product.GetRxFrequency_kHz( m_iqa.Transmitter[TransmitterID.Master].Frequency_kHz,
-											m_iqa.Transmitter[TransmitterID.Slave].Frequency_kHz ));
+				product.GetRxFrequency_kHz( m_iqa.Transmitter[TransmitterID.Tx1].Frequency_kHz,
+											m_iqa.Transmitter[TransmitterID.Tx2].Frequency_kHz ));
 		}
 
 		public bool IsSpurGenerated( double tone1Freq_kHz, double tone2Freq_kHz, double rxFreq_kHz)
@@ -329,11 +329,11 @@ namespace Mirotix.IQACore
 		{
 			if (HighBand)
             {
-				return ((m_iqa.Configuration.Rx.HighBandIFSign == Sign.Plus) ? 1 : -1) * (int)Receiver.INTERMEDIATE_FREQUENCY_kHz;
+				return ((m_iqa.Configuration.Rx.HighBandIFSign == Gardezo.IqaCore.Receiver.Sign.Plus) ? 1 : -1) * (int)Receiver.INTERMEDIATE_FREQUENCY_kHz;
             }
 			else
             {
-				return ((m_iqa.Configuration.Rx.LowBandIFSign == Sign.Plus) ? 1 : -1) * (int)Receiver.INTERMEDIATE_FREQUENCY_kHz;
+				return ((m_iqa.Configuration.Rx.LowBandIFSign == Gardezo.IqaCore.Receiver.Sign.Plus) ? 1 : -1) * (int)Receiver.INTERMEDIATE_FREQUENCY_kHz;
             }
 		}
         internal void SetFrequency(double freq_kHz, SweepPoint point)

@@ -18,7 +18,7 @@ namespace Mirotix.IQACore
         internal const double SYNTH_HACK_STEP_kHz = 10000.0;
 
         private IQA m_iqa;
-        private SynthID m_id = SynthID.TxLO1;
+        private SynthID m_id = SynthID.Tx1;
         private SynthInfo m_info = null;
         private Exception m_exception = new Platform.ConnectionException("Connection closed");
         private bool m_enabled = false;
@@ -259,7 +259,7 @@ namespace Mirotix.IQACore
             // Stepping applies only to TxLO1 and Tx2 when the configuration enables it, and only
             // for upward moves that end above SYNTH_HACK_START_kHz. Downward moves and targets at
             // or below the threshold are made in one step.
-            if (m_iqa.Configuration.Synth.UseSynthHack && (ID == SynthID.TxLO1 || ID == SynthID.Tx2))
+            if (m_iqa.Configuration.Synth.UseSynthHack && (ID == SynthID.Tx1 || ID == SynthID.Tx2))
                 return !(freq_kHz <= SYNTH_HACK_START_kHz || freq_kHz <= Frequency_kHz);
 
             return false;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Mirotix.Platform;
-using Mirotix.Platform.Collections;
+using Gardezo.Platform.Collections;
 using Mirotix.Platform.PIM;
 
 namespace Mirotix.IQACore
@@ -99,10 +99,10 @@ namespace Mirotix.IQACore
             SynthID synthID = SynthID.Tx1;
             switch (id)
             {
-                case TransmitterID.A:
+                case TransmitterID.Tx1:
                     synthID = SynthID.Tx1;
                     break;
-                case TransmitterID.B:
+                case TransmitterID.Tx2:
                     synthID = SynthID.Tx2;
                     break;
                 default:
@@ -208,7 +208,7 @@ namespace Mirotix.IQACore
 
         public bool HPAOn
         {
-            get { if (m_exception != null) throw m_exception; return m_info.State != TxState.Muted; }
+            get { if (m_exception != null) throw m_exception; return m_info.State != TxState.Off; }
             set
             {
                 if (!m_iqa.IsOpen)
@@ -766,10 +766,10 @@ namespace Mirotix.IQACore
                         // No temperature compensation is applied, so ModifyRange sees zero here.
                         double tempCompensation_mA = 0;
 
-                        ModifyRange(m_alarmData.FET[fetID].RFOnIDS1Range_mA, tempCompensation_mA, BiasFactors[fetID]);
-                        ModifyRange(m_alarmData.FET[fetID].RFOnIDS2Range_mA, tempCompensation_mA, BiasFactors[fetID]);
-                        ModifyRange(m_alarmData.FET[fetID].RFOffIDS1Range_mA, tempCompensation_mA, BiasFactors[fetID]);
-                        ModifyRange(m_alarmData.FET[fetID].RFOffIDS2Range_mA, tempCompensation_mA, BiasFactors[fetID]);
+                        ModifyRange(m_alarmData.FET[(Gardezo.IqaCore.FETID)fetID].RFOnIDS1Range_mA, tempCompensation_mA, BiasFactors[fetID]);
+                        ModifyRange(m_alarmData.FET[(Gardezo.IqaCore.FETID)fetID].RFOnIDS2Range_mA, tempCompensation_mA, BiasFactors[fetID]);
+                        ModifyRange(m_alarmData.FET[(Gardezo.IqaCore.FETID)fetID].RFOffIDS1Range_mA, tempCompensation_mA, BiasFactors[fetID]);
+                        ModifyRange(m_alarmData.FET[(Gardezo.IqaCore.FETID)fetID].RFOffIDS2Range_mA, tempCompensation_mA, BiasFactors[fetID]);
                     }
                 }
             }
@@ -788,55 +788,55 @@ namespace Mirotix.IQACore
                 // reading also lies beyond the RF-off IDS2 limit. Cutoff flags pass through
                 // unchanged.
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2LowPreAmp) != 0)
-                    if (m_info.FET[FETID.PreAmp].IDS2_mA < m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.Start)
+                    if (m_info.FET[FETID.PreAmp].IDS2_mA < m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.Start)
                         newFlags |= TransmitterAlarmID.IDS2LowPreAmp;
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2HighPreAmp) != 0)
-                    if (m_info.FET[FETID.PreAmp].IDS2_mA > m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.End)
+                    if (m_info.FET[FETID.PreAmp].IDS2_mA > m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.End)
                         newFlags |= TransmitterAlarmID.IDS2HighPreAmp;
 
                 newFlags |= m_info.AlarmFlags & TransmitterAlarmID.IDS2CutoffPreAmp;
 
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2LowAmpB) != 0)
-                    if (m_info.FET[FETID.AmpB].IDS2_mA < m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.Start)
+                    if (m_info.FET[FETID.AmpB].IDS2_mA < m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.Start)
                         newFlags |= TransmitterAlarmID.IDS2LowAmpB;
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2HighAmpB) != 0)
-                    if (m_info.FET[FETID.AmpB].IDS2_mA > m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.End)
+                    if (m_info.FET[FETID.AmpB].IDS2_mA > m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.End)
                         newFlags |= TransmitterAlarmID.IDS2HighAmpB;
 
                 newFlags |= m_info.AlarmFlags & TransmitterAlarmID.IDS2CutoffAmpB;
 
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2LowAmpC) != 0)
-                    if (m_info.FET[FETID.AmpC].IDS2_mA < m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.Start)
+                    if (m_info.FET[FETID.AmpC].IDS2_mA < m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.Start)
                         newFlags |= TransmitterAlarmID.IDS2LowAmpC;
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2HighAmpC) != 0)
-                    if (m_info.FET[FETID.AmpC].IDS2_mA > m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.End)
+                    if (m_info.FET[FETID.AmpC].IDS2_mA > m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.End)
                         newFlags |= TransmitterAlarmID.IDS2HighAmpC;
 
                 newFlags |= m_info.AlarmFlags & TransmitterAlarmID.IDS2CutoffAmpC;
 
                 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2LowAmpD) != 0)
-                    if (m_info.FET[FETID.AmpD].IDS2_mA < m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.Start)
+                    if (m_info.FET[FETID.AmpD].IDS2_mA < m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.Start)
                         newFlags |= TransmitterAlarmID.IDS2LowAmpD;
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2HighAmpD) != 0)
-                    if (m_info.FET[FETID.AmpD].IDS2_mA > m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.End)
+                    if (m_info.FET[FETID.AmpD].IDS2_mA > m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.End)
                         newFlags |= TransmitterAlarmID.IDS2HighAmpD;
 
                 newFlags |= m_info.AlarmFlags & TransmitterAlarmID.IDS2CutoffAmpD;
 
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2LowAmpE) != 0)
-                    if (m_info.FET[FETID.AmpE].IDS2_mA < m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.Start)
+                    if (m_info.FET[FETID.AmpE].IDS2_mA < m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.Start)
                         newFlags |= TransmitterAlarmID.IDS2LowAmpE;
 
                 if ((m_info.AlarmFlags & TransmitterAlarmID.IDS2HighAmpE) != 0)
-                    if (m_info.FET[FETID.AmpE].IDS2_mA > m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.End)
+                    if (m_info.FET[FETID.AmpE].IDS2_mA > m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.End)
                         newFlags |= TransmitterAlarmID.IDS2HighAmpE;
 
                 newFlags |= m_info.AlarmFlags & TransmitterAlarmID.IDS2CutoffAmpE;
@@ -849,74 +849,74 @@ namespace Mirotix.IQACore
                     if (!m_alarmData.PreAmpLevelRange_mV.Contains(m_info.PreAmpLevel_mV))
                         newFlags |= TransmitterAlarmID.PreAmpLevel;
 
-                    if (!m_alarmData.FET[FETID.PreAmp].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS1PreAmp;
 
-                    if (!m_alarmData.FET[FETID.PreAmp].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS2PreAmp;
 
 
-                    if (!m_alarmData.FET[FETID.AmpB].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpB].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpB].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS1AmpB;
 
-                    if (!m_alarmData.FET[FETID.AmpB].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpB].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpB].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS2AmpB;
 
 
-                    if (!m_alarmData.FET[FETID.AmpC].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpC].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpC].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS1AmpC;
 
-                    if (!m_alarmData.FET[FETID.AmpC].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpC].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpC].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS2AmpC;
 
 
-                    if (!m_alarmData.FET[FETID.AmpD].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpD].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpD].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS1AmpD;
 
-                    if (!m_alarmData.FET[FETID.AmpD].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpD].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpD].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS2AmpD;
 
 
-                    if (!m_alarmData.FET[FETID.AmpE].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpE].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOnIDS1Range_mA.Contains(m_info.FET[FETID.AmpE].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS1AmpE;
 
-                    if (!m_alarmData.FET[FETID.AmpE].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpE].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOnIDS2Range_mA.Contains(m_info.FET[FETID.AmpE].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOnIDS2AmpE;
                 }
                 else if (m_info.State == TxState.Biased)
                 {
-                    if (!m_alarmData.FET[FETID.PreAmp].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS1PreAmp;
 
-                    if (!m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.PreAmp].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS2PreAmp;
 
 
-                    if (!m_alarmData.FET[FETID.AmpB].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpB].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpB].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS1AmpB;
 
-                    if (!m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpB].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpB].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS2AmpB;
 
 
-                    if (!m_alarmData.FET[FETID.AmpC].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpC].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpC].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS1AmpC;
 
-                    if (!m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpC].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpC].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS2AmpC;
 
 
-                    if (!m_alarmData.FET[FETID.AmpD].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpD].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpD].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS1AmpD;
 
-                    if (!m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpD].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpD].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS2AmpD;
 
 
-                    if (!m_alarmData.FET[FETID.AmpE].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpE].IDS1_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS1Range_mA.Contains(m_info.FET[FETID.AmpE].IDS1_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS1AmpE;
 
-                    if (!m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpE].IDS2_mA))
+                    if (!m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.Contains(m_info.FET[FETID.AmpE].IDS2_mA))
                         newFlags |= TransmitterAlarmID.RFOffIDS2AmpE;
                 }
 
@@ -955,7 +955,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2LowPreAmp) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2LowPreAmp, new Alarm(m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2LowPreAmp, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2LowPreAmp);
                 }
@@ -964,7 +964,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2HighPreAmp) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2HighPreAmp, new Alarm(m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2HighPreAmp, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2HighPreAmp);
                 }
@@ -983,7 +983,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2LowAmpB) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2LowAmpB, new Alarm(m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2LowAmpB, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2LowAmpB);
                 }
@@ -992,7 +992,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2HighAmpB) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2HighAmpB, new Alarm(m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2HighAmpB, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2HighAmpB);
                 }
@@ -1011,7 +1011,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2LowAmpC) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2LowAmpC, new Alarm(m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2LowAmpC, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2LowAmpC);
                 }
@@ -1020,7 +1020,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2HighAmpC) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2HighAmpC, new Alarm(m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2HighAmpC, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2HighAmpC);
                 }
@@ -1039,7 +1039,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2LowAmpD) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2LowAmpD, new Alarm(m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2LowAmpD, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2LowAmpD);
                 }
@@ -1048,7 +1048,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2HighAmpD) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2HighAmpD, new Alarm(m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2HighAmpD, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2HighAmpD);
                 }
@@ -1067,7 +1067,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2LowAmpE) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2LowAmpE, new Alarm(m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2LowAmpE, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2LowAmpE);
                 }
@@ -1076,7 +1076,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.IDS2HighAmpE) != 0)
-                        alarms.Add(TransmitterAlarmID.IDS2HighAmpE, new Alarm(m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.IDS2HighAmpE, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.IDS2HighAmpE);
                 }
@@ -1115,7 +1115,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS1PreAmp) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS1PreAmp, new Alarm(m_alarmData.FET[FETID.PreAmp].RFOnIDS1Range_mA.Start, m_alarmData.FET[FETID.PreAmp].RFOnIDS1Range_mA.End, m_info.FET[FETID.PreAmp].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS1PreAmp, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOnIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOnIDS1Range_mA.End, m_info.FET[FETID.PreAmp].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS1PreAmp);
                 }
@@ -1124,7 +1124,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS2PreAmp) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS2PreAmp, new Alarm(m_alarmData.FET[FETID.PreAmp].RFOnIDS2Range_mA.Start, m_alarmData.FET[FETID.PreAmp].RFOnIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS2PreAmp, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOnIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOnIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS2PreAmp);
                 }
@@ -1134,7 +1134,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS1AmpB) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpB, new Alarm(m_alarmData.FET[FETID.AmpB].RFOnIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpB].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpB].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpB, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOnIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpB].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS1AmpB);
                 }
@@ -1143,7 +1143,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS2AmpB) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpB, new Alarm(m_alarmData.FET[FETID.AmpB].RFOnIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpB].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpB, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOnIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS2AmpB);
                 }
@@ -1153,7 +1153,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS1AmpC) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpC, new Alarm(m_alarmData.FET[FETID.AmpC].RFOnIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpC].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpC].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpC, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOnIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpC].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS1AmpC);
                 }
@@ -1162,7 +1162,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS2AmpC) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpC, new Alarm(m_alarmData.FET[FETID.AmpC].RFOnIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpC].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpC, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOnIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS2AmpC);
                 }
@@ -1172,7 +1172,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS1AmpD) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpD, new Alarm(m_alarmData.FET[FETID.AmpD].RFOnIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpD].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpD].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpD, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOnIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpD].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS1AmpD);
                 }
@@ -1181,7 +1181,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS2AmpD) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpD, new Alarm(m_alarmData.FET[FETID.AmpD].RFOnIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpD].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpD, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOnIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS2AmpD);
                 }
@@ -1191,7 +1191,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS1AmpE) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpE, new Alarm(m_alarmData.FET[FETID.AmpE].RFOnIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpE].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpE].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS1AmpE, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOnIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOnIDS1Range_mA.End, m_info.FET[FETID.AmpE].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS1AmpE);
                 }
@@ -1200,7 +1200,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOnIDS2AmpE) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpE, new Alarm(m_alarmData.FET[FETID.AmpE].RFOnIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpE].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOnIDS2AmpE, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOnIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOnIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOnIDS2AmpE);
                 }
@@ -1210,7 +1210,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS1PreAmp) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS1PreAmp, new Alarm(m_alarmData.FET[FETID.PreAmp].RFOffIDS1Range_mA.Start, m_alarmData.FET[FETID.PreAmp].RFOffIDS1Range_mA.End, m_info.FET[FETID.PreAmp].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS1PreAmp, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS1Range_mA.End, m_info.FET[FETID.PreAmp].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS1PreAmp);
                 }
@@ -1219,7 +1219,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS2PreAmp) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS2PreAmp, new Alarm(m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.PreAmp].RFOffIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS2PreAmp, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.PreAmp].RFOffIDS2Range_mA.End, m_info.FET[FETID.PreAmp].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS2PreAmp);
                 }
@@ -1229,7 +1229,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS1AmpB) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpB, new Alarm(m_alarmData.FET[FETID.AmpB].RFOffIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpB].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpB].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpB, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpB].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS1AmpB);
                 }
@@ -1238,7 +1238,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS2AmpB) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpB, new Alarm(m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpB].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpB, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpB].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpB].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS2AmpB);
                 }
@@ -1248,7 +1248,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS1AmpC) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpC, new Alarm(m_alarmData.FET[FETID.AmpC].RFOffIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpC].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpC].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpC, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpC].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS1AmpC);
                 }
@@ -1257,7 +1257,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS2AmpC) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpC, new Alarm(m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpC].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpC, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpC].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpC].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS2AmpC);
                 }
@@ -1267,7 +1267,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS1AmpD) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpD, new Alarm(m_alarmData.FET[FETID.AmpD].RFOffIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpD].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpD].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpD, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpD].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS1AmpD);
                 }
@@ -1276,7 +1276,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS2AmpD) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpD, new Alarm(m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpD].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpD, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpD].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpD].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS2AmpD);
                 }
@@ -1286,7 +1286,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS1AmpE) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpE, new Alarm(m_alarmData.FET[FETID.AmpE].RFOffIDS1Range_mA.Start, m_alarmData.FET[FETID.AmpE].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpE].IDS1_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS1AmpE, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS1Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS1Range_mA.End, m_info.FET[FETID.AmpE].IDS1_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS1AmpE);
                 }
@@ -1295,7 +1295,7 @@ namespace Mirotix.IQACore
                 {
                     alarmsChanged = true;
                     if ((newFlags & TransmitterAlarmID.RFOffIDS2AmpE) != 0)
-                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpE, new Alarm(m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.Start, m_alarmData.FET[FETID.AmpE].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
+                        alarms.Add(TransmitterAlarmID.RFOffIDS2AmpE, new Alarm(m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.Start, m_alarmData.FET[(Gardezo.IqaCore.FETID)FETID.AmpE].RFOffIDS2Range_mA.End, m_info.FET[FETID.AmpE].IDS2_mA));
                     else
                         alarms.Remove(TransmitterAlarmID.RFOffIDS2AmpE);
                 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-using Gardezo.RTFCore;
+using Gardezo.RtfCore;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 
@@ -42,7 +42,7 @@ namespace Mirotix.IQACore.Sweeping
 		private int                                 m_repetition;
 		private DTPSweepInfo                        m_dtpSweepInfo;
 		private DTPCalibration                      m_dtpCalibration;
-		private DTPCalibration.DTPSweepCalibration  m_dtpSweepCalibration = new DTPCalibration.DTPSweepCalibration();
+		private DTPCalibration.DtpSweepCalibration  m_dtpSweepCalibration = new DTPCalibration.DtpSweepCalibration();
 		private bool                                m_dtpIsCalibrating;
 		private object                              m_lock = new object();
         private string                              m_logFileName;
@@ -235,7 +235,7 @@ namespace Mirotix.IQACore.Sweeping
 
 						if( m_dtpIsCalibrating )
 						{
-							m_dtpSweepCalibration = new DTPCalibration.DTPSweepCalibration();
+							m_dtpSweepCalibration = new DTPCalibration.DtpSweepCalibration();
 						}
 						else
 						{
@@ -249,10 +249,10 @@ namespace Mirotix.IQACore.Sweeping
 
 							m_iqa.Receiver.AttenuatorControlEnabled = false;
 						}
-						m_rtf.Mode = RTFMode.RTF;
-						m_rtf.Synth[ Synth.Type.LO    ].Mode = SynthMode.OFF;
-						m_rtf.Synth[ Synth.Type.LOBias].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
-						m_rtf.Synth[ Synth.Type.LOBias].Mode = SynthMode.CW;
+						m_rtf.Mode = RtfMode.PIM_1;
+						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.RL].Mode = Gardezo.RtfCore.SynthMode.Off;
+						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RtfCore.SynthMode.Enabled;
 						m_rtf.Receiver.ModeControl = true;
 						
                         // Every Tx listed in the DTP sweep must already be power-controlled at
@@ -574,7 +574,7 @@ namespace Mirotix.IQACore.Sweeping
 								DTPSweep dtpSweep = (DTPSweep) m_sweep;
 								PIMSweepEventArgs pimResult = (PIMSweepEventArgs) result;
 
-								ReceiverInfo rtfInfo;
+								Gardezo.RtfCore.ReceiverInfo rtfInfo;
 								try
 								{
 									rtfInfo = m_rtf.Receiver.GetInfo( 500 );
@@ -681,9 +681,9 @@ namespace Mirotix.IQACore.Sweeping
 							    {
 							        if( m_rtf != null && m_rtf.IsOpened ) 
 							        {
-							            m_rtf.Mode = RTFMode.Idle;
-							            m_rtf.Synth[ Synth.Type.LOBias ].Mode = SynthMode.OFF;
-							            m_rtf.Synth[ Synth.Type.LO     ].Mode = SynthMode.OFF;
+							            m_rtf.Mode = RtfMode.Default;
+							            m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RtfCore.SynthMode.Off;
+							            m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.RL].Mode = Gardezo.RtfCore.SynthMode.Off;
 							        }
 							    }
 							    catch( Exception )
@@ -779,7 +779,7 @@ namespace Mirotix.IQACore.Sweeping
 
 					for( int i = 0; i < dtpSweepInfo.RTFInfos.Count; i++ ) 
 					{
-						ReceiverInfo rtfInfo = dtpSweepInfo.RTFInfos[ i ];
+						Gardezo.RtfCore.ReceiverInfo rtfInfo = dtpSweepInfo.RTFInfos[ i ];
 						// Uses m_dtpSweepCalibration, which was set from the sweep's calibration
 						// when the sweep started.
 						DTPCalibration.Point calibrationPoint = m_dtpSweepCalibration.GetPoint( rtfInfo.Frequency_kHz );
@@ -810,7 +810,7 @@ namespace Mirotix.IQACore.Sweeping
 						m_rtf.Reflectometer.ModifiedCovarianceEstimator.Settings.InterpolatePeaks = dtpSweepInfo.DTPSweep.InterpolatePeaks;
 					    // All three estimators get the same velocity factor; only two have peak
 					    // interpolation set.
-					    results = new DTPSweepEventArgs( m_dtpSweepInfo.SweepNumber, m_rtf.Reflectometer.ProcessPIMSweepResults( frequencies_kHz, powers_dBm, phases_deg, true ).Results );
+					    results = new DTPSweepEventArgs( m_dtpSweepInfo.SweepNumber, m_rtf.Reflectometer.ProcessPIMSweepResults( frequencies_kHz, powers_dBm, phases_deg, null, true ).Results );
 					}
 					catch( Exception e )
 					{
@@ -877,9 +877,9 @@ namespace Mirotix.IQACore.Sweeping
 			{
 			    try 
 			    {
-			        m_rtf.Mode = RTFMode.Idle;
-			        m_rtf.Synth[ Synth.Type.LOBias ].Mode = SynthMode.OFF;
-			        m_rtf.Synth[ Synth.Type.LO     ].Mode = SynthMode.OFF;
+			        m_rtf.Mode = RtfMode.Default;
+			        m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RtfCore.SynthMode.Off;
+			        m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.RL].Mode = Gardezo.RtfCore.SynthMode.Off;
 			    }
 			    catch( Exception ) 
 			    {
