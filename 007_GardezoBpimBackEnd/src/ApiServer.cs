@@ -179,7 +179,7 @@ namespace Gardezo.BpimBackEnd
             var analyzers = GetAnalyzers();
 
             //Attach straight away when there is only one instrument and it is ready to use
-            if (m_bpimServer.SystemConfigurationManager.AutoStartInstrument && analyzers.Analyzers.Length == 1 && analyzers.Analyzers[0].InstrumentState == ModuleStatus.ServerSideFitted)
+            if (m_bpimServer.SystemConfigurationManager.AutoStartInstrument && analyzers.Analyzers.Length == 1 && analyzers.Analyzers[0].InstrumentState == ModuleStatus.Available)
             {
                 SetMeasBand(new Command(session, "SetMeasBand", analyzers.Analyzers[0].BandIndex));
             }
@@ -591,7 +591,7 @@ namespace Gardezo.BpimBackEnd
             Response checkResponse = CheckInstrumentMaster(command);
             if (checkResponse != null) return checkResponse;
 
-            if (Enum.TryParse((string)command.Inputs[0], true, out AISG.ModemPowerChannel powerChannel))
+            if (Enum.TryParse((string)command.Inputs[0], true, out AISGModemPowerChannel powerChannel))
             {
                 m_bpimServer.SetAISGModemPower(command.Session.Token, powerChannel);
                 return new Response(command.Action, "");
@@ -819,7 +819,7 @@ namespace Gardezo.BpimBackEnd
             var feBuildStandard = frontEnd.BuildStandard;
 
             string serialNumber;
-            if (instrument.InstrumentType == InstrumentType.BPIM)
+            if (instrument.InstrumentType == InstrumentType.Bpim)
             {
                 serialNumber = frontEnd.SerialNumber + "," + instrument.TransceiverSerialNumber;
             }
@@ -841,16 +841,16 @@ namespace Gardezo.BpimBackEnd
 
             switch (instrument.InstrumentType)
             {
-                case InstrumentType.BPIM:
+                case InstrumentType.Bpim:
                     trConfiguration = new BpimCore.Transceiver.TransceiverConfiguration(m_bpimServer.BpimTransceiverManager.GetConfigFilePath(trModel));
                     feConfiguration = m_bpimServer.BpimFrontEndManager.GetFrontEndConfiguration(feModel);
                     break;
-                case InstrumentType.IBA_Nexus:
-                case InstrumentType.IBA_G1:
+                case InstrumentType.Iba:
+                case InstrumentType.Simulated:
                     trConfiguration = new BpimCore.Transceiver.TransceiverConfiguration(m_bpimServer.IbaTransceiverManager.GetConfigFilePath(trModel, buildStandard));
                     feConfiguration = m_bpimServer.IbaFrontEndManager.GetFrontEndConfiguration(feModel, feBuildStandard);
                     break;
-                case InstrumentType.IQA:
+                case InstrumentType.Iqa:
                     trConfiguration = new BpimCore.Transceiver.TransceiverConfiguration(m_bpimServer.IqaTransceiverManager.GetConfigFilePath(trModel));
                     feConfiguration = m_bpimServer.IqaFrontEndManager.GetFrontEndConfiguration(m_bpimServer.IqaTransceiverManager.GetIqaIpAddress(serialNumber));
                     break;
@@ -1415,8 +1415,8 @@ namespace Gardezo.BpimBackEnd
             {
                 m_bpimServer.SetMaster(command.Session.Token, true);
                 m_bpimServer.SetLocked(command.Session.Token, true);
-                m_bpimServer.SetUse(command.Session.Token, Use.Test);
-                m_bpimServer.SetMode(command.Session.Token, ModeId.Standard);
+                m_bpimServer.SetUse(command.Session.Token, Use.Production);
+                m_bpimServer.SetMode(command.Session.Token, ModeId.Time);
                 SweepStopping(command.Session);
             }
 
@@ -1437,7 +1437,7 @@ namespace Gardezo.BpimBackEnd
             command.Session.RtfSamples = null;
             command.Session.DtpSweepSamples = null;
 
-            m_bpimServer.SetMode(command.Session.Token, ModeId.Standard);
+            m_bpimServer.SetMode(command.Session.Token, ModeId.Time);
             return new Response(command.Action, "");
         }
 
@@ -1455,7 +1455,7 @@ namespace Gardezo.BpimBackEnd
             command.Session.RtfSamples = null;
             command.Session.DtpSweepSamples = null;
 
-            m_bpimServer.SetMode(command.Session.Token, ModeId.SweepTx);
+            m_bpimServer.SetMode(command.Session.Token, ModeId.Pim);
             command.Session.FullSweep = false;
 
             // mode, initial fstep, initial tx1fstop, tx2fstart
@@ -1537,7 +1537,7 @@ namespace Gardezo.BpimBackEnd
             Response checkResponse = CheckInstrumentMaster(command);
             if (checkResponse != null) return checkResponse;
 
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1591,7 +1591,7 @@ namespace Gardezo.BpimBackEnd
             Response checkResponse = CheckInstrumentMaster(command);
             if (checkResponse != null) return checkResponse;
 
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1610,7 +1610,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1626,7 +1626,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1646,7 +1646,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1707,7 +1707,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1747,7 +1747,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1767,7 +1767,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1807,7 +1807,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1830,7 +1830,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1850,7 +1850,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1868,7 +1868,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1888,7 +1888,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1902,7 +1902,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1942,7 +1942,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -1956,7 +1956,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2008,7 +2008,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2025,7 +2025,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2039,7 +2039,7 @@ namespace Gardezo.BpimBackEnd
 
             foreach (RtfSample s in command.Session.RtfSamples)
             {
-                if (s.Type == MeasurementType.DTP && s.Distance_m < command.Session.Instrument.ProductionState.Rtf.RtfMaxDistance_m)
+                if (s.Type == MeasurementType.PIM && s.Distance_m < command.Session.Instrument.ProductionState.Rtf.RtfMaxDistance_m)
                 {
                     results.Add(s);
                 }
@@ -2061,7 +2061,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2079,7 +2079,7 @@ namespace Gardezo.BpimBackEnd
             {
                 foreach (var pair in measurement.Metadata)
                 {
-                    if (pair.Value.Type != MeasurementType.Returnloss)
+                    if (pair.Value.Type != MeasurementType.RL)
                     {
                         foreach (var point in measurement.Points[pair.Key].Items)
                         {
@@ -2104,7 +2104,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2118,7 +2118,7 @@ namespace Gardezo.BpimBackEnd
 
             foreach (RtfSample s in command.Session.RtfSamples)
             {
-                if (s.Type == MeasurementType.Returnloss && s.Distance_m < command.Session.Instrument.ProductionState.Rtf.RtfMaxDistance_m)
+                if (s.Type == MeasurementType.RL && s.Distance_m < command.Session.Instrument.ProductionState.Rtf.RtfMaxDistance_m)
                 {
                     results.Add(s);
                 }
@@ -2140,7 +2140,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2156,7 +2156,7 @@ namespace Gardezo.BpimBackEnd
             {
                 foreach (var pair in measurement.Metadata)
                 {
-                    if (pair.Value.Type != MeasurementType.DTP)
+                    if (pair.Value.Type != MeasurementType.PIM)
                     {
                         foreach (var point in measurement.Points[pair.Key].Items)
                         {
@@ -2179,7 +2179,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             //Check if the instrument supports Rangers
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim)
             {
                 return new Response(command.Action, "", new Status(true, 0, $"RTF Mode is not supported by BPIM instruments"));
             }
@@ -2425,17 +2425,17 @@ namespace Gardezo.BpimBackEnd
 
             //Start a new sweep if needs be... otherwise leave it running..
             if ((command.Session.Samples == null) || command.Session.Samples.IsCompleted
-                || ((mode == ModeId.SweepTx) && (command.Session.FullSweep) && command.Session.Samples.IsAddingCompleted)
+                || ((mode == ModeId.Pim) && (command.Session.FullSweep) && command.Session.Samples.IsAddingCompleted)
                 || ((mode == ModeId.Rtf) && (command.Session.RtfSamples.IsAddingCompleted)))
             {
                 command.Session.SampleCount = 1;
                 var data = m_bpimServer.GetMeasurements(command.Session.Token);
                 command.Session.Measurements = data[mode];
-                if (mode == ModeId.Standard)
+                if (mode == ModeId.Time)
                 {
                     command.Session.SampleTotal = command.Session.Measurements.Metadata.Count;
                 }
-                else if (mode == ModeId.SweepTx)
+                else if (mode == ModeId.Pim)
                 {
                     command.Session.SampleTotal = 0;
                     foreach (var meta in command.Session.Measurements.Metadata)
@@ -2477,7 +2477,7 @@ namespace Gardezo.BpimBackEnd
                     {
                         while (!(command.Session.RtfSamples.IsAddingCompleted))
                         {
-                            if (command.Session.Instrument.Status != InstrumentStatus.Connected)
+                            if (command.Session.Instrument.Status != InstrumentStatus.Running)
                             {
                                 return new Response(command.Action, "", new Status(true, 0, "The instrument connection has been lost"));
                             }
@@ -2505,11 +2505,11 @@ namespace Gardezo.BpimBackEnd
                         command.Session.DtpSweepSamples.CompleteAdding();
                     }
                 }
-                else if ((mode == ModeId.SweepTx) && (command.Session.FullSweep))
+                else if ((mode == ModeId.Pim) && (command.Session.FullSweep))
                 {
                     while (!command.Session.Samples.IsAddingCompleted)
                     {
-                        if (command.Session.Instrument.Status != InstrumentStatus.Connected)
+                        if (command.Session.Instrument.Status != InstrumentStatus.Running)
                         {
                             return new Response(command.Action, "", new Status(true, 0, "The instrument connection has been lost"));
                         }
@@ -2519,13 +2519,13 @@ namespace Gardezo.BpimBackEnd
                         }
                     }
                 }
-                else if (mode == ModeId.Standard)
+                else if (mode == ModeId.Time)
                 {
                     // The client may require intermediate samples to update progress etc..
                     //      but the WebApp is still accessing the device directly!
                     while (!command.Session.Samples.IsAddingCompleted)
                     {
-                        if (command.Session.Instrument.Status != InstrumentStatus.Connected)
+                        if (command.Session.Instrument.Status != InstrumentStatus.Running)
                         {
                             return new Response(command.Action, "", new Status(true, 0, "The instrument connection has been lost"));
                         }
@@ -2578,7 +2578,7 @@ namespace Gardezo.BpimBackEnd
             }
             else
             {
-                if ((m_bpimServer.GetMode(command.Session.Token) == ModeId.SweepTx) && (command.Session.FullSweep))
+                if ((m_bpimServer.GetMode(command.Session.Token) == ModeId.Pim) && (command.Session.FullSweep))
                 {
                     if (command.Session.Samples == null)
                     {
@@ -2623,11 +2623,11 @@ namespace Gardezo.BpimBackEnd
             var rxRange = command.Session.Instrument.Bpim.FrontEnd.Configuration.RxBands[command.Session.RxBand].FrequencyRange_kHz;
 
             bool dualPort = false;
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM && command.Session.Instrument.Bpim.FrontEnd.OptionD)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Bpim && command.Session.Instrument.Bpim.FrontEnd.OptionD)
             {
                 dualPort = true;
             }
-            else if (command.Session.Instrument.InstrumentType == InstrumentType.IBA_Nexus &&
+            else if (command.Session.Instrument.InstrumentType == InstrumentType.Iba &&
                      command.Session.Instrument.Bpim.Transceiver.Configuration.Ports.Count > 1)
             {
                 dualPort = true;
@@ -2786,7 +2786,7 @@ namespace Gardezo.BpimBackEnd
             if (checkResponse != null) return checkResponse;
 
             var txPorts = new Dictionary<string, Platform.Pim.FrontPort>(command.Session.Instrument.ProductionState.TxPorts);
-            txPorts[command.Session.TxBand] = ((int)command.Inputs[0]) == 0 ? Platform.Pim.FrontPort.DutPortA : Platform.Pim.FrontPort.DutPortB;
+            txPorts[command.Session.TxBand] = ((int)command.Inputs[0]) == 0 ? Platform.Pim.FrontPort.Port1 : Platform.Pim.FrontPort.Port2;
 
             if (configuration == null)
             {
@@ -2806,7 +2806,7 @@ namespace Gardezo.BpimBackEnd
             var portDut = command.Session.Instrument.ProductionState.TxPorts[command.Session.TxBand];
             var rxPorts = new Dictionary<string, Platform.Pim.FrontPort>()
             {
-                [command.Session.RxBand] = forward ? portDut : portDut == Platform.Pim.FrontPort.DutPortA ? Platform.Pim.FrontPort.DutPortB : Platform.Pim.FrontPort.DutPortA
+                [command.Session.RxBand] = forward ? portDut : portDut == Platform.Pim.FrontPort.Port1 ? Platform.Pim.FrontPort.Port2 : Platform.Pim.FrontPort.Port1
             };
 
             if (configuration == null)
@@ -2847,10 +2847,10 @@ namespace Gardezo.BpimBackEnd
             Platform.Pim.FrontPort txPort, rxPort;
             switch ((int)command.Inputs[0])
             {
-                case 0: txPort = Platform.Pim.FrontPort.DutPortA; rxPort = Platform.Pim.FrontPort.DutPortA; break;
-                case 1: txPort = Platform.Pim.FrontPort.DutPortA; rxPort = Platform.Pim.FrontPort.DutPortB; break;
-                case 2: txPort = Platform.Pim.FrontPort.DutPortB; rxPort = Platform.Pim.FrontPort.DutPortA; break;
-                case 3: txPort = Platform.Pim.FrontPort.DutPortB; rxPort = Platform.Pim.FrontPort.DutPortB; break;
+                case 0: txPort = Platform.Pim.FrontPort.Port1; rxPort = Platform.Pim.FrontPort.Port1; break;
+                case 1: txPort = Platform.Pim.FrontPort.Port1; rxPort = Platform.Pim.FrontPort.Port2; break;
+                case 2: txPort = Platform.Pim.FrontPort.Port2; rxPort = Platform.Pim.FrontPort.Port1; break;
+                case 3: txPort = Platform.Pim.FrontPort.Port2; rxPort = Platform.Pim.FrontPort.Port2; break;
                 default: return new Response(command.Action, "", new Status(true, 0, $"Input {(int)command.Inputs[0]} is not valid"));
             }
 
@@ -3035,7 +3035,7 @@ namespace Gardezo.BpimBackEnd
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             }
 
-            if (command.Session.Instrument.Status != InstrumentStatus.Connected)
+            if (command.Session.Instrument.Status != InstrumentStatus.Running)
             {
                 return new Response(command.Action, "", new Status(true, 0, "The instrument connection has been lost"));
             }
@@ -3067,22 +3067,22 @@ namespace Gardezo.BpimBackEnd
 
             foreach (var instrument in m_bpimServer.SystemConfiguration.Instruments)
             {
-                ModuleStatus instrumentState = ModuleStatus.Unknown;
+                ModuleStatus instrumentState = ModuleStatus.NotConnected;
                 //Find the relevant module details...
                 if (m_bpimServer.SystemConfiguration.FrontEnds.TryGetValue(instrument.Value.FrontEndDeviceId, out SystemConfiguration.FrontEnd fe)
                             && m_bpimServer.SystemConfiguration.Transceivers.TryGetValue(instrument.Value.TransceiverSerialNumber, out SystemConfiguration.Transceiver te))
                 {
-                    if (fe.Status == ModuleStatus.ServerSideFitted && te.Status == ModuleStatus.ServerSideFitted)
+                    if (fe.Status == ModuleStatus.Available && te.Status == ModuleStatus.Available)
                     {
-                        instrumentState = ModuleStatus.ServerSideFitted;
+                        instrumentState = ModuleStatus.Available;
                     }
-                    else if (fe.Status == ModuleStatus.FitModule || te.Status == ModuleStatus.FitModule)
+                    else if (fe.Status == ModuleStatus.InUse || te.Status == ModuleStatus.InUse)
                     {
-                        instrumentState = ModuleStatus.FitModule;
+                        instrumentState = ModuleStatus.InUse;
                     }
-                    else if (te.Status == ModuleStatus.Startup)
+                    else if (te.Status == ModuleStatus.NoPower)
                     {
-                        instrumentState = ModuleStatus.Startup;
+                        instrumentState = ModuleStatus.NoPower;
                     }
 
                     instruments.Add(new ApiServer.Analyzer(instrument.Value.Name, instrument.Value.TransceiverSerialNumber, instrumentState, instrument.Key));
@@ -3099,27 +3099,27 @@ namespace Gardezo.BpimBackEnd
 
             foreach (var group in m_bpimServer.SystemConfiguration.InstrumentGroups)
             {
-                var instrumentGroupState = ModuleStatus.ServerSideFitted;
+                var instrumentGroupState = ModuleStatus.Available;
 
                 //Find the relevant module details...
                 var associatedAnalyzers = analyzers.Analyzers.Where(a => group.Value.InstrumentIds.Contains(a.BandIndex));
 
                 //set the group state according to the state of the analysers within the group..
-                if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.Unknown))
+                if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.NotConnected))
                 {
-                    instrumentGroupState = ModuleStatus.Unknown;
+                    instrumentGroupState = ModuleStatus.NotConnected;
                 }
-                else if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.FitModule))
+                else if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.InUse))
                 {
-                    instrumentGroupState = ModuleStatus.FitModule;
+                    instrumentGroupState = ModuleStatus.InUse;
                 }
-                else if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.Startup))
+                else if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.NoPower))
                 {
-                    instrumentGroupState = ModuleStatus.Startup;
+                    instrumentGroupState = ModuleStatus.NoPower;
                 }
                 else
                 {
-                    instrumentGroupState = ModuleStatus.ServerSideFitted;
+                    instrumentGroupState = ModuleStatus.Available;
                 }
 
                 analyzerGroups.Add(new ApiServer.AnalyzerGroup(group.Value.Name, instrumentGroupState, group.Key, group.Value.InstrumentIds.ToArray()));
@@ -3359,7 +3359,7 @@ namespace Gardezo.BpimBackEnd
 
         private static XElement RTFSampleToXml(RtfSample sample)
         {
-            if (sample.Type == MeasurementType.DTP)
+            if (sample.Type == MeasurementType.PIM)
             {
                 return new XElement(NS + "RTF.DTPSample",
                             new XAttribute("Count", sample.Count),

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Gardezo.BpimCommon;
+using MeasurementType = Gardezo.BpimCommon.MeasurementType;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 
@@ -181,7 +182,7 @@ public class ApiSession
 
                 Measurements.Update (e.Data); 
 
-                if (e.ModeID == ModeId.TimeMode)
+                if (e.ModeID == ModeId.Time)
                 {
                     if (e.Data.Points.Count > 0)
                     {
@@ -228,28 +229,28 @@ public class ApiSession
                             SampleCount++,
                             SampleTotal,
                             e.Data.Finished,
-                            p.Tx[TransmitterID.F1].Frequency_kHz,
-                            p.Tx[TransmitterID.F2].Frequency_kHz,
+                            p.Tx[TransmitterID.Tx1].Frequency_kHz,
+                            p.Tx[TransmitterID.Tx2].Frequency_kHz,
                             0,
                             "",
                             txData,
                             Measurements.Metadata
                                 .Where (pair => e.Data.Points.ContainsKey (pair.Key))
                                 .Select (pair => new ApiServer.Sample.RxData(
-                                    pair.Value.Product.GetRxFrequency_kHz (p.Tx[TransmitterID.F1].Frequency_kHz, p.Tx[TransmitterID.F2].Frequency_kHz),
+                                    pair.Value.Product.GetRxFrequency_kHz (p.Tx[TransmitterID.Tx1].Frequency_kHz, p.Tx[TransmitterID.Tx2].Frequency_kHz),
                                     e.Data.Points[pair.Key].Items[0].Y,
-                                    PimUnitConverter.ToDBc(e.Data.Points[pair.Key].Items[0].Y, p.Tx[TransmitterID.F1].Power_dBm, p.Tx[TransmitterID.F2].Power_dBm),
+                                    PimUnitConverter.ToDBc(e.Data.Points[pair.Key].Items[0].Y, p.Tx[TransmitterID.Tx1].Power_dBm, p.Tx[TransmitterID.Tx2].Power_dBm),
                                     Measurements.Peak[pair.Value.Product].Y,
                                     PimUnitConverter.ToDBc (Measurements.Peak[pair.Value.Product].Y,
-                                        Measurements.Peak[pair.Value.Product].Tx[TransmitterID.F1].Power_dBm,
-                                        Measurements.Peak[pair.Value.Product].Tx[TransmitterID.F2].Power_dBm),
+                                        Measurements.Peak[pair.Value.Product].Tx[TransmitterID.Tx1].Power_dBm,
+                                        Measurements.Peak[pair.Value.Product].Tx[TransmitterID.Tx2].Power_dBm),
                                     pair.Value.Product.Order)
                                     )
                                 .ToArray ()
                         ));
                     }
                 }
-                else if (e.ModeID == ModeId.PimSweepMode)
+                else if (e.ModeID == ModeId.Pim)
                 {
                     if (Samples == null)
                     {
@@ -296,18 +297,18 @@ public class ApiSession
                                     F1_kHz,
                                     F2_kHz,
                                     pair.Value.TxStep_kHz.Value,
-                                    pair.Value.TxSweepID.Value == TransmitterID.F1 ? "F1Up" : "F2Down",
+                                    pair.Value.TxSweepID.Value == TransmitterID.Tx1 ? "F1Up" : "F2Down",
                                     txData,
                                     new[]
                                     {
                                         new ApiServer.Sample.RxData (
                                             p.X,
                                             p.Y,
-                                            PimUnitConverter.ToDBc (p.Y, p.Tx[TransmitterID.F1].Power_dBm, p.Tx[TransmitterID.F2].Power_dBm),
+                                            PimUnitConverter.ToDBc (p.Y, p.Tx[TransmitterID.Tx1].Power_dBm, p.Tx[TransmitterID.Tx2].Power_dBm),
                                             Measurements.Peak[pair.Value.Product].Y,
                                             PimUnitConverter.ToDBc (Measurements.Peak[pair.Value.Product].Y,
-                                                Measurements.Peak[pair.Value.Product].Tx[TransmitterID.F1].Power_dBm,
-                                                Measurements.Peak[pair.Value.Product].Tx[TransmitterID.F2].Power_dBm),
+                                                Measurements.Peak[pair.Value.Product].Tx[TransmitterID.Tx1].Power_dBm,
+                                                Measurements.Peak[pair.Value.Product].Tx[TransmitterID.Tx2].Power_dBm),
                                             pair.Value.Product.Order)
                                     }
                                 ));
@@ -339,7 +340,7 @@ public class ApiSession
                             //Get the total number of points before the adding to the Queue below. It will be used to know when we are done sweeping.
                             SampleTotal = data.Items.Count;
 
-                            if (pair.Value.Type == MeasurementType.Power) //Power Sweeps
+                            if (pair.Value.Type == MeasurementType.PIM) //Power Sweeps
                             {
                                 foreach (var p in data.Items)
                                 {
@@ -348,11 +349,11 @@ public class ApiSession
                                     SampleTotal,
                                     e.Data.Finished,
                                     pair.Value.Type,
-                                    RtfResultsType.ConventionalPhase,                                    
+                                    RtfResultsType.Standard,                                    
                                     pair.Value.Product,
                                     p.X,
                                     p.Y,
-                                    PimUnitConverter.ToDBc(p.Y, p.Tx[TransmitterID.F1].Power_dBm, p.Tx[TransmitterID.F2].Power_dBm)));
+                                    PimUnitConverter.ToDBc(p.Y, p.Tx[TransmitterID.Tx1].Power_dBm, p.Tx[TransmitterID.Tx2].Power_dBm)));
                                 }
 
                                 // The out variable data is reused here. After this lookup it holds
@@ -367,11 +368,11 @@ public class ApiSession
                                             SampleTotal,
                                             e.Data.Finished,
                                             pair.Value.Type,
-                                            RtfResultsType.EnhancedPhase,
+                                            RtfResultsType.Enhanced,
                                             pair.Value.Product,
                                             p.X,
                                             p.Y,
-                                            PimUnitConverter.ToDBc(p.Y, p.Tx[TransmitterID.F1].Power_dBm, p.Tx[TransmitterID.F2].Power_dBm)));
+                                            PimUnitConverter.ToDBc(p.Y, p.Tx[TransmitterID.Tx1].Power_dBm, p.Tx[TransmitterID.Tx2].Power_dBm)));
                                     }
                                 }
 
@@ -388,7 +389,7 @@ public class ApiSession
                                             pair.Value.Product,
                                             p.X,
                                             p.Y,
-                                            PimUnitConverter.ToDBc(p.Y, p.Tx[TransmitterID.F1].Power_dBm, p.Tx[TransmitterID.F2].Power_dBm)));
+                                            PimUnitConverter.ToDBc(p.Y, p.Tx[TransmitterID.Tx1].Power_dBm, p.Tx[TransmitterID.Tx2].Power_dBm)));
                                     }
                                 }
                             }
@@ -401,7 +402,7 @@ public class ApiSession
                                     SampleTotal,
                                     e.Data.Finished,
                                     pair.Value.Type,
-                                    RtfResultsType.ConventionalPhase,
+                                    RtfResultsType.Standard,
                                     p.X,
                                     p.Y));
                                 }
@@ -415,7 +416,7 @@ public class ApiSession
                                             SampleTotal,
                                             e.Data.Finished,
                                             pair.Value.Type,
-                                            RtfResultsType.EnhancedPhase,
+                                            RtfResultsType.Enhanced,
                                             p.X,
                                             p.Y));
                                     }
@@ -468,7 +469,7 @@ public class ApiSession
                     // In RTF mode both the RTF and DTP sweep queues are completed together, so
                     // both must be non-null when the final event arrives. Other modes complete
                     // only Samples.
-                    if (e.ModeID == ModeId.RtfMode)
+                    if (e.ModeID == ModeId.Rtf)
                     {
                         RtfSamples.CompleteAdding();
                         DtpSweepSamples.CompleteAdding();

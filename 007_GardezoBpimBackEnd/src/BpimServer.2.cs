@@ -19,7 +19,6 @@ using System.Net;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
 using static Gardezo.FtdiSharp.FTDIUtil;
-using Gardezo.BpimCommonServer;
 
 
 namespace Gardezo.BpimBackEnd
@@ -73,7 +72,7 @@ namespace Gardezo.BpimBackEnd
                 m_webServer.Stop(10000);
 
                 // Log level to verbose
-                LogLevel = LogLevel.Verbose;
+                LogLevel = LogLevel.Debug;
             }
             catch (Exception ex)
             {
@@ -144,19 +143,19 @@ namespace Gardezo.BpimBackEnd
                             m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + "  Received IP: " + receivedIP);
                             if (SystemConfiguration.Transceivers.TryGetValue(trans.Key, out var confIQA))
                             {
-                                // A power value of "0" marks the transceiver Injected and its
-                                // front end Connected. This happens only if the transceiver was
-                                // not already Injected and a front end exists under the same key.
+                                // A power value of "0" marks the transceiver NoPower and its
+                                // front end Available. This happens only if the transceiver was
+                                // not already NoPower and a front end exists under the same key.
                                 if (message[1] == "0")
                                 {
                                     m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " Powered OFF");
-                                    if (confIQA.Status != ModuleStatus.Injected)
+                                    if (confIQA.Status != ModuleStatus.InUse)
                                     {
                                         if (SystemConfiguration.FrontEnds.TryGetValue(trans.Key, out var confTma))
                                         {
                                             m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " No Power");
-                                            confIQA.Status = ModuleStatus.Injected;
-                                            confTma.Status = ModuleStatus.Connected;
+                                            confIQA.Status = ModuleStatus.InUse;
+                                            confTma.Status = ModuleStatus.Available;
                                             this.InstrumentStatusChanged();
                                         }
                                     }
@@ -164,15 +163,15 @@ namespace Gardezo.BpimBackEnd
                                 else if (message[1] == "1")
                                 {
                                     m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " Powered ON");
-                                    // A power value of "1" restores Connected only from Injected
-                                    // or Instrument_Not_Injected. Other states, such as NoPower or
-                                    // Disconnected, are left unchanged.
-                                    if (confIQA.Status == ModuleStatus.Injected || confIQA.Status == ModuleStatus.Instrument_Not_Injected)
+                                    // A power value of "1" restores Available only from NoPower
+                                    // or NotConnected. Other states, such as InUse or
+                                    // Uncalibrated, are left unchanged.
+                                    if (confIQA.Status == ModuleStatus.InUse || confIQA.Status == ModuleStatus.NotConnected)
                                     {
                                         if (SystemConfiguration.FrontEnds.TryGetValue(trans.Key, out var confTma))
                                         {
-                                            confIQA.Status = ModuleStatus.Connected;
-                                            confTma.Status = ModuleStatus.Connected;
+                                            confIQA.Status = ModuleStatus.Available;
+                                            confTma.Status = ModuleStatus.Available;
                                             m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " Available");
                                             this.InstrumentStatusChanged();
                                         }
@@ -211,7 +210,7 @@ namespace Gardezo.BpimBackEnd
                     // If there is another open ACE device that is different, alert the user
                     if (m_ace.IsOpen && m_ace.SerialNumber != serialNumber)
                     {
-                        NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Multiple ACE devices detected",
+                        NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Multiple ACE devices detected",
                             "Only one ACE device should be connected to the PC", "Please disconnect any connected ACE devices before connecting a new one"));
                     }
 
@@ -295,19 +294,19 @@ namespace Gardezo.BpimBackEnd
             // transceiver only.
             if (SystemConfiguration.Transceivers.TryGetValue(baseSerialNumber, out var tx))
             {
-                tx.Status = ModuleStatus.Instrument_Not_Injected;
+                tx.Status = ModuleStatus.NotConnected;
                 // Only iBA instruments share one serial between front end and transceiver, so only
                 // their front end is marked not injected here.
-                if (tx.InstrumentType == InstrumentType.iBA && SystemConfiguration.FrontEnds.TryGetValue(baseSerialNumber, out var fe))
+                if (tx.InstrumentType == InstrumentType.Iba && SystemConfiguration.FrontEnds.TryGetValue(baseSerialNumber, out var fe))
                 {
-                    fe.Status = ModuleStatus.Instrument_Not_Injected;
+                    fe.Status = ModuleStatus.NotConnected;
                 }
 
                 InstrumentStatusChanged();
             }
             else if (SystemConfiguration.Rtfs.TryGetValue(baseSerialNumber, out var rtf))
             {
-                rtf.Status = ModuleStatus.Instrument_Not_Injected;
+                rtf.Status = ModuleStatus.NotConnected;
                 // RTFs are not part of the instrument status derivation, so only a configuration
                 // change is raised.
                 OnSystemConfigurationChanged(SystemConfiguration);
@@ -328,7 +327,7 @@ namespace Gardezo.BpimBackEnd
             // serial, including the port suffix, is then looked up in UsbDevices.
             if (!m_ftdiMonitor.UsbInstruments.TryGetValue(baseSerialNumber, out FTDIDeviceInfo device))
             {
-                DeviceInfo[] devActual = GetDeviceList();
+                List<DeviceInfo> devActual = GetDeviceList();
                 foreach (DeviceInfo FTdevice in devActual)
                 {
                     // A device that has no ':' in its serial number keeps its whole serial as the
@@ -354,9 +353,9 @@ namespace Gardezo.BpimBackEnd
 
             switch (device.DeviceType)
             {
-                case FTDIDevices.DEVICE_TYPE.BPIM:
-                case FTDIDevices.DEVICE_TYPE.IqaTransceiver:
-                case FTDIDevices.DEVICE_TYPE.IqaFrontEnd:
+                case FTDIDevices.DEVICE_TYPE.BPIM_F_TR:
+                case FTDIDevices.DEVICE_TYPE.BPIM_E_TR:
+                case FTDIDevices.DEVICE_TYPE.IVA:
                     // Refresh failures are swallowed so that one bad device type does not stop the
                     // configuration update below.
                     try
@@ -366,7 +365,7 @@ namespace Gardezo.BpimBackEnd
                     }
                     catch { }
                     break;
-                case FTDIDevices.DEVICE_TYPE.iBA:
+                case FTDIDevices.DEVICE_TYPE.IBA:
                     try
                     {
                         IbaFrontEndManager.Refresh();
@@ -381,7 +380,7 @@ namespace Gardezo.BpimBackEnd
                     }
                     catch { }
                     break;
-                case FTDIDevices.DEVICE_TYPE.Aisg:
+                case FTDIDevices.DEVICE_TYPE.AISG_MODEM:
                     try
                     {
                         m_aisgManager.Refresh();
@@ -524,9 +523,9 @@ namespace Gardezo.BpimBackEnd
 
         public void InstrumentStatusChanged()
         {
-            // Instrument status is derived from its front end and transceiver. Connected needs
-            // both connected. Otherwise the first match wins in this order: NoPower on either,
-            // Instrument_Not_Injected on either, Injected on the transceiver, Disconnected on
+            // Instrument status is derived from its front end and transceiver. Available needs
+            // both connected. Otherwise the first match wins in this order: InUse on either,
+            // NotConnected on either, NoPower on the transceiver, Uncalibrated on
             // either. If none match, the previous status is kept.
             lock (m_systemConfigLock)
             {
@@ -543,36 +542,36 @@ namespace Gardezo.BpimBackEnd
 
                     if (fe is not null && trans is not null)
                     {
-                        if (fe.Status == ModuleStatus.Connected && trans.Status == ModuleStatus.Connected)
+                        if (fe.Status == ModuleStatus.Available && trans.Status == ModuleStatus.Available)
                         {
-                            instrument.Status = ModuleStatus.Connected;
+                            instrument.Status = ModuleStatus.Available;
                         }
-                        else if (fe.Status == ModuleStatus.NoPower || trans.Status == ModuleStatus.NoPower)
+                        else if (fe.Status == ModuleStatus.InUse || trans.Status == ModuleStatus.InUse)
                         {
-                            instrument.Status = ModuleStatus.NoPower;
+                            instrument.Status = ModuleStatus.InUse;
                         }
-                        else if (fe.Status == ModuleStatus.Instrument_Not_Injected || trans.Status == ModuleStatus.Instrument_Not_Injected)
+                        else if (fe.Status == ModuleStatus.NotConnected || trans.Status == ModuleStatus.NotConnected)
                         {
-                            instrument.Status = ModuleStatus.Instrument_Not_Injected;
+                            instrument.Status = ModuleStatus.NotConnected;
                         }
-                        else if (trans.Status == ModuleStatus.Injected)
+                        else if (trans.Status == ModuleStatus.InUse)
                         {
-                            instrument.Status = ModuleStatus.Injected;
+                            instrument.Status = ModuleStatus.InUse;
                         }
-                        else if (fe.Status == ModuleStatus.Disconnected || trans.Status == ModuleStatus.Disconnected)
+                        else if (fe.Status == ModuleStatus.Uncalibrated || trans.Status == ModuleStatus.Uncalibrated)
                         {
-                            instrument.Status = ModuleStatus.Disconnected;
+                            instrument.Status = ModuleStatus.Uncalibrated;
                         }
                     }
                 }
 
-                // A group starts as Connected and is downgraded. Precedence is a missing member,
-                // then Instrument_Not_Injected, then Injected, then Disconnected, then NoPower. A
-                // group with no instrument IDs stays Connected.
+                // A group starts as Available and is downgraded. Precedence is a missing member,
+                // then NotConnected, then NoPower, then Uncalibrated, then InUse. A
+                // group with no instrument IDs stays Available.
                 foreach (var (_, instrumentGroup) in SystemConfiguration.InstrumentGroups)
                 {
                     // Assume it is available and override if it's not
-                    instrumentGroup.Status = ModuleStatus.Connected;
+                    instrumentGroup.Status = ModuleStatus.Available;
                     var instruments = SystemConfiguration.Instruments.Where(i => instrumentGroup.InstrumentIds.Contains(i.Key)).Select(i => i.Value).ToList();
                     foreach (var ins in instruments)
                     {
@@ -583,23 +582,23 @@ namespace Gardezo.BpimBackEnd
                     // also make the counts differ.
                     if (instruments.Count < instrumentGroup.InstrumentIds.Count)
                     {
-                        instrumentGroup.Status = ModuleStatus.Instrument_Not_Injected;
+                        instrumentGroup.Status = ModuleStatus.NotConnected;
                     }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.Instrument_Not_Injected))
+                    else if (instruments.Any(i => i.Status == ModuleStatus.NotConnected))
                     {
-                        instrumentGroup.Status = ModuleStatus.Instrument_Not_Injected;
+                        instrumentGroup.Status = ModuleStatus.NotConnected;
                     }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.Injected))
+                    else if (instruments.Any(i => i.Status == ModuleStatus.InUse))
                     {
-                        instrumentGroup.Status = ModuleStatus.Injected;
+                        instrumentGroup.Status = ModuleStatus.InUse;
                     }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.Disconnected))
+                    else if (instruments.Any(i => i.Status == ModuleStatus.Uncalibrated))
                     {
-                        instrumentGroup.Status = ModuleStatus.Disconnected;
+                        instrumentGroup.Status = ModuleStatus.Uncalibrated;
                     }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.NoPower))
+                    else if (instruments.Any(i => i.Status == ModuleStatus.InUse))
                     {
-                        instrumentGroup.Status = ModuleStatus.NoPower;
+                        instrumentGroup.Status = ModuleStatus.InUse;
                     }
                 }
             }
@@ -656,7 +655,7 @@ namespace Gardezo.BpimBackEnd
                 }
 
                 SystemConfiguration = SystemConfigurationManager.Configuration;
-                if (SystemConfigurationManager.Configuration.CustomFeatures.HuaweiPimFinder)
+                if (SystemConfigurationManager.Configuration.CustomFeatures.GalvorioPimFinder)
                 {
                     m_logger?.LogInfo("Custom features available: Huawei Pim Finder");
                 }

@@ -12,8 +12,9 @@ using Gardezo.BpimCore.Transceiver;
 using Gardezo.IqaCore;
 using Gardezo.NimbusCommon.Models;
 using Gardezo.Platform;
-using Instrument = Gardezo.BpimCore.Instrument;
+using Instrument = Gardezo.BpimBackEnd.Instrument;
 using Notification = Gardezo.BpimCommon.Notification;
+using NotificationType = Gardezo.BpimCommon.NotificationType;
 using Path = System.IO.Path;
 
 namespace Gardezo.BpimBackEnd
@@ -46,7 +47,7 @@ namespace Gardezo.BpimBackEnd
                     if (SystemConfiguration == null)
                     {
                         m_notificationManager.AddNotification(
-                            new Notification(NotificationType.ERROR,
+                            new Notification(NotificationType.Error,
                                 "Unable to update SystemConfiguration",
                                 "The SystemConfiguration has not yet been created"
                             ));
@@ -54,7 +55,7 @@ namespace Gardezo.BpimBackEnd
                     }
 
                     // This snapshot of each transceiver's status is taken before the reset below
-                    // sets everything to DISABLED. The restore loops at the end of the method read
+                    // sets everything to NotConnected. The restore loops at the end of the method read
                     // it back, so it must be taken first.
                     foreach (var (key, transceiver) in SystemConfiguration.Transceivers)
                     {
@@ -71,18 +72,18 @@ namespace Gardezo.BpimBackEnd
                     // reset all
                     foreach (var frontEnd in SystemConfiguration.FrontEnds.Values)
                     {
-                        frontEnd.Status = ModuleStatus.DISABLED;
+                        frontEnd.Status = ModuleStatus.NotConnected;
                         frontEnd.Options = "";
                     }
 
                     foreach (var transceiver in SystemConfiguration.Transceivers.Values)
                     {
-                        transceiver.Status = ModuleStatus.DISABLED;
+                        transceiver.Status = ModuleStatus.NotConnected;
                     }
 
                     foreach (var rtf in SystemConfiguration.Rtfs.Values)
                     {
-                        rtf.Status = ModuleStatus.DISABLED;
+                        rtf.Status = ModuleStatus.NotConnected;
                     }
 
                     // We need to update the instruments configured tests BEFORE the InstrumentGroups are checked,
@@ -131,13 +132,13 @@ namespace Gardezo.BpimBackEnd
                                         SerialNumber = device.Key,
                                         Model = device.Value.Model,
                                         BuildStandard = device.Value.FrontEnd.Configuration.BuildStandard,
-                                        InstrumentType = InstrumentType.SIMULATED
+                                        InstrumentType = InstrumentType.Simulated
                                     };
                                     SystemConfiguration.FrontEnds.TryAdd(device.Key, frontEndInfo);
                                 }
                                 // even if already existing in the system configuration, make the FE available
-                                // as it was reset to DISABLED above, after a UpdateSystemConfiguration call
-                                frontEndInfo.Status = SystemConfiguration.EnableSimulatedInstruments ? ModuleStatus.AVAILABLE : ModuleStatus.DISABLED;
+                                // as it was reset to NotConnected above, after a UpdateSystemConfiguration call
+                                frontEndInfo.Status = SystemConfiguration.EnableSimulatedInstruments ? ModuleStatus.Available : ModuleStatus.NotConnected;
 
                                 if (!SystemConfiguration.Transceivers.TryGetValue(device.Key, out var transceiverInfo))
                                 {
@@ -145,15 +146,15 @@ namespace Gardezo.BpimBackEnd
                                     {
                                         Model = device.Value.Transceiver.Configuration.Model,
                                         BuildStandard = device.Value.Transceiver.Configuration.BuildStandard,
-                                        InstrumentType = InstrumentType.SIMULATED
+                                        InstrumentType = InstrumentType.Simulated
                                     };
                                     SystemConfiguration.Transceivers.TryAdd(device.Key, transceiverInfo);
                                 }
 
                                 if (device.Value.Transceiver?.Calibration == null)
-                                    transceiverInfo.Status = ModuleStatus.UNCALIBRATED;
+                                    transceiverInfo.Status = ModuleStatus.Uncalibrated;
                                 else
-                                    transceiverInfo.Status = ModuleStatus.AVAILABLE;
+                                    transceiverInfo.Status = ModuleStatus.Available;
 
                                 // An existing instrument is matched only by transceiver serial
                                 // number, which for simulated devices is the device key. An
@@ -199,17 +200,17 @@ namespace Gardezo.BpimBackEnd
                         if (bpimFrontEnd.Calibration == null)
                         {
                             frontEndInfo.SerialNumber = "";
-                            frontEndInfo.Status = ModuleStatus.UNCALIBRATED;
+                            frontEndInfo.Status = ModuleStatus.Uncalibrated;
                         }
                         else
                         {
                             frontEndInfo.SerialNumber = bpimFrontEnd.Calibration.SerialNumber;
-                            frontEndInfo.Status = ModuleStatus.AVAILABLE;
+                            frontEndInfo.Status = ModuleStatus.Available;
                         }
 
                         frontEndInfo.Model = bpimFrontEnd.Configuration.Model;
                         frontEndInfo.BuildStandard = bpimFrontEnd.Configuration.BuildStandard;
-                        frontEndInfo.InstrumentType = InstrumentType.BPIM;
+                        frontEndInfo.InstrumentType = InstrumentType.Bpim;
 
                         // Option letters are appended in a fixed order D, B, F, then the custom
                         // option number. For example, D and F with custom option 3 give "DF3". A
@@ -245,15 +246,15 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         // A transceiver counts as calibrated only when it has both a Calibration
-                        // object and a CalFile path. Otherwise it is marked UNCALIBRATED.
+                        // object and a CalFile path. Otherwise it is marked Uncalibrated.
                         if (bpimTransceiver.Calibration == null || bpimTransceiver.Calibration.CalFile == null)
-                            transceiverInfo.Status = ModuleStatus.UNCALIBRATED;
+                            transceiverInfo.Status = ModuleStatus.Uncalibrated;
                         else
-                            transceiverInfo.Status = ModuleStatus.AVAILABLE;
+                            transceiverInfo.Status = ModuleStatus.Available;
 
                         transceiverInfo.Model = bpimTransceiver.Configuration.Model;
                         transceiverInfo.BuildStandard = bpimTransceiver.Configuration.BuildStandard;
-                        transceiverInfo.InstrumentType = InstrumentType.BPIM;
+                        transceiverInfo.InstrumentType = InstrumentType.Bpim;
                     }
 
                     // Check iQA front ends status
@@ -266,12 +267,12 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         frontEndInfo.SerialNumber = iqaFrontEnd.SerialNumber;
-                        // iQA and iBA front ends are always marked AVAILABLE here. There is no
+                        // iQA and iBA front ends are always marked Available here. There is no
                         // calibration check for them.
-                        frontEndInfo.Status = ModuleStatus.AVAILABLE;
+                        frontEndInfo.Status = ModuleStatus.Available;
                         frontEndInfo.Model = iqaFrontEnd.Configuration.Model;
                         frontEndInfo.BuildStandard = iqaFrontEnd.Configuration.BuildStandard;
-                        frontEndInfo.InstrumentType = InstrumentType.IQA;
+                        frontEndInfo.InstrumentType = InstrumentType.Iqa;
                     }
 
                     // Check iQA transceivers status
@@ -284,13 +285,13 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         if (iqaTransceiver.Calibration == null || iqaTransceiver.Calibration.CalFile == null)
-                            transceiverInfo.Status = ModuleStatus.UNCALIBRATED;
+                            transceiverInfo.Status = ModuleStatus.Uncalibrated;
                         else
-                            transceiverInfo.Status = ModuleStatus.AVAILABLE;
+                            transceiverInfo.Status = ModuleStatus.Available;
 
                         transceiverInfo.Model = iqaTransceiver.Configuration.Model;
                         transceiverInfo.BuildStandard = iqaTransceiver.Configuration.BuildStandard;
-                        transceiverInfo.InstrumentType = InstrumentType.IQA;
+                        transceiverInfo.InstrumentType = InstrumentType.Iqa;
                     }
                     // Check iBA front ends status
                     foreach (var (_, ibaFrontEnd) in IbaFrontEndManager.FrontEnds)
@@ -302,10 +303,10 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         frontEndInfo.SerialNumber = ibaFrontEnd.SerialNumber;
-                        frontEndInfo.Status = ModuleStatus.AVAILABLE;
+                        frontEndInfo.Status = ModuleStatus.Available;
                         frontEndInfo.Model = ibaFrontEnd.Configuration.Model;
                         frontEndInfo.BuildStandard = ibaFrontEnd.Configuration.BuildStandard;
-                        frontEndInfo.InstrumentType = InstrumentType.IBA;
+                        frontEndInfo.InstrumentType = InstrumentType.Iba;
                         m_logger?.LogDebug($"[UpdateSystemConfiguration] Setting {frontEndInfo.InstrumentType} {frontEndInfo.SerialNumber} FE to available");
 
                     }
@@ -320,13 +321,13 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         if (ibaTransceiver.Calibration == null || ibaTransceiver.Calibration.CalFile == null)
-                            transceiverInfo.Status = ModuleStatus.UNCALIBRATED;
+                            transceiverInfo.Status = ModuleStatus.Uncalibrated;
                         else
-                            transceiverInfo.Status = ModuleStatus.AVAILABLE;
+                            transceiverInfo.Status = ModuleStatus.Available;
 
                         transceiverInfo.Model = ibaTransceiver.Configuration.Model;
                         transceiverInfo.BuildStandard = ibaTransceiver.Configuration.BuildStandard;
-                        transceiverInfo.InstrumentType = InstrumentType.IBA;
+                        transceiverInfo.InstrumentType = InstrumentType.Iba;
                     }
 
                     // Check RTFs status
@@ -338,14 +339,14 @@ namespace Gardezo.BpimBackEnd
                             SystemConfiguration.Rtfs.TryAdd(rtfModule.SerialNumber, rtfInfo);
                         }
 
-                        rtfInfo.Status = ModuleStatus.AVAILABLE;
+                        rtfInfo.Status = ModuleStatus.Available;
                         rtfInfo.Model = rtfModule.Model;
                     }
 
                     // Now check instrument status from Nimbus POV
                     m_logger?.LogDebug($"[BPIMServer.UpdateSystemConfiguration] Checking instruments in use.");
                     // This pass depends on the module statuses set above. The first instrument
-                    // found using a module marks it INUSE, so a second instrument on the same
+                    // found using a module marks it InUse, so a second instrument on the same
                     // module throws. That throw ends the whole update, but the outer catch still
                     // lets the save run.
                     foreach (var instrument in Instruments.Values)
@@ -354,32 +355,32 @@ namespace Gardezo.BpimBackEnd
                         var transceiverSerialNumber = "";
                         switch (instrument.InstrumentType)
                         {
-                            case InstrumentType.BPIM:
+                            case InstrumentType.Bpim:
                                 // check front end
                                 frontEndSerialNumber = ((BpimFrontEnd)instrument.Bpim.FrontEnd).DeviceID;
                                 if (SystemConfiguration.FrontEnds.TryGetValue(frontEndSerialNumber, out var feSysInfo))
                                 {
-                                    if (feSysInfo.Status == ModuleStatus.INUSE)
+                                    if (feSysInfo.Status == ModuleStatus.InUse)
                                     {
                                         throw new SystemException("Two instruments are using the same front end module (" +
                                             frontEndSerialNumber + ") at the same time.");
                                     }
 
-                                    if (feSysInfo.Status == ModuleStatus.UNCALIBRATED)
+                                    if (feSysInfo.Status == ModuleStatus.Uncalibrated)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
                                         throw new SystemException($"The front end module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    if (feSysInfo.Status == ModuleStatus.DISABLED && instrument.Status != InstrumentStatus.NOT_CONNECTED)
+                                    if (feSysInfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"The front end module for instrument {instrument.Id} ({instrument.Model}) is not connected.");
                                     }
 
-                                    if (instrument.Status == InstrumentStatus.IN_USE && instrument.ClientsCount > 0)
+                                    if (instrument.Status == InstrumentStatus.Running && instrument.ClientsCount > 0)
                                     {
-                                        feSysInfo.Status = ModuleStatus.INUSE;
+                                        feSysInfo.Status = ModuleStatus.InUse;
                                     }
                                 }
 
@@ -387,61 +388,61 @@ namespace Gardezo.BpimBackEnd
                                 transceiverSerialNumber = ((BpimTransceiver)instrument.Bpim.Transceiver).SerialNumber;
                                 if (SystemConfiguration.Transceivers.TryGetValue(transceiverSerialNumber, out var tsysinfo))
                                 {
-                                    if (tsysinfo.Status == ModuleStatus.INUSE)
+                                    if (tsysinfo.Status == ModuleStatus.InUse)
                                     {
                                         throw new SystemException("Two instruments are using the same transceiver module (" +
                                             transceiverSerialNumber + ") at the same time.");
                                     }
 
-                                    if (tsysinfo.Status == ModuleStatus.UNCALIBRATED)
+                                    if (tsysinfo.Status == ModuleStatus.Uncalibrated)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
                                         throw new SystemException($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    if (tsysinfo.Status == ModuleStatus.DISABLED && instrument.Status != InstrumentStatus.NOT_CONNECTED)
+                                    if (tsysinfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"The transceiver module for instrument {instrument.Id} ({instrument.Model}) is not connected.");
                                     }
 
-                                    if (instrument.Status == InstrumentStatus.IN_USE && instrument.ClientsCount > 0)
+                                    if (instrument.Status == InstrumentStatus.Running && instrument.ClientsCount > 0)
                                     {
-                                        tsysinfo.Status = ModuleStatus.INUSE;
+                                        tsysinfo.Status = ModuleStatus.InUse;
                                     }
                                 }
                                 break;
 
-                            case InstrumentType.IQA:
+                            case InstrumentType.Iqa:
                                 // check front end
                                 frontEndSerialNumber = ((IqaFrontEnd)instrument.Bpim.FrontEnd).SerialNumber;
                                 if (SystemConfiguration.FrontEnds.TryGetValue(frontEndSerialNumber, out var iqaFeSysInfo))
                                 {
-                                    if (iqaFeSysInfo.Status == ModuleStatus.INUSE)
+                                    if (iqaFeSysInfo.Status == ModuleStatus.InUse)
                                     {
                                         throw new SystemException("Two instruments are using the same front end module at the same time.");
                                     }
 
-                                    if (iqaFeSysInfo.Status == ModuleStatus.UNCALIBRATED)
+                                    if (iqaFeSysInfo.Status == ModuleStatus.Uncalibrated)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
                                         throw new SystemException($"The front end module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    // DISABLED is when the front end support file is not found
-                                    if (iqaFeSysInfo.Status == ModuleStatus.DISABLED && instrument.Status != InstrumentStatus.NOT_CONNECTED)
+                                    // NotConnected is when the front end support file is not found
+                                    if (iqaFeSysInfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"iQA ({instrument.Id}, {instrument.Model}) is not connected.");
                                         // This break leaves the switch, not just the if. An iQA
-                                        // instrument whose front end is DISABLED therefore never
-                                        // has its transceiver checked or marked INUSE.
+                                        // instrument whose front end is NotConnected therefore never
+                                        // has its transceiver checked or marked InUse.
                                         break;
                                     }
 
-                                    if (instrument.Status == InstrumentStatus.IN_USE && instrument.ClientsCount > 0)
+                                    if (instrument.Status == InstrumentStatus.Running && instrument.ClientsCount > 0)
                                     {
-                                        iqaFeSysInfo.Status = ModuleStatus.INUSE;
+                                        iqaFeSysInfo.Status = ModuleStatus.InUse;
                                     }
                                 }
 
@@ -449,56 +450,56 @@ namespace Gardezo.BpimBackEnd
                                 transceiverSerialNumber = ((IqaTransceiver)instrument.Bpim.Transceiver).SerialNumber;
                                 if (SystemConfiguration.Transceivers.TryGetValue(transceiverSerialNumber, out var iqaTsysinfo))
                                 {
-                                    if (iqaTsysinfo.Status == ModuleStatus.INUSE)
+                                    if (iqaTsysinfo.Status == ModuleStatus.InUse)
                                     {
                                         throw new SystemException("Two instruments are using the same transceiver module at the same time.");
                                     }
 
-                                    if (iqaTsysinfo.Status == ModuleStatus.UNCALIBRATED)
+                                    if (iqaTsysinfo.Status == ModuleStatus.Uncalibrated)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
                                         throw new SystemException($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    // DISABLED is when the transceiver support file is not found
-                                    if (iqaTsysinfo.Status == ModuleStatus.DISABLED && instrument.Status != InstrumentStatus.NOT_CONNECTED)
+                                    // NotConnected is when the transceiver support file is not found
+                                    if (iqaTsysinfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"iQA ({instrument.Id}, {instrument.Model}) is not connected.");
                                     }
-                                    else if (instrument.Status == InstrumentStatus.IN_USE && instrument.ClientsCount > 0)
+                                    else if (instrument.Status == InstrumentStatus.Running && instrument.ClientsCount > 0)
                                     {
-                                        iqaTsysinfo.Status = ModuleStatus.INUSE;
+                                        iqaTsysinfo.Status = ModuleStatus.InUse;
                                     }
                                 }
                                 break;
 
-                            case InstrumentType.IBA:
+                            case InstrumentType.Iba:
                                 // check front end
                                 frontEndSerialNumber = ((IbaFrontEnd)instrument.Bpim.FrontEnd).SerialNumber;
                                 if (SystemConfiguration.FrontEnds.TryGetValue(frontEndSerialNumber, out var ibaFeSysInfo))
                                 {
-                                    if (ibaFeSysInfo.Status == ModuleStatus.INUSE)
+                                    if (ibaFeSysInfo.Status == ModuleStatus.InUse)
                                     {
                                         throw new SystemException("Two instruments are using the same front end module at the same time.");
                                     }
 
-                                    if (ibaFeSysInfo.Status == ModuleStatus.UNCALIBRATED)
+                                    if (ibaFeSysInfo.Status == ModuleStatus.Uncalibrated)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
                                         throw new SystemException($"The front end module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    if (ibaFeSysInfo.Status == ModuleStatus.DISABLED && instrument.Status != InstrumentStatus.NOT_CONNECTED)
+                                    if (ibaFeSysInfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"iBA ({instrument.Id}, {instrument.Model}) is not connected.");
                                         break;
                                     }
 
-                                    if (instrument.Status == InstrumentStatus.IN_USE && instrument.ClientsCount > 0)
+                                    if (instrument.Status == InstrumentStatus.Running && instrument.ClientsCount > 0)
                                     {
-                                        ibaFeSysInfo.Status = ModuleStatus.INUSE;
+                                        ibaFeSysInfo.Status = ModuleStatus.InUse;
                                     }
                                 }
 
@@ -506,30 +507,30 @@ namespace Gardezo.BpimBackEnd
                                 transceiverSerialNumber = ((IbaTransceiver)instrument.Bpim.Transceiver).SerialNumber;
                                 if (SystemConfiguration.Transceivers.TryGetValue(transceiverSerialNumber, out var ibaTsysinfo))
                                 {
-                                    if (ibaTsysinfo.Status == ModuleStatus.INUSE)
+                                    if (ibaTsysinfo.Status == ModuleStatus.InUse)
                                     {
                                         throw new SystemException("Two instruments are using the same transceiver module at the same time.");
                                     }
 
                                     // To allow testing without a calibrated transceiver
-                                    if (ibaTsysinfo.Status == ModuleStatus.UNCALIBRATED)
+                                    if (ibaTsysinfo.Status == ModuleStatus.Uncalibrated)
                                     {
                                         m_logger?.LogWarning($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    // DISABLED is when the transceiver support file is not found
-                                    else if (ibaTsysinfo.Status == ModuleStatus.DISABLED && instrument.Status != InstrumentStatus.NOT_CONNECTED)
+                                    // NotConnected is when the transceiver support file is not found
+                                    else if (ibaTsysinfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"iBA ({instrument.Id}, {instrument.Model}) is not connected.");
-                                        // This break leaves the switch, so a DISABLED iBA
-                                        // transceiver is never marked INUSE.
+                                        // This break leaves the switch, so a NotConnected iBA
+                                        // transceiver is never marked InUse.
                                         break;
                                     }
 
-                                    if (instrument.Status == InstrumentStatus.IN_USE && instrument.ClientsCount > 0)
+                                    if (instrument.Status == InstrumentStatus.Running && instrument.ClientsCount > 0)
                                     {
-                                        ibaTsysinfo.Status = ModuleStatus.INUSE;
+                                        ibaTsysinfo.Status = ModuleStatus.InUse;
                                     }
                                 }
                                 break;
@@ -546,7 +547,7 @@ namespace Gardezo.BpimBackEnd
                         var instrumentCreated = false;
                         foreach (var (bpimFrontEndSn, frontEndInfo) in SystemConfiguration.FrontEnds)
                         {
-                            if (frontEndInfo.InstrumentType == InstrumentType.BPIM)
+                            if (frontEndInfo.InstrumentType == InstrumentType.Bpim)
                             {
                                 var model = frontEndInfo.Model;
                                 // The model is cut at the first "-FE", so "ABC-FE2" becomes "ABC".
@@ -556,9 +557,9 @@ namespace Gardezo.BpimBackEnd
                                     model = model.Remove(model.IndexOf("-FE"));
                                 foreach (var (bpimTransceiverSn, transceiverInfo) in SystemConfiguration.Transceivers)
                                 {
-                                    if (transceiverInfo.InstrumentType == InstrumentType.BPIM &&
-                                        frontEndInfo.Status == ModuleStatus.AVAILABLE &&
-                                        transceiverInfo.Status == ModuleStatus.AVAILABLE)
+                                    if (transceiverInfo.InstrumentType == InstrumentType.Bpim &&
+                                        frontEndInfo.Status == ModuleStatus.Available &&
+                                        transceiverInfo.Status == ModuleStatus.Available)
                                     {
                                         var fullInstrumentModel = model;
                                         if (!String.IsNullOrWhiteSpace(frontEndInfo.Options))
@@ -593,14 +594,14 @@ namespace Gardezo.BpimBackEnd
                         // list.
                         instrument.SupportedRtfModels = new List<string>();
 
-                        if (instrument.InstrumentType == InstrumentType.IBA)
+                        if (instrument.InstrumentType == InstrumentType.Iba)
                         {
                             if (IbaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber, out var iba))
                             {
                                 instrument.SupportedRtfModels = iba.SupportedRtfModels;
                             }
                         }
-                        else if (instrument.InstrumentType == InstrumentType.IQA)
+                        else if (instrument.InstrumentType == InstrumentType.Iqa)
                         {
                             if (IqaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber, out var iqa))
                             {
@@ -611,7 +612,7 @@ namespace Gardezo.BpimBackEnd
 
                     foreach (var (_, instrument) in SystemConfiguration.Instruments)
                     {
-                        if (instrument.InstrumentType == InstrumentType.IQA)
+                        if (instrument.InstrumentType == InstrumentType.Iqa)
                         {
                             if (IqaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber, out var iqa))
                             {
@@ -629,7 +630,7 @@ namespace Gardezo.BpimBackEnd
                     {
                         switch (instrument.InstrumentType)
                         {
-                            case InstrumentType.IBA:
+                            case InstrumentType.Iba:
                                 if (IbaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber,
                                     out var ibaTransceiver))
                                 {
@@ -699,7 +700,7 @@ namespace Gardezo.BpimBackEnd
 
                                 break;
 
-                            case InstrumentType.IQA:
+                            case InstrumentType.Iqa:
                                 if (IqaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber,
                                     out var iqaTransceiver))
                                 {
@@ -757,7 +758,7 @@ namespace Gardezo.BpimBackEnd
 
                                 break;
 
-                            case InstrumentType.BPIM:
+                            case InstrumentType.Bpim:
                                 if (BpimTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber,
                                     out var bpimTransceiver))
                                 {
@@ -866,7 +867,7 @@ namespace Gardezo.BpimBackEnd
 
                                 break;
 
-                            case InstrumentType.SIMULATED:
+                            case InstrumentType.Simulated:
                                 // A simulated instrument whose device is no longer in m_simDevices
                                 // keeps its stored dates.
                                 if (m_simDevices.TryGetValue(instrument.TransceiverSerialNumber, out var sim))
@@ -897,7 +898,7 @@ namespace Gardezo.BpimBackEnd
 
                     foreach (var instrument in SystemConfiguration.Instruments.Values)
                     {
-                        if (instrument.InstrumentType == InstrumentType.IBA)
+                        if (instrument.InstrumentType == InstrumentType.Iba)
                         {
                             try
                             {
@@ -936,7 +937,7 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         else if (SystemConfiguration.EnableSimulatedInstruments
-                            && instrument.InstrumentType == InstrumentType.SIMULATED)
+                            && instrument.InstrumentType == InstrumentType.Simulated)
                         {
                             // Simulated instruments always get the feature, expiring 365 days from
                             // today.
@@ -948,7 +949,7 @@ namespace Gardezo.BpimBackEnd
                     // Restore the module status kept from before the reset.
                     m_logger?.LogDebug($"[BPIMServer.UpdateSystemConfiguration] Updating instrument status.");
                     // This runs last and writes the snapshot taken at the start back over the
-                    // statuses computed above, INUSE included. This happens only for modules both
+                    // statuses computed above, InUse included. This happens only for modules both
                     // known to a manager and present in the snapshot.
                     foreach (var (key, transceiver) in BpimTransceiverManager.Transceivers)
                     {
@@ -973,14 +974,14 @@ namespace Gardezo.BpimBackEnd
                         if (SystemConfiguration.FrontEnds.TryGetValue(frontEnd.SerialNumber, out var systemFrontEnd) &&
                             m_systemTransceiversStatus.TryGetValue(key, out var status))
                         {
-                            // keep AVAILABLE or UNCALIBRATED imported from system configuration file
-                            if (status != ModuleStatus.ERROR)
+                            // keep Available or Uncalibrated imported from system configuration file
+                            if (status != ModuleStatus.NoPower)
                             {
                                 systemFrontEnd.Status = status;
                             }
                             else
                             {
-                                systemFrontEnd.Status = ModuleStatus.AVAILABLE;
+                                systemFrontEnd.Status = ModuleStatus.Available;
                             }
                         }
                     }
@@ -999,14 +1000,14 @@ namespace Gardezo.BpimBackEnd
                         if (SystemConfiguration.FrontEnds.TryGetValue(frontEnd.SerialNumber, out var systemFrontEnd) &&
                             m_systemTransceiversStatus.TryGetValue(key, out var status))
                         {
-                            // keep AVAILABLE or UNCALIBRATED imported from system configuration file
-                            if (status != ModuleStatus.ERROR)
+                            // keep Available or Uncalibrated imported from system configuration file
+                            if (status != ModuleStatus.NoPower)
                             {
                                 systemFrontEnd.Status = status;
                             }
                             else
                             {
-                                systemFrontEnd.Status = ModuleStatus.AVAILABLE;
+                                systemFrontEnd.Status = ModuleStatus.Available;
                             }
                         }
                     }

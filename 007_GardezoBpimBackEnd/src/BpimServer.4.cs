@@ -1,16 +1,7 @@
 using Gardezo.AceDriver;
-using Gardezo.BPIM.Models;
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.Ace;
-using Gardezo.BpimCommon.FileFormat;
 using Gardezo.BpimCommon.PimPal;
 using Gardezo.BpimCommon.Production;
-using Gardezo.BpimCommon.Report;
-using Gardezo.BpimCommon.RtfApi;
-using Gardezo.BpimCommon.SBF;
-using Gardezo.BpimCommon.SignatureAnalysis;
-using Gardezo.BpimCommon.SweepCommon;
-using Gardezo.BpimCommon.SystemStatus;
 using Gardezo.BpimCore;
 using Gardezo.BpimCore.Dtp;
 using Gardezo.BpimCore.FrontEnd;
@@ -18,8 +9,6 @@ using Gardezo.BpimCore.Transceiver;
 using Gardezo.FtdiSharp;
 using Gardezo.McpUsb;
 using Gardezo.Platform;
-using Gardezo.RtfCore.MTB;
-using Gardezo.RtfCore.PLTF;
 using NLog;
 using Nito.AsyncEx;
 using Nito.Disposables;
@@ -36,12 +25,9 @@ using System.Security.Cryptography.Xml;
 using System.Threading;
 using System.Threading.Tasks;
 using Instrument = Gardezo.BpimBackEnd.Instrument;
-using SBFFile = Gardezo.BpimCommon.SBF.SBFFile;
-using SweepAxis = Gardezo.BpimCommon.SweepCommon.SweepAxis;
 using System.Runtime.ConstrainedExecution;
 using System.ComponentModel;
 using Gardezo.PimPalClient;
-using Gardezo.RtfCore.Q175.MTB;
 
 namespace Gardezo.BpimBackEnd
 {
@@ -98,16 +84,16 @@ namespace Gardezo.BpimBackEnd
                 }
 
                 //validate status
-                if (frontEndInfo.Status != ModuleStatus.Ready)
+                if (frontEndInfo.Status != ModuleStatus.Available)
                 {
                     // Only the wording differs. For BPIM the front end is a separate module, while
                     // for the other types the message names the whole instrument.
-                    var str = frontEndInfo.InstrumentType == Gardezo.BpimCommon.InstrumentType.BPIM ? "FrontEnd" : "Instrument";
+                    var str = frontEndInfo.InstrumentType == Gardezo.BpimCommon.InstrumentType.Bpim ? "FrontEnd" : "Instrument";
                     throw new InvalidOperationException($"{str} not available. Status: \"{frontEndInfo.Status}\".");
                 }
-                if (transceiverInfo.Status != ModuleStatus.Ready)
+                if (transceiverInfo.Status != ModuleStatus.Available)
                 {
-                    var str = transceiverInfo.InstrumentType == Gardezo.BpimCommon.InstrumentType.BPIM ? "Transceiver" : "Instrument";
+                    var str = transceiverInfo.InstrumentType == Gardezo.BpimCommon.InstrumentType.Bpim ? "Transceiver" : "Instrument";
                     throw new InvalidOperationException($"{str} not available. Status: \"{transceiverInfo.Status}\".");
                 }
 
@@ -130,7 +116,7 @@ namespace Gardezo.BpimBackEnd
                     // conflict.
                     switch (e.InstrumentType)
                     {
-                        case Gardezo.BpimCommon.InstrumentType.BPIM:
+                        case Gardezo.BpimCommon.InstrumentType.Bpim:
                             {
                                 var bpim = (BpimFrontEnd)e.Bpim.FrontEnd;
                                 var transceiver = (BpimTransceiver)e.Bpim.Transceiver;
@@ -140,7 +126,7 @@ namespace Gardezo.BpimBackEnd
                                 }
                                 break;
                             }
-                        case Gardezo.BpimCommon.InstrumentType.IQA:
+                        case Gardezo.BpimCommon.InstrumentType.Iqa:
                             {
                                 var fe = (IqaFrontEnd)e.Bpim.FrontEnd;
                                 if (fe.SerialNumber == instrumentInfo.FrontEndDeviceId)
@@ -149,7 +135,7 @@ namespace Gardezo.BpimBackEnd
                                 }
                             }
                             break;
-                        case Gardezo.BpimCommon.InstrumentType.IBA:
+                        case Gardezo.BpimCommon.InstrumentType.Iba:
                             {
                                 var fe = (IbaFrontEnd)e.Bpim.FrontEnd;
                                 if (fe.SerialNumber == instrumentInfo.FrontEndDeviceId)
@@ -178,7 +164,7 @@ namespace Gardezo.BpimBackEnd
 
                 switch (frontEndInfo.InstrumentType)
                 {
-                    case Gardezo.BpimCommon.InstrumentType.SIM:
+                    case Gardezo.BpimCommon.InstrumentType.Simulated:
                         {
                             // The SIM type throws only when simulation is disabled. If it is
                             // enabled but no simulated device matches the transceiver serial,
@@ -189,7 +175,7 @@ namespace Gardezo.BpimBackEnd
                                 if (m_simDevices.TryGetValue(instrumentInfo.TransceiverSerialNumber, out sim))
                                 {
                                     var bpim = new Bpim(sim.Transceiver, sim.FrontEnd);
-                                    instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.SIM);
+                                    instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.Simulated);
                                 }
                             }
                             else
@@ -198,7 +184,7 @@ namespace Gardezo.BpimBackEnd
                             }
                             break;
                         }
-                    case Gardezo.BpimCommon.InstrumentType.BPIM:
+                    case Gardezo.BpimCommon.InstrumentType.Bpim:
                         {
                             var fe = (BpimFrontEnd)null;
                             // BPIM front ends are matched by DeviceID by scanning all values, not
@@ -233,10 +219,10 @@ namespace Gardezo.BpimBackEnd
                             }
 
                             var bpim = new Bpim(trx, fe);
-                            instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.BPIM);
+                            instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.Bpim);
                             break;
                         }
-                    case Gardezo.BpimCommon.InstrumentType.IBA:
+                    case Gardezo.BpimCommon.InstrumentType.Iba:
                         {
                             if (!IbaFrontEndManager.FrontEnds.TryGetValue(instrumentInfo.FrontEndDeviceId, out IbaFrontEnd fe))
                             {
@@ -254,10 +240,10 @@ namespace Gardezo.BpimBackEnd
                             }
 
                             var bpim = new Bpim(trx, fe);
-                            instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.IBA);
+                            instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.Iba);
                             break;
                         }
-                    case Gardezo.BpimCommon.InstrumentType.IQA:
+                    case Gardezo.BpimCommon.InstrumentType.Iqa:
                         {
                             if (!IqaFrontEndManager.FrontEnds.TryGetValue(instrumentInfo.FrontEndDeviceId, out IqaFrontEnd fe))
                             {
@@ -287,7 +273,7 @@ namespace Gardezo.BpimBackEnd
                             }
 
                             var bpim = new Bpim(trx, fe);
-                            instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.IQA);
+                            instr = new Instrument(instrumentId, name, bpim, this, m_ace, m_logger, Gardezo.BpimCommon.InstrumentType.Iqa);
                             break;
                         }
                 }
@@ -339,7 +325,7 @@ namespace Gardezo.BpimBackEnd
                 // supports. An unsupported model is skipped without error.
                 if (rtfInfo != null && instr.Bpim.Transceiver.SupportedRtfModels.Contains(rtfInfo.Model))
                 {
-                    if (instr.InstrumentType == Gardezo.BpimCommon.InstrumentType.IBA)
+                    if (instr.InstrumentType == Gardezo.BpimCommon.InstrumentType.Iba)
                     {
                         // wait until RTF is powered on 
                         int checkStartTime = Environment.TickCount;
@@ -361,7 +347,7 @@ namespace Gardezo.BpimBackEnd
                         // whatever the mode, and even when no module matches.
                         if (instrumentInfo.RtfSerialNumber == v.SerialNumber)
                         {
-                            if(v.Mode == RtfModule.RtfMode.IQAN)
+                            if(v.Mode == RtfModule.RtfMode.IP)
                             {
                                 instr.Bpim.Transceiver.LinkedRtfIpAddress = v.IpAddress;
                             }
@@ -432,7 +418,7 @@ namespace Gardezo.BpimBackEnd
 
 
                 //create the group and setup event handling
-                group = new InstrumentGroup(groupId, instrGroup.Name, instrGroup.GroupMode, instruments, this, m_logger, SystemConfigurationManager.EnableLogging ? LogLevel.Debug : LogLevel.Info);
+                group = new InstrumentGroup(groupId, instrGroup.Name, instrGroup.GroupMode, instruments, this, m_logger, SystemConfigurationManager.EnableLogging ? NLog.LogLevel.Debug : NLog.LogLevel.Info);
                 // As with single instruments, the handlers read group.Clients when the event fires
                 // rather than when they are attached.
                 group.GroupTestingStatusChanged += (s, e) => { OnGroupTestingStatusChanged(e.Value, group.Clients); };
@@ -484,7 +470,7 @@ namespace Gardezo.BpimBackEnd
                                 // logged by the catch below.
                                 if (SystemConfiguration.Transceivers.TryGetValue(instrInfo.TransceiverSerialNumber, out transceiverInfo))
                                 {
-                                    if (transceiverInfo.Status != ModuleStatus.Ready)
+                                    if (transceiverInfo.Status != ModuleStatus.Available)
                                     {
                                         continue;
                                     }
@@ -492,7 +478,7 @@ namespace Gardezo.BpimBackEnd
                                 Gardezo.BpimCommon.SystemConfiguration.FrontEnd frontEndInfo;
                                 if (SystemConfiguration.FrontEnds.TryGetValue(instrInfo.FrontEndDeviceId, out frontEndInfo))
                                 {
-                                    if (frontEndInfo.Status != ModuleStatus.Ready)
+                                    if (frontEndInfo.Status != ModuleStatus.Available)
                                     {
                                         continue;
                                     }
@@ -520,7 +506,7 @@ namespace Gardezo.BpimBackEnd
                         {
                             // InUse is accepted because CreateInstrument has just moved the
                             // modules from Ready to InUse.
-                            if ((transceiverInfo.Status == ModuleStatus.Ready || transceiverInfo.Status == ModuleStatus.InUse))
+                            if ((transceiverInfo.Status == ModuleStatus.Available || transceiverInfo.Status == ModuleStatus.InUse))
                             {
                                 lock (instrument)
                                 {
@@ -661,7 +647,7 @@ namespace Gardezo.BpimBackEnd
                 PortalClient client;
                 if (connectionId != null && m_portalConnections.TryGetValue(connectionId, out client))
                 {
-                    client.AddNotification(new Gardezo.BpimCommon.Notification(NotificationType.ERROR, "Add iQA", $"Error adding iQA ({ipAddress}) to the PIM Server", e.Message));
+                    client.AddNotification(new Gardezo.BpimCommon.Notification(NotificationType.Error, "Add iQA", $"Error adding iQA ({ipAddress}) to the PIM Server", e.Message));
                 }
                 return new Gardezo.BpimCommon.SystemConfiguration.Instrument();
             }

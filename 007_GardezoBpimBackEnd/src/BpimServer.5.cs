@@ -9,7 +9,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Gardezo.AceDriver;
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.SystemConfiguration;
+using static Gardezo.BpimCommon.SystemConfiguration;
 using Gardezo.BpimCore.FrontEnd;
 using Gardezo.BpimCore.Transceiver;
 using Gardezo.FtdiSharp;
@@ -74,7 +74,7 @@ namespace Gardezo.BpimBackEnd
             {
                 // Only a running event client is closed, and only the first match, since one IP
                 // maps to one transceiver.
-                if ((ipAddress == transceiverItem.Value.IpAddress) && (transceiverItem.Value.EventClient.ClientStatus == IqaEventClient.ProtoManClientState.Running))
+                if ((ipAddress == transceiverItem.Value.IpAddress) && (transceiverItem.Value.EventClient.ClientStatus == IqaEventClient.ProtoManClientState.CONNECTED))
                 {
                     transceiverItem.Value.EventClient.CloseConnection();
                     break;
@@ -458,7 +458,7 @@ namespace Gardezo.BpimBackEnd
                         // because only the master can act on it.
                         if (!instrument.CalibrationIsValid && instrument.Master == connectionId)
                         {
-                            instrument.AddNotification(connectionId, new Notification(NotificationType.Warning, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
+                            instrument.AddNotification(connectionId, new Notification(NotificationType.Alarm, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
                         }
                     }
                     else
@@ -499,7 +499,7 @@ namespace Gardezo.BpimBackEnd
                         m_portalConnections.TryRemove(connectionId, out PortalClient _);
                         if (!instrumentGroup.CalibrationIsValid && instrumentGroup.IsMaster(connectionId))
                         {
-                            instrumentGroup.AddNotification(connectionId, new Notification(NotificationType.Warning, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
+                            instrumentGroup.AddNotification(connectionId, new Notification(NotificationType.Alarm, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
                         }
                     }
                     else
@@ -527,22 +527,22 @@ namespace Gardezo.BpimBackEnd
                     var config = SystemConfiguration.Instruments[instrument.Id];
                     // An IBA instrument with an RTF serial configured has its RTF powered on as
                     // part of attaching.
-                    if ((config.InstrumentType == InstrumentType.IBA) && !string.IsNullOrWhiteSpace(config.RtfSerialNumber))
+                    if ((config.InstrumentType == InstrumentType.Iba) && !string.IsNullOrWhiteSpace(config.RtfSerialNumber))
                     {
                         ((IbaFrontEnd)(object)instrument.Bpim.FrontEnd).RtfPowerOn = true;
                     }
 
                     // Module statuses mirror the instrument: Running when it started, Stopped when
                     // it did not.
-                    SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.Running;
-                    SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.Running;
+                    SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.InUse;
+                    SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.InUse;
                     InstrumentStatusChanged();
                     m_logger?.LogDebug("Instrument attached");
                     return true;
                 }
                 var conf = SystemConfiguration.Instruments[instrument.Id];
-                SystemConfiguration.FrontEnds[conf.FrontEndDeviceId].Status = ModuleStatus.Stopped;
-                SystemConfiguration.Transceivers[conf.TransceiverSerialNumber].Status = ModuleStatus.Stopped;
+                SystemConfiguration.FrontEnds[conf.FrontEndDeviceId].Status = ModuleStatus.Available;
+                SystemConfiguration.Transceivers[conf.TransceiverSerialNumber].Status = ModuleStatus.Available;
                 InstrumentStatusChanged();
                 // The connection stays registered with the instrument even when the start fails
                 // and this throws.
@@ -561,8 +561,8 @@ namespace Gardezo.BpimBackEnd
                     foreach (var id in instrumentGroup.Instruments.Keys)
                     {
                         var config = SystemConfiguration.Instruments[id];
-                        SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.Running;
-                        SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.Running;
+                        SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.InUse;
+                        SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.InUse;
                     }
                     InstrumentStatusChanged();
                     m_logger?.LogDebug("Instrument group attached");
@@ -571,8 +571,8 @@ namespace Gardezo.BpimBackEnd
                 foreach (var id in instrumentGroup.Instruments.Keys)
                 {
                     var conf = SystemConfiguration.Instruments[id];
-                    SystemConfiguration.FrontEnds[conf.FrontEndDeviceId].Status = ModuleStatus.Stopped;
-                    SystemConfiguration.Transceivers[conf.TransceiverSerialNumber].Status = ModuleStatus.Stopped;
+                    SystemConfiguration.FrontEnds[conf.FrontEndDeviceId].Status = ModuleStatus.Available;
+                    SystemConfiguration.Transceivers[conf.TransceiverSerialNumber].Status = ModuleStatus.Available;
                 }
                 InstrumentStatusChanged();
                 throw new Exception("Failed to start instrument group: " + SystemConfiguration.InstrumentGroups[instrumentId].Name);
@@ -623,8 +623,8 @@ namespace Gardezo.BpimBackEnd
                                 }
                             }
                             var config = SystemConfiguration.Instruments[instrument.Id];
-                            SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.Stopped;
-                            SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.Stopped;
+                            SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.Available;
+                            SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.Available;
 
                             InstrumentStatusChanged();
                         }
@@ -657,8 +657,8 @@ namespace Gardezo.BpimBackEnd
                             foreach (var id in instrumentGroup.Instruments.Keys)
                             {
                                 var config = SystemConfiguration.Instruments[id];
-                                SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.Stopped;
-                                SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.Stopped;
+                                SystemConfiguration.FrontEnds[config.FrontEndDeviceId].Status = ModuleStatus.Available;
+                                SystemConfiguration.Transceivers[config.TransceiverSerialNumber].Status = ModuleStatus.Available;
                             }
                             InstrumentStatusChanged();
                         }

@@ -9,8 +9,7 @@ using Gardezo.AisgLibrary;
 using Gardezo.BpimCommon;
 using Gardezo.BpimCommon.PimPal;
 using Gardezo.BpimCommon.Production;
-using Gardezo.BpimBackEnd.BrowserInterface;
-using Gardezo.BpimCommon.SystemConfiguration;
+using static Gardezo.BpimCommon.SystemConfiguration;
 using Gardezo.BpimCore;
 using Gardezo.PimPalClient;
 using Gardezo.IqaCore;
@@ -377,7 +376,7 @@ namespace Gardezo.BpimBackEnd
                   // never see a half-updated entry.
                   OnSystemConfigurationChanged(SystemConfiguration);
 
-                  instrument.AddNotification(connectionId, new Notification(NotificationType.Success, "Instrument Calibration Extended",
+                  instrument.AddNotification(connectionId, new Notification(NotificationType.Message, "Instrument Calibration Extended",
                      $"The calibration of your {instrument.InstrumentType} has successfully been extended",
                      $"The new calibration due date is {calDueDate}"));
                }
@@ -468,7 +467,7 @@ namespace Gardezo.BpimBackEnd
             {
                // An unknown connection leaves the channel unchanged and only logs, while
                // GetAISGModemPower throws for the same case.
-               instrument.AisgModemPowerChannel = channel;
+               instrument.AisgModemPowerChannel = (Gardezo.AisgLibrary.ModemPowerChannel)channel;
             }
             return;
          }
@@ -482,7 +481,7 @@ namespace Gardezo.BpimBackEnd
          {
             lock (instrument)
             {
-               return instrument.AisgModemPowerChannel;
+               return (AISGModemPowerChannel)instrument.AisgModemPowerChannel;
             }
          }
 
@@ -862,7 +861,7 @@ namespace Gardezo.BpimBackEnd
                {
                   // The configuration is read through RunOnInstrumentThread and assigned to the
                   // shared entry from there, instead of being read directly on this thread.
-                  instrument.RunOnInstrumentThread(() => i.Configuration = instrument.GetConfiguration());
+                  instrument.RunOnInstrumentThread(() => i.Tests = new List<string>(instrument.Runner.TestManager.Tests.Keys));
                   OnSystemConfigurationChanged(SystemConfiguration);
                }
                // The test is selected after the configuration has been saved, so the saved
@@ -882,7 +881,7 @@ namespace Gardezo.BpimBackEnd
                instrumentGroup.NewTest(connectionId, name);
                if (SystemConfiguration.InstrumentGroups.TryGetValue(instrumentGroup.Id, out var i))
                {
-                  instrumentGroup.RunOnInstrumentGroupThread(() => i.Configuration = instrumentGroup.GetConfiguration());
+                  instrumentGroup.RunOnInstrumentGroupThread(() => i.Tests = new List<string>(instrumentGroup.Runner.TestManager.Tests.Keys));
                   OnSystemConfigurationChanged(SystemConfiguration);
                }
                instrumentGroup.SelectTest(connectionId, name).GetAwaiter().GetResult();
@@ -907,7 +906,7 @@ namespace Gardezo.BpimBackEnd
                // but nothing is saved or announced.
                if (SystemConfiguration.Instruments.TryGetValue(instrument.Id, out var i))
                {
-                  instrument.RunOnInstrumentThread(() => i.Configuration = instrument.GetConfiguration());
+                  instrument.RunOnInstrumentThread(() => i.Tests = new List<string>(instrument.Runner.TestManager.Tests.Keys));
                   OnSystemConfigurationChanged(SystemConfiguration);
 
                }
@@ -922,7 +921,7 @@ namespace Gardezo.BpimBackEnd
                instrumentGroup.DeleteTest(connectionId, name).GetAwaiter().GetResult();
                if (SystemConfiguration.InstrumentGroups.TryGetValue(instrumentGroup.Id, out var i))
                {
-                  instrumentGroup.RunOnInstrumentGroupThread(() => i.Configuration = instrumentGroup.GetConfiguration());
+                  instrumentGroup.RunOnInstrumentGroupThread(() => i.Tests = new List<string>(instrumentGroup.Runner.TestManager.Tests.Keys));
                   OnSystemConfigurationChanged(SystemConfiguration);
 
                }

@@ -2,24 +2,14 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Gardezo.Platform;
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.Configuration;
 using Gardezo.BpimCommon.Production;
-using Gardezo.BpimCommon.SystemConfiguration;
-using Gardezo.BpimCommon.Testing;
-using Gardezo.BpimCommonServer.Exporter;
-using Gardezo.BpimCore.Report;
-using Gardezo.BpimCore.Network;
-using Gardezo.BpimCore.Production;
-using Gardezo.BpimCore.Testing;
-using Gardezo.Logging;
-using LogLevel = Gardezo.Logging.LogLevel;
+using static Gardezo.BpimCommon.SystemConfiguration;
 using Nito.Disposables;
 
 namespace Gardezo.BpimBackEnd;
 
 using Wellebex.Bpim;
 
-using Gardezo.NimbusCommon;
 
 public partial class BpimServer : Server
 {
@@ -86,7 +76,7 @@ public partial class BpimServer : Server
         {
             lock (instrument)
             {
-                var task = instrument.NewTestStep(connectionId: connectionId, position: position, c: c);
+                var task = instrument.NewTestStep(connectionId: connectionId, position: position, configuration: c);
                 // Blocks inside the lock until the step is inserted, so no other command for this
                 // instrument runs before the insert has finished. Awaiting here is not possible,
                 // because a lock block cannot contain an await.
@@ -97,7 +87,7 @@ public partial class BpimServer : Server
         {
             lock (instrumentGroup)
             {
-                var task = instrumentGroup.NewTestStep(connectionId: connectionId, position: position, c: c);
+                var task = instrumentGroup.NewTestStep(connectionId: connectionId, position: position, configuration: c);
                 // Same blocking wait as the single-instrument path, so the group stays locked
                 // until the insert completes.
                 task.GetAwaiter().GetResult();
@@ -120,7 +110,7 @@ public partial class BpimServer : Server
         {
             lock (instrument)
             {
-                var task = instrument.NewStep(connectionId: connectionId, testStepId: testStepId, position: position, c: c);
+                var task = instrument.NewStep(connectionId: connectionId, testStepId: testStepId, position: position, configuration: c);
                 // The wait keeps the lock held until the instrument has applied the new step. Any
                 // exception from the task is rethrown here to the caller unwrapped, not as an
                 // AggregateException.
@@ -131,7 +121,7 @@ public partial class BpimServer : Server
         {
             lock (instrumentGroup)
             {
-                var task = instrumentGroup.NewStep(connectionId: connectionId, testStepId: testStepId, position: position, c: c);
+                var task = instrumentGroup.NewStep(connectionId: connectionId, testStepId: testStepId, position: position, configuration: c);
                 task.GetAwaiter().GetResult();
             }
         }

@@ -20,13 +20,6 @@ namespace Gardezo.BpimBackEnd
 {
 #nullable enable
 
-    public enum ServerStatus
-    {
-        Stopped,
-        Stopping,
-        Starting,
-        Running
-    }
 
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.SystemConfiguration;
+using static Gardezo.BpimCommon.SystemConfiguration;
 using Gardezo.BpimCore;
 using Gardezo.BpimCore.Dtp;
 using Gardezo.BpimCore.Transceiver;
@@ -270,8 +270,16 @@ public partial class BpimServer : Server, INotifyPropertyChanged
         m_ace.DeviceAdded += OnAceConnected;
         m_ace.DeviceRemoved += OnAceDisconnected;   
         // The scan runs after the ACE handlers are subscribed, so devices it finds raise
-        // DeviceAdded.
-        m_ace.Scan();
+        // DeviceAdded. Like the USB scan above, a failed scan (no WMI off Windows) is recorded as a
+        // notification and startup continues.
+        try
+        {
+            m_ace.Scan();
+        }
+        catch (Exception exception)
+        {
+            m_notificationManager.AddNotification(new Notification(NotificationType.Error, $"Failed to scan ACE devices", "", exception.Message));
+        }
 
         m_logger?.LogDebug($"[BPIMServer.Initialize] AutoDetect iBAs.");
         AutoDetectIba();
@@ -282,7 +290,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
         {
             // Only iQAs already known to support events are connected now; the others are probed
             // by the iQA power timer.
-            if (iqa.IqaEventSupport == IqaTransceiver.EventSupport.Supported)
+            if (iqa.IqaEventSupport == IqaTransceiver.EventSupport.TRUE)
             {
                 iqa.EventClient.ConnectToServer();  
             }
@@ -312,7 +320,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
 
     /// <summary>
     /// Timer handler that walks every iBA transceiver and moves its configured status, and that of
-    /// the front end sharing its serial number, between Connected, Online, Idle and Disconnected
+    /// the front end sharing its serial number, between NoPower, Available, InUse and NotConnected
     /// from a power check. Each status change raises InstrumentStatusChanged once, so one tick can
     /// raise it several times.
     /// </summary>
@@ -333,37 +341,37 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                 if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration))
                 {
                     // If this transceiver is supposed to be connected and it is not yet online
-                    if (transceiverConfiguration.Status == ModuleStatus.Connected)
+                    if (transceiverConfiguration.Status == ModuleStatus.NoPower)
                     {
                         try
                         {
                             // The front end is looked up by the transceiver's own key, so the
                             // status only changes when a front end is configured under the same
-                            // serial number; without one a powered transceiver stays Connected.
+                            // serial number; without one a powered transceiver stays NoPower.
                             if (bpimCoreIbaTransceiver.CheckTransceiverPower() && SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                             {
-                                transceiverConfiguration.Status = ModuleStatus.Online;
-                                frontEnd.Status = ModuleStatus.Online;
+                                transceiverConfiguration.Status = ModuleStatus.Available;
+                                frontEnd.Status = ModuleStatus.Available;
 
                                 InstrumentStatusChanged();
                             }
                         }
                         catch (ConnectionException ex)
                         {
-                            // A failed power check marks both modules Disconnected, but only when
+                            // A failed power check marks both modules NotConnected, but only when
                             // a matching front end exists; otherwise the transceiver keeps its
-                            // Connected status and is retried next tick.
+                            // NoPower status and is retried next tick.
                             if (SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                             {
                                 m_logger?.LogDebug($"Check Power Exception: {ex.Message}");
-                                transceiverConfiguration.Status = ModuleStatus.Disconnected;
-                                frontEnd.Status = ModuleStatus.Disconnected;
+                                transceiverConfiguration.Status = ModuleStatus.NotConnected;
+                                frontEnd.Status = ModuleStatus.NotConnected;
                                 InstrumentStatusChanged();
                             }
                         }
                     }
                     // This transceiver is online so we must check if the user has powered down the INST24V (and have not powere it up yet)...
-                    else if (transceiverConfiguration.Status == ModuleStatus.Online)
+                    else if (transceiverConfiguration.Status == ModuleStatus.Available)
                     {
                         // If the transceiver is CLOSED then we want to try communicating with the transceiver
                         if (!bpimCoreIbaTransceiver.IsOpen)
@@ -371,15 +379,15 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             m_logger?.LogDebug($"IBA Test start at {e.Value.SignalTime}");
                             try
                             {
-                                // Losing power moves the transceiver back to Connected while the
-                                // front end stays Online, so clients see the unit as present but
+                                // Losing power moves the transceiver back to NoPower while the
+                                // front end stays Available, so clients see the unit as present but
                                 // not ready.
                                 if (!bpimCoreIbaTransceiver.CheckTransceiverPower() && SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                                 {
                                     //We want to update Instrument to indicate that its ok to connect to them....
-                                    // That is we set the status to Connected and not Online...
-                                    transceiverConfiguration.Status = ModuleStatus.Connected;
-                                    frontEnd.Status = ModuleStatus.Online;
+                                    // That is we set the status to NoPower and not Available...
+                                    transceiverConfiguration.Status = ModuleStatus.NoPower;
+                                    frontEnd.Status = ModuleStatus.Available;
 
                                     InstrumentStatusChanged();
                                 }
@@ -390,9 +398,9 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 {
                                     m_logger?.LogDebug($"Check Power Exception: {ex.Message}");
                                     //for the transceiver XML
-                                    transceiverConfiguration.Status = ModuleStatus.Disconnected;
+                                    transceiverConfiguration.Status = ModuleStatus.NotConnected;
                                     //for front end XML
-                                    frontEnd.Status = ModuleStatus.Disconnected;
+                                    frontEnd.Status = ModuleStatus.NotConnected;
                                     InstrumentStatusChanged();
                                 }
                             }
@@ -400,16 +408,16 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         }
                     }
                     // We must check if the user has re-powered up the INST24V (and have not powered it down yet)...
-                    else if (transceiverConfiguration.Status == ModuleStatus.Idle)
+                    else if (transceiverConfiguration.Status == ModuleStatus.InUse)
                     {
-                        // A closed transceiver in Idle is treated as free again and set Online
+                        // A closed transceiver in InUse is treated as free again and set Available
                         // without a power check.
                         if (!bpimCoreIbaTransceiver.IsOpen)
                         {
                             if (SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd)) 
                             {
-                                transceiverConfiguration.Status = ModuleStatus.Online;
-                                frontEnd.Status = ModuleStatus.Online;
+                                transceiverConfiguration.Status = ModuleStatus.Available;
+                                frontEnd.Status = ModuleStatus.Available;
                                 InstrumentStatusChanged();
                             }
                         }
@@ -422,7 +430,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             {
                                 // Only instruments that are running in this server and have no
                                 // clients release their transceiver; a running instrument with
-                                // clients leaves it Idle.
+                                // clients leaves it InUse.
                                 if (Instrument.TransceiverSerialNumber == key && 
                                     Instruments.TryGetValue(ID, out var activeInstrument) &&
                                     activeInstrument.ClientsCount < 1    ) 
@@ -432,8 +440,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                     // other branches.
                                     if (SystemConfiguration.FrontEnds.TryGetValue(Instrument.FrontEndDeviceId, out var frontEnd))
                                     {
-                                        transceiverConfiguration.Status = ModuleStatus.Online;
-                                        frontEnd.Status = ModuleStatus.Online;
+                                        transceiverConfiguration.Status = ModuleStatus.Available;
+                                        frontEnd.Status = ModuleStatus.Available;
                                         InstrumentStatusChanged();
                                     }
                                 }
@@ -442,10 +450,10 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     }
                     else
                     {
-                        // Any status other than Connected, Online or Idle is rechecked only when
-                        // it is Disconnected and the USB monitor currently lists the serial
+                        // Any status other than NoPower, Available or InUse is rechecked only when
+                        // it is NotConnected and the USB monitor currently lists the serial
                         // number.
-                        if (transceiverConfiguration.Status == ModuleStatus.Disconnected && m_ftdiMonitor.UsbInstruments.ContainsKey(key))
+                        if (transceiverConfiguration.Status == ModuleStatus.NotConnected && m_ftdiMonitor.UsbInstruments.ContainsKey(key))
                         {
                             try
                             {
@@ -453,8 +461,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 {
                                     if (SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                                     {
-                                        transceiverConfiguration.Status = ModuleStatus.Online;
-                                        frontEnd.Status = ModuleStatus.Online;
+                                        transceiverConfiguration.Status = ModuleStatus.Available;
+                                        frontEnd.Status = ModuleStatus.Available;
 
                                         InstrumentStatusChanged();
                                     }
@@ -464,8 +472,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 {
                                     if (SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                                     {
-                                        transceiverConfiguration.Status = ModuleStatus.Connected;
-                                        frontEnd.Status = ModuleStatus.Online;
+                                        transceiverConfiguration.Status = ModuleStatus.NoPower;
+                                        frontEnd.Status = ModuleStatus.Available;
                                         InstrumentStatusChanged();
                                     }
 
@@ -473,7 +481,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             }
                             catch (ConnectionException ex)
                             {
-                                // A failed check leaves the status Disconnected, to be retried
+                                // A failed check leaves the status NotConnected, to be retried
                                 // next tick.
                                 m_logger?.LogDebug($"IBA Power check fail {ex}");
                             }
@@ -495,7 +503,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
     /// <summary>
     /// Timer handler for iQA transceivers. Units that support events are polled through their event
     /// client; units whose support is still unknown are probed once to decide; units without event
-    /// support are forced Online after a disconnect.
+    /// support are forced Available after a disconnect.
     /// </summary>
     public void OnIqaPowerOnCheckTime(object? sender, EventArgs<ElapsedEventArgs>? e)
     {
@@ -513,24 +521,24 @@ public partial class BpimServer : Server, INotifyPropertyChanged
             
             foreach (var (key, bpimCoreIqaTransceiver) in IqaTransceiverManager.Transceivers)
             {
-                if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.Supported)
+                if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.TRUE)
                 {
                     if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration))
                     {
                         m_logger?.LogDebug($"IQA Test start at {e.Value.SignalTime} (M:{((Gardezo.IqaCore.Configuration)bpimCoreIqaTransceiver.Configuration).Model}, S:{bpimCoreIqaTransceiver.SerialNumber})");
                         // While the event client is disconnected, a closed unit is marked
-                        // Disconnected and a reconnect is tried every tick; a connected client is
+                        // NotConnected and a reconnect is tried every tick; a connected client is
                         // asked for its power status instead, and the reply comes back through the
                         // event stream rather than here.
-                        if (bpimCoreIqaTransceiver.EventClient.ClientStatus == IqaEventClient.ProtoManClientState.Disconnected)
+                        if (bpimCoreIqaTransceiver.EventClient.ClientStatus == IqaEventClient.ProtoManClientState.CLOSED)
                         {
                             if (!bpimCoreIqaTransceiver.IsOpen)
                             {
                                 m_logger?.LogDebug("IQA Not Connected");
                                 if (SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                                 {
-                                    transceiverConfiguration.Status = ModuleStatus.Disconnected;
-                                    frontEnd.Status = ModuleStatus.Disconnected;
+                                    transceiverConfiguration.Status = ModuleStatus.NotConnected;
+                                    frontEnd.Status = ModuleStatus.NotConnected;
                                     receivedProtoManBattery = true;
                                 }
                             }
@@ -549,12 +557,12 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         m_logger?.LogDebug($"IQA Test Ends at {e.Value.SignalTime}");
                     }
                 }
-                else if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.NotSure)
+                else if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.UNKNOWN)
                 {
                     try
                     {
                         // Event support is decided only once the unit answers the power check; an
-                        // unpowered or unreachable unit stays NotSure and is probed again next
+                        // unpowered or unreachable unit stays UNKNOWN and is probed again next
                         // tick.
                         if (bpimCoreIqaTransceiver.CheckTransceiverPower())
                         {
@@ -562,20 +570,20 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             {
                                 m_logger?.LogInfo(
                                     $" IQA ({((Gardezo.IqaCore.Configuration)bpimCoreIqaTransceiver.Configuration).Model}, {bpimCoreIqaTransceiver.SerialNumber}) Supports events");
-                                bpimCoreIqaTransceiver.IqaEventSupport = IqaTransceiver.EventSupport.Supported;
+                                bpimCoreIqaTransceiver.IqaEventSupport = IqaTransceiver.EventSupport.TRUE;
                             }
                             else
                             {
                                 m_logger?.LogDebug(
                                     $" IQA ({((Gardezo.IqaCore.Configuration)bpimCoreIqaTransceiver.Configuration).Model}, {bpimCoreIqaTransceiver.SerialNumber}) does not support events");
-                                // Units without an event server are set Online at once, since
+                                // Units without an event server are set Available at once, since
                                 // later ticks will not poll them.
-                                bpimCoreIqaTransceiver.IqaEventSupport = IqaTransceiver.EventSupport.NotSupported;
+                                bpimCoreIqaTransceiver.IqaEventSupport = IqaTransceiver.EventSupport.FALSE;
                                 if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration) &&
                                     SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                                 {
-                                    transceiverConfiguration.Status = ModuleStatus.Online;
-                                    frontEnd.Status = ModuleStatus.Online;
+                                    transceiverConfiguration.Status = ModuleStatus.Available;
+                                    frontEnd.Status = ModuleStatus.Available;
                                     receivedProtoManBattery = true;
                                 }
                             }
@@ -586,18 +594,18 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         m_logger?.LogDebug($"iQA Check Power Exception: {ex.Message}");
                     }
 
-                    // If a NotSure unit that was Online could not be reached this tick, both
-                    // modules are dropped to Disconnected.
+                    // If a UNKNOWN unit that was Available could not be reached this tick, both
+                    // modules are dropped to NotConnected.
                     if (!receivedProtoManBattery)
                     {
                         if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration) &&
-                            transceiverConfiguration.Status == ModuleStatus.Online &&
+                            transceiverConfiguration.Status == ModuleStatus.Available &&
                             SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                         {
                             // IqaEventSupport is still Notsure, this must mean that we could not communicate with it
                             m_logger?.LogDebug($" IQA Not detected");
-                            transceiverConfiguration.Status = ModuleStatus.Disconnected;
-                            frontEnd.Status = ModuleStatus.Disconnected;
+                            transceiverConfiguration.Status = ModuleStatus.NotConnected;
+                            frontEnd.Status = ModuleStatus.NotConnected;
                             receivedProtoManBattery = true;
                         }
                     }
@@ -606,16 +614,16 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                 // This device does not support events and not open and has not been openned before; so show all connect indicators...
                 else
                 {
-                    // Only a Disconnected NotSupported unit is touched, and it is set Online
+                    // Only a NotConnected FALSE unit is touched, and it is set Available
                     // without any check because no power status can be read from it.
-                    if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.NotSupported)
+                    if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.FALSE)
                     {
                         if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration) &&
-                            transceiverConfiguration.Status == ModuleStatus.Disconnected &&
+                            transceiverConfiguration.Status == ModuleStatus.NotConnected &&
                             SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                         {
-                            transceiverConfiguration.Status = ModuleStatus.Online;
-                            frontEnd.Status = ModuleStatus.Online;
+                            transceiverConfiguration.Status = ModuleStatus.Available;
+                            frontEnd.Status = ModuleStatus.Available;
                             receivedProtoManBattery = true;
                         }
                     }
@@ -656,7 +664,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                 if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration))
                 {
                     // If this transceiver is supposed to be connected and it is not yet online
-                    if (transceiverConfiguration.Status == ModuleStatus.Connected)
+                    if (transceiverConfiguration.Status == ModuleStatus.NoPower)
                     {
                         try
                         {
@@ -664,7 +672,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             {
                                 // Only the transceiver status changes here; the front end status
                                 // is left as it was.
-                                transceiverConfiguration.Status = ModuleStatus.Online;
+                                transceiverConfiguration.Status = ModuleStatus.Available;
 
                                 InstrumentStatusChanged();
                             }
@@ -672,14 +680,14 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         catch (ConnectionException ex)
                         {
                             m_logger?.LogDebug($"BPIM Check Power Exception: {ex.Message}");
-                            transceiverConfiguration.Status = ModuleStatus.Disconnected;
+                            transceiverConfiguration.Status = ModuleStatus.NotConnected;
                             InstrumentStatusChanged();
                             
                         }
 
                     }
                     // This transceiver is online so we must check if the user has powered down the INST24V (and have not powere it up yet)...
-                    else if (transceiverConfiguration.Status == ModuleStatus.Online)
+                    else if (transceiverConfiguration.Status == ModuleStatus.Available)
                     {
                         m_logger?.LogDebug($"BPIM Power Test start at {e.Value.SignalTime}");
                         // If the transceiver is CLOSED then we want to try communicating with the transceiver
@@ -691,8 +699,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 if (!bpimCoreBpimTransceiver.CheckTransceiverPower())
                                 {
                                     //We want to update Instrument to indicate that its ok to connect to them....
-                                    // That is we set the status to Connected and not Online...
-                                    transceiverConfiguration.Status = ModuleStatus.Connected;
+                                    // That is we set the status to NoPower and not Available...
+                                    transceiverConfiguration.Status = ModuleStatus.NoPower;
 
                                     InstrumentStatusChanged();
                                 }
@@ -701,7 +709,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             catch (ConnectionException ex)
                             {
                                 m_logger?.LogDebug($"BPIM Check Power Exception: {ex.Message}");
-                                transceiverConfiguration.Status = ModuleStatus.Disconnected;
+                                transceiverConfiguration.Status = ModuleStatus.NotConnected;
                                 InstrumentStatusChanged();
 
                             }
@@ -710,11 +718,11 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         m_logger?.LogDebug($"Test Ends at {e.Value.SignalTime}");
                     }
                     // We must check if the user has re-powered up the INST24V (and have not powered it down yet)...
-                    else if (transceiverConfiguration.Status == ModuleStatus.Idle)
+                    else if (transceiverConfiguration.Status == ModuleStatus.InUse)
                     {
                         if (!bpimCoreBpimTransceiver.IsOpen)
                         {
-                            // A closed Idle transceiver is set Online once for each configured
+                            // A closed InUse transceiver is set Available once for each configured
                             // instrument that uses it and has a front end, so the change event may
                             // be raised more than once.
                             foreach (var (ID, Instrument) in SystemConfiguration.Instruments)
@@ -722,8 +730,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 if (Instrument.TransceiverSerialNumber == key && 
                                     SystemConfiguration.FrontEnds.TryGetValue(Instrument.FrontEndDeviceId, out var frontEnd))
                                 {
-                                    transceiverConfiguration.Status = ModuleStatus.Online;
-                                    frontEnd.Status = ModuleStatus.Online;
+                                    transceiverConfiguration.Status = ModuleStatus.Available;
+                                    frontEnd.Status = ModuleStatus.Available;
                                     InstrumentStatusChanged();
                                 }
                             }
@@ -741,8 +749,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 {
                                     if (SystemConfiguration.FrontEnds.TryGetValue(Instrument.FrontEndDeviceId, out var frontEnd))
                                     {
-                                        transceiverConfiguration.Status = ModuleStatus.Online;
-                                        frontEnd.Status = ModuleStatus.Online;
+                                        transceiverConfiguration.Status = ModuleStatus.Available;
+                                        frontEnd.Status = ModuleStatus.Available;
                                         InstrumentStatusChanged();
                                     }
                                 }
@@ -751,7 +759,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     }
                     else
                     {
-                        if (transceiverConfiguration.Status == ModuleStatus.Disconnected)
+                        if (transceiverConfiguration.Status == ModuleStatus.NotConnected)
                         {
                             // A serial number the USB monitor already lists is checked directly;
                             // otherwise the full FTDI device list is searched below.
@@ -761,14 +769,14 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 {
                                     if (bpimCoreBpimTransceiver.CheckTransceiverPower())
                                     {
-                                        transceiverConfiguration.Status = ModuleStatus.Online;
+                                        transceiverConfiguration.Status = ModuleStatus.Available;
 
                                         InstrumentStatusChanged();
 
                                     }
                                     else
                                     {
-                                        transceiverConfiguration.Status = ModuleStatus.Connected;
+                                        transceiverConfiguration.Status = ModuleStatus.NoPower;
                                         InstrumentStatusChanged();
 
                                     }
@@ -781,7 +789,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             else
                             {
                                 // This enumerates the FTDI devices on every tick while the
-                                // transceiver stays Disconnected and is not listed by the monitor.
+                                // transceiver stays NotConnected and is not listed by the monitor.
                                 var bpimDevices = FTDIUtil.GetDeviceList();
                                 int i = 0;
                                 for (i = 0; i < bpimDevices.Count; i++)
@@ -797,13 +805,13 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                             { 
                                                 if (bpimCoreBpimTransceiver.CheckTransceiverPower())
                                                 {
-                                                    transceiverConfiguration.Status = ModuleStatus.Online;
+                                                    transceiverConfiguration.Status = ModuleStatus.Available;
                                                     InstrumentStatusChanged();
 
                                                 }
                                                 else
                                                 {
-                                                    transceiverConfiguration.Status = ModuleStatus.Connected;
+                                                    transceiverConfiguration.Status = ModuleStatus.NoPower;
                                                     InstrumentStatusChanged();
                                                 }
                                                 // The search stops after the first successful check;

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using System;
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.SystemConfiguration;
+using static Gardezo.BpimCommon.SystemConfiguration;
 using Gardezo.BpimCore;
 using Gardezo.BpimCore.FrontEnd;
 using Gardezo.BpimCore.Transceiver;
@@ -221,7 +221,7 @@ namespace Gardezo.BpimBackEnd
                 var instId = SystemConfigurationManager.GetNextInstrumentId();
 
                 m_logger?.LogDebug($"[BPIMServer] Adding Instrument ({newInstrument.Model}). ID: {instId}");
-                m_notificationManager.AddNotification(new Notification(NotificationType.Information, "New instrument added", newInstrument.Model + " (" + newInstrument.TransceiverSerialNumber + ") has been added to the server", ""));
+                m_notificationManager.AddNotification(new Notification(NotificationType.Message, "New instrument added", newInstrument.Model + " (" + newInstrument.TransceiverSerialNumber + ") has been added to the server", ""));
 
                 SystemConfiguration.Instruments.TryAdd(instId, newInstrument);
 
@@ -246,14 +246,14 @@ namespace Gardezo.BpimBackEnd
 
                 InstrumentType instType = SystemConfiguration.Instruments[instrumentId].InstrumentType;
                 // HybridIba instruments count as iBAs for grouping.
-                if (instType != InstrumentType.HybridIba && instType != InstrumentType.Iba)
+                if (instType != InstrumentType.Simulated && instType != InstrumentType.Iba)
                 {
                     // Only iBAs can be added to an instrument group
                     throw new InvalidOperationException("Only iBA's can be added to an instrument group.");
                 }
             }
 
-            if (groupMode == InstrumentGroupMode.InvalidGroupmode)
+            if (groupMode == InstrumentGroupMode.None)
                 throw new InvalidOperationException("An instrument group must have a mode.");
 
             // Only multi-band mode restricts the count; other modes accept any number, including
@@ -286,7 +286,7 @@ namespace Gardezo.BpimBackEnd
                 throw new InvalidOperationException($"Instrument ID {instrumentId} does not exist in the system configuration.");
 
             InstrumentType instType = SystemConfiguration.Instruments[instrumentId].InstrumentType;
-            if (instType != InstrumentType.HybridIba && instType != InstrumentType.Iba)
+            if (instType != InstrumentType.Simulated && instType != InstrumentType.Iba)
             {
                 // Only iBAs can be added to an instrument group
                 throw new InvalidOperationException("Only iBA's can be added to an instrument group.");
@@ -632,7 +632,7 @@ namespace Gardezo.BpimBackEnd
                 }
                 bpimInstrument.Bpim.Transceiver.LinkedRtfSerial = rtfSerialNumber;
 
-                m_notificationManager.AddNotification(new Notification(NotificationType.Information, "RTF Linked", "RTF " + rtfSerialNumber + " linked to Instrument " + bpimInstrument.Bpim.Transceiver.SerialNumber, ""));
+                m_notificationManager.AddNotification(new Notification(NotificationType.Message, "RTF Linked", "RTF " + rtfSerialNumber + " linked to Instrument " + bpimInstrument.Bpim.Transceiver.SerialNumber, ""));
 
                 if (instrument.InstrumentType == InstrumentType.Iba)
                 {
@@ -698,7 +698,7 @@ namespace Gardezo.BpimBackEnd
                 SaveSystemConfiguration();
             }
 
-            m_notificationManager.AddNotification(new Notification(NotificationType.Information, "Instrument removed", $"Instrument {id} ({serialNumber}) has been removed from the server", ""));
+            m_notificationManager.AddNotification(new Notification(NotificationType.Message, "Instrument removed", $"Instrument {id} ({serialNumber}) has been removed from the server", ""));
         }
     }
 }

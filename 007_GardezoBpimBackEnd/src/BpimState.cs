@@ -5,6 +5,7 @@ using System.Globalization;
 using Gardezo.Platform;
 using Gardezo.BpimCommon;
 using Gardezo.Platform.Pim;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.BpimBackEnd
 {
@@ -13,7 +14,7 @@ namespace Gardezo.BpimBackEnd
     /// stored on the RxTest server and is used as part of the request object and the response
     /// object from RxTest operation functions on the server.
     /// </summary>
-    public class BpimState : Platform.State
+    public class BpimState : State
     {
         /// <summary>
         /// Read lazily from the "Products" property on first get and written straight through on
@@ -829,7 +830,7 @@ namespace Gardezo.BpimBackEnd
                 {
                     // Ports not yet stored all report A1, so an unset port cannot be told apart
                     // from one set to A1.
-                    return m_props.Get<Platform.Pim.FrontPort>("RTFPort", Platform.Pim.FrontPort.A1);
+                    return m_props.Get<Platform.Pim.FrontPort>("RTFPort", Platform.Pim.FrontPort.Port1);
                 }
 
                 set
@@ -849,7 +850,7 @@ namespace Gardezo.BpimBackEnd
             {
                 get
                 {
-                    return m_props.Get<Platform.Pim.FrontPort>("RTFTxPort", Platform.Pim.FrontPort.A1);
+                    return m_props.Get<Platform.Pim.FrontPort>("RTFTxPort", Platform.Pim.FrontPort.Port1);
                 }
 
                 set
@@ -869,7 +870,7 @@ namespace Gardezo.BpimBackEnd
             {
                 get
                 {
-                    return m_props.Get<Platform.Pim.FrontPort>("RTFRxPort", Platform.Pim.FrontPort.A1);
+                    return m_props.Get<Platform.Pim.FrontPort>("RTFRxPort", Platform.Pim.FrontPort.Port1);
                 }
 
                 set

@@ -21,10 +21,14 @@ using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
 using Range=Gardezo.Platform.Range;
 using Timer = System.Threading.Timer;
-using Gardezo.NimbusCommon;
 using Gardezo.NimbusCommon.Models;
+using Notification = Gardezo.BpimCommon.Notification;
+using NotificationType = Gardezo.BpimCommon.NotificationType;
+using Product = Gardezo.Platform.Pim.Product;
+using Sweep = Gardezo.PimPalClient.Sweep;
+using SweepProgressEventArgs = Gardezo.PimPalClient.SweepProgressEventArgs;
 using System.Threading;
-using Gardezo.BpimCommon.SystemConfiguration;
+using static Gardezo.BpimCommon.SystemConfiguration;
 
 namespace Gardezo.BpimBackEnd
 {
@@ -166,7 +170,7 @@ namespace Gardezo.BpimBackEnd
             // These front-end option adjustments run before the saved state is opened, so they
             // apply to the defaults. SetDualPort runs again after Open, because the loaded file
             // replaces the port cable losses.
-            if (InstrumentType == InstrumentType.BPIM)
+            if (InstrumentType == InstrumentType.Bpim)
             {
                 if (m_bpim.FrontEnd.OptionB)
                 {
@@ -325,7 +329,7 @@ namespace Gardezo.BpimBackEnd
                 // BPIM reports "frontEnd,transceiver". Other types report the transceiver serial
                 // alone. The license file names and the runner step lookup depend on this exact
                 // string.
-                return InstrumentType != InstrumentType.BPIM ? Bpim.Transceiver.SerialNumber : Bpim.FrontEnd.SerialNumber + "," + Bpim.Transceiver.SerialNumber;
+                return InstrumentType != InstrumentType.Bpim ? Bpim.Transceiver.SerialNumber : Bpim.FrontEnd.SerialNumber + "," + Bpim.Transceiver.SerialNumber;
             }
         }
 
@@ -438,11 +442,11 @@ namespace Gardezo.BpimBackEnd
             }
 
             m_modes[m_mode].Measurement -= OnMeasurement;
-            m_status = InstrumentStatus.NotOpen;
+            m_status = InstrumentStatus.Stopped;
          
 
             // Recovery is tried only after an error close, and only while at least one client is
-            // connected. A normal close just leaves the instrument NotOpen.
+            // connected. A normal close just leaves the instrument Stopped.
             if (e.Value.Error && ClientsCount > 0)
             {
                 m_serverLogger?.LogWarning(m_instrumentName + " (" + m_bpim.Transceiver.SerialNumber + ") connection lost. Attempting to recover connection");
@@ -510,7 +514,7 @@ namespace Gardezo.BpimBackEnd
                 }
 
                 //ignore Power on Reset notifications
-                if (e.AlarmDefinition.Type == AlarmType.System && e.AlarmDefinition.Code == 1)
+                if (e.AlarmDefinition.Type == AlarmType.Firmware && e.AlarmDefinition.Code == 1)
                 {
                     m_serverLogger?.LogInfo(m_instrumentName + " (" + m_bpim.Transceiver.SerialNumber + ") started");
                     m_instrumentLogger?.LogDebug("[Instrument] Transceiver Power On reset");
@@ -518,8 +522,8 @@ namespace Gardezo.BpimBackEnd
                 }
            
                 //ignore Interlock door open notification
-                if (e.AlarmDefinition.Type == AlarmType.Transmitter &&
-                    e.AlarmDefinition.Code == (ulong)TransmitterAlarmId.InterlockDoorOpen)
+                if (e.AlarmDefinition.Type == AlarmType.Tx &&
+                    e.AlarmDefinition.Code == (ulong)TransmitterAlarmId.InterlockOpen)
                 {
                     {
                         //only trigger if this is the first time
@@ -535,7 +539,7 @@ namespace Gardezo.BpimBackEnd
                         }
                         if (m_bpim.Transceiver.Sweeper.Running)
                         {
-                            m_bpim.Transceiver.Sweeper.StopSweep(legacyBehaviour: true);
+                            m_bpim.Transceiver.Sweeper.StopSweep(checkAlarms: true);
                         }
                     }
                     m_interlockDoorOpen = true;
@@ -582,7 +586,7 @@ namespace Gardezo.BpimBackEnd
 
             // Matching is by substring of the enum name, so any alarm name that contains it clears
             // the door-open flag.
-            if (name.Contains(Gardezo.IqaCore.TransmitterAlarmId.InterlockDoorOpen.ToString()))
+            if (name.Contains(Gardezo.IqaCore.TransmitterAlarmId.InterlockOpen.ToString()))
             {
                 m_interlockDoorOpen = false;
                 m_instrumentLogger?.LogInfo("[Instrument] Interlock door closed - " + name);
@@ -661,15 +665,15 @@ namespace Gardezo.BpimBackEnd
         private void SetDualPort()
         {
             m_instrumentLogger?.LogInfo("[Instrument] Dual Port Option enabled on SI frontend. Adding port 2 cable loss to default state");
-            if (!m_state.DefaultTestPortCableLosses_dB.ContainsKey(FrontPort.Two))
+            if (!m_state.DefaultTestPortCableLosses_dB.ContainsKey(FrontPort.Port2))
             {
-                m_state.DefaultTestPortCableLosses_dB.Add(FrontPort.Two, 0);
-                m_productionState.DefaultTestPortCableLosses_dB.Add(FrontPort.Two, 0);
+                m_state.DefaultTestPortCableLosses_dB.Add(FrontPort.Port2, 0);
+                m_productionState.DefaultTestPortCableLosses_dB.Add(FrontPort.Port2, 0);
             }
-            if (!m_state.TestPortCableLosses_dB.ContainsKey(FrontPort.Two))
+            if (!m_state.TestPortCableLosses_dB.ContainsKey(FrontPort.Port2))
             {
                 var tpcl = new Dictionary<FrontPort, double>(m_state.TestPortCableLosses_dB);
-                tpcl.Add(FrontPort.Two, 0);
+                tpcl.Add(FrontPort.Port2, 0);
                 m_state.TestPortCableLosses_dB = tpcl;
             }
         }
@@ -737,7 +741,7 @@ namespace Gardezo.BpimBackEnd
                     date = m_bpim.Transceiver.Calibration.CalDate.Value.ToUniversalTime();
                 }
 
-                if ((InstrumentType == InstrumentType.BPIM) && (m_bpim.FrontEnd.Calibration.CalDate != null))
+                if ((InstrumentType == InstrumentType.Bpim) && (m_bpim.FrontEnd.Calibration.CalDate != null))
                 {
                     if (date > m_bpim.FrontEnd.Calibration.CalDate.Value.ToUniversalTime())
                     {
@@ -757,7 +761,7 @@ namespace Gardezo.BpimBackEnd
             get
             {
                 var dueDate = m_bpim.Transceiver.Calibration.DueDate.ToUniversalTime();
-                if(InstrumentType == InstrumentType.BPIM && m_bpim.Transceiver.Calibration.DueDate > m_bpim.FrontEnd.Calibration.DueDate) 
+                if(InstrumentType == InstrumentType.Bpim && m_bpim.Transceiver.Calibration.DueDate > m_bpim.FrontEnd.Calibration.DueDate) 
                 {
                     dueDate = m_bpim.FrontEnd.Calibration.DueDate.ToUniversalTime();
                 }
@@ -769,9 +773,9 @@ namespace Gardezo.BpimBackEnd
         /// Only alarms at Major level or above block transmission. Lower levels are shown but
         /// ignored here.
         /// </summary>
-        public bool HasTxErrors(TransmitterID id) => m_alarmDefinitions.Any( a => (a.AlarmLevel >= AlarmLevel.Major) && (id == TransmitterID.Tx1 ? a.IsTx1 : a.IsTx2));
+        public bool HasTxErrors(TransmitterID id) => m_alarmDefinitions.Any( a => (a.AlarmLevel >= AlarmLevel.Error) && (id == TransmitterID.Tx1 ? a.IsTx1 : a.IsTx2));
 
-        public bool HasRxErrors => m_alarmDefinitions.Any(a => (a.AlarmLevel >= AlarmLevel.Major) && a.IsRx);
+        public bool HasRxErrors => m_alarmDefinitions.Any(a => (a.AlarmLevel >= AlarmLevel.Error) && a.IsRx);
 
         public bool CalibrationIsValid
         {
@@ -786,7 +790,7 @@ namespace Gardezo.BpimBackEnd
                     {
                         return true;
                     }
-                    else if (InstrumentType == InstrumentType.BPIM)
+                    else if (InstrumentType == InstrumentType.Bpim)
                     {
                         valid = m_bpim.Transceiver.Calibration.SignatureIsValid && m_bpim.FrontEnd.Calibration.SignatureIsValid;
                     }
@@ -825,7 +829,7 @@ namespace Gardezo.BpimBackEnd
                 var licensePath = Path.Combine(m_signedFeaturesPath, SerialNumber+"-License.xml");
                 if (!File.Exists(licensePath))
                     licensePath = Path.Combine(m_signedFeaturesPath,
-                        $@"{SerialNumber}_{Feature.ProductionMultiIBA}.xml");
+                        $@"{SerialNumber}_{Feature.MultiIbaTesting}.xml");
                 if (File.Exists(licensePath))
                 {
                     m_multiIbaProductionModeFeature.Read(licensePath);
@@ -884,7 +888,7 @@ namespace Gardezo.BpimBackEnd
             m_bpim.Transceiver.LogEnabled = true;
             m_instrumentLogger?.LogInfo("[Instrument] Starting Instrument - "+m_bpim.Transceiver.SerialNumber);
 
-            if (m_status == InstrumentStatus.NotOpen)
+            if (m_status == InstrumentStatus.Stopped)
             {
                 try
                 {
@@ -897,7 +901,7 @@ namespace Gardezo.BpimBackEnd
                         return false;
 
                     string message;
-                    if (InstrumentType == InstrumentType.iQA)
+                    if (InstrumentType == InstrumentType.Iqa)
                     {
                         message = "Please check that the instrument (" + m_instrumentName + ") is in Remote Control Mode.";
 
@@ -987,14 +991,14 @@ namespace Gardezo.BpimBackEnd
 
                 m_bpim.Transceiver.LogEnabled = true;
                 m_instrumentLogger?.LogInfo($"[Instrument] Resuming Instrument Previous status - {m_status}");
-                // A transceiver closed underneath a Paused instrument is demoted to NotOpen, so
+                // A transceiver closed underneath a Paused instrument is demoted to Stopped, so
                 // the full Start path runs.
                 if(!m_bpim.Transceiver.IsOpen)
                 {
-                    m_status = InstrumentStatus.NotOpen;
+                    m_status = InstrumentStatus.Stopped;
                 }
                 //Frontend
-                if (InstrumentType == InstrumentType.BPIM)
+                if (InstrumentType == InstrumentType.Bpim)
                 {
                     try
                     {
@@ -1009,9 +1013,9 @@ namespace Gardezo.BpimBackEnd
                 }
 
                 //Transceiver
-                if (m_status == InstrumentStatus.NotOpen)
+                if (m_status == InstrumentStatus.Stopped)
                 {
-                    // A NotOpen instrument goes through Start, which calls back into Resume once
+                    // A Stopped instrument goes through Start, which calls back into Resume once
                     // the transceiver is open.
                     return await Start(true, false);
                 }
@@ -1026,7 +1030,7 @@ namespace Gardezo.BpimBackEnd
                     if (m_bpim.Transceiver.Tx[TransmitterID.Tx1].CalibrationBiasModes.Count > 1)
                     {
                         var lowPower = m_bpim.Transceiver.Tx[TransmitterID.Tx1].CalibrationBiasModes.Min();
-                        var state = Use == Use.machine ? m_state : m_productionState;
+                        var state = Use == Use.Engineering ? m_state : m_productionState;
                         var maxPower = InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm.End;
                         var maxPower2 = InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx2.ToString()].PowerRange_dBm.End;
 
@@ -1055,7 +1059,7 @@ namespace Gardezo.BpimBackEnd
 
 
                     //switch back to time mode if Transceiver was changed 
-                    if(m_mode == ModeId.Rtf && m_bpim.Transceiver.RangerStatus != Gardezo.IqaCore.Ranger.State.Ready)
+                    if(m_mode == ModeId.Rtf && m_bpim.Transceiver.RangerStatus != Gardezo.IqaCore.Ranger.State.PowerOn)
                     {
                         m_instrumentLogger?.LogInfo("[Instrument] Resume. Switching from RTF to Time Mode - Ranger Status: " + m_bpim.Transceiver.RangerStatus);
                         m_state.Mode = ModeId.Time;
@@ -1069,7 +1073,7 @@ namespace Gardezo.BpimBackEnd
                     m_modes[m_mode].Measurement += OnMeasurement;
                     await m_modes[m_mode].Activate();
 
-                    m_status = InstrumentStatus.Active;
+                    m_status = InstrumentStatus.Running;
 
                 }
             }
@@ -1099,13 +1103,13 @@ namespace Gardezo.BpimBackEnd
                 return;
             }
             m_instrumentLogger?.LogInfo("[Instrument] Pausing Instrument");
-            if (m_status == InstrumentStatus.Active)
+            if (m_status == InstrumentStatus.Running)
             {
                 await m_runner.StopTesting();
 
                 PauseAisg();
 
-                // In low-noise standby the transceiver is fully stopped (NotOpen) instead of
+                // In low-noise standby the transceiver is fully stopped (Stopped) instead of
                 // Paused, so a later Resume goes through Start.
                 if (m_bpimServer.SystemConfigurationManager.LowNoiseStandby)
                 {
@@ -1115,12 +1119,12 @@ namespace Gardezo.BpimBackEnd
                         await m_modes[m_mode].Deactivate();
                         m_modes[m_mode].Measurement -= OnMeasurement;
                         m_bpim.Transceiver.Stop();
-                        m_status = InstrumentStatus.NotOpen;
+                        m_status = InstrumentStatus.Stopped;
                     }
                     catch (Exception e)
                     {
                         m_instrumentLogger?.LogError("[Instrument] Unable to pause Instrument.", e);
-                        m_status = InstrumentStatus.NotOpen;
+                        m_status = InstrumentStatus.Stopped;
                     }
                 }
                 else
@@ -1136,9 +1140,9 @@ namespace Gardezo.BpimBackEnd
                     {
                         m_serverLogger?.LogError("Unable to pause Instrument "+m_bpim.Transceiver.SerialNumber+".",e);
                         m_instrumentLogger?.LogError("[Instrument] Unable to pause Instrument.", e);
-                        // A failed deactivate is treated as NotOpen, so the next Resume restarts
+                        // A failed deactivate is treated as Stopped, so the next Resume restarts
                         // from scratch.
-                        m_status = InstrumentStatus.NotOpen;
+                        m_status = InstrumentStatus.Stopped;
                     }
                 }
             }
@@ -1155,9 +1159,9 @@ namespace Gardezo.BpimBackEnd
 
             try
             {
-                // Pause may already leave the status NotOpen. Either way the transceiver is then
+                // Pause may already leave the status Stopped. Either way the transceiver is then
                 // stopped.
-                if (m_status == InstrumentStatus.Active)
+                if (m_status == InstrumentStatus.Running)
                 {
                     await Pause();
                 }
@@ -1165,12 +1169,12 @@ namespace Gardezo.BpimBackEnd
                 if (m_status == InstrumentStatus.Paused)
                 {
                     m_bpim.Transceiver.Stop();
-                    m_status = InstrumentStatus.NotOpen;
+                    m_status = InstrumentStatus.Stopped;
                 }
                 else
                 {
                     m_bpim.Transceiver.Stop();
-                    m_status = InstrumentStatus.NotOpen;
+                    m_status = InstrumentStatus.Stopped;
                 }
             }
             catch (ConnectionException)
@@ -1181,7 +1185,7 @@ namespace Gardezo.BpimBackEnd
                         $"Connection to {InstrumentType} ({m_instrumentName}) has been lost",
                         "Please check the connection to the instrument")
                     );
-                m_status = InstrumentStatus.NotOpen;
+                m_status = InstrumentStatus.Stopped;
             }
             finally
             {
@@ -1256,7 +1260,7 @@ namespace Gardezo.BpimBackEnd
                     return tr.AISGModemPower;
                 }
 
-                return ModemPowerChannel.None;
+                return ModemPowerChannel.Off;
             }
             // The setter has no return after the thread hop, so it also writes the value on the
             // calling thread.
@@ -1286,7 +1290,7 @@ namespace Gardezo.BpimBackEnd
         {
             m_instrumentLogger?.LogDebug("Pausing AISG");
             DisconnectAisgNode();
-            AisgModemPowerChannel = ModemPowerChannel.None;
+            AisgModemPowerChannel = ModemPowerChannel.Off;
         }
 
         public void AisgBroadcastReset(string connectionId)
@@ -1465,7 +1469,7 @@ namespace Gardezo.BpimBackEnd
             {
                 return trController.GetAISGDeviceType();
             }
-            return AISGDeviceType.None;
+            return AISGDeviceType.UNKNOWN;
         }
 
         public string GetConnectedAisgNode()
@@ -1718,12 +1722,12 @@ namespace Gardezo.BpimBackEnd
 
                 // Interference mode clears the lock. Single-transponder mode sets the lock and
                 // deactivates the current mode, which stops its transmitters.
-                if (groupMode == InstrumentGroupMode.PimInterference)
+                if (groupMode == InstrumentGroupMode.Combined)
                 {
                     //reset lock in case interference mode was locked
                     SetLocked(connectionId, false);
                 }
-                else if (groupMode == InstrumentGroupMode.SingleTransponder)
+                else if (groupMode == InstrumentGroupMode.MultiBand)
                 {
                     //if single mode is locked automatically lock in single transponder mode to ensure DTP times are correctly calculated
                     SetLocked(connectionId, true);
@@ -1759,7 +1763,7 @@ namespace Gardezo.BpimBackEnd
                 throw new Exception(CONTROL_ERROR);
 
             
-            var state = Use == Use.machine ? m_state : m_productionState;
+            var state = Use == Use.Engineering ? m_state : m_productionState;
             state.LowNoiseSpectrumMonitor = lowNoiseMode;
 
             // Measurements are paused around the transmitter power change so no samples are taken
@@ -1803,7 +1807,7 @@ namespace Gardezo.BpimBackEnd
 
             ret.InterlockDoorOpen = m_interlockDoorOpen;
             ret.Use = Use;
-            BpimState state = Use == Use.machine ? m_state : m_productionState;
+            BpimState state = Use == Use.Engineering ? m_state : m_productionState;
 
             ret.Products = new List<Product>(state.Products);
             ret.RxPorts = new Dictionary<string, FrontPort>(state.RxPorts);
@@ -1850,7 +1854,7 @@ namespace Gardezo.BpimBackEnd
 
                     var txState = state.Tx[id];
                     var tx = m_bpim.Transceiver.Tx[id];
-                    txData.State = tx.State;
+                    txData.State = (PollData.PollTxState)tx.State;
                     txData.Enabled = tx.Enabled;
                     txData.On = tx.On;
                     txData.PowerSetpoint_dBm = tx.DutPowerSetpoint_dBm;
@@ -1883,7 +1887,7 @@ namespace Gardezo.BpimBackEnd
 
             ret.Rtf = new PollData.PollRtfData
             {
-                Status = m_bpim.Transceiver.RangerStatus,
+                Status = (PollData.PollRangerState)m_bpim.Transceiver.RangerStatus,
                 Temperature_degC = 0.0,
                 VelocityFactor = state.Rtf.RtfVelocityFactor,
                 MaxDistance_m = state.Rtf.RtfMaxDistance_m,
@@ -2121,7 +2125,7 @@ namespace Gardezo.BpimBackEnd
                 // A sweep still running 2 s into switching on is stopped, so the tones can settle.
                 if (m_bpim.Transceiver.Sweeper.Running && (tx1On || tx2On) && (Environment.TickCount - txOnOffTicks > 2000))
                 {
-                    m_bpim.Transceiver.Sweeper.StopSweep(legacyBehaviour: true);
+                    m_bpim.Transceiver.Sweeper.StopSweep(checkAlarms: true);
                 }
 
                 // The door opening during the switch forces both tones off and returns without an
@@ -2166,7 +2170,7 @@ namespace Gardezo.BpimBackEnd
             {
                 if (m_bpim.Transceiver.Tx[TransmitterID.Tx1].On || m_bpim.Transceiver.Tx[TransmitterID.Tx2].On)
                 {
-                    AddNotification(null, new Notification(NotificationType.Warning,
+                    AddNotification(null, new Notification(NotificationType.Message,
                         "Tx On Time out",
                         "The transmitters have been switched off",
                         $"The transmitters have been left on for longer than {TxTimeout_s}s and will now be turned off to prevent potential damage"));
@@ -2196,7 +2200,7 @@ namespace Gardezo.BpimBackEnd
             return ret;
         }
 
-        public async Task Reset(string connectionId)
+        public async Task Reset(string connectionId = null)
         {
             if (InvokeRequired)
             {
@@ -2210,7 +2214,7 @@ namespace Gardezo.BpimBackEnd
             await m_modes[m_mode].Reset();
         }
 
-        public async Task ResetPeaks(string connectionId)
+        public async Task ResetPeaks(string connectionId = null)
         {
             if (InvokeRequired)
             {
@@ -2244,7 +2248,7 @@ namespace Gardezo.BpimBackEnd
             await m_modes[m_mode].Trigger();
         }
 
-        public async Task WaitForPowerOk(string connectionId)
+        public async Task WaitForPowerOk(string connectionId = null)
         {
             if (InvokeRequired)
             {
@@ -2268,7 +2272,7 @@ namespace Gardezo.BpimBackEnd
             }
         }
 
-        public async Task StopMeasurement(string connectionId)
+        public async Task StopMeasurement(string connectionId = null)
         {
             if (InvokeRequired)
             {
@@ -2287,7 +2291,7 @@ namespace Gardezo.BpimBackEnd
         /// half-imported settings. The option adjustments are re-applied to match construction, and
         /// only the machine state is saved.
         /// </summary>
-        public async Task ResetState(string connectionId)
+        public async Task ResetState(string connectionId = null)
         {
             if (InvokeRequired)
             {
@@ -2300,7 +2304,7 @@ namespace Gardezo.BpimBackEnd
             m_instrumentLogger?.LogInfo($"[Instrument] Reset State. Use: {Use}");
             await m_modes[m_mode].Deactivate();
             m_modes[m_mode].Measurement -= OnMeasurement;
-            if (Use == Use.machine)
+            if (Use == Use.Engineering)
             {
                 m_state.Import(m_defaultState); 
             }
@@ -2308,7 +2312,7 @@ namespace Gardezo.BpimBackEnd
             {
                 m_productionState.Import(m_defaultState);
             }
-            if (InstrumentType == InstrumentType.BPIM)
+            if (InstrumentType == InstrumentType.Bpim)
             {
                 if (m_bpim.FrontEnd.OptionB)
                 {
@@ -2322,7 +2326,7 @@ namespace Gardezo.BpimBackEnd
             }
             m_modes[m_mode].Measurement += OnMeasurement;
             await m_modes[m_mode].Activate();
-            if (Use == Use.machine)
+            if (Use == Use.Engineering)
                 m_state.Save();
         }
 
@@ -2337,7 +2341,7 @@ namespace Gardezo.BpimBackEnd
         }
 
         /// <summary>
-        /// Switching to PimPal first forces Use to unify. Only machine use remembers the mode in
+        /// Switching to PimPal first forces Use to Calibration. Only Engineering use remembers the mode in
         /// state. Re-selecting an inactive current mode re-activates it.
         /// </summary>
         public async Task SetMode(string connectionId, ModeId mode)
@@ -2366,7 +2370,7 @@ namespace Gardezo.BpimBackEnd
 
                 if (mode == ModeId.PimPal)
                 {
-                    await SetUse(connectionId, Use.unify);
+                    await SetUse(connectionId, Use.Calibration);
                 }
                 m_mode = mode;
                 //activate mode
@@ -2376,7 +2380,7 @@ namespace Gardezo.BpimBackEnd
 
 
                     //save state
-                    if (Use == Use.machine)
+                    if (Use == Use.Engineering)
                         m_state.Mode = m_mode;
                 }
             }
@@ -2421,7 +2425,7 @@ namespace Gardezo.BpimBackEnd
             // trigger. Production use forces Time mode unless the mode is Time or PIM.
             if (m.Use != null)
             {
-                if (m.Use == Use.machine)
+                if (m.Use == Use.Engineering)
                 {
                     await SetMode(connectionId, m_state.Mode);
 
@@ -2434,7 +2438,7 @@ namespace Gardezo.BpimBackEnd
                 else
                 {
                     //enforce Time/PIM mode for any SpecMon or RTF settings when user is production
-                    if (m.Use == Use.production && (m_mode != ModeId.Time && m_mode != ModeId.Pim))
+                    if (m.Use == Use.Production && (m_mode != ModeId.Time && m_mode != ModeId.Pim))
                     {
                         Use = m.Use.Value;
                         await SetMode(connectionId, ModeId.Time);
@@ -2444,7 +2448,7 @@ namespace Gardezo.BpimBackEnd
 
             var result = await m_modes[m_mode].Configure(m);
 
-            if (Use == Use.machine && !result.Configured)
+            if (Use == Use.Engineering && !result.Configured)
             {
                 var n = new Notification(NotificationType.Error,
                                          "Invalid Configuration",
@@ -2853,7 +2857,7 @@ namespace Gardezo.BpimBackEnd
 
             // The transceiver file has already been updated at this point. A failed copy to the
             // iBA or iQA only produces a warning, and the call still succeeds.
-            if (InstrumentType == InstrumentType.iBA)
+            if (InstrumentType == InstrumentType.Iba)
             {
                 copied = CopyCalibrationFileToIbaUsb(connectionId);
                 if (!copied)
@@ -2864,7 +2868,7 @@ namespace Gardezo.BpimBackEnd
                             "The calibration file for this instrument has been updated in PIM Server, but could not be copied to the iBA", ""));
                 }
             }
-            if (InstrumentType == InstrumentType.iQA)
+            if (InstrumentType == InstrumentType.Iqa)
             {
                 copied = m_bpimServer.UploadCalibrationFileToIqa(m_bpim.Transceiver.SerialNumber, m_bpim.Transceiver.Calibration.CalFile);
                 if (!copied)
@@ -2875,7 +2879,7 @@ namespace Gardezo.BpimBackEnd
                             "The calibration file for this instrument has been updated in PIM Server, but could not be copied to the iQA", ""));
                 }
             }
-            if (InstrumentType == InstrumentType.BPIM)
+            if (InstrumentType == InstrumentType.Bpim)
             {
                 try
                 {
@@ -2929,7 +2933,7 @@ namespace Gardezo.BpimBackEnd
                 return RunOnInstrumentThread(() => GetFrontEndCalibration());
             }
 
-            if (InstrumentType != InstrumentType.BPIM)
+            if (InstrumentType != InstrumentType.Bpim)
             {
                 throw new InvalidOperationException($"This instrument ({InstrumentType}) does not have a FrontEnd calibration file");
             }

@@ -5,6 +5,7 @@ using Gardezo.BpimCore.Transceiver;
 using Gardezo.IqaCore;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
+using Range = Gardezo.Platform.Range;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -37,7 +38,7 @@ public static class InstrumentConfigurationManager
 		{
 			Model = bpim.Model,
 			Name = instrumentName,
-			SerialNumber = instrumentType == InstrumentType.Full ? bpim.FrontEnd.SerialNumber + "," + bpim.Transceiver.SerialNumber : bpim.Transceiver.SerialNumber,
+			SerialNumber = instrumentType == InstrumentType.Bpim ? bpim.FrontEnd.SerialNumber + "," + bpim.Transceiver.SerialNumber : bpim.Transceiver.SerialNumber,
 			InstrumentType = instrumentType,
 			ForwardPimSupported = bpim.FrontEnd.Configuration.ForwardPimSupported,
 			Modules = new()

@@ -47,7 +47,7 @@ public class InstrumentGroup : IDisposable
     private ModeId m_mode;
 
     private string m_name;
-    private Use m_use = Use.Off;
+    private Use m_use = Use.Engineering;
 
     private string m_masterConnectionId;
     private bool m_locked;
@@ -120,7 +120,7 @@ public class InstrumentGroup : IDisposable
         // A_Core.txt".
         var logFolder = $"{m_id}-{m_name}";
         var logPath = Path.Combine(m_appDataPath, "Logs", "Groups", logFolder, $"{logFolder}_Core.txt");
-        m_logger = new LevelledLogger(logFolder, logPath, logLevel, saveHistoryFile: true);
+        m_logger = new LevelledLogger(logFolder, logPath, logLevel, enabled: true);
         m_serverLogger = serverLogger;
         m_notificationManager = new NotificationManager(m_serverLogger);
         m_productionDataPath = Path.Combine(m_appDataPath, "Production", "GroupTests", $"{m_id}-{m_name}");
@@ -247,7 +247,7 @@ public class InstrumentGroup : IDisposable
             throw new InvalidOperationException("Cannot add more than 2 instruments to a MultiBand group");
         }
 
-        if (instrument.InstrumentType == InstrumentType.AceIba || instrument.InstrumentType == InstrumentType.SciSparkIba)
+        if (instrument.InstrumentType == InstrumentType.Iba || instrument.InstrumentType == InstrumentType.Simulated)
         {
             // Runner events are wired only when the instrument is actually added.
             if (m_instruments.TryAdd(instrument.Id, instrument))
@@ -316,16 +316,16 @@ public class InstrumentGroup : IDisposable
     {
         get
         {
-            // Priority is Error, then Warming; an empty group reports Measuring.
-            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Error))
+            // Priority is Stopped, then Paused; an empty group reports Running.
+            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Stopped))
             {
-                return InstrumentStatus.Error;
+                return InstrumentStatus.Stopped;
             }
-            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Warming))
+            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Paused))
             {
-                return InstrumentStatus.Warming;
+                return InstrumentStatus.Paused;
             }
-            return InstrumentStatus.Measuring;
+            return InstrumentStatus.Running;
         }
     }
 
@@ -576,7 +576,7 @@ public class InstrumentGroup : IDisposable
             if (mode == ModeId.Pim)
             {
                 // override use to on
-                await SetUse(connectionId, Use.On);
+                await SetUse(connectionId, Use.Production);
             }
 
             // m_mode changes only after Deactivate completes; if Deactivate throws, the group
@@ -621,7 +621,7 @@ public class InstrumentGroup : IDisposable
         // this can happen when a client connects
         var result = await m_modes[m_mode].Configure(m);
         // The invalid-configuration notification is raised only while Use is Off.
-        if (this.Use == Use.Off)
+        if (this.Use == Use.Engineering)
         {
             if (!result.Configured)
             {
@@ -875,7 +875,7 @@ public class InstrumentGroup : IDisposable
             // production mode.
             if (!IsMultiIbaProductionModeSupported())
             {
-                NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Unable to start Production Test", "Multi-iBA Production Testing not supported", "Multi-iBA Production Testing requires that each iBA in the instrument group has a valid feature file. Please contact Gardezo for more information"));
+                NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Unable to start Production Test", "Multi-iBA Production Testing not supported", "Multi-iBA Production Testing requires that each iBA in the instrument group has a valid feature file. Please contact Gardezo for more information"));
                 return;
             }
             // Start and stop failures become notifications and log entries and are not rethrown.

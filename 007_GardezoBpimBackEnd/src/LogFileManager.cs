@@ -38,7 +38,7 @@ namespace Gardezo.BpimBackEnd
                     {
                         // Files are sorted by the comparer so deletion starts at the front of that
                         // order.
-                        Array.Sort(files, new FileInfoComparer(CompareBy.C));
+                        Array.Sort(files, new FileInfoComparer(CompareBy.CreationTime));
 
                         // Stops as soon as the running total reaches the limit, so only as many
                         // files as needed are removed.
@@ -82,7 +82,7 @@ namespace Gardezo.BpimBackEnd
 
                     if (folderSize > folderSizeLimit_MB)
                     {
-                        Array.Sort(files, new FileInfoComparer(CompareBy.C));
+                        Array.Sort(files, new FileInfoComparer(CompareBy.CreationTime));
 
                         for (int i = 0; i < files.Length && folderSize > folderSizeLimit_MB; i++)
                         {

@@ -72,13 +72,13 @@ namespace Gardezo.BpimBackEnd
             switch (n.Type)
             {
                 case NotificationType.Error:
-                case NotificationType.Warning:
+                case NotificationType.Alarm:
                     // Errors are logged at warning level together with warnings.
                     m_logger?.LogWarning(n.ToString());
                     break;
 
-                case NotificationType.Info:
-                case NotificationType.Advisory:
+                case NotificationType.Message:
+                case NotificationType.NotSupported:
                     m_logger?.LogInfo(n.ToString());
                     break;
 

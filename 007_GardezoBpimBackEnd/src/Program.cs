@@ -19,28 +19,17 @@ namespace Gardezo.BpimBackEnd
                 System.IO.Directory.Delete(devicesPath, true);
 
 
-            // The constructor creates stations through PluginRegistry.PlugIn, so it relies on the
-            // module initializer having registered the plug-in first.
-            Server = new();
+            // The app-data folder comes from the command line, else a default under the user's folder.
+            var appDataPath = args.Length > 0 ? args[0]
+                : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Gardezo", "PimServer");
+            LogManager.Setup().LoadConfiguration(builder => builder.ForLogger().FilterMinLevel(LogLevel.Info).WriteToConsole());
+            var logger = new Gardezo.Platform.LevelledLogger("BpimServer", System.IO.Path.Combine(appDataPath, "Logs", "PimServerLog.txt"), LogLevel.Info, true);
+            Server = new BpimServer(appDataPath, logger);
             int exitCode = Server.Run();
             Environment.Exit(exitCode);
         }
 
 
-        /// <summary>
-        /// 模組初始化器
-        /// </summary>
-        [ModuleInitializer]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<暫止>")]
-        public static void InitializePlugIn()
-        {
-            // MikFileLayout is set before any logging, stamping each line with local time rather
-            // than UTC.
-            LogManager.Configuration.Variables["MikFileLayout"] =
-                $"${{longdate:useUTC=false}} ${{message}}";
-
-            PluginRegistry.PlugIn =  new PlugIn();
-        }
 
 
 

@@ -75,7 +75,7 @@ namespace Gardezo.BpimBackEnd
                     switch (i)
                     {
                         case CustomFeatures.HuaweiPimFinder:
-                            cf.HuaweiPimFinder = true;
+                            cf.GalvorioPimFinder = true;
                             break;
                         default:
                             break;

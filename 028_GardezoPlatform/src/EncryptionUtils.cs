@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Xml;
 using System.Security.Cryptography.Xml;
 
-namespace Gardezo.BPIM
+namespace Gardezo.Platform
 {
 	public static class EncryptionUtils
 	{

@@ -8,7 +8,7 @@ namespace Gardezo.BpimCommon
     /// </summary>
     public class MeasurementEventArgs : EventArgs
     {
-        public MeasurementEventArgs(ModeId modeID, MeasurementData data, int sweepNumber, int? productionStepId, Exception exception)
+        public MeasurementEventArgs(ModeId modeID, MeasurementData data, int sweepNumber, int? productionStepId = null, Exception exception = null)
         {
             ModeID = modeID;
             Data = data;

@@ -26,9 +26,9 @@ namespace Gardezo.BpimCommon
         public MeasurementMetadata(
             MeasurementType type,
             Product product,
-            int pointCount,
-            bool enhanced,
-            Range xRange,
+            int pointCount = 0,
+            bool enhanced = false,
+            Range xRange = null,
             TransmitterID? txSweepID = null,
             double? txStep_kHz = null)
         {

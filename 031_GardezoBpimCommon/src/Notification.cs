@@ -7,7 +7,7 @@ namespace Gardezo.BpimCommon
     /// </summary>
     public class Notification
     {
-        public Notification(NotificationType type, string title, string summary, string details)
+        public Notification(NotificationType type, string title, string summary, string details = "")
         {
             Type = type;
             Title = title;

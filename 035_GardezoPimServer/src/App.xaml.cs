@@ -131,7 +131,7 @@ namespace Gardezo.PimServer
 
             // Built before AppLog and the server so failures from those steps can still be written
             // to the exception log.
-            m_exceptionManager = new ExceptionManager(SoftwareInfo.Title, Path.Combine(m_logPath, "Exceptions"), forceShutdown: false, includeStackTrace: false, includeContextAppState: false); //Initialize outside of try block
+            m_exceptionManager = new ExceptionManager(SoftwareInfo.Title, Path.Combine(m_logPath, "Exceptions"), useDefaultDialog: false, autoRestart: false, handleExceptions: false); //Initialize outside of try block
 
             m_applog = new AppLog(Path.Combine(m_logPath, "PimServerLog.txt"));
 

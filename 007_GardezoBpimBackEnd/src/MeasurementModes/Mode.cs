@@ -191,7 +191,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             // Debug use edits the live state, and any other use edits the production state. Use is
             // applied first so that a request can switch the target state in the same call.
-            BpimState state = m_instrument.Use == Use.debug ? m_instrument.State : m_instrument.ProductionState;
+            BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
             BpimState.TxState tx1State = state.Tx[TransmitterID.Tx1];
             BpimState.TxState tx2State = state.Tx[TransmitterID.Tx2];
 
@@ -211,7 +211,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             // RTF keeps its own ports in state.Rtf and leaves state.TxPorts and state.RxPorts
             // untouched. Every other mode does the reverse.
-            if (ModeID == ModeId.RTF)
+            if (ModeID == ModeId.Rtf)
             {
                 if (state.PimLocator)
                 {
@@ -309,8 +309,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             // Linking copies Tx1's setpoint over any Tx2 power in the same request, but only in
-            // debug use. In production use Tx2 keeps its own value.
-            if (state.TxPowersLinked == true && m_instrument.Use == Use.debug)
+            // Engineering use. In production use Tx2 keeps its own value.
+            if (state.TxPowersLinked == true && m_instrument.Use == Use.Engineering)
             {
                 tx2State.PowerSetpoint_dBm = tx1State.PowerSetpoint_dBm;
             }

@@ -8,7 +8,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
     /// </summary>
     internal class MultiBandPimMode : MultiBandMode
     {
-        public MultiBandPimMode(InstrumentGroup instrumentGroup) : base(ModeId.MultiBandPIM, instrumentGroup)
+        public MultiBandPimMode(InstrumentGroup instrumentGroup) : base(ModeId.MultiBandPim, instrumentGroup)
         {
         }
 

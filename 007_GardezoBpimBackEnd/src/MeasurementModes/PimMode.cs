@@ -11,7 +11,8 @@ using Gardezo.Platform.Pim;
 using Gardezo.Platform.Units;
 
 using Gardezo.BpimCommon;
-using Gardezo.BpimCommon.InstrumentConfiguration;
+using MeasurementType = Gardezo.BpimCommon.MeasurementType;
+using BandData = Gardezo.BpimCommon.InstrumentConfiguration.BandData;
 using Gardezo.BpimCore.FrontEnd;
 
 using Gardezo.IqaCore;
@@ -27,7 +28,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
         private int m_pointIndex;
         private bool m_ignoreTransceiverStateChange;
 
-        public PimMode(Instrument instrument) : base(ModeId.PIM, instrument)
+        public PimMode(Instrument instrument) : base(ModeId.Pim, instrument)
         {
         }
 
@@ -153,14 +154,14 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             Paused = false;
 
             data.Metadata = m_data.Metadata;
-            if (m_instrument.Use == Use.Measurement)
+            if (m_instrument.Use == Use.Engineering)
             {
                 // In measurement use the existing peaks are carried over, so Reset clears the
                 // traces but leaves the peaks for ResetPeaks to clear.
                 data.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);  // Peaks must be reset with ResetPeaks Command
             }
 
-            if (m_instrument.Use == Use.Measurement && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            if (m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 await StartSweeping();
             }
@@ -288,13 +289,13 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             // After switching, sweeping is only restarted when the mode is configured and both
             // transmitters are neither off nor faulted.
             if ((!ConfigurationStatus.Configured) ||
-                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Faulted ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Faulted)
+                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
             {
                 return;
             }
 
-            if (Active && !Paused && m_instrument.Use == Use.Measurement && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            if (Active && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 await StartSweeping();
             }
@@ -323,8 +324,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Faulted ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Faulted)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
             {
                 try
                 {
@@ -335,7 +336,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     m_instrument.InstrumentLogger?.LogError("Failed to stop sweep.", ex);
                 }
             }
-            else if ((ConfigurationStatus.Configured) && !Paused && m_instrument.Use == Use.Measurement && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            else if ((ConfigurationStatus.Configured) && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 try
                 {
@@ -546,7 +547,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                         continue;
                     }
 
-                    if (p.Type == ProductType.IntermodulationProduct1)
+                    if (p.Type == ProductType.IM)
                     {
                         // For the lower product with Tx1 swept, Tx2 is held at one of at most a
                         // few edge frequencies: the requested Tx2 start or end where a front-end
@@ -744,7 +745,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             }
                         }
                     }
-                    else if (p.Type == ProductType.IntermodulationProduct1High)
+                    else if (p.Type == ProductType.F1H)
                     {
                         // The high products each get a single sweep, over the whole requested
                         // swept range with the other tone fixed. Tx1 sweeps with Tx2 at its end,
@@ -777,7 +778,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             continue;
                         }
                     }
-                    else if (p.Type == ProductType.IntermodulationProduct2High)
+                    else if (p.Type == ProductType.F2H)
                     {
                         try
                         {
@@ -860,13 +861,13 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             MeasurementData data = new(true);
 
             // In production use, ProductionState is configured instead of the interactive State.
-            BpimState state = m_instrument.Use == Use.Measurement ? m_instrument.State : m_instrument.ProductionState;
+            BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
             FrontPort txPort;
             FrontPort rxPort;
             List<PimSweep> sweeps = [];
 
             StopSweeping(false);
-            if (m_instrument.Use == Use.Measurement && state.TriggerMode == TriggerMode.Single)
+            if (m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Single)
             {
                 await SetTonesOn(false);
             }
@@ -989,7 +990,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                         continue;
                     }
 
-                    if (p.Type == ProductType.IntermodulationProduct1)
+                    if (p.Type == ProductType.IM)
                     {
                         if (tx2.SweepRange_kHz.End >= tx1.SweepRange_kHz.Start && (
                             tx1RangeIsMoving || areBothFixed))
@@ -1166,7 +1167,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             }
                         }
                     }
-                    else if (p.Type == ProductType.IntermodulationProduct1High)
+                    else if (p.Type == ProductType.F1H)
                     {
                         try
                         {
@@ -1197,7 +1198,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             continue;
                         }
                     }
-                    else if (p.Type == ProductType.IntermodulationProduct2High)
+                    else if (p.Type == ProductType.F2H)
                     {
                         try
                         {
@@ -1303,7 +1304,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     m_instrument.InstrumentLogger?.LogWarning($"Invalid sweep - {m_sweeps[i]}. No points generated after spur avoidance");
                 }
 
-                data.Metadata[i] = new MeasurementMetadata(MeasurementType.Pim, product, pointCount, false, m_sweeps[i].RxRange_kHz, m_sweeps[i].TxSweepID, m_sweeps[i].TxStep_kHz);
+                data.Metadata[i] = new MeasurementMetadata(MeasurementType.PIM, product, pointCount, false, m_sweeps[i].RxRange_kHz, m_sweeps[i].TxSweepID, m_sweeps[i].TxStep_kHz);
 
                 data.Peak[product] = null;
             }
@@ -1361,7 +1362,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             // In single-trigger mode the tones were turned off earlier, and no sweep starts here.
-            if (startSweeping && !Paused && m_instrument.Use == Use.Measurement && state.TriggerMode == TriggerMode.Continuous)
+            if (startSweeping && !Paused && m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Continuous)
             {
                 await StartSweeping();
             }
@@ -1400,8 +1401,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Faulted
-            || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Faulted)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing
+            || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
             {
                 m_instrument.InstrumentLogger?.LogWarning("[PIMMode.StartSweeping] Cannot start sweeping. Transmitters not ready");
                 return;
@@ -1421,7 +1422,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                BpimState state = m_instrument.Use == Use.Measurement ? m_instrument.State : m_instrument.ProductionState;
+                BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
                 // Without peak hold, each new sweep run clears the published peaks first.
                 if (!state.PeakHold)
                 {
@@ -1540,7 +1541,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     // The received power is rounded to two decimals before it is stored. That
                     // means peak comparisons and exports also see the rounded value.
                     MeasurementPoint point = new(pimResult.RxFrequency_kHz, Math.Round(pimResult.RxPower_dBm, 2), txData);
-                    data.Points.Add(m_sweepIndex, new Segment<MeasurementPoint>(point, m_pointIndex));
+                    data.Points.Add(m_sweepIndex, new Segment<MeasurementPoint>(point, m_pointIndex, 0));
                     m_pointIndex++;
 
                     Product product = m_sweeps[m_sweepIndex].Measurement.Product;
@@ -1564,7 +1565,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 {
                     if (m_sweepIndex == m_sweeps.Count - 1)
                     {
-                        if (m_instrument.Use == Use.Measurement)
+                        if (m_instrument.Use == Use.Engineering)
                         {
                             // In continuous mode, the final data is published before restarting.
                             // The return skips the Finished flag, so a continuous run never
@@ -1643,7 +1644,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                if (m_instrument.Use != Use.Measurement)
+                if (m_instrument.Use != Use.Engineering)
                 {
                     MeasurementData data = new(false)
                     {
@@ -1657,7 +1658,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 if (m_instrument.InterlockDoorOpen)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning,
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm,
                         Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), ""));
                 }
 

@@ -6,6 +6,7 @@ using System.Runtime.Versioning;
 using Gardezo.AceDriver;
 using Gardezo.BpimCommon;
 using Gardezo.BpimCommon.PimPal;
+using StandardType = Gardezo.BpimCommon.PimPal.StandardType;
 using Gardezo.BpimCore.FrontEnd;
 using Gardezo.BpimCore.Transceiver;
 using Gardezo.IqaCore;
@@ -13,6 +14,8 @@ using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
 using Range = Gardezo.Platform.Range;
+using Sweep = Gardezo.PimPalClient.Sweep;
+using SweepProgressEventArgs = Gardezo.PimPalClient.SweepProgressEventArgs;
 
 namespace Gardezo.BpimBackEnd.MeasurementModes;
 
@@ -135,14 +138,14 @@ public class PimPalMode : Mode
 
         Active = true;
         // The UI is told there are no ports until InitialisePimPalFieldSteps has built the steps.
-        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.NoPorts));
+        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Initialising));
 
         try
         {
             // Transmitters are powered and biased only when either one is off, so an instrument
             // that is already running is not reinitialised.
-            if (m_transceiver.Tx[TransmitterID.Master].State == TxState.PowerOff ||
-                m_transceiver.Tx[TransmitterID.Slave].State == TxState.PowerOff)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off)
 
                 m_instrument.PowerAndBiasTransmitters();
             m_transceiver.EnableSynths();
@@ -168,7 +171,7 @@ public class PimPalMode : Mode
         => Sweep.GetFieldSweeps(configuration, GetPimPalTransceiver(m_instrument.Bpim.FrontEnd.Configuration));
     
     /// <summary>
-    /// Resets the session and builds a fresh set of NotStarted steps for every usable port. It
+    /// Resets the session and builds a fresh set of Waiting steps for every usable port. It
     /// returns false without building steps when a passed verification is being applied, or when
     /// the instrument has no field sweeps. It returns true once steps are ready.
     /// </summary>
@@ -176,7 +179,7 @@ public class PimPalMode : Mode
     {
         if (InvokeRequired) return RunOnInstrumentThread(() => InitialisePimPalFieldSteps(configurations, unifyServerVersion, verification));
 
-        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.NoPorts));
+        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Initialising));
         
         m_configurations = configurations;
 
@@ -198,9 +201,9 @@ public class PimPalMode : Mode
             {
                 // Only a pass stops here. A failed result falls through and rebuilds the steps
                 // while keeping m_verification.
-                if (m_verification.ResultCode == VerificationResultCode.VerificationPassed)
+                if (m_verification.ResultCode == VerificationResultCode.Success)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Information,
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message,
                                                                                       Strings.T("PimPalCalibrationSuccessful"),
                                                                                       Strings.T("PimPalPreviousCalibrationSuccessfulMessage", m_verification.NewCalDate, m_verification.NewCalDueDate), ""));
                     if (m_instrument.SetCalibrationInfo(null,
@@ -232,7 +235,7 @@ public class PimPalMode : Mode
         if (GetPimPalFieldSweeps(configurations.First()).Count == 0)
         {
             m_steps = [];
-            m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Problem,
+            m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Error,
 				                                                              Strings.T("InstrumentNotSupported_Title"),
 				                                                              Strings.T("UpgradePimServer_Message"), ""));
             return false;
@@ -243,10 +246,10 @@ public class PimPalMode : Mode
             // StandardType.Source; StartPimPalStep later requires an ACE-2000 model for both.
             var portSteps = new Dictionary<CalStepId, PimPalStep>
             {
-                {CalStepId.NoiseFloorMasterSlave, new(port, CalStepId.NoiseFloorMasterSlave, StandardType.None)},
-                {CalStepId.NoiseFloorSlaveMaster, new(port, CalStepId.NoiseFloorSlaveMaster, StandardType.None)},
-                {CalStepId.StandardPimSource, new(port, CalStepId.StandardPimSource, StandardType.Source)},
-                {CalStepId.StandardPimLoad, new(port, CalStepId.StandardPimLoad, StandardType.Source)}
+                {CalStepId.Load1, new(port, CalStepId.Load1, StandardType.None)},
+                {CalStepId.Load2, new(port, CalStepId.Load2, StandardType.None)},
+                {CalStepId.Source1, new(port, CalStepId.Source1, StandardType.Source)},
+                {CalStepId.Source2, new(port, CalStepId.Source2, StandardType.Source)}
             };
             steps.Add(port, portSteps);
 
@@ -262,7 +265,7 @@ public class PimPalMode : Mode
             m_stepsStatus.Add(port, []);
 
             foreach (var calStep in m_steps[port])
-                m_stepsStatus[port].Add(calStep.Key, PimPalStepStatus.NotStarted);
+                m_stepsStatus[port].Add(calStep.Key, PimPalStepStatus.Waiting);
                 
         }
 
@@ -272,7 +275,7 @@ public class PimPalMode : Mode
             Finished = AllStepsCompleted
         });
         
-        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ReadyToCalibrate));
+        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Ready));
         return true;
     }
 
@@ -356,8 +359,8 @@ public class PimPalMode : Mode
             TxBands = frontEndConfiguration.TxBands.ToDictionary(x => x.Key,
                                                                  x => new Gardezo.PimPalClient.Transceiver.TxBand
                                                                  {
-                                                                     FrequencyRange1_kHz = x.Value.FrequencyRange_kHz[TransmitterID.Master],
-                                                                     FrequencyRange2_kHz = x.Value.FrequencyRange_kHz[TransmitterID.Slave],
+                                                                     FrequencyRange1_kHz = x.Value.FrequencyRange_kHz[TransmitterID.Tx1],
+                                                                     FrequencyRange2_kHz = x.Value.FrequencyRange_kHz[TransmitterID.Tx2],
                                                                      Ports = x.Value.Ports
                                                                  }),
             RxBands = frontEndConfiguration.RxBands.ToDictionary(x => x.Key,
@@ -391,7 +394,7 @@ public class PimPalMode : Mode
             instructions.Add($"{index++}. {Strings.T("PimPalInstructionPowerCycle")}");
         if (steps.HasFlag(InstructionSteps.CleanConnectors))
             instructions.Add($"{index++}. {Strings.T("PimPalInstructionCleanConnectors")}");
-        if (steps.HasFlag(InstructionSteps.RunSpectrumCheck))
+        if (steps.HasFlag(InstructionSteps.RunSpectrumMonitor))
             instructions.Add($"{index++}. {Strings.T("PimPalInstructionRunSpectrum")}");
         instructions.Add($"{index++}. {Strings.T("PimPalInstructionRetest")}");
 
@@ -429,12 +432,12 @@ public class PimPalMode : Mode
             // untouched and returns false.
             if (m_verification.ResultCode.HasValue)
             {
-                if (m_verification.ResultCode.Value == VerificationResultCode.VerificationPassed)
+                if (m_verification.ResultCode.Value == VerificationResultCode.Success)
                 {
                     // The cost is formatted as a dollar amount, for example 12.5 gives "US$12.50".
                     // A cost of zero or less uses the free-calibration text.
                     string informationMessage = m_verification.Cost > 0 ? Strings.T("PimPalCalibrationSuccessfulMessage", m_verification.Cost.ToString("US$0.00")) : Strings.T("PimPalCalibrationSuccessfulFreeMessage");
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Information,
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message,
                                                                                       Strings.T("PimPalCalibrationSuccessful"),
                                                                                       informationMessage, ""));
                     
@@ -454,7 +457,7 @@ public class PimPalMode : Mode
                 var stepsMessage        = GetInstructions(steps);
                 var unsuccessfulMessage = GetReasons(m_verification.ResultCode.Value);
 
-                m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Information,
+                m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message,
                                                                                   Strings.T("PimPalCalibrationUnsuccessful"),
                                                                                   Strings.T("PimPalFirstCalibrationUnsuccessfulReasonsMessage"),
                                                                                   $"{unsuccessfulMessage}" + Environment.NewLine + $"{Strings.T("PimPalUnsuccessfulInstructionMessage")}" + Environment.NewLine + $"{stepsMessage}"));
@@ -463,9 +466,9 @@ public class PimPalMode : Mode
                 // Run the calibration steps again after these notifications are sent. so that
                 // the calibration won't use the results gathered from this unsuccessful measurement
                 InitialisePimPalFieldSteps(m_configurations, m_serverVersion, m_verification);
-                // Raised after the re-initialisation, so this state replaces the ReadyToCalibrate
+                // Raised after the re-initialisation, so this state replaces the Ready
                 // state that InitialisePimPalFieldSteps raised.
-                PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.PostVerification));
+                PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ApplyFailed));
             }
         }
 
@@ -512,7 +515,7 @@ public class PimPalMode : Mode
 
     /// <summary>
     /// Validates the request, then makes the step current and starts its first sweep. Later sweeps
-    /// are chained from the result handlers. Every rejection puts the step back to NotStarted and
+    /// are chained from the result handlers. Every rejection puts the step back to Waiting and
     /// reports through OnError.
     /// </summary>
     public async Task StartPimPalStep(FrontPort port, CalStepId calStep)
@@ -523,7 +526,7 @@ public class PimPalMode : Mode
             return;
         }
         
-        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.CalibrationInProgress));
+        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Calibrating));
         
         if (m_configurations is null)
         {
@@ -535,7 +538,7 @@ public class PimPalMode : Mode
         {
             // Indexing an unknown port or step id throws here. The catch turns that into a "step
             // not found" error before any other check runs.
-            m_stepsStatus[port][calStep] = PimPalStepStatus.Busy;
+            m_stepsStatus[port][calStep] = PimPalStepStatus.InProgress;
             PimPalStepsUpdated?.Invoke(this, new()
             {
                 Steps    = m_stepsStatus,
@@ -553,7 +556,7 @@ public class PimPalMode : Mode
         // second step shown as busy.
         if (m_currentStep is not null)
         {
-            m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+            m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
             PimPalStepsUpdated?.Invoke(this, new()
             {
                 Steps    = m_stepsStatus,
@@ -565,7 +568,7 @@ public class PimPalMode : Mode
 
         if (!m_ace.IsOpen)
         {
-            m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+            m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
             PimPalStepsUpdated?.Invoke(this, new()
             {
                 Steps    = m_stepsStatus,
@@ -589,7 +592,7 @@ public class PimPalMode : Mode
             var aceBands = sweeps.Select(s => s.PimPalBand).Distinct();
             if (!GetBandsSupported(m_ace.SerialNumber, aceBands))
             {
-                m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+                m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
                     PimPalStepsUpdated?.Invoke(this, new()
                     {
                         Steps    = m_stepsStatus,
@@ -611,7 +614,7 @@ public class PimPalMode : Mode
         }
         catch (Exception e)
         {
-            m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+            m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
             PimPalStepsUpdated?.Invoke(this, new()
             {
                 Steps    = m_stepsStatus,
@@ -624,7 +627,7 @@ public class PimPalMode : Mode
         if (aceTemperature_degC < configuration.OperatingTemperatureStart_degC ||
             aceTemperature_degC > configuration.OperatingTemperatureEnd_degC)
         {
-            m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+            m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
             PimPalStepsUpdated?.Invoke(this, new()
             {
                 Steps = m_stepsStatus,
@@ -636,12 +639,12 @@ public class PimPalMode : Mode
         }
 
         // Check the ACE type according to the intended step
-        if (calStep == CalStepId.NoiseFloorMasterSlave || calStep == CalStepId.NoiseFloorSlaveMaster)
+        if (calStep == CalStepId.Load1 || calStep == CalStepId.Load2)
         {
             // Noise-floor steps need a load standard (ACE-3000).
             if (!(m_ace.Model?.StartsWith(StandardModelPrefix.AceLoad) ?? false))
             {
-                m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+                m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
                 PimPalStepsUpdated?.Invoke(this, new()
                 {
                     Steps    = m_stepsStatus,
@@ -652,12 +655,12 @@ public class PimPalMode : Mode
             }
         }
 
-        if (calStep == CalStepId.StandardPimSource || calStep == CalStepId.StandardPimLoad)
+        if (calStep == CalStepId.Source1 || calStep == CalStepId.Source2)
         {
             // Both StandardPim steps need a source standard (ACE-2000).
             if (!(m_ace.Model?.StartsWith(StandardModelPrefix.AceSource) ?? false))
             {
-                m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+                m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
                 PimPalStepsUpdated?.Invoke(this, new()
                 {
                     Steps    = m_stepsStatus,
@@ -679,7 +682,7 @@ public class PimPalMode : Mode
                     // current step with an error
                     if (step.Value.Completed && step.Key != calStep && step.Value.AceSerialNumber == m_ace.SerialNumber)
                     {
-                        m_stepsStatus[port][calStep] = PimPalStepStatus.NotStarted;
+                        m_stepsStatus[port][calStep] = PimPalStepStatus.Waiting;
                         PimPalStepsUpdated?.Invoke(this, new()
                         {
                             Steps    = m_stepsStatus,
@@ -699,12 +702,12 @@ public class PimPalMode : Mode
                 m_currentStep.AceSerialNumber = m_ace.SerialNumber;
                 m_currentStep.AceModel        = m_ace.Model;
                 
-                if (m_currentStep.CalStepId == CalStepId.NoiseFloorMasterSlave || m_currentStep.CalStepId == CalStepId.NoiseFloorSlaveMaster)
+                if (m_currentStep.CalStepId == CalStepId.Load1 || m_currentStep.CalStepId == CalStepId.Load2)
                 {
                     // Noise-floor steps run one Tone sweep, which is the residual PIM measurement,
                     // for each field sweep.
                     foreach (var pimSweep in sweeps)
-                        m_currentStep.Sweeps.Add((SweepType.Tone, pimSweep));
+                        m_currentStep.Sweeps.Add((SweepType.ResidualPim, pimSweep));
                 }
                 else
                 {
@@ -718,14 +721,14 @@ public class PimPalMode : Mode
                     }
                 }
 
-                m_stepsStatus[port][calStep] = PimPalStepStatus.Busy;
+                m_stepsStatus[port][calStep] = PimPalStepStatus.InProgress;
                 PimPalStepsUpdated?.Invoke(this, new()
                 {
                     Steps    = m_stepsStatus,
                     Finished = AllStepsCompleted
                 });
 
-                // At this point m_currentStep is set and the step is Busy. A failure here is
+                // At this point m_currentStep is set and the step is InProgress. A failure here is
                 // reported through OnError, which stops the sweep and resets the step.
                 if (!m_instrument.Bpim.FrontEnd.Configuration.RxBands.TryGetValue(m_currentStep.Current.Sweep.RxBand, out var rxBand))
                 {
@@ -834,7 +837,7 @@ public class PimPalMode : Mode
                     Points = new List<NoiseFloorResult.Point>()
                 };
                 break;
-            case SweepType.Tone:
+            case SweepType.ResidualPim:
                 m_result = new ResidualPimResult
                 {
                     TxPowerSetpoint_dBm = configuration.ResidualPimTxPowerSetpoint_dBm,
@@ -870,8 +873,8 @@ public class PimPalMode : Mode
 
         // A new token source for each sub-sweep. StopPimPalSweep cancels only the latest one.
         m_cts = new();
-        m_transceiver.Tx[TransmitterID.Master].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
-        m_transceiver.Tx[TransmitterID.Slave].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
+        m_transceiver.Tx[TransmitterID.Tx1].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
+        m_transceiver.Tx[TransmitterID.Tx2].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
         switch (type)
         {
             case SweepType.NoiseFloor:
@@ -881,7 +884,7 @@ public class PimPalMode : Mode
                 m_transceiver.EnableRxSynths();
                 await StartNoiseFloorSweep(rxBand);
                 break;
-            case SweepType.Tone:
+            case SweepType.ResidualPim:
                 m_transceiver.EnableSynths();
                 await StartResidualPimSweep(configuration, txBand1, txBand2, rxBand);
                 break;
@@ -894,7 +897,7 @@ public class PimPalMode : Mode
 
     /// <summary>
     /// Cancels and stops the running sweep, turns tones off, and returns any current step to
-    /// NotStarted with its data cleared. It can be called when nothing is running.
+    /// Waiting with its data cleared. It can be called when nothing is running.
     /// </summary>
     public async Task StopPimPalSweep()
     {
@@ -906,7 +909,7 @@ public class PimPalMode : Mode
             // The interrupted step's partial sweeps and results are discarded, so it must be run
             // again from the start.
             m_currentStep.Clear();
-            m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.NotStarted;
+            m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Waiting;
             PimPalStepsUpdated?.Invoke(this, new()
             {
                 Steps    = m_stepsStatus,
@@ -914,7 +917,7 @@ public class PimPalMode : Mode
             });
         }
         m_currentStep = null;
-        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ReadyToCalibrate));
+        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Ready));
     }
 
     private async Task StartNoiseFloorSweep(FrontEndConfiguration.RxBand rxBand)
@@ -1057,14 +1060,14 @@ public class PimPalMode : Mode
                             Finished = true
                         });
 
-                        m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Done;
+                        m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Complete;
                         PimPalStepsUpdated?.Invoke(this, new()
                         {
                             Steps    = m_stepsStatus,
                             Finished = AllStepsCompleted
                         });
                         m_currentStep = null;
-                        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ReadyToCalibrate));
+                        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Ready));
                     }
                     else
                     {
@@ -1102,7 +1105,7 @@ public class PimPalMode : Mode
 
         if (result.Exception != null)
         {
-            await OnError(SweepType.Tone, result.Exception);
+            await OnError(SweepType.ResidualPim, result.Exception);
             return;
         }
 
@@ -1114,10 +1117,10 @@ public class PimPalMode : Mode
             return;
         }
 
-        if (m_instrument.HasTxErrors(TransmitterID.Master) || m_instrument.HasTxErrors(TransmitterID.Slave) ||
+        if (m_instrument.HasTxErrors(TransmitterID.Tx1) || m_instrument.HasTxErrors(TransmitterID.Tx2) ||
             m_instrument.HasRxErrors)
         {
-            await OnError(SweepType.Tone, new Exception(Strings.T("AlarmsEncountered")));
+            await OnError(SweepType.ResidualPim, new Exception(Strings.T("AlarmsEncountered")));
             return;
         }
 
@@ -1136,19 +1139,19 @@ public class PimPalMode : Mode
 
             // Points where a spur is predicted at this Tx/Rx frequency combination are logged and
             // not recorded.
-            if (!m_transceiver.IsSpurGenerated(result.TxFrequency_kHz[TransmitterID.Master],
-                                               result.TxFrequency_kHz[TransmitterID.Slave],
+            if (!m_transceiver.IsSpurGenerated(result.TxFrequency_kHz[TransmitterID.Tx1],
+                                               result.TxFrequency_kHz[TransmitterID.Tx2],
                                                result.RxFrequency_kHz))
             {
                 (m_result as ResidualPimResult)!.Points.Add(new ResidualPimResult.Point
                 {
                     Time = DateTime.UtcNow,
                     Temperature_c = m_ace.ReadTemperature_C() ?? 0,
-                    Tx1Frequency_kHz = result.TxFrequency_kHz[TransmitterID.Master],
-                    Tx2Frequency_kHz = result.TxFrequency_kHz[TransmitterID.Slave],
+                    Tx1Frequency_kHz = result.TxFrequency_kHz[TransmitterID.Tx1],
+                    Tx2Frequency_kHz = result.TxFrequency_kHz[TransmitterID.Tx2],
                     Product = m_sweeps[m_sweepIndex].Measurement.Product.Name,
-                    Tx1Power_dBm = result.TxPower_dBm[TransmitterID.Master],
-                    Tx2Power_dBm = result.TxPower_dBm[TransmitterID.Slave],
+                    Tx1Power_dBm = result.TxPower_dBm[TransmitterID.Tx1],
+                    Tx2Power_dBm = result.TxPower_dBm[TransmitterID.Tx2],
                     RxPower_dBm = result.RxPower_dBm
                 });
             }
@@ -1157,7 +1160,7 @@ public class PimPalMode : Mode
                 m_instrument.InstrumentLogger?.LogInfo($"[PimPalMode.OnResidualPimSweepResult] Spur Detected. Sweep number {result.SweepNumber}. Progress {result.Progress}");
             }
 
-            if (m_currentStep?.Current.Type == SweepType.Tone)
+            if (m_currentStep?.Current.Type == SweepType.ResidualPim)
             {
                 m_currentStep.CurrentSweepProgress = progress;
                 PimPalStepProgress?.Invoke(this, new StepProgressEventArgs
@@ -1177,7 +1180,7 @@ public class PimPalMode : Mode
                     await SetTonesOn(false);
                     PimPalSweepResult?.Invoke(this, new()
                     {
-                        SweepType      = SweepType.Tone,
+                        SweepType      = SweepType.ResidualPim,
                         ResidualPimResult = m_result as ResidualPimResult
                     });
 
@@ -1186,7 +1189,7 @@ public class PimPalMode : Mode
                         Finished = true
                     });
 
-                    if (m_currentStep?.Current.Type == SweepType.Tone)
+                    if (m_currentStep?.Current.Type == SweepType.ResidualPim)
                     {
                         m_currentStep.Results.ResidualPimResults.Add(m_result as ResidualPimResult);
                         m_currentStep.SweepIndex++;
@@ -1204,7 +1207,7 @@ public class PimPalMode : Mode
                                 Finished = true
                             });
 
-                            m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Done;
+                            m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Complete;
                             PimPalStepsUpdated?.Invoke(this, new()
                             {
                                 Steps    = m_stepsStatus,
@@ -1212,7 +1215,7 @@ public class PimPalMode : Mode
                             });
 
                             m_currentStep = null;
-                            PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ReadyToCalibrate));
+                            PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Ready));
                         }
                         else
                         {
@@ -1234,14 +1237,14 @@ public class PimPalMode : Mode
                     }
                     catch (Exception e)
                     {
-                        await OnError(SweepType.Tone, e);
+                        await OnError(SweepType.ResidualPim, e);
                     }
                 }
             }
         }
         catch (Exception ex)
         {
-            await OnError(SweepType.Tone, ex);
+            await OnError(SweepType.ResidualPim, ex);
         }
     }
 
@@ -1263,11 +1266,11 @@ public class PimPalMode : Mode
 
         // If the Rx band starts below Master's Tx band, the product is taken from the upper side;
         // otherwise from the lower side. Only the first product found for that side is used.
-        var rxSide = rxBand.FrequencyRange_kHz.Start < tx1Band.FrequencyRange_kHz[TransmitterID.Master].Start ? ProductSide.UpperSide : ProductSide.LowerSide;
+        var rxSide = rxBand.FrequencyRange_kHz.Start < tx1Band.FrequencyRange_kHz[TransmitterID.Tx1].Start ? ProductSide.High : ProductSide.Low;
         var product = m_instrument.Bpim.FrontEnd.Configuration.Products.FirstOrDefault(p => p.Side == rxSide);
         if(product is null)
         {
-            await OnError(SweepType.Tone, new InvalidOperationException($"No valid sweeps were generated. " +
+            await OnError(SweepType.ResidualPim, new InvalidOperationException($"No valid sweeps were generated. " +
                                                                               $"Tx1: {tx1Band.FrequencyRange_kHz}, Tx2: {tx2Band.FrequencyRange_kHz}, Rx: {rxBand.FrequencyRange_kHz}"));
             return;
         }
@@ -1276,11 +1279,11 @@ public class PimPalMode : Mode
         m_sweeps.Clear();
         try
         {
-            var masterSweep = new PimSweep(TransmitterID.Master, 
+            var masterSweep = new PimSweep(TransmitterID.Tx1, 
                                            new(product, m_sweep.Port, m_sweep.Port, rxBand.Switch),
                                            m_transceiver.Configuration.Synth.FrequencyResolution_kHz,
-                                           tx2Band.FrequencyRange_kHz[TransmitterID.Slave].End,
-                                           tx1Band.FrequencyRange_kHz[TransmitterID.Master], 
+                                           tx2Band.FrequencyRange_kHz[TransmitterID.Tx2].End,
+                                           tx1Band.FrequencyRange_kHz[TransmitterID.Tx1], 
                                            configuration.ResidualPimRxStepSize_kHz,
                                            rxBand.FrequencyRange_kHz);
             // Skips Tx points that come within 200 of the other tone, going by the call's name and
@@ -1294,11 +1297,11 @@ public class PimPalMode : Mode
         
         try
         {
-            var slaveSweep = new PimSweep(TransmitterID.Slave, 
+            var slaveSweep = new PimSweep(TransmitterID.Tx2, 
                                           new(product,m_sweep.Port, m_sweep.Port, rxBand.Switch), 
                                           m_transceiver.Configuration.Synth.FrequencyResolution_kHz,
-                                          tx1Band.FrequencyRange_kHz[TransmitterID.Master].Start,
-                                          tx2Band.FrequencyRange_kHz[TransmitterID.Slave],
+                                          tx1Band.FrequencyRange_kHz[TransmitterID.Tx1].Start,
+                                          tx2Band.FrequencyRange_kHz[TransmitterID.Tx2],
                                           configuration.ResidualPimRxStepSize_kHz, 
                                           rxBand.FrequencyRange_kHz);
             slaveSweep.AvoidTxCollisions(200);
@@ -1315,14 +1318,14 @@ public class PimPalMode : Mode
             {
                 m_instrument.InstrumentLogger?.LogInfo($"[PimPalMode.StartSweeping] {m_sweepIndex} - {m_sweeps[m_sweepIndex]}");
                 m_instrument.Bpim.SetPorts(m_sweep.Port, m_sweep.Port, rxBand.Switch);
-                m_transceiver.Tx[TransmitterID.Master].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
-                m_transceiver.Tx[TransmitterID.Slave].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
+                m_transceiver.Tx[TransmitterID.Tx1].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
+                m_transceiver.Tx[TransmitterID.Tx2].SetTargetPower(configuration.ResidualPimTxPowerSetpoint_dBm);
                 // Tones start at the point where the first sweep begins: the swept transmitter at
                 // its range start, the other at its fixed frequency.
-                m_transceiver.Tx[TransmitterID.Master].Frequency_kHz = m_sweeps[m_sweepIndex].TxSweepID == TransmitterID.Master
+                m_transceiver.Tx[TransmitterID.Tx1].Frequency_kHz = m_sweeps[m_sweepIndex].TxSweepID == TransmitterID.Tx1
                                                                            ? m_sweeps[m_sweepIndex].TxRange_kHz.Start
                                                                            : m_sweeps[m_sweepIndex].TxFixed_kHz;
-                m_transceiver.Tx[TransmitterID.Slave].Frequency_kHz  = m_sweeps[m_sweepIndex].TxSweepID == TransmitterID.Slave
+                m_transceiver.Tx[TransmitterID.Tx2].Frequency_kHz  = m_sweeps[m_sweepIndex].TxSweepID == TransmitterID.Tx2
                                                                            ? m_sweeps[m_sweepIndex].TxRange_kHz.End
                                                            : m_sweeps[m_sweepIndex].TxFixed_kHz;
 
@@ -1331,18 +1334,18 @@ public class PimPalMode : Mode
                 m_transceiver.ReceiverFrequency_kHz = m_sweeps[m_sweepIndex].Step_kHz > 0
                                                           ? m_sweeps[m_sweepIndex].RxRange_kHz.Start
                                                           : m_sweeps[m_sweepIndex].RxRange_kHz.End;
-                await SetTonesOn();
+                await SetTonesOn(true);
                 m_transceiver.Sweeper.StartSweep(m_sweeps[m_sweepIndex]);
 
             }
             catch (Exception e)
             {
-                await OnError(SweepType.Tone, e);
+                await OnError(SweepType.ResidualPim, e);
             }
         }
         else
         {
-            await OnError(SweepType.Tone, new InvalidOperationException($"No valid sweeps were generated. {product.Name}, " +
+            await OnError(SweepType.ResidualPim, new InvalidOperationException($"No valid sweeps were generated. {product.Name}, " +
                                                                               $"Tx1: {tx1Band.FrequencyRange_kHz}, " +
                                                                               $"Tx2: {tx2Band.FrequencyRange_kHz}, " +
                                                                               $"Rx: {rxBand.FrequencyRange_kHz}"));
@@ -1383,8 +1386,8 @@ public class PimPalMode : Mode
                 m_instrument.Bpim.SetPorts(m_sweep.Port, m_sweep.Port, rxSwitch);
                 foreach (var point in pimPalBand.Points)
                 {
-                    m_transceiver.Tx[TransmitterID.Master].Frequency_kHz = point.Tx1Frequency_kHz;
-                    m_transceiver.Tx[TransmitterID.Slave].Frequency_kHz  = point.Tx2Frequency_kHz;
+                    m_transceiver.Tx[TransmitterID.Tx1].Frequency_kHz = point.Tx1Frequency_kHz;
+                    m_transceiver.Tx[TransmitterID.Tx2].Frequency_kHz  = point.Tx2Frequency_kHz;
 
                     var product = Product.ByName(point.Product);
                     // The Rx frequency is derived from the point's two tones through its named
@@ -1412,9 +1415,9 @@ public class PimPalMode : Mode
 
                         pointResult.PowerLevels.Add(powerLevel);
 
-                        m_transceiver.Tx[TransmitterID.Master].SetTargetPower(power_dBm);
-                        m_transceiver.Tx[TransmitterID.Slave].SetTargetPower(power_dBm);
-                        await SetTonesOn();
+                        m_transceiver.Tx[TransmitterID.Tx1].SetTargetPower(power_dBm);
+                        m_transceiver.Tx[TransmitterID.Tx2].SetTargetPower(power_dBm);
+                        await SetTonesOn(true);
                         await m_instrument.WaitForPowerOk();
 
                         for (int i = 0; i < configuration.SamplesPerPoint; i++)
@@ -1425,8 +1428,8 @@ public class PimPalMode : Mode
                             if (i == 0)
                             {
                                 int startTime = Environment.TickCount;
-                                while (!(m_transceiver.Tx[TransmitterID.Master].OnAndPowerOk &&
-                                         m_transceiver.Tx[TransmitterID.Slave].OnAndPowerOk))
+                                while (!(m_transceiver.Tx[TransmitterID.Tx1].OnAndPowerOk &&
+                                         m_transceiver.Tx[TransmitterID.Tx2].OnAndPowerOk))
                                 {
                                     // TickCount differences stay correct across wraparound. The
                                     // timeout is in milliseconds.
@@ -1449,8 +1452,8 @@ public class PimPalMode : Mode
                                                    {
                                                        Time = DateTime.UtcNow,
                                                        Temperature_c  = m_ace.ReadTemperature_C() ?? 0,
-                                                       Tx1Power_dBm   = m_measurementPoint.Tx[TransmitterID.Master].Power_dBm,
-                                                       Tx2Power_dBm   = m_measurementPoint.Tx[TransmitterID.Slave].Power_dBm,
+                                                       Tx1Power_dBm   = m_measurementPoint.Tx[TransmitterID.Tx1].Power_dBm,
+                                                       Tx2Power_dBm   = m_measurementPoint.Tx[TransmitterID.Tx2].Power_dBm,
                                                        RxPower_dBm    = m_measurementPoint.Y
                                                    });
 
@@ -1503,7 +1506,7 @@ public class PimPalMode : Mode
                             Finished = true
                         });
 
-                        m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Done;
+                        m_stepsStatus[m_currentStep.Port][m_currentStep.CalStepId] = PimPalStepStatus.Complete;
                         PimPalStepsUpdated?.Invoke(this, new()
                         {
                             Steps    = m_stepsStatus,
@@ -1511,7 +1514,7 @@ public class PimPalMode : Mode
                         });
 
                         m_currentStep = null;
-                        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ReadyToCalibrate));
+                        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Ready));
                     }
                     else
                     {
@@ -1562,10 +1565,10 @@ public class PimPalMode : Mode
 
         // The inner exception's message, if any, becomes the notification detail.
         string errorMessageInformation = ex.InnerException == null ? "" : ex.InnerException.Message;
-        m_instrument.NotificationManager.AddNotification(new(NotificationType.Problem,
+        m_instrument.NotificationManager.AddNotification(new(NotificationType.Error,
                                                              "ACE Sweep Failed", ex.Message,
                                                              errorMessageInformation));
-        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ReadyToCalibrate));
+        PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.Ready));
     }
 
     #region NotImplementedFunctionality

@@ -1,12 +1,8 @@
-using Gardezo.AisgLibrary.AisgIqWrapper;
 using Gardezo.BpimCommon;
-using Gardezo.BpimCore.AlarmsStatus.TransceiverAlarms;
+using MeasurementType = Gardezo.BpimCommon.MeasurementType;
 using Gardezo.BpimCore.FrontEnd;
 using Gardezo.BpimCore.Transceiver;
 using Gardezo.IqaCore;
-using Gardezo.IqaCore.Ranger;
-using Gardezo.IqaCore.TransceiverInterfaces;
-using Gardezo.IqaCore.Utils;
 using Gardezo.Platform;
 using Gardezo.Platform.Csv;
 using Gardezo.Platform.Pim;
@@ -36,7 +32,7 @@ internal class RtfMode : Mode
   private bool m_rtfAvailable;
 
   public RtfMode(Instrument instrument)
-    : base(ModeId.RTF, instrument)
+    : base(ModeId.Rtf, instrument)
   {
   }
 
@@ -52,7 +48,7 @@ internal class RtfMode : Mode
       Active = true;
       m_rtfAvailable = false;
       SweepProgress = 0.0;
-      SweepState = RtfSweepState.None;
+      SweepState = RtfSweepState.Idle;
       Paused = false;
       m_instrument.InstrumentLogger?.LogInfo("Activating RTF Mode");
       MeasurementData data = new MeasurementData(true);
@@ -63,7 +59,7 @@ internal class RtfMode : Mode
         // activation never leaves RF on.
         if (m_transceiver.Tx[TransmitterID.Tx1].State == IqaCore.TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == IqaCore.TxState.Off)
           m_instrument.PowerAndBiasTransmitters();
-        await SetTonesOn(setOn: false);
+        await SetTonesOn(tonesOn: false);
       }
       catch (Exception ex2)
       {
@@ -156,7 +152,7 @@ internal class RtfMode : Mode
       data.Metadata = m_data.Metadata;
       // In factory use the previous peaks are carried over into the cleared data; otherwise they
       // are dropped.
-      if (m_instrument.Use == Use.Factory)
+      if (m_instrument.Use == Use.Engineering)
         data.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
       OnMeasurement(new MeasurementEventArgs(ModeID, data, m_transceiver.Sweeper.SweepNumber));
     }
@@ -192,7 +188,7 @@ internal class RtfMode : Mode
     await ResetPeaks();
     // Trigger runs an RL sweep first when one is requested; its stop handler then starts the IM
     // sweeps. Otherwise the IM sweeps start directly.
-    BpimState state = m_instrument.Use == Use.Factory ? m_instrument.State : m_instrument.ProductionState;
+    BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
     if (state.Rtf.RtfPerformReturnLossSweep)
       StartRLSweep();
     else
@@ -253,7 +249,7 @@ internal class RtfMode : Mode
       groups.Add(infoGroup);
       foreach (KeyValuePair<int, Segment<MeasurementPoint>> trace in data.Points)
       {
-        if (data.Metadata[trace.Key].Type == MeasurementType.IM)
+        if (data.Metadata[trace.Key].Type == MeasurementType.PIM)
         {
           CsvGroup group = new CsvGroup()
           {
@@ -417,7 +413,7 @@ internal class RtfMode : Mode
   {
     ModeConfigurationResult result = new ModeConfigurationResult();
     TransceiverConfiguration configuration = m_transceiver.Configuration;
-    if (m_instrument.InstrumentType == InstrumentType.Pimlocator || configuration.RTF.Count == 0)
+    if (m_instrument.InstrumentType == InstrumentType.Bpim || configuration.RTF.Count == 0)
     {
       result.Configured = false;
       result.ConfigurationErrorMessage = "RTF is not supported by this instrument.";
@@ -560,7 +556,7 @@ internal class RtfMode : Mode
     // Set before the checks so that Activate can tell "RTF present but misconfigured", which
     // triggers a state reset, apart from "RTF unavailable", which does not.
     m_rtfAvailable = true;
-    if (m_instrument.InstrumentType == InstrumentType.Pimlocator || transceiverConfiguration.RTF.Count == 0)
+    if (m_instrument.InstrumentType == InstrumentType.Bpim || transceiverConfiguration.RTF.Count == 0)
     {
       m_rtfAvailable = false;
       configurationResult.Configured = false;
@@ -584,7 +580,7 @@ internal class RtfMode : Mode
       this.ConfigurationStatus = configurationResult;
       return configurationResult;
     }
-    if (m_transceiver.RangerStatus != State.On)
+    if (m_transceiver.RangerStatus != IqaCore.Ranger.State.PowerOn)
     {
       m_rtfAvailable = false;
       configurationResult.Configured = false;
@@ -594,7 +590,7 @@ internal class RtfMode : Mode
     }
     MeasurementData data = new MeasurementData(true);
     await StopSweeping();
-    BpimState state = m_instrument.Use == Use.Factory ? m_instrument.State : m_instrument.ProductionState;
+    BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
     BpimState.TxState stateTx1 = state.Tx[TransmitterID.Tx1];
     BpimState.TxState stateTx2 = state.Tx[TransmitterID.Tx2];
     BpimState.RtfState stateRtf = state.Rtf;
@@ -728,18 +724,18 @@ internal class RtfMode : Mode
         // Above 200 points the enhanced estimator is not available. The operator is warned here,
         // but the configuration still succeeds.
         if (((Sweep) sweep).PointCount > 200)
-          m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced Data Unavailable", "Distance to PIM Enhanced Data Unavailable", $"Enhanced data will be unavailable for {((PimSweep) sweep).Measurement.Product.Name} with the current settings. Reduce max distance or sweep range if enhanced data is required"));
+          m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced Data Unavailable", "Distance to PIM Enhanced Data Unavailable", $"Enhanced data will be unavailable for {((PimSweep) sweep).Measurement.Product.Name} with the current settings. Reduce max distance or sweep range if enhanced data is required"));
       }
     }
     configurationResult.Configured = true;
     this.RtfCalibrated = true;
     // Metadata slot 0 is the return-loss trace; IM sweeps follow from slot 1, in the same order as
     // m_sweeps.
-    data.Metadata[0] = new MeasurementMetadata(MeasurementType.RTF, (Product) null, 1, false, new Gardezo.Platform.Range(0.0, stateRtf.RtfMaxDistance_m));
+    data.Metadata[0] = new MeasurementMetadata(MeasurementType.RL, (Product) null, 1, false, new Gardezo.Platform.Range(0.0, stateRtf.RtfMaxDistance_m));
     for (int index = 0; index < this.m_sweeps.Count; ++index)
     {
       Product product = ((PimSweep) this.m_sweeps[index]).Measurement.Product;
-      data.Metadata[index + 1] = new MeasurementMetadata(MeasurementType.IM, product, ((Sweep) this.m_sweeps[index]).PointCount, false, new Gardezo.Platform.Range(0.0, stateRtf.RtfMaxDistance_m), new TransmitterID?(((PimSweep) this.m_sweeps[index]).TxSweepID), new double?(((PimSweep) this.m_sweeps[index]).TxStep_kHz));
+      data.Metadata[index + 1] = new MeasurementMetadata(MeasurementType.PIM, product, ((Sweep) this.m_sweeps[index]).PointCount, false, new Gardezo.Platform.Range(0.0, stateRtf.RtfMaxDistance_m), new TransmitterID?(((PimSweep) this.m_sweeps[index]).TxSweepID), new double?(((PimSweep) this.m_sweeps[index]).TxStep_kHz));
       // RtfCalibrated is false if any sweep needs calibration; StartSweeping rechecks this and
       // refuses to run.
       if (m_transceiver.Sweeper.DtpCalibration.CalibrationRequired(this.m_sweeps[index], transceiverConfiguration.RTF[m_transceiver.RangerModel].DTPCalDuration_hrs))
@@ -766,7 +762,7 @@ internal class RtfMode : Mode
     else
     {
       m_transceiver.EnableSynths(false);
-      BpimState state = m_instrument.Use == Use.Factory ? m_instrument.State : m_instrument.ProductionState;
+      BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
       Gardezo.Platform.Range rlFrequencyRangeKhz = state.Rtf.RtfRlFrequencyRange_kHz;
       double range_m = state.Rtf.RtfMaxDistance_m;
       // The reflectometer is given the padded distance from CalculateMaxDistance_m, while the
@@ -788,7 +784,7 @@ internal class RtfMode : Mode
     }
     else
     {
-      SweepState = RtfSweepState.None;
+      SweepState = RtfSweepState.Idle;
       m_transceiver.StopReturnLossSweep();
     }
   }
@@ -842,7 +838,7 @@ internal class RtfMode : Mode
           try
           {
             rtfMode.m_sweepIndex = 0;
-            rtfMode.SweepState = RtfSweepState.IM;
+            rtfMode.SweepState = RtfSweepState.DTP;
             rtfMode.SweepProgress = 0.0;
             // Calibration is looked up per sweep just before it starts, because
             // CalibrationRequired was checked for every sweep above and stored calibrations can
@@ -889,7 +885,7 @@ internal class RtfMode : Mode
         await rtfMode.SetTonesOn(false);
         await Task.Delay(20);
         rtfMode.m_transceiver.EnableSynths(false);
-        rtfMode.SweepState = RtfSweepState.None;
+        rtfMode.SweepState = RtfSweepState.Idle;
       }
     }
   }
@@ -906,15 +902,15 @@ internal class RtfMode : Mode
     }
     else
     {
-      // Factory use reads the editable state; any other use reads the production state. Every
+      // Engineering use reads the editable state; any other use reads the production state. Every
       // handler makes the same choice.
-      BpimState state = rtfMode.m_instrument.Use == Use.Factory ? rtfMode.m_instrument.State : rtfMode.m_instrument.ProductionState;
+      BpimState state = rtfMode.m_instrument.Use == Use.Engineering ? rtfMode.m_instrument.State : rtfMode.m_instrument.ProductionState;
       bool enhanced = true;
       try
       {
         if (rlResult.Results == null || rlResult.Results.Count == 0)
           return;
-        rtfMode.m_rlResults[RtfResultsType.Standard] = rlResult.Results[EstimatorResultsType.Standard];
+        rtfMode.m_rlResults[RtfResultsType.Standard] = rlResult.Results[EstimatorResultsType.Periodogram];
         rtfMode.m_rlResults[RtfResultsType.Enhanced] = null;
         rtfMode.m_rlResults[RtfResultsType.Prony] = null;
         if (rlResult.Results.ContainsKey(EstimatorResultsType.ModifiedCovariance))
@@ -924,26 +920,26 @@ internal class RtfMode : Mode
           // Example: standard -32 dB and modified covariance -45 dB differ by 13 dB, so the
           // enhanced trace is rejected. The RL path rejects exactly 10 dB, because it uses a
           // strict less-than.
-          double num = Math.Abs(rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+          double num = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
           if (num < 10.0)
             rtfMode.m_rlResults[RtfResultsType.Enhanced] = rlResult.Results[EstimatorResultsType.ModifiedCovariance];
           else
           {
-            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
-            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag}, Modified Covariance - {rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
+            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
+            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
           }
         }
         // The second enhanced trace is only produced when the GalvorioPimFinder feature is on, and
         // it is subject to the same 10 dB agreement check against the standard result.
-        if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && rlResult.Results.ContainsKey(EstimatorResultsType.ProbabilityDensityFunction))
+        if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && rlResult.Results.ContainsKey(EstimatorResultsType.Prony))
         {
-          double num = Math.Abs(rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ProbabilityDensityFunction].MagnitudeOfFault_logMag);
+          double num = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
           if (num < 10.0)
-            rtfMode.m_rlResults[RtfResultsType.Prony] = rlResult.Results[EstimatorResultsType.ProbabilityDensityFunction];
+            rtfMode.m_rlResults[RtfResultsType.Prony] = rlResult.Results[EstimatorResultsType.Prony];
           else
           {
-            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
-            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag}, Prony - {rlResult.Results[EstimatorResultsType.ProbabilityDensityFunction].MagnitudeOfFault_logMag}");
+            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
+            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
           }
         }
         MeasurementData data = new MeasurementData(false);
@@ -979,11 +975,11 @@ internal class RtfMode : Mode
           keyValuePair.Deconstruct(out x, out y);
           double num5 = x;
           double num6 = y;
-          items.Add(new MeasurementPoint(num5, num6, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+          items.Add(new MeasurementPoint(num5, num6, dictionary));
         }
-        Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+        Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
         data.Points.Add(0, segment1);
-        MeasurementPoint measurementPoint1 = new MeasurementPoint(num1, num3, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary);
+        MeasurementPoint measurementPoint1 = new MeasurementPoint(num1, num3, dictionary);
         data.PeakRL = measurementPoint1;
         if (rtfMode.m_rlResults[RtfResultsType.Enhanced] != null)
         {
@@ -996,9 +992,9 @@ internal class RtfMode : Mode
             keyValuePair.Deconstruct(out x, out y);
             double num7 = x;
             double num8 = y;
-            items.Add(new MeasurementPoint(num7, num8, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+            items.Add(new MeasurementPoint(num7, num8, dictionary));
           }
-          Segment<MeasurementPoint> segment2 = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+          Segment<MeasurementPoint> segment2 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.EnhancedPoints.Add(0, segment2);
           items = new List<MeasurementPoint>();
           foreach (KeyValuePair<double, double> peak in rtfMode.m_rlResults[RtfResultsType.Enhanced].GetPeaks(state.Rtf.RtfRlReference_dB))
@@ -1009,9 +1005,9 @@ internal class RtfMode : Mode
             keyValuePair.Deconstruct(out x, out y);
             double num9 = x;
             double num10 = y;
-            items.Add(new MeasurementPoint(num9, num10, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+            items.Add(new MeasurementPoint(num9, num10, dictionary));
           }
-          Segment<MeasurementPoint> segment3 = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+          Segment<MeasurementPoint> segment3 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.PeakPoints.Add(0, segment3);
         }
         if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && rtfMode.m_rlResults[RtfResultsType.Prony] != null)
@@ -1025,14 +1021,14 @@ internal class RtfMode : Mode
             keyValuePair.Deconstruct(out x, out y);
             double num11 = x;
             double num12 = y;
-            items.Add(new MeasurementPoint(num11, num12, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+            items.Add(new MeasurementPoint(num11, num12, dictionary));
           }
-          Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+          Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.PronyPoints.Add(0, segment);
         }
         // items holds whichever list was filled last here (the standard, peak or second enhanced
         // points), so the count recorded is that list's length.
-        data.Metadata[0] = new MeasurementMetadata(MeasurementType.RTF, (Product) null, items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m));
+        data.Metadata[0] = new MeasurementMetadata(MeasurementType.RL, (Product) null, items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m));
         data.Finished = false;
         // With no IM sweeps configured, the RL result is the whole measurement. Otherwise
         // OnTransceiverRangerRlStopped goes on to start the IM sweeps and they finish it.
@@ -1076,7 +1072,7 @@ internal class RtfMode : Mode
       instrumentLogger?.LogInfo($"[RTFMode] OnRangerRLStopped. Cancelled = {e.Canceled}");
       // The state is cleared before the log copy is awaited, so StopSweeping seen meanwhile takes
       // the IM path rather than trying to stop the RL sweep again.
-      rtfMode.SweepState = RtfSweepState.None;
+      rtfMode.SweepState = RtfSweepState.Idle;
       await rtfMode.CopyReflectometerLog();
       if (e.Canceled)
         return;
@@ -1141,7 +1137,7 @@ internal class RtfMode : Mode
       }
       else
       {
-        BpimState state = rtfMode.m_instrument.Use == Use.Factory ? rtfMode.m_instrument.State : rtfMode.m_instrument.ProductionState;
+        BpimState state = rtfMode.m_instrument.Use == Use.Engineering ? rtfMode.m_instrument.State : rtfMode.m_instrument.ProductionState;
         ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
         if (instrumentLogger != null)
           instrumentLogger.LogInfo($"[OnDTPResult] Sweep finished - {e1.SweepNumber}");
@@ -1163,31 +1159,31 @@ internal class RtfMode : Mode
             return;
           Product product = rtfMode.m_sweeps[rtfMode.m_sweepIndex].Measurement.Product;
           bool enhanced = true;
-          rtfMode.m_pimResults[RtfResultsType.Standard] = e1.Results[EstimatorResultsType.Standard];
+          rtfMode.m_pimResults[RtfResultsType.Standard] = e1.Results[EstimatorResultsType.Periodogram];
           rtfMode.m_pimResults[RtfResultsType.Enhanced] = null;
           rtfMode.m_pimResults[RtfResultsType.Prony] = null;
           if (e1.Results.ContainsKey(EstimatorResultsType.ModifiedCovariance))
           {
             // The DTP path accepts a difference of exactly 10 dB (<=), unlike the RL path, which
             // uses a strict less-than.
-            double num = Math.Abs(e1.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+            double num = Math.Abs(e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
             if (num <= 10.0)
               rtfMode.m_pimResults[RtfResultsType.Enhanced] = e1.Results[EstimatorResultsType.ModifiedCovariance];
             else
             {
-              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
-              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {num}. Standard - {e1.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag}, Modified Covariance - {e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
+              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
+              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {num}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
             }
           }
-          if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && e1.Results.ContainsKey(EstimatorResultsType.ProbabilityDensityFunction))
+          if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && e1.Results.ContainsKey(EstimatorResultsType.Prony))
           {
-            double num = Math.Abs(e1.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.ProbabilityDensityFunction].MagnitudeOfFault_logMag);
+            double num = Math.Abs(e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
             if (num <= 10.0)
-              rtfMode.m_pimResults[RtfResultsType.Prony] = e1.Results[EstimatorResultsType.ProbabilityDensityFunction];
+              rtfMode.m_pimResults[RtfResultsType.Prony] = e1.Results[EstimatorResultsType.Prony];
             else
             {
-              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
-              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of Prony Error {num}. Standard - {e1.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag}, Prony - {e1.Results[EstimatorResultsType.ProbabilityDensityFunction].MagnitudeOfFault_logMag}");
+              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
+              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of Prony Error {num}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
             }
           }
           IEstimatorResults estimatorResults = rtfMode.m_pimResults[RtfResultsType.Enhanced];
@@ -1212,7 +1208,7 @@ internal class RtfMode : Mode
             dictionary.Add(tx, new MeasurementPoint.MeasurementTxData(rtfMode.m_transceiver.Tx[tx].On, rtfMode.m_transceiver.Tx[tx].Frequency_kHz, num2, rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm, rtfMode.m_transceiver.Tx[tx].Temperature_degC, rtfMode.m_transceiver.Tx[tx].PowerOk));
           }
           List<MeasurementPoint> items = new List<MeasurementPoint>();
-          MeasurementPoint peak = new MeasurementPoint(distanceToFaultM, fault, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary);
+          MeasurementPoint peak = new MeasurementPoint(distanceToFaultM, fault, dictionary);
           foreach (KeyValuePair<double, double> point in rtfMode.m_pimResults[RtfResultsType.Standard].Points)
           {
             KeyValuePair<double, double> keyValuePair = point;
@@ -1221,9 +1217,9 @@ internal class RtfMode : Mode
             keyValuePair.Deconstruct(out x, out y);
             double num3 = x;
             double num4 = y;
-            items.Add(new MeasurementPoint(num3, num4, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+            items.Add(new MeasurementPoint(num3, num4, dictionary));
           }
-          Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+          Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           // Key 0 holds the RL trace, so IM sweep i is stored under key i + 1, matching the
           // metadata built in Configure.
           data.Points.Add(rtfMode.m_sweepIndex + 1, segment1);
@@ -1239,9 +1235,9 @@ internal class RtfMode : Mode
               keyValuePair.Deconstruct(out x, out y);
               double num5 = x;
               double num6 = y;
-              items.Add(new MeasurementPoint(num5, num6, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+              items.Add(new MeasurementPoint(num5, num6, dictionary));
             }
-            Segment<MeasurementPoint> segment2 = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+            Segment<MeasurementPoint> segment2 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
             data.EnhancedPoints.Add(rtfMode.m_sweepIndex + 1, segment2);
             items = new List<MeasurementPoint>();
             foreach (KeyValuePair<double, double> peak1 in rtfMode.m_pimResults[RtfResultsType.Enhanced].GetPeaks(state.Rtf.RtfPimReference_dBm))
@@ -1252,9 +1248,9 @@ internal class RtfMode : Mode
               keyValuePair.Deconstruct(out x, out y);
               double num7 = x;
               double num8 = y;
-              items.Add(new MeasurementPoint(num7, num8, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+              items.Add(new MeasurementPoint(num7, num8, dictionary));
             }
-            Segment<MeasurementPoint> segment3 = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+            Segment<MeasurementPoint> segment3 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
             data.PeakPoints.Add(rtfMode.m_sweepIndex + 1, segment3);
           }
           if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && rtfMode.m_pimResults[RtfResultsType.Prony] != null)
@@ -1268,23 +1264,23 @@ internal class RtfMode : Mode
               keyValuePair.Deconstruct(out x, out y);
               double num9 = x;
               double num10 = y;
-              items.Add(new MeasurementPoint(num9, num10, (IReadOnlyDictionary<TransmitterID, MeasurementPoint.MeasurementTxData>) dictionary));
+              items.Add(new MeasurementPoint(num9, num10, dictionary));
             }
-            Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>((IList<MeasurementPoint>) items, 0, items.Count);
+            Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
             data.PronyPoints.Add(rtfMode.m_sweepIndex + 1, segment);
           }
           if (state.PimLocator && e1.RtfSweepPoints != null)
           {
-            Segment<RtfSweepPoint> segment = new Segment<RtfSweepPoint>((IList<RtfSweepPoint>) e1.RtfSweepPoints, 0, e1.RtfSweepPoints.Count);
+            Segment<RtfSweepPoint> segment = new Segment<RtfSweepPoint>(e1.RtfSweepPoints, 0, e1.RtfSweepPoints.Count - 1, 0);
             data.RtfSweepPoints.Add(rtfMode.m_sweepIndex + 1, segment);
           }
           // items is the last list filled here, so the count is that of the peak or second
           // enhanced points when they exist, otherwise that of the standard points.
-          data.Metadata[rtfMode.m_sweepIndex + 1] = new MeasurementMetadata(MeasurementType.IM, product, items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m), new TransmitterID?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxSweepID), new double?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxStep_kHz));
+          data.Metadata[rtfMode.m_sweepIndex + 1] = new MeasurementMetadata(MeasurementType.PIM, product, items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m), new TransmitterID?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxSweepID), new double?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxStep_kHz));
           if (rtfMode.m_sweepIndex == rtfMode.m_sweeps.Count - 1)
           {
             data.Finished = true;
-            rtfMode.SweepState = RtfSweepState.None;
+            rtfMode.SweepState = RtfSweepState.Idle;
           }
           else
           {
@@ -1348,13 +1344,13 @@ internal class RtfMode : Mode
       {
         Finished = true
       };
-      rtfMode.OnMeasurement(new MeasurementEventArgs(rtfMode.ModeID, data, rtfMode.m_transceiver.Sweeper.SweepNumber, ex));
+      rtfMode.OnMeasurement(new MeasurementEventArgs(rtfMode.ModeID, data, rtfMode.m_transceiver.Sweeper.SweepNumber, null, ex));
       // An open interlock is reported as an extra info notice, because it is a likely cause of the
       // failure.
       if (rtfMode.m_instrument.InterlockDoorOpen)
-        rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Info, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), ""));
+        rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), ""));
       rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Error, "RTF Sweep Failed", ex.Message, ex.InnerException?.Message ?? ""));
-      rtfMode.SweepState = RtfSweepState.None;
+      rtfMode.SweepState = RtfSweepState.Idle;
     }
   }
 
@@ -1363,17 +1359,17 @@ internal class RtfMode : Mode
     RtfMode mode = this;
     if (!mode.ConfigurationStatus.Configured)
     {
-      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "DTP Calibration Error", "Unable to perform DTP Calibration", "RTF Mode needs to be configured correctly before DTP calibration can be performed"));
+      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "DTP Calibration Error", "Unable to perform DTP Calibration", "RTF Mode needs to be configured correctly before DTP calibration can be performed"));
       return false;
     }
     if (mode.m_transceiver.Sweeper.Running)
     {
-      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "DTP Calibration Error", "Unable to perform DTP Calibration", "DTP calibration cannot be performed while a sweep is in progress"));
+      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "DTP Calibration Error", "Unable to perform DTP Calibration", "DTP calibration cannot be performed while a sweep is in progress"));
       return false;
     }
     if (mode.m_sweeps.Count < 1)
     {
-      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "DTP Calibration Error", "Unable to perform DTP Calibration", "No valid IM products selected for calibration"));
+      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "DTP Calibration Error", "Unable to perform DTP Calibration", "No valid IM products selected for calibration"));
       return false;
     }
     try
@@ -1382,7 +1378,7 @@ internal class RtfMode : Mode
       await Task.Delay(20);
       mode.m_instrument.InstrumentLogger?.LogInfo($"Starting DTP Calibration - Sweep 1 of {mode.m_sweeps.Count}");
       mode.m_sweepIndex = 0;
-      mode.SweepState = RtfSweepState.Cal;
+      mode.SweepState = RtfSweepState.Calibration;
       mode.SweepProgress = 0.0;
       // Calibration uses the same starting tone placement as a measurement sweep, so that the
       // stored calibration matches later sweeps.
@@ -1425,7 +1421,7 @@ internal class RtfMode : Mode
           levelledLogger?.LogError("DTP Calibration Failed.", ex);
         }
         rtfMode.m_sweepIndex = 0;
-        rtfMode.SweepState = RtfSweepState.None;
+        rtfMode.SweepState = RtfSweepState.Idle;
       }
       else
       {
@@ -1462,7 +1458,7 @@ internal class RtfMode : Mode
           }
           rtfMode.m_sweepIndex = 0;
           rtfMode.RtfCalibrated = true;
-          rtfMode.SweepState = RtfSweepState.None;
+          rtfMode.SweepState = RtfSweepState.Idle;
         }
       }
     }

@@ -9,11 +9,10 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Gardezo.BpimCommon;
+using MeasurementType = Gardezo.BpimCommon.MeasurementType;
 using Gardezo.BpimCore.FrontEnd;
 using Gardezo.IqaCore;
-using Gardezo.Platform.PPlatform;
 using Gardezo.Report;
-using Gardezo.Report.Sources;
 using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.BpimBackEnd.MeasurementModes
@@ -60,7 +59,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                var s = m_instrument.Use == Use.Calibration ? m_instrument.State : m_instrument.ProductionState;
+                var s = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
                 m_transceiver.EnableRxSynths(true);
                 if (s.LowNoiseSpectrumMonitor)
                 {
@@ -168,13 +167,13 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             Paused = false;
 
             data.Metadata = m_data.Metadata;
-            // Calibration keeps the existing peaks in the cleared display; production sends none.
-            if (m_instrument.Use == Use.Calibration)
+            // Engineering keeps the existing peaks in the cleared display; production sends none.
+            if (m_instrument.Use == Use.Engineering)
             {
                 data.Peak = new Dictionary<Product, MeasurementPoint?>(m_data.Peak);
             }
 
-            if (m_instrument.Use == Use.Calibration && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            if (m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 await StartSweeping();
             }
@@ -261,7 +260,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            var s = m_instrument.Use == Use.Calibration ? m_instrument.State : m_instrument.ProductionState;
+            var s = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
 
             if (!s.LowNoiseSpectrumMonitor)
             {
@@ -270,7 +269,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             // Only calibration restarts the sweep on resume. In production a new Trigger is
             // needed.
-            if (m_instrument.Use == Use.Calibration)
+            if (m_instrument.Use == Use.Engineering)
             {
                 await StartSweeping();
             }
@@ -312,21 +311,21 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 m_ignoreTransceiverStateChange = false;
             }
 
-            var state = m_instrument.Use == Use.Calibration ? m_instrument.State : m_instrument.ProductionState;
+            var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
 
             if (!state.LowNoiseSpectrumMonitor)
             {
-                // If either transmitter is Off or in TxError after the switch, the sweep is not
+                // If either transmitter is Off or in Biasing after the switch, the sweep is not
                 // restarted. In low-noise mode the transmitters are not needed, so this check is
                 // skipped.
-                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.TxError) ||
-                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.TxError))
+                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
+                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing))
                 {
                     return;
                 }
             }
 
-            if (ConfigurationStatus.Configured && Active && !Paused && m_instrument.Use == Use.Calibration && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            if (ConfigurationStatus.Configured && Active && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 await StartSweeping();
             }
@@ -495,13 +494,13 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             var measurementData = new MeasurementData(true);
 
-            var state = m_instrument.Use == Use.Calibration ? m_instrument.State : m_instrument.ProductionState;
+            var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
 
             StopSweeping(false);
 
-            if (m_instrument.Use == Use.Calibration && state.TriggerMode == TriggerMode.Burst)
+            if (m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Single)
             {
-                // Burst mode -> turn off tones until Trigger is called
+                // Single mode -> turn off tones until Trigger is called
                 await SetTonesOn(false);
             }
 
@@ -762,7 +761,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 m_transceiver.ReceiverFrequency_kHz = m_sweeps[0].Range_kHz.Start;
             }
 
-            if ((true && startSweeping && Paused == false && m_instrument.Use == Use.Calibration && state.TriggerMode == TriggerMode.Continuous))
+            if ((true && startSweeping && Paused == false && m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Continuous))
             {
                 await StartSweeping();
             }
@@ -787,7 +786,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
         /// <summary>
         /// Starts the full sweep from the first segment. It does nothing if the mode is
         /// unconfigured, if a sweep is already running, or, outside low-noise mode, if either
-        /// transmitter is Off or in TxError.
+        /// transmitter is Off or in Biasing.
         /// </summary>
         private async Task StartSweeping()
         {
@@ -811,11 +810,11 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            var state = m_instrument.Use == Use.Calibration ? m_instrument.State : m_instrument.ProductionState;
+            var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
             if (!state.LowNoiseSpectrumMonitor)
             {
-                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.TxError) ||
-                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.TxError))
+                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
+                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing))
                 {
                     m_instrument.InstrumentLogger?.LogWarning("[SpectrumMode.StartSweeping] Cannot start sweeping. Transmitters not ready");
 
@@ -871,7 +870,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
         }
 
         /// <summary>
-        /// Reacts to either transmitter changing state. Outside low-noise mode, an Off or TxError
+        /// Reacts to either transmitter changing state. Outside low-noise mode, an Off or Biasing
         /// on either transmitter stops the sweep with alarm checking. Otherwise continuous
         /// calibration restarts the sweep so it runs with the new transmitter state.
         /// </summary>
@@ -890,11 +889,11 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            var state = m_instrument.Use == Use.Calibration ? m_instrument.State : m_instrument.ProductionState;
+            var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
             if (!state.LowNoiseSpectrumMonitor)
             {
-                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.TxError) ||
-                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.TxError))
+                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
+                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing))
                 {
                     try
                     {
@@ -909,7 +908,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 }
             }
 
-            if (ConfigurationStatus.Configured && !Paused && m_instrument.Use == Use.Calibration && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            if (ConfigurationStatus.Configured && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 try
                 {
@@ -1019,7 +1018,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     if (m_sweepIndex == m_sweeps.Count - 1) // This is the last sweep segment
                     {
                         // All sweeps have been completed. Emit a finished measurement event
-                        if (m_instrument.Use == Use.Calibration)
+                        if (m_instrument.Use == Use.Engineering)
                         {
                             if (m_instrument.State.TriggerMode == TriggerMode.Continuous)
                             {
@@ -1098,7 +1097,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                if (m_instrument.Use != Use.Calibration)
+                if (m_instrument.Use != Use.Engineering)
                 {
                     var data = new MeasurementData(false) { Finished = true };
                     Console.WriteLine($"[SpectrumMonitorMode.SweepFailed] Calling OnMeasurement. Sweep number - {m_transceiver.Sweeper.SweepNumber}");
@@ -1108,7 +1107,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 if (m_instrument.InterlockDoorOpen)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning,
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm,
                         Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), ""));
                 }
 

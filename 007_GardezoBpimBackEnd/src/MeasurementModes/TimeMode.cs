@@ -1,4 +1,5 @@
 using Gardezo.BpimCommon;
+using MeasurementType = Gardezo.BpimCommon.MeasurementType;
 using Gardezo.BpimCore.FrontEnd;
 using Gardezo.BpimCore.Transceiver;
 using Gardezo.IqaCore;
@@ -37,7 +38,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
         private bool m_ignoreTransceiverStateChange;
 
-        public TimeMode(Instrument instrument) : base(ModeId.TimeMode, instrument)
+        public TimeMode(Instrument instrument) : base(ModeId.Time, instrument)
         {
             m_pointIndex = new int[0];
             m_singleTriggerTimer = new Timer(OnSingleTriggerTimeout);
@@ -71,7 +72,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Standby || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Standby)
+                if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off)
                 {
                     m_instrument.PowerAndBiasTransmitters();
                 }
@@ -172,9 +173,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             m_startTime_ms = null;
 
-            // Only Production keeps the peaks and rewinds the write indexes; continuous trigger
+            // Only Engineering keeps the peaks and rewinds the write indexes; continuous trigger
             // restarts at once.
-            if (m_instrument.Use == Use.Production)
+            if (m_instrument.Use == Use.Engineering)
             {
                 data.Peak = new Dictionary<Product, MeasurementPoint?>(m_data.Peak);
                 for (int m = 0; m < m_pointIndex.Length; m++)
@@ -220,7 +221,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 throw new InvalidOperationException($"Mode must be successfully configured before Trigger can be called. {ConfigurationStatus.ConfigurationErrorMessage}");
             }
 
-            if (m_instrument.Use == Use.Production && m_instrument.State.TriggerMode == TriggerMode.Single)
+            if (m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Single)
             {
                 await Reset();
                 await ResetPeaks();
@@ -344,15 +345,15 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 m_ignoreTransceiverStateChange = false;
             }
 
-            // Restarts a continuous Production run only when both transmitters are out of Standby
-            // and Cooling.
+            // Restarts a continuous Engineering run only when both transmitters are out of Off
+            // and Biasing.
             if (ConfigurationStatus.Configured &&
-                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Standby &&
-                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Cooling &&
-                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Standby &&
-                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Cooling)
+                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Off &&
+                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Biasing &&
+                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Off &&
+                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Biasing)
             {
-                if (Active && !Paused && m_instrument.Use == Use.Production && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+                if (Active && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
                 {
                     await StartSweeping();
                 }
@@ -377,11 +378,11 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            // A transmitter in Standby or Cooling stops the sweep, with alarms checked.
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Standby ||
-                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Cooling ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Standby ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Cooling)
+            // A transmitter in Off or Biasing stops the sweep, with alarms checked.
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off ||
+                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
             {
                 try
                 {
@@ -392,7 +393,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     m_instrument.InstrumentLogger?.LogError("Failed to stop sweep.", e);
                 }
             }
-            else if (ConfigurationStatus.Configured && !Paused && m_instrument.Use == Use.Production && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            else if (ConfigurationStatus.Configured && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 // Restart sweeping
                 try
@@ -745,12 +746,12 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             StopSweeping(false);
 
-            // Outside Production this configures from ProductionState, not State.
-            BpimState state = m_instrument.Use == Use.Production ? m_instrument.State : m_instrument.ProductionState;
+            // Outside Engineering this configures from ProductionState, not State.
+            BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
 
-            // In single-trigger Production, tones stay off after configuring until Trigger is
+            // In single-trigger Engineering, tones stay off after configuring until Trigger is
             // called.
-            if (m_instrument.Use == Use.Production && state.TriggerMode == TriggerMode.Single)
+            if (m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Single)
             {
                 await SetTonesOn(false);
             }
@@ -1159,8 +1160,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 m_transceiver.Tx[TransmitterID.Tx2].SetFrequencyWithSpurAvoidance(tx2.Frequency_kHz, offset_kHz[TransmitterID.Tx2]);
                 m_transceiver.ReceiverFrequency_kHz = measurements[0].Product.GetRxFrequency_kHz(tx1.Frequency_kHz + offset_kHz[TransmitterID.Tx1], tx2.Frequency_kHz + offset_kHz[TransmitterID.Tx2]);
                 // Tones passed here already include the spur offsets. The last argument is 10 in
-                // Production and 1 otherwise.
-                m_sweep = new MultiSweep(tx1.Frequency_kHz + offset_kHz[TransmitterID.Tx1], tx2.Frequency_kHz + offset_kHz[TransmitterID.Tx2], measurements, m_instrument.Use == Use.Production ? 10 : 1);
+                // Engineering and 1 otherwise.
+                m_sweep = new MultiSweep(tx1.Frequency_kHz + offset_kHz[TransmitterID.Tx1], tx2.Frequency_kHz + offset_kHz[TransmitterID.Tx2], measurements, m_instrument.Use == Use.Engineering ? 10 : 1);
 
                 configurationResult.Configured = true;
                 ConfigurationStatus = configurationResult;
@@ -1172,7 +1173,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 await m_instrument.SetTxOn(null, tx1On, tx2On);
             }
 
-            if (startSweeping && !Paused && m_instrument.Use == Use.Production && m_instrument.State.TriggerMode == TriggerMode.Continuous)
+            if (startSweeping && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
             {
                 await StartSweeping();
             }
@@ -1203,10 +1204,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Standby ||
-                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Cooling ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Standby ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Cooling)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off ||
+                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
             {
                 m_instrument.InstrumentLogger?.LogWarning("[TimeMode.StartSweeping] Cannot start sweeping. Transmitters not ready");
                 return;
@@ -1350,11 +1351,11 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 // failure.
                 m_pointIndex[index] = (m_pointIndex[index] + 1) % m_samples;
 
-                // In Production the next pass starts right away, so measuring runs on; in other
+                // In Engineering the next pass starts right away, so measuring runs on; in other
                 // uses one pass marks the data finished.
                 if (multiSweepEventArgs.Finished)
                 {
-                    if (m_instrument.Use == Use.Production)
+                    if (m_instrument.Use == Use.Engineering)
                     {
                         await StartSweeping();
                     }
@@ -1395,8 +1396,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                // Only non-Production use gets a finished event carrying the error.
-                if (m_instrument.Use != Use.Production)
+                // Only non-Engineering use gets a finished event carrying the error.
+                if (m_instrument.Use != Use.Engineering)
                 {
                     MeasurementData data = new MeasurementData(false) { Finished = true };
                     OnMeasurement(new MeasurementEventArgs(ModeID, data, m_transceiver.Sweeper.SweepNumber, m_productionStepId, ex));
@@ -1404,7 +1405,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 if (m_instrument.InterlockDoorOpen)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message")));
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message")));
                 }
 
                 m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Error, "Measurement Failed", ex.Message, ex.InnerException?.Message ?? ""));
@@ -1473,9 +1474,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     // Wraps like the multi-product path; only slot 0 is used in single-IM mode.
                     m_pointIndex[0] = (m_pointIndex[0] + 1) % m_samples;
 
-                    // In Development each point is marked finished, one point at a time;
-                    // Production keeps streaming.
-                    if (m_instrument.Use == Use.Development)
+                    // In Production each point is marked finished, one point at a time;
+                    // Engineering keeps streaming.
+                    if (m_instrument.Use == Use.Production)
                     {
                         data.Finished = true;
                     }

@@ -157,7 +157,7 @@ namespace Gardezo.BpimBackEnd.Production
 					foreach (Gardezo.BpimCommon.Production.TestStep ts in Test.TestSteps)
 					{
 						foreach (Step step in ts.Steps)
-							Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Idle });
+							Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Waiting });
 					}
 					LogInfoToInstrument($"[Runner] Test selected: {m_name}");
 				}
@@ -202,14 +202,14 @@ namespace Gardezo.BpimBackEnd.Production
 				{
 					if (Results.TryGetValue(step.Id, out StepResult sr))
 					{
-						sr.Status = StepStatus.Idle;
+						sr.Status = StepStatus.Waiting;
                         sr.Progress = 0.0;
                         sr.Peak = null;
                         sr.Lead = null;
                         OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, sr));
                     }
 					else
-						Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Idle });
+						Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Waiting });
 				});
 		}
 
@@ -220,14 +220,14 @@ namespace Gardezo.BpimBackEnd.Production
 			Step s = m_testManager.ConfigureStep(m_name, id, c, true);
 			if (Results.TryGetValue(s.Id, out StepResult sr))
 			{
-                sr.Status = StepStatus.Idle;
+                sr.Status = StepStatus.Waiting;
                 sr.Progress = 0.0;
                 sr.Peak = null;
                 sr.Lead = null;
                 OnResultChanged(new ResultEventArgs(s.Id, s.TestStepId, sr));
             }
 			else
-				Results.TryAdd(s.Id, new StepResult() { Status = StepStatus.Idle });
+				Results.TryAdd(s.Id, new StepResult() { Status = StepStatus.Waiting });
 		}
 
 		public void NewTest(string name)
@@ -368,10 +368,10 @@ namespace Gardezo.BpimBackEnd.Production
 					// Indexes Results directly. Every step of the test must have an entry, or this
 					// throws KeyNotFoundException.
 					StepResult r = Results[s.Id];
-					if (r.Pass != null || r.Status != StepStatus.Idle || r.Progress != 0.0 || r.Lead != null || r.Peak != null)
+					if (r.Pass != null || r.Status != StepStatus.Waiting || r.Progress != 0.0 || r.Lead != null || r.Peak != null)
 					{
 						r.Pass = null;
-						r.Status = StepStatus.Idle;
+						r.Status = StepStatus.Waiting;
 						r.Progress = 0.0;
 						r.Lead = null;
 						r.Peak = null;
@@ -415,7 +415,7 @@ namespace Gardezo.BpimBackEnd.Production
 				{
 					await ResetTestState();
 					Gardezo.BpimCommon.Production.TestStep ts = Test.TestSteps[m_testStepIndex.Value];
-					m_testResult = TestResult.Good;
+					m_testResult = TestResult.Passed;
 					await StartMeasurement(ts);
 				}
 				else
@@ -448,7 +448,7 @@ namespace Gardezo.BpimBackEnd.Production
 					foreach (Step s in Test.TestSteps[m_testStepIndex.Value].Steps)
 					{
 						StepResult r = Results[s.Id];
-						r.Status = StepStatus.Error;
+						r.Status = StepStatus.Aborted;
 						r.Pass = false;
 						OnResultChanged(new ResultEventArgs(s.Id, s.TestStepId, r));
 					}
@@ -528,7 +528,7 @@ namespace Gardezo.BpimBackEnd.Production
 				return false;
 			}
 
-			await instrument.SetTonesOn(on: true);
+			await instrument.SetTonesOn(null, tonesOn: true);
 
 			try
 			{
@@ -573,10 +573,10 @@ namespace Gardezo.BpimBackEnd.Production
 		private async Task SetTxOff()
 		{
 			if (m_instrument != null)
-				await m_instrument.SetTonesOn(on: false);
+				await m_instrument.SetTonesOn(null, tonesOn: false);
 
 			if (m_instrumentGroup != null)
-				await Task.WhenAll(m_instrumentGroup.Instruments.Values.Select(instrument => instrument.SetTonesOn(on: false)).ToList());
+				await Task.WhenAll(m_instrumentGroup.Instruments.Values.Select(instrument => instrument.SetTonesOn(null, tonesOn: false)).ToList());
 		}
 
 		/// <summary>
@@ -613,7 +613,7 @@ namespace Gardezo.BpimBackEnd.Production
 			if (!instrument.IsModeActive(step.Mode))
 			{
 				await instrument.ResetState();
-				await instrument.SetMode(step.Mode);
+				await instrument.SetMode(null, step.Mode);
 			}
 			await instrument.ResetPeaks();
 
@@ -621,7 +621,7 @@ namespace Gardezo.BpimBackEnd.Production
 			// ProductionStepId, which lets OnMeasurement drop events that belong to another step.
 			step.Configuration.ProductionStepId = step.Id;
 
-			res = await instrument.Configure(step.Configuration);
+			res = await instrument.Configure(null, step.Configuration);
 
 			return res;
 		}
@@ -657,7 +657,7 @@ namespace Gardezo.BpimBackEnd.Production
 					OnTestStepStarted(new Gardezo.Platform.EventArgs<int>(m_testStepIndex.Value));
 					if (Test.TestSteps[m_testStepIndex.Value].ShowPrompt)
 					{
-						testStep.Steps.ForEach(step => { Results[step.Id].Status = StepStatus.Prompt; });
+						testStep.Steps.ForEach(step => { Results[step.Id].Status = StepStatus.ShowPrompt; });
 						testStep.Steps.ForEach(step => OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, Results[step.Id])));
 						// Blocks the calling thread until ContinueStepMeasurement or StopTesting
 						// sets the event.
@@ -667,7 +667,7 @@ namespace Gardezo.BpimBackEnd.Production
 							return;
 					}
 
-					testStep.Steps.ForEach(step => Results[step.Id].Status = StepStatus.Measuring);
+					testStep.Steps.ForEach(step => Results[step.Id].Status = StepStatus.Running);
 					testStep.Steps.ForEach(step => OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, Results[step.Id])));
 
 					ModeConfigurationResult[] res = await Task.WhenAll(testStep.Steps.Select(step => ConfigureInstrumentForStep(step)).ToList());
@@ -713,9 +713,9 @@ namespace Gardezo.BpimBackEnd.Production
 					m_cts?.Token.ThrowIfCancellationRequested();
 
 					if (m_instrument != null)
-						await m_instrument.Trigger(state: true);
+						await m_instrument.Trigger(null, switchTxOn: true);
 					if (m_instrumentGroup != null)
-						await Task.WhenAll(testStep.Steps.Select(GetStepInstrument).Select(i => i.Trigger(state: true)));
+						await Task.WhenAll(testStep.Steps.Select(GetStepInstrument).Select(i => i.Trigger(null, switchTxOn: true)));
 				}
 				catch (OperationCanceledException oce)
 				{
@@ -820,7 +820,7 @@ namespace Gardezo.BpimBackEnd.Production
 		/// <summary>
 		/// Measurement handler. It is async void, and the work runs on the thread pool, so
 		/// exceptions must be caught inside. Events are dropped unless the sender's step in the
-		/// current test step matches e.ProductionStepId and is Measuring.
+		/// current test step matches e.ProductionStepId and is Running.
 		/// </summary>
 		public async void OnMeasurement(object sender, MeasurementEventArgs e)
 		{
@@ -852,7 +852,7 @@ namespace Gardezo.BpimBackEnd.Production
 						Gardezo.Platform.Pim.Product product = s.Configuration.Products[0];
 
 						//do not process the measurement event if the step result is not measuring
-						if (r.Status != StepStatus.Measuring)
+						if (r.Status != StepStatus.Running)
 						{
 							return;
 						}
@@ -931,7 +931,7 @@ namespace Gardezo.BpimBackEnd.Production
 
                             // Time-domain points all go under sweep 0. Sweep points are grouped by
                             // sweep number.
-                            int sweep = (s.Mode == ModeId.PimSweep) ? e.SweepNumber : 0;
+                            int sweep = (s.Mode == ModeId.Pim) ? e.SweepNumber : 0;
 							if (!r.MeasurementPoints.ContainsKey(sweep))
 							{
 								r.MeasurementPoints.Add(sweep, new List<MeasurementPoint>());
@@ -940,7 +940,7 @@ namespace Gardezo.BpimBackEnd.Production
 							
 							r.Lead = value;
 							
-							if (s.Mode == ModeId.TimeDomain)
+							if (s.Mode == ModeId.Time)
 							{
 								// In time-domain mode, X is elapsed time in seconds. Example: X =
 								// 3 with TestDuration_ms = 6000 gives progress 1000 × 3 / 6000 =
@@ -974,9 +974,9 @@ namespace Gardezo.BpimBackEnd.Production
                         if (testStep.ManualMode)
 						{
 							r.Progress = m_next ? 1.0 : 0.0;
-							r.Status = m_next ? StepStatus.Complete : StepStatus.Measuring;
+							r.Status = m_next ? StepStatus.Complete : StepStatus.Running;
 						}
-						else if (s.Mode == ModeId.TimeDomain)
+						else if (s.Mode == ModeId.Time)
 						{
 							if (s.TestDuration_ms == 0)
 							{
@@ -986,10 +986,10 @@ namespace Gardezo.BpimBackEnd.Production
 							else
 							{
 								r.Progress = Math.Min(1.0, (1000.0 * tempProgress / s.TestDuration_ms));
-								r.Status = (r.Progress < 1.0) ? StepStatus.Measuring : StepStatus.Complete;
+								r.Status = (r.Progress < 1.0) ? StepStatus.Running : StepStatus.Complete;
 							}						
 						}
-						else if (s.Mode == ModeId.PimSweep)
+						else if (s.Mode == ModeId.Pim)
 						{
 							// Without a reset event giving the totals, a division by zero is
 							// avoided by treating the step as complete.
@@ -1015,7 +1015,7 @@ namespace Gardezo.BpimBackEnd.Production
 								// 0.42. The point count is not reset between sweeps, so the
 								// partial term builds up across sweeps.
 								r.Progress = ((m_pointCount[s.Id] / totalPoints) + (m_sweepCount[s.Id])) / s.SweepCount;
-								r.Status = StepStatus.Measuring;
+								r.Status = StepStatus.Running;
 							}
 						}
 
@@ -1077,7 +1077,7 @@ namespace Gardezo.BpimBackEnd.Production
 
                                 if (!r.Pass.Value)
 								{
-									m_testResult = TestResult.Bad;
+									m_testResult = TestResult.Failed;
 									if (s.StopTestOnFail)
 									{
 										try { await StopTesting(); } catch (Exception ex) { LogErrorToInstrument("[Runner] Error stopping test", ex); }
@@ -1093,7 +1093,7 @@ namespace Gardezo.BpimBackEnd.Production
 									Math.Abs(s.Configuration.Tx2Power_dBm.Value - r.Peak.Tx[TransmitterID.Tx2].Power_dBm) > txVariance)
 								{
 									r.Pass = false;
-									r.Status = StepStatus.Error;
+									r.Status = StepStatus.Aborted;
 									m_testResult = TestResult.Aborted;
 									try { await StopTesting(); } catch (Exception ex) { LogErrorToInstrument("[Runner] Error stopping test", ex); }
 									NotificationManager?.AddNotification(new Notification(NotificationType.Alarm, "Aborting Test", "Power Control failed", ""));
@@ -1103,7 +1103,7 @@ namespace Gardezo.BpimBackEnd.Production
 							else
 							{
 								r.Pass = false;
-								r.Status = StepStatus.Error;
+								r.Status = StepStatus.Aborted;
 								m_testResult = TestResult.Aborted;
 								try { await StopTesting(); } catch (Exception ex) { LogErrorToInstrument("[Runner] Error stopping test", ex); }
 								NotificationManager?.AddNotification(new Notification(NotificationType.Alarm, "Aborting Test", "Test step peak has no value on completion", ""));
@@ -1151,7 +1151,7 @@ namespace Gardezo.BpimBackEnd.Production
 							{
 								// The trigger is turned off after each finished sweep while the
 								// step goes on.
-								await instrument.Trigger(state: false);
+								await instrument.Trigger(null, switchTxOn: false);
 							}
 						}
 					}
@@ -1180,7 +1180,7 @@ namespace Gardezo.BpimBackEnd.Production
 		/// </summary>
 		public void PrintTestReport(string pimUnits, string language, string softwareVersion, bool detailedFilename, bool generateZipFile, bool reportsUseInstrumentFolders)
 		{
-			if (Results.Values.Any(r => r.Status == StepStatus.Error || r.Peak == null))
+			if (Results.Values.Any(r => r.Status == StepStatus.Aborted || r.Peak == null))
 			{
 				LogWarningToServer($"No Test report was generated. The test was aborted - {Name}");
 				return;
@@ -1300,8 +1300,8 @@ namespace Gardezo.BpimBackEnd.Production
 
                     ReportItemModel item = step.Mode switch
 					{
-						ModeId.TimeDomain => new TimeModeModel(),
-						ModeId.PimSweep => new PimModeModel(),
+						ModeId.Time => new TimeModeModel(),
+						ModeId.Pim => new PimModeModel(),
 						_ => throw new NotSupportedException($"Unsupported step mode {step.Mode}.")
 					};
 					item.Instrument = instrumentModel;
@@ -1383,7 +1383,9 @@ namespace Gardezo.BpimBackEnd.Production
 				}
 			})
             { Name = "ReportPrinterThread" };
-            t.SetApartmentState(ApartmentState.STA);
+            // Apartments exist only on Windows; elsewhere the thread runs as it is.
+            if (OperatingSystem.IsWindows())
+                t.SetApartmentState(ApartmentState.STA);
 			t.Start();
 
 		}

@@ -3,7 +3,6 @@ using Gardezo.BpimCommon;
 using Gardezo.BpimCommon.Production;
 using Gardezo.BpimCore;
 using Gardezo.Platform;
-using Gardezo.Platform.Bpim;
 using Gardezo.Platform.Pim;
 
 namespace Gardezo.BpimBackEnd.Production;
@@ -284,7 +283,7 @@ public class TestManager
             TestStepId = testStepId,
             InstrumentSerialNumber = instrumentSerialNumber,
             InstrumentId = instrument.Id,
-            Mode = ModeId.SweepRx,
+            Mode = ModeId.Time,
             Description = "Default Step",
             PimThreshold_dBm = -90,
             TxPowersLinked = true,
@@ -312,7 +311,7 @@ public class TestManager
     {
         return new ModeConfiguration
         {
-            Use = Use.Rx,
+            Use = Use.Production,
             Products = [instrument.Bpim.FrontEnd.Configuration.Products[0]],
 
             TxPorts = instrument.State.DefaultTxPorts,

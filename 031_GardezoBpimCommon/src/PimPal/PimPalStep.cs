@@ -14,7 +14,7 @@ public class PimPalStep(FrontPort port, CalStepId stepId, StandardType standard)
     public StandardType Standard { get; } = standard;
     public CalStepId CalStepId { get; } = stepId;
 
-    public List<(SweepType type, Sweep)> Sweeps { get; } = [];
+    public List<(SweepType Type, Sweep Sweep)> Sweeps { get; } = [];
 
     public int SweepIndex { get; set; } = 0;
     public double CurrentSweepProgress { get; set; } = 0;
@@ -47,7 +47,7 @@ public class PimPalStep(FrontPort port, CalStepId stepId, StandardType standard)
     /// <summary>
     /// Gets the current sweep.
     /// </summary>
-    public (SweepType type, Sweep) Current => Sweeps[SweepIndex];
+    public (SweepType Type, Sweep Sweep) Current => Sweeps[SweepIndex];
 
     /// <summary>
     /// Resets the step for a new run; the result collections are emptied but not replaced.

@@ -58,11 +58,11 @@ namespace Gardezo.PimServer.ViewModels
                 ModuleStatus moduleRxStatus = c.FrontEnds[entry.Value.FrontEndDeviceId].Status;
 
                 string instrumentStatus;
-                // The order of these checks sets the priority. Both modules Online gives
+                // The order of these checks sets the priority. Both modules Available gives
                 // "Available". Otherwise either module InUse wins over NoPower. Only the transmit
-                // side's NoPower is checked. Any other mix, such as Tx Online with Rx offline,
+                // side's NoPower is checked. Any other mix, such as Tx Available with Rx offline,
                 // ends as "Not Connected".
-                if ((moduleTxStatus == ModuleStatus.Online) && (moduleRxStatus == ModuleStatus.Online))
+                if ((moduleTxStatus == ModuleStatus.Available) && (moduleRxStatus == ModuleStatus.Available))
                 {
                     instrumentStatus = "Available";
                 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.BpimBackEnd.Production.Reports;
 

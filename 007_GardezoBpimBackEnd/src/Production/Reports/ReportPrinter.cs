@@ -10,6 +10,9 @@ using Gardezo.Report.Version2;
 using Gardezo.Report.Version2.Pdf;
 using Gardezo.Report.Version2.SpreadSheet;
 using Gardezo.BpimCommon;
+using MeasurementType = Gardezo.Platform.MeasurementType;
+using MarkerType = Gardezo.Platform.Plots.MarkerType;
+using PowerMeasurement = Gardezo.Platform.Plots.PowerMeasurement;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -33,19 +36,19 @@ public static class ReportPrinter
         // Both PIM test types are shown in the user's chosen PIM unit instead of dBm.
         Dictionary<TestType, Unit> unitOverrides = new()
         {
-            { TestType.PimSweep, settings.PimUnit },
-            { TestType.PimTime, settings.PimUnit },
+            { TestType.SweptPIM, settings.PimUnit },
+            { TestType.PIM, settings.PimUnit },
         };
 
-        StringFormatter stringFormatter = new(culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, mainDevicesUnit: Unit.Second, rfFreqUnit: Unit.Megahertz, rfPowerUnit: Unit.Watt);
+        StringFormatter stringFormatter = new(culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, timeUnit: Unit.s, freqUnit: Unit.MHz, distUnit: Unit.m);
 
         // The bundle is written under this path, so it must exist first.
         Directory.CreateDirectory(settings.ReportPath);
 
         Bundle bundle = new(settings.ReportPath);
-        bundle.Init(includeGpsLocation: true);
+        bundle.Init(clear: true);
 
-        bundle.Report.ReportType = Gardezo.Report.Version2.Pdf.ReportType.Production;
+        bundle.Report.ReportType = Gardezo.Report.Version2.Pdf.ReportType.ProductionTestReport;
 
         bundle.Report.Operator = test.Operator;                           // test operator - "Test Engineer"
         bundle.Report.Description = test.Description;                     // test description
@@ -91,21 +94,21 @@ public static class ReportPrinter
             }
             catch (Exception ex)
             {
-                warnings.Add(new Notification(NotificationType.Warning, "Failed to generate zip of test report", ex.Message));
+                warnings.Add(new Notification(NotificationType.Alarm, "Failed to generate zip of test report", ex.Message));
             }
         }
 
         // generates test report PDF
         if (settings.GeneratePdf)
         {
-            bundle.GenerateProductionTestReport(0, settings.PdfPath, orientation: Orientation.Portrait, culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, mainDevicesUnit: Unit.Second, rfFreqUnit: Unit.Megahertz, rfPowerUnit: Unit.Watt);
+            bundle.GenerateProductionTestReport(0, settings.PdfPath, layout: Orientation.Portrait, culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, timeUnit: Unit.s, freqUnit: Unit.MHz, distUnit: Unit.m);
         }
 
         // generates test report xlsx
         if (settings.GenerateXlsx)
         {
             // Reads the PDF path too, so GeneratePdf being off still passes a possibly empty path.
-            ProductionXlsxReport.CreateOrUpdateProductionXlsxReport(settings.XlsxPath, test.TestName, bundle, settings.PdfPath, desiredPimUnit: settings.PimUnit, stringFormatter);
+            ProductionXlsxReport.CreateOrUpdateProductionXlsxReport(settings.XlsxPath, test.TestName, bundle, settings.PdfPath, pimUnits: settings.PimUnit, stringFormatter);
         }
     }
 
@@ -145,7 +148,7 @@ public static class ReportPrinter
                     pim.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx1].Power_dBm,
                     pim.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx2].Power_dBm,
                     new(pim.Peak.X, pim.Peak.Y),
-                    Unit.DecibelMilliWatt,
+                    Unit.dBm,
                     pim.Pass,
                     null
                 );
@@ -175,7 +178,7 @@ public static class ReportPrinter
                     pim.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx1].Power_dBm,
                     pim.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx2].Power_dBm,
                     new(pim.Peak.X, pim.Peak.Y),
-                    Unit.DecibelMilliWatt,
+                    Unit.dBm,
                     pim.Pass,
                     null
                 );
@@ -209,7 +212,7 @@ public static class ReportPrinter
                     time.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx1].Power_dBm,
                     time.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx2].Power_dBm,
                     new(time.Peak.X, time.Peak.Y),
-                    Unit.DecibelMilliWatt,
+                    Unit.dBm,
                     time.Pass,
                     null
                 );
@@ -239,7 +242,7 @@ public static class ReportPrinter
                     time.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx1].Power_dBm,
                     time.Peak.Tx[Gardezo.Platform.Pim.TransmitterID.Tx2].Power_dBm,
                     new(time.Peak.X, time.Peak.Y),
-                    Unit.DecibelMilliWatt,
+                    Unit.dBm,
                     time.Pass,
                     null
                 );
@@ -258,9 +261,9 @@ public static class ReportPrinter
     static (PlotModel model, PlotData data) CreatePlot(ReportItemModel item, Unit pimUnit)
     {
         // Y axis spans -140 to -40 dBm before conversion.
-        double yAxisMax = Units.Convert(pimUnit, -40, Unit.DecibelMilliWatt, item.Tx1Power_dBm, item.Tx2Power_dBm);
-        double yAxisMin = Units.Convert(pimUnit, -140, Unit.DecibelMilliWatt, item.Tx1Power_dBm, item.Tx2Power_dBm);
-        double pimThreshold = Units.Convert(pimUnit, item.PimThreshold_dBm, Unit.DecibelMilliWatt, item.Tx1Power_dBm, item.Tx2Power_dBm);
+        double yAxisMax = Units.Convert(pimUnit, -40, Unit.dBm, item.Tx1Power_dBm, item.Tx2Power_dBm);
+        double yAxisMin = Units.Convert(pimUnit, -140, Unit.dBm, item.Tx1Power_dBm, item.Tx2Power_dBm);
+        double pimThreshold = Units.Convert(pimUnit, item.PimThreshold_dBm, Unit.dBm, item.Tx1Power_dBm, item.Tx2Power_dBm);
 
         if (item is PimModeModel pim)
         {
@@ -309,7 +312,7 @@ public static class ReportPrinter
             },
         };
         // Update before clearing so the axes exist for the later lookups by key.
-        plot.Update(true);
+        ((IPlotModel)plot).Update(true);
 
         plot.Series.Clear();
 
@@ -325,7 +328,7 @@ public static class ReportPrinter
             foreach (MeasurementPoint point in honestTracePoints)
             {
                 // Frequencies are stored in kHz and plotted in MHz.
-                honestTrace.Points.Add(new(point.X / Constants.KHZ_PER_MHZ, Units.Convert(pimUnit, point.Y, Unit.DecibelMilliWatt, model.Tx1Power_dBm, model.Tx2Power_dBm)));
+                honestTrace.Points.Add(new(point.X / Constants.KHZ_PER_MHZ, Units.Convert(pimUnit, point.Y, Unit.dBm, model.Tx1Power_dBm, model.Tx2Power_dBm)));
             }
 
             plot.Series.Add(honestTrace);
@@ -375,7 +378,7 @@ public static class ReportPrinter
         thresholdTrace.Color = OxyColor.FromRgb(255, 0, 0);
 
         plot.Series.Add(thresholdTrace);
-        plot.Update(true);
+        ((IPlotModel)plot).Update(true);
 
         // plot data
         PlotData data = new();
@@ -392,18 +395,18 @@ public static class ReportPrinter
                     continue;
                 }
 
-                measurements.Add(point.X / Constants.KHZ_PER_MHZ, new(Units.Convert(pimUnit, point.Y, Unit.DecibelMilliWatt, model.Tx1Power_dBm, model.Tx2Power_dBm)));
+                measurements.Add(point.X / Constants.KHZ_PER_MHZ, new(Units.Convert(pimUnit, point.Y, Unit.dBm, model.Tx1Power_dBm, model.Tx2Power_dBm), 0));
             }
 
-            TraceData trace = new(MeasurementType.Swept, Unit.Megahertz, pimUnit, measurements, new(), isConverted: true, isComplex: true, model.Tx1Power_dBm, model.Tx2Power_dBm);
+            TraceData trace = new(MeasurementType.SweptPIM, Unit.MHz, pimUnit, measurements, new(), endOfSweep: true, completeSweep: true, model.Tx1Power_dBm, model.Tx2Power_dBm);
 
             List<Marker> markers = new()
             {
-                new(name: "Peak")
+                new(id: "Peak")
                 {
                     // Peak marker X is shown in MHz, while Y stays in dBm though the trace is in
                     // pimUnit.
-                    Type = MarkerType.Y,
+                    Type = MarkerType.Value,
                     X = model.Peak.X / Constants.KHZ_PER_MHZ,
                     Y = model.Peak.Y,
                 },
@@ -450,7 +453,7 @@ public static class ReportPrinter
                     },
             },
         };
-        plot.Update(true);
+        ((IPlotModel)plot).Update(true);
 
         plot.Series.Clear();
 
@@ -464,7 +467,7 @@ public static class ReportPrinter
 
             foreach (MeasurementPoint point in honestTracePoints)
             {
-                honestTrace.Points.Add(new(point.X, Units.Convert(pimUnit, point.Y, Unit.DecibelMilliWatt, model.Tx1Power_dBm, model.Tx2Power_dBm)));
+                honestTrace.Points.Add(new(point.X, Units.Convert(pimUnit, point.Y, Unit.dBm, model.Tx1Power_dBm, model.Tx2Power_dBm)));
             }
 
             plot.Series.Add(honestTrace);
@@ -510,7 +513,7 @@ public static class ReportPrinter
         thresholdTrace.Color = OxyColor.FromRgb(255, 0, 0);
 
         plot.Series.Add(thresholdTrace);
-        plot.Update(true);
+        ((IPlotModel)plot).Update(true);
 
         // plot data
         PlotData data = new();
@@ -526,17 +529,17 @@ public static class ReportPrinter
                     continue;
                 }
 
-                measurements.Add(point.X, new(Units.Convert(pimUnit, point.Y, Unit.DecibelMilliWatt, model.Tx1Power_dBm, model.Tx2Power_dBm)));
+                measurements.Add(point.X, new(Units.Convert(pimUnit, point.Y, Unit.dBm, model.Tx1Power_dBm, model.Tx2Power_dBm), 0));
             }
 
-            TraceData trace = new(MeasurementType.OverTime, Unit.Second, pimUnit, measurements, new(), isConverted: true, isComplex: true, model.Tx1Power_dBm, model.Tx2Power_dBm);
+            TraceData trace = new(MeasurementType.PIM, Unit.s, pimUnit, measurements, new(), endOfSweep: true, completeSweep: true, model.Tx1Power_dBm, model.Tx2Power_dBm);
 
             List<Marker> markers = new()
             {
-                new(name: "Peak")
+                new(id: "Peak")
                 {
                     // Marker Y is unconverted dBm, the same as in the swept plot.
-                    Type = MarkerType.Y,
+                    Type = MarkerType.Value,
                     X = model.Peak.X,
                     Y = model.Peak.Y,
                 },

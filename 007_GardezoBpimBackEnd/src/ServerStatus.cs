@@ -1,0 +1,10 @@
+namespace Gardezo.BpimBackEnd
+{
+    public enum ServerStatus
+    {
+        Stopped,
+        Stopping,
+        Starting,
+        Running
+    }
+}
