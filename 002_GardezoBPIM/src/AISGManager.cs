@@ -49,7 +49,7 @@ namespace Gardezo.BPIM
             {
                 // Only devices reported as the AI type become modules; every other USB instrument
                 // the monitor lists is ignored.
-                if (entry.Value.DeviceType == FTDIDevices.DEVICE_TYPE.AI)
+                if (entry.Value.DeviceType == FTDIDevices.DEVICE_TYPE.AISG_MODEM)
                 {
 
                     AISGModule aisgModule;

@@ -23,7 +23,7 @@ namespace Gardezo.BPIM
         /// Remembers the requested tone state per transmitter so a port change that has to stop RF
         /// can restore what the caller asked for.
         /// </summary>
-        private Dictionary<TransmitterID, bool> m_txOn = new Dictionary<TransmitterID, bool>() { { TransmitterID.P1, false }, { TransmitterID.P2, false } };
+        private Dictionary<TransmitterID, bool> m_txOn = new Dictionary<TransmitterID, bool>() { { TransmitterID.Tx1, false }, { TransmitterID.Tx2, false } };
         
         private Object m_lock = new Object();
         
@@ -71,13 +71,13 @@ namespace Gardezo.BPIM
            
             Model = model;
             
-            Transceiver.Sweeper.MeasurementChanged += (s, e) => SetPorts(e.Value.TxPort, e.Value.RxPort, e.Value.RxSwitch);
+            Transceiver.Sweeper.MeasurementChanged += (s, e) => SetPorts(e.Value.Tx1Port, e.Value.RxPort, e.Value.RxSwitch);
 
             Transceiver.RFOnChanged += (s, e) => FrontEnd.RFOn = e.Value;
 
         }
 
-        private static readonly Mirotix.Platform.PIM.FrontEndLosses.PathData m_emptyPathData = new Mirotix.Platform.PIM.FrontEndLosses.PathData();
+        private static readonly Gardezo.Platform.Pim.FrontEndLosses.PathData m_emptyPathData = new Gardezo.Platform.Pim.FrontEndLosses.PathData();
 
        
         public void SetPorts(FrontPort txPort, FrontPort rxPort, RxSwitch rxSwitch)
@@ -91,12 +91,12 @@ namespace Gardezo.BPIM
                     // Tones are stopped only when the Tx port changes, or when a fixed Rx switch
                     // position maps to a different Rx port. Rx-only changes under Auto leave RF
                     // running.
-                    bool stopAndStart = TxPort != txPort || (rxSwitch != RxSwitch.Auto && FrontEnd.RxSwitchState[rxSwitch] != rxPort);
+                    bool stopAndStart = TxPort != txPort || (rxSwitch != RxSwitch.None && FrontEnd.RxSwitchState[rxSwitch] != rxPort);
 
                     if (stopAndStart)
                     {
-                        Transceiver.Tx[TransmitterID.P1].On = false;
-                        Transceiver.Tx[TransmitterID.P2].On = false;
+                        Transceiver.Tx[TransmitterID.Tx1].On = false;
+                        Transceiver.Tx[TransmitterID.Tx2].On = false;
                     }
 
                     FrontEnd.TxPort = txPort;
@@ -117,8 +117,8 @@ namespace Gardezo.BPIM
                     {
                         // Restores the requested state from m_txOn rather than the state before
                         // the switch, so a SetTxOn made under the same lock is respected.
-                        Transceiver.Tx[TransmitterID.P1].On = m_txOn[TransmitterID.P1];
-                        Transceiver.Tx[TransmitterID.P2].On = m_txOn[TransmitterID.P2];
+                        Transceiver.Tx[TransmitterID.Tx1].On = m_txOn[TransmitterID.Tx1];
+                        Transceiver.Tx[TransmitterID.Tx2].On = m_txOn[TransmitterID.Tx2];
                     }
                 }
             }
@@ -137,11 +137,11 @@ namespace Gardezo.BPIM
 
         private void SetFrontEndLosses()
         {
-            Mirotix.Platform.PIM.FrontEndLosses.PathData data;
+            Gardezo.Platform.Pim.FrontEndLosses.PathData data;
             // A path with no calibration entry falls back to an empty PathData shared by all
             // paths, so a missing path never leaves stale losses from the previous port.
-            Transceiver.Calibration.FrontEndLosses.Tx[TransmitterID.P1] = FrontEnd.Calibration.Data.TryGetValue(new Gardezo.BPIM.FrontEnd.FrontEndCalibration.Path(BackPort.Tx1, TxPort), out data) ? data : m_emptyPathData;
-            Transceiver.Calibration.FrontEndLosses.Tx[TransmitterID.P2] = FrontEnd.Calibration.Data.TryGetValue(new Gardezo.BPIM.FrontEnd.FrontEndCalibration.Path(BackPort.Tx2, TxPort), out data) ? data : m_emptyPathData;
+            Transceiver.Calibration.FrontEndLosses.Tx[TransmitterID.Tx1] = FrontEnd.Calibration.Data.TryGetValue(new Gardezo.BPIM.FrontEnd.FrontEndCalibration.Path(BackPort.Tx1, TxPort), out data) ? data : m_emptyPathData;
+            Transceiver.Calibration.FrontEndLosses.Tx[TransmitterID.Tx2] = FrontEnd.Calibration.Data.TryGetValue(new Gardezo.BPIM.FrontEnd.FrontEndCalibration.Path(BackPort.Tx2, TxPort), out data) ? data : m_emptyPathData;
             Transceiver.Calibration.FrontEndLosses.Rx = FrontEnd.Calibration.Data.TryGetValue(new Gardezo.BPIM.FrontEnd.FrontEndCalibration.Path(BackPort.Rx, RxPort), out data) ? data : m_emptyPathData;
         }
     }

@@ -39,7 +39,7 @@ namespace Gardezo.UnifyShared
         }
         protected bool AllowAceCache => IsDebug || (IsBeta && SignedIn && Authorised && IsBetaTester);
         protected bool SignedIn => AppResources.ConfigurationManager.AppState.Identity.State == Models.IdentityModel.IdentityState.SignedIn;
-        protected bool Authorised => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(NimbusCommon.Models.UserPermission.GardezoEmployee);
+        protected bool Authorised => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(NimbusCommon.Models.UserPermission.PerformCalibrations);
         protected bool IsBetaTester => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(NimbusCommon.Models.UserPermission.BetaTester);
 
         protected readonly string m_clientName = "UnifyApp,iPAApp";

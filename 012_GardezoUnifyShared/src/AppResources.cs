@@ -279,7 +279,7 @@ namespace Gardezo.UnifyShared
             {
                 try
                 {
-                    UnifyApiServer.Start(new UnifyApi.TcpServerTransport(ConfigurationManager.AppState.TcpApiServerPort));
+                    UnifyApiServer.Start(new UnifyApi.TcpServerTransport((int)ConfigurationManager.AppState.TcpApiServerPort));
                 }
                 catch (Exception e)
                 {

@@ -1,11 +1,8 @@
-using Gardezo.Caa;
 using Gardezo.Platform;
 using Gardezo.Platform.Plots;
 using Gardezo.Platform.Units;
-using Gardezo.UnifyShared.Calculations;
 using Gardezo.UnifyShared.Data;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.UnifyShared.Localization;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Notifications;
 using Gardezo.UnifyShared.ViewModels;
@@ -372,19 +369,19 @@ namespace Gardezo.UnifyShared
                 case MeasurementType.CableLoss:
                     type = "Cable Loss";
                     break;
-                case MeasurementType.Pim:
+                case MeasurementType.PIM:
                     type = timeMode ? "PIM: Fixed Tones" : "PIM: Swept Tones";
                     break;
-                case MeasurementType.SpectrumMonitoring:
+                case MeasurementType.Spectrum:
                     type = "Spectrum Monitoring";
                     break;
-                case MeasurementType.DistanceToFault:
+                case MeasurementType.DTF:
                     type = "Distance to Fault";
                     break;
-                case MeasurementType.DistanceToPim:
+                case MeasurementType.DTP:
                     type = "Distance to PIM";
                     break;
-                case MeasurementType.PimFinder:
+                case MeasurementType.PIMFinder:
                     type = "PIM Finder";
                     break;
                 case MeasurementType.Transmission:
@@ -458,7 +455,7 @@ namespace Gardezo.UnifyShared
             var promptChannel = new ChannelModel(promptMode, 1);
             promptMode.AddChannel(promptChannel);
             var promptChannel1rl = new TraceModel(promptChannel, promptChannel.Mode.UserState.GetPort("Port 1"), promptChannel.Mode.UserState.GetPort("Port 2"));
-            promptChannel1rl.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.DecibelsDefault, centerFrequency_MHz: 43, frequency_MHz: 43);
+            promptChannel1rl.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
             promptChannel.AddTrace(promptChannel1rl);
             userState.AddMode(promptMode);
 
@@ -466,7 +463,7 @@ namespace Gardezo.UnifyShared
             var cableLossChannel = new ChannelModel(cableLossMode, 1);
             cableLossMode.AddChannel(cableLossChannel);
             var cableLossChannel1rl = new TraceModel(cableLossChannel, cableLossChannel.Mode.UserState.GetPort("Port 1"), cableLossChannel.Mode.UserState.GetPort("Port 2"));
-            cableLossChannel1rl.Set(InstrumentType.IVA, MeasurementType.CableLoss, Unit.DecibelsDefault, centerFrequency_MHz: 43, frequency_MHz: 43);
+            cableLossChannel1rl.Set(InstrumentType.IVA, MeasurementType.CableLoss, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
             cableLossChannel.AddTrace(cableLossChannel1rl);
             userState.AddMode(cableLossMode);
 
@@ -474,7 +471,7 @@ namespace Gardezo.UnifyShared
             var dtfChannel = new ChannelModel(dtfMode, 1);
             dtfMode.AddChannel(dtfChannel);
             var dtfChannel1rl = new TraceModel(dtfChannel, dtfChannel.Mode.UserState.GetPort("Port 1"), dtfChannel.Mode.UserState.GetPort("Port 2"));
-            dtfChannel1rl.Set(InstrumentType.IVA, MeasurementType.DistanceToFault, Unit.DecibelsDefault, centerFrequency_MHz: 43, frequency_MHz: 43);
+            dtfChannel1rl.Set(InstrumentType.IVA, MeasurementType.DTF, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
             dtfChannel.AddTrace(dtfChannel1rl);
             userState.AddMode(dtfMode);
 
@@ -482,7 +479,7 @@ namespace Gardezo.UnifyShared
             var mfChannel = new ChannelModel(mfMode, 1);
             mfMode.AddChannel(mfChannel);
             var mfChannel1rl = new TraceModel(mfChannel, mfChannel.Mode.UserState.GetPort("Port 1"), mfChannel.Mode.UserState.GetPort("Port 2"));
-            mfChannel1rl.Set(InstrumentType.IVA, MeasurementType.SpectrumMonitoring, Unit.Dbm, centerFrequency_MHz: 43, frequency_MHz: 43);
+            mfChannel1rl.Set(InstrumentType.IVA, MeasurementType.Spectrum, Unit.dBm, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
             mfChannel.AddTrace(mfChannel1rl);
             userState.AddMode(mfMode);
 
@@ -492,12 +489,12 @@ namespace Gardezo.UnifyShared
             var pimFinderChannel1rl = new TraceModel(pimFinderChannel,
                                                   pimFinderChannel.Mode.UserState.GetPort("Port 1"),
                                                   pimFinderChannel.Mode.UserState.GetPort("Port 2"));
-            pimFinderChannel1rl.Set(InstrumentType.IVA, MeasurementType.PimFinder, Unit.Dbm, centerFrequency_MHz: 43, frequency_MHz: 43);
+            pimFinderChannel1rl.Set(InstrumentType.IVA, MeasurementType.PIMFinder, Unit.dBm, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
             pimFinderChannel.AddTrace(pimFinderChannel1rl);
 
             var limit = new Limit(NewId())
             {
-                Type = LimitType.Segment,
+                Type = LimitType.Maximum,
                 Label = pimFinderChannel1rl.Channel.Mode.UserState.GenerateLimitLabel(pimFinderChannel1rl.Type),
                 X1 = double.NegativeInfinity,
                 X2 = double.PositiveInfinity,
@@ -508,7 +505,7 @@ namespace Gardezo.UnifyShared
                 AudioMaxToneYOffset = 15,
                 AudioSquelchYPosition = -120,
                 MeasurementType = pimFinderChannel1rl.Type,
-                XUnit = Unit.Distance,
+                XUnit = Unit.m,
                 YUnit = pimFinderChannel1rl.Format
             };
 
@@ -532,7 +529,7 @@ namespace Gardezo.UnifyShared
             userState.Stimulus = new StimulusModel(userState);
 
             // Each lookup takes the first valid product, or null when the band has none.
-            var prod1 = TraceValidator.GetValidProducts(ipa, 1000.0, bandName, bandName, bandName, MeasurementType.Pim).FirstOrDefault();
+            var prod1 = TraceValidator.GetValidProducts(ipa, 1000.0, bandName, bandName, bandName, MeasurementType.PIM).FirstOrDefault();
             if (prod1 != null)
             {
                 var mode = new ModeModel(AppState, userState, null);
@@ -544,9 +541,9 @@ namespace Gardezo.UnifyShared
                 // ranges instead.
                 var fc1kHz = ipa.TxBands[bandName].DefaultFrequency1_kHz[prod1];
                 var fc2kHz = ipa.TxBands[bandName].DefaultFrequency2_kHz[prod1];
-                trace.Set(InstrumentType.IPA, MeasurementType.Pim, Unit.Dbm,
-                    modelNumber: ipa.Model, incomplete: true, product: prod1, band: bandName, preset: bandName, bandName,
-                    rxRange: ipa.RxBands[bandName].FrequencyRange_kHz.Copy(), fc1: new Range(fc1kHz, fc1kHz), fc2: new Range(fc2kHz, fc2kHz));
+                trace.Set(InstrumentType.IPA, MeasurementType.PIM, Unit.dBm,
+                    instrumentModel: ipa.Model, timeMode: true, product: prod1, rxBand: bandName, txBand1: bandName, bandName,
+                    rxRange_kHz: ipa.RxBands[bandName].FrequencyRange_kHz.Copy(), txRange1_kHz: new Range(fc1kHz, fc1kHz), txRange2_kHz: new Range(fc2kHz, fc2kHz));
                 // 30000 ms gives a 30-second test.
                 trace.Duration_ms = 30000;
                 channel.AddTrace(trace);
@@ -554,16 +551,16 @@ namespace Gardezo.UnifyShared
             }
 
             // Uses the same query as prod1, so both PIM modes get the same product.
-            var prod2 = TraceValidator.GetValidProducts(ipa, 1000.0, bandName, bandName, bandName, MeasurementType.Pim).FirstOrDefault();
+            var prod2 = TraceValidator.GetValidProducts(ipa, 1000.0, bandName, bandName, bandName, MeasurementType.PIM).FirstOrDefault();
             if (prod2 != null)
             {
                 var mode = new ModeModel(AppState, userState, null);
                 var channel = new ChannelModel(mode, 1);
                 mode.AddChannel(channel);
                 var trace = new TraceModel(channel, channel.Mode.UserState.GetPort("Port 1"), channel.Mode.UserState.GetPort("Port 2"));
-                trace.Set(InstrumentType.IPA, MeasurementType.Pim, Unit.Dbm, modelNumber: ipa.Model, incomplete: false, product: prod2,
-                    band: bandName, preset: bandName, bandName, rxRange: ipa.RxBands[bandName].FrequencyRange_kHz.Copy(),
-                    fc1: ipa.TxBands[bandName].FrequencyRange1_kHz.Copy(), fc2: ipa.TxBands[bandName].FrequencyRange2_kHz.Copy());
+                trace.Set(InstrumentType.IPA, MeasurementType.PIM, Unit.dBm, instrumentModel: ipa.Model, timeMode: false, product: prod2,
+                    rxBand: bandName, txBand1: bandName, bandName, rxRange_kHz: ipa.RxBands[bandName].FrequencyRange_kHz.Copy(),
+                    txRange1_kHz: ipa.TxBands[bandName].FrequencyRange1_kHz.Copy(), txRange2_kHz: ipa.TxBands[bandName].FrequencyRange2_kHz.Copy());
                 trace.HoldEnabled = true;
                 trace.HoldFunction = TraceHoldFunction.Max;
                 channel.AddTrace(trace);
@@ -574,7 +571,7 @@ namespace Gardezo.UnifyShared
             var spectrumChannel = new ChannelModel(spectrumMode, 1);
             spectrumMode.AddChannel(spectrumChannel);
             var spectrumTrace = new TraceModel(spectrumChannel, spectrumChannel.Mode.UserState.GetPort("Port 1"), spectrumChannel.Mode.UserState.GetPort("Port 2"));
-            spectrumTrace.Set(InstrumentType.IPA, MeasurementType.SpectrumMonitoring, Unit.Dbm, modelNumber: ipa.Model, band: bandName, rxRange: ipa.RxBands[bandName].FrequencyRange_kHz.Copy());
+            spectrumTrace.Set(InstrumentType.IPA, MeasurementType.Spectrum, Unit.dBm, instrumentModel: ipa.Model, rxBand: bandName, rxRange_kHz: ipa.RxBands[bandName].FrequencyRange_kHz.Copy());
             spectrumTrace.HoldEnabled = true;
             spectrumTrace.HoldFunction = TraceHoldFunction.Max;
             spectrumChannel.AddTrace(spectrumTrace);
@@ -584,16 +581,16 @@ namespace Gardezo.UnifyShared
             var dtfChannel = new ChannelModel(dtfMode, 1);
             dtfMode.AddChannel(dtfChannel);
             var dtfChannel1rl = new TraceModel(dtfChannel, dtfChannel.Mode.UserState.GetPort("Port 1"), dtfChannel.Mode.UserState.GetPort("Port 2"));
-            dtfChannel1rl.Set(InstrumentType.IPA, MeasurementType.DistanceToFault, Unit.DecibelsDefault, modelNumber: ipa.Model, band: bandName);
+            dtfChannel1rl.Set(InstrumentType.IPA, MeasurementType.DTF, Unit.dB, instrumentModel: ipa.Model, rxBand: bandName);
             dtfChannel.AddTrace(dtfChannel1rl);
 
-            var prodDTP = TraceValidator.GetValidProducts(ipa, 1000.0, bandName, bandName, bandName, MeasurementType.DistanceToPim).FirstOrDefault();
+            var prodDTP = TraceValidator.GetValidProducts(ipa, 1000.0, bandName, bandName, bandName, MeasurementType.DTP).FirstOrDefault();
             if (prodDTP != null)
             {
                 var dtpTrace = new TraceModel(dtfChannel, dtfChannel.Mode.UserState.GetPort("Port 1"), dtfChannel.Mode.UserState.GetPort("Port 2"));
-                dtpTrace.Set(InstrumentType.IPA, MeasurementType.DistanceToPim, Unit.Dbm, modelNumber: ipa.Model, incomplete: false, product: prodDTP, band: bandName, preset: bandName, bandName,
-                    rxRange: ipa.RxBands[bandName].FrequencyRange_kHz.Copy(),
-                    fc1: ipa.TxBands[bandName].FrequencyRange1_kHz.Copy(), fc2: ipa.TxBands[bandName].FrequencyRange2_kHz.Copy());
+                dtpTrace.Set(InstrumentType.IPA, MeasurementType.DTP, Unit.dBm, instrumentModel: ipa.Model, timeMode: false, product: prodDTP, rxBand: bandName, txBand1: bandName, bandName,
+                    rxRange_kHz: ipa.RxBands[bandName].FrequencyRange_kHz.Copy(),
+                    txRange1_kHz: ipa.TxBands[bandName].FrequencyRange1_kHz.Copy(), txRange2_kHz: ipa.TxBands[bandName].FrequencyRange2_kHz.Copy());
                 dtfChannel.AddTrace(dtpTrace);
             }
 
@@ -697,7 +694,7 @@ namespace Gardezo.UnifyShared
         public static TraceModel CreateReturnLossTrace(ChannelModel channel)
         {
             var trace = new TraceModel(channel, channel.Mode.UserState.GetPort("Port 1"), channel.Mode.UserState.GetPort("Port 2"));
-            trace.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.DecibelsDefault, centerFrequency_MHz: 43, frequency_MHz: 43);
+            trace.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
             channel.AddTrace(trace);
             return trace;
         }

@@ -10,7 +10,6 @@ using Gardezo.CaaCore;
 using Gardezo.CaaCore.Iva;
 using Gardezo.Platform;
 using Gardezo.Platform.ProtoMan;
-using Gardezo.Platform.ProtoMan.ProtocolMessages;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Notifications;
@@ -18,6 +17,8 @@ using GalaSoft.MvvmLight;
 using Gardezo.IpaCommon;
 using Wellebex.IpaHub;
 using ConnectionInfo = Gardezo.IpaCommon.ConnectionInfo;
+using Notification = Gardezo.UnifyShared.Notifications.Notification;
+using NotificationType = Gardezo.UnifyShared.Notifications.NotificationType;
 
 namespace Gardezo.UnifyShared
 {
@@ -96,7 +97,7 @@ namespace Gardezo.UnifyShared
 
         public IEnumerable<Caa> ConnectedIvas 
             => Devices.Values
-                      .Where(d => d is CaaDeviceModel && d.DeviceType == DeviceType.IVA && d.State == DeviceState.Connected)
+                      .Where(d => d is CaaDeviceModel && d.DeviceType == DeviceType.Iva && d.State == DeviceState.Connected)
                       .Select(d => (d as CaaDeviceModel).Caa);
 
         public async Task SyncIvasAsync(CancellationToken cancellationToken)
@@ -133,7 +134,7 @@ namespace Gardezo.UnifyShared
             {
                 // The connection is made on a pool thread and uses a WebSocket on port 8081 of the
                 // given host.
-                await Task.Run(() => IPAManager.AddConnection(new ConnectionInfo(ConnectionType.IpaHub, host, null, null, new WebSocketClientTransport { Host = host, Port = 8081 })));
+                await Task.Run(() => IPAManager.AddConnection(new ConnectionInfo(ConnectionType.Wifi, host, null, null, new WebSocketClientTransport { Host = host, Port = 8081 })));
             }
             catch (ProtocolException pe)
             {
@@ -574,7 +575,7 @@ namespace Gardezo.UnifyShared
         /// </summary>
         private async Task<bool> CheckFirmware(Caa caa, bool versionMismatch)
         {
-            Version v = caa.FirmwareVersionInfo.SoftwareVersion.ParseIvaVersion();
+            Version v = FirmwareInfo.ParseIvaVersion(caa.FirmwareVersionInfo.SoftwareVersion);
             string bootVersion = await caa.GetDeviceBootVersionAsync();
             (string firmwareFileName, Version firmwareVersion) = m_firmware[(caa.DeviceType, bootVersion)];
             // An older device falls through to the upload below.

@@ -40,7 +40,7 @@ namespace Gardezo.UnifyShared
         {
             // An empty or null property name means every property may have changed, so the set is
             // rebuilt.
-            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == (nameof(Identity.AvailableFeatures)))
+            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == (nameof(Models.IdentityModel.AvailableFeatures)))
             {
                 UpdateAvailableFeatures();
             }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared
 {

@@ -7,6 +7,8 @@ using Gardezo.Platform.Resources;
 using Gardezo.UnifyShared.Enums;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using InstrumentType = Gardezo.UnifyShared.Enums.InstrumentType;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared;
 /// <summary>
@@ -21,35 +23,35 @@ public class InstrumentManager
     /// narrower.
     /// </summary>
     private static List<MeasurementType> m_caaMeasurementTypes = [
-        MeasurementType.Ca707Sweep,
-        MeasurementType.Ca707Variable,
-        MeasurementType.Power,
-        MeasurementType.Sweepband,
-        MeasurementType.Vna,
-        MeasurementType.Iva
+        MeasurementType.DTF,
+        MeasurementType.ReturnLoss,
+        MeasurementType.Spectrum,
+        MeasurementType.CableLoss,
+        MeasurementType.Transmission,
+        MeasurementType.PIMFinder
     ];
     private static List<MeasurementType> m_ivaMeasurementTypes = [
-        MeasurementType.Ca707Sweep,
-        MeasurementType.Ca707Variable,
-        MeasurementType.Power,
-        MeasurementType.Sweepband,
-        MeasurementType.Vna,
-        MeasurementType.Iva
+        MeasurementType.DTF,
+        MeasurementType.ReturnLoss,
+        MeasurementType.Spectrum,
+        MeasurementType.CableLoss,
+        MeasurementType.Transmission,
+        MeasurementType.PIMFinder
     ];
     /// <summary>
     /// Models whose name starts with "iWA" support only these.
     /// </summary>
     private static List<MeasurementType> m_iwaMeasurementTypes = [
-        MeasurementType.Ca707Sweep,
-        MeasurementType.Ca707Variable,
-        MeasurementType.Power,
+        MeasurementType.DTF,
+        MeasurementType.ReturnLoss,
+        MeasurementType.Spectrum,
     ];
     private static List<MeasurementType> m_ipaMeasurementTypes = [
-        MeasurementType.Sweepband,
-        MeasurementType.RxSweep,
+        MeasurementType.DTF,
+        MeasurementType.PIM,
         MeasurementType.ReturnLoss,
-        MeasurementType.Power,
-        MeasurementType.Iva,
+        MeasurementType.Spectrum,
+        MeasurementType.DTP,
     ];
 
     /// <summary>
@@ -225,7 +227,7 @@ public class InstrumentManager
                 [""] = new()
                 {
                     FrequencyRange_kHz = core.InputFrequencyBand_kHz,
-                    Ports = [FrontPort.Port0],
+                    Ports = [FrontPort.Port1],
                 }
             },
             TxBands = [],
@@ -330,7 +332,7 @@ public class InstrumentManager
     {
         // Port0 tries "RTF" first, then "RTFPort1". Every other port uses "RTFPort2". The first
         // bag found wins, and a missing Range_m there yields 0 rather than an error.
-        var portIds = port == FrontPort.Port0 ? new[] {"RTF", "RTFPort1" } : new[] { "RTFPort2"};
+        var portIds = port == FrontPort.Port1 ? new[] {"RTF", "RTFPort1" } : new[] { "RTFPort2"};
         foreach (var portId in portIds)
         {
             var bag = state.Get<PropertyBag>("User").Get<PropertyBag>(portId);

@@ -1,4 +1,5 @@
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared;
 /// <summary>

@@ -6,7 +6,9 @@ using Gardezo.UnifyShared.Models;
 using Limit = Gardezo.Report.Version2.Limit;
 using LimitType = Gardezo.Platform.Plots.LimitType;
 using PowerMeasurement = Gardezo.Report.Version2.PowerMeasurement;
-using PowerMeasurementType = Gardezo.Platform.PowerMeasurementType;
+using PowerMeasurementType = Gardezo.Platform.Plots.PowerMeasurementType;
+using Gardezo.UnifyShared.Enums;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared;
 
@@ -36,30 +38,30 @@ public static class PlatformReportExtensions
         Limit reportLimit;  
         switch (limit.Type)
         {
-            case LimitType.LowerBound:
-                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.LowerBound, trace.Format)
+            case LimitType.Minimum:
+                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.Minimum, trace.Format)
                 {
                     Reference = trace.Format.Convert(limit.Y1, limit.YUnit, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm)
                 };
                 break;
 
-            case LimitType.UpperBound:
-                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.UpperBound, trace.Format)
+            case LimitType.Maximum:
+                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.Maximum, trace.Format)
                 {
                     Reference = trace.Format.Convert(limit.Y1, limit.YUnit, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm)
                 };
                 break;
 
-            case LimitType.SweepToleranceBand:
-                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.SweepToleranceBand, limit.YUnit)
+            case LimitType.Tolerance:
+                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.Tolerance, limit.YUnit)
                 {
                     Reference = limit.Y1,
                     Tolerance = limit.Tolerance
                 };
                 break;
 
-            case LimitType.VNAToleranceBand:
-                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.VnaToleranceBand, limit.YUnit)
+            case LimitType.Ripple:
+                reportLimit = new Limit(Gardezo.Report.Version2.LimitType.Ripple, limit.YUnit)
                 {
                     Ripple = limit.Ripple
                 };
@@ -119,22 +121,22 @@ public static class PlatformReportExtensions
         };
     }
 
-    public static PowerMeasurement ToReportPowerMeasurement(this Platform.PowerMeasurement powerMeasurement, TraceModel trace)
+    public static PowerMeasurement ToReportPowerMeasurement(this Platform.Plots.PowerMeasurement powerMeasurement, TraceModel trace)
     {        
         PowerMeasurement reportMeasurement; 
         switch (powerMeasurement.Type)
         {
-            case PowerMeasurementType.SinglePoint:
-                reportMeasurement = new PowerMeasurement(Gardezo.Report.Version2.PowerMeasurementType.SinglePoint, trace.Format);
+            case PowerMeasurementType.CW:
+                reportMeasurement = new PowerMeasurement(Gardezo.Report.Version2.PowerMeasurementType.CW, trace.Format);
                 break;
-            case PowerMeasurementType.TotalPower:
-                reportMeasurement = new PowerMeasurement(Gardezo.Report.Version2.PowerMeasurementType.TotalPower, trace.Format);
+            case PowerMeasurementType.Modulated:
+                reportMeasurement = new PowerMeasurement(Gardezo.Report.Version2.PowerMeasurementType.Modulated, trace.Format);
                 break;
             default: 
                 throw new NotImplementedException();
         }
         // The range in kHz is converted to the base frequency unit.
-        reportMeasurement.Range = new Range(Bundle.BaseFreqUnit.Convert(powerMeasurement.Range_kHz, Unit.Frequency_kHz));
+        reportMeasurement.Range = new Range(Bundle.BaseFreqUnit.Convert(powerMeasurement.Range_kHz, Unit.kHz));
         return reportMeasurement;
     }
 }

@@ -23,7 +23,7 @@ namespace Gardezo.UnifyShared
         {
             // Checks run in this order and the first family that contains the unit wins, so a unit
             // listed in more than one family maps to the earlier family's preference. Power.Units
-            // is tested before Power.PIMUnits for the same reason.
+            // is tested before Power.PimUnits for the same reason.
             if (Frequency.Units.Contains(unit))
             {
                 return AppResources.ConfigurationManager.AppState.FrequencyUnit;
@@ -44,7 +44,7 @@ namespace Gardezo.UnifyShared
                 return AppResources.ConfigurationManager.AppState.LinearPowerUnit;
             }
 
-            if (Power.PIMUnits.Contains(unit))
+            if (Power.PimUnits.Contains(unit))
             {
                 return AppResources.ConfigurationManager.AppState.PIMUnit;
             }

@@ -25,7 +25,7 @@ namespace Gardezo.UnifyShared
             // RTF and POW measurements draw from the RTF product list, and every other type draws
             // from the PIM product list.
             var products =
-              (type == MeasurementType.RTF || type == MeasurementType.POW)
+              (type == MeasurementType.DTP || type == MeasurementType.DTP)
                   ? instrument.RxBands[rxBand].RTFProducts
                   : instrument.RxBands[rxBand].PIMProducts;
 
@@ -95,11 +95,12 @@ namespace Gardezo.UnifyShared
         {
             var sweep = new PimSweep(
                 txSweepID,
-                new Measurement(product, FrontPort.FP1, FrontPort.FP1, RxSwitch.rx1),
+                new Measurement(product, FrontPort.Port1, FrontPort.Port1, RxSwitch.Switch1),
                 frequencyResolution_kHz,
                 txFixed_kHz,
                 txRange_kHz,
-                rxStep_kHz);
+                rxStep_kHz,
+                null);
 
             // NOTE: the sweep's RxRange_kHz and the passed in rxRange_kHz differ by up to rxStep_kHz
             //       We want to use the intersection range

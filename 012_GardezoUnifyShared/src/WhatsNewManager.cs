@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 
 using Gardezo.UnifyShared.Models;
-using ProtoMan;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared
 {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Gardezo.GettextSharp;
+using Gardezo.UnifyShared;
 using Gardezo.UnifyShared.Interfaces;
 using Microsoft.Win32;
 

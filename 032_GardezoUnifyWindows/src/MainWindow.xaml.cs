@@ -14,12 +14,10 @@ using Gardezo.UnifyShared;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.ViewModels;
 using Gardezo.UnifyShared.ViewModels.Calibration;
-using Gardezo.UnifyShared.ViewModels.NavigationViewModel;
+using static Gardezo.UnifyShared.ViewModels.NavigationViewModel;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Notifications;
-using Gardezo.UnifyShared.Services;
 using Gardezo.UnifyWindows.Dialogs;
-using Gardezo.UnifyWindows.Services;
 
 namespace Gardezo.UnifyWindows
 {
@@ -182,7 +180,7 @@ namespace Gardezo.UnifyWindows
                     // Progress is bound through SelectedChannel and SelectedTrace, so a missing
                     // channel or trace leaves the value unset; the converter then scales percent
                     // to the 0 to 1 range the taskbar expects.
-                    BindingOperations.SetBinding(taskBarInfo, TaskbarItemInfo.ProgressValueProperty, new Binding { Source = currentMode, Path = new PropertyPath($"{nameof(ModeViewModel.SelectedChannel)}.{nameof(TraceChannelViewModel.SelectedTrace)}.{nameof(TraceViewModel.Progress)}"), Converter = new PercentageToFractionConverter() });
+                    BindingOperations.SetBinding(taskBarInfo, TaskbarItemInfo.ProgressValueProperty, new Binding { Source = currentMode, Path = new PropertyPath($"{nameof(ModeViewModel.SelectedChannel)}.{nameof(ChannelViewModel.SelectedTrace)}.{nameof(TraceViewModel.Progress)}"), Converter = new PercentageToFractionConverter() });
 
                     this.TaskbarItemInfo = taskBarInfo;
                 }
@@ -209,7 +207,7 @@ namespace Gardezo.UnifyWindows
             {
                 foreach (PageShortcut item in e.OldItems)
                 {
-                    if (item.PageType == PageType.Mode)
+                    if (item.PageType == PageType.Test)
                     {
                         // Drops the cached view for a removed mode page and disposes its mode, so
                         // neither is reused after the shortcut is gone.
@@ -224,8 +222,8 @@ namespace Gardezo.UnifyWindows
             }
         }
 
-        private bool m_signedIn => AppResources.ConfigurationManager.AppState.Identity.State == UnifyShared.Models.IdentityModel.IdentityState.Success;
-        private bool m_authorised => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(NimbusCommon.Models.UserPermission.Operate);
+        private bool m_signedIn => AppResources.ConfigurationManager.AppState.Identity.State == UnifyShared.Models.IdentityModel.IdentityState.SignedIn;
+        private bool m_authorised => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(NimbusCommon.Models.UserPermission.PerformCalibrations);
         private bool m_isBetaTester => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(NimbusCommon.Models.UserPermission.BetaTester);
 
         void OnLoaded(object sender, RoutedEventArgs e)
@@ -306,7 +304,7 @@ namespace Gardezo.UnifyWindows
                 this.Width = info.Width;
                 this.Height = info.Height;
 
-                if (DialogInfo.DialogState.Maximised == info.State)
+                if (DialogInfo.DialogState.Maximized == info.State)
                 {
                     this.WindowState = WindowState.Maximized;
                 }
@@ -315,7 +313,7 @@ namespace Gardezo.UnifyWindows
         void OnDialogInfoChanged(object sender, DialogInfo e)
         {
             // Only the state is stamped here; position and size come from DialogInfoManager.
-            e.State = WindowState.Maximized == this.WindowState ? DialogInfo.DialogState.Maximised : DialogInfo.DialogState.Normal;
+            e.State = WindowState.Maximized == this.WindowState ? DialogInfo.DialogState.Maximized : DialogInfo.DialogState.Normal;
             AppResources.ConfigurationManager.AppState.MainWindowInfo = e;
         }
 
@@ -347,10 +345,10 @@ namespace Gardezo.UnifyWindows
             public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
             {
                 var triggerMode = (UnifyShared.Enums.Trigger)values[0];
-                // AutoRepeat and Run have no end point, so while running they show an
+                // The continuous triggers have no end point, so while running they show an
                 // indeterminate bar, while other trigger modes show a normal bar driven by the
                 // progress value.
-                var autoRepeat = triggerMode == UnifyShared.Enums.Trigger.AutoRepeat || triggerMode == UnifyShared.Enums.Trigger.Run;
+                var autoRepeat = triggerMode == UnifyShared.Enums.Trigger.AllContinuous || triggerMode == UnifyShared.Enums.Trigger.SelectedContinuous;
 
                 var isRunning = (bool)values[1];
                 if (!isRunning)

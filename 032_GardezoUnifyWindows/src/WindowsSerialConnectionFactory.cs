@@ -126,7 +126,7 @@ public class WindowsSerialConnectionFactory : IConnectionFactory
             {
                 if (!m_connections.ContainsKey(portName))
                 {
-                    var connectionInfo = new ConnectionInfo(ConnectionType.Serial, portName, null, null,
+                    var connectionInfo = new ConnectionInfo(ConnectionType.Usb, portName, null, null,
                         new SerialClientTransport(new SerialPortStream(portName, 9600), false));
                     m_connections.Add(portName, connectionInfo);
                     ConnectionAdded?.Invoke(connectionInfo);

@@ -2,13 +2,10 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using Mirotix.Platform;
-using Wellebex.Win32;
 using System.Net;
 using System.Net.Sockets;
-using Mirotix.Communication;
 using System.IO;
 using Gardezo.BPIM.ViewModels;
-using Wellebex;
 using Wellebex.BPIM_1;
 
 namespace Gardezo.BPIM

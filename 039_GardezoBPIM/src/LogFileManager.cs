@@ -31,7 +31,7 @@ namespace Gardezo.BPIM
                 if (logFolderSize_MB > folderSizeLimit_MB)
                 {
                     // Sort the fileInfos by create date. Oldest first (ascending)
-                    Array.Sort(files, new FileInfoComparer(CompareBy.CreationDate));
+                    Array.Sort(files, new FileInfoComparer(CompareBy.CreationTime));
 
                     // The loop stops as soon as the running total drops to the limit, so newer
                     // files survive. A failed Delete throws out of the method and skips the
@@ -64,7 +64,7 @@ namespace Gardezo.BPIM
                 if (exceptionFolderSize_MB > folderSizeLimit_MB)
                 {
                     // Sort the fileInfos by create date. Oldest first (ascending)
-                    Array.Sort(files, new FileInfoComparer(CompareBy.CreationDate));
+                    Array.Sort(files, new FileInfoComparer(CompareBy.CreationTime));
 
                     for (int i = 0; i < files.Length && exceptionFolderSize_MB > folderSizeLimit_MB; i++)
                     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Mirotix.Platform;
 using Gardezo.FTDISharp;
 using Gardezo.BPIM.FrontEnd;
-using Gardezo.RTFCore;
+using Gardezo.RtfCore;
 
 namespace Gardezo.BPIM.DTP
 {
@@ -164,10 +164,11 @@ namespace Gardezo.BPIM.DTP
         private string GetRTFModel(string serialNumber)
         {
             string result = "";
-            RTF rtf = new RTF(m_rtfConfigFile, FTDIMonitor: m_ftdiMonitor);
+            RTF rtf = new RTF(m_rtfConfigFile, null, m_ftdiMonitor);
+            rtf.AddStreamFactory(new Gardezo.FtdiSharp.FtUsbStreamFactory("RtfUsb", Gardezo.Platform.Protoman.DeviceType.Rtf, -1, -1, 0));
             try
             {
-                rtf.Open(serialNumber);
+                rtf.Connect(RtfConnectionStrings.Usb("RtfUsb", serialNumber));
                 if (rtf.IsOpened)
                 {
                     result = rtf.Model;
@@ -312,10 +313,11 @@ namespace Gardezo.BPIM.DTP
         private string GetRTFModel(string ipAddress, string port)
         {
             string result = "";
-            RTF rtf = new RTF(m_rtfConfigFile, FTDIMonitor: m_ftdiMonitor);
+            RTF rtf = new RTF(m_rtfConfigFile, null, m_ftdiMonitor);
+            rtf.AddStreamFactory(new Gardezo.Pdp.PdpStreamFactory("RtfPdp"));
             try
             {
-                rtf.Open(ipAddress, port);
+                rtf.Connect(RtfConnectionStrings.Pdp("RtfPdp", System.Net.IPAddress.Parse(ipAddress), int.Parse(port)));
                 if (rtf.IsOpened)
                 {
                     result = rtf.Model;

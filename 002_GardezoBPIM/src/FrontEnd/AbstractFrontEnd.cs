@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.PIM.FrontEndLosses;
+using static Gardezo.Platform.Pim.FrontEndLosses;
 
 namespace Gardezo.BPIM.FrontEnd
 {
@@ -14,7 +14,7 @@ namespace Gardezo.BPIM.FrontEnd
 		/// <summary>
 		/// Optional logger.
 		/// </summary>
-		protected Mirotix.Platform.ILogger m_logger;
+		protected Gardezo.Platform.ILogger m_logger;
 
 
 
@@ -127,14 +127,14 @@ namespace Gardezo.BPIM.FrontEnd
 					// Band ranges are looked up per transmitter: the first loop uses the T1 range
 					// of each band and the second the T2 range, so the same band can pair with
 					// itself.
-					Range txBand1_range = txBand1.Value.FrequencyRange_kHz[TransmitterID.T1];
+					Range txBand1_range = txBand1.Value.FrequencyRange_kHz[TransmitterID.Tx1];
 					foreach (var txBand2 in this.Configuration.TxBands)
 					{
 						if (stop)
 						{
 							break;
 						}
-						Range txBand2_range = txBand2.Value.FrequencyRange_kHz[TransmitterID.T2];
+						Range txBand2_range = txBand2.Value.FrequencyRange_kHz[TransmitterID.Tx2];
 						foreach (var rxBand in this.Configuration.RxBands)
 						{
 							// Four edges of the Tx1 x Tx2 rectangle are swept: T1 across at T2

@@ -95,7 +95,7 @@ namespace Gardezo.BPIM.FrontEnd
 
 			{
 			    Task input_task = new Task();
-			    input_task.DIChannels.CreateChannel(m_device + "/port1/line5", "OptionD", ChannelLineGrouping.ChannelPerLine);
+			    input_task.DIChannels.CreateChannel(m_device + "/port1/line5", "OptionD", ChannelLineGrouping.OneChannelForEachLine);
 			    DigitalSingleChannelReader reader = new DigitalSingleChannelReader(input_task.Stream);
 			    // Option lines are active low as well; a grounded line means the option is fitted.
 			    OptionD = !reader.ReadSingleSampleSingleLine();
@@ -105,7 +105,7 @@ namespace Gardezo.BPIM.FrontEnd
 
 			{
 			    Task input_task = new Task();
-			    input_task.DIChannels.CreateChannel(m_device + "/port1/line6", "OptionB", ChannelLineGrouping.ChannelPerLine);
+			    input_task.DIChannels.CreateChannel(m_device + "/port1/line6", "OptionB", ChannelLineGrouping.OneChannelForEachLine);
 			    DigitalSingleChannelReader reader = new DigitalSingleChannelReader(input_task.Stream);
 			    OptionB = !reader.ReadSingleSampleSingleLine();
 			    input_task.Stop();
@@ -114,7 +114,7 @@ namespace Gardezo.BPIM.FrontEnd
 
 			{
 			    Task input_task = new Task();
-			    input_task.DIChannels.CreateChannel(m_device + "/port1/line7", "OptionF", ChannelLineGrouping.ChannelPerLine);
+			    input_task.DIChannels.CreateChannel(m_device + "/port1/line7", "OptionF", ChannelLineGrouping.OneChannelForEachLine);
 			    DigitalSingleChannelReader reader = new DigitalSingleChannelReader(input_task.Stream);  
 			    OptionF = !reader.ReadSingleSampleSingleLine();
 			    input_task.Stop();
@@ -125,14 +125,14 @@ namespace Gardezo.BPIM.FrontEnd
 			#region setup writers (port2, line desc
 			{// rx output dir
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line0", "rxDir", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line0", "rxDir", ChannelLineGrouping.OneChannelForEachLine);
                 m_rxDirWriter = new DigitalSingleChannelWriter(output_task.Stream);
             }
 
             #region rx switches
 			{// switch 1
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line1", "rxP1", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line1", "rxP1", ChannelLineGrouping.OneChannelForEachLine);
                 m_rxP1Writer = new DigitalSingleChannelWriter(output_task.Stream);
                 // Switch lines idle high; Switch pulses them low, so each starts released.
                 m_rxP1Writer.WriteSingleSampleSingleLine(true, true);
@@ -140,7 +140,7 @@ namespace Gardezo.BPIM.FrontEnd
 
 			{// switch 2
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line2", "rxP2", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line2", "rxP2", ChannelLineGrouping.OneChannelForEachLine);
                 m_rxP2Writer = new DigitalSingleChannelWriter(output_task.Stream);
                 m_rxP2Writer.WriteSingleSampleSingleLine(true, true);
             }
@@ -149,7 +149,7 @@ namespace Gardezo.BPIM.FrontEnd
 			#region tx output dirs
 			{
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line3", "txDir", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line3", "txDir", ChannelLineGrouping.OneChannelForEachLine);
                 m_txDirWriter = new DigitalSingleChannelWriter(output_task.Stream);
             }
 			#endregion
@@ -157,14 +157,14 @@ namespace Gardezo.BPIM.FrontEnd
             #region tx switches
 			{// switch 1
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line4", "tx1P1", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line4", "tx1P1", ChannelLineGrouping.OneChannelForEachLine);
                 m_tx1P1Writer = new DigitalSingleChannelWriter(output_task.Stream);
                 m_tx1P1Writer.WriteSingleSampleSingleLine(true, true);
             }
 
 			{// switch 2
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line5", "tx1P2", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line5", "tx1P2", ChannelLineGrouping.OneChannelForEachLine);
                 m_tx1P2Writer = new DigitalSingleChannelWriter(output_task.Stream);
                 m_tx1P2Writer.WriteSingleSampleSingleLine(true, true);
             }
@@ -175,13 +175,13 @@ namespace Gardezo.BPIM.FrontEnd
 		    #region tx switches
             {// switch 1
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port1/line0", "tx2P1", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port1/line0", "tx2P1", ChannelLineGrouping.OneChannelForEachLine);
 		        m_tx2P1Writer = new DigitalSingleChannelWriter(output_task.Stream);
 		        m_tx2P1Writer.WriteSingleSampleSingleLine(true, true);
 		    }
             {// switch 2
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port1/line1", "tx2P2", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port1/line1", "tx2P2", ChannelLineGrouping.OneChannelForEachLine);
 		        m_tx2P2Writer = new DigitalSingleChannelWriter(output_task.Stream);
 		        m_tx2P2Writer.WriteSingleSampleSingleLine(true, true);
 		    }
@@ -192,7 +192,7 @@ namespace Gardezo.BPIM.FrontEnd
 			{
 			    // RF On
                 Task output_task = new Task();
-                output_task.DOChannels.CreateChannel(m_device + "/port2/line7", "rfOn", ChannelLineGrouping.ChannelPerLine);
+                output_task.DOChannels.CreateChannel(m_device + "/port2/line7", "rfOn", ChannelLineGrouping.OneChannelForEachLine);
                 m_rfOnWriter = new DigitalSingleChannelWriter(output_task.Stream);
             }
             #endregion
@@ -200,12 +200,12 @@ namespace Gardezo.BPIM.FrontEnd
 			#region set initial state
             // The state map must exist before RxPort is set, because the setter writes into it for
             // switch B.
-            this.RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.B, FrontPort.P1 } };
+            this.RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.Switch1, FrontPort.Port1 } };
 
 			// set ourselves up initial state 
-			this.TxPort = FrontPort.P1;
-		    this.RxSwitch = RxSwitch.B;
-		    this.RxPort = FrontPort.P1;
+			this.TxPort = FrontPort.Port1;
+		    this.RxSwitch = RxSwitch.Switch1;
+		    this.RxPort = FrontPort.Port1;
 		    // RFOn writes the previous value before storing the new one, so setting it twice
 		    // drives the line to the intended off state.
 		    this.RFOn = true;
@@ -219,7 +219,7 @@ namespace Gardezo.BPIM.FrontEnd
 		    get { return m_txPort; }
 		    set
 		    {
-		        if (value == FrontPort.P1)
+		        if (value == FrontPort.Port1)
 		        {
 		            // The direction line indicates the selected port; both transmitter switch
 		            // pairs follow so the two paths stay on the same port.
@@ -244,14 +244,14 @@ namespace Gardezo.BPIM.FrontEnd
 				{
 				    // Only the single switch B path is pulsed and recorded; with switch A just the
 				    // direction line changes.
-				    bool single_rx_switch = (this.RxSwitch == RxSwitch.B);
+				    bool single_rx_switch = (this.RxSwitch == RxSwitch.Switch1);
 
-				    if (value == FrontPort.P1)
+				    if (value == FrontPort.Port1)
 				    {
 				        this.LED(m_rxDirWriter, false);
                         if (single_rx_switch)
 				        {
-                            RxSwitchState[this.RxSwitch] = FrontPort.P1;
+                            RxSwitchState[this.RxSwitch] = FrontPort.Port1;
                             this.Switch(m_rxP1Writer);
 				        }
 				    }
@@ -260,7 +260,7 @@ namespace Gardezo.BPIM.FrontEnd
 				        this.LED(m_rxDirWriter, true);
 				        if (single_rx_switch)
 				        {
-				            RxSwitchState[this.RxSwitch] = FrontPort.P2;
+				            RxSwitchState[this.RxSwitch] = FrontPort.Port2;
 				            this.Switch(m_rxP2Writer);
 				        }
 				    }

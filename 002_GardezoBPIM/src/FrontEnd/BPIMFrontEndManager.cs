@@ -110,29 +110,29 @@ namespace Gardezo.BPIM.FrontEnd
 						{
 							if (rx_band.Ports.Count == 0)
 							{
-								rx_band.Ports.Add(FrontPort.P1);
+								rx_band.Ports.Add(FrontPort.Port1);
 
 								// if filter connected via 'option f' then its an option applied to ports 1 & 2.
 								// with option d applied only rx band 2 paths need to go via P2
 								if (fe.OptionF || fe.OptionD)
 								{
 									// default to dual port support
-									rx_band.Ports.Add(FrontPort.P2);
+									rx_band.Ports.Add(FrontPort.Port2);
 								}
 							}
 
 							// no switch will only be set if not option set
-							if (rx_band.Switch == RxSwitch.None)
+							if (rx_band.Switch == RxSwitch.Unspecified)
 							{
 								// if has RX switch (as well as RX switch line), then its a custom option 'd' for a single rx switch paths to P1
 								// Additional option 'f' installed for rx band two to filter via P1
 								if (fe.OptionF || fe.OptionD)
 								{
-									rx_band.Switch = RxSwitch.B;
+									rx_band.Switch = RxSwitch.Switch1;
 								}
 								else
 								{
-									rx_band.Switch = RxSwitch.A;
+									rx_band.Switch = RxSwitch.None;
 								}
 							}
 						}
@@ -143,17 +143,17 @@ namespace Gardezo.BPIM.FrontEnd
 							{
 								// With option B both transmitters share one range from A's start
 								// to B's end.
-								Range rtr = new Range(tx_band.FrequencyRange_kHz[TransmitterID.A].Start, tx_band.FrequencyRange_kHz[TransmitterID.B].End);
-								tx_band.FrequencyRange_kHz[TransmitterID.A] = rtr;
-								tx_band.FrequencyRange_kHz[TransmitterID.B] = rtr;
+								Range rtr = new Range(tx_band.FrequencyRange_kHz[TransmitterID.Tx1].Start, tx_band.FrequencyRange_kHz[TransmitterID.Tx2].End);
+								tx_band.FrequencyRange_kHz[TransmitterID.Tx1] = rtr;
+								tx_band.FrequencyRange_kHz[TransmitterID.Tx2] = rtr;
 							}
 
 							if (tx_band.Ports.Count == 0)
 							{
-								tx_band.Ports.Add(FrontPort.P1);
+								tx_band.Ports.Add(FrontPort.Port1);
 								if (fe.OptionD)
 								{
-									tx_band.Ports.Add(FrontPort.P2);
+									tx_band.Ports.Add(FrontPort.Port2);
 								}
 							}
 						}

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.PIM.FrontEndLosses;
+using static Gardezo.Platform.Pim.FrontEndLosses;
 
 namespace Gardezo.BPIM.FrontEnd
 {
@@ -456,7 +456,7 @@ namespace Gardezo.BPIM.FrontEnd
 			var txBand = frontEndConfiguration.TxBands.First();
 			FrontPort[] txPorts = txBand.Value.Ports.ToArray();
 			// D1 holds the Reverse path and D2 the Forward path; WriteINI uses the same mapping.
-			List<BackPort> backPorts = new List<BackPort> { BackPort.Reverse, BackPort.Forward };
+			List<BackPort> backPorts = new List<BackPort> { BackPort.Tx1, BackPort.Tx2 };
 			foreach (var backPort in backPorts)
 			{
 				BandData[] bds = new BandData[txPorts.Length];
@@ -468,7 +468,7 @@ namespace Gardezo.BPIM.FrontEnd
 					pd.Bands.Add(txBand.Key, bds[i]);
 				}
 
-				string sectionKey = String.Format("{0} LOSS VS FREQUENCY", (backPort == BackPort.Reverse) ? "D1" : "D2");
+				string sectionKey = String.Format("{0} LOSS VS FREQUENCY", (backPort == BackPort.Tx1) ? "D1" : "D2");
 				sectionData = data[sectionKey];
 				foreach (var kv in sectionData)
 				{
@@ -488,12 +488,12 @@ namespace Gardezo.BPIM.FrontEnd
 			foreach (FrontPort port in rxBand.Value.Ports)
 			{
 				PathData pd = new PathData();
-				Data.Add(new Path(BackPort.Aux, port), pd);
+				Data.Add(new Path(BackPort.Rx, port), pd);
 				BandData bd = new BandData();
 				pd.Bands.Add(rxBand.Key, bd);
 
 				// FrontPort1 reads RX REVERSE; every other port reads RX FORWARD.
-				string sectionKey = string.Format("RX {0}", (port == FrontPort.FrontPort1) ? "REVERSE" : "FORWARD");
+				string sectionKey = string.Format("RX {0}", (port == FrontPort.Port1) ? "REVERSE" : "FORWARD");
 				sectionData = data[sectionKey];
 				foreach (var kv in sectionData)
 				{
@@ -547,19 +547,19 @@ namespace Gardezo.BPIM.FrontEnd
 				PathData pd = null;
 
 				// reverse or forward
-				List<BackPort> backPorts = new List<BackPort> { BackPort.Reverse, BackPort.Forward };
+				List<BackPort> backPorts = new List<BackPort> { BackPort.Tx1, BackPort.Tx2 };
 				foreach (BackPort backPort in backPorts)
 				{
 					file.WriteLine();
-					file.WriteLine("[{0} LOSS VS FREQUENCY]", (backPort == BackPort.Reverse) ? "D1" : "D2");
+					file.WriteLine("[{0} LOSS VS FREQUENCY]", (backPort == BackPort.Tx1) ? "D1" : "D2");
 					// A back port without a FrontPort1 path still writes its section header,
 					// empty.
-					if (Data.TryGetValue(new Path(backPort, FrontPort.FrontPort1), out pd))
+					if (Data.TryGetValue(new Path(backPort, FrontPort.Port1), out pd))
 					{
 						// Only the first band of each path is written; INI holds a single band per
 						// path.
 						BandData ti = pd.Bands.Values.First();
-						BandData tij = Data.TryGetValue(new Path(backPort, FrontPort.FrontPort2), out pd) ? pd.Bands.Values.First() : null;
+						BandData tij = Data.TryGetValue(new Path(backPort, FrontPort.Port2), out pd) ? pd.Bands.Values.First() : null;
 						for (int p = 0; p < ti.Count; ++p)
 						{
 							file.Write("dB@{0:0.00}MHz=", ti.Frequencies_kHz[p] / 1000.0);
@@ -585,11 +585,11 @@ namespace Gardezo.BPIM.FrontEnd
 				foreach (FrontPort port in Enum.GetValues(typeof(FrontPort)))
 				{
 
-					if (Data.TryGetValue(new Path(BackPort.Aux, port), out pd))
+					if (Data.TryGetValue(new Path(BackPort.Rx, port), out pd))
 					{
 						BandData band = pd.Bands.Values.First();
 						file.WriteLine();
-						file.WriteLine("[RX {0}]", (port == FrontPort.FrontPort1) ? "REVERSE" : "FORWARD");
+						file.WriteLine("[RX {0}]", (port == FrontPort.Port1) ? "REVERSE" : "FORWARD");
 						foreach (var fv in band)
 						{
 							file.WriteLine("dBdBm@{0:0.00}MHz={1:0.000}", fv.Key / 1000.0, fv.Value);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Mirotix.Platform;
-using Mirotix.Platform.Xml;
+using Gardezo.Platform.Xml;
 using Mirotix.Platform.PIM;
 
 namespace Gardezo.BPIM.FrontEnd
@@ -178,13 +178,13 @@ namespace Gardezo.BPIM.FrontEnd
                 xml = (XmlElement)band.SelectSingleNode("Tx1_kHz");
                 if (xml != null)
                 {
-                    cfg.FrequencyRange_kHz[TransmitterID.TX1] = XmlUtilities.Deserialise<Range>(xml);
+                    cfg.FrequencyRange_kHz[TransmitterID.Tx1] = XmlUtilities.Deserialise<Range>(xml);
                 }
 
                 xml = (XmlElement)band.SelectSingleNode("Tx2_kHz");
                 if (xml != null)
                 {
-                    cfg.FrequencyRange_kHz[TransmitterID.TX2] = XmlUtilities.Deserialise<Range>(xml);
+                    cfg.FrequencyRange_kHz[TransmitterID.Tx2] = XmlUtilities.Deserialise<Range>(xml);
                 }
 
                 xml = (XmlElement)band.SelectSingleNode("Ports");
@@ -289,11 +289,11 @@ namespace Gardezo.BPIM.FrontEnd
                 xml = doc.CreateElement("Tx1_kHz");
                 // Both TX1 and TX2 must be present in every Tx band, otherwise the indexer throws
                 // KeyNotFoundException.
-                XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.TX1], xml);
+                XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.Tx1], xml);
                 element.AppendChild(xml);
 
                 xml = doc.CreateElement("Tx2_kHz");
-                XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.TX2], xml);
+                XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.Tx2], xml);
                 element.AppendChild(xml);
 
                 xml = doc.CreateElement("Ports");

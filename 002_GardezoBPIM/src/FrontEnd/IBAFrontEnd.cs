@@ -91,19 +91,19 @@ namespace Gardezo.BPIM.FrontEnd
 			// More than one port means a single switch B path; otherwise switch A with P1 only.
 			if (iba_cable_cfg.Ports.Count > 1)
 			{
-				this.RxSwitch = RxSwitch.B;
-				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.B, FrontPort.P1 } };
+				this.RxSwitch = RxSwitch.Switch1;
+				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.Switch1, FrontPort.Port1 } };
 
 			}
 			else
 			{
-				this.RxSwitch = RxSwitch.A;
-				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.A, FrontPort.P1 } };
+				this.RxSwitch = RxSwitch.None;
+				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.None, FrontPort.Port1 } };
 			}
 			
 			// RxSwitch and RxSwitchState are set first because the RxPort setter reads them.
-			this.TxPort = FrontPort.P1;
-			this.RxPort = FrontPort.P1;
+			this.TxPort = FrontPort.Port1;
+			this.RxPort = FrontPort.Port1;
             this.RTFPowerOn = false;
 		}
 		#endregion
@@ -117,8 +117,8 @@ namespace Gardezo.BPIM.FrontEnd
 			if (!this.Configuration.RxBands.TryGetValue(name, out rx_band))
 			{
 				rx_band = new FrontEndConfiguration.RxBand();
-				rx_band.Ports.Add(FrontPort.P1);
-				rx_band.Switch = RxSwitch.A;
+				rx_band.Ports.Add(FrontPort.Port1);
+				rx_band.Switch = RxSwitch.None;
 				this.Configuration.RxBands.Add(name, rx_band);
 			}
 			return rx_band;
@@ -130,7 +130,7 @@ namespace Gardezo.BPIM.FrontEnd
 			if (!this.Configuration.TxBands.TryGetValue(name, out tx_band))
 			{
 				tx_band = new FrontEndConfiguration.TxBand();
-				tx_band.Ports.Add(FrontPort.P1);
+				tx_band.Ports.Add(FrontPort.Port1);
 				this.Configuration.TxBands.Add(name, tx_band);
 			}
 			return tx_band;
@@ -150,22 +150,22 @@ namespace Gardezo.BPIM.FrontEnd
 					// Upper nibble always set; bit 0 Tx P2, bit 1 Rx P2, bit 3 RTF power, e.g. Tx
 					// P2 with power gives 0xF9.
 					byte output_switch_states = 0xF0;
-					if (m_txPort == FrontPort.P2) output_switch_states |= (1 << 0);
-					if (m_rxPort == FrontPort.P2) output_switch_states |= (1 << 1);
+					if (m_txPort == FrontPort.Port2) output_switch_states |= (1 << 0);
+					if (m_rxPort == FrontPort.Port2) output_switch_states |= (1 << 1);
 					if (m_rtfPowerOn) output_switch_states |= (1 << 3);
 
                     Console.WriteLine("Setting iBA interface board switches: TxPort - {0}, RxPort - {1}, RTF Power - {2}", m_txPort, m_rxPort, m_rtfPowerOn);
 
 					if (m_ftusb.IsOpen())
 					{
-						m_ftusb.SetBitMode(output_switch_states, FTUSB.FT_BIT_MODES.FT_BITMODE_CBUS_BITBANG);
+						m_ftusb.SetBitMode(output_switch_states, FTUSB.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 					}
 					else
 					{
 						// When not already open the device is opened for this write only and
 						// closed again so it is not held.
 						m_ftusb.Open(1000);
-						m_ftusb.SetBitMode(output_switch_states, FTUSB.FT_BIT_MODES.FT_BITMODE_CBUS_BITBANG);
+						m_ftusb.SetBitMode(output_switch_states, FTUSB.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 						m_ftusb.Close();
 					}
 				}
@@ -209,7 +209,7 @@ namespace Gardezo.BPIM.FrontEnd
 			set
 			{
 				m_rxPort = value;
-				if (this.RxSwitch == RxSwitch.B) 
+				if (this.RxSwitch == RxSwitch.Switch1) 
 				{
 					this.RxSwitchState[this.RxSwitch] = value;
 				}

@@ -24,19 +24,19 @@ namespace Gardezo.BPIM.FrontEnd
 
         FrontEndCalibration Calibration { get; }
 
-        Mirotix.Platform.PIM.FrontPort TxPort { get; set; }
+        Gardezo.Platform.Pim.FrontPort TxPort { get; set; }
 
-        Mirotix.Platform.PIM.FrontPort RxPort { get; set; }
+        Gardezo.Platform.Pim.FrontPort RxPort { get; set; }
 
         bool RFOn { get; set; }
 
-        Mirotix.Platform.PIM.RxSwitch RxSwitch { get; set; }
+        Gardezo.Platform.Pim.RxSwitch RxSwitch { get; set; }
 
         /// <summary>
         /// Maps each receive switch to the front port it currently routes to; it is read-only, so
         /// routing changes go through RxSwitch and the port setters.
         /// </summary>
-        Dictionary<Mirotix.Platform.PIM.RxSwitch, Mirotix.Platform.PIM.FrontPort> RxSwitchState { get; }
+        Dictionary<Gardezo.Platform.Pim.RxSwitch, Gardezo.Platform.Pim.FrontPort> RxSwitchState { get; }
     }
 
     #endregion

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 using Mirotix.IQACore;
-using Mirotix.IQACore.Utilities;
 
 namespace Gardezo.BPIM.FrontEnd
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 using Mirotix.IQACore;
-using Mirotix.IQACore.Utilities;
 
 namespace Gardezo.BPIM.FrontEnd
 {
@@ -72,7 +71,7 @@ namespace Gardezo.BPIM.FrontEnd
             Configuration.Model = "SIM-1800A";
             
             // Third and fifth order products on side B are the only ones offered.
-            Configuration.Products = new List<Product>() { Product.ByOrderAndSide(3, ProductSide.B), Product.ByOrderAndSide(5, ProductSide.B) };
+            Configuration.Products = new List<Product>() { Product.ByOrderAndSide(3, ProductSide.Low), Product.ByOrderAndSide(5, ProductSide.Low) };
 
             Configuration.RxBands = new Dictionary<string, FrontEndConfiguration.RxBand>();
             // Rx range 1710000 to 1785000 kHz is 1710 to 1785 MHz, below the 1805 to 1880 MHz Tx
@@ -86,7 +85,7 @@ namespace Gardezo.BPIM.FrontEnd
             Configuration.TxBands = new Dictionary<string, FrontEndConfiguration.TxBand>();
             Configuration.TxBands.Add("DCS1800", new FrontEndConfiguration.TxBand()
             {
-                FrequencyRange_kHz = {[TransmitterID.TX1] = new Range(1805000, 1880000), [TransmitterID.TX2] = new Range(1805000, 1880000) },
+                FrequencyRange_kHz = {[TransmitterID.Tx1] = new Range(1805000, 1880000), [TransmitterID.Tx2] = new Range(1805000, 1880000) },
                 Ports = new List<FrontPort>() { FrontPort.None },
             });
 

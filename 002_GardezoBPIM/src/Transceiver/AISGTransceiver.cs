@@ -14,7 +14,7 @@ namespace Gardezo.BPIM.Transceiver
 		private System.Net.IPAddress m_ipAddress;
 		private uint m_port;
 
-		private ProtoMan.Stream m_clientStream;
+		private Mirotix.Platform.ProtoMan.Stream m_clientStream;
 		byte[] m_sendBuffer = new byte[1024];
 		byte[] m_receiveBuffer = new byte[1024];
 		int m_clientBytesReceived;
@@ -71,7 +71,7 @@ namespace Gardezo.BPIM.Transceiver
 		{
 			try
 			{
-				ProtoMan.ConnectionParameters parms = new ProtoMan.ConnectionParameters(string.Format("Host={0};Port={1}",
+				Gardezo.Platform.ProtoMan.ConnectionParameters parms = new Gardezo.Platform.ProtoMan.ConnectionParameters(string.Format("Host={0};Port={1}",
 					m_ipAddress, m_port));
 				m_clientStream = new Communication.PDPStream(parms);
 				m_clientStream.Logger = m_logger;
@@ -115,9 +115,9 @@ namespace Gardezo.BPIM.Transceiver
 		{
 			try
 			{
-				ProtoMan.ConnectionParameters parms = new ProtoMan.ConnectionParameters(string.Format("Host={0};Port={1}",
+				Gardezo.Platform.ProtoMan.ConnectionParameters parms = new Gardezo.Platform.ProtoMan.ConnectionParameters(string.Format("Host={0};Port={1}",
 					m_ipAddress, m_port));
-				ProtoMan.Stream clientStream = new Communication.PDPStream(parms);
+				Mirotix.Platform.ProtoMan.Stream clientStream = new Communication.PDPStream(parms);
 				clientStream.Open();
 				if (clientStream.IsOpen())
 				{
@@ -284,7 +284,7 @@ namespace Gardezo.BPIM.Transceiver
 
 		public Dictionary<string, IQATransceiver> Transceivers { get; private set; }
 
-		private FTDISharp.FTDIMonitor m_ftdiMonitor;
+		private FtdiSharp.FTDIMonitor m_ftdiMonitor;
 		public event EventHandler<EventArgs<IQAEventArgs>> IQATransceiverManagerEventDataReceived;
 
 		private System.Timers.Timer m_checkIQAPowerTimer;
@@ -631,7 +631,7 @@ namespace Gardezo.BPIM.Transceiver
 		/// <summary>
 		/// Constructor
 		/// </summary>
-		public IQATransceiver(string serialNumber, string configuration, string calibration, string rtfConfiguration, string rtfCalPath, string ipAddress, Gardezo.FTDISharp.FTDIMonitor ftdiMonitor, string logFolder)
+		public IQATransceiver(string serialNumber, string configuration, string calibration, string rtfConfiguration, string rtfCalPath, string ipAddress, Gardezo.FtdiSharp.FTDIMonitor ftdiMonitor, string logFolder)
 		{
 			Console.WriteLine("[BPIMCore.IQATransceiver] Creating IQA Transceiver: Config - {0}, Cal - {1}, RTFConfig - {2} - {3}", configuration, calibration, rtfConfiguration, System.DateTime.Now.ToString("HH:mm:ss.fff"));
 
@@ -655,7 +655,7 @@ namespace Gardezo.BPIM.Transceiver
 			DLogFileName = Path.Combine(m_logPath, string.Format("{0}_DLog.db", SerialNumber));
 
 			Configuration = new TransceiverConfiguration(configuration);
-			Alarms = new Dictionary<string, Mirotix.Platform.PIM.Alarm>();
+			Alarms = new Dictionary<string, Gardezo.Platform.Pim.Alarm>();
 			IQA = new Mirotix.IQACore.IQA(null, null, rtfConfiguration, ftdiMonitor, CoreLogFileName);
 
 			// A missing or unreadable calibration leaves Calibration null, and IQA keeps whatever
@@ -670,7 +670,7 @@ namespace Gardezo.BPIM.Transceiver
 				Logger.Log(string.Format("Unable to read Transceiver Calibration ({0}). {1}", calibration, e.ToString()));
 			}
 
-			IQA.Ranger.Mode = Mirotix.IQACore.Ranger.OperatingMode.Dual; //maintian backwards compatibility
+			IQA.Ranger.Mode = Mirotix.IQACore.Ranger.OperatingMode.IqaMode; //maintian backwards compatibility
 			IQA.Configuration = Configuration;
 			if (Calibration != null) IQA.Calibration = Calibration;
 
@@ -682,13 +682,13 @@ namespace Gardezo.BPIM.Transceiver
 
 			IQA.Exception += new Mirotix.IQACore.IQA.ExceptionEventHandler((iqa, e) =>
 			{
-				OnException(new Mirotix.Platform.EventArgs<Exception>(e));
+				OnException(new Gardezo.Platform.EventArgs<Exception>(e));
 			});
 
 			IQA.Closed += new Mirotix.IQACore.IQA.ClosedEventHandler((iqa, info) =>
 			{
 				Console.WriteLine("IQA Connection Closed: {0}", info.Message);
-				OnClosed(new Mirotix.Platform.EventArgs<Mirotix.IQACore.ClosedInfo>(info));
+				OnClosed(new Gardezo.Platform.EventArgs<ClosedInfo>(info));
 			});
 
 			EventClient = new IQAEventClient(ipAddress,IQA.Logger);
@@ -711,7 +711,7 @@ namespace Gardezo.BPIM.Transceiver
 			if (!Directory.Exists(m_dtpCalibrationDir)) Directory.CreateDirectory(m_dtpCalibrationDir);
 			
 			SupportedRTFs = new List<string>();			                      //get supported rtfs
-			foreach (KeyValuePair<string, Mirotix.IQACore.Configuration.RTFData> kvp in Configuration.RTF)
+			foreach (KeyValuePair<string, Gardezo.IqaCore.Configuration.RTFData> kvp in Configuration.RTF)
 			{
 				SupportedRTFs.Add(kvp.Key);
 			}
@@ -721,10 +721,10 @@ namespace Gardezo.BPIM.Transceiver
 			Ranger.Opened += new EventHandler(OnRangerOpened);              
 			Ranger.Error += new Mirotix.IQACore.Ranger.ErrorHandler(OnRangerError);
 			Ranger.StatusChanged += new Mirotix.IQACore.Ranger.StatusChangedEventHandler(OnRangerStatusChanged);
-			Ranger.Calibration.TransferComplete += new Gardezo.RTFCore.Calibration.TransferCompleteEventHandler(OnRangerCalibrationTransferComplete);
+			Ranger.Calibration.TransferComplete += new Gardezo.RtfCore.Calibration.TransferCompleteEventHandler(OnRangerCalibrationTransferComplete);
 
 			RangerStatus = Ranger.Status;
-			Ranger.StatusUpdate += new Gardezo.RTFCore.RTF.StatusUpdateHandler(OnRangerStatusUpdate);
+			Ranger.StatusUpdate += new Gardezo.RtfCore.RTF.StatusUpdateHandler(OnRangerStatusUpdate);
 			Ranger.Reflectometer.LogFileName = Path.Combine(m_logPath, "RLSweepLog.txt");
 			RLLogFileName = Ranger.Reflectometer.LogFileName;
 			Console.WriteLine("[BPIMCore.IQATransceiver] Finished Creating IQA Transceiver: {0}", System.DateTime.Now.ToString("HH:mm:ss.fff"));
@@ -804,7 +804,7 @@ namespace Gardezo.BPIM.Transceiver
 				Logger.Log(string.Format("Unable to read Transceiver Calibration ({0}). {1}", calibration, e.ToString()));
 			}
 
-			Alarms = new Dictionary<string, Mirotix.Platform.PIM.Alarm>();
+			Alarms = new Dictionary<string, Gardezo.Platform.Pim.Alarm>();
 			IQA.Configuration = Configuration;
 			if (Calibration != null) IQA.Calibration = Calibration;
 
@@ -819,13 +819,13 @@ namespace Gardezo.BPIM.Transceiver
 
 			IQA.Exception += new Mirotix.IQACore.IQA.ExceptionEventHandler((iqa, e) =>
 			{
-				OnException(new Mirotix.Platform.EventArgs<Exception>(e));
+				OnException(new Gardezo.Platform.EventArgs<Exception>(e));
 			});
 
 			IQA.Closed += new Mirotix.IQACore.IQA.ClosedEventHandler((iqa, info) =>
 			{
 				Console.WriteLine("BPIM Transceiver Connection Closed: {0}", info.Message);
-				OnClosed(new Mirotix.Platform.EventArgs<Mirotix.IQACore.ClosedInfo>(info));
+				OnClosed(new Gardezo.Platform.EventArgs<ClosedInfo>(info));
 			});
 
 			Tx = new Dictionary<TransmitterID, ITransmitter>();
@@ -839,7 +839,7 @@ namespace Gardezo.BPIM.Transceiver
 			
 			SupportedRTFs = new List<string>();
 			Ranger = null;
-			RangerStatus = Mirotix.IQACore.Ranger.State.Closed;
+			RangerStatus = Mirotix.IQACore.Ranger.State.Disconnected;
 		}
 
 		/// <summary>

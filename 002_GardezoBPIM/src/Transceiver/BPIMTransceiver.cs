@@ -4,8 +4,8 @@ using System.IO;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 using Mirotix.IQACore;
-using Gardezo.RTFCore;
-using Gardezo.RTFCore.Calibration;
+using Gardezo.RtfCore;
+using static Gardezo.RtfCore.Calibration;
 
 namespace Gardezo.BPIM.Transceiver
 {
@@ -113,11 +113,11 @@ namespace Gardezo.BPIM.Transceiver
             {
                 // Each synth is written only when its state differs, to avoid redundant hardware
                 // writes.
-                if (IQA.Transmitter[TransmitterID.P1].Enabled != enabled)
-                    IQA.Transmitter[TransmitterID.P1].Enabled = enabled;
+                if (IQA.Transmitter[TransmitterID.Tx1].Enabled != enabled)
+                    IQA.Transmitter[TransmitterID.Tx1].Enabled = enabled;
 
-                if (IQA.Transmitter[TransmitterID.P2].Enabled != enabled)
-                    IQA.Transmitter[TransmitterID.P2].Enabled = enabled;
+                if (IQA.Transmitter[TransmitterID.Tx2].Enabled != enabled)
+                    IQA.Transmitter[TransmitterID.Tx2].Enabled = enabled;
 
                 if (IQA.Receiver.Enabled != enabled)
                     IQA.Receiver.Enabled = enabled;
@@ -266,11 +266,11 @@ namespace Gardezo.BPIM.Transceiver
         public event EventHandler<AlarmEventArgs> AlarmAdded;
         public event EventHandler<AlarmEventArgs> AlarmRemoved;
 
-        public event EventHandler<Mirotix.Platform.EventArgs<Exception>> Exception;
+        public event EventHandler<Gardezo.Platform.EventArgs<Exception>> Exception;
 
-        public event EventHandler<Mirotix.Platform.EventArgs<ClosedInfo>> Closed;
+        public event EventHandler<Gardezo.Platform.EventArgs<ClosedInfo>> Closed;
 
-        public event System.EventHandler<Mirotix.Platform.EventArgs<double>> PimUpdated;
+        public event System.EventHandler<Gardezo.Platform.EventArgs<double>> PimUpdated;
 
 
         protected void OnMeasurementComplete(Mirotix.IQACore.IQA iqa, MeasurementInfo info)
@@ -297,7 +297,7 @@ namespace Gardezo.BPIM.Transceiver
                     AddAlarm(newAlarmNames, string.Join(" ", "Receiver", entry.Key), entry.Value);
                 }
 
-                Mirotix.IQACore.Synth[] synths = { IQA.Transmitter[TransmitterID.P1].Synth, IQA.Transmitter[TransmitterID.P2].Synth, IQA.Receiver.LO1, IQA.Receiver.LO2 };
+                Mirotix.IQACore.Synth[] synths = { IQA.Transmitter[TransmitterID.Tx1].Synth, IQA.Transmitter[TransmitterID.Tx2].Synth, IQA.Receiver.LO1, IQA.Receiver.LO2 };
 
                 foreach (Mirotix.IQACore.Synth synth in synths)
                 {
@@ -336,7 +336,7 @@ namespace Gardezo.BPIM.Transceiver
             if (info.RxPower_dBm.HasValue)
             {
                 if (PimUpdated != null)
-                    PimUpdated(this, new Mirotix.Platform.EventArgs<double>(info.DUTRxPower_dBm.Value));
+                    PimUpdated(this, new Gardezo.Platform.EventArgs<double>(info.DUTRxPower_dBm.Value));
             }
         }
 
@@ -366,13 +366,13 @@ namespace Gardezo.BPIM.Transceiver
                 AlarmRemoved(this, e);
         }
 
-        protected void OnException(Mirotix.Platform.EventArgs<Exception> e)
+        protected void OnException(Gardezo.Platform.EventArgs<Exception> e)
         {
             if (Exception != null)
                 Exception(this, e);
         }
 
-        protected void OnClosed(Mirotix.Platform.EventArgs<ClosedInfo> e)
+        protected void OnClosed(Gardezo.Platform.EventArgs<ClosedInfo> e)
         {
             if (Closed != null)
                 Closed(this, e);
@@ -442,7 +442,7 @@ namespace Gardezo.BPIM.Transceiver
             get { return IQA.IsOpen; }
         }
 
-        public event System.EventHandler<Mirotix.Platform.EventArgs<bool>> RFOnChanged;
+        public event System.EventHandler<Gardezo.Platform.EventArgs<bool>> RFOnChanged;
 
         private bool m_rfOn = false;
 
@@ -459,7 +459,7 @@ namespace Gardezo.BPIM.Transceiver
                     m_rfOn = value;
 
                     if (RFOnChanged != null)
-                        RFOnChanged(this, new Mirotix.Platform.EventArgs<bool>(value));
+                        RFOnChanged(this, new Gardezo.Platform.EventArgs<bool>(value));
                 }
             }
         }
@@ -470,7 +470,7 @@ namespace Gardezo.BPIM.Transceiver
         {
             try
             {
-                RFOn = Tx[TransmitterID.P1].On || Tx[TransmitterID.P2].On;
+                RFOn = Tx[TransmitterID.Tx1].On || Tx[TransmitterID.Tx2].On;
             }
             catch (ConnectionException)
             {
@@ -496,7 +496,7 @@ namespace Gardezo.BPIM.Transceiver
 
         public bool IsSpurGenerated(double rxFreq_kHz)
         {
-            return IsSpurGenerated(IQA.Transmitter[TransmitterID.P1].Frequency_kHz, IQA.Transmitter[TransmitterID.P2].Frequency_kHz, rxFreq_kHz);
+            return IsSpurGenerated(IQA.Transmitter[TransmitterID.Tx1].Frequency_kHz, IQA.Transmitter[TransmitterID.Tx2].Frequency_kHz, rxFreq_kHz);
         }
 
         public bool IsSpurGenerated(double tone1Freq_kHz, double tone2Freq_kHz, double rxFreq_kHz)
@@ -537,7 +537,7 @@ namespace Gardezo.BPIM.Transceiver
                     // afterwards, and the status is re-read because activation may change it.
                     Ranger.Deactivate();
                     Ranger.LinkedRTFSerial = value;
-                    Ranger.Activate();
+                    Ranger.Activate((System.IO.Ports.SerialPort)null);
                     RangerStatus = Ranger.Status;
                 }
             }
@@ -768,10 +768,10 @@ namespace Gardezo.BPIM.Transceiver
 
             #region ISweeper Members
 
-            public event EventHandler<Mirotix.Platform.PIM.SweepEventArgs> Result
+            public event EventHandler<Gardezo.Platform.Pim.SweepEventArgs> Result
             {
-                add { m_sweeper.Result += new EventHandler<Mirotix.Platform.PIM.SweepEventArgs>(value); }
-                remove { m_sweeper.Result -= new EventHandler<Mirotix.Platform.PIM.SweepEventArgs>(value); }
+                add { m_sweeper.Result += new EventHandler<Gardezo.Platform.Pim.SweepEventArgs>(value); }
+                remove { m_sweeper.Result -= new EventHandler<Gardezo.Platform.Pim.SweepEventArgs>(value); }
             }
 
             public event EventHandler<DTPSweepEventArgs> DTPResult
@@ -787,10 +787,10 @@ namespace Gardezo.BPIM.Transceiver
                 remove { m_sweeper.DTPCalibrationResult -= new EventHandler<DTPCalibrationEventArgs>(value); }
             }
 
-            public event EventHandler<Mirotix.Platform.EventArgs<Mirotix.Platform.PIM.Measurement>> MeasurementChanged
+            public event EventHandler<Gardezo.Platform.EventArgs<Gardezo.Platform.Pim.Measurement>> MeasurementChanged
             {
-                add { m_sweeper.MeasurementChanged += new EventHandler<Mirotix.Platform.EventArgs<Mirotix.Platform.PIM.Measurement>>(value); }
-                remove { m_sweeper.MeasurementChanged -= new EventHandler<Mirotix.Platform.EventArgs<Mirotix.Platform.PIM.Measurement>>(value); }
+                add { m_sweeper.MeasurementChanged += new EventHandler<Gardezo.Platform.EventArgs<Gardezo.Platform.Pim.Measurement>>(value); }
+                remove { m_sweeper.MeasurementChanged -= new EventHandler<Gardezo.Platform.EventArgs<Gardezo.Platform.Pim.Measurement>>(value); }
             }
 
             public bool Running { get { return m_sweeper.Running; } }
@@ -800,7 +800,7 @@ namespace Gardezo.BPIM.Transceiver
             public string LogFileName { get { return m_sweeper.LogFileName; } }
 
 
-            public Mirotix.Platform.PIM.DTPCalibration DtpCalibration { get { return m_sweeper.DTPCalibration; } }
+            public Gardezo.Platform.Pim.DtpCalibration DtpCalibration { get { return m_sweeper.DTPCalibration; } }
 
             public void StartDTPCalibration(DTPSweep dtpSweep)
             {
@@ -808,7 +808,7 @@ namespace Gardezo.BPIM.Transceiver
             }
             
 
-            public void StartSweep(Mirotix.Platform.PIM.Sweep sweep)
+            public void StartSweep(Gardezo.Platform.Pim.Sweep sweep)
             {
                 // Waits for two polling cycles before the sweep starts; the call blocks the caller
                 // until then.

@@ -6,7 +6,8 @@ using System.Linq;
 using System.Timers;
 using Gardezo.FTDISharp;
 using Mirotix.AISG.Library;
-using Mirotix.AISG.Library.AISG20;
+using Gardezo.AisgLibrary;
+using Gardezo.AisgLibrary.Aisg20;
 using Mirotix.IQACore;
 using Mirotix.IQACore.Sweeping;
 using Mirotix.Platform;
@@ -60,7 +61,7 @@ namespace Gardezo.BPIM.Transceiver
                 Logger.Log(String.Format("Unable to read Transceiver Calibration ({0}). {1}", calibration, ex.ToString()));
             }
             Alarms = new Dictionary<string, Alarm>();
-            IQA.Ranger.Mode = Ranger.OperatingMode.Sweeper;
+            IQA.Ranger.Mode = Ranger.OperatingMode.PimServerMode;
             IQA.Configuration = Configuration;
             if (Calibration != null)
                 IQA.Calibration = Calibration;
@@ -207,7 +208,7 @@ namespace Gardezo.BPIM.Transceiver
 
                     try
                     {
-                        AISGInterface.Open(new DevicePort(m_linkedAISGSerial, DevicePortType.Modem), m_aisgLogStream);
+                        AISGInterface.Open(new DevicePort(m_linkedAISGSerial, DevicePortType.USB), m_aisgLogStream);
                     }
                     catch
                     {
@@ -337,7 +338,7 @@ namespace Gardezo.BPIM.Transceiver
             get
             {
                 if (AISGInterface == null || !AISGInterface.Opened)
-                    return ModemPowerChannel.None;
+                    return ModemPowerChannel.Off;
                 return AISGInterface.ModemChannelPower;
             }
             set
@@ -460,12 +461,12 @@ namespace Gardezo.BPIM.Transceiver
                     var anIRETMANode = AISGInterface.ConnectedNode as IRETMANode;
                     double max;
                     double min;
-                    var rawValue = anIRETMANode.GetDeviceData(antenna, AISGDeviceDataField.MinTilt);
+                    var rawValue = anIRETMANode.GetDeviceData(antenna, AISGDeviceDataField.MinimumElectricalTilt);
                     // The raw field is a little-endian 16-bit value in tenths of a degree, e.g.
                     // bytes 0x2C,0x01 give 300, which is 30.0. The value is read as unsigned, so a
                     // negative limit shows up as a large positive tilt.
                     min = (rawValue[0] | rawValue[1] << 8) / 10.0;
-                    rawValue = anIRETMANode.GetDeviceData(antenna, AISGDeviceDataField.MaxTilt);
+                    rawValue = anIRETMANode.GetDeviceData(antenna, AISGDeviceDataField.MaximumElectricalTilt);
                     max = (rawValue[0] | rawValue[1] << 8) / 10.0;
                     return new Range(min, max);
                 }
@@ -474,9 +475,9 @@ namespace Gardezo.BPIM.Transceiver
                     var anIRETNode = AISGInterface.ConnectedNode as IRETNode;
                     double max;
                     double min;
-                    var rawValue = anIRETNode.GetDeviceData(AISGDeviceDataField.MinTilt);
+                    var rawValue = anIRETNode.GetDeviceData(AISGDeviceDataField.MinimumElectricalTilt);
                     min = (rawValue[0] | rawValue[1] << 8) / 10.0;
-                    rawValue = anIRETNode.GetDeviceData(AISGDeviceDataField.MaxTilt);
+                    rawValue = anIRETNode.GetDeviceData(AISGDeviceDataField.MaximumElectricalTilt);
                     max = (rawValue[0] | rawValue[1] << 8) / 10.0;
                     return new Range(min, max);
                 }
@@ -522,7 +523,7 @@ namespace Gardezo.BPIM.Transceiver
             {
                 return AISGInterface.ConnectedNode.DeviceType;
             }
-            return AISGDeviceType.None;
+            return AISGDeviceType.UNKNOWN;
         }
 
         public string GetConnectedAISGNode()

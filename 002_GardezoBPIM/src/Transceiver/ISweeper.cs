@@ -18,7 +18,7 @@ namespace Gardezo.BPIM.Transceiver
 
         event EventHandler<DTPCalibrationEventArgs> DTPCalibrationResult;
 
-        event EventHandler<Mirotix.Platform.EventArgs<Measurement>> MeasurementChanged;
+        event EventHandler<Gardezo.Platform.EventArgs<Measurement>> MeasurementChanged;
 
         bool Running { get; }
 

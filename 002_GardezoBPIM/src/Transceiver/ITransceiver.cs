@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
-using Mirotix.IQACore.Ranger;
+using static Mirotix.IQACore.Ranger;
 using Mirotix.IQACore;
 
 using IQA = Mirotix.IQACore;
 
 namespace Gardezo.BPIM.Transceiver
 {
-    using RTFCore;
-    using RTFCore.Reflectometer;
+    using RtfCore;
+    using static RtfCore.Reflectometer;
 
     /// <summary>
     /// Contract for the transceiver that drives the transmitters, sweeps, alarms and the link to a
@@ -81,7 +81,7 @@ namespace Gardezo.BPIM.Transceiver
 
         double RxTestPortCableLoss_dB { get; set; }
 
-        event EventHandler<Mirotix.Platform.EventArgs<bool>> RFOnChanged;
+        event EventHandler<Gardezo.Platform.EventArgs<bool>> RFOnChanged;
 
         bool RFOn { get; }
         #endregion
@@ -101,9 +101,9 @@ namespace Gardezo.BPIM.Transceiver
         #endregion
 
         #region Events
-        event EventHandler<Mirotix.Platform.EventArgs<System.Exception>> Exception;
+        event EventHandler<Gardezo.Platform.EventArgs<System.Exception>> Exception;
 
-        event EventHandler<Mirotix.Platform.EventArgs<IQA.ClosedInfo>> Closed;
+        event EventHandler<Gardezo.Platform.EventArgs<ClosedInfo>> Closed;
 
         event ResultEventHandler RangerRLResult;
 
@@ -111,7 +111,7 @@ namespace Gardezo.BPIM.Transceiver
 
         event EventHandler<StoppedEventArgs> RangerRLStopped;
 
-        event EventHandler<Mirotix.Platform.EventArgs<double>> PimUpdated;
+        event EventHandler<Gardezo.Platform.EventArgs<double>> PimUpdated;
         #endregion
     }
 }

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-using Gardezo.RTFCore;
-using Gardezo.RTFCore.Reflectometer;
+using Gardezo.RtfCore;
+using static Gardezo.RtfCore.Reflectometer;
 
 using Mirotix.IQACore;
-using Mirotix.IQACore.Ranger;
+using static Mirotix.IQACore.Ranger;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 
@@ -62,7 +62,7 @@ namespace Gardezo.BPIM.Transceiver
                 Console.WriteLine($"Error creating SimulatedTransceiver Calibration. {ex.ToString()}");
             }
 
-            Alarms = new Dictionary<string, Mirotix.Platform.PIM.Alarm>();
+            Alarms = new Dictionary<string, Gardezo.Platform.Pim.Alarm>();
 
             Tx = new Dictionary<TransmitterID, ITransmitter>
             {
@@ -169,7 +169,7 @@ namespace Gardezo.BPIM.Transceiver
         {
             get
             {
-                return Mirotix.IQACore.Ranger.State.Undefined;
+                return Mirotix.IQACore.Ranger.State.Disconnected;
             }
         }
 
@@ -194,7 +194,7 @@ namespace Gardezo.BPIM.Transceiver
             }
         }
 
-        public Dictionary<string, Mirotix.Platform.PIM.Alarm> Alarms { get; private set; }
+        public Dictionary<string, Gardezo.Platform.Pim.Alarm> Alarms { get; private set; }
 
         private bool m_rxSynthsEnabled = true;
         /// <summary>
@@ -262,11 +262,11 @@ namespace Gardezo.BPIM.Transceiver
                 get
                 {
                     if (On)
-                        return TxState.PowerOn;
+                        return TxState.RFOn;
                     else if (Enabled)
-                        return TxState.PowerAndBiasEnabled;
+                        return TxState.Biased;
                     else
-                        return TxState.PowerAndBiasDisabled;
+                        return TxState.Off;
                 }
             }
 
@@ -361,7 +361,7 @@ namespace Gardezo.BPIM.Transceiver
             public event EventHandler<SweepEventArgs> Result;
             public event EventHandler<DTPSweepEventArgs> DTPResult;
             public event EventHandler<DTPCalibrationEventArgs> DTPCalibrationResult;
-            public event EventHandler<EventArgs<Mirotix.Platform.PIM.Measurement>> MeasurementChanged;
+            public event EventHandler<EventArgs<Gardezo.Platform.Pim.Measurement>> MeasurementChanged;
 
             private Thread m_sweepEventThread;
             private AutoResetEvent m_sweepWait;

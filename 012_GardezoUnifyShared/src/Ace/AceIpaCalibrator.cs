@@ -1,7 +1,6 @@
 using Gardezo.Platform.Pim;
 using Gardezo.PimPalClient;
 using Gardezo.UnifyShared.Capabilities;
-using Gardezo.UnifyShared.Instruments;
 using Gardezo.UnifyShared.Models;
 using System;
 using System.Collections.Generic;
@@ -12,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Gardezo.IpaCommon;
 using Newtonsoft.Json;
+using Sweep = Gardezo.PimPalClient.Sweep;
 
 namespace Gardezo.UnifyShared.Ace
 {
@@ -28,7 +28,7 @@ namespace Gardezo.UnifyShared.Ace
         {
             Ipa = ipa;
             KitState = AceKitState.ConnectStandard;
-            SetDut(ipa.InstrumentModel, ipa.Identifier);
+            SetDut(ipa.InstrumentModel, ipa.Identifier, null);
         }
         
         public VerificationResultCode? LastVerificationResultCode { get; set; }
@@ -128,7 +128,7 @@ namespace Gardezo.UnifyShared.Ace
         private void OnIpaConnected(object sender, EventArgs e)
         {
             // After a reconnect, the instrument is asked again which standard is attached.
-            m_ipa.CheckConnectedPimPal();
+            ((IPIM)m_ipa).CheckConnectedPimPal();
         }
 
         private void OnIpaDisconnected(object sender, EventArgs e)
@@ -152,22 +152,22 @@ namespace Gardezo.UnifyShared.Ace
 
             Steps = new Dictionary<AceIpaCalStep, AceStep>
             {
-                [AceIpaCalStep.Step1] = new AceStep(AceKitSlot.Source1, FrontPort.TRX1),
-                [AceIpaCalStep.Step2] = new AceStep(AceKitSlot.Source2, FrontPort.TRX1),
-                [AceIpaCalStep.Step3] = new AceStep(AceKitSlot.Load1, FrontPort.TRX1),
-                [AceIpaCalStep.Step4] = new AceStep(AceKitSlot.Load2, FrontPort.TRX1),
+                [AceIpaCalStep.Step1] = new AceStep(AceKitSlot.Source1, FrontPort.Port1),
+                [AceIpaCalStep.Step2] = new AceStep(AceKitSlot.Source2, FrontPort.Port1),
+                [AceIpaCalStep.Step3] = new AceStep(AceKitSlot.Load1, FrontPort.Port1),
+                [AceIpaCalStep.Step4] = new AceStep(AceKitSlot.Load2, FrontPort.Port1),
             };
             if (DualPort)
             {
-                Steps.Add(AceIpaCalStep.Step5, new AceStep(AceKitSlot.Source1, FrontPort.TRX2));
-                Steps.Add(AceIpaCalStep.Step6, new AceStep(AceKitSlot.Source2, FrontPort.TRX2));
-                Steps.Add(AceIpaCalStep.Step7, new AceStep(AceKitSlot.Load1, FrontPort.TRX2));
-                Steps.Add(AceIpaCalStep.Step8, new AceStep(AceKitSlot.Load2, FrontPort.TRX2));
+                Steps.Add(AceIpaCalStep.Step5, new AceStep(AceKitSlot.Source1, FrontPort.Port2));
+                Steps.Add(AceIpaCalStep.Step6, new AceStep(AceKitSlot.Source2, FrontPort.Port2));
+                Steps.Add(AceIpaCalStep.Step7, new AceStep(AceKitSlot.Load1, FrontPort.Port2));
+                Steps.Add(AceIpaCalStep.Step8, new AceStep(AceKitSlot.Load2, FrontPort.Port2));
             }
 
             // This is queried after Steps is rebuilt, so the enabled-step update that follows sees
             // the full step set.
-            m_ipa.CheckConnectedPimPal();
+            ((IPIM)m_ipa).CheckConnectedPimPal();
         }
 
         public bool LoadAceCal()
@@ -224,7 +224,7 @@ namespace Gardezo.UnifyShared.Ace
                     {
                         if (!await m_pimPalClient.GetCalibrationFileExists(ipaSerial, ipaCalEventId.Value))
                         {
-                            CalData calData = m_ipa.GetCalData();
+                            CalData calData = ((IPIM)m_ipa).GetCalData();
                             var tempCalFile = new FileInfo($"{Path.GetTempPath()}{Path.PathSeparator}{m_ipa.Identifier}_{ipaCalEventId.Value}.json");
                             CalJsonSerializer.Serialize(calData, tempCalFile, Formatting.Indented);
                             await m_pimPalClient.PostCalibrationFile(m_ipa.Identifier, ipaCalEventId.Value, tempCalFile.FullName);
@@ -240,7 +240,7 @@ namespace Gardezo.UnifyShared.Ace
                 // to the instrument.
                 Verification = await m_pimPalClient.VerifyCalibration(ipaSerial, ipaCalDate, ipaCalDueDate, ipaCalEventId, m_clientName, m_clientVersion);
                 
-                if (Verification.ResultCode is VerificationResultCode.Valid)
+                if (Verification.ResultCode is VerificationResultCode.Success)
                 {
                     await SetCalibrationData(Verification.NewCalDate, Verification.NewCalDueDate, Verification.CalibrationEventId, Verification.Signature);
                 }
@@ -285,14 +285,14 @@ namespace Gardezo.UnifyShared.Ace
                 }
                 
                 // Results are attached to the instrument only after the service accepts them.
-                if (verification?.ResultCode is VerificationResultCode.Valid)
+                if (verification?.ResultCode is VerificationResultCode.Success)
                 {
                     m_ipa.PimPalResults = resultCollection;
                     
                     await SetCalibrationData(verification.NewCalDate, verification.NewCalDueDate, verification.CalibrationEventId, verification.Signature);
                 }
 
-                State = verification?.ResultCode is VerificationResultCode.Valid ? AceIpaCalibratorState.Ready : AceIpaCalibratorState.VerificationFailed;
+                State = verification?.ResultCode is VerificationResultCode.Success ? AceIpaCalibratorState.Ready : AceIpaCalibratorState.VerificationFailed;
             }
             catch
             {
@@ -308,11 +308,11 @@ namespace Gardezo.UnifyShared.Ace
         {
             // The instrument's dates are set before the upload. If the upload throws, the
             // instrument already holds the new dates.
-            m_ipa.SetCalInfo(calDate, calDueDate, calEventId, signature);
+            ((IPIM)m_ipa).SetCalInfo(calDate, calDueDate, calEventId, signature);
 
             if (calEventId != null)
             {
-                CalData calData = m_ipa.GetCalData();
+                CalData calData = ((IPIM)m_ipa).GetCalData();
                 var tempCalFile = new FileInfo($"{Path.GetTempPath()}{Path.PathSeparator}{m_ipa.Identifier}_{calEventId.Value}.json");
                 CalJsonSerializer.Serialize(calData, tempCalFile, Formatting.Indented);
                 await m_pimPalClient.PostCalibrationFile(m_ipa.Identifier, calEventId.Value, tempCalFile.FullName);
@@ -321,8 +321,8 @@ namespace Gardezo.UnifyShared.Ace
 
         private static readonly Dictionary<AceStandardType, List<SweepType>> m_sweepTypes = new Dictionary<AceStandardType, List<SweepType>>
         {
-            [AceStandardType.Source] = new List<SweepType> { SweepType.SPECTRUM, SweepType.NOISE },
-            [AceStandardType.Load] = new List<SweepType> { SweepType.SWEEP },
+            [AceStandardType.Source] = new List<SweepType> { SweepType.ResidualPim, SweepType.NoiseFloor },
+            [AceStandardType.Load] = new List<SweepType> { SweepType.StandardPim },
         };
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace Gardezo.UnifyShared.Ace
                 
                 CharacterisationConfiguration configuration = GetConfiguration(StandardModel);
                 
-                double? temperature_C = Ipa.GetPimPalTemperature();
+                double? temperature_C = ((IPIM)Ipa).GetPimPalTemperature();
                 // A missing temperature reading is rejected in the same way as an out-of-range
                 // one, and the bounds are inclusive.
                 if (temperature_C == null || temperature_C < configuration.OperatingTemperatureStart_degC || temperature_C > configuration.OperatingTemperatureEnd_degC)
@@ -417,7 +417,7 @@ namespace Gardezo.UnifyShared.Ace
                         List<Sweep> bandpassSweeps = Sweep.GetAnalyserBandpassSweeps(configuration, transceiver)[aceStep.Port];
                         foreach (Sweep bandpassSweep in bandpassSweeps)
                         {
-                            sweeps.Add((SweepType.BANDPASS, bandpassSweep));
+                            sweeps.Add((SweepType.AnalyserBandpass, bandpassSweep));
                         }
                     }
                 }
@@ -446,7 +446,7 @@ namespace Gardezo.UnifyShared.Ace
                 // Finally resets the kit state and returns to Ready on completion, on error or on
                 // unsubscription. The catch below covers failures before the observable is
                 // returned.
-                return m_ipa.PimPalSweep(configuration, sweeps, cancellationToken)
+                return ((IPIM)m_ipa).PimPalSweep(configuration, sweeps, cancellationToken)
                     .Do(result =>
                     {
                         if (result.Progress != null)

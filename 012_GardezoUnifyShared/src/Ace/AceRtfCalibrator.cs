@@ -7,12 +7,12 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.ComponentModel;
 using Gardezo.IpaCommon;
-using Gardezo.NimbusCommon;
 using Gardezo.PimPalClient;
 using Gardezo.CaaCommon;
 using Gardezo.Platform.Pim;
 using Gardezo.UnifyShared.Capabilities;
 using Gardezo.UnifyShared.Models;
+using Sweep = Gardezo.PimPalClient.Sweep;
 
 namespace Gardezo.UnifyShared.Ace
 {
@@ -362,7 +362,7 @@ namespace Gardezo.UnifyShared.Ace
                 var bandpassSweeps = rtfSweepMethods[configuration.Port];
 
                 m_ipa.TryGetInstrumentByConfiguration(out var instrument);
-                var allowedRxBands = instrument.RxBands.Select(rx => (rx, products: TraceValidator.GetValidProducts(instrument, 1000, rx.Key, rx.Key, rx.Key, Platform.MeasurementType.FL)));
+                var allowedRxBands = instrument.RxBands.Select(rx => (rx, products: TraceValidator.GetValidProducts(instrument, 1000, rx.Key, rx.Key, rx.Key, Platform.MeasurementType.PIM)));
                 // Picks the first receive band whose valid intermod products cover every order the
                 // configuration needs, and whose RTF model list includes the DUT model. If none
                 // qualifies, band is the default key and the following dictionary lookups throw.
@@ -406,7 +406,7 @@ namespace Gardezo.UnifyShared.Ace
                         var ocSourceIndex = 0;
                         // Open-circuit step, run as two sequential sources: a reflectometer sweep
                         // and a single receiver-noise sweep.
-                        rtfOcSources.Add(m_ipa.ReflectometerSweep(singlePortCorrection: false, band, rxBand.DefaultRTFRange_m, characterisationConfiguration.VelocityFactor, false, false, cancellationToken).Do(result =>
+                        rtfOcSources.Add(((IRTF)m_ipa).ReflectometerSweep(continuous: false, band, rxBand.DefaultRTFRange_m, characterisationConfiguration.VelocityFactor, false, false, cancellationToken).Do(result =>
                         {
                             // Maps each source's 0–100 progress into its share of the overall 0–1
                             // progress. A negative progress counts as finished. For example, with
@@ -461,7 +461,7 @@ namespace Gardezo.UnifyShared.Ace
                         }, () => ocSourceIndex++));
                         // Only the first bandpass sweep is used, measuring receiver noise with the
                         // port open.
-                        rtfOcSources.Add(m_ipa.PimPalSweep(configuration: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RxNoiseOpenCircuit, s)).Take(1).ToList(), cancellationToken: cancellationToken).Do(result =>
+                        rtfOcSources.Add(((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RtfRlBandpass, s)).Take(1).ToList(), cancellationToken: cancellationToken).Do(result =>
                         {
                             configuration.Progress = (result.Progress.GetValueOrDefault(-1) < 0 ? 100 : result.Progress.GetValueOrDefault(-1)) / rtfOcSources.Count / 100 + ocSourceIndex / (double)rtfOcSources.Count;
                             if (result.Result != null)
@@ -497,7 +497,7 @@ namespace Gardezo.UnifyShared.Ace
                     // each product order. Sweep 2 also adds receiver-noise sweeps.
                     case AceRtfCalStep.RtfSweep1:
                     case AceRtfCalStep.RtfSweep2:
-                        temprature = Ipa.GetPimPalTemperature();
+                        temprature = ((IPIM)Ipa).GetPimPalTemperature();
                         // Refuses to measure when the accessory temperature is unknown or outside
                         // the configured operating range. The bounds are inclusive.
                         if (temprature == null || temprature < characterisationConfiguration.OperatingTemperatureStart_degC || temprature > characterisationConfiguration.OperatingTemperatureEnd_degC)
@@ -508,7 +508,7 @@ namespace Gardezo.UnifyShared.Ace
                         var sources = new List<IObservable<object>>();
                         var sourceIndex = 0;
 
-                        sources.Add(m_ipa.ReflectometerSweep(singlePortCorrection: false, band, rxBand.DefaultRTFRange_m, characterisationConfiguration.VelocityFactor, false, false, cancellationToken).Do(result =>
+                        sources.Add(((IRTF)m_ipa).ReflectometerSweep(continuous: false, band, rxBand.DefaultRTFRange_m, characterisationConfiguration.VelocityFactor, false, false, cancellationToken).Do(result =>
                         {
                             configuration.Progress = (result.Progress < 0 ? 100 : result.Progress) / sources.Count / 100 + sourceIndex / (double)sources.Count;
                             if (result.StandardPoints != null)
@@ -555,7 +555,7 @@ namespace Gardezo.UnifyShared.Ace
                                 VelocityFactor = characterisationConfiguration.VelocityFactor
                             };
 
-                            sources.Add(m_ipa.PimometerCalibrate(props, false, cancellationToken).Do(result =>
+                            sources.Add(((IRTF)m_ipa).PimometerCalibrate(props, false, cancellationToken).Do(result =>
                             {
                                 configuration.Progress = (result.Progress < 0 ? 100 : result.Progress) / sources.Count / 100 + sourceIndex / (double)sources.Count;
                                 if (result.RtfSweepPoints != null)
@@ -574,7 +574,7 @@ namespace Gardezo.UnifyShared.Ace
                                 }
                             }, () => sourceIndex++));
 
-                            sources.Add(m_ipa.PimometerSweep(singlePortCorrection: false, props, false, false, cancellationToken).Do(result =>
+                            sources.Add(((IRTF)m_ipa).PimometerSweep(continuous: false, props, false, false, cancellationToken).Do(result =>
                             {
                                 configuration.Progress = (result.Progress < 0 ? 100 : result.Progress) / sources.Count / 100 + sourceIndex / (double)sources.Count;
                                 if (result.StandardPoints != null)
@@ -611,7 +611,7 @@ namespace Gardezo.UnifyShared.Ace
                         // are recorded once per calibration.
                         if (step == AceRtfCalStep.RtfSweep2)
                         {
-                            sources.Add(m_ipa.PimPalSweep(configuration: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RxNoise, s)).ToList(), cancellationToken: cancellationToken).Do(result =>
+                            sources.Add(((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RtfPimBandpass, s)).ToList(), cancellationToken: cancellationToken).Do(result =>
                             {
                                 // A finished noise sweep reports 1 outright, the full value on the
                                 // 0–1 scale.
@@ -659,7 +659,7 @@ namespace Gardezo.UnifyShared.Ace
                     case AceRtfCalStep.RtfSweep4:
                     case AceRtfCalStep.IpaSweep1:
                     case AceRtfCalStep.IpaSweep2:
-                        temprature = Ipa.GetPimPalTemperature();
+                        temprature = ((IPIM)Ipa).GetPimPalTemperature();
                         if (temprature == null || temprature < characterisationConfiguration.OperatingTemperatureStart_degC || temprature > characterisationConfiguration.OperatingTemperatureEnd_degC)
                         {
                             throw new InvalidOperationException($"ACE temperature ({temprature} °C) is outside operating range ({characterisationConfiguration.OperatingTemperatureStart_degC} - {characterisationConfiguration.OperatingTemperatureEnd_degC} °C).");
@@ -669,10 +669,10 @@ namespace Gardezo.UnifyShared.Ace
                         var aSweeps = new List<(SweepType, Sweep)>();
                         foreach (var sweep in fieldSweeps)
                         {
-                            aSweeps.Add((SweepType.ReflectedPower, sweep));
+                            aSweeps.Add((SweepType.StandardRl, sweep));
                         }
 
-                        return m_ipa.PimPalSweep(configuration: characterisationConfiguration, sweeps: aSweeps, cancellationToken: cancellationToken).Do(result =>
+                        return ((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: aSweeps, cancellationToken: cancellationToken).Do(result =>
                         {
                             if (result.Progress.HasValue)
                             {
@@ -719,7 +719,7 @@ namespace Gardezo.UnifyShared.Ace
                             // Exceptions thrown in it, including a failed date upload, do not
                             // reach the observable's subscribers. This outer catch only covers
                             // building the observable.
-                            return m_ipa.SetRtfCalibrationDate(Verification.NewCalDate, Verification.NewCalDueDate, Verification.CalibrationEventId, m_ipa.SerialNumber, cancellationToken).Do(async result =>
+                            return ((IRTF)m_ipa).SetRtfCalibrationDate(Verification.NewCalDate, Verification.NewCalDueDate, Verification.CalibrationEventId, ((IRTF)m_ipa).SerialNumber, cancellationToken).Do(async result =>
                             {
                                 if (result.Progress.HasValue)
                                 {
@@ -737,12 +737,12 @@ namespace Gardezo.UnifyShared.Ace
                                     if (Verification.CalibrationEventId != null)
                                     {
                                         // Upload new calibration file (.rcf) to server.
-                                        var rtfCalData = m_ipa.GetRtfCalData(m_ipa.SerialNumber);
+                                        var rtfCalData = ((IRTF)m_ipa).GetRtfCalData(((IRTF)m_ipa).SerialNumber);
                                         // The temporary file name combines the serial and the
                                         // event id, so each event writes its own file.
-                                        var tempCalFile = new FileInfo(Path.Combine(Path.GetTempPath(), m_ipa.SerialNumber + $"_{Verification.CalibrationEventId}" + ".rcf"));
+                                        var tempCalFile = new FileInfo(Path.Combine(Path.GetTempPath(), ((IRTF)m_ipa).SerialNumber + $"_{Verification.CalibrationEventId}" + ".rcf"));
                                         File.WriteAllBytes(tempCalFile.FullName, rtfCalData);
-                                        await m_pimPalClient.PostCalibrationFile(m_ipa.SerialNumber, Verification.CalibrationEventId.Value, tempCalFile.FullName);
+                                        await m_pimPalClient.PostCalibrationFile(((IRTF)m_ipa).SerialNumber, Verification.CalibrationEventId.Value, tempCalFile.FullName);
                                     }
                                 }
                             }).Finally(() =>
@@ -794,7 +794,7 @@ namespace Gardezo.UnifyShared.Ace
                     {
                         // A locked device is treated as having no standard connected. The
                         // connected event will set one later.
-                        m_ipa.CheckConnectedPimPal();
+                        ((IPIM)m_ipa).CheckConnectedPimPal();
                     }
                     catch (DeviceLockedException)
                     {
@@ -815,12 +815,12 @@ namespace Gardezo.UnifyShared.Ace
             {
                 State = AceRtfCalibratorState.Quoting;
                 await Initialise();
-                var rtfSerial = m_ipa.SerialNumber;
+                var rtfSerial = ((IRTF)m_ipa).SerialNumber;
                 // Throws if the device reports no calibration date or due date, which leaves the
                 // state at ReadyToQuote.
-                var rtfCalDate = m_ipa.CalDate.Value;
-                var rtfCalDueDate = m_ipa.CalDueDate.Value;
-                var rtfCalEventId = m_ipa.CalEventId;
+                var rtfCalDate = ((IRTF)m_ipa).CalDate.Value;
+                var rtfCalDueDate = ((IRTF)m_ipa).CalDueDate.Value;
+                var rtfCalEventId = ((IRTF)m_ipa).CalEventId;
                 m_pimPalClient.AccessToken = AppResources.ConfigurationManager.AppState.Identity.AccessToken;
                 Verification = await m_pimPalClient.VerifyCalibration(rtfSerial, rtfCalDate, rtfCalDueDate, rtfCalEventId, m_clientName, m_clientVersion);
                 if (Verification.ResultCode == VerificationResultCode.Success)
@@ -892,7 +892,7 @@ namespace Gardezo.UnifyShared.Ace
         protected override async Task Initialise()
         {
             await base.Initialise();
-            m_ipa.CheckConnectedPimPal();
+            ((IPIM)m_ipa).CheckConnectedPimPal();
         }
 
         /// <summary>
@@ -1006,7 +1006,7 @@ namespace Gardezo.UnifyShared.Ace
                     ? AceRtfCalibratorState.NoRtfAssigned
                     : AceRtfCalibratorState.AnalyserCalibrationDue;
             }
-            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(m_ipa.Connected))
+            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(IRTF.Connected))
             {
                 // Assumes the device model also implements IRTF. Otherwise this is null and the
                 // next line throws.
@@ -1020,7 +1020,7 @@ namespace Gardezo.UnifyShared.Ace
                     // For a distance-to-fault instrument whose current port cannot drive this RTF
                     // model, the first port configuration that supports it is used instead. If
                     // none does, the current port is kept.
-                    if (m_ipa.Configuration.InstrumentType == IpaCommon.InstrumentType.Distance2Fault && !m_ipa.Configuration.Transceivers[portConfiguration.Transceiver].RTF.ContainsKey(ConnectedRtfModel))
+                    if (m_ipa.Configuration.InstrumentType == IpaCommon.InstrumentType.Ixa && !m_ipa.Configuration.Transceivers[portConfiguration.Transceiver].RTF.ContainsKey(ConnectedRtfModel))
                     {
                         foreach (var pc in m_ipa.Configuration.PortConfigurations.Values)
                         {
@@ -1036,7 +1036,7 @@ namespace Gardezo.UnifyShared.Ace
                         // The DUT follows the plugged-in RTF only before quoting begins. After
                         // that, plugging in another RTF shows as WrongRtf instead of replacing the
                         // DUT.
-                        SetDut(id: ConnectedRtfModel, serial: ConnectedRtfSerialNumber, port: m_ipa.Configuration.InstrumentType == IpaCommon.InstrumentType.Distance2Fault ? port : default(FrontPort?));
+                        SetDut(model: ConnectedRtfModel, serialNumber: ConnectedRtfSerialNumber, port: m_ipa.Configuration.InstrumentType == IpaCommon.InstrumentType.Ixa ? port : default(FrontPort?));
                     }
                     if (State == AceRtfCalibratorState.NoRtfAssigned)
                     {

@@ -10,6 +10,7 @@ using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.ViewModels;
 using GalaSoft.MvvmLight.Messaging;
+using Limit = Gardezo.UnifyApi.Limit;
 
 namespace Gardezo.UnifyShared.Api;
 
@@ -203,7 +204,7 @@ public partial class UnifyApiServer : Server
             {
                 // An interruption caused by calibration parameters is reported as an error; any
                 // other interruption counts as a cancel.
-                if ((e as SweepInterruptedException).Interruption == Interruption.CalibrationParams)
+                if ((e as SweepInterruptedException).Interruption == Interruption.Error)
                 {
                     OnMeasurementError(new MeasurementError { ErrorMessage = e.Message });
                 }

@@ -1,18 +1,10 @@
 using Gardezo.CaaCommon;
-using Gardezo.CaaCommon.Data;
 using Gardezo.CaaCore;
-using Gardezo.CaaCore.Data;
-using Gardezo.CaaCore.Features;
-using Gardezo.CaaCore.Models;
-using Gardezo.NimbusCommon;
 using Gardezo.Platform;
-using Gardezo.Platform.Dispatch;
 using Gardezo.Platform.Units;
 using Gardezo.PimPalClient;
-using Gardezo.PimPalClient.DataContract;
 using Gardezo.Report;
 using Gardezo.UnifyApi;
-using Gardezo.UnifyShared.Converters;
 using Gardezo.UnifyShared.Data;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Models;
@@ -24,17 +16,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using IntermodulationProducts;
-using Dispatcher = Gardezo.Platform.Dispatch.Dispatcher;
 using Unit = Gardezo.Platform.Units.Unit;
 using OxyPlot;
-using Gardezo.IpaCommon.Data;
 using Gardezo.UnifyShared.Notifications;
-using UnilabMeasurement.Math;
 using Gardezo.SpectralAnalysis;
 using System.IO;
-using Gardezo.UnifyShared.Commands;
-using GalaSoft.MvvmLight.Threading;
 using System.Text.RegularExpressions;
 
 namespace Gardezo.UnifyShared.Api
@@ -102,7 +88,7 @@ namespace Gardezo.UnifyShared.Api
                         XAxis = new Gardezo.UnifyApi.Axis
                         {
                             UseRange = !xAxis.Model.IsAuto,
-                            Unit = traceViewModel.XAxisUnit,
+                            Unit = traceViewModel.XAxisUnit.ToUnifyApi(),
                             Range = new Gardezo.UnifyApi.Range
                             {
                                 Start = xAxis.Minimum,
@@ -113,7 +99,7 @@ namespace Gardezo.UnifyShared.Api
                         YAxis = new Gardezo.UnifyApi.Axis
                         {
                             UseRange = !yAxis.Model.IsAuto,
-                            Unit = traceViewModel.Format,
+                            Unit = traceViewModel.Format.ToUnifyApi(),
                             Range = new Gardezo.UnifyApi.Range
                             {
                                 Start = yAxis.Minimum,
@@ -132,28 +118,28 @@ namespace Gardezo.UnifyShared.Api
                         Tx2PowerSetpoint_dBm = traceViewModel.PowerSetpoint2_dBm,
                         ProductName = traceViewModel.Products.Contains(traceViewModel.Product) ? traceViewModel.Product : null,
                         TimeMode = traceViewModel.TimeMode,
-                        Range_m = Units.Convert(Unit.distanceM, traceViewModel.DTFRange, traceViewModel.DistanceUnit),
+                        Range_m = Units.Convert(Unit.m, traceViewModel.DTFRange, traceViewModel.DistanceUnit),
                         RxBandName = traceViewModel.RxBand,
-                        RxFrequencyStep_kHz = Units.Convert(Unit.frequencyHz, traceViewModel.RxSweepStep, traceViewModel.FrequencyUnit),
+                        RxFrequencyStep_kHz = Units.Convert(Unit.Hz, traceViewModel.RxSweepStep, traceViewModel.FrequencyUnit),
                         RxFrequencyRange_kHz = new Gardezo.UnifyApi.Range
                         {
-                            Start = Units.Convert(Unit.frequencyHz, traceViewModel.RxStartFrequency, traceViewModel.FrequencyUnit),
-                            End = Units.Convert(Unit.frequencyHz, traceViewModel.RxStopFrequency, traceViewModel.FrequencyUnit)
+                            Start = Units.Convert(Unit.Hz, traceViewModel.RxStartFrequency, traceViewModel.FrequencyUnit),
+                            End = Units.Convert(Unit.Hz, traceViewModel.RxStopFrequency, traceViewModel.FrequencyUnit)
                         },
                         FrequencyRange_kHz = new Gardezo.UnifyApi.Range
                         {
-                            Start = Units.Convert(Unit.frequencyHz, traceViewModel.StartFrequency, traceViewModel.FrequencyUnit),
-                            End = Units.Convert(Unit.frequencyHz, traceViewModel.StopFrequency, traceViewModel.FrequencyUnit)
+                            Start = Units.Convert(Unit.Hz, traceViewModel.StartFrequency, traceViewModel.FrequencyUnit),
+                            End = Units.Convert(Unit.Hz, traceViewModel.StopFrequency, traceViewModel.FrequencyUnit)
                         },
                         Tx1FrequencyRange_kHz = new Gardezo.UnifyApi.Range
                         {
-                            Start = Units.Convert(Unit.frequencyHz, traceViewModel.TxStartFrequency1, traceViewModel.FrequencyUnit),
-                            End = Units.Convert(Unit.frequencyHz, traceViewModel.TxStopFrequency1, traceViewModel.FrequencyUnit)
+                            Start = Units.Convert(Unit.Hz, traceViewModel.TxStartFrequency1, traceViewModel.FrequencyUnit),
+                            End = Units.Convert(Unit.Hz, traceViewModel.TxStopFrequency1, traceViewModel.FrequencyUnit)
                         },
                         Tx2FrequencyRange_kHz = new Gardezo.UnifyApi.Range
                         {
-                            Start = Units.Convert(Unit.frequencyHz, traceViewModel.TxStartFrequency2, traceViewModel.FrequencyUnit),
-                            End = Units.Convert(Unit.frequencyHz, traceViewModel.TxStopFrequency2, traceViewModel.FrequencyUnit)
+                            Start = Units.Convert(Unit.Hz, traceViewModel.TxStartFrequency2, traceViewModel.FrequencyUnit),
+                            End = Units.Convert(Unit.Hz, traceViewModel.TxStopFrequency2, traceViewModel.FrequencyUnit)
                         },
                         VelocityFactor = traceViewModel.DTFVelocityFactor,
                         TraceMath = traceViewModel.TraceMath.Description,
@@ -208,9 +194,9 @@ namespace Gardezo.UnifyShared.Api
                             IsVisible = marker.Model.IsVisible,
                             Reference1 = marker.Reference.IsOrigin ? "" : marker.Reference.FullText,
                             Reference2 = "",
-                            XTarget = (searchType == MarkerSearchType.XValue) ? marker.Model.XValue : null,
+                            XTarget = (searchType == MarkerSearchType.NearestToTarget) ? marker.Model.XValue : null,
                             YTarget = null,
-                            YThreshold = (searchType == MarkerSearchType.XValue) ? marker.Model.YValue : null,
+                            YThreshold = (searchType == MarkerSearchType.NearestToTarget) ? marker.Model.YValue : null,
                             XUnit = marker.Model.XUnit.ToUnifyApi(),
                             YUnit = marker.Model.Format.ToUnifyApi(),
                             XOffset = null,
@@ -309,11 +295,11 @@ namespace Gardezo.UnifyShared.Api
             //
             // Reset defaults for trace configuration
             //
-            traceViewModel.Model.Set(Gardezo.UnifyShared.Enums.InstrumentType.IVA, Gardezo.Platform.MeasurementType.SignalMap, Unit.logMagDb, null, false, null, null, null, null, null, null, null, 43, 43, 0, 100, 0.82);
+            traceViewModel.Model.Set(Gardezo.UnifyShared.Enums.InstrumentType.IVA, Gardezo.Platform.MeasurementType.Spectrum, Unit.dB, null, false, null, null, null, null, null, null, null, 43, 43, 0, 100, 0.82);
             // The default sweep values are converted between frequencyHz and the trace's display
             // frequency unit.
-            traceViewModel.StartFrequency = Units.Convert(traceViewModel.FrequencyUnit, 54000, Unit.frequencyHz);
-            traceViewModel.StopFrequency = Units.Convert(traceViewModel.FrequencyUnit, 4.1e+06, Unit.frequencyHz);
+            traceViewModel.StartFrequency = Units.Convert(traceViewModel.FrequencyUnit, 54000, Unit.Hz);
+            traceViewModel.StopFrequency = Units.Convert(traceViewModel.FrequencyUnit, 4.1e+06, Unit.Hz);
             traceViewModel.NumPoints = 201;
             traceViewModel.Duration_s = 30;
             traceViewModel.Model.Tags.Clear();
@@ -362,10 +348,6 @@ namespace Gardezo.UnifyShared.Api
             ModeModel modeModel = null;
             ModeViewModel modeViewModel = null;
 
-            // Cache markers so we can parse them later if needed
-            var reference1Markers = new List<(String markerId, String reference, String chartAxis)>();
-            var reference2Markers = new List<(String markerId, String reference, String chartAxis)>();
-
             // All view-model changes run on the main thread. Wait blocks this API call until they
             // finish, so the result reflects the applied state.
             AppResources.MainThreadDispatcher.Invoke(() =>
@@ -378,8 +360,9 @@ namespace Gardezo.UnifyShared.Api
                 {
                     // okay, we can't identify our test, so we have to make a new one
 
-                    modeViewModel = m_userState.AddMode(TriggerMode.Manual);
-                    modeModel = modeViewModel.Model;
+                    modeModel = new ModeModel(m_configurationManager.AppState, m_userState, null);
+                    modeModel.AddChannel(new ChannelModel(modeModel, 1));
+                    modeViewModel = m_userState.AddMode(modeModel);
                     RecycleTest(modeViewModel);
                     // Naming order is the supplied Name first, then a non-empty Id, then a
                     // timestamped "API Test" name. Clearing the name first discards the "API Test"
@@ -400,29 +383,18 @@ namespace Gardezo.UnifyShared.Api
                     }
                 }
 
-                m_userState.ModeTitle = modeViewModel.Name;
                 if (test.TriggerMode != null) modeViewModel.Model.Trigger = ((TriggerMode)test.TriggerMode).FromUnifyApi();
-                if (test.Tags != null) modeViewModel.TagsViewModel.Tags = test.Tags.Select(t => new TagViewModel(new TagModel(t))).ToObservableCollection();
-                if (test.Subplots != null) modeViewModel.Subplots = (int)test.Subplots;
+                if (test.Tags != null) { modeViewModel.Model.Tags.Clear(); foreach (var tag in test.Tags) modeViewModel.Model.Tags.Add(tag); }
+                if (test.Subplots != null) modeViewModel.Model.Channels[0].Subplots = (int)test.Subplots;
 
                 var needToLoopAgain = new List<(TraceViewModel, String)>();
 
-                // Limit version strings are checked only when the request holds more than one
-                // trace.
-                if (test.Traces != null && test.Traces.Count > 1)
-                {
-                    foreach (var trace in test.Traces)
-                    {
-                        ((List<string>)result.ErrorMessages).AddRange(CheckLimitVersionString(trace.TraceLimits));
-                    }
-                }
 
-
-                // The channel is padded up to UserStateModel.MaxOpenTraces, so that every incoming
+                // The channel is padded up to the 8 traces a test may hold, so that every incoming
                 // index has a view-model trace to pair with.
-                while (modeViewModel.Channels[0].Traces.Count < UserStateModel.MaxOpenTraces)
+                while (modeViewModel.Channels[0].Traces.Count < 8)
                 {
-                    modeViewModel.AddTrace();
+                    modeViewModel.Channels[0].AddTrace();
                 }
 
                 //
@@ -447,22 +419,9 @@ namespace Gardezo.UnifyShared.Api
                     // Id, or a slot past the end of the incoming list, is reset to defaults and
                     // keeps its position index as its Id.
                     bool isUnassignedApiTrace = isUnassigned || !test.Traces[i].Id.StartsWith("Tr");
-                    // A trace flagged IsValid false adds an error and is neither configured nor
-                    // reset.
-                    if (!isUnassigned && test.Traces[i].IsValid != null && !((bool)test.Traces[i].IsValid))
+                    if (isUnassignedApiTrace)
                     {
-                        result.ErrorMessages.Add("Cannot set value 'null' to non-nullable type 'Gardezo.UnifyApi.Trace.InstrumentType'");
-                    }
-                    else
-                        if (isUnassignedApiTrace)
-                    {
-                        var traceModel = modeModel.AddTrace();
-                        var channel = modeViewModel.Channels[0];
-                        var traceViewModel = channel.Traces.FirstOrDefault(t => t.Model == traceModel);
-
-                        RecycleTrace(traceViewModel);
-                        traceViewModel.Id = i.ToString();
-                        traceViewModel.Name = traceModel.Id;
+                        RecycleTrace(modeViewModel.Channels[0].Traces[i]);
                     }
                 }
 
@@ -485,31 +444,22 @@ namespace Gardezo.UnifyShared.Api
                     // Trace Properties
                     //
 
-                    var wasApiProduct = FSettings.IsApiProduct;
-                    // A product not already selected is added to the trace's product list. If the
-                    // previous product was itself added by the API, it is removed first, so at
-                    // most one API product is kept.
                     var apiProduct = test.Traces[outIter].ProductName;
                     if ((apiProduct != null) && (apiProduct != traceViewModel.Product))
-                    {
-                        if (wasApiProduct)
-                            traceViewModel.Products.Remove(traceViewModel.Product);
-                        FSettings.IsApiProduct = true;
-                        traceViewModel.Products.Add(apiProduct);
-                    }
+                        traceViewModel.Product = apiProduct;
 
-                    if (test.Traces[outIter].Id != null) traceViewModel.Id = test.Traces[outIter].Id;
-                    if (test.Traces[outIter].Port1Index != null) traceViewModel.Port1Index = (int)test.Traces[outIter].Port1Index;
-                    if (test.Traces[outIter].Port2Index != null) traceViewModel.Port2Index = (int)test.Traces[outIter].Port2Index;
+                    // Ports are numbered as GetTest reports them: the first is Port1, the second Port2.
+                    var ports = test.Traces[outIter].Ports;
+                    if (ports != null && ports.Count > 0) traceViewModel.Port1 = traceViewModel.Ports.FirstOrDefault(p => p.Name == UserStateModel.PortNumberToName(ports[0]));
+                    if (ports != null && ports.Count > 1) traceViewModel.Port2 = traceViewModel.Ports.FirstOrDefault(p => p.Name == UserStateModel.PortNumberToName(ports[1]));
                     // An instrument type whose name has no matching enum value leaves the current
                     // type unchanged.
                     if (test.Traces[outIter].InstrumentType != null) traceViewModel.InstrumentType = Enum.TryParse<Gardezo.UnifyShared.Enums.InstrumentType>(((Gardezo.UnifyApi.InstrumentType)test.Traces[outIter].InstrumentType).ToString(), out var instrumentType) ? instrumentType : traceViewModel.InstrumentType;
                     if (test.Traces[outIter].InstrumentModel != null) traceViewModel.InstrumentModel = test.Traces[outIter].InstrumentModel;
                     if (test.Traces[outIter].MeasurementType != null) traceViewModel.Type = ((Gardezo.UnifyApi.MeasurementType)test.Traces[outIter].MeasurementType).FromUnifyApi();
-                    if (test.Traces[outIter].Color != null) traceViewModel.Color = ((Gardezo.UnifyApi.Color)test.Traces[outIter].Color).PlatformFromUnifyApi();
                     // Incoming tags are placed ahead of existing tags. Existing tags are kept, and
                     // duplicates are not removed.
-                    if (test.Traces[outIter].Tags != null) traceViewModel.Tags = traceViewModel.Tags == null ? test.Traces[outIter].Tags.ToObservableCollection() : test.Traces[outIter].Tags.Concat(traceViewModel.Tags).ToObservableCollection();
+                    if (test.Traces[outIter].Tags != null) { var existing = traceViewModel.Model.Tags.ToList(); traceViewModel.Model.Tags.Clear(); foreach (var tag in test.Traces[outIter].Tags.Concat(existing)) traceViewModel.Model.Tags.Add(tag); }
                     // This converts a 1-based API group to the model's 0-based group. An API group
                     // of 0 would become -1.
                     if (test.Traces[outIter].Group != null) traceViewModel.Model.Group = (Int32)(test.Traces[outIter].Group - 1);
@@ -525,103 +475,20 @@ namespace Gardezo.UnifyShared.Api
                         limitModel.IsEnabled = false;
                     }
 
-                    bool hasLimitIds = false;
-
-                    int foundNext = 0;
-                    bool hasLimitVersions = false;
                     if ((test.Traces[outIter].TraceLimits != null) && (traceViewModel.Limits != null))
                     {
-                        var limitsList = test.Traces[outIter].TraceLimits.ToList();
-
-                        for (int i3 = 0; i3 < limitsList.Count; ++i3)
+                        // Each incoming limit is matched by Id, or by its fields when it has none
+                        // (FindMatchingLimit), and enabled as requested.
+                        foreach (var traceLimit in test.Traces[outIter].TraceLimits)
                         {
-                            var traceLimit = limitsList[i3];
-                            if (traceLimit == null) continue;
-                            if (string.IsNullOrEmpty(traceLimit.Limit.Id)) continue;
-                            try
+                            if (traceLimit?.Limit == null) continue;
+                            var limitViewModel = FindMatchingLimit(traceLimit.Limit, traceViewModel);
+                            if (limitViewModel == null)
                             {
-                                modeModel.Limits.IfFirst(l => l.Id == traceLimit.Limit.Id, limitModel =>
-                                {
-                                    traceViewModel.SelectedLimit = traceViewModel.Limits.First(l => l.Model == limitModel);
-                                    traceViewModel.SelectedLimit.IsEnabled = (bool)traceLimit.Enabled;
-
-                                    hasLimitIds = true;
-                                });
-
-                                hasLimitVersions = true;
-
-                                var limit = limitsList[i3];
-
-                                traceViewModel.LimitVersions.Add(new LimitVersionViewModel(limit.LimitVersion));
+                                result.ErrorMessages.Add("Unable to find matching limit.\n");
+                                continue;
                             }
-                            catch (Exception e)
-                            {
-                                result.ErrorMessages.Add(e.ToString());
-                            }
-                            // Every entry that reaches this point is removed, including ones whose
-                            // lookup threw. Entries skipped above for being null or having an
-                            // empty Limit.Id stay in limitsList for the type-matching pass below.
-                            // The decrement keeps i3 on the element that shifted into the removed
-                            // slot.
-                            limitsList.RemoveAt(i3);
-                            --i3;
-                        }
-
-                        // Limit versions are applied only when at least one incoming limit matched
-                        // a limit Id on the mode. Otherwise the remaining entries are matched by
-                        // limit type.
-                        if (hasLimitIds)
-                        {
-                            foreach (var limitVersion in traceViewModel.LimitVersions)
-                            {
-                                traceViewModel.SelectLimitVersion(limitVersion, true);
-                            }
-                        }
-                        else if (limitsList.Count > 0)
-                        {
-                            foreach (var traceLimit in limitsList)
-                            {
-                                if (traceLimit == null) continue;
-
-                                if (traceLimit.Limit != null)
-                                {
-                                    // foundNext carries over between entries, so each type match
-                                    // searches from where the previous one stopped and only
-                                    // considers limits that are not enabled. For example, two
-                                    // incoming entries of the same type take two different limits.
-                                    foundNext = traceViewModel.Limits.FoundNextMatchingLimit(foundNext, (m, t) => m.Enabled == false && (t != null) && PointLimitViewModel.NonSpecializedLimitType(m) == ((LimitType)traceLimit.Limit.LimitType));
-
-                                    // foundNext equal to Limits.Count means no matching limit was
-                                    // found, and the entry is ignored.
-                                    if (foundNext < traceViewModel.Limits.Count)
-                                    {
-                                        var limitViewModel = traceViewModel.Limits[foundNext];
-
-                                        if (limitViewModel != null)
-                                        {
-                                            if (traceLimit == null)
-                                                limitViewModel.IsEnabled = false;
-                                            else
-                                            {
-                                                traceViewModel.SelectedLimit = limitViewModel;
-                                                traceViewModel.SelectedLimit.IsEnabled = (bool)traceLimit.Enabled;
-                                            }
-                                        }
-                                    }
-                                }
-                                else
-                                {
-                                    result.ErrorMessages.Add("Unable to find matching limit.\n");
-                                }
-                            }
-
-                            // Every limit on the trace is set to its latest version here. This
-                            // pass is separate from the versions that were supplied by Id.
-                            foreach (var limitViewModel in traceViewModel.Limits)
-                            {
-                                traceViewModel.SelectedLimit = limitViewModel;
-                                traceViewModel.SelectLimitVersion(limitViewModel.Model.LatestVersion, true);
-                            }
+                            limitViewModel.IsEnabled = traceLimit.Enabled ?? true;
                         }
                     }
 
@@ -629,96 +496,21 @@ namespace Gardezo.UnifyShared.Api
                     // Markers
                     //
 
-                    var myMarkers = traceViewModel.GetMarkers();
-                    // Each configured trace is normalised to exactly four markers, so that
-                    // incoming markers have slots to fill.
-                    if (myMarkers != null)
-                    {
-                        // remove everything above 4
-                        while (myMarkers.Count > 4 )
-                        {
-                            traceViewModel.DeleteMarker(myMarkers.Last());
-                        }
-
-                        // add 0 to 4 markers
-                        while (myMarkers.Count < 4 )
-                        {
-                            traceViewModel.AddMarker();
-
-                        }
-
-                    }
-
                     if (test.Traces[outIter].Markers != null)
                     {
+                        // Incoming markers fill the trace's markers in order.
+                        int markerIndex = 0;
                         foreach (var marker in test.Traces[outIter].Markers)
                         {
                             if (marker == null) continue;
+                            if (markerIndex >= traceViewModel.Model.Markers.Count) break;
+                            var markerModel = traceViewModel.Model.Markers[markerIndex++];
 
-                            // An incoming marker first takes the first free slot, meaning a marker
-                            // whose Id is empty. If there is none, it reuses the slot already
-                            // carrying "Mkr_" plus its Id. If neither exists, the marker is
-                            // dropped.
-                            var markerModel = traceViewModel.Model.Markers.FirstOrDefault(marker => marker.Id == "");
-                            if ( (markerModel == null) )
-                            {
-                                foreach (var ourMarker in traceViewModel.Model.Markers )
-                                {
-                                    if (ourMarker.Id == $"Mkr_{marker.Id}")
-                                    {
-                                        markerModel = ourMarker;
-                                        break;
-                                    }
-                                }
-                            }
-                            if ( (markerModel == null) )
-                                continue;
-
-                            // Marker Ids are stored with a "Mkr_" prefix. For example, API Id "1"
-                            // becomes "Mkr_1", and that prefixed form is what the reuse lookup
-                            // above compares against.
-                            if (marker.Id != null) markerModel.Id = $"Mkr_{marker.Id}";
                             if (marker.IsVisible != null) markerModel.IsVisible = (bool)marker.IsVisible;
-                            if (marker.Type != null) markerModel.Type = ((Gardezo.UnifyApi.MarkerType)marker.Type).FromUnifyApi();
+                            if (marker.Type != null) markerModel.Type = ((Gardezo.UnifyApi.MarkerType)marker.Type).FromUnifyApi(marker.SearchType);
                             if (marker.YThreshold != null) markerModel.YValue = (System.Double)marker.YThreshold;
                             if (marker.XTarget != null) { markerModel.XValue = (double)marker.XTarget; }
-
-                            // This assumes traceViewModel.Markers is index-aligned with
-                            // Model.Markers.
-                            int markerModelIndex = traceViewModel.Model.Markers.IndexOf(markerModel);
-                            var currentMarker = traceViewModel.Markers[markerModelIndex];
-
-                            var marker2d = marker as Gardezo.UnifyApi.Marker2D;
-                            if (marker2d != null)
-                            {
-                                // A Scope of true makes the marker local, meaning not global. A
-                                // Scope of false makes it global.
-                                if (marker2d.Scope != null) { currentMarker.IsGlobal = ((bool)marker2d.Scope) ? false : true; }
-                            }
-
-                            var reference1 = marker.Reference1;
-                            var reference2 = marker.Reference2;
-
-                            if (!string.IsNullOrEmpty(reference1))
-                            {
-                                // References are only cached here, keyed by the stored marker Id,
-                                // because the marker they point at may not be configured yet at
-                                // this point.
-                                reference1Markers.Add((markerModel.Id, reference1, marker.ChartAxis));
-                            }
-
-                            if (!string.IsNullOrEmpty(reference2))
-                            {
-                                reference2Markers.Add((markerModel.Id, reference2, marker.ChartAxis));
-                            }
-
-                            // A type parsed from the marker overrides the Type that was set on the
-                            // model above. XTarget and YTarget are applied last, to the view-model
-                            // marker.
-                            var parsedMarkerType = marker.Parse();
-                            if (parsedMarkerType != null) { currentMarker.Type = parsedMarkerType.FromUnifyApi(); }
-                            if (marker.XTarget != null) { currentMarker.XValue = (double)marker.XTarget; }
-                            if (marker.YTarget != null) { currentMarker.YValue = (double)marker.YTarget; }
+                            if (marker.YTarget != null) { markerModel.YValue = (double)marker.YTarget; }
                         }
                     }
 
@@ -731,7 +523,7 @@ namespace Gardezo.UnifyShared.Api
 
                     if (test.Traces[outIter].XAxis != null)
                     {
-                        xAxis.Unit = test.Traces[outIter].XAxis.Unit == null ? xAxis.Unit : (Unit)test.Traces[outIter].XAxis.Unit;
+                        xAxis.Model.Unit = test.Traces[outIter].XAxis.Unit == null ? xAxis.Model.Unit : ((Gardezo.UnifyApi.Unit)test.Traces[outIter].XAxis.Unit).FromUnifyApi();
                         if (test.Traces[outIter].XAxis.UseRange != null) xAxis.Model.IsAuto = !(bool)test.Traces[outIter].XAxis.UseRange;
 
                         // A locked axis keeps its range. The lock flag itself is applied after
@@ -751,8 +543,8 @@ namespace Gardezo.UnifyShared.Api
                                     // from the axis unit, rather than the requested Start and End.
                                     var xRange_kHz = new Gardezo.UnifyApi.Range
                                     {
-                                        Start = Units.Convert(xAxis.Unit, (double)xAxis.Minimum, Unit.frequencyHz),
-                                        End = Units.Convert(xAxis.Unit, (double)xAxis.Maximum, Unit.frequencyHz)
+                                        Start = Units.Convert(xAxis.Model.Unit, (double)xAxis.Minimum, Unit.Hz),
+                                        End = Units.Convert(xAxis.Model.Unit, (double)xAxis.Maximum, Unit.Hz)
                                     };
 
                                     if ((xRange_kHz.Start < test.Traces[outIter].MinFrequency_kHz()) || (xRange_kHz.End > test.Traces[outIter].MaxFrequency_kHz()))
@@ -764,11 +556,8 @@ namespace Gardezo.UnifyShared.Api
                                         xAxis.Minimum = (double)test.Traces[outIter].XAxis.Range.Start;
                                         xAxis.Maximum = (double)test.Traces[outIter].XAxis.Range.End;
 
-                                        // Only set the view max and min if they are within the settable range
-                                        if ((xAxis.AxisComponent.Maximum <= xAxis.Maximum) && (xAxis.AxisComponent.Maximum >= xAxis.Minimum))
-                                            xAxis.AxisComponent.ViewMaximum = xAxis.Maximum;
-                                        if ((xAxis.AxisComponent.Minimum <= xAxis.Maximum) && (xAxis.AxisComponent.Minimum >= xAxis.Minimum))
-                                            xAxis.AxisComponent.ViewMinimum = xAxis.Minimum;
+                                        // The view is zoomed to the new range.
+                                        xAxis.Model.Axis.Zoom(xAxis.Minimum, xAxis.Maximum);
                                     }
                                 }
                                 else
@@ -779,12 +568,12 @@ namespace Gardezo.UnifyShared.Api
                         }
                         // The lock is applied after the range, so a request can set a range and
                         // lock it in one call.
-                        if (test.Traces[outIter].XAxis.Locked != null) xAxis.Model.IsLocked = (bool)test.Traces[outIter].XAxis.Locked;
+                        if (test.Traces[outIter].XAxis.Locked != null) xAxis.IsLocked = (bool)test.Traces[outIter].XAxis.Locked;
                     }
 
                     if (test.Traces[outIter].YAxis != null)
                     {
-                        yAxis.Unit = test.Traces[outIter].YAxis.Unit == null ? yAxis.Unit : (Unit)test.Traces[outIter].YAxis.Unit;
+                        yAxis.Model.Unit = test.Traces[outIter].YAxis.Unit == null ? yAxis.Model.Unit : ((Gardezo.UnifyApi.Unit)test.Traces[outIter].YAxis.Unit).FromUnifyApi();
                         if (test.Traces[outIter].YAxis.UseRange != null) yAxis.Model.IsAuto = !(bool)test.Traces[outIter].YAxis.UseRange;
                         // Same rules as the X axis. A locked Y axis keeps its range, with only a
                         // warning added.
@@ -800,8 +589,8 @@ namespace Gardezo.UnifyShared.Api
                                 {
                                     var yRange_kHz = new Gardezo.UnifyApi.Range
                                     {
-                                        Start = Units.Convert(yAxis.Unit, (double)yAxis.Minimum, Unit.frequencyHz),
-                                        End = Units.Convert(yAxis.Unit, (double)yAxis.Maximum, Unit.frequencyHz)
+                                        Start = Units.Convert(yAxis.Model.Unit, (double)yAxis.Minimum, Unit.Hz),
+                                        End = Units.Convert(yAxis.Model.Unit, (double)yAxis.Maximum, Unit.Hz)
                                     };
 
                                     if ((yRange_kHz.Start < test.Traces[outIter].MinFrequency_kHz()) || (yRange_kHz.End > test.Traces[outIter].MaxFrequency_kHz()))
@@ -813,11 +602,8 @@ namespace Gardezo.UnifyShared.Api
                                         yAxis.Minimum = (double)test.Traces[outIter].YAxis.Range.Start;
                                         yAxis.Maximum = (double)test.Traces[outIter].YAxis.Range.End;
 
-                                        // Only set the view max and min if they are within the settable range
-                                        if ((yAxis.AxisComponent.Maximum <= yAxis.Maximum) && (yAxis.AxisComponent.Maximum >= yAxis.Minimum))
-                                            yAxis.AxisComponent.ViewMaximum = yAxis.Maximum;
-                                        if ((yAxis.AxisComponent.Minimum <= yAxis.Maximum) && (yAxis.AxisComponent.Minimum >= yAxis.Minimum))
-                                            yAxis.AxisComponent.ViewMinimum = yAxis.Minimum;
+                                        // The view is zoomed to the new range.
+                                        yAxis.Model.Axis.Zoom(yAxis.Minimum, yAxis.Maximum);
                                     }
 
                                 }
@@ -827,7 +613,7 @@ namespace Gardezo.UnifyShared.Api
                                 }
                             }
                         }
-                        if (test.Traces[outIter].YAxis.Locked != null) yAxis.Model.IsLocked = (bool)test.Traces[outIter].YAxis.Locked;
+                        if (test.Traces[outIter].YAxis.Locked != null) yAxis.IsLocked = (bool)test.Traces[outIter].YAxis.Locked;
                     }
 
                     //
@@ -840,14 +626,14 @@ namespace Gardezo.UnifyShared.Api
                     if (test.Traces[outIter].Tx1PowerSetpoint_dBm != null) traceViewModel.PowerSetpoint1_dBm = (System.Double)test.Traces[outIter].Tx1PowerSetpoint_dBm;
                     if (test.Traces[outIter].Tx2PowerSetpoint_dBm != null) traceViewModel.PowerSetpoint2_dBm = (System.Double)test.Traces[outIter].Tx2PowerSetpoint_dBm;
                     if (test.Traces[outIter].TimeMode != null) traceViewModel.TimeMode = (System.Boolean)test.Traces[outIter].TimeMode;
-                    if (test.Traces[outIter].Offset_dB != null) traceViewModel.Offset_dB = (System.Double)test.Traces[outIter].Offset_dB;
                     if (test.Traces[outIter].RxBandName != null) traceViewModel.RxBand = (System.String)test.Traces[outIter].RxBandName;
                     if (test.Traces[outIter].RxFrequencyStep_kHz != null) traceViewModel.RxSweepStep = (System.Double)test.Traces[outIter].RxFrequencyStep_kHz;
                     // A range that is present but missing Start or End throws at the cast.
-                    if (test.Traces[outIter].RxFrequencyRange_kHz != null) traceViewModel.SetRxFrequencyRange((System.Double)test.Traces[outIter].RxFrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].RxFrequencyRange_kHz.End);
-                    if (test.Traces[outIter].FrequencyRange_kHz != null) traceViewModel.SetFrequencyRange((System.Double)test.Traces[outIter].FrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].FrequencyRange_kHz.End);
-                    if (test.Traces[outIter].Tx1FrequencyRange_kHz != null) traceViewModel.SetTx1FrequencyRange((System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.End);
-                    if (test.Traces[outIter].Tx2FrequencyRange_kHz != null) traceViewModel.SetTx2FrequencyRange((System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.End);
+                    // Ranges arrive in kHz; the view model holds them in its frequency unit.
+                    var rxRange = test.Traces[outIter].RxFrequencyRange_kHz ?? test.Traces[outIter].FrequencyRange_kHz;
+                    if (rxRange != null) { traceViewModel.StartFrequency = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)rxRange.Start, Unit.kHz); traceViewModel.StopFrequency = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)rxRange.End, Unit.kHz); }
+                    if (test.Traces[outIter].Tx1FrequencyRange_kHz != null) { traceViewModel.TxStartFrequency1 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.Start, Unit.kHz); traceViewModel.TxStopFrequency1 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.End, Unit.kHz); }
+                    if (test.Traces[outIter].Tx2FrequencyRange_kHz != null) { traceViewModel.TxStartFrequency2 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.Start, Unit.kHz); traceViewModel.TxStopFrequency2 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.End, Unit.kHz); }
                     if (test.Traces[outIter].VelocityFactor != null) traceViewModel.DTFVelocityFactor = (System.Double)test.Traces[outIter].VelocityFactor;
                     if (test.Traces[outIter].NumPoints != null) traceViewModel.NumPoints = (Int32)test.Traces[outIter].NumPoints;
 
@@ -858,12 +644,16 @@ namespace Gardezo.UnifyShared.Api
                         // as an error.
                         if (traceViewModel.TraceMath.Description != test.Traces[outIter].TraceMath)
                         {
-                            if (!traceViewModel.TraceMath.SetBindable(test.Traces[outIter].TraceMath))
+                            var traceMath = traceViewModel.TraceMathOptions.FirstOrDefault(o => o.Description == test.Traces[outIter].TraceMath);
+                            if (traceMath == null)
                             {
                                 result.ErrorMessages.Add("Expression was not parsed.");
                             }
                             else
-                                if (traceViewModel.TraceMath.Description != test.Traces[outIter].TraceMath)
+                            {
+                                traceViewModel.TraceMath = traceMath;
+                            }
+                            if (traceViewModel.TraceMath.Description != test.Traces[outIter].TraceMath)
                             {
                                 result.ErrorMessages.Add("Check the expression for errors.");
                             }
@@ -874,22 +664,10 @@ namespace Gardezo.UnifyShared.Api
                     {
                         // Sending HoldFunction None turns hold off. Any other value turns hold on,
                         // with Min mapped to Min and everything else mapped to Max.
-                        traceViewModel.HoldEnabled = (HoldFunction)test.Traces[outIter].HoldFunction != HoldFunction.None;
-                        if (traceViewModel.HoldEnabled)
+                        traceViewModel.Model.HoldEnabled = (HoldFunction)test.Traces[outIter].HoldFunction != HoldFunction.None;
+                        if (traceViewModel.Model.HoldEnabled)
                         {
                             traceViewModel.HoldFunction = (HoldFunction)test.Traces[outIter].HoldFunction == HoldFunction.Min ? TraceHoldFunction.Min : TraceHoldFunction.Max;
-                        }
-                    }
-
-                    if (test.Traces[outIter].Enabled != null)
-                    {
-                        if ((bool)test.Traces[outIter].Enabled == true)
-                        {
-                            traceViewModel.Enable();
-                        }
-                        else
-                        {
-                            traceViewModel.Disable();
                         }
                     }
 
@@ -903,15 +681,13 @@ namespace Gardezo.UnifyShared.Api
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - ports[1]: {message}");
                     foreach (var message in traceViewModel.ProductValidator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - product: {message}");
-                    // The Tx frequency validators report OriginalErrorMessages here, whereas
-                    // GetTest reads their ErrorMessages.
-                    foreach (var message in traceViewModel.TxStartFrequency1Validator.OriginalErrorMessages)
+                    foreach (var message in traceViewModel.TxStartFrequency1Validator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStartFrequency1_kHz: {message}");
-                    foreach (var message in traceViewModel.TxStopFrequency1Validator.OriginalErrorMessages)
+                    foreach (var message in traceViewModel.TxStopFrequency1Validator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStopFrequency1_kHz: {message}");
-                    foreach (var message in traceViewModel.TxStartFrequency2Validator.OriginalErrorMessages)
+                    foreach (var message in traceViewModel.TxStartFrequency2Validator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStartFrequency2_kHz: {message}");
-                    foreach (var message in traceViewModel.TxStopFrequency2Validator.OriginalErrorMessages)
+                    foreach (var message in traceViewModel.TxStopFrequency2Validator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStopFrequency2_kHz: {message}");
                     foreach (var message in traceViewModel.PowerSetpoint1Validator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - powerSetpoint1_dBm: {message}");
@@ -1039,7 +815,7 @@ namespace Gardezo.UnifyShared.Api
                     throw new Exception("Error validating state file name.\n" + error);
 
                 viewModel.StateTitle = name;
-                viewModel.SelectedOption = viewModel.QuickstartOptions.FirstOrDefault(q => q.Type == StateTemplateType.Blank);
+                viewModel.SelectedOption = viewModel.QuickstartOptions.FirstOrDefault(q => q.Type == StateManagerViewModel.StateTemplateType.Blank);
                 stateFileName = viewModel.AddStateFromOptions();
 
                 if (stateFileName != null)
@@ -1182,10 +958,10 @@ namespace Gardezo.UnifyShared.Api
                 return Gardezo.UnifyApi.Blob.UploadFromStream(stream, new Dictionary<string, string>
                 {
                     { "content-type", file.FileExtension.ToContentType() }
-                });
+                }, null);
             }
             else
-                return Gardezo.UnifyApi.Blob.UploadFromStream(new MemoryStream());
+                return Gardezo.UnifyApi.Blob.UploadFromStream(new MemoryStream(), new Dictionary<string, string>(), null);
         }
     }
 }

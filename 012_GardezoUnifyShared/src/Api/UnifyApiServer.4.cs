@@ -1,18 +1,11 @@
 using Gardezo.Platform;
-using Gardezo.Platform.CaaRpc;
 using Gardezo.Platform.Units;
-using Gardezo.Platform.Xml2;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.UnifyShared.Extensions;
 using Gardezo.UnifyShared.Models.Calibration;
-using Gardezo.UnifyShared.Models.Extensions;
 using Gardezo.UnifyApi;
 using Gardezo.UnifyShared.ViewModels;
 using Gardezo.UnifyShared.ViewModels.Calibration;
-using Gardezo.UnifyShared.ViewModels.Markers;
-using Gardezo.UnifyShared.Views;
 using GalaSoft.MvvmLight.Messaging;
-using GettextSharp.Lang;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -23,6 +16,7 @@ using System.Threading;
 using static Gardezo.UnifyShared.ViewModels.NavigationViewModel;
 using static Gardezo.UnifyShared.ViewModels.ReportViewModel;
 using CalibrationType = Gardezo.UnifyApi.CalibrationType;
+using Location = Gardezo.Platform.Location;
 
 namespace Gardezo.UnifyShared.Api
 {
@@ -96,7 +90,7 @@ namespace Gardezo.UnifyShared.Api
                         // A value can convert and still fail the membership check. The two
                         // messages tell a non-unit apart from a unit of the wrong kind.
                         var unit = settings.ReportSettings.PimUnit.Value.FromUnifyApi();
-                        if (!Power.PIMUnits.Contains(unit))
+                        if (!Power.PimUnits.Contains(unit))
                         {
                             errors.Add($"{settings.ReportSettings.PimUnit.Value} is not a valid PIM unit.");
                         }
@@ -331,9 +325,9 @@ namespace Gardezo.UnifyShared.Api
                     case CalibrationType.ChannelPower:
                         if(sweepName == "ChannelPower")
                         {
-                            if (m_calibrationVm.StartCommand.CanExecute(null))
+                            if (m_calibrationVm.BandwidthCalibrationViewModel.CalibrateCommand.CanExecute(true))
                             {
-                                m_calibrationVm.StartCommand.Execute(null);
+                                m_calibrationVm.BandwidthCalibrationViewModel.CalibrateCommand.Execute(true);
                                 return;
                             }
                         }
@@ -341,30 +335,32 @@ namespace Gardezo.UnifyShared.Api
                     case CalibrationType.DTP:
                         if (sweepName == "DTP")
                         {
-                            if (m_calibrationVm.StartCommand.CanExecute(null))
+                            if (m_calibrationVm.DTPCalibrationViewModel.CalibrateCommand.CanExecute(null))
                             {
-                                m_calibrationVm.StartCommand.Execute(null);
+                                m_calibrationVm.DTPCalibrationViewModel.CalibrateCommand.Execute(null);
                                 return;
                             }
                         }
                         break;
                     case CalibrationType.OSL:
                         // OSL is the only type that starts by standard rather than by one fixed
-                        // sweep name, and only while nothing is in progress. A name that is
+                        // sweep name, and only while the command allows it. A name that is
                         // neither Open nor Short, ignoring case, falls through to Load.
-                        if (m_calibrationVm.OslCalibrationViewModel.Progress <= 0 && m_calibrationVm.OslCalibrationViewModel.StartCommand.CanExecute(null))
+                        var oslStandard = sweepName.Equals(Gardezo.Platform.Calibration.OslStandard.Open.ToString(), StringComparison.OrdinalIgnoreCase) ? Gardezo.Platform.Calibration.OslStandard.Open
+                            : sweepName.Equals(Gardezo.Platform.Calibration.OslStandard.Short.ToString(), StringComparison.OrdinalIgnoreCase) ? Gardezo.Platform.Calibration.OslStandard.Short
+                            : Gardezo.Platform.Calibration.OslStandard.Load;
+                        if (m_calibrationVm.OslCalibrationViewModel.CalibrateCommand.CanExecute(oslStandard))
                         {
-                            m_calibrationVm.OslCalibrationViewModel.SelectedCalibrationType = sweepName.ToLower().EqualsOrdinalIgnoreCase(StandardType.Open.ToString()) ? OslCalType.Open : sweepName.ToLower().EqualsOrdinalIgnoreCase(StandardType.Short.ToString()) ? OslCalType.Short : OslCalType.Load;
-                            m_calibrationVm.OslCalibrationViewModel.StartCommand.Execute(null);
+                            m_calibrationVm.OslCalibrationViewModel.CalibrateCommand.Execute(oslStandard);
                             return;
                         }
                         break;
                     case CalibrationType.Transmission:
                         if (sweepName == "Transmission")
                         {
-                            if (m_calibrationVm.StartCommand.CanExecute(null))
+                            if (m_calibrationVm.TransometerCalibrationViewModel.CalibrateCommand.CanExecute(true))
                             {
-                                m_calibrationVm.StartCommand.Execute(null);
+                                m_calibrationVm.TransometerCalibrationViewModel.CalibrateCommand.Execute(true);
                                 return;
                             }
                         }
@@ -603,7 +599,7 @@ namespace Gardezo.UnifyShared.Api
                 case CalibrationType.ChannelPower:
                     switch (e.PropertyName)
                     {
-                        case nameof(CalibrationViewModelBase.Progress):
+                        case nameof(BandwidthCalibrationViewModel.Progress):
                             OnCalibrationSweepProgress(m_calibrationVm.BandwidthCalibrationViewModel.Progress);
                             break;
                     }
@@ -611,7 +607,7 @@ namespace Gardezo.UnifyShared.Api
                 case CalibrationType.DTP:
                     switch (e.PropertyName)
                     {
-                        case nameof(CalibrationViewModelBase.Progress):
+                        case nameof(DTPCalibrationViewModel.Progress):
                             OnCalibrationSweepProgress(m_calibrationVm.DTPCalibrationViewModel.Progress);
                             break;
                     }
@@ -633,7 +629,7 @@ namespace Gardezo.UnifyShared.Api
                 case CalibrationType.Transmission:
                     switch (e.PropertyName)
                     {
-                        case nameof(CalibrationViewModelBase.Progress):
+                        case nameof(TransometerCalibrationViewModel.Progress):
                             OnCalibrationSweepProgress(m_calibrationVm.TransometerCalibrationViewModel.Progress);
                             break;
                     }
@@ -743,7 +739,7 @@ namespace Gardezo.UnifyShared.Api
 
             // The temp file is deleted only after recording succeeds; an exception here leaves it
             // in place.
-            AppResources.ReportModel.RecordImage(tempFileName, comment, tags);
+            AppResources.ReportModel.RecordImage(tempFileName, comment, tags, null);
             File.Delete(tempFileName);
         }
 

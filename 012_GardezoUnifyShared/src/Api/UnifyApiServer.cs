@@ -6,21 +6,19 @@ using System.Threading;
 using GalaSoft.MvvmLight;
 using Gardezo.Platform;
 using Gardezo.Platform.Extensions;
-using Gardezo.Platform.MeasurementDataModel;
 using Gardezo.Platform.Plots;
 using Gardezo.Platform.Units;
 using Gardezo.UnifyApi;
 using Gardezo.UnifyShared.Models;
-using Gardezo.UnifyShared.Services;
 using Gardezo.UnifyShared.ViewModels;
 using Gardezo.UnifyShared.ViewModels.Calibration;
-using Gardezo.UnifyShared.ViewModels.PluginConfiguration;
 using Environment = System.Environment;
 using EventArgs = System.EventArgs;
 using Range = Gardezo.Platform.Range;
 using Limit = Gardezo.Platform.Plots.Limit;
 using MeasurementType = Gardezo.Platform.MeasurementType;
 using Unit = Gardezo.Platform.Units.Unit;
+using UnitCategory = Gardezo.Platform.Units.UnitCategory;
 
 namespace Gardezo.UnifyShared.Api
 {
@@ -305,7 +303,7 @@ namespace Gardezo.UnifyShared.Api
             var warningMessages = new List<string>();
             try
             {
-                if (configurationMode == ConfigurationMode.Set)
+                if (configurationMode == ConfigurationMode.Create)
                 {
                     GenerateErrorIfNull(nameof(Gardezo.UnifyApi.Limit.MeasurementType), limit.MeasurementType.HasValue, errorMessages);
                     GenerateErrorIfNull(nameof(Gardezo.UnifyApi.Limit.Type), limit.Type.HasValue, errorMessages);
@@ -349,7 +347,7 @@ namespace Gardezo.UnifyShared.Api
                             X2 = m_configurationManager.AppState.FrequencyUnit.Convert(4.1e6, Unit.Hz),
                             Y1 = -20,
                             Y2 = -20,
-                            MeasurementType = MeasurementType.SpectralAnalysis,
+                            MeasurementType = MeasurementType.Spectrum,
                             XUnit = m_configurationManager.AppState.FrequencyUnit,
                             YUnit = Unit.dBc,
                             Ripple = 10,

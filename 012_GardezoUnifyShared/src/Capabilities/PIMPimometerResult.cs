@@ -1,5 +1,6 @@
 using Gardezo.Platform;
 using System.Collections.Generic;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared.Capabilities
 {

@@ -2,6 +2,7 @@ using System;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.UnifyShared.Models;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared.Capabilities
 {

@@ -10,6 +10,14 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Notification = Gardezo.UnifyShared.Notifications.Notification;
+using Limit = Gardezo.Platform.Plots.Limit;
+using LimitType = Gardezo.Platform.Plots.LimitType;
+using MeasurementType = Gardezo.Platform.MeasurementType;
+using NotificationType = Gardezo.UnifyShared.Notifications.NotificationType;
+using PowerMeasurement = Gardezo.Platform.Plots.PowerMeasurement;
+using PowerMeasurementType = Gardezo.Platform.Plots.PowerMeasurementType;
+using Product = Gardezo.Platform.Pim.Product;
 
 namespace Gardezo.UnifyShared.Data
 {
@@ -227,7 +235,7 @@ namespace Gardezo.UnifyShared.Data
                 var limit = GetLimit(id2);
 
                 // Version 2 limits were single ended for PIM, but could be specified as double ended and therefore mismatch Y displayed values
-                if (Version < 3 && (limit.Type == LimitType.PassfailPim || limit.Type == LimitType.SpectralPim))
+                if (Version < 3 && (limit.Type == LimitType.Minimum || limit.Type == LimitType.Maximum))
                 {
                     // Copying Y1 into Y2 makes the limit single-ended again, so an old limit shows
                     // the same Y value it always did. For example, Y1 = -150 and Y2 = -140 become
@@ -343,7 +351,7 @@ namespace Gardezo.UnifyShared.Data
             {
                 // The new empty identity is saved before it is referenced, so the app state saved
                 // below never points at a record that does not exist.
-                var identity = new IdentityModel();
+                var identity = new Models.IdentityModel();
                 PutIdentity(identity);
                 state.Identity = identity;
                 migrated = true;
@@ -749,7 +757,7 @@ namespace Gardezo.UnifyShared.Data
                                     default:
                                         // Axis types without an app-wide unit get Unknown, whether
                                         // or not the file named a unit.
-                                        unit = Platform.Units.Unit.Unknown;
+                                        unit = default;
                                         break;
                                 }
                             }
@@ -767,7 +775,7 @@ namespace Gardezo.UnifyShared.Data
                                         unit = mode.AppState.TimeUnit;
                                         break;
                                     default:
-                                        unit = Platform.Units.Unit.Unknown;
+                                        unit = default;
                                         break;
                                 }
                             }
@@ -838,7 +846,7 @@ namespace Gardezo.UnifyShared.Data
             {
                 var trace = channel.Traces[t];
 
-                if (mathTypes[t] is not null && mathTypes[t].Item1 != TraceMathOperation.NOP)
+                if (mathTypes[t] is not null && mathTypes[t].Item1 != TraceMathOperation.Nop)
                 {
                     var operation = mathTypes[t].Item1;
                     var operand = mathTypes[t].Item2;
@@ -946,18 +954,18 @@ namespace Gardezo.UnifyShared.Data
             // or a single point (numPoints == 1) means time mode.
             if (Version < 5)
             {
-                if (type == MeasurementType.P2PTime)
+                if (type == MeasurementType.SweptPIM)
                 {
-                    type = MeasurementType.P2P;
+                    type = MeasurementType.PIM;
                     timeMode = false;
                 }
-                else if (type == MeasurementType.Duplex)
+                else if (type == MeasurementType.PIMFinder)
                 {
                     timeMode = true;
                 }
                 else
                 {
-                    timeMode = type == MeasurementType.P2P || numPoints == 1;
+                    timeMode = type == MeasurementType.PIM || numPoints == 1;
                 }
             }
             else
@@ -1319,15 +1327,15 @@ namespace Gardezo.UnifyShared.Data
             switch (type)
             {
                 case "VALUE":
-                    marker.Type = MarkerType.Manual;
+                    marker.Type = MarkerType.Value;
                     break;
 
                 case "MAX":
-                    marker.Type = MarkerType.MaximumPeak;
+                    marker.Type = MarkerType.Max;
                     break;
 
                 case "MIN":
-                    marker.Type = MarkerType.MinimumPeak;
+                    marker.Type = MarkerType.Min;
                     break;
 
                 case "ABSOLUTE":
@@ -1462,19 +1470,19 @@ namespace Gardezo.UnifyShared.Data
             {
                 limit.MeasurementType = value.ToEnum<MeasurementType>();
                 // P2PTime is folded into P2P. Duplex limits are forced to the spectral PIM type.
-                if (limit.MeasurementType == MeasurementType.P2PTime)
+                if (limit.MeasurementType == MeasurementType.SweptPIM)
                 {
-                    limit.MeasurementType = MeasurementType.P2P;
+                    limit.MeasurementType = MeasurementType.PIM;
                 }
-                else if (limit.MeasurementType == MeasurementType.Duplex && limit.Type != LimitType.SpectralPim)
+                else if (limit.MeasurementType == MeasurementType.PIMFinder && limit.Type != LimitType.Maximum)
                 {
-                    limit.Type = LimitType.SpectralPim;
+                    limit.Type = LimitType.Maximum;
                 }
             }
             else
             {
                 // Limits saved before the measurement type existed are treated as PIM.
-                limit.MeasurementType = MeasurementType.Pim;
+                limit.MeasurementType = MeasurementType.PIM;
             }
 
             if (obj.TryGetValue("xunit", out value))
@@ -1657,7 +1665,7 @@ namespace Gardezo.UnifyShared.Data
             m_store.Remove(stimulus.Id);
         }
 
-        public IdentityModel GetIdentity(string id)
+        public Models.IdentityModel GetIdentity(string id)
         {
             var obj = (JObject)m_store.Get(id)["identity"];
 
@@ -1703,12 +1711,12 @@ namespace Gardezo.UnifyShared.Data
                     t => t.ToEnum<Feature>(),
                     e => { })));
 
-            var identity = new IdentityModel(id, accessToken, refreshToken, userId, userName, fullName, organisationId, organisationName, picture, availableFeaturesSet, userFeaturesSet, userPermissionsSet,
+            var identity = new Models.IdentityModel(id, accessToken, refreshToken, userId, userName, fullName, organisationId, organisationName, picture, availableFeaturesSet, userFeaturesSet, userPermissionsSet,
                 appVersions, previewFeaturesForDevices, purchasedFeaturesForDevices, (DateTime?)obj["lastUpdate"]);
             return identity;
         }
 
-        public void PutIdentity(IdentityModel identity, string propertyName = null)
+        public void PutIdentity(Models.IdentityModel identity, string propertyName = null)
         {
             // Only a full save or a DevicePurchasedFeatures change writes the record. Changes to
             // other single properties are not saved here.
@@ -1737,7 +1745,7 @@ namespace Gardezo.UnifyShared.Data
             }
         }
 
-        public void RemoveIdentity(IdentityModel identity)
+        public void RemoveIdentity(Models.IdentityModel identity)
         {
             m_store.Remove(identity.Id);
         }

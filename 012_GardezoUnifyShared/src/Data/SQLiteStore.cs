@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Converters;
 using Gardezo.Platform;
+using Preserve = SQLite.PreserveAttribute;
 
 namespace Gardezo.UnifyShared.Data
 {
@@ -13,7 +14,7 @@ namespace Gardezo.UnifyShared.Data
 	{
 		public string FileName { get; private set; }
 
-        public SQLiteStore(string fileName, bool readOnly)
+        public SQLiteStore(string fileName, bool readOnly = false)
         {
             FileName = fileName;
 			m_readOnly = readOnly;

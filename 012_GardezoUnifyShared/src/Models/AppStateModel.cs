@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.Models
 {

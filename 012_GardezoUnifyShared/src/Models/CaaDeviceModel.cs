@@ -17,6 +17,9 @@ using Gardezo.UnifyShared.Notifications;
 using Gardezo.UnifyShared.Capabilities;
 using Range = Gardezo.Platform.Range;
 using Iva = Gardezo.CaaCore.Iva;
+using Notification = Gardezo.UnifyShared.Notifications.Notification;
+using PowerMeasurement = Gardezo.Platform.Plots.PowerMeasurement;
+using NotificationType = Gardezo.UnifyShared.Notifications.NotificationType;
 
 namespace Gardezo.UnifyShared.Models
 {
@@ -415,7 +418,7 @@ namespace Gardezo.UnifyShared.Models
 
         IObservable<CaaSpectrometerResult> ICaa.SpectrometerSweep(bool continuous, Range range_kHz, int numPoints, PreampMode preampMode, List<PowerMeasurement> powerMeasurements, LoInjectionSide? injectionSide, bool simpleData, bool pimFinder, CancellationToken cancellationToken)
         {
-            if (!Caa.SupportedMeasurementTypes.Contains(MeasurementType.SpectrumMonitor))
+            if (!Caa.SupportedMeasurementTypes.Contains(MeasurementType.Spectrum))
             {
                 throw new System.InvalidOperationException("The selected device does not support spectrum monitor measurements");
             }
@@ -455,14 +458,14 @@ namespace Gardezo.UnifyShared.Models
         /// <summary>
         /// Devices that are not IVA are stopped rather than started as a load.
         /// </summary>
-        Task ILoad.StartAsync() => Caa is Iva.IIva ? Caa.StartMeasurementAsync(MeasurementMode.Sinewave) : Caa.StopMeasurementAsync();
+        Task ILoad.StartAsync() => Caa is Iva.IIva ? Caa.StartMeasurementAsync(MeasurementMode.Load) : Caa.StopMeasurementAsync();
 
         Task ILoad.StopAsync() => Caa.StopMeasurementAsync();
 
         bool ITransmitter.TransmitSupported => Caa is Iva.IIva;
 
-        Task ITransmitter.StartAsync() => Caa is Iva.IIva ? Caa.SetInstrumentStateAsync(InstrumentState.InjectionOnline) : throw new InvalidOperationException("The selected device does not support stimulus mode");
-        Task ITransmitter.StopAsync() => Caa.SetInstrumentStateAsync(InstrumentState.Off);
+        Task ITransmitter.StartAsync() => Caa is Iva.IIva ? Caa.SetInstrumentStateAsync(InstrumentState.Transmit) : throw new InvalidOperationException("The selected device does not support stimulus mode");
+        Task ITransmitter.StopAsync() => Caa.SetInstrumentStateAsync(InstrumentState.Idle);
 
         Task<double> ITransmitter.GetFrequencyAsync_kHz() => Caa.Transmitter.GetFrequencyAsync_kHz();
 

@@ -7,7 +7,6 @@ using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Interfaces;
 using OxyPlot;
 using OxyPlot.Axes;
-using Settings = Gardezo.UnifyShared.Settings;
 using System.ComponentModel;
 using System;
 using Gardezo.Platform.Units;
@@ -202,30 +201,30 @@ namespace Gardezo.UnifyShared.Models
           Unit.dBm);
         Plot.Axes.Add(YAxes[i][Unit.dBm].Axis);
 
-        YAxes[i][Unit.SWR] = new AxisModel(
+        YAxes[i][Unit.VSWR] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.SWR + "" + i,
-            Title = Strings.T(Unit.SWR.ToString()),
+            Key = Unit.VSWR + "" + i,
+            Title = Strings.T(Unit.VSWR.ToString()),
             Position = AxisPosition.Left,
             Minimum = 1.0,
             Maximum = 5.0
           },
-          Unit.SWR);
-        Plot.Axes.Add(YAxes[i][Unit.SWR].Axis);
+          Unit.VSWR);
+        Plot.Axes.Add(YAxes[i][Unit.VSWR].Axis);
 
-        YAxes[i][Unit.RefCoeff] = new AxisModel(
+        YAxes[i][Unit.Mag] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.RefCoeff + "" + i,
-            Title = Strings.T(Unit.RefCoeff.GetCategory().ToString()),
-            Unit = Strings.T(Unit.RefCoeff.ToString()),
+            Key = Unit.Mag + "" + i,
+            Title = Strings.T(Unit.Mag.GetCategory().ToString()),
+            Unit = Strings.T(Unit.Mag.ToString()),
             Position = AxisPosition.Left,
             Minimum = -0.5,
             Maximum = 1.5
           },
-        Unit.RefCoeff);
-        Plot.Axes.Add(YAxes[i][Unit.RefCoeff].Axis);
+        Unit.Mag);
+        Plot.Axes.Add(YAxes[i][Unit.Mag].Axis);
 
         YAxes[i][Unit.dB] = new AxisModel(
           new LinearAxis
@@ -240,44 +239,44 @@ namespace Gardezo.UnifyShared.Models
           Unit.dB);
         Plot.Axes.Add(YAxes[i][Unit.dB].Axis);
 
-        YAxes[i][Unit.M] = new AxisModel(
+        YAxes[i][Unit.dBc] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.M + "" + i,
-            Title = Strings.T(Unit.M.GetCategory().ToString()),
-            Unit = Strings.T(Unit.M.ToString()),
+            Key = Unit.dBc + "" + i,
+            Title = Strings.T(Unit.dBc.GetCategory().ToString()),
+            Unit = Strings.T(Unit.dBc.ToString()),
             Position = AxisPosition.Left,
             Minimum = -130.0,
             Maximum = 20.0
           },
-          Unit.M);
-        Plot.Axes.Add(YAxes[i][Unit.M].Axis);
+          Unit.dBc);
+        Plot.Axes.Add(YAxes[i][Unit.dBc].Axis);
 
-        YAxes[i][Unit.dB_m] = new AxisModel(
+        YAxes[i][Unit.m] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.dB_m + "" + i,
-            Title = Strings.T(Unit.dB_m.GetCategory().ToString()),
-            Unit = Strings.T(Unit.dB_m.ToString()),
+            Key = Unit.m + "" + i,
+            Title = Strings.T(Unit.m.GetCategory().ToString()),
+            Unit = Strings.T(Unit.m.ToString()),
             Position = AxisPosition.Left,
             Minimum = 0.0,
             Maximum = 100.0
           },
-          Unit.dB_m);
-        Plot.Axes.Add(YAxes[i][Unit.dB_m].Axis);
+          Unit.m);
+        Plot.Axes.Add(YAxes[i][Unit.m].Axis);
 
-        YAxes[i][Unit.V] = new AxisModel(
+        YAxes[i][Unit.W] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.V + "" + i,
-            Title = Strings.T(Unit.V.GetCategory().ToString()),
-            Unit = Strings.T(Unit.V.ToString()),
+            Key = Unit.W + "" + i,
+            Title = Strings.T(Unit.W.GetCategory().ToString()),
+            Unit = Strings.T(Unit.W.ToString()),
             Position = AxisPosition.Left,
             Minimum = 0.0,
             Maximum = 0.1,
           },
-          Unit.V);
-        Plot.Axes.Add(YAxes[i][Unit.V].Axis);
+          Unit.W);
+        Plot.Axes.Add(YAxes[i][Unit.W].Axis);
 
         YAxes[i][Unit.deg] = new AxisModel(
           new LinearAxis
@@ -307,29 +306,29 @@ namespace Gardezo.UnifyShared.Models
           Unit.rad);
         Plot.Axes.Add(YAxes[i][Unit.rad].Axis);
 
-        YAxes[i][Unit.Ph] = new AxisModel(
+        YAxes[i][Unit.Imaginary] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.Ph + "" + i,
-            Title = Strings.T(Unit.Ph.GetCategory().ToString()),
+            Key = Unit.Imaginary + "" + i,
+            Title = Strings.T(Unit.Imaginary.GetCategory().ToString()),
             Position = AxisPosition.Left,
             Minimum = -1.0,
             Maximum = 1.0
           },
-          Unit.Ph);
-        Plot.Axes.Add(YAxes[i][Unit.Ph].Axis);
+          Unit.Imaginary);
+        Plot.Axes.Add(YAxes[i][Unit.Imaginary].Axis);
 
-        YAxes[i][Unit.Re] = new AxisModel(
+        YAxes[i][Unit.Real] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.Re + "" + i,
-            Title = Strings.T(Unit.Re.GetCategory().ToString()),
+            Key = Unit.Real + "" + i,
+            Title = Strings.T(Unit.Real.GetCategory().ToString()),
             Position = AxisPosition.Left,
             Minimum = -1.0,
             Maximum = 1.0
           },
-          Unit.Re);
-        Plot.Axes.Add(YAxes[i][Unit.Re].Axis);
+          Unit.Real);
+        Plot.Axes.Add(YAxes[i][Unit.Real].Axis);
 
 
         foreach (AxisModel yAxis in YAxes[i].Values)
@@ -632,7 +631,7 @@ namespace Gardezo.UnifyShared.Models
       foreach (TraceModel trace in Traces)
       {
         if (trace.Type == MeasurementType.DTF ||
-          trace.Type == MeasurementType.PassiveDTF)
+          trace.Type == MeasurementType.DTF)
         {
           dtfMax_m = !dtfMax_m.HasValue
             ? trace.DTFRange_m

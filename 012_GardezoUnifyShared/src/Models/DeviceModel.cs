@@ -1,6 +1,4 @@
 using GalaSoft.MvvmLight;
-using Gardezo.CaaCommon.CaaSignature;
-using Gardezo.NimbusCommon.Models.Sweeps;
 using Gardezo.Platform.ProtoMan;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Models.Calibration;
@@ -10,7 +8,6 @@ using System.Threading.Tasks;
 using Gardezo.NimbusCommon.Models;
 using Feature = Gardezo.NimbusCommon.Models.Feature;
 using MeasurementType = Gardezo.Platform.MeasurementType;
-using Gardezo.NimbusCommon.Models.ContinuousWaveMeasurements;
 using System.ComponentModel;
 
 namespace Gardezo.UnifyShared.Models

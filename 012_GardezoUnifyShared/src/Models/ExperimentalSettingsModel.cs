@@ -1,15 +1,8 @@
 using GalaSoft.MvvmLight;
-using Gardezo.UnifyApi.Entities;
 using Gardezo.Platform;
-using Gardezo.Platform.ConfigurationDatabase;
 using Gardezo.CaaCommon;
-using Gardezo.UnifyApi.ViewModels;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.UnifyShared.Models.Markers;
 using System.Runtime.CompilerServices;
-using Instrument = Gardezo.UnifyShared.Models.Instrument;
-using Laboratory = Gardezo.UnifyShared.Models.Laboratory;
-using Operator = Gardezo.UnifyShared.Models.Operator;
 
 namespace Gardezo.UnifyShared.Models
 {

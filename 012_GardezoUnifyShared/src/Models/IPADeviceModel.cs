@@ -20,6 +20,10 @@ using System.Threading.Tasks;
 using Notification = Gardezo.UnifyShared.Notifications.Notification;
 using NotificationType = Gardezo.UnifyShared.Notifications.NotificationType;
 using Range = Gardezo.Platform.Range;
+using Sweep = Gardezo.PimPalClient.Sweep;
+using SweepProgressEventArgs = Gardezo.PimPalClient.SweepProgressEventArgs;
+using InstrumentType = Gardezo.UnifyShared.Enums.InstrumentType;
+using System.Diagnostics;
 
 namespace Gardezo.UnifyShared.Models
 {
@@ -51,8 +55,8 @@ namespace Gardezo.UnifyShared.Models
 
         private int _portConfigurationId;
 
-        private PeriodogramEstimator PeriodogramEstimator { get; } = new PeriodogramEstimator(DataType.ComplexGamma, 0.82);
-        private ModifiedCovarianceEstimator ModifiedCovarianceEstimator { get; } = new ModifiedCovarianceEstimator(DataType.ComplexGamma, 0.82);
+        private PeriodogramEstimator PeriodogramEstimator { get; } = new PeriodogramEstimator(DataType.RETURN_LOSS, 0.82);
+        private ModifiedCovarianceEstimator ModifiedCovarianceEstimator { get; } = new ModifiedCovarianceEstimator(DataType.RETURN_LOSS, 0.82);
         private CharacterisationConfiguration m_pimPalConfiguration;
         private List<(SweepType, Sweep)> m_pimPalSweeps;
         private int m_pimPalSweepIndex;
@@ -64,7 +68,7 @@ namespace Gardezo.UnifyShared.Models
         public IPADeviceModel(ConnectionInfo connectionInfo)
         {
             Identifier                          = connectionInfo.Identifier;
-            DeviceType                          = DeviceType.IPA;
+            DeviceType                          = DeviceType.Ipa;
             InstrumentModel                     = connectionInfo.Model;             // Model will be updated when we connect to the device.
             // The options are keyed by connection type. ConnectAsync takes the transport of the
             // current type from this list.
@@ -78,7 +82,7 @@ namespace Gardezo.UnifyShared.Models
             Identifier = identifier;
             InstrumentModel = model;    // Model will be updated when we connect to the device.
             m_client = ipaSimulator;
-            ConnectionType = ConnectionType.SIMULATOR;
+            ConnectionType = ConnectionType.Simulation;
         }
 
         public override void Dispose()
@@ -90,11 +94,11 @@ namespace Gardezo.UnifyShared.Models
 
         public override List<MeasurementType> SupportedMeasurementTypes => new List<MeasurementType>
         {
-            MeasurementType.PIMETER,
-            MeasurementType.RL,
-            MeasurementType.PIMOMETER,
-            MeasurementType.REFLECTOMETER,
-            MeasurementType.FREQMETER
+            MeasurementType.PIM,
+            MeasurementType.ReturnLoss,
+            MeasurementType.DTP,
+            MeasurementType.DTF,
+            MeasurementType.Spectrum
         };
 
         public Configuration Configuration => m_configuration;
@@ -122,7 +126,7 @@ namespace Gardezo.UnifyShared.Models
         {
             return Task.Run(() =>
             {
-                if (ConnectionType != ConnectionType.SIMULATOR)
+                if (ConnectionType != ConnectionType.Simulation)
                 {
                     // A simulator keeps the client given to its constructor. Any other connection
                     // builds a new client from the stored transport for its type.
@@ -222,8 +226,8 @@ namespace Gardezo.UnifyShared.Models
             State = DeviceState.Disconnected;
 
             // A device that once had an AOP option is reported under AOP after it disconnects.
-            if (ConnectionOptions.ContainsKey(ConnectionType.AOP))  // If there what been an attempt to find AOP
-                ConnectionType = ConnectionType.AOP;                // we will report that there is no connection to AOP.
+            if (ConnectionOptions.ContainsKey(ConnectionType.Wifi))  // If there what been an attempt to find AOP
+                ConnectionType = ConnectionType.Wifi;                // we will report that there is no connection to AOP.
         }
 
         public void RefreshCalibrationDates()
@@ -337,7 +341,7 @@ namespace Gardezo.UnifyShared.Models
 
                         // A step of exactly 0 selects a fixed-frequency test that uses each Tx
                         // range's start. Any other step sweeps the intersected ranges.
-                        var mode = (rxSweepStep_kHz == 0.0) ? ModeId.PimFixedFrequency : ModeId.PimSweep;
+                        var mode = (rxSweepStep_kHz == 0.0) ? ModeId.Time : ModeId.Pim;
 
                         var config = new ModeConfiguration()
                         {
@@ -352,7 +356,7 @@ namespace Gardezo.UnifyShared.Models
                             }
                         };
 
-                        if (mode == ModeId.PimFixedFrequency)
+                        if (mode == ModeId.Time)
                         {
                             config.TxFrequency_kHz = new Dictionary<TransmitterID, double>
                             {
@@ -392,7 +396,7 @@ namespace Gardezo.UnifyShared.Models
                         m_client.SetTxPowerSetpoint(TransmitterID.Tx2, powerSetpoint2_dBm);
 
                         var result = m_client.ConfigureMode(config);
-                        if (result.Type != ModeConfigurationResult.Code.Success)
+                        if (result.Type != ModeConfigurationResultType.Succeeded)
                             throw new Exception($"iPA Mode Configuration Error: {result.Type}");
 
                         // 300000 ms is 5 minutes.
@@ -424,7 +428,7 @@ namespace Gardezo.UnifyShared.Models
                             // than the interval is followed straight away by the next one.
                             var sleepTime_ms = UPDATE_INTERVAL_MS - sw.ElapsedMilliseconds;
                             if (sleepTime_ms > 0)
-                                await Task.Delay(sleepTime_ms, cancellationToken);
+                                await Task.Delay((int)sleepTime_ms, cancellationToken);
 
                             sw.Restart();
 
@@ -468,7 +472,7 @@ namespace Gardezo.UnifyShared.Models
                                     //                  - if currentRxFreq + step_kHz > end_kHz then we can complete that segment of the sweep.
                                     //
 
-                                    if (mode == ModeId.PimFixedFrequency)
+                                    if (mode == ModeId.Time)
                                     {
                                         // Fixed frequency measurement - one point per poll and we assume that this is the start.
                                         foreach (var p in inputPoints)
@@ -476,10 +480,10 @@ namespace Gardezo.UnifyShared.Models
                                             // A fixed-frequency point is always sent as incomplete
                                             // with iteration 0 and no range, one result per point.
                                             obs.OnNext(new PIMPimometerResult(
-                                                      range_kHz:    null,
-                                                      completed:    false,              // We don't know that it is complete until we restart the sweep.
-                                                      iteration:    0,                  // So we should get an iteration of 0 after the completed event
-                                                      outputPoints: new SortedList<double, ComplexNumber>
+                                                      sweepRange_kHz:    null,
+                                                      complete:    false,              // We don't know that it is complete until we restart the sweep.
+                                                      sweepIteration:    0,                  // So we should get an iteration of 0 after the completed event
+                                                      points: new SortedList<double, ComplexNumber>
                                                         {
                                                             { p.X, new ComplexNumber(p.Y, 0) }
                                                         }));
@@ -513,7 +517,7 @@ namespace Gardezo.UnifyShared.Models
                                             if (step_kHz > 0 && sweepRange_kHz != null && (p.X + step_kHz) > sweepRange_kHz.End)
                                             {
                                                 obs.OnNext(new PIMPimometerResult(sweepRange_kHz,
-                                                                                  completed: true,
+                                                                                  complete: true,
                                                                                   sweepIteration,
                                                                                   outputPoints));
 
@@ -537,8 +541,8 @@ namespace Gardezo.UnifyShared.Models
                                             // Send the complete measurement when available
                                             //
                                             obs.OnNext(new PIMPimometerResult(sweepRange_kHz,
-                                                                              completed: false,
-                                                                              iteration: sweepIteration,
+                                                                              complete: false,
+                                                                              sweepIteration: sweepIteration,
                                                                               outputPoints));
                                             outputPoints = null;
                                         }
@@ -561,12 +565,12 @@ namespace Gardezo.UnifyShared.Models
                             throw new SweepInterruptedException((Interruption)interruption);
 
                         if (!testing)
-                            throw new SweepInterruptedException(Interruption.Explicit);
+                            throw new SweepInterruptedException(Interruption.User);
                     }
                     catch (TaskCanceledException) { }
                     catch (Wellebex.IpaHub.TransportException)
                     {
-                        obs.OnError(new SweepInterruptedException(Interruption.SystemFailure, $"Connection to iPA ({Identifier}) has been lost"));
+                        obs.OnError(new SweepInterruptedException(Interruption.Error, $"Connection to iPA ({Identifier}) has been lost"));
                         return;
                     }
                     catch (Exception ex)
@@ -628,12 +632,12 @@ namespace Gardezo.UnifyShared.Models
                             throw new DeviceLockedException(Identifier);
                         }
 
-                        m_client.SetMode(ModeId.PimSpectrometer);
+                        m_client.SetMode(ModeId.Spectrum);
                         m_client.SetMaxHoldEnabled(false);
 
                         var config = new ModeConfiguration()
                         {
-                            Mode = ModeId.PimSpectrometer,
+                            Mode = ModeId.Spectrum,
                             BandName = bandPortPair.BandName,
                             PortConfigurationId = portConfiguration.Id,
                             RxSweepStep_kHz = rxSweepStep_kHz,
@@ -657,7 +661,7 @@ namespace Gardezo.UnifyShared.Models
                         {
                             var sleepTime_ms = UPDATE_INTERVAL_MS - sw.ElapsedMilliseconds;
                             if (sleepTime_ms > 0)
-                                await Task.Delay(sleepTime_ms, cancellationToken);
+                                await Task.Delay((int)sleepTime_ms, cancellationToken);
 
                             sw.Restart();
 
@@ -670,7 +674,7 @@ namespace Gardezo.UnifyShared.Models
                             if (d.Data.CCID != m_client.SessionId)
                             {
                                 // iPA overrode our session
-                                throw new SweepInterruptedException(Interruption.Explicit);
+                                throw new SweepInterruptedException(Interruption.User);
                             }
 
                             // Did we track a valid measurement type?
@@ -700,7 +704,7 @@ namespace Gardezo.UnifyShared.Models
                                             if (p.X == sweepRange_kHz.End)
                                             {
                                                 obs.OnNext(new PIMSpectrometerResult(sweepRange_kHz,
-                                                                  completed: true,
+                                                                  complete: true,
                                                                   sweepIteration,
                                                                   outputPoints));
 
@@ -722,8 +726,8 @@ namespace Gardezo.UnifyShared.Models
                                         // Send the complete measurement when available
                                         //
                                         obs.OnNext(new PIMSpectrometerResult(sweepRange_kHz,
-                                                          completed: false,
-                                                          iteration: sweepIteration,
+                                                          complete: false,
+                                                          sweepIteration: sweepIteration,
                                                           outputPoints));
 
                                         outputPoints = null;
@@ -735,7 +739,7 @@ namespace Gardezo.UnifyShared.Models
                     catch (TaskCanceledException) { }
                     catch (Wellebex.IpaHub.TransportException)
                     {
-                        obs.OnError(new SweepInterruptedException(Interruption.SystemFailure, $"Connection to iPA ({Identifier}) has been lost"));
+                        obs.OnError(new SweepInterruptedException(Interruption.Error, $"Connection to iPA ({Identifier}) has been lost"));
                         return;
                     }
                     catch (Exception ex)
@@ -810,7 +814,7 @@ namespace Gardezo.UnifyShared.Models
                 throw new DeviceLockedException(Identifier);
             }
 
-            m_client.SetMode(ModeId.PimPalVNA);
+            m_client.SetMode(ModeId.PimPal);
             m_client.StayAwake(true);
         }
 
@@ -823,7 +827,7 @@ namespace Gardezo.UnifyShared.Models
                 // is swallowed so that callers on error paths still reach OnError.
                 m_client.StopPimPalSweep();
 
-                m_client.SetMode(ModeId.VnaIdle);
+                m_client.SetMode(ModeId.Manual);
                 m_client.StayAwake(false);
             }
             catch { }
@@ -859,12 +863,12 @@ namespace Gardezo.UnifyShared.Models
                 // event thread, and the observer is not notified of it.
                 Result result = e.SweepType switch
                 {
-                    SweepType.NoisefloorCharacterisation => e.NoiseFloorResult,
-                    SweepType.ResidualPIM => e.ResidualPimResult,
-                    SweepType.StandardPIM => e.StandardPimResult,
+                    SweepType.NoiseFloor => e.NoiseFloorResult,
+                    SweepType.ResidualPim => e.ResidualPimResult,
+                    SweepType.StandardPim => e.StandardPimResult,
                     SweepType.AnalyserBandpass => e.AnalyserBandpassResult,
                     SweepType.RtfPimBandpass => e.RtfPimBandpassResult,
-                    SweepType.RtfReflBandpass => e.RtfRlBandpassResult,
+                    SweepType.RtfRlBandpass => e.RtfRlBandpassResult,
                     _ => throw new Exception($"Unsupported sweep type: {e.SweepType}"),
                 };
 
@@ -946,7 +950,7 @@ namespace Gardezo.UnifyShared.Models
         /// Success and NotConnected both end an RTF wait loop, so a disconnected RTF stops the loop
         /// instead of waiting forever.
         /// </summary>
-        private bool isFinishedState(DtpState? state) => (state == DtpState.Success || state == DtpState.NotConnected);
+        private bool isFinishedState(DtpState? state) => (state == DtpState.Ready || state == DtpState.Disconnected);
 
         private void OnRtfCalUpdateProgress(int progress)
         {
@@ -1036,7 +1040,7 @@ namespace Gardezo.UnifyShared.Models
 
                             var config = new ModeConfiguration()
                             {
-                                Mode = ModeId.PimRTF,
+                                Mode = ModeId.Dtp,
                                 Product = product,
                                 BandName = bandPortPair.BandName,
                                 PortConfigurationId = bandPortPair.PortConfigurationId,
@@ -1072,12 +1076,12 @@ namespace Gardezo.UnifyShared.Models
                             }
 
                             m_client.SetMaxHoldEnabled(false);
-                            m_client.SetMode(ModeId.PimRTF);
+                            m_client.SetMode(ModeId.Dtp);
                             m_client.SetTxPowerSetpoint(TransmitterID.Tx1, powerSetpoint1_dBm);
                             m_client.SetTxPowerSetpoint(TransmitterID.Tx2, powerSetpoint2_dBm);
 
                             var result = m_client.ConfigureMode(config);
-                            if (result.Type != ModeConfigurationResult.Code.Success)
+                            if (result.Type != ModeConfigurationResultType.Succeeded)
                                 throw new Exception($"iPA Mode Configuration Error: {result.Type}");
 
                             m_client.SetSetting("TestDuration_ms", 300000); // 5 mins
@@ -1086,7 +1090,7 @@ namespace Gardezo.UnifyShared.Models
                             // or RL failure left over from an earlier sweep is not taken for this
                             // one.
                             m_rtfSweepResultEvent.Reset();
-                            m_client.StartRtfSweep(MeasurementType.REFLECTOMETER, calculateDistanceOnIpa, checkRl);
+                            m_client.StartRtfSweep(MeasurementType.DTF, calculateDistanceOnIpa, checkRl);
 
                             DtpState? state = null;
                             Interruption? interruption = null;
@@ -1102,7 +1106,7 @@ namespace Gardezo.UnifyShared.Models
                             {
                                 var sleepTime_ms = UPDATE_INTERVAL_MS - sw.ElapsedMilliseconds;
                                 if (sleepTime_ms > 0)
-                                    await Task.Delay(sleepTime_ms, cancellationToken);
+                                    await Task.Delay((int)sleepTime_ms, cancellationToken);
 
                                 sw.Restart();
 
@@ -1112,7 +1116,7 @@ namespace Gardezo.UnifyShared.Models
                                 state = d.Data.Rtf.State;
 
                                 // Did we track a valid measurement type?
-                                if (d.Measurements.TryGetValue(ModeId.PimRTF, out var m))
+                                if (d.Measurements.TryGetValue(ModeId.Dtp, out var m))
                                 {
                                     // Point sets 1 and 3 feed the standard and enhanced traces in
                                     // reflectometer mode. The PIM RTF sweep uses sets 0 and 2.
@@ -1143,7 +1147,7 @@ namespace Gardezo.UnifyShared.Models
                             // Cancellation is checked after the loop and raised as an explicit
                             // interruption, unlike the PIM sweeps, which end quietly.
                             if (cancellationToken.IsCancellationRequested)
-                                throw new SweepInterruptedException(Interruption.Explicit);
+                                throw new SweepInterruptedException(Interruption.User);
 
                             if (interruption != null)
                                 throw new SweepInterruptedException((Interruption)interruption);
@@ -1152,7 +1156,7 @@ namespace Gardezo.UnifyShared.Models
                             // finished. Waiting is capped at 20 s. An RL check failure also sets
                             // this event, so the wait returns early in that case.
                             if (!m_rtfSweepResultEvent.WaitOne(RTF_SWEEP_RESULT_EVENT_TIMEOUT_MS))
-                                throw new SweepInterruptedException(Interruption.SystemFailure, "Sweep timed out");
+                                throw new SweepInterruptedException(Interruption.Error, "Sweep timed out");
 
                             if (m_rtfSweepResultEventArgs.Error != null)
                                 throw new Exception(m_rtfSweepResultEventArgs.Error);
@@ -1174,7 +1178,7 @@ namespace Gardezo.UnifyShared.Models
                         catch (TaskCanceledException) { }
                         catch (Wellebex.IpaHub.TransportException)
                         {
-                            obs.OnError(new SweepInterruptedException(Interruption.SystemFailure, $"Connection to iPA ({Identifier}) has been lost"));
+                            obs.OnError(new SweepInterruptedException(Interruption.Error, $"Connection to iPA ({Identifier}) has been lost"));
                             return;
                         }
                         catch (Exception ex)
@@ -1234,7 +1238,7 @@ namespace Gardezo.UnifyShared.Models
 
             return new ModeConfiguration()
             {
-                Mode = ModeId.PimRTF,
+                Mode = ModeId.Dtp,
                 Product = props.Product.Order,
                 BandName = bandPortPair.BandName,
                 PortConfigurationId = portConfiguration.Id,
@@ -1293,12 +1297,12 @@ namespace Gardezo.UnifyShared.Models
                             }
 
                             m_client.SetMaxHoldEnabled(false);
-                            m_client.SetMode(ModeId.PimRTF);
+                            m_client.SetMode(ModeId.Dtp);
                             m_client.SetTxPowerSetpoint(TransmitterID.Tx1, props.PowerSetpoint1_dBm);
                             m_client.SetTxPowerSetpoint(TransmitterID.Tx2, props.PowerSetpoint2_dBm);
 
                             var result = m_client.ConfigureMode(config);
-                            if (result.Type != ModeConfigurationResult.Code.Success)
+                            if (result.Type != ModeConfigurationResultType.Succeeded)
                                 throw new Exception($"iPA Mode Configuration Error: {result.Type}");
 
                             m_client.SetSetting("TestDuration_ms", 300000); // 5 mins
@@ -1319,7 +1323,7 @@ namespace Gardezo.UnifyShared.Models
                             {
                                 var sleepTime_ms = UPDATE_INTERVAL_MS - sw.ElapsedMilliseconds;
                                 if (sleepTime_ms > 0)
-                                    await Task.Delay(sleepTime_ms, cancellationToken);
+                                    await Task.Delay((int)sleepTime_ms, cancellationToken);
 
                                 sw.Restart();
 
@@ -1336,13 +1340,13 @@ namespace Gardezo.UnifyShared.Models
                             }
 
                             if (cancellationToken.IsCancellationRequested)
-                                throw new SweepInterruptedException(Interruption.Explicit);
+                                throw new SweepInterruptedException(Interruption.User);
 
                             if (interruption != null)
                                 throw new SweepInterruptedException((Interruption)interruption);
 
                             if (!m_rtfSweepResultEvent.WaitOne(RTF_SWEEP_RESULT_EVENT_TIMEOUT_MS))
-                                throw new SweepInterruptedException(Interruption.SystemFailure, "Sweep timed out");
+                                throw new SweepInterruptedException(Interruption.Error, "Sweep timed out");
 
                             // An RL failure is checked before the result's error, so a failed RL
                             // check is reported in preference to the sweep error.
@@ -1359,7 +1363,7 @@ namespace Gardezo.UnifyShared.Models
                         catch (TaskCanceledException) { }
                         catch (Wellebex.IpaHub.TransportException)
                         {
-                            obs.OnError(new SweepInterruptedException(Interruption.SystemFailure, $"Connection to iPA ({Identifier}) has been lost"));
+                            obs.OnError(new SweepInterruptedException(Interruption.Error, $"Connection to iPA ({Identifier}) has been lost"));
                             return;
                         }
                         catch (Exception ex)
@@ -1422,12 +1426,12 @@ namespace Gardezo.UnifyShared.Models
                             }
 
                             m_client.SetMaxHoldEnabled(false);
-                            m_client.SetMode(ModeId.PimRTF);
+                            m_client.SetMode(ModeId.Dtp);
                             m_client.SetTxPowerSetpoint(TransmitterID.Tx1, props.PowerSetpoint1_dBm);
                             m_client.SetTxPowerSetpoint(TransmitterID.Tx2, props.PowerSetpoint2_dBm);
 
                             var result = m_client.ConfigureMode(config);
-                            if (result.Type != ModeConfigurationResult.Code.Success)
+                            if (result.Type != ModeConfigurationResultType.Succeeded)
                                 throw new Exception($"iPA Mode Configuration Error: {result.Type}");
 
                             m_client.SetSetting("TestDuration_ms", 300000); // 5 mins
@@ -1437,7 +1441,7 @@ namespace Gardezo.UnifyShared.Models
                             m_rtfSweepResultEvent.Reset();
                             // RL checking is always requested for this sweep, whatever the checkRl
                             // argument says.
-                            m_client.StartRtfSweep(MeasurementType.PIMOMETER, calculateDistanceOnIpa, true);
+                            m_client.StartRtfSweep(MeasurementType.DTP, calculateDistanceOnIpa, true);
 
                             DtpState? state = null;
                             Interruption? interruption = null;
@@ -1450,7 +1454,7 @@ namespace Gardezo.UnifyShared.Models
                             {
                                 var sleepTime_ms = UPDATE_INTERVAL_MS - sw.ElapsedMilliseconds;
                                 if (sleepTime_ms > 0)
-                                    await Task.Delay(sleepTime_ms, cancellationToken);
+                                    await Task.Delay((int)sleepTime_ms, cancellationToken);
 
                                 sw.Restart();
 
@@ -1460,7 +1464,7 @@ namespace Gardezo.UnifyShared.Models
                                 state = d.Data.Rtf.State;
 
                                 // Did we track a valid measurement type?
-                                if (d.Measurements.TryGetValue(ModeId.PimRTF, out var m))
+                                if (d.Measurements.TryGetValue(ModeId.Dtp, out var m))
                                 {
                                     if (m.Points.TryGetValue(0, out var inputPoints))
                                     {
@@ -1487,13 +1491,13 @@ namespace Gardezo.UnifyShared.Models
                             }
 
                             if (cancellationToken.IsCancellationRequested)
-                                throw new SweepInterruptedException(Interruption.Explicit);
+                                throw new SweepInterruptedException(Interruption.User);
 
                             if (interruption != null)
                                 throw new SweepInterruptedException((Interruption)interruption);
 
                             if (!m_rtfSweepResultEvent.WaitOne(RTF_SWEEP_RESULT_EVENT_TIMEOUT_MS))
-                                throw new SweepInterruptedException(Interruption.SystemFailure, "Sweep timed out");
+                                throw new SweepInterruptedException(Interruption.Error, "Sweep timed out");
 
                             if (m_rlCheckFailedException != null)
                                 throw m_rlCheckFailedException;
@@ -1515,7 +1519,7 @@ namespace Gardezo.UnifyShared.Models
                         catch (TaskCanceledException) { }
                         catch (Wellebex.IpaHub.TransportException)
                         {
-                            obs.OnError(new SweepInterruptedException(Interruption.SystemFailure, $"Connection to iPA ({Identifier}) has been lost"));
+                            obs.OnError(new SweepInterruptedException(Interruption.Error, $"Connection to iPA ({Identifier}) has been lost"));
                             return;
                         }
                         catch (Exception ex)
@@ -1566,7 +1570,7 @@ namespace Gardezo.UnifyShared.Models
                 // The estimators are shared instance members, and their data type is switched on
                 // every call. Two distance calculations running at once would therefore change
                 // each other's settings.
-                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.Power;
+                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.PIM;
                 // The zero-pad factor is derived from the frequency points, using a 0.2 setting,
                 // before each profile is made.
                 ModifiedCovarianceEstimator.Settings.SetOptimalZeroPadFactor(frequencyPoints_kHz, 0.2);
@@ -1590,7 +1594,7 @@ namespace Gardezo.UnifyShared.Models
             //
             try
             {
-                PeriodogramEstimator.Settings.MeasDataType = DataType.Power;
+                PeriodogramEstimator.Settings.MeasDataType = DataType.PIM;
                 PeriodogramEstimator.Settings.SetOptimalZeroPadFactor(frequencyPoints_kHz, 0.2);
                 var result = PeriodogramEstimator.GetRangeProfile(frequencyPoints_kHz, powerPoints_dBm, phasePoints_deg, null);
                 standardPoints = new SortedList<double, double>(result.Points.Count);
@@ -1625,7 +1629,7 @@ namespace Gardezo.UnifyShared.Models
             //
             try
             {
-                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.ComplexGamma;
+                ModifiedCovarianceEstimator.Settings.MeasDataType = DataType.RETURN_LOSS;
                 ModifiedCovarianceEstimator.Settings.SetOptimalZeroPadFactor(frequencyPoints_kHz, 0.2);
                 var result = ModifiedCovarianceEstimator.GetRangeProfile(frequencyPoints_kHz, complexPoints);
                 results.enhancedPoints = new SortedList<double, double>(result.Points.Count);
@@ -1646,7 +1650,7 @@ namespace Gardezo.UnifyShared.Models
             //
             try
             {
-                PeriodogramEstimator.Settings.MeasDataType = DataType.ComplexGamma;
+                PeriodogramEstimator.Settings.MeasDataType = DataType.RETURN_LOSS;
                 PeriodogramEstimator.Settings.SetOptimalZeroPadFactor(frequencyPoints_kHz, 0.2);
                 var result = PeriodogramEstimator.GetRangeProfile(frequencyPoints_kHz, complexPoints);
                 results.standardPoints = new SortedList<double, double>(result.Points.Count);
@@ -1706,7 +1710,7 @@ namespace Gardezo.UnifyShared.Models
                         PortConfigurationId = d.Data.PortConfigurationId;
 
                         // Every RTF state other than NotConnected counts as connected.
-                        bool rtfConnected = d.Data.Rtf.State != DtpState.NotConnected;
+                        bool rtfConnected = d.Data.Rtf.State != DtpState.Disconnected;
 
                         // Set raises a change notification only when a value differs, so unchanged
                         // RTF data each second raises nothing.

@@ -7,6 +7,7 @@ using Gardezo.PimPalClient;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Wellebex.IpaHub;
+using Sweep = Gardezo.PimPalClient.Sweep;
 
 namespace Gardezo.UnifyShared.Models
 {
@@ -356,7 +357,7 @@ namespace Gardezo.UnifyShared.Models
             // Every mode configuration is accepted and reported as Configured; it is kept without
             // validation.
             m_modeConfiguration = config;
-            return new ModeConfigurationResult { Type = ModeConfigurationResultType.Configured };
+            return new ModeConfigurationResult { Type = ModeConfigurationResultType.Succeeded };
         }
 
         public void ConnectIVA(string serialNumber)
@@ -947,7 +948,7 @@ namespace Gardezo.UnifyShared.Models
             return false;
         }
 
-        public bool StartOSLSweep(Calibration.OslStandard s)
+        public bool StartOSLSweep(Platform.Calibration.OslStandard s)
         {
             return false;
         }
@@ -1040,6 +1041,112 @@ namespace Gardezo.UnifyShared.Models
         public double? GetPimPalTemperature()
         {
             return null;
+        }
+
+        // Members of the iPA client that the simulated iPA holds as plain state: no switch
+        // modules, no Wi-Fi module, no 12 V output hardware; what is set is read back.
+        IxaInstrumentState m_ixaInstrumentState;
+        IxaTxSwitchModuleState m_ixaTxSwitchModuleState;
+        IxaRtfSwitchModuleState m_ixaRtfSwitchModuleState;
+        int m_portConfigurationId;
+        string m_bandName;
+        bool m_dc12vOn;
+
+        public double GetMonitorPortGain_dB(TransceiverId trId, FrontPort rxPort)
+        {
+            return 0;
+        }
+
+        public Dictionary<ModeId, Dictionary<string, MeasurementData>> GetAllBandPortPairMeasurements()
+        {
+            return new Dictionary<ModeId, Dictionary<string, MeasurementData>>();
+        }
+
+        public void SetIxaInstrumentState(IxaInstrumentState state)
+        {
+            m_ixaInstrumentState = state;
+        }
+
+        public IxaInstrumentState GetIxaInstrumentState()
+        {
+            return m_ixaInstrumentState;
+        }
+
+        public void SetIxaTxSwitchModuleState(IxaTxSwitchModuleState state)
+        {
+            m_ixaTxSwitchModuleState = state;
+        }
+
+        public IxaTxSwitchModuleState GetIxaTxSwitchModuleState()
+        {
+            return m_ixaTxSwitchModuleState;
+        }
+
+        public void SetIxaRtfSwitchModuleState(IxaRtfSwitchModuleState state)
+        {
+            m_ixaRtfSwitchModuleState = state;
+        }
+
+        public IxaRtfSwitchModuleState GetIxaRtfSwitchModuleState()
+        {
+            return m_ixaRtfSwitchModuleState;
+        }
+
+        public void SetTxSwitchModuleRelays(TxSwitchModuleRelays state)
+        {
+        }
+
+        public void SetTxSwitchModuleLeds(bool solid1, bool solid2, bool flash1, bool flash2)
+        {
+        }
+
+        public List<int> GetDtpCalKeys(ModeConfiguration config)
+        {
+            return new List<int>();
+        }
+
+        public string GetWifiModuleFccId()
+        {
+            return string.Empty;
+        }
+
+        public void CreateInstrumentXml(string model, string build, string serialNumber, string coreConf, string stateConf)
+        {
+        }
+
+        public void SetPowerControlEnabled(bool enabled)
+        {
+        }
+
+        public int GetPortConfigurationId()
+        {
+            return m_portConfigurationId;
+        }
+
+        public void SetPortConfigurationId(int portConfigurationId)
+        {
+            m_portConfigurationId = portConfigurationId;
+        }
+
+        public void SetBandName(string bandName)
+        {
+            m_bandName = bandName;
+        }
+
+        public void SetPortConfigurationIdAndBandName(int portConfigurationId, string bandName)
+        {
+            m_portConfigurationId = portConfigurationId;
+            m_bandName = bandName;
+        }
+
+        public bool GetDc12vOn()
+        {
+            return m_dc12vOn;
+        }
+
+        public void SetDc12vOn(bool on)
+        {
+            m_dc12vOn = on;
         }
     }
 }

@@ -6,6 +6,8 @@ using OxyPlot;
 using Gardezo.Platform.Plots;
 using Gardezo.Platform.Units;
 using OxyPlot.Axes;
+using MarkerType = Gardezo.Platform.Plots.MarkerType;
+using Gardezo.UnifyShared.Enums;
 
 
 namespace Gardezo.UnifyShared.Models
@@ -62,12 +64,12 @@ namespace Gardezo.UnifyShared.Models
                     // Switching to a manual peak or valley type resets the threshold to a default
                     // that lets every extremum qualify. For example, -150 for peaks accepts maxima
                     // at or above it, and 30 for valleys accepts minima at or below it.
-                    if (m_marker.Type == MarkerType.PeakManual || m_marker.Type == MarkerType.ValleyManual)
+                    if (m_marker.Type == MarkerType.LocalMax || m_marker.Type == MarkerType.LocalMin)
                     {
                         XValue = 0;
-                        YValue = m_marker.Type == MarkerType.PeakManual ? -150 : 30;
+                        YValue = m_marker.Type == MarkerType.LocalMax ? -150 : 30;
                     }
-                    else if (m_marker.Type == MarkerType.XY)
+                    else if (m_marker.Type == MarkerType.Absolute)
                     {
                         // Switching to XY keeps the marker where it currently sits, so it does not
                         // jump to the origin.
@@ -93,12 +95,12 @@ namespace Gardezo.UnifyShared.Models
 
             // These initial thresholds match the defaults applied when the type changes later, so
             // a marker loaded as manual peak or valley starts out the same way.
-            if (m_marker.Type == MarkerType.PeakManual)
+            if (m_marker.Type == MarkerType.LocalMax)
             {
                 m_yValue = -150;
             }
 
-            if (m_marker.Type == MarkerType.ValleyManual)
+            if (m_marker.Type == MarkerType.LocalMin)
             {
                 m_yValue = 30;
             }
@@ -292,12 +294,12 @@ namespace Gardezo.UnifyShared.Models
         {
             switch (Type)
             {
-                case MarkerType.XY:
+                case MarkerType.Absolute:
                     break;
 
-                case MarkerType.Trace:
-                case MarkerType.PeakManual:
-                case MarkerType.ValleyManual:
+                case MarkerType.Value:
+                case MarkerType.LocalMax:
+                case MarkerType.LocalMin:
                     var xDataRange = trace.XDataRange;
                     if (!double.IsNaN(xDataRange.Start) && !double.IsNaN(xDataRange.End))
                     {
@@ -324,7 +326,7 @@ namespace Gardezo.UnifyShared.Models
         {
             // Only the auto-peak types depend on the visible window, so zooming or panning
             // re-evaluates just those.
-            if (Type == MarkerType.PeakPlus || Type == MarkerType.PeakMinus)
+            if (Type == MarkerType.Max || Type == MarkerType.Min)
             {
                 UpdateMarker();
             }
@@ -335,11 +337,11 @@ namespace Gardezo.UnifyShared.Models
             IEnumerable<DataPoint> points = null;
             switch (Type)
             {
-                case MarkerType.Trace:
+                case MarkerType.Value:
                     points = m_points;
                     break;
 
-                case MarkerType.PeakPlus:
+                case MarkerType.Max:
                     if (m_points != null && m_plotXAxis != null)
                     {
                         var xMin = m_plotXAxis.ActualMinimum;
@@ -358,7 +360,7 @@ namespace Gardezo.UnifyShared.Models
                     }
                     break;
 
-                case MarkerType.PeakMinus:
+                case MarkerType.Min:
                     if (m_points != null && m_plotXAxis != null)
                     {
                         var xMin = m_plotXAxis.ActualMinimum;
@@ -375,17 +377,17 @@ namespace Gardezo.UnifyShared.Models
                     }
                     break;
 
-                case MarkerType.PeakManual:
+                case MarkerType.LocalMax:
                     if (m_maxima != null)
                         points = m_maxima.Where(p => p.Y >= YValue).ToList();
                     break;
 
-                case MarkerType.ValleyManual:
+                case MarkerType.LocalMin:
                     if (m_minima != null)
                         points = m_minima.Where(p => p.Y <= YValue).ToList();
                     break;
 
-                case MarkerType.XY:
+                case MarkerType.Absolute:
                 default:
                     // XY markers and any unhandled types place the marker directly at the target
                     // coordinates and skip the validity update below.
@@ -423,7 +425,7 @@ namespace Gardezo.UnifyShared.Models
 
             // Null points mean no data or no axis yet, so the marker is invalid. An empty
             // candidate list is invalid too.
-            IsValid = Type == MarkerType.XY || (points != null && points.Count() > 0);
+            IsValid = Type == MarkerType.Absolute || (points != null && points.Count() > 0);
         }
 
         #endregion

@@ -219,7 +219,7 @@ namespace Gardezo.UnifyShared.Models
                 if (IsNop)
                 {
                     CompatibleRange = Range.Empty;
-                    SourceCompatibility = BinarySourceCompatibility.Fully;
+                    SourceCompatibility = BinarySourceCompatibility.Full;
                 }
 
                 else if (!(!Model.DataIsSideLoaded && !IsMemoryMath) || Operand.DataIsSideLoaded)
@@ -231,13 +231,13 @@ namespace Gardezo.UnifyShared.Models
                     if (source == null || operand == null)
                     {
                         CompatibleRange = Range.Empty;
-                        SourceCompatibility = BinarySourceCompatibility.Fully;
+                        SourceCompatibility = BinarySourceCompatibility.Full;
                     }
                     //no data
                     else if (!source.CompleteSweep || !operand.CompleteSweep)
                     {
                         CompatibleRange = source.XIntersect(operand);
-                        SourceCompatibility = BinarySourceCompatibility.Fully;
+                        SourceCompatibility = BinarySourceCompatibility.Full;
                     }
                     //both compatible
                     else
@@ -254,30 +254,30 @@ namespace Gardezo.UnifyShared.Models
                         || !Model.XAxisUnit.CanConvert(Operand.XAxisUnit)))
                     {
                         CompatibleRange = Range.Empty;
-                        SourceCompatibility = BinarySourceCompatibility.NotCompatible;
+                        SourceCompatibility = BinarySourceCompatibility.Nill;
                     }
                     else if (Model.XAxisUnit.GetCategory() != Operand.XAxisUnit.GetCategory())
                     {
                         CompatibleRange = Range.Empty;
-                        SourceCompatibility = BinarySourceCompatibility.NotCompatible;
+                        SourceCompatibility = BinarySourceCompatibility.Nill;
                     }
                     else
                     {
                         Range rangeSource, rangeOperand;
                         switch (Model.Type)
                         {
-                            case MeasurementType.IQ:
-                            case MeasurementType.Swp_Fast:
-                            case MeasurementType.Swp_Fast_2:
-                            case MeasurementType.OBW:
-                            case MeasurementType.IBW:
+                            case MeasurementType.ReturnLoss:
+                            case MeasurementType.CableLoss:
+                            case MeasurementType.Spectrum:
+                            case MeasurementType.Transmission:
+                            case MeasurementType.PIM:
                                 if (Model.XAxisUnit.GetCategory() == UnitCategory.Frequency)
                                 {
                                     // The source range comes from Range_kHz when the instrument
                                     // type is IVA and from RxRange_kHz otherwise, converted from
                                     // hertz into the trace's X unit.
-                                    rangeSource = Model.XAxisUnit.Convert(Model.InstrumentType1 == InstrumentType.IVA ? Model.Range_kHz : Model.RxRange_kHz, Unit.Hertz);
-                                    rangeOperand = Model.XAxisUnit.Convert(Operand.InstrumentType1 == InstrumentType.IVA ? Operand.Range_kHz : Operand.RxRange_kHz, Unit.Hertz);
+                                    rangeSource = Model.XAxisUnit.Convert(Model.InstrumentType1 == InstrumentType.IVA ? Model.Range_kHz : Model.RxRange_kHz, Unit.Hz);
+                                    rangeOperand = Model.XAxisUnit.Convert(Operand.InstrumentType1 == InstrumentType.IVA ? Operand.Range_kHz : Operand.RxRange_kHz, Unit.Hz);
                                 }
                                 else
                                 {
@@ -289,9 +289,9 @@ namespace Gardezo.UnifyShared.Models
                                 break;
 
                             case MeasurementType.DTF:
-                            case MeasurementType.CMT:
-                                rangeSource = new Range(0, Model.XAxisUnit.Convert(Model.DTFRange_m, Unit.Meters));
-                                rangeOperand = new Range(0, Model.XAxisUnit.Convert(Operand.DTFRange_m, Unit.Meters));
+                            case MeasurementType.DTP:
+                                rangeSource = new Range(0, Model.XAxisUnit.Convert(Model.DTFRange_m, Unit.m));
+                                rangeOperand = new Range(0, Model.XAxisUnit.Convert(Operand.DTFRange_m, Unit.m));
                                 break;
 
                             default:
@@ -314,25 +314,25 @@ namespace Gardezo.UnifyShared.Models
                             // the source grid.
                             if (rangeSource.Step == rangeOperand.Step)
                             {
-                                SourceCompatibility = BinarySourceCompatibility.Fully;
+                                SourceCompatibility = BinarySourceCompatibility.Full;
                             }
                             else
                             {
-                                SourceCompatibility = BinarySourceCompatibility.NeedsInterpolation;
+                                SourceCompatibility = BinarySourceCompatibility.SameRange;
                             }
                         }
                         // Check if traces are compatible with x-axis clipping
                         else if (rangeSource.Intersect(rangeOperand).IsEmpty)
                         {
                             CompatibleRange = Range.Empty;
-                            SourceCompatibility = BinarySourceCompatibility.NotCompatible;
+                            SourceCompatibility = BinarySourceCompatibility.Nill;
                         }
                         else
                         {
                             // The ranges partly overlap, so the math is limited to the shared X
                             // interval.
                             CompatibleRange = rangeSource.Intersect(rangeOperand);
-                            SourceCompatibility = BinarySourceCompatibility.NeedsClipping;
+                            SourceCompatibility = BinarySourceCompatibility.PartialRange;
                         }
                     }
                 }

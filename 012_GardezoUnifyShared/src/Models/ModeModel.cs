@@ -500,7 +500,7 @@ namespace Gardezo.UnifyShared.Models
                 {
                     MeasurementFailed?.Invoke(this, new SweepInterruptedException(Interruption.User));
                 }
-                else if (exception == null || (exception as SweepInterruptedException)?.Interruption == Interruption.Success)
+                else if (exception == null || (exception as SweepInterruptedException)?.Interruption == Interruption.Timer)
                 {
                     MeasurementSucceeded?.Invoke(this, EventArgs.Empty);
                 }
@@ -515,7 +515,7 @@ namespace Gardezo.UnifyShared.Models
                             (rce.Ports.Contains(FrontPort.Port1) && rce.Ports.Contains(FrontPort.Port2)) ? "Port 1 & 2" :
                             (rce.Ports.Contains(FrontPort.Port1)) ? "Port 1" : "Port 2";
 
-                        var sourceString = (rce.Source == RlFailureSource.Reflectometer) ? Strings.T("Notification_RLTestFail_Summary") : Strings.T("Notification_SweptRLTestFail_Summary");
+                        var sourceString = (rce.Source == RlFailureSource.Rtf) ? Strings.T("Notification_RLTestFail_Summary") : Strings.T("Notification_SweptRLTestFail_Summary");
                         var response = await AppResources.Popupper.Prompt(rce.Identifier + " " + Strings.T("Notification_RLTestFail_Title", new object[] { portString }), sourceString, Strings.T("Continue"), Strings.T("Abort"));
                         // Continue restarts the measurement with the return-loss check turned off.
                         if (response)
@@ -534,7 +534,7 @@ namespace Gardezo.UnifyShared.Models
                     {
                         await AppResources.Popupper.Alert(Strings.T("Error_SweepFailure"), Strings.T("Error_ConnectionLostMessage"), Strings.T("Ok"));
                     }
-                    else if ((exception as SweepInterruptedException)?.Interruption == Interruption.ChannelDown && AppResources.Popupper != null)
+                    else if ((exception as SweepInterruptedException)?.Interruption == Interruption.Error && AppResources.Popupper != null)
                     {
                         await AppResources.Popupper.Alert(Strings.T("Error_SweepFailure"), exception.Message, Strings.T("Ok"));
                     }
@@ -837,9 +837,9 @@ namespace Gardezo.UnifyShared.Models
         {
             switch (trace.Type)
             {
-                case MeasurementType.Scalar:
-                case MeasurementType.RI:
-                case MeasurementType.RR:
+                case MeasurementType.ReturnLoss:
+                case MeasurementType.CableLoss:
+                case MeasurementType.DTF:
                     return new ReflectometerSource(trace);
                 case MeasurementType.Spectrum:
                     return new SpectrometerSource(trace);
@@ -849,10 +849,10 @@ namespace Gardezo.UnifyShared.Models
                         return null;
                     }
                     return new TransometerSource(trace);
-                case MeasurementType.IMD:
-                case MeasurementType.Intermod:
+                case MeasurementType.PIM:
+                case MeasurementType.DTP:
                     return new PimometerSource(trace);
-                case MeasurementType.PimFinder:
+                case MeasurementType.PIMFinder:
                     return new PimFinderSource(trace);
                 default:
                     // An unknown measurement type throws inside the update continuation, which

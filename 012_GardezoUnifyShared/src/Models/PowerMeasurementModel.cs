@@ -1,5 +1,7 @@
 using GalaSoft.MvvmLight;
 using Gardezo.Platform;
+using Range = Gardezo.Platform.Range;
+using Gardezo.Platform.Plots;
 
 namespace Gardezo.UnifyShared.Models
 {

@@ -8,6 +8,9 @@ using Gardezo.UnifyShared.Data;
 using Gardezo.Platform;
 using Gardezo.Platform.Units;
 using Gardezo.Platform.Plots;
+using Range = Gardezo.Platform.Range;
+using MeasurementType = Gardezo.Platform.MeasurementType;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.Models
 {
@@ -211,9 +214,9 @@ namespace Gardezo.UnifyShared.Models
 
                             // Time-domain X units plot against distance, temporal ones against
                             // time; any other category except frequency aborts the whole load.
-                            if (limit.XUnit.GetCategory() == UnitCategory.TimeDomain)
+                            if (limit.XUnit.GetCategory() == UnitCategory.Time)
                                 xAxisType = XAxisType.Distance;
-                            else if (limit.XUnit.GetCategory() == UnitCategory.Temporal)
+                            else if (limit.XUnit.GetCategory() == UnitCategory.Time)
                                 xAxisType = XAxisType.Time;
                             else if (limit.XUnit.GetCategory() == UnitCategory.Frequency)
                                 xAxisType = XAxisType.Frequency;
@@ -234,9 +237,9 @@ namespace Gardezo.UnifyShared.Models
 
                             // Impulse limits are shown on the magnitude trace, matching how
                             // impulse traces are plotted below.
-                            if (limit.MeasurementType == MeasurementType.Impulse)
+                            if (limit.MeasurementType == MeasurementType.DTF)
                             {
-                                limit.MeasurementType = MeasurementType.Magnitude;
+                                limit.MeasurementType = MeasurementType.ReturnLoss;
                             }
 
                             newLimits.Add(limit);
@@ -245,7 +248,7 @@ namespace Gardezo.UnifyShared.Models
                         // For impulse tests the magnitude trace is put first when the list does
                         // not already start with one; State must be non-null here or the load
                         // fails into the catch.
-                        if (State.TestType == TestType.Impulse && plotData.Traces.FirstOrDefault()?.Data?.Type != MeasurementType.Magnitude)
+                        if (State.TestType == TestType.DTF && plotData.Traces.FirstOrDefault()?.Data?.Type != MeasurementType.ReturnLoss)
                         {
                             plotData.Traces.Reverse();
                         }
@@ -261,7 +264,7 @@ namespace Gardezo.UnifyShared.Models
                             // InstrumentType.None, while a test with no devices throws.
                             var deviceModel = Devices.First().Item1.Model;
                             var instrumentType = AppResources.InstrumentManager.InstrumentsByModel.TryGetValue(deviceModel, out var instrument) ? instrument.Type : Gardezo.UnifyShared.Enums.InstrumentType.None;
-                            var measurementType = trace.Data.Type == MeasurementType.Impulse ? MeasurementType.Magnitude : trace.Data.Type;
+                            var measurementType = trace.Data.Type == MeasurementType.DTF ? MeasurementType.ReturnLoss : trace.Data.Type;
                             // Without a stored Y unit the first format listed for the measurement
                             // type is used.
                             var yUnit = trace.Data.YUnit ?? TraceModel.Formats[measurementType].First();
@@ -282,7 +285,7 @@ namespace Gardezo.UnifyShared.Models
                             // exception if it has several.
                             traceModel.Set(instrumentType, measurementType, yUnit, deviceModel, Time.Units.Contains(trace.Data.XUnit),
                                            null, State.Band, null, null,
-                                           Frequency.Units.Contains(trace.Data.XUnit) ? Frequency.kHz.Convert(trace.Data.Range, trace.Data.XUnit) : State.Rx_kHz.SingleOrDefault(), null, null,
+                                           Frequency.Units.Contains(trace.Data.XUnit) ? Unit.kHz.Convert(trace.Data.Range, trace.Data.XUnit) : State.Rx_kHz.SingleOrDefault(), null, null,
                                            State.P1SP_dBm ?? 0.0, State.P2SP_dBm ?? 0.0);
 
                             traceModel.Range_kHz = traceModel.RxRange_kHz;
@@ -293,12 +296,12 @@ namespace Gardezo.UnifyShared.Models
 
                             foreach (var pm in trace.PowerMeasurements)
                             {
-                                var result = new PowerMeasurementResult(pm);
+                                var pmResult = new PowerMeasurementResult(pm);
                                 // Results are recomputed from the real part of each stored point
                                 // rather than read back.
-                                result.Update(traceModel.ProcessedData.Points.Select(p => new PointD(p.Key, p.Value.Real)),
+                                pmResult.Update(traceModel.ProcessedData.Points.Select(p => new PointD(p.Key, p.Value.Real)),
                                               traceModel.XAxisUnit, traceModel.Format, trace.Data.IFBandwidth_kHz, trace.Data.HPBandwidth_kHz);
-                                traceModel.PowerMeasurementResults.Add(result);
+                                traceModel.PowerMeasurementResults.Add(pmResult);
                                 traceModel.AddPowerMeasurement(new PowerMeasurementModel(pm));
                             }
 
@@ -325,7 +328,7 @@ namespace Gardezo.UnifyShared.Models
                             {
                                 traceModel.IsVisible = trace.Visible.Value;
                             }
-                            else if (State.TestType == TestType.Impulse)
+                            else if (State.TestType == TestType.DTF)
                             {
                                 var rawTraces = plotData.Traces.Where(x => x.Data?.Type == trace.Data?.Type);
                                 // Without a stored visibility, impulse tests show only the last
@@ -340,7 +343,7 @@ namespace Gardezo.UnifyShared.Models
                             traceModels.Add(traceModel);
 
                             // Flags the result when any trace's X unit was not the preferred one.
-                            converted |= !trace.Data.XUnit.IsPreferred();
+                            converted |= !PreferredUnit.IsPreferred(trace.Data.XUnit);
                         }
 
                         foreach (var limit1 in newLimits)
@@ -357,7 +360,7 @@ namespace Gardezo.UnifyShared.Models
                             // be found; empty ranges leave the axis as is.
                             if (!Range.IsNullOrEmpty(zoomX[i]))
                             {
-                                var xAxis = viewModel.Plot.GetAxisOrDefault(viewModel.XAxis.ToString());
+                                var xAxis = viewModel.Plot.GetAxisOrDefault(viewModel.XAxis.ToString(), null);
                                 if (xAxis != null)
                                 {
                                     xAxis.Zoom(zoomX[i].Start, zoomX[i].End);
@@ -366,7 +369,7 @@ namespace Gardezo.UnifyShared.Models
 
                             if (!Range.IsNullOrEmpty(zoomY[i]))
                             {
-                                var yAxis = viewModel.Plot.GetAxisOrDefault(viewModel.YAxisKey.ToString());
+                                var yAxis = viewModel.Plot.GetAxisOrDefault(viewModel.YAxisKey.ToString(), null);
                                 if (yAxis != null)
                                 {
                                     yAxis.Zoom(zoomY[i].Start, zoomY[i].End);

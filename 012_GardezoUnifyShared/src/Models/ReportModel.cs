@@ -20,6 +20,7 @@ using PowerMeasurement = Gardezo.Report.Version2.PowerMeasurement;
 using Limit = Gardezo.Report.Version2.Limit;
 using TestResult = Gardezo.Report.Version2.TestResult;
 using PlotModel = OxyPlot.PlotModel;
+using MeasurementType = Gardezo.Platform.MeasurementType;
 
 namespace Gardezo.UnifyShared.Models
 {
@@ -243,21 +244,21 @@ namespace Gardezo.UnifyShared.Models
 			UpdateContractorData(appState);
 			Dictionary<TestType, Unit> powerUnits = new Dictionary<TestType, Unit>
 													{
-														{TestType.DTX, appState.PIMUnit},
-														{TestType.DRX, appState.PIMUnit}
+														{TestType.Tx, appState.PIMUnit},
+														{TestType.Rx, appState.PIMUnit}
 													};
 			// The bundle is serialized first, so the PDF is generated from the same state that is
 			// on disk.
 			m_bundle.Serialize();
 			// Any report type other than Site produces the production layout.
-			if (m_bundle.Report.ReportType == ReportType.Site)
+			if (m_bundle.Report.ReportType == ReportType.SiteTestReport)
 			{
 				m_bundle.GenerateSiteTestReport(0, fileName, appState.ReportLayout,
 												culture,
 												timezoneName,
 												2,
 												powerUnits,
-												Unit.degC,
+												Unit.deg,
 												appState.FrequencyUnit,
 												appState.DistanceUnit);
 			}
@@ -268,7 +269,7 @@ namespace Gardezo.UnifyShared.Models
 													  timezoneName,
 													  2,
 													  powerUnits,
-													  Unit.degC,
+													  Unit.deg,
 													  appState.FrequencyUnit,
 													  appState.DistanceUnit);				
 			}
@@ -382,7 +383,7 @@ namespace Gardezo.UnifyShared.Models
 					{
 						// Invalid power results are skipped.
 						if (! r.IsValid) continue;
-						Gardezo.Platform.PowerMeasurement def = r.Definition;
+						Gardezo.Platform.Plots.PowerMeasurement def = r.Definition;
 						PowerMeasurement convert  = def.ToReportPowerMeasurement(trace);
 						double           result = r.Power_dBm;
 						powerMeasurements.Add(new Tuple<PowerMeasurement, double>(convert, result));
@@ -426,7 +427,7 @@ namespace Gardezo.UnifyShared.Models
 
 				switch (trace.Type)
 				{
-					case MeasurementType.CCRL:
+					case MeasurementType.ReturnLoss:
 						if (reportLimitResult != null)
 						{
 							item = m_bundle.AddRlResult(m_bundle.Report, port1.Identifier, port1.InstrumentModel,
@@ -448,7 +449,7 @@ namespace Gardezo.UnifyShared.Models
 						}
 
 						break;
-					case MeasurementType.RSSI:
+					case MeasurementType.Spectrum:
 						if (reportLimitResult != null)
 						{
 							item = m_bundle.AddRxResult(m_bundle.Report, port1.Identifier, port1.InstrumentModel,
@@ -541,7 +542,7 @@ namespace Gardezo.UnifyShared.Models
 						}
 
 						break;
-					case MeasurementType.RL:
+					case MeasurementType.CableLoss:
 						if (reportLimitResult != null)
 						{
 							item = m_bundle.AddCableLossResult(m_bundle.Report, port1.Identifier, port1.InstrumentModel,
@@ -563,7 +564,7 @@ namespace Gardezo.UnifyShared.Models
 						}
 
 						break;
-					case MeasurementType.TLX:
+					case MeasurementType.Transmission:
 						if (reportLimitResult != null)
 						{
 							item = m_bundle.AddTxResult(m_bundle.Report, port1.Identifier, port1.InstrumentModel,
@@ -873,7 +874,8 @@ namespace Gardezo.UnifyShared.Models
 			{
 				m_itemModels.Remove(model);
 			}
-			Bundle.RemoveItems(Bundle.Report, idSet);
+			foreach (Guid id in idSet)
+				Bundle.RemoveItem(Bundle.Report, id);
 			Bundle.Serialize();
 		}
 
@@ -885,7 +887,29 @@ namespace Gardezo.UnifyShared.Models
 		/// <returns></returns>
 		public Task ExportItemsAsync(IEnumerable<Guid> ids, string targetFileName)
 		{
-			return Bundle.ExportItemsAsync(ids, targetFileName);
+			// The bundle is copied through a zip into a temporary folder, the other items are
+			// removed from the copy, and the copy is zipped to the target.
+			var keep = new HashSet<Guid>(ids);
+			return Task.Run(async () =>
+			{
+				string tempRoot = Path.Combine(AppResources.TempDirectory, Guid.NewGuid().ToString());
+				string tempZip = tempRoot + AppResources.ReportFileExtension;
+				try
+				{
+					Bundle.Zip(tempZip);
+					var copy = new Bundle(tempRoot);
+					await copy.OpenAsync(tempZip);
+					foreach (var item in copy.Report.Items.Where(i => !keep.Contains(i.ID)).ToList())
+						copy.RemoveItem(copy.Report, item.ID);
+					copy.Serialize();
+					copy.Zip(targetFileName);
+				}
+				finally
+				{
+					if (File.Exists(tempZip)) File.Delete(tempZip);
+					if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true);
+				}
+			});
 		}
 		
 		/// <summary>

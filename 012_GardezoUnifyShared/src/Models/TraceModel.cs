@@ -8,22 +8,18 @@ using GalaSoft.MvvmLight;
 using Gardezo.CaaCommon;
 using Gardezo.CaaCore.Enums;
 using Gardezo.Maths.SpectralAnalysis;
-using Gardezo.NimbusCommon;
 using Gardezo.Platform;
 using Gardezo.Platform.Calibration;
 using Gardezo.Platform.Extensions;
 using Gardezo.Platform.Pim;
 using Gardezo.Platform.Plots;
-using Gardezo.Platform.Settings;
 using Gardezo.Platform.Units;
 using Gardezo.SpectralAnalysis.Processing;
 using Gardezo.SpectralAnalysis.Processing.Functions;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.UnifyShared.Exceptions;
 using Gardezo.UnifyShared.Models.Calibration;
 using Gardezo.UnifyShared.Notifications;
 using Gardezo.UnifyShared.Plotting;
-using Gardezo.UnifyShared.Sinks;
 using Gardezo.UnifyShared.Sources;
 using Gardezo.UnifyShared.ViewModels;
 using OxyPlot;
@@ -42,14 +38,14 @@ namespace Gardezo.UnifyShared.Models
         /// </summary>
         public static readonly Dictionary<MeasurementType, List<Unit>> Formats = new Dictionary<MeasurementType, List<Unit>>()
 		{
-			{ MeasurementType.Transmission, new List<Unit>() { Unit.DB, Unit.VSWR, Unit.LIN, Unit.RAD, Unit.CX, Unit.DEG } },
-			{ MeasurementType.PeriodogramReflection, new List<Unit>() { Unit.DB, Unit.VSWR, Unit.LIN } },
-			{ MeasurementType.FrequencyReflection, new List<Unit>() { Unit.DB, Unit.LIN } },
-			{ MeasurementType.TimeReflection, new List<Unit>() { Unit.DB, Unit.LIN } },
-			{ MeasurementType.PIM, new List<Unit>() { Unit.DBM, Unit.DBMHZ } },
-			{ MeasurementType.PIMRTF, new List<Unit>() { Unit.DBM, Unit.DBC } },
-			{ MeasurementType.PIMDFBack10, new List<Unit>() { Unit.DBM, Unit.DBC } },
-			{ MeasurementType.PIMDFBack, new List<Unit>() { Unit.DBM, Unit.DBMHZ } }
+			{ MeasurementType.Transmission, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag, Unit.rad, Unit.Imaginary, Unit.deg } },
+			{ MeasurementType.DTF, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag } },
+			{ MeasurementType.CableLoss, new List<Unit>() { Unit.dB, Unit.Mag } },
+			{ MeasurementType.ReturnLoss, new List<Unit>() { Unit.dB, Unit.Mag } },
+			{ MeasurementType.PIM, new List<Unit>() { Unit.dBm, Unit.dBc } },
+			{ MeasurementType.DTP, new List<Unit>() { Unit.dBm, Unit.dBc } },
+			{ MeasurementType.PIMFinder, new List<Unit>() { Unit.dBm, Unit.dBc } },
+			{ MeasurementType.Spectrum, new List<Unit>() { Unit.dBm, Unit.dBc } }
 		};
 
 		const double MIN_VSWR = 1;
@@ -134,13 +130,13 @@ namespace Gardezo.UnifyShared.Models
 
 			// The periodogram starts with the default velocity factor and distance, which Set in
 			// the constructor then keeps in sync.
-			m_periodogramFunction = new PeriodogramFunction(DataType.Reflection, DTFVelocityFactor)
+			m_periodogramFunction = new PeriodogramFunction(DataType.RETURN_LOSS, DTFVelocityFactor)
             {            
-				Window = WindowFunction.Hann,
+				Window = WindowFunction.HANN,
 				MaxDist_m = DTFRange_m
 			};
 
-			m_freqDomainCableLossFunction = new PowFunction(0.5, MeasurementType.FrequencyReflection);
+			m_freqDomainCableLossFunction = new PowFunction(0.5, MeasurementType.CableLoss);
 			m_timeDomainCableLossFunction = new CableLossFunction();
             m_singlePointTimeTraceFunction = new ValueOverTimeFunction(MAX_TIME_TRACE_POINTS);
 
@@ -182,7 +178,7 @@ namespace Gardezo.UnifyShared.Models
             
             // The initial type, format and setpoints come from this call. Range and point count
             // are set after it so that they use the transmission rules.
-            Set(InstrumentType.IVA, MeasurementType.Transmission, Unit.DB, null, false, null, null, null, null, null, null, null, 
+            Set(InstrumentType.IVA, MeasurementType.Transmission, Unit.dB, null, false, null, null, null, null, null, null, null, 
                 43, 43);
 
             Range_kHz = new Range(54000, 4100000);
@@ -262,8 +258,8 @@ namespace Gardezo.UnifyShared.Models
                 // The last input is kept only when moving between transmission, frequency
                 // reflection and periodogram reflection. These share the same raw input form, so
                 // the old sweep can be reprocessed under the new type.
-                if ((Type == MeasurementType.Transmission || Type == MeasurementType.FrequencyReflection || Type == MeasurementType.PeriodogramReflection) &&
-                    (type == MeasurementType.Transmission || type == MeasurementType.FrequencyReflection || type == MeasurementType.PeriodogramReflection))
+                if ((Type == MeasurementType.Transmission || Type == MeasurementType.CableLoss || Type == MeasurementType.DTF) &&
+                    (type == MeasurementType.Transmission || type == MeasurementType.CableLoss || type == MeasurementType.DTF))
 				{
 					// The raw input is captured here, before the input source is cleared below.
 					tempData = m_inputBuffer.Value;
@@ -359,7 +355,7 @@ namespace Gardezo.UnifyShared.Models
 
                 // `type` here is the new parameter, not the property. It has already been assigned
                 // above when the type changed, so the two agree.
-                if (type == MeasurementType.PeriodogramReflection || type == MeasurementType.PIMDFBack10)
+                if (type == MeasurementType.DTF || type == MeasurementType.PIMFinder)
                 {
                     notifyOfProperties.Add("NumPoints");
                     m_periodogramFunction.MaxDist_m = DTFRange_m;
@@ -376,7 +372,7 @@ namespace Gardezo.UnifyShared.Models
                 // cable, so the cable selection is cleared.
                 CableType = null;
 
-                if (type == MeasurementType.PeriodogramReflection || type == MeasurementType.PIMDFBack10)
+                if (type == MeasurementType.DTF || type == MeasurementType.PIMFinder)
                 {
                     notifyOfProperties.Add("NumPoints");
                     m_periodogramFunction.Process();
@@ -511,7 +507,7 @@ namespace Gardezo.UnifyShared.Models
 		{
 			get
 			{
-				return Type == MeasurementType.TimeReflection || (InstrumentType1 == InstrumentType.IVA && Type == MeasurementType.PIMDFBack) ? InstrumentType.IVA : (InstrumentType?) null;
+				return Type == MeasurementType.Transmission || (InstrumentType1 == InstrumentType.IVA && Type == MeasurementType.PIMFinder) ? InstrumentType.IVA : (InstrumentType?) null;
 			}
 		}
 		public string InstrumentModel { get; private set; }
@@ -569,16 +565,16 @@ namespace Gardezo.UnifyShared.Models
             {
                 case MeasurementType.Transmission:
                 case MeasurementType.PIM:
-                case MeasurementType.TimeReflection:
-                case MeasurementType.PIMRTF:
-                case MeasurementType.PIMDFBack10:
-                case MeasurementType.PIMDFBack:
+                case MeasurementType.ReturnLoss:
+                case MeasurementType.DTP:
+                case MeasurementType.PIMFinder:
+                case MeasurementType.Spectrum:
                     break;
-                case MeasurementType.FrequencyReflection:
+                case MeasurementType.CableLoss:
 					m_freqDomainCableLossFunction.Source = source;
 					source = m_freqDomainCableLossFunction;
                     break;
-                case MeasurementType.PeriodogramReflection:
+                case MeasurementType.DTF:
 					// Periodogram processing is inserted only for IVA. For other instrument types
 					// the input passes straight on, so the distance data is expected to arrive
 					// already transformed.
@@ -661,7 +657,7 @@ namespace Gardezo.UnifyShared.Models
 		private void UpdateXAxis()
 		{
 			// Distance-based types win over time mode, and time mode wins over frequency.
-			if (Type == MeasurementType.PeriodogramReflection || Type == MeasurementType.PIMDFBack10)
+			if (Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder)
             {
                 XAxis = XAxisType.Distance;
             }
@@ -886,7 +882,7 @@ namespace Gardezo.UnifyShared.Models
                 var clampedValue = Math.Max(0, Math.Min(MAX_VSWR, value));
                 if (Set(ref m_dtfCableLoss_dB_per_m, clampedValue))
                 {
-                    if (Type == MeasurementType.PeriodogramReflection)
+                    if (Type == MeasurementType.DTF)
                     {
                         m_timeDomainCableLossFunction.CableLoss_dB_per_m = clampedValue;
                         m_timeDomainCableLossFunction.Process();
@@ -905,7 +901,7 @@ namespace Gardezo.UnifyShared.Models
             {
                 if (Set(ref m_dtfRange_m, value))
                 {
-                    if (Type == MeasurementType.PeriodogramReflection || Type == MeasurementType.PIMDFBack10)
+                    if (Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder)
                     {
                         RaisePropertyChanged(nameof(NumPoints));
                         m_periodogramFunction.MaxDist_m = DTFRange_m;
@@ -939,7 +935,7 @@ namespace Gardezo.UnifyShared.Models
                         Set(nameof(DTFVelocityFactor), ref m_dtfVelocityFactor, m_cableSpecification.VelocityFactor);
 
                         m_periodogramFunction.VelocityFactor = m_dtfVelocityFactor;
-                        if (Type == MeasurementType.PeriodogramReflection || Type == MeasurementType.PIMDFBack10)
+                        if (Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder)
                         {
                             m_periodogramFunction.Process();
                         }
@@ -994,7 +990,7 @@ namespace Gardezo.UnifyShared.Models
 			{
 				if (Set(ref m_range_kHz, value))
                 {
-                    if (Type == MeasurementType.PeriodogramReflection)
+                    if (Type == MeasurementType.DTF)
                     {
                         if (m_cableSpecification != null)
                         {
@@ -1110,7 +1106,7 @@ namespace Gardezo.UnifyShared.Models
                 // In periodogram reflection, the point count is derived from distance, velocity
                 // factor and span, and the stored value is ignored. Setting NumPoints still
                 // updates the stored value for other types.
-                return Type == MeasurementType.PeriodogramReflection ? DTFNumPoints : m_numPoints;
+                return Type == MeasurementType.DTF ? DTFNumPoints : m_numPoints;
             }
 
             set
@@ -1545,7 +1541,7 @@ namespace Gardezo.UnifyShared.Models
 				Function format;
 				// In degree format, adding or subtracting phases can leave the ±180 range. The
 				// result is wrapped again before it reaches the display buffer.
-				if (Format == Unit.DEG)
+				if (Format == Unit.deg)
 				{
 					var wrapPhase = new WrapPhaseFunction();
 					wrapPhase.Source = function;
@@ -1646,7 +1642,7 @@ namespace Gardezo.UnifyShared.Models
             var notifications2 = new List<Notification>();
             switch (TraceMath.SourceCompatibility)
             {
-                case BinarySourceCompatibility.PartialMatch:
+                case BinarySourceCompatibility.PartialRange:
                     notifications2.Add(new Notification(NotificationType.ConfigurationWarning,
 						Strings.T("Notification_TargetedConfigurationWarning", "Trace"),
 						Strings.T("Notification_TraceMathPartialMatch_Message", TraceMath.Expression, XAxisUnit.ConvertAndFormat(TraceMath.CompatibleRange, XAxisUnit)))
@@ -1654,7 +1650,7 @@ namespace Gardezo.UnifyShared.Models
 							IsClearable = false
 						});
                     break;
-                case BinarySourceCompatibility.Invalid:
+                case BinarySourceCompatibility.Nill:
                     notifications2.Add(new Notification(NotificationType.ConfigurationWarning,
 						Strings.T("Notification_TargetedConfigurationWarning", "Trace"),
 						Strings.T("Notification_TraceMathInvalid_Message", TraceMath.Expression))
@@ -2260,7 +2256,7 @@ namespace Gardezo.UnifyShared.Models
 				DateTime? d = Cal.Date;
                 // The age of the calibration is reported only while calibration is on and its date
                 // is known. Otherwise it is null.
-                Calibrated = Cal.Status == CalStatus.CalOn && d.HasValue ? DateTime.UtcNow.Subtract(d.Value) : (TimeSpan?) null;
+                Calibrated = Cal.Status == CalStatus.Valid && d.HasValue ? DateTime.UtcNow.Subtract(d.Value) : (TimeSpan?) null;
 			}
 
 			DataIsSideLoaded = false;
@@ -2405,13 +2401,13 @@ namespace Gardezo.UnifyShared.Models
             switch (XAxis)
             {
                 case XAxisType.Distance:
-                    xPlotRange = new Range(0, XAxisUnit.Convert(DTFRange_m, Unit.M));
+                    xPlotRange = new Range(0, XAxisUnit.Convert(DTFRange_m, Unit.m));
                     warningMessage = "Warning_LimitOutsideDistanceRange";
                     break;
                 case XAxisType.Frequency:
                     // IVA sweeps its own range. Other instruments plot against the receive range.
                     var xRange_kHz = InstrumentType1 == InstrumentType.IVA ? Range_kHz : RxRange_kHz;
-                    xPlotRange = new Range(XAxisUnit.Convert(xRange_kHz.Start, Unit.KHZ), XAxisUnit.Convert(xRange_kHz.End, Unit.KHZ));
+                    xPlotRange = new Range(XAxisUnit.Convert(xRange_kHz.Start, Unit.kHz), XAxisUnit.Convert(xRange_kHz.End, Unit.kHz));
                     warningMessage = "Warning_LimitOutsideFrequencyRange";
                     break;
             }
@@ -2460,8 +2456,8 @@ namespace Gardezo.UnifyShared.Models
 
         private void UpdateDynamicAudioLimits()
         {
-            var validPimLimitIds = LimitResults.Where(lr => lr.Definition.MeasurementType == MeasurementType.PIMDFBack &&
-                                                            lr.Definition.Type == Platform.Plots.LimitType.Upper &&
+            var validPimLimitIds = LimitResults.Where(lr => lr.Definition.MeasurementType == MeasurementType.PIMFinder &&
+                                                            lr.Definition.Type == Platform.Plots.LimitType.Maximum &&
                                                             lr.IsValid).ToList();
             // A selected valid upper PIMDFBack limit is preferred. Failing that, the first valid
             // one is used. With none, all three audio bounds become null, and that silences the
@@ -2486,7 +2482,7 @@ namespace Gardezo.UnifyShared.Models
 				// For a range limit, the tolerance widens the audible band on both sides. With Y1
 				// = -100, Tolerance = 3, AudioMinToneYOffset = 10 and AudioMaxToneYOffset = 5, the
 				// band runs from -113 to -92.
-				if (dynamicAudioLimit.Type == LimitType.Range)
+				if (dynamicAudioLimit.Type == LimitType.Tolerance)
 				{
 					m_dynamicAudioYMin = dynamicAudioLimit.Y1 - dynamicAudioLimit.Tolerance - dynamicAudioLimit.AudioMinToneYOffset;
 					m_dynamicAudioYMax = dynamicAudioLimit.Y1 + dynamicAudioLimit.Tolerance + dynamicAudioLimit.AudioMaxToneYOffset;
@@ -2632,15 +2628,15 @@ namespace Gardezo.UnifyShared.Models
                 {
                     switch (limit.Type)
                     {
-                    case LimitType.Upper:
-                    case LimitType.Lower:
+                    case LimitType.Maximum:
+                    case LimitType.Minimum:
                         var y1InPortUnit = yUnit.Convert(limit.Y1, yLimitUnit, PowerSetpoint1_dBm, PowerSetpoint2_dBm);
                         isValid =
                             !double.IsNaN(y1InPortUnit) &&
                             !double.IsInfinity(y1InPortUnit) &&
                             (yUnit != Unit.VSWR || (y1InPortUnit >= 1 && y1InPortUnit <= MAX_VSWR));
                         break;
-                    case LimitType.Range:
+                    case LimitType.Tolerance:
                         var upper = yUnit.Convert(limit.Y1 + Math.Abs(limit.Tolerance), yLimitUnit, PowerSetpoint1_dBm, PowerSetpoint2_dBm);
                         var lower = yUnit.Convert(limit.Y1 - Math.Abs(limit.Tolerance), yLimitUnit, PowerSetpoint1_dBm, PowerSetpoint2_dBm);
                         isValid =
@@ -2650,7 +2646,7 @@ namespace Gardezo.UnifyShared.Models
                             (yUnit != Unit.VSWR || lower >= 1);
                         break;
 
-					case LimitType.DynamicRange:
+					case LimitType.Ripple:
 						// Dynamic-range limits cannot be expressed in VSWR. In every other case
 						// they are accepted as they stand.
 						isValid = yUnit != Unit.VSWR;
@@ -2705,7 +2701,7 @@ namespace Gardezo.UnifyShared.Models
                     // Live PIMDFBack with latch-on-failure off judges the limit only against the
                     // points just received. Failure therefore clears once new data passes. In
                     // every other case the whole plotted trace is checked.
-                    var dataPoints = ((limitResult.Definition.MeasurementType == MeasurementType.PIMDFBack) && !AppResources.ConfigurationManager.AppState.ExperimentalSettings.PimFinderLatchOnFailure && Channel.LiveSource) ? m_newPoints : m_series.Points.Select(p => new PointD(p.X, p.Y));
+                    var dataPoints = ((limitResult.Definition.MeasurementType == MeasurementType.PIMFinder) && !AppResources.ConfigurationManager.AppState.ExperimentalSettings.PimFinderLatchOnFailure && Channel.LiveSource) ? m_newPoints : m_series.Points.Select(p => new PointD(p.X, p.Y));
                     limitResult.Update(dataPoints, XAxisUnit, Format, PowerSetpoint1_dBm, PowerSetpoint2_dBm);
                 }
             }
@@ -2817,7 +2813,7 @@ namespace Gardezo.UnifyShared.Models
                 ValidatePowerMeasurementResults();
                 OnNextOutput(this, EventArgs.Empty);
             }
-			else if (propertyName == nameof(AppState.IsLightTheme) || propertyName == nameof(AppState.IsLightThemeOnRestart))
+			else if (propertyName == nameof(AppStateModel.IsLightTheme) || propertyName == nameof(AppStateModel.IsLightThemeOnRestart))
 			{
 				// Trace colours come from theme-dependent colours indexed by Index, so raising
 				// Index makes bindings fetch them again.

@@ -9,15 +9,14 @@ using GalaSoft.MvvmLight;
 using Gardezo.GettextSharp;
 using Gardezo.Platform;
 using Gardezo.Platform.Plots;
-using Gardezo.Platform.Support;
 using Gardezo.UnifyApi;
-using Gardezo.UnifyShared.Analysis;
 using Gardezo.UnifyShared.Capabilities;
 using Gardezo.UnifyShared.Models.Calibration;
-using Gardezo.UnifyShared.Update;
 using Gardezo.UnifyShared.ViewModels;
 using Newtonsoft.Json;
 using PmType = Gardezo.Platform.MeasurementType;
+using Limit = Gardezo.Platform.Plots.Limit;
+using LimitResult = Gardezo.Platform.Plots.LimitResult;
 
 namespace Gardezo.UnifyShared.Models
 {

@@ -93,8 +93,8 @@ namespace Gardezo.UnifyShared.Plotting
             {
                 // The nominal value and tolerance are real numbers only for DynamicNormalized
                 // limits; every other type gets "---".
-                string y1String = string.Format("{0}", result.Definition?.Type == LimitType.DynamicNormalized ? result.Definition.Y1.ToString(m_plotDecorator.NumberFormat) : "---");
-                string toleranceString = string.Format("± {0}", result.Definition?.Type == LimitType.DynamicNormalized ? result.Definition.Tolerance.ToString(m_plotDecorator.NumberFormat) : "---");
+                string y1String = string.Format("{0}", result.Definition?.Type == LimitType.Tolerance ? result.Definition.Y1.ToString(m_plotDecorator.NumberFormat) : "---");
+                string toleranceString = string.Format("± {0}", result.Definition?.Type == LimitType.Tolerance ? result.Definition.Tolerance.ToString(m_plotDecorator.NumberFormat) : "---");
                 string upperString = string.Format("↑ {0}", result.Maximum.HasValue ? Round(result.Maximum.Value.Y).ToString(m_plotDecorator.NumberFormat) : "---");
                 string lowerString = string.Format("↓ {0}", result.Minimum.HasValue ? Round(result.Minimum.Value.Y).ToString(m_plotDecorator.NumberFormat) : "---");
                 string avgString = string.Format("Av {0}", result.Average.HasValue ? Round(result.Average.Value).ToString(m_plotDecorator.NumberFormat) : "---");
@@ -102,17 +102,17 @@ namespace Gardezo.UnifyShared.Plotting
                 // A type not listed here leaves the text empty, so the label reads just "name: ".
                 switch (result.Definition.Type)
                 {
-                    case LimitType.UpperInclusive:
+                    case LimitType.Maximum:
                         extendingString = upperString;
                         break;
-                    case LimitType.LowerInclusive:
+                    case LimitType.Minimum:
                         extendingString = lowerString;
                         break;
-                    case LimitType.DynamicNormalized:
+                    case LimitType.Tolerance:
                         {
                             switch (result.Definition.MeasurementType)
                             {
-                                case MeasurementType.AudioDistortion:
+                                case MeasurementType.PIMFinder:
                                     extendingString = upperString + " " + lowerString;
                                     break;
                                 default:
@@ -121,7 +121,7 @@ namespace Gardezo.UnifyShared.Plotting
                             }
                         }
                         break;
-                    case LimitType.LowerUpper:
+                    case LimitType.Ripple:
                         extendingString = $"{upperString} {lowerString} {avgString}";
                         break;
                 }

@@ -29,7 +29,7 @@ namespace Gardezo.UnifyShared.Plotting
             // Row n sits n box heights below a 10 pixel inset, so YPos 0 is at the top and YPos 2
             // is two rows down.
             ScreenPoint position = new ScreenPoint(PlotModel.PlotArea.Right - 10 - rect.Width, PlotModel.PlotArea.Top + 10 + (rect.Height * YPos));
-            rc.FillRectangle(new OxyRect(position, new OxySize(rect.Width, rect.Height)), Color);
+            rc.FillRectangle(new OxyRect(position, new OxySize(rect.Width, rect.Height)), Color, EdgeRenderingMode.Automatic);
             rc.DrawMathText(position + new ScreenVector(rect.Width / 2, rect.Height / 2), Text, OxyColors.Black, ActualFont, ActualFontSize, ActualFontWeight, 0.0, HorizontalAlignment.Center, VerticalAlignment.Middle);
         }
     }

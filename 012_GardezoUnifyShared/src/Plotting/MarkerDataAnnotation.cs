@@ -85,7 +85,7 @@ namespace Gardezo.UnifyShared.Plotting
             m_position = new ScreenPoint(PlotModel.PlotArea.Left + 10, PlotModel.PlotArea.Top + 10 + (m_size.Height * (m_chPos - 1)));
 
             // Color indexes DefaultColors directly, so it must be within that list's range.
-            rc.FillRectangle(new OxyRect(m_position, new OxySize(m_size.Width, m_size.Height)), PlotModel.DefaultColors[m_color]);
+            rc.FillRectangle(new OxyRect(m_position, new OxySize(m_size.Width, m_size.Height)), PlotModel.DefaultColors[m_color], EdgeRenderingMode.Automatic);
             rc.DrawMathText(m_position + new ScreenVector(m_size.Width / 2, m_size.Height / 2), text, OxyColors.Black, ActualFont, ActualFontSize, ActualFontWeight, 0.0, HorizontalAlignment.Center, VerticalAlignment.Middle);
         }
 

@@ -101,14 +101,14 @@ namespace Gardezo.UnifyShared.Plotting
                                 originReal.Y + (o.Y * this.Size))).ToList();
 
             // Segments shorter than 4 pixels are merged, so the squared length of 16 is passed.
-            rc.DrawClippedPolygon(PlotModel.PlotArea, pointsClippedReal, MinimumSegmentLength * MinimumSegmentLength, Fill, Stroke, StrokeThickness);
+            rc.DrawPolygon(pointsClippedReal, Fill, Stroke, StrokeThickness, EdgeRenderingMode.Automatic);
 
             // 4. Render the Tag
             OxySize sizeOfRectReal = rc.MeasureText(m_text, this.ActualFont, this.ActualFontSize, this.ActualFontWeight);
             // Puts the tag above the pointer's top edge; with Size 10 and text 12 high it sits 27
             // pixels above the tip.
             ScreenPoint tagPositionReal = Transform(new DataPoint(this.X, this.Y)) + new ScreenVector(0.0, -(1.5 * this.Size + sizeOfRectReal.Height));
-            rc.DrawClippedMathText(this.PlotModel.PlotArea, tagPositionReal, m_text, Stroke, this.ActualFont, this.ActualFontSize, this.ActualFontWeight, 0.0, this.TextHorizontalAlignment, this.TextVerticalAlignment, null);
+            rc.DrawMathText(tagPositionReal, m_text, Stroke, this.ActualFont, this.ActualFontSize, this.ActualFontWeight, 0.0, this.TextHorizontalAlignment, this.TextVerticalAlignment, null);
         }
 
         private void FireSelected()

@@ -112,7 +112,7 @@ namespace Gardezo.UnifyShared.Plotting
                         }
                         // Only threshold and dynamic range markers have a level worth drawing as a
                         // horizontal line.
-                        if (Marker.Model.Type == Gardezo.Platform.Plots.MarkerType.ThresholdCrossing || Marker.Model.Type == Gardezo.Platform.Plots.MarkerType.DynamicRangeAnalysis)
+                        if (Marker.Model.Type == Gardezo.Platform.Plots.MarkerType.LocalMax || Marker.Model.Type == Gardezo.Platform.Plots.MarkerType.LocalMin)
                         {
                             if (!m_plot.Annotations.Contains(m_threshold))
                             {

@@ -20,7 +20,7 @@ namespace Gardezo.UnifyShared.Plotting
             Limit limit = limitResult.Definition;
 
             // High contrast is keyed to audio distortion, the same type that gets the extra lines.
-            bool highContrast = limit.MeasurementType == Gardezo.Platform.MeasurementType.AudioDistortion;
+            bool highContrast = limit.MeasurementType == Gardezo.Platform.MeasurementType.PIMFinder;
             Func<string> GetInfoText = () => GetLimitString(limitResult);
 
             
@@ -138,7 +138,7 @@ namespace Gardezo.UnifyShared.Plotting
 
             // The line annotations are always positioned, but only audio distortion limits put
             // them in Annotations to be drawn.
-            if (limit.MeasurementType == Gardezo.Platform.MeasurementType.AudioDistortion)
+            if (limit.MeasurementType == Gardezo.Platform.MeasurementType.PIMFinder)
             {
                 Annotations = new Annotation[] { upperShadedRegion, textLabel, audioMaxToneLine, audioMinToneLine, audioSquelchLine };
             }

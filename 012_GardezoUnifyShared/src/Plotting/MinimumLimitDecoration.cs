@@ -17,7 +17,7 @@ public class MinimumLimitDecoration : Decoration
 		var limit = limitResult.Definition;
 		// Single-point limits use the high-contrast colour set, passed on to every restyle of the
 		// band.
-		var highContrast = limit.MeasurementType == MeasurementType.SinglePoint;
+		var highContrast = limit.MeasurementType == MeasurementType.ReturnLoss;
 		var GetInfoText = () => GetLimitString(limitResult);
 
 		var lowerShadedRegion = new RectangleAnnotation()

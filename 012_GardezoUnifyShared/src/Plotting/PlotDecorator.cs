@@ -60,8 +60,8 @@ public class PlotDecorator : IDisposable
 		XAxisKey = xAxisKey;
 		YAxisKey = yAxisKey;
 
-		XDisplayUnit = Unit.Kilohertz;
-		YDisplayUnit = Unit.Dbc;
+		XDisplayUnit = Unit.kHz;
+		YDisplayUnit = Unit.dBc;
 		DecimalPrecision = 5;
 		// With a precision of 5 this builds the format "0.00000".
 		NumberFormat = $"0.{new string('0', 5)}";
@@ -191,8 +191,8 @@ public class PlotDecorator : IDisposable
 		Decoration decoration = null;
 		switch (powerResult.Definition.Type)
 		{
-			case PowerMeasurementType.ChannelPower:
-			case PowerMeasurementType.SpectralDensity:
+			case PowerMeasurementType.CW:
+			case PowerMeasurementType.Modulated:
 				decoration = new PowerMeasurementDecoration(this, powerResult);
 				break;
 

@@ -37,7 +37,7 @@ public class PowerMeasurementDataAnnotation : StackableAnnotation
 		// with a 20-pixel box, YPos 2 puts the top of the box at Top + 50.
 		var screenPoint = new ScreenPoint(x, PlotModel.PlotArea.Top + 10 + size.Height * YPos);
 		// Draw a background rectangle for the annotation.
-		rc.FillRectangle(new OxyRect(screenPoint, new OxySize(size.Width, size.Height)), Color);
+		rc.FillRectangle(new OxyRect(screenPoint, new OxySize(size.Width, size.Height)), Color, EdgeRenderingMode.Automatic);
 
 		// Draw the text.
 		rc.DrawMathText(screenPoint + new ScreenVector(size.Width / 2, size.Height / 2), Text, OxyColors.Black, ActualFont,

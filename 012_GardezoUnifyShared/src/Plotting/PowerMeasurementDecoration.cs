@@ -3,6 +3,7 @@ using Gardezo.Platform;
 using Gardezo.Platform.Units;
 using OxyPlot;
 using OxyPlot.Annotations;
+using Gardezo.Platform.Plots;
 
 namespace Gardezo.UnifyShared.Plotting;
 /// <summary>
@@ -24,7 +25,7 @@ public class PowerMeasurementDecoration : Decoration
 		// Spectral density is shortened to "Mod" when the plot is taller than it is wide. The text
 		// is passed to string.Format as the format string, so braces in a label will make it
 		// throw.
-		var GetInfoText = () => string.Format(powerMeasurement.Label + ": " + ((powerResult.Definition.Type == PowerMeasurementType.SpectralDensity && (m_plotDecorator.PlotModel.Width < m_plotDecorator.PlotModel.Height))  ? "Mod" : powerResult.Definition.Type.ToString()) + ": ");
+		var GetInfoText = () => string.Format(powerMeasurement.Label + ": " + ((powerResult.Definition.Type == PowerMeasurementType.Modulated && (m_plotDecorator.PlotModel.Width < m_plotDecorator.PlotModel.Height))  ? "Mod" : powerResult.Definition.Type.ToString()) + ": ");
 
 		var powerMeasurementChangedHandler = new PropertyChangedEventHandler((s, e)=>
 			{
@@ -40,8 +41,8 @@ public class PowerMeasurementDecoration : Decoration
 						// Otherwise the region keeps its previous bounds.
 						if (m_plotDecorator.XDisplayUnit.GetCategory() == UnitCategory.Time)
 						{
-							var lowerX = m_plotDecorator.XDisplayUnit.Convert(Math.Min(powerMeasurement.Range_kHz.Start, powerMeasurement.Range_kHz.End), Unit.Kilohertz, m_plotDecorator.PowerSetpoint1_dBm, m_plotDecorator.PowerSetpoint2_dBm);
-	                        var upperX = m_plotDecorator.XDisplayUnit.Convert(Math.Max(powerMeasurement.Range_kHz.Start, powerMeasurement.Range_kHz.End), Unit.Kilohertz, m_plotDecorator.PowerSetpoint1_dBm, m_plotDecorator.PowerSetpoint2_dBm);
+							var lowerX = m_plotDecorator.XDisplayUnit.Convert(Math.Min(powerMeasurement.Range_kHz.Start, powerMeasurement.Range_kHz.End), Unit.kHz, m_plotDecorator.PowerSetpoint1_dBm, m_plotDecorator.PowerSetpoint2_dBm);
+	                        var upperX = m_plotDecorator.XDisplayUnit.Convert(Math.Max(powerMeasurement.Range_kHz.Start, powerMeasurement.Range_kHz.End), Unit.kHz, m_plotDecorator.PowerSetpoint1_dBm, m_plotDecorator.PowerSetpoint2_dBm);
 							// Infinite converted ends are clamped to the largest finite doubles,
 							// so the rectangle still has finite bounds.
 							upperShadedRegion.MinimumX = double.IsNegativeInfinity(lowerX) ? double.MinValue : lowerX;
@@ -67,7 +68,7 @@ public class PowerMeasurementDecoration : Decoration
 						// A power of plus or minus infinity is shown as "---". dBm is shown with
 						// two decimals, and any other unit uses "E2" scientific notation, for
 						// example 1.23E-004 followed by the unit.
-						textLabel.Text = GetInfoText() + " " + (double.IsInfinity(powerResult.Power_dBm) ?  "---" : Power.Convert(m_plotDecorator.YDisplayUnit, powerResult.Power_dBm, Unit.Dbm).ToString(m_plotDecorator.YDisplayUnit != Unit.Dbm ? "E2" : "0.00") + m_plotDecorator.YDisplayUnit.ToString());
+						textLabel.Text = GetInfoText() + " " + (double.IsInfinity(powerResult.Power_dBm) ?  "---" : Power.Convert(m_plotDecorator.YDisplayUnit, powerResult.Power_dBm, Unit.dBm).ToString(m_plotDecorator.YDisplayUnit != Unit.dBm ? "E2" : "0.00") + m_plotDecorator.YDisplayUnit.ToString());
 						upperShadedRegion.Fill = m_plotDecorator.LimitValidColorTransparent;
 						textLabel.Color = m_plotDecorator.LimitValidColorSolid;
 						m_plotDecorator.InvalidatePlot();

@@ -20,7 +20,7 @@ public class ToleranceLimitDecoration : Decoration
 	{
         var limit = limitResult.Definition;
         // Receiver limits use the high-contrast styling.
-        var highContrast = limit.MeasurementType == MeasurementType.ReceiverLimit;
+        var highContrast = limit.MeasurementType == MeasurementType.Transmission;
 
         // Plot annotations
         var lowerLine =         new LineAnnotation() { Layer = AnnotationLayer.AboveSeries, Type = LineAnnotationType.Horizontal, LineStyle = LineStyle.Dash };

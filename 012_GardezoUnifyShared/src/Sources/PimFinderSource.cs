@@ -11,6 +11,7 @@ using System.Reactive.Linq;
 using Gardezo.Platform.Pim;
 using Gardezo.UnifyShared.Models;
 using Gardezo.CaaCore.Enums;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared.Sources
 {
@@ -378,7 +379,7 @@ namespace Gardezo.UnifyShared.Sources
                         // We'll record this here for simplicity
                         var rxTask = Task.Run(async () =>
                         {
-                            await rxCaa_lh.SpectrometerSweep(continuous, new Range(im_kHz, im_kHz), m_props.NumPoints, PreampMode.Low, new(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
+                            await rxCaa_lh.SpectrometerSweep(continuous, new Range(im_kHz, im_kHz), m_props.NumPoints, PreampMode.Off, new(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
                         });
                         var txTask = Task.Run(async () =>
                         {
@@ -427,7 +428,7 @@ namespace Gardezo.UnifyShared.Sources
 
                     using var lts = CancellationTokenSource.CreateLinkedTokenSource(m_cts.Token, cancellationToken);
 
-                    await monitor.SpectrometerSweep(continuous, m_props.Range_kHz, m_props.NumPoints, PreampMode.Low, m_props.PowerMeasurements.Select(p => p.Measurement).ToList(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
+                    await monitor.SpectrometerSweep(continuous, m_props.Range_kHz, m_props.NumPoints, PreampMode.Off, m_props.PowerMeasurements.Select(p => p.Measurement).ToList(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
                 }
                 finally
                 {
@@ -460,8 +461,8 @@ namespace Gardezo.UnifyShared.Sources
             {
                 tr = new TraceData(
                     Gardezo.Platform.MeasurementType.PIMFinder,
-                    Gardezo.Platform.Units.Unit.Power_dBm,
-                    Gardezo.Platform.Units.Unit.Length_m,
+                    Gardezo.Platform.Units.Unit.dBm,
+                    Gardezo.Platform.Units.Unit.m,
                     new SortedList<double, ComplexNumber>(),
                     new SortedList<double, ComplexNumber>(),
                     false,
@@ -521,8 +522,8 @@ namespace Gardezo.UnifyShared.Sources
                     // subscribers are notified.
                     tr = new TraceData(
                         Gardezo.Platform.MeasurementType.PIMFinder,
-                        Gardezo.Platform.Units.Unit.Power_dBm,
-                        Gardezo.Platform.Units.Unit.Length_m,
+                        Gardezo.Platform.Units.Unit.dBm,
+                        Gardezo.Platform.Units.Unit.m,
                         new SortedList<double, ComplexNumber>(),
                         new SortedList<double, ComplexNumber>(),
                         true,

@@ -56,7 +56,7 @@ namespace Gardezo.UnifyShared.Sources
                 VelocityFactor = trace.DTFVelocityFactor;
                 MeasurementType = trace.Type;
                 // RTF measurements never run in time mode, whatever the trace says.
-                TimeMode = MeasurementType != MeasurementType.Pimometer_Rtf && trace.TimeMode;
+                TimeMode = MeasurementType != MeasurementType.DTP && trace.TimeMode;
                 if (TimeMode)
                 {
                     // In time mode the tx tones stay fixed, so each tx range collapses to its
@@ -90,7 +90,7 @@ namespace Gardezo.UnifyShared.Sources
         {
             m_props = new Props(trace);
             m_rtfProps = new RTFPimometerProps(trace);
-            if (trace.Type == MeasurementType.Pimometer_Rtf)
+            if (trace.Type == MeasurementType.DTP)
             {
                 m_useRtf = true;
                 // The RTF setter hooks PropertyChanged, so CanStart listeners hear about
@@ -126,8 +126,8 @@ namespace Gardezo.UnifyShared.Sources
             // without attaching.
             var str = $"[{GetType().Name}] TryAttach {trace.Port1?.Name ?? "NO PORT"}";
             var supportedTypes = m_useRtf
-                ? new[] { MeasurementType.Pimometer_Rtf }
-                : new[] { MeasurementType.Pimometer };
+                ? new[] { MeasurementType.DTP }
+                : new[] { MeasurementType.PIM };
             if (!supportedTypes.Contains(trace.Type))
             {
                 str += $" FAILURE! Source does not support trace measurement type ({trace.Type}).";
@@ -317,7 +317,7 @@ namespace Gardezo.UnifyShared.Sources
                         await rtf.PimometerSweep(
                             continuous: continuous,
                             m_rtfProps,
-                            useCalibrationPlane: true,
+                            calculateDistanceOnIpa: true,
                             checkRl,
                             cancellationToken: cancellationToken
                         ).Do(result => Process(continuous, result)).DefaultIfEmpty();
@@ -353,8 +353,8 @@ namespace Gardezo.UnifyShared.Sources
             {
                 trace = new TraceData(
                     m_props.MeasurementType,
-                    m_props.TimeMode ? Gardezo.Platform.Units.Unit.Second : Gardezo.Platform.Units.Unit.Hertz,
-                    Gardezo.Platform.Units.Unit.Natural,
+                    m_props.TimeMode ? Gardezo.Platform.Units.Unit.s : Gardezo.Platform.Units.Unit.Hz,
+                    Gardezo.Platform.Units.Unit.dBm,
                     new SortedList<double, ComplexNumber>(),
                     new SortedList<double, ComplexNumber>(),
                     false,
@@ -388,9 +388,9 @@ namespace Gardezo.UnifyShared.Sources
                 if (trace == null)
                 {
                     trace = new TraceData(
-                        MeasurementType.Pimometer_Rtf,
-                        Gardezo.Platform.Units.Unit.Meter,
-                        Gardezo.Platform.Units.Unit.Natural,
+                        MeasurementType.DTP,
+                        Gardezo.Platform.Units.Unit.m,
+                        Gardezo.Platform.Units.Unit.dBm,
                         new SortedList<double, ComplexNumber>(),
                         new SortedList<double, ComplexNumber>(),
                         true,
@@ -426,8 +426,8 @@ namespace Gardezo.UnifyShared.Sources
                 {
                     trace = new TraceData(
                         m_props.MeasurementType,
-                        m_props.TimeMode ? Gardezo.Platform.Units.Unit.Second : Gardezo.Platform.Units.Unit.Hertz,
-                        Gardezo.Platform.Units.Unit.Natural,
+                        m_props.TimeMode ? Gardezo.Platform.Units.Unit.s : Gardezo.Platform.Units.Unit.Hz,
+                        Gardezo.Platform.Units.Unit.dBm,
                         new SortedList<double, ComplexNumber>(),
                         new SortedList<double, ComplexNumber>(),
                         true,
@@ -442,7 +442,7 @@ namespace Gardezo.UnifyShared.Sources
                 }
                 RxPorts.First().Value.Buffer.OnNext(trace);
             }
-            FireStopped(new ExceptionEventArgs());
+            FireStopped(new ExceptionEventArgs(null));
         }
 
         /// <summary>
@@ -467,12 +467,12 @@ namespace Gardezo.UnifyShared.Sources
                 foreach (var result in trace.LimitResults)
                 {
                     var limit = result.Definition;
-                    if (limit.Type == LimitType.Line
-                        && limit.MeasurementType == MeasurementType.Pimometer
+                    if (limit.Type == LimitType.Maximum
+                        && limit.MeasurementType == MeasurementType.PIM
                         && limit.IsInfiniteX
                     )
                     {
-                        return Unit.Natural.Convert(limit.Y1, limit.YUnit, m_props.PowerSetpoint1_dBm, m_props.PowerSetpoint2_dBm);
+                        return Unit.dBm.Convert(limit.Y1, limit.YUnit, m_props.PowerSetpoint1_dBm, m_props.PowerSetpoint2_dBm);
                     }
                 }
             }

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Unit = Gardezo.Platform.Units.Unit;
 using System.ComponentModel;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared.Sources
 {
@@ -166,9 +167,9 @@ namespace Gardezo.UnifyShared.Sources
 
             // Check the source type
             MeasurementType[] types = {
-                MeasurementType.RLRx,
-                MeasurementType.RLTx,
-                MeasurementType.ComplexLoad
+                MeasurementType.DTF,
+                MeasurementType.ReturnLoss,
+                MeasurementType.CableLoss
             };
             if (!types.Contains(trace.Type))
             {
@@ -370,7 +371,7 @@ namespace Gardezo.UnifyShared.Sources
             // every point so far, while NewPoints holds only the points from this result.
             if (data == null)
                 // First point
-                data = new TraceData(MeasurementType.RLTx, m_props.TimeMode ? Unit.S : Unit.kHz, null, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), complete, completeSweep);
+                data = new TraceData(MeasurementType.ReturnLoss, m_props.TimeMode ? Unit.s : Unit.kHz, null, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), complete, completeSweep);
             else
                 // Additional point(s)
                 data.NewPoints.Clear();
@@ -406,7 +407,7 @@ namespace Gardezo.UnifyShared.Sources
                 var data = RxPorts.First().Value.Buffer.Value;
                 if (data == null)
                     // First point
-                    data = new TraceData(MeasurementType.RLRx, Unit.m, Unit.dB, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true, true);
+                    data = new TraceData(MeasurementType.DTF, Unit.m, Unit.dB, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true, true);
                 // Each result from this instrument replaces the whole distance trace, so the old
                 // points are cleared instead of added to.
                 data.Points.Clear();
@@ -438,7 +439,7 @@ namespace Gardezo.UnifyShared.Sources
                 // sweep but not a complete sweep, so the display can leave its running state.
                 if (data == null)
                     // No points
-                    data = new TraceData(MeasurementType.RLTx, m_props.TimeMode ? Unit.S : Unit.kHz, null, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true, false);
+                    data = new TraceData(MeasurementType.ReturnLoss, m_props.TimeMode ? Unit.s : Unit.kHz, null, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true, false);
                 else
                     // End of sweep
                     data.EndOfSweep = true;

@@ -99,7 +99,7 @@ namespace Gardezo.UnifyShared.Sources
             String description = $"[{GetType().Name}] TryAttach " + (trace.Port1?.Name ?? "NO PORT");
 
             //Check if source supports spectrometer
-            if (new[] { MeasurementType.Spectrometer }.Contains(trace.Type) == false)
+            if (new[] { MeasurementType.Spectrum }.Contains(trace.Type) == false)
             {
                 description += " FAILURE! Source does not support trace measurement type (" + trace.Type.ToString() + ").";
                 LogVerbose(description);
@@ -187,7 +187,7 @@ namespace Gardezo.UnifyShared.Sources
                 LogVerbose(msg);
                 return false;
             }
-            if (!port.Device.SupportedMeasurementTypes.Contains(MeasurementType.Spectrometer))
+            if (!port.Device.SupportedMeasurementTypes.Contains(MeasurementType.Spectrum))
             {
                 msg += $"CANNOT start! Instrument type ({port.Device?.InstrumentType}) does not support spectrum mode.";
                 LogVerbose(msg);
@@ -214,7 +214,7 @@ namespace Gardezo.UnifyShared.Sources
             // listed.
             DeviceModel device = RxPorts.First().Key.Device;
             if (device == null ||
-                !device.SupportedMeasurementTypes.Contains(MeasurementType.Spectrometer))
+                !device.SupportedMeasurementTypes.Contains(MeasurementType.Spectrum))
             {
                 //Don't support spectrometer
                 return;
@@ -303,7 +303,7 @@ namespace Gardezo.UnifyShared.Sources
             TraceData sweep = RxPorts.First().Value.Buffer.Value;
             if (sweep == null)
             {
-                sweep = new TraceData(MeasurementType.Spectrometer, Unit.Frequency, Unit.Power,
+                sweep = new TraceData(MeasurementType.Spectrum, Gardezo.Platform.Units.Unit.kHz, Gardezo.Platform.Units.Unit.dBm,
                     new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), false,
                     false);
             }
@@ -349,7 +349,7 @@ namespace Gardezo.UnifyShared.Sources
             // get in TryAttach, so every port shares this one sweep.
             if (sweep == null)
             {
-                sweep = new TraceData(MeasurementType.Spectrometer, m_props.TimeMode ? Unit.Time : Unit.Frequency, Unit.Power,
+                sweep = new TraceData(MeasurementType.Spectrum, m_props.TimeMode ? Gardezo.Platform.Units.Unit.s : Gardezo.Platform.Units.Unit.kHz, Gardezo.Platform.Units.Unit.dBm,
                     new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), false,
                     false)
                 {
@@ -388,7 +388,7 @@ namespace Gardezo.UnifyShared.Sources
             // listeners still get an end-of-sweep signal.
             if (sweep == null)
             {
-                sweep = new TraceData(MeasurementType.Spectrometer, m_props.TimeMode ? Unit.Time : Unit.Frequency, Unit.Power,
+                sweep = new TraceData(MeasurementType.Spectrum, m_props.TimeMode ? Gardezo.Platform.Units.Unit.s : Gardezo.Platform.Units.Unit.kHz, Gardezo.Platform.Units.Unit.dBm,
                     new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true,
                     false);
             }

@@ -182,7 +182,7 @@ namespace Gardezo.UnifyShared.Sources
                 LogVerbose(s);
                 return false;
             }
-            if (p.Value.Cal.Status != CalStatus.Calibrated)
+            if (p.Value.Cal.Status != CalStatus.Valid)
             {
                 s += $"CANNOT start! {port.Name} device NOT calibrated";
                 LogVerbose(s);
@@ -241,7 +241,7 @@ namespace Gardezo.UnifyShared.Sources
             var rxCaas = RxPorts
                 .Where(p => p.Key.Device.SupportedMeasurementTypes.Contains(MeasurementType.Transmission))
                 .Select(p => new { p, caa = p.Key.Device as ICaa })
-                .Where(a => a.caa != null && a.p.Value.Cal.Status == CalStatus.Calibrated)
+                .Where(a => a.caa != null && a.p.Value.Cal.Status == CalStatus.Valid)
                 .Select(a => a.caa)
                 .ToList();
 
@@ -309,7 +309,7 @@ namespace Gardezo.UnifyShared.Sources
             if (rx == null)
                 return;
 
-            var buffer = rx.Buffer.Value ?? new TraceData(MeasurementType.Transmission, m_props.TimeMode ? Unit.Second : Unit.FreqMHz, Unit.dB, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), false, false, null, null, null, null);
+            var buffer = rx.Buffer.Value ?? new TraceData(MeasurementType.Transmission, m_props.TimeMode ? Unit.s : Unit.MHz, Unit.dB, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), false, false, null, null, null, null);
 
             // NewPoints holds only this result's points, while Points accumulates across results
             // and sweeps.
@@ -346,7 +346,7 @@ namespace Gardezo.UnifyShared.Sources
         {
             foreach (var rx in RxPorts.Values)
             {
-                var buffer = rx.Buffer.Value ?? new TraceData(MeasurementType.Transmission, m_props.TimeMode ? Unit.Second : Unit.FreqMHz, Unit.dB, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true, false, null, null, null, null);
+                var buffer = rx.Buffer.Value ?? new TraceData(MeasurementType.Transmission, m_props.TimeMode ? Unit.s : Unit.MHz, Unit.dB, new SortedList<double, ComplexNumber>(), new SortedList<double, ComplexNumber>(), true, false, null, null, null, null);
                 buffer.EndOfSweep = true;
                 rx.Buffer.OnNext(buffer);
             }

@@ -449,10 +449,10 @@ namespace Gardezo.UnifyShared.ViewModels
                         return new List<Unit> { Unit.dBm, Unit.mW };
                     case NewTestType.ReturnLoss:
                     case NewTestType.DTF:
-                        return new List<Unit> { Unit.Linear, Unit.VSWR };
+                        return new List<Unit> { Unit.Mag, Unit.VSWR };
                     case NewTestType.CableLoss:
                     case NewTestType.Transmission:
-                        return new List<Unit> { Unit.Linear, Unit.Linear };
+                        return new List<Unit> { Unit.Mag, Unit.Mag };
                     default:
                         throw new NotImplementedException();
                 }
@@ -502,7 +502,7 @@ namespace Gardezo.UnifyShared.ViewModels
             get
             {
                 return TestUnit == Unit.dBm
-                    ? Unit.Linear
+                    ? Unit.Mag
                     : TestUnit;
             }
         }
@@ -523,7 +523,7 @@ namespace Gardezo.UnifyShared.ViewModels
         private void AddTest()
         {
             var userState = AppResources.ConfigurationManager.UserState;
-            var mode = new ModeModel(AppResources.ConfigurationManager.AppState, AppResources.ConfigurationManager.UserState);
+            var mode = new ModeModel(AppResources.ConfigurationManager.AppState, AppResources.ConfigurationManager.UserState, null);
             var channel = new ChannelModel(mode, 1);
 
             switch (NewTestType)
@@ -537,7 +537,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     var trace = CreateTrace(channel, MeasurementType.Spectrum, Units[UnitIndex], false);
                     
                     // Integrated channel power mode
-                    trace.PowerMeasurementsType = PowerMeasurementType.Integrated;
+                    trace.PowerMeasurementsType = PowerMeasurementType.Modulated;
                     trace.AddPowerMeasurement(new PowerMeasurementModel(trace.Range_kHz));
                     trace.PowerMeasurementsEnabled = true;
                     trace.IsPowerMonitorVisible = true;
@@ -551,11 +551,11 @@ namespace Gardezo.UnifyShared.ViewModels
                 // unit. The limit below goes on Traces[0], which is the DTF trace. RTF always has
                 // criteria None, though, so no limit is added.
                 case NewTestType.RTF:
-                    channel.AddTrace(CreateTrace(channel, MeasurementType.DTF, Unit.Linear, false));
-                    channel.AddTrace(CreateTrace(channel, MeasurementType.RTF, Units[UnitIndex], false));
+                    channel.AddTrace(CreateTrace(channel, MeasurementType.DTF, Unit.Mag, false));
+                    channel.AddTrace(CreateTrace(channel, MeasurementType.DTP, Units[UnitIndex], false));
                     break;
                 case NewTestType.PIM:
-                    channel.AddTrace(CreateTrace(channel, MeasurementType.FixedTonePim, Units[UnitIndex], true));
+                    channel.AddTrace(CreateTrace(channel, MeasurementType.PIM, Units[UnitIndex], true));
                     break;
                 case NewTestType.PIMFinder:
                     channel.AddTrace(CreateTrace(channel, MeasurementType.PIMFinder, Units[UnitIndex], true));
@@ -570,10 +570,10 @@ namespace Gardezo.UnifyShared.ViewModels
                 // is that its tone ranges span the transmit bands (set in CreateTrace) and that it
                 // runs without time mode.
                 case NewTestType.SweptPIM:
-                    channel.AddTrace(CreateTrace(channel, MeasurementType.FixedTonePim, Units[UnitIndex], false));
+                    channel.AddTrace(CreateTrace(channel, MeasurementType.PIM, Units[UnitIndex], false));
                     break;
                 case NewTestType.Transmission:
-                    channel.AddTrace(CreateTrace(channel, MeasurementType.Loss, Units[UnitIndex], false));
+                    channel.AddTrace(CreateTrace(channel, MeasurementType.CableLoss, Units[UnitIndex], false));
                     break;
             }
             mode.AddChannel(channel);
@@ -667,9 +667,9 @@ namespace Gardezo.UnifyShared.ViewModels
                 var limit = new Limit(ConfigurationManager.NewId())
                 {
                     Type = PassFailCriteria == PassFailCriteria.MaxLimit
-                        ? LimitType.Max
+                        ? LimitType.Maximum
                         : PassFailCriteria == PassFailCriteria.MinLimit
-                            ? LimitType.Min
+                            ? LimitType.Minimum
                             : LimitType.Tolerance,
                     Label = trace.Channel.Mode.UserState.GenerateLimitLabel(trace.Type),
                     X1 = double.NegativeInfinity,
@@ -681,7 +681,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     AudioMaxToneYOffset = 15.0,
                     AudioSquelchYPosition = -120.0,
                     MeasurementType = trace.Type,
-                    XUnit = trace.TimeMode ? Unit.Sec : trace.Type.GetDomainBaseUnit(),
+                    XUnit = trace.TimeMode ? Unit.s : trace.Type.GetDomainBaseUnit(),
                     YUnit = trace.Format
                 };
 

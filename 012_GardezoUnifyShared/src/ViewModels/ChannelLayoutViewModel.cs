@@ -1,6 +1,7 @@
 using GalaSoft.MvvmLight;
 using Gardezo.Platform;
 using System;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.ViewModels
 {

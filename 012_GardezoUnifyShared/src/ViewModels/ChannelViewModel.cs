@@ -9,19 +9,20 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using GalaSoft.MvvmLight.Threading;
 using Gardezo.CaaCore;
-using Gardezo.CaaCore.Internal;
 using Gardezo.IpaCommon;
-using Gardezo.NimbusCommon;
 using Gardezo.Platform;
 using Gardezo.Platform.Units;
 using Gardezo.UnifyApi;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Notifications;
-using Gardezo.UnifyShared.Persistence;
 using Gardezo.UnifyShared.Plotting;
 using Gardezo.UnifyShared.Validation;
+using Notification = Gardezo.UnifyShared.Notifications.Notification;
+using Unit = Gardezo.Platform.Units.Unit;
+using Axis = OxyPlot.Axes.Axis;
+using Gardezo.UnifyShared.Enums;
+using NotificationType = Gardezo.UnifyShared.Notifications.NotificationType;
 
 namespace Gardezo.UnifyShared.ViewModels
 {

@@ -10,10 +10,7 @@ using Gardezo.NimbusCommon.Models;
 using Gardezo.Platform;
 using Gardezo.Platform.ProtoMan;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.UnifyShared.Localisation;
 using Gardezo.UnifyShared.Models;
-using Gardezo.UnifyShared.NotableExceptions;
-using Gardezo.UnifyShared.ViewModels.Navigation;
 using Gardezo.CaaCommon;
 
 namespace Gardezo.UnifyShared.ViewModels
@@ -195,7 +192,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
         private void OnIdentityPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(IdentityModel.State))
+            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(Models.IdentityModel.State))
             {
                 RaisePropertyChanged(nameof(IsLocked));
                 AppResources.MainThreadDispatcher.Invoke(() => ToggleConnectionCommand.RaiseCanExecuteChanged());
@@ -355,7 +352,7 @@ namespace Gardezo.UnifyShared.ViewModels
         /// Locked applies only to disconnected devices of a locked instrument type while the
         /// identity is not signed out.
         /// </summary>
-        public bool IsLocked => LockedInstrumentTypes.Contains(m_device.InstrumentType) && m_device.State == DeviceState.Disconnected && AppResources.ConfigurationManager.AppState.Identity.State != IdentityState.SignedOut && !IsDebug;
+        public bool IsLocked => LockedInstrumentTypes.Contains(m_device.InstrumentType) && m_device.State == DeviceState.Disconnected && AppResources.ConfigurationManager.AppState.Identity.State != Models.IdentityModel.IdentityState.SignedOut && !IsDebug;
         public bool IsUnsupported => UnsupportedDeviceTypes.Contains(m_device.DeviceType) && m_device.State == DeviceState.Disconnected && !IsDebug;
         public bool IsDebug => false;
         public string AutoId => m_device.Identifier;
@@ -434,7 +431,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
                 switch (m_device.ConnectionType)
                 {
-                    case ConnectionType.Debug:
+                    case ConnectionType.Simulation:
                         return debug1;
 
                     case ConnectionType.Usb:
@@ -509,7 +506,7 @@ namespace Gardezo.UnifyShared.ViewModels
         private static Dictionary<Feature, string> m_featureNames = new Dictionary<Feature, string>
         {
             [Feature.ChannelPower] = "channelPower",
-            [Feature.TransmissionMode] = "transmissionMode",
+            [Feature.Transmission] = "transmissionMode",
 
             [Feature.PimFinder] = "pimFinder",
         };

@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using Gardezo.UnifyShared.Localisation;
 using Gardezo.UnifyShared.Models;
 
 namespace Gardezo.UnifyShared.ViewModels

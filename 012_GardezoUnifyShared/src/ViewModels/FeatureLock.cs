@@ -5,7 +5,6 @@ using System.Linq;
 using GalaSoft.MvvmLight;
 using Gardezo.NimbusCommon.Models;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.UnifyShared.Localisation;
 using Gardezo.UnifyShared.Models;
 
 namespace Gardezo.UnifyShared.ViewModels
@@ -20,7 +19,7 @@ namespace Gardezo.UnifyShared.ViewModels
         private static Dictionary<Feature, string> m_featureNames = new Dictionary<Feature, string>
         {
             [Feature.ChannelPower] = "ChannelPower",
-            [Feature.TransmissionMode] = "TransmissionMeasurements",
+            [Feature.Transmission] = "TransmissionMeasurements",
 
             [Feature.PimFinder] = "PIMFinder",
             [Feature.Theremin] = "Theremin",
@@ -72,8 +71,8 @@ namespace Gardezo.UnifyShared.ViewModels
         private void OnIdentityPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (string.IsNullOrEmpty(e?.PropertyName)
-                || e.PropertyName == nameof(IdentityModel.DevicePreviewFeatures)
-                || e.PropertyName == nameof(IdentityModel.DevicePurchasedFeatures))
+                || e.PropertyName == nameof(Models.IdentityModel.DevicePreviewFeatures)
+                || e.PropertyName == nameof(Models.IdentityModel.DevicePurchasedFeatures))
             {
                 Update();
             }
@@ -85,7 +84,7 @@ namespace Gardezo.UnifyShared.ViewModels
             {
                 // Transmission needs both ports. The port for PIM Finder depends on the
                 // instrument: Port1 for IVA, Port2 otherwise.
-                case Feature.TransmissionMode: Update(Trace.Model.Port1, Trace.Model.Port2); break;
+                case Feature.Transmission: Update(Trace.Model.Port1, Trace.Model.Port2); break;
                 case Feature.ChannelPower: Update(Trace.Model.Port1); break;
                 case Feature.PimFinder:
                     Update(Trace.InstrumentType == InstrumentType.IVA ? Trace.Model.Port1 : Trace.Model.Port2);

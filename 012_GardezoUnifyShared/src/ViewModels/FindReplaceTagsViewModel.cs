@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Gardezo.Platform;
-using Gardezo.UnifyShared.Localisation;
 using Gardezo.UnifyShared.Models;
 
 namespace Gardezo.UnifyShared.ViewModels

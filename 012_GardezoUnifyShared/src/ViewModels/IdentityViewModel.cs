@@ -43,7 +43,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     {
                         if (await AppResources.Popupper.Prompt("SignOut", "SignOutPrompt", "Yes", "No"))
                         {
-                            Model.SignOut(wasIntentional: true);
+                            Model.SignOut(userInitiated: true);
                         }
                     }
                     else if (Model.State == Models.IdentityModel.IdentityState.SignedOut)
@@ -51,7 +51,7 @@ namespace Gardezo.UnifyShared.ViewModels
                         await Model.SignIn();
                     }
                 },
-                    () => Model.State == Models.IdentityModel.IdentityState.Unknown || Model.State == Models.IdentityModel.IdentityState.SignedOut));
+                    () =>  Model.State == Models.IdentityModel.IdentityState.SignedOut));
             }
         }
 

@@ -8,7 +8,6 @@ using Gardezo.Platform.Plots;
 using Gardezo.Platform.Units;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Gardezo.UnifyShared.Extensions;
 using Gardezo.UnifyShared.Validation;
 using static Gardezo.Platform.Units.Units;
 using static Gardezo.Platform.Extensions.MeasurementTypeExtensions;
@@ -449,11 +448,11 @@ namespace Gardezo.UnifyShared.ViewModels
             {
 				List<LimitType> types = Enum.GetValues(typeof(LimitType)).Cast<LimitType>().ToList();
 
-				if (MeasurementType == MeasurementType.PimFinder)
+				if (MeasurementType == MeasurementType.PIMFinder)
                 {
 					types.Remove(LimitType.Ripple);
-					types.Remove(LimitType.GreaterThan);
-					types.Remove(LimitType.WithinTolerance);
+					types.Remove(LimitType.Minimum);
+					types.Remove(LimitType.Tolerance);
                 }
 
 				return types;
@@ -480,14 +479,14 @@ namespace Gardezo.UnifyShared.ViewModels
 			{
 				return new List<MeasurementType>()
 				{
-					MeasurementType.Vswr,
-					MeasurementType.Amplitude,
-					MeasurementType.Dtf,
-					MeasurementType.PowerAverage,
-					MeasurementType.PeakAmplitude,
-					MeasurementType.PowerPeak,
-					MeasurementType.AllTimeQuality,
-					MeasurementType.PimFinder
+					MeasurementType.ReturnLoss,
+					MeasurementType.CableLoss,
+					MeasurementType.DTF,
+					MeasurementType.Spectrum,
+					MeasurementType.Transmission,
+					MeasurementType.PIM,
+					MeasurementType.DTP,
+					MeasurementType.PIMFinder
 				};
 			}
         }
@@ -510,12 +509,12 @@ namespace Gardezo.UnifyShared.ViewModels
 
 		public bool IsXAxisRangeSupported
 		{
-			get => MeasurementType != MeasurementType.PimFinder;
+			get => MeasurementType != MeasurementType.PIMFinder;
 		}
 
 		public bool IsPimFinder
 		{
-			get => MeasurementType == MeasurementType.PimFinder;
+			get => MeasurementType == MeasurementType.PIMFinder;
 		}
 
 		/// <summary>
@@ -526,7 +525,7 @@ namespace Gardezo.UnifyShared.ViewModels
 		{
 			// Setting UseXRange here goes back through its setter. When the value changes, that
 			// makes a nested UpdateMeasurementType call before this one continues.
-			if (newMeasurementType == MeasurementType.PimFinder)
+			if (newMeasurementType == MeasurementType.PIMFinder)
             {
 				UseXRange = false;
 			}
@@ -542,9 +541,9 @@ namespace Gardezo.UnifyShared.ViewModels
 			}
 
 			// PimFinder does not offer ripple, so a ripple limit becomes less-than.
-			if (MeasurementType == MeasurementType.PimFinder && Type == LimitType.Ripple)
+			if (MeasurementType == MeasurementType.PIMFinder && Type == LimitType.Ripple)
             {
-				Type = LimitType.LessThan;
+				Type = LimitType.Maximum;
             }
 
 			UnitCategory oldMeasurementTypeXUnitCategory = oldMeasurementType.GetDomainBaseUnit().GetCategory();
@@ -563,20 +562,20 @@ namespace Gardezo.UnifyShared.ViewModels
 				{
 					if (newMeasurementTypeXUnitCategory == UnitCategory.Distance)
 					{
-						StartX = XUnit.Convert(0, Unit.Meters);
-						EndX = XUnit.Convert(100, Unit.Meters);
+						StartX = XUnit.Convert(0, Unit.m);
+						EndX = XUnit.Convert(100, Unit.m);
 					}
 					else if (newMeasurementTypeXUnitCategory == UnitCategory.Frequency)
 					{
 						// Default ranges are given in base units and converted to the current X
 						// unit. For example, in MHz this range is 0.054 to 4.1.
-						StartX = XUnit.Convert(54000, Unit.Hertz);
-						EndX = XUnit.Convert(4100000, Unit.Hertz);
+						StartX = XUnit.Convert(54000, Unit.Hz);
+						EndX = XUnit.Convert(4100000, Unit.Hz);
 					}
 					else if (newMeasurementTypeXUnitCategory == UnitCategory.Time)
 					{
-						StartX = XUnit.Convert(0, Unit.Nanoseconds);
-						EndX = XUnit.Convert(300, Unit.Nanoseconds);
+						StartX = XUnit.Convert(0, Unit.min);
+						EndX = XUnit.Convert(300, Unit.min);
 					}
 				}
 			}
@@ -588,7 +587,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
             // These three depend only on whether PimFinder is involved, so they are raised only
             // when entering or leaving it.
-            if (oldMeasurementType == MeasurementType.PimFinder || newMeasurementType == MeasurementType.PimFinder)
+            if (oldMeasurementType == MeasurementType.PIMFinder || newMeasurementType == MeasurementType.PIMFinder)
             {
 				RaisePropertyChanged("IsXAxisRangeSupported");
 				RaisePropertyChanged("IsPimFinder");
@@ -650,16 +649,16 @@ namespace Gardezo.UnifyShared.ViewModels
 
 					if (YUnits.Contains(oldUnit) && YUnits.Contains(value) && Units.CanConvert(oldUnit, value))
 					{
-						if (value != Unit.Dimensionless && oldUnit != Unit.Dimensionless)
+						if (value != Unit.dBc && oldUnit != Unit.dBc)
 						{
 							Y = value.Convert(Y, oldUnit);
 						}
 
 						// Tolerance is re-raised for within-tolerance limits so its display
 						// follows the new unit.
-						if (Type == LimitType.WithinTolerance || Type == LimitType.Ripple)
+						if (Type == LimitType.Tolerance || Type == LimitType.Ripple)
 						{
-							if (Type == LimitType.WithinTolerance)
+							if (Type == LimitType.Tolerance)
                             {
 								RaisePropertyChanged("Tolerance");
                             }
@@ -676,13 +675,13 @@ namespace Gardezo.UnifyShared.ViewModels
 		public Unit DimensionlessYUnit
         {
 			// A dBm level is shown with dB as its dimensionless counterpart.
-			get => YUnit == Unit.DecibelMilliwatt ? Unit.Decibel : YUnit;
+			get => YUnit == Unit.dBm ? Unit.dB : YUnit;
         }
 
 		public int DecimalPlaces
         {
 			// Watt values get 10 decimal places, and every other unit gets 6.
-			get => YUnit == Unit.Watts ? 10 : 6;
+			get => YUnit == Unit.W ? 10 : 6;
         }
 
 		/// <summary>
@@ -693,33 +692,33 @@ namespace Gardezo.UnifyShared.ViewModels
 		{
 			switch (type)
 			{
-				case MeasurementType.Vswr:
-				case MeasurementType.Amplitude:
-				case MeasurementType.PowerAverage:
-				case MeasurementType.PeakAmplitude:
-				case MeasurementType.PowerPeak:
+				case MeasurementType.ReturnLoss:
+				case MeasurementType.CableLoss:
+				case MeasurementType.Spectrum:
+				case MeasurementType.Transmission:
+				case MeasurementType.PIM:
 					return new List<Unit>()
 					{
-						Unit.Hertz,
-						Unit.Kilohertz,
-						Unit.Megahertz,
-						Unit.Milliseconds,
-						Unit.Microseconds,
-						Unit.Nanoseconds
+						Unit.Hz,
+						Unit.kHz,
+						Unit.MHz,
+						Unit.ms,
+						Unit.s,
+						Unit.min
 					};
-				case MeasurementType.PimFinder:
+				case MeasurementType.PIMFinder:
 					return new List<Unit>()
 					{
-						Unit.Milliseconds,
-						Unit.Microseconds,
-						Unit.Nanoseconds
+						Unit.ms,
+						Unit.s,
+						Unit.min
 					};
-				case MeasurementType.Dtf:
-				case MeasurementType.AllTimeQuality:
+				case MeasurementType.DTF:
+				case MeasurementType.DTP:
 					return new List<Unit>()
 					{
-						Unit.Meters,
-						Unit.Feet
+						Unit.m,
+						Unit.ft
 					};
 				default:
 					throw new InvalidEnumArgumentException(nameof(type), (int)type, typeof(MeasurementType));
@@ -730,34 +729,34 @@ namespace Gardezo.UnifyShared.ViewModels
 		{
 			switch (type)
 			{
-				case MeasurementType.PowerPeak:
-				case MeasurementType.AllTimeQuality:
+				case MeasurementType.PIM:
+				case MeasurementType.DTP:
 					return new List<Unit>()
 					{
-						Unit.DecibelMilliwatt,
-						Unit.Dimensionless
+						Unit.dBm,
+						Unit.dBc
 					};
-				case MeasurementType.Amplitude:
-				case MeasurementType.PeakAmplitude:
+				case MeasurementType.CableLoss:
+				case MeasurementType.Transmission:
 					return new List<Unit>()
 					{
-						Unit.Decibel,
-						Unit.ReflectionCoefficient
+						Unit.dB,
+						Unit.Mag
 					};
-				case MeasurementType.Dtf:
-				case MeasurementType.Vswr:
+				case MeasurementType.DTF:
+				case MeasurementType.ReturnLoss:
 					return new List<Unit>()
 					{
-						Unit.Decibel,
-						Unit.VoltageStandingWaveRatio,
-						Unit.ReflectionCoefficient
+						Unit.dB,
+						Unit.VSWR,
+						Unit.Mag
 					};
-				case MeasurementType.PowerAverage:
-				case MeasurementType.PimFinder:
+				case MeasurementType.Spectrum:
+				case MeasurementType.PIMFinder:
 					return new List<Unit>()
 					{
-						Unit.DecibelMilliwatt,
-						Unit.Watts
+						Unit.dBm,
+						Unit.W
 					};
 				default:
 					throw new InvalidEnumArgumentException(nameof(type), (int)type, typeof(MeasurementType));
@@ -851,26 +850,26 @@ namespace Gardezo.UnifyShared.ViewModels
                         // The allowed start range depends on the measurement: 0 to 1000 m for
                         // distance types and 54 kHz to 4.1 MHz for frequency types. If the unit
                         // cannot be converted to the reference unit, the range check is skipped.
-                        if (MeasurementType == MeasurementType.Dtf 
-                            || MeasurementType == MeasurementType.AllTimeQuality)
+                        if (MeasurementType == MeasurementType.DTF 
+                            || MeasurementType == MeasurementType.DTP)
 						{
-							if (XUnit.CanConvert(Unit.Meters))
+							if (XUnit.CanConvert(Unit.m))
 							{
-								range = new Range(0, Units.Convert(XUnit, 1000, Unit.Meters));
+								range = new Range(0, Units.Convert(XUnit, 1000, Unit.m));
 							}
 						}
-						else if (MeasurementType == MeasurementType.PimFinder)
+						else if (MeasurementType == MeasurementType.PIMFinder)
                         {
-							if (XUnit.CanConvert(Unit.Nanoseconds))
+							if (XUnit.CanConvert(Unit.min))
 							{
-								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.Nanoseconds));
+								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.min));
 							}
 						}
 						else
 						{
-							if (XUnit.CanConvert(Unit.Hertz))
+							if (XUnit.CanConvert(Unit.Hz))
 							{
-								range = new Range(Units.Convert(XUnit, 54000, Unit.Hertz), Units.Convert(XUnit, 4100000, Unit.Hertz));
+								range = new Range(Units.Convert(XUnit, 54000, Unit.Hz), Units.Convert(XUnit, 4100000, Unit.Hz));
 							}
 						}
 
@@ -906,26 +905,26 @@ namespace Gardezo.UnifyShared.ViewModels
 
 						Range range = null;
 
-						if (MeasurementType == MeasurementType.Dtf 
-							|| MeasurementType == MeasurementType.AllTimeQuality)
+						if (MeasurementType == MeasurementType.DTF 
+							|| MeasurementType == MeasurementType.DTP)
 						{
-							if (XUnit.CanConvert(Unit.Meters))
+							if (XUnit.CanConvert(Unit.m))
 							{
-								range = new Range(0, Units.Convert(XUnit, 1000, Unit.Meters));
+								range = new Range(0, Units.Convert(XUnit, 1000, Unit.m));
 							}
 						}
-						else if (MeasurementType == MeasurementType.PimFinder)
+						else if (MeasurementType == MeasurementType.PIMFinder)
                         {
-							if (XUnit.CanConvert(Unit.Nanoseconds))
+							if (XUnit.CanConvert(Unit.min))
 							{
-								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.Nanoseconds));
+								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.min));
 							}
 						}
 						else
 						{
-							if (XUnit.CanConvert(Unit.Hertz))
+							if (XUnit.CanConvert(Unit.Hz))
 							{
-								range = new Range(Units.Convert(XUnit, 54000, Unit.Hertz), Units.Convert(XUnit, 4100000, Unit.Hertz));
+								range = new Range(Units.Convert(XUnit, 54000, Unit.Hz), Units.Convert(XUnit, 4100000, Unit.Hz));
 							}
 						}
 
@@ -953,26 +952,26 @@ namespace Gardezo.UnifyShared.ViewModels
 						// and greater than zero, not Y.
 						switch (Type)
 						{
-							case LimitType.GreaterThan:
-							case LimitType.LessThan:
+							case LimitType.Minimum:
+							case LimitType.Maximum:
 							{
 								if (double.IsNaN(Y) || double.IsInfinity(Y))
 								{
 									emitError(ValidationError.InvalidValue);
 								}
-								else if (YUnit == Unit.VoltageStandingWaveRatio && Y < 1)
+								else if (YUnit == Unit.VSWR && Y < 1)
 								{
 									emitError(ValidationError.VswrOutOfRange);
 								}
 								break;
 							}
-							case LimitType.WithinTolerance:
+							case LimitType.Tolerance:
 							{
 								if (double.IsNaN(Y) || double.IsInfinity(Y))
 								{
 									emitError(ValidationError.InvalidValue);
 								}
-								else if (YUnit == Unit.VoltageStandingWaveRatio && Y < 1)
+								else if (YUnit == Unit.VSWR && Y < 1)
 								{
 									emitError(ValidationError.VswrOutOfRange);
 								}
@@ -1007,7 +1006,7 @@ namespace Gardezo.UnifyShared.ViewModels
 						// finite and greater than zero.
 						switch (Type)
 						{
-							case LimitType.WithinTolerance:
+							case LimitType.Tolerance:
 							{
 								if (double.IsNaN(Tolerance) || double.IsInfinity(Tolerance) || Tolerance <= 0)
 								{
@@ -1037,13 +1036,13 @@ namespace Gardezo.UnifyShared.ViewModels
 			switch (xUnit.GetCategory())
 			{
 				case UnitCategory.Distance:
-					range = new Range(0, Units.Convert(xUnit, 1000, Unit.Meters));
+					range = new Range(0, Units.Convert(xUnit, 1000, Unit.m));
 					break;
 				case UnitCategory.Frequency:
-					range = new Range(Units.Convert(xUnit, 54000, Unit.Hertz), Units.Convert(xUnit, 4100000, Unit.Hertz));
+					range = new Range(Units.Convert(xUnit, 54000, Unit.Hz), Units.Convert(xUnit, 4100000, Unit.Hz));
 					break;
 				case UnitCategory.Time:
-					range = new Range(0, Units.Convert(xUnit, 300, Unit.Nanoseconds));
+					range = new Range(0, Units.Convert(xUnit, 300, Unit.min));
 					break;
 				default:
 					throw new Exception($"Unsupported X Unit {xUnit}.");

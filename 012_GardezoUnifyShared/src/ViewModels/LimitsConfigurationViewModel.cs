@@ -252,7 +252,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             var label = m_userState.GenerateLimitLabel(trace.Type);
 
-            var limitType = LimitType.UpperLimit;
+            var limitType = LimitType.Maximum;
             var measurementType = trace.Type;
             var xUnit = AppState.FrequencyUnit;
             // The defaults span 54000 to 4100000 kHz, converted into the user's frequency unit,
@@ -270,8 +270,8 @@ namespace Gardezo.UnifyShared.ViewModels
 
             switch (trace.Type)
             {
-                case MeasurementType.DistanceToIM:
-                    limitType = LimitType.LowerLimit;
+                case MeasurementType.ReturnLoss:
+                    limitType = LimitType.Minimum;
                     xUnit = AppState.FrequencyUnit;
                     x1 = AppState.FrequencyUnit.Convert(trace.Range_kHz.Start, Gardezo.Platform.Units.Unit.kHz);
                     x2 = AppState.FrequencyUnit.Convert(trace.Range_kHz.End, Gardezo.Platform.Units.Unit.kHz);
@@ -280,32 +280,32 @@ namespace Gardezo.UnifyShared.ViewModels
                     y1 = trace.Format.Convert(-10.0, Gardezo.Platform.Units.Unit.dBc);
                     break;
 
-                case MeasurementType.CatMode:
-                    limitType = LimitType.UpperLimit;
+                case MeasurementType.DTF:
+                    limitType = LimitType.Maximum;
                     xUnit = AppState.DistanceUnit;
                     x1 = 0;
                     x2 = AppState.DistanceUnit.Convert(trace.DTFRange_m, Gardezo.Platform.Units.Unit.m);
                     y1 = trace.Format.Convert(-20.0, Gardezo.Platform.Units.Unit.dBc);
                     break;
-                case MeasurementType.DTFMode:
-                    limitType = LimitType.UpperLimit;
+                case MeasurementType.DTP:
+                    limitType = LimitType.Maximum;
                     xUnit = AppState.DistanceUnit;
                     x1 = 0;
                     x2 = AppState.DistanceUnit.Convert(trace.DTFRange_m, Gardezo.Platform.Units.Unit.m);
                     y1 = trace.Format.Convert(-100.0, Gardezo.Platform.Units.Unit.dBm, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm);
                     break;
 
-                case MeasurementType.PVSweep:
-                    limitType = LimitType.UpperLimit;
+                case MeasurementType.PIM:
+                    limitType = LimitType.Maximum;
                     xUnit = AppState.FrequencyUnit;
                     x1 = AppState.FrequencyUnit.Convert(trace.RxRange_kHz.Start, Gardezo.Platform.Units.Unit.kHz);
                     x2 = AppState.FrequencyUnit.Convert(trace.RxRange_kHz.End, Gardezo.Platform.Units.Unit.kHz);
                     y1 = trace.Format.Convert(-100.0, Gardezo.Platform.Units.Unit.dBm, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm);
                     break;
 
-                case MeasurementType.AllTones:
-                    limitType = LimitType.UpperLimit;
-                    xUnit = Gardezo.Platform.Units.Unit.None;
+                case MeasurementType.PIMFinder:
+                    limitType = LimitType.Maximum;
+                    xUnit = AppState.TimeUnit;
                     x1 = Double.NegativeInfinity;
                     x2 = Double.PositiveInfinity;
                     y1 = trace.Format.Convert(-80.0, Gardezo.Platform.Units.Unit.dBm, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm);
@@ -316,16 +316,16 @@ namespace Gardezo.UnifyShared.ViewModels
                     noiseFloor = trace.Format == Gardezo.Platform.Units.Unit.dBm ? 15.0 : 0.01;
                     break;
 
-                case MeasurementType.SpectrumSweep:
-                    limitType = LimitType.UpperLimit;
+                case MeasurementType.CableLoss:
+                    limitType = LimitType.Maximum;
                     xUnit = AppState.FrequencyUnit;
                     x1 = AppState.FrequencyUnit.Convert(trace.Range_kHz.Start, Gardezo.Platform.Units.Unit.kHz);
                     x2 = AppState.FrequencyUnit.Convert(trace.Range_kHz.End, Gardezo.Platform.Units.Unit.kHz);
                     y1 = trace.Format.Convert(-20.0, Gardezo.Platform.Units.Unit.dBc);
                     break;
 
-                case MeasurementType.RxPimSweep:
-                    limitType = LimitType.UpperLimit;
+                case MeasurementType.Spectrum:
+                    limitType = LimitType.Maximum;
                     xUnit = AppState.FrequencyUnit;
                     // For IVA instruments the x range comes from Range_kHz, and for all others
                     // from RxRange_kHz.

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Linq;
+using MarkerType = Gardezo.Platform.Plots.MarkerType;
 
 namespace Gardezo.UnifyShared.ViewModels
 {
@@ -133,7 +134,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return this.Model?.Type ?? MarkerType.NoMarker;
+                return this.Model?.Type ?? MarkerType.Absolute;
             }
             set
             {
@@ -189,22 +190,22 @@ namespace Gardezo.UnifyShared.ViewModels
             }
         }
 
-        public bool HasReference => Model != null && Model.Type != MarkerType.NoMarker;
+        public bool HasReference => Model != null && Model.Type != MarkerType.Absolute;
 
-        public bool HasXValue => Model != null && Model.Type != MarkerType.Y && Model.Type != MarkerType.THRU;
+        public bool HasXValue => Model != null && Model.Type != MarkerType.Max && Model.Type != MarkerType.Min;
 
         /// <summary>
         /// X, Y and THRU markers have no editable Y value.
         /// </summary>
-        public bool HasYValue => Model != null && Model.Type != MarkerType.X && Model.Type != MarkerType.Y && Model.Type != MarkerType.THRU;
+        public bool HasYValue => Model != null && Model.Type != MarkerType.Value && Model.Type != MarkerType.Max && Model.Type != MarkerType.Min;
 
         public string YValueLabel { 
             get
             {
-                if (Model == null || Model.Type == MarkerType.X)
+                if (Model == null || Model.Type == MarkerType.Value)
                     return "";
 
-                else if (Model.Type == MarkerType.NoMarker)
+                else if (Model.Type == MarkerType.Absolute)
                     return Strings.T("Markers_YValue");
 
                 else
@@ -343,7 +344,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
         private void OnAppStatePropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(UnifySharedState.FrequencyUnit) ||  e.PropertyName == nameof(UnifySharedState.DistanceUnit))
+            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(AppStateModel.FrequencyUnit) ||  e.PropertyName == nameof(AppStateModel.DistanceUnit))
             {
                 // Converts the stored position from its old unit into the trace's current axis
                 // unit before recording the new unit. Swapping these two lines would convert from

@@ -3,28 +3,19 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
-using Gardezo.Layout;
-using Gardezo.Layout.Params;
 using Gardezo.Platform;
-using Gardezo.Platform.Messages;
 using Gardezo.Platform.Plots;
 using Gardezo.Platform.Units;
-using Gardezo.UnifyApi.Dataflash;
-using Gardezo.UnifyApi.Models;
-using Gardezo.UnifyPlatform;
-using Gardezo.Visa;
 using Newtonsoft.Json;
 using OxyPlot;
 using DateTime = System.DateTime;
 using InvalidOperationException = System.InvalidOperationException;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Threading;
 using GalaSoft.MvvmLight.Command;
 using System.Collections.ObjectModel;
 using Gardezo.UnifyShared;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Enums;
-using Gardezo.SpectralAnalysis.Models;
 using GalaSoft.MvvmLight.Messaging;
 using Gardezo.NimbusCommon.Models;
 
@@ -332,7 +323,7 @@ namespace Gardezo.UnifyShared.ViewModels
             get => this.m_modeRenameCommand = this.m_modeRenameCommand ?? new RelayCommand((Action)(async () =>
             {
                 AppResources.Sentry.TrackEvent("Mode.Rename");
-                string text = await AppResources.Popupper.PromptSingleLineTextInput(Strings.T("RenameMode"), (string)null, Strings.T("FileOperation_Rename"), Strings.T("Cancel"), (string)null, this.Name);
+                string text = await AppResources.Popupper.PromptSingleLineTextInput(Strings.T("RenameMode"), (string)null, Strings.T("FileOperation_Rename"), Strings.T("Cancel"), null, this.Name);
                 if (text == null)
                     return;
                 this.Name = text;
@@ -741,7 +732,7 @@ namespace Gardezo.UnifyShared.ViewModels
                             this.m_wheelCachedChange += num2;
                             // Mask limits are adjusted through their ripple value; every other
                             // type is adjusted through Y1.
-                            double num3 = selectedLimit.Type == LimitType.Mask ? selectedLimit.Model.Ripple : selectedLimit.Model.Y1;
+                            double num3 = selectedLimit.Type == LimitType.Ripple ? selectedLimit.Model.Ripple : selectedLimit.Model.Y1;
                             // The divisor sets the rounding grain: 10 means tenths, 2 means
                             // halves, 1 means whole units.
                             double num4 = num1 < 0.5 ? 10.0 : (num1 < 1.0 ? 2.0 : 1.0);
@@ -761,14 +752,14 @@ namespace Gardezo.UnifyShared.ViewModels
                             // The cache is cleared only once a change is applied, so the next
                             // adjustment starts from the new value.
                             this.m_wheelCachedChange = 0.0;
-                            if (selectedLimit.Type == LimitType.Mask)
+                            if (selectedLimit.Type == LimitType.Ripple)
                             {
                                 selectedLimit.Model.Ripple = num5;
                             }
                             else
                             {
                                 // Linear-unit limits are kept at 1.0 or above.
-                                if (selectedLimit.Model.YUnit == Unit.LIN)
+                                if (selectedLimit.Model.YUnit == Unit.Mag)
                                     num5 = Math.Max(num5, 1.0);
                                 selectedLimit.Model.Y = num5;
                             }
@@ -790,15 +781,15 @@ namespace Gardezo.UnifyShared.ViewModels
                     return (string)null;
                 // dB and dBm limits show their relative amounts in dBr; all other units show them
                 // in dB.
-                string str = limit.YUnit == Unit.dB || limit.YUnit == Unit.dBm ? Unit.dBr.ToString() : Unit.dB.ToString();
+                string str = limit.YUnit == Unit.dB || limit.YUnit == Unit.dBm ? Unit.dB.ToString() : Unit.dB.ToString();
                 switch (limit.Type)
                 {
-                    case LimitType.Max:
-                    case LimitType.Min:
+                    case LimitType.Maximum:
+                    case LimitType.Minimum:
                         return string.Format("{0:0.0} {1}", (object)limit.Y1, (object)limit.YUnit);
-                    case LimitType.Flat:
+                    case LimitType.Tolerance:
                         return string.Format("{0:0.0} {1} +/-{2:0.0} {3}", (object)limit.Y1, (object)limit.YUnit, (object)limit.Tolerance, (object)str);
-                    case LimitType.Mask:
+                    case LimitType.Ripple:
                         return string.Format("{0:0.0} {1}", (object)limit.Ripple, (object)str);
                     default:
                         return string.Format("{0:0.0} {1}", (object)this.SelectedChannel.SelectedTrace.SelectedLimit.Y, (object)this.SelectedChannel.SelectedTrace.SelectedLimit.YUnit);

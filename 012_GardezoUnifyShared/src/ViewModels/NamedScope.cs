@@ -1,6 +1,7 @@
 using Gardezo.Platform;
 using Newtonsoft.Json.Linq;
 using NodaTime;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.ViewModels
 {

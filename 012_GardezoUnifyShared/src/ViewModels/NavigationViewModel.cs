@@ -9,7 +9,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Gardezo.Platform;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Notifications;
-using Gardezo.PimPalClient.LwrWrapper;
 
 
 using Gardezo.Platform.Extensions;
@@ -124,7 +123,7 @@ namespace Gardezo.UnifyShared.ViewModels
 					// Passing false removes shortcuts without navigating back or changing the
 					// selected mode, since the whole state is being replaced.
 					foreach (var item in m_state.Modes)
-						RemoveTest(item.Mode, false);
+						RemoveTest(item.Item1, false);
 				}
 
 				m_state = value;
@@ -133,7 +132,7 @@ namespace Gardezo.UnifyShared.ViewModels
 				m_state.ModeAdded += OnTestAdded;
 				m_state.ModeRemoved += OnTestRemoved;
 				foreach (var item in m_state.Modes)
-					AddTest(item.Mode, item.ViewModel);
+					AddTest(item.Item1, item.Item2);
 
 				// With no earlier test page the first test shortcut is used, which is the most
 				// recently inserted one. If no test matches, the Devices page is shown instead.

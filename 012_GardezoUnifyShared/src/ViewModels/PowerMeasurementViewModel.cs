@@ -3,6 +3,8 @@ using Gardezo.Platform;
 using Gardezo.Platform.Units;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Validation;
+using Gardezo.Platform.Plots;
+using Range = Gardezo.Platform.Range;
 
 namespace Gardezo.UnifyShared.ViewModels
 {
@@ -99,12 +101,12 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_startFrequency_kHz, Unit.KILOHERTZ);
+                return Units.Convert(FrequencyUnit, m_startFrequency_kHz, Unit.kHz);
             }
             set
             {
                 // The value is converted to kHz before comparing, so Set checks equality in kHz.
-                var f = Units.Convert(Unit.KILOHERTZ, value, FrequencyUnit);
+                var f = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set("StartFrequency", ref m_startFrequency_kHz, f))
                 {
                     StartFrequencyValidator.Validate();
@@ -123,11 +125,11 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_stopFrequency_kHz, Unit.KILOHERTZ);
+                return Units.Convert(FrequencyUnit, m_stopFrequency_kHz, Unit.kHz);
             }
             set
             {
-                var f = Units.Convert(Unit.KILOHERTZ, value, FrequencyUnit);
+                var f = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set("StopFrequency", ref m_stopFrequency_kHz, f))
                 {
                     StopFrequencyValidator.Validate();
@@ -147,8 +149,8 @@ namespace Gardezo.UnifyShared.ViewModels
             get
             {
                 return new List<PowerMeasurementType>() {
-                PowerMeasurementType.ACPR,
-                PowerMeasurementType.OBW
+                PowerMeasurementType.CW,
+                PowerMeasurementType.Modulated
                 };
             }
         }
@@ -222,7 +224,7 @@ namespace Gardezo.UnifyShared.ViewModels
             if(Trace != null){
                 // The trace range converted to the display unit, so the messages show limits in
                 // the unit the user enters.
-                var power_measurement_units = new Range(Units.Convert(FrequencyUnit, Trace.Model.Range_kHz.Start, Unit.KILOHERTZ), Units.Convert(FrequencyUnit, Trace.Model.Range_kHz.End, Unit.KILOHERTZ));
+                var power_measurement_units = new Range(Units.Convert(FrequencyUnit, Trace.Model.Range_kHz.Start, Unit.kHz), Units.Convert(FrequencyUnit, Trace.Model.Range_kHz.End, Unit.kHz));
                 foreach (var error in errors)
                 {
                     if (error.Equals(ValidationError.StartAndStopFrequencyOverlapping))

@@ -277,9 +277,9 @@ public class ReportItemEditViewModel : ViewModelBase, IDisposable
         }
 
         // Remove measurement
-        if (labels.ContainsKey(Label.Measurement))
+        if (labels.ContainsKey(Label.Peak))
         {
-            labels.Remove(Label.Measurement);
+            labels.Remove(Label.Peak);
         }
 
         Labels = new List<KeyValuePair<Label, string>>(labels);

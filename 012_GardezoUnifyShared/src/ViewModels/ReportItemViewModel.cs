@@ -1,3 +1,4 @@
+using Gardezo.UnifyShared.Enums;
 namespace Gardezo.UnifyShared.ViewModels;
 
 using System;

@@ -1,8 +1,6 @@
 using GalaSoft.MvvmLight;
 using Gardezo.Platform;
-using Gardezo.UnifyShared.Constants;
 using Gardezo.UnifyShared.Interfaces;
-using Gardezo.UnifyShared.Types;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Immutable;
@@ -12,10 +10,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml.XPath;
 using Gardezo.UnifyShared.Models;
-using Gardezo.UnifyShared.Models.Impl;
 using GalaSoft.MvvmLight.Command;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.ViewModels
 {

@@ -457,7 +457,7 @@ namespace Gardezo.UnifyShared.ViewModels
             protected set { if (Set(ref m_isLoading, value)) RaiseCanExecuteChanged(); }
         }
 
-        public Report CurrentReport => Model.Bundle?.Report;
+        public Gardezo.Report.Version2.Report CurrentReport => Model.Bundle?.Report;
 
         public ObservableCollection<ReportItemViewModel> Items
         {
@@ -756,7 +756,7 @@ namespace Gardezo.UnifyShared.ViewModels
         public bool IsSiteReport
         {
             // Requires a loaded bundle, because CurrentReport is null when Model.Bundle is null.
-            get { return CurrentReport.ReportType == ReportType.Site; }
+            get { return CurrentReport.ReportType == ReportType.SiteTestReport; }
         }
 
         public string Site

@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.ViewModels
 {
@@ -202,9 +203,9 @@ namespace Gardezo.UnifyShared.ViewModels
 
                 // Portrait is the fallback when there is no AppState. Layout must be set before
                 // anything reads it, because the Layout getter parses CurrentLayout.
-                Layout = m_vm.AppState?.ReportLayout ?? Orientation.portrait;
+                Layout = m_vm.AppState?.ReportLayout ?? Orientation.Portrait;
                 // Unlike Layout, this line reads vm.AppState without a null check.
-                PIMSettingsUnit = new SettingsUnit("PIMUnits", vm.AppState.PIMUnit.ToString(), Power.PIMUnits, (string s) => vm.AppState.PIMUnit = vm.EnumPropertySet(s, vm.AppState.PIMUnit));
+                PIMSettingsUnit = new SettingsUnit("PIMUnits", vm.AppState.PIMUnit.ToString(), Power.PimUnits, (string s) => vm.AppState.PIMUnit = vm.EnumPropertySet(s, vm.AppState.PIMUnit));
             }
 
             public string CurrentLayout

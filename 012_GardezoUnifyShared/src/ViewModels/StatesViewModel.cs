@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using Gardezo.Platform;
-using Gardezo.UnifyShared.Data.Sweep;
 using Gardezo.UnifyShared.Interfaces;
 
 namespace Gardezo.UnifyShared.ViewModels

@@ -334,10 +334,10 @@ namespace Gardezo.UnifyShared.ViewModels
 			public Unit FrequencyUnit => m_appState.FrequencyUnit;
 			public double Frequency
 			{
-				get => Units.Convert(FrequencyUnit, m_frequency_kHz, Unit.Kilo_Hertz);
+				get => Units.Convert(FrequencyUnit, m_frequency_kHz, Unit.kHz);
 				set
 				{
-					var valueInKhz = Units.Convert(Unit.Kilo_Hertz, value, FrequencyUnit);
+					var valueInKhz = Units.Convert(Unit.kHz, value, FrequencyUnit);
 					// The field takes any value so the user's entry stays visible, but the model
 					// is updated only while it passes validation.
 					if (Set(ref m_frequency_kHz, valueInKhz))
@@ -354,10 +354,10 @@ namespace Gardezo.UnifyShared.ViewModels
 			public Unit TimeUnit => m_appState.TimeUnit;
 			public double Time
 			{
-				get => Units.Convert(TimeUnit, m_time_s, Unit.Second);
+				get => Units.Convert(TimeUnit, m_time_s, Unit.s);
 				set
 				{
-					var valueInSeconds = Units.Convert(Unit.Second, value, TimeUnit);
+					var valueInSeconds = Units.Convert(Unit.s, value, TimeUnit);
 					if (Set(ref m_time_s, valueInSeconds))
 					{
 						TimeValidator.Validate();
@@ -396,7 +396,7 @@ namespace Gardezo.UnifyShared.ViewModels
 				{
 					// The range limits are shown converted to the current frequency unit so they
 					// match what the user typed.
-					if (error.Equals(ValidationError.FrequencyOutOfRange)) messages.Add(Strings.T("Error_FrequencyOutOfRange", Units.Convert(FrequencyUnit, 54000, Unit.Kilo_Hertz), Units.Convert(FrequencyUnit, 4100000, Unit.Kilo_Hertz), FrequencyUnit));
+					if (error.Equals(ValidationError.FrequencyOutOfRange)) messages.Add(Strings.T("Error_FrequencyOutOfRange", Units.Convert(FrequencyUnit, 54000, Unit.kHz), Units.Convert(FrequencyUnit, 4100000, Unit.kHz), FrequencyUnit));
 					if (error.Equals(ValidationError.TimeIsZeroOrNegative)) messages.Add(Strings.T("Error_TimeIsZeroOrNegative"));
 				}
 

@@ -11,6 +11,7 @@ using GalaSoft.MvvmLight.Messaging;
 using Gardezo.Platform;
 using Gardezo.UnifyShared.Interfaces;
 using Gardezo.UnifyShared.Models;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyShared.ViewModels
 {

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Gardezo.CaaCommon.Models.Requests;
-using Gardezo.CaaCommon.Models.Responses;
 using Gardezo.CaaCore.Enums;
 using Gardezo.NimbusCommon.Models;
 using Gardezo.Platform;
@@ -15,15 +13,16 @@ using Gardezo.Platform.Calibration;
 using Gardezo.Platform.Plots;
 using Gardezo.Platform.Pim;
 using Gardezo.Platform.ProtoMan;
-using Gardezo.Platform.Spectrum;
-using Gardezo.Platform.Streaming;
 using Gardezo.Platform.Units;
-using Gardezo.UnifyApi.Models;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Interfaces;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Notifications;
 using Gardezo.UnifyShared.Validation;
+using Range = Gardezo.Platform.Range;
+using Notification = Gardezo.UnifyShared.Notifications.Notification;
+using NotificationType = Gardezo.UnifyShared.Notifications.NotificationType;
+using Product = Gardezo.Platform.Pim.Product;
 
 namespace Gardezo.UnifyShared.ViewModels
 {
@@ -224,7 +223,7 @@ namespace Gardezo.UnifyShared.ViewModels
                             var device = Model.Port2?.Device;
                             // The second port accepts only an IVA instrument or an interference
                             // canceller. An empty port passes.
-                            if (device != null && device.InstrumentType != InstrumentType.IVA && device.DeviceType != DeviceType.InterferenceCanceller)
+                            if (device != null && device.InstrumentType != InstrumentType.IVA && device.DeviceType != DeviceType.Rtf)
                             {
                                 emitError(ValidationError.Port2InstrumentTypeNotIva);
                             }
@@ -398,7 +397,7 @@ namespace Gardezo.UnifyShared.ViewModels
                         {
                             return;
                         }
-                        var products = Product.ByName(m_product);
+                        var products = Gardezo.Platform.Pim.Product.ByName(m_product);
                         if (products != null)
                         {
                             if (IsTypePIM)
@@ -416,7 +415,7 @@ namespace Gardezo.UnifyShared.ViewModels
                                     RxRange_kHz = new Range(rx, rx);
                                 }
                             }
-                            if (Type == MeasurementType.TransmissionPIM && !TimeMode)
+                            if (Type == MeasurementType.PIM && !TimeMode)
                             {
                                 var rxRange = Instrument.RxBands[RxBand].FrequencyRange_kHz;
                                 var (sweepValidity, correctedRx) = TraceValidator.IsProductValid(
@@ -425,7 +424,8 @@ namespace Gardezo.UnifyShared.ViewModels
                                     m_rxSweepStep_kHz,
                                     rxRange,
                                     new Range(m_txStartFrequency1_kHz, m_txStopFrequency1_kHz),
-                                    new Range(m_txStartFrequency2_kHz, m_txStopFrequency2_kHz)
+                                    new Range(m_txStartFrequency2_kHz, m_txStopFrequency2_kHz),
+                                    1
                                 );
                                 if (sweepValidity == TraceValidator.SweepValidity.RxRangeError)
                                 {
@@ -442,16 +442,16 @@ namespace Gardezo.UnifyShared.ViewModels
                                     RxRange_kHz = correctedRx;
                                 }
                             }
-                            if (Type == MeasurementType.DistortionToPIM)
+                            if (Type == MeasurementType.DTP)
                             {
                                 try
                                 {
                                     DtpSweep.GetOptimalSweep(
-                                        new Measurement(products, FrontPort.Port1, FrontPort.Port1, RxSwitch.Internal),
+                                        new Measurement(products, FrontPort.Port1, FrontPort.Port1, RxSwitch.None),
                                         new Dictionary<TransmitterID, Range>
                                         {
-                                            [TransmitterID.TX1] = new Range(m_txStartFrequency1_kHz, m_txStopFrequency1_kHz),
-                                            [TransmitterID.TX2] = new Range(m_txStartFrequency2_kHz, m_txStopFrequency2_kHz)
+                                            [TransmitterID.Tx1] = new Range(m_txStartFrequency1_kHz, m_txStopFrequency1_kHz),
+                                            [TransmitterID.Tx2] = new Range(m_txStartFrequency2_kHz, m_txStopFrequency2_kHz)
                                         },
                                         Instrument.RxBands[m_rxBand].FrequencyRange_kHz,
                                         Instrument.FrequencyResolution_kHz,
@@ -459,8 +459,8 @@ namespace Gardezo.UnifyShared.ViewModels
                                         Math.Max(m_DTFRange_m + 20, 120), // Add some extra to range as this is the range you are allowed to use in trace config.
                                         new Dictionary<TransmitterID, double>
                                         {
-                                            [TransmitterID.TX1] = m_powerSetpoint1_dBm,
-                                            [TransmitterID.TX2] = m_powerSetpoint2_dBm,
+                                            [TransmitterID.Tx1] = m_powerSetpoint1_dBm,
+                                            [TransmitterID.Tx2] = m_powerSetpoint2_dBm,
                                         }
                                     );
                                 }
@@ -498,7 +498,7 @@ namespace Gardezo.UnifyShared.ViewModels
             {
                 products = TraceValidator.GetValidProducts(
                     Instrument,
-                    Units.Convert(Unit.BaseFrequency, RxSweepSteps.First(), FrequencyUnit),
+                    Units.Convert(Unit.kHz, RxSweepSteps.First(), FrequencyUnit),
                     RxBand,
                     TxBand1,
                     TxBand2,
@@ -509,8 +509,8 @@ namespace Gardezo.UnifyShared.ViewModels
             {
                 products = TraceValidator.GetValidProducts(
                     RxRange_kHz,
-                    Units.Convert(Unit.BaseFrequency, TxStartFrequency1, FrequencyUnit),
-                    Units.Convert(Unit.BaseFrequency, TxStopFrequency2, FrequencyUnit))
+                    Units.Convert(Unit.kHz, TxStartFrequency1, FrequencyUnit),
+                    Units.Convert(Unit.kHz, TxStopFrequency2, FrequencyUnit))
                     .Select(p => p.Name).ToList();
             }
             // A single empty entry keeps the picker from being empty. The current Product is not
@@ -541,14 +541,14 @@ namespace Gardezo.UnifyShared.ViewModels
                             // Start greater than stop matters only for swept PIM. In other modes
                             // the start field is a single tone, so the out-of-range error wording
                             // changes to match.
-                            if (Type == MeasurementType.TransmissionPIM && !TimeMode && TxStartFrequency1 > TxStopFrequency1)
+                            if (Type == MeasurementType.PIM && !TimeMode && TxStartFrequency1 > TxStopFrequency1)
                             {
                                 emitError(ValidationError.StartAndStopFrequencyOverlapping);
                             }
                             Instrument.TxBand txBand1;
                             if (Instrument.TxBands.TryGetValue(TxBand1, out txBand1) && !txBand1.FrequencyRange1_kHz.Contains(m_txStartFrequency1_kHz))
                             {
-                                emitError(Tuple.Create((Type != MeasurementType.TransmissionPIM || TimeMode) ? ValidationError.FrequencyOutOfRange : ValidationError.StartFrequencyOutOfRange, txBand1.FrequencyRange1_kHz));
+                                emitError(Tuple.Create((Type != MeasurementType.PIM || TimeMode) ? ValidationError.FrequencyOutOfRange : ValidationError.StartFrequencyOutOfRange, txBand1.FrequencyRange1_kHz));
                             }
                         }
                     })
@@ -570,7 +570,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     {
                         // Stop frequencies are checked only where a Tx sweep exists: swept PIM and
                         // distortion-to-PIM.
-                        if ((Type == MeasurementType.TransmissionPIM && !TimeMode) || Type == MeasurementType.DistortionToPIM)
+                        if ((Type == MeasurementType.PIM && !TimeMode) || Type == MeasurementType.DTP)
                         {
                             if (TxStopFrequency1 < TxStartFrequency1)
                             {
@@ -601,14 +601,14 @@ namespace Gardezo.UnifyShared.ViewModels
                     {
                         if (Type != MeasurementType.Spectrum && Type != MeasurementType.DTF)
                         {
-                            if (Type == MeasurementType.TransmissionPIM && !TimeMode && TxStartFrequency2 > TxStopFrequency2)
+                            if (Type == MeasurementType.PIM && !TimeMode && TxStartFrequency2 > TxStopFrequency2)
                             {
                                 emitError(ValidationError.StartAndStopFrequencyOverlapping);
                             }
                             Instrument.TxBand txBand2;
                             if (Instrument.TxBands.TryGetValue(TxBand2, out txBand2) && !txBand2.FrequencyRange2_kHz.Contains(m_txStartFrequency2_kHz))
                             {
-                                emitError(Tuple.Create((Type != MeasurementType.TransmissionPIM || TimeMode) ? ValidationError.FrequencyOutOfRange : ValidationError.StartFrequencyOutOfRange, txBand2.FrequencyRange2_kHz));
+                                emitError(Tuple.Create((Type != MeasurementType.PIM || TimeMode) ? ValidationError.FrequencyOutOfRange : ValidationError.StartFrequencyOutOfRange, txBand2.FrequencyRange2_kHz));
                             }
                         }
                     })
@@ -628,7 +628,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 {
                     m_txStopFrequency2Validator = new LambdaValidator(emitError =>
                     {
-                        if ((Type == MeasurementType.TransmissionPIM && !TimeMode) || Type == MeasurementType.DistortionToPIM)
+                        if ((Type == MeasurementType.PIM && !TimeMode) || Type == MeasurementType.DTP)
                         {
                             if (TxStopFrequency2 < TxStartFrequency2)
                             {
@@ -818,11 +818,11 @@ namespace Gardezo.UnifyShared.ViewModels
 
             Markers = new ObservableCollection<MarkerViewModel>();
 
-            ChannelPowerFeatureLock = new FeatureLock(this, Feature.SPECTRUM_POWER_MEASUREMENT);
+            ChannelPowerFeatureLock = new FeatureLock(this, Feature.ChannelPower);
             ChannelPowerFeatureLock.PropertyChanged += OnFeatureLockPropertyChanged;
-            TransmissionFeatureLock = new FeatureLock(this, Feature.TRANSMISSION);
+            TransmissionFeatureLock = new FeatureLock(this, Feature.Transmission);
             TransmissionFeatureLock.PropertyChanged += OnFeatureLockPropertyChanged;
-            PimFinderFeatureLock = new FeatureLock(this, Feature.PIM_FINDER);
+            PimFinderFeatureLock = new FeatureLock(this, Feature.PimFinder);
             PimFinderFeatureLock.PropertyChanged += OnFeatureLockPropertyChanged;
 
             PowerMeasurements = new ObservableCollection<PowerMeasurementViewModel>();
@@ -1018,13 +1018,13 @@ namespace Gardezo.UnifyShared.ViewModels
             // the sign of an unset range. Values the user entered are kept.
             if (TxStartFrequency1 == 0 && TxStopFrequency1 == 0 && !string.IsNullOrEmpty(TxBand1))
             {
-                TxStartFrequency1 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand1].FrequencyRange1_kHz.Start, Unit.BaseFrequency);
-                TxStopFrequency1 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand1].FrequencyRange1_kHz.End, Unit.BaseFrequency);
+                TxStartFrequency1 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand1].FrequencyRange1_kHz.Start, Unit.kHz);
+                TxStopFrequency1 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand1].FrequencyRange1_kHz.End, Unit.kHz);
             }
             if (TxStartFrequency2 == 0 && TxStopFrequency2 == 0 && !string.IsNullOrEmpty(TxBand2))
             {
-                TxStartFrequency2 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand2].FrequencyRange2_kHz.Start, Unit.BaseFrequency);
-                TxStopFrequency2 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand2].FrequencyRange2_kHz.End, Unit.BaseFrequency);
+                TxStartFrequency2 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand2].FrequencyRange2_kHz.Start, Unit.kHz);
+                TxStopFrequency2 = Units.Convert(FrequencyUnit, Instrument.TxBands[TxBand2].FrequencyRange2_kHz.End, Unit.kHz);
             }
             if (!Types.Contains(Type))
             {
@@ -1048,7 +1048,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     m_format,
                     m_instrumentModel == NULL_INSTRUMENT_MODEL ? null : m_instrumentModel,
                     m_timeMode,
-                    Product.ByName(m_product),
+                    Gardezo.Platform.Pim.Product.ByName(m_product),
                     m_rxBand,
                     m_txBand1,
                     m_txBand2,
@@ -1225,33 +1225,33 @@ namespace Gardezo.UnifyShared.ViewModels
         public Unit XAxisUnit { get { return Model.XAxisUnit; } }
 
         public bool IsTypeDTF => Type == MeasurementType.DTF;
-        public bool IsTypeDTFOrDTP => Type == MeasurementType.DTF || Type == MeasurementType.DistortionToPIM;
+        public bool IsTypeDTFOrDTP => Type == MeasurementType.DTF || Type == MeasurementType.DTP;
         public bool IsTypeDTFOrPIMFinder => Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder;
         public bool IsTypePIMFinder => Type == MeasurementType.PIMFinder;
         public bool IsTypeTwoPortPIMFinder => InstrumentType == InstrumentType.IPA && Type == MeasurementType.PIMFinder;
-        public bool IsTypeTwoPort => Type == MeasurementType.TwoPort || IsTypeTwoPortPIMFinder;
+        public bool IsTypeTwoPort => Type == MeasurementType.Transmission || IsTypeTwoPortPIMFinder;
         public bool IsTypeSpectrum => Type == MeasurementType.Spectrum;
-        public bool IsTypePIM => (Type == MeasurementType.TransmissionPIM && TimeMode) || IsTypeTwoPortPIMFinder;
-        public bool IsTypeSweptPIM => Type == MeasurementType.TransmissionPIM && !TimeMode;
-        public bool IsTypePIMOrSweptPIM => Type == MeasurementType.TransmissionPIM || IsTypeTwoPortPIMFinder;
-        public bool IsTypePIMOrSweptPIMOrDTP =>  Type == MeasurementType.TransmissionPIM || Type == MeasurementType.DistortionToPIM || IsTypeTwoPortPIMFinder;
-        public bool IsTypeSpectrumOrSweptPIM => Type == MeasurementType.Spectrum || (Type == MeasurementType.TransmissionPIM && !TimeMode);
-        public bool IsTypeSpectrumOrPIMOrSweptPIM => Type == MeasurementType.Spectrum || Type == MeasurementType.TransmissionPIM || Type == MeasurementType.PIMFinder;
+        public bool IsTypePIM => (Type == MeasurementType.PIM && TimeMode) || IsTypeTwoPortPIMFinder;
+        public bool IsTypeSweptPIM => Type == MeasurementType.PIM && !TimeMode;
+        public bool IsTypePIMOrSweptPIM => Type == MeasurementType.PIM || IsTypeTwoPortPIMFinder;
+        public bool IsTypePIMOrSweptPIMOrDTP =>  Type == MeasurementType.PIM || Type == MeasurementType.DTP || IsTypeTwoPortPIMFinder;
+        public bool IsTypeSpectrumOrSweptPIM => Type == MeasurementType.Spectrum || (Type == MeasurementType.PIM && !TimeMode);
+        public bool IsTypeSpectrumOrPIMOrSweptPIM => Type == MeasurementType.Spectrum || Type == MeasurementType.PIM || Type == MeasurementType.PIMFinder;
         public bool IsPIMInstrument => InstrumentType == InstrumentType.IPA;
 
-        public bool IsTimeModeSupported => Type == MeasurementType.ReturnLoss || Type == MeasurementType.CableLoss || Type == MeasurementType.TwoPort || (InstrumentType == InstrumentType.IVA && Type == MeasurementType.Spectrum) || Type == MeasurementType.TransmissionPIM;
+        public bool IsTimeModeSupported => Type == MeasurementType.ReturnLoss || Type == MeasurementType.CableLoss || Type == MeasurementType.Transmission || (InstrumentType == InstrumentType.IVA && Type == MeasurementType.Spectrum) || Type == MeasurementType.PIM;
         public bool IsTimeModeForced => Type == MeasurementType.PIMFinder;
         public bool ShowChannelPower => InstrumentType == InstrumentType.IVA && Type == MeasurementType.Spectrum && !TimeMode;
         public bool ShowRxBand => IsPIMInstrument && Type != MeasurementType.DTF && !IsBandCommon;
         public bool ShowRxStep => IsPIMInstrument && IsTypeSpectrumOrSweptPIM;
         public bool ShowOffset => Type == MeasurementType.PIMFinder || Type == MeasurementType.Spectrum;
         public bool ShowProduct => IsPIMInstrument && Type != MeasurementType.DTF && Type != MeasurementType.Spectrum;
-        public bool ShowDuration => Type != MeasurementType.DTF && Type != MeasurementType.DistortionToPIM;
+        public bool ShowDuration => Type != MeasurementType.DTF && Type != MeasurementType.DTP;
         public bool ShowUseDuration => ShowDuration && !IsTypePIM;
         public bool ShowResponse => ShowRxBand || ShowProduct || ShowDuration;
         public bool ShowCalStatus => (Type == MeasurementType.DTF && InstrumentType == InstrumentType.IVA) || Type == MeasurementType.ReturnLoss || Type == MeasurementType.CableLoss
             || (Type == MeasurementType.Spectrum && PowerMeasurementsEnabled && PowerMeasurements.Count > 0)
-            || Type == MeasurementType.TwoPort || Type == MeasurementType.DistortionToPIM;
+            || Type == MeasurementType.Transmission || Type == MeasurementType.DTP;
         public bool IsBandCommon => InstrumentType == InstrumentType.IPA;
         public bool ShowPointsStatus => Type != MeasurementType.DTF && Type != MeasurementType.PIMFinder && InstrumentType == InstrumentType.IVA;
         public bool ShowConfigOverride => Port1?.Model?.Device?.ConfigOverride == true || Port2?.Model?.Device?.ConfigOverride == true;
@@ -1448,7 +1448,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 Types = Instrument.MeasurementTypes.Where(type =>
                     TraceValidator.GetValidProducts(
                         Instrument,
-                        Units.Convert(Unit.BaseFrequency, RxSweepSteps.First(), FrequencyUnit),
+                        Units.Convert(Unit.kHz, RxSweepSteps.First(), FrequencyUnit),
                         RxBand,
                         TxBand1,
                         TxBand2,
@@ -1653,18 +1653,18 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return PreampMode == PreampMode.Low ? "-50 to +20 dBm" :
-                    PreampMode == PreampMode.High ? "-115 to -35 dBm" : "Auto Ranging";
+                return PreampMode == PreampMode.Off ? "-50 to +20 dBm" :
+                    PreampMode == PreampMode.On ? "-115 to -35 dBm" : "Auto Ranging";
             }
             set
             {
                 if (value == "-50 to +20 dBm")
                 {
-                    PreampMode = PreampMode.Low;
+                    PreampMode = PreampMode.Off;
                 }
                 else if (value == "-115 to -35 dBm")
                 {
-                    PreampMode = PreampMode.High;
+                    PreampMode = PreampMode.On;
                 }
                 else if (value == "Auto Ranging")
                 {
@@ -1684,12 +1684,12 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(DistanceUnit, m_DTFRange_m, Unit.Meter);
+                return Units.Convert(DistanceUnit, m_DTFRange_m, Unit.m);
             }
             set
             {
                 // DTF range is stored in metres whatever distance unit is shown.
-                double dtfRange_m = Units.Convert(Unit.Meter, value, DistanceUnit);
+                double dtfRange_m = Units.Convert(Unit.m, value, DistanceUnit);
                 if (Set(ref m_DTFRange_m, dtfRange_m, false, "DTFRange"))
                 {
                     DTFRangeValidator.Validate();
@@ -1767,28 +1767,28 @@ namespace Gardezo.UnifyShared.ViewModels
                         if (Instrument.RxBands.TryGetValue(RxBand, out rxBand))
                         {
                             // For IVA the receive sweep is set to cover the whole Rx band.
-                            StartFrequency = Units.Convert(FrequencyUnit, rxBand.FrequencyRange_kHz.Start, Unit.BaseFrequency);
-                            StopFrequency = Units.Convert(FrequencyUnit, rxBand.FrequencyRange_kHz.End, Unit.BaseFrequency);
+                            StartFrequency = Units.Convert(FrequencyUnit, rxBand.FrequencyRange_kHz.Start, Unit.kHz);
+                            StopFrequency = Units.Convert(FrequencyUnit, rxBand.FrequencyRange_kHz.End, Unit.kHz);
                         }
                     }
                     else if (InstrumentType == InstrumentType.IPA)
                     {
-                        Product product = Product.ByName(m_product);
+                        Product product = Gardezo.Platform.Pim.Product.ByName(m_product);
                         Instrument.TxBand txBand;
                         if (Instrument.TxBands.TryGetValue(TxBand1, out txBand))
                         {
                             // Fixed-tone PIM starts at the band's default frequency for the
                             // product. Sweeps start at the band edge.
-                            TxStartFrequency1 = IsTypePIM ? Units.Convert(FrequencyUnit, txBand.DefaultFrequency1_kHz[product], Unit.BaseFrequency) : Units.Convert(FrequencyUnit, txBand.FrequencyRange1_kHz.Start, Unit.BaseFrequency);
-                            TxStopFrequency1 = Units.Convert(FrequencyUnit, txBand.FrequencyRange1_kHz.End, Unit.BaseFrequency);
+                            TxStartFrequency1 = IsTypePIM ? Units.Convert(FrequencyUnit, txBand.DefaultFrequency1_kHz[product], Unit.kHz) : Units.Convert(FrequencyUnit, txBand.FrequencyRange1_kHz.Start, Unit.kHz);
+                            TxStopFrequency1 = Units.Convert(FrequencyUnit, txBand.FrequencyRange1_kHz.End, Unit.kHz);
                             // Keeps the current power but clamps it into the band. Example: with a
                             // band of -10 to 43 dBm, a setting of 50 becomes 43.
                             PowerSetpoint1_dBm = Math.Min(Math.Max(PowerSetpoint1_dBm, txBand.PowerRange1_dBm.Start), txBand.PowerRange1_dBm.End);
                         }
                         if (Instrument.TxBands.TryGetValue(TxBand2, out txBand))
                         {
-                            TxStartFrequency2 = IsTypePIM ? Units.Convert(FrequencyUnit, txBand.DefaultFrequency2_kHz[product], Unit.BaseFrequency) : Units.Convert(FrequencyUnit, txBand.FrequencyRange2_kHz.Start, Unit.BaseFrequency);
-                            TxStopFrequency2 = Units.Convert(FrequencyUnit, txBand.FrequencyRange2_kHz.End, Unit.BaseFrequency);
+                            TxStartFrequency2 = IsTypePIM ? Units.Convert(FrequencyUnit, txBand.DefaultFrequency2_kHz[product], Unit.kHz) : Units.Convert(FrequencyUnit, txBand.FrequencyRange2_kHz.Start, Unit.kHz);
+                            TxStopFrequency2 = Units.Convert(FrequencyUnit, txBand.FrequencyRange2_kHz.End, Unit.kHz);
                             PowerSetpoint2_dBm = Math.Min(Math.Max(PowerSetpoint2_dBm, txBand.PowerRange2_dBm.Start), txBand.PowerRange2_dBm.End);
                         }
                     }
@@ -1907,7 +1907,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_startFrequency_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_startFrequency_kHz, Unit.kHz);
             }
             set
             {
@@ -1917,7 +1917,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 {
                     CenterSpanMode = false;
                 }
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_startFrequency_kHz, frequency_kHz, false, "StartFrequency"))
                 {
                     StartFrequencyValidator.Validate();
@@ -1938,7 +1938,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_stopFrequency_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_stopFrequency_kHz, Unit.kHz);
             }
             set
             {
@@ -1946,7 +1946,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 {
                     CenterSpanMode = false;
                 }
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_stopFrequency_kHz, frequency_kHz, false, "StopFrequency"))
                 {
                     StopFrequencyValidator.Validate();
@@ -1967,7 +1967,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_frequencySpan_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_frequencySpan_kHz, Unit.kHz);
             }
             set
             {
@@ -1979,7 +1979,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 // NumPoints setters reached from UpdateCenterSpanStepFrequencies do not call it
                 // again.
                 m_updatingCenterSpanFrequencies = true;
-                double frequencySpan_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequencySpan_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_frequencySpan_kHz, frequencySpan_kHz, false, "FrequencySpan"))
                 {
                     UpdateCenterSpanStepFrequencies();
@@ -1991,7 +1991,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_centerFrequency_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_centerFrequency_kHz, Unit.kHz);
             }
             set
             {
@@ -2000,7 +2000,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     CenterSpanMode = true;
                 }
                 m_updatingCenterSpanFrequencies = true;
-                double centerFrequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double centerFrequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_centerFrequency_kHz, centerFrequency_kHz, false, "CenterFrequency"))
                 {
                     UpdateCenterSpanStepFrequencies();
@@ -2012,7 +2012,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_frequencyStep_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_frequencyStep_kHz, Unit.kHz);
             }
             set
             {
@@ -2021,7 +2021,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     CenterSpanMode = true;
                 }
                 m_updatingCenterSpanFrequencies = true;
-                double frequencyStep_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequencyStep_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_frequencyStep_kHz, frequencyStep_kHz, false, "FrequencyStep"))
                 {
                     UpdateCenterSpanStepFrequencies();
@@ -2116,10 +2116,10 @@ namespace Gardezo.UnifyShared.ViewModels
                 {
                     // Returns 1 MHz in the current display unit, so the step control moves by the
                     // same frequency in every unit. Any other unit gets 10.
-                    case Unit.Hertz: return 1e6;
-                    case Unit.Kilohertz: return 1e3;
-                    case Unit.Megahertz: return 1;
-                    case Unit.Gigahertz: return 1e-3;
+                    case Unit.Hz: return 1e6;
+                    case Unit.kHz: return 1e3;
+                    case Unit.MHz: return 1;
+                    case Unit.GHz: return 1e-3;
                 }
                 return 10;
             }
@@ -2153,21 +2153,21 @@ namespace Gardezo.UnifyShared.ViewModels
         }
         public double RxStartFrequency
         {
-            get { return Units.Convert(FrequencyUnit, m_rxRange_kHz.Start, Unit.BaseFrequency); }
+            get { return Units.Convert(FrequencyUnit, m_rxRange_kHz.Start, Unit.kHz); }
         }
         public double RxStopFrequency
         {
-            get { return Units.Convert(FrequencyUnit, m_rxRange_kHz.End, Unit.BaseFrequency); }
+            get { return Units.Convert(FrequencyUnit, m_rxRange_kHz.End, Unit.kHz); }
         }
         public double TxStartFrequency1
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_txStartFrequency1_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_txStartFrequency1_kHz, Unit.kHz);
             }
             set
             {
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_txStartFrequency1_kHz, frequency_kHz, false, "TxStartFrequency1"))
                 {
                     TxStartFrequency1Validator.Validate();
@@ -2179,11 +2179,11 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_txStopFrequency1_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_txStopFrequency1_kHz, Unit.kHz);
             }
             set
             {
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_txStopFrequency1_kHz, frequency_kHz, false, "TxStopFrequency1"))
                 {
                     TxStopFrequency1Validator.Validate();
@@ -2195,11 +2195,11 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_txStartFrequency2_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_txStartFrequency2_kHz, Unit.kHz);
             }
             set
             {
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_txStartFrequency2_kHz, frequency_kHz, false, "TxStartFrequency2"))
                 {
                     TxStartFrequency2Validator.Validate();
@@ -2211,11 +2211,11 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_txStopFrequency2_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_txStopFrequency2_kHz, Unit.kHz);
             }
             set
             {
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_txStopFrequency2_kHz, frequency_kHz, false, "TxStopFrequency2"))
                 {
                     TxStopFrequency2Validator.Validate();
@@ -2230,7 +2230,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 List<double> rxSweepSteps = new List<double>();
                 foreach (var rxSweepStep_kHz in m_rxSweepSteps_kHz)
                 {
-                    rxSweepSteps.Add(Units.Convert(FrequencyUnit, rxSweepStep_kHz, Unit.BaseFrequency));
+                    rxSweepSteps.Add(Units.Convert(FrequencyUnit, rxSweepStep_kHz, Unit.kHz));
                 }
                 return rxSweepSteps;
             }
@@ -2239,11 +2239,11 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                return Units.Convert(FrequencyUnit, m_rxSweepStep_kHz, Unit.BaseFrequency);
+                return Units.Convert(FrequencyUnit, m_rxSweepStep_kHz, Unit.kHz);
             }
             set
             {
-                double frequency_kHz = Units.Convert(Unit.BaseFrequency, value, FrequencyUnit);
+                double frequency_kHz = Units.Convert(Unit.kHz, value, FrequencyUnit);
                 if (Set(ref m_rxSweepStep_kHz, frequency_kHz, false, "RxSweepStep"))
                 {
                     Model.RxSweepStep_kHz = frequency_kHz;
@@ -2608,7 +2608,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
                 if (validationError.Equals(ValidationError.DTFRangeOutOfRange))
                 {
-                    errorMessages.Add(Strings.T("Error_RangeOutOfRange", Units.Convert(DistanceUnit, Channel.Model.AbsoluteDTFRange_m.Start, Unit.Meter), Units.Convert(DistanceUnit, Channel.Model.AbsoluteDTFRange_m.End, Unit.Meter), DistanceUnit.ToString()));
+                    errorMessages.Add(Strings.T("Error_RangeOutOfRange", Units.Convert(DistanceUnit, Channel.Model.AbsoluteDTFRange_m.Start, Unit.m), Units.Convert(DistanceUnit, Channel.Model.AbsoluteDTFRange_m.End, Unit.m), DistanceUnit.ToString()));
                 }
                 if (validationError.Equals(ValidationError.DTFCableLossOutOfRange))
                 {
@@ -2624,15 +2624,15 @@ namespace Gardezo.UnifyShared.ViewModels
                 }
                 if (validationError.Equals(ValidationError.StartFrequencyOutOfRange))
                 {
-                    errorMessages.Add(Strings.T("Error_StartFrequencyOutOfRange", Units.Convert(FrequencyUnit, range.Start, Unit.BaseFrequency), Units.Convert(FrequencyUnit, range.End, Unit.BaseFrequency), FrequencyUnit.ToString()));
+                    errorMessages.Add(Strings.T("Error_StartFrequencyOutOfRange", Units.Convert(FrequencyUnit, range.Start, Unit.kHz), Units.Convert(FrequencyUnit, range.End, Unit.kHz), FrequencyUnit.ToString()));
                 }
                 if (validationError.Equals(ValidationError.StopFrequencyOutOfRange))
                 {
-                    errorMessages.Add(Strings.T("Error_StopFrequencyOutOfRange", Units.Convert(FrequencyUnit, range.Start, Unit.BaseFrequency), Units.Convert(FrequencyUnit, range.End, Unit.BaseFrequency), FrequencyUnit.ToString()));
+                    errorMessages.Add(Strings.T("Error_StopFrequencyOutOfRange", Units.Convert(FrequencyUnit, range.Start, Unit.kHz), Units.Convert(FrequencyUnit, range.End, Unit.kHz), FrequencyUnit.ToString()));
                 }
                 if (validationError.Equals(ValidationError.FrequencyOutOfRange))
                 {
-                    errorMessages.Add(Strings.T("Error_FrequencyOutOfRange", Units.Convert(FrequencyUnit, range.Start, Unit.BaseFrequency), Units.Convert(FrequencyUnit, range.End, Unit.BaseFrequency), FrequencyUnit.ToString()));
+                    errorMessages.Add(Strings.T("Error_FrequencyOutOfRange", Units.Convert(FrequencyUnit, range.Start, Unit.kHz), Units.Convert(FrequencyUnit, range.End, Unit.kHz), FrequencyUnit.ToString()));
                 }
                 if (validationError.Equals(ValidationError.PowerSetpointOutOfRange))
                 {
@@ -2644,7 +2644,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 }
                 if (validationError.Equals(ValidationError.InvalidDTFFrequencyRange))
                 {
-                    errorMessages.Add(Strings.T("Error_InvalidDTFFrequencyRange", Units.Convert(FrequencyUnit, 2, Unit.BaseFrequency), FrequencyUnit.ToString()));
+                    errorMessages.Add(Strings.T("Error_InvalidDTFFrequencyRange", Units.Convert(FrequencyUnit, 2, Unit.kHz), FrequencyUnit.ToString()));
                 }
                 if (validationError.Equals(ValidationError.Port1EqualsPort2))
                 {
@@ -2726,7 +2726,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     errorMessages.Add(ChannelPowerFeatureLock.Error);
                 }
 
-                if (Type == MeasurementType.TwoPort && TransmissionFeatureLock.Status.IsLocked())
+                if (Type == MeasurementType.Transmission && TransmissionFeatureLock.Status.IsLocked())
                 {
                     errorMessages.Add(TransmissionFeatureLock.Error);
                 }
@@ -2891,7 +2891,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "DTFRange_m")
                 {
-                    DTFRange = Units.Convert(DistanceUnit, Model.DTFRange_m, Unit.Meter);
+                    DTFRange = Units.Convert(DistanceUnit, Model.DTFRange_m, Unit.m);
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "DTFVelocityFactor")
                 {
@@ -2908,8 +2908,8 @@ namespace Gardezo.UnifyShared.ViewModels
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "Range_kHz")
                 {
-                    StartFrequency = Units.Convert(FrequencyUnit, Model.Range_kHz.Start, Unit.BaseFrequency);
-                    StopFrequency = Units.Convert(FrequencyUnit, Model.Range_kHz.End, Unit.BaseFrequency);
+                    StartFrequency = Units.Convert(FrequencyUnit, Model.Range_kHz.Start, Unit.kHz);
+                    StopFrequency = Units.Convert(FrequencyUnit, Model.Range_kHz.End, Unit.kHz);
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "RxRange_kHz")
                 {
@@ -2917,17 +2917,17 @@ namespace Gardezo.UnifyShared.ViewModels
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "TxRange1_kHz")
                 {
-                    TxStartFrequency1 = Units.Convert(FrequencyUnit, Model.TxRange1_kHz.Start, Unit.BaseFrequency);
-                    TxStopFrequency1 = Units.Convert(FrequencyUnit, Model.TxRange1_kHz.End, Unit.BaseFrequency);
+                    TxStartFrequency1 = Units.Convert(FrequencyUnit, Model.TxRange1_kHz.Start, Unit.kHz);
+                    TxStopFrequency1 = Units.Convert(FrequencyUnit, Model.TxRange1_kHz.End, Unit.kHz);
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "TxRange2_kHz")
                 {
-                    TxStartFrequency2 = Units.Convert(FrequencyUnit, Model.TxRange2_kHz.Start, Unit.BaseFrequency);
-                    TxStopFrequency2 = Units.Convert(FrequencyUnit, Model.TxRange2_kHz.End, Unit.BaseFrequency);
+                    TxStartFrequency2 = Units.Convert(FrequencyUnit, Model.TxRange2_kHz.Start, Unit.kHz);
+                    TxStopFrequency2 = Units.Convert(FrequencyUnit, Model.TxRange2_kHz.End, Unit.kHz);
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "RxSweepStep_kHz")
                 {
-                    RxSweepStep = Units.Convert(FrequencyUnit, Model.RxSweepStep_kHz, Unit.BaseFrequency);
+                    RxSweepStep = Units.Convert(FrequencyUnit, Model.RxSweepStep_kHz, Unit.kHz);
                 }
                 if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "PowerSetpoint1_dBm")
                 {
@@ -2973,7 +2973,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     // is still unknown (null).
                     if (Model.IsLimitsPassing == false && Model.Channel.Mode.Running && Model.Channel.Mode.AppState.BeepOnFail)
                     {
-                        Beeper.Beep(Type == MeasurementType.PIMFinder ? Beeper.BeepType.ConstantTone : Beeper.BeepType.FiveBeeps, false);
+                        Beeper.Beep(Type == MeasurementType.PIMFinder ? Beeper.BeepType.BeepLong : Beeper.BeepType.BeepFour, false);
                     }
                     RaisePropertyChanged("IsLimitsPassing");
                     RaisePropertyChanged("IsLimitsPassingNotNull");

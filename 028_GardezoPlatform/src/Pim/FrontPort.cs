@@ -11,5 +11,7 @@ public enum FrontPort
 	Port1,
 	Port2,
 	Port3,
-	Port4
+	Port4,
+	// A front end with no selectable port (the older iQA front end).
+	None
 }

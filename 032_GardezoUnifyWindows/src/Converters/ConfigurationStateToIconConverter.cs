@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using Gardezo.UnifyShared.ViewModels;
+using Gardezo.UnifyShared.Enums;
 
 namespace Gardezo.UnifyWindows.Converters;
 
@@ -16,13 +16,13 @@ public class ConfigurationStateToIconConverter : IValueConverter {
     // A null or non-ConfigurationState value throws on the cast, and any unlisted state throws, so
     // new states must be added here.
     switch ((ConfigurationState)value) {
-      case ConfigurationState.Success:
+      case ConfigurationState.Good:
         return null;
       case ConfigurationState.Warning:
         return Application.Current.Resources["iconNotifyWarning"];
-      case ConfigurationState.Blocked:
+      case ConfigurationState.FeatureLockError:
         return Application.Current.Resources["iconNotifyDenied"];
-      case ConfigurationState.Failed:
+      case ConfigurationState.Error:
         return Application.Current.Resources["iconNotifyError"];
       default:
         throw new ArgumentOutOfRangeException("Unknown Configuration State");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.ViewModels;
 using Gardezo.UnifyWindows.SettingsPanels;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 
 namespace Gardezo.UnifyWindows.Dialogs
@@ -24,7 +23,7 @@ namespace Gardezo.UnifyWindows.Dialogs
 
             // The saved position is applied before DialogInfoManager is attached, so this initial
             // placement is not saved back as a change.
-            ApplyDialogInfo(ConfigurationManager.AppState.AddTestDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.AddTestDialogInfo);
             m_dialogInfoManager = new DialogInfoManager(this);
             m_dialogInfoManager.Changed += OnDialogInfoChanged;
         }
@@ -45,7 +44,7 @@ namespace Gardezo.UnifyWindows.Dialogs
 
         private void OnDialogInfoChanged(object sender, DialogInfo e)
         {
-            ConfigurationManager.AppState.AddTestDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.AddTestDialogInfo = e;
         }
 
         private DialogInfoManager m_dialogInfoManager;

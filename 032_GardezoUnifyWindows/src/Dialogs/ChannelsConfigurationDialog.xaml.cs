@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 
 namespace Gardezo.UnifyWindows.Dialogs
@@ -14,7 +13,7 @@ namespace Gardezo.UnifyWindows.Dialogs
         {
             InitializeComponent();
             this.DataContext = vm;
-            ApplyDialogInfo(ConfigurationManager.AppState.ChannelsConfigurationDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.ChannelsConfigurationDialogInfo);
             // Attached after the saved position is applied, so later moves or resizes are saved
             // back to the channels dialog entry.
             m_dialogInfoManager = new DialogInfoManager(this);
@@ -35,7 +34,7 @@ namespace Gardezo.UnifyWindows.Dialogs
 
         private void OnDialogInfoChanged(object sender, DialogInfo e)
         {
-            ConfigurationManager.AppState.ChannelsConfigurationDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.ChannelsConfigurationDialogInfo = e;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 
 namespace Gardezo.UnifyWindows.Dialogs
 {
@@ -13,7 +12,7 @@ namespace Gardezo.UnifyWindows.Dialogs
         {
             InitializeComponent();
             // This dialog saves its bounds under the connection diagram entry of the app state.
-            ApplyDialogInfo(ConfigurationManager.AppState.ConnectionDiagramDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.ConnectionDiagramDialogInfo);
             // Any key or mouse press closes the dialog.
             KeyDown += (s, e) => this.Close();
             MouseDown += (s, e) => this.Close();
@@ -37,7 +36,7 @@ namespace Gardezo.UnifyWindows.Dialogs
 
         private void OnDialogInfoChanged(object sender, DialogInfo e)
         {
-            ConfigurationManager.AppState.ConnectionDiagramDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.ConnectionDiagramDialogInfo = e;
         }
     }
 }

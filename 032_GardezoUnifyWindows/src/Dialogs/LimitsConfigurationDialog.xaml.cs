@@ -1,5 +1,4 @@
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using System;
 using System.Windows;
@@ -25,7 +24,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             // Must get this now before subscribing to changes in order to avoid deadlock
             // when the event handler attempts to get the Limits Configuration dialog info.
             //
-            ApplyDialogInfo(ConfigurationManager.AppState.LimitsConfigurationDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.LimitsConfigurationDialogInfo);
 
             m_dialogInfoManager = new DialogInfoManager(this);
             m_dialogInfoManager.Changed += OnDialogInfoChanged;
@@ -52,7 +51,7 @@ namespace Gardezo.UnifyWindows.Dialogs
         {
             // This dialog has no expanders, so no extra state is stored with its position.
             e.Extras = new System.Collections.Generic.List<string>();
-            ConfigurationManager.AppState.LimitsConfigurationDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.LimitsConfigurationDialogInfo = e;
         }
 
         private void OnDoneClicked(object sender, RoutedEventArgs e)

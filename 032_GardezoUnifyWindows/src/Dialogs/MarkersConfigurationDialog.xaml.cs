@@ -1,5 +1,4 @@
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using System;
 using System.ComponentModel;
@@ -26,7 +25,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             // Must get this now before subscribing to changes in order to avoid deadlock
             // when the event handler attempts to get the Markers Configuration dialog info.
             //
-            ApplyDialogInfo(ConfigurationManager.AppState.MarkersConfigurationDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.MarkersConfigurationDialogInfo);
 
             m_dialogInfoManager = new DialogInfoManager(this);
             m_dialogInfoManager.Changed += OnDialogInfoChanged;
@@ -60,7 +59,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             var expandersExpanded = new System.Collections.Generic.List<string>();
             if (m_markerExpander.IsExpanded) expandersExpanded.Add(m_markerExpander.Name);
             e.Extras = expandersExpanded;
-            ConfigurationManager.AppState.MarkersConfigurationDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.MarkersConfigurationDialogInfo = e;
         }
     }
 }

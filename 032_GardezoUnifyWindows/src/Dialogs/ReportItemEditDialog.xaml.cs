@@ -1,5 +1,4 @@
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using System.Windows.Media;
 using System.Linq;
 using System.Windows.Threading;
 using System.Runtime.CompilerServices;
-using Gardezo.UnifyShared.Commands;
 using GalaSoft.MvvmLight.Command;
 using Gardezo.UnifyWindows.Controls;
 using System.Windows.Controls.Primitives;
@@ -45,7 +43,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             // Must get this now before subscribing to changes in order to avoid deadlock
             // when the event handler attempts to get the ReportItem edit dialog info.
             //
-            ApplyDialogInfo(ConfigurationManager.AppState.ReportItemEditDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.ReportItemEditDialogInfo);
 
             m_dialogInfoManager = new DialogInfoManager(this);
             m_dialogInfoManager.Changed += OnDialogInfoChanged;
@@ -85,7 +83,7 @@ namespace Gardezo.UnifyWindows.Dialogs
         private void OnDialogInfoChanged(object sender, DialogInfo e)
         {
             e.State = WindowState == WindowState.Maximized ? DialogInfo.DialogState.Maximized : DialogInfo.DialogState.Normal;
-            ConfigurationManager.AppState.ReportItemEditDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.ReportItemEditDialogInfo = e;
         }
 
         protected override void OnClosing(CancelEventArgs e)
@@ -147,7 +145,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             {
                 // PropertyChanged may be raised from another thread, so the channel view is
                 // updated on the UI thread.
-                MainThreadDispatcher.Invoke(() => m_channelView.DataContext = m_vm.Channel);
+                AppResources.MainThreadDispatcher.Invoke(() => m_channelView.DataContext = m_vm.Channel);
             }
         }
 
@@ -163,7 +161,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             // first written to a temporary .png.
             if (imgsrc is string)
             {
-                FileViewer.View(null, imgsrc as string);
+                AppResources.FileViewer.View(null, imgsrc as string);
             }
             else if (imgsrc is byte[])
             {
@@ -238,7 +236,7 @@ namespace Gardezo.UnifyWindows.Dialogs
                     // Save is enabled only for a name that is not blank, differs from the current
                     // tag, and is not already in the user's tag set.
                     var empty = string.IsNullOrWhiteSpace(m_editTagDialog.TextResult);
-                    var otherExists = m_editTagDialog.TextResult != e.Notification && ConfigurationManager.UserState.Tagset.Any(s => s.Equals(m_editTagDialog.TextResult));
+                    var otherExists = m_editTagDialog.TextResult != e.Notification && AppResources.ConfigurationManager.UserState.Tagset.Any(s => s.Equals(m_editTagDialog.TextResult));
                     var same = m_editTagDialog.TextResult == e.Notification;
                     return !empty && !otherExists && !same;
                 },

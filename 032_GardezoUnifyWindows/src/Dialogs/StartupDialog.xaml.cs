@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
-using Gardezo.UnifyShared.AppResources;
 using Microsoft.Win32;
 
 namespace Gardezo.UnifyWindows.Dialogs

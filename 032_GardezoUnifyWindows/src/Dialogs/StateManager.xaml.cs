@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
-using Gardezo.UnifyShared.AppResources;
 using System.Windows.Controls.Primitives;
 using Gardezo.UnifyWindows.Pages;
 using Microsoft.Win32;

@@ -1,5 +1,4 @@
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using System;
 using System.Windows;
@@ -25,7 +24,7 @@ namespace Gardezo.UnifyWindows.Dialogs
             // Must get this now before subscribing to changes in order to avoid deadlock
             // when the event handler attempts to get the TraceHold Configuration dialog info.
             //
-            ApplyDialogInfo(ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo);
+            ApplyDialogInfo(AppResources.ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo);
 
             m_dialogInfoManager = new DialogInfoManager(this);
             m_dialogInfoManager.Changed += OnDialogInfoChanged;
@@ -50,7 +49,7 @@ namespace Gardezo.UnifyWindows.Dialogs
         {
             // Only the position is stored; Extras and the window state are left as the manager set
             // them.
-            ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo = e;
+            AppResources.ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo = e;
         }
     }
 }

@@ -2,10 +2,8 @@ using Auth0.OidcClient;
 using System.Windows;
 using System.Windows.Controls;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.ViewModels;
-using Gardezo.UnifyWindows.AppResources;
 
 namespace Gardezo.UnifyWindows.IpaSimulator
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.ViewModels;
 using WinForms = System.Windows.Forms;
@@ -47,7 +46,7 @@ namespace Gardezo.UnifyWindows.IpaSimulator
                 int i = int.Parse(index);
 
                 if (m_pimPals == null || m_pimPals.Count == 0) {
-                    await Popupper.Alert("Unable to connect", "Please first open PimPal results from folder", "Ok");
+                    await AppResources.Popupper.Alert("Unable to connect", "Please first open PimPal results from folder", "Ok");
                     return;
                 }
                 // Keys and Values are read at the same index, so they refer to the same entry of

@@ -63,26 +63,26 @@ namespace Gardezo.UnifyWindows.Pages
                 string titleError = ViewModel.ValidateStateTitle(ViewModel.StateTitle);
                 if (titleError != null)
                 {
-                    await Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), titleError, Strings.T("Ok"));
+                    await AppResources.Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), titleError, Strings.T("Ok"));
                     return;
                 }
 
                 switch (option.Type)
                 {
-                    case StateManagerViewModel.StateTemplateType.ImportFromPath:
+                    case StateManagerViewModel.StateTemplateType.ImportFile:
                         try
                         {
                             // Open the file import dialog
-                            var result = await FileBrowser.OpenFile(new()
+                            var result = await AppResources.FileBrowser.OpenFile(new()
                             {
                                 Title = Strings.T("StateManager_SelectStateTemplate"),
                                 FileExtension = ".ivs",
                                 FileExtensionDescription = Strings.T("StateManager_StateFiles"),
-                                Directory = ConfigurationManager.AppState.StatesDirectory ?? DefaultUserStorageDirectory
+                                Directory = AppResources.ConfigurationManager.AppState.StatesDirectory ?? DefaultUserStorageDirectory
                             });
 
                             // Save chosen directory
-                            ConfigurationManager.AppState.StatesDirectory = result.Directory;
+                            AppResources.ConfigurationManager.AppState.StatesDirectory = result.Directory;
 
                             // Save the state file in the temporary directory
                             string temporaryFileName = Path.Combine(TempDirectory, "import.ivs");
@@ -121,7 +121,7 @@ namespace Gardezo.UnifyWindows.Pages
                                 if (stateFileName != null)
                                 {
                                     // Change the current state database file
-                                    ConfigurationManager.ChangeUserStateDatabasePath(stateFileName);
+                                    AppResources.ConfigurationManager.ChangeUserStateDatabasePath(stateFileName);
                                 }
 
                                 window.Close();
@@ -129,7 +129,7 @@ namespace Gardezo.UnifyWindows.Pages
                             else
                             {
                                 // Not a valid file
-                                await Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), error, Strings.T("Ok"));
+                                await AppResources.Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), error, Strings.T("Ok"));
                             }
                         }
                         catch (TaskCanceledException) { }
@@ -137,11 +137,11 @@ namespace Gardezo.UnifyWindows.Pages
                         {
                             // Import errors are recorded as notifications without a message box,
                             // and a cancelled dialog is ignored without one.
-                            NotificationManager.AddSystemExceptonNotification(ex, automaticallyReported: false, showMessageBox: false);
+                            NotificationManager.AddSystemExceptonNotification(ex, isTerminating: false, isBackground: true);
                         }
 
                         break;
-                    case StateManagerViewModel.StateTemplateType.IPAConfigurationTesting:
+                    case StateManagerViewModel.StateTemplateType.iPA_PIM_Testing:
                         // Go to IPA page
                         ViewModel.SelectedOption = option;
                         // This option does not create a state here; setup continues on another
@@ -155,7 +155,7 @@ namespace Gardezo.UnifyWindows.Pages
                             if (error != null)
                             {
                                 // Not a valid option
-                                await Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), error, Strings.T("Ok"));
+                                await AppResources.Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), error, Strings.T("Ok"));
                             }
                             else
                             {
@@ -166,7 +166,7 @@ namespace Gardezo.UnifyWindows.Pages
                                 if (stateFileName != null)
                                 {
                                     // Change the current state database file
-                                    ConfigurationManager.ChangeUserStateDatabasePath(stateFileName);
+                                    AppResources.ConfigurationManager.ChangeUserStateDatabasePath(stateFileName);
                                 }
 
                                 window.Close();

@@ -2,10 +2,8 @@ using Auth0.OidcClient;
 using System.Windows;
 using System.Windows.Controls;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.ViewModels;
-using Gardezo.UnifyWindows.AppResources;
 
 namespace Gardezo.UnifyWindows.Pages
 {
@@ -39,7 +37,7 @@ namespace Gardezo.UnifyWindows.Pages
                 // A null path from AddStateFromOptions still closes the window, but leaves the
                 // active database unchanged.
                 if (newDbFullPath != null) {
-                    ConfigurationManager.ChangeUserStateDatabasePath(newDbFullPath);
+                    AppResources.ConfigurationManager.ChangeUserStateDatabasePath(newDbFullPath);
                 }
 
                 // The page is hosted in its own window, so closing that window ends the options
@@ -47,7 +45,7 @@ namespace Gardezo.UnifyWindows.Pages
                 Window window = Window.GetWindow(this);
                 window.Close();
             } else {
-                Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), errorMessage, Strings.T("Ok"));
+                AppResources.Popupper.Alert(Strings.T("StateManager_InvalidStateOptions"), errorMessage, Strings.T("Ok"));
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.IO;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.ViewModels;
 
@@ -52,8 +51,8 @@ namespace Gardezo.UnifyWindows.Pages
         {
             // The prompt is seeded with the current database file name without its extension, and
             // the new title is applied to the current database.
-            string oldTitle = System.IO.Path.GetFileNameWithoutExtension(ConfigurationManager.AppState.UserStateDatabaseFileName);
-            string newTitle = await Popupper.PromptSingleLineTextInput(Strings.T("StateManager_RenameStatePrompt_Title"),
+            string oldTitle = System.IO.Path.GetFileNameWithoutExtension(AppResources.ConfigurationManager.AppState.UserStateDatabaseFileName);
+            string newTitle = await AppResources.Popupper.PromptSingleLineTextInput(Strings.T("StateManager_RenameStatePrompt_Title"),
                 Strings.T("StateManager_RenameStatePrompt_Message"),
                 Strings.T("FileOperation_Rename"),
                 Strings.T("Cancel"),
@@ -67,7 +66,7 @@ namespace Gardezo.UnifyWindows.Pages
 
             // A null result means the prompt was cancelled, so nothing is renamed.
             if (newTitle != null) {
-                ConfigurationManager.RenameCurrentUserStateDatabasePath(newTitle);
+                AppResources.ConfigurationManager.RenameCurrentUserStateDatabasePath(newTitle);
                 ViewModel.RefreshStateFileList();
             }
         }
@@ -78,12 +77,12 @@ namespace Gardezo.UnifyWindows.Pages
             // file it deletes.
             Button button = (Button)sender;
             FileInfo fileInfo = (FileInfo)button.Tag;
-            Popupper.Prompt(Strings.T("StateManager_DeleteStatePrompt_Title"),
+            AppResources.Popupper.Prompt(Strings.T("StateManager_DeleteStatePrompt_Title"),
                 Strings.T("StateManager_DeleteStatePrompt_Message"),
                 Strings.T("Delete"),
                 Strings.T("Cancel")).ContinueWith((task) => {
                     if (task.Result) {
-                        MainThreadDispatcher.Invoke(() => {
+                        AppResources.MainThreadDispatcher.Invoke(() => {
                             File.Delete(fileInfo.FullName);
                             ViewModel.RefreshStateFileList();
                         });
@@ -101,10 +100,10 @@ namespace Gardezo.UnifyWindows.Pages
             var stateFile = (FileInfo)item.DataContext;
             // The comparison is by file name only, matching how ChangeUserStateDatabasePath is
             // given the name.
-            var isCurrentDb = stateFile.Name == ConfigurationManager.AppState.UserStateDatabaseFileName;
+            var isCurrentDb = stateFile.Name == AppResources.ConfigurationManager.AppState.UserStateDatabaseFileName;
 
             if (!isCurrentDb) {
-                ConfigurationManager.ChangeUserStateDatabasePath(stateFile.Name);
+                AppResources.ConfigurationManager.ChangeUserStateDatabasePath(stateFile.Name);
             }
         }
     }

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using Gardezo.UnifyWindows.Dialogs;
 using System.Linq;
@@ -119,41 +118,41 @@ namespace Gardezo.UnifyWindows.Views
         {
             // Each saved dialog entry may be null; only entries whose saved state is Shown cause a
             // reopen. The experimental settings dialog is never restored here.
-            if (ConfigurationManager.AppState.TracesConfigurationDialogInfo != null)
+            if (AppResources.ConfigurationManager.AppState.TracesConfigurationDialogInfo != null)
             {
-                if (DialogInfo.DialogState.Shown == ConfigurationManager.AppState.TracesConfigurationDialogInfo.State)
+                if (DialogInfo.DialogState.Normal == AppResources.ConfigurationManager.AppState.TracesConfigurationDialogInfo.State)
                 {
                     OnTracesConfigurationRequest(this, System.EventArgs.Empty);
                 }
             }
 
-            if (ConfigurationManager.AppState.ChannelsConfigurationDialogInfo != null)
+            if (AppResources.ConfigurationManager.AppState.ChannelsConfigurationDialogInfo != null)
             {
-                if (DialogInfo.DialogState.Shown == ConfigurationManager.AppState.ChannelsConfigurationDialogInfo.State)
+                if (DialogInfo.DialogState.Normal == AppResources.ConfigurationManager.AppState.ChannelsConfigurationDialogInfo.State)
                 {
                     OnChannelsConfigurationRequest(this, System.EventArgs.Empty);
                 }
             }
 
-            if (ConfigurationManager.AppState.MarkersConfigurationDialogInfo != null)
+            if (AppResources.ConfigurationManager.AppState.MarkersConfigurationDialogInfo != null)
             {
-                if (DialogInfo.DialogState.Shown == ConfigurationManager.AppState.MarkersConfigurationDialogInfo.State)
+                if (DialogInfo.DialogState.Normal == AppResources.ConfigurationManager.AppState.MarkersConfigurationDialogInfo.State)
                 {
                     OnMarkersConfigurationRequest(this, System.EventArgs.Empty);
                 }
             }
 
-            if (ConfigurationManager.AppState.LimitsConfigurationDialogInfo != null)
+            if (AppResources.ConfigurationManager.AppState.LimitsConfigurationDialogInfo != null)
             {
-                if (DialogInfo.DialogState.Shown == ConfigurationManager.AppState.LimitsConfigurationDialogInfo.State)
+                if (DialogInfo.DialogState.Normal == AppResources.ConfigurationManager.AppState.LimitsConfigurationDialogInfo.State)
                 {
                     OnLimitsConfigurationRequest(this, System.EventArgs.Empty);
                 }
             }
 
-            if (ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo != null)
+            if (AppResources.ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo != null)
             {
-                if (DialogInfo.DialogState.Shown == ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo.State)
+                if (DialogInfo.DialogState.Normal == AppResources.ConfigurationManager.AppState.TraceHoldConfigurationDialogInfo.State)
                 {
                     OnTraceHoldConfigurationRequest(this, System.EventArgs.Empty);
                 }
@@ -303,7 +302,7 @@ namespace Gardezo.UnifyWindows.Views
                 // Uses a case-sensitive comparison, so a tag differing only by case from an
                 // existing one is accepted.
                 bool isUpdatedTextExistInTagSet = m_editTagDialog.TextResult != e.Notification && // user text replace != original tag
-                                                                 ConfigurationManager.UserState.Tagset.Any(s => s.Equals(m_editTagDialog.TextResult));
+                                                                 AppResources.ConfigurationManager.UserState.Tagset.Any(s => s.Equals(m_editTagDialog.TextResult));
                 // Unchanged text is rejected, so OK is offered only for a real rename. For
                 // example, renaming "a" to "a" or to an existing "b" is refused, and renaming it
                 // to "c" is allowed.

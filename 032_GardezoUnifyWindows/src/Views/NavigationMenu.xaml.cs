@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight.Messaging;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using Gardezo.UnifyWindows.Dialogs;
 using System.Windows;

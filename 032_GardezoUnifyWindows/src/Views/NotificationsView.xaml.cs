@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Command;
 using Gardezo.UnifyShared;
-using Gardezo.UnifyShared.AppResources;
 using Gardezo.UnifyShared.ViewModels;
 using System;
 using System.Threading;

@@ -60,7 +60,7 @@ namespace Gardezo.UnifyWindows.Views
 
             // Reading the property creates the command, so the view sees it available once the
             // view model is present.
-            m_toggleReorderCommand.RaiseCanExecuteChanged();
+            ToggleReorderCommand.RaiseCanExecuteChanged();
         }
 
         public bool IsDragging

@@ -9,11 +9,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Gardezo.UnifyWindows.ViewModels;
 using OxyPlot;
 using OxyPlot.Axes;
 using Color = System.Windows.Media.Color;
-using Gardezo.UnifyWindows.Controls.Shared;
 
 
 namespace Gardezo.UnifyWindows.Views;

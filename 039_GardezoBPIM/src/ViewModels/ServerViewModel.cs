@@ -40,7 +40,7 @@ namespace Gardezo.BPIM.ViewModels
 
             // Same header format as AppLog. It is replaced by the log text on the log's first Text
             // change.
-            m_text = DateTime.Now.ToString() + "   Log created - " + Mirotix.Platform.SoftwareInfo.GetText() + "\r\n";
+            m_text = DateTime.Now.ToString() + "   Log created - " + Gardezo.Platform.SoftwareInfo.GetText() + "\r\n";
         }
 
         private void OnPimServerSystemConfigurationChanged(IEnumerable<string> connectionIds, SystemConfiguration c)
@@ -74,7 +74,7 @@ namespace Gardezo.BPIM.ViewModels
                 {
                     status = "In Use";
                 }
-                else if (tranceiverStatus == ModuleStatus.Powered)
+                else if (tranceiverStatus == ModuleStatus.NoPower)
                 {
                     status = "No Power";
                 }

@@ -10,6 +10,7 @@ using System.Threading;
 
 using FastCgi;
 using Mirotix.AISG.Library;
+using Gardezo.AisgLibrary;
 using Mirotix.IQACore;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
@@ -118,6 +119,10 @@ namespace Gardezo.BPIM
                 Units = units;
                 Outputs = outputs;
             }
+
+            // A string is one output, not the sequence of its characters.
+            public Response(string action, string units, string output) :
+                this(action, units, new object[] { output }) { }
 
             public Response(string action, string units, IEnumerable outputs) :
                 this(action, units, outputs.Cast<object>().ToArray()) { }
@@ -344,7 +349,7 @@ namespace Gardezo.BPIM
 
         private Connection Connect()
         {
-            string token = KeyGenerator.Instance.Generate(16);
+            string token = KeyGenerator.Generate(16);
             var session = new APISession(token, m_logger);
             m_sessions.Add(token, session);
             session.TimedOut += OnSessionTimedOut;
@@ -748,7 +753,7 @@ namespace Gardezo.BPIM
 
             // Get the device serial numbers.
             string serialNumbers;
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 serialNumbers = string.Format("{0},{1}", command.Session.Instrument.BPIM.FrontEnd.SerialNumber, command.Session.Instrument.BPIM.Transceiver.SerialNumber);
             else
                 serialNumbers = command.Session.Instrument.BPIM.Transceiver.SerialNumber;
@@ -1075,7 +1080,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             if (command.Session.Instrument.BPIM.Transceiver.SupportedRTFs.Count == 0)
@@ -1099,7 +1104,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {
@@ -1111,7 +1116,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                 "MHz",                                     
@@ -1123,7 +1128,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             List<object> measurements = new List<object>();
 
@@ -1144,7 +1149,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             if (command.Inputs.Length < 1)
@@ -1207,7 +1212,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {
@@ -1219,7 +1224,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                 "MHz",
@@ -1231,7 +1236,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {                
@@ -1243,7 +1248,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));            
 
             return new Response(command.Action,
@@ -1257,7 +1262,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {                
@@ -1269,7 +1274,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                 "m",
@@ -1280,7 +1285,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
             if (command.Inputs.Length < 1)
@@ -1321,7 +1326,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                     "",                                        
@@ -1332,7 +1337,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
             command.Session.DtpCalDone.Reset();
@@ -1393,7 +1398,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             if (command.Session.RTFSamples == null)
                 return new Response(command.Action, "");
@@ -1403,7 +1408,7 @@ namespace Gardezo.BPIM
             // filter values for max distance
             foreach (var sample in command.Session.RTFSamples)
             {
-                if (sample.Type == MeasurementType.DTP)
+                if (sample.Type == MeasurementType.PIM)
                 {
                     if (sample.Distance_m < command.Session.Instrument.ProductionState.RTF.RTFMaxDistance_m)
                         sampleArray.Add(sample);
@@ -1429,7 +1434,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             MeasurementData measurements = m_bpimServer.GetMeasurements(command.Session.Token)[ModeID.RTF];
@@ -1473,7 +1478,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             if (command.Session.RTFSamples == null)
                 return new Response(command.Action, "");
@@ -1509,7 +1514,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             MeasurementData measurements = m_bpimServer.GetMeasurements(command.Session.Token)[ModeID.RTF];
@@ -1522,7 +1527,7 @@ namespace Gardezo.BPIM
                 foreach (var metaData in measurements.Metadata)
                 {
                     // calculate peak point for RL data
-                    if (metaData.Value.Type != MeasurementType.DTP)
+                    if (metaData.Value.Type != MeasurementType.PIM)
                     {
                         foreach (var point in measurements.Points[metaData.Key].Items)
                         {
@@ -1849,7 +1854,7 @@ namespace Gardezo.BPIM
             var txRanges = command.Session.Instrument.BPIM.FrontEnd.Configuration.TxBands[command.Session.TxBand].FrequencyRange_kHz;
             var rxRange = command.Session.Instrument.BPIM.FrontEnd.Configuration.RxBands[command.Session.RxBand].FrequencyRange_kHz;
             bool dual = false;
-            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace && command.Session.Instrument.BPIM.FrontEnd.OptionD)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM && command.Session.Instrument.BPIM.FrontEnd.OptionD)
                 dual = true;
             else if (command.Session.Instrument.InstrumentType == InstrumentType.IBA && command.Session.Instrument.BPIM.Transceiver.Configuration.Ports.Count > 1)
                 dual = true;
@@ -2414,7 +2419,7 @@ namespace Gardezo.BPIM
 
         private XElement RTFSampleToXml(RTFSample sample)
         {
-            if (sample.Type == MeasurementType.DTP)
+            if (sample.Type == MeasurementType.PIM)
             {
                 return new XElement(NS + "RTF.DTPSample",
                                    new XAttribute("Count", sample.Count),

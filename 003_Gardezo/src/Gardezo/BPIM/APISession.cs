@@ -5,14 +5,8 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Globalization;
-using Gardezo.Library;
-using Gardezo.IQAnalyzer;
-using Mirotix.Core;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.Hardware;
-using Mirotix.Platform.Metadata;
-using Mirotix.Platform.HardwareManagement;
 
 namespace Gardezo.BPIM
 {
@@ -142,7 +136,7 @@ namespace Gardezo.BPIM
                     // One sample per event carries one RxData per product present in this event,
                     // each with its current level, running peak and both in dBc against the two
                     // carrier powers.
-                    Samples.Add(new APIServer.Sample(SampleCount++, SampleTotal, e.Data.Finished, point.Tx[TransmitterID.F1].Frequency_kHz, point.Tx[TransmitterID.F2].Frequency_kHz, 0, "", txData, Measurements.Metadata.Where(pair => e.Data.Points.ContainsKey(pair.Key)).Select(pair => new APIServer.Sample.RxData(pair.Value.Product.GetRxFrequency_kHz(point.Tx[TransmitterID.F1].Frequency_kHz, point.Tx[TransmitterID.F2].Frequency_kHz), e.Data.Points[pair.Key].Items[0].Y, PIMUnitConverter.ToDBc(e.Data.Points[pair.Key].Items[0].Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm), Measurements.Peak[pair.Value.Product].Y, PIMUnitConverter.ToDBc(Measurements.Peak[pair.Value.Product].Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm), pair.Value.Product.Order)).ToArray()));           //SBD-647, SBD-648
+                    Samples.Add(new APIServer.Sample(SampleCount++, SampleTotal, e.Data.Finished, point.Tx[TransmitterID.Tx1].Frequency_kHz, point.Tx[TransmitterID.Tx2].Frequency_kHz, 0, "", txData, Measurements.Metadata.Where(pair => e.Data.Points.ContainsKey(pair.Key)).Select(pair => new APIServer.Sample.RxData(pair.Value.Product.GetRxFrequency_kHz(point.Tx[TransmitterID.Tx1].Frequency_kHz, point.Tx[TransmitterID.Tx2].Frequency_kHz), e.Data.Points[pair.Key].Items[0].Y, PIMUnitConverter.ToDBc(e.Data.Points[pair.Key].Items[0].Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm), Measurements.Peak[pair.Value.Product].Y, PIMUnitConverter.ToDBc(Measurements.Peak[pair.Value.Product].Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm), pair.Value.Product.Order)).ToArray()));           //SBD-647, SBD-648
                 }
             }
             else if (e.ModeID == ModeID.PIM)
@@ -163,7 +157,7 @@ namespace Gardezo.BPIM
                                 txData[id] = new APIServer.Sample.TxData(point.Tx[id].Frequency_kHz, point.Tx[id].Power_dBm, PIMUnitConverter.DBmToWatts(point.Tx[id].Power_dBm), false, false, false, point.Tx[id].On, point.Tx[id].Temperature_degC);  // SBD-351 - Add Temperature
                             // TxStep_kHz and TxSweepID are read with Value, so sweep metadata must
                             // carry both or this throws and the exception is only logged.
-                            Samples.Add(new APIServer.Sample(SampleCount++, SampleTotal, e.Data.Finished, F1_kHz, F2_kHz, pair.Value.TxStep_kHz.Value, pair.Value.TxSweepID.Value == TransmitterID.F1 ? "F1Up" : "F2Down", txData, new[] { new APIServer.Sample.RxData(point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm), Measurements.Peak[pair.Value.Product].Y, PIMUnitConverter.ToDBc(Measurements.Peak[pair.Value.Product].Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm), pair.Value.Product.Order) }));    //SBD-648
+                            Samples.Add(new APIServer.Sample(SampleCount++, SampleTotal, e.Data.Finished, F1_kHz, F2_kHz, pair.Value.TxStep_kHz.Value, pair.Value.TxSweepID.Value == TransmitterID.Tx1 ? "F1Up" : "F2Down", txData, new[] { new APIServer.Sample.RxData(point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm), Measurements.Peak[pair.Value.Product].Y, PIMUnitConverter.ToDBc(Measurements.Peak[pair.Value.Product].Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm), pair.Value.Product.Order) }));    //SBD-648
                         }
             }
             else
@@ -179,18 +173,18 @@ namespace Gardezo.BPIM
                         // point count, so enhanced and Prony points added afterwards can push
                         // SampleCount past SampleTotal.
                         SampleTotal = segment.Items.Count;      //SBD-355
-                        if (pair.Value.Type == MetadataType.Standard)
+                        if (pair.Value.Type == MeasurementType.PIM)
                         { 
                             foreach (var point in segment.Items)
                             {
-                                RTFSamples.Add(new APIServer.RTFSample(SampleCount++, SampleTotal, e.Data.Finished, pair.Value.Type, RtfResultsType.Standard, pair.Value.Product, point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm)));          //SBD-648  //SBD-1749
+                                RTFSamples.Add(new APIServer.RTFSample(SampleCount++, SampleTotal, e.Data.Finished, pair.Value.Type, RtfResultsType.Standard, pair.Value.Product, point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm)));          //SBD-648  //SBD-1749
                             }
 
                             if (e.Data.EnhancedPoints.TryGetValue(pair.Key, out segment))
                             { 
                                 foreach (var point in segment.Items)
                                 {
-                                    RTFSamples.Add(new APIServer.RTFSample(SampleCount++, SampleTotal, e.Data.Finished, pair.Value.Type, RtfResultsType.Enhanced, pair.Value.Product, point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm)));          //SBD-648  //SBD-1749
+                                    RTFSamples.Add(new APIServer.RTFSample(SampleCount++, SampleTotal, e.Data.Finished, pair.Value.Type, RtfResultsType.Enhanced, pair.Value.Product, point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm)));          //SBD-648  //SBD-1749
                                 }
                             }
 
@@ -198,7 +192,7 @@ namespace Gardezo.BPIM
                             { 
                                 foreach (var point in segment.Items)    
                                 {
-                                    RTFSamples.Add(new APIServer.RTFSample(SampleCount++, SampleTotal, e.Data.Finished, pair.Value.Type, RtfResultsType.Prony,    pair.Value.Product, point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.F1].Power_dBm, point.Tx[TransmitterID.F2].Power_dBm)));
+                                    RTFSamples.Add(new APIServer.RTFSample(SampleCount++, SampleTotal, e.Data.Finished, pair.Value.Type, RtfResultsType.Prony,    pair.Value.Product, point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm)));
                                 }
                             }
 

@@ -8,11 +8,9 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Timers;
-using Mirotix.IQACore.Calibrations;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 using FastCgi;
-using Wellebex.BPIM_1.Serialization;
 
 namespace Gardezo.BPIM
 {
@@ -69,7 +67,7 @@ namespace Gardezo.BPIM
 
         #endregion Fields
 
-        private FTDISharp.FTDIMonitor m_ftdiMonitor;
+        private FtdiSharp.FTDIMonitor m_ftdiMonitor;
         private NotificationManager m_notificationManager;
 
         /// <summary>
@@ -115,7 +113,7 @@ namespace Gardezo.BPIM
         {
             Console.WriteLine("[BPIMServer] Initialize. {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
 
-            m_ftdiMonitor = new FTDISharp.FTDIMonitor();
+            m_ftdiMonitor = new FtdiSharp.FTDIMonitor();
 
             // A failed USB scan becomes a notification instead of an exception, so startup
             // continues with network modules and whatever the managers find themselves.
@@ -194,7 +192,7 @@ namespace Gardezo.BPIM
             // units are probed later by OnIQAPowerOnCheckTime.
             foreach (KeyValuePair<string, Transceiver.IQATransceiver> pair in m_iqaTransceiverManager.Transceivers)
             {
-                if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.Allowed)
+                if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.TRUE)
                 {
                     pair.Value.EventClient.ConnectToServer();
                 }
@@ -301,7 +299,7 @@ namespace Gardezo.BPIM
                             // A NotConnected iBA is probed only when the USB monitor reports its
                             // serial. Otherwise it stays NotConnected until the device shows up
                             // again.
-                            if (m_ftdiMonitor.UsbInstruments.TryGetValue(pair.Key, out FTDISharp.FTDIDeviceInfo dev))
+                            if (m_ftdiMonitor.UsbInstruments.TryGetValue(pair.Key, out FtdiSharp.FTDIDeviceInfo dev))
                             {
                                 if (pair.Value.CheckTransceiverPower())
                                 {
@@ -363,7 +361,7 @@ namespace Gardezo.BPIM
 
                 foreach (KeyValuePair<string, Transceiver.IQATransceiver> pair in m_iqaTransceiverManager.Transceivers)
                 {
-                    if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.Allowed)
+                    if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.TRUE)
                     {
 
 
@@ -372,7 +370,7 @@ namespace Gardezo.BPIM
                             Console.WriteLine("IQA Test start at {0} (M:{1}, S:{2})", e.Value.SignalTime, pair.Value.Configuration.Model, pair.Value.SerialNumber);
                             // A dropped event connection marks the iQA NotConnected only when the
                             // transceiver is not open, and a reconnect is attempted on every tick.
-                            if (pair.Value.EventClient.ClientStatus == global::Gardezo.BPIM.Transceiver.IQAEventClient.ProtoManClientState.CLIENT_NOT_CONNECTED)
+                            if (pair.Value.EventClient.ClientStatus == global::Gardezo.BPIM.Transceiver.IQAEventClient.ProtoManClientState.CLOSED)
                             {
                                 if (!pair.Value.IsOpen)
                                 {
@@ -406,7 +404,7 @@ namespace Gardezo.BPIM
                         }
 
                     }
-                    else if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.Not_Tested)
+                    else if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.UNKNOWN)
                     {
                         // The first successful power check on a Not_Tested iQA fixes its event
                         // support, so the probe is not repeated once it has answered. A
@@ -421,7 +419,7 @@ namespace Gardezo.BPIM
                                     Console.WriteLine(" IQA ({0}, {1}) Supports events", pair.Value.Configuration.Model, pair.Value.SerialNumber);
                                     Log(" IQA ({0}, {1}) Supports events", pair.Value.Configuration.Model, pair.Value.SerialNumber);
 
-                                    pair.Value.IQAEventSupport = Transceiver.IQATransceiver.EventSupport.Allowed;
+                                    pair.Value.IQAEventSupport = Transceiver.IQATransceiver.EventSupport.TRUE;
 
                                 }
                                 else
@@ -431,7 +429,7 @@ namespace Gardezo.BPIM
 
                                     // Units without event support are never polled for power
                                     // again, so they are marked Available right away.
-                                    pair.Value.IQAEventSupport = Transceiver.IQATransceiver.EventSupport.Not_Allowed;
+                                    pair.Value.IQAEventSupport = Transceiver.IQATransceiver.EventSupport.FALSE;
                                     if (SystemConfiguration.Transceivers.TryGetValue(pair.Key, out SystemConfiguration.Transceiver tran) &&
                                          SystemConfiguration.FrontEnds.TryGetValue(pair.Key, out SystemConfiguration.FrontEnd fe))
                                     {
@@ -474,7 +472,7 @@ namespace Gardezo.BPIM
                     {
                         // Event-less iQAs cannot report power, so one that was reset to
                         // NotConnected is put back to Available.
-                        if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.Not_Allowed &&
+                        if (pair.Value.IQAEventSupport == Transceiver.IQATransceiver.EventSupport.FALSE &&
                             SystemConfiguration.Transceivers.TryGetValue(pair.Key, out SystemConfiguration.Transceiver tran) &&
                             tran.Status == ModuleStatus.NotConnected &&
                             SystemConfiguration.FrontEnds.TryGetValue(pair.Key, out SystemConfiguration.FrontEnd fe))
@@ -564,7 +562,7 @@ namespace Gardezo.BPIM
                         }
                         else if (tran.Status == ModuleStatus.NotConnected)
                         {
-                            if (m_ftdiMonitor.UsbInstruments.TryGetValue(pair.Key, out FTDISharp.FTDIDeviceInfo dev))
+                            if (m_ftdiMonitor.UsbInstruments.TryGetValue(pair.Key, out FtdiSharp.FTDIDeviceInfo dev))
                             {
                                 if (pair.Value.CheckTransceiverPower())
                                 {
@@ -635,7 +633,7 @@ namespace Gardezo.BPIM
 
             m_apiServer = new APIServer(this, m_cgiServer, m_logger);
 
-            m_webServer = new WebServer(m_logger, m_appDataPath, 
+            m_webServer = new WebServer(m_logger as ILevelledLogger, m_appDataPath, 
                       SystemConfiguration.Ports.WebServer, SystemConfiguration.Ports.FastCgiServer);
 
             // The web server is left stopped after construction. Start() starts it.
@@ -662,7 +660,7 @@ namespace Gardezo.BPIM
                 {
                     // The payload describes an RTF attached to the iQA. The iQA's IP is passed
                     // along with it, so the RTF is tied to that network parent.
-                    var rtf = new FTDISharp.FTDIDeviceInfo(dev[1], deviceType, iqaIP);
+                    var rtf = new FtdiSharp.FTDIDeviceInfo(dev[1], deviceType, deviceType, iqaIP);
 
                     if (rtf.SerialNumber != null)
                     {
@@ -684,7 +682,7 @@ namespace Gardezo.BPIM
 
                 if (dev[1] != null)
                 {
-                    var rtf = new FTDISharp.FTDIDeviceInfo(dev[1], deviceType, iqaIP);
+                    var rtf = new FtdiSharp.FTDIDeviceInfo(dev[1], deviceType, deviceType, iqaIP);
 
                     if (rtf.SerialNumber != null)
                     {
@@ -797,7 +795,7 @@ namespace Gardezo.BPIM
             // The monitor may not yet list a freshly inserted instrument. The raw FTDI list is
             // searched for the same serial with an "SI-" description, and the device info is taken
             // from UsbDevices.
-            if (!m_ftdiMonitor.UsbInstruments.TryGetValue(e.Value, out FTDISharp.FTDIDeviceInfo dev))
+            if (!m_ftdiMonitor.UsbInstruments.TryGetValue(e.Value, out FtdiSharp.FTDIDeviceInfo dev))
             {
                 var devList = FTDISharp.FTDIUtil.GetDeviceList();
                 foreach (var device in devList)
@@ -805,7 +803,7 @@ namespace Gardezo.BPIM
                     if (device.SerialNumber == e.Value &&
                         device.Description.ToUpper().StartsWith("SI-"))
                     {
-                        foreach (FTDISharp.FTDIDeviceInfo d in m_ftdiMonitor.UsbDevices)
+                        foreach (FtdiSharp.FTDIDeviceInfo d in m_ftdiMonitor.UsbDevices)
                         {
                             if (d.SerialNumber == e.Value)
                             {
@@ -825,8 +823,8 @@ namespace Gardezo.BPIM
             {
                 switch (dev.DeviceType)
                 {
-                    case FTDISharp.FTDIDevices.DEVICE_TYPE.BPIM:
-                    case FTDISharp.FTDIDevices.DEVICE_TYPE.BPIMSWEEP:
+                    case FtdiSharp.FTDIDevices.DEVICE_TYPE.BPIM_F_TR:
+                    case FtdiSharp.FTDIDevices.DEVICE_TYPE.BPIM_E_TR:
                         {
                             // Refresh failures are swallowed, so the configuration update, iBA
                             // auto-detect and RTF auto-link below still run.
@@ -844,7 +842,7 @@ namespace Gardezo.BPIM
                         }
 
 
-                    case FTDISharp.FTDIDevices.DEVICE_TYPE.IBA:
+                    case FtdiSharp.FTDIDevices.DEVICE_TYPE.IBA:
                         {
                             try
                             {
@@ -859,7 +857,7 @@ namespace Gardezo.BPIM
                             break;
                         }
 
-                    case FTDISharp.FTDIDevices.DEVICE_TYPE.RTF:
+                    case FtdiSharp.FTDIDevices.DEVICE_TYPE.RTF:
                         {
                             try
                             {
@@ -873,7 +871,7 @@ namespace Gardezo.BPIM
                             break;
                         }
 
-                    case FTDISharp.FTDIDevices.DEVICE_TYPE.AISG:
+                    case FtdiSharp.FTDIDevices.DEVICE_TYPE.AISG_MODEM:
                         {
                             try
                             {
@@ -2296,7 +2294,7 @@ namespace Gardezo.BPIM
                     // The IP address is only set for RTFs in CABLE_FROM_RTF mode. Otherwise the
                     // transceiver keeps the address it already had.
                     if(instrument.RTFSerialNumber == rtfpair.Value.SerialNumber &&
-                        rtfpair.Value.Mode == DTP.RTFModule.RTFMode.CABLE_FROM_RTF)
+                        rtfpair.Value.Mode == DTP.RTFModule.RTFMode.IP)
                     {
                         newInstrument.BPIM.Transceiver.LinkedRTFIPaddress = rtfpair.Value.IPaddress;
                     }
@@ -2434,7 +2432,7 @@ namespace Gardezo.BPIM
             // still be found by address.
             foreach (KeyValuePair<string, Transceiver.IQATransceiver> pair in m_iqaTransceiverManager.Transceivers)
             {
-                if (ipAddress == pair.Value.IPAddress && pair.Value.EventClient.ClientStatus == Transceiver.IQAEventClient.ProtoManClientState.CLIENT_CONNECTED)
+                if (ipAddress == pair.Value.IPAddress && pair.Value.EventClient.ClientStatus == Transceiver.IQAEventClient.ProtoManClientState.CONNECTED)
                 {
                     pair.Value.EventClient.CloseConnection();
                     break;
@@ -2492,7 +2490,7 @@ namespace Gardezo.BPIM
 
             Console.WriteLine("Starting WebServer. {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
 
-            m_webServer.Start();
+            m_webServer.Start(false);
 
             Console.WriteLine("Starting USB Monitor. {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
             m_ftdiMonitor.StartUSBMonitor();
@@ -2894,8 +2892,8 @@ namespace Gardezo.BPIM
                 if (!result.Configured)
                 {
                     // Disable both TXs
-                    SetTxOn(connectionId, TransmitterID.TX1, false);
-                    SetTxOn(connectionId, TransmitterID.TX2, false);
+                    SetTxOn(connectionId, TransmitterID.Tx1, false);
+                    SetTxOn(connectionId, TransmitterID.Tx2, false);
                 }
                 return result;
             }
@@ -2971,7 +2969,7 @@ namespace Gardezo.BPIM
             }
         }
 
-        public override void SetAISGModemPower(string connectionId, Mirotix.AISG.Library.ModemPowerChannel channel)
+        public override void SetAISGModemPower(string connectionId, Gardezo.AisgLibrary.ModemPowerChannel channel)
         {
             Instrument instrument;
             if (m_instrumentConnections.TryGetValue(connectionId, out instrument))
@@ -2984,7 +2982,7 @@ namespace Gardezo.BPIM
             }
         }
 
-        public override Mirotix.AISG.Library.ModemPowerChannel GetAISGModemPower(string connectionId)
+        public override Gardezo.AisgLibrary.ModemPowerChannel GetAISGModemPower(string connectionId)
         {
             Instrument instrument;
             if (m_instrumentConnections.TryGetValue(connectionId, out instrument))
@@ -3140,7 +3138,7 @@ namespace Gardezo.BPIM
             }
         }
 
-        public override Mirotix.AISG.Library.AISGInfo GetAISGInfo(string connectionId)
+        public override Gardezo.AisgLibrary.AISGInfo GetAISGInfo(string connectionId)
         {
             Instrument instrument;
             if (m_instrumentConnections.TryGetValue(connectionId, out instrument))

@@ -9,7 +9,6 @@ using System.Linq;
 using Mirotix.Platform.PIM;
 
 using Mirotix.Platform;
-using AISGLibrary;
 
 namespace Gardezo.BPIM
 {
@@ -202,7 +201,7 @@ namespace Gardezo.BPIM
 				m_props = props;
 				m_readyOnly = readOnly;
 			}
-			public Mirotix.Platform.Range SweepRange_kHz
+			public Gardezo.Platform.Range SweepRange_kHz
 			{
 				get { return m_props.Get<Range>("SweepRange_kHz", Range.Empty); }
 				set

@@ -8,9 +8,9 @@ using OxyPlot;
 
 using Mirotix.Platform.Units;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.Collections;
 using Mirotix.IQACore;
 using Mirotix.AISG.Library;
+using Gardezo.AisgLibrary;
 using Gardezo.BPIM.Production;
 
 
@@ -100,14 +100,14 @@ namespace Gardezo.BPIM
         {
             AISGNodeConnectTimeout?.Invoke(id);
             m_notificationManager.AddNotification(new Notification(NotificationType.Error, "AISG Connection failed",
-                $"Failed to connect to {id}. The connection attempt timed out"));
+                $"Failed to connect to {id}. The connection attempt timed out", ""));
         }
 
         private void OnAISGNodeTimeout(string id)
         {
             AISGNodeTimeout?.Invoke(id);
             m_notificationManager.AddNotification(new Notification(NotificationType.Error, "AISG Connection lost",
-                $"The connection to {id} has been lost. Communications timed out"));
+                $"The connection to {id} has been lost. Communications timed out", ""));
         }
         
         private void OnAISGNodeConnected(string id)
@@ -132,7 +132,7 @@ namespace Gardezo.BPIM
 
 
 
-        private void OnTransceiverClosed(object sender, Mirotix.Platform.EventArgs<ClosedInfo> e)
+        private void OnTransceiverClosed(object sender, Gardezo.Platform.EventArgs<ClosedInfo> e)
         {
             LogToInstrument("[Instrument] Transceiver Closed.");
             // Change(-1, -1) disarms the transmitter watchdog, because a closed transceiver cannot
@@ -143,7 +143,7 @@ namespace Gardezo.BPIM
             // only logs and stops the timer.
             if (e.Value.Error)
             {
-                Notification n = new Notification(NotificationType.Error, "Connection Error", $"Connection to {m_instrumentType} ({m_instrumentName}) has been lost");
+                Notification n = new Notification(NotificationType.Error, "Connection Error", $"Connection to {m_instrumentType} ({m_instrumentName}) has been lost", "");
 
                 m_notificationManager.AddNotification(n);
 
@@ -196,7 +196,7 @@ namespace Gardezo.BPIM
             }
 
             msg = string.Format(msg, e.Name, e.Alarm.Value, e.Alarm.Minimum, e.Alarm.Maximum);
-            Notification n = new Notification(NotificationType.Alarm, "TR Module Alarm", msg);
+            Notification n = new Notification(NotificationType.Alarm, "TR Module Alarm", msg, "");
 
             m_notificationManager.AddNotification(n);
             // The alarm name is the key linking this notification to its later removal. A second
@@ -214,7 +214,7 @@ namespace Gardezo.BPIM
             m_alarmNotifications.Remove(e.Name);
         }
 
-        private void OnTransceiverException(object sender, Mirotix.Platform.EventArgs<Exception> e)
+        private void OnTransceiverException(object sender, Gardezo.Platform.EventArgs<Exception> e)
         {
             m_notificationManager.AddNotification(new Notification(NotificationType.Error, "TR Module Error", e.Value.Message, e.Value.ToString()));
         }
@@ -228,8 +228,8 @@ namespace Gardezo.BPIM
         private string m_instrumentName;
         private BPIM m_bpim;
         private BPIMServer m_bpimServer;
-        private Mirotix.Platform.ILogger m_serverLogger;
-        private Mirotix.Platform.ILogger m_instrumentLogger;
+        private Gardezo.Platform.ILogger m_serverLogger;
+        private Gardezo.Platform.ILogger m_instrumentLogger;
         private string m_appDataPath;
         private string m_productionDataPath;
         private string m_defaultState;
@@ -258,7 +258,7 @@ namespace Gardezo.BPIM
 
         #region Constructors
 
-        public Instrument(int id, string instrumentName, BPIM bpim, BPIMServer bpimServer, Mirotix.Platform.ILogger serverLogger, InstrumentType instrumentType)
+        public Instrument(int id, string instrumentName, BPIM bpim, BPIMServer bpimServer, Gardezo.Platform.ILogger serverLogger, InstrumentType instrumentType)
         {
             m_id = id;
             m_instrumentName = instrumentName;
@@ -323,7 +323,7 @@ namespace Gardezo.BPIM
                     { ModeID.Time, new TimeMode(this) },
                     { ModeID.PIM, new PIMMode(this) },
                     { ModeID.SpectrumMonitor, new SpectrumMonitorMode(this) },
-                    { ModeID.RealTime, new RealTimeMode(this) },
+                    { ModeID.RealTime, new TimeMode(this) },
                 };
             }
             else
@@ -334,7 +334,7 @@ namespace Gardezo.BPIM
                     { ModeID.PIM, new PIMMode(this) },
                     { ModeID.SpectrumMonitor, new SpectrumMonitorMode(this) },
                     { ModeID.RTF, new RTFMode(this) },
-                    { ModeID.RealTime, new RealTimeMode(this) },
+                    { ModeID.RealTime, new TimeMode(this) },
                 };
             }
             
@@ -439,12 +439,12 @@ namespace Gardezo.BPIM
                 end_kHz = m_state.DefaultTx[TransmitterID.Tx2].SweepRange_kHz.End;
             }
 
-            m_state.DefaultTx[TransmitterID.Tx1].SweepRange_kHz = new Mirotix.Platform.Range(start_kHz, end_kHz);
-            m_state.DefaultTx[TransmitterID.Tx2].SweepRange_kHz = new Mirotix.Platform.Range(start_kHz, end_kHz);
-            m_state.Tx[TransmitterID.Tx1].SweepRange_kHz = new Mirotix.Platform.Range(start_kHz, end_kHz);
-            m_state.Tx[TransmitterID.Tx2].SweepRange_kHz = new Mirotix.Platform.Range(start_kHz, end_kHz);
-            m_productionState.DefaultTx[TransmitterID.Tx1].SweepRange_kHz = new Mirotix.Platform.Range(start_kHz, end_kHz);
-            m_productionState.DefaultTx[TransmitterID.Tx2].SweepRange_kHz = new Mirotix.Platform.Range(start_kHz, end_kHz);
+            m_state.DefaultTx[TransmitterID.Tx1].SweepRange_kHz = new Gardezo.Platform.Range(start_kHz, end_kHz);
+            m_state.DefaultTx[TransmitterID.Tx2].SweepRange_kHz = new Gardezo.Platform.Range(start_kHz, end_kHz);
+            m_state.Tx[TransmitterID.Tx1].SweepRange_kHz = new Gardezo.Platform.Range(start_kHz, end_kHz);
+            m_state.Tx[TransmitterID.Tx2].SweepRange_kHz = new Gardezo.Platform.Range(start_kHz, end_kHz);
+            m_productionState.DefaultTx[TransmitterID.Tx1].SweepRange_kHz = new Gardezo.Platform.Range(start_kHz, end_kHz);
+            m_productionState.DefaultTx[TransmitterID.Tx2].SweepRange_kHz = new Gardezo.Platform.Range(start_kHz, end_kHz);
         }
 
         #endregion Band
@@ -717,7 +717,7 @@ namespace Gardezo.BPIM
                         // state.
                         if (m_mode == ModeID.RTF)
                         {
-                            if (m_bpim.Transceiver.RangerStatus != Ranger.State.Ready)
+                            if (m_bpim.Transceiver.RangerStatus != Ranger.State.PowerOn)
                             {
                                 m_state.Mode = ModeID.Time;
                                 m_mode = this.State.Mode;
@@ -733,7 +733,7 @@ namespace Gardezo.BPIM
 
                 catch (Exception e)
                 {
-                    m_notificationManager.AddNotification(new Notification(NotificationType.Error, "Failed to start instrument", e.Message));
+                    m_notificationManager.AddNotification(new Notification(NotificationType.Error, "Failed to start instrument", e.Message, ""));
 
                     LogToInstrument("[Instrument] Failed to resume instrument: {0}", e);
                     return false;
@@ -828,7 +828,7 @@ namespace Gardezo.BPIM
                 }
             }
 
-            catch (Mirotix.Platform.ConnectionException)
+            catch (Gardezo.Platform.ConnectionException)
             {
                 m_notificationManager.AddNotification(new Notification(NotificationType.Error, "Connection Error", $"Connection to {m_instrumentType.ToString()} ({m_instrumentName}) has been lost", "Please check the connection to the instrument"));
 
@@ -893,7 +893,7 @@ namespace Gardezo.BPIM
                 }
                 else
                 {
-                    return ModemPowerChannel.None;
+                    return ModemPowerChannel.Off;
                 }
             }
             set
@@ -909,7 +909,7 @@ namespace Gardezo.BPIM
         {
             LogToInstrument("Pausing AISG");
             DisconnectAISGNode();
-            AISGModemPowerChannel = ModemPowerChannel.None;
+            AISGModemPowerChannel = ModemPowerChannel.Off;
         }
 
         public void ScanAISG()
@@ -1008,7 +1008,7 @@ namespace Gardezo.BPIM
             }
         }
 
-        public Mirotix.Platform.Range GetAntennaTiltRange(byte antenna = 0)
+        public Gardezo.Platform.Range GetAntennaTiltRange(byte antenna = 0)
         {
 
             if (m_bpim.Transceiver is Transceiver.IBATransceiver ibat)
@@ -1017,7 +1017,7 @@ namespace Gardezo.BPIM
             }
             else
             {
-                return Mirotix.Platform.Range.Empty;
+                return Gardezo.Platform.Range.Empty;
             }
 
         }
@@ -1068,7 +1068,7 @@ namespace Gardezo.BPIM
             }
             else
             {
-                return AISGDeviceType.UNKOWN;
+                return AISGDeviceType.UNKNOWN;
             }
         }
 
@@ -1370,7 +1370,7 @@ namespace Gardezo.BPIM
                 foreach (KeyValuePair<TransmitterID, PollData.TxData> item in result.Tx)
                 {
                     PollData.TxData txData = item.Value;
-                    txData.State = TxState.Idle;
+                    txData.State = TxState.Off;
                     txData.Enabled = false;
                     txData.On = false;
                     txData.PowerOK = false;
@@ -1867,7 +1867,7 @@ namespace Gardezo.BPIM
                     }
                     catch (Exception e)
                     {
-                        m_notificationManager.AddNotification(new Notification(NotificationType.Error, "Report generation failed", e.Message));
+                        m_notificationManager.AddNotification(new Notification(NotificationType.Error, "Report generation failed", e.Message, ""));
                         LogToInstrument("[Instrument] Printing Test Report failed: {0}", e);
                     }
                     finally

@@ -31,14 +31,14 @@ namespace Gardezo.BPIM
             {
                 Rtf.ModelNumber = bpim.Transceiver.RangerModel;
                 Rtf.SerialNumber = bpim.Transceiver.LinkedRTFSerial;
-                Rtf.Products = new System.Collections.Generic.List<Platform.PIM.Product>();
+                Rtf.Products = new System.Collections.Generic.List<Platform.Pim.Product>();
                 foreach (string p in bpim.Transceiver.Configuration.RTF[Rtf.ModelNumber].Products)
                 {
-                    Rtf.Products.Add(Platform.PIM.Product.ByName(p));
+                    Rtf.Products.Add(Platform.Pim.Product.ByName(p));
                 }
                 // The RTF transmit range spans from TX1's start to TX2's end within the high or
                 // low band, whichever the RTF model's DTPTxHighBand flag selects.
-                Rtf.TxFrequencyRange_kHz = bpim.Transceiver.Configuration.RTF[Rtf.ModelNumber].DTPTxHighBand ? new Platform.Range(bpim.Transceiver.Configuration.Tx.HighBand_kHz[Platform.PIM.TransmitterID.TX1].Start, bpim.Transceiver.Configuration.Tx.HighBand_kHz[Platform.PIM.TransmitterID.TX2].End) : new Platform.Range(bpim.Transceiver.Configuration.Tx.LowBand_kHz[Platform.PIM.TransmitterID.TX1].Start, bpim.Transceiver.Configuration.Tx.LowBand_kHz[Platform.PIM.TransmitterID.TX2].End);
+                Rtf.TxFrequencyRange_kHz = bpim.Transceiver.Configuration.RTF[Rtf.ModelNumber].DTPTxHighBand ? new Platform.Range(bpim.Transceiver.Configuration.Tx.HighBand_kHz[Platform.Pim.TransmitterID.Tx1].Start, bpim.Transceiver.Configuration.Tx.HighBand_kHz[Platform.Pim.TransmitterID.Tx2].End) : new Platform.Range(bpim.Transceiver.Configuration.Tx.LowBand_kHz[Platform.Pim.TransmitterID.Tx1].Start, bpim.Transceiver.Configuration.Tx.LowBand_kHz[Platform.Pim.TransmitterID.Tx2].End);
             }
 
             if (includeBands)
@@ -60,7 +60,7 @@ namespace Gardezo.BPIM
                     StimulusData sd = new StimulusData();
                     sd.Ports = tx.Value.Ports.ToArray();
                     sd.Tx = new System.Collections.Generic.Dictionary<string, TxData>();
-                    foreach (System.Collections.Generic.KeyValuePair<Platform.PIM.TransmitterID, Platform.Range> txid in tx.Value.FrequencyRange_kHz)
+                    foreach (System.Collections.Generic.KeyValuePair<Platform.Pim.TransmitterID, Platform.Range> txid in tx.Value.FrequencyRange_kHz)
                     {
                         TxData td = new TxData();
                         // Ranges are copied so clients editing this description cannot alter the
@@ -175,7 +175,7 @@ namespace Gardezo.BPIM
         {
         }
 
-        public Platform.PIM.FrontPort[] Ports { get; set; }
+        public Platform.Pim.FrontPort[] Ports { get; set; }
 
         public double[] SweepSteps_kHz { get; set; }
 
@@ -203,7 +203,7 @@ namespace Gardezo.BPIM
         {
         }
 
-        public Platform.PIM.FrontPort[] Ports { get; set; }
+        public Platform.Pim.FrontPort[] Ports { get; set; }
 
         public Platform.Range FrequencyRange_kHz { get; set; }
 
@@ -216,17 +216,17 @@ namespace Gardezo.BPIM
     {
         public RxData()
         {
-            Products = new System.Collections.Generic.List<Platform.PIM.Product>();
+            Products = new System.Collections.Generic.List<Platform.Pim.Product>();
         }
 
-        public System.Collections.Generic.List<Platform.PIM.Product> Products { get; set; }
+        public System.Collections.Generic.List<Platform.Pim.Product> Products { get; set; }
     }
 
     public class RtfData
     {
         public RtfData()
         {
-            Products = new System.Collections.Generic.List<Platform.PIM.Product>();
+            Products = new System.Collections.Generic.List<Platform.Pim.Product>();
         }
 
         public string ModelNumber { get; set; }
@@ -237,7 +237,7 @@ namespace Gardezo.BPIM
 
         public string CalibrationDate { get; set; }
 
-        public System.Collections.Generic.List<Platform.PIM.Product> Products { get; set; }
+        public System.Collections.Generic.List<Platform.Pim.Product> Products { get; set; }
 
         public Platform.Range TxFrequencyRange_kHz { get; set; }
     }

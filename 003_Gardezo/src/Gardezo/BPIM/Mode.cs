@@ -72,7 +72,7 @@ namespace Gardezo.BPIM
                 this.Instrument.Use = m.Use.Value;
 
             // local shorthands
-            BPIMState bpimState = this.Instrument.Use == Use.TestEquipment ? this.Instrument.State : this.Instrument.ProductionState;
+            BPIMState bpimState = this.Instrument.Use == Use.Engineering ? this.Instrument.State : this.Instrument.ProductionState;
             // The TxState objects are mutated in place, so changes land directly in the selected
             // BPIMState.
             BPIMState.TxState tx1 = bpimState.Tx[TransmitterID.Tx1];
@@ -230,10 +230,10 @@ namespace Gardezo.BPIM
                 result = new ModeConfigurationResult();
                 result.ConfigurationErrorMessage = e.Message;
                 result.Configured = false;
-                this.Instrument.LogToInstrument(string.Format("Configure Mode {0} Error: {1}", this.Instrument.GetMode(), e.ToString()));
+                this.Instrument.LogToInstrument(string.Format("Configure Mode {0} Error: {1}", this.Instrument.GetMode(null), e.ToString()));
             }
 
-            this.Instrument.LogToInstrument("Configure Mode {0} Result - {1}", this.Instrument.GetMode(), result.Configured);
+            this.Instrument.LogToInstrument("Configure Mode {0} Result - {1}", this.Instrument.GetMode(null), result.Configured);
             if (!result.Configured)
             {                
                 this.Instrument.LogToInstrument("Configuration message - {0}", result.ConfigurationErrorMessage);

@@ -4,8 +4,6 @@ using System.Linq;
 namespace Gardezo.BPIM
 {
     // These notification enumerations were taken from the Portal.
-    public enum NotificationType { None, Critical, Request, Fault };
-
     /// <summary>
     /// ID is assigned by NotificationManager when the notification is added; any value set before
     /// that is overwritten.

@@ -104,17 +104,17 @@ namespace Gardezo.BPIM {
             lock (m_lock) {
                 StopSweeping();
                 md.Metadata = m_data.Metadata;
-                if (Instrument.Use == Use.Evaluation) {
+                if (Instrument.Use == Use.Engineering) {
                     // Copies the peak dictionary instead of sharing it, so the data sent out does
                     // not alias m_data.Peak.
                     md.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
                 }
             }
 
-            if (Instrument.Use == Use.Evaluation) {
+            if (Instrument.Use == Use.Engineering) {
                 StartSweeping();
             }
-            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber));
+            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
         }
 
 		/// <summary>
@@ -130,7 +130,7 @@ namespace Gardezo.BPIM {
 				}
 			}
 
-            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber));
+            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
 		}
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Gardezo.BPIM {
 
             // Any value other than "dBc" exports in dBm.
             if (pimUnits == "dBc") {
-                targetUnit = Unit.Decibel;
+                targetUnit = Unit.dB;
             } else {
                 targetUnit = Unit.dBm;
             }
@@ -235,8 +235,8 @@ namespace Gardezo.BPIM {
                             }
                         }
 
-                        var t = new TraceData(0, MeasurementType.PIM, Unit.Seconds, targetUnit, sl, true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm);
-                        var m = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Arrow, X = peak.X, Y = peak.Y } };
+                        var t = new TraceData(Gardezo.Platform.MeasurementType.PIM, Unit.s, targetUnit, sl, new SortedList<double, ComplexNumber>(), true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm);
+                        var m = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Value, X = peak.X, Y = peak.Y } };
                         var pm = new List<PowerMeasurement>();
 
                         plots[prodName].Traces.Add(new Trace(t, m, pm));
@@ -334,7 +334,7 @@ namespace Gardezo.BPIM {
                                 // Tx1 is cut at Tx2's end. The F2 sweep steps Tx2 from Tx1's
                                 // start, with Tx1 held at its start. If the ranges do not overlap
                                 // in that order, no sweep is made.
-                                if (prod.Type == ProductType.F1) {
+                                if (prod.Type == ProductType.F1H) {
                                     try {
                                         if (m.Tx2SweepRange_kHz.End >= m.Tx1SweepRange_kHz.Start) {
                                             PIMSweep pimSweep1 = new PIMSweep(TransmitterID.Tx1,
@@ -438,7 +438,7 @@ namespace Gardezo.BPIM {
             var md = new MeasurementData(true);
 
             lock (m_lock) {
-                var state = Instrument.Use == Use.Evaluation ? Instrument.State : Instrument.ProductionState;
+                var state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
                 
                 StopSweeping();
                 BPIMState.TxState tx1 = state.Tx[TransmitterID.Tx1];
@@ -521,7 +521,7 @@ namespace Gardezo.BPIM {
                             Console.WriteLine("RX BAND: {0}. {1}", kvp.Key, kvp.Value.FrequencyRange_kHz);
                             if (state.RxPorts.TryGetValue(kvp.Key, out FrontPort port)) {
                                 if (kvp.Value.Ports.Contains(port)) {
-                                    if (prod.Type == ProductType.F1) {
+                                    if (prod.Type == ProductType.F1H) {
                                         if (tx2.SweepRange_kHz.End >= tx1.SweepRange_kHz.Start && (tx1SwpRng || tx1And2FixedRange)) {
                                             double tx1Step = prod.GetRxFrequencyStep_kHz(TransmitterID.Tx1, (double)state.SweepStep_kHz);
                                             // This is the highest Tx2 frequency the transmit
@@ -668,9 +668,9 @@ namespace Gardezo.BPIM {
 
                 // The txPort and rxPort checks work on the sweeps actually built. txPort came from
                 // the first state mapping, which may differ from the band a sweep was matched on.
-                txPort = m_sweeps[0].Measurement.TxPort;
+                txPort = m_sweeps[0].Measurement.Tx1Port;
                 foreach (PIMSweep pimSweep1 in m_sweeps) {
-                    if (pimSweep1.Measurement.TxPort != txPort) {
+                    if (pimSweep1.Measurement.Tx1Port != txPort) {
                         result.Configured = false;
                         result.ConfigurationErrorMessage = "Only one transmit port can be used at a time. Please ensure all transmit bands are set to the same port";
                         ConfigurationStatus = result;
@@ -708,16 +708,16 @@ namespace Gardezo.BPIM {
                     md.Peak[prod] = null;
                 }
 
-                if (Instrument.Use == Use.Evaluation) {
+                if (Instrument.Use == Use.Engineering) {
                     StartSweeping();
                 } else {
                     // Production only routes the front-end switches to the first sweep's ports.
                     // Every sweep shares these ports, so Trigger can start without switching.
-                    Instrument.BPIM.SetPorts(m_sweeps[0].Measurement.TxPort, m_sweeps[0].Measurement.RxPort, m_sweeps[0].Measurement.RxSwitch);
+                    Instrument.BPIM.SetPorts(m_sweeps[0].Measurement.Tx1Port, m_sweeps[0].Measurement.RxPort, m_sweeps[0].Measurement.RxSwitch);
                 }
             }
 
-            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber));
+            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
             return result;
         }
 
@@ -744,7 +744,7 @@ namespace Gardezo.BPIM {
             }
 
             try {
-                var state = Instrument.Use == Use.Evaluation ? Instrument.State : Instrument.ProductionState;
+                var state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
                 
                 
                 // Without peak hold, peaks are cleared at the start of each full pass, including
@@ -834,11 +834,11 @@ namespace Gardezo.BPIM {
                     // without advancing it. The index is reset when the next sweep starts.
                     if (args.Finished) {
                         if (m_sweepIndex == m_sweeps.Count - 1) {
-                            if (Instrument.Use == Use.Evaluation) {
+                            if (Instrument.Use == Use.Engineering) {
                                 // In Evaluation use the last point is sent before StartSweeping,
                                 // because a restart changes the sweep number and the send after
                                 // the lock would then be skipped.
-                                OnMeasurement(new MeasurementEventArgs(ModeID, md, args.SweepNumber));
+                                OnMeasurement(new MeasurementEventArgs(ModeID, md, args.SweepNumber, null));
                                 StartSweeping();
                             } else {
                                 md.Finished = true;
@@ -846,7 +846,7 @@ namespace Gardezo.BPIM {
                         } else {
                             // Data from the finished sweep is sent under its own index before
                             // m_sweepIndex moves on, so its points stay with that segment.
-                            OnMeasurement(new MeasurementEventArgs(ModeID, md, args.SweepNumber));
+                            OnMeasurement(new MeasurementEventArgs(ModeID, md, args.SweepNumber, null));
                             m_sweepIndex++;
                             m_pointIndex = 0;
                             try {
@@ -867,7 +867,7 @@ namespace Gardezo.BPIM {
                 // sweep number checked against an already-started next sweep does not change here,
                 // so that path sends the data a second time.
                 if (args.SweepNumber == Instrument.BPIM.Transceiver.Sweeper.SweepNumber) {
-                    OnMeasurement(new MeasurementEventArgs(ModeID, md, args.SweepNumber));
+                    OnMeasurement(new MeasurementEventArgs(ModeID, md, args.SweepNumber, null));
                 }
 
             } catch (ConnectionException ex) {
@@ -886,7 +886,7 @@ namespace Gardezo.BPIM {
             } catch (ConnectionException ) {
             }
 
-            if (Instrument.Use != Use.Evaluation) {
+            if (Instrument.Use != Use.Engineering) {
                 var md = new MeasurementData(false);
                 md.Finished = true;
                 Console.WriteLine("[PIMMode.SweepFailed] Calling OnMeasurement. Sweep number - {0}", Instrument.BPIM.Transceiver.Sweeper.SweepNumber);

@@ -3,7 +3,7 @@ namespace Gardezo.BPIM {
   using System.Collections.Generic;
   using System.Linq;
   using Newtonsoft.Json;
-  using PIM = Mirotix.Platform.PIM;
+  using PIM = Gardezo.Platform.Pim;
   using Mirotix.IQACore;
 
   public class PollData {
@@ -50,14 +50,14 @@ namespace Gardezo.BPIM {
       public bool PowerOK { get; set; }
       public double FrequencySetPoint_kHz { get; set; }
       public double Frequency_kHz { get; set; }
-      public Mirotix.Platform.Range SweepRange_kHz { get; set; }
+      public Gardezo.Platform.Range SweepRange_kHz { get; set; }
       public double Temperature_degC { get; set; }
     }
     public class RxData {
       public RxData() {
       }
       public double SweepStep_kHz { get; set; }
-      public Mirotix.Platform.Range SweepRange_kHz { get; set; }
+      public Gardezo.Platform.Range SweepRange_kHz { get; set; }
     }
     public class RtfData {
       public RtfData() {
@@ -71,9 +71,9 @@ namespace Gardezo.BPIM {
       public double SweepProgress { get; set; }
       public List<PIM.Product> Products { get; set; }
       public double FixedToneFreq_kHz { get; set; }
-      public Mirotix.Platform.Range SweptFreqRange_kHz { get; set; }
+      public Gardezo.Platform.Range SweptFreqRange_kHz { get; set; }
       public bool PerformRLSweep { get ; set; }
-      public Mirotix.Platform.Range RLSweepRange_kHz { get; set; }
+      public Gardezo.Platform.Range RLSweepRange_kHz { get; set; }
     }
   }
 

@@ -4,10 +4,10 @@ using System.Linq;
 using System.Threading;
 using System.IO;
 using Mirotix.IQACore;
-using Mirotix.IQACore.Ranger;
+using static Mirotix.IQACore.Ranger;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
-using Gardezo.RTFCore;
+using Gardezo.RtfCore;
 using Gardezo.BPIM.Transceiver;
 using Gardezo.BPIM.FrontEnd;
 using Mirotix.Platform.Plots;
@@ -42,7 +42,7 @@ namespace Gardezo.BPIM
             Instrument.LogToInstrument(string.Format("Activating RTF Mode"));
 
             // The transmitters are powered and biased only if either one is off.
-            if ((Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].State == TxState.Off) || (Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].State == TxState.Off))
+            if ((Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].State == TxState.Off))
             {
                 Instrument.PowerAndBiasTransmitters();
             }
@@ -120,7 +120,7 @@ namespace Gardezo.BPIM
                 Instrument.BPIM.Transceiver.EnableSynths(false);
 
                 outData.Metadata = m_data.Metadata;
-                if (Instrument.Use == InstrumentUse.Lab)
+                if (Instrument.Use == Use.Engineering)
                 {
                     outData.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
                 }
@@ -168,7 +168,7 @@ namespace Gardezo.BPIM
 
             // Lab use reads the editable state, and any other use reads the production state. The
             // same choice is repeated in every handler.
-            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
             lock (m_lock)
             {
@@ -229,10 +229,10 @@ namespace Gardezo.BPIM
                             {
                                 // Points are stored in dBm and converted to the requested unit
                                 // using both transmitters' current power setpoints.
-                                complexData.Add(point.X, new ComplexNumber(Units.Convert(unit, point.Y, Unit.dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].PowerSetpoint_dBm), 0));
+                                complexData.Add(point.X, new ComplexNumber(Units.Convert(unit, point.Y, Unit.dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm), 0));
                             }
                         }
-                        TraceData traceDataDTP = new TraceData(0, MeasurementType.DTP, Unit.Hz, unit, complexData, true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].PowerSetpoint_dBm, null, null);
+                        TraceData traceDataDTP = new TraceData(Gardezo.Platform.MeasurementType.DTP, Unit.Hz, unit, complexData, new SortedList<double, ComplexNumber>(), true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm, null, null);
                         List<Marker> markers = new List<Marker>();
                         List<PowerMeasurement> powerMeasurements = new List<PowerMeasurement>();
                         plotData[product].Traces.Add(new Trace(traceDataDTP, markers, powerMeasurements));
@@ -256,7 +256,7 @@ namespace Gardezo.BPIM
                                 complexData.Add(point.X, new ComplexNumber(point.Y, 0));
                             }
                         }
-                        TraceData traceData = new TraceData(0, MeasurementType.S11, Unit.Hz, Unit.dB, complexData, true, true, null, null, null, null);
+                        TraceData traceData = new TraceData(Gardezo.Platform.MeasurementType.ReturnLoss, Unit.Hz, Unit.dB, complexData, new SortedList<double, ComplexNumber>(), true, true, null, null, null, null);
                         List<Marker> markers = new List<Marker>();
                         List<PowerMeasurement> powerMeasurements = new List<PowerMeasurement>();
                         plotData[RL].Traces.Add(new Trace(traceData, markers, powerMeasurements));
@@ -283,7 +283,7 @@ namespace Gardezo.BPIM
             ModeConfigurationResult rtn = new ModeConfigurationResult();
 
             TransceiverConfiguration config = Instrument.BPIM.Transceiver.Configuration;
-            if (Instrument.InstrumentType == InstrumentType.Benchtop
+            if (Instrument.InstrumentType == InstrumentType.BPIM
                 || ((Configuration)config).RTF.Count == 0)
             {
                 rtn.Configured = false;
@@ -373,11 +373,11 @@ namespace Gardezo.BPIM
             double tx1PowerSetpoint_dBm = tx1 + m.TestPortCableLosses_dB[port];
             double tx2PowerSetpoint_dBm = tx2 + m.TestPortCableLosses_dB[port];
                         
-            if (!Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX1.ToString()].PowerRange_dBm.Contains(tx1PowerSetpoint_dBm) ||
-                !Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX2.ToString()].PowerRange_dBm.Contains(tx2PowerSetpoint_dBm))
+            if (!Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm.Contains(tx1PowerSetpoint_dBm) ||
+                !Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx2.ToString()].PowerRange_dBm.Contains(tx2PowerSetpoint_dBm))
             {
                 rtn.Configured = false;
-                rtn.ConfigurationErrorMessage = string.Format("Transmit power plus test port cable loss must be within the range {0}dBm", Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX1.ToString()].PowerRange_dBm);
+                rtn.ConfigurationErrorMessage = string.Format("Transmit power plus test port cable loss must be within the range {0}dBm", Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm);
                 // Only this check also stores the result as ConfigurationStatus.
                 ConfigurationStatus = rtn;
                 return rtn;
@@ -396,15 +396,15 @@ namespace Gardezo.BPIM
                             // below uses the band's own port.
                             if (m.RxPorts.TryGetValue(kvp.Key, out rxPort))
                             {
-                                if (kvp.Value.Ports.Contains(rxPort) && p.Type == ProductType.IMPrimary)
+                                if (kvp.Value.Ports.Contains(rxPort) && p.Type == ProductType.IM)
                                 {
                                     try
                                     {
 
                                         Dictionary<TransmitterID, double> rows = new Dictionary<TransmitterID, double>()
                                     {
-                                        {TransmitterID.TX1, tx1PowerSetpoint_dBm},
-                                        {TransmitterID.TX2, tx2PowerSetpoint_dBm},
+                                        {TransmitterID.Tx1, tx1PowerSetpoint_dBm},
+                                        {TransmitterID.Tx2, tx2PowerSetpoint_dBm},
                                     };
 
                                         // Create DTP Sweep
@@ -414,14 +414,14 @@ namespace Gardezo.BPIM
                                             Range sweepRange_kHz = new Range(m.RTFSweptFrequencyRange_kHz.Start, m.RTFSweptFrequencyRange_kHz.End);
                                             // The sweep is built only to see whether construction
                                             // throws. It is not kept.
-                                            DTPSweep dtpSweep = new DTPSweep(TransmitterID.TX2, new Measurement(p, port, rxPort, kvp.Value.Switch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, (double)m.RTFFixedToneFrequency_kHz, sweepRange_kHz, kvp.Value.FrequencyRange_kHz, (double)m.RTFVelocityFactor, CalculateMaxDistance_m((double)m.RTFMaxDistance_m), rows, Instrument.CustomFeatures.GalvorioPimFinder, Instrument.CustomFeatures.GalvorioPimFinder);
+                                            DTPSweep dtpSweep = new DTPSweep(TransmitterID.Tx2, new Measurement(p, port, rxPort, kvp.Value.Switch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, (double)m.RTFFixedToneFrequency_kHz, sweepRange_kHz, kvp.Value.FrequencyRange_kHz, (double)m.RTFVelocityFactor, CalculateMaxDistance_m((double)m.RTFMaxDistance_m), rows) { InterpolatePeaks = Instrument.CustomFeatures.GalvorioPimFinder, CalculateProny = Instrument.CustomFeatures.GalvorioPimFinder };
                                             rtn.Configured = true;
                                             return rtn;
                                         }
                                         else if ((double)m.RTFFixedToneFrequency_kHz >= m.RTFSweptFrequencyRange_kHz.End)
                                         {
                                             Range sweepRange_kHz = new Range(m.RTFSweptFrequencyRange_kHz.Start, m.RTFSweptFrequencyRange_kHz.End);
-                                            DTPSweep dtpSweep = new DTPSweep(TransmitterID.TX1, new Measurement(p, port, rxPort, kvp.Value.Switch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, (double)m.RTFFixedToneFrequency_kHz, sweepRange_kHz, kvp.Value.FrequencyRange_kHz, (double)m.RTFVelocityFactor, CalculateMaxDistance_m((double)m.RTFMaxDistance_m), rows, Instrument.CustomFeatures.GalvorioPimFinder, Instrument.CustomFeatures.GalvorioPimFinder);
+                                            DTPSweep dtpSweep = new DTPSweep(TransmitterID.Tx1, new Measurement(p, port, rxPort, kvp.Value.Switch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, (double)m.RTFFixedToneFrequency_kHz, sweepRange_kHz, kvp.Value.FrequencyRange_kHz, (double)m.RTFVelocityFactor, CalculateMaxDistance_m((double)m.RTFMaxDistance_m), rows) { InterpolatePeaks = Instrument.CustomFeatures.GalvorioPimFinder, CalculateProny = Instrument.CustomFeatures.GalvorioPimFinder };
                                             rtn.Configured = true;
                                             return rtn;
                                         }
@@ -471,7 +471,7 @@ namespace Gardezo.BPIM
             TransceiverConfiguration config = Instrument.BPIM.Transceiver.Configuration;
          
             m_rtfAvailable = true;
-            if (Instrument.InstrumentType == InstrumentType.Benchtop
+            if (Instrument.InstrumentType == InstrumentType.BPIM
                 || ((Configuration)config).RTF.Count == 0)
             {
                 m_rtfAvailable = false;
@@ -499,7 +499,7 @@ namespace Gardezo.BPIM
                 return rtn;
             }
 
-            if (Instrument.BPIM.Transceiver.RangerStatus != State.PowerOn) 
+            if (Instrument.BPIM.Transceiver.RangerStatus != Ranger.State.PowerOn) 
             {
                 m_rtfAvailable = false;
                 rtn.Configured = false;
@@ -517,10 +517,10 @@ namespace Gardezo.BPIM
                 StopSweeping();
                 
                 // Grab state
-                BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
+                BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
-                BPIMState.TxState tx1 = state.Tx[TransmitterID.TX1];
-                BPIMState.TxState tx2 = state.Tx[TransmitterID.TX2];
+                BPIMState.TxState tx1 = state.Tx[TransmitterID.Tx1];
+                BPIMState.TxState tx2 = state.Tx[TransmitterID.Tx2];
                 BPIMState.RTFState rtf = state.RTF;
 
                 if (!Instrument.InstrumentConfiguration.Rtf.TxFrequencyRange_kHz.Contains(rtf.RTFRLFrequencyRange_kHz))
@@ -579,12 +579,12 @@ namespace Gardezo.BPIM
                     state.TestPortCableLosses_dB[txPort] = 0;
                 }
 
-                if (!Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort]) ||
-                    !Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort])) 
+                if (!Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort]) ||
+                    !Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort])) 
                 {
                     rtn.Configured = false;
                     double tx  = (tx1.PowerSetpoint_dBm > tx2.PowerSetpoint_dBm ) ? tx1.PowerSetpoint_dBm: tx2.PowerSetpoint_dBm;
-                    rtn.ConfigurationErrorMessage = string.Format("Transmit power ({0}dBm) plus test port cable loss ({1}dB) is outside the valid range of {2}dBm", tx, state.TestPortCableLosses_dB[txPort], Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX1.ToString()].PowerRange_dBm);
+                    rtn.ConfigurationErrorMessage = string.Format("Transmit power ({0}dBm) plus test port cable loss ({1}dB) is outside the valid range of {2}dBm", tx, state.TestPortCableLosses_dB[txPort], Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm);
                     ConfigurationStatus = rtn;
                     return rtn;
 
@@ -593,26 +593,26 @@ namespace Gardezo.BPIM
                 // The order of the two writes depends on whether the new setpoint fits with the
                 // old loss. This keeps each intermediate setpoint + loss pair inside the power
                 // range.
-                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].TestPortCableLoss_dB))
+                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].TestPortCableLoss_dB))
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
                 }
                 else
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
                 }
 
-                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.TX2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].TestPortCableLoss_dB))
+                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].TestPortCableLoss_dB))
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
                 }
                 else
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[txPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
                 }
 
                 if (!state.TestPortCableLosses_dB.TryGetValue(rxPort, out double rxCableLoss))
@@ -649,7 +649,7 @@ namespace Gardezo.BPIM
                             Instrument.LogToInstrument(string.Format("The connected RTF ({0}) does not support {1}", Instrument.BPIM.Transceiver.RangerModel, p.Name));
                             continue;
                         }
-                        if (p.Type == ProductType.IMPrimary)
+                        if (p.Type == ProductType.IM)
                         {
                             try
                             {
@@ -658,8 +658,8 @@ namespace Gardezo.BPIM
                                 // transceiver setpoint above excludes it.
                                 Dictionary<TransmitterID, double> rows = new Dictionary<TransmitterID, double>()
                                             {
-                                                {TransmitterID.TX1, tx1.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort] },
-                                                {TransmitterID.TX2, tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort] },
+                                                {TransmitterID.Tx1, tx1.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort] },
+                                                {TransmitterID.Tx2, tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort] },
                                             };
 
                                 // Create DTP Sweep
@@ -669,11 +669,11 @@ namespace Gardezo.BPIM
                                     Range sweepRange_kHz = new Range(rtf.RTFSweptFrequencyRange_kHz.Start, rtf.RTFSweptFrequencyRange_kHz.End);
                                     Dictionary<TransmitterID, Range> sweepRanges_kHz = new Dictionary<TransmitterID, Range>()
                                     {
-                                        {TransmitterID.TX1, new Range(rtf.RTFFixedToneFrequency_kHz, rtf.RTFFixedToneFrequency_kHz)},
-                                        {TransmitterID.TX2, new Range(sweepRange_kHz)},
+                                        {TransmitterID.Tx1, new Range(rtf.RTFFixedToneFrequency_kHz, rtf.RTFFixedToneFrequency_kHz)},
+                                        {TransmitterID.Tx2, new Range(sweepRange_kHz)},
                                     };
 
-                                    DTPSweep dtpSweepF2 = new DTPSweep(TransmitterID.TX2, new Measurement(p, txPort, rxPort, rxSwitch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, rtf.RTFFixedToneFrequency_kHz, sweepRange_kHz, monitorPortRange_kHz, rtf.RTFVelocityFactor, CalculateMaxDistance_m(rtf.RTFMaxDistance_m), rows, Instrument.CustomFeatures.GalvorioPimFinder, Instrument.CustomFeatures.GalvorioPimFinder);
+                                    DTPSweep dtpSweepF2 = new DTPSweep(TransmitterID.Tx2, new Measurement(p, txPort, rxPort, rxSwitch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, rtf.RTFFixedToneFrequency_kHz, sweepRange_kHz, monitorPortRange_kHz, rtf.RTFVelocityFactor, CalculateMaxDistance_m(rtf.RTFMaxDistance_m), rows) { InterpolatePeaks = Instrument.CustomFeatures.GalvorioPimFinder, CalculateProny = Instrument.CustomFeatures.GalvorioPimFinder };
                                     Instrument.LogToInstrument(string.Format("Created F2 DTPSweep: {0}", dtpSweepF2));
                                     // 64 hardware averages are forced for every DTP sweep.
                                     dtpSweepF2.HardwareAveraging = 64;
@@ -685,11 +685,11 @@ namespace Gardezo.BPIM
                                     Range sweepRange_kHz = new Range(rtf.RTFSweptFrequencyRange_kHz.Start, rtf.RTFSweptFrequencyRange_kHz.End);
                                     Dictionary<TransmitterID, Range> sweepRanges_kHz = new Dictionary<TransmitterID, Range>()
                                     {
-                                        {TransmitterID.TX1, new Range(sweepRange_kHz)},
-                                        {TransmitterID.TX2, new Range(rtf.RTFFixedToneFrequency_kHz, rtf.RTFFixedToneFrequency_kHz)}
+                                        {TransmitterID.Tx1, new Range(sweepRange_kHz)},
+                                        {TransmitterID.Tx2, new Range(rtf.RTFFixedToneFrequency_kHz, rtf.RTFFixedToneFrequency_kHz)}
                                     };
 
-                                    DTPSweep dtpSweepF1 = new DTPSweep(TransmitterID.TX1, new Measurement(p, txPort, rxPort, rxSwitch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, rtf.RTFFixedToneFrequency_kHz, sweepRange_kHz, monitorPortRange_kHz, rtf.RTFVelocityFactor, CalculateMaxDistance_m(rtf.RTFMaxDistance_m), rows, Instrument.CustomFeatures.GalvorioPimFinder, Instrument.CustomFeatures.GalvorioPimFinder);
+                                    DTPSweep dtpSweepF1 = new DTPSweep(TransmitterID.Tx1, new Measurement(p, txPort, rxPort, rxSwitch), ((Configuration)config).RTF[Instrument.BPIM.Transceiver.RangerModel].DTPSweepResolution_kHz, rtf.RTFFixedToneFrequency_kHz, sweepRange_kHz, monitorPortRange_kHz, rtf.RTFVelocityFactor, CalculateMaxDistance_m(rtf.RTFMaxDistance_m), rows) { InterpolatePeaks = Instrument.CustomFeatures.GalvorioPimFinder, CalculateProny = Instrument.CustomFeatures.GalvorioPimFinder };
                                     Instrument.LogToInstrument(string.Format("Created F1 DTPSweep: {0}", dtpSweepF1));
                                     dtpSweepF1.HardwareAveraging = 64;
                                     sweeps.Add(dtpSweepF1);
@@ -755,7 +755,7 @@ namespace Gardezo.BPIM
 
                 if (m_sweeps.Count > 0)
                 {
-                    txPort = m_sweeps[0].Measurement.TxPort;
+                    txPort = m_sweeps[0].Measurement.Tx1Port;
                     rxPort = m_sweeps[0].Measurement.RxPort;
                     rxSwitch = m_sweeps[0].Measurement.RxSwitch;
                 }
@@ -773,7 +773,7 @@ namespace Gardezo.BPIM
         {
             Instrument.BPIM.Transceiver.EnableSynths(false);
 
-            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
             Range sweepRange_kHz = state.RTF.RTFRLFrequencyRange_kHz;
             double maxDistance_m = CalculateMaxDistance_m(state.RTF.RTFMaxDistance_m);
@@ -837,8 +837,8 @@ namespace Gardezo.BPIM
                 SweepProgress = 0;
 
                 m_sweeps[m_sweepIndex].Calibration = Instrument.BPIM.Transceiver.Sweeper.DtpCalibration.GetSweepCalibration(m_sweeps[m_sweepIndex], ((Configuration)Instrument.BPIM.Transceiver.Configuration).RTF[rangerModel].DTPCalDuration_hrs);
-                Instrument.SetTxOn(null, Mirotix.Platform.PIM.TransmitterID.TX1, true);
-                Instrument.SetTxOn(null, Mirotix.Platform.PIM.TransmitterID.TX2, true);
+                Instrument.SetTxOn(null, Gardezo.Platform.Pim.TransmitterID.Tx1, true);
+                Instrument.SetTxOn(null, Gardezo.Platform.Pim.TransmitterID.Tx2, true);
 
                 // 200 ms for the transmitters to settle before sweeping.
                 Thread.Sleep(200);
@@ -873,7 +873,7 @@ namespace Gardezo.BPIM
 
         private void OnRangerRLResult(Reflectometer reflectometer, Reflectometer.ReflectometerResult rlResult)
         {
-            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
             bool isEnhanced = true;
             try
@@ -885,7 +885,7 @@ namespace Gardezo.BPIM
                 }
 
                 // Reset results
-                m_rlResults[RtfResultsType.Standard] = rlResult.Results[EstimatorResultsType.Standard];
+                m_rlResults[RtfResultsType.Standard] = rlResult.Results[EstimatorResultsType.Periodogram];
                 m_rlResults[RtfResultsType.Enhanced] = null;
                 m_rlResults[RtfResultsType.Prony] = null;
 
@@ -894,7 +894,7 @@ namespace Gardezo.BPIM
                 // ignore the enhanced track for this data. "ModifiedCovariance" should really be "Enhanced", but for backwards compatibility, it can't be changed
                 if (rlResult.Results.ContainsKey(EstimatorResultsType.ModifiedCovariance))
                 {
-                    double rlOffset = Math.Abs(rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+                    double rlOffset = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
                     // Strict limit. A difference of exactly 10 dB discards the enhanced RL result,
                     // unlike the PIM path, which accepts it.
                     if (rlOffset < 10)
@@ -904,13 +904,13 @@ namespace Gardezo.BPIM
                     else
                     {
                         Instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", string.Format("Enhanced result and standard result differ by {0}dB", rlOffset)));
-                        Instrument.LogToInstrument(string.Format("[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {0}. Standard - ", rlOffset) + string.Format("{0}, Modified Covariance - ", rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag) + string.Format("{0}", rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag));
+                        Instrument.LogToInstrument(string.Format("[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {0}. Standard - ", rlOffset) + string.Format("{0}, Modified Covariance - ", rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag));
                     }
                 }
 
                 if (Instrument.CustomFeatures.GalvorioPimFinder && rlResult.Results.ContainsKey(EstimatorResultsType.Prony))
                 {
-                    double rlOffset = Math.Abs(rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
+                    double rlOffset = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
                     if (rlOffset < 10)
                     {
                         m_rlResults[RtfResultsType.Prony] = rlResult.Results[EstimatorResultsType.Prony];
@@ -918,7 +918,7 @@ namespace Gardezo.BPIM
                     else
                     {
                         Instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", string.Format("Enhanced mode 2 result and standard result differ by {0}dB", rlOffset)));
-                        Instrument.LogToInstrument(string.Format("[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {0}. Standard - ", rlOffset) + string.Format("{0}, Prony - ", rlResult.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag) + string.Format("{0}", rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag));
+                        Instrument.LogToInstrument(string.Format("[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {0}. Standard - ", rlOffset) + string.Format("{0}, Prony - ", rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag));
                     }
                 }
 
@@ -949,8 +949,8 @@ namespace Gardezo.BPIM
 
                 // Set metadata
                 Dictionary<TransmitterID, MeasurementPoint.TxData> txDataCollection = new Dictionary<TransmitterID, MeasurementPoint.TxData>();
-                txDataCollection.Add(TransmitterID.TX1, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].Temperature_degC));
-                txDataCollection.Add(TransmitterID.TX2, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].Temperature_degC));
+                txDataCollection.Add(TransmitterID.Tx1, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Temperature_degC));
+                txDataCollection.Add(TransmitterID.Tx2, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Temperature_degC));
 
                 // Save S11 track
                 List<MeasurementPoint> points = new List<MeasurementPoint>();
@@ -958,7 +958,7 @@ namespace Gardezo.BPIM
                 {
                     points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                 }
-                Segment<MeasurementPoint> s11 = new Segment<MeasurementPoint>(points, 0, points.Count);
+                Segment<MeasurementPoint> s11 = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                 outData.Points.Add(0, s11);
 
                 // Create peak
@@ -973,7 +973,7 @@ namespace Gardezo.BPIM
                     {
                         points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                     }
-                    s11 = new Segment<MeasurementPoint>(points, 0, points.Count);
+                    s11 = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                     outData.EnhancedPoints.Add(0, s11);
 
                     // Create peak points for discrete peaks based on min threshold
@@ -982,7 +982,7 @@ namespace Gardezo.BPIM
                     {
                         points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                     }
-                    s11 = new Segment<MeasurementPoint>(points, 0, points.Count);
+                    s11 = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                     outData.PeakPoints.Add(0, s11);
                 }
 
@@ -994,7 +994,7 @@ namespace Gardezo.BPIM
                     {
                         points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                     }
-                    s11 = new Segment<MeasurementPoint>(points, 0, points.Count);
+                    s11 = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                     outData.PronyPoints.Add(0, s11);
                 }
 
@@ -1078,7 +1078,7 @@ namespace Gardezo.BPIM
                 return;
             }
             
-            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
 
 
@@ -1116,7 +1116,7 @@ namespace Gardezo.BPIM
 
                     bool isEnhanced = true;
                     // Update peak data
-                    m_pimResults[RtfResultsType.Standard] = pimSweepEventArgs.Results[EstimatorResultsType.Standard];
+                    m_pimResults[RtfResultsType.Standard] = pimSweepEventArgs.Results[EstimatorResultsType.Periodogram];
                     m_pimResults[RtfResultsType.Enhanced] = null;
                     m_pimResults[RtfResultsType.Prony] = null;
 
@@ -1125,7 +1125,7 @@ namespace Gardezo.BPIM
                     // ignore the enhanced track for this data. "ModifiedCovariance" should really be "Enhanced", but for backwards compatibility, it can't be changed
                     if (pimSweepEventArgs.Results.ContainsKey(EstimatorResultsType.ModifiedCovariance))
                     {
-                        double rlOffset = Math.Abs(pimSweepEventArgs.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - pimSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+                        double rlOffset = Math.Abs(pimSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - pimSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
                         // The limit is inclusive here (<= 10 dB), while OnRangerRLResult uses a
                         // strict < 10. A 10 dB difference keeps the enhanced PIM track but drops
                         // the enhanced RL track.
@@ -1136,13 +1136,13 @@ namespace Gardezo.BPIM
                         else
                         {
                             Instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, "Enhanced trace unavailable", string.Format("{0} enhanced data is unavailable for this measurement", p.Name) , string.Format("Enhanced result and standard result differ by {0}dB", rlOffset)));
-                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {0}. Standard - ", rlOffset) + string.Format("{0}, Modified Covariance - ", pimSweepEventArgs.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag) + string.Format("{0}", pimSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag));
+                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {0}. Standard - ", rlOffset) + string.Format("{0}, Modified Covariance - ", pimSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", pimSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag));
                         }
                     }
 
                     if (Instrument.CustomFeatures.GalvorioPimFinder && pimSweepEventArgs.Results.ContainsKey(EstimatorResultsType.Prony))
                     {
-                        double rlOffset = Math.Abs(pimSweepEventArgs.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag - pimSweepEventArgs.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
+                        double rlOffset = Math.Abs(pimSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - pimSweepEventArgs.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
                         if (rlOffset <= 10)
                         {
                             m_pimResults[RtfResultsType.Prony] = pimSweepEventArgs.Results[EstimatorResultsType.Prony];
@@ -1150,7 +1150,7 @@ namespace Gardezo.BPIM
                         else
                         {
                             Instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, "Enhanced trace unavailable", string.Format("{0} enhanced data is unavailable for this measurement", p.Name), string.Format("Enhanced mode 2 result and standard result differ by {0}dB", rlOffset)));
-                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of Prony Error {0}.Standard - ", rlOffset) + string.Format("{0}, Prony - ", pimSweepEventArgs.Results[EstimatorResultsType.Standard].MagnitudeOfFault_logMag) + string.Format("{0}", pimSweepEventArgs.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag));
+                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of Prony Error {0}.Standard - ", rlOffset) + string.Format("{0}, Prony - ", pimSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", pimSweepEventArgs.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag));
                         }
                     }
 
@@ -1177,8 +1177,8 @@ namespace Gardezo.BPIM
 
                     // Set metadata
                     Dictionary<TransmitterID, MeasurementPoint.TxData> txDataCollection = new Dictionary<TransmitterID, MeasurementPoint.TxData>();
-                    txDataCollection.Add(TransmitterID.TX1, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX1].Temperature_degC));
-                    txDataCollection.Add(TransmitterID.TX2, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.TX2].Temperature_degC));
+                    txDataCollection.Add(TransmitterID.Tx1, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Temperature_degC));
+                    txDataCollection.Add(TransmitterID.Tx2, new MeasurementPoint.TxData(Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].On, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Temperature_degC));
 
                     // Save PIM track
                     List<MeasurementPoint> points = new List<MeasurementPoint>();
@@ -1187,7 +1187,7 @@ namespace Gardezo.BPIM
                     {
                         points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                     }
-                    Segment<MeasurementPoint> dtp = new Segment<MeasurementPoint>(points, 0, points.Count);
+                    Segment<MeasurementPoint> dtp = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                     // Key 0 is reserved for the RL track, so PIM sweep i is stored under key i +
                     // 1. This matches the metadata keys built in Configure.
                     outData.Points.Add(m_sweepIndex + 1, dtp);
@@ -1201,7 +1201,7 @@ namespace Gardezo.BPIM
                         {
                             points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                         }
-                        dtp = new Segment<MeasurementPoint>(points, 0, points.Count);
+                        dtp = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                         outData.EnhancedPoints.Add(m_sweepIndex + 1, dtp);
 
                         // Create peak points for discrete peaks based on min threshold
@@ -1210,7 +1210,7 @@ namespace Gardezo.BPIM
                         {
                             points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                         }
-                        dtp = new Segment<MeasurementPoint>(points, 0, points.Count);
+                        dtp = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                         outData.PeakPoints.Add(m_sweepIndex + 1, dtp);
                     }
 
@@ -1222,7 +1222,7 @@ namespace Gardezo.BPIM
                         {
                             points.Add(new MeasurementPoint(kvp.Key, kvp.Value, txDataCollection));
                         }
-                        dtp = new Segment<MeasurementPoint>(points, 0, points.Count);
+                        dtp = new Segment<MeasurementPoint>(points, 0, points.Count - 1, 0);
                         outData.PronyPoints.Add(m_sweepIndex + 1, dtp);
                     }
 
@@ -1254,8 +1254,8 @@ namespace Gardezo.BPIM
 
                             string rangerModel = Instrument.BPIM.Transceiver.RangerModel;
                             m_sweeps[m_sweepIndex].Calibration = Instrument.BPIM.Transceiver.Sweeper.DtpCalibration.GetSweepCalibration(m_sweeps[m_sweepIndex], ((Configuration)Instrument.BPIM.Transceiver.Configuration).RTF[rangerModel].DTPCalDuration_hrs);
-                            Instrument.SetTxOn(null, Mirotix.Platform.PIM.TransmitterID.TX1, true);
-                            Instrument.SetTxOn(null, Mirotix.Platform.PIM.TransmitterID.TX2, true);
+                            Instrument.SetTxOn(null, Gardezo.Platform.Pim.TransmitterID.Tx1, true);
+                            Instrument.SetTxOn(null, Gardezo.Platform.Pim.TransmitterID.Tx2, true);
 
                             Thread.Sleep(200);
 
@@ -1336,8 +1336,8 @@ namespace Gardezo.BPIM
             m_sweepIndex = 0;
             SweepState = RTFSweepState.Calibration;
             SweepProgress = 0;
-            Instrument.SetTxOn(null, Mirotix.Platform.PIM.TransmitterID.TX1, true);
-            Instrument.SetTxOn(null, Mirotix.Platform.PIM.TransmitterID.TX2, true);
+            Instrument.SetTxOn(null, Gardezo.Platform.Pim.TransmitterID.Tx1, true);
+            Instrument.SetTxOn(null, Gardezo.Platform.Pim.TransmitterID.Tx2, true);
 
             Thread.Sleep(200);
 

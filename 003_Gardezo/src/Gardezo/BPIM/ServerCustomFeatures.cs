@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Linq;
 using System.IO;
+using Gardezo.Platform;
 
 namespace Gardezo.BPIM {
   public class ServerCustomFeatures {

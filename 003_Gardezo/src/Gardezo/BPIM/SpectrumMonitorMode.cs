@@ -8,7 +8,6 @@ using System.Text;
 using System.IO;
 using Mirotix.IQACore;
 using Mirotix.Platform.Plots;
-using Mirotix.Platform.Devices.Switch;
 
 namespace Gardezo.BPIM
 {
@@ -56,7 +55,7 @@ namespace Gardezo.BPIM
 
             // Development and Production keep separate desired states. Every method selects
             // between them in the same way.
-            BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
             Instrument.BPIM.Transceiver.EnableRxSynths(true);
             //activate
             if (state.LowNoiseSpectrumMonitor)
@@ -71,7 +70,7 @@ namespace Gardezo.BPIM
 
                 // Power and bias are needed whenever either transmitter is off; the check does not
                 // require both to be off.
-                if (Instrument.BPIM.Transceiver.Tx[TransmitterID._1].State == TxState.Off || Instrument.BPIM.Transceiver.Tx[TransmitterID._2].State == TxState.Off)
+                if (Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].State == TxState.Off)
                 {
                     Instrument.PowerAndBiasTransmitters();
                 }
@@ -84,7 +83,7 @@ namespace Gardezo.BPIM
             if (!Configure().Configured)
             {
                 Console.WriteLine("Resetting State. Failed to configure when activating PIM mode");
-                Instrument.ResetState();
+                Instrument.ResetState(null);
             }
 
             SweepProgress = 0;
@@ -118,19 +117,19 @@ namespace Gardezo.BPIM
             {
                 StopSweeping();
                 md.Metadata = m_data.Metadata;
-                if (Instrument.Use == Use.Development)
+                if (Instrument.Use == Use.Engineering)
                 {
                     md.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
                 }
             }
-            if (Instrument.Use == Use.Development)
+            if (Instrument.Use == Use.Engineering)
             {
                 // Restarting happens outside the lock. StartSweeping may call ResetPeaks, which
                 // takes the lock itself.
                 StartSweeping();
             }
 
-            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber));
+            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
         }
 
         public override void ResetPeaks()
@@ -147,7 +146,7 @@ namespace Gardezo.BPIM
                 m_data.SpectrumPeak = null;
             }
 
-            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber));
+            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
         }
 
         public override void Trigger()
@@ -167,8 +166,8 @@ namespace Gardezo.BPIM
         {
             // The on-states are read before SetTxOff, because after that call both transmitters
             // would always report off.
-            m_tx1On = Instrument.BPIM.Transceiver.Tx[TransmitterID._1].On;
-            m_tx2On = Instrument.BPIM.Transceiver.Tx[TransmitterID._2].On;
+            m_tx1On = Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].On;
+            m_tx2On = Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].On;
             Console.WriteLine("[SpectrumMode] PauseMeasurements");
             lock (m_lock)
             {
@@ -180,7 +179,7 @@ namespace Gardezo.BPIM
 
         public override void ResumeMeasurements()
         {
-            BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
             Console.WriteLine("[SpectrumMode] ResumeMeasurements");
             lock (m_lock)
@@ -189,13 +188,13 @@ namespace Gardezo.BPIM
                 // restored.
                 if (!state.LowNoiseSpectrumMonitor)
                 {
-                    Instrument.SetTxOn(null, TransmitterID._1, m_tx1On);
-                    Instrument.SetTxOn(null, TransmitterID._2, m_tx2On);
+                    Instrument.SetTxOn(null, TransmitterID.Tx1, m_tx1On);
+                    Instrument.SetTxOn(null, TransmitterID.Tx2, m_tx2On);
                 }
 
                 // Production does not resume sweeping automatically; it waits for the next
                 // Trigger.
-                if (Instrument.Use == Use.Development)
+                if (Instrument.Use == Use.Engineering)
                 {
                     StartSweeping();
                 }
@@ -249,7 +248,7 @@ namespace Gardezo.BPIM
                                 // The Y value is converted from dBm to the chosen unit using the
                                 // current power setpoints of both tones, which serve as the
                                 // carrier reference for dBc.
-                                points.Add(mp.X / 1000, new ComplexNumber(Units.Convert(unit, mp.Y, Unit.dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID._1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID._2].PowerSetpoint_dBm), 0));
+                                points.Add(mp.X / 1000, new ComplexNumber(Units.Convert(unit, mp.Y, Unit.dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm), 0));
                             }
                             // The peak marker keeps X in kHz and Y in dBm, even though the trace
                             // itself uses MHz and the chosen unit.
@@ -261,8 +260,8 @@ namespace Gardezo.BPIM
                                 peak.Y = mp.Y;
                             }
                         }
-                        TraceData spectrum = new TraceData(0, MeasurementType.Spectrum, Unit.MHz, unit, points, true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID._1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID._2].PowerSetpoint_dBm);
-                        List<Marker> spectrumMarkers = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Peak, X = peak.X, Y = peak.Y } };
+                        TraceData spectrum = new TraceData(Gardezo.Platform.MeasurementType.Spectrum, Unit.MHz, unit, points, new SortedList<double, ComplexNumber>(), true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm);
+                        List<Marker> spectrumMarkers = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Max, X = peak.X, Y = peak.Y } };
                         List<PowerMeasurement> powers = new List<PowerMeasurement>();                        
                         pd.Traces.Add(new Trace(spectrum, spectrumMarkers, powers));
                     }
@@ -342,14 +341,14 @@ namespace Gardezo.BPIM
 
             lock (m_lock)
             {
-                BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
+                BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
 
                 // Sweeping is stopped before m_sweeps is replaced, so a running sweep never
                 // indexes into a list that changed under it.
                 StopSweeping();
 
-                BPIMState.TxState tx1 = state.Tx[TransmitterID._1];
-                BPIMState.TxState tx2 = state.Tx[TransmitterID._2];
+                BPIMState.TxState tx1 = state.Tx[TransmitterID.Tx1];
+                BPIMState.TxState tx2 = state.Tx[TransmitterID.Tx2];
                 // usedPort defaults to the first configured Tx port and is replaced below only by
                 // a port whose own band contains a tone.
                 FrontPort usedPort = state.TxPorts.Values.First();
@@ -395,10 +394,10 @@ namespace Gardezo.BPIM
                         // key equals the port's key.
                         if (band.Value.Ports.Contains(port.Value))
                         {
-                            tone1Bands.Add(band.Value.FrequencyRange_kHz[TransmitterID._1]);
-                            tone2Bands.Add(band.Value.FrequencyRange_kHz[TransmitterID._2]);
+                            tone1Bands.Add(band.Value.FrequencyRange_kHz[TransmitterID.Tx1]);
+                            tone2Bands.Add(band.Value.FrequencyRange_kHz[TransmitterID.Tx2]);
 
-                            if (band.Value.FrequencyRange_kHz[TransmitterID._1].Contains(tx1.Frequency_kHz))
+                            if (band.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(tx1.Frequency_kHz))
                             {
                                 if (band.Key == port.Key) tone1found = true;
 
@@ -408,7 +407,7 @@ namespace Gardezo.BPIM
                                     usedPort = port.Value;
                                 }
                             }
-                            if (band.Value.FrequencyRange_kHz[TransmitterID._2].Contains(tx2.Frequency_kHz))
+                            if (band.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(tx2.Frequency_kHz))
                             {
                                 if (band.Key == port.Key) tone2found = true;
                                 if (band.Key == port.Key && !validPorts.Contains(port.Value))
@@ -431,8 +430,8 @@ namespace Gardezo.BPIM
 
                 // The power limits come from the first configured instrument band only, and both
                 // tones are checked against setpoint plus the cable loss of the used port.
-                if (!Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID._1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + state.TestPortCableLosses_dB[usedPort])
-                    || !Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID._2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[usedPort]))
+                if (!Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + state.TestPortCableLosses_dB[usedPort])
+                    || !Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[usedPort]))
                 {
                     result.Configured = false;
                     // The message reports the larger of the two setpoints and tone 1's range, even
@@ -441,32 +440,32 @@ namespace Gardezo.BPIM
                     result.ConfigurationErrorMessage = String.Format("Transmit power ({0}dBm) plus test port cable loss ({1}dB) is outside the valid range of {2}dBm",
                         maxLevel,
                         state.TestPortCableLosses_dB[usedPort],
-                        Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID._1.ToString()].PowerRange_dBm); ;
+                        Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm); ;
                     ConfigurationStatus = result;
                     return result;
                 }
                 //Set the test port cable losses to be the same to prevent adjusting power when assigning the port cables losses
-                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID._1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID._1].TestPortCableLoss_dB))
+                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm.Contains(tx1.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].TestPortCableLoss_dB))
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
                 }
                 else
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm = tx1.PowerSetpoint_dBm;
                 }
 
-                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID._2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID._2].TestPortCableLoss_dB))
+                if (Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx2.ToString()].PowerRange_dBm.Contains(tx2.PowerSetpoint_dBm + Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].TestPortCableLoss_dB))
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
                 }
 
                 else
                 {
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
-                    Instrument.BPIM.Transceiver.Tx[TransmitterID._2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].TestPortCableLoss_dB = state.TestPortCableLosses_dB[usedPort];
+                    Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm = tx2.PowerSetpoint_dBm;
                 }
 
                 if (!tone1found)
@@ -525,14 +524,14 @@ namespace Gardezo.BPIM
                 {
                     // A frequency is written only when it differs from the desired value, which
                     // avoids retuning a synthesiser that is already on frequency.
-                    if (Instrument.BPIM.Transceiver.Tx[TransmitterID._1].Frequency_kHz != tx1.Frequency_kHz)
+                    if (Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz != tx1.Frequency_kHz)
                     {
-                        Instrument.BPIM.Transceiver.Tx[TransmitterID._1].Frequency_kHz = tx1.Frequency_kHz;
+                        Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz = tx1.Frequency_kHz;
                     }
 
-                    if (Instrument.BPIM.Transceiver.Tx[TransmitterID._2].Frequency_kHz != tx2.Frequency_kHz)
+                    if (Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz != tx2.Frequency_kHz)
                     {
-                        Instrument.BPIM.Transceiver.Tx[TransmitterID._2].Frequency_kHz = tx2.Frequency_kHz;
+                        Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz = tx2.Frequency_kHz;
                     }
                 }
 
@@ -558,13 +557,13 @@ namespace Gardezo.BPIM
                 }
 
                 m_data.SpectrumPeak = null;
-                if (Instrument.Use == Use.Development)
+                if (Instrument.Use == Use.Engineering)
                 {
                     StartSweeping();
                 }
             }
 
-            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber));
+            OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
             return result;
         }
         public override bool StartDTPCalibration()
@@ -590,18 +589,18 @@ namespace Gardezo.BPIM
             try
             {
                 //update tx params from desired state if tx are on and state doesn't match desired state
-                BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
+                BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
                 // Only transmitters that are not off are brought in line with the desired state
                 // before the sweep starts.
                 foreach (TransmitterID tx in Enum.GetValues(typeof(TransmitterID)))
                 {
                     if (Instrument.BPIM.Transceiver.Tx[tx].State != TxState.Off)
                     {
-                        if (Instrument.BPIM.Transceiver.Tx[TransmitterID._1].Frequency_kHz != state.Tx[TransmitterID._1].Frequency_kHz)
+                        if (Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz != state.Tx[TransmitterID.Tx1].Frequency_kHz)
                         {
                             Instrument.BPIM.Transceiver.Tx[tx].Frequency_kHz = state.Tx[tx].Frequency_kHz;
                         }
-                        if (Instrument.BPIM.Transceiver.Tx[TransmitterID._2].Frequency_kHz != state.Tx[TransmitterID._2].Frequency_kHz)
+                        if (Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz != state.Tx[TransmitterID.Tx2].Frequency_kHz)
                         {
                             Instrument.BPIM.Transceiver.Tx[tx].PowerSetpoint_dBm = state.Tx[tx].PowerSetpoint_dBm;
                         }
@@ -664,7 +663,7 @@ namespace Gardezo.BPIM
                     else
                     {
                         bool spurDetected = Instrument.BPIM.Transceiver.IsSpurGenerated(sd.RxFrequency_kHz);
-                        bool bothTxOn = Instrument.BPIM.Transceiver.Tx[TransmitterID._1].On && Instrument.BPIM.Transceiver.Tx[TransmitterID._2].On;
+                        bool bothTxOn = Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].On && Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].On;
 
                         // A point at a frequency where the transceiver generates a spur is dropped
                         // only when both tones are on, because only then does it corrupt the
@@ -672,7 +671,7 @@ namespace Gardezo.BPIM
                         if (!(spurDetected && bothTxOn))
                         {
                             Dictionary<TransmitterID, MeasurementPoint.TxData> txs = new Dictionary<TransmitterID, MeasurementPoint.TxData>();
-                            foreach (TransmitterID tx in Enum.GetValues(typeof(Mirotix.Platform.PIM.TransmitterID)))
+                            foreach (TransmitterID tx in Enum.GetValues(typeof(Gardezo.Platform.Pim.TransmitterID)))
                             {
                                 // Falls back to the power setpoint when no measured power is
                                 // available.
@@ -681,7 +680,7 @@ namespace Gardezo.BPIM
                             }
 
                             MeasurementPoint point = new MeasurementPoint(sd.RxFrequency_kHz, Math.Round(sd.RxPower_dBm, 2), txs);
-                            md.Points.Add(m_sweepIndex, new Segment<MeasurementPoint>(point, m_pointIndex));
+                            md.Points.Add(m_sweepIndex, new Segment<MeasurementPoint>(point, m_pointIndex, 0));
                             // Only a point that beats the stored peak is sent as the new spectrum
                             // peak; m_data itself is updated elsewhere.
                             if (m_data.SpectrumPeak == null || point.Y > m_data.SpectrumPeak.Y)
@@ -701,10 +700,10 @@ namespace Gardezo.BPIM
                             // at band 0. Production marks the data finished and stops.
                             if (m_sweepIndex == m_sweeps.Count - 1)
                             {
-                                if (Instrument.Use == Use.Development)
+                                if (Instrument.Use == Use.Engineering)
                                 {
                                     //sweep finished, send measurement and start another sweep
-                                    OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber));
+                                    OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber, null));
 
                                     // finished all sweeps - start again at the first
                                     StartSweeping();
@@ -717,7 +716,7 @@ namespace Gardezo.BPIM
                             else
                             {
                                 //sweep finished, send measurement and start another sweep
-                                OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber));
+                                OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber, null));
 
                                 //move to the next sweep
                                 ++m_sweepIndex;
@@ -745,7 +744,7 @@ namespace Gardezo.BPIM
                 // being sent twice, and prevents stale data being sent.
                 if (sd.SweepNumber == Instrument.BPIM.Transceiver.Sweeper.SweepNumber)
                 {
-                    OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber));
+                    OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber, null));
                 }
             }
             catch (ConnectionException ex)
@@ -766,7 +765,7 @@ namespace Gardezo.BPIM
 
             // Production clients wait for a finished measurement, so the failure is delivered as a
             // finished result that carries the exception.
-            if (Instrument.Use != Use.Development)
+            if (Instrument.Use != Use.Engineering)
             {
                 MeasurementData md = new MeasurementData(false);
                 md.Finished = true;

@@ -91,7 +91,7 @@ namespace Gardezo.BPIM
 
 				// Only factory use keeps peaks and restarts sweeping at once; production waits for
 				// Trigger.
-				if (Instrument.Use == Use.Factory)
+				if (Instrument.Use == Use.Production)
 				{
 					data.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
 
@@ -225,16 +225,16 @@ namespace Gardezo.BPIM
 							}
 						}
 
-						TraceData trace = new TraceData(0, Mirotix.Platform.MeasurementType.TIMEPIM, Unit.Minutes, pimUnit, sortedData, true, true,
+						TraceData trace = new TraceData(Gardezo.Platform.MeasurementType.TIMEPIM, Unit.min, pimUnit, sortedData, new SortedList<double, ComplexNumber>(), true, true,
 							Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm,
 							Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm);
 
 						var markers = new List<Marker>
 						{
-							new Marker("Peak") { Type = MarkerType.Point, X = maxPoint.X, Y = maxPoint.Y }
+							new Marker("Peak") { Type = MarkerType.Value, X = maxPoint.X, Y = maxPoint.Y }
 						};
 						var limits = new List<PowerMeasurement>();
-						plotData.Traces.Add(new Mirotix.Platform.Plots.Trace(trace, markers, limits));
+						plotData.Traces.Add(new Gardezo.Platform.Plots.Trace(trace, markers, limits));
 
 						string data = plotData.ToCsv();
 						// One file per product, sharing one timestamp across the export.
@@ -422,7 +422,7 @@ namespace Gardezo.BPIM
 			BPIMState state;
 			lock (m_lock)
 			{
-				state = (this.Instrument.Use == Use.Factory) ? this.Instrument.State : this.Instrument.ProductionState;
+				state = (this.Instrument.Use == Use.Production) ? this.Instrument.State : this.Instrument.ProductionState;
 				// Stop any active sweep
 				StopSweeping();
 
@@ -657,7 +657,7 @@ namespace Gardezo.BPIM
 									if (m_data.Peak.TryGetValue(pimList[0].Product, out m))
 										data.Peak.Add(pimList[0].Product, m);
 
-									data.Metadata.Add(0, new MeasurementMetadata(MeasurementType.PIM, pimList[0].Product));
+									data.Metadata.Add(0, new MeasurementMetadata(MeasurementType.PIM, pimList[0].Product, 0, false, null));
 									// Reset the instruments peak measurement for the product
 									if (!data.Peak.ContainsKey(pimList[0].Product))
 										data.Peak.Add(pimList[0].Product, null);
@@ -667,7 +667,7 @@ namespace Gardezo.BPIM
 									result.Configured = true;
 									ConfigurationStatus = result;
 
-									this.Instrument.BPIM.SetPorts(pimList[0].TxPort, pimList[0].RxPort, pimList[0].RxSwitch);
+									this.Instrument.BPIM.SetPorts(pimList[0].Tx1Port, pimList[0].RxPort, pimList[0].RxSwitch);
 									this.Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz = tx1.Frequency_kHz;
 									this.Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz = tx2.Frequency_kHz;
 
@@ -680,7 +680,7 @@ namespace Gardezo.BPIM
 									Instrument.BPIM.Transceiver.PimUpdated -= OnPimUpdated;    //just in case we ever try to do these steps multiple times
 									// Only factory use subscribes here; production subscribes in
 									// Trigger so readings start only on demand.
-									if (this.Instrument.Use == Use.Factory)
+									if (this.Instrument.Use == Use.Production)
 									{
 										Instrument.BPIM.Transceiver.PimUpdated += OnPimUpdated;
 									}
@@ -728,7 +728,7 @@ namespace Gardezo.BPIM
 									for (int i = 0; i < pimList.Count; i++)
 									{
 										var product = pimList[i].Product;
-										data.Metadata.Add(i, new MeasurementMetadata(MeasurementType.PIM, product));
+										data.Metadata.Add(i, new MeasurementMetadata(MeasurementType.PIM, product, 0, false, null));
 										// Reset the instruments peak measurement for the product
 										if (!data.Peak.ContainsKey(product))
 											data.Peak.Add(product, null);
@@ -736,17 +736,17 @@ namespace Gardezo.BPIM
 									m_samples = state.Samples;
 									m_pointIndex = pointIndex;
 									// Factory use gets 100 sweeps and production only one.
-									m_sweep = new MultiSweep(tx1.Frequency_kHz, tx2.Frequency_kHz, pimList, (this.Instrument.Use == Use.Factory) ? 100 : 1);
+									m_sweep = new MultiSweep(tx1.Frequency_kHz, tx2.Frequency_kHz, pimList, (this.Instrument.Use == Use.Production) ? 100 : 1);
 									result.Configured = true;
 									ConfigurationStatus = result;
 
-									if (Instrument.Use == Use.Factory)
+									if (Instrument.Use == Use.Production)
 									{
 										StartSweeping();
 									}
 									else
 									{
-										this.Instrument.BPIM.SetPorts(m_sweep.Measurements[0].TxPort, m_sweep.Measurements[0].RxPort, m_sweep.Measurements[0].RxSwitch);
+										this.Instrument.BPIM.SetPorts(m_sweep.Measurements[0].Tx1Port, m_sweep.Measurements[0].RxPort, m_sweep.Measurements[0].RxSwitch);
 										this.Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].Frequency_kHz = tx1.Frequency_kHz;
 										this.Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].Frequency_kHz = tx2.Frequency_kHz;
 										//don't start the sweep, but send the measurement
@@ -892,7 +892,7 @@ namespace Gardezo.BPIM
 					// has ended.
 					if (args.Finished)
 					{
-						if (Instrument.Use == Use.Factory)
+						if (Instrument.Use == Use.Production)
 							StartSweeping();
 						else
 							data.Finished = true;
@@ -920,7 +920,7 @@ namespace Gardezo.BPIM
 			}
 
 			// Only non-factory use is sent a finished flag along with the exception.
-			if (Instrument.Use != Use.Factory)
+			if (Instrument.Use != Use.Production)
 			{
 				var data = new MeasurementData(false);
 				// Let the production test computer know the sweep is finished
@@ -941,7 +941,7 @@ namespace Gardezo.BPIM
 			MeasurementData data = new MeasurementData(false);
 			lock (m_lock)
 			{
-				BPIMState state = this.Instrument.Use == Use.Factory ? this.Instrument.State : this.Instrument.ProductionState;
+				BPIMState state = this.Instrument.Use == Use.Production ? this.Instrument.State : this.Instrument.ProductionState;
 				// Determine measurement time
 				int tickCount = Environment.TickCount;
 				if (m_startTime_ms == null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using Mirotix.AISG.Library;
+using Gardezo.AisgLibrary;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 using Gardezo.BPIM;
@@ -52,7 +53,7 @@ namespace Wellebex.BPIM_1
 			// Each session gets a fresh 16-character key as its connection id. Every call and
 			// subscription afterwards is identified by this id, not by the transport session
 			// object.
-			string connectionId = KeyGenerator.Instance.Generate(16);
+			string connectionId = KeyGenerator.Generate(16);
 			// Dictionary.Add throws if the same session object is reported as connected twice. The
 			// map is a plain Dictionary, so its consistency relies on the transport's connect,
 			// disconnect and receive callbacks for it not running at the same time.

@@ -1,9 +1,6 @@
 using System;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Config;
-using SuperSocket.SocketBase.Command;
-using SuperSocket.SocketBase.Logging;
-using SuperSocket.SocketBase.Protocol;
 using SuperWebSocket;
 
 namespace Wellebex.BPIM_1

@@ -25,7 +25,7 @@ namespace Gardezo.UnifyShared.Models.Calibration
         public override CalStatus? Status => m_ipaDevice?.CalibrationDueDate == null
             ? default(CalStatus?)
             : m_ipaDevice.CalibrationDueDate.Value.Date >= DateTime.UtcNow.Date
-                ? CalStatus.Okay
+                ? CalStatus.Valid
                 : CalStatus.Expired;
 
         public override DateTime? Date => m_ipaDevice?.CalibrationDate;

@@ -25,10 +25,10 @@ namespace Gardezo.UnifyShared.Models.Calibration
         /// never expires, because there is no DueDate.
         /// </summary>
         public override CalStatus? Status => m_caaDevice == null ||
-                                             m_caaDevice.DeviceType != ProtoManDeviceType.Receiver ||
+                                             m_caaDevice.DeviceType != ProtoManDeviceType.Iva ||
                                              IsLocked
             ? default(CalStatus?)
-            : Date.HasValue ? CalStatus.Okay : CalStatus.Expired;
+            : Date.HasValue ? CalStatus.Valid : CalStatus.Expired;
 
         /// <summary>
         /// Locked only when the feature list is present and lacks BasicAcquisition. With no device,
@@ -56,7 +56,7 @@ namespace Gardezo.UnifyShared.Models.Calibration
             {
                 try
                 {
-                    if (m_caaDevice == null || m_caaDevice.DeviceType == ProtoManDeviceType.Transmitter)
+                    if (m_caaDevice == null || m_caaDevice.DeviceType == ProtoManDeviceType.Iwa)
                     {
                         m_calDate = null;
                     }

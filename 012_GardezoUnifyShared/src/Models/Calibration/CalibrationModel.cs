@@ -56,9 +56,9 @@ namespace Gardezo.UnifyShared.Models.Calibration
                 Cal cal = null;
                 switch (trace.Type)
                 {
-                    case MeasurementType.SingleEnded:
-                    case MeasurementType.Differential24:
-                    case MeasurementType.DiffMode:
+                    case MeasurementType.DTF:
+                    case MeasurementType.ReturnLoss:
+                    case MeasurementType.CableLoss:
                         if (trace.Port1 != null && trace.InstrumentType1 == InstrumentType.IVA)
                         {
                             // The OSL cal is keyed by Port1 alone, so single-ended, differential
@@ -89,7 +89,7 @@ namespace Gardezo.UnifyShared.Models.Calibration
                             cal = m_noCal;
                         }
                         break;
-                    case MeasurementType.Bandwidth:
+                    case MeasurementType.Spectrum:
                         if (trace.Port1 != null && trace.InstrumentType1 == InstrumentType.IVA)
                         {
                             cal = GetCal<BandwidthCal>(trace.Port1);
@@ -101,10 +101,10 @@ namespace Gardezo.UnifyShared.Models.Calibration
                             cal = m_noCal;
                         }
                         break;
-                    case MeasurementType.CMR:
+                    case MeasurementType.PIM:
                         cal = m_noCal;
                         break;
-                    case MeasurementType.RTFPimometer:
+                    case MeasurementType.DTP:
                         if (trace.Port1 != null)
                         {
                             DtpCal dtpCal = GetCal<DtpCal>(trace.Port1);
@@ -128,7 +128,7 @@ namespace Gardezo.UnifyShared.Models.Calibration
                             cal = m_noCal;
                         }
                         break;
-                    case MeasurementType.IPA:
+                    case MeasurementType.PIMFinder:
                         cal = m_noCal;
                         break;
                     default:

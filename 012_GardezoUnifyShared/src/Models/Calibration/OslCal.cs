@@ -87,16 +87,16 @@ namespace Gardezo.UnifyShared.Models.Calibration
                 case CalStatus.Expired:
                     AppResources.NotificationManager.AddNotification(m_oslExpiredNotification);
                     break;
-                case CalStatus.InvalidTime:
+                case CalStatus.Invalid:
                     AppResources.NotificationManager.AddNotification(m_oslInvalidTimeNotification);
                     break;
-                case CalStatus.InvalidTemperature:
+                case CalStatus.CalibratingVerify:
                     AppResources.NotificationManager.AddNotification(m_oslInvalidTempNotification);
                     break;
                 case CalStatus.Valid:
                     // Only the temperature notification is removed on recovery. The expired and
                     // invalid-time notifications stay until they are dismissed elsewhere.
-                    if (e.From == CalStatus.InvalidTemperature) AppResources.NotificationManager.RemoveNotification(m_oslInvalidTempNotification);
+                    if (e.From == CalStatus.CalibratingVerify) AppResources.NotificationManager.RemoveNotification(m_oslInvalidTempNotification);
                     break;
             }
         }

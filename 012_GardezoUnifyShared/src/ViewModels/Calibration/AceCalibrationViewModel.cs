@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Gardezo.CaaCommon;
-using Workflow = Gardezo.UnifyShared.Models.Workflow;
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
@@ -11,11 +10,9 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using System.Threading;
 using Gardezo.UnifyShared.Models.Calibration;
-using Gardezo.UnifyShared.Models.UnifyApi;
 using Gardezo.UnifyShared.Ace;
 using UnifyModels = Gardezo.UnifyShared.Models;
 using UnifyNotifications = Gardezo.UnifyShared.Notifications;
-using IpaModels = Gardezo.Platform.Ipa;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 
@@ -142,8 +139,8 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
         /// <summary>
         /// UserPermissions must be non-null here, since Contains is called on it without a check.
         /// </summary>
-        protected Boolean Authorised => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(UserPermission.AceCalibration);
-        protected Boolean IsBetaTester => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(UserPermission.AceIsBetaTester);
+        protected Boolean Authorised => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(UserPermission.PerformCalibrations);
+        protected Boolean IsBetaTester => AppResources.ConfigurationManager.AppState.Identity.UserPermissions.Contains(UserPermission.BetaTester);
 
         protected Boolean UnifyAppVersionIsOk
         {

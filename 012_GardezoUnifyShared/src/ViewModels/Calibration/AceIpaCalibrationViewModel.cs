@@ -23,6 +23,9 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
     [Preserve(AllMembers = true)]
     public class AceIpaCalibrationViewModel : AceCalibrationViewModel
     {
+        // The iPA calibration has no connection diagram dialog (only the RTF one has).
+        public override InfoDialogViewModel ConnectionDiagramViewModel => null;
+
         /// <summary>
         /// Step whose sweep is running, or null when idle. The setter refreshes every command and
         /// the flags derived from it.
@@ -123,7 +126,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
                     RaisePropertyChanged(nameof(CalStatusString1));
                     UpdateCommandsCanExecute();
                     await Calibrator.GetPimPalVerification();
-                    if (Calibrator.Verification.ResultCode == VerificationResultCode.OK)
+                    if (Calibrator.Verification.ResultCode == VerificationResultCode.Success)
                     {
                         await AppResources.Popupper.Alert("PimPalCalibrationSuccessful", Strings.T("PimPalPreviousCalibrationSuccessfulMessage", Calibrator.Verification.NewCalDate.ToLocalTime() , Calibrator.Verification.NewCalDueDate.ToLocalTime()), "Ok");
                         // A pass resets the retry counter, so the next failure is treated as a
@@ -185,7 +188,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
                         // unexpected error.
                         if (result != null)
                         {
-                            if (result.Value == VerificationResultCode.OK)
+                            if (result.Value == VerificationResultCode.Success)
                             {
                                 await AppResources.Popupper.Alert("PimPalCalibrationSuccessful", Calibrator.Verification.Cost > 0 ? Strings.T("PimPalCalibrationSuccessfulMessage", Cost) : "PimPalCalibrationSuccessfulFreeMessage", "Ok");
                                 Calibrator.CalibrationRetryCount = 0;
@@ -624,7 +627,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
         /// <summary>
         /// Empty unless a non-OK result is stored, so it disappears after a pass or a reset.
         /// </summary>
-        public string VerificationErrorInstructionString => m_calibrator?.LastVerificationResultCode != null && m_calibrator?.LastVerificationResultCode != VerificationResultCode.OK ?
+        public string VerificationErrorInstructionString => m_calibrator?.LastVerificationResultCode != null && m_calibrator?.LastVerificationResultCode != VerificationResultCode.Success ?
             $"{Strings.T("PimPalLastCalibrationUnsuccessfulMessage")}{Environment.NewLine}{GetInstructions(Verification.GetInstructionSteps(m_calibrator!.LastVerificationResultCode.Value))}" 
             : "";
 
@@ -728,7 +731,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
             {
                 lines.Add($"{i++}. {Strings.T("PimPalInstructionCleanConnectors")}");
             }
-            if (steps.HasFlag(InstructionSteps.RunSpectrum))
+            if (steps.HasFlag(InstructionSteps.RunSpectrumMonitor))
             {
                 lines.Add($"{i++}. {Strings.T("PimPalInstructionRunSpectrum")}");
             }

@@ -778,7 +778,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration {
                     UpdateProgressBars();
                     // A sweep interrupted by a reset is an expected outcome, so no error
                     // notification is raised for it.
-                    if (!(e is SweepInterruptedException s && s.Interruption == Interruption.Reset)) {
+                    if (!(e is SweepInterruptedException s && s.Interruption == Interruption.User)) {
                         RaiseErrorNotification(e);
                     }
                 }

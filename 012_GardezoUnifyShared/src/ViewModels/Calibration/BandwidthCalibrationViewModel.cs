@@ -266,12 +266,12 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
         {
             // A null or empty property name means all properties changed, so it matches every
             // branch.
-            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(CalModel.Status))
+            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(Cal.Status))
             {
                 RaisePropertyChanged(nameof(CalStatus));
             }
 
-            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(CalModel.IsLocked))
+            if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == nameof(Cal.IsLocked))
             {
                 RaisePropertyChanged(nameof(IsLocked));
                 AppResources.MainThreadDispatcher.Invoke(() =>

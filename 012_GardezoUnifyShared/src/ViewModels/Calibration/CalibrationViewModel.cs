@@ -60,7 +60,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
             {
                 if (m_calCollection != null)
                 {
-                    await m_calCollection.IdentifyAsync();
+                    await m_calCollection.IdentifyAsync(0);
                 }
 
                 m_calCollection = calCollection;

@@ -19,6 +19,7 @@ using Gardezo.UnifyShared.Interfaces;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Models.Calibration;
 using Gardezo.UnifyShared.Notifications;
+using Notification = Gardezo.UnifyShared.Notifications.Notification;
 
 namespace Gardezo.UnifyShared.ViewModels.Calibration
 {
@@ -329,9 +330,9 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
     /// Throws when no calibrator is attached.
     /// </summary>
     public string Title => Strings.T("OSLCalibration") + " (" + Calibrator.CaaIdentifier + ")";
-    public double OpenCircuitProgress => null != Calibrator ? Calibrator.SweepProgress[OslStandard.OpenCircuit] : 0;
-    public double ShortCircuitProgress => null != Calibrator ? Calibrator.SweepProgress[OslStandard.ShortCircuit] : 0;
-    public double LoadCircuitProgress => null != Calibrator ? Calibrator.SweepProgress[OslStandard.LoadCircuit] : 0;
+    public double OpenCircuitProgress => null != Calibrator ? Calibrator.SweepProgress[OslStandard.Open] : 0;
+    public double ShortCircuitProgress => null != Calibrator ? Calibrator.SweepProgress[OslStandard.Short] : 0;
+    public double LoadCircuitProgress => null != Calibrator ? Calibrator.SweepProgress[OslStandard.Load] : 0;
     public double ProcessingProgress => null != Calibrator ? Calibrator.ProcessingProgress : 0;
     public string LastCalDateString => null != Cal && Cal.Date.HasValue ? Strings.T("LastCalibratedXAgo", (DateTime.UtcNow - Cal.Date.Value).GetColloquialPhrase().ToLower()) : Strings.T("NotCalibrated");
 
@@ -339,9 +340,9 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
     {
       switch(e.SweepStandard)
       {
-        case OslStandard.OpenCircuit: RaisePropertyChanged(nameof(OpenCircuitProgress)); break;
-        case OslStandard.ShortCircuit: RaisePropertyChanged(nameof(ShortCircuitProgress)); break;
-        case OslStandard.LoadCircuit: RaisePropertyChanged(nameof(LoadCircuitProgress)); break;
+        case OslStandard.Open: RaisePropertyChanged(nameof(OpenCircuitProgress)); break;
+        case OslStandard.Short: RaisePropertyChanged(nameof(ShortCircuitProgress)); break;
+        case OslStandard.Load: RaisePropertyChanged(nameof(LoadCircuitProgress)); break;
       }
     }
 

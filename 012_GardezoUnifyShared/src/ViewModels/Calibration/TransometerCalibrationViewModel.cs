@@ -213,12 +213,12 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
                 if ( Calibrator == null )
                     Calibrator = new TransometerCalibrator();
 
-                if ( Cal.Ports[0].Device is CaaDeviceModel iva0 && iva0.DeviceType == Gardezo.Platform.ProtoMan.DeviceType.iVA )
+                if ( Cal.Ports[0].Device is CaaDeviceModel iva0 && iva0.DeviceType == Gardezo.Platform.ProtoMan.DeviceType.Iva )
                     Calibrator.Caa0 = ( Cal.Ports[0].Device as CaaDeviceModel ).Caa;
                 else
                     Calibrator.Caa0 = null;
 
-                if ( Cal.Ports[1].Device is CaaDeviceModel iva1 && iva1.DeviceType == Gardezo.Platform.ProtoMan.DeviceType.iVA )
+                if ( Cal.Ports[1].Device is CaaDeviceModel iva1 && iva1.DeviceType == Gardezo.Platform.ProtoMan.DeviceType.Iva )
                     Calibrator.Caa1 = ( Cal.Ports[1].Device as CaaDeviceModel )?.Caa;
                 else
                     Calibrator.Caa1 = null;

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Mirotix.Platform;
-using Mirotix.Platform.IQA;
-using Mirotix.Platform.Numerical;
 using Mirotix.Platform.PIM;
 
 namespace Gardezo.BPIM.Production
@@ -535,7 +533,7 @@ namespace Gardezo.BPIM.Production
         /// </summary>
         private void ClearTestResults()
         {
-            m_instrument.ResetPeaks();
+            m_instrument.ResetPeaks(null);
             foreach (Step s in Test.Steps)
             {
                 Result r = Results[s.Id];
@@ -710,19 +708,19 @@ namespace Gardezo.BPIM.Production
                         // The order matters: set the mode and clear the peaks before applying the
                         // step configuration, and trigger only after both transmitters report
                         // correct power.
-                        m_instrument.ResetState();
+                        m_instrument.ResetState(null);
                         m_instrument.SetMode(null, step.Mode);
-                        m_instrument.ResetPeaks();
+                        m_instrument.ResetPeaks(null);
                         var ret = m_instrument.Configure(null, step.Configuration);
                         Console.WriteLine("[Runner.OnMeasurement] Starting Test Step {0}", (int)m_step);
                         if (ret.Configured)
                         {
                             m_testing = true;
-                            m_instrument.Reset();
+                            m_instrument.Reset(null);
                             SetTxOn();
                             
                             //check if transmitters are all on within a time limit
-                            Mirotix.Platform.Stopwatch sw = new Mirotix.Platform.Stopwatch();
+                            System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
                             sw.Restart();
                             // This waits up to 5 s, polling every 50 ms, for both transmitters to
                             // report correct power. Otherwise the test is aborted.
@@ -739,7 +737,7 @@ namespace Gardezo.BPIM.Production
                             // The step clock starts only after power is good, so Time mode
                             // progress excludes the ramp-up.
                             m_stopwatch.Restart();
-                            m_instrument.Trigger();
+                            m_instrument.Trigger(null);
                         }
                         else
                         {
@@ -1012,7 +1010,7 @@ namespace Gardezo.BPIM.Production
 
                                 // This is the allowed power deviation in dB, despite the
                                 // variable's name.
-                                double voltage = ((Mirotix.IQACore.Configuration)m_instrument.BPIM.Transceiver.Configuration).Tx.PowerVariance_dB;
+                                double voltage = ((Gardezo.IqaCore.Configuration)m_instrument.BPIM.Transceiver.Configuration).Tx.PowerVariance_dB;
 
                                 //Check that power control has applied all Tx power in spec
                                 if ((Math.Abs(step.Configuration.Tx1Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx1].Power_dBm)) > voltage ||
@@ -1059,7 +1057,7 @@ namespace Gardezo.BPIM.Production
                             }
                             else if (e.Data.Finished)
                             {
-                                m_instrument.Trigger();
+                                m_instrument.Trigger(null);
                             }
                         }
 

@@ -4,7 +4,7 @@ using System.Xml;
 
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
-using Mirotix.Platform.Xml;
+using Gardezo.Platform.Xml;
 
 namespace Gardezo.BPIM.Production
 {

@@ -1,0 +1,12 @@
+namespace Gardezo.UnifyShared.Enums
+{
+    /// <summary>
+    /// What a trace's x axis shows.
+    /// </summary>
+    public enum XAxisType
+    {
+        Frequency,
+        Distance,
+        Time
+    }
+}

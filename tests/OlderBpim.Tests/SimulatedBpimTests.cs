@@ -1,0 +1,63 @@
+using Gardezo.BPIM;
+using Gardezo.BPIM.FrontEnd;
+using Gardezo.BPIM.Transceiver;
+using Gardezo.Platform.Pim;
+using Range = Gardezo.Platform.Range;
+using TransmitterID = Gardezo.Platform.Pim.TransmitterID;
+
+namespace OlderBpim.Tests;
+
+/// <summary>
+/// The older BPIM (002) over its simulated transceiver and front end, with a configuration that
+/// ships with the back end's simulated instruments.
+/// </summary>
+public class SimulatedBpimTests
+{
+    [Fact]
+    public void Tones_and_a_PIM_sweep_run_on_the_simulated_BPIM()
+    {
+        string appData = Path.Combine(Path.GetTempPath(), "older-bpim-" + Guid.NewGuid().ToString("N"));
+        string configuration = Path.Combine(AppContext.BaseDirectory, "Configuration", "Core", "iBA-1800F.xml");
+        var tr = new SimulatedTransceiver(configuration, null, appData);
+        var fe = new SimulatedFrontEnd("SIMFE01");
+        var bpim = new BPIM(tr, fe);
+        tr.Start();
+        try
+        {
+            bpim.SetTxOn(TransmitterID.Tx1, true);
+            bpim.SetTxOn(TransmitterID.Tx2, true);
+            Assert.True(tr.Tx[TransmitterID.Tx1].On && tr.Tx[TransmitterID.Tx2].On);
+
+            var product = Product.ByName("IM3L");
+            Assert.Contains(product, fe.Configuration.Products);
+            var band = fe.Configuration.RxBands["DCS1800"];
+            var measurement = new Measurement(product, FrontPort.None, FrontPort.None, band.Switch);
+            // Tx1 swept 1805-1809 MHz against Tx2 at 1880 MHz: IM3L = 2·F1 − F2 runs 1730-1738 MHz.
+            var sweep = new PimSweep(TransmitterID.Tx1, measurement, 1.0, 1880000, new Range(1805000, 1809000), 2000, band.FrequencyRange_kHz);
+            var points = new List<PimSweepEventArgs>();
+            var finished = new ManualResetEventSlim();
+            tr.Sweeper.Result += (s, e) =>
+            {
+                lock (points)
+                    points.Add((PimSweepEventArgs)e);
+                if (e.Finished)
+                    finished.Set();
+            };
+
+            tr.Sweeper.StartSweep(sweep);
+
+            Assert.True(finished.Wait(10000));
+            lock (points)
+            {
+                Assert.True(points.Last().Finished);
+                Assert.Equal(new[] { 1730000.0, 1732000, 1734000, 1736000 }, points.Take(points.Count - 1).Select(p => p.RxFrequency_kHz));
+                Assert.All(points, p => Assert.Equal(1880000, p.TxFrequency_kHz[TransmitterID.Tx2]));
+            }
+        }
+        finally
+        {
+            tr.Stop();
+            try { Directory.Delete(appData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+    }
+}

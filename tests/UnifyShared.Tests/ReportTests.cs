@@ -1,0 +1,47 @@
+using Gardezo.UnifyShared;
+using Gardezo.UnifyShared.ViewModels;
+
+namespace UnifyShared.Tests;
+
+public class ReportTests
+{
+    // A 1x1 PNG.
+    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+
+    public ReportTests() => App.Start();
+
+    [Fact]
+    public void RecordedItemsTagsAreFoundAndReplacedAndTheSiteReportIsPrinted()
+    {
+        var report = AppResources.ReportModel;
+        report.Clear();
+        report.RecordImage(Png, ".png", "north face", new[] { "sector-a", "antenna" }, null);
+        report.RecordImage(Png, ".png", "south face", new[] { "Sector-A" }, null);
+
+        var findReplace = new FindReplaceTagsViewModel(report) { FindText = " sector-a ", ReplaceText = "sector-1", IgnoreCase = true };
+        Assert.Equal(2, findReplace.MatchCount);
+        Assert.True(findReplace.ReplaceCommand.CanExecute(null));
+        findReplace.ReplaceCommand.Execute(null);
+
+        Assert.Equal(new[] { "antenna", "sector-1" }, report.GetTagsInUse().OrderBy(t => t));
+
+        var pdf = Path.Combine(App.Root, $"site-{Guid.NewGuid():N}.pdf");
+        report.GenerateTestReport(pdf);
+        var header = File.ReadAllBytes(pdf).Take(5).ToArray();
+        Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(header));
+    }
+
+    [Fact]
+    public void FindReplaceRefusesAReplacementThatOnlyChangesCaseWhenCaseIsIgnored()
+    {
+        var report = AppResources.ReportModel;
+        report.Clear();
+        report.RecordImage(Png, ".png", "mast", new[] { "Mast" }, null);
+
+        var findReplace = new FindReplaceTagsViewModel(report) { FindText = "Mast", ReplaceText = "MAST", IgnoreCase = true };
+
+        Assert.False(findReplace.ReplaceCommand.CanExecute(null));
+        findReplace.IgnoreCase = false;
+        Assert.True(findReplace.ReplaceCommand.CanExecute(null));
+    }
+}
