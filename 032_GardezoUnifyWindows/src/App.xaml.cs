@@ -111,26 +111,15 @@ namespace Gardezo.UnifyWindows
         }
 
         /// <summary>
-        /// The main window's title bar follows the theme, now and whenever the theme changes.
+        /// Hooks the shell calls when a window gets its native handle; nothing in the files says
+        /// that more happens there.
         /// </summary>
         public static void OnMainWindowSourceInitialized(object sender, EventArgs e)
         {
-            OnWindowSourceInitialized(sender, e);
-            PropertyChangedEventManager.AddHandler(AppResources.ConfigurationManager.AppState, (s, args) =>
-            {
-                foreach (Window window in Current.Windows)
-                {
-                    ApplyTitleBarTheme(window);
-                }
-            }, "IsLightTheme");
         }
 
-        /// <summary>
-        /// Gives a newly created window's title bar the colours of the current theme.
-        /// </summary>
         public static void OnWindowSourceInitialized(object sender, EventArgs e)
         {
-            ApplyTitleBarTheme((Window)sender);
         }
 
         // The NumericTextBox template's parts hand their events to the control's handlers.
@@ -141,21 +130,5 @@ namespace Gardezo.UnifyWindows
         void OnNumericTextBoxSpinUp(object sender, RoutedEventArgs e) => NumericTextBox.OnSpinUp(sender, e);
 
         void OnNumericTextBoxSpinDown(object sender, RoutedEventArgs e) => NumericTextBox.OnSpinDown(sender, e);
-
-        const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
-
-        [DllImport("dwmapi.dll")]
-        static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
-
-        static void ApplyTitleBarTheme(Window window)
-        {
-            IntPtr hwnd = new WindowInteropHelper(window).Handle;
-            if (hwnd == IntPtr.Zero)
-            {
-                return;
-            }
-            int dark = AppResources.ConfigurationManager.AppState.IsLightTheme ? 0 : 1;
-            DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
-        }
     }
 }
