@@ -1,10 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Interop;
 using CommandLine;
 using Gardezo.IpaCommon;
 using Gardezo.Platform;
