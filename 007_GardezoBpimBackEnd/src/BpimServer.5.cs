@@ -341,6 +341,16 @@ namespace Gardezo.BpimBackEnd
         protected override void OnConnected(string connectionId)
         {
             m_logger?.LogInfo("Client connected: " + connectionId);
+            AddPortalClient(connectionId);
+            OnPropertyChanged(nameof(ServerConnectedClients));
+        }
+
+        /// <summary>
+        /// Makes the connection a portal client whose notification events reach it; Detach uses it
+        /// too when a connection goes back to the portal.
+        /// </summary>
+        private void AddPortalClient(string connectionId)
+        {
             m_portalConnections.TryAdd(connectionId, new PortalClient(m_logger));
             // The value is read back after TryAdd, so a connection ID that already existed gets
             // its existing client wired up again rather than a new one.
@@ -355,7 +365,6 @@ namespace Gardezo.BpimBackEnd
                 notificationManager.NotificationRemoved += (s, e) => OnNotificationRemoved(e.ID, clients);
                 notificationManager.NotificationsCleared += (s, e) => OnNotificationsCleared(clients);
             }
-            OnPropertyChanged(nameof(ServerConnectedClients));
         }
 
         protected override void OnDisconnected(string connectionId)
@@ -633,7 +642,7 @@ namespace Gardezo.BpimBackEnd
                             m_logger?.LogDebug($"[BPIMServer.Detach] Failed to detach. Exception: {ex}");
                         }
                     }
-                    m_portalConnections.TryAdd(connectionId, new PortalClient(m_logger));
+                    AddPortalClient(connectionId);
                 }
                 else if (m_instrumentGroupConnections.TryRemove(connectionId, out var instrumentGroup) && instrumentGroup != null)
                 {
@@ -667,7 +676,7 @@ namespace Gardezo.BpimBackEnd
                             m_logger?.LogDebug($"[BPIMServer.Detach] Failed to detach. Exception: {ex}");
                         }
                     }
-                    m_portalConnections.TryAdd(connectionId, new PortalClient(m_logger));
+                    AddPortalClient(connectionId);
                 }
             }
         }

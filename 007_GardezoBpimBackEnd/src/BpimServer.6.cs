@@ -755,6 +755,14 @@ namespace Gardezo.BpimBackEnd
             }
          }
 
+         if (m_instrumentGroupConnections.TryGetValue(connectionId, out InstrumentGroup instrumentGroup))
+         {
+            lock (instrumentGroup)
+            {
+               return instrumentGroup.GetNotifications();
+            }
+         }
+
          // Portal connections have no instrument and are served without a lock.
          if (m_portalConnections.TryGetValue(connectionId, out PortalClient portal))
          {
@@ -772,6 +780,13 @@ namespace Gardezo.BpimBackEnd
             lock (instrument)
             {
                instrument.AddNotification(connectionId, n);
+            }
+         }
+         else if (m_instrumentGroupConnections.TryGetValue(connectionId, out InstrumentGroup instrumentGroup))
+         {
+            lock (instrumentGroup)
+            {
+               instrumentGroup.AddNotification(connectionId, n);
             }
          }
          else if (m_portalConnections.TryGetValue(connectionId, out PortalClient portal))
@@ -793,6 +808,13 @@ namespace Gardezo.BpimBackEnd
                instrument.RemoveNotification(connectionId, id);
             }
          }
+         else if (m_instrumentGroupConnections.TryGetValue(connectionId, out InstrumentGroup instrumentGroup))
+         {
+            lock (instrumentGroup)
+            {
+               instrumentGroup.RemoveNotification(connectionId, id);
+            }
+         }
          else if (m_portalConnections.TryGetValue(connectionId, out PortalClient portal))
          {
             portal.RemoveNotification(id);
@@ -810,6 +832,13 @@ namespace Gardezo.BpimBackEnd
             lock (instrument)
             {
                instrument.ClearNotifications(connectionId);
+            }
+         }
+         else if (m_instrumentGroupConnections.TryGetValue(connectionId, out InstrumentGroup instrumentGroup))
+         {
+            lock (instrumentGroup)
+            {
+               instrumentGroup.ClearNotifications(connectionId);
             }
          }
          else if (m_portalConnections.TryGetValue(connectionId, out PortalClient portal))

@@ -218,6 +218,7 @@ public class InstrumentGroup : IDisposable
     public void RenameInstrumentGroup(string newName)
     {
         m_name = newName;
+        m_instrumentGroupConfiguration.Name = newName;
         // Test data for the new name goes to a new folder; the old folder is left in place.
         m_productionDataPath = Path.Combine(m_appDataPath, "Production", "GroupTests", $"{m_id}-{m_name}");
         try
