@@ -90,11 +90,19 @@ public class SimulatedBpimTests
             var sweep = new PimSweep(TransmitterID.Tx1, measurement, tr.Configuration.Synth.FrequencyResolution_kHz,
                 1880000, new Range(1805000, 1809000), 2000, band.FrequencyRange_kHz);
             var points = new List<PimSweepEventArgs>();
+            var toneMismatches = new List<double>();
             var finished = new ManualResetEventSlim();
             tr.Sweeper.Result += (s, e) =>
             {
+                var p = (PimSweepEventArgs)e;
                 lock (points)
-                    points.Add((PimSweepEventArgs)e);
+                {
+                    points.Add(p);
+                    // Each point reports the tones that made its IM frequency (read as it arrives:
+                    // the tone dictionaries wrap the sweeper's own).
+                    if (p.RxFrequency_kHz != measurement.Product.GetRxFrequency_kHz(p.TxFrequency_kHz[TransmitterID.Tx1], p.TxFrequency_kHz[TransmitterID.Tx2]))
+                        toneMismatches.Add(p.RxFrequency_kHz);
+                }
                 if (e.Finished)
                     finished.Set();
             };
@@ -109,6 +117,7 @@ public class SimulatedBpimTests
                 Assert.Equal(new[] { 1730000.0, 1732000, 1734000, 1736000, 1738000 }, points.Select(p => p.RxFrequency_kHz));
                 Assert.Equal(sweep.PointCount, points.Count);
                 Assert.All(points, p => Assert.Equal(1880000, p.TxFrequency_kHz[TransmitterID.Tx2]));
+                Assert.Empty(toneMismatches);
             }
             Assert.False(tr.Sweeper.Running);
         }

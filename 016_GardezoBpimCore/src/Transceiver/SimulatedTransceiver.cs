@@ -560,8 +560,6 @@ namespace Gardezo.BpimCore.Transceiver
 								// applied.
 								if (pimSweep.TxRange_kHz.Contains(sweptTxFreq))
 								{
-									txFreqs_kHz_in[pimSweep.TxSweepID] = sweptTxFreq;
-									m_transceiver.Tx[pimSweep.TxSweepID].Frequency_kHz = sweptTxFreq;
 									Result?.Invoke(this, new PimSweepEventArgs(m_sweepNumber, progPC,  finished, rxFreq_kHz, nf, 0.0, txPowers_dBm, txFreqs_kHz_in));
 								}
 								else

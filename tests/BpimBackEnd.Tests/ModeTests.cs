@@ -1,0 +1,125 @@
+using System.Xml.Linq;
+
+namespace BpimBackEnd.Tests;
+
+/// <summary>
+/// The measurement modes over the XML API (HTTP through the web server to FastCGI), each test on
+/// its own simulated instrument.
+/// </summary>
+public class ModeTests : IClassFixture<BackEndFixture>
+{
+    private static readonly XNamespace NS = "http://www.instruments.example";
+    private readonly BackEnd m_backEnd;
+
+    public ModeTests(BackEndFixture fixture) => m_backEnd = fixture.BackEnd;
+
+    /// <summary>An API session attached to an instrument (setmeasband), as a client makes one.</summary>
+    private sealed class Session(HttpClient http, string baseUrl, string token)
+    {
+        public async Task<XElement> Get(string command) =>
+            XDocument.Parse(await http.GetStringAsync($"{baseUrl}{token}/{command}")).Descendants(NS + "Response").Single();
+
+        /// <summary>The error message of a command, or null when it answered without one.</summary>
+        public async Task<string?> Error(string command) => (string?)(await Get(command)).Element(NS + "Status")?.Element(NS + "Message");
+    }
+
+    private async Task<Session> Attach(HttpClient http, int instrumentId)
+    {
+        string baseUrl = $"http://127.0.0.1:{m_backEnd.WebPort}/api/";
+        var token = (string)XDocument.Parse(await http.GetStringAsync(baseUrl + "connect")).Descendants(NS + "Token").Single();
+        var session = new Session(http, baseUrl, token);
+        Assert.Null(await session.Error($"setmeasband?Integer={instrumentId}"));
+        return session;
+    }
+
+    private static double[] Doubles(XElement response) => response.Elements(NS + "Double").Select(d => (double)d).ToArray();
+
+    [Fact]
+    public async Task Pim_mode_swept_tx_full_sweep_gives_every_sample_f1_up_then_f2_down()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        var s = await Attach(http, 3);                                              // SIM iBA-1800A, Rx 1710-1785 MHz
+        Assert.Null(await s.Error("setsingleim?Boolean=true"));
+        Assert.Null(await s.Error("setmodesweeptx?Double=10&Double=1805&Double=1880&Boolean=true"));
+        Assert.Equal(new double[] { 10 }, Doubles(await s.Get("getsweepstep")));
+
+        Assert.Null(await s.Error("settrigger"));                                   // waits for the whole sweep
+        var samples = (await s.Get("getsamples")).Elements(NS + "Sample").ToList();
+        int total = (int)samples[0].Attribute("Total")!;
+        Assert.True(total > 2);
+        Assert.Equal(Enumerable.Range(1, total), samples.Select(x => (int)x.Attribute("Count")!));
+        Assert.Equal([false, true], samples.Select(x => (bool)x.Attribute("Finished")!).Distinct());
+        Assert.True((bool)samples[^1].Attribute("Finished")!);
+        var legs = samples.Select(x => (string)x.Attribute("SweepLeg")!).ToList();
+        Assert.Equal(["F1Up", "F2Down"], legs.Distinct());
+        Assert.True(legs.IndexOf("F2Down") > legs.LastIndexOf("F1Up"));
+        Assert.All(samples.Select(x => x.Element(NS + "IM")!), im =>
+        {
+            Assert.InRange((double)im.Attribute("Frequency")!, 1710, 1785);
+            Assert.Equal(3, (int)im.Attribute("IM_Order")!);
+        });
+    }
+
+    [Fact]
+    public async Task Im_order_and_products_set_the_measured_products_and_resetpeaks_clears_their_peaks()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        var s = await Attach(http, 4);                                              // SIM iBA-1800C, low side
+        Assert.Null(await s.Error("settxfreqs?Double=1805&Double=1840"));          // IM3L 1770, IM5L 1735 MHz
+        Assert.Null(await s.Error("setsingleim?Boolean=false"));
+        Assert.Null(await s.Error("setimorder?Integer=3"));
+        Assert.Equal(["IM3L", "IM5L", "IM7L", "IM9L"], (await s.Get("getproducts")).Elements().Select(e => e.Value));
+        Assert.Equal(new double[] { 1770, 1735, 1700, 1665 }, Doubles(await s.Get("getimfreqs")));
+        Assert.Equal(["3", "IM3L"], (await s.Get("getimorder")).Elements().Select(e => e.Value));
+
+        Assert.Equal("IM Product IM3H is not supported by this instrument. Valid products are IM3L,IM5L,IM7L,IM9L,IM11L", await s.Error("setproducts?String=IM3H"));
+        Assert.StartsWith("XYZ is not a valid IM product.", await s.Error("setproducts?String=XYZ"));
+        Assert.Null(await s.Error("setproducts?String=IM3L&String=IM5L"));
+        Assert.Equal(["IM3L", "IM5L"], (await s.Get("getproducts")).Elements().Select(e => e.Value));
+
+        Assert.Null(await s.Error("settrigger"));
+        Assert.All(Doubles(await s.Get("getimpeakpower")), p => Assert.InRange(p, -190, 0));
+        Assert.Null(await s.Error("resetpeaks"));
+        Assert.Equal(new double[] { -200, -200 }, Doubles(await s.Get("getimpeakpower")));     // no peak held
+    }
+
+    [Fact]
+    public async Task Ports_are_checked_against_the_instrument_bands()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        var s = await Attach(http, 5);                                              // SIM iBA-1800F, band 1800 on Port1 and Port2
+        Assert.Equal("Invalid Port selection. Valid values are Port1,Port2", await s.Error("settxport?String=Port7"));
+        Assert.StartsWith("Invalid Band selection.", await s.Error("settxport?String=999&String=Port1"));
+        Assert.StartsWith("Invalid Band selection.", await s.Error("setrxport?String=999&String=Port1"));
+        Assert.Equal("Input 7 is not valid", await s.Error("setpxx?Integer=7"));
+        Assert.Null(await s.Error("settxport?String=1800&String=Port2"));
+        Assert.Null(await s.Error("setrxport?String=Port2"));
+
+        var single = await Attach(http, 1);                                         // SIM iBA-0703A, band 700 on Port1 only
+        Assert.StartsWith("The selected band is not available on the selected port.", await single.Error("settxport?String=700&String=Port2"));
+    }
+
+    [Fact]
+    public async Task Cable_loss_is_kept_per_port_and_counts_against_the_power_range()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        var s = await Attach(http, 6);                                              // SIM iBA-1921B, 33-43 dBm at the port
+        Assert.Equal("Transmit power (43dBm) plus test port cable loss (2.5dB) is outside the valid range of 33:43dBm",
+            await s.Error("settestportcableloss?Double=2.5"));
+        Assert.Equal(new double[] { 2.5 }, Doubles(await s.Get("gettestportcableloss")));
+        Assert.Null(await s.Error("settxpower?Double=40&Double=40"));
+        Assert.Null(await s.Error("settestportcableloss?String=Port1&Double=3"));
+        Assert.Equal(new double[] { 3 }, Doubles(await s.Get("gettestportcableloss")));
+        Assert.Equal("Invalid Port selection. Valid values are Port1", await s.Error("settestportcableloss?String=Port9&Double=1"));
+    }
+
+    [Fact]
+    public async Task Rtf_mode_over_the_api_without_an_rtf_unit_refuses_trigger_and_calibration()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        var s = await Attach(http, 7);                                              // SIM iBA-3501D, no RTF in its configuration
+        Assert.Null(await s.Error("setmodertf"));
+        Assert.Equal("The current mode configuration is invalid. Unable to Trigger.", await s.Error("settrigger"));
+        Assert.Equal("DTP Calibration not started successfully, Please check settings", await s.Error("rtf.calibrate"));
+    }
+}
