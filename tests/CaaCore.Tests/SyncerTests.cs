@@ -27,9 +27,11 @@ public class SyncerTests
             Assert.NotNull(Syncer.SyncGuid);
             Assert.Equal(Syncer.SyncGuid.Value.ToByteArray(), a.Device.SyncGuid);
             Assert.Equal(Syncer.SyncGuid.Value.ToByteArray(), b.Device.SyncGuid);
-            // Both timers now follow the same reference within the slow-sync accuracy.
+            // Both timers now follow the same reference within the slow-sync accuracy, plus the
+            // time between the two reads.
+            var reading = Stopwatch.StartNew();
             uint timerA = await caaA.SyncGetTimerAsync(), timerB = await caaB.SyncGetTimerAsync();
-            Assert.InRange(Math.Abs((long)timerA - timerB) * Syncer.IVA_MS_PER_TICK, 0, 20);
+            Assert.InRange(Math.Abs((long)timerA - timerB) * Syncer.IVA_MS_PER_TICK, 0, 20 + reading.Elapsed.TotalMilliseconds);
 
             a.Device.Adjustments.Clear();
             b.Device.Adjustments.Clear();
