@@ -1,5 +1,3 @@
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
@@ -41,115 +39,29 @@ public class AisgAceTests : IClassFixture<BackEndFixture>
     [Fact]
     public async Task Aisg_and_ace_websocket_calls_give_the_code_errors_with_no_modem_or_ace()
     {
-        using var ws = await WellebexTestClient.Connect(m_backEnd.WebSocketPort);
+        await using var ws = await BpimClient.Connect(m_backEnd.WebSocketPort);
         await ws.Subscribe("PimPalSweepResult");
-        var error = await ws.CallError("GetAISGModemPower");
+        var error = await Assert.ThrowsAsync<BpimCallException>(() => ws.Call("GetAISGModemPower"));
         Assert.Equal("System.InvalidOperationException", error.Type);
-        Assert.EndsWith("is not associated with an instrument", error.Summary);
+        Assert.EndsWith("is not associated with an instrument", error.Message);
 
-        Assert.True((bool)(await ws.Call("Attach", "3"))!);   // SIM iBA-1800A
-        Assert.True((bool)(await ws.Call("SetMaster", "true"))!);
+        Assert.True((bool)(await ws.Call("Attach", 3))!);   // SIM iBA-1800A
+        Assert.True((bool)(await ws.Call("SetMaster", true))!);
         Assert.True((bool)(await ws.Call("AISGModemOpened"))!);
         await ws.Call("ScanAISG");
         Assert.False((bool)(await ws.Call("GetScanningAISG"))!);
         Assert.Empty((await ws.Call("GetAISGDevices"))!.AsArray());
-        await ws.CallError("GetAISGInfo");   // no node connected: no AISG info
+        await Assert.ThrowsAsync<BpimCallException>(() => ws.Call("GetAISGInfo"));   // no node connected: no AISG info
 
         // The ACE check scans USB through WMI, which exists only on Windows; no ACE is open, and a
         // sweep ends with the mode's own error.
-        Assert.Equal("System.PlatformNotSupportedException", (await ws.CallError("CheckConnectedPimPal")).Type);
+        Assert.Equal("System.PlatformNotSupportedException", (await Assert.ThrowsAsync<BpimCallException>(() => ws.Call("CheckConnectedPimPal"))).Type);
         Assert.Null(await ws.Call("GetConnectedAceSerialNumber"));
         // Configuration, sweep on the simulated front end's 1800 bands, sweep type 2 (StandardPim).
-        await ws.Call("StartPimPalSweep", """
-            {"Name":"Test","ProductOrders":[3],"OperatingTemperatureStart_degC":0,"OperatingTemperatureEnd_degC":50,"Bands":[{"Name":"B1800","Points":[]}]},
-            {"PimPalBand":"B1800","Port":"Port1","Tx1Band":"1800","Tx2Band":"1800","RxBand":"1800"}, 2
-            """);
-        var result = await ws.WaitEvent("PimPalSweepResult");
+        await ws.Call("StartPimPalSweep",
+            JsonNode.Parse("""{"Name":"Test","ProductOrders":[3],"OperatingTemperatureStart_degC":0,"OperatingTemperatureEnd_degC":50,"Bands":[{"Name":"B1800","Points":[]}]}"""),
+            JsonNode.Parse("""{"PimPalBand":"B1800","Port":"Port1","Tx1Band":"1800","Tx2Band":"1800","RxBand":"1800"}"""), 2);
+        var result = (await ws.WaitForEvent("PimPalSweepResult"))[2]!;
         Assert.Equal("ACE not connected.", (string)result["Error"]!);
-    }
-}
-
-/// <summary>A client of the back end's WebSocket protocol: calls, errors and subscribed events.</summary>
-internal sealed class WellebexTestClient : IDisposable
-{
-    private readonly ClientWebSocket m_socket = new();
-    private readonly CancellationTokenSource m_cts = new(TimeSpan.FromSeconds(30));
-    private readonly List<JsonArray> m_events = new();
-    private int m_callId;
-
-    public static async Task<WellebexTestClient> Connect(int port)
-    {
-        var client = new WellebexTestClient();
-        await client.m_socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), client.m_cts.Token);
-        await client.Receive();   // welcome
-        return client;
-    }
-
-    public Task Subscribe(string name) => Send($"[4,\"{name}\"]");
-
-    public async Task<JsonNode?> Call(string name, string args = "")
-    {
-        var reply = await Reply(name, args);
-        Assert.True((int)reply[0]! == 2, reply.ToJsonString());
-        return reply[2];
-    }
-
-    public async Task<(string Type, string Summary)> CallError(string name, string args = "")
-    {
-        var reply = await Reply(name, args);
-        Assert.Equal(3, (int)reply[0]!);
-        return ((string)reply[2]!, (string)reply[3]!);
-    }
-
-    /// <summary>The payload of the first event of that name received so far or next.</summary>
-    public async Task<JsonNode> WaitEvent(string name)
-    {
-        while (true)
-        {
-            var found = m_events.FirstOrDefault(e => (string)e[1]! == name);
-            if (found != null)
-            {
-                m_events.Remove(found);
-                return found[2]!;
-            }
-            var message = await Receive();
-            if ((int)message[0]! == 6)
-                m_events.Add(message);
-        }
-    }
-
-    private async Task<JsonArray> Reply(string name, string args)
-    {
-        string id = "c" + ++m_callId;
-        await Send($"[1,\"{id}\",\"{name}\"{(args == "" ? "" : "," + args)}]");
-        while (true)
-        {
-            var message = await Receive();
-            if ((int)message[0]! == 6)
-                m_events.Add(message);
-            else if ((string)message[1]! == id)
-                return message;
-        }
-    }
-
-    private Task Send(string json) => m_socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, m_cts.Token);
-
-    private async Task<JsonArray> Receive()
-    {
-        var buffer = new byte[1 << 20];
-        var text = new MemoryStream();
-        WebSocketReceiveResult r;
-        do
-        {
-            r = await m_socket.ReceiveAsync(buffer, m_cts.Token);
-            text.Write(buffer, 0, r.Count);
-        } while (!r.EndOfMessage);
-        return JsonNode.Parse(text.ToArray())!.AsArray();
-    }
-
-    public void Dispose()
-    {
-        m_socket.Dispose();
-        m_cts.Dispose();
     }
 }

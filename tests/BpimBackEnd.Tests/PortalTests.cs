@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
 namespace BpimBackEnd.Tests;
@@ -16,13 +17,13 @@ public class PortalTests : IClassFixture<BackEndFixture>
     [Fact]
     public async Task A_detached_connection_is_a_portal_client_again_and_gets_its_notification_events()
     {
-        using var ws = await WellebexTestClient.Connect(m_backEnd.WebSocketPort);
+        await using var ws = await BpimClient.Connect(m_backEnd.WebSocketPort);
         await ws.Subscribe("NotificationAdded");
-        Assert.True((bool)(await ws.Call("Attach", "1"))!);   // SIM iBA-0703A
+        Assert.True((bool)(await ws.Call("Attach", 1))!);   // SIM iBA-0703A
         await ws.Call("Detach");
 
-        await ws.Call("AddNotification", """{"Type":"Message","Title":"Back in the portal","Summary":"s","Details":""}""");
-        var added = await ws.WaitEvent("NotificationAdded");
+        await ws.Call("AddNotification", JsonNode.Parse("""{"Type":"Message","Title":"Back in the portal","Summary":"s","Details":""}"""));
+        var added = (await ws.WaitForEvent("NotificationAdded"))[2]!;
         Assert.Equal("Back in the portal", (string)added["Title"]!);
         Assert.Contains((await ws.Call("GetNotifications"))!.AsArray(), n => (string)n!["Title"]! == "Back in the portal");
     }
@@ -35,12 +36,12 @@ public class PortalTests : IClassFixture<BackEndFixture>
         {
             using (var backEnd = new BackEnd(appData))
             {
-                using var ws = await WellebexTestClient.Connect(backEnd.WebSocketPort);
-                await ws.Call("RenameInstrument", "5, \"Roof sector A\"");
-                await ws.Call("AddInstrumentGroup", "\"Mast\", \"Combined\", [4, 5]");
+                await using var ws = await BpimClient.Connect(backEnd.WebSocketPort);
+                await ws.Call("RenameInstrument", 5, "Roof sector A");
+                await ws.Call("AddInstrumentGroup", "Mast", "Combined", new[] { 4, 5 });
             }
             using var restarted = new BackEnd(appData);
-            using var client = await WellebexTestClient.Connect(restarted.WebSocketPort);
+            await using var client = await BpimClient.Connect(restarted.WebSocketPort);
             var configuration = (await client.Call("GetSystemConfiguration"))!;
             var instruments = configuration["Instruments"]!.AsObject();
             Assert.Equal(7, instruments.Count);
@@ -69,7 +70,7 @@ public class LicensedFeatureTests
                 new XElement("Version", 1),
                 new XElement("CustomFeatureKeys", new XElement("CustomFeature", new XAttribute("Key", "HuaweiPimFinder"))))
             .Save(Path.Combine(dir, "ServerCustomFeatures.xml")));
-        using var ws = await WellebexTestClient.Connect(backEnd.WebSocketPort);
+        await using var ws = await BpimClient.Connect(backEnd.WebSocketPort);
         Assert.False((bool)(await ws.Call("GetSystemConfiguration"))!["CustomFeatures"]!["GalvorioPimFinder"]!);
     }
 }
