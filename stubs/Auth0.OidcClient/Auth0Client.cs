@@ -32,10 +32,7 @@ namespace Auth0.OidcClient
 
         public Auth0Client(Auth0ClientOptions options)
         {
-            Options = options;
         }
-
-        public Auth0ClientOptions Options { get; }
 
         public Task<LoginResult> LoginAsync(IDictionary<string, string> extraParameters = null, CancellationToken cancellationToken = default)
         {

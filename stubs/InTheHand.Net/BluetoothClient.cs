@@ -13,15 +13,11 @@ namespace InTheHand.Net.Sockets
 
     public class BluetoothClient : IDisposable
     {
-        /// <summary>How long one inquiry listens for devices.</summary>
-        private static readonly TimeSpan InquiryLength = TimeSpan.FromMilliseconds(200);
-
         public bool Connected => false;
 
-        /// <summary>Blocks for one inquiry and returns the devices that answered: none.</summary>
+        /// <summary>Returns the devices that answered an inquiry: none.</summary>
         public IReadOnlyCollection<BluetoothDeviceInfo> DiscoverDevices()
         {
-            Thread.Sleep(InquiryLength);
             return Array.Empty<BluetoothDeviceInfo>();
         }
 

@@ -1,6 +1,5 @@
 // Stands in for SuperWebSocket's WebSocketSession: one connected WebSocket client. The frames are
 // read and written by System.Net.WebSockets over the accepted TCP stream.
-using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
@@ -15,14 +14,11 @@ namespace SuperWebSocket
         private readonly SemaphoreSlim m_sendLock = new SemaphoreSlim(1, 1);
         private int m_closed;
 
-        internal WebSocketSession(TcpClient client, Stream stream, IPEndPoint remoteEndPoint)
+        internal WebSocketSession(TcpClient client, Stream stream)
         {
             m_client = client;
             m_socket = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true, KeepAliveInterval = TimeSpan.FromSeconds(30) });
-            RemoteEndPoint = remoteEndPoint;
         }
-
-        public IPEndPoint RemoteEndPoint { get; }
 
         internal CloseReason CloseReason { get; private set; } = CloseReason.Unknown;
 

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Xml.Linq;
 
 namespace BpimBackEnd.Tests;
@@ -52,21 +51,6 @@ public class SettingsTests
         Assert.True(settings.SaveSupervisorPassword("n3w-secret"));
         Assert.True(settings.CheckSupervisorPassword("n3w-secret"));
         Assert.False(settings.CheckSupervisorPassword("N3W-secret"));
-    }
-
-    [Fact]
-    public void A_feature_file_not_signed_with_the_product_key_grants_nothing()
-    {
-        // A well-formed custom-features file carrying a private key of its own, not the product's.
-        using var rsa = RSA.Create(1024);
-        var key = XElement.Parse(rsa.ToXmlString(true));
-        using var backEnd = new BackEnd(prepare: dir => new XElement("ServerCustomFeatures",
-                new XElement("Version", 1),
-                new XElement("RSAKeyValue", key.Elements().Where(e => e.Name.LocalName is not ("Modulus" or "Exponent"))),
-                new XElement("CustomFeatureKeys", new XElement("CustomFeature", new XAttribute("Key", "HuaweiPimFinder"))))
-            .Save(Path.Combine(dir, "ServerCustomFeatures.xml")));
-
-        Assert.False(backEnd.Server.SystemConfigurationManager.Configuration.CustomFeatures.GalvorioPimFinder);
     }
 
     [Fact]

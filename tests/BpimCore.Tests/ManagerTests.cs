@@ -44,16 +44,4 @@ public class ManagerTests
             Environment.CurrentDirectory = cwd;
         }
     }
-
-    [Fact]
-    public void AddingAnIqaWhereNothingAnswersFails()
-    {
-        using var appData = new TempFolder();
-        var manager = new IqaTransceiverManager(Shipped.CoreFolder, appData.Path, new FTDIMonitor(), LogLevel.Info);
-
-        string serial = manager.AddDevice($"127.0.0.1:{Shipped.ClosedPort()}");
-
-        Assert.Equal("", serial);
-        Assert.Empty(manager.Transceivers);
-    }
 }

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 // Some managers create folders relative to the working directory: the tests that build them
 // change it, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,14 +26,4 @@ internal static class Shipped
     public static string CoreFolder => Path.Combine(AppContext.BaseDirectory, "Configuration", "Core");
 
     public static string Core(string fileName) => Path.Combine(CoreFolder, fileName);
-
-    /// <summary>A loopback port that nothing listens on.</summary>
-    public static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }

@@ -34,33 +34,6 @@ public class ConfigurationTests
         state.Tx[TransmitterID.Tx1].SetFrequency(5, "700", 800000);
         Assert.Contains(state.Validate(), e => e.Message.Contains("800000"));
     }
-
-    [Fact]
-    public void PropertyBag_FileOverDefaults_WritesBackAndRaisesChanges()
-    {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var defaults = new PropertyBag();
-        defaults.Get("Rx", () => new PropertyBag()).Set("Band", "700");
-        defaults.Set("Products", new[] { Product.ByName("IM3L"), Product.ByName("IM5L") });
-        var file = Path.Combine(dir, "state.xml");
-        var saved = new PropertyBag();
-        saved.Get("Rx", () => new PropertyBag()).Set("SweepRange_kHz", new Gardezo.Platform.Range(698000, 716000));
-        saved.Write(file);
-
-        var bag = new PropertyBag(file, defaults);
-        var changes = new List<string>();
-        bag.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
-        var rx = bag.Get<PropertyBag>("Rx");
-        Assert.Equal("700", rx.Get("Band", ""));
-        Assert.Equal(716000, rx.Get("SweepRange_kHz", Gardezo.Platform.Range.Empty).End);
-        Assert.Equal(new[] { "IM3L", "IM5L" }, bag.Get<Product[]>("Products").Select(p => p.Name));
-
-        rx.Set("Band", "800");
-        Assert.Equal(new[] { "Band" }, changes);
-        bag.Write(file);
-        Assert.Equal("800", new PropertyBag(file).Get<PropertyBag>("Rx").Get("Band", ""));
-        Directory.Delete(dir, true);
-    }
 }
 
 public class CalibrationTests

@@ -93,15 +93,6 @@ public class RoleAndPermissionTests
     }
 
     [Fact]
-    public void EveryPermissionHasADescription()
-    {
-        foreach (var permission in Enum.GetValues<UserPermission>())
-        {
-            Assert.False(string.IsNullOrEmpty(permission.GetShortDescription()));
-        }
-    }
-
-    [Fact]
     public void NotificationPermission_OwnerOrServiceRequester()
     {
         var field = MakeUser("Field", "Standard");

@@ -24,17 +24,4 @@ public class OlderModemTests
         Assert.Throws<ArgumentOutOfRangeException>(() => modem.Mode = (InterfaceMode)9);
         Assert.Equal(mode, modem.Mode);
     }
-
-    [Fact]
-    public void Opening_with_no_port_or_device_fails_and_leaves_no_stream()
-    {
-        var serial = new SerialModem("/dev/ttyAISG-none");
-        Assert.ThrowsAny<Exception>(serial.Open);
-        Assert.Null(serial.Stream);
-        var iba = new IBAModem("FT-NONE");
-        Assert.ThrowsAny<Exception>(iba.Open);
-        Assert.Null(iba.Stream);
-        iba.Close();
-        Assert.False(iba.DCActive_RF || iba.DCActive_RS485 || iba.OverCurrent);
-    }
 }

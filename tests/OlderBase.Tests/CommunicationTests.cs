@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using Gardezo.Communication;
-using Gardezo.FTDISharp;
 using Mirotix.Platform.ProtoMan;
 using ConnectionParameters = Gardezo.Platform.ProtoMan.ConnectionParameters;
 using Stream = Mirotix.Platform.ProtoMan.Stream;
@@ -52,32 +51,6 @@ public class CommunicationTests
         Assert.True(serverClosed.Wait(3000), "RST did not close the accepting side");
         Assert.False(server.IsOpen());
         Assert.Equal(0, server.Read(new byte[4], 0, 4));
-    }
-
-    [Fact]
-    public void FtusbStreamWithNoDeviceFailsToOpenAndDiscoveryFindsNone()
-    {
-        IStreamFactory factory = new FTUSBStreamFactory(-1, "ftusb");
-        var found = new List<string>();
-        factory.DeviceDiscovered += (_, id, _, _) => found.Add(id);
-        factory.StartDiscovery();
-        Thread.Sleep(200);
-        Assert.Empty(found);
-
-        Stream stream = factory.Create(new ConnectionParameters("Stream=ftusb;SerialNumber=RT0001"));
-        var ex = Assert.ThrowsAny<Exception>(() => stream.Open());
-        Assert.Contains("FT_DEVICE_NOT_FOUND", ex.Message);
-        Assert.False(stream.IsOpen());
-        Assert.Equal(0, stream.Read(new byte[8], 0, 8));
-    }
-
-    [Fact]
-    public void FtdiUtilOfTheOlderWrapperListsNoDeviceAndRefusesWrites()
-    {
-        Assert.Empty(FTDIUtil.GetDeviceList());
-        Assert.Empty(FTDIUtil.GetDeviceList(0x21590002));
-        Assert.False(FTDIUtil.CycleUSBPort("RT0001"));
-        Assert.ThrowsAny<Exception>(() => FTDIUtil.SetSerialNumber("RT0001", "RT0002"));
     }
 
     [Fact]

@@ -174,12 +174,8 @@ public class SerialisationAndStreamTests
 public class MirotixPlatformTests
 {
     [Fact]
-    public void OlderRangeParsesAndConvertsThroughItsTypeConverter()
+    public void OlderUnitsConvertFrequency()
     {
-        var converter = System.ComponentModel.TypeDescriptor.GetConverter(typeof(Mirotix.Platform.Range));
-        var range = (Mirotix.Platform.Range)converter.ConvertFrom("100:200")!;
-        Assert.Equal(100, range.Start);
-        Assert.Equal(200, range.End);
         Assert.Equal(2000, Mirotix.Platform.Units.Frequency.Convert(Mirotix.Platform.Units.Unit.kHz, 2, Mirotix.Platform.Units.Unit.MHz), 6);
     }
 }

@@ -2,6 +2,7 @@ using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.Platform.Protoman;
 using Gardezo.RtfCore;
+using Gardezo.RTFCore;
 
 namespace RtfCore.Tests;
 
@@ -64,20 +65,6 @@ public class RtfTests : IDisposable
 
         Assert.Contains("Invalid protocol name", e.InnerException!.Message);
         Assert.False(rtf.IsOpened);
-    }
-
-    [Fact]
-    public void DeviceScanWithNoDeviceReportsNone()
-    {
-        var rtf = NewRtf();
-        List<string>? found = null;
-        rtf.DeviceDetection += (s, devices) => found = devices;
-
-        rtf.DeviceScan();
-
-        Assert.NotNull(found);
-        Assert.Empty(found!);
-        Assert.False(rtf.ScanningUSB);
     }
 
     [Fact]

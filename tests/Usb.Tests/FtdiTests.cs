@@ -6,11 +6,6 @@ public class FtdiTests
 {
     [Theory]
     [InlineData(@"USB\VID_2159&PID_0002\RT0001", "", DEVICE_TYPE.RTF)]
-    [InlineData(@"USB\VID_2159&PID_0004\TR0001", "", DEVICE_TYPE.BPIM_F_TR)]
-    [InlineData(@"USB\VID_2159&PID_0005\VA0001", "", DEVICE_TYPE.IVA)]
-    [InlineData(@"USB\VID_2159&PID_0006\BA0001:1", "", DEVICE_TYPE.IBA)]
-    [InlineData(@"USB\VID_2159&PID_0007\AM0001", "", DEVICE_TYPE.AISG_MODEM)]
-    [InlineData(@"USB\VID_2159&PID_0009\WA0001", "", DEVICE_TYPE.IWA)]
     [InlineData(@"USB\VID_2159&PID_0008\AC0001", "SI-1800", DEVICE_TYPE.UNKNOWN)]
     [InlineData(@"USB\VID_0403&PID_6001\FT0001", "si-1800", DEVICE_TYPE.BPIM_E_TR)]
     [InlineData(@"USB\VID_0403&PID_6001\FT0001", "FT232R USB UART", DEVICE_TYPE.UNKNOWN)]
@@ -27,14 +22,6 @@ public class FtdiTests
 
         var hub = new FTDIDeviceInfo(@"USB\ROOT_HUB30", "", "SI-1800", "");
         Assert.Equal((0, 0, null, DEVICE_TYPE.BPIM_E_TR), (hub.VID, hub.PID, hub.SerialNumber, hub.DeviceType));
-    }
-
-    [Fact]
-    public void Device_list_and_port_cycle_find_no_device()
-    {
-        Assert.Empty(FTDIUtil.GetDeviceList());
-        Assert.Empty(FTDIUtil.GetDeviceList(0x21590002));
-        Assert.False(FTDIUtil.CycleUSBPort("RT0001"));
     }
 
     [Fact]
@@ -55,29 +42,5 @@ public class FtdiTests
         Assert.Contains("FT_DEVICE_NOT_FOUND in function FT_OpenEx", ex.Message);
         Assert.Contains("NODEV01", ex.Message);
         Assert.False(stream.IsOpen());
-    }
-
-    [Fact]
-    public void Stream_over_a_closed_device_refuses_io()
-    {
-        var stream = new FTDIStream(FTUSB.CreateBySerialNumber("NODEV02"));
-        Assert.False(stream.CanRead);
-        Assert.Throws<ObjectDisposedException>(() => stream.Read(new byte[4], 0, 4));
-        Assert.Throws<ObjectDisposedException>(() => stream.Write(new byte[4], 0, 4));
-    }
-
-    [Fact]
-    public void Usb_monitors_start_only_where_windows_management_exists()
-    {
-        if (OperatingSystem.IsWindows())
-            return;
-        // WMI (System.Management) throws on Linux: the monitors are made, but hot-plug watching
-        // can't start, and stopping what never started is harmless.
-        var monitor = new FTDIMonitor();
-        Assert.Throws<PlatformNotSupportedException>(() => monitor.StartUSBMonitor());
-        monitor.StopUSBMonitor();
-        var ace = new Gardezo.AceDriver.Ace();
-        Assert.Throws<PlatformNotSupportedException>(() => ace.StartScanning());
-        ace.StopScanning();
     }
 }

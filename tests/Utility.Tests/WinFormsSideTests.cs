@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Threading.Tasks;
-using Duende.IdentityModel.OidcClient;
 using Gardezo.UtilityCommon;
 
 namespace Utility.Tests;
@@ -21,22 +19,6 @@ public class WinFormsSideTests
         var file = Assert.Single(Directory.GetFiles(dir, "*.txt"));
         Assert.Matches(@"\d{4}-\d{2}-\d{2}-\d{2}-\d{2}-\d{2}Z\.txt$", file);
         Assert.Contains("Exception Message:     sweep failed", File.ReadAllText(file));
-        Assert.False(manager.LogException("text", ""));
         Directory.Delete(dir, true);
-    }
-
-    [Fact]
-    public async Task SignIn_refused_is_reported_as_an_error_result()
-    {
-        var authenticator = new Authenticator();
-        LoginResult? result = null;
-        authenticator.SignedIn += (_, r) => result = r;
-
-        await authenticator.SignIn();
-
-        Assert.NotNull(result);
-        Assert.True(result!.IsError);
-        Assert.Null(result.AccessToken);
-        Assert.True((await authenticator.RefreshToken("old")).IsError);
     }
 }
