@@ -7,6 +7,8 @@ using Gardezo.Maths.SpectralAnalysis;
 
 namespace Gardezo.RtfCore
 {
+    using Gardezo.RTFCore;
+
     /// <summary>
     /// Runs an LO sweep on a background thread and locates the IF filter centre for the primary and
     /// reference paths. All events fire on that sweep thread.

@@ -2,6 +2,8 @@ using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
+    using Gardezo.RTFCore;
+
     /// <summary>
     /// Snapshot of a protocol poll, converted into public types.
     /// </summary>

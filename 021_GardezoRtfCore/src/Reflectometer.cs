@@ -10,6 +10,8 @@ using Gardezo.Platform.Pim;
 
 namespace Gardezo.RtfCore
 {
+    using Gardezo.RTFCore;
+
     public class Reflectometer
     {
         private RTF m_rtf;

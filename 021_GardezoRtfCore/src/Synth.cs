@@ -4,6 +4,8 @@ using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
+    using Gardezo.RTFCore;
+
     /// <summary>
     /// One synthesizer, LO or RL, of the unit, with corrections taken from the unit's configuration
     /// and calibration.

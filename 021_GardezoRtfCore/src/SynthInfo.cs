@@ -2,6 +2,8 @@ using Gardezo.RtfCore.Protoman.Rtf;
 
 namespace Gardezo.RtfCore
 {
+    using Gardezo.RTFCore;
+
     /// <summary>
     /// Combines the synth's cached frequencies with a live poll of its lock, mode and power.
     /// </summary>

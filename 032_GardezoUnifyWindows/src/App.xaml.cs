@@ -109,8 +109,7 @@ namespace Gardezo.UnifyWindows
         }
 
         /// <summary>
-        /// Hooks the shell calls when a window gets its native handle; nothing in the files says
-        /// that more happens there.
+        /// Hooks the shell calls when a window gets its native handle; they do nothing.
         /// </summary>
         public static void OnMainWindowSourceInitialized(object sender, EventArgs e)
         {

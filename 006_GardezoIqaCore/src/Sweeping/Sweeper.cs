@@ -6,6 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using Gardezo.Platform;
 using Gardezo.Platform.Pim;
 using Gardezo.RtfCore;
+using Gardezo.RTFCore;
 
 namespace Gardezo.IqaCore.Sweeping
 {    
