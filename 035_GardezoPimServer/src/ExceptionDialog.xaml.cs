@@ -92,7 +92,7 @@ namespace Gardezo.PimServer
             {
                 // If the new instance cannot be started, shutdown still goes ahead and the user
                 // must start the server again by hand.
-                Process.Start(Application.ResourceAssembly.Location);
+                Process.Start(Environment.ProcessPath);
             }
             catch
             {

@@ -45,7 +45,7 @@ namespace Gardezo.BPIM
             try
             {
                 // A failed launch is ignored; the current instance still shuts down.
-                System.Diagnostics.Process.Start(Application.ResourceAssembly.Location);
+                System.Diagnostics.Process.Start(Environment.ProcessPath);
             }
             catch
             { }

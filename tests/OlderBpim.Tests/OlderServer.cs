@@ -21,9 +21,7 @@ public sealed class OlderServer : IDisposable
     public OlderServer()
     {
         // The module managers read Configuration/Core, FrontEnd and RTF relative to the working
-        // folder (the program's own folder when the app starts): none of them lists a device here.
-        foreach (var folder in new[] { "Core", "FrontEnd", "RTF" })
-            Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Configuration", folder));
+        // folder (the program's own folder when the app starts), as 039 ships them.
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         Directory.CreateDirectory(AppDataPath);
         WriteConfiguration(AppDataPath, WebPort, WebSocketPort, FastCgiPort);
