@@ -1518,7 +1518,7 @@ namespace Gardezo.BpimBackEnd
             string ipv4Address = (string)command.Inputs[1];
             string ipv6Address = (string)command.Inputs[2];
 
-            m_bpimServer.AddIqa(command.Session.Token, instrumentPath, ipv4Address, ipv6Address);
+            m_bpimServer.AddIqa(command.Session.Token, ipv4Address, m_bpimServer.GetIqaModel(command.Session.Token, ipv4Address), instrumentPath);
 
             return new Response(command.Action, "");
         }
@@ -1527,7 +1527,7 @@ namespace Gardezo.BpimBackEnd
         {
             string serialNumber = (string)command.Inputs[0];
 
-            m_bpimServer.RemoveIqa(command.Session.Token, serialNumber);
+            m_bpimServer.RemoveIqa(command.Session.Token, m_bpimServer.IqaTransceiverManager.GetIqaIpAddress(serialNumber));
 
             return new Response(command.Action, "");
         }

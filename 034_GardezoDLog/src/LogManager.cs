@@ -243,9 +243,6 @@ public class LogManager
             {
                 lock (m_databaseLock)
                 {
-                    if (m_disposed)
-                        break;
-
                     PerformRetriableOperation(() =>
                     {
                         using SQLiteTransaction transaction = m_connection.BeginTransaction();

@@ -1,7 +1,7 @@
 // Stand-in for the outside FastCgi library (not served): a FastCGI responder over TCP with the
 // members the back end calls. It reads BEGIN_REQUEST, PARAMS and STDIN records, hands the request
 // to the handler named by the first segment of SCRIPT_NAME, and answers with STDOUT and
-// END_REQUEST records.
+// END_REQUEST records when the handler returns (204 No Content when it wrote nothing).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,6 +23,8 @@ namespace FastCgi
 
         private const byte BEGIN_REQUEST = 1, ABORT_REQUEST = 2, END_REQUEST = 3, PARAMS = 4, STDIN = 5, STDOUT = 6, UNKNOWN_TYPE = 11;
         private const byte FLAG_KEEP_CONN = 1;
+        // The answer to a request whose handler wrote nothing: the web server refuses a response with no header.
+        private static readonly byte[] NoContent = Encoding.ASCII.GetBytes("Status: 204 No Content\r\n\r\n");
 
         private readonly Dictionary<string, (Visibility Visibility, RequestHandler Handler)> m_handlers = new();
         private readonly IPAddress m_address;
@@ -109,7 +111,7 @@ namespace FastCgi
                                 }
                                 requests.Remove(id);
                                 int status = Dispatch(request);
-                                WriteStdout(stream, id, request.Output.ToArray());
+                                WriteStdout(stream, id, request.Output.ToArray() is { Length: > 0 } output ? output : NoContent);
                                 WriteEnd(stream, id, status);
                                 if (!request.KeepConnection)
                                     return;

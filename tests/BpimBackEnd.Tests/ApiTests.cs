@@ -55,6 +55,30 @@ public class ApiTests : IClassFixture<BackEndFixture>
         Assert.Equal("true", (string)unknown.Attribute("Error")!);
         Assert.Equal("Command named 'nosuchcommand' does not exist", (string)unknown.Element(NS + "Message")!);
     }
+
+    [Fact]
+    public async Task Getinstrumentdef_answers_every_simulated_instrument_by_id_and_by_name_before_it_starts()
+    {
+        string token = await Connect();
+        foreach (var (id, instrument) in m_backEnd.Server.SystemConfiguration.Instruments)
+        {
+            foreach (string input in new[] { $"Integer={id}", $"String={Uri.EscapeDataString(instrument.Name)}" })
+            {
+                var response = (await Get($"{token}/getinstrumentdef?{input}")).Descendants(NS + "Response").Single();
+                Assert.Null((string?)response.Element(NS + "Status")?.Element(NS + "Message"));
+                Assert.Equal(instrument.TransceiverSerialNumber, (string)response.Descendants(NS + "SerialNumber").Single());
+            }
+        }
+    }
+
+    [Fact]
+    public async Task A_request_the_handler_writes_nothing_for_is_answered()
+    {
+        string token = await Connect();
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        var response = await http.GetAsync($"http://127.0.0.1:{m_backEnd.WebPort}/api/{token}");
+        Assert.Equal(System.Net.HttpStatusCode.NoContent, response.StatusCode);
+    }
 }
 
 public sealed class BackEndFixture : IDisposable

@@ -84,19 +84,46 @@ public class InstrumentTests : IClassFixture<BackEndFixture>
     }
 
     [Fact]
-    public async Task Addiqa_at_an_address_with_nothing_there_adds_no_instrument_and_removeiqa_finds_none()
+    public async Task Addiqa_at_an_address_with_no_iqa_file_adds_no_instrument_and_removeiqa_removes_by_serial()
     {
-        string address = $"127.0.0.1:{ClosedPort()}";
+        // A web server at the iQA's address that has no Instrument.xml and notes what it is asked.
+        int port = ClosedPort();
+        string address = $"127.0.0.1:{port}";
+        using var iqa = new HttpListener();
+        iqa.Prefixes.Add($"http://{address}/");
+        iqa.Start();
+        var asked = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var context = await iqa.GetContextAsync();
+                    lock (asked) asked.Add(context.Request.Url!.AbsolutePath);
+                    context.Response.StatusCode = 404;
+                    context.Response.Close();
+                }
+            }
+            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { }
+        });
         await using var client = await BpimClient.Connect(m_backEnd.WebSocketPort);
         int before = m_backEnd.Server.SystemConfiguration.Instruments.Count;
 
+        // The XML API's addiqa takes the instrument path, the IPv4 and the IPv6 address.
+        Assert.Null(ApiError(await Api(m_backEnd, $"addiqa?String=Roof&String={address}&String=")));
+        lock (asked) Assert.Equal(["/Instrument.xml", "/Instrument.xml"], asked);
         Assert.Equal("", (string)(await client.Call("GetIqaModel", address))!);
         var added = (await client.Call("AddIqa", address, "iQA-1800", "Roof"))!;
         Assert.Null(added["Name"]);
         Assert.Null(added["TransceiverSerialNumber"]);
-        Assert.Null(ApiError(await Api(m_backEnd, $"addiqa?String={address}&String=iQA-1800&String=Roof")));
         await client.Call("RemoveIqa", address);
-        Assert.Null(ApiError(await Api(m_backEnd, $"removeiqa?String={address}")));
+
+        // removeiqa takes a serial number: the iQA saved under that serial is removed.
+        string saved = Path.Combine(m_backEnd.AppDataPath, "iQA", "Instruments", $"Instrument_{address}.xml");
+        File.WriteAllText(saved, "<Instrument><SerialNumber>IQ0001</SerialNumber></Instrument>");
+        Assert.Null(ApiError(await Api(m_backEnd, "removeiqa?String=IQ0001")));
+        Assert.False(File.Exists(saved));
 
         Assert.Equal(before, m_backEnd.Server.SystemConfiguration.Instruments.Count);
         Assert.DoesNotContain(m_backEnd.Server.SystemConfiguration.Transceivers.Values, t => t.InstrumentType == Gardezo.BpimCommon.InstrumentType.Iqa);

@@ -91,4 +91,11 @@ public class NotificationTests : IClassFixture<BackEndFixture>
         await client.WaitForEvent("NotificationsCleared");
         Assert.Empty(await Titles(client));
     }
+
+    [Fact]
+    public void Notification_texts_come_from_the_english_catalogue()
+    {
+        var english = System.Globalization.CultureInfo.GetCultureInfo("en-GB");
+        Assert.Equal("Interlock open", Gardezo.BpimBackEnd.Strings.T(english, "InterlockOpen_Title"));
+    }
 }

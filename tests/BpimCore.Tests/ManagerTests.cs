@@ -56,4 +56,17 @@ public class ManagerTests
         Assert.Equal("", serial);
         Assert.Empty(manager.Transceivers);
     }
+
+    [Fact]
+    public void AnIbaIsMadeWithTheShippedRtfConfigurationAndItsStartReachesTheUsbDevice()
+    {
+        using var appData = new TempFolder();
+        // The RTF file the iBA manager hands on: Default.xml in the RTF folder beside Core.
+        string rtf = Path.Combine(Directory.GetParent(Shipped.CoreFolder)!.FullName, "RTF", "Default.xml");
+        var iba = new IbaTransceiver("IB0001", Shipped.Core("iBA-0703A-1.xml"), null, rtf, Path.Combine(appData.Path, "Calibration", "RTF"),
+            new FTDIMonitor(), Path.Combine(appData.Path, "Logs"), true, false, null, LogLevel.Info);
+
+        var error = Assert.ThrowsAny<Exception>(iba.Start);
+        Assert.Contains("FT_DEVICE_NOT_FOUND", error.ToString());
+    }
 }

@@ -126,4 +126,45 @@ public class SimulatedBpimTests
             tr.Stop();
         }
     }
+
+    [Fact]
+    public void ASweepRestartedWithinOnePointRunsOnlyTheNewSweep()
+    {
+        using var appData = new TempFolder();
+        var (bpim, tr, fe) = Create(appData.Path, "iBA-1800F.xml");
+        tr.Start();
+        try
+        {
+            var band = fe.Configuration.RxBands["1800"];
+            var measurement = new Measurement(Product.ByName("IM3L"), FrontPort.Port1, FrontPort.Port1, band.Switch);
+            PimSweep Sweep(double start, double stop) => new(TransmitterID.Tx1, measurement, tr.Configuration.Synth.FrequencyResolution_kHz,
+                1880000, new Range(start, stop), 2000, band.FrequencyRange_kHz);
+            var points = new List<(int Number, double Tx1)>();
+            var finished = new ManualResetEventSlim();
+            tr.Sweeper.Result += (s, e) =>
+            {
+                lock (points)
+                    points.Add((e.SweepNumber, ((PimSweepEventArgs)e).TxFrequency_kHz[TransmitterID.Tx1]));
+                if (e.Finished)
+                    finished.Set();
+            };
+            bpim.SetTxOn(TransmitterID.Tx1, true);
+            bpim.SetTxOn(TransmitterID.Tx2, true);
+
+            tr.Sweeper.StartSweep(Sweep(1815000, 1825000));
+            Thread.Sleep(250);
+            tr.Sweeper.StopSweep(false);
+            tr.Sweeper.StartSweep(Sweep(1805000, 1809000));
+            int number = tr.Sweeper.SweepNumber;
+
+            Assert.True(finished.Wait(10000));
+            Thread.Sleep(300);
+            lock (points)
+                Assert.Equal(new[] { 1805000.0, 1806000, 1807000, 1808000, 1809000 }, points.Where(p => p.Number == number).Select(p => p.Tx1));
+        }
+        finally
+        {
+            tr.Stop();
+        }
+    }
 }

@@ -59,6 +59,19 @@ public sealed class LogManagerTests : IDisposable
     }
 
     [Fact]
+    public void AShortSessionIsWrittenWhenTheManagerIsDisposed()
+    {
+        // The default batch of 500 rows is never filled: Dispose writes what is left.
+        var manager = new LogManager(Path.Combine(_dir, "app.db"));
+        manager.GetLog("Power", new[] { "Tx", "Level" }, new[] { DataType.INTEGER, DataType.REAL }).Append(1, -10.5);
+        string file = Directory.GetFiles(_dir, "app-*.db").Single();
+        manager.Dispose();
+
+        Assert.Single(Query(file, "SELECT * FROM Power"));
+        Assert.Single(Query(file, "SELECT * FROM Session"));
+    }
+
+    [Fact]
     public void FailuresRaiseTheExceptionEvent()
     {
         var manager = new LogManager(Path.Combine(_dir, "app.db")) { ItemsPerTransaction = 1 };

@@ -24,6 +24,7 @@ namespace Gardezo.BpimCore.FrontEnd
             var config = new IqaCore.Configuration(ibaConfigurationFileName);
             this.Configuration = new FrontEndConfiguration();
             this.Configuration.Model = config.Model;
+            this.Configuration.BuildStandard = config.BuildStandard;
             this.Configuration.ForwardPimSupported = config.ForwardPimSupported;
 
             this.Calibration = new FrontEndCalibration();

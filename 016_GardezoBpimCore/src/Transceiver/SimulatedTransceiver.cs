@@ -518,7 +518,7 @@ namespace Gardezo.BpimCore.Transceiver
 
 			/// <summary>
 			/// Each StartSweep Set wakes one pass. m_running, cleared by StopSweep or by the sweep
-			/// itself, ends the inner loops, and m_open ends the thread.
+			/// itself, or a newer StartSweep ends the inner loops, and m_open ends the thread.
 			/// </summary>
 			void SweepEventGenerator()
 			{
@@ -528,6 +528,7 @@ namespace Gardezo.BpimCore.Transceiver
 					m_sweepWait.WaitOne();
 					if (!m_open)
 						break;
+					int sweepNumber = m_sweepNumber;
 					if (m_sweep is PimSweep)
 					{
 						PimSweep pimSweep = m_sweep as PimSweep;
@@ -547,7 +548,7 @@ namespace Gardezo.BpimCore.Transceiver
 						int pointIndex = 1;
 						try
 						{
-							while (m_running)
+							while (m_running && sweepNumber == m_sweepNumber)
 							{
 								m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] PIM Sweep point: {txFreqs_kHz_in[TransmitterID.Tx1]}, {txFreqs_kHz_in[TransmitterID.Tx2]}, {rxFreq_kHz}");
 								Thread.Sleep(100);
@@ -560,14 +561,14 @@ namespace Gardezo.BpimCore.Transceiver
 								// applied.
 								if (pimSweep.TxRange_kHz.Contains(sweptTxFreq))
 								{
-									Result?.Invoke(this, new PimSweepEventArgs(m_sweepNumber, progPC,  finished, rxFreq_kHz, nf, 0.0, txPowers_dBm, txFreqs_kHz_in));
+									Result?.Invoke(this, new PimSweepEventArgs(sweepNumber, progPC,  finished, rxFreq_kHz, nf, 0.0, txPowers_dBm, txFreqs_kHz_in));
 								}
 								else
 								{
 									finished = true;
 									m_transceiver.Logger?.LogDebug( "PIM Sweep is finished.");
 									m_running = false;
-									Result?.Invoke(this, new PimSweepEventArgs(m_sweepNumber, progPC, finished, rxFreq_kHz, nf, 0.0, txPowers_dBm, txFreqs_kHz_in));
+									Result?.Invoke(this, new PimSweepEventArgs(sweepNumber, progPC, finished, rxFreq_kHz, nf, 0.0, txPowers_dBm, txFreqs_kHz_in));
 									break;
 								}
 
@@ -635,7 +636,7 @@ namespace Gardezo.BpimCore.Transceiver
                         int pointIndex = 1;
                         try
                         {
-							while (m_running)
+							while (m_running && sweepNumber == m_sweepNumber)
 							{
 								m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] Rx Sweep point: {rxFreq}");
 								Thread.Sleep(100);
@@ -645,14 +646,14 @@ namespace Gardezo.BpimCore.Transceiver
 								// lies within the range, and that point carries finished.
 								if (rxSweep.RxRange_kHz.Contains(rxFreq + rxSweep.RxStep_kHz))
 								{
-									Result?.Invoke(this, new RxSweepEventArgs(m_sweepNumber, progPC, finished, rxFreq, nf, 0.0));
+									Result?.Invoke(this, new RxSweepEventArgs(sweepNumber, progPC, finished, rxFreq, nf, 0.0));
 								}
 								else
 								{
 									finished = true;
 									m_transceiver.Logger?.LogDebug("Rx Sweep is finished.");
 									m_running = false;
-									Result?.Invoke(this, new RxSweepEventArgs(m_sweepNumber, progPC, finished, rxFreq, nf, 0.0));
+									Result?.Invoke(this, new RxSweepEventArgs(sweepNumber, progPC, finished, rxFreq, nf, 0.0));
 									break;
 								}
 								rxFreq += rxSweep.RxStep_kHz;
