@@ -97,6 +97,17 @@ public class CalibrationTests
     }
 
     [Fact]
+    public void CalibrationTableOfTwoFrequenciesInterpolatesLinearly()
+    {
+        var c1 = new RefCalConstants(new ComplexNumber(0, 0), new ComplexNumber(1, 0), new ComplexNumber(0, 0));
+        var c2 = new RefCalConstants(new ComplexNumber(0.2, 0), new ComplexNumber(0.8, 0), new ComplexNumber(0.1, 0));
+        var mid = RefCalUtilities.Interpolate(1500, new List<double> { 1000, 2000 }, new List<RefCalConstants> { c1, c2 });
+        Assert.Equal(0.1, mid.A.Real, 9);
+        Assert.Equal(0.9, mid.B.Real, 9);
+        Assert.Equal(0.05, mid.C.Real, 9);
+    }
+
+    [Fact]
     public void Adf4350DecodesRegisterFields()
     {
         var adf = new Adf4350(new uint[] { 0x00010008, 0x00008011, 0x00004E42, 0x000004B3, 0x00EC803C, 0x00580005 });

@@ -43,6 +43,35 @@ public class BundleTests
         Assert.Contains("Hilltop 7", text);
         Assert.Contains("SN1001", text);
     }
+
+    [Fact]
+    public void SiteTestReport_OfPhotosOnly_PrintsTheirComments()
+    {
+        using var dir = new TempDir();
+        var bundle = new Bundle(dir["a"]);
+        bundle.Init();
+        bundle.AddImage(bundle.Report, Fixtures.Png(), "png", null, Fixtures.Time, "Mast base", new List<string>());
+        bundle.AddImage(bundle.Report, Fixtures.Png(), "png", null, Fixtures.Time.AddMinutes(1), "Feeder entry", new List<string>());
+        bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
+
+        string text = Fixtures.PdfText(dir["site.pdf"]);
+        Assert.Contains("Mast base", text);
+        Assert.Contains("Feeder entry", text);
+    }
+
+    [Fact]
+    public void SiteTestReport_PrintsDtfRangeInMetres()
+    {
+        using var dir = new TempDir();
+        var bundle = new Bundle(dir["a"]);
+        bundle.Init();
+        bundle.AddDtfResult(bundle.Report, "SN2002", "IVA-100", "FW 1.0", null, null, null, null, null, null, null, null,
+            new Gardezo.Platform.Range(1700000, 1800000), 201, 30, 0.82, "HANN", null, null, null, null,
+            null, Fixtures.Time, null, new List<string>(), null, new Gardezo.Platform.PointD(12, -20), Gardezo.Platform.Units.Unit.dB);
+        bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
+
+        Assert.Contains("30 m", Fixtures.PdfText(dir["site.pdf"]));
+    }
 }
 
 public class SignatureTests

@@ -27,6 +27,19 @@ public class ProductionTests
     }
 
     [Fact]
+    public void ProductionTestReport_PrintsToneFrequenciesInMHz()
+    {
+        using var dir = new TempDir();
+        var bundle = ProductionFixtures.ProductionBundle(dir["p"]);
+        bundle.GenerateProductionTestReport(0, dir["prod.pdf"], Orientation.Portrait, En, "Europe/London", 2, null, Unit.s, Unit.MHz, Unit.m);
+
+        string text = Fixtures.PdfText(dir["prod.pdf"]);
+        Assert.Matches(@"Minimum Frequency \(MHz\)\s+925 MHz", text);
+        Assert.Matches(@"Maximum Frequency \(MHz\)\s+960 MHz", text);
+        Assert.Contains("905 MHz", text);   // the IM5L frequency of step 2
+    }
+
+    [Fact]
     public void ProductionTestReport_UnsignedCalibration_ShowsInvalidCalibration()
     {
         using var dir = new TempDir();
@@ -59,5 +72,8 @@ public class ProductionTests
         Assert.Equal("Pass", summary.Cells[4, 5].Text);
         Assert.Equal("run2.pdf", summary.Cells[4, 6].Text);
         Assert.Equal(2, package.Workbook.Worksheets.Count);
+        var details = package.Workbook.Worksheets[2];
+        Assert.Equal("925 MHz", details.Cells[4, 9].Text);
+        Assert.Equal("890 MHz", details.Cells[4, 16].Text);
     }
 }

@@ -35,6 +35,14 @@ namespace Gardezo.Report.Version1
 
 		public double RTFRange_m { get; set; }
 
+		public string TxPort { get; set; }
+		public string RxPort { get; set; }
+
+		/// <summary>
+		///   True when every setting still has the value a new State gives it.
+		/// </summary>
+		public bool IsEmpty => Equals(new State());
+
 		public State()
 		{
 			ID = Guid.NewGuid();
@@ -60,7 +68,7 @@ namespace Gardezo.Report.Version1
 				&& other.Product == Product && other.Band == Band
 				&& other.PowerSetpoint1_dBm == PowerSetpoint1_dBm && other.PowerSetpoint2_dBm == PowerSetpoint2_dBm
 				&& other.Tx1Enabled == Tx1Enabled && other.Tx2Enabled == Tx2Enabled
-				&& other.RTFRange_m == RTFRange_m;
+				&& other.RTFRange_m == RTFRange_m && other.TxPort == TxPort && other.RxPort == RxPort;
 		}
 
 		public override int GetHashCode()

@@ -74,7 +74,7 @@ namespace Gardezo.Platform.Calibration
                             y[1] = yv[i + 1];
                             y[2] = yv[i + 2];
                         }
-                        else
+                        else if (i > 0)
                         {
                             x[0] = xv[i - 1];
                             x[1] = xv[i];
@@ -87,7 +87,7 @@ namespace Gardezo.Platform.Calibration
 						// Given certain intervals, the paraboloic fit can fail spectactularly
                         double relativeSeparation = Math.Abs((x[2] - x[1]) / (x[1] - x[0]));
 
-                        if (relativeSeparation < 0.2 || relativeSeparation > 5.0)
+                        if (N < 3 || relativeSeparation < 0.2 || relativeSeparation > 5.0)
                         {
                             double relPos = (xpt - xv[i]) / (xv[i + 1] - xv[i]);
 

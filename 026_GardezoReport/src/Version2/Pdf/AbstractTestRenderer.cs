@@ -121,10 +121,11 @@ namespace Gardezo.Report.Version2.Pdf
 				tcArray_portrait.AddRange(columns_portrait.Item1);
 				var tc_array_portrait = tcArray_portrait.ToArray();
 				// The first width is the location column. It has width 0 in non-certificate
-				// reports, so that column is hidden there.
+				// reports, so that column is hidden there, unless it is the only column (a group
+				// with no test, such as photos).
 				var test_column_widths_portrait = new float[tc_array_portrait.Length];
 
-				if (style.TestReportType == ReportType.Cert)
+				if (style.TestReportType == ReportType.Cert || tc_array_portrait.Length == 1)
 				{
 					test_column_widths_portrait[0] = 1f;
 				}

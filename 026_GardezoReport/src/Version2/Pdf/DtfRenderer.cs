@@ -267,7 +267,7 @@ namespace Gardezo.Report.Version2.Pdf
             data[row, col++] = sf.FormatVelocityFactor(state.VF);
             if (state.Limits.Count == 0)
             {
-                data[row, col++] = sf.FormatDistance(state.Distance_m);
+                data[row, col++] = sf.FormatDistance(state);
                 data[row, col++] = style.CreateSuperSub(sf.FormatRefCo(result.Maximum, result.Unit, state.TestType, result.Unit, true), sf.FormatDistance(result.Maximum));
             }
             else

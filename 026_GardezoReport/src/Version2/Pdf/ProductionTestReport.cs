@@ -252,9 +252,9 @@ namespace Gardezo.Report.Version2.Pdf
 
       var summaryTable = m_style.CreateTable(m_sf.T("Report_TestSummary").ToUpper(m_sf.Culture), 2);
       m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_NumberOfTestSteps"), m_style.TH), count.ToString() });
-      m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_Transmitter1MinimumFrequency_MHz"), m_style.TH), m_sf.FormatFrequency(minStimulus) });
+      m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_Transmitter1MinimumFrequency_MHz"), m_style.TH), m_sf.FormatFrequency(minStimulus, Unit.kHz) });
       m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_Transmitter1MaximumPower_dBm"), m_style.TH), t1maxPower });
-      m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_Transmitter2MaximumFrequency_MHz"), m_style.TH), m_sf.FormatFrequency(maxStimulus) });
+      m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_Transmitter2MaximumFrequency_MHz"), m_style.TH), m_sf.FormatFrequency(maxStimulus, Unit.kHz) });
       m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_Transmitter2MaximumPower_dBm"), m_style.TH), t2maxPower });
       m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("Report_LowestPIMOrder"), m_style.TH), pim });
       m_style.AddTableRow(summaryTable, new object[] { new Phrase(m_sf.T("PeakPIM"), m_style.TH), peak });

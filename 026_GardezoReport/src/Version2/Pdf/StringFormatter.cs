@@ -172,11 +172,11 @@ namespace Gardezo.Report.Version2.Pdf
         #endregion
 
         #region Frequency methods
-        public string FormatFrequency(double? value)
+        public string FormatFrequency(double? value, Unit? inputUnit = null)
         {
             if (value.HasValue)
             {
-                return m_freqUnit.ConvertAndFormat(value.Value, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
+                return m_freqUnit.ConvertAndFormat(value.Value, inputUnit ?? Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
             }
             else
             {
@@ -189,20 +189,20 @@ namespace Gardezo.Report.Version2.Pdf
 	        return FormatFrequency(value?.X);
         }
 
-        public string FormatFrequency(Range value)
+        public string FormatFrequency(Range value, Unit? inputUnit = null)
         {
             if (value is not null)
             {
                 // A zero-span range is printed as a single frequency instead of "x-x".
                 if (value.Span == 0)
                 {
-                    return FormatFrequency(value.Start);
+                    return FormatFrequency(value.Start, inputUnit);
                 }
                 else
                 {
                     // The range is printed as start and end joined by "-", converted to the
                     // configured frequency unit.
-                    return m_freqUnit.ConvertAndFormat(value, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, RANGE_SEPERATOR, WHITE_SPACE);
+                    return m_freqUnit.ConvertAndFormat(value, inputUnit ?? Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, RANGE_SEPERATOR, WHITE_SPACE);
                 }
             }
             else
@@ -214,9 +214,9 @@ namespace Gardezo.Report.Version2.Pdf
         public string FormatToneFrequencies(State state, string delim = WHITE_SPACE)
         {
             return string.Format("{0}{1}{2}",
-                FormatFrequency(state.F1_kHz.FirstOrDefault()),
+                FormatFrequency(state.F1_kHz.FirstOrDefault(), Unit.kHz),
                 delim,
-                FormatFrequency(state.F2_kHz.FirstOrDefault()));
+                FormatFrequency(state.F2_kHz.FirstOrDefault(), Unit.kHz));
         }
 
         public string FormatRxFrequency(Limit limit, State state, string delim = WHITE_SPACE)
@@ -229,7 +229,7 @@ namespace Gardezo.Report.Version2.Pdf
 
             string rxFreqStr = string.Join(delim, state.Rx_kHz.Select((r) =>
             {
-                return FormatFrequency(r);
+                return FormatFrequency(r, Unit.kHz);
             }));
 
             // No receive frequencies means the receive band is unrestricted, which is reported as
@@ -251,7 +251,7 @@ namespace Gardezo.Report.Version2.Pdf
 
             return string.Join(delim, state.Rx_kHz.Select((r) =>
             {
-                return FormatFrequency(r);
+                return FormatFrequency(r, Unit.kHz);
             }));
         }
 
@@ -659,11 +659,11 @@ namespace Gardezo.Report.Version2.Pdf
         #endregion
 
         #region Distance methods
-        public string FormatDistance(double? value)
+        public string FormatDistance(double? value, Unit? inputUnit = null)
         {
             if (value.HasValue)
             {
-                return (m_distUnit.ConvertAndFormat(value.Value, Bundle.BaseDistUnit, m_distanceDecimalPlaces, this.T, m_culture, WHITE_SPACE));
+                return (m_distUnit.ConvertAndFormat(value.Value, inputUnit ?? Bundle.BaseDistUnit, m_distanceDecimalPlaces, this.T, m_culture, WHITE_SPACE));
             }
             else
             {
@@ -697,7 +697,7 @@ namespace Gardezo.Report.Version2.Pdf
 
         public string FormatDistance(State state)
         {
-            return FormatDistance(state.Distance_m);
+            return FormatDistance(state.Distance_m, Unit.m);
         }
         #endregion
 

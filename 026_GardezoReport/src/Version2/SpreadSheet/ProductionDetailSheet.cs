@@ -154,9 +154,9 @@ namespace Gardezo.Report.Version2.SpreadSheet
                     // Band
                     m_detailsSheet.Cells[rowNum, 8].Value = state.Band;
                     // Freq Transmitter1
-                    m_detailsSheet.Cells[rowNum, 9].Value = m_stringFormatter.FormatFrequency(state.F1_kHz.FirstOrDefault());
+                    m_detailsSheet.Cells[rowNum, 9].Value = m_stringFormatter.FormatFrequency(state.F1_kHz.FirstOrDefault(), Unit.kHz);
                     // Freq Transmitter2
-                    m_detailsSheet.Cells[rowNum, 10].Value = m_stringFormatter.FormatFrequency(state.F2_kHz.FirstOrDefault());
+                    m_detailsSheet.Cells[rowNum, 10].Value = m_stringFormatter.FormatFrequency(state.F2_kHz.FirstOrDefault(), Unit.kHz);
                     // Power Setpoint Transmitter1
                     m_detailsSheet.Cells[rowNum, 11].Value = m_stringFormatter.FormatPower(state.P1SP_dBm, Unit.dBm, state.TestType, Unit.dBm, false);
                     // Power Setpoint Transmitter2

@@ -152,7 +152,7 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
                   TraceData td = new TraceData
                      (
                      MeasurementType.Undefined ,
-                     Unit.dBm ,
+                     Unit.m ,
                      null ,
                      new SortedList<double , ComplexNumber>
                          (
