@@ -236,6 +236,37 @@ namespace Gardezo.UnifyApi
         /// Max number of trace markers, 6
         /// </remarks>
         public IList<Marker> Markers { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the trace is valid; a trace sent with false is
+        /// refused.
+        /// </summary>
+        public bool? IsValid { get; set; }
+
+        /// <summary>
+        /// Gets or sets the position of the first RF port in the instrument's port list (0-based).
+        /// </summary>
+        public int? Port1Index { get; set; }
+
+        /// <summary>
+        /// Gets or sets the position of the second RF port in the instrument's port list (0-based).
+        /// </summary>
+        public int? Port2Index { get; set; }
+
+        /// <summary>
+        /// Gets or sets the colour the trace is drawn in.
+        /// </summary>
+        public Color Color { get; set; }
+
+        /// <summary>
+        /// Gets or sets the offset added to the trace's results, in dB.
+        /// </summary>
+        public double? Offset_dB { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the trace is enabled (shown on the plot).
+        /// </summary>
+        public bool? Enabled { get; set; }
     }
 
     /// <summary>
@@ -252,5 +283,11 @@ namespace Gardezo.UnifyApi
         /// Gets or sets a value indicating whether the trace limit is enabled.
         /// </summary>
         public bool? Enabled { get; set; }
+
+        /// <summary>
+        /// Gets or sets the version of the limit that the trace is to use, in the form
+        /// "major[.minor...]" (e.g. "2" or "1.3").
+        /// </summary>
+        public string LimitVersion { get; set; }
     }
 }

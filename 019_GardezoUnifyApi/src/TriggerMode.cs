@@ -20,6 +20,11 @@ namespace Gardezo.UnifyApi
         /// <summary>
         /// Run selected tests continuously.
         /// </summary>
-        SelectedContinuous
+        SelectedContinuous,
+
+        /// <summary>
+        /// Run a test only when it is started; a new test keeps its own trigger.
+        /// </summary>
+        Manual
     }
 }

@@ -95,3 +95,63 @@ public class ApiStateTests : IDisposable
         Assert.Contains(name, states[2].Select(t => (string)t));
     }
 }
+
+public class ApiTestConfigurationTests : IDisposable
+{
+    private readonly ApiTests m_api = new();
+    public void Dispose() => m_api.Dispose();
+
+    private string NewLimit(LimitType type)
+    {
+        var limit = JObject.FromObject(new Limit { Name = type.ToString(), Type = type, MeasurementType = MeasurementType.ReturnLoss, Y = -15, YUnit = Unit.dB });
+        var reply = m_api.CallPublic("l", "ConfigureLimit", limit, (int)ConfigurationMode.Create);
+        Assert.True((bool)reply[2]["Success"], reply.ToString());
+        return (string)reply[2]["Limit"]["Id"];
+    }
+
+    [Fact]
+    public void ATestWithTwoTracesLimitsAndMarkersIsReadBack()
+    {
+        var maxId = NewLimit(LimitType.Maximum);
+        var minId = NewLimit(LimitType.Minimum);
+        var name = "Api test " + Guid.NewGuid().ToString("N")[..6];
+        var test = new Test
+        {
+            Name = name,
+            Traces = new List<Trace>
+            {
+                new() { Id = "Tr1", MeasurementType = MeasurementType.ReturnLoss,
+                    TraceLimits = new List<TraceLimit> { new() { Limit = new Limit { Id = maxId }, Enabled = true, LimitVersion = "1" } },
+                    Markers = new List<Marker> { new() { Id = "1", Type = MarkerType.Peak, SearchType = MarkerSearchType.EntireTrace } } },
+                new() { Id = "Tr2", MeasurementType = MeasurementType.ReturnLoss,
+                    TraceLimits = new List<TraceLimit> { new() { Limit = new Limit { Type = LimitType.Minimum }, Enabled = true } } },
+            }
+        };
+        var configured = m_api.CallPublic("c", "ConfigureTest", JObject.FromObject(test), (int)ConfigurationMode.Create);
+        Assert.Equal(2, (int)configured[0]);
+
+        var read = m_api.CallPublic("g", "GetTests")[2].Single(t => (string)t["Test"]["Name"] == name)["Test"];
+        var traces = (JArray)read["Traces"];
+        Assert.Equal(Gardezo.UnifyShared.Models.UserStateModel.MaxOpenTraces, traces.Count);
+        bool Enabled(JToken trace, string id) => trace["TraceLimits"].Any(l => (string)l["Limit"]["Id"] == id && (bool)l["Enabled"]);
+        Assert.True(Enabled(traces[0], maxId));
+        Assert.False(Enabled(traces[0], minId));
+        Assert.True(Enabled(traces[1], minId));
+        Assert.False(Enabled(traces[1], maxId));
+
+        var markers = (JArray)traces[0]["Markers"];
+        Assert.Equal(4, markers.Count);
+        Assert.Equal("Mkr_1", (string)markers[0]["Id"]);
+        Assert.Equal(nameof(MarkerType.Peak), (string)markers[0]["Type"]);
+        Assert.Equal("", (string)markers[1]["Id"]);
+    }
+
+    [Fact]
+    public void AnInvalidTraceIsRefused()
+    {
+        var test = new Test { Name = "Invalid", Traces = new List<Trace> { new() { Id = "Tr1", IsValid = false } } };
+        var reply = m_api.CallPublic("c", "ConfigureTest", JObject.FromObject(test), (int)ConfigurationMode.Create);
+        Assert.False((bool)reply[2]["Success"]);
+        Assert.Contains("Cannot set value 'null' to non-nullable type 'Gardezo.UnifyApi.Trace.InstrumentType'", reply[2]["ErrorMessages"].Select(m => (string)m));
+    }
+}

@@ -120,6 +120,10 @@ namespace Gardezo.UnifyShared.Api
             }
         }
 
+        public static MarkerType FromUnifyApi(this UApi.MarkerType? type, UApi.MarkerSearchType? searchType = null) => type.Value.FromUnifyApi(searchType);
+
+        public static OxyPlot.OxyColor PlatformFromUnifyApi(this UApi.Color color) => OxyPlot.OxyColor.FromRgb(color.R, color.G, color.B);
+
         public static UApi.Limit ToUnifyApi(this Limit limit) => new UApi.Limit
         {
             Id = limit.Id,

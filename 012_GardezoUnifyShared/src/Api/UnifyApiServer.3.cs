@@ -348,6 +348,10 @@ namespace Gardezo.UnifyShared.Api
             ModeModel modeModel = null;
             ModeViewModel modeViewModel = null;
 
+            // Cache markers so we can parse them later if needed
+            var reference1Markers = new List<(String markerId, String reference, String chartAxis)>();
+            var reference2Markers = new List<(String markerId, String reference, String chartAxis)>();
+
             // All view-model changes run on the main thread. Wait blocks this API call until they
             // finish, so the result reflects the applied state.
             AppResources.MainThreadDispatcher.Invoke(() =>
@@ -360,9 +364,8 @@ namespace Gardezo.UnifyShared.Api
                 {
                     // okay, we can't identify our test, so we have to make a new one
 
-                    modeModel = new ModeModel(m_configurationManager.AppState, m_userState, null);
-                    modeModel.AddChannel(new ChannelModel(modeModel, 1));
-                    modeViewModel = m_userState.AddMode(modeModel);
+                    modeViewModel = m_userState.AddMode(TriggerMode.Manual);
+                    modeModel = modeViewModel.Model;
                     RecycleTest(modeViewModel);
                     // Naming order is the supplied Name first, then a non-empty Id, then a
                     // timestamped "API Test" name. Clearing the name first discards the "API Test"
@@ -383,18 +386,29 @@ namespace Gardezo.UnifyShared.Api
                     }
                 }
 
+                m_userState.ModeTitle = modeViewModel.Name;
                 if (test.TriggerMode != null) modeViewModel.Model.Trigger = ((TriggerMode)test.TriggerMode).FromUnifyApi();
-                if (test.Tags != null) { modeViewModel.Model.Tags.Clear(); foreach (var tag in test.Tags) modeViewModel.Model.Tags.Add(tag); }
-                if (test.Subplots != null) modeViewModel.Model.Channels[0].Subplots = (int)test.Subplots;
+                if (test.Tags != null) modeViewModel.TagsViewModel.Tags = test.Tags.Select(t => new TagViewModel(new TagModel(t))).ToObservableCollection();
+                if (test.Subplots != null) modeViewModel.Subplots = (int)test.Subplots;
 
                 var needToLoopAgain = new List<(TraceViewModel, String)>();
 
-
-                // The channel is padded up to the 8 traces a test may hold, so that every incoming
-                // index has a view-model trace to pair with.
-                while (modeViewModel.Channels[0].Traces.Count < 8)
+                // Limit version strings are checked only when the request holds more than one
+                // trace.
+                if (test.Traces != null && test.Traces.Count > 1)
                 {
-                    modeViewModel.Channels[0].AddTrace();
+                    foreach (var trace in test.Traces)
+                    {
+                        ((List<string>)result.ErrorMessages).AddRange(CheckLimitVersionString(trace.TraceLimits));
+                    }
+                }
+
+
+                // The channel is padded up to UserStateModel.MaxOpenTraces, so that every incoming
+                // index has a view-model trace to pair with.
+                while (modeViewModel.Channels[0].Traces.Count < UserStateModel.MaxOpenTraces)
+                {
+                    modeViewModel.AddTrace();
                 }
 
                 //
@@ -419,9 +433,22 @@ namespace Gardezo.UnifyShared.Api
                     // Id, or a slot past the end of the incoming list, is reset to defaults and
                     // keeps its position index as its Id.
                     bool isUnassignedApiTrace = isUnassigned || !test.Traces[i].Id.StartsWith("Tr");
-                    if (isUnassignedApiTrace)
+                    // A trace flagged IsValid false adds an error and is neither configured nor
+                    // reset.
+                    if (!isUnassigned && test.Traces[i].IsValid != null && !((bool)test.Traces[i].IsValid))
                     {
-                        RecycleTrace(modeViewModel.Channels[0].Traces[i]);
+                        result.ErrorMessages.Add("Cannot set value 'null' to non-nullable type 'Gardezo.UnifyApi.Trace.InstrumentType'");
+                    }
+                    else
+                        if (isUnassignedApiTrace)
+                    {
+                        var traceModel = modeModel.AddTrace();
+                        var channel = modeViewModel.Channels[0];
+                        var traceViewModel = channel.Traces.FirstOrDefault(t => t.Model == traceModel);
+
+                        RecycleTrace(traceViewModel);
+                        traceViewModel.Id = i.ToString();
+                        traceViewModel.Name = traceModel.Id;
                     }
                 }
 
@@ -444,22 +471,31 @@ namespace Gardezo.UnifyShared.Api
                     // Trace Properties
                     //
 
+                    var wasApiProduct = FSettings.IsApiProduct;
+                    // A product not already selected is added to the trace's product list. If the
+                    // previous product was itself added by the API, it is removed first, so at
+                    // most one API product is kept.
                     var apiProduct = test.Traces[outIter].ProductName;
                     if ((apiProduct != null) && (apiProduct != traceViewModel.Product))
-                        traceViewModel.Product = apiProduct;
+                    {
+                        if (wasApiProduct)
+                            traceViewModel.Products.Remove(traceViewModel.Product);
+                        FSettings.IsApiProduct = true;
+                        traceViewModel.Products.Add(apiProduct);
+                    }
 
-                    // Ports are numbered as GetTest reports them: the first is Port1, the second Port2.
-                    var ports = test.Traces[outIter].Ports;
-                    if (ports != null && ports.Count > 0) traceViewModel.Port1 = traceViewModel.Ports.FirstOrDefault(p => p.Name == UserStateModel.PortNumberToName(ports[0]));
-                    if (ports != null && ports.Count > 1) traceViewModel.Port2 = traceViewModel.Ports.FirstOrDefault(p => p.Name == UserStateModel.PortNumberToName(ports[1]));
+                    if (test.Traces[outIter].Id != null) traceViewModel.Id = test.Traces[outIter].Id;
+                    if (test.Traces[outIter].Port1Index != null) traceViewModel.Port1Index = (int)test.Traces[outIter].Port1Index;
+                    if (test.Traces[outIter].Port2Index != null) traceViewModel.Port2Index = (int)test.Traces[outIter].Port2Index;
                     // An instrument type whose name has no matching enum value leaves the current
                     // type unchanged.
                     if (test.Traces[outIter].InstrumentType != null) traceViewModel.InstrumentType = Enum.TryParse<Gardezo.UnifyShared.Enums.InstrumentType>(((Gardezo.UnifyApi.InstrumentType)test.Traces[outIter].InstrumentType).ToString(), out var instrumentType) ? instrumentType : traceViewModel.InstrumentType;
                     if (test.Traces[outIter].InstrumentModel != null) traceViewModel.InstrumentModel = test.Traces[outIter].InstrumentModel;
                     if (test.Traces[outIter].MeasurementType != null) traceViewModel.Type = ((Gardezo.UnifyApi.MeasurementType)test.Traces[outIter].MeasurementType).FromUnifyApi();
+                    if (test.Traces[outIter].Color != null) traceViewModel.Color = ((Gardezo.UnifyApi.Color)test.Traces[outIter].Color).PlatformFromUnifyApi();
                     // Incoming tags are placed ahead of existing tags. Existing tags are kept, and
                     // duplicates are not removed.
-                    if (test.Traces[outIter].Tags != null) { var existing = traceViewModel.Model.Tags.ToList(); traceViewModel.Model.Tags.Clear(); foreach (var tag in test.Traces[outIter].Tags.Concat(existing)) traceViewModel.Model.Tags.Add(tag); }
+                    if (test.Traces[outIter].Tags != null) traceViewModel.Tags = traceViewModel.Tags == null ? test.Traces[outIter].Tags.ToObservableCollection() : test.Traces[outIter].Tags.Concat(traceViewModel.Tags).ToObservableCollection();
                     // This converts a 1-based API group to the model's 0-based group. An API group
                     // of 0 would become -1.
                     if (test.Traces[outIter].Group != null) traceViewModel.Model.Group = (Int32)(test.Traces[outIter].Group - 1);
@@ -475,20 +511,103 @@ namespace Gardezo.UnifyShared.Api
                         limitModel.IsEnabled = false;
                     }
 
+                    bool hasLimitIds = false;
+
+                    int foundNext = 0;
+                    bool hasLimitVersions = false;
                     if ((test.Traces[outIter].TraceLimits != null) && (traceViewModel.Limits != null))
                     {
-                        // Each incoming limit is matched by Id, or by its fields when it has none
-                        // (FindMatchingLimit), and enabled as requested.
-                        foreach (var traceLimit in test.Traces[outIter].TraceLimits)
+                        var limitsList = test.Traces[outIter].TraceLimits.ToList();
+
+                        for (int i3 = 0; i3 < limitsList.Count; ++i3)
                         {
-                            if (traceLimit?.Limit == null) continue;
-                            var limitViewModel = FindMatchingLimit(traceLimit.Limit, traceViewModel);
-                            if (limitViewModel == null)
+                            var traceLimit = limitsList[i3];
+                            if (traceLimit == null) continue;
+                            if (string.IsNullOrEmpty(traceLimit.Limit.Id)) continue;
+                            try
                             {
-                                result.ErrorMessages.Add("Unable to find matching limit.\n");
-                                continue;
+                                modeModel.Limits.IfFirst(l => l.Id == traceLimit.Limit.Id, limitModel =>
+                                {
+                                    traceViewModel.SelectedLimit = traceViewModel.Limits.First(l => l.Model == limitModel);
+                                    traceViewModel.SelectedLimit.IsEnabled = (bool)traceLimit.Enabled;
+
+                                    hasLimitIds = true;
+                                });
+
+                                hasLimitVersions = true;
+
+                                var limit = limitsList[i3];
+
+                                traceViewModel.LimitVersions.Add(new LimitVersionViewModel(limit.LimitVersion));
                             }
-                            limitViewModel.IsEnabled = traceLimit.Enabled ?? true;
+                            catch (Exception e)
+                            {
+                                result.ErrorMessages.Add(e.ToString());
+                            }
+                            // Every entry that reaches this point is removed, including ones whose
+                            // lookup threw. Entries skipped above for being null or having an
+                            // empty Limit.Id stay in limitsList for the type-matching pass below.
+                            // The decrement keeps i3 on the element that shifted into the removed
+                            // slot.
+                            limitsList.RemoveAt(i3);
+                            --i3;
+                        }
+
+                        // Limit versions are applied only when at least one incoming limit matched
+                        // a limit Id on the mode. Otherwise the remaining entries are matched by
+                        // limit type.
+                        if (hasLimitIds)
+                        {
+                            foreach (var limitVersion in traceViewModel.LimitVersions)
+                            {
+                                traceViewModel.SelectLimitVersion(limitVersion, true);
+                            }
+                        }
+                        else if (limitsList.Count > 0)
+                        {
+                            foreach (var traceLimit in limitsList)
+                            {
+                                if (traceLimit == null) continue;
+
+                                if (traceLimit.Limit != null)
+                                {
+                                    // foundNext carries over between entries, so each type match
+                                    // searches from where the previous one stopped and only
+                                    // considers limits that are not enabled. For example, two
+                                    // incoming entries of the same type take two different limits.
+                                    foundNext = traceViewModel.Limits.FoundNextMatchingLimit(foundNext, (m, t) => m.IsEnabled == false && (t != null) && PointLimitViewModel.NonSpecializedLimitType(m) == ((LimitType)traceLimit.Limit.Type));
+
+                                    // foundNext equal to Limits.Count means no matching limit was
+                                    // found, and the entry is ignored.
+                                    if (foundNext < traceViewModel.Limits.Count)
+                                    {
+                                        var limitViewModel = traceViewModel.Limits[foundNext];
+
+                                        if (limitViewModel != null)
+                                        {
+                                            if (traceLimit == null)
+                                                limitViewModel.IsEnabled = false;
+                                            else
+                                            {
+                                                traceViewModel.SelectedLimit = limitViewModel;
+                                                traceViewModel.SelectedLimit.IsEnabled = (bool)traceLimit.Enabled;
+                                            }
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    result.ErrorMessages.Add("Unable to find matching limit.\n");
+                                }
+                            }
+
+                            // Every limit on the trace is set to its latest version here. This
+                            // pass is separate from the versions that were supplied by Id.
+                            foreach (var limitViewModel in traceViewModel.Limits)
+                            {
+                                traceViewModel.SelectedLimit = limitViewModel;
+                                traceViewModel.SelectLimitVersion(limitViewModel.Model.LatestVersion, true);
+                            }
                         }
                     }
 
@@ -496,21 +615,96 @@ namespace Gardezo.UnifyShared.Api
                     // Markers
                     //
 
+                    var myMarkers = traceViewModel.GetMarkers();
+                    // Each configured trace is normalised to exactly four markers, so that
+                    // incoming markers have slots to fill.
+                    if (myMarkers != null)
+                    {
+                        // remove everything above 4
+                        while (myMarkers.Count > 4 )
+                        {
+                            traceViewModel.DeleteMarker(myMarkers.Last());
+                        }
+
+                        // add 0 to 4 markers
+                        while (myMarkers.Count < 4 )
+                        {
+                            traceViewModel.AddMarker();
+
+                        }
+
+                    }
+
                     if (test.Traces[outIter].Markers != null)
                     {
-                        // Incoming markers fill the trace's markers in order.
-                        int markerIndex = 0;
                         foreach (var marker in test.Traces[outIter].Markers)
                         {
                             if (marker == null) continue;
-                            if (markerIndex >= traceViewModel.Model.Markers.Count) break;
-                            var markerModel = traceViewModel.Model.Markers[markerIndex++];
 
+                            // An incoming marker first takes the first free slot, meaning a marker
+                            // whose Id is empty. If there is none, it reuses the slot already
+                            // carrying "Mkr_" plus its Id. If neither exists, the marker is
+                            // dropped.
+                            var markerModel = traceViewModel.Model.Markers.FirstOrDefault(marker => marker.Id == "");
+                            if ( (markerModel == null) )
+                            {
+                                foreach (var ourMarker in traceViewModel.Model.Markers )
+                                {
+                                    if (ourMarker.Id == $"Mkr_{marker.Id}")
+                                    {
+                                        markerModel = ourMarker;
+                                        break;
+                                    }
+                                }
+                            }
+                            if ( (markerModel == null) )
+                                continue;
+
+                            // Marker Ids are stored with a "Mkr_" prefix. For example, API Id "1"
+                            // becomes "Mkr_1", and that prefixed form is what the reuse lookup
+                            // above compares against.
+                            if (marker.Id != null) markerModel.Id = $"Mkr_{marker.Id}";
                             if (marker.IsVisible != null) markerModel.IsVisible = (bool)marker.IsVisible;
                             if (marker.Type != null) markerModel.Type = ((Gardezo.UnifyApi.MarkerType)marker.Type).FromUnifyApi(marker.SearchType);
                             if (marker.YThreshold != null) markerModel.YValue = (System.Double)marker.YThreshold;
                             if (marker.XTarget != null) { markerModel.XValue = (double)marker.XTarget; }
-                            if (marker.YTarget != null) { markerModel.YValue = (double)marker.YTarget; }
+
+                            // This assumes traceViewModel.Markers is index-aligned with
+                            // Model.Markers.
+                            int markerModelIndex = traceViewModel.Model.Markers.IndexOf(markerModel);
+                            var currentMarker = traceViewModel.Markers[markerModelIndex];
+
+                            var marker2d = marker as Gardezo.UnifyApi.Marker2D;
+                            if (marker2d != null)
+                            {
+                                // A Scope of true makes the marker local, meaning not global. A
+                                // Scope of false makes it global.
+                                if (marker2d.Scope != null) { currentMarker.IsGlobal = ((bool)marker2d.Scope) ? false : true; }
+                            }
+
+                            var reference1 = marker.Reference1;
+                            var reference2 = marker.Reference2;
+
+                            if (!string.IsNullOrEmpty(reference1))
+                            {
+                                // References are only cached here, keyed by the stored marker Id,
+                                // because the marker they point at may not be configured yet at
+                                // this point.
+                                reference1Markers.Add((markerModel.Id, reference1, marker.ChartAxis));
+                            }
+
+                            if (!string.IsNullOrEmpty(reference2))
+                            {
+                                reference2Markers.Add((markerModel.Id, reference2, marker.ChartAxis));
+                            }
+
+                            // A type parsed from the marker overrides the Type that was set on the
+                            // model above. XTarget and YTarget are applied last, to the view-model
+                            // marker.
+                            var parsedMarkerType = marker.Parse();
+                            if (parsedMarkerType != null) { currentMarker.Type = parsedMarkerType.FromUnifyApi(); }
+                            if (marker.XTarget != null) { currentMarker.XValue = (double)marker.XTarget; }
+                            if (marker.YTarget != null) { currentMarker.YValue = (double)marker.YTarget; }
                         }
                     }
 
@@ -556,8 +750,11 @@ namespace Gardezo.UnifyShared.Api
                                         xAxis.Minimum = (double)test.Traces[outIter].XAxis.Range.Start;
                                         xAxis.Maximum = (double)test.Traces[outIter].XAxis.Range.End;
 
-                                        // The view is zoomed to the new range.
-                                        xAxis.Model.Axis.Zoom(xAxis.Minimum, xAxis.Maximum);
+                                        // Only set the view max and min if they are within the settable range
+                                        if ((xAxis.AxisComponent.Maximum <= xAxis.Maximum) && (xAxis.AxisComponent.Maximum >= xAxis.Minimum))
+                                            xAxis.AxisComponent.ViewMaximum = xAxis.Maximum;
+                                        if ((xAxis.AxisComponent.Minimum <= xAxis.Maximum) && (xAxis.AxisComponent.Minimum >= xAxis.Minimum))
+                                            xAxis.AxisComponent.ViewMinimum = xAxis.Minimum;
                                     }
                                 }
                                 else
@@ -602,8 +799,11 @@ namespace Gardezo.UnifyShared.Api
                                         yAxis.Minimum = (double)test.Traces[outIter].YAxis.Range.Start;
                                         yAxis.Maximum = (double)test.Traces[outIter].YAxis.Range.End;
 
-                                        // The view is zoomed to the new range.
-                                        yAxis.Model.Axis.Zoom(yAxis.Minimum, yAxis.Maximum);
+                                        // Only set the view max and min if they are within the settable range
+                                        if ((yAxis.AxisComponent.Maximum <= yAxis.Maximum) && (yAxis.AxisComponent.Maximum >= yAxis.Minimum))
+                                            yAxis.AxisComponent.ViewMaximum = yAxis.Maximum;
+                                        if ((yAxis.AxisComponent.Minimum <= yAxis.Maximum) && (yAxis.AxisComponent.Minimum >= yAxis.Minimum))
+                                            yAxis.AxisComponent.ViewMinimum = yAxis.Minimum;
                                     }
 
                                 }
@@ -626,14 +826,14 @@ namespace Gardezo.UnifyShared.Api
                     if (test.Traces[outIter].Tx1PowerSetpoint_dBm != null) traceViewModel.PowerSetpoint1_dBm = (System.Double)test.Traces[outIter].Tx1PowerSetpoint_dBm;
                     if (test.Traces[outIter].Tx2PowerSetpoint_dBm != null) traceViewModel.PowerSetpoint2_dBm = (System.Double)test.Traces[outIter].Tx2PowerSetpoint_dBm;
                     if (test.Traces[outIter].TimeMode != null) traceViewModel.TimeMode = (System.Boolean)test.Traces[outIter].TimeMode;
+                    if (test.Traces[outIter].Offset_dB != null) traceViewModel.Offset_dB = (System.Double)test.Traces[outIter].Offset_dB;
                     if (test.Traces[outIter].RxBandName != null) traceViewModel.RxBand = (System.String)test.Traces[outIter].RxBandName;
                     if (test.Traces[outIter].RxFrequencyStep_kHz != null) traceViewModel.RxSweepStep = (System.Double)test.Traces[outIter].RxFrequencyStep_kHz;
                     // A range that is present but missing Start or End throws at the cast.
-                    // Ranges arrive in kHz; the view model holds them in its frequency unit.
-                    var rxRange = test.Traces[outIter].RxFrequencyRange_kHz ?? test.Traces[outIter].FrequencyRange_kHz;
-                    if (rxRange != null) { traceViewModel.StartFrequency = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)rxRange.Start, Unit.kHz); traceViewModel.StopFrequency = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)rxRange.End, Unit.kHz); }
-                    if (test.Traces[outIter].Tx1FrequencyRange_kHz != null) { traceViewModel.TxStartFrequency1 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.Start, Unit.kHz); traceViewModel.TxStopFrequency1 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.End, Unit.kHz); }
-                    if (test.Traces[outIter].Tx2FrequencyRange_kHz != null) { traceViewModel.TxStartFrequency2 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.Start, Unit.kHz); traceViewModel.TxStopFrequency2 = Units.Convert(traceViewModel.FrequencyUnit, (System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.End, Unit.kHz); }
+                    if (test.Traces[outIter].RxFrequencyRange_kHz != null) traceViewModel.SetRxFrequencyRange((System.Double)test.Traces[outIter].RxFrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].RxFrequencyRange_kHz.End);
+                    if (test.Traces[outIter].FrequencyRange_kHz != null) traceViewModel.SetFrequencyRange((System.Double)test.Traces[outIter].FrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].FrequencyRange_kHz.End);
+                    if (test.Traces[outIter].Tx1FrequencyRange_kHz != null) traceViewModel.SetTx1FrequencyRange((System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].Tx1FrequencyRange_kHz.End);
+                    if (test.Traces[outIter].Tx2FrequencyRange_kHz != null) traceViewModel.SetTx2FrequencyRange((System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].Tx2FrequencyRange_kHz.End);
                     if (test.Traces[outIter].VelocityFactor != null) traceViewModel.DTFVelocityFactor = (System.Double)test.Traces[outIter].VelocityFactor;
                     if (test.Traces[outIter].NumPoints != null) traceViewModel.NumPoints = (Int32)test.Traces[outIter].NumPoints;
 
@@ -644,16 +844,12 @@ namespace Gardezo.UnifyShared.Api
                         // as an error.
                         if (traceViewModel.TraceMath.Description != test.Traces[outIter].TraceMath)
                         {
-                            var traceMath = traceViewModel.TraceMathOptions.FirstOrDefault(o => o.Description == test.Traces[outIter].TraceMath);
-                            if (traceMath == null)
+                            if (!traceViewModel.TraceMath.SetBindable(test.Traces[outIter].TraceMath))
                             {
                                 result.ErrorMessages.Add("Expression was not parsed.");
                             }
                             else
-                            {
-                                traceViewModel.TraceMath = traceMath;
-                            }
-                            if (traceViewModel.TraceMath.Description != test.Traces[outIter].TraceMath)
+                                if (traceViewModel.TraceMath.Description != test.Traces[outIter].TraceMath)
                             {
                                 result.ErrorMessages.Add("Check the expression for errors.");
                             }
@@ -664,10 +860,22 @@ namespace Gardezo.UnifyShared.Api
                     {
                         // Sending HoldFunction None turns hold off. Any other value turns hold on,
                         // with Min mapped to Min and everything else mapped to Max.
-                        traceViewModel.Model.HoldEnabled = (HoldFunction)test.Traces[outIter].HoldFunction != HoldFunction.None;
-                        if (traceViewModel.Model.HoldEnabled)
+                        traceViewModel.HoldEnabled = (HoldFunction)test.Traces[outIter].HoldFunction != HoldFunction.None;
+                        if (traceViewModel.HoldEnabled)
                         {
                             traceViewModel.HoldFunction = (HoldFunction)test.Traces[outIter].HoldFunction == HoldFunction.Min ? TraceHoldFunction.Min : TraceHoldFunction.Max;
+                        }
+                    }
+
+                    if (test.Traces[outIter].Enabled != null)
+                    {
+                        if ((bool)test.Traces[outIter].Enabled == true)
+                        {
+                            traceViewModel.Enable();
+                        }
+                        else
+                        {
+                            traceViewModel.Disable();
                         }
                     }
 
@@ -681,13 +889,15 @@ namespace Gardezo.UnifyShared.Api
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - ports[1]: {message}");
                     foreach (var message in traceViewModel.ProductValidator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - product: {message}");
-                    foreach (var message in traceViewModel.TxStartFrequency1Validator.ErrorMessages)
+                    // The Tx frequency validators report OriginalErrorMessages here, whereas
+                    // GetTest reads their ErrorMessages.
+                    foreach (var message in traceViewModel.TxStartFrequency1Validator.OriginalErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStartFrequency1_kHz: {message}");
-                    foreach (var message in traceViewModel.TxStopFrequency1Validator.ErrorMessages)
+                    foreach (var message in traceViewModel.TxStopFrequency1Validator.OriginalErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStopFrequency1_kHz: {message}");
-                    foreach (var message in traceViewModel.TxStartFrequency2Validator.ErrorMessages)
+                    foreach (var message in traceViewModel.TxStartFrequency2Validator.OriginalErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStartFrequency2_kHz: {message}");
-                    foreach (var message in traceViewModel.TxStopFrequency2Validator.ErrorMessages)
+                    foreach (var message in traceViewModel.TxStopFrequency2Validator.OriginalErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - txStopFrequency2_kHz: {message}");
                     foreach (var message in traceViewModel.PowerSetpoint1Validator.ErrorMessages)
                         result.ErrorMessages.Add($"Trace: {traceViewModel.Model.Id} - powerSetpoint1_dBm: {message}");

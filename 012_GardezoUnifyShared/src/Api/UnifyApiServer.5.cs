@@ -99,6 +99,24 @@ namespace Gardezo.UnifyShared.Api
             if (m_deviceManager.Devices.TryGetValue(serialNumber, out WearableDevice ret)) return ret;
             throw new ArgumentException("Device '" + serialNumber + "' not found.");
         }
+
+        /// <summary>
+        /// Checks the limit versions of a trace's limits: a given version must be numbers joined by
+        /// dots ("2", "1.3"). One error per malformed version.
+        /// </summary>
+        private List<string> CheckLimitVersionString(IList<TraceLimit> traceLimits)
+        {
+            var errors = new List<string>();
+            foreach (var traceLimit in traceLimits ?? new List<TraceLimit>())
+            {
+                var version = traceLimit?.LimitVersion;
+                if (!string.IsNullOrEmpty(version) && !System.Text.RegularExpressions.Regex.IsMatch(version, @"^\d+(\.\d+)*$"))
+                {
+                    errors.Add($"Limit {traceLimit.Limit?.Id}: '{version}' is not a valid limit version.");
+                }
+            }
+            return errors;
+        }
         #endregion
     }
 }

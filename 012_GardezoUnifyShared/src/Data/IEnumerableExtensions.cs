@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace Gardezo.UnifyShared.Data {
 
@@ -30,6 +32,23 @@ namespace Gardezo.UnifyShared.Data {
 				if(success) {
 					yield return result;
 				}
+			}
+		}
+
+		/// <summary>
+		/// A new observable collection holding the elements in order.
+		/// </summary>
+		public static ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> source) {
+			return new ObservableCollection<T>(source);
+		}
+
+		/// <summary>
+		/// Runs the action on the first element that matches, if there is one.
+		/// </summary>
+		public static void IfFirst<T>(this IEnumerable<T> source, Func<T, bool> predicate, Action<T> action) {
+			foreach(var value in source.Where(predicate)) {
+				action(value);
+				return;
 			}
 		}
 	}

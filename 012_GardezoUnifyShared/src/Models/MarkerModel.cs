@@ -111,11 +111,12 @@ namespace Gardezo.UnifyShared.Models
         #region Properties
 
         /// <summary>
-        /// Gets the marker ID.
+        /// Gets or sets the marker ID.
         /// </summary>
         public string Id
         {
             get { return m_marker.Id; }
+            set { m_marker.Id = value; RaisePropertyChanged(nameof(Id)); }
         }
 
         /// <summary>

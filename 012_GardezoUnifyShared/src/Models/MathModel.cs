@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel;
 using GalaSoft.MvvmLight;
 using Gardezo.UnifyShared.Enums;
@@ -187,6 +188,21 @@ namespace Gardezo.UnifyShared.Models
         public override string ToString()
         {
             return Description;
+        }
+
+        /// <summary>
+        /// Sets the trace's math to the option whose description is given (as a bound text field
+        /// would); false when the trace offers no such option.
+        /// </summary>
+        public bool SetBindable(string description)
+        {
+            var option = Model.TraceMathOptions.FirstOrDefault(o => o.Description == description);
+            if (option == null)
+            {
+                return false;
+            }
+            Model.TraceMath = option;
+            return true;
         }
 
         /// <summary>

@@ -213,6 +213,25 @@ namespace Gardezo.UnifyShared.Models
         public AppStateModel AppState { get; private set; }
         public UserStateModel UserState { get; private set; }
 
+        /// <summary>
+        /// The limits the mode's traces can use: the user state's.
+        /// </summary>
+        public IEnumerable<Gardezo.Platform.Plots.Limit> Limits => UserState.Limits;
+
+        /// <summary>
+        /// Adds a return-loss trace to the first channel and returns it; a channel that already
+        /// holds UserStateModel.MaxOpenTraces traces gets no new one, and its last trace is returned.
+        /// </summary>
+        public TraceModel AddTrace()
+        {
+            var channel = Channels[0];
+            if (channel.Traces.Count < UserStateModel.MaxOpenTraces)
+            {
+                return ConfigurationManager.CreateReturnLossTrace(channel);
+            }
+            return channel.Traces.Last();
+        }
+
         private string m_name;
         public string Name { get => m_name; set => Set(ref m_name, value); }
         public string Prefix

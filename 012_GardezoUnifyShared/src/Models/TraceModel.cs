@@ -497,6 +497,21 @@ namespace Gardezo.UnifyShared.Models
 
 		public string Name => $"Tr{Index + 1}";
 
+		/// <summary>
+		/// The colour the trace (and its memory trace) is drawn in; a new index sets the index's colour.
+		/// </summary>
+		public OxyColor Color
+		{
+			get { return m_series.Color; }
+			set
+			{
+				m_series.Color = value;
+				m_shadowSeries.Color = value;
+				RaisePropertyChanged(nameof(Color));
+				InvalidatePlot(updateData: false);
+			}
+		}
+
         public string FullName => Channel.Mode.Name + " - " + Name;
 		public ObservableCollection<string> Tags { get; private set; }
 

@@ -10,6 +10,7 @@ using Gardezo.GettextSharp;
 using Gardezo.Platform;
 using Gardezo.Platform.Plots;
 using Gardezo.UnifyApi;
+using Gardezo.UnifyShared.Api;
 using Gardezo.UnifyShared.Capabilities;
 using Gardezo.UnifyShared.Models.Calibration;
 using Gardezo.UnifyShared.ViewModels;
@@ -252,6 +253,38 @@ namespace Gardezo.UnifyShared.Models
         public event EventHandler<EventArgs<ModeModel>> ModeRemoved;
 
         public List<string> ModeIds { get; private set; }
+
+        /// <summary>
+        /// The most traces a test holds open.
+        /// </summary>
+        public const int MaxOpenTraces = 8;
+
+        private string m_modeTitle;
+        /// <summary>
+        /// The title of the test being worked on.
+        /// </summary>
+        public string ModeTitle
+        {
+            get { return m_modeTitle; }
+            set { Set(ref m_modeTitle, value); }
+        }
+
+        /// <summary>
+        /// Adds a new mode with one channel holding one return-loss trace, sweeping by the given
+        /// trigger; Manual keeps the new mode's own trigger.
+        /// </summary>
+        public ModeViewModel AddMode(TriggerMode trigger)
+        {
+            var mode = new ModeModel(AppResources.ConfigurationManager.AppState, this, null);
+            var channel = new ChannelModel(mode, 1);
+            ConfigurationManager.CreateReturnLossTrace(channel);
+            mode.AddChannel(channel);
+            if (trigger != TriggerMode.Manual)
+            {
+                mode.Trigger = trigger.FromUnifyApi();
+            }
+            return AddMode(mode);
+        }
 
         public IEnumerable<(ModeModel, ModeViewModel)> Modes
         {

@@ -18,6 +18,11 @@ namespace Gardezo.UnifyShared.Validation
 
         IEnumerable<string> ErrorMessages { get; }
 
+        /// <summary>
+        /// The errors in their own words, before ErrorMessages formats them.
+        /// </summary>
+        IEnumerable<string> OriginalErrorMessages { get; }
+
         bool IsValid { get; }
 
         event EventHandler Validated;

@@ -42,6 +42,7 @@ namespace Gardezo.UnifyShared.Validation
             }
         }
         public IEnumerable<string>                             ErrorMessages      => ErrorMessageFormatter( Errors );
+        public IEnumerable<string>                             OriginalErrorMessages => Errors.Select( e => e.ToString() ).ToList();
 
         /// <summary>
         /// A validator that has never run is not valid, even though its error set starts empty.

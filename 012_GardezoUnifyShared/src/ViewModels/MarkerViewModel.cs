@@ -296,6 +296,16 @@ namespace Gardezo.UnifyShared.ViewModels
             }
         }
 
+        private bool m_isGlobal;
+        /// <summary>
+        /// Whether the marker applies to every trace rather than its own.
+        /// </summary>
+        public bool IsGlobal
+        {
+            get => m_isGlobal;
+            set => Set(ref m_isGlobal, value);
+        }
+
         public bool IsSelected
         {
             get

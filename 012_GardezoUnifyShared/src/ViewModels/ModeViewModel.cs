@@ -461,6 +461,27 @@ namespace Gardezo.UnifyShared.ViewModels
 
         public string Prefix => this.Model.Prefix;
 
+        /// <summary>
+        /// The number of subplots of the first channel.
+        /// </summary>
+        public int Subplots
+        {
+            get => this.Model.Channels[0].Subplots;
+            set
+            {
+                this.Model.Channels[0].Subplots = value;
+                this.RaisePropertyChanged(nameof(Subplots));
+            }
+        }
+
+        /// <summary>
+        /// Adds a trace to the first channel.
+        /// </summary>
+        public void AddTrace()
+        {
+            this.Channels[0].AddTrace();
+        }
+
         private void SetMessage(string value, int time_ms)
         {
             if (this.m_messageTimer == null)

@@ -138,6 +138,9 @@ namespace Gardezo.UnifyShared.ViewModels
 
             public AxisModel Model { get; }
 
+            private AxisComponent m_axisComponent;
+            public AxisComponent AxisComponent => m_axisComponent ??= new AxisComponent(Model.Axis);
+
             public string Title { get => Model.Title + " " + Strings.T("Axis"); } 
 
             public ObservableCollection<TraceViewModel> Traces { get; private set; }

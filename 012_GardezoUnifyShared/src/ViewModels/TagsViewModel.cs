@@ -128,8 +128,8 @@ namespace Gardezo.UnifyShared.ViewModels
 
         public ObservableCollection<TagViewModel> Tagset { get; private set; }
 
-        private List<TagViewModel> m_tags = new List<TagViewModel>();
-        public List<TagViewModel> Tags
+        private ObservableCollection<TagViewModel> m_tags = new ObservableCollection<TagViewModel>();
+        public ObservableCollection<TagViewModel> Tags
         {
             get => m_tags;
             set
@@ -209,7 +209,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             SelectedTag = null;
 
-            var tags = new List<TagViewModel>();
+            var tags = new ObservableCollection<TagViewModel>();
 
             foreach (var tag in GetCollectionForScope(TagScope.Global))
             {
@@ -483,6 +483,13 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             Tag = tag;
             Scope = scope;
+        }
+
+        /// <summary>
+        /// A test's own tag.
+        /// </summary>
+        public TagViewModel(TagModel model) : this(model.Tag, TagScope.Mode)
+        {
         }
 
         private string m_tag;

@@ -1189,7 +1189,7 @@ namespace Gardezo.UnifyShared.ViewModels
         /// A limit counts as enabled only when the model has a result for it.
         /// </summary>
         public List<LimitViewModel> EnabledLimits => LimitsConfiguration.AvailableLimits.Where(l => Model.LimitResults.Any(lr => lr.Definition.Id == l.Model.Id)).ToList();
-        public LimitViewModel SelectedLimit { get { return LimitsConfiguration.SelectedLimit; } }
+        public LimitViewModel SelectedLimit { get { return LimitsConfiguration.SelectedLimit; } set { LimitsConfiguration.SelectedLimit = value; } }
         public FeatureLock ChannelPowerFeatureLock { get; private set; }
         public FeatureLock TransmissionFeatureLock { get; private set; }
         public FeatureLock PimFinderFeatureLock { get; private set; }
@@ -1289,7 +1289,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
         public int Index { get { return Model.Index; } }
         public bool IsVisible { get { return Model.IsVisible; } set { Model.IsVisible = value; } }
-        public string Name { get { return Model.Name; } }
+        public string Name { get { return m_name ?? Model.Name; } set { Set(ref m_name, value); } }
 
         public List<InstrumentType> InstrumentTypes => new List<InstrumentType> { InstrumentType.IPA, InstrumentType.IVA };
         public InstrumentType InstrumentType
@@ -3175,6 +3175,194 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             MarkersChanged?.Invoke(this, EventArgs.Empty);
         }
+
+        #region API
+
+        private string m_id;
+        private string m_name;
+
+        /// <summary>
+        /// The id the API names the trace by.
+        /// </summary>
+        public string Id
+        {
+            get { return m_id; }
+            set { Set(ref m_id, value); }
+        }
+
+        /// <summary>
+        /// Position of Port1 in Ports; setting a position in Ports selects that port.
+        /// </summary>
+        public int Port1Index
+        {
+            get { return Ports.IndexOf(Port1); }
+            set { if (value >= 0 && value < Ports.Count) Port1 = Ports[value]; }
+        }
+
+        /// <summary>
+        /// Position of Port2 in Ports; setting a position in Ports selects that port.
+        /// </summary>
+        public int Port2Index
+        {
+            get { return Ports.IndexOf(Port2); }
+            set { if (value >= 0 && value < Ports.Count) Port2 = Ports[value]; }
+        }
+
+        public OxyPlot.OxyColor Color
+        {
+            get { return Model.Color; }
+            set { Model.Color = value; RaisePropertyChanged(nameof(Color)); }
+        }
+
+        /// <summary>
+        /// The trace's tags; setting replaces them with the given ones.
+        /// </summary>
+        public ObservableCollection<string> Tags
+        {
+            get { return Model.Tags; }
+            set
+            {
+                var tags = value?.ToList() ?? new List<string>();
+                Model.Tags.Clear();
+                foreach (var tag in tags)
+                {
+                    Model.Tags.Add(tag);
+                }
+                RaisePropertyChanged(nameof(Tags));
+            }
+        }
+
+        public double Offset_dB
+        {
+            get { return Model.Offset_dB; }
+            set { Model.Offset_dB = value; RaisePropertyChanged(nameof(Offset_dB)); }
+        }
+
+        public bool HoldEnabled
+        {
+            get { return Model.HoldEnabled; }
+            set { Model.HoldEnabled = value; RaisePropertyChanged(nameof(HoldEnabled)); }
+        }
+
+        /// <summary>
+        /// Shows the trace on the plot.
+        /// </summary>
+        public void Enable()
+        {
+            IsVisible = true;
+        }
+
+        /// <summary>
+        /// Hides the trace from the plot.
+        /// </summary>
+        public void Disable()
+        {
+            IsVisible = false;
+        }
+
+        /// <summary>
+        /// The versions chosen for the trace's limits.
+        /// </summary>
+        public ObservableCollection<LimitVersionViewModel> LimitVersions { get; } = new ObservableCollection<LimitVersionViewModel>();
+
+        /// <summary>
+        /// Ties a version to the selected limit and marks whether the trace uses it; selecting one
+        /// version of a limit deselects its others. A version not yet listed is added.
+        /// </summary>
+        public void SelectLimitVersion(LimitVersionViewModel version, bool isSelected)
+        {
+            if (version == null || SelectedLimit == null)
+            {
+                return;
+            }
+            version.Limit = SelectedLimit;
+            if (isSelected)
+            {
+                foreach (var other in LimitVersions.Where(v => v != version && v.Limit?.Model == SelectedLimit.Model))
+                {
+                    other.IsSelected = false;
+                }
+            }
+            version.IsSelected = isSelected;
+            if (!LimitVersions.Contains(version))
+            {
+                LimitVersions.Add(version);
+            }
+        }
+
+        /// <summary>
+        /// Selects the named version of the selected limit.
+        /// </summary>
+        public void SelectLimitVersion(string version, bool isSelected)
+        {
+            SelectLimitVersion(LimitVersions.FirstOrDefault(v => v.Version == version && v.Limit?.Model == SelectedLimit?.Model) ?? new LimitVersionViewModel(version), isSelected);
+        }
+
+        public ObservableCollection<MarkerViewModel> GetMarkers()
+        {
+            return Markers;
+        }
+
+        /// <summary>
+        /// Adds a free marker: one with an empty id, for the API to fill.
+        /// </summary>
+        public void AddMarker()
+        {
+            Model.AddMarker(new MarkerModel(""));
+        }
+
+        public void DeleteMarker(MarkerViewModel marker)
+        {
+            Model.RemoveMarker(Markers.IndexOf(marker));
+        }
+
+        /// <summary>
+        /// Sets the receive range, in kHz.
+        /// </summary>
+        public void SetRxFrequencyRange(double start_kHz, double end_kHz)
+        {
+            RxRange_kHz = new Range(start_kHz, end_kHz);
+            SetModelProperties();
+        }
+
+        /// <summary>
+        /// Sets the sweep range, in kHz.
+        /// </summary>
+        public void SetFrequencyRange(double start_kHz, double end_kHz)
+        {
+            StartFrequency = Units.Convert(FrequencyUnit, start_kHz, Unit.kHz);
+            StopFrequency = Units.Convert(FrequencyUnit, end_kHz, Unit.kHz);
+            // The start is checked again against the new stop.
+            StartFrequencyValidator.Validate();
+            if (StartFrequencyValidator.IsValid && StopFrequencyValidator.IsValid)
+            {
+                Model.Range_kHz = new Range(m_startFrequency_kHz, m_stopFrequency_kHz);
+            }
+        }
+
+        /// <summary>
+        /// Sets the first tone's range, in kHz.
+        /// </summary>
+        public void SetTx1FrequencyRange(double start_kHz, double end_kHz)
+        {
+            TxStartFrequency1 = Units.Convert(FrequencyUnit, start_kHz, Unit.kHz);
+            TxStopFrequency1 = Units.Convert(FrequencyUnit, end_kHz, Unit.kHz);
+            TxStartFrequency1Validator.Validate();
+            SetModelProperties();
+        }
+
+        /// <summary>
+        /// Sets the second tone's range, in kHz.
+        /// </summary>
+        public void SetTx2FrequencyRange(double start_kHz, double end_kHz)
+        {
+            TxStartFrequency2 = Units.Convert(FrequencyUnit, start_kHz, Unit.kHz);
+            TxStopFrequency2 = Units.Convert(FrequencyUnit, end_kHz, Unit.kHz);
+            TxStartFrequency2Validator.Validate();
+            SetModelProperties();
+        }
+
+        #endregion
 
         private void FireMarkerSelected(MarkerViewModel marker)
         {

@@ -43,6 +43,11 @@ namespace Gardezo.Platform.Plots
 
 		public string Id { get; private set; }
 
+		/// <summary>
+		/// The version name of the limit's current definition.
+		/// </summary>
+		public string LatestVersion { get; set; } = "1";
+
 		public string Label
 		{
 			get { return m_label; }

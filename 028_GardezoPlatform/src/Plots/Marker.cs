@@ -33,7 +33,7 @@ namespace Gardezo.Platform.Plots
             Reference = marker.Reference;
         }
 
-        public string Id { get; private set; }
+        public string Id { get; set; }
 
         private MarkerType m_type;
         public MarkerType Type
