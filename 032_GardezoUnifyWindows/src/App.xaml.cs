@@ -4,6 +4,9 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using CommandLine;
+using Gardezo.Bluetooth.Windows;
+using Gardezo.CaaCore;
+using Gardezo.FtdiSharp;
 using Gardezo.IpaCommon;
 using Gardezo.Platform;
 using Gardezo.UnifyShared;
@@ -31,6 +34,12 @@ namespace Gardezo.UnifyWindows
 
             // Registered before InitModel, whose device discovery starts every IPA factory.
             IPAManager.AddConnectionFactory(new WindowsSerialConnectionFactory());
+            // The iVA/iWA analysers are found over Bluetooth by name and over USB (FTDI), rescanned
+            // each second.
+            CaaManager.AddStreamFactory(new BluetoothStreamFactory(CaaManager.IvaBluetoothClassicStreamName,
+                CaaManager.GARDEZO_IVA_SERVICE, CaaManager.GARDEZO_DEVICE_NAME_REGEX, Platform.ProtoMan.DeviceType.Iva));
+            CaaManager.AddStreamFactory(new FtUsbStreamFactory(CaaManager.IvaUsbStreamName, Platform.Protoman.DeviceType.Iva,
+                -1, CaaManager.GARDEZO_CAA_USB_BAUD_RATE, 1000));
 
             AppResources.InitModel(new Locator(), new MemoryManager(), new Authenticator(), new SentryTracker(),
                 new Audio(), new FileBrowser(), SoftwareInfo.Version, Environment.MachineName);

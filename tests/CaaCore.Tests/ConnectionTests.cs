@@ -75,4 +75,27 @@ public class ConnectionTests
             CaaManager.UnknownDeviceAdded -= onUnknown;
         }
     }
+
+    [Fact]
+    public void CaaManagerDiscoversThroughAProtomanStreamFactoryAndTakesItsStreams()
+    {
+        var id = SimulatedAnalyser.NextIdentifier();
+        new Gardezo.Platform.Protoman.SimulatedStream($"Host={id}").Accept();
+        var factory = new Gardezo.Platform.Protoman.SimulatedStreamFactory("protoman-factory-test");
+        var unknown = new List<string>();
+        CaaManager.UnknownDeviceEventHandler onUnknown = unknown.Add;
+        CaaManager.UnknownDeviceAdded += onUnknown;
+        try
+        {
+            CaaManager.AddStreamFactory(factory);
+            CaaManager.StartDiscovery(factory.Name);
+            Assert.Contains(id, unknown);
+            var stream = CaaManager.StreamFactories[factory.Name].Create(new ConnectionParameters($"Stream={factory.Name};Host={id}"));
+            Assert.IsType<Gardezo.Platform.Protoman.SimulatedStream>(stream);
+        }
+        finally
+        {
+            CaaManager.UnknownDeviceAdded -= onUnknown;
+        }
+    }
 }

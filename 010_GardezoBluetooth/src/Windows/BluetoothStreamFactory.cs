@@ -20,11 +20,16 @@ public class BluetoothStreamFactory : StreamFactory
     private List<string> _discovered = new List<string>();
     private object _lock = new object();
     private bool _discovering = false;
+    private DeviceType _deviceType;
 
-    public BluetoothStreamFactory(string name, Guid serviceUuid, string deviceNameRegex = null) : base(name)
+    /// <summary>
+    /// Devices are reported as deviceType (the analysers' registry takes only iVA and iWA).
+    /// </summary>
+    public BluetoothStreamFactory(string name, Guid serviceUuid, string deviceNameRegex = null, DeviceType deviceType = DeviceType.ATAK) : base(name)
     {
         _serviceUuid = serviceUuid;
         _deviceNameRegex = deviceNameRegex;
+        _deviceType = deviceType;
         _bluetoothClient = new BluetoothClient();
     }
 
@@ -71,7 +76,7 @@ public class BluetoothStreamFactory : StreamFactory
                         // The serial is a semicolon-separated key=value list that the stream
                         // constructors later parse back through ConnectionParameters.
                         var serial = $"{STREAM}={Name};{BluetoothStream.DEVICE_ADDRESS}={device.DeviceAddress};{BluetoothStream.SERVICE_UUID}={_serviceUuid};{BluetoothStream.DEVICE_NAME}={name}";
-                        FireDeviceDiscovered(name, DeviceType.ATAK, ConnectionType.Bluetooth, serial);
+                        FireDeviceDiscovered(name, _deviceType, ConnectionType.Bluetooth, serial);
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 
 namespace Gardezo.Platform.ProtoMan
@@ -138,6 +139,11 @@ namespace Gardezo.Platform.ProtoMan
         public UInt64 GetUInt64(string key) => GetUInt64(key, false, 0);
 
         public IPAddress GetIPAddress(string key) => GetIPAddress(key, false, null);
+
+        /// <summary>
+        /// The parameters as a "key=value;key=value" connection string.
+        /// </summary>
+        public override string ToString() => string.Join(";", m_dictionary.Select(pair => pair.Key + "=" + pair.Value));
 
         private Dictionary<string, string> m_dictionary;
     }

@@ -26,7 +26,8 @@ namespace Gardezo.Platform.ProtoMan
         Iwa,
         Rtf,
         Iqa,
-        ATAK
+        ATAK,
+        AisgModem
     }
 
     /// <summary>
@@ -39,7 +40,8 @@ namespace Gardezo.Platform.ProtoMan
         Network,
         Simulation,
         Wifi,
-        BluetoothLowEnergy
+        BluetoothLowEnergy,
+        Unknown
     }
 
     /// <summary>
@@ -58,5 +60,16 @@ namespace Gardezo.Platform.ProtoMan
         void StopDiscovery();
         bool RemoveDiscoveredDevice(ConnectionParameters parameters);
         Stream Create(ConnectionParameters parameters);
+    }
+}
+
+namespace Gardezo.Platform.Protoman
+{
+    /// <summary>
+    /// The transport base of the Protoman streams: the ProtoMan stream (same members, with its
+    /// Logger and Tag), so a stream made by a Protoman factory serves the ProtoMan clients too.
+    /// </summary>
+    public abstract class Stream : Gardezo.Platform.ProtoMan.Stream
+    {
     }
 }

@@ -7,7 +7,7 @@ namespace Gardezo.Platform.Protoman;
 /// raise the events through the protected Fire methods, because events cannot be raised outside
 /// their declaring class.
 /// </summary>
-public abstract class StreamFactory : IStreamFactory
+public abstract class StreamFactory : IStreamFactory, ProtoMan.IStreamFactory
 {
 
 	//-----------
@@ -63,6 +63,7 @@ public abstract class StreamFactory : IStreamFactory
         // Logs before invoking, so the entry is written even when a subscriber throws.
         _logger.Info("{name} discovery complete", m_name);
 		DiscoveryComplete?.Invoke(this);
+		m_protoManDiscoveryComplete?.Invoke(this);
 	}
 
 	/// <summary>
@@ -73,12 +74,14 @@ public abstract class StreamFactory : IStreamFactory
 	{
         _logger.Info("{name} discovered {deviceType} {identifier} {connectionType} [{connectionString}]", m_name, deviceType, identifier, connectionType, connectionString );
         DeviceDiscovered?.Invoke( this, identifier, deviceType, connectionType, connectionString );
+        m_protoManDeviceDiscovered?.Invoke( this, identifier, Enum.Parse<ProtoMan.DeviceType>( deviceType.ToString() ), ToProtoMan( connectionType ), connectionString );
 	}
 
 	protected void FireDeviceUndiscovered( string identifier, ConnectionType connectionType )
 	{
         _logger.Info("{name} undiscovered {identifier} {connectionType}", m_name, identifier, connectionType );
         DeviceUndiscovered?.Invoke( this, identifier, connectionType );
+        m_protoManDeviceUndiscovered?.Invoke( this, identifier, ToProtoMan( connectionType ) );
 	}
 
 	/// <summary>
@@ -87,5 +90,27 @@ public abstract class StreamFactory : IStreamFactory
 	protected void FireRssiChanged( string identifier, int rssi )
 	{
 		RssiChanged?.Invoke( this, identifier, rssi );
+		m_protoManRssiChanged?.Invoke( this, identifier, rssi );
 	}
+
+	//-------------------
+	// The same factory under the ProtoMan names (CaaManager's registry): its events carry the
+	// ProtoMan members of the same names, connection parameters hand on their connection string,
+	// and its streams are ProtoMan streams.
+	//-------------------
+	private ProtoMan.DiscoveryCompleteEventHandler? m_protoManDiscoveryComplete;
+	private ProtoMan.DeviceDiscoveredEventHandler? m_protoManDeviceDiscovered;
+	private ProtoMan.DeviceUndiscoveredEventHandler? m_protoManDeviceUndiscovered;
+	private ProtoMan.RssiChangedHandler? m_protoManRssiChanged;
+
+	event ProtoMan.DiscoveryCompleteEventHandler ProtoMan.IStreamFactory.DiscoveryComplete { add => m_protoManDiscoveryComplete += value; remove => m_protoManDiscoveryComplete -= value; }
+	event ProtoMan.DeviceDiscoveredEventHandler ProtoMan.IStreamFactory.DeviceDiscovered { add => m_protoManDeviceDiscovered += value; remove => m_protoManDeviceDiscovered -= value; }
+	event ProtoMan.DeviceUndiscoveredEventHandler ProtoMan.IStreamFactory.DeviceUndiscovered { add => m_protoManDeviceUndiscovered += value; remove => m_protoManDeviceUndiscovered -= value; }
+	event ProtoMan.RssiChangedHandler ProtoMan.IStreamFactory.RssiChanged { add => m_protoManRssiChanged += value; remove => m_protoManRssiChanged -= value; }
+
+	bool ProtoMan.IStreamFactory.RemoveDiscoveredDevice( ProtoMan.ConnectionParameters parameters ) => RemoveDiscoveredDevice( parameters.ToString() );
+
+	ProtoMan.Stream ProtoMan.IStreamFactory.Create( ProtoMan.ConnectionParameters parameters ) => Create( parameters.ToString() );
+
+	private static ProtoMan.ConnectionType ToProtoMan( ConnectionType connectionType ) => Enum.Parse<ProtoMan.ConnectionType>( connectionType.ToString() );
 }
