@@ -143,18 +143,18 @@ namespace Gardezo.BpimBackEnd
                             m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + "  Received IP: " + receivedIP);
                             if (SystemConfiguration.Transceivers.TryGetValue(trans.Key, out var confIQA))
                             {
-                                // A power value of "0" marks the transceiver NoPower and its
-                                // front end Available. This happens only if the transceiver was
-                                // not already NoPower and a front end exists under the same key.
+                                // A power value of "0" marks the transceiver Injected and its
+                                // front end Connected. This happens only if the transceiver was
+                                // not already Injected and a front end exists under the same key.
                                 if (message[1] == "0")
                                 {
                                     m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " Powered OFF");
-                                    if (confIQA.Status != ModuleStatus.InUse)
+                                    if (confIQA.Status != ModuleStatus.NoPower)
                                     {
                                         if (SystemConfiguration.FrontEnds.TryGetValue(trans.Key, out var confTma))
                                         {
                                             m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " No Power");
-                                            confIQA.Status = ModuleStatus.InUse;
+                                            confIQA.Status = ModuleStatus.NoPower;
                                             confTma.Status = ModuleStatus.Available;
                                             this.InstrumentStatusChanged();
                                         }
@@ -163,10 +163,10 @@ namespace Gardezo.BpimBackEnd
                                 else if (message[1] == "1")
                                 {
                                     m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " Powered ON");
-                                    // A power value of "1" restores Available only from NoPower
-                                    // or NotConnected. Other states, such as InUse or
-                                    // Uncalibrated, are left unchanged.
-                                    if (confIQA.Status == ModuleStatus.InUse || confIQA.Status == ModuleStatus.NotConnected)
+                                    // A power value of "1" restores Connected only from Injected
+                                    // or Instrument_Not_Injected. Other states, such as NoPower or
+                                    // Disconnected, are left unchanged.
+                                    if (confIQA.Status == ModuleStatus.NoPower || confIQA.Status == ModuleStatus.NotConnected)
                                     {
                                         if (SystemConfiguration.FrontEnds.TryGetValue(trans.Key, out var confTma))
                                         {
@@ -523,9 +523,9 @@ namespace Gardezo.BpimBackEnd
 
         public void InstrumentStatusChanged()
         {
-            // Instrument status is derived from its front end and transceiver. Available needs
-            // both connected. Otherwise the first match wins in this order: InUse on either,
-            // NotConnected on either, NoPower on the transceiver, Uncalibrated on
+            // Instrument status is derived from its front end and transceiver. Connected needs
+            // both connected. Otherwise the first match wins in this order: NoPower on either,
+            // Instrument_Not_Injected on either, Injected on the transceiver, Disconnected on
             // either. If none match, the previous status is kept.
             lock (m_systemConfigLock)
             {
@@ -554,9 +554,9 @@ namespace Gardezo.BpimBackEnd
                         {
                             instrument.Status = ModuleStatus.NotConnected;
                         }
-                        else if (trans.Status == ModuleStatus.InUse)
+                        else if (trans.Status == ModuleStatus.NoPower)
                         {
-                            instrument.Status = ModuleStatus.InUse;
+                            instrument.Status = ModuleStatus.NoPower;
                         }
                         else if (fe.Status == ModuleStatus.Uncalibrated || trans.Status == ModuleStatus.Uncalibrated)
                         {
@@ -565,9 +565,9 @@ namespace Gardezo.BpimBackEnd
                     }
                 }
 
-                // A group starts as Available and is downgraded. Precedence is a missing member,
-                // then NotConnected, then NoPower, then Uncalibrated, then InUse. A
-                // group with no instrument IDs stays Available.
+                // A group starts as Connected and is downgraded. Precedence is a missing member,
+                // then Instrument_Not_Injected, then Injected, then Disconnected, then NoPower. A
+                // group with no instrument IDs stays Connected.
                 foreach (var (_, instrumentGroup) in SystemConfiguration.InstrumentGroups)
                 {
                     // Assume it is available and override if it's not
@@ -588,9 +588,9 @@ namespace Gardezo.BpimBackEnd
                     {
                         instrumentGroup.Status = ModuleStatus.NotConnected;
                     }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.InUse))
+                    else if (instruments.Any(i => i.Status == ModuleStatus.NoPower))
                     {
-                        instrumentGroup.Status = ModuleStatus.InUse;
+                        instrumentGroup.Status = ModuleStatus.NoPower;
                     }
                     else if (instruments.Any(i => i.Status == ModuleStatus.Uncalibrated))
                     {

@@ -55,7 +55,7 @@ namespace Gardezo.BpimBackEnd
                     }
 
                     // This snapshot of each transceiver's status is taken before the reset below
-                    // sets everything to NotConnected. The restore loops at the end of the method read
+                    // sets everything to DISABLED. The restore loops at the end of the method read
                     // it back, so it must be taken first.
                     foreach (var (key, transceiver) in SystemConfiguration.Transceivers)
                     {
@@ -137,7 +137,7 @@ namespace Gardezo.BpimBackEnd
                                     SystemConfiguration.FrontEnds.TryAdd(device.Key, frontEndInfo);
                                 }
                                 // even if already existing in the system configuration, make the FE available
-                                // as it was reset to NotConnected above, after a UpdateSystemConfiguration call
+                                // as it was reset to DISABLED above, after a UpdateSystemConfiguration call
                                 frontEndInfo.Status = SystemConfiguration.EnableSimulatedInstruments ? ModuleStatus.Available : ModuleStatus.NotConnected;
 
                                 if (!SystemConfiguration.Transceivers.TryGetValue(device.Key, out var transceiverInfo))
@@ -246,7 +246,7 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         // A transceiver counts as calibrated only when it has both a Calibration
-                        // object and a CalFile path. Otherwise it is marked Uncalibrated.
+                        // object and a CalFile path. Otherwise it is marked UNCALIBRATED.
                         if (bpimTransceiver.Calibration == null || bpimTransceiver.Calibration.CalFile == null)
                             transceiverInfo.Status = ModuleStatus.Uncalibrated;
                         else
@@ -267,7 +267,7 @@ namespace Gardezo.BpimBackEnd
                         }
 
                         frontEndInfo.SerialNumber = iqaFrontEnd.SerialNumber;
-                        // iQA and iBA front ends are always marked Available here. There is no
+                        // iQA and iBA front ends are always marked AVAILABLE here. There is no
                         // calibration check for them.
                         frontEndInfo.Status = ModuleStatus.Available;
                         frontEndInfo.Model = iqaFrontEnd.Configuration.Model;
@@ -346,7 +346,7 @@ namespace Gardezo.BpimBackEnd
                     // Now check instrument status from Nimbus POV
                     m_logger?.LogDebug($"[BPIMServer.UpdateSystemConfiguration] Checking instruments in use.");
                     // This pass depends on the module statuses set above. The first instrument
-                    // found using a module marks it InUse, so a second instrument on the same
+                    // found using a module marks it INUSE, so a second instrument on the same
                     // module throws. That throw ends the whole update, but the outer catch still
                     // lets the save run.
                     foreach (var instrument in Instruments.Values)
@@ -429,14 +429,14 @@ namespace Gardezo.BpimBackEnd
                                         throw new SystemException($"The front end module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    // NotConnected is when the front end support file is not found
+                                    // DISABLED is when the front end support file is not found
                                     if (iqaFeSysInfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"iQA ({instrument.Id}, {instrument.Model}) is not connected.");
                                         // This break leaves the switch, not just the if. An iQA
-                                        // instrument whose front end is NotConnected therefore never
-                                        // has its transceiver checked or marked InUse.
+                                        // instrument whose front end is DISABLED therefore never
+                                        // has its transceiver checked or marked INUSE.
                                         break;
                                     }
 
@@ -461,7 +461,7 @@ namespace Gardezo.BpimBackEnd
                                         throw new SystemException($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    // NotConnected is when the transceiver support file is not found
+                                    // DISABLED is when the transceiver support file is not found
                                     if (iqaTsysinfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
@@ -518,13 +518,13 @@ namespace Gardezo.BpimBackEnd
                                         m_logger?.LogWarning($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
-                                    // NotConnected is when the transceiver support file is not found
+                                    // DISABLED is when the transceiver support file is not found
                                     else if (ibaTsysinfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
                                     {
                                         // Not a BAD ERROR for producing an instrument list for user
                                         m_logger?.LogWarning($"iBA ({instrument.Id}, {instrument.Model}) is not connected.");
-                                        // This break leaves the switch, so a NotConnected iBA
-                                        // transceiver is never marked InUse.
+                                        // This break leaves the switch, so a DISABLED iBA
+                                        // transceiver is never marked INUSE.
                                         break;
                                     }
 
@@ -949,7 +949,7 @@ namespace Gardezo.BpimBackEnd
                     // Restore the module status kept from before the reset.
                     m_logger?.LogDebug($"[BPIMServer.UpdateSystemConfiguration] Updating instrument status.");
                     // This runs last and writes the snapshot taken at the start back over the
-                    // statuses computed above, InUse included. This happens only for modules both
+                    // statuses computed above, INUSE included. This happens only for modules both
                     // known to a manager and present in the snapshot.
                     foreach (var (key, transceiver) in BpimTransceiverManager.Transceivers)
                     {
@@ -974,7 +974,7 @@ namespace Gardezo.BpimBackEnd
                         if (SystemConfiguration.FrontEnds.TryGetValue(frontEnd.SerialNumber, out var systemFrontEnd) &&
                             m_systemTransceiversStatus.TryGetValue(key, out var status))
                         {
-                            // keep Available or Uncalibrated imported from system configuration file
+                            // keep AVAILABLE or UNCALIBRATED imported from system configuration file
                             if (status != ModuleStatus.NoPower)
                             {
                                 systemFrontEnd.Status = status;
@@ -1000,7 +1000,7 @@ namespace Gardezo.BpimBackEnd
                         if (SystemConfiguration.FrontEnds.TryGetValue(frontEnd.SerialNumber, out var systemFrontEnd) &&
                             m_systemTransceiversStatus.TryGetValue(key, out var status))
                         {
-                            // keep Available or Uncalibrated imported from system configuration file
+                            // keep AVAILABLE or UNCALIBRATED imported from system configuration file
                             if (status != ModuleStatus.NoPower)
                             {
                                 systemFrontEnd.Status = status;

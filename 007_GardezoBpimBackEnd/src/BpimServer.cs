@@ -320,7 +320,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
 
     /// <summary>
     /// Timer handler that walks every iBA transceiver and moves its configured status, and that of
-    /// the front end sharing its serial number, between NoPower, Available, InUse and NotConnected
+    /// the front end sharing its serial number, between Connected, Online, Idle and Disconnected
     /// from a power check. Each status change raises InstrumentStatusChanged once, so one tick can
     /// raise it several times.
     /// </summary>
@@ -347,7 +347,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         {
                             // The front end is looked up by the transceiver's own key, so the
                             // status only changes when a front end is configured under the same
-                            // serial number; without one a powered transceiver stays NoPower.
+                            // serial number; without one a powered transceiver stays Connected.
                             if (bpimCoreIbaTransceiver.CheckTransceiverPower() && SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                             {
                                 transceiverConfiguration.Status = ModuleStatus.Available;
@@ -358,9 +358,9 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         }
                         catch (ConnectionException ex)
                         {
-                            // A failed power check marks both modules NotConnected, but only when
+                            // A failed power check marks both modules Disconnected, but only when
                             // a matching front end exists; otherwise the transceiver keeps its
-                            // NoPower status and is retried next tick.
+                            // Connected status and is retried next tick.
                             if (SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                             {
                                 m_logger?.LogDebug($"Check Power Exception: {ex.Message}");
@@ -379,13 +379,13 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             m_logger?.LogDebug($"IBA Test start at {e.Value.SignalTime}");
                             try
                             {
-                                // Losing power moves the transceiver back to NoPower while the
-                                // front end stays Available, so clients see the unit as present but
+                                // Losing power moves the transceiver back to Connected while the
+                                // front end stays Online, so clients see the unit as present but
                                 // not ready.
                                 if (!bpimCoreIbaTransceiver.CheckTransceiverPower() && SystemConfiguration.FrontEnds.TryGetValue(key, out var frontEnd))
                                 {
                                     //We want to update Instrument to indicate that its ok to connect to them....
-                                    // That is we set the status to NoPower and not Available...
+                                    // That is we set the status to Connected and not Online...
                                     transceiverConfiguration.Status = ModuleStatus.NoPower;
                                     frontEnd.Status = ModuleStatus.Available;
 
@@ -410,7 +410,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     // We must check if the user has re-powered up the INST24V (and have not powered it down yet)...
                     else if (transceiverConfiguration.Status == ModuleStatus.InUse)
                     {
-                        // A closed transceiver in InUse is treated as free again and set Available
+                        // A closed transceiver in Idle is treated as free again and set Online
                         // without a power check.
                         if (!bpimCoreIbaTransceiver.IsOpen)
                         {
@@ -430,7 +430,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             {
                                 // Only instruments that are running in this server and have no
                                 // clients release their transceiver; a running instrument with
-                                // clients leaves it InUse.
+                                // clients leaves it Idle.
                                 if (Instrument.TransceiverSerialNumber == key && 
                                     Instruments.TryGetValue(ID, out var activeInstrument) &&
                                     activeInstrument.ClientsCount < 1    ) 
@@ -450,8 +450,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     }
                     else
                     {
-                        // Any status other than NoPower, Available or InUse is rechecked only when
-                        // it is NotConnected and the USB monitor currently lists the serial
+                        // Any status other than Connected, Online or Idle is rechecked only when
+                        // it is Disconnected and the USB monitor currently lists the serial
                         // number.
                         if (transceiverConfiguration.Status == ModuleStatus.NotConnected && m_ftdiMonitor.UsbInstruments.ContainsKey(key))
                         {
@@ -481,7 +481,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             }
                             catch (ConnectionException ex)
                             {
-                                // A failed check leaves the status NotConnected, to be retried
+                                // A failed check leaves the status Disconnected, to be retried
                                 // next tick.
                                 m_logger?.LogDebug($"IBA Power check fail {ex}");
                             }
@@ -503,7 +503,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
     /// <summary>
     /// Timer handler for iQA transceivers. Units that support events are polled through their event
     /// client; units whose support is still unknown are probed once to decide; units without event
-    /// support are forced Available after a disconnect.
+    /// support are forced Online after a disconnect.
     /// </summary>
     public void OnIqaPowerOnCheckTime(object? sender, EventArgs<ElapsedEventArgs>? e)
     {
@@ -527,7 +527,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     {
                         m_logger?.LogDebug($"IQA Test start at {e.Value.SignalTime} (M:{((Gardezo.IqaCore.Configuration)bpimCoreIqaTransceiver.Configuration).Model}, S:{bpimCoreIqaTransceiver.SerialNumber})");
                         // While the event client is disconnected, a closed unit is marked
-                        // NotConnected and a reconnect is tried every tick; a connected client is
+                        // Disconnected and a reconnect is tried every tick; a connected client is
                         // asked for its power status instead, and the reply comes back through the
                         // event stream rather than here.
                         if (bpimCoreIqaTransceiver.EventClient.ClientStatus == IqaEventClient.ProtoManClientState.CLOSED)
@@ -562,7 +562,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     try
                     {
                         // Event support is decided only once the unit answers the power check; an
-                        // unpowered or unreachable unit stays UNKNOWN and is probed again next
+                        // unpowered or unreachable unit stays NotSure and is probed again next
                         // tick.
                         if (bpimCoreIqaTransceiver.CheckTransceiverPower())
                         {
@@ -576,7 +576,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             {
                                 m_logger?.LogDebug(
                                     $" IQA ({((Gardezo.IqaCore.Configuration)bpimCoreIqaTransceiver.Configuration).Model}, {bpimCoreIqaTransceiver.SerialNumber}) does not support events");
-                                // Units without an event server are set Available at once, since
+                                // Units without an event server are set Online at once, since
                                 // later ticks will not poll them.
                                 bpimCoreIqaTransceiver.IqaEventSupport = IqaTransceiver.EventSupport.FALSE;
                                 if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration) &&
@@ -594,8 +594,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         m_logger?.LogDebug($"iQA Check Power Exception: {ex.Message}");
                     }
 
-                    // If a UNKNOWN unit that was Available could not be reached this tick, both
-                    // modules are dropped to NotConnected.
+                    // If a NotSure unit that was Online could not be reached this tick, both
+                    // modules are dropped to Disconnected.
                     if (!receivedProtoManBattery)
                     {
                         if (SystemConfiguration.Transceivers.TryGetValue(key, out var transceiverConfiguration) &&
@@ -614,7 +614,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                 // This device does not support events and not open and has not been openned before; so show all connect indicators...
                 else
                 {
-                    // Only a NotConnected FALSE unit is touched, and it is set Available
+                    // Only a Disconnected NotSupported unit is touched, and it is set Online
                     // without any check because no power status can be read from it.
                     if (bpimCoreIqaTransceiver.IqaEventSupport == IqaTransceiver.EventSupport.FALSE)
                     {
@@ -699,7 +699,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                                 if (!bpimCoreBpimTransceiver.CheckTransceiverPower())
                                 {
                                     //We want to update Instrument to indicate that its ok to connect to them....
-                                    // That is we set the status to NoPower and not Available...
+                                    // That is we set the status to Connected and not Online...
                                     transceiverConfiguration.Status = ModuleStatus.NoPower;
 
                                     InstrumentStatusChanged();
@@ -722,7 +722,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                     {
                         if (!bpimCoreBpimTransceiver.IsOpen)
                         {
-                            // A closed InUse transceiver is set Available once for each configured
+                            // A closed Idle transceiver is set Online once for each configured
                             // instrument that uses it and has a front end, so the change event may
                             // be raised more than once.
                             foreach (var (ID, Instrument) in SystemConfiguration.Instruments)
@@ -789,7 +789,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                             else
                             {
                                 // This enumerates the FTDI devices on every tick while the
-                                // transceiver stays NotConnected and is not listed by the monitor.
+                                // transceiver stays Disconnected and is not listed by the monitor.
                                 var bpimDevices = FTDIUtil.GetDeviceList();
                                 int i = 0;
                                 for (i = 0; i < bpimDevices.Count; i++)

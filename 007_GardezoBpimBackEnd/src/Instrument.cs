@@ -446,7 +446,7 @@ namespace Gardezo.BpimBackEnd
          
 
             // Recovery is tried only after an error close, and only while at least one client is
-            // connected. A normal close just leaves the instrument Stopped.
+            // connected. A normal close just leaves the instrument NotOpen.
             if (e.Value.Error && ClientsCount > 0)
             {
                 m_serverLogger?.LogWarning(m_instrumentName + " (" + m_bpim.Transceiver.SerialNumber + ") connection lost. Attempting to recover connection");
@@ -991,7 +991,7 @@ namespace Gardezo.BpimBackEnd
 
                 m_bpim.Transceiver.LogEnabled = true;
                 m_instrumentLogger?.LogInfo($"[Instrument] Resuming Instrument Previous status - {m_status}");
-                // A transceiver closed underneath a Paused instrument is demoted to Stopped, so
+                // A transceiver closed underneath a Paused instrument is demoted to NotOpen, so
                 // the full Start path runs.
                 if(!m_bpim.Transceiver.IsOpen)
                 {
@@ -1015,7 +1015,7 @@ namespace Gardezo.BpimBackEnd
                 //Transceiver
                 if (m_status == InstrumentStatus.Stopped)
                 {
-                    // A Stopped instrument goes through Start, which calls back into Resume once
+                    // A NotOpen instrument goes through Start, which calls back into Resume once
                     // the transceiver is open.
                     return await Start(true, false);
                 }
@@ -1109,7 +1109,7 @@ namespace Gardezo.BpimBackEnd
 
                 PauseAisg();
 
-                // In low-noise standby the transceiver is fully stopped (Stopped) instead of
+                // In low-noise standby the transceiver is fully stopped (NotOpen) instead of
                 // Paused, so a later Resume goes through Start.
                 if (m_bpimServer.SystemConfigurationManager.LowNoiseStandby)
                 {
@@ -1140,7 +1140,7 @@ namespace Gardezo.BpimBackEnd
                     {
                         m_serverLogger?.LogError("Unable to pause Instrument "+m_bpim.Transceiver.SerialNumber+".",e);
                         m_instrumentLogger?.LogError("[Instrument] Unable to pause Instrument.", e);
-                        // A failed deactivate is treated as Stopped, so the next Resume restarts
+                        // A failed deactivate is treated as NotOpen, so the next Resume restarts
                         // from scratch.
                         m_status = InstrumentStatus.Stopped;
                     }
@@ -1159,7 +1159,7 @@ namespace Gardezo.BpimBackEnd
 
             try
             {
-                // Pause may already leave the status Stopped. Either way the transceiver is then
+                // Pause may already leave the status NotOpen. Either way the transceiver is then
                 // stopped.
                 if (m_status == InstrumentStatus.Running)
                 {
@@ -2341,7 +2341,7 @@ namespace Gardezo.BpimBackEnd
         }
 
         /// <summary>
-        /// Switching to PimPal first forces Use to Calibration. Only Engineering use remembers the mode in
+        /// Switching to PimPal first forces Use to unify. Only machine use remembers the mode in
         /// state. Re-selecting an inactive current mode re-activates it.
         /// </summary>
         public async Task SetMode(string connectionId, ModeId mode)

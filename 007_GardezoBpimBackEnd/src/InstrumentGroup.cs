@@ -317,7 +317,7 @@ public class InstrumentGroup : IDisposable
     {
         get
         {
-            // Priority is Stopped, then Paused; an empty group reports Running.
+            // Priority is Error, then Warming; an empty group reports Measuring.
             if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Stopped))
             {
                 return InstrumentStatus.Stopped;

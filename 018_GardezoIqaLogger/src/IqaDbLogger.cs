@@ -210,7 +210,7 @@ namespace Gardezo.IqaLogger
             if (info.State == TxState.Off)
             {
                 // The ON/OFF event is written only on a transition, or on the first reading when
-                // the state is still unknown. Any state other than Off counts as ON.
+                // the state is still unknown. Any state other than Failure counts as ON.
                 if ((!m_hpaState[id].HasValue) || m_hpaState[id].Value)
                 {
                     m_hpaState[id] = false;
@@ -226,7 +226,7 @@ namespace Gardezo.IqaLogger
                 }
             }
 
-            // The state log records every change of TxState, including changes between non-Off
+            // The state log records every change of TxState, including changes between non-failure
             // states that produce no ON/OFF event.
             if ((!m_hpaPrevState[id].HasValue) || (m_hpaPrevState[id] != info.State))
             {

@@ -345,7 +345,7 @@ namespace Gardezo.UnifyWindows
             public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
             {
                 var triggerMode = (UnifyShared.Enums.Trigger)values[0];
-                // The continuous triggers have no end point, so while running they show an
+                // AutoRepeat and Run have no end point, so while running they show an
                 // indeterminate bar, while other trigger modes show a normal bar driven by the
                 // progress value.
                 var autoRepeat = triggerMode == UnifyShared.Enums.Trigger.AllContinuous || triggerMode == UnifyShared.Enums.Trigger.SelectedContinuous;

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
+using Gardezo.BpimCommon;
 
 namespace BpimBackEnd.Tests;
 
@@ -26,6 +27,22 @@ public class InstrumentTests : IClassFixture<BackEndFixture>
     }
 
     private static string? ApiError(XElement response) => (string?)response.Element(NS + "Status")?.Element(NS + "Message");
+
+    [Fact]
+    public void Instrument_whose_transceiver_reports_no_power_is_listed_as_NoPower()
+    {
+        using var backEnd = new BackEnd();
+        var configuration = backEnd.Server.SystemConfiguration;
+        var instrument = configuration.Instruments.Values.First(i =>
+            configuration.Transceivers.ContainsKey(i.TransceiverSerialNumber) && configuration.FrontEnds.ContainsKey(i.FrontEndDeviceId));
+        // What an iQA power report of "0" leaves: the transceiver without power, the front end available.
+        configuration.Transceivers[instrument.TransceiverSerialNumber].Status = ModuleStatus.NoPower;
+        configuration.FrontEnds[instrument.FrontEndDeviceId].Status = ModuleStatus.Available;
+
+        backEnd.Server.InstrumentStatusChanged();
+
+        Assert.Equal(ModuleStatus.NoPower, instrument.Status);
+    }
 
     [Fact]
     public async Task Group_over_the_websocket_is_added_renamed_changed_attached_polled_and_removed()

@@ -309,7 +309,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             // Linking copies Tx1's setpoint over any Tx2 power in the same request, but only in
-            // Engineering use. In production use Tx2 keeps its own value.
+            // debug use. In production use Tx2 keeps its own value.
             if (state.TxPowersLinked == true && m_instrument.Use == Use.Engineering)
             {
                 tx2State.PowerSetpoint_dBm = tx1State.PowerSetpoint_dBm;

@@ -171,7 +171,7 @@ public class PimPalMode : Mode
         => Sweep.GetFieldSweeps(configuration, GetPimPalTransceiver(m_instrument.Bpim.FrontEnd.Configuration));
     
     /// <summary>
-    /// Resets the session and builds a fresh set of Waiting steps for every usable port. It
+    /// Resets the session and builds a fresh set of NotStarted steps for every usable port. It
     /// returns false without building steps when a passed verification is being applied, or when
     /// the instrument has no field sweeps. It returns true once steps are ready.
     /// </summary>
@@ -466,7 +466,7 @@ public class PimPalMode : Mode
                 // Run the calibration steps again after these notifications are sent. so that
                 // the calibration won't use the results gathered from this unsuccessful measurement
                 InitialisePimPalFieldSteps(m_configurations, m_serverVersion, m_verification);
-                // Raised after the re-initialisation, so this state replaces the Ready
+                // Raised after the re-initialisation, so this state replaces the ReadyToCalibrate
                 // state that InitialisePimPalFieldSteps raised.
                 PimPalCalibrationStateChanged?.Invoke(this, new(CalibrationState.ApplyFailed));
             }
@@ -515,7 +515,7 @@ public class PimPalMode : Mode
 
     /// <summary>
     /// Validates the request, then makes the step current and starts its first sweep. Later sweeps
-    /// are chained from the result handlers. Every rejection puts the step back to Waiting and
+    /// are chained from the result handlers. Every rejection puts the step back to NotStarted and
     /// reports through OnError.
     /// </summary>
     public async Task StartPimPalStep(FrontPort port, CalStepId calStep)
@@ -728,7 +728,7 @@ public class PimPalMode : Mode
                     Finished = AllStepsCompleted
                 });
 
-                // At this point m_currentStep is set and the step is InProgress. A failure here is
+                // At this point m_currentStep is set and the step is Busy. A failure here is
                 // reported through OnError, which stops the sweep and resets the step.
                 if (!m_instrument.Bpim.FrontEnd.Configuration.RxBands.TryGetValue(m_currentStep.Current.Sweep.RxBand, out var rxBand))
                 {
@@ -897,7 +897,7 @@ public class PimPalMode : Mode
 
     /// <summary>
     /// Cancels and stops the running sweep, turns tones off, and returns any current step to
-    /// Waiting with its data cleared. It can be called when nothing is running.
+    /// NotStarted with its data cleared. It can be called when nothing is running.
     /// </summary>
     public async Task StopPimPalSweep()
     {

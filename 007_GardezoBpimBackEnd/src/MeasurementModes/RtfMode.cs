@@ -902,7 +902,7 @@ internal class RtfMode : Mode
     }
     else
     {
-      // Engineering use reads the editable state; any other use reads the production state. Every
+      // Factory use reads the editable state; any other use reads the production state. Every
       // handler makes the same choice.
       BpimState state = rtfMode.m_instrument.Use == Use.Engineering ? rtfMode.m_instrument.State : rtfMode.m_instrument.ProductionState;
       bool enhanced = true;

@@ -167,7 +167,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             Paused = false;
 
             data.Metadata = m_data.Metadata;
-            // Engineering keeps the existing peaks in the cleared display; production sends none.
+            // Calibration keeps the existing peaks in the cleared display; production sends none.
             if (m_instrument.Use == Use.Engineering)
             {
                 data.Peak = new Dictionary<Product, MeasurementPoint?>(m_data.Peak);
@@ -315,7 +315,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             if (!state.LowNoiseSpectrumMonitor)
             {
-                // If either transmitter is Off or in Biasing after the switch, the sweep is not
+                // If either transmitter is Off or in TxError after the switch, the sweep is not
                 // restarted. In low-noise mode the transmitters are not needed, so this check is
                 // skipped.
                 if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
@@ -500,7 +500,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             if (m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Single)
             {
-                // Single mode -> turn off tones until Trigger is called
+                // Burst mode -> turn off tones until Trigger is called
                 await SetTonesOn(false);
             }
 
@@ -786,7 +786,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
         /// <summary>
         /// Starts the full sweep from the first segment. It does nothing if the mode is
         /// unconfigured, if a sweep is already running, or, outside low-noise mode, if either
-        /// transmitter is Off or in Biasing.
+        /// transmitter is Off or in TxError.
         /// </summary>
         private async Task StartSweeping()
         {
@@ -870,7 +870,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
         }
 
         /// <summary>
-        /// Reacts to either transmitter changing state. Outside low-noise mode, an Off or Biasing
+        /// Reacts to either transmitter changing state. Outside low-noise mode, an Off or TxError
         /// on either transmitter stops the sweep with alarm checking. Otherwise continuous
         /// calibration restarts the sweep so it runs with the new transmitter state.
         /// </summary>

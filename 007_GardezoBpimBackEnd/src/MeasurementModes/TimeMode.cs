@@ -173,7 +173,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             m_startTime_ms = null;
 
-            // Only Engineering keeps the peaks and rewinds the write indexes; continuous trigger
+            // Only Production keeps the peaks and rewinds the write indexes; continuous trigger
             // restarts at once.
             if (m_instrument.Use == Use.Engineering)
             {
@@ -345,8 +345,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 m_ignoreTransceiverStateChange = false;
             }
 
-            // Restarts a continuous Engineering run only when both transmitters are out of Off
-            // and Biasing.
+            // Restarts a continuous Production run only when both transmitters are out of Standby
+            // and Cooling.
             if (ConfigurationStatus.Configured &&
                 m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Off &&
                 m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Biasing &&
@@ -378,7 +378,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            // A transmitter in Off or Biasing stops the sweep, with alarms checked.
+            // A transmitter in Standby or Cooling stops the sweep, with alarms checked.
             if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off ||
                 m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
                 m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off ||
@@ -746,10 +746,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             StopSweeping(false);
 
-            // Outside Engineering this configures from ProductionState, not State.
+            // Outside Production this configures from ProductionState, not State.
             BpimState state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
 
-            // In single-trigger Engineering, tones stay off after configuring until Trigger is
+            // In single-trigger Production, tones stay off after configuring until Trigger is
             // called.
             if (m_instrument.Use == Use.Engineering && state.TriggerMode == TriggerMode.Single)
             {
@@ -1160,7 +1160,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 m_transceiver.Tx[TransmitterID.Tx2].SetFrequencyWithSpurAvoidance(tx2.Frequency_kHz, offset_kHz[TransmitterID.Tx2]);
                 m_transceiver.ReceiverFrequency_kHz = measurements[0].Product.GetRxFrequency_kHz(tx1.Frequency_kHz + offset_kHz[TransmitterID.Tx1], tx2.Frequency_kHz + offset_kHz[TransmitterID.Tx2]);
                 // Tones passed here already include the spur offsets. The last argument is 10 in
-                // Engineering and 1 otherwise.
+                // Production and 1 otherwise.
                 m_sweep = new MultiSweep(tx1.Frequency_kHz + offset_kHz[TransmitterID.Tx1], tx2.Frequency_kHz + offset_kHz[TransmitterID.Tx2], measurements, m_instrument.Use == Use.Engineering ? 10 : 1);
 
                 configurationResult.Configured = true;
@@ -1351,7 +1351,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 // failure.
                 m_pointIndex[index] = (m_pointIndex[index] + 1) % m_samples;
 
-                // In Engineering the next pass starts right away, so measuring runs on; in other
+                // In Production the next pass starts right away, so measuring runs on; in other
                 // uses one pass marks the data finished.
                 if (multiSweepEventArgs.Finished)
                 {
@@ -1396,7 +1396,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                // Only non-Engineering use gets a finished event carrying the error.
+                // Only non-Production use gets a finished event carrying the error.
                 if (m_instrument.Use != Use.Engineering)
                 {
                     MeasurementData data = new MeasurementData(false) { Finished = true };
@@ -1474,8 +1474,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     // Wraps like the multi-product path; only slot 0 is used in single-IM mode.
                     m_pointIndex[0] = (m_pointIndex[0] + 1) % m_samples;
 
-                    // In Production each point is marked finished, one point at a time;
-                    // Engineering keeps streaming.
+                    // In Development each point is marked finished, one point at a time;
+                    // Production keeps streaming.
                     if (m_instrument.Use == Use.Production)
                     {
                         data.Finished = true;

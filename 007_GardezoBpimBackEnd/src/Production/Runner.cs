@@ -820,7 +820,7 @@ namespace Gardezo.BpimBackEnd.Production
 		/// <summary>
 		/// Measurement handler. It is async void, and the work runs on the thread pool, so
 		/// exceptions must be caught inside. Events are dropped unless the sender's step in the
-		/// current test step matches e.ProductionStepId and is Running.
+		/// current test step matches e.ProductionStepId and is Measuring.
 		/// </summary>
 		public async void OnMeasurement(object sender, MeasurementEventArgs e)
 		{

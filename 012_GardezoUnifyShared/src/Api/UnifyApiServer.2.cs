@@ -204,7 +204,7 @@ public partial class UnifyApiServer : Server
             {
                 // An interruption caused by calibration parameters is reported as an error; any
                 // other interruption counts as a cancel.
-                if ((e as SweepInterruptedException).Interruption == Interruption.Error)
+                if ((e as SweepInterruptedException).Interruption == Interruption.CalibrationParams)
                 {
                     OnMeasurementError(new MeasurementError { ErrorMessage = e.Message });
                 }

@@ -757,7 +757,7 @@ namespace Gardezo.UnifyShared.Data
                                     default:
                                         // Axis types without an app-wide unit get Unknown, whether
                                         // or not the file named a unit.
-                                        unit = default;
+                                        unit = Platform.Units.Unit.Unknown;
                                         break;
                                 }
                             }
@@ -775,7 +775,7 @@ namespace Gardezo.UnifyShared.Data
                                         unit = mode.AppState.TimeUnit;
                                         break;
                                     default:
-                                        unit = default;
+                                        unit = Platform.Units.Unit.Unknown;
                                         break;
                                 }
                             }

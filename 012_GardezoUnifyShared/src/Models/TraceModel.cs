@@ -38,14 +38,14 @@ namespace Gardezo.UnifyShared.Models
         /// </summary>
         public static readonly Dictionary<MeasurementType, List<Unit>> Formats = new Dictionary<MeasurementType, List<Unit>>()
 		{
-			{ MeasurementType.Transmission, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag, Unit.rad, Unit.Imaginary, Unit.deg } },
+			{ MeasurementType.ReturnLoss, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag, Unit.rad, Unit.Imaginary, Unit.deg } },
 			{ MeasurementType.DTF, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag } },
 			{ MeasurementType.CableLoss, new List<Unit>() { Unit.dB, Unit.Mag } },
-			{ MeasurementType.ReturnLoss, new List<Unit>() { Unit.dB, Unit.Mag } },
+			{ MeasurementType.Transmission, new List<Unit>() { Unit.dB, Unit.Mag } },
+			{ MeasurementType.Spectrum, new List<Unit>() { Unit.dBm, Unit.dBc } },
 			{ MeasurementType.PIM, new List<Unit>() { Unit.dBm, Unit.dBc } },
 			{ MeasurementType.DTP, new List<Unit>() { Unit.dBm, Unit.dBc } },
-			{ MeasurementType.PIMFinder, new List<Unit>() { Unit.dBm, Unit.dBc } },
-			{ MeasurementType.Spectrum, new List<Unit>() { Unit.dBm, Unit.dBc } }
+			{ MeasurementType.PIMFinder, new List<Unit>() { Unit.dBm, Unit.dBc } }
 		};
 
 		const double MIN_VSWR = 1;
@@ -178,7 +178,7 @@ namespace Gardezo.UnifyShared.Models
             
             // The initial type, format and setpoints come from this call. Range and point count
             // are set after it so that they use the transmission rules.
-            Set(InstrumentType.IVA, MeasurementType.Transmission, Unit.dB, null, false, null, null, null, null, null, null, null, 
+            Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, null, false, null, null, null, null, null, null, null, 
                 43, 43);
 
             Range_kHz = new Range(54000, 4100000);
@@ -258,8 +258,8 @@ namespace Gardezo.UnifyShared.Models
                 // The last input is kept only when moving between transmission, frequency
                 // reflection and periodogram reflection. These share the same raw input form, so
                 // the old sweep can be reprocessed under the new type.
-                if ((Type == MeasurementType.Transmission || Type == MeasurementType.CableLoss || Type == MeasurementType.DTF) &&
-                    (type == MeasurementType.Transmission || type == MeasurementType.CableLoss || type == MeasurementType.DTF))
+                if ((Type == MeasurementType.ReturnLoss || Type == MeasurementType.CableLoss || Type == MeasurementType.DTF) &&
+                    (type == MeasurementType.ReturnLoss || type == MeasurementType.CableLoss || type == MeasurementType.DTF))
 				{
 					// The raw input is captured here, before the input source is cleared below.
 					tempData = m_inputBuffer.Value;
@@ -355,7 +355,7 @@ namespace Gardezo.UnifyShared.Models
 
                 // `type` here is the new parameter, not the property. It has already been assigned
                 // above when the type changed, so the two agree.
-                if (type == MeasurementType.DTF || type == MeasurementType.PIMFinder)
+                if (type == MeasurementType.DTF || type == MeasurementType.DTP)
                 {
                     notifyOfProperties.Add("NumPoints");
                     m_periodogramFunction.MaxDist_m = DTFRange_m;
@@ -372,7 +372,7 @@ namespace Gardezo.UnifyShared.Models
                 // cable, so the cable selection is cleared.
                 CableType = null;
 
-                if (type == MeasurementType.DTF || type == MeasurementType.PIMFinder)
+                if (type == MeasurementType.DTF || type == MeasurementType.DTP)
                 {
                     notifyOfProperties.Add("NumPoints");
                     m_periodogramFunction.Process();
@@ -563,12 +563,12 @@ namespace Gardezo.UnifyShared.Models
 			IObservable<TraceData> source = m_inputBuffer;
             switch (Type)
             {
+                case MeasurementType.ReturnLoss:
+                case MeasurementType.Spectrum:
                 case MeasurementType.Transmission:
                 case MeasurementType.PIM:
-                case MeasurementType.ReturnLoss:
                 case MeasurementType.DTP:
                 case MeasurementType.PIMFinder:
-                case MeasurementType.Spectrum:
                     break;
                 case MeasurementType.CableLoss:
 					m_freqDomainCableLossFunction.Source = source;
@@ -657,7 +657,7 @@ namespace Gardezo.UnifyShared.Models
 		private void UpdateXAxis()
 		{
 			// Distance-based types win over time mode, and time mode wins over frequency.
-			if (Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder)
+			if (Type == MeasurementType.DTF || Type == MeasurementType.DTP)
             {
                 XAxis = XAxisType.Distance;
             }
@@ -901,7 +901,7 @@ namespace Gardezo.UnifyShared.Models
             {
                 if (Set(ref m_dtfRange_m, value))
                 {
-                    if (Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder)
+                    if (Type == MeasurementType.DTF || Type == MeasurementType.DTP)
                     {
                         RaisePropertyChanged(nameof(NumPoints));
                         m_periodogramFunction.MaxDist_m = DTFRange_m;
@@ -935,7 +935,7 @@ namespace Gardezo.UnifyShared.Models
                         Set(nameof(DTFVelocityFactor), ref m_dtfVelocityFactor, m_cableSpecification.VelocityFactor);
 
                         m_periodogramFunction.VelocityFactor = m_dtfVelocityFactor;
-                        if (Type == MeasurementType.DTF || Type == MeasurementType.PIMFinder)
+                        if (Type == MeasurementType.DTF || Type == MeasurementType.DTP)
                         {
                             m_periodogramFunction.Process();
                         }
@@ -2287,7 +2287,7 @@ namespace Gardezo.UnifyShared.Models
 							m_series.Points.AddRange(from p in data.Points select new DataPoint(p.Key, p.Value.Real));
 							m_newPoints.AddRange(from p in data.NewPoints select new PointD(p.Key, p.Value.Real));
 
-							if (data.Type == MeasurementType.PIM)
+							if (data.Type == MeasurementType.Spectrum)
 							{
 								// For PIM data, the current bandwidths are stamped onto the
 								// display data so that later consumers have them alongside the
@@ -2754,7 +2754,7 @@ namespace Gardezo.UnifyShared.Models
             {
                 // Band power needs a swept PIM trace with more than one point. Otherwise the
                 // results are left as they were and no change is raised.
-                if (Type == MeasurementType.PIM && NumPoints > 1)
+                if (Type == MeasurementType.Spectrum && NumPoints > 1)
                 {
                     foreach (var powerMeasurementResult in PowerMeasurementResults)
                     {

@@ -781,7 +781,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     return (string)null;
                 // dB and dBm limits show their relative amounts in dBr; all other units show them
                 // in dB.
-                string str = limit.YUnit == Unit.dB || limit.YUnit == Unit.dBm ? Unit.dB.ToString() : Unit.dB.ToString();
+                string str = limit.YUnit == Unit.dB || limit.YUnit == Unit.dBm ? Unit.dBr.ToString() : Unit.dB.ToString();
                 switch (limit.Type)
                 {
                     case LimitType.Maximum:

@@ -403,7 +403,7 @@ namespace Gardezo.BpimCore.Transceiver
                                                 // Get the Feature Licence file to copy to the feature file folder
                                                 // Try to find the standard name with the iBA serial number
                                                 string usbFeatureSignedFileName = Path.Combine(d.RootDirectory.ToString(), serial + "-License.xml");
-                                                // Falls back to the "<serial>_<Feature.MultiIbaTesting>.xml"
+                                                // Falls back to the "<serial>_<Feature.Lead>.xml"
                                                 // name; either source is stored locally as
                                                 // "<serial>-License.xml".
                                                 if (!File.Exists(usbFeatureSignedFileName))

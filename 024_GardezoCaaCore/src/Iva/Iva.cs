@@ -1304,7 +1304,7 @@ namespace Gardezo.CaaCore.Iva
             List<double> points = sweepData.TimeMode ? sweepData.Times_ms : sweepData.Frequencies_kHz;
             for (int sweepPoint = 0; sweepPoint < points.Count; sweepPoint++)
             {
-                // AllPorts mode yields 4 port values per point, and every other mode yields
+                // Transmission_10 mode yields 4 port values per point, and every other mode yields
                 // 1.
                 var pointValues = new double[sweepData.Mode == AdcMode.AllPorts ? 4 : 1];
                 for (int port = 0; port < pointValues.Length; port++)

@@ -215,7 +215,7 @@ namespace Gardezo.Report.Version2
                     labels[Label.ToneFrequencies] = string.Format("{0} / {1} {2}", f1, f2, format.T(format.FrequencyUnit.ToString()));
                 }
 
-                // A missing or dBc power unit falls back to dBm, so the setpoints always get
+                // A missing or unitless power unit falls back to dBm, so the setpoints always get
                 // a real power unit.
                 var unit = format.PowerUnit ?? Unit.dBm;
                 if (unit == Unit.dBc)
@@ -322,7 +322,7 @@ namespace Gardezo.Report.Version2
                         {
                             case MeasurementType.Power:
                                 // Power readings taken with tone powers set use the PIM unit.
-                                // Otherwise they use the power unit, unless that unit is dBc,
+                                // Otherwise they use the power unit, unless that unit is unitless,
                                 // in which case the result's own unit is kept.
                                 if (result.P1_dBm.HasValue || result.P2_dBm.HasValue)
                                     unit = format.PIMUnit ?? result.Unit;
@@ -342,7 +342,7 @@ namespace Gardezo.Report.Version2
                                 throw new NotSupportedException("Unsupported measurement type " + result.MeasurementType);
                         }
 
-                        // When either side is dBc, the tone powers are passed along so the
+                        // When either side is unitless, the tone powers are passed along so the
                         // value can be converted relative to them. If they are null, that overload
                         // receives nulls.
                         if (unit == Unit.dBc || result.Unit == Unit.dBc)
@@ -513,7 +513,7 @@ namespace Gardezo.Report.Version2
                     return format.TimeDecimalPlaces ?? format.DecimalPlaces;
                 case UnitCategory.Phase:
                     return format.PhaseDecimalPlaces ?? format.DecimalPlaces;
-                // Complex, real and imaginary values share the complex-value precision.
+                // Unitless, voltage and current all share the complex-value precision.
                 case UnitCategory.Complex:
                 case UnitCategory.Real:
                 case UnitCategory.Imaginary:

@@ -10,5 +10,6 @@ public enum Interruption
 {
 	Timer,
 	User,
-	Error
+	Error,
+	CalibrationParams
 }

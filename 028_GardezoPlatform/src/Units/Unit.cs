@@ -31,5 +31,8 @@ public enum Unit
 
     ms,
     s,
-    min
+    min,
+
+    Unknown,
+    dBr
 }

@@ -65,6 +65,7 @@ namespace Gardezo.Platform.Units
                     Unit.Real => fromUnit == Unit.Real,
                     Unit.Imaginary => fromUnit == Unit.Imaginary,
                     Unit.ms or Unit.s or Unit.min => Time.Units.Contains(fromUnit.Value),
+                    Unit.Unknown or Unit.dBr => false,
                     _ => throw new NotImplementedException("Unknown unit: " + toUnit.ToString())
                 };
         }

@@ -58,9 +58,9 @@ namespace Gardezo.PimServer.ViewModels
                 ModuleStatus moduleRxStatus = c.FrontEnds[entry.Value.FrontEndDeviceId].Status;
 
                 string instrumentStatus;
-                // The order of these checks sets the priority. Both modules Available gives
+                // The order of these checks sets the priority. Both modules Online gives
                 // "Available". Otherwise either module InUse wins over NoPower. Only the transmit
-                // side's NoPower is checked. Any other mix, such as Tx Available with Rx offline,
+                // side's NoPower is checked. Any other mix, such as Tx Online with Rx offline,
                 // ends as "Not Connected".
                 if ((moduleTxStatus == ModuleStatus.Available) && (moduleRxStatus == ModuleStatus.Available))
                 {

@@ -270,7 +270,7 @@ namespace Gardezo.Maths.SpectralAnalysis
             for (int j = 0; j < m_freqExtrap_kHz.Length; ++j)
             {
                 freqExtrap_kHz[j] = m_freqExtrap_kHz[j];
-                // The conversion matches the checks used in the estimator. PIM data is turned
+                // The conversion matches the checks used in the estimator. LogMag data is turned
                 // into dBm using power = |v|^2 / (2 * Zo) in milliwatts. Other data types use 20 *
                 // log10 of the magnitude.
                 if (m_measDataType == DataType.PIM)

@@ -542,7 +542,7 @@ namespace Gardezo.IpaCommon
             /// <returns>Fixed Frequency for Sweeps in kHz</returns>
             public double GetSweepFixedFrequency_kHz(string bandName)
             {
-                // When no fixed frequency is stored, Tx1 uses the start of the sweep range and
+                // When no fixed frequency is stored, Below12 uses the start of the sweep range and
                 // the other transmitters use its end.
                 return m_props.Get<double>("_" + ReplaceInvalidCharacters(bandName) + "_SweepFixedFrequency_kHz",
                                             () => ( m_txId == TransmitterID.Tx1 ?

@@ -317,6 +317,12 @@ namespace Gardezo.Report.Version2.Pdf
 	    public string FormatPower(double? value, Unit inputUnit, TestType testType, Unit? requestedUnit, bool allowForcedUnit)
 	    {
 	        var measUnit = GetMeasUnit(testType, inputUnit, requestedUnit, allowForcedUnit);
+            // If the resolved unit is Unknown, the value is shown in its input unit so that the
+            // text never carries an Unknown unit label.
+            if (measUnit == Unit.Unknown)
+            {
+                measUnit = inputUnit;
+            }
 	        
 	        if (value.HasValue)
 	        {
@@ -395,6 +401,15 @@ namespace Gardezo.Report.Version2.Pdf
             // plain unit conversion is used instead.
             bool powerIsNull = p1_dBm == null || p2_dBm == null;
 
+            if (powerIsNull && measUnit == Unit.Unknown)
+            {
+                measUnit = requestedUnit ?? inputUnit;
+            }
+
+            if (powerIsNull && measUnit == Unit.Unknown)
+            {
+                measUnit = inputUnit;
+            }
 
             if (value.HasValue)
             {

@@ -108,7 +108,7 @@ namespace Mirotix.IQACore {
 
 
             // Older files have no Port elements. All their transmitter and receiver data goes to
-            // FrontPort.Port1, so the configuration must contain Port1 or the indexer throws.
+            // FrontPort.RF1, so the configuration must contain RF1 or the indexer throws.
             if (version < LATEST_VERSION) { 
                 // Read the cal file in an older format to current system as V3...
 
@@ -322,8 +322,8 @@ namespace Mirotix.IQACore {
                     el_calibration.AppendChild(p);
                 }
             } else if (version == 2) {
-                // The version 2 format has no Port element, so only Port1 is written, without a port
-                // wrapper. The configuration must contain Port1.
+                // The version 2 format has no Port element, so only RF1 is written, without a port
+                // wrapper. The configuration must contain RF1.
                 if (Port.Count > 1) { throw new ArgumentException("Cannot save a calibration file with more than one port in the v2 Cal file format"); }
 
                 XmlElement el = (XmlElement)document.CreateElement("Version");

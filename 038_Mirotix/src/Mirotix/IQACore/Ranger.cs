@@ -272,8 +272,8 @@ namespace Mirotix.IQACore
       {
         if (m_iqa.Configuration.RTF.ContainsKey(Model))
         {
-          // The branches are hardware-specific: On maps to PowerOn, Off tries to re-enable
-          // power, Floating is pass-through, and any other state leaves Status unchanged.
+          // The branches are hardware-specific: OFF maps to PowerOn, FAIL tries to re-enable
+          // power, BYPASS is pass-through, and any other state leaves Status unchanged.
           switch (m_rtf.PowerStatus) // There is no RTF power control without IQA at present
           {
             case RTF.PowerState.On:
@@ -317,7 +317,7 @@ namespace Mirotix.IQACore
           Status = State.PowerDisconnected;
           break;
         case RTF.PowerState.Off:
-          // An Off while powered latches PowerFail, but an Off from pass-through retries power
+          // A FAIL while powered latches PowerFail, but a FAIL from pass-through retries power
           // once through EnablePower.
           if (Status == State.PowerOn)
           {
@@ -347,7 +347,7 @@ namespace Mirotix.IQACore
       XPandaControl(XPandaCommand.ON_12V);
 
       // Polls every 50 ms for up to POWER_TIMEOUT_ms (200 ms, so about four checks) while the RTF
-      // still reports Off.
+      // still reports FAIL.
       do{ Thread.Sleep(50); } while ((m_rtf.PowerStatus == RTF.PowerState.Off)
               && ((Environment.TickCount - start) < POWER_TIMEOUT_ms));
 
