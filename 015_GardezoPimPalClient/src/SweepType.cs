@@ -14,6 +14,8 @@ namespace Gardezo.PimPalClient
         RtfPimBandpass,
         RtfRlBandpass,
         AnalyserBandpass,
-        StandardRl
+        StandardRl,
+        RxNoise,
+        RxNoiseOpenCircuit
     }
 }

@@ -461,7 +461,7 @@ namespace Gardezo.UnifyShared.Ace
                         }, () => ocSourceIndex++));
                         // Only the first bandpass sweep is used, measuring receiver noise with the
                         // port open.
-                        rtfOcSources.Add(((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RtfRlBandpass, s)).Take(1).ToList(), cancellationToken: cancellationToken).Do(result =>
+                        rtfOcSources.Add(((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RxNoiseOpenCircuit, s)).Take(1).ToList(), cancellationToken: cancellationToken).Do(result =>
                         {
                             configuration.Progress = (result.Progress.GetValueOrDefault(-1) < 0 ? 100 : result.Progress.GetValueOrDefault(-1)) / rtfOcSources.Count / 100 + ocSourceIndex / (double)rtfOcSources.Count;
                             if (result.Result != null)
@@ -611,7 +611,7 @@ namespace Gardezo.UnifyShared.Ace
                         // are recorded once per calibration.
                         if (step == AceRtfCalStep.RtfSweep2)
                         {
-                            sources.Add(((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RtfPimBandpass, s)).ToList(), cancellationToken: cancellationToken).Do(result =>
+                            sources.Add(((IPIM)m_ipa).PimPalSweep(config: characterisationConfiguration, sweeps: bandpassSweeps.Select(s => (SweepType.RxNoise, s)).ToList(), cancellationToken: cancellationToken).Do(result =>
                             {
                                 // A finished noise sweep reports 1 outright, the full value on the
                                 // 0–1 scale.

@@ -235,7 +235,8 @@ namespace Gardezo.UnifyShared.Data
                 var limit = GetLimit(id2);
 
                 // Version 2 limits were single ended for PIM, but could be specified as double ended and therefore mismatch Y displayed values
-                if (Version < 3 && (limit.Type == LimitType.Minimum || limit.Type == LimitType.Maximum))
+                if (Version < 3 && (limit.Type == LimitType.Minimum || limit.Type == LimitType.Maximum) &&
+                    (limit.MeasurementType == MeasurementType.PIM || limit.MeasurementType == MeasurementType.DTP || limit.MeasurementType == MeasurementType.PIMFinder))
                 {
                     // Copying Y1 into Y2 makes the limit single-ended again, so an old limit shows
                     // the same Y value it always did. For example, Y1 = -150 and Y2 = -140 become

@@ -864,6 +864,7 @@ namespace Gardezo.UnifyShared.Models
                 Result result = e.SweepType switch
                 {
                     SweepType.NoiseFloor => e.NoiseFloorResult,
+                    SweepType.RxNoise or SweepType.RxNoiseOpenCircuit => e.NoiseFloorResult,
                     SweepType.ResidualPim => e.ResidualPimResult,
                     SweepType.StandardPim => e.StandardPimResult,
                     SweepType.AnalyserBandpass => e.AnalyserBandpassResult,

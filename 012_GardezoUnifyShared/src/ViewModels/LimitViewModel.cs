@@ -574,8 +574,8 @@ namespace Gardezo.UnifyShared.ViewModels
 					}
 					else if (newMeasurementTypeXUnitCategory == UnitCategory.Time)
 					{
-						StartX = XUnit.Convert(0, Unit.min);
-						EndX = XUnit.Convert(300, Unit.min);
+						StartX = XUnit.Convert(0, Unit.Nanoseconds);
+						EndX = XUnit.Convert(300, Unit.Nanoseconds);
 					}
 				}
 			}
@@ -649,7 +649,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
 					if (YUnits.Contains(oldUnit) && YUnits.Contains(value) && Units.CanConvert(oldUnit, value))
 					{
-						if (value != Unit.dBc && oldUnit != Unit.dBc)
+						if (value != Unit.Dimensionless && oldUnit != Unit.Dimensionless)
 						{
 							Y = value.Convert(Y, oldUnit);
 						}
@@ -703,15 +703,15 @@ namespace Gardezo.UnifyShared.ViewModels
 						Unit.kHz,
 						Unit.MHz,
 						Unit.ms,
-						Unit.s,
-						Unit.min
+						Unit.Microseconds,
+						Unit.Nanoseconds
 					};
 				case MeasurementType.PIMFinder:
 					return new List<Unit>()
 					{
 						Unit.ms,
-						Unit.s,
-						Unit.min
+						Unit.Microseconds,
+						Unit.Nanoseconds
 					};
 				case MeasurementType.DTF:
 				case MeasurementType.DTP:
@@ -734,7 +734,7 @@ namespace Gardezo.UnifyShared.ViewModels
 					return new List<Unit>()
 					{
 						Unit.dBm,
-						Unit.dBc
+						Unit.Dimensionless
 					};
 				case MeasurementType.CableLoss:
 				case MeasurementType.Transmission:
@@ -860,9 +860,9 @@ namespace Gardezo.UnifyShared.ViewModels
 						}
 						else if (MeasurementType == MeasurementType.PIMFinder)
                         {
-							if (XUnit.CanConvert(Unit.min))
+							if (XUnit.CanConvert(Unit.Nanoseconds))
 							{
-								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.min));
+								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.Nanoseconds));
 							}
 						}
 						else
@@ -915,9 +915,9 @@ namespace Gardezo.UnifyShared.ViewModels
 						}
 						else if (MeasurementType == MeasurementType.PIMFinder)
                         {
-							if (XUnit.CanConvert(Unit.min))
+							if (XUnit.CanConvert(Unit.Nanoseconds))
 							{
-								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.min));
+								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.Nanoseconds));
 							}
 						}
 						else
@@ -1042,7 +1042,7 @@ namespace Gardezo.UnifyShared.ViewModels
 					range = new Range(Units.Convert(xUnit, 54000, Unit.Hz), Units.Convert(xUnit, 4100000, Unit.Hz));
 					break;
 				case UnitCategory.Time:
-					range = new Range(0, Units.Convert(xUnit, 300, Unit.min));
+					range = new Range(0, Units.Convert(xUnit, 300, Unit.Nanoseconds));
 					break;
 				default:
 					throw new Exception($"Unsupported X Unit {xUnit}.");

@@ -16,7 +16,9 @@ namespace Gardezo.Platform.Units
         {
             Unit.ms,
             Unit.s,
-            Unit.min
+            Unit.min,
+            Unit.Microseconds,
+            Unit.Nanoseconds
         };
 
         /// <summary>
@@ -38,7 +40,7 @@ namespace Gardezo.Platform.Units
         /// </summary>
         private static double ToSeconds(double value, Unit fromUnit)
         {
-            // Only ms, s and min are handled. Any other unit throws.
+            // Only ms, s, min, Microseconds and Nanoseconds are handled. Any other unit throws.
             switch (fromUnit)
             {
                 case Unit.ms:
@@ -49,6 +51,12 @@ namespace Gardezo.Platform.Units
 
                 case Unit.min:
                     return value * 60.0;
+
+                case Unit.Microseconds:
+                    return value / 1e6;
+
+                case Unit.Nanoseconds:
+                    return value / 1e9;
 
                 default:
                     throw new ArgumentException("Unknown time unit: " + fromUnit.ToString());
@@ -71,6 +79,12 @@ namespace Gardezo.Platform.Units
 
                 case Unit.min:
                     return value / 60.0;
+
+                case Unit.Microseconds:
+                    return value * 1e6;
+
+                case Unit.Nanoseconds:
+                    return value * 1e9;
 
                 default:
                     throw new ArgumentException("Unknown time unit: " + toUnit.ToString());

@@ -34,5 +34,8 @@ public enum Unit
     min,
 
     Unknown,
-    dBr
+    dBr,
+    Microseconds,
+    Nanoseconds,
+    Dimensionless
 }

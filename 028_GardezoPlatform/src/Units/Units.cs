@@ -30,7 +30,7 @@ namespace Gardezo.Platform.Units
                 Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz => UnitCategory.Frequency,
                 Unit.Real => UnitCategory.Real,
                 Unit.Imaginary => UnitCategory.Imaginary,
-                Unit.ms or Unit.s or Unit.min => UnitCategory.Time,
+                Unit.ms or Unit.s or Unit.min or Unit.Microseconds or Unit.Nanoseconds => UnitCategory.Time,
                 _ => throw new NotImplementedException("Unknown unit: " + unit.ToString())
             };
         }
@@ -64,8 +64,8 @@ namespace Gardezo.Platform.Units
                     Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz => Frequency.Units.Contains(fromUnit.Value),
                     Unit.Real => fromUnit == Unit.Real,
                     Unit.Imaginary => fromUnit == Unit.Imaginary,
-                    Unit.ms or Unit.s or Unit.min => Time.Units.Contains(fromUnit.Value),
-                    Unit.Unknown or Unit.dBr => false,
+                    Unit.ms or Unit.s or Unit.min or Unit.Microseconds or Unit.Nanoseconds => Time.Units.Contains(fromUnit.Value),
+                    Unit.Unknown or Unit.dBr or Unit.Dimensionless => false,
                     _ => throw new NotImplementedException("Unknown unit: " + toUnit.ToString())
                 };
         }
@@ -96,7 +96,7 @@ namespace Gardezo.Platform.Units
                 Unit.deg or Unit.rad => Phase.Convert(toUnit, value, fromUnit),
                 Unit.m or Unit.ft => Distance.Convert(toUnit, value, fromUnit),
                 Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz => Frequency.Convert(toUnit, value, fromUnit),
-                Unit.ms or Unit.s or Unit.min => Time.Convert(toUnit, value, fromUnit),
+                Unit.ms or Unit.s or Unit.min or Unit.Microseconds or Unit.Nanoseconds => Time.Convert(toUnit, value, fromUnit),
                 _ => throw new ArgumentException($"Unsupported conversion: {fromUnit} to {toUnit}")
             };
         }
