@@ -348,7 +348,7 @@ namespace Gardezo.UnifyWindows
                 // AutoRepeat and Run have no end point, so while running they show an
                 // indeterminate bar, while other trigger modes show a normal bar driven by the
                 // progress value.
-                var autoRepeat = triggerMode == UnifyShared.Enums.Trigger.AllContinuous || triggerMode == UnifyShared.Enums.Trigger.SelectedContinuous;
+                var autoRepeat = triggerMode == UnifyShared.Enums.Trigger.AutoRepeat || triggerMode == UnifyShared.Enums.Trigger.Run;
 
                 var isRunning = (bool)values[1];
                 if (!isRunning)

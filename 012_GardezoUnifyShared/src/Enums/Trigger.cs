@@ -10,6 +10,8 @@ namespace Gardezo.UnifyShared.Enums
         AllSingle,
         AllContinuous,
         Continuous,
-        TraceHold
+        TraceHold,
+        AutoRepeat,
+        Run
     }
 }

@@ -252,18 +252,18 @@ namespace Gardezo.UnifyShared.Models
           Unit.dBc);
         Plot.Axes.Add(YAxes[i][Unit.dBc].Axis);
 
-        YAxes[i][Unit.m] = new AxisModel(
+        YAxes[i][Unit.dB_m] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.m + "" + i,
-            Title = Strings.T(Unit.m.GetCategory().ToString()),
-            Unit = Strings.T(Unit.m.ToString()),
+            Key = Unit.dB_m + "" + i,
+            Title = Strings.T(Unit.dB_m.GetCategory().ToString()),
+            Unit = Strings.T(Unit.dB_m.ToString()),
             Position = AxisPosition.Left,
             Minimum = 0.0,
             Maximum = 100.0
           },
-          Unit.m);
-        Plot.Axes.Add(YAxes[i][Unit.m].Axis);
+          Unit.dB_m);
+        Plot.Axes.Add(YAxes[i][Unit.dB_m].Axis);
 
         YAxes[i][Unit.W] = new AxisModel(
           new LinearAxis
@@ -631,7 +631,7 @@ namespace Gardezo.UnifyShared.Models
       foreach (TraceModel trace in Traces)
       {
         if (trace.Type == MeasurementType.DTF ||
-          trace.Type == MeasurementType.DTF)
+          trace.Type == MeasurementType.DTP)
         {
           dtfMax_m = !dtfMax_m.HasValue
             ? trace.DTFRange_m

@@ -38,14 +38,14 @@ namespace Gardezo.UnifyShared.Models
         /// </summary>
         public static readonly Dictionary<MeasurementType, List<Unit>> Formats = new Dictionary<MeasurementType, List<Unit>>()
 		{
-			{ MeasurementType.ReturnLoss, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag, Unit.rad, Unit.Imaginary, Unit.deg } },
+			{ MeasurementType.ReturnLoss, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag, Unit.rad, Unit.CX, Unit.deg } },
 			{ MeasurementType.DTF, new List<Unit>() { Unit.dB, Unit.VSWR, Unit.Mag } },
 			{ MeasurementType.CableLoss, new List<Unit>() { Unit.dB, Unit.Mag } },
 			{ MeasurementType.Transmission, new List<Unit>() { Unit.dB, Unit.Mag } },
-			{ MeasurementType.Spectrum, new List<Unit>() { Unit.dBm, Unit.dBc } },
+			{ MeasurementType.Spectrum, new List<Unit>() { Unit.dBm, Unit.DBMHZ } },
 			{ MeasurementType.PIM, new List<Unit>() { Unit.dBm, Unit.dBc } },
 			{ MeasurementType.DTP, new List<Unit>() { Unit.dBm, Unit.dBc } },
-			{ MeasurementType.PIMFinder, new List<Unit>() { Unit.dBm, Unit.dBc } }
+			{ MeasurementType.PIMFinder, new List<Unit>() { Unit.dBm, Unit.DBMHZ } }
 		};
 
 		const double MIN_VSWR = 1;

@@ -11,6 +11,7 @@ namespace Gardezo.CaaCommon
         Valid,
         CalibratingVerify,
         Invalid,
-        Expired
+        Expired,
+        Warning
     }
 }

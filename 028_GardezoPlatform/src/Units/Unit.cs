@@ -37,5 +37,8 @@ public enum Unit
     dBr,
     Microseconds,
     Nanoseconds,
-    Dimensionless
+    Dimensionless,
+    dB_m,
+    DBMHZ,
+    CX
 }

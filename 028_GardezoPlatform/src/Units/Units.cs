@@ -23,7 +23,8 @@ namespace Gardezo.Platform.Units
             // missing here throws.
             return unit switch
             {
-                Unit.dBc or Unit.dBm or Unit.mW or Unit.W => UnitCategory.Power,
+                Unit.dBc or Unit.dBm or Unit.mW or Unit.W or Unit.dB_m or Unit.DBMHZ => UnitCategory.Power,
+                Unit.CX => UnitCategory.Complex,
                 Unit.dB or Unit.VSWR or Unit.Mag => UnitCategory.Loss,
                 Unit.deg or Unit.rad => UnitCategory.Phase,
                 Unit.m or Unit.ft => UnitCategory.Distance,
@@ -51,7 +52,7 @@ namespace Gardezo.Platform.Units
                 {
                     Unit.dB or Unit.VSWR or Unit.Mag => true,
                     Unit.deg or Unit.rad => true,
-                    Unit.Real or Unit.Imaginary => true,
+                    Unit.Real or Unit.Imaginary or Unit.CX => true,
                     _ => false
                 };
             else
@@ -65,7 +66,7 @@ namespace Gardezo.Platform.Units
                     Unit.Real => fromUnit == Unit.Real,
                     Unit.Imaginary => fromUnit == Unit.Imaginary,
                     Unit.ms or Unit.s or Unit.min or Unit.Microseconds or Unit.Nanoseconds => Time.Units.Contains(fromUnit.Value),
-                    Unit.Unknown or Unit.dBr or Unit.Dimensionless => false,
+                    Unit.Unknown or Unit.dBr or Unit.Dimensionless or Unit.dB_m or Unit.DBMHZ or Unit.CX => false,
                     _ => throw new NotImplementedException("Unknown unit: " + toUnit.ToString())
                 };
         }
@@ -130,6 +131,7 @@ namespace Gardezo.Platform.Units
                 Unit.dBc or Unit.dBm or Unit.mW or Unit.W => new ComplexNumber(Power.FromComplex(toUnit.Value, value, fromUnit, p1_dBm, p2_dBm), 0),
                 Unit.dB or Unit.VSWR or Unit.Mag => new ComplexNumber(LossGain.FromComplex(toUnit.Value, value, fromUnit), 0),
                 Unit.deg or Unit.rad => new ComplexNumber(Phase.FromComplex(toUnit.Value, value, fromUnit), 0),
+                Unit.CX when fromUnit == null => value,
                 Unit.Real when fromUnit == null => new ComplexNumber(value.Real, 0),
                 Unit.Imaginary when fromUnit == null => new ComplexNumber(value.Imag, 0),
                 _ => throw new ArgumentException(fromUnit != null

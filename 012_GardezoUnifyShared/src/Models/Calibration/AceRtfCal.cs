@@ -29,7 +29,7 @@ namespace Gardezo.UnifyShared.Models.Calibration
         /// </summary>
         public override CalStatus? Status =>
             m_rtf?.Connected == true && m_rtf?.CalDueDate != null
-                ? m_rtf.CalDueDate.Value.Date >= DateTime.UtcNow.Date ? CalStatus.Valid : CalStatus.Expired
+                ? m_rtf.CalDueDate.Value.Date >= DateTime.UtcNow.Date ? CalStatus.Valid : CalStatus.Warning
                 : default(CalStatus?);
 
         public override DateTime? Date => m_rtf?.CalDate;
