@@ -9,4 +9,8 @@ public enum TxState
     Biasing,
     Biased,
     RFOn,
+    Standby,
+    Cooling,
+    Faulted,
+    TxError,
 }

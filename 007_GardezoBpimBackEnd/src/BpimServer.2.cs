@@ -72,7 +72,7 @@ namespace Gardezo.BpimBackEnd
                 m_webServer.Stop(10000);
 
                 // Log level to verbose
-                LogLevel = LogLevel.Debug;
+                LogLevel = LogLevel.Verbose;
             }
             catch (Exception ex)
             {
@@ -149,12 +149,12 @@ namespace Gardezo.BpimBackEnd
                                 if (message[1] == "0")
                                 {
                                     m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " Powered OFF");
-                                    if (confIQA.Status != ModuleStatus.NoPower)
+                                    if (confIQA.Status != ModuleStatus.Injected)
                                     {
                                         if (SystemConfiguration.FrontEnds.TryGetValue(trans.Key, out var confTma))
                                         {
                                             m_logger?.LogDebug("IQA: " + trans.Value.IpAddress + " No Power");
-                                            confIQA.Status = ModuleStatus.NoPower;
+                                            confIQA.Status = ModuleStatus.Injected;
                                             confTma.Status = ModuleStatus.Available;
                                             this.InstrumentStatusChanged();
                                         }
@@ -166,7 +166,7 @@ namespace Gardezo.BpimBackEnd
                                     // A power value of "1" restores Connected only from Injected
                                     // or Instrument_Not_Injected. Other states, such as NoPower or
                                     // Disconnected, are left unchanged.
-                                    if (confIQA.Status == ModuleStatus.NoPower || confIQA.Status == ModuleStatus.NotConnected)
+                                    if (confIQA.Status == ModuleStatus.Injected || confIQA.Status == ModuleStatus.Instrument_Not_Injected)
                                     {
                                         if (SystemConfiguration.FrontEnds.TryGetValue(trans.Key, out var confTma))
                                         {
@@ -210,7 +210,7 @@ namespace Gardezo.BpimBackEnd
                     // If there is another open ACE device that is different, alert the user
                     if (m_ace.IsOpen && m_ace.SerialNumber != serialNumber)
                     {
-                        NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Multiple ACE devices detected",
+                        NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Multiple ACE devices detected",
                             "Only one ACE device should be connected to the PC", "Please disconnect any connected ACE devices before connecting a new one"));
                     }
 
@@ -294,19 +294,19 @@ namespace Gardezo.BpimBackEnd
             // transceiver only.
             if (SystemConfiguration.Transceivers.TryGetValue(baseSerialNumber, out var tx))
             {
-                tx.Status = ModuleStatus.NotConnected;
+                tx.Status = ModuleStatus.Instrument_Not_Injected;
                 // Only iBA instruments share one serial between front end and transceiver, so only
                 // their front end is marked not injected here.
                 if (tx.InstrumentType == InstrumentType.Iba && SystemConfiguration.FrontEnds.TryGetValue(baseSerialNumber, out var fe))
                 {
-                    fe.Status = ModuleStatus.NotConnected;
+                    fe.Status = ModuleStatus.Instrument_Not_Injected;
                 }
 
                 InstrumentStatusChanged();
             }
             else if (SystemConfiguration.Rtfs.TryGetValue(baseSerialNumber, out var rtf))
             {
-                rtf.Status = ModuleStatus.NotConnected;
+                rtf.Status = ModuleStatus.Instrument_Not_Injected;
                 // RTFs are not part of the instrument status derivation, so only a configuration
                 // change is raised.
                 OnSystemConfigurationChanged(SystemConfiguration);
@@ -354,8 +354,8 @@ namespace Gardezo.BpimBackEnd
             switch (device.DeviceType)
             {
                 case FTDIDevices.DEVICE_TYPE.BPIM_F_TR:
-                case FTDIDevices.DEVICE_TYPE.BPIM_E_TR:
-                case FTDIDevices.DEVICE_TYPE.IVA:
+                case FTDIDevices.DEVICE_TYPE.IqaTransceiver:
+                case FTDIDevices.DEVICE_TYPE.IqaFrontEnd:
                     // Refresh failures are swallowed so that one bad device type does not stop the
                     // configuration update below.
                     try
@@ -546,21 +546,21 @@ namespace Gardezo.BpimBackEnd
                         {
                             instrument.Status = ModuleStatus.Available;
                         }
-                        else if (fe.Status == ModuleStatus.InUse || trans.Status == ModuleStatus.InUse)
+                        else if (fe.Status == ModuleStatus.NoPower || trans.Status == ModuleStatus.NoPower)
                         {
-                            instrument.Status = ModuleStatus.InUse;
+                            instrument.Status = ModuleStatus.NoPower;
+                        }
+                        else if (fe.Status == ModuleStatus.Instrument_Not_Injected || trans.Status == ModuleStatus.Instrument_Not_Injected)
+                        {
+                            instrument.Status = ModuleStatus.Instrument_Not_Injected;
+                        }
+                        else if (trans.Status == ModuleStatus.Injected)
+                        {
+                            instrument.Status = ModuleStatus.Injected;
                         }
                         else if (fe.Status == ModuleStatus.NotConnected || trans.Status == ModuleStatus.NotConnected)
                         {
                             instrument.Status = ModuleStatus.NotConnected;
-                        }
-                        else if (trans.Status == ModuleStatus.NoPower)
-                        {
-                            instrument.Status = ModuleStatus.NoPower;
-                        }
-                        else if (fe.Status == ModuleStatus.Uncalibrated || trans.Status == ModuleStatus.Uncalibrated)
-                        {
-                            instrument.Status = ModuleStatus.Uncalibrated;
                         }
                     }
                 }
@@ -582,7 +582,15 @@ namespace Gardezo.BpimBackEnd
                     // also make the counts differ.
                     if (instruments.Count < instrumentGroup.InstrumentIds.Count)
                     {
-                        instrumentGroup.Status = ModuleStatus.NotConnected;
+                        instrumentGroup.Status = ModuleStatus.Instrument_Not_Injected;
+                    }
+                    else if (instruments.Any(i => i.Status == ModuleStatus.Instrument_Not_Injected))
+                    {
+                        instrumentGroup.Status = ModuleStatus.Instrument_Not_Injected;
+                    }
+                    else if (instruments.Any(i => i.Status == ModuleStatus.Injected))
+                    {
+                        instrumentGroup.Status = ModuleStatus.Injected;
                     }
                     else if (instruments.Any(i => i.Status == ModuleStatus.NotConnected))
                     {
@@ -591,14 +599,6 @@ namespace Gardezo.BpimBackEnd
                     else if (instruments.Any(i => i.Status == ModuleStatus.NoPower))
                     {
                         instrumentGroup.Status = ModuleStatus.NoPower;
-                    }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.Uncalibrated))
-                    {
-                        instrumentGroup.Status = ModuleStatus.Uncalibrated;
-                    }
-                    else if (instruments.Any(i => i.Status == ModuleStatus.InUse))
-                    {
-                        instrumentGroup.Status = ModuleStatus.InUse;
                     }
                 }
             }

@@ -975,7 +975,7 @@ namespace Gardezo.BpimBackEnd
                             m_systemTransceiversStatus.TryGetValue(key, out var status))
                         {
                             // keep AVAILABLE or UNCALIBRATED imported from system configuration file
-                            if (status != ModuleStatus.NoPower)
+                            if (status != ModuleStatus.ERROR)
                             {
                                 systemFrontEnd.Status = status;
                             }
@@ -1001,7 +1001,7 @@ namespace Gardezo.BpimBackEnd
                             m_systemTransceiversStatus.TryGetValue(key, out var status))
                         {
                             // keep AVAILABLE or UNCALIBRATED imported from system configuration file
-                            if (status != ModuleStatus.NoPower)
+                            if (status != ModuleStatus.ERROR)
                             {
                                 systemFrontEnd.Status = status;
                             }

@@ -467,7 +467,7 @@ namespace Gardezo.BpimBackEnd
                         // because only the master can act on it.
                         if (!instrument.CalibrationIsValid && instrument.Master == connectionId)
                         {
-                            instrument.AddNotification(connectionId, new Notification(NotificationType.Alarm, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
+                            instrument.AddNotification(connectionId, new Notification(NotificationType.Warning, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
                         }
                     }
                     else
@@ -508,7 +508,7 @@ namespace Gardezo.BpimBackEnd
                         m_portalConnections.TryRemove(connectionId, out PortalClient _);
                         if (!instrumentGroup.CalibrationIsValid && instrumentGroup.IsMaster(connectionId))
                         {
-                            instrumentGroup.AddNotification(connectionId, new Notification(NotificationType.Alarm, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
+                            instrumentGroup.AddNotification(connectionId, new Notification(NotificationType.Warning, Strings.T("CalibrationSignatureInvalidTitle"), Strings.T("CalibrationSignatureInvalidMessage"), ""));
                         }
                     }
                     else

@@ -408,7 +408,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         }
                     }
                     // We must check if the user has re-powered up the INST24V (and have not powered it down yet)...
-                    else if (transceiverConfiguration.Status == ModuleStatus.InUse)
+                    else if (transceiverConfiguration.Status == ModuleStatus.Idle)
                     {
                         // A closed transceiver in Idle is treated as free again and set Online
                         // without a power check.
@@ -718,7 +718,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                         m_logger?.LogDebug($"Test Ends at {e.Value.SignalTime}");
                     }
                     // We must check if the user has re-powered up the INST24V (and have not powered it down yet)...
-                    else if (transceiverConfiguration.Status == ModuleStatus.InUse)
+                    else if (transceiverConfiguration.Status == ModuleStatus.Idle)
                     {
                         if (!bpimCoreBpimTransceiver.IsOpen)
                         {

@@ -773,9 +773,9 @@ namespace Gardezo.BpimBackEnd
         /// Only alarms at Major level or above block transmission. Lower levels are shown but
         /// ignored here.
         /// </summary>
-        public bool HasTxErrors(TransmitterID id) => m_alarmDefinitions.Any( a => (a.AlarmLevel >= AlarmLevel.Error) && (id == TransmitterID.Tx1 ? a.IsTx1 : a.IsTx2));
+        public bool HasTxErrors(TransmitterID id) => m_alarmDefinitions.Any( a => (a.AlarmLevel >= AlarmLevel.Major) && (id == TransmitterID.Tx1 ? a.IsTx1 : a.IsTx2));
 
-        public bool HasRxErrors => m_alarmDefinitions.Any(a => (a.AlarmLevel >= AlarmLevel.Error) && a.IsRx);
+        public bool HasRxErrors => m_alarmDefinitions.Any(a => (a.AlarmLevel >= AlarmLevel.Major) && a.IsRx);
 
         public bool CalibrationIsValid
         {
@@ -1722,12 +1722,12 @@ namespace Gardezo.BpimBackEnd
 
                 // Interference mode clears the lock. Single-transponder mode sets the lock and
                 // deactivates the current mode, which stops its transmitters.
-                if (groupMode == InstrumentGroupMode.Combined)
+                if (groupMode == InstrumentGroupMode.PimInterference)
                 {
                     //reset lock in case interference mode was locked
                     SetLocked(connectionId, false);
                 }
-                else if (groupMode == InstrumentGroupMode.MultiBand)
+                else if (groupMode == InstrumentGroupMode.SingleTransponder)
                 {
                     //if single mode is locked automatically lock in single transponder mode to ensure DTP times are correctly calculated
                     SetLocked(connectionId, true);
@@ -2170,7 +2170,7 @@ namespace Gardezo.BpimBackEnd
             {
                 if (m_bpim.Transceiver.Tx[TransmitterID.Tx1].On || m_bpim.Transceiver.Tx[TransmitterID.Tx2].On)
                 {
-                    AddNotification(null, new Notification(NotificationType.Message,
+                    AddNotification(null, new Notification(NotificationType.Warning,
                         "Tx On Time out",
                         "The transmitters have been switched off",
                         $"The transmitters have been left on for longer than {TxTimeout_s}s and will now be turned off to prevent potential damage"));

@@ -38,7 +38,7 @@ public static class InstrumentConfigurationManager
 		{
 			Model = bpim.Model,
 			Name = instrumentName,
-			SerialNumber = instrumentType == InstrumentType.Bpim ? bpim.FrontEnd.SerialNumber + "," + bpim.Transceiver.SerialNumber : bpim.Transceiver.SerialNumber,
+			SerialNumber = instrumentType == InstrumentType.Full ? bpim.FrontEnd.SerialNumber + "," + bpim.Transceiver.SerialNumber : bpim.Transceiver.SerialNumber,
 			InstrumentType = instrumentType,
 			ForwardPimSupported = bpim.FrontEnd.Configuration.ForwardPimSupported,
 			Modules = new()

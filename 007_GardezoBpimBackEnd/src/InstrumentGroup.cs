@@ -318,15 +318,15 @@ public class InstrumentGroup : IDisposable
         get
         {
             // Priority is Error, then Warming; an empty group reports Measuring.
-            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Stopped))
+            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Error))
             {
-                return InstrumentStatus.Stopped;
+                return InstrumentStatus.Error;
             }
-            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Paused))
+            if (m_instruments.Values.Any(i => i.Status == InstrumentStatus.Warming))
             {
-                return InstrumentStatus.Paused;
+                return InstrumentStatus.Warming;
             }
-            return InstrumentStatus.Running;
+            return InstrumentStatus.Measuring;
         }
     }
 
@@ -876,7 +876,7 @@ public class InstrumentGroup : IDisposable
             // production mode.
             if (!IsMultiIbaProductionModeSupported())
             {
-                NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Unable to start Production Test", "Multi-iBA Production Testing not supported", "Multi-iBA Production Testing requires that each iBA in the instrument group has a valid feature file. Please contact Gardezo for more information"));
+                NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Unable to start Production Test", "Multi-iBA Production Testing not supported", "Multi-iBA Production Testing requires that each iBA in the instrument group has a valid feature file. Please contact Gardezo for more information"));
                 return;
             }
             // Start and stop failures become notifications and log entries and are not rethrown.

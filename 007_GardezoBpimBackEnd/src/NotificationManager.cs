@@ -72,13 +72,13 @@ namespace Gardezo.BpimBackEnd
             switch (n.Type)
             {
                 case NotificationType.Error:
-                case NotificationType.Alarm:
+                case NotificationType.Warning:
                     // Errors are logged at warning level together with warnings.
                     m_logger?.LogWarning(n.ToString());
                     break;
 
                 case NotificationType.Message:
-                case NotificationType.NotSupported:
+                case NotificationType.Advisory:
                     m_logger?.LogInfo(n.ToString());
                     break;
 

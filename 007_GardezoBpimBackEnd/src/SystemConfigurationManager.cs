@@ -373,7 +373,7 @@ namespace Gardezo.BpimBackEnd
                             SerialNumber = frontEndElement.Attribute("SerialNumber").Value,
                             Model = frontEndElement.Attribute("Model").Value,
                             BuildStandard = frontEndElement.Attribute("BuildStandard") == null ? 0 : (uint)frontEndElement.Attribute("BuildStandard"),
-                            InstrumentType = version <= 2 ? InstrumentType.Bpim : (InstrumentType)Enum.Parse(typeof(InstrumentType), frontEndElement.Attribute("InstrumentType").Value, true),
+                            InstrumentType = version <= 2 ? InstrumentType.PimTrace : (InstrumentType)Enum.Parse(typeof(InstrumentType), frontEndElement.Attribute("InstrumentType").Value, true),
                         });
                     }
 
@@ -383,7 +383,7 @@ namespace Gardezo.BpimBackEnd
                         {
                             Model = transceiverElement.Attribute("Model").Value,
                             BuildStandard = transceiverElement.Attribute("BuildStandard") == null ? 0 : (uint)transceiverElement.Attribute("BuildStandard"),
-                            InstrumentType = version <= 2 ? InstrumentType.Bpim : (InstrumentType)Enum.Parse(typeof(InstrumentType), transceiverElement.Attribute("InstrumentType").Value, true),
+                            InstrumentType = version <= 2 ? InstrumentType.PimTrace : (InstrumentType)Enum.Parse(typeof(InstrumentType), transceiverElement.Attribute("InstrumentType").Value, true),
                         });
                     }
 

@@ -7,6 +7,7 @@ namespace Wellebex.Bpim {
     Error,
     Info,
     Debug,
+    Verbose,
   }
 
   /// <summary>

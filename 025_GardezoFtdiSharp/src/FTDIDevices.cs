@@ -16,7 +16,9 @@ namespace Gardezo.FtdiSharp
             IBA,
             AISG_MODEM,
             IWA,
-            MCP
+            MCP,
+            IqaTransceiver,
+            IqaFrontEnd
         };
     }
 }

@@ -20,4 +20,6 @@ public enum InstrumentGroupMode
     /// Ports 1 &amp; 2 combined for RF signal, upconvert and 4-port feature forced off.
     /// </summary>
     Combined,
+    PimInterference,
+    SingleTransponder,
 }

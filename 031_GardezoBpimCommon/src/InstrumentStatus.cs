@@ -20,4 +20,7 @@ public enum InstrumentStatus
     /// The instrument is running, test thread loop is processing.
     /// </summary>
     Running,
+    Error,
+    Warming,
+    Measuring,
 }

@@ -24,4 +24,7 @@ public enum InstrumentType
     /// Simulated instrument.
     /// </summary>
     Simulated,
+    Pimlocator,
+    Full,
+    PimTrace,
 }

@@ -28,4 +28,8 @@ public enum ModuleStatus
         /// Module is available.
     /// </summary>
     Available,
+    Injected,
+    Instrument_Not_Injected,
+    Idle,
+    ERROR,
 }

@@ -24,4 +24,6 @@ public enum NotificationType
     /// A method is not supported.
     /// </summary>
     NotSupported,
+    Warning,
+    Advisory,
 }

@@ -7,7 +7,8 @@ namespace Gardezo.AisgLibrary
     {
         Off,
         RS485,
-        RF
+        RF,
+        Short
     }
 
     public enum State

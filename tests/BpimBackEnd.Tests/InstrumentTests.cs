@@ -35,7 +35,7 @@ public class InstrumentTests : IClassFixture<BackEndFixture>
         var configuration = backEnd.Server.SystemConfiguration;
         var instrument = configuration.Instruments.Values.First(i =>
             configuration.Transceivers.ContainsKey(i.TransceiverSerialNumber) && configuration.FrontEnds.ContainsKey(i.FrontEndDeviceId));
-        // What an iQA power report of "0" leaves: the transceiver without power, the front end available.
+        // The transceiver without power, the front end available.
         configuration.Transceivers[instrument.TransceiverSerialNumber].Status = ModuleStatus.NoPower;
         configuration.FrontEnds[instrument.FrontEndDeviceId].Status = ModuleStatus.Available;
 

@@ -289,8 +289,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             // After switching, sweeping is only restarted when the mode is configured and both
             // transmitters are neither off nor faulted.
             if ((!ConfigurationStatus.Configured) ||
-                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
+                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Faulted ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Faulted)
             {
                 return;
             }
@@ -324,8 +324,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Faulted ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Faulted)
             {
                 try
                 {
@@ -1401,8 +1401,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing
-            || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Faulted
+            || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Faulted)
             {
                 m_instrument.InstrumentLogger?.LogWarning("[PIMMode.StartSweeping] Cannot start sweeping. Transmitters not ready");
                 return;
@@ -1658,7 +1658,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 if (m_instrument.InterlockDoorOpen)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm,
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning,
                         Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), ""));
                 }
 

@@ -413,7 +413,7 @@ internal class RtfMode : Mode
   {
     ModeConfigurationResult result = new ModeConfigurationResult();
     TransceiverConfiguration configuration = m_transceiver.Configuration;
-    if (m_instrument.InstrumentType == InstrumentType.Bpim || configuration.RTF.Count == 0)
+    if (m_instrument.InstrumentType == InstrumentType.Pimlocator || configuration.RTF.Count == 0)
     {
       result.Configured = false;
       result.ConfigurationErrorMessage = "RTF is not supported by this instrument.";
@@ -556,7 +556,7 @@ internal class RtfMode : Mode
     // Set before the checks so that Activate can tell "RTF present but misconfigured", which
     // triggers a state reset, apart from "RTF unavailable", which does not.
     m_rtfAvailable = true;
-    if (m_instrument.InstrumentType == InstrumentType.Bpim || transceiverConfiguration.RTF.Count == 0)
+    if (m_instrument.InstrumentType == InstrumentType.Pimlocator || transceiverConfiguration.RTF.Count == 0)
     {
       m_rtfAvailable = false;
       configurationResult.Configured = false;
@@ -724,7 +724,7 @@ internal class RtfMode : Mode
         // Above 200 points the enhanced estimator is not available. The operator is warned here,
         // but the configuration still succeeds.
         if (((Sweep) sweep).PointCount > 200)
-          m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced Data Unavailable", "Distance to PIM Enhanced Data Unavailable", $"Enhanced data will be unavailable for {((PimSweep) sweep).Measurement.Product.Name} with the current settings. Reduce max distance or sweep range if enhanced data is required"));
+          m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced Data Unavailable", "Distance to PIM Enhanced Data Unavailable", $"Enhanced data will be unavailable for {((PimSweep) sweep).Measurement.Product.Name} with the current settings. Reduce max distance or sweep range if enhanced data is required"));
       }
     }
     configurationResult.Configured = true;
@@ -925,7 +925,7 @@ internal class RtfMode : Mode
             rtfMode.m_rlResults[RtfResultsType.Enhanced] = rlResult.Results[EstimatorResultsType.ModifiedCovariance];
           else
           {
-            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
+            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
             rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
           }
         }
@@ -938,7 +938,7 @@ internal class RtfMode : Mode
             rtfMode.m_rlResults[RtfResultsType.Prony] = rlResult.Results[EstimatorResultsType.Prony];
           else
           {
-            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
+            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
             rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
           }
         }
@@ -1171,7 +1171,7 @@ internal class RtfMode : Mode
               rtfMode.m_pimResults[RtfResultsType.Enhanced] = e1.Results[EstimatorResultsType.ModifiedCovariance];
             else
             {
-              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
+              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
               rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {num}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
             }
           }
@@ -1182,7 +1182,7 @@ internal class RtfMode : Mode
               rtfMode.m_pimResults[RtfResultsType.Prony] = e1.Results[EstimatorResultsType.Prony];
             else
             {
-              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
+              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
               rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of Prony Error {num}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
             }
           }
@@ -1359,17 +1359,17 @@ internal class RtfMode : Mode
     RtfMode mode = this;
     if (!mode.ConfigurationStatus.Configured)
     {
-      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "DTP Calibration Error", "Unable to perform DTP Calibration", "RTF Mode needs to be configured correctly before DTP calibration can be performed"));
+      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "DTP Calibration Error", "Unable to perform DTP Calibration", "RTF Mode needs to be configured correctly before DTP calibration can be performed"));
       return false;
     }
     if (mode.m_transceiver.Sweeper.Running)
     {
-      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "DTP Calibration Error", "Unable to perform DTP Calibration", "DTP calibration cannot be performed while a sweep is in progress"));
+      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "DTP Calibration Error", "Unable to perform DTP Calibration", "DTP calibration cannot be performed while a sweep is in progress"));
       return false;
     }
     if (mode.m_sweeps.Count < 1)
     {
-      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, "DTP Calibration Error", "Unable to perform DTP Calibration", "No valid IM products selected for calibration"));
+      mode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "DTP Calibration Error", "Unable to perform DTP Calibration", "No valid IM products selected for calibration"));
       return false;
     }
     try

@@ -318,8 +318,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 // If either transmitter is Off or in TxError after the switch, the sweep is not
                 // restarted. In low-noise mode the transmitters are not needed, so this check is
                 // skipped.
-                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
-                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing))
+                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.TxError) ||
+                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.TxError))
                 {
                     return;
                 }
@@ -813,8 +813,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
             if (!state.LowNoiseSpectrumMonitor)
             {
-                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
-                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing))
+                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.TxError) ||
+                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.TxError))
                 {
                     m_instrument.InstrumentLogger?.LogWarning("[SpectrumMode.StartSweeping] Cannot start sweeping. Transmitters not ready");
 
@@ -892,8 +892,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
             if (!state.LowNoiseSpectrumMonitor)
             {
-                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing) ||
-                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing))
+                if ((m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.TxError) ||
+                    (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off) || (m_transceiver.Tx[TransmitterID.Tx2].State == TxState.TxError))
                 {
                     try
                     {
@@ -1107,7 +1107,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 if (m_instrument.InterlockDoorOpen)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm,
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning,
                         Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), ""));
                 }
 

@@ -72,7 +72,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off)
+                if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Standby || m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Standby)
                 {
                     m_instrument.PowerAndBiasTransmitters();
                 }
@@ -348,10 +348,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             // Restarts a continuous Production run only when both transmitters are out of Standby
             // and Cooling.
             if (ConfigurationStatus.Configured &&
-                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Off &&
-                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Biasing &&
-                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Off &&
-                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Biasing)
+                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Standby &&
+                m_transceiver.Tx[TransmitterID.Tx1].State != TxState.Cooling &&
+                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Standby &&
+                m_transceiver.Tx[TransmitterID.Tx2].State != TxState.Cooling)
             {
                 if (Active && !Paused && m_instrument.Use == Use.Engineering && m_instrument.State.TriggerMode == TriggerMode.Continuous)
                 {
@@ -379,10 +379,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             // A transmitter in Standby or Cooling stops the sweep, with alarms checked.
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off ||
-                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Standby ||
+                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Cooling ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Standby ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Cooling)
             {
                 try
                 {
@@ -1204,10 +1204,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Off ||
-                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Biasing ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Off ||
-                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Biasing)
+            if (m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Standby ||
+                m_transceiver.Tx[TransmitterID.Tx1].State == TxState.Cooling ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Standby ||
+                m_transceiver.Tx[TransmitterID.Tx2].State == TxState.Cooling)
             {
                 m_instrument.InstrumentLogger?.LogWarning("[TimeMode.StartSweeping] Cannot start sweeping. Transmitters not ready");
                 return;
@@ -1405,7 +1405,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 if (m_instrument.InterlockDoorOpen)
                 {
-                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Alarm, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message")));
+                    m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message")));
                 }
 
                 m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Error, "Measurement Failed", ex.Message, ex.InnerException?.Message ?? ""));

@@ -17,6 +17,7 @@ namespace Gardezo.BpimCore.Transceiver
         Invalid = 4,
         Error = 6,
         Critical = 10,
+        Major = 8,
     }
 
     public enum AlarmType

@@ -362,7 +362,7 @@ namespace Gardezo.BpimCore.Transceiver
         {
         }
 
-        ModemPowerChannel m_AISGModemPower = ModemPowerChannel.Off;
+        ModemPowerChannel m_AISGModemPower = ModemPowerChannel.Short;
 		protected class SimulatedTransmitter : ITransmitter
 		{
 			bool m_commandedOnState;

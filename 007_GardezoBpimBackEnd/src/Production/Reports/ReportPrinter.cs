@@ -94,7 +94,7 @@ public static class ReportPrinter
             }
             catch (Exception ex)
             {
-                warnings.Add(new Notification(NotificationType.Alarm, "Failed to generate zip of test report", ex.Message));
+                warnings.Add(new Notification(NotificationType.Warning, "Failed to generate zip of test report", ex.Message));
             }
         }
 
