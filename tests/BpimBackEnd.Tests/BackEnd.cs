@@ -48,7 +48,9 @@ public sealed class BackEnd : IDisposable
             </SystemConfiguration>
             """);
         prepare?.Invoke(AppDataPath);
-        var logger = new LevelledLogger("BpimServer", Path.Combine(AppDataPath, "Logs", "PimServerLog.txt"), LogLevel.Info, true);
+        // One logger name per back end: NLog's configuration is shared by the test process, and a
+        // shared name would write every back end's lines into every back end's log file.
+        var logger = new LevelledLogger("BpimServer-" + Path.GetFileName(AppDataPath), Path.Combine(AppDataPath, "Logs", "PimServerLog.txt"), LogLevel.Info, true);
         Server = new BpimServer(AppDataPath, logger);
         Server.Initialize();
         Server.Start(false);

@@ -57,8 +57,6 @@ public class SettingsTests
     public async Task Generatelogfile_zips_the_server_log()
     {
         using var backEnd = new BackEnd();
-        var log = new FileInfo(Path.Combine(backEnd.AppDataPath, "Logs", "PimServerLog.txt"));
-        for (int i = 0; i < 100 && !(log.Exists && log.Length > 0); i++, log.Refresh()) await Task.Delay(50);
         var zipPath = (string)(await Api(backEnd, "generatelogfile")).Element(NS + "String")!;
         Assert.StartsWith(Path.Combine(backEnd.AppDataPath, "Logs"), zipPath);
         using var zip = ZipFile.OpenRead(zipPath);
