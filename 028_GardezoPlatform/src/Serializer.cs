@@ -29,7 +29,12 @@ namespace Gardezo.Platform
             Signed_32bit_3DP,
             Unsigned_32bit_3DP,
             Signed_32bit_4DP,
-            Unsigned_32bit_4DP
+            Unsigned_32bit_4DP,
+            Round1,
+            Round10,
+            Millionths,
+            Nanos,
+            BP26
         }
 
         // Data about data precisions
@@ -58,6 +63,13 @@ namespace Gardezo.Platform
 
             { Precision.Signed_32bit_4DP, new PrecisionData(true, 32, 10000) },
             { Precision.Unsigned_32bit_4DP, new PrecisionData(false, 32, 10000) },
+
+            { Precision.Round1, new PrecisionData(true, 32, 1) },
+            { Precision.Round10, new PrecisionData(true, 32, 10) },
+            { Precision.Millionths, new PrecisionData(true, 64, 1000000) },
+            { Precision.Nanos, new PrecisionData(true, 64, 1000000000) },
+            // Binary fixed point with 26 fractional bits.
+            { Precision.BP26, new PrecisionData(true, 64, 1 << 26) },
         };
 
         // Information about a data precision
@@ -296,6 +308,7 @@ namespace Gardezo.Platform
             {
                 case 16: type = precisionData.Signed ? typeof(short) : typeof(ushort); break;
                 case 32: type = precisionData.Signed ? typeof(int) : typeof(uint); break;
+                case 64: type = precisionData.Signed ? typeof(long) : typeof(ulong); break;
                 default: throw new ArgumentException($"Unsupported precision size '{precisionData.Size}'");
             }
 
@@ -314,6 +327,7 @@ namespace Gardezo.Platform
             {
                 case 16: item = precisionData.Signed ? Deserialize<short>(bytes, ref index, precision) : Deserialize<ushort>(bytes, ref index, precision); break;
                 case 32: item = precisionData.Signed ? Deserialize<int>(bytes, ref index, precision) : Deserialize<uint>(bytes, ref index, precision); break;
+                case 64: item = precisionData.Signed ? Deserialize<long>(bytes, ref index, precision) : Deserialize<ulong>(bytes, ref index, precision); break;
                 default: throw new ArgumentException($"Unsupported precision size '{precisionData.Size}'");
             }
 

@@ -38,27 +38,24 @@ namespace Gardezo.AisgLibrary
 
         InstalledMechanicalTilt = 0x26,
 
-        // The names the AISG 2.0 RET and TMA field-width tables use for the same fields (their
-        // widths 15, 17, 2, 6, 5, 32, 32, 2, 2 are those of the fields above, in this order).
+        AssemblyIndentification,
+        StockOfferingCode,
+        ClockFrequencyStability,
+        FirmwareVersion,
+        PortNumber,
+        ModelIdentification,
+        ProgrammingIdentification,
+        MaximumPowerClass,
+        Reserved,
 
-        AssemblyIndentification = AntennaModelNumber,
-        StockOfferingCode = AntennaSerialNumber,
-        ClockFrequencyStability = AntennaFrequencyBand,
-        FirmwareVersion = InstallationDate,
-        PortNumber = InstallerID,
-        ModelIdentification = BaseStationID,
-        ProgrammingIdentification = SectorID,
-        MaximumPowerClass = AntennaBearing,
-        Reserved = InstalledMechanicalTilt,
-
-        AISG_MANUFACTURER_ID = AntennaModelNumber,
-        AISG_UNIT_HARDWARE_IDENTIFICATION = AntennaSerialNumber,
-        AISG_HARDWARE_VERSION = AntennaFrequencyBand,
-        AISG_ANT_RCU_RET_COMBINATION_DATA = InstallationDate,
-        AISG_ANT_RCU_RET_COMBINATION_LENGTHS = InstallerID,
-        AISG_ANT_RCU_RET_COMBINATION_NAMES = BaseStationID,
-        AISG_RET_EEPROM_ADDRESS_TMA = SectorID,
-        AISG_RET_CONTROL_BITS_TMA = AntennaBearing,
-        AISG_MAX_RET_POWER_CURRENT_TMA = InstalledMechanicalTilt
+        AISG_MANUFACTURER_ID,
+        AISG_UNIT_HARDWARE_IDENTIFICATION,
+        AISG_HARDWARE_VERSION,
+        AISG_ANT_RCU_RET_COMBINATION_DATA,
+        AISG_ANT_RCU_RET_COMBINATION_LENGTHS,
+        AISG_ANT_RCU_RET_COMBINATION_NAMES,
+        AISG_RET_EEPROM_ADDRESS_TMA,
+        AISG_RET_CONTROL_BITS_TMA,
+        AISG_MAX_RET_POWER_CURRENT_TMA
     }
 }

@@ -97,7 +97,7 @@ namespace Gardezo.CaaCore.Calibration
         public virtual byte[] Serialize(Queue<Precision> precision)
         {
             List<byte> bytes = new List<byte>();
-            bytes.AddRange(Serializer.Serialize(Raw, Precision.Double));
+            bytes.AddRange(Serializer.Serialize(Raw, Precision.BP26));
             bytes.AddRange(Serializer.Serialize(Calibrated));
             return bytes.ToArray();
         }
@@ -108,7 +108,7 @@ namespace Gardezo.CaaCore.Calibration
         /// </summary>
         public virtual void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
-            Raw = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
+            Raw = Serializer.Deserialize<double>(bytes, ref index, Precision.BP26);
             Calibrated = Serializer.Deserialize<double>(bytes, ref index);
         }
 

@@ -39,7 +39,7 @@ namespace Gardezo.Platform.Pim
 
             // On F1 products the swept tone must stay on its own side of the fixed tone: Tx1 at or
             // below it, and Tx2 at or above it.
-            if (measurement.Product.Type == ProductType.F1H)
+            if (measurement.Product.Type == ProductType.F1)
             {
                 if (txSweepID == TransmitterID.Tx1 && txFixed_kHz < txRange_kHz.End)
                 {
@@ -151,7 +151,7 @@ namespace Gardezo.Platform.Pim
                 return false;
             }
 
-            if (measurement.Product.Type == ProductType.F1H)
+            if (measurement.Product.Type == ProductType.F1)
             {
                 if (txSweepID == TransmitterID.Tx1 && txFixed_kHz < txRange_kHz.End)
                 {

@@ -172,11 +172,11 @@ namespace Gardezo.CaaCore.Iva.Calibration
         {
             var data = new List<byte>();
             data.AddRange(Serializer.Serialize(CalibrationDate));
-            data.AddRange(Serializer.Serialize(CalibrationTemperature_C, Serializer.Precision.Double));
+            data.AddRange(Serializer.Serialize(CalibrationTemperature_C, Serializer.Precision.Round1));
             data.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Serializer.Precision>(m_temperatureCoefficientPrecisions)));
             data.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Serializer.Precision>(m_temperatureCoefficientPrecisions)));
-            data.AddRange(Serializer.Serialize(Data[LoInjectionSide.Low], Serializer.Precision.Double));
-            data.AddRange(Serializer.Serialize(Data[LoInjectionSide.High], Serializer.Precision.Double));
+            data.AddRange(Serializer.Serialize(Data[LoInjectionSide.Low], Serializer.Precision.Round10));
+            data.AddRange(Serializer.Serialize(Data[LoInjectionSide.High], Serializer.Precision.Round10));
             return data.ToArray();
         }
 
@@ -189,7 +189,7 @@ namespace Gardezo.CaaCore.Iva.Calibration
             CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
             if (version >= IvaFactoryCalibration.VERSION_3)
             {
-                CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Double);
+                CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Serializer.Precision.Round1);
             }
 
             if (version >= IvaFactoryCalibration.VERSION_4)
@@ -200,8 +200,8 @@ namespace Gardezo.CaaCore.Iva.Calibration
                 Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Serializer.Precision>(m_temperatureCoefficientPrecisions));
             }
 
-            Data[LoInjectionSide.Low] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, Serializer.Precision.Double);
-            Data[LoInjectionSide.High] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, Serializer.Precision.Double);
+            Data[LoInjectionSide.Low] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, Serializer.Precision.Round10);
+            Data[LoInjectionSide.High] = Serializer.Deserialize<SerializableSortedList<double, SerializableList<CalPoint>>>(bytes, ref index, Serializer.Precision.Round10);
         }
         #endregion
     }

@@ -22,10 +22,10 @@ namespace Gardezo.CaaCore.Iwa.Calibration
 
         protected  Precision[] m_temperatureCoefficientPrecisions = new Precision[]
         {
-            Precision.Double,
-            Precision.Double,
-            Precision.Double,
-            Precision.Double
+            Precision.Nanos,
+            Precision.Nanos,
+            Precision.Nanos,
+            Precision.Nanos
         };
 
         #endregion
@@ -133,7 +133,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
             List<byte> bytes = new List<byte>();
             // Field order here must match Deserialize exactly; the format carries no field tags.
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Double));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Millionths));
             bytes.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
 
             // The level count is written first so the reader knows how many key and table pairs
@@ -162,7 +162,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         public void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
             CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
-            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
+            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
             TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
 
             int count = Serializer.Deserialize<int>(bytes, ref index);

@@ -41,10 +41,10 @@ namespace Gardezo.CaaCore.Iwa.Calibration
 
         private Precision[] m_temperatureCoefficientPrecisions = new Precision[]
         {
-            Precision.Double,
-            Precision.Double,
-            Precision.Double,
-            Precision.Double
+            Precision.Nanos,
+            Precision.Nanos,
+            Precision.Nanos,
+            Precision.Nanos
         };
 
         #endregion
@@ -163,7 +163,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         {
             List<byte> bytes = new List<byte>();
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Double));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Millionths));
             bytes.AddRange(Serializer.Serialize(SlopeTemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             bytes.AddRange(Serializer.Serialize(InterceptTemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             bytes.AddRange(Serializer.Serialize(Data, IwaPhaseCalPoint.DefaultSerializedPrecision));
@@ -181,7 +181,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         public void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
             CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
-            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
+            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
             // Streams before version 9 hold one sorted coefficient table; it is read only to
             // advance the index and is discarded, leaving both coefficient lists unchanged.
             if (version < 9)

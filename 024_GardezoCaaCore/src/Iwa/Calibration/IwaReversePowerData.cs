@@ -74,7 +74,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         {
             List<byte> bytes = new List<byte>();
             bytes.AddRange(Serializer.Serialize(CalibrationDate));
-            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Double));
+            bytes.AddRange(Serializer.Serialize(CalibrationTemperature_C, Precision.Millionths));
             bytes.AddRange(Serializer.Serialize(TemperatureCoefficients, new Queue<Precision>(m_temperatureCoefficientPrecisions)));
             // Low is always written before High, with no side marker; the reader depends on that
             // order.
@@ -98,7 +98,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
         public override void Deserialize(byte[] bytes, ref int index, Queue<Precision> precision, int version)
         {
             CalibrationDate = Serializer.Deserialize<DateTime>(bytes, ref index);
-            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Double);
+            CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
             TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
             // Replaces the tables created in the constructor, so both sides always exist after
             // reading.
