@@ -28,5 +28,7 @@ public enum MeasurementType
 	Reflection,
 	Full,
 	// PIM against time (the older BPIM server's time mode).
-	TIMEPIM
+	TIMEPIM,
+	Complex,
+	LossGain
 }

@@ -60,7 +60,7 @@ public class BundleTests
     }
 
     [Fact]
-    public void SiteTestReport_PrintsDtfRangeInMetres()
+    public void SiteTestReport_PrintsDtfRangeInKilometresByDefault()
     {
         using var dir = new TempDir();
         var bundle = new Bundle(dir["a"]);
@@ -70,7 +70,7 @@ public class BundleTests
             null, Fixtures.Time, null, new List<string>(), null, new Gardezo.Platform.PointD(12, -20), Gardezo.Platform.Units.Unit.dB);
         bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
 
-        Assert.Contains("30 m", Fixtures.PdfText(dir["site.pdf"]));
+        Assert.Contains("0.03 kilometre", Fixtures.PdfText(dir["site.pdf"]));
     }
 }
 

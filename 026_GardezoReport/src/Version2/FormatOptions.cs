@@ -10,7 +10,7 @@ namespace Gardezo.Report.Version2
     /// </summary>
     public class FormatOptions
     {
-        public Unit DistanceUnit = Unit.m;
+        public Unit DistanceUnit = Unit.kilometre;
         public Unit FrequencyUnit = Unit.MHz;
         public Unit TimeUnit = Unit.ms;
         public Unit? PowerUnit = null;

@@ -171,15 +171,17 @@ namespace Gardezo.Report.Version2
             {
                 case Unit.dBm:
                 case Unit.mW:
+                case Unit.V:
                 case Unit.W:
                     return MeasurementType.Power;
 
                 case Unit.dB:
-                case Unit.VSWR:
-                case Unit.Mag:
+                case Unit.ratio:
+                case Unit.percentage:
                     return MeasurementType.LossGain;
 
                 case Unit.dBc:
+                case Unit.dBc_Hz:
                     return MeasurementType.Complex;
 
                 case Unit.deg:

@@ -147,7 +147,7 @@ namespace Gardezo.Report.Version2
                     if (frequency_MHz == 0)
                     {
                         // nothing to go on
-                        xUnit = Unit.MHz;
+                        xUnit = Unit.Unknown;
                     }
                     else
                     {
@@ -168,7 +168,7 @@ namespace Gardezo.Report.Version2
                         }
                         else
                         {
-                            xUnit = Unit.GHz;
+                            xUnit = Unit.THz;
                         }
                     }
                 }

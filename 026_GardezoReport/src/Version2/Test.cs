@@ -142,11 +142,11 @@ namespace Gardezo.Report.Version2
                     {
                         // Only the first trace of each type is used. If a type has no trace, its
                         // result has no Maximum and is left out of the Peak label.
-                        Trace traceDistance = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.DTP);
+                        Trace traceDistance = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.Complex);
                         if (traceDistance != null)
                             resultDistance.Maximum = traceDistance.Maximum;
 
-                        Trace traceMagnitude = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.DTF);
+                        Trace traceMagnitude = plotData.Traces.Find(t => t.Data.Type == Gardezo.Platform.MeasurementType.LossGain);
                         if (traceMagnitude != null)
                             resultMagnitude.Maximum = traceMagnitude.Maximum;
                     }
@@ -514,9 +514,9 @@ namespace Gardezo.Report.Version2
                 case UnitCategory.Phase:
                     return format.PhaseDecimalPlaces ?? format.DecimalPlaces;
                 // Unitless, voltage and current all share the complex-value precision.
-                case UnitCategory.Complex:
-                case UnitCategory.Real:
-                case UnitCategory.Imaginary:
+                case UnitCategory.Unitless:
+                case UnitCategory.Voltage:
+                case UnitCategory.Current:
                     return format.ComplexDecimalPlaces ?? format.DecimalPlaces;
                 default:
                     return format.DecimalPlaces;

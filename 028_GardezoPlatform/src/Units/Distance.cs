@@ -25,9 +25,17 @@ namespace Gardezo.Platform.Units
 			{
 				return value / FT_IN_M;
 			}
+			else if (fromUnit == Unit.kilometre)
+			{
+				return Convert(toUnit, value * 1000.0, Unit.m);
+			}
+			else if (toUnit == Unit.kilometre)
+			{
+				return Convert(Unit.m, value, fromUnit) / 1000.0;
+			}
 			else
 			{
-				// Only metres and feet are supported; other pairs throw.
+				// Only metres, feet and kilometres are supported; other pairs throw.
 				throw new System.ArgumentException("Unknown distance unit: " + fromUnit.ToString());
 			}
 		}

@@ -22,6 +22,8 @@ namespace Gardezo.Platform.Units
 				Unit.kHz => value,
 				Unit.MHz => value * 1000.0,
 				Unit.GHz => value * 1e6,
+				Unit.THz => value * 1e9,
+				Unit.mHz => value / 1e6,
 				_ => throw new ArgumentException("Unknown frequency unit: " + fromUnit.ToString()),
 			};
 		}
@@ -34,6 +36,8 @@ namespace Gardezo.Platform.Units
 				Unit.kHz => value,
 				Unit.MHz => value / 1000.0,
 				Unit.GHz => value / 1e6,
+				Unit.THz => value / 1e9,
+				Unit.mHz => value * 1e6,
 				_ => throw new ArgumentException("Unknown frequency unit: " + toUnit.ToString()),
 			};
 		}

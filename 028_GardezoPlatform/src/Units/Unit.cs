@@ -34,5 +34,18 @@ public enum Unit
     min,
 
     Unknown,
-    dBr
+    dBr,
+
+    THz,
+    mHz,
+    kilometre,
+    V,
+    ratio,
+    percentage,
+    dBc_Hz,
+    Z,
+    RL,
+    Power,
+    Frequency,
+    Absolute
 }

@@ -14,4 +14,7 @@ public enum UnitCategory
     Real,
     Imaginary,
     Time,
+    Unitless,
+    Voltage,
+    Current,
 }

@@ -26,8 +26,11 @@ namespace Gardezo.Platform.Units
                 Unit.dBc or Unit.dBm or Unit.mW or Unit.W => UnitCategory.Power,
                 Unit.dB or Unit.VSWR or Unit.Mag => UnitCategory.Loss,
                 Unit.deg or Unit.rad => UnitCategory.Phase,
-                Unit.m or Unit.ft => UnitCategory.Distance,
-                Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz => UnitCategory.Frequency,
+                Unit.m or Unit.ft or Unit.kilometre => UnitCategory.Distance,
+                Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz or Unit.THz or Unit.mHz => UnitCategory.Frequency,
+                Unit.ratio or Unit.percentage => UnitCategory.Loss,
+                Unit.dBc_Hz => UnitCategory.Power,
+                Unit.V => UnitCategory.Voltage,
                 Unit.Real => UnitCategory.Real,
                 Unit.Imaginary => UnitCategory.Imaginary,
                 Unit.ms or Unit.s or Unit.min => UnitCategory.Time,
@@ -60,12 +63,14 @@ namespace Gardezo.Platform.Units
                     Unit.dBc or Unit.dBm or Unit.mW or Unit.W => Power.Units.Contains(fromUnit.Value),
                     Unit.dB or Unit.VSWR or Unit.Mag => LossGain.Units.Contains(fromUnit.Value),
                     Unit.deg or Unit.rad => fromUnit == Unit.deg || fromUnit == Unit.rad,
-                    Unit.m or Unit.ft => Distance.Units.Contains(fromUnit.Value),
-                    Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz => Frequency.Units.Contains(fromUnit.Value),
+                    Unit.m or Unit.ft or Unit.kilometre => Distance.Units.Contains(fromUnit.Value) || fromUnit == Unit.kilometre,
+                    Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz or Unit.THz or Unit.mHz => Frequency.Units.Contains(fromUnit.Value) || fromUnit == Unit.THz || fromUnit == Unit.mHz,
                     Unit.Real => fromUnit == Unit.Real,
                     Unit.Imaginary => fromUnit == Unit.Imaginary,
                     Unit.ms or Unit.s or Unit.min => Time.Units.Contains(fromUnit.Value),
                     Unit.Unknown or Unit.dBr => false,
+                    Unit.V or Unit.ratio or Unit.percentage or Unit.dBc_Hz => false,
+                    Unit.Z or Unit.RL or Unit.Power or Unit.Frequency or Unit.Absolute => false,
                     _ => throw new NotImplementedException("Unknown unit: " + toUnit.ToString())
                 };
         }
@@ -94,8 +99,8 @@ namespace Gardezo.Platform.Units
                 Unit.dBc or Unit.dBm or Unit.mW or Unit.W => Power.Convert(toUnit, value, fromUnit, p1_dBm, p2_dBm),
                 Unit.dB or Unit.VSWR or Unit.Mag => LossGain.Convert(toUnit, value, fromUnit),
                 Unit.deg or Unit.rad => Phase.Convert(toUnit, value, fromUnit),
-                Unit.m or Unit.ft => Distance.Convert(toUnit, value, fromUnit),
-                Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz => Frequency.Convert(toUnit, value, fromUnit),
+                Unit.m or Unit.ft or Unit.kilometre => Distance.Convert(toUnit, value, fromUnit),
+                Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz or Unit.THz or Unit.mHz => Frequency.Convert(toUnit, value, fromUnit),
                 Unit.ms or Unit.s or Unit.min => Time.Convert(toUnit, value, fromUnit),
                 _ => throw new ArgumentException($"Unsupported conversion: {fromUnit} to {toUnit}")
             };

@@ -137,7 +137,7 @@ namespace Gardezo.Report.Version2.Pdf
             {
                 // With no results, an empty TestResult in unit Z stands in so the peak cell still
                 // renders.
-                var maximumResult = test.Results.FirstOrDefault() ?? new TestResult(Unit.dB);
+                var maximumResult = test.Results.FirstOrDefault() ?? new TestResult(Unit.Z);
                 data = new List<object>()
                 {
                     sf.FormatDateTime(test.Time),
@@ -257,7 +257,7 @@ namespace Gardezo.Report.Version2.Pdf
             var data = new object[rows, cols];
             var row = 0;
             var col = 0;
-            var result = test.Results.FirstOrDefault() ?? new TestResult(Unit.dB);
+            var result = test.Results.FirstOrDefault() ?? new TestResult(Unit.Z);
             data[row, col++] = sf.FormatDateTime(test.Time);
             data[row, col++] = sf.FormatRxFrequency(null, state);
             if (state.CableLoss_dB_per_m.HasValue)

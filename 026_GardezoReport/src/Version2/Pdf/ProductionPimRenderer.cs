@@ -48,7 +48,7 @@ namespace Gardezo.Report.Version2.Pdf
       var units = new HashSet<Unit>(limitUnits);
       // Absolute limits are shown as dBm in the power setpoint column; the threshold column still
       // receives the original unit set.
-      if (units.Remove(Unit.dBc))
+      if (units.Remove(Unit.Absolute))
       {
         units.Add(Unit.dBm);
       }

@@ -121,7 +121,7 @@ namespace Gardezo.Report.Version2.Pdf
 			{
 				// With no results, a placeholder return-loss result with all values null is
 				// formatted instead.
-				TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.dB, null, null, null, null, null, null, null, null );
+				TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.RL, null, null, null, null, null, null, null, null );
 				values.Add(style.CreateSuperSub(sf.FormatRefCo(result.Maximum, result.Unit, state.TestType, result.Unit, true).Split('\n'), (IsTimeMode(state) ? sf.FormatTime(result.Maximum) : sf.FormatFrequency(result.Maximum)).Split('\n')));
 			}
 			else
@@ -239,7 +239,7 @@ namespace Gardezo.Report.Version2.Pdf
 					if (ShowBandColumn( state ))
 						values[row, col++] = state.Band;
 					values[row, col++] = sf.FormatRxFrequency(null, state, null);
-					TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.dB, null, null, null, null, null, null, null, null );
+					TestResult result = test.Results.FirstOrDefault() ?? new TestResult( Unit.RL, null, null, null, null, null, null, null, null );
 					values[row, col++] = style.CreateSuperSub( sf.FormatRefCo(result.Maximum, result.Unit, state.TestType, result.Unit, true).Split('\n'), (IsTimeMode(state) ? sf.FormatTime(result.Maximum) : sf.FormatFrequency(result.Maximum)).Split('\n'));
 				}
 				else

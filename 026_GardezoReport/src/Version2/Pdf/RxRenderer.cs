@@ -132,8 +132,8 @@ namespace Gardezo.Report.Version2.Pdf
                 // This is a copy, so swapping Frequency for Power on tone setpoints leaves the
                 // caller's limit units unchanged.
                 HashSet<Unit> tonePowerUnits = new HashSet<Unit>(limitUnits);
-                if (tonePowerUnits.Remove(Unit.dBc))
-                { tonePowerUnits.Add(Unit.dBm); }
+                if (tonePowerUnits.Remove(Unit.Frequency))
+                { tonePowerUnits.Add(Unit.Power); }
 
                 data.Add(sf.FormatToneFrequencies(state, "\n"));
                 data.Add(sf.FormatPowerSetpoints(state, tonePowerUnits, "\n", "/"));
@@ -238,7 +238,7 @@ namespace Gardezo.Report.Version2.Pdf
             if (state.Limits.Count == 0)
             {
                 // When no limits, each Test should produce a single PimResult showing the Max PIM
-                TestResult result = test.Results.FirstOrDefault() ?? new TestResult(Unit.dBm, null, null, null, null, null, null, null, null);
+                TestResult result = test.Results.FirstOrDefault() ?? new TestResult(Unit.Power, null, null, null, null, null, null, null, null);
                 data.Add(style.CreateSuperSub(
                     sf.FormatPim(result.Maximum, result.Unit, state, result.Unit, true, result).Split('\n'),
                     (IsTimeMode(state) ? sf.FormatTime(result.Maximum) : sf.FormatFrequency(result.Maximum)).Split('\n')
@@ -399,7 +399,7 @@ namespace Gardezo.Report.Version2.Pdf
 
             int i = 0;
             int col = 0;
-            TestResult result = test.Results.FirstOrDefault() ?? new TestResult(Unit.dBm, null, null, null, null, null, null, null, null);
+            TestResult result = test.Results.FirstOrDefault() ?? new TestResult(Unit.Power, null, null, null, null, null, null, null, null);
 
             // Always show time
             data[i, col++] = sf.FormatDateTime(test.Time, "\n");

@@ -280,7 +280,7 @@ namespace Gardezo.Report.Version2.Pdf
                 }
                 else
                 {
-                    unit = Unit.Hz;
+                    unit = Unit.mHz;
                 }
 
                 return unit.ConvertAndFormat(frequency, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
