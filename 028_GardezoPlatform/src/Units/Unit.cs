@@ -40,5 +40,18 @@ public enum Unit
     Dimensionless,
     dB_m,
     DBMHZ,
-    CX
+    CX,
+
+    THz,
+    mHz,
+    kilometre,
+    V,
+    ratio,
+    percentage,
+    dBc_Hz,
+    Z,
+    RL,
+    Power,
+    Frequency,
+    Absolute
 }
