@@ -91,7 +91,7 @@ namespace Gardezo.BPIM
                     // Tones are stopped only when the Tx port changes, or when a fixed Rx switch
                     // position maps to a different Rx port. Rx-only changes under Auto leave RF
                     // running.
-                    bool stopAndStart = TxPort != txPort || (rxSwitch != RxSwitch.None && FrontEnd.RxSwitchState[rxSwitch] != rxPort);
+                    bool stopAndStart = TxPort != txPort || (rxSwitch != RxSwitch.Auto && FrontEnd.RxSwitchState[rxSwitch] != rxPort);
 
                     if (stopAndStart)
                     {

@@ -200,11 +200,11 @@ namespace Gardezo.BPIM.FrontEnd
 			#region set initial state
             // The state map must exist before RxPort is set, because the setter writes into it for
             // switch B.
-            this.RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.Switch1, FrontPort.Port1 } };
+            this.RxSwitchState = new Dictionary<RxSwitch, FrontPort>() { { RxSwitch.B, FrontPort.Port1 } };
 
 			// set ourselves up initial state 
 			this.TxPort = FrontPort.Port1;
-		    this.RxSwitch = RxSwitch.Switch1;
+		    this.RxSwitch = RxSwitch.B;
 		    this.RxPort = FrontPort.Port1;
 		    // RFOn writes the previous value before storing the new one, so setting it twice
 		    // drives the line to the intended off state.
@@ -244,7 +244,7 @@ namespace Gardezo.BPIM.FrontEnd
 				{
 				    // Only the single switch B path is pulsed and recorded; with switch A just the
 				    // direction line changes.
-				    bool single_rx_switch = (this.RxSwitch == RxSwitch.Switch1);
+				    bool single_rx_switch = (this.RxSwitch == RxSwitch.B);
 
 				    if (value == FrontPort.Port1)
 				    {

@@ -128,11 +128,11 @@ namespace Gardezo.BPIM.FrontEnd
 								// Additional option 'f' installed for rx band two to filter via P1
 								if (fe.OptionF || fe.OptionD)
 								{
-									rx_band.Switch = RxSwitch.Switch1;
+									rx_band.Switch = RxSwitch.B;
 								}
 								else
 								{
-									rx_band.Switch = RxSwitch.None;
+									rx_band.Switch = RxSwitch.A;
 								}
 							}
 						}

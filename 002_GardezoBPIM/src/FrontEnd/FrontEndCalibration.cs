@@ -456,7 +456,7 @@ namespace Gardezo.BPIM.FrontEnd
 			var txBand = frontEndConfiguration.TxBands.First();
 			FrontPort[] txPorts = txBand.Value.Ports.ToArray();
 			// D1 holds the Reverse path and D2 the Forward path; WriteINI uses the same mapping.
-			List<BackPort> backPorts = new List<BackPort> { BackPort.Tx1, BackPort.Tx2 };
+			List<BackPort> backPorts = new List<BackPort> { BackPort.Reverse, BackPort.Forward };
 			foreach (var backPort in backPorts)
 			{
 				BandData[] bds = new BandData[txPorts.Length];
@@ -468,7 +468,7 @@ namespace Gardezo.BPIM.FrontEnd
 					pd.Bands.Add(txBand.Key, bds[i]);
 				}
 
-				string sectionKey = String.Format("{0} LOSS VS FREQUENCY", (backPort == BackPort.Tx1) ? "D1" : "D2");
+				string sectionKey = String.Format("{0} LOSS VS FREQUENCY", (backPort == BackPort.Reverse) ? "D1" : "D2");
 				sectionData = data[sectionKey];
 				foreach (var kv in sectionData)
 				{
@@ -488,7 +488,7 @@ namespace Gardezo.BPIM.FrontEnd
 			foreach (FrontPort port in rxBand.Value.Ports)
 			{
 				PathData pd = new PathData();
-				Data.Add(new Path(BackPort.Rx, port), pd);
+				Data.Add(new Path(BackPort.Aux, port), pd);
 				BandData bd = new BandData();
 				pd.Bands.Add(rxBand.Key, bd);
 
@@ -547,11 +547,11 @@ namespace Gardezo.BPIM.FrontEnd
 				PathData pd = null;
 
 				// reverse or forward
-				List<BackPort> backPorts = new List<BackPort> { BackPort.Tx1, BackPort.Tx2 };
+				List<BackPort> backPorts = new List<BackPort> { BackPort.Reverse, BackPort.Forward };
 				foreach (BackPort backPort in backPorts)
 				{
 					file.WriteLine();
-					file.WriteLine("[{0} LOSS VS FREQUENCY]", (backPort == BackPort.Tx1) ? "D1" : "D2");
+					file.WriteLine("[{0} LOSS VS FREQUENCY]", (backPort == BackPort.Reverse) ? "D1" : "D2");
 					// A back port without a FrontPort1 path still writes its section header,
 					// empty.
 					if (Data.TryGetValue(new Path(backPort, FrontPort.Port1), out pd))
@@ -585,7 +585,7 @@ namespace Gardezo.BPIM.FrontEnd
 				foreach (FrontPort port in Enum.GetValues(typeof(FrontPort)))
 				{
 
-					if (Data.TryGetValue(new Path(BackPort.Rx, port), out pd))
+					if (Data.TryGetValue(new Path(BackPort.Aux, port), out pd))
 					{
 						BandData band = pd.Bands.Values.First();
 						file.WriteLine();

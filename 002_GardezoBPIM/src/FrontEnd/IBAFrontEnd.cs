@@ -91,14 +91,14 @@ namespace Gardezo.BPIM.FrontEnd
 			// More than one port means a single switch B path; otherwise switch A with P1 only.
 			if (iba_cable_cfg.Ports.Count > 1)
 			{
-				this.RxSwitch = RxSwitch.Switch1;
-				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.Switch1, FrontPort.Port1 } };
+				this.RxSwitch = RxSwitch.B;
+				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.B, FrontPort.Port1 } };
 
 			}
 			else
 			{
-				this.RxSwitch = RxSwitch.None;
-				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.None, FrontPort.Port1 } };
+				this.RxSwitch = RxSwitch.A;
+				this.RxSwitchState = new System.Collections.Generic.Dictionary<RxSwitch, FrontPort>() { { RxSwitch.A, FrontPort.Port1 } };
 			}
 			
 			// RxSwitch and RxSwitchState are set first because the RxPort setter reads them.
@@ -118,7 +118,7 @@ namespace Gardezo.BPIM.FrontEnd
 			{
 				rx_band = new FrontEndConfiguration.RxBand();
 				rx_band.Ports.Add(FrontPort.Port1);
-				rx_band.Switch = RxSwitch.None;
+				rx_band.Switch = RxSwitch.A;
 				this.Configuration.RxBands.Add(name, rx_band);
 			}
 			return rx_band;
@@ -209,7 +209,7 @@ namespace Gardezo.BPIM.FrontEnd
 			set
 			{
 				m_rxPort = value;
-				if (this.RxSwitch == RxSwitch.Switch1) 
+				if (this.RxSwitch == RxSwitch.B) 
 				{
 					this.RxSwitchState[this.RxSwitch] = value;
 				}

@@ -10,5 +10,6 @@ public enum BackPort
 {
 	Tx1,
 	Tx2,
-	Rx
+	Rx,
+	Forward, Reverse, Aux
 }

@@ -10,5 +10,6 @@ public enum ProductType
 {
 	IM,
 	F1H,
-	F2H
+	F2H,
+	F1
 }

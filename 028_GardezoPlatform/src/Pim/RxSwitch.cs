@@ -10,5 +10,6 @@ public enum RxSwitch
 {
 	Unspecified,
 	None,
-	Switch1
+	Switch1,
+	A, B, Auto
 }

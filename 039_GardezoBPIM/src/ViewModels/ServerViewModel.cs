@@ -74,7 +74,7 @@ namespace Gardezo.BPIM.ViewModels
                 {
                     status = "In Use";
                 }
-                else if (tranceiverStatus == ModuleStatus.NoPower)
+                else if (tranceiverStatus == ModuleStatus.Powered)
                 {
                     status = "No Power";
                 }

@@ -44,7 +44,8 @@ namespace Gardezo.BPIM
         NoPower,
         Uncalibrated,
         InUse,
-        Available
+        Available,
+        Powered
     }
 
     public enum NotificationType
@@ -76,6 +77,11 @@ namespace Gardezo.BPIM
     public enum Use
     {
         Engineering,
-        Production
+        Production,
+        Factory,
+        TestEquipment,
+        Evaluation,
+        Development,
+        Lab
     }
 }

@@ -717,7 +717,7 @@ namespace Gardezo.BPIM
                         // state.
                         if (m_mode == ModeID.RTF)
                         {
-                            if (m_bpim.Transceiver.RangerStatus != Ranger.State.PowerOn)
+                            if (m_bpim.Transceiver.RangerStatus != Ranger.State.Ready)
                             {
                                 m_state.Mode = ModeID.Time;
                                 m_mode = this.State.Mode;
@@ -1370,7 +1370,7 @@ namespace Gardezo.BPIM
                 foreach (KeyValuePair<TransmitterID, PollData.TxData> item in result.Tx)
                 {
                     PollData.TxData txData = item.Value;
-                    txData.State = TxState.Off;
+                    txData.State = TxState.Idle;
                     txData.Enabled = false;
                     txData.On = false;
                     txData.PowerOK = false;

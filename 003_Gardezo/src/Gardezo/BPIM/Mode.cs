@@ -72,7 +72,7 @@ namespace Gardezo.BPIM
                 this.Instrument.Use = m.Use.Value;
 
             // local shorthands
-            BPIMState bpimState = this.Instrument.Use == Use.Engineering ? this.Instrument.State : this.Instrument.ProductionState;
+            BPIMState bpimState = this.Instrument.Use == Use.TestEquipment ? this.Instrument.State : this.Instrument.ProductionState;
             // The TxState objects are mutated in place, so changes land directly in the selected
             // BPIMState.
             BPIMState.TxState tx1 = bpimState.Tx[TransmitterID.Tx1];

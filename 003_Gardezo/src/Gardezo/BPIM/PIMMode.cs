@@ -104,14 +104,14 @@ namespace Gardezo.BPIM {
             lock (m_lock) {
                 StopSweeping();
                 md.Metadata = m_data.Metadata;
-                if (Instrument.Use == Use.Engineering) {
+                if (Instrument.Use == Use.Evaluation) {
                     // Copies the peak dictionary instead of sharing it, so the data sent out does
                     // not alias m_data.Peak.
                     md.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
                 }
             }
 
-            if (Instrument.Use == Use.Engineering) {
+            if (Instrument.Use == Use.Evaluation) {
                 StartSweeping();
             }
             OnMeasurement(new MeasurementEventArgs(ModeID, md, Instrument.BPIM.Transceiver.Sweeper.SweepNumber, null));
@@ -334,7 +334,7 @@ namespace Gardezo.BPIM {
                                 // Tx1 is cut at Tx2's end. The F2 sweep steps Tx2 from Tx1's
                                 // start, with Tx1 held at its start. If the ranges do not overlap
                                 // in that order, no sweep is made.
-                                if (prod.Type == ProductType.F1H) {
+                                if (prod.Type == ProductType.F1) {
                                     try {
                                         if (m.Tx2SweepRange_kHz.End >= m.Tx1SweepRange_kHz.Start) {
                                             PIMSweep pimSweep1 = new PIMSweep(TransmitterID.Tx1,
@@ -438,7 +438,7 @@ namespace Gardezo.BPIM {
             var md = new MeasurementData(true);
 
             lock (m_lock) {
-                var state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+                var state = Instrument.Use == Use.Evaluation ? Instrument.State : Instrument.ProductionState;
                 
                 StopSweeping();
                 BPIMState.TxState tx1 = state.Tx[TransmitterID.Tx1];
@@ -521,7 +521,7 @@ namespace Gardezo.BPIM {
                             Console.WriteLine("RX BAND: {0}. {1}", kvp.Key, kvp.Value.FrequencyRange_kHz);
                             if (state.RxPorts.TryGetValue(kvp.Key, out FrontPort port)) {
                                 if (kvp.Value.Ports.Contains(port)) {
-                                    if (prod.Type == ProductType.F1H) {
+                                    if (prod.Type == ProductType.F1) {
                                         if (tx2.SweepRange_kHz.End >= tx1.SweepRange_kHz.Start && (tx1SwpRng || tx1And2FixedRange)) {
                                             double tx1Step = prod.GetRxFrequencyStep_kHz(TransmitterID.Tx1, (double)state.SweepStep_kHz);
                                             // This is the highest Tx2 frequency the transmit
@@ -708,7 +708,7 @@ namespace Gardezo.BPIM {
                     md.Peak[prod] = null;
                 }
 
-                if (Instrument.Use == Use.Engineering) {
+                if (Instrument.Use == Use.Evaluation) {
                     StartSweeping();
                 } else {
                     // Production only routes the front-end switches to the first sweep's ports.
@@ -744,7 +744,7 @@ namespace Gardezo.BPIM {
             }
 
             try {
-                var state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+                var state = Instrument.Use == Use.Evaluation ? Instrument.State : Instrument.ProductionState;
                 
                 
                 // Without peak hold, peaks are cleared at the start of each full pass, including
@@ -834,7 +834,7 @@ namespace Gardezo.BPIM {
                     // without advancing it. The index is reset when the next sweep starts.
                     if (args.Finished) {
                         if (m_sweepIndex == m_sweeps.Count - 1) {
-                            if (Instrument.Use == Use.Engineering) {
+                            if (Instrument.Use == Use.Evaluation) {
                                 // In Evaluation use the last point is sent before StartSweeping,
                                 // because a restart changes the sweep number and the send after
                                 // the lock would then be skipped.
@@ -886,7 +886,7 @@ namespace Gardezo.BPIM {
             } catch (ConnectionException ) {
             }
 
-            if (Instrument.Use != Use.Engineering) {
+            if (Instrument.Use != Use.Evaluation) {
                 var md = new MeasurementData(false);
                 md.Finished = true;
                 Console.WriteLine("[PIMMode.SweepFailed] Calling OnMeasurement. Sweep number - {0}", Instrument.BPIM.Transceiver.Sweeper.SweepNumber);

@@ -120,7 +120,7 @@ namespace Gardezo.BPIM
                 Instrument.BPIM.Transceiver.EnableSynths(false);
 
                 outData.Metadata = m_data.Metadata;
-                if (Instrument.Use == Use.Engineering)
+                if (Instrument.Use == InstrumentUse.Lab)
                 {
                     outData.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
                 }
@@ -168,7 +168,7 @@ namespace Gardezo.BPIM
 
             // Lab use reads the editable state, and any other use reads the production state. The
             // same choice is repeated in every handler.
-            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
 
             lock (m_lock)
             {
@@ -517,7 +517,7 @@ namespace Gardezo.BPIM
                 StopSweeping();
                 
                 // Grab state
-                BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+                BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
 
                 BPIMState.TxState tx1 = state.Tx[TransmitterID.Tx1];
                 BPIMState.TxState tx2 = state.Tx[TransmitterID.Tx2];
@@ -773,7 +773,7 @@ namespace Gardezo.BPIM
         {
             Instrument.BPIM.Transceiver.EnableSynths(false);
 
-            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
 
             Range sweepRange_kHz = state.RTF.RTFRLFrequencyRange_kHz;
             double maxDistance_m = CalculateMaxDistance_m(state.RTF.RTFMaxDistance_m);
@@ -873,7 +873,7 @@ namespace Gardezo.BPIM
 
         private void OnRangerRLResult(Reflectometer reflectometer, Reflectometer.ReflectometerResult rlResult)
         {
-            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
 
             bool isEnhanced = true;
             try
@@ -1078,7 +1078,7 @@ namespace Gardezo.BPIM
                 return;
             }
             
-            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == InstrumentUse.Lab ? Instrument.State : Instrument.ProductionState;
 
 
 

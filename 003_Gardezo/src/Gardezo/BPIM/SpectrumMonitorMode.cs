@@ -55,7 +55,7 @@ namespace Gardezo.BPIM
 
             // Development and Production keep separate desired states. Every method selects
             // between them in the same way.
-            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
             Instrument.BPIM.Transceiver.EnableRxSynths(true);
             //activate
             if (state.LowNoiseSpectrumMonitor)
@@ -117,12 +117,12 @@ namespace Gardezo.BPIM
             {
                 StopSweeping();
                 md.Metadata = m_data.Metadata;
-                if (Instrument.Use == Use.Engineering)
+                if (Instrument.Use == Use.Development)
                 {
                     md.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
                 }
             }
-            if (Instrument.Use == Use.Engineering)
+            if (Instrument.Use == Use.Development)
             {
                 // Restarting happens outside the lock. StartSweeping may call ResetPeaks, which
                 // takes the lock itself.
@@ -179,7 +179,7 @@ namespace Gardezo.BPIM
 
         public override void ResumeMeasurements()
         {
-            BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+            BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
 
             Console.WriteLine("[SpectrumMode] ResumeMeasurements");
             lock (m_lock)
@@ -194,7 +194,7 @@ namespace Gardezo.BPIM
 
                 // Production does not resume sweeping automatically; it waits for the next
                 // Trigger.
-                if (Instrument.Use == Use.Engineering)
+                if (Instrument.Use == Use.Development)
                 {
                     StartSweeping();
                 }
@@ -341,7 +341,7 @@ namespace Gardezo.BPIM
 
             lock (m_lock)
             {
-                BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+                BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
 
                 // Sweeping is stopped before m_sweeps is replaced, so a running sweep never
                 // indexes into a list that changed under it.
@@ -557,7 +557,7 @@ namespace Gardezo.BPIM
                 }
 
                 m_data.SpectrumPeak = null;
-                if (Instrument.Use == Use.Engineering)
+                if (Instrument.Use == Use.Development)
                 {
                     StartSweeping();
                 }
@@ -589,7 +589,7 @@ namespace Gardezo.BPIM
             try
             {
                 //update tx params from desired state if tx are on and state doesn't match desired state
-                BPIMState state = Instrument.Use == Use.Engineering ? Instrument.State : Instrument.ProductionState;
+                BPIMState state = Instrument.Use == Use.Development ? Instrument.State : Instrument.ProductionState;
                 // Only transmitters that are not off are brought in line with the desired state
                 // before the sweep starts.
                 foreach (TransmitterID tx in Enum.GetValues(typeof(TransmitterID)))
@@ -700,7 +700,7 @@ namespace Gardezo.BPIM
                             // at band 0. Production marks the data finished and stops.
                             if (m_sweepIndex == m_sweeps.Count - 1)
                             {
-                                if (Instrument.Use == Use.Engineering)
+                                if (Instrument.Use == Use.Development)
                                 {
                                     //sweep finished, send measurement and start another sweep
                                     OnMeasurement(new MeasurementEventArgs(ModeID, md, sd.SweepNumber, null));
@@ -765,7 +765,7 @@ namespace Gardezo.BPIM
 
             // Production clients wait for a finished measurement, so the failure is delivered as a
             // finished result that carries the exception.
-            if (Instrument.Use != Use.Engineering)
+            if (Instrument.Use != Use.Development)
             {
                 MeasurementData md = new MeasurementData(false);
                 md.Finished = true;

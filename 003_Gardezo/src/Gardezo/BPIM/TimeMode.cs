@@ -91,7 +91,7 @@ namespace Gardezo.BPIM
 
 				// Only factory use keeps peaks and restarts sweeping at once; production waits for
 				// Trigger.
-				if (Instrument.Use == Use.Engineering)
+				if (Instrument.Use == Use.Factory)
 				{
 					data.Peak = new Dictionary<Product, MeasurementPoint>(m_data.Peak);
 
@@ -422,7 +422,7 @@ namespace Gardezo.BPIM
 			BPIMState state;
 			lock (m_lock)
 			{
-				state = (this.Instrument.Use == Use.Engineering) ? this.Instrument.State : this.Instrument.ProductionState;
+				state = (this.Instrument.Use == Use.Factory) ? this.Instrument.State : this.Instrument.ProductionState;
 				// Stop any active sweep
 				StopSweeping();
 
@@ -680,7 +680,7 @@ namespace Gardezo.BPIM
 									Instrument.BPIM.Transceiver.PimUpdated -= OnPimUpdated;    //just in case we ever try to do these steps multiple times
 									// Only factory use subscribes here; production subscribes in
 									// Trigger so readings start only on demand.
-									if (this.Instrument.Use == Use.Engineering)
+									if (this.Instrument.Use == Use.Factory)
 									{
 										Instrument.BPIM.Transceiver.PimUpdated += OnPimUpdated;
 									}
@@ -736,11 +736,11 @@ namespace Gardezo.BPIM
 									m_samples = state.Samples;
 									m_pointIndex = pointIndex;
 									// Factory use gets 100 sweeps and production only one.
-									m_sweep = new MultiSweep(tx1.Frequency_kHz, tx2.Frequency_kHz, pimList, (this.Instrument.Use == Use.Engineering) ? 100 : 1);
+									m_sweep = new MultiSweep(tx1.Frequency_kHz, tx2.Frequency_kHz, pimList, (this.Instrument.Use == Use.Factory) ? 100 : 1);
 									result.Configured = true;
 									ConfigurationStatus = result;
 
-									if (Instrument.Use == Use.Engineering)
+									if (Instrument.Use == Use.Factory)
 									{
 										StartSweeping();
 									}
@@ -892,7 +892,7 @@ namespace Gardezo.BPIM
 					// has ended.
 					if (args.Finished)
 					{
-						if (Instrument.Use == Use.Engineering)
+						if (Instrument.Use == Use.Factory)
 							StartSweeping();
 						else
 							data.Finished = true;
@@ -920,7 +920,7 @@ namespace Gardezo.BPIM
 			}
 
 			// Only non-factory use is sent a finished flag along with the exception.
-			if (Instrument.Use != Use.Engineering)
+			if (Instrument.Use != Use.Factory)
 			{
 				var data = new MeasurementData(false);
 				// Let the production test computer know the sweep is finished
@@ -941,7 +941,7 @@ namespace Gardezo.BPIM
 			MeasurementData data = new MeasurementData(false);
 			lock (m_lock)
 			{
-				BPIMState state = this.Instrument.Use == Use.Engineering ? this.Instrument.State : this.Instrument.ProductionState;
+				BPIMState state = this.Instrument.Use == Use.Factory ? this.Instrument.State : this.Instrument.ProductionState;
 				// Determine measurement time
 				int tickCount = Environment.TickCount;
 				if (m_startTime_ms == null)

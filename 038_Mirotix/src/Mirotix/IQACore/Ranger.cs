@@ -28,7 +28,8 @@ namespace Mirotix.IQACore
       Disconnected,           // RTF Disconnected or connecting
       PowerDisconnected,      // PIM is to USB pass thru
       PowerFail,              // PIM is off due to an overcurrent
-      PowerOn                 // PIM is on
+      PowerOn,                // PIM is on
+      Ready
     }
 
     ////////////////////////////////////////////

@@ -18,7 +18,9 @@ namespace Mirotix.IQACore
         Off,
         Biasing,
         Biased,
-        RFOn
+        RFOn,
+        Muted,
+        Idle
     }
 
     /// <summary>

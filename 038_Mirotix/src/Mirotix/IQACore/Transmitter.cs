@@ -208,7 +208,7 @@ namespace Mirotix.IQACore
 
         public bool HPAOn
         {
-            get { if (m_exception != null) throw m_exception; return m_info.State != TxState.Off; }
+            get { if (m_exception != null) throw m_exception; return m_info.State != TxState.Muted; }
             set
             {
                 if (!m_iqa.IsOpen)
