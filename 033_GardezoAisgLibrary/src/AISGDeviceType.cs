@@ -15,6 +15,7 @@ namespace Gardezo.AisgLibrary
 
         TowerMountedBooster = 0x4,
 
-        MultiAntennaRemoteElecticalTiltUnit = 0x11
+        MultiAntennaRemoteElecticalTiltUnit = 0x11,
+        None = -1
     }
 }

@@ -7,7 +7,8 @@ namespace Gardezo.AisgLibrary
     {
         Serial,
         USB,
-        None
+        None,
+        Modem
     };
 
     public enum CommunicationDirection

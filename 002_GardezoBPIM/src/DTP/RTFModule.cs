@@ -30,7 +30,8 @@ namespace Gardezo.BPIM.DTP
         public enum RTFMode
         {
             USB,
-            IP
+            IP,
+            CABLE_FROM_RTF
         }
         /// <summary>
         /// USB modules have null address and port until a refresh sets them to empty strings.

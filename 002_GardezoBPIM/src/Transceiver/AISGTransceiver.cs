@@ -670,7 +670,7 @@ namespace Gardezo.BPIM.Transceiver
 				Logger.Log(string.Format("Unable to read Transceiver Calibration ({0}). {1}", calibration, e.ToString()));
 			}
 
-			IQA.Ranger.Mode = Mirotix.IQACore.Ranger.OperatingMode.IqaMode; //maintian backwards compatibility
+			IQA.Ranger.Mode = Mirotix.IQACore.Ranger.OperatingMode.Dual; //maintian backwards compatibility
 			IQA.Configuration = Configuration;
 			if (Calibration != null) IQA.Calibration = Calibration;
 

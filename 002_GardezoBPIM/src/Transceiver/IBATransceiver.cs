@@ -61,7 +61,7 @@ namespace Gardezo.BPIM.Transceiver
                 Logger.Log(String.Format("Unable to read Transceiver Calibration ({0}). {1}", calibration, ex.ToString()));
             }
             Alarms = new Dictionary<string, Alarm>();
-            IQA.Ranger.Mode = Ranger.OperatingMode.PimServerMode;
+            IQA.Ranger.Mode = Ranger.OperatingMode.Sweeper;
             IQA.Configuration = Configuration;
             if (Calibration != null)
                 IQA.Calibration = Calibration;
@@ -208,7 +208,7 @@ namespace Gardezo.BPIM.Transceiver
 
                     try
                     {
-                        AISGInterface.Open(new DevicePort(m_linkedAISGSerial, DevicePortType.USB), m_aisgLogStream);
+                        AISGInterface.Open(new DevicePort(m_linkedAISGSerial, DevicePortType.Modem), m_aisgLogStream);
                     }
                     catch
                     {
@@ -523,7 +523,7 @@ namespace Gardezo.BPIM.Transceiver
             {
                 return AISGInterface.ConnectedNode.DeviceType;
             }
-            return AISGDeviceType.UNKNOWN;
+            return AISGDeviceType.None;
         }
 
         public string GetConnectedAISGNode()

@@ -169,7 +169,7 @@ namespace Gardezo.BPIM.Transceiver
         {
             get
             {
-                return Mirotix.IQACore.Ranger.State.Disconnected;
+                return Mirotix.IQACore.Ranger.State.Undefined;
             }
         }
 

@@ -753,7 +753,7 @@ namespace Gardezo.BPIM
 
             // Get the device serial numbers.
             string serialNumbers;
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 serialNumbers = string.Format("{0},{1}", command.Session.Instrument.BPIM.FrontEnd.SerialNumber, command.Session.Instrument.BPIM.Transceiver.SerialNumber);
             else
                 serialNumbers = command.Session.Instrument.BPIM.Transceiver.SerialNumber;
@@ -1080,7 +1080,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             if (command.Session.Instrument.BPIM.Transceiver.SupportedRTFs.Count == 0)
@@ -1104,7 +1104,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {
@@ -1116,7 +1116,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                 "MHz",                                     
@@ -1128,7 +1128,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             List<object> measurements = new List<object>();
 
@@ -1149,7 +1149,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             if (command.Inputs.Length < 1)
@@ -1212,7 +1212,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {
@@ -1224,7 +1224,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                 "MHz",
@@ -1236,7 +1236,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {                
@@ -1248,7 +1248,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));            
 
             return new Response(command.Action,
@@ -1262,7 +1262,7 @@ namespace Gardezo.BPIM
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return Configure(command, new ModeConfiguration
             {                
@@ -1274,7 +1274,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                 "m",
@@ -1285,7 +1285,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
             if (command.Inputs.Length < 1)
@@ -1326,7 +1326,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             return new Response(command.Action,
                                     "",                                        
@@ -1337,7 +1337,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             command.Session.Instrument.LogToInstrument(string.Format("[API] {0} - {1}", command.Action, string.Join(", ", command.Inputs)));
             command.Session.DtpCalDone.Reset();
@@ -1398,7 +1398,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             if (command.Session.RTFSamples == null)
                 return new Response(command.Action, "");
@@ -1408,7 +1408,7 @@ namespace Gardezo.BPIM
             // filter values for max distance
             foreach (var sample in command.Session.RTFSamples)
             {
-                if (sample.Type == MeasurementType.PIM)
+                if (sample.Type == MeasurementType.DTP)
                 {
                     if (sample.Distance_m < command.Session.Instrument.ProductionState.RTF.RTFMaxDistance_m)
                         sampleArray.Add(sample);
@@ -1434,7 +1434,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             MeasurementData measurements = m_bpimServer.GetMeasurements(command.Session.Token)[ModeID.RTF];
@@ -1478,7 +1478,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
             if (command.Session.RTFSamples == null)
                 return new Response(command.Action, "");
@@ -1514,7 +1514,7 @@ namespace Gardezo.BPIM
         {
             if (command.Session.Instrument == null)
                 return new Response(command.Action, "", new Status(true, 0, "This session is not connected to an instrument"));
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace)
                 return new Response(command.Action, "", new Status(true, 0, "RTF Mode is not supported by BPIM instruments"));
 
             MeasurementData measurements = m_bpimServer.GetMeasurements(command.Session.Token)[ModeID.RTF];
@@ -1527,7 +1527,7 @@ namespace Gardezo.BPIM
                 foreach (var metaData in measurements.Metadata)
                 {
                     // calculate peak point for RL data
-                    if (metaData.Value.Type != MeasurementType.PIM)
+                    if (metaData.Value.Type != MeasurementType.DTP)
                     {
                         foreach (var point in measurements.Points[metaData.Key].Items)
                         {
@@ -1854,7 +1854,7 @@ namespace Gardezo.BPIM
             var txRanges = command.Session.Instrument.BPIM.FrontEnd.Configuration.TxBands[command.Session.TxBand].FrequencyRange_kHz;
             var rxRange = command.Session.Instrument.BPIM.FrontEnd.Configuration.RxBands[command.Session.RxBand].FrequencyRange_kHz;
             bool dual = false;
-            if (command.Session.Instrument.InstrumentType == InstrumentType.BPIM && command.Session.Instrument.BPIM.FrontEnd.OptionD)
+            if (command.Session.Instrument.InstrumentType == InstrumentType.Trace && command.Session.Instrument.BPIM.FrontEnd.OptionD)
                 dual = true;
             else if (command.Session.Instrument.InstrumentType == InstrumentType.IBA && command.Session.Instrument.BPIM.Transceiver.Configuration.Ports.Count > 1)
                 dual = true;
@@ -2419,7 +2419,7 @@ namespace Gardezo.BPIM
 
         private XElement RTFSampleToXml(RTFSample sample)
         {
-            if (sample.Type == MeasurementType.PIM)
+            if (sample.Type == MeasurementType.DTP)
             {
                 return new XElement(NS + "RTF.DTPSample",
                                    new XAttribute("Count", sample.Count),

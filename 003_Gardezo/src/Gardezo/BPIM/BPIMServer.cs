@@ -2294,7 +2294,7 @@ namespace Gardezo.BPIM
                     // The IP address is only set for RTFs in CABLE_FROM_RTF mode. Otherwise the
                     // transceiver keeps the address it already had.
                     if(instrument.RTFSerialNumber == rtfpair.Value.SerialNumber &&
-                        rtfpair.Value.Mode == DTP.RTFModule.RTFMode.IP)
+                        rtfpair.Value.Mode == DTP.RTFModule.RTFMode.CABLE_FROM_RTF)
                     {
                         newInstrument.BPIM.Transceiver.LinkedRTFIPaddress = rtfpair.Value.IPaddress;
                     }

@@ -15,14 +15,17 @@ namespace Gardezo.BPIM
         BPIM,
         IQA,
         IBA,
-        SIMULATED
+        SIMULATED,
+        Trace,
+        Benchtop
     }
 
     public enum MeasurementType
     {
         PIM,
         RL,
-        Spectrum
+        Spectrum,
+        DTP
     }
 
     /// <summary>

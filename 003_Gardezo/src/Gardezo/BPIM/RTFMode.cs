@@ -283,7 +283,7 @@ namespace Gardezo.BPIM
             ModeConfigurationResult rtn = new ModeConfigurationResult();
 
             TransceiverConfiguration config = Instrument.BPIM.Transceiver.Configuration;
-            if (Instrument.InstrumentType == InstrumentType.BPIM
+            if (Instrument.InstrumentType == InstrumentType.Benchtop
                 || ((Configuration)config).RTF.Count == 0)
             {
                 rtn.Configured = false;
@@ -471,7 +471,7 @@ namespace Gardezo.BPIM
             TransceiverConfiguration config = Instrument.BPIM.Transceiver.Configuration;
          
             m_rtfAvailable = true;
-            if (Instrument.InstrumentType == InstrumentType.BPIM
+            if (Instrument.InstrumentType == InstrumentType.Benchtop
                 || ((Configuration)config).RTF.Count == 0)
             {
                 m_rtfAvailable = false;

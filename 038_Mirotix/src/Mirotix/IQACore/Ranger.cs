@@ -29,7 +29,7 @@ namespace Mirotix.IQACore
       PowerDisconnected,      // PIM is to USB pass thru
       PowerFail,              // PIM is off due to an overcurrent
       PowerOn,                // PIM is on
-      Ready
+      Ready, Undefined
     }
 
     ////////////////////////////////////////////
@@ -38,7 +38,8 @@ namespace Mirotix.IQACore
     public enum OperatingMode
     {
       IqaMode,           // IQA mode
-       PimServerMode    // Pim server mode
+       PimServerMode,   // Pim server mode
+      Dual, Sweeper
     }
 
     //XPanda Control
