@@ -29,7 +29,8 @@ namespace Gardezo.RtfCore
 		{
 			On,
 			Off,
-			Floating
+			Floating,
+			OFF, FAIL, BYPASS
 		}
 		public delegate void PowerChangeHandler(RTF sender, PowerState powerState);
 

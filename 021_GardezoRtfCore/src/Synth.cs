@@ -151,7 +151,8 @@ namespace Gardezo.RtfCore
         public enum Type : byte
         {
             LO = 0x00,
-            RL = 0x01
+            RL = 0x01,
+            LOBias = 0x02
         }
         private RTF m_rtf;
         private Protoman.Rtf.Client m_client;

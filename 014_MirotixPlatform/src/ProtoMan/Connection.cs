@@ -9,7 +9,8 @@ namespace Mirotix.Platform.ProtoMan
     Bluetooth,
     WiFi,
     Internet,
-    Simulation
+    Simulation,
+    Serial
   }
 
   /// <summary>

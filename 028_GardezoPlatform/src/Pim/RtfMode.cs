@@ -22,5 +22,6 @@ public enum RtfMode : byte
 	SPEC_FRT_1_HIGH,
 	SPEC_FRT_2_LOW,
 	SPEC_FRT_2_HIGH,
-	RlMonotonic
+	RlMonotonic,
+	RTF
 }

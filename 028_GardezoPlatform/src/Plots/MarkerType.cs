@@ -15,5 +15,7 @@ public enum MarkerType
 
     LocalMin = 4,
 
-    Absolute = 5
+    Absolute = 5,
+
+    Arrow = 6
 }

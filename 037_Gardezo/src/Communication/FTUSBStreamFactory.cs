@@ -77,7 +77,7 @@ namespace Gardezo.Communication
                                 {
                                     var connectionParameters = m_discovered[devicePath];
                                     m_discovered.Remove(devicePath);
-                                    FireDeviceUndiscovered(devicePath, ConnectionType.USB, connectionParameters);
+                                    FireDeviceUndiscovered(devicePath, ConnectionType.Serial, connectionParameters);
                                 }
                             }
 
@@ -92,7 +92,7 @@ namespace Gardezo.Communication
                                         connectionParameters += string.Format(";BaudRate={0}", m_baudRate);
                                     }
                                     m_discovered[devicePath] = connectionParameters;
-                                    FireDeviceDiscovered(devicePath, ConnectionType.USB, connectionParameters);
+                                    FireDeviceDiscovered(devicePath, ConnectionType.Serial, connectionParameters);
                                 }
                             }
                         }
@@ -120,7 +120,7 @@ namespace Gardezo.Communication
                 // fire an undiscovered event for all of the devices discovered
                 foreach (var device in m_discovered)
                 {
-                    FireDeviceUndiscovered(device.Key, ConnectionType.USB, device.Value);
+                    FireDeviceUndiscovered(device.Key, ConnectionType.Serial, device.Value);
                 }
 
                 m_discovered.Clear();

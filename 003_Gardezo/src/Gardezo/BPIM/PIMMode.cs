@@ -236,7 +236,7 @@ namespace Gardezo.BPIM {
                         }
 
                         var t = new TraceData(Gardezo.Platform.MeasurementType.PIM, Unit.s, targetUnit, sl, new SortedList<double, ComplexNumber>(), true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm);
-                        var m = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Value, X = peak.X, Y = peak.Y } };
+                        var m = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Arrow, X = peak.X, Y = peak.Y } };
                         var pm = new List<PowerMeasurement>();
 
                         plots[prodName].Traces.Add(new Trace(t, m, pm));

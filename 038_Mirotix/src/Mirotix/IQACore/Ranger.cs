@@ -278,13 +278,13 @@ namespace Mirotix.IQACore
           // power, BYPASS is pass-through, and any other state leaves Status unchanged.
           switch (m_rtf.PowerStatus) // There is no RTF power control without IQA at present
           {
-            case RTF.PowerState.On:
+            case RTF.PowerState.OFF:
               Status = State.PowerOn;
               break;
-            case RTF.PowerState.Off:
+            case RTF.PowerState.FAIL:
               EnablePower();
               break;
-            case RTF.PowerState.Floating:
+            case RTF.PowerState.BYPASS:
               Status = State.PowerDisconnected;
               break;
           }
@@ -307,7 +307,7 @@ namespace Mirotix.IQACore
     {
       switch (powerState)
       {
-        case RTF.PowerState.Floating:
+        case RTF.PowerState.BYPASS:
           // The 12 V supply is cut only when leaving PowerOn; from other states only Status
           // changes.
           if (Status == State.PowerOn) 
@@ -318,7 +318,7 @@ namespace Mirotix.IQACore
           }
           Status = State.PowerDisconnected;
           break;
-        case RTF.PowerState.Off:
+        case RTF.PowerState.FAIL:
           // A FAIL while powered latches PowerFail, but a FAIL from pass-through retries power
           // once through EnablePower.
           if (Status == State.PowerOn)
@@ -330,7 +330,7 @@ namespace Mirotix.IQACore
             EnablePower();
           break;
 
-        case RTF.PowerState.On:
+        case RTF.PowerState.OFF:
           Status = State.PowerOn;
           break;
       }
@@ -350,10 +350,10 @@ namespace Mirotix.IQACore
 
       // Polls every 50 ms for up to POWER_TIMEOUT_ms (200 ms, so about four checks) while the RTF
       // still reports FAIL.
-      do{ Thread.Sleep(50); } while ((m_rtf.PowerStatus == RTF.PowerState.Off)
+      do{ Thread.Sleep(50); } while ((m_rtf.PowerStatus == RTF.PowerState.FAIL)
               && ((Environment.TickCount - start) < POWER_TIMEOUT_ms));
 
-      if (m_rtf.PowerStatus == RTF.PowerState.Off)
+      if (m_rtf.PowerStatus == RTF.PowerState.FAIL)
       {
         // If the fault remains, the supply is switched off again and PowerFail is latched; success
         // leaves Status for OnPowerChanged to set.

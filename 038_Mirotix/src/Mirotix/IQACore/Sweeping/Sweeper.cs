@@ -249,10 +249,10 @@ namespace Mirotix.IQACore.Sweeping
 
 							m_iqa.Receiver.AttenuatorControlEnabled = false;
 						}
-						m_rtf.Mode = RtfMode.PIM_1;
-						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.RL].Mode = Gardezo.RTFCore.SynthMode.Off;
-						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
-						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RTFCore.SynthMode.Enabled;
+						m_rtf.Mode = RtfMode.RTF;
+						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RTFCore.SynthMode.Off;
+						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LOBias].Power_dBm = m_rtf.Configuration.Rx.LOPower_dBm;
+						m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LOBias].Mode = Gardezo.RTFCore.SynthMode.Enabled;
 						m_rtf.Receiver.ModeControl = true;
 						
                         // Every Tx listed in the DTP sweep must already be power-controlled at
@@ -682,8 +682,8 @@ namespace Mirotix.IQACore.Sweeping
 							        if( m_rtf != null && m_rtf.IsOpened ) 
 							        {
 							            m_rtf.Mode = RtfMode.Default;
+							            m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LOBias].Mode = Gardezo.RTFCore.SynthMode.Off;
 							            m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RTFCore.SynthMode.Off;
-							            m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.RL].Mode = Gardezo.RTFCore.SynthMode.Off;
 							        }
 							    }
 							    catch( Exception )
@@ -878,8 +878,8 @@ namespace Mirotix.IQACore.Sweeping
 			    try 
 			    {
 			        m_rtf.Mode = RtfMode.Default;
+			        m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LOBias].Mode = Gardezo.RTFCore.SynthMode.Off;
 			        m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.LO].Mode = Gardezo.RTFCore.SynthMode.Off;
-			        m_rtf.Synth[ Gardezo.RtfCore.Synth.Type.RL].Mode = Gardezo.RTFCore.SynthMode.Off;
 			    }
 			    catch( Exception ) 
 			    {
