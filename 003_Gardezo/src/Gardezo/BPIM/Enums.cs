@@ -15,14 +15,17 @@ namespace Gardezo.BPIM
         BPIM,
         IQA,
         IBA,
-        SIMULATED
+        SIMULATED,
+        Trace,
+        Benchtop
     }
 
     public enum MeasurementType
     {
         PIM,
         RL,
-        Spectrum
+        Spectrum,
+        DTP
     }
 
     /// <summary>
@@ -44,7 +47,8 @@ namespace Gardezo.BPIM
         NoPower,
         Uncalibrated,
         InUse,
-        Available
+        Available,
+        Powered
     }
 
     public enum NotificationType
@@ -76,6 +80,11 @@ namespace Gardezo.BPIM
     public enum Use
     {
         Engineering,
-        Production
+        Production,
+        Factory,
+        TestEquipment,
+        Evaluation,
+        Development,
+        Lab
     }
 }
