@@ -4,6 +4,10 @@ using Gardezo.BpimBackEnd;
 using Gardezo.Platform;
 using NLog;
 
+// One back end at a time: NLog's configuration is shared by the test process, and each back end
+// that starts reconfigures it (archiving the other back ends' open log files).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BpimBackEnd.Tests;
 
 /// <summary>
@@ -48,9 +52,7 @@ public sealed class BackEnd : IDisposable
             </SystemConfiguration>
             """);
         prepare?.Invoke(AppDataPath);
-        // One logger name per back end: NLog's configuration is shared by the test process, and a
-        // shared name would write every back end's lines into every back end's log file.
-        var logger = new LevelledLogger("BpimServer-" + Path.GetFileName(AppDataPath), Path.Combine(AppDataPath, "Logs", "PimServerLog.txt"), LogLevel.Info, true);
+        var logger = new LevelledLogger("BpimServer", Path.Combine(AppDataPath, "Logs", "PimServerLog.txt"), LogLevel.Info, true);
         Server = new BpimServer(AppDataPath, logger);
         Server.Initialize();
         Server.Start(false);
