@@ -97,7 +97,11 @@ public class ModeWebSocketTests : IClassFixture<BackEndFixture>
         await c.Call("SetMode", "PimPal");
         Assert.Equal("Calibration", (string)(await c.Call("Poll"))!["Use"]!);
         await c.Call("StartPimPalStep", "Port1", "Load1");
-        Assert.Contains((await c.Call("GetNotifications"))!.AsArray(),
-            n => (string)n!["Title"]! == "ACE Sweep Failed" && (string)n["Summary"]! == "Unable to start this step. ACE mode has not been initialised");
+        // The step starts on its own task, which raises the notification.
+        static bool Failed(JsonNode? n) => (string)n!["Title"]! == "ACE Sweep Failed" && (string)n["Summary"]! == "Unable to start this step. ACE mode has not been initialised";
+        JsonArray notifications;
+        for (int i = 0; !(notifications = (await c.Call("GetNotifications"))!.AsArray()).Any(Failed) && i < 100; i++)
+            await Task.Delay(100);
+        Assert.Contains(notifications, Failed);
     }
 }
