@@ -455,7 +455,7 @@ namespace Gardezo.UnifyShared
             var promptChannel = new ChannelModel(promptMode, 1);
             promptMode.AddChannel(promptChannel);
             var promptChannel1rl = new TraceModel(promptChannel, promptChannel.Mode.UserState.GetPort("Port 1"), promptChannel.Mode.UserState.GetPort("Port 2"));
-            promptChannel1rl.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
+            promptChannel1rl.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, centerFrequency_MHz: 43, frequency_MHz: 43);
             promptChannel.AddTrace(promptChannel1rl);
             userState.AddMode(promptMode);
 
@@ -463,7 +463,7 @@ namespace Gardezo.UnifyShared
             var cableLossChannel = new ChannelModel(cableLossMode, 1);
             cableLossMode.AddChannel(cableLossChannel);
             var cableLossChannel1rl = new TraceModel(cableLossChannel, cableLossChannel.Mode.UserState.GetPort("Port 1"), cableLossChannel.Mode.UserState.GetPort("Port 2"));
-            cableLossChannel1rl.Set(InstrumentType.IVA, MeasurementType.CableLoss, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
+            cableLossChannel1rl.Set(InstrumentType.IVA, MeasurementType.CableLoss, Unit.dB, centerFrequency_MHz: 43, frequency_MHz: 43);
             cableLossChannel.AddTrace(cableLossChannel1rl);
             userState.AddMode(cableLossMode);
 
@@ -471,7 +471,7 @@ namespace Gardezo.UnifyShared
             var dtfChannel = new ChannelModel(dtfMode, 1);
             dtfMode.AddChannel(dtfChannel);
             var dtfChannel1rl = new TraceModel(dtfChannel, dtfChannel.Mode.UserState.GetPort("Port 1"), dtfChannel.Mode.UserState.GetPort("Port 2"));
-            dtfChannel1rl.Set(InstrumentType.IVA, MeasurementType.DTF, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
+            dtfChannel1rl.Set(InstrumentType.IVA, MeasurementType.DTF, Unit.dB, centerFrequency_MHz: 43, frequency_MHz: 43);
             dtfChannel.AddTrace(dtfChannel1rl);
             userState.AddMode(dtfMode);
 
@@ -479,7 +479,7 @@ namespace Gardezo.UnifyShared
             var mfChannel = new ChannelModel(mfMode, 1);
             mfMode.AddChannel(mfChannel);
             var mfChannel1rl = new TraceModel(mfChannel, mfChannel.Mode.UserState.GetPort("Port 1"), mfChannel.Mode.UserState.GetPort("Port 2"));
-            mfChannel1rl.Set(InstrumentType.IVA, MeasurementType.Spectrum, Unit.dBm, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
+            mfChannel1rl.Set(InstrumentType.IVA, MeasurementType.Spectrum, Unit.dBm, centerFrequency_MHz: 43, frequency_MHz: 43);
             mfChannel.AddTrace(mfChannel1rl);
             userState.AddMode(mfMode);
 
@@ -489,7 +489,7 @@ namespace Gardezo.UnifyShared
             var pimFinderChannel1rl = new TraceModel(pimFinderChannel,
                                                   pimFinderChannel.Mode.UserState.GetPort("Port 1"),
                                                   pimFinderChannel.Mode.UserState.GetPort("Port 2"));
-            pimFinderChannel1rl.Set(InstrumentType.IVA, MeasurementType.PIMFinder, Unit.dBm, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
+            pimFinderChannel1rl.Set(InstrumentType.IVA, MeasurementType.PIMFinder, Unit.dBm, centerFrequency_MHz: 43, frequency_MHz: 43);
             pimFinderChannel.AddTrace(pimFinderChannel1rl);
 
             var limit = new Limit(NewId())
@@ -694,7 +694,7 @@ namespace Gardezo.UnifyShared
         public static TraceModel CreateReturnLossTrace(ChannelModel channel)
         {
             var trace = new TraceModel(channel, channel.Mode.UserState.GetPort("Port 1"), channel.Mode.UserState.GetPort("Port 2"));
-            trace.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, powerSetpoint1_dBm: 43, powerSetpoint2_dBm: 43);
+            trace.Set(InstrumentType.IVA, MeasurementType.ReturnLoss, Unit.dB, centerFrequency_MHz: 43, frequency_MHz: 43);
             channel.AddTrace(trace);
             return trace;
         }

@@ -214,7 +214,7 @@ namespace Gardezo.UnifyShared.Models
 
                             // Time-domain X units plot against distance, temporal ones against
                             // time; any other category except frequency aborts the whole load.
-                            if (limit.XUnit.GetCategory() == UnitCategory.Time)
+                            if (limit.XUnit.GetCategory() == UnitCategory.Distance)
                                 xAxisType = XAxisType.Distance;
                             else if (limit.XUnit.GetCategory() == UnitCategory.Time)
                                 xAxisType = XAxisType.Time;

@@ -225,7 +225,8 @@ namespace Gardezo.UnifyShared.Models
 		public void Set(InstrumentType instrumentType1, MeasurementType type, Unit format, string instrumentModel = null, bool timeMode = false, Product product = null, 
             string rxBand = null, string txBand1 = null, string txBand2 = null, Range rxRange_kHz = null, Range txRange1_kHz = null, Range txRange2_kHz = null, double powerSetpoint1_dBm = 43, 
             double powerSetpoint2_dBm = 43,
-            double dtfCableLoss_dB_per_m = 0, double dtfRange_m = 100, double dtfVelocityFactor = 0.82)
+            double dtfCableLoss_dB_per_m = 0, double dtfRange_m = 100, double dtfVelocityFactor = 0.82,
+            double? centerFrequency_MHz = null, double? frequency_MHz = null)
 		{
             product = product ?? Product.ByName("IM3L");
             rxRange_kHz = rxRange_kHz ?? Gardezo.Platform.Range.Empty;
@@ -382,6 +383,17 @@ namespace Gardezo.UnifyShared.Models
             {
                 DTFCableLoss_dB_per_m = dtfCableLoss_dB_per_m;
                 notifyOfProperties.Add("DTFCableLoss_dB_per_m");
+            }
+
+            // A given centre frequency becomes the centre of the centre/span entry; a given
+            // frequency is the single measurement frequency of a time-mode trace.
+            if (centerFrequency_MHz.HasValue)
+            {
+                FrequencyCenter_kHz = centerFrequency_MHz.Value * 1000;
+            }
+            if (frequency_MHz.HasValue && TimeMode)
+            {
+                Range_kHz = new Range(frequency_MHz.Value * 1000, frequency_MHz.Value * 1000);
             }
 
             // plotDataToPreserve is set by an instrument or type change. Both of these alter which
