@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
+using Mirotix.Platform.Metadata;
 
 namespace Gardezo.BPIM
 {
@@ -173,7 +174,7 @@ namespace Gardezo.BPIM
                         // point count, so enhanced and Prony points added afterwards can push
                         // SampleCount past SampleTotal.
                         SampleTotal = segment.Items.Count;      //SBD-355
-                        if (pair.Value.Type == MeasurementType.PIM)
+                        if (pair.Value.Type == MetadataType.Standard)
                         { 
                             foreach (var point in segment.Items)
                             {
