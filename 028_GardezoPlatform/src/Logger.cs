@@ -15,10 +15,11 @@ namespace Gardezo.Platform
         {
         }
 
-        public Logger(StreamWriter stream, bool enabled)
+        public Logger(StreamWriter stream, bool enabled = true, bool logTimestamps = true)
         {
             Stream = stream;
             Enabled = enabled;
+            LogTimestamps = logTimestamps;
 
             m_stopwatch.Start();
         }
@@ -26,6 +27,11 @@ namespace Gardezo.Platform
         public StreamWriter Stream { get; set; }
 
         public bool Enabled { get; set; }
+
+        /// <summary>
+        /// Whether each line starts with the time since construction.
+        /// </summary>
+        public bool LogTimestamps { get; set; }
 
         public void Log(string value)
         {
@@ -43,7 +49,8 @@ namespace Gardezo.Platform
                     {
                         // The minutes are not wrapped at an hour, so 75 minutes prints as "75:".
                         var minutes = (int)span.TotalMinutes;
-                        Stream.Write("{0:0}:{1:00}.{2:000}\t", minutes, span.Seconds, span.Milliseconds);
+                        if (LogTimestamps)
+                            Stream.Write("{0:0}:{1:00}.{2:000}\t", minutes, span.Seconds, span.Milliseconds);
                         Stream.WriteLine(value);
                         Stream.Flush();
                     }

@@ -32,7 +32,7 @@ public class Client
 
     public event EventHandler<ClosedEventArgs>? Closed;
 
-    private readonly ILogger _Logger = new Logger(null, true);    
+    private readonly ILogger _Logger = new Logger(null, logTimestamps:true);    
             
     internal Client(Stream? stream, bool debug, int mainLoopSleepTime_ms, ILogger? logger)
     {
