@@ -78,7 +78,7 @@ namespace Gardezo.BpimCore
                 {
                     // Tones must go off when the transmit port changes, or when a non-sense
                     // receive switch moves to another port.
-                    var toneBeingSwitchedOff = TxPort != txPort || (rxSwitch != RxSwitch.None && FrontEnd.RxSwitchState[rxSwitch] != rxPort);
+                    var toneBeingSwitchedOff = TxPort != txPort || (rxSwitch != RxSwitch.None && rxSwitch != RxSwitch.RearPort && FrontEnd.RxSwitchState[rxSwitch] != rxPort);
                     if (toneBeingSwitchedOff)
                     {
                         Console.WriteLine("Switching tones off while changing ports");

@@ -64,7 +64,7 @@ namespace Gardezo.BpimCore.FrontEnd
             {
                 band = new FrontEndConfiguration.RxBand();
                 band.Ports.Add(FrontPort.Port1);
-                band.Switch = RxSwitch.None;
+                band.Switch = RxSwitch.RearPort;
                 Configuration.RxBands.Add(name, band);
             }
             return band;

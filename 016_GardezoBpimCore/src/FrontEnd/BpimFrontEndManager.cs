@@ -221,7 +221,7 @@ namespace Gardezo.BpimCore.FrontEnd
                     }
                     else
                     {
-                        rxBand.Switch = RxSwitch.None;
+                        rxBand.Switch = RxSwitch.RearPort;
                     }
                 }
             }
@@ -344,7 +344,7 @@ namespace Gardezo.BpimCore.FrontEnd
                                     }
                                     else
                                     {
-                                        rxBand.Switch = RxSwitch.None;
+                                        rxBand.Switch = RxSwitch.RearPort;
                                     }
                                 }
                             }

@@ -2137,10 +2137,11 @@ namespace Gardezo.Report.Version2
 
 		public void GenerateProductionTestReport(int reportIndex, string fileName, Orientation layout, CultureInfo culture,
 			string timeZone, int decimalPlaces, Dictionary<TestType, Gardezo.Platform.Units.Unit> forcedUnits,
-			Gardezo.Platform.Units.Unit timeUnit, Gardezo.Platform.Units.Unit freqUnit, Gardezo.Platform.Units.Unit distUnit)
+			Gardezo.Platform.Units.Unit timeUnit, Gardezo.Platform.Units.Unit freqUnit, Gardezo.Platform.Units.Unit distUnit = Gardezo.Platform.Units.Unit.kilometre,
+			Gardezo.Platform.Units.Unit? rfPowerUnit = null)
 		{
 			using (FileStream fs = new FileStream(fileName, FileMode.Create))
-				new ProductionTestReport(this, this.Reports[reportIndex], layout, culture, timeZone, decimalPlaces, forcedUnits, timeUnit, freqUnit, distUnit)
+				new ProductionTestReport(this, this.Reports[reportIndex], layout, culture, timeZone, decimalPlaces, forcedUnits, timeUnit, freqUnit, distUnit, rfPowerUnit)
 					.Write(fs);
 		}
 

@@ -11,5 +11,6 @@ public enum RxSwitch
 	Unspecified,
 	None,
 	Switch1,
-	A, B, Auto
+	A, B, Auto,
+	RearPort
 }

@@ -40,7 +40,7 @@ public static class ReportPrinter
             { TestType.PIM, settings.PimUnit },
         };
 
-        StringFormatter stringFormatter = new(culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, timeUnit: Unit.s, freqUnit: Unit.MHz, distUnit: Unit.m);
+        StringFormatter stringFormatter = new(culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, timeUnit: Unit.s, freqUnit: Unit.MHz, rfPowerUnit: Unit.W);
 
         // The bundle is written under this path, so it must exist first.
         Directory.CreateDirectory(settings.ReportPath);
@@ -101,7 +101,7 @@ public static class ReportPrinter
         // generates test report PDF
         if (settings.GeneratePdf)
         {
-            bundle.GenerateProductionTestReport(0, settings.PdfPath, layout: Orientation.Portrait, culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, timeUnit: Unit.s, freqUnit: Unit.MHz, distUnit: Unit.m);
+            bundle.GenerateProductionTestReport(0, settings.PdfPath, layout: Orientation.Portrait, culture, TimeZoneInfo.Local.Id.ToString(), BundleVersion.VERSION_2_2_0, unitOverrides, timeUnit: Unit.s, freqUnit: Unit.MHz, rfPowerUnit: Unit.W);
         }
 
         // generates test report xlsx

@@ -36,14 +36,14 @@ namespace Gardezo.Report.Version2.Pdf
 
     Dictionary<TestType, IContentRenderer> m_contentRenderers;
 
-    public ProductionTestReport(Bundle bundle, Report report, Orientation layout, System.Globalization.CultureInfo culture, string timeZone, int decimalPlaces, Dictionary<TestType, Unit>? forcedUnits, Unit timeUnit, Unit freqUnit, Unit distUnit)
+    public ProductionTestReport(Bundle bundle, Report report, Orientation layout, System.Globalization.CultureInfo culture, string timeZone, int decimalPlaces, Dictionary<TestType, Unit>? forcedUnits, Unit timeUnit, Unit freqUnit, Unit distUnit, Unit? rfPowerUnit = null)
     {
       m_bundle = bundle;
       m_report = report;
       m_decimalPlaces = decimalPlaces;
 
       m_style = new PdfStyle(layout, culture, ReportType.ProductionTestReport);
-      m_sf = new StringFormatter(culture, timeZone, decimalPlaces, forcedUnits, timeUnit, freqUnit, distUnit);
+      m_sf = new StringFormatter(culture, timeZone, decimalPlaces, forcedUnits, timeUnit, freqUnit, distUnit, rfPowerUnit);
 
       m_document = new Document(layout == Orientation.Portrait ? PageSize.A4 : PageSize.A4.Rotate(), m_style.Margin, m_style.Margin, m_style.MarginTop, m_style.MarginBottom);
 

@@ -23,6 +23,7 @@ namespace Gardezo.Report.Version2.Pdf
         private readonly Unit m_timeUnit;
         private readonly Unit m_freqUnit;
         private readonly Unit m_distUnit;
+        private readonly Unit? m_rfPowerUnit;
 
         /// <summary>
         /// This holds the units that override requested units for each test type. It is read-only
@@ -44,14 +45,15 @@ namespace Gardezo.Report.Version2.Pdf
 
         public StringFormatter(CultureInfo culture, string timeZoneString, int decimalPlaces,
             Dictionary<TestType, Unit> testUnits,
-            Unit timeUnit, Unit freqUnit, Unit distUnit) : this(new FormatOptions
+            Unit timeUnit, Unit freqUnit, Unit distUnit = Unit.kilometre, Unit? rfPowerUnit = null) : this(new FormatOptions
             {
                 Culture = culture,
                 TimeZone = timeZoneString,
                 DecimalPlaces = decimalPlaces,
                 TimeUnit = timeUnit,
                 FrequencyUnit = freqUnit,
-                DistanceUnit = distUnit
+                DistanceUnit = distUnit,
+                PowerUnit = rfPowerUnit
             }, testUnits)
         {
         }
@@ -77,6 +79,7 @@ namespace Gardezo.Report.Version2.Pdf
             m_timeUnit = format.TimeUnit;
             m_freqUnit = format.FrequencyUnit;
             m_distUnit = format.DistanceUnit;
+            m_rfPowerUnit = format.PowerUnit;
             // Each per-type precision falls back to the general DecimalPlaces when it is not set
             // in the options.
             m_distanceDecimalPlaces = format.DistanceDecimalPlaces ?? format.DecimalPlaces;
@@ -316,7 +319,8 @@ namespace Gardezo.Report.Version2.Pdf
 
 	    public string FormatPower(double? value, Unit inputUnit, TestType testType, Unit? requestedUnit, bool allowForcedUnit)
 	    {
-	        var measUnit = GetMeasUnit(testType, inputUnit, requestedUnit, allowForcedUnit);
+	        // Without a requested unit, RF powers are shown in the formatter's RF power unit.
+	        var measUnit = GetMeasUnit(testType, inputUnit, requestedUnit ?? m_rfPowerUnit, allowForcedUnit);
             // If the resolved unit is Unknown, the value is shown in its input unit so that the
             // text never carries an Unknown unit label.
             if (measUnit == Unit.Unknown)
