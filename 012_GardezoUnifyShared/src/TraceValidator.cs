@@ -25,7 +25,7 @@ namespace Gardezo.UnifyShared
             // RTF and POW measurements draw from the RTF product list, and every other type draws
             // from the PIM product list.
             var products =
-              (type == MeasurementType.DTP || type == MeasurementType.DTP)
+              (type == MeasurementType.DTP || type == MeasurementType.POW)
                   ? instrument.RxBands[rxBand].RTFProducts
                   : instrument.RxBands[rxBand].PIMProducts;
 

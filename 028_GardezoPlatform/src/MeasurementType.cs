@@ -30,5 +30,6 @@ public enum MeasurementType
 	// PIM against time (the older BPIM server's time mode).
 	TIMEPIM,
 	Complex,
-	LossGain
+	LossGain,
+	POW
 }

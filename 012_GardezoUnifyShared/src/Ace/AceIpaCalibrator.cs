@@ -321,8 +321,8 @@ namespace Gardezo.UnifyShared.Ace
 
         private static readonly Dictionary<AceStandardType, List<SweepType>> m_sweepTypes = new Dictionary<AceStandardType, List<SweepType>>
         {
-            [AceStandardType.Source] = new List<SweepType> { SweepType.ResidualPim, SweepType.NoiseFloor },
-            [AceStandardType.Load] = new List<SweepType> { SweepType.StandardPim },
+            [AceStandardType.Source] = new List<SweepType> { SweepType.StandardPim, SweepType.NoiseFloor },
+            [AceStandardType.Load] = new List<SweepType> { SweepType.ResidualPim },
         };
 
         /// <summary>

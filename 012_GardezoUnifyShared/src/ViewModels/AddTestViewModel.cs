@@ -573,7 +573,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     channel.AddTrace(CreateTrace(channel, MeasurementType.PIM, Units[UnitIndex], false));
                     break;
                 case NewTestType.Transmission:
-                    channel.AddTrace(CreateTrace(channel, MeasurementType.CableLoss, Units[UnitIndex], false));
+                    channel.AddTrace(CreateTrace(channel, MeasurementType.Transmission, Units[UnitIndex], false));
                     break;
             }
             mode.AddChannel(channel);

@@ -305,7 +305,7 @@ namespace Gardezo.UnifyShared.ViewModels
 
                 case MeasurementType.PIMFinder:
                     limitType = LimitType.Maximum;
-                    xUnit = AppState.TimeUnit;
+                    xUnit = Gardezo.Platform.Units.Unit.Unknown;
                     x1 = Double.NegativeInfinity;
                     x2 = Double.PositiveInfinity;
                     y1 = trace.Format.Convert(-80.0, Gardezo.Platform.Units.Unit.dBm, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm);
