@@ -134,7 +134,7 @@ namespace Gardezo.UnifyShared
             {
                 // The connection is made on a pool thread and uses a WebSocket on port 8081 of the
                 // given host.
-                await Task.Run(() => IPAManager.AddConnection(new ConnectionInfo(ConnectionType.Wifi, host, null, null, new WebSocketClientTransport { Host = host, Port = 8081 })));
+                await Task.Run(() => IPAManager.AddConnection(new ConnectionInfo(ConnectionType.IpaHub, host, null, null, new WebSocketClientTransport { Host = host, Port = 8081 })));
             }
             catch (ProtocolException pe)
             {

@@ -458,7 +458,7 @@ namespace Gardezo.UnifyShared.Models
         /// <summary>
         /// Devices that are not IVA are stopped rather than started as a load.
         /// </summary>
-        Task ILoad.StartAsync() => Caa is Iva.IIva ? Caa.StartMeasurementAsync(MeasurementMode.Load) : Caa.StopMeasurementAsync();
+        Task ILoad.StartAsync() => Caa is Iva.IIva ? Caa.StartMeasurementAsync(MeasurementMode.Sinewave) : Caa.StopMeasurementAsync();
 
         Task ILoad.StopAsync() => Caa.StopMeasurementAsync();
 

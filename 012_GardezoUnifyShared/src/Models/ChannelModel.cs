@@ -265,18 +265,18 @@ namespace Gardezo.UnifyShared.Models
           Unit.dB_m);
         Plot.Axes.Add(YAxes[i][Unit.dB_m].Axis);
 
-        YAxes[i][Unit.W] = new AxisModel(
+        YAxes[i][Unit.V] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.W + "" + i,
-            Title = Strings.T(Unit.W.GetCategory().ToString()),
-            Unit = Strings.T(Unit.W.ToString()),
+            Key = Unit.V + "" + i,
+            Title = Strings.T(Unit.V.GetCategory().ToString()),
+            Unit = Strings.T(Unit.V.ToString()),
             Position = AxisPosition.Left,
             Minimum = 0.0,
             Maximum = 0.1,
           },
-          Unit.W);
-        Plot.Axes.Add(YAxes[i][Unit.W].Axis);
+          Unit.V);
+        Plot.Axes.Add(YAxes[i][Unit.V].Axis);
 
         YAxes[i][Unit.deg] = new AxisModel(
           new LinearAxis
@@ -306,17 +306,17 @@ namespace Gardezo.UnifyShared.Models
           Unit.rad);
         Plot.Axes.Add(YAxes[i][Unit.rad].Axis);
 
-        YAxes[i][Unit.Imaginary] = new AxisModel(
+        YAxes[i][Unit.Ph] = new AxisModel(
           new LinearAxis
           {
-            Key = Unit.Imaginary + "" + i,
-            Title = Strings.T(Unit.Imaginary.GetCategory().ToString()),
+            Key = Unit.Ph + "" + i,
+            Title = Strings.T(Unit.Ph.GetCategory().ToString()),
             Position = AxisPosition.Left,
             Minimum = -1.0,
             Maximum = 1.0
           },
-          Unit.Imaginary);
-        Plot.Axes.Add(YAxes[i][Unit.Imaginary].Axis);
+          Unit.Ph);
+        Plot.Axes.Add(YAxes[i][Unit.Ph].Axis);
 
         YAxes[i][Unit.Real] = new AxisModel(
           new LinearAxis

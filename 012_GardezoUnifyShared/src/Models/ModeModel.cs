@@ -519,7 +519,7 @@ namespace Gardezo.UnifyShared.Models
                 {
                     MeasurementFailed?.Invoke(this, new SweepInterruptedException(Interruption.User));
                 }
-                else if (exception == null || (exception as SweepInterruptedException)?.Interruption == Interruption.Timer)
+                else if (exception == null || (exception as SweepInterruptedException)?.Interruption == Interruption.Success)
                 {
                     MeasurementSucceeded?.Invoke(this, EventArgs.Empty);
                 }

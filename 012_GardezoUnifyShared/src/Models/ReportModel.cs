@@ -258,7 +258,7 @@ namespace Gardezo.UnifyShared.Models
 												timezoneName,
 												2,
 												powerUnits,
-												Unit.deg,
+												Unit.degC,
 												appState.FrequencyUnit,
 												appState.DistanceUnit);
 			}
@@ -269,7 +269,7 @@ namespace Gardezo.UnifyShared.Models
 													  timezoneName,
 													  2,
 													  powerUnits,
-													  Unit.deg,
+													  Unit.degC,
 													  appState.FrequencyUnit,
 													  appState.DistanceUnit);				
 			}

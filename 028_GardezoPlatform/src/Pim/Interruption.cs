@@ -11,5 +11,6 @@ public enum Interruption
 	Timer,
 	User,
 	Error,
-	CalibrationParams
+	CalibrationParams,
+	Success
 }

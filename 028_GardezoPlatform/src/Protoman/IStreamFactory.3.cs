@@ -41,7 +41,8 @@ namespace Gardezo.Platform.ProtoMan
         Simulation,
         Wifi,
         BluetoothLowEnergy,
-        Unknown
+        Unknown,
+        IpaHub
     }
 
     /// <summary>

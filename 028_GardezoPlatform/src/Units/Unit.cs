@@ -53,5 +53,7 @@ public enum Unit
     RL,
     Power,
     Frequency,
-    Absolute
+    Absolute,
+    Ph,
+    degC
 }

@@ -26,7 +26,7 @@ namespace Gardezo.Platform.Units
                 Unit.dBc or Unit.dBm or Unit.mW or Unit.W or Unit.dB_m or Unit.DBMHZ => UnitCategory.Power,
                 Unit.CX => UnitCategory.Complex,
                 Unit.dB or Unit.VSWR or Unit.Mag => UnitCategory.Loss,
-                Unit.deg or Unit.rad => UnitCategory.Phase,
+                Unit.deg or Unit.rad or Unit.Ph => UnitCategory.Phase,
                 Unit.m or Unit.ft or Unit.kilometre => UnitCategory.Distance,
                 Unit.Hz or Unit.kHz or Unit.MHz or Unit.GHz or Unit.THz or Unit.mHz => UnitCategory.Frequency,
                 Unit.ratio or Unit.percentage => UnitCategory.Loss,
@@ -71,7 +71,7 @@ namespace Gardezo.Platform.Units
                     Unit.ms or Unit.s or Unit.min or Unit.Microseconds or Unit.Nanoseconds => Time.Units.Contains(fromUnit.Value),
                     Unit.Unknown or Unit.dBr or Unit.Dimensionless or Unit.dB_m or Unit.DBMHZ or Unit.CX => false,
                     Unit.V or Unit.ratio or Unit.percentage or Unit.dBc_Hz => false,
-                    Unit.Z or Unit.RL or Unit.Power or Unit.Frequency or Unit.Absolute => false,
+                    Unit.Z or Unit.RL or Unit.Power or Unit.Frequency or Unit.Absolute or Unit.Ph or Unit.degC => false,
                     _ => throw new NotImplementedException("Unknown unit: " + toUnit.ToString())
                 };
         }
