@@ -54,7 +54,9 @@ namespace Gardezo.UnifyShared.Notifications
             object exceptionObject, 
             bool isTerminating = false,
             bool isBackground = false,
-            string title = "Error_SystemException_Title")
+            string title = "Error_SystemException_Title",
+            bool automaticallyReported = true,
+            bool showMessageBox = true)
         {
             Exception ex = exceptionObject as Exception;
 
@@ -84,9 +86,12 @@ namespace Gardezo.UnifyShared.Notifications
                     index++;
                 }
             }
-            AppResources.Sentry.TrackError(ex, extra);
+            // An error that is not reported automatically is only recorded as a notification.
+            if (automaticallyReported)
+                AppResources.Sentry.TrackError(ex, extra);
 
-            if (isBackground)
+            // Without a message box the notification is added in the background.
+            if (isBackground || !showMessageBox)
             {
                 AddBackgroundNotification(notification);
             }

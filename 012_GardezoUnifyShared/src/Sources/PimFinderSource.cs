@@ -379,7 +379,7 @@ namespace Gardezo.UnifyShared.Sources
                         // We'll record this here for simplicity
                         var rxTask = Task.Run(async () =>
                         {
-                            await rxCaa_lh.SpectrometerSweep(continuous, new Range(im_kHz, im_kHz), m_props.NumPoints, PreampMode.Off, new(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
+                            await rxCaa_lh.SpectrometerSweep(continuous, new Range(im_kHz, im_kHz), m_props.NumPoints, PreampMode.Low, new(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
                         });
                         var txTask = Task.Run(async () =>
                         {
@@ -428,7 +428,7 @@ namespace Gardezo.UnifyShared.Sources
 
                     using var lts = CancellationTokenSource.CreateLinkedTokenSource(m_cts.Token, cancellationToken);
 
-                    await monitor.SpectrometerSweep(continuous, m_props.Range_kHz, m_props.NumPoints, PreampMode.Off, m_props.PowerMeasurements.Select(p => p.Measurement).ToList(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
+                    await monitor.SpectrometerSweep(continuous, m_props.Range_kHz, m_props.NumPoints, PreampMode.Low, m_props.PowerMeasurements.Select(p => p.Measurement).ToList(), null, true, true, lts.Token).Do(cb).DefaultIfEmpty();
                 }
                 finally
                 {

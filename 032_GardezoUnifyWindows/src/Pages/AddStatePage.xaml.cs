@@ -137,7 +137,7 @@ namespace Gardezo.UnifyWindows.Pages
                         {
                             // Import errors are recorded as notifications without a message box,
                             // and a cancelled dialog is ignored without one.
-                            NotificationManager.AddSystemExceptonNotification(ex, isTerminating: false, isBackground: true);
+                            NotificationManager.AddSystemExceptonNotification(ex, automaticallyReported: false, showMessageBox: false);
                         }
 
                         break;
