@@ -185,7 +185,8 @@ public class TxAlarmDefinition : AlarmDefinition
     }
 
     /// <summary>
-    /// Tx1 and Tx2 map to their own path; no transmitter is on the Rx path.
+    /// Only the TX1_I and TX2_I identifiers are mapped to a path, so any other TransmitterID
+    /// reports false for both.
     /// </summary>
     public override bool IsTx1 => TransmitterId == TransmitterID.Tx1;
 
