@@ -717,7 +717,7 @@ namespace Gardezo.BPIM
                         // state.
                         if (m_mode == ModeID.RTF)
                         {
-                            if (m_bpim.Transceiver.RangerStatus != Ranger.State.Ready)
+                            if (m_bpim.Transceiver.RangerStatus != Ranger.State.PowerOn)
                             {
                                 m_state.Mode = ModeID.Time;
                                 m_mode = this.State.Mode;

@@ -29,7 +29,7 @@ namespace Mirotix.IQACore
       PowerDisconnected,      // PIM is to USB pass thru
       PowerFail,              // PIM is off due to an overcurrent
       PowerOn,                // PIM is on
-      Ready, Undefined
+      Undefined
     }
 
     ////////////////////////////////////////////
