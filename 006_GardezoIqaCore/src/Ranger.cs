@@ -705,12 +705,15 @@ namespace Gardezo.IqaCore {
       PowerDisconnected,
       PowerFail,
       PowerOn,
+      Disabled,
     }
 
     public enum OperatingMode
     {
       IqaMode,
       PimServerMode,
+      Online,
+      SyncToPimIba,
     }
 
     public enum XPandaCommand : byte

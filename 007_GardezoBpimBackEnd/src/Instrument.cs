@@ -539,7 +539,7 @@ namespace Gardezo.BpimBackEnd
                         }
                         if (m_bpim.Transceiver.Sweeper.Running)
                         {
-                            m_bpim.Transceiver.Sweeper.StopSweep(checkAlarms: true);
+                            m_bpim.Transceiver.Sweeper.StopSweep(legacyBehaviour: true);
                         }
                     }
                     m_interlockDoorOpen = true;
@@ -2125,7 +2125,7 @@ namespace Gardezo.BpimBackEnd
                 // A sweep still running 2 s into switching on is stopped, so the tones can settle.
                 if (m_bpim.Transceiver.Sweeper.Running && (tx1On || tx2On) && (Environment.TickCount - txOnOffTicks > 2000))
                 {
-                    m_bpim.Transceiver.Sweeper.StopSweep(checkAlarms: true);
+                    m_bpim.Transceiver.Sweeper.StopSweep(legacyBehaviour: true);
                 }
 
                 // The door opening during the switch forces both tones off and returns without an

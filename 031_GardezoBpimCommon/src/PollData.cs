@@ -134,7 +134,8 @@ namespace Gardezo.BpimCommon
             Disconnected,
             PowerDisconnected,
             PowerFail,
-            PowerOn
+            PowerOn,
+            Disabled
         }
     }
 }

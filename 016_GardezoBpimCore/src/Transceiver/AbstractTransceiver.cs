@@ -1798,8 +1798,14 @@ namespace Gardezo.BpimCore.Transceiver
                 m_sweeper.StartSweep(sweep);
             }
 
-            public void StopSweep(bool checkAlarms)
+            public void StopSweep(bool checkAlarms = false, bool legacyBehaviour = false)
             {
+                // The legacy stop requests the stop and returns without waiting.
+                if (legacyBehaviour)
+                {
+                    m_sweeper.StopSweep();
+                    return;
+                }
                 // A sweep that does not stop within 1000 ms is only logged.
                 if (!m_sweeper.StopSweep(1000))
                 {

@@ -107,7 +107,7 @@ public class BpimTransceiver : AbstractTransceiver
 
         SupportedRtfModels = new List<string>();
         Ranger = null;
-        RangerStatus = Gardezo.IqaCore.Ranger.State.Disconnected;
+        RangerStatus = Gardezo.IqaCore.Ranger.State.Disabled;
     }
 
     /// <summary>

@@ -75,6 +75,7 @@ namespace Gardezo.BpimCore.Transceiver
         /// Stop a running sweep.
         /// </summary>
         /// <param name="checkAlarms">If true, StopSweep will test for alarms in the TestSet <see cref="ISweeper"/> provider before turning off the transmitter. This may take some time as the active module in the instrument under test must be queried.</param>
-        void StopSweep(bool checkAlarms);
+        /// <param name="legacyBehaviour">If true, the stop is only requested and the call returns at once, without waiting for the sweep to end or for alarms.</param>
+        void StopSweep(bool checkAlarms = false, bool legacyBehaviour = false);
     }
 }

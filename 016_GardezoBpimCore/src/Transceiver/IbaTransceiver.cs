@@ -73,7 +73,7 @@ namespace Gardezo.BpimCore.Transceiver
 
             Alarms = new List<AlarmDefinition>();
 
-            Iqa.Ranger.Mode = Ranger.OperatingMode.PimServerMode;
+            Iqa.Ranger.Mode = Ranger.OperatingMode.Online;
             Iqa.Configuration = Configuration;
             Iqa.MeasurementComplete += OnMeasurementComplete;
             Iqa.Sweeper.Info += delegate (Gardezo.IqaCore.Sweeping.Sweeper sweeper, Gardezo.IqaCore.Sweeping.SweepInfo info) {UpdateRfOn(); };

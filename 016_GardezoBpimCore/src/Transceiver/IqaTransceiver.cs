@@ -62,7 +62,7 @@ namespace Gardezo.BpimCore.Transceiver
                 Logger?.LogError("Unable to read Transceiver Calibration (" + calibration + ").", e);
             }
 
-            Iqa.Ranger.Mode = Ranger.OperatingMode.PimServerMode;
+            Iqa.Ranger.Mode = Ranger.OperatingMode.SyncToPimIba;
             Iqa.Configuration = Configuration;
             Iqa.MeasurementComplete += OnMeasurementComplete;
             Iqa.Sweeper.Info += delegate { UpdateRfOn(); };

@@ -714,11 +714,11 @@ namespace Gardezo.BpimCore.Transceiver
 				}
 			}
 			/// <summary>
-			/// With checkAlarms the call first waits 500 ms, outside the lock.
+			/// With checkAlarms the call first waits 500 ms, outside the lock; the legacy stop never waits.
 			/// </summary>
-			public void StopSweep(bool checkAlarms)
+			public void StopSweep(bool checkAlarms = false, bool legacyBehaviour = false)
 			{
-				if (checkAlarms)
+				if (checkAlarms && !legacyBehaviour)
 					Thread.Sleep(500);
 				lock (m_lock)
 				{
