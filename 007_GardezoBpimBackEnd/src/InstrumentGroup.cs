@@ -120,7 +120,7 @@ public class InstrumentGroup : IDisposable
         // A_Core.txt".
         var logFolder = $"{m_id}-{m_name}";
         var logPath = Path.Combine(m_appDataPath, "Logs", "Groups", logFolder, $"{logFolder}_Core.txt");
-        m_logger = new LevelledLogger(logFolder, logPath, logLevel, enabled: true);
+        m_logger = new LevelledLogger(logFolder, logPath, logLevel, saveHistoryFile: true);
         m_serverLogger = serverLogger;
         m_notificationManager = new NotificationManager(m_serverLogger);
         m_productionDataPath = Path.Combine(m_appDataPath, "Production", "GroupTests", $"{m_id}-{m_name}");

@@ -19,9 +19,10 @@ namespace Gardezo.Platform
 
         /// <summary>
         /// Without both a name and a file, no file target is added and the class logger is used
-        /// with whatever configuration is already in place.
+        /// with whatever configuration is already in place. With saveHistoryFile the previous log
+        /// file is kept as an archive at startup; without it the log file is continued.
         /// </summary>
-        public LevelledLogger(string name, string logFile, LogLevel logLevel, bool enabled)
+        public LevelledLogger(string name, string logFile, LogLevel logLevel, bool enabled = true, bool saveHistoryFile = true)
         {
             Enabled = enabled;
 
@@ -38,7 +39,7 @@ namespace Gardezo.Platform
                 Layout logLayout = logLevel < LogLevel.Info ? "${longdate}\t${level}\t${message:withexception=true}\t${stacktrace}"
                                                             : "${longdate}\t${level}\t${message:withexception=true}";
 
-                // Archives when the file passes about 5 MB and at startup, and keeps at most 3
+                // Archives when the file passes about 5 MB and (with saveHistoryFile) at startup, and keeps at most 3
                 // archives. The archive name is the log name plus the date and a two-digit
                 // sequence.
                 var fileTarget = new FileTarget()
@@ -49,7 +50,7 @@ namespace Gardezo.Platform
                     ArchiveAboveSize = 5000000,
                     ArchiveFileName = logFile,
                     ArchiveSuffixFormat = "_{1:yyyyMMdd}_{0:00}",
-                    ArchiveOldFileOnStartup = true,
+                    ArchiveOldFileOnStartup = saveHistoryFile,
                     MaxArchiveFiles = 3,
                     CreateDirs = true
                 };

@@ -244,8 +244,8 @@ namespace Gardezo.UnifyShared.Models
 			UpdateContractorData(appState);
 			Dictionary<TestType, Unit> powerUnits = new Dictionary<TestType, Unit>
 													{
-														{TestType.Tx, appState.PIMUnit},
-														{TestType.Rx, appState.PIMUnit}
+														{TestType.DTX, appState.PIMUnit},
+														{TestType.DRX, appState.PIMUnit}
 													};
 			// The bundle is serialized first, so the PDF is generated from the same state that is
 			// on disk.

@@ -277,9 +277,9 @@ public class ReportItemEditViewModel : ViewModelBase, IDisposable
         }
 
         // Remove measurement
-        if (labels.ContainsKey(Label.Peak))
+        if (labels.ContainsKey(Label.Measurement))
         {
-            labels.Remove(Label.Peak);
+            labels.Remove(Label.Measurement);
         }
 
         Labels = new List<KeyValuePair<Label, string>>(labels);

@@ -24,6 +24,7 @@ namespace Gardezo.Report.Version2
         Comment,
         ChannelPower,
         Attenuator,
-        Offset
+        Offset,
+        Measurement
     }
 }

@@ -16,6 +16,8 @@ namespace Gardezo.Report.Version2
         DTP,
         PIMFinder,
         VSWR,
-        VSWRLoss
+        VSWRLoss,
+        DTX,
+        DRX
     }
 }
