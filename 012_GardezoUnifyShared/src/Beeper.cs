@@ -14,7 +14,8 @@ namespace Gardezo.UnifyShared
             Beep,
             BeepTwo,
             BeepFour,
-            BeepLong
+            BeepLong,
+            FiveBeeps
         }
 
         /// <summary>
@@ -41,6 +42,7 @@ namespace Gardezo.UnifyShared
                         case BeepType.BeepTwo: AppResources.Audio.Play("fail-2beeps.wav", loop); break;
                         case BeepType.BeepFour: AppResources.Audio.Play("fail-4beeps.wav", loop); break;
                         case BeepType.BeepLong: AppResources.Audio.Play("fail.wav", loop); break;
+                        case BeepType.FiveBeeps: AppResources.Audio.Play("fail-5beeps.wav", loop); break;
                     }
 
                     // Gap before another beep: long 2000 ms, four 600 ms, two 300 ms, single 150

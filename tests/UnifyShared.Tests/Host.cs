@@ -39,7 +39,8 @@ public sealed class TestHost : ILocator, IMemoryManager, IAuthenticator, ISentry
     public void TrackError(Exception exception, IDictionary<string, string> extra = null) => Events.Enqueue("error:" + exception?.Message);
 
     public bool Playing => false;
-    public void Play(string fileName, bool loop) { }
+    public ConcurrentQueue<string> Played { get; } = new();
+    public void Play(string fileName, bool loop) => Played.Enqueue(fileName);
     public void Stop() { }
     public bool DynamicAudioSupported => false;
     public bool DynamicAudioPlaying => false;

@@ -29,4 +29,14 @@ public class NotificationTests
         Assert.DoesNotContain(view.Notifications, n => n.Id == clearable.Id);
         manager.RemoveNotification(pinned);
     }
+
+    [Fact]
+    public void AFailingTracesFiveBeepsPlayASoundThatTheAppShips()
+    {
+        Beeper.Beep(Beeper.BeepType.FiveBeeps);
+
+        Assert.Contains("fail-5beeps.wav", App.Host.Played);
+        var sounds = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "032_GardezoUnifyWindows", "Sounds");
+        Assert.True(File.Exists(Path.Combine(sounds, "fail-5beeps.wav")));
+    }
 }

@@ -2973,7 +2973,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     // is still unknown (null).
                     if (Model.IsLimitsPassing == false && Model.Channel.Mode.Running && Model.Channel.Mode.AppState.BeepOnFail)
                     {
-                        Beeper.Beep(Type == MeasurementType.PIMFinder ? Beeper.BeepType.BeepLong : Beeper.BeepType.BeepFour, false);
+                        Beeper.Beep(Type == MeasurementType.PIMFinder ? Beeper.BeepType.BeepLong : Beeper.BeepType.FiveBeeps, false);
                     }
                     RaisePropertyChanged("IsLimitsPassing");
                     RaisePropertyChanged("IsLimitsPassingNotNull");
