@@ -663,7 +663,7 @@ namespace Gardezo.IqaCore {
       if (exception != null)
         this.m_iqa.Logger.LogError("RTF Calibration Transfer Exception.", exception);
       this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Transfer Complete. Mode: {0}", (object) mode));
-      // Only a Store transfer during an update moves on to the verify phase; other transfers
+      // Only a VERIFY-mode transfer during an update moves on to the verify phase; other transfers
       // are only logged.
       if (!this.m_updatingCalibration || mode != RtfCore.Calibration.TransferMode.Store)
         return;

@@ -344,7 +344,7 @@ namespace Gardezo.UnifyShared.Api
                         break;
                     case CalibrationType.OSL:
                         // OSL is the only type that starts by standard rather than by one fixed
-                        // sweep name, and only while the command allows it. A name that is
+                        // sweep name, and only while nothing is in progress. A name that is
                         // neither Open nor Short, ignoring case, falls through to Load.
                         var oslStandard = sweepName.Equals(Gardezo.Platform.Calibration.OslStandard.Open.ToString(), StringComparison.OrdinalIgnoreCase) ? Gardezo.Platform.Calibration.OslStandard.Open
                             : sweepName.Equals(Gardezo.Platform.Calibration.OslStandard.Short.ToString(), StringComparison.OrdinalIgnoreCase) ? Gardezo.Platform.Calibration.OslStandard.Short
