@@ -12,7 +12,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
     /// outstanding packet with retransmission, and keep-alive pings. All protocol state is touched
     /// under _Lock, on the link thread or in the wait-timer callback.
     /// </summary>
-    class Link
+    class Link : IProtoManLink
     {
         internal delegate void MessageReceivedEventhandler (byte[] message);
 

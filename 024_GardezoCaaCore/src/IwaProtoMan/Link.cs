@@ -10,7 +10,7 @@ namespace Gardezo.CaaCore.IwaProtoMan
     /// Drives a small TCP-like link protocol on one thread with 1-bit sequence and acknowledge
     /// numbers. State is shared with callers under _Lock.
     /// </summary>
-    class Link
+    class Link : IProtoManLink
     {
         internal delegate void MessageReceivedEventhandler(byte[] message);
 
