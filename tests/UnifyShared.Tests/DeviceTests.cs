@@ -24,6 +24,21 @@ public class DeviceTests
         return device;
     }
 
+    /// <summary>
+    /// Connects a simulated iPA and makes the app's PIM testing state for its first receive band
+    /// the current one, with the iPA on port 1.
+    /// </summary>
+    private static async Task<(IPADeviceModel, UserStateModel)> PimStateOnSimulatorAsync(string serial)
+    {
+        var device = await ConnectSimulatorAsync(serial);
+        var configuration = AppResources.ConfigurationManager;
+        Assert.True(device.TryGetInstrumentByConfiguration(out var instrument));
+        var state = configuration.CreateIPAPIMTestingUserState(instrument, instrument.RxBands.Keys.First());
+        configuration.ChangeUserState(state);
+        configuration.AssignPort(device, 1);
+        return (device, state);
+    }
+
     [Fact]
     public async Task TheSimulatedIpaIsListedAndConnects()
     {
@@ -38,13 +53,7 @@ public class DeviceTests
     [Fact]
     public async Task APimTestIsConfiguredAndStartedOnTheSimulatedIpa()
     {
-        var device = await ConnectSimulatorAsync("SIM-PIM");
-        var configuration = AppResources.ConfigurationManager;
-        Assert.True(device.TryGetInstrumentByConfiguration(out var instrument));
-
-        var state = configuration.CreateIPAPIMTestingUserState(instrument, instrument.RxBands.Keys.First());
-        configuration.ChangeUserState(state);
-        configuration.AssignPort(device, 1);
+        var (device, state) = await PimStateOnSimulatorAsync("SIM-PIM");
         var (mode, view) = state.Modes.First(m => m.Item1.Channels.SelectMany(c => c.Traces).Any(t => t.Type == Gardezo.Platform.MeasurementType.PIM));
         var trace = mode.Channels.SelectMany(c => c.Traces).First();
         Assert.Same(device, trace.Port1.Device);
@@ -64,12 +73,7 @@ public class DeviceTests
     [Fact]
     public async Task AMeasuredPimTraceIsRecordedAndPrintedInTheSiteReport()
     {
-        var device = await ConnectSimulatorAsync("SIM-REPORT");
-        var configuration = AppResources.ConfigurationManager;
-        Assert.True(device.TryGetInstrumentByConfiguration(out var instrument));
-        var state = configuration.CreateIPAPIMTestingUserState(instrument, instrument.RxBands.Keys.First());
-        configuration.ChangeUserState(state);
-        configuration.AssignPort(device, 1);
+        var (device, state) = await PimStateOnSimulatorAsync("SIM-REPORT");
         var trace = state.Modes.SelectMany(m => m.Item1.Channels).SelectMany(c => c.Traces).First(t => t.Type == Gardezo.Platform.MeasurementType.PIM);
 
         // A finished sweep is loaded into the trace, as a recorded report item loads one.
@@ -97,12 +101,8 @@ public class DeviceTests
     [Fact]
     public async Task WithNoAccountNoFeatureIsAvailableAndTheLicensedFeaturesAreLocked()
     {
-        var device = await ConnectSimulatorAsync("SIM-FEATURES");
+        var (device, state) = await PimStateOnSimulatorAsync("SIM-FEATURES");
         var configuration = AppResources.ConfigurationManager;
-        Assert.True(device.TryGetInstrumentByConfiguration(out var instrument));
-        var state = configuration.CreateIPAPIMTestingUserState(instrument, instrument.RxBands.Keys.First());
-        configuration.ChangeUserState(state);
-        configuration.AssignPort(device, 1);
         var trace = state.Modes.First().Item2.Channels[0].Traces[0];
 
         Assert.Equal(Identity.IdentityState.SignedOut, configuration.AppState.Identity.State);
