@@ -60,7 +60,7 @@ public class BundleTests
     }
 
     [Fact]
-    public void SiteTestReport_PrintsDtfRangeInKilometresByDefault()
+    public void SiteTestReport_PrintsDtfRangeInKilometresAndSpectrumStepInKilohertz()
     {
         using var dir = new TempDir();
         var bundle = new Bundle(dir["a"]);
@@ -68,9 +68,13 @@ public class BundleTests
         bundle.AddDtfResult(bundle.Report, "SN2002", "IVA-100", "FW 1.0", null, null, null, null, null, null, null, null,
             new Gardezo.Platform.Range(1700000, 1800000), 201, 30, 0.82, "HANN", null, null, null, null,
             null, Fixtures.Time, null, new List<string>(), null, new Gardezo.Platform.PointD(12, -20), Gardezo.Platform.Units.Unit.dB);
+        bundle.AddRxResult(bundle.Report, "SN2002", "IVA-100", "FW 1.0", null, null, null, new Gardezo.Platform.Range(1930000, 1935000), null, 100,
+            Fixtures.PlotModel("Rx"), null, null, null, Fixtures.Time, null, new List<string>(), null, new Gardezo.Platform.PointD(1932, -98), Gardezo.Platform.Units.Unit.dBm);
         bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
 
-        Assert.Contains("0.03 kilometre", Fixtures.PdfText(dir["site.pdf"]));
+        string text = Fixtures.PdfText(dir["site.pdf"]);
+        Assert.Contains("0.03 kilometre", text);
+        Assert.Contains("100 kHz", text);
     }
 }
 

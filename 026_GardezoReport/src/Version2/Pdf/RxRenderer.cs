@@ -225,7 +225,7 @@ namespace Gardezo.Report.Version2.Pdf
 
             if (HasStep(state))
             {
-                data.Add(sf.FormatFrequencyPretty(state.Step_kHz));
+                data.Add(sf.FormatFrequencyPretty(state.Step_kHz, Unit.kHz));
             }
 
             if (HasPoints(state))
@@ -423,7 +423,7 @@ namespace Gardezo.Report.Version2.Pdf
 
             if (HasStep(state))
             {
-                data[i, col++] = sf.FormatFrequencyPretty(state.Step_kHz);
+                data[i, col++] = sf.FormatFrequencyPretty(state.Step_kHz, Unit.kHz);
             }
 
             if (HasPoints(state))

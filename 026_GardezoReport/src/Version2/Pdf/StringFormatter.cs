@@ -258,26 +258,28 @@ namespace Gardezo.Report.Version2.Pdf
             }));
         }
 
-        public string FormatFrequencyPretty(double? value)
+        public string FormatFrequencyPretty(double? value, Unit? inputUnit = null)
         {
             var unit = m_freqUnit;
 
             if (value.HasValue)
             {
                 var frequency = value.Value;
+                var fromUnit = inputUnit ?? Bundle.BaseFreqUnit;
+                var frequency_Hz = Unit.Hz.Convert(frequency, fromUnit);
 
-                // The unit is chosen from the magnitude of the value in the base unit. For
+                // The unit is chosen from the magnitude of the value in hertz. For
                 // example, 1,500,000 becomes MHz and 2,500 becomes kHz, while values below 1,
                 // including zero and negatives, become mHz.
-                if (frequency >= 1e6)
+                if (frequency_Hz >= 1e6)
                 {
                     unit = Unit.MHz;
                 }
-                else if (frequency >= 1e3)
+                else if (frequency_Hz >= 1e3)
                 {
                     unit = Unit.kHz;
                 }
-                else if (frequency >= 1)
+                else if (frequency_Hz >= 1)
                 {
                     unit = Unit.Hz;
                 }
@@ -286,7 +288,7 @@ namespace Gardezo.Report.Version2.Pdf
                     unit = Unit.mHz;
                 }
 
-                return unit.ConvertAndFormat(frequency, Bundle.BaseFreqUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
+                return unit.ConvertAndFormat(frequency, fromUnit, m_frequencyDecimalPlaces, this.T, m_culture, WHITE_SPACE);
             }
             else
             {
