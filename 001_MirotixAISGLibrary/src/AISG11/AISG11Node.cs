@@ -126,7 +126,15 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
+					{
+						// Releases a reply arriving now, then clears the awaited ID so a later
+						// reply does not block the receive thread.
+						while (!Monitor.TryEnter(_MessageLock, 10)) _MessageEvent.Set();
+						_ResponseID = -1;
+						Monitor.Exit(_MessageLock);
+						throw new AISGException("Command timeout.");
+					}
 					ThrowExceptionIfErrorReceived();
 					
 					ReadByte();	//command id
