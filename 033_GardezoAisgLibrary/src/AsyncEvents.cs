@@ -42,8 +42,15 @@ namespace Gardezo.AisgLibrary
         private static void DynamicInvokeShim(Object obj)
         {
             TargetInfo t = (TargetInfo)obj;
-            // An exception thrown by a handler escapes on a pool thread and is not caught here.
-            t.Target.DynamicInvoke(t.Args);
+            // An exception thrown by a handler is caught here so it cannot end the process from a pool thread.
+            try
+            {
+                t.Target.DynamicInvoke(t.Args);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine(ex);
+            }
         }
     }
 }
