@@ -12,7 +12,7 @@ namespace Mirotix.AISG.Library.Internal.HDLC
         /// Delegate for handling a received valid HDLC frame
         /// </summary>
         /// <param name="eventOccured">The time the frame was received</param>
-        /// <param name="data">The data from the valid frame (including control field but excluding HDLC delimiter flags and CRC16)</param>
+        /// <param name="data">The data from the valid frame (including control field and the trailing CRC16, but excluding HDLC delimiter flags)</param>
         public delegate void HDLCFrameReceivedDelegate(DateTime eventOccured, byte[] data);
 
         #region Data Members
@@ -132,19 +132,21 @@ namespace Mirotix.AISG.Library.Internal.HDLC
                                             _Log.LogErrorMessage(DateTime.Now, "HDLC CRC Error", "The receiver detected a frame with an invalid CRC16 value.", _StoredData.ToArray());
                                         }
 
-                                        // The state returns to WaitForFlag, so a frame that starts
-                                        // with its own opening flag right after this closing flag
-                                        // is still found, but a frame that shares this flag is
-                                        // lost until the next flag arrives.
+                                        // The state returns to ReadingFrame, so this closing flag
+                                        // also opens the next frame, whether that frame shares
+                                        // this flag or starts with its own opening flag.
                                         ResetBuffer();
-                                        _State = RXState.WaitForFlag;
+                                        _State = RXState.ReadingFrame;
                                     }
                                     else
                                     {
                                         // Fewer than four bytes usually means two adjacent flags
                                         // (an idle or shared flag), so the buffer is reset and
                                         // reading continues rather than waiting for another flag.
-                                        _Log.LogErrorMessage(DateTime.Now, "HDLC Frame too short", "The receiver detected a frame which was too short to be a valid HDLC frame.", _StoredData.ToArray());
+                                        // An empty buffer is a frame's own opening flag after a
+                                        // closing flag, not an error.
+                                        if (_StoredData.Length > 0)
+                                            _Log.LogErrorMessage(DateTime.Now, "HDLC Frame too short", "The receiver detected a frame which was too short to be a valid HDLC frame.", _StoredData.ToArray());
 
                                         ResetBuffer();
                                         _State = RXState.ReadingFrame;
