@@ -253,12 +253,19 @@ namespace Gardezo.AisgLibrary.Internal.Scheduler
                 else
                 {
                     // If the current consumer has nothing to send, skip the wait and start again.
+                    bool consumerHadNothingToSend;
                     lock (_CurrentConsumerLock)
                     {
-                        // This continue skips the exit-event check, so while a consumer stays
-                        // ready with nothing to send, the loop repeats without waiting.
-                        if (_CurrentConsumer != null)
-                            continue;
+                        consumerHadNothingToSend = _CurrentConsumer != null;
+                    }
+
+                    if (consumerHadNothingToSend)
+                    {
+                        // A short pass on the exit event keeps the loop from spinning and lets
+                        // Stop end it.
+                        if (_WorkerThreadExitEvent.WaitOne(10, false))
+                            break;
+                        continue;
                     }
                 }
 
