@@ -74,8 +74,7 @@ namespace Mirotix.AISG.Library
                         break;
                 }
 
-                // The handler is added on every run and never removed, so repeated tests on the
-                // same modem accumulate handlers.
+                // The handler is added on every run and removed again when the run finishes.
                 rawPort.DataAvailable += new AISGModem.DataAvailableHandler(OnPortDataAvailable);
 
                 // Flags are reset after the handler is attached; data arriving between these steps
@@ -96,7 +95,7 @@ namespace Mirotix.AISG.Library
                 // At -12dBm the test passes only when the exact pattern is echoed.
                 if (level == LoopBackTestController.TestLevel.Minus12dBm)
                 {
-                    if (_DataReceived && !_ErrorReceived)
+                    if (_DataReceived && !_ErrorReceived && _ReceivedIndex >= _TestData.Length)
                     {
                         _Log.LogControllerMessage(DateTime.Now, "Loopback Finished", "Loopback test received correct data.");
                         return true;
@@ -123,6 +122,7 @@ namespace Mirotix.AISG.Library
             {
                 // Close runs a second time after a normal exit, so Close must tolerate an already
                 // closed port.
+                rawPort.DataAvailable -= new AISGModem.DataAvailableHandler(OnPortDataAvailable);
                 rawPort.Close();
             }
         }
