@@ -206,8 +206,8 @@ namespace Gardezo.BPIM.FrontEnd
 			this.TxPort = FrontPort.Port1;
 		    this.RxSwitch = RxSwitch.B;
 		    this.RxPort = FrontPort.Port1;
-		    // RFOn writes the previous value before storing the new one, so setting it twice
-		    // drives the line to the intended off state.
+		    // RFOn writes the new value, so setting it on then off leaves the line in the
+		    // intended off state.
 		    this.RFOn = true;
 		    this.RFOn = false;
 			#endregion
@@ -280,8 +280,8 @@ namespace Gardezo.BPIM.FrontEnd
 				get { return m_rfOn; }
 				set 
 				{ 
-					// The line receives the value held before this call, not the new one.
-					this.LED(m_rfOnWriter, m_rfOn);
+					// The line receives the new value.
+					this.LED(m_rfOnWriter, value);
 					m_rfOn = value;
 				}
 		}
