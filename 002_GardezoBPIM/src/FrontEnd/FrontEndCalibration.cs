@@ -562,10 +562,10 @@ namespace Gardezo.BPIM.FrontEnd
 						BandData tij = Data.TryGetValue(new Path(backPort, FrontPort.Port2), out pd) ? pd.Bands.Values.First() : null;
 						for (int p = 0; p < ti.Count; ++p)
 						{
-							file.Write("dB@{0:0.00}MHz=", ti.Frequencies_kHz[p] / 1000.0);
+							file.Write(String.Format(CultureInfo.InvariantCulture, "dB@{0:0.00}MHz=", ti.Frequencies_kHz[p] / 1000.0));
 							if (tij == null)
 							{
-								file.WriteLine("{0:0.000}", ti.Losses_dB[p]);
+								file.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0:0.000}", ti.Losses_dB[p]));
 							}
 							else
 							{
@@ -575,7 +575,7 @@ namespace Gardezo.BPIM.FrontEnd
 								{
 									throw new InvalidOperationException(String.Format("{0} FE calibration has different frequencies for port one and two", backPort));
 								}
-								file.WriteLine("{0:0.000},{1:0.000}", ti.Losses_dB[p], tij.Losses_dB[p]);
+								file.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0:0.000},{1:0.000}", ti.Losses_dB[p], tij.Losses_dB[p]));
 							}
 						}
 					}
@@ -592,7 +592,7 @@ namespace Gardezo.BPIM.FrontEnd
 						file.WriteLine("[RX {0}]", (port == FrontPort.Port1) ? "REVERSE" : "FORWARD");
 						foreach (var fv in band)
 						{
-							file.WriteLine("dBdBm@{0:0.00}MHz={1:0.000}", fv.Key / 1000.0, fv.Value);
+							file.WriteLine(String.Format(CultureInfo.InvariantCulture, "dBdBm@{0:0.00}MHz={1:0.000}", fv.Key / 1000.0, fv.Value));
 						}
 					}
 				}
