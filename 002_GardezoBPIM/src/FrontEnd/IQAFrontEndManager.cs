@@ -133,9 +133,8 @@ namespace Gardezo.BPIM.FrontEnd
 
 				if (fe != null)
 				{
-					// Two instrument files with the same serial make Add throw and abort the whole
-					// refresh.
-					new_frontEnds.Add(serial, fe);
+					// Two instrument files with the same serial keep the last one read.
+					new_frontEnds[serial] = fe;
 				}
 			}
 			
