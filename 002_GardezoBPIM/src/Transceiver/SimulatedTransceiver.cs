@@ -389,9 +389,17 @@ namespace Gardezo.BPIM.Transceiver
                         break;
                     }
 
-                    if (m_sweep is PIMSweep)
+                    Sweep sweepToRun;
+                    int sweepNumber;
+                    lock (m_lock)
                     {
-                        PIMSweep sweep = m_sweep as PIMSweep;
+                        sweepToRun = m_sweep;
+                        sweepNumber = m_sweepNumber;
+                    }
+
+                    if (sweepToRun is PIMSweep)
+                    {
+                        PIMSweep sweep = sweepToRun as PIMSweep;
                         Console.WriteLine("[SimulatedSweeper] Creating PIM sweep: {0}", sweep);
 
                         // The other transmitter stays at TxFixed_kHz; Tx1 sweeps upward from Start
@@ -423,23 +431,25 @@ namespace Gardezo.BPIM.Transceiver
                             {
                                 Console.WriteLine("[SimulatedSweeper] PIM Sweep point: {0}, {1}, {2}", currentTxs_kHz[TransmitterID.Tx1], currentTxs_kHz[TransmitterID.Tx2], currentRx_kHz);
                                 Thread.Sleep(100);
+                                if (sweepNumber != m_sweepNumber)
+                                    break;
 
                                 // Worked example: point 3 of 10 gives 30%.
                                 progressPct = (double)index / sweep.PointCount * 100.0;
                                 avgTxPower = (m_transceiver.Tx[TransmitterID.Tx1].Power_dBm.Value + m_transceiver.Tx[TransmitterID.Tx2].Power_dBm.Value) / 2.0;
                                 pim_dBm = -130.0 + avgTxPower * 1.5 + random.NextDouble();
 
-                                // The step is taken before the range check, so the last frequency
-                                // inside the range is never reported as a normal point; the first
-                                // step that leaves the range sends the completion result.
+                                // The step is taken before the range check and the point before
+                                // the step is reported; the last frequency inside the range is
+                                // sent as the completion result.
                                 currentSweeptFreq_kHz = sweep.TxSweepID == TransmitterID.Tx1 ? currentSweeptFreq_kHz + sweep.TxStep_kHz : currentSweeptFreq_kHz - sweep.TxStep_kHz;
                                 if (sweep.TxRange_kHz.Contains(currentSweeptFreq_kHz))
                                 {
-                                    currentTxs_kHz[sweep.TxSweepID] = currentSweeptFreq_kHz;
-                                    m_transceiver.Tx[sweep.TxSweepID].Frequency_kHz = currentSweeptFreq_kHz;
-
                                     if (Result != null)
                                         Result(this, new PIMSweepEventArgs(m_sweepNumber, progressPct, complete, currentRx_kHz, pim_dBm, 0.0, currentTxPowers_dBm, currentTxs_kHz));
+
+                                    currentTxs_kHz[sweep.TxSweepID] = currentSweeptFreq_kHz;
+                                    m_transceiver.Tx[sweep.TxSweepID].Frequency_kHz = currentSweeptFreq_kHz;
                                 }
                                 else
                                 {
@@ -468,9 +478,9 @@ namespace Gardezo.BPIM.Transceiver
 
                         Console.WriteLine("[SimulatedSweeper] PIM Sweep finished: {0}", sweep);
                     }
-                    else if (m_sweep is MultiSweep)
+                    else if (sweepToRun is MultiSweep)
                     {
-                        MultiSweep sweep = m_sweep as MultiSweep;
+                        MultiSweep sweep = sweepToRun as MultiSweep;
 
                         try
                         {
@@ -496,14 +506,16 @@ namespace Gardezo.BPIM.Transceiver
 							};
 
 							// Progress restarts at each repetition, and complete is true only on
-							// the last point of the last repetition. A multi-sweep ignores
-							// StopSweep, and m_running stays true afterwards, which blocks further
-							// StartSweep calls.
-							for (int count = 0; count < sweep.Repetitions; ++count)
+							// the last point of the last repetition. A multi-sweep ends on
+							// StopSweep and clears m_running when it finishes.
+							for (int count = 0; count < sweep.Repetitions && m_running && sweepNumber == m_sweepNumber; ++count)
 							{
 								pointIndex = 0;
 								foreach (double rx_kHz in sweep.Points_kHz)
 								{
+									if (!m_running || sweepNumber != m_sweepNumber)
+										break;
+
 									avgTxPower = (m_transceiver.Tx[TransmitterID.Tx1].Power_dBm.Value + m_transceiver.Tx[TransmitterID.Tx2].Power_dBm.Value) / 2.0;
 									pim_dBm = -130.0 + avgTxPower * 1.5 + random.NextDouble();
 
@@ -525,10 +537,16 @@ namespace Gardezo.BPIM.Transceiver
                         {
                             Console.WriteLine($"MultiSweep Exception. {ex}");
                         }
+
+                        lock (m_lock)
+                        {
+                            if (sweepNumber == m_sweepNumber)
+                                m_running = false;
+                        }
 					}
-					else if (m_sweep is RxSweep)
+					else if (sweepToRun is RxSweep)
 					{
-						RxSweep sweep = m_sweep as RxSweep;
+						RxSweep sweep = sweepToRun as RxSweep;
 						Console.WriteLine("[SimulatedSweeper] Creating Rx sweep: {0}", sweep);
 
 						double progressPct = 0.0;
@@ -546,6 +564,8 @@ namespace Gardezo.BPIM.Transceiver
 							{
 								Console.WriteLine("[SimulatedSweeper] Rx Sweep point: {0}", currentRx_kHz);
 								Thread.Sleep(100);
+								if (sweepNumber != m_sweepNumber)
+									break;
 
 								progressPct = (double)index / sweep.PointCount * 100.0;
 								pim_dBm = -130.0 + random.NextDouble() * 2.0;
