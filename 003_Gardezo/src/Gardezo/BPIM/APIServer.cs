@@ -2091,7 +2091,7 @@ namespace Gardezo.BPIM
                 txPorts[pair.Key] = tx;
 
             Dictionary<string, FrontPort> rxPorts = new Dictionary<string, FrontPort>();
-            foreach (var pair in command.Session.Instrument.ProductionState.TxPorts)
+            foreach (var pair in command.Session.Instrument.ProductionState.RxPorts)
                 rxPorts[pair.Key] = rx;
 
             return Configure(command, new ModeConfiguration()
