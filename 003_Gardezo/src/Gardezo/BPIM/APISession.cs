@@ -157,7 +157,7 @@ namespace Gardezo.BPIM
                             foreach (TransmitterID id in Enum.GetValues(typeof(TransmitterID)))
                                 txData[id] = new APIServer.Sample.TxData(point.Tx[id].Frequency_kHz, point.Tx[id].Power_dBm, PIMUnitConverter.DBmToWatts(point.Tx[id].Power_dBm), false, false, false, point.Tx[id].On, point.Tx[id].Temperature_degC);  // SBD-351 - Add Temperature
                             // TxStep_kHz and TxSweepID are read with Value, so sweep metadata must
-                            // carry both or this throws and the exception is only logged.
+                            // carry both or this throws and the exception is logged.
                             Samples.Add(new APIServer.Sample(SampleCount++, SampleTotal, e.Data.Finished, F1_kHz, F2_kHz, pair.Value.TxStep_kHz.Value, pair.Value.TxSweepID.Value == TransmitterID.Tx1 ? "F1Up" : "F2Down", txData, new[] { new APIServer.Sample.RxData(point.X, point.Y, PIMUnitConverter.ToDBc(point.Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm), Measurements.Peak[pair.Value.Product].Y, PIMUnitConverter.ToDBc(Measurements.Peak[pair.Value.Product].Y, point.Tx[TransmitterID.Tx1].Power_dBm, point.Tx[TransmitterID.Tx2].Power_dBm), pair.Value.Product.Order) }));    //SBD-648
                         }
             }
@@ -234,7 +234,16 @@ namespace Gardezo.BPIM
             // RTF results go to RTFSamples, every other mode to Samples.
             if (e.Data.Finished) { Console.WriteLine($"{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}[APISession] Finished adding {SampleCount - 1} Samples"); if (e.ModeID == ModeID.RTF) RTFSamples.CompleteAdding(); else Samples.CompleteAdding(); }
                  
-        } catch (Exception ex) { Log("API Exception: {0}", ex); } } }           // OnMeasurement
+        } catch (Exception ex)
+        {
+            Log("API Exception: {0}", ex);
+            if (e.Data != null && e.Data.Finished)
+            {
+                MeasurementException = ex;
+                if (e.ModeID == ModeID.RTF) { if (RTFSamples != null && !RTFSamples.IsAddingCompleted) RTFSamples.CompleteAdding(); }
+                else if (Samples != null && !Samples.IsAddingCompleted) Samples.CompleteAdding();
+            }
+        } } }           // OnMeasurement
     }                                                                           // APISession
 
     #endregion
