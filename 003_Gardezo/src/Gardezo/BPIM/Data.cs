@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Mirotix.Platform;
 using Mirotix.Platform.PIM;
 
@@ -68,8 +69,8 @@ namespace Gardezo.BPIM
         }
 
         /// <summary>
-        /// Keyed by product. Update overwrites entries per key but never removes products absent
-        /// from the incoming data, even on reset.
+        /// Keyed by product. Update overwrites entries per key; a reset drops the products that its
+        /// metadata no longer holds, and keeps the others.
         /// </summary>
         public Dictionary<Product, MeasurementPoint> Peak
         {
@@ -173,6 +174,13 @@ namespace Gardezo.BPIM
                 this.PeakPoints.Clear();
                 this.EnhancedPoints.Clear();
                 this.PronyPoints.Clear();
+                // A reset that keeps the metadata (Reset outside Evaluation use) carries no peaks,
+                // and the modes read Peak[product] afterwards, so only stale products go.
+                var products = new HashSet<Product>(m.Metadata.Values.Select(md => md.Product));
+                foreach (Product product in this.Peak.Keys.Where(p => !products.Contains(p)).ToList())
+                    this.Peak.Remove(product);
+                foreach (Product product in this.Lead.Keys.Where(p => !products.Contains(p)).ToList())
+                    this.Lead.Remove(product);
                 this.PeakRL = null;
                 this.SpectrumPeak = null;
                 this.SpectrumLead = null;
