@@ -294,14 +294,22 @@ namespace Gardezo.BPIM
         protected abstract ModeConfigurationResult Configure();
 
         /// <summary>
-        /// Both transmitters are attempted inside one try. If Tx1 throws, Tx2 is not switched off;
-        /// the failure is only logged.
+        /// Each transmitter is attempted in its own try, so a Tx1 failure does not leave Tx2 on;
+        /// failures are only logged.
         /// </summary>
         protected void SetTxOff()
         {
             try
             {
                 this.Instrument.SetTxOn(null, TransmitterID.Tx1, false);
+            }
+            catch (Exception e)
+            {
+                this.Instrument.LogToInstrument(string.Format("Set Tx Off failed. {0}", e));
+            }
+
+            try
+            {
                 this.Instrument.SetTxOn(null, TransmitterID.Tx2, false);
             }
             catch (Exception e)
