@@ -799,8 +799,8 @@ namespace Gardezo.BPIM {
                         return;
                     }
 
-                    // The Tx1 frequency is passed for both transmit arguments.
-                    bool isSpur = Instrument.BPIM.Transceiver.IsSpurGenerated(args.TxFrequency_kHz[TransmitterID.Tx1], args.TxFrequency_kHz[TransmitterID.Tx1], args.RxFrequency_kHz);
+                    // The Tx1 and Tx2 frequencies are passed as the two transmit arguments.
+                    bool isSpur = Instrument.BPIM.Transceiver.IsSpurGenerated(args.TxFrequency_kHz[TransmitterID.Tx1], args.TxFrequency_kHz[TransmitterID.Tx2], args.RxFrequency_kHz);
 
                     if (!isSpur) {
                         var txData = new Dictionary<TransmitterID, MeasurementPoint.TxData>();
