@@ -700,6 +700,11 @@ namespace Gardezo.BPIM.Production
                             // left over from an earlier step cannot skip this prompt.
                             m_continueStepMeasurement.Reset();
                             m_continueStepMeasurement.WaitOne();
+
+                            if (!m_testing)
+                            {
+                                return;
+                            }
                         }
 
                         result.Status = Status.Running;
