@@ -517,7 +517,10 @@ namespace Gardezo.BPIM
                 }
 
                 Instrument.BPIM.Transceiver.RxTestPortCableLoss_dB = state.TestPortCableLosses_dB[usedRxPort];
-                Instrument.BPIM.SetPorts(usedPort, usedRxPort, rxSwitches[0]);
+                if (rxSwitches.Count > 0)
+                {
+                    Instrument.BPIM.SetPorts(usedPort, usedRxPort, rxSwitches[0]);
+                }
                 // In low-noise mode the transmitters are off, so their frequencies are left
                 // unchanged.
                 if (!state.LowNoiseSpectrumMonitor)
@@ -732,7 +735,7 @@ namespace Gardezo.BPIM
                                 }
                             }
                         }
-                        else if (!spurDetected)
+                        else if (!(spurDetected && bothTxOn))
                         // sweep continues
                         {
                             ++m_pointIndex;
