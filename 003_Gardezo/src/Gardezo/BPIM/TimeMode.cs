@@ -375,8 +375,9 @@ namespace Gardezo.BPIM
 					// The first Rx band that contains the IM frequency and has a port entry with
 					// that port is used for each product; the break stops later bands from also
 					// matching.
-					if (rxBand.Value.FrequencyRange_kHz.Contains(rxFreq_kHz) && m.RxPorts.TryGetValue(rxBand.Key, out rxPort) && rxBand.Value.Ports.Contains(rxPort))
+					if (rxBand.Value.FrequencyRange_kHz.Contains(rxFreq_kHz) && m.RxPorts.TryGetValue(rxBand.Key, out FrontPort bandRxPort) && rxBand.Value.Ports.Contains(bandRxPort))
 					{
+						rxPort = bandRxPort;
 						if (!rxPortList.Contains(rxPort))
 							rxPortList.Add(rxPort);
 						result.Configured = true;
