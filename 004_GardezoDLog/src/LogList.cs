@@ -39,7 +39,13 @@ namespace Gardezo.DLog
         public T this[string index]
         {
             get { return m_fields[index]; }
-            set { m_fields[index] = value; }
+            set
+            {
+                if (m_fields.ContainsKey(index))
+                    m_fields[index] = value;
+                else
+                    Add(index, value);
+            }
         }
 
         public string[] Fields
