@@ -913,7 +913,7 @@ namespace Gardezo.IqaCore
 
                 Double? value = Calibration.GetValueFromData(AttnToDbmPoint.Property.Att, AttnToDbmPoint.Property.Power, (power_dBm + losses), freq_kHz, AttnToDbmData, maxPower);
 
-                return (value > 0) ? value : 0; // Negative attenuation is impossible
+                return (value == null || value > 0) ? value : 0; // Negative attenuation is impossible
             }
 
             internal Double? GetInternalPower_dBm(Double freq_kHz, Double? power_dBm)
@@ -1007,6 +1007,7 @@ namespace Gardezo.IqaCore
             {
                 //Calculate average slope over the calibrated area
                 Range validRange     = this.GetCalibratedAttenPowerRange_dBm(freq_kHz, biasMode);
+                if (validRange == null) return null;
                 Range requiredRange  = validRange.Intersect(this.CalibratedRange);
                 return this.GetSlope(freq_kHz, requiredRange.Start, requiredRange.End, biasMode);
             }
@@ -1016,7 +1017,7 @@ namespace Gardezo.IqaCore
                 Double losses = m_parent.FrontEndLosses.Tx[m_id].GetLoss_dB(freq_kHz);
 
                 Range result     = Calibration.GetRangeFromData(AttnToDbmPoint.Property.Power, freq_kHz, this.AttnToDbmData, biasMode);
-                return result.IsEmpty ? result : new Range(result.Start - losses, result.End - losses);
+                return (result == null || result.IsEmpty) ? result : new Range(result.Start - losses, result.End - losses);
             }
 
         }
