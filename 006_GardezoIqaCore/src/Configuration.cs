@@ -142,6 +142,12 @@ namespace Gardezo.IqaCore
         #region Read/Write Operations
 
         /// <summary>
+        /// Depth of the current include chain during Read, 0 for the top-level file
+        /// </summary>
+        [NonSerialized]
+        private int readDepth;
+
+        /// <summary>
         /// Initialises the configuration object using the supplied configuration XML file
         /// </summary>
         /// <param name="fileName">Configuration file to use</param>
@@ -170,7 +176,15 @@ namespace Gardezo.IqaCore
                 // The include path is resolved against the directory of the including file, not
                 // the working directory. Parent files can themselves include further parents, so
                 // the same rules apply at each level.
-                Read(Path.Combine(Path.GetDirectoryName(fileName), snTemp.InnerText));
+                readDepth++;
+                try
+                {
+                    Read(Path.Combine(Path.GetDirectoryName(fileName), snTemp.InnerText));
+                }
+                finally
+                {
+                    readDepth--;
+                }
             }
 
             // Every file in an include chain must carry a Version element equal to LATEST_VERSION.
@@ -575,7 +589,7 @@ namespace Gardezo.IqaCore
             // This check runs only after all parents and this file are merged, so the rule applies
             // to the final pair of values. It does not apply to each file on its own. The defaults
             // are 0.1 and 0.3, so they pass.
-            if (Tx.PowerDeadZone_dB > Tx.PowerVariance_dB)
+            if (readDepth == 0 && Tx.PowerDeadZone_dB > Tx.PowerVariance_dB)
             {
                 throw new Exception(string.Format("Tx.PowerDeadZone_dB ({0}) is larger than Tx.PowerVariance_dB ({1})", Tx.PowerDeadZone_dB, Tx.PowerVariance_dB));
             }
@@ -707,7 +721,6 @@ namespace Gardezo.IqaCore
             public bool UseCalAttenuatorSlope { get; set; }
             public Range AttenuatorRange_mV { get; set; }
             public Range PowerRange_dBm { get; set; }
-            [XmlIgnore]
             public double PowerVariance_dB { get; set; }
             public int PowerDelay_ms { get; set; }
             public double PowerDeadZone_dB { get; set; }
