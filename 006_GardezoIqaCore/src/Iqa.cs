@@ -683,8 +683,9 @@ namespace Gardezo.IqaCore
                 if(m_powerPort == null && !string.IsNullOrEmpty(powerPort))
                 {
                     Logger.LogDebug("[IQA] Turning on transceiver power");
-                    m_powerPort = new SerialPort(powerPort, 2400);
-                    m_powerPort.Open();
+                    var powerSerialPort = new SerialPort(powerPort, 2400);
+                    powerSerialPort.Open();
+                    m_powerPort = powerSerialPort;
                     m_powerPort.DtrEnable = true;
                     m_powerPort.RtsEnable = true;
                 }
