@@ -598,8 +598,8 @@ namespace Gardezo.IqaCore
                         // the interval sleep, so the next pass starts immediately.
                         if (m_dataReady == false)
                         {
-                            m_polledResetEvent.Set();
                             m_dataReady = true;
+                            m_polledResetEvent.Set();
                             // Cause the thread to yield, so that the main thread that's waiting has a chance to notice.
                             System.Threading.Thread.Sleep(0);
                             continue;
@@ -724,7 +724,7 @@ namespace Gardezo.IqaCore
 
             // Blocks for up to DATA_TIMEOUT_ms until the first full pass has been queued, or until
             // the thread has failed.
-            if (!m_polledResetEvent.WaitOne(DATA_TIMEOUT_ms, true))
+            if (!m_polledResetEvent.WaitOne(DATA_TIMEOUT_ms, true) || !m_dataReady)
             {
                 // This shouldn't happen, if it does, somehow the HWPoll thread completed or timed out.
                 if (IsOpen())
