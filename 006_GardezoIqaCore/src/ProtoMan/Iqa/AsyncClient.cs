@@ -104,17 +104,21 @@ namespace Gardezo.IqaCore.ProtoMan.Iqa
         }
 
         /// <summary>
-        /// Replaces _Core with a new Core that has no Closed or MessageReceived handlers attached.
-        /// Requests sent after this get no reply signal until OpenAsync runs again.
+        /// Keeps an open _Core, so later requests are still answered on it. Any other _Core is
+        /// replaced, while holding the semaphore, with a new Core that has no Closed or
+        /// MessageReceived handlers attached; OpenAsync has to run afterwards.
         /// </summary>
         public Task<bool> CheckPowerAsync()
         {
             return Task.Run(async () =>
             {
-                _Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
                 await _Semaphore.WaitAsync().ConfigureAwait(false);
                 try
                 {
+                    if (!IsOpen())
+                    {
+                        _Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
+                    }
                     return _Core.CheckPower();
                 }
                 finally
