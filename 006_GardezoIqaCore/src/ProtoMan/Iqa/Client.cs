@@ -89,12 +89,14 @@ public class Client
 
     public bool CheckPower()
     {
-        // Replaces _Core without attaching the Closed and MessageReceived handlers, so commands
-        // sent on this Core would never be answered; Open has to be called afterwards.
-        this._Core = new Core(new Link(this._Stream!, this._MainLoopSleepTime_ms, this._Debug ? this._Logger : null));
-
+        // An open Core is kept, so commands go on being answered on it. Any other Core is replaced
+        // without the Closed and MessageReceived handlers; Open has to be called afterwards.
         lock (this._Lock)
         {
+            if (this._Core == null || !this._Core.IsOpen())
+            {
+                this._Core = new Core(new Link(this._Stream!, this._MainLoopSleepTime_ms, this._Debug ? this._Logger : null));
+            }
             return this._Core.CheckPower();
         }
     }
@@ -574,7 +576,7 @@ public class Client
         }
         this._ResponseID = -1;
         // Wakes the waiting command whatever the outcome. A reply with no waiter leaves the event
-        // set, so the next WaitOne returns at once.
+        // set until CheckForErrors clears it along with the recorded error.
         this._Event.Set();
     }
 
@@ -588,6 +590,7 @@ public class Client
         {
             Exception ex = this._Exception;
             this._Exception = null;
+            this._Event.Reset();
             throw ex;
         }
 
