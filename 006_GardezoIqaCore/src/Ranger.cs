@@ -333,20 +333,43 @@ namespace Gardezo.IqaCore {
           // Disconnected the state is left as it is.
           if (this.Status == Ranger.State.PowerOn)
           {
-            this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
+            try
+            {
+              this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
+            }
+            catch (Exception ex)
+            {
+              this.OnError(this.m_rtf, ex.Message, ex);
+            }
             this.Status = Ranger.State.PowerFail;
             break;
           }
           // Power came back to the fixture after a disconnect, so the 12 V is switched on again.
           if (this.Status == Ranger.State.PowerDisconnected)
           {
-            this.EnablePower();
+            try
+            {
+              this.EnablePower();
+            }
+            catch (Exception ex)
+            {
+              this.OnError(this.m_rtf, ex.Message, ex);
+            }
             break;
           }
           break;
         case RTF.PowerState.Floating:
           if (this.Status == Ranger.State.PowerOn)
-            this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
+          {
+            try
+            {
+              this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
+            }
+            catch (Exception ex)
+            {
+              this.OnError(this.m_rtf, ex.Message, ex);
+            }
+          }
           this.Status = Ranger.State.PowerDisconnected;
           break;
       }
