@@ -574,7 +574,9 @@ namespace Gardezo.IqaCore
             if (oldInfo == null)
                 oldInfo = new ReceiverInfo(0);
 
-            // Select alarm id's only.
+            // Select alarm id's only. Flags other than the bias alarms are kept as reported.
+            const ReceiverAlarmId biasIds = ReceiverAlarmId.Amp1ABias | ReceiverAlarmId.Amp1BBias | ReceiverAlarmId.Amp2ABias | ReceiverAlarmId.Amp2BBias;
+            ReceiverAlarmId otherFlags = m_info!.AlarmFlags & ~biasIds;
             ReceiverAlarmId alarmId = ReceiverAlarmId.None;
 
             // Add auxiliary alarms
@@ -593,14 +595,14 @@ namespace Gardezo.IqaCore
             // Filter alarms.
             m_alarmFilter.Filter((ulong)alarmId);
             alarmId = (ReceiverAlarmId)m_alarmFilter.Flags;
-            if (alarmId == oldInfo.AlarmFlags)
+            if (alarmId == (oldInfo.AlarmFlags & biasIds))
             {
-                m_info.AlarmFlags = oldInfo.AlarmFlags;
+                m_info.AlarmFlags = alarmId | otherFlags;
                 m_info.Alarms = oldInfo.Alarms;
                 m_info.AlarmsChanged = false;
                 return;
             }
-            ulong flagsChanged = (ulong)alarmId ^ (ulong)oldInfo.AlarmFlags;
+            ulong flagsChanged = (ulong)alarmId ^ (ulong)(oldInfo.AlarmFlags & biasIds);
             // A copy is made so that the ReadOnlyDictionary held by oldInfo is never modified.
             Dictionary<ReceiverAlarmId, Alarm> alarms = new Dictionary<ReceiverAlarmId, Alarm>(oldInfo.Alarms);
             bool alarmsChanged = false;
@@ -640,7 +642,7 @@ namespace Gardezo.IqaCore
                     alarms.Remove(ReceiverAlarmId.Amp2BBias);
             }
 
-            m_info.AlarmFlags = alarmId;
+            m_info.AlarmFlags = alarmId | otherFlags;
             m_info.Alarms = new ReadOnlyDictionary<ReceiverAlarmId, Alarm>(alarms);
             m_info.AlarmsChanged = alarmsChanged;
         }
