@@ -261,7 +261,7 @@ public class Synth
         int retry = 0;
         do
             {
-            m_setFreqResetEvent.WaitOne();
+            if (!m_setFreqResetEvent.WaitOne(RemainingLockWait_ms(timeout))) break;
             if (++retry >= 2) 
                 {
                 break;
@@ -270,10 +270,9 @@ public class Synth
         while (m_exception == null);
         
         // An unlocked synth waits for further status reports until LockTimeout_ms passes. Each
-        // WaitOne has no timeout of its own, so the check only runs when some message or a close
-        // sets the event.
+        // WaitOne is limited to the time left, so the check also runs when no message arrives.
         while (!IsLocked && m_exception == null && (Environment.TickCount - timeout) < m_iqa.Configuration.Synth.LockTimeout_ms)
-            { m_setFreqResetEvent.WaitOne(); }
+            { m_setFreqResetEvent.WaitOne(RemainingLockWait_ms(timeout)); }
             
         // A close or a firmware exception seen during the wait is rethrown here, ahead of the lock
         // check.
@@ -287,6 +286,11 @@ public class Synth
             throw new SynthFirmwareException(String.Format("Synth {0} lock failed at {1} kHz ({2}mV).", m_id, freq_kHz, LockDetectVoltage), null, m_id);
             }
         }
+
+    private int RemainingLockWait_ms(int start)
+    {
+        return Math.Max(0, (int)(m_iqa.Configuration.Synth.LockTimeout_ms - (Environment.TickCount - start)));
+    }
 
     private void OnL0CoreMessage(IMessage o)
     {
