@@ -1469,7 +1469,11 @@ namespace Gardezo.BpimBackEnd
                     Tx2SweepRange_kHz = new Platform.Range(command.Session.Instrument.ProductionState.Tx[Platform.Pim.TransmitterID.Tx2].SweepRange_kHz.Start, 1000 * (double)command.Inputs[2]),
                 };
 
-                Configure(command, modeConfiguration);
+                var configureResponse = Configure(command, modeConfiguration);
+                if (configureResponse.Outputs.OfType<Status>().Any())
+                {
+                    return configureResponse;
+                }
             }
 
             // Mode Full Sweep
