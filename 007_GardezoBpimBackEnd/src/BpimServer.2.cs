@@ -612,6 +612,7 @@ namespace Gardezo.BpimBackEnd
         {
             if (SystemConfiguration is not null)
             {
+                bool saved = true;
                 try
                 {
                     lock (m_systemConfigLock)
@@ -625,11 +626,12 @@ namespace Gardezo.BpimBackEnd
                 catch (Exception ex)
                 {
                     m_logger?.LogError("Error saving System Configuration.", ex);
+                    saved = false;
                 }
 
                 // Saving also re-derives statuses and notifies listeners.
                 InstrumentStatusChanged();
-                return true;
+                return saved;
             }
             return false;
         }
