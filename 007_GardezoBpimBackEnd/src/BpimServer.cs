@@ -514,9 +514,8 @@ public partial class BpimServer : Server, INotifyPropertyChanged
 
         try
         {
-            // This flag is set once any status changes and is never reset inside the loop, so
-            // after the first change InstrumentStatusChanged is raised for every later transceiver
-            // in the same tick.
+            // This flag is set once a transceiver's status changes and is cleared after the change
+            // is reported, so each transceiver in the tick is judged on its own.
             var receivedProtoManBattery = false;
             
             foreach (var (key, bpimCoreIqaTransceiver) in IqaTransceiverManager.Transceivers)
@@ -632,6 +631,7 @@ public partial class BpimServer : Server, INotifyPropertyChanged
                 if (receivedProtoManBattery)
                 {
                     InstrumentStatusChanged();
+                    receivedProtoManBattery = false;
                 }
             }
         }
