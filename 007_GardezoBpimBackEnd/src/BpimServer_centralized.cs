@@ -209,7 +209,7 @@ namespace Gardezo.BpimBackEnd
                     FrontEndDeviceId = frontEndDeviceID,
                     TransceiverSerialNumber = transceiverSerialNumber,
 
-                    CalibrationDueDate = dueDate.ToShortDateString(),
+                    CalibrationDueDate = FormatCalibationDateString(dueDate),
 
                     SupportedRtfModels = instrumentRtfModels,
                     RtfSerialNumber = "",
