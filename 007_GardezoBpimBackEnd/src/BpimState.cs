@@ -478,10 +478,9 @@ namespace Gardezo.BpimBackEnd
             get
             {
                 ModeId mode = ModeId.Time;
-                // Unlike the getters with a cache, this one reads m_defaults directly without
-                // checking for null, so it throws when no defaults file was given. On a parse
-                // failure the result is default(ModeId), as in Mode.
-                Enum.TryParse(m_defaults.Get<String>("Mode", "Time"), true, out mode);
+                // Without a defaults store the result is Time. On a parse failure the result is
+                // default(ModeId), as in Mode.
+                if (m_defaults != null) Enum.TryParse(m_defaults.Get<String>("Mode", "Time"), true, out mode);
                 return mode;
             }
         }
@@ -493,8 +492,8 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                // This also reads m_defaults without a null check.
-                String value = m_defaults.Get<String>("TriggerMode", "Continuous");
+                // Without a defaults store the fallback value is used.
+                String value = m_defaults == null ? "Continuous" : m_defaults.Get<String>("TriggerMode", "Continuous");
                 TriggerMode outValue = BpimCommon.TriggerMode.Continuous;
                 Enum.TryParse<TriggerMode>(value, out outValue);
                 return outValue;
@@ -508,7 +507,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<Int32>("SingleTriggerTestTime_s", 10);
+                return m_defaults == null ? 10 : m_defaults.Get<Int32>("SingleTriggerTestTime_s", 10);
             }
 
         }
@@ -520,7 +519,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<Double>("SweepStep_kHz", 200.0);
+                return m_defaults == null ? 200.0 : m_defaults.Get<Double>("SweepStep_kHz", 200.0);
             }
 
         }
@@ -532,7 +531,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<Int32>("Samples", 3000);
+                return m_defaults == null ? 3000 : m_defaults.Get<Int32>("Samples", 3000);
             }
         }
 
@@ -543,7 +542,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<Boolean>("LowNoiseSpectrumMonitor", false);
+                return m_defaults == null ? false : m_defaults.Get<Boolean>("LowNoiseSpectrumMonitor", false);
             }
            
         }
@@ -555,7 +554,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<Boolean>("PeakHold", false);
+                return m_defaults == null ? false : m_defaults.Get<Boolean>("PeakHold", false);
             }
 
         }
@@ -567,7 +566,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<Boolean>("TxPowersLinked", true);
+                return m_defaults == null ? true : m_defaults.Get<Boolean>("TxPowersLinked", true);
             }
 
         }
@@ -579,7 +578,7 @@ namespace Gardezo.BpimBackEnd
         {
             get
             {
-                return m_defaults.Get<String>("ProductionTestName", "");
+                return m_defaults == null ? "" : m_defaults.Get<String>("ProductionTestName", "");
             }
 
         }
