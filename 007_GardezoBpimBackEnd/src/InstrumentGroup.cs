@@ -574,7 +574,7 @@ public class InstrumentGroup : IDisposable
             await m_modes[m_mode].Deactivate();
 
             // Pim forces Use on before the new mode is activated.
-            if (mode == ModeId.Pim)
+            if (mode == ModeId.MultiBandPim)
             {
                 // override use to on
                 await SetUse(connectionId, Use.Production);
