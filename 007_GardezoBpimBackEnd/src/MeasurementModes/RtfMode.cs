@@ -477,7 +477,6 @@ internal class RtfMode : Mode
     {
       result.Configured = false;
       result.ConfigurationErrorMessage = $"Transmit power plus test port cable loss must be within the range {range1}dBm";
-      this.ConfigurationStatus = result;
       return result;
     }
     if (m.RtfTx1FrequencyRange_kHz != null && m.RtfTx2FrequencyRange_kHz != null)
@@ -1434,8 +1433,10 @@ internal class RtfMode : Mode
           rtfMode.m_instrument.InstrumentLogger?.LogInfo($"Starting DTP Calibration - Sweep {rtfMode.m_sweepIndex + 1} of {rtfMode.m_sweeps.Count}");
           try
           {
-            // Tones are not re-programmed between calibration sweeps. Only the first sweep's
-            // frequencies are set, in StartDtpCalibration.
+            // Tones are re-programmed for each calibration sweep with the same starting placement
+            // as StartDtpCalibration.
+            rtfMode.m_transceiver.Tx[TransmitterID.Tx1].Frequency_kHz = rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxSweepID == TransmitterID.Tx1 ? rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxRange_kHz.Start : rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxFixed_kHz;
+            rtfMode.m_transceiver.Tx[TransmitterID.Tx2].Frequency_kHz = rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxSweepID == TransmitterID.Tx2 ? rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxRange_kHz.End : rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxFixed_kHz;
             rtfMode.m_transceiver.Sweeper.StartDtpCalibration(rtfMode.m_sweeps[rtfMode.m_sweepIndex]);
           }
           catch (Exception ex)
