@@ -111,6 +111,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 await ResetPeaks();
             }
 
+            m_transceiver.Tx[TransmitterID.Tx1].StateChanged -= OnTransceiverStateChanged;
+            m_transceiver.Tx[TransmitterID.Tx2].StateChanged -= OnTransceiverStateChanged;
             m_transceiver.Tx[TransmitterID.Tx1].StateChanged += OnTransceiverStateChanged;
             m_transceiver.Tx[TransmitterID.Tx2].StateChanged += OnTransceiverStateChanged;
         }
