@@ -998,12 +998,11 @@ namespace Gardezo.BpimBackEnd.Production
 								r.Progress = 1.0;
 								r.Status = StepStatus.Complete;
 								LogWarningToInstrument($"[Runner.OnMeasurement] PIM Sweep measurement with totalPoints == 0.");
-									return;
 							}
 							m_pointCount[s.Id]++;
 							if (e.Data.Finished) m_sweepCount[s.Id]++;
 
-							if (m_sweepCount[s.Id] >= s.SweepCount)
+							if (m_totalPoints[s.Id] == 0 || m_sweepCount[s.Id] >= s.SweepCount)
 							{
 								r.Progress = 1.0;
 								r.Status = StepStatus.Complete;
