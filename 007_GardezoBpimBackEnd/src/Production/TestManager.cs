@@ -25,6 +25,7 @@ public class TestManager
     public event EventHandler<EventArgs<Metadata>> TestMetadataChanged;
     private const int m_saveDelay_ms = 500;
     private int m_ignoreChanges = 0;
+    private readonly ConcurrentDictionary<string, byte> m_pendingSaves = new();
     
     public TestManager(InstrumentGroup instrumentGroup, string productionDataPath)
     {
@@ -547,9 +548,9 @@ public class TestManager
         {
             position = 0;
         } 
-        else if (position > test.TestSteps.Count)
+        else if (position >= test.TestSteps.Count)
         {
-            position = test.TestSteps.Count;
+            position = test.TestSteps.Count - 1;
         }
         
         var testStep = test.TestSteps.FirstOrDefault(ts => ts.Id == testStepId)
@@ -580,9 +581,9 @@ public class TestManager
         {
             position = 0;
         } 
-        else if (position > testStep.Steps.Count)
+        else if (position >= testStep.Steps.Count)
         {
-            position = testStep.Steps.Count;
+            position = testStep.Steps.Count - 1;
         }
 
         LogInfoToInstrument($"[Runner] Moving Step - {stepId} to position {position}");
@@ -732,16 +733,19 @@ public class TestManager
         
         // Check if this is the first call (atomic operation)
 
+        m_pendingSaves[testName] = 0;
         if (Interlocked.CompareExchange(ref m_ignoreChanges, 1, 0) == 0)
         {
             // Saves are coalesced: only the first change within the delay schedules a save, and
             // the flag is cleared just before writing, so one write covers every change made
-            // meanwhile. The save uses the test name passed by that first call, so if a different
-            // test changes inside the window, its changes are written only when a later change to
-            // it schedules another save.
+            // meanwhile. Every test changed inside the window is recorded and written by that save.
             Task.Delay(m_saveDelay_ms).ContinueWith(cancellationToken => {
                 m_ignoreChanges = 0;
-                SaveTest(testName);
+                foreach (var name in m_pendingSaves.Keys)
+                {
+                    if (m_pendingSaves.TryRemove(name, out _) && Tests.ContainsKey(name))
+                        SaveTest(name);
+                }
             });
         }
     }
