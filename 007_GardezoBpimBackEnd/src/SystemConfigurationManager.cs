@@ -236,7 +236,7 @@ namespace Gardezo.BpimBackEnd
             if (String.IsNullOrWhiteSpace(m_supervisorPasswordFile))
             {
                 Console.WriteLine("Unable to check supervisor password - no file specified");
-                return true;
+                return false;
             }
 
             string encodedPassword;
@@ -251,7 +251,7 @@ namespace Gardezo.BpimBackEnd
             catch (Exception exception)
             {
                 Console.WriteLine("Unable to check supervisor password. {0}", exception.Message);
-                return true;
+                return false;
             }
 
             if (password == null)
