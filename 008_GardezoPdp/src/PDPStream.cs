@@ -274,6 +274,9 @@ namespace Gardezo.Pdp {
 					Log("Receive - Exception: {0}", ex);
 					// Any other receive error closes the connection, which also releases a waiting
 					// Open or Accept.
+					if (m_protocolState == ProtocolState.SYN_SENT) {
+						m_exception = ex;
+					}
 					CloseConnection();
 					break;
 				}
