@@ -22,6 +22,7 @@ namespace Gardezo.Bluetooth.Android
         // Discovery thread info
         Object m_lock = new object();
         bool m_discovering = false;
+        System.Threading.Timer m_restartTimer;
 
         /// <summary>
         /// A null or empty regex accepts every named device.
@@ -39,7 +40,7 @@ namespace Gardezo.Bluetooth.Android
             Application.Context.RegisterReceiver(m_receiver, new IntentFilter(BluetoothDevice.ActionFound));
 
             // Timer to restart discovery every 5 seconds if BT adapter not responding.
-            new System.Threading.Timer((s) =>
+            m_restartTimer = new System.Threading.Timer((s) =>
             {
                 // Android ends discovery on its own after a while; while discovery is wanted this
                 // restarts it, first after 1 s then every 5 s.
