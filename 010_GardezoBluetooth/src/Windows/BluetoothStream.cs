@@ -117,12 +117,12 @@ class BluetoothStream : Stream
     }
     public override void Close()
     {
-        if (!IsOpen())
+        if (_client == null)
         {
             return;
         }
-        // IsOpen already proved the client connected; the check still guards a drop between the
-        // two reads.
+        // The remote device may already have dropped the link, so only a connected client is
+        // closed before disposal.
         if (_client.Connected)
         {
             _client.Close();
