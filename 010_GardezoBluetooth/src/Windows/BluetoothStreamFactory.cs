@@ -70,9 +70,17 @@ public class BluetoothStreamFactory : StreamFactory
                 {
                     // Names, not addresses, are the key, so two devices sharing a name are
                     // announced once.
-                    if (!_discovered.Contains(name))
+                    bool isNew;
+                    lock (_lock)
                     {
-                        _discovered.Add(name);
+                        isNew = !_discovered.Contains(name);
+                        if (isNew)
+                        {
+                            _discovered.Add(name);
+                        }
+                    }
+                    if (isNew)
+                    {
                         // The serial is a semicolon-separated key=value list that the stream
                         // constructors later parse back through ConnectionParameters.
                         var serial = $"{STREAM}={Name};{BluetoothStream.DEVICE_ADDRESS}={device.DeviceAddress};{BluetoothStream.SERVICE_UUID}={_serviceUuid};{BluetoothStream.DEVICE_NAME}={name}";
@@ -97,7 +105,12 @@ public class BluetoothStreamFactory : StreamFactory
     public override bool RemoveDiscoveredDevice(ConnectionParameters parameters)
     {
         var deviceName = parameters.GetString(BluetoothStream.DEVICE_NAME);
-        if (_discovered.Remove(deviceName))
+        bool removed;
+        lock (_lock)
+        {
+            removed = _discovered.Remove(deviceName);
+        }
+        if (removed)
         {
             FireDeviceUndiscovered(deviceName, ConnectionType.Bluetooth);
             return true;
