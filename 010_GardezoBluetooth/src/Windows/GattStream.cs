@@ -253,7 +253,7 @@ public class GattStream : Gardezo.Platform.ProtoMan.Stream
     }
 
     /// <summary>
-    /// Blocks the caller until every chunk has been attempted.
+    /// Blocks the caller until every chunk has been written; the first failed chunk throws.
     /// </summary>
     public override void Write(byte[] buffer, int offset, int count)
     {
@@ -273,10 +273,7 @@ public class GattStream : Gardezo.Platform.ProtoMan.Stream
                     {
                         requestLength = _maxPacketSize;
                     }
-                    // count drops before the write is confirmed, so a failed chunk is skipped, not
-                    // retried; offset advances only on success, so later chunks resend data from
-                    // the failed position.
-                    count -= requestLength;
+                    // count drops and offset advances only once the write is confirmed.
 
                     var status = await _rxCharacteristic.WriteValueAsync(buffer.AsBuffer(offset, requestLength), GattWriteOption.WriteWithoutResponse);
                     if (status != GattCommunicationStatus.Success)
@@ -286,12 +283,14 @@ public class GattStream : Gardezo.Platform.ProtoMan.Stream
                     }
                     else
                     {
+                        count -= requestLength;
                         offset += requestLength;
                     }
                 }
                 catch (Exception ex)
                 {
                     Log($"Write failed: {ex}");
+                    throw;
                 }
             }
         });
