@@ -161,11 +161,21 @@ internal partial class WellebexBpimSourceGenerationContext: JsonSerializerContex
             return;
         }
         writer.WriteStartObject();
-        // Doubles are written as JSON numbers; a NaN or infinite value makes WriteNumber throw, so
-        // such points fail the whole result.
-        writer.WriteNumber(PropName_Distance_m, value.Distance_m);
-        writer.WriteNumber(PropName_ReturnLoss_dB, value.ReturnLoss_dB);
+        // Doubles are written as JSON numbers; a NaN or infinite value is written as a named
+        // literal when the options allow it.
+        writer.WritePropertyName(PropName_Distance_m);
+        WritePointNumber(writer, value.Distance_m);
+        writer.WritePropertyName(PropName_ReturnLoss_dB);
+        WritePointNumber(writer, value.ReturnLoss_dB);
         writer.WriteEndObject();
+    }
+
+    private void WritePointNumber(System.Text.Json.Utf8JsonWriter writer, double number)
+    {
+        if (!double.IsFinite(number) && (Options.NumberHandling & JsonNumberHandling.AllowNamedFloatingPointLiterals) != 0)
+            writer.WriteStringValue(number.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        else
+            writer.WriteNumberValue(number);
     }
 
     public System.Text.Json.Serialization.Metadata.JsonTypeInfo<PimPalClient.DtpCalResult> DtpCalResult
