@@ -64,7 +64,7 @@ namespace Wellebex.Bpim
     
     [JsonSerializable(typeof(DtpResult), TypeInfoPropertyName = "PimPalDtpResult")]
     [JsonSerializable(typeof(SweepType))]
-    [JsonSerializable(typeof(Range))]
+    [JsonSerializable(typeof(Gardezo.Platform.Range))]
     [JsonSerializable(typeof(List<DtpResult.Point>), TypeInfoPropertyName = "PimPalDtpResultPointList")]
     [JsonSerializable(typeof(DtpResult.Point), TypeInfoPropertyName = "PimPalDtpResultPoint")]
     
