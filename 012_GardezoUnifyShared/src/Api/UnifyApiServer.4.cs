@@ -165,7 +165,7 @@ namespace Gardezo.UnifyShared.Api
                 // and (next line) every requested device is on one of its ports. With a null list,
                 // every collection qualifies.
                 var portModelsComplete = devices == null || cc.Ports.All(p => p.Device != null && devices.Contains(p.Device.Identifier));
-                bool collectionHasAllPortModels = devices?.All(d => cc.Ports.Any(p => p.Device.Identifier == d)) ?? true;
+                bool collectionHasAllPortModels = devices?.All(d => cc.Ports.Any(p => p.Device != null && p.Device.Identifier == d)) ?? true;
                 if (portModelsComplete && collectionHasAllPortModels)
                 {
                     foreach (var cal in cc)
