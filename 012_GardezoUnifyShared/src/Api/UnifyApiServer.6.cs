@@ -200,7 +200,7 @@ public partial class UnifyApiServer : Server
 
                 // Only the first channel is configured.
                 channel = modeViewModel.Channels[0];
-                if (channel.Traces.Count > 0)
+                if (channel.Traces.Count > 0 && test.Traces != null)
                 {
                     // oldTraceIds holds every trace already on the channel. matchedTraceIds holds
                     // those a request trace names explicitly. An id-less request trace later takes
@@ -844,7 +844,7 @@ public partial class UnifyApiServer : Server
                             foreach (var existingLimit in traceViewModel.Limits)
                             {
                                 if (!trace.TraceLimits.Any(x =>
-                                        x.Limit.Equals(existingLimit.Model)))
+                                        x.Limit.Id == existingLimit.Model.Id))
                                 {
                                     existingLimit.IsEnabled = false;
                                 }
@@ -928,10 +928,10 @@ public partial class UnifyApiServer : Server
                             }
 
                             var markerViewModel =
-                                traceViewModel.Markers.First(x => x.Model.Id == marker.Id);
+                                traceViewModel.Markers.FirstOrDefault(x => x.Model.Id == marker.Id);
                             if (markerViewModel == null)
                             {
-                                result.ErrorMessages.Add($"Trace: {trace.Id} - marker: No marker type selected for new marker.");
+                                result.ErrorMessages.Add($"Trace: {trace.Id} - marker: Invalid Marker Id ({marker.Id}).");
                                 continue;
                             }
 
@@ -959,7 +959,11 @@ public partial class UnifyApiServer : Server
                                 }
                             }
 
-                            if (marker.XTarget != null)
+                            if (marker.XTarget != null && marker.XUnit == null)
+                            {
+                                result.ErrorMessages.Add($"Trace: {trace.Id} - marker: Must specify XUnit when specifying an X value.");
+                            }
+                            else if (marker.XTarget != null)
                             {
                                 // XTarget is converted from the request's XUnit into the marker's
                                 // own X unit.
@@ -1091,10 +1095,10 @@ public partial class UnifyApiServer : Server
 
                 // The valid range is 1 through the number of traces. For example, 3 traces allow
                 // 1, 2 or 3. An out-of-range value is reported but still applied.
-                if (test.Subplots.Value < 1 || test.Subplots.Value > test.Traces.Count)
+                if (test.Subplots.Value < 1 || test.Subplots.Value > (test.Traces?.Count ?? channel.Traces.Count))
                 {
                     result.ErrorMessages.Add(
-                        $"subplots: This value must be between 1 and the number of traces for this test ({test.Traces.Count})");
+                        $"subplots: This value must be between 1 and the number of traces for this test ({(test.Traces?.Count ?? channel.Traces.Count)})");
                 }
 
                 channel.Model.Subplots = test.Subplots.Value;
