@@ -408,7 +408,7 @@ namespace Gardezo.UnifyShared.Api
 
                     if (math != null)
                         traceVm = m_traces.FirstOrDefault(t => t.Model.Id == math.Id);
-                    else
+                    if (traceVm == null)
                         return null;
                 }
 
@@ -504,7 +504,7 @@ namespace Gardezo.UnifyShared.Api
         {
             return Task.Factory.StartNew(() =>
             {
-                TraceData result = null;
+                TraceData result = new TraceData();
                 // Trace details and zoom are only filled for sweeps other than STIM_TRACE.
                 if(m_sweepState.SweepType != SweepType.STIM_TRACE)
                 {
