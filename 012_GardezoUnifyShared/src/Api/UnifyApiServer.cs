@@ -363,7 +363,7 @@ namespace Gardezo.UnifyShared.Api
                             vm.Y = limit.Y.Value;
                             vm.Ripple = limit.Ripple ?? 10;
                             vm.Tolerance = limit.Tolerance ?? 1;
-                            vm.UseXRange = limit.UseXRange ?? false;
+                            vm.UseXRange = limit.UseXRange ?? limit.XUnit.HasValue;
                             
                             // only set xrange if values provided
                             if (limit.XUnit.HasValue && vm.UseXRange)
@@ -437,12 +437,17 @@ namespace Gardezo.UnifyShared.Api
                     }
                     else
                     {
-                        // A blank or missing name keeps the existing label.
-                        if (!string.IsNullOrWhiteSpace(limit.Name))
+                        // The view model writes straight into its model, so it edits a copy;
+                        // EditLimit below copies the edit into the stored limit only on success.
+                        var edited = new Limit(limitModel.Id)
                         {
-                            limitModel.Label = limit.Name;
-                        }
-                        using (var vm = new LimitViewModel(limitModel))
+                            Type = limitModel.Type, Label = limitModel.Label, MeasurementType = limitModel.MeasurementType,
+                            X1 = limitModel.X1, X2 = limitModel.X2, Y1 = limitModel.Y1, Y2 = limitModel.Y2,
+                            XUnit = limitModel.XUnit, YUnit = limitModel.YUnit, Ripple = limitModel.Ripple, Tolerance = limitModel.Tolerance,
+                            AudioMinToneYOffset = limitModel.AudioMinToneYOffset, AudioMaxToneYOffset = limitModel.AudioMaxToneYOffset,
+                            AudioSquelchYPosition = limitModel.AudioSquelchYPosition
+                        };
+                        using (var vm = new LimitViewModel(edited))
                         {
                             if (limit.MeasurementType.HasValue)
                             {   //ignore for now since it doesn't really do anything
@@ -510,6 +515,11 @@ namespace Gardezo.UnifyShared.Api
                             {
                                 // The edit is committed only when every check passed, so a partly
                                 // invalid request changes nothing in the stored limits.
+                                // A blank or missing name keeps the existing label.
+                                if (!string.IsNullOrWhiteSpace(limit.Name))
+                                {
+                                    vm.Model.Label = limit.Name;
+                                }
                                 m_userState.EditLimit(limit.Id, vm.Model);
                                 result.Limit = vm.Model.ToUnifyApi();
                             }

@@ -572,6 +572,7 @@ namespace Gardezo.UnifyShared.Models
             currentLimit.X1 = newLimit.X1;
             currentLimit.X2 = newLimit.X2;
             currentLimit.Y1 = newLimit.Y1;
+            currentLimit.Y2 = newLimit.Y2;
            
             currentLimit.MeasurementType = newLimit.MeasurementType;
             currentLimit.XUnit = newLimit.XUnit;
