@@ -245,6 +245,7 @@ namespace Gardezo.UnifyShared
                         Strings.T("StateManager_UserStateTitle_Error"),
                         Strings.T("StateManager_LoadUserStateFailed_Error"),
                         ex.Message + '\n' + ex.StackTrace));
+                    return;
                 }
 
                 // Load only attaches handlers and writes nothing. Modes are not loaded here;
@@ -1195,9 +1196,8 @@ namespace Gardezo.UnifyShared
                     // Make a note of the device the current port is assigned to.
                     lock(m_portAssignment)
                     {
-                        // The remembered key is the port's Identifier, not the moved device's
-                        // Identifier.
-                        m_portAssignment[port.Identifier] = emptyPort.Name;
+                        // The remembered key is the moved device's Identifier.
+                        m_portAssignment[port.Device.Identifier] = emptyPort.Name;
                     }
 
                     var d = port.Device;
