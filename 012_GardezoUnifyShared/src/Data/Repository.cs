@@ -46,7 +46,8 @@ namespace Gardezo.UnifyShared.Data
 
         /// <summary>
         /// The root is read here, so Version and UpgradeResult are valid as soon as the object is
-        /// built. A store with no root leaves Version at 0, which reports a migration as required.
+        /// built. A store with no root reports a migration as required and then takes the latest
+        /// Version, as it holds nothing old.
         /// </summary>
         public Repository(IStore store)
         {
@@ -148,19 +149,25 @@ namespace Gardezo.UnifyShared.Data
             // True for a fresh store too, because Version is then 0.
             var migrationRequired = Version != LATEST_VERSION;
 
+            // A store without a root holds no records in an old format, so whatever is written to
+            // it is stamped current.
+            if (root == null)
+            {
+                Version = LATEST_VERSION;
+            }
+
             return new UpgradeResult(showUpgradeIndication, migrationRequired);
         }
 
         /// <summary>
-        /// The root is always stamped with LATEST_VERSION, even though the Version property keeps
-        /// the loaded value until UpdateVersion is called. Any write to the root therefore marks
-        /// the file as current on disk.
+        /// The root is stamped with the Version property, which keeps the loaded value until
+        /// UpdateVersion is called. Only UpdateVersion therefore marks the file as current on disk.
         /// </summary>
         private void PutRoot()
         {
             m_store.Put("root", new JObject
             (
-                new JProperty("version", LATEST_VERSION),
+                new JProperty("version", Version),
                 new JProperty("appState", m_appState),
                 new JProperty("state", m_userState),
                 new JProperty("notifications", new JArray(m_notifications.Select((n) => new JValue(n))))
@@ -168,13 +175,14 @@ namespace Gardezo.UnifyShared.Data
         }
 
         /// <summary>
-        /// Empties the whole store, including the root. The in-memory app and user state ids and
-        /// Version are left as they were.
+        /// Empties the whole store, including the root. The in-memory app and user state ids are
+        /// left as they were; Version becomes the latest, as no old record is left to read.
         /// </summary>
         public void Clear()
         {
             m_notifications.Clear();
             m_store.Clear();
+            Version = LATEST_VERSION;
         }
 
         public int Version { get; private set; }
