@@ -104,8 +104,14 @@ namespace Gardezo.UnifyShared
         {
             // Drift compensation is paused for the sync and started again once the sync completes.
             Syncer.StopDriftCompensation();
-            await Syncer.SyncAsync(ConnectedIvas.ToList(), cancellationToken, 10);
-            Syncer.StartDriftCompensation();
+            try
+            {
+                await Syncer.SyncAsync(ConnectedIvas.ToList(), cancellationToken, 10);
+            }
+            finally
+            {
+                Syncer.StartDriftCompensation();
+            }
         }
 
         public ConcurrentDictionary<string, DeviceModel> Devices { get; private set; }
@@ -550,7 +556,15 @@ namespace Gardezo.UnifyShared
                     break;
                 // Both mismatch states are handled by the firmware check with versionMismatch set.
                 case CaaState.VersionMismatch or CaaState.ProtocolMismatch:
-                    await CheckFirmware(caa, true);
+                    try
+                    {
+                        await CheckFirmware(caa, true);
+                    }
+                    catch (KeyNotFoundException ex)
+                    {
+                        Log("No bundled firmware for {0}: {1}", caa.Identifier, ex);
+                        m_notificationManager.AddSystemExceptonNotification(ex);
+                    }
                     break;
             }
         }
