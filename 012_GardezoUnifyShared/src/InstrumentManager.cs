@@ -118,11 +118,11 @@ public class InstrumentManager
             TxBands = [],
         };
 
-        // Uses the last version under ordinal string order, so "9" wins over "10" when both exist.
+        // Uses the numerically highest version, so "10" wins over "9" when both exist.
         List<string> models = IvaCoreFiles.Keys.ToList();
         foreach (string model in models)
         {
-            var (modelName, coreFile) = IvaCoreFiles[model].Last();
+            var (modelName, coreFile) = IvaCoreFiles[model].MaxBy(kv => int.Parse(kv.Key));
 
             Instrument instrument = CreateIvaInstrument(model, coreFile);
             InstrumentsByModel.Add(model, instrument);
@@ -150,8 +150,8 @@ public class InstrumentManager
         models = IpaCoreFiles.Keys.ToList();
         foreach (string model in models)
         {
-            var (modelName, coreFile) = IpaCoreFiles[model].Last();
-            var (modelName2, stateFile) = IpaStateFiles[model].Last();
+            var (modelName, coreFile) = IpaCoreFiles[model].MaxBy(kv => int.Parse(kv.Key));
+            var (modelName2, stateFile) = IpaStateFiles[model].MaxBy(kv => int.Parse(kv.Key));
 
             Instrument instrument = CreateIpaInstrument(model, coreFile, stateFile);
             InstrumentsByModel.Add(model, instrument);
