@@ -95,9 +95,9 @@ namespace Gardezo.UnifyShared.Models.Calibration
         {
             try
             {
-                // Unlike the device-change path, this path does not filter out the 2015-or-earlier
-                // dates.
-                m_calDate = await m_caaDevice.Caa.Receiver.GetBandwidthCalDateAsync();
+                // Like the device-change path, dates in 2015 or earlier are treated as no calibration.
+                DateTime date = await m_caaDevice.Caa.Receiver.GetBandwidthCalDateAsync();
+                m_calDate = date.Year <= 2015 ? null : (DateTime?) date;
             }
             catch
             {
