@@ -78,9 +78,9 @@ namespace Gardezo.UnifyShared.Models.Calibration
                         if (trace.Port1 != null && trace.Port2 != null && trace.Port1 != trace.Port2)
                         {
                             // Ports are passed as Port1, Port2, while the stored collection ports
-                            // come from the cal's list, which CalCollection sorts. A lookup in the
-                            // reverse order therefore may not match and can create a second cal.
-                            cal = GetCal<TransometerCal>(trace.Port1, trace.Port2);
+                            // come from the cal's list, which CalCollection sorts. The lookup
+                            // therefore tries both orders so that one cal is shared.
+                            cal = GetCal<TransometerCal>(trace.Port1, trace.Port2) ?? GetCal<TransometerCal>(trace.Port2, trace.Port1);
                             if (cal == null)
                                 AddCal(cal = new TransometerCal(new List<PortModel> { trace.Port1, trace.Port2 }));
                         }
