@@ -37,8 +37,10 @@ namespace Gardezo.UnifyShared.Models.Calibration
         #region Methods
         public override void Dispose()
         {
-            // The ReferencePlaneStatusChanged handler on m_caaDevice stays attached after Dispose.
+            // The ReferencePlaneStatusChanged handler on m_caaDevice is detached on Dispose.
             Ports[0].DeviceChanged -= OnDeviceChanged;
+            if (m_caaDevice != null)
+                m_caaDevice.ReferencePlaneStatusChanged -= OnStatusChanged;
         }
         #endregion
 
