@@ -326,10 +326,9 @@ namespace Gardezo.UnifyShared.Models
 
         public Version CheckUpdates()
         {
-            // Version parses only the part after the slash as well as the prefix? No: the whole
-            // string is passed, so Version throws FormatException because SoftwareVersion contains
-            // a slash.
-            return new Version(SoftwareVersion);
+            // SoftwareVersion holds two forms separated by a slash; only the part after the
+            // slash is a valid Version string, so that part is parsed.
+            return new Version(SoftwareVersion.Split('/').Last());
         }
 
         public void ClearContractorLogo()
