@@ -352,7 +352,7 @@ namespace Gardezo.UnifyShared.Models
 
                 await Update();
 
-                if (State == IdentityState.SignedIn)
+                if (State != IdentityState.SignedOut)
                 {
                     m_updateTimer.Start();
 
@@ -421,9 +421,9 @@ namespace Gardezo.UnifyShared.Models
         public void SignOut(bool userInitiated)
         {
             // Fields are written directly rather than through the setters, so that
-            // RaisePropertyChanged("") sends one notification for all properties. This only runs
-            // from SignedIn, but the timer is stopped in every state.
-            if (State == IdentityState.SignedIn)
+            // RaisePropertyChanged("") sends one notification for all properties. This runs from
+            // any state but SignedOut, and the timer is stopped in every state.
+            if (State != IdentityState.SignedOut)
             {
                 m_lastUpdate = null;
                 m_accessToken = null;
@@ -460,6 +460,7 @@ namespace Gardezo.UnifyShared.Models
                 var r = await AppResources.Authenticator.RefreshToken(m_refreshToken);
                 // If the refresh returns no access token, the old token is kept.
                 AccessToken = r.AccessToken ?? m_accessToken;
+                RefreshToken = r.RefreshToken ?? m_refreshToken;
             }
             // The header is rebuilt on every call. GetUsers, DeleteUser and DeleteCompany send
             // whatever token the last update left here.
