@@ -73,8 +73,9 @@ namespace Gardezo.UnifyShared.Models
                     {
                         // Switching to XY keeps the marker where it currently sits, so it does not
                         // jump to the origin.
+                        var markerY = m_marker.Y;
                         XValue = m_marker.X;
-                        YValue = m_marker.Y;
+                        YValue = markerY;
                     }
                     else
                     {
@@ -92,6 +93,7 @@ namespace Gardezo.UnifyShared.Models
             // Fields are set directly here rather than through the properties, so no UpdateMarker
             // runs before Update has supplied trace points.
             m_xValue = marker.X;
+            m_yValue = marker.Y;
 
             // These initial thresholds match the defaults applied when the type changes later, so
             // a marker loaded as manual peak or valley starts out the same way.
