@@ -28,6 +28,7 @@ namespace Gardezo.UnifyShared.Models
         private List<Source> m_sources = new();
 
         private bool m_updatingSources = false;
+        private bool m_updatePending = false;
 
         private readonly object m_lock = new object();
 
@@ -83,9 +84,12 @@ namespace Gardezo.UnifyShared.Models
         public void AddChannel(ChannelModel channel)
         {
             // The index equals the channel's list position, and RemoveChannel relies on this.
-            // Removing a channel other than the last leaves the later indexes stale.
-            channel.Index = m_channels.Count;
-            m_channels.Add(channel);
+            // RemoveChannel renumbers the later channels after a removal.
+            lock (m_channels)
+            {
+                channel.Index = m_channels.Count;
+                m_channels.Add(channel);
+            }
 
             channel.TagsChanged += OnTagsChanged;
             channel.UpdateSources += OnUpdateSources;
@@ -125,7 +129,14 @@ namespace Gardezo.UnifyShared.Models
         public void RemoveChannel(int index)
         {
             var channel = m_channels[index];
-            m_channels.RemoveAt(index);
+            lock (m_channels)
+            {
+                m_channels.RemoveAt(index);
+                for (int i = index; i < m_channels.Count; i++)
+                {
+                    m_channels[i].Index = i;
+                }
+            }
 
             channel.TagsChanged -= OnTagsChanged;
             channel.UpdateSources -= OnUpdateSources;
@@ -325,9 +336,9 @@ namespace Gardezo.UnifyShared.Models
             var queuedSources = m_sources.Where(s => s.CanStart).ToList();
             lock (m_lock)
             {
-                // Starting while already running is a no-op. Paused, Stopped and Pausing all fall
-                // through and begin a new run with a fresh token source.
-                if (m_state == ModeState.Running)
+                // Starting while already running or pausing is a no-op. Paused, Stopped and
+                // Stopping fall through and begin a new run with a fresh token source.
+                if (m_state == ModeState.Running || m_state == ModeState.Pausing)
                 {
                     return;
                 }
@@ -709,12 +720,12 @@ namespace Gardezo.UnifyShared.Models
             string msg = "[" + GetType().Name + "] Trying to update sources...";
             lock (m_lock)
             {
-                // Overlapping requests are dropped, not queued. The flag is cleared only at the
-                // end of the continuation, so changes made meanwhile are covered only if the
-                // running update still sees them.
+                // Overlapping requests are queued, and one further update runs once the current
+                // update ends, so changes made meanwhile are always covered.
                 if (m_updatingSources)
                 {
-                    msg += "canceled. Source update already in progress.";
+                    m_updatePending = true;
+                    msg += "queued. Source update already in progress.";
                     LogVerbose(msg);
                     return;
                 }
@@ -724,6 +735,8 @@ namespace Gardezo.UnifyShared.Models
                 // while it changes. The continuation runs outside this lock.
                 Pause().ContinueWith((t) =>
                 {
+                    try
+                    {
                     msg += "mode is paused. Continuing with source update.";
                     LogVerbose(msg);
 
@@ -753,6 +766,7 @@ namespace Gardezo.UnifyShared.Models
                     }
                     else
                     {
+                        lock (m_channels)
                         foreach (var channel in m_channels)
                         {
                             foreach (var trace in channel.Traces)
@@ -847,7 +861,25 @@ namespace Gardezo.UnifyShared.Models
                     {
                         Start(true);
                     }
-                    m_updatingSources = false;
+                    }
+                    catch (Exception ex)
+                    {
+                        AppResources.NotificationManager.AddSystemExceptonNotification(ex, false, false, "Error_SystemException_Title");
+                    }
+                    finally
+                    {
+                        bool rerun;
+                        lock (m_lock)
+                        {
+                            m_updatingSources = false;
+                            rerun = m_updatePending;
+                            m_updatePending = false;
+                        }
+                        if (rerun)
+                        {
+                            UpdateSources();
+                        }
+                    }
                 });
             }
         }
@@ -874,8 +906,8 @@ namespace Gardezo.UnifyShared.Models
                 case MeasurementType.PIMFinder:
                     return new PimFinderSource(trace);
                 default:
-                    // An unknown measurement type throws inside the update continuation, which
-                    // leaves m_updatingSources set.
+                    // An unknown measurement type throws inside the update continuation, where it
+                    // is reported as a notification.
                     throw new Exception($"Unsupported measurement type: {trace.Type}");
             }
         }
