@@ -62,7 +62,7 @@ namespace Gardezo.UnifyShared.Models
                         {
                             // Only these two device types take a single-port calibration, so only
                             // they hand it back when unbound.
-                            m_userState.Calibration.ReleaseSinglePortCalCollection(this);
+                            m_userState.Calibration?.ReleaseSinglePortCalCollection(this);
                         }
                     }
 
@@ -72,7 +72,7 @@ namespace Gardezo.UnifyShared.Models
                         
                         if (value is CaaDeviceModel || value is IPADeviceModel)
                         {
-                            m_userState.Calibration.GetSinglePortCalCollection(this);
+                            m_userState.Calibration?.GetSinglePortCalCollection(this);
                         }
 
                         // Runs the lookup once by hand so a newly bound device gets any
@@ -95,7 +95,7 @@ namespace Gardezo.UnifyShared.Models
             {
                 // Matches only calibrations that cover exactly this one port; with none, the
                 // device's calibration becomes null.
-                m_device.SinglePortCalCollection = m_userState.Calibration.FirstOrDefault(c => c.Ports.Count == 1 && c.Ports[0] == this);
+                m_device.SinglePortCalCollection = m_userState.Calibration?.FirstOrDefault(c => c.Ports.Count == 1 && c.Ports[0] == this);
             }
         }
 
