@@ -29,8 +29,13 @@ namespace Gardezo.UnifyShared.Models
             m_range_kHz = meausrement.Range_kHz;
             m_type = meausrement.Type;
             // Changes made directly on the wrapped measurement are forwarded under the same
-            // property name, but the cached Range_kHz and Type fields are not refreshed.
-            m_measurement.PropertyChanged += (s, e) => RaisePropertyChanged(e.PropertyName);
+            // property name, after the cached Range_kHz and Type fields are refreshed.
+            m_measurement.PropertyChanged += (s, e) =>
+            {
+                m_range_kHz = m_measurement.Range_kHz;
+                m_type = m_measurement.Type;
+                RaisePropertyChanged(e.PropertyName);
+            };
         }
 
         public PowerMeasurement Measurement => m_measurement;
