@@ -1412,12 +1412,18 @@ namespace Gardezo.UnifyShared.Models
 						Instrument instrument = AppResources.InstrumentManager.InstrumentsByType[InstrumentType1];
 						if (instrument.MeasurementTypes.Contains(value.Type))
 						{
-							MemoryEnabled = true;
-							// MemoryEnabled is set first, so the later Set and the memory push see
-							// math paths in which memory is active.
+							// Memory is enabled after Set, so a type change in Set cannot switch it
+							// off again before the memory push.
 							Set(InstrumentType1, value.Type, value.YUnit.Value, InstrumentModel, Time.Units.Contains(value.XUnit), Product, RxBand, TxBand1, TxBand2,
-								RxRange_kHz, TxRange1_kHz, TxRange2_kHz, PowerSetpoint1_dBm, PowerSetpoint2_dBm);
+								RxRange_kHz, TxRange1_kHz, TxRange2_kHz, PowerSetpoint1_dBm, PowerSetpoint2_dBm, DTFCableLoss_dB_per_m, DTFRange_m, DTFVelocityFactor);
+							if (!m_memoryEnabled)
+							{
+								m_memoryEnabled = true;
+								RaisePropertyChanged(nameof(MemoryEnabled));
+							}
+							SetupMathPipeline();
 							m_memoryBuffer.OnNext(value);
+							UpdateTraceMathWarnings();
 						}
 						else
 						{
