@@ -431,10 +431,20 @@ namespace Gardezo.UnifyShared.Models
         {
             int index;
 
+            if (original == tag)
+            {
+                if (Tagset.Remove(tag))
+                {
+                    TagsetTagRemoved?.Invoke(this, new TagEventArgs(tag, -1));
+                }
+
+                AddTagsetTag(tag);
+                return;
+            }
+
             foreach (var port in Ports)
             {
-                // If tag equals original, this loop never ends, because every Insert puts the same
-                // value back.
+                // Tag differs from original here, so each Insert removes one occurrence for good.
                 while ((index = port.Tags.IndexOf(original)) >= 0)
                 {
                     port.Tags.Remove(original);
