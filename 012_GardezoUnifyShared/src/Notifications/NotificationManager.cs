@@ -143,15 +143,15 @@ namespace Gardezo.UnifyShared.Notifications
         }
 
         /// <summary>
-        /// Reassigns m_notifications to a new list. A thread already waiting on the old list's lock
-        /// then locks a different object than later callers.
+        /// Removes entries from m_notifications in place, so every caller keeps locking the same
+        /// object.
         /// </summary>
         public void ClearNotifications()
         {
             lock (m_notifications)
             {
                 // Only clearable notifications are dropped; non-clearable ones survive a clear.
-                m_notifications = m_notifications.Where(n => !n.IsClearable).ToList();
+                m_notifications.RemoveAll(n => n.IsClearable);
             }
 
             NotificationsCleared?.Invoke(this, EventArgs.Empty);
