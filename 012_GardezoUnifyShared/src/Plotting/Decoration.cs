@@ -127,9 +127,8 @@ namespace Gardezo.UnifyShared.Plotting
                 }
             }
 
-            // The text is already interpolated and then passed as a format string, so a brace in
-            // the label or prefix makes string.Format throw.
-            return string.Format($"{prefix}{label}: {extendingString}");
+            // The text is interpolated directly, so braces in the label or prefix appear as typed.
+            return $"{prefix}{label}: {extendingString}";
         }
 
         protected void GetShadedRegionStyle(LimitResult limitResult, RectangleAnnotation annotation, bool highContrast)
