@@ -204,9 +204,9 @@ public class PlotDecorator : IDisposable
 		{
 			if (!(ann is StackableAnnotation stackableAnnotation))
 				continue;
-			// Power labels are added to the limit stacker but removed from the power stacker on
+			// Power labels are added to the power stacker and removed from it on
 			// unbind.
-			m_limitListStacker.Add(stackableAnnotation);
+			m_powerListStacker.Add(stackableAnnotation);
 		}
 
 		// When the measurement type changes, the result is rebuilt by unbinding and binding again,
