@@ -168,6 +168,8 @@ public class ToleranceLimitDecoration : Decoration
         {
             upperShadedRegion,
             lowerShadedRegion,
+            lowerLine,
+            centerLine,
             textLabel
         };
 
