@@ -452,7 +452,10 @@ namespace Gardezo.UnifyShared.Sources
             }
 
             // Fire progress update
-            FireProgress(new ProgressEventArgs(result.Points.Keys.Last(), result.SweepRange_kHz.Start, result.SweepRange_kHz.End, ""));
+            if (result.Points.Count > 0)
+            {
+                FireProgress(new ProgressEventArgs(result.Points.Keys.Last(), result.SweepRange_kHz.Start, result.SweepRange_kHz.End, ""));
+            }
 
             // Results always go to the first rx port's buffer, even when several are attached.
             var tr = RxPorts.First().Value.Buffer.Value;
