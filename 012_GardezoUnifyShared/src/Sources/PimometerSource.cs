@@ -343,7 +343,7 @@ namespace Gardezo.UnifyShared.Sources
                 m_cts.CancelAfter(m_props.Duration_ms);
                 m_cancellationScheduled = true;
             }
-            if (result.SweepRange_kHz!=null)
+            if (result.SweepRange_kHz!=null && result.Points.Count > 0)
             {
                 // Progress is the last point key measured, placed within the sweep range.
                 FireProgress(new ProgressEventArgs(result.Points.Keys.Last(), result.SweepRange_kHz.Start, result.SweepRange_kHz.End, ""));
