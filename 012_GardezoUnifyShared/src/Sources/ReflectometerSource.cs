@@ -357,7 +357,8 @@ namespace Gardezo.UnifyShared.Sources
             }
 
             // Update the progress UI
-            FireProgress(new ProgressEventArgs(result.Points.Keys.Last(), result.SweepRange_kHz.Start, result.SweepRange_kHz.End));
+            if (result.Points.Count > 0)
+                FireProgress(new ProgressEventArgs(result.Points.Keys.Last(), result.SweepRange_kHz.Start, result.SweepRange_kHz.End));
 
             // Get the trace data object
             var data = RxPorts.First().Value.Buffer.Value;
