@@ -239,7 +239,7 @@ namespace Gardezo.UnifyShared.Sources
                 : null;
 
             var rxCaas = RxPorts
-                .Where(p => p.Key.Device.SupportedMeasurementTypes.Contains(MeasurementType.Transmission))
+                .Where(p => p.Key.Device != null && p.Key.Device.SupportedMeasurementTypes.Contains(MeasurementType.Transmission))
                 .Select(p => new { p, caa = p.Key.Device as ICaa })
                 .Where(a => a.caa != null && a.p.Value.Cal.Status == CalStatus.Valid)
                 .Select(a => a.caa)
