@@ -357,9 +357,9 @@ namespace Gardezo.UnifyShared.ViewModels
                 NewTestType = NewTestType.ReturnLoss;
             }
 
-            // The allowed span is always the first receive band's range. It does not depend on the
-            // selected band.
-            FrequencyRange_kHz = Instrument.RxBands.First().Value.FrequencyRange_kHz;
+            // The allowed span is always the first receive band's range, or an empty span when the
+            // instrument has no bands. It does not depend on the selected band.
+            FrequencyRange_kHz = Instrument.RxBands.Any() ? Instrument.RxBands.First().Value.FrequencyRange_kHz : new Range(0.0, 0.0);
             StartFrequencyValidator.Validate();
             
             RaisePropertyChanged("RxBands");
