@@ -29,7 +29,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
         protected UnifyModels.IPADeviceModel m_ipa;
         protected CancellationTokenSource m_cts;
         protected Task m_currentTask;
-        private String m_calStatusString;
+        private String m_calStatusString = "";
 
         public Boolean IsDebug { get { return false; } }
         public Boolean IsBeta { get { return false; } }
@@ -253,8 +253,8 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
             // Splits around the first code of the form "ACE-" plus four digits and any non-space
             // suffix, so "Error ACE-1234x retry" gives "Error ", "ACE-1234x" and " retry".
             Regex regex = new Regex(@"(.*?)(ACE-\d{4}\S*)(.*)");
-            // Regex.Match throws on null, so m_calStatusString must have been set before this
-            // runs.
+            // Regex.Match throws on null; m_calStatusString starts as "" so it is never null
+            // here.
             Match match = regex.Match(m_calStatusString);
 
             // Without a code, the whole text goes on the first line and the other two are empty.
