@@ -79,9 +79,6 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
 
         private async Task CalibrateAsync()
         {
-            // The identify step runs before the token source is created and outside the try, so a
-            // failure here is not turned into a notification and IsCalibrating is never set.
-            await m_calibrationViewModel.CalCollections.FirstOrDefault(cc => cc.Ports.SequenceEqual(Cal.Ports)).IdentifyAsync(0);
             // A fresh source is created for each run; CancelCommand cancels whichever source is
             // current.
             m_cts = new CancellationTokenSource();
@@ -93,6 +90,9 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
 
                 try
                 {
+                    // The identify step runs inside the try, so a failure here is reported as a
+                    // calibration error.
+                    await m_calibrationViewModel.CalCollections.FirstOrDefault(cc => cc.Ports.SequenceEqual(Cal.Ports)).IdentifyAsync(0);
                     // Awaiting the observable waits for it to complete and yields its last value;
                     // DefaultIfEmpty keeps a sequence that completes with no values from throwing,
                     // so an empty measurement still counts as finished. Each emitted value
@@ -202,7 +202,7 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
         /// <summary>
         /// Title = "Calibration (serial number)"
         /// </summary>
-        public string Title => $"{Strings.T("OSLCalibration")} ({Calibrator.IVAIdentifier})";
+        public string Title => $"{Strings.T("OSLCalibration")} ({Calibrator?.IVAIdentifier})";
 
         /// <summary>
         /// Command executed when clicking the "Calibrate" button
