@@ -91,11 +91,6 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
 
         private async Task Calibrate(int calIndex, bool prompt, bool checkRl = true)
         {
-            // Finds the collection whose ports match this calibration's ports in the same order;
-            // if none matches, iter is null and the next line throws before the try block runs.
-            var iter = m_calibrationViewModel.CalCollections.FirstOrDefault(cc => cc.Ports.SequenceEqual(Cal.Ports));
-            await iter.IdentifyAsync(0);
-
             // A new source for every run, so a cancel from an earlier run does not carry over;
             // CancelCommand always uses the latest one.
             m_cts = new CancellationTokenSource();
@@ -104,6 +99,11 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
             {
                 IsCalibrating = true;
                 CancelCommand.RaiseCanExecuteChanged();
+
+                // Finds the collection whose ports match this calibration's ports in the same order;
+                // if none matches, iter is null and the next line throws, which is reported as a failure.
+                var iter = m_calibrationViewModel.CalCollections.FirstOrDefault(cc => cc.Ports.SequenceEqual(Cal.Ports));
+                await iter.IdentifyAsync(0);
 
                 // Calibrate primary PIM repeater (Port 1)
                 var device = (IPADeviceModel)Cal.Ports[0].Device;
@@ -155,7 +155,8 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
                     ++calIndex;
                 }
 
-                CalibrationSucceeded?.Invoke(this, EventArgs.Empty);
+                if (calIndex >= calCount)
+                    CalibrationSucceeded?.Invoke(this, EventArgs.Empty);
             }
             catch (System.Threading.Tasks.TaskCanceledException)
             {
