@@ -244,9 +244,10 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
     {
       // Cancel waits for the running Calibrate or Apply to finish before resetting the calibrator.
       // This keeps Reset from running during a sweep or processing. If nothing has been started,
-      // m_currentTask is null and awaiting it throws.
+      // m_currentTask is null and the wait is skipped.
       m_cts?.Cancel();
-      await m_currentTask;
+      if (m_currentTask != null)
+        await m_currentTask;
       Calibrator?.Reset();
       // A null name notifies every property, so all progress values and the title are re-read
       // after the reset.
