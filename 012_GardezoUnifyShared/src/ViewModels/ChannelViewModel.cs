@@ -78,7 +78,7 @@ namespace Gardezo.UnifyShared.ViewModels
             Model.LiveSource = liveSource;
 
             // Marker navigation is created only when the model already has a plot, so it stays
-            // null otherwise and OnMarkerSelected and Dispose would then fail on it.
+            // null otherwise and OnMarkerSelected and Dispose then skip it.
             if (m_channelModel?.Plot != null)
             {
                 m_markerNavigation = new MarkerNavigationAnnotation(m_channelModel.Plot);
@@ -132,8 +132,9 @@ namespace Gardezo.UnifyShared.ViewModels
                 validator.Validate();
             }
 
-            // This plot replaces the one created while the traces were replayed; OnPlotChanged
-            // disposes the old plot before it is reassigned.
+            // This plot replaces the one created while the traces were replayed; the old plot is
+            // disposed before it is reassigned.
+            Plot?.Dispose();
             Plot = new PlotViewModel(this);
         }
 
@@ -165,10 +166,22 @@ namespace Gardezo.UnifyShared.ViewModels
                 t.Dispose();
             }
 
-            m_markerNavigation.Dispose();
+            m_markerNavigation?.Dispose();
 
             m_channelModel.Mode.AppState.PropertyChanged -= OnAppStatePropertyChanged;
             m_channelModel.PropertyChanged -= OnChannelModelPropertyChanged;
+            m_channelModel.TraceAdded -= OnTraceAdded;
+            m_channelModel.TraceRemoved -= OnTraceRemoved;
+
+            foreach (IValidator validator in this.GetValidators())
+            {
+                validator.Validated -= OnConfigurationValidated;
+            }
+
+            if (m_selectedTrace != null)
+            {
+                m_selectedTrace.Model.PropertyChanged -= OnSelectedTracePropertyChanged;
+            }
 
             // Notifications posted by ConfigurationErrors are withdrawn from the global manager,
             // otherwise they would outlive this channel.
@@ -651,7 +664,7 @@ namespace Gardezo.UnifyShared.ViewModels
         }
         private void OnMarkerSelected(object sender, Gardezo.Platform.EventArgs<MarkerViewModel> e)
         {
-            m_markerNavigation.Marker = e.Value;
+            if (m_markerNavigation != null) m_markerNavigation.Marker = e.Value;
 
             foreach (TraceViewModel t in Traces)
             {
