@@ -134,16 +134,20 @@ namespace Gardezo.UnifyShared.ViewModels
                 // Only a limit just added through AddCommand, no longer being edited and
                 // available, counts as a match; it is turned on automatically.
                 var isEditingMatch = EditingLimit != null && EditingLimit.Model.Id == limit.Id && EditingLimit.IsNew && isAvailable && !IsEditing;
+                var hasResult = isEnabled;
                 isEnabled |= isEditingMatch;
 
                 var limitvm = CreateLimitVM(limit, isEnabled, isAvailable);
 
                 if (isEditingMatch)
                 {
-                    m_trace.LimitResults.Add(new LimitResult(limitvm.Model));
-                    // Assigning the same list back to itself is how the trace is made to notice
-                    // the in-place Add.
-                    m_trace.LimitResults = m_trace.LimitResults;
+                    if (!hasResult)
+                    {
+                        m_trace.LimitResults.Add(new LimitResult(limitvm.Model));
+                        // Assigning the same list back to itself is how the trace is made to notice
+                        // the in-place Add.
+                        m_trace.LimitResults = m_trace.LimitResults;
+                    }
 
                     if (isAvailable)
                     {
