@@ -135,6 +135,8 @@ namespace Gardezo.UnifyShared.ViewModels
                     m_recordCommand.RaiseCanExecuteChanged();
                     SetMessage(Strings.T("Recording"), 2000);
 
+                    try
+                    {
                     // Get Location before recording since it may take a moment
                     Location location = null;
                     if (AppResources.Locator != null)
@@ -148,6 +150,11 @@ namespace Gardezo.UnifyShared.ViewModels
                     foreach (TraceViewModel trace in SelectedChannel.Traces)
                     {
                         RecordTrace(trace, null, location);
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        AppResources.NotificationManager.AddSystemExceptonNotification(ex, false, false, "Error_SystemException_Title");
                     }
 
                     // Wait Before Re-enabling
@@ -274,6 +281,7 @@ namespace Gardezo.UnifyShared.ViewModels
         public string Message { get; private set; } = null;
         private Timer m_messageTimer = null;
         private double m_wheelCachedChange = 0.0;
+        private NavigationViewModel m_navigationViewModel;
 
         public ModeViewModel(ModeModel modeModel, NavigationViewModel navigationViewModel)
         {
@@ -287,6 +295,7 @@ namespace Gardezo.UnifyShared.ViewModels
             // The model must have at least one channel; the first channel becomes the selected
             // one, and this also hooks its trace events.
             this.SelectedChannel = this.Channels[0];
+            this.m_navigationViewModel = navigationViewModel;
             navigationViewModel.PropertyChanged += this.OnNavigationViewModelPropertyChanged;
             AppResources.FeatureManager.PropertyChanged += this.OnFeatureManagerPropertyChanged;
         }
@@ -296,14 +305,20 @@ namespace Gardezo.UnifyShared.ViewModels
 
 
         /// <summary>
-        /// Repeated calls do nothing. This releases the channel view models and the tags view
-        /// model, but leaves the event subscriptions made in the constructor in place.
+        /// Repeated calls do nothing. This releases the channel view models, the tags view
+        /// model, the message timer and the event subscriptions made in the constructor.
         /// </summary>
         public void Dispose()
         {
             if (this.m_disposed)
                 return;
             this.m_disposed = true;
+            this.Model.PropertyChanged -= this.OnModeModelPropertyChanged;
+            this.m_navigationViewModel.PropertyChanged -= this.OnNavigationViewModelPropertyChanged;
+            AppResources.FeatureManager.PropertyChanged -= this.OnFeatureManagerPropertyChanged;
+            Timer timer = this.m_messageTimer;
+            this.m_messageTimer = null;
+            timer?.Dispose();
             foreach (ChannelViewModel channel in this.Channels)
                 channel.Dispose();
             this.TagsViewModel.Dispose();
