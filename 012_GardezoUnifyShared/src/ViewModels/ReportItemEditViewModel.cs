@@ -156,7 +156,8 @@ public class ReportItemEditViewModel : ViewModelBase, IDisposable
             this.Channel.PropertyChanged += OnChannelPropertyChanged;
             // An upgrade during loading can change the plot data, so the item counts as modified
             // straight away.
-            IsModified = m_plotIsModified = result.Modified;
+            m_plotIsModified = result.Modified;
+            IsModified = IsModified || result.Modified;
         }
         
         return result;
