@@ -55,7 +55,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     string tag = NewTagText.Trim();
 					// The state raises TagsetTagAdded, which adds the tag to Tagset through
 					// OnTagsetTagAdded; Tagset is never added to directly here.
-					State.AddTagsetTag(tag);
+					if(State != null) State.AddTagsetTag(tag);
 
 					Tags.Add(InitTagViewModel(tag, TagScope.Global));
 					NewTagText = string.Empty;
@@ -248,7 +248,7 @@ namespace Gardezo.UnifyShared.ViewModels
 			{
 				// Removes the tag from the user's saved set only; the matching entry in Tags
 				// stays.
-				State.RemoveTagsetTag(tvm2.Tag);
+				if(State != null) State.RemoveTagsetTag(tvm2.Tag);
 			});
 
 			return tvm;
