@@ -149,6 +149,7 @@ namespace Gardezo.UnifyShared.ViewModels
                         try
                         {
                             // Save to temporary file
+                            Directory.CreateDirectory(AppResources.TempDirectory);
                             string temporaryFileName = Path.Combine(AppResources.TempDirectory, Model.GenerateDefaultFileName() + ".zip");
                             // The archive is written to the temporary folder before the dialog
                             // opens. The file browser copies it from there, so a cancelled dialog
@@ -789,9 +790,9 @@ namespace Gardezo.UnifyShared.ViewModels
         public ReportType ReportType
         {
             get { return CurrentReport.ReportType; }
-            // Changing the type does not raise IsSiteReport or the expanded-panel properties here.
-            // Those are raised only when Bundle or IsDetailsExpanded changes.
-            set { CurrentReport.ReportType = value; RaisePropertyChanged("ReportType"); }
+            // Changing the type also raises IsSiteReport and the expanded-panel properties, as
+            // they depend on it.
+            set { CurrentReport.ReportType = value; RaisePropertyChanged("ReportType"); RaisePropertyChanged("IsSiteReport"); RaisePropertyChanged("IsProductionDetailsExpanded"); RaisePropertyChanged("IsSiteDetailsExpanded"); }
         }
         public string Operator
         {
