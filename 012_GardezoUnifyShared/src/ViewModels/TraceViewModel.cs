@@ -2328,7 +2328,7 @@ namespace Gardezo.UnifyShared.ViewModels
             }
             set
             {
-                if (!m_traceModelChanging)
+                if (!m_traceModelChanging && !m_updatingCenterSpanFrequencies)
                 {
                     CenterSpanMode = false;
                 }
