@@ -37,7 +37,10 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
             {
             m_maxBufferSize = value ;
             // Shrinking the limit trims at once rather than waiting for the next input.
-            TrimToBufferSize() ;
+            lock (m_points)
+               {
+               TrimToBufferSize() ;
+               }
             }
          }
 
