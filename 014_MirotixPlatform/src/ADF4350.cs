@@ -624,7 +624,7 @@ namespace Mirotix.Platform
             t2 = (Math.Sqrt((1 + I1) * (1 + I1) + I2 * I2) + Math.Sqrt((1 - I1) * (1 - I1) + I2 * I2)) / 2;
 
             result.Real = Math.Asin(t1);
-            result.Imag = Math.Log(t2 + Math.Sqrt(t2 * t2 - 1));
+            result.Imag = (I2 < 0 ? -1 : 1) * Math.Log(t2 + Math.Sqrt(t2 * t2 - 1));
 
             return result;
         }
@@ -642,7 +642,7 @@ namespace Mirotix.Platform
             result.Real = Math.Acos(t1);
             // Uses the same t1 and t2 as ArcSin, but with Acos for the real part and the opposite
             // sign on the imaginary part.
-            result.Imag = -Math.Log(t2 + Math.Sqrt(t2 * t2 - 1));
+            result.Imag = (I2 < 0 ? 1 : -1) * Math.Log(t2 + Math.Sqrt(t2 * t2 - 1));
 
             return result;
         }
@@ -981,7 +981,7 @@ namespace Mirotix.Platform
 
         /// <summary>
         /// Complex result from untyped y values converted through cn. Unlike the other overloads, a
-        /// single point always returns its one value, and there is no special two-point branch.
+        /// single point always returns its one value.
         /// </summary>
         public static ComplexNumber Interpolate(double xpt, IList<double> xv, IList yv, Func<dynamic, ComplexNumber> cn)
         {
@@ -1008,6 +1008,10 @@ namespace Mirotix.Platform
             else if (xpt >= xv[n - 1])
             {
                 yfit = cn(yv[n - 1]);
+            }
+            else if (n == 2)
+            {
+                yfit = ((xpt - xv[0]) / (xv[1] - xv[0])) * (cn(yv[1]) - cn(yv[0])) + cn(yv[0]);
             }
             else
             {
