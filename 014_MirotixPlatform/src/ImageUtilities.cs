@@ -16,8 +16,8 @@ namespace Mirotix.Platform {
         /// over the same file, even when no turn is needed.
         /// </summary>
         public static void FixOrientation(string imageFilename) {
-            using (var image = Image.FromFile(imageFilename)) {
-                PropertyItem propItem = image.GetPropertyItem(0x0112);  // 0x0112 = orientation tag
+            using (var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(imageFilename)))) {
+                PropertyItem propItem = image.PropertyIdList.Contains(0x0112) ? image.GetPropertyItem(0x0112) : null;  // 0x0112 = orientation tag
                 if (propItem != null) {
                     // Only the first byte of the value is read.
                     int orientation = (int)propItem.Value[0];
