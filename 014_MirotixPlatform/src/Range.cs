@@ -265,6 +265,8 @@ namespace Mirotix.Platform {
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             var jObject = Newtonsoft.Json.Linq.JObject.Load(reader);
 
             if (jObject.SelectToken(STEP) != null)
