@@ -209,7 +209,7 @@ namespace Gardezo.BpimCore.FrontEnd
             RxSwitch = RxSwitch.Switch1;
             RxPort = FrontPort.Port1;
 
-            // RfOn writes the old value, so this pair leaves the LED on for about 100 ms and then
+            // RfOn writes the new value, so this pair leaves the LED on for about 100 ms and then
             // off.
             RfOn = true;
             Thread.Sleep(100);
@@ -303,9 +303,8 @@ namespace Gardezo.BpimCore.FrontEnd
             {
                 lock (m_lock)
                 {
-                    // This writes the previous value before storing the new one, so the LED lags
-                    // one set behind RfOn.
-                    LED(m_rfOnWriter, m_rfOn);
+                    // This writes the new value before storing it, so the LED follows RfOn.
+                    LED(m_rfOnWriter, value);
                     m_rfOn = value;
                 }
             }
