@@ -185,11 +185,11 @@ namespace Gardezo.BpimCore.FrontEnd
                 fileName = fileName + "_" + customOption.ToString();
             }
 
-            // The last path containing the name wins; with no match the key stays empty and is
-            // passed as the file path.
+            // The last path whose file name ends with the name wins; with no match the key stays
+            // empty and is passed as the file path.
             foreach (string configurationPath in m_configurations.Values)
             {
-                if (configurationPath.Contains(fileName))
+                if (Path.GetFileNameWithoutExtension(configurationPath).EndsWith(fileName, StringComparison.Ordinal))
                 {
                     key = configurationPath;
                 }
@@ -199,6 +199,10 @@ namespace Gardezo.BpimCore.FrontEnd
             if (optionB)
             {
                 result.Read(m_optionBPath);
+            }
+            if (optionD || optionF)
+            {
+                result.ForwardPimSupported = true;
             }
 
             // Bands without ports or a switch get defaults; F or D adds the rear port and the BPIM
