@@ -131,8 +131,16 @@ namespace Gardezo.BpimCore.Transceiver
         /// <param name="e"></param>
         protected void OnClosed(EventArgs<IqaCore.ClosedInfo> e)
         {
-            // A pending power-ok wait fails on a lost connection so that callers do not block
-            // until the timeout. A pending tones-off wait is not failed here.
+            // Pending power-ok and tones-off waits fail on a lost connection so that callers do
+            // not block until the timeout.
+            lock (m_tonesOffLock)
+            {
+                if (m_tonesOffTaskCompletionSource != null)
+                {
+                    m_tonesOffTaskCompletionSource.SetException(new ConnectionException("Connection lost waiting for tones off sync"));
+                    m_tonesOffTaskCompletionSource = null;
+                }
+            }
             lock (m_powerOkLock)
             {
                 if (m_powerOkTaskCompletionSource != null)
@@ -240,7 +248,7 @@ namespace Gardezo.BpimCore.Transceiver
                 lock (m_tonesOffLock)
                 {
                     // The tones-off wait times out only when a measurement arrives, so without
-                    // measurements the task never finishes.
+                    // measurements the task finishes only when the connection closes.
                     if (m_tonesOffTaskCompletionSource != null && Environment.TickCount - m_tonesOffTickCount > 10000)
                     {
                         m_tonesOffTaskCompletionSource.SetException(new TimeoutException("Timed out waiting for tones off sync"));
@@ -1442,6 +1450,7 @@ namespace Gardezo.BpimCore.Transceiver
                                     // Fast Rx polling is turned back on before throwing, so a
                                     // timeout does not leave it off.
                                     m_transmitter.Iqa.EnableFastRxPoll = true;
+                                    m_biasing = false;
                                     throw new TimeoutException($"Timed out while waiting for transmitter {m_txId} to switch off");
                                 }
                             }
@@ -1476,6 +1485,7 @@ namespace Gardezo.BpimCore.Transceiver
                                 if (Environment.TickCount - tickCount > 5000)
                                 {
                                     m_transmitter.Iqa.EnableFastRxPoll = true;
+                                    m_biasing = false;
                                     throw new TimeoutException($"Timed out while waiting for transmitter {m_txId} to switch on");
                                 }
                             }
@@ -1489,8 +1499,8 @@ namespace Gardezo.BpimCore.Transceiver
                             m_pollingResetEvent.Wait(200);
                             m_logger?.LogDebug($"Transmitter {m_txId}. Waiting for bias. State {State}, m_State {m_state}, Biased {m_transmitter.Biased}.");
                         }
-                        // The biasing flag is cleared only on the normal path. A timeout exception
-                        // leaves it set, so Biased reads false afterwards.
+                        // The biasing flag is cleared here on the normal path, and before a
+                        // timeout exception is thrown.
                         m_biasing = false;
                         m_logger?.LogInfo($"[AbstractTransceiver] {m_txId} Target power set to {dutTargetPower_dBm}. Bias {BiasMode}. Tx is {On}");
                     }
