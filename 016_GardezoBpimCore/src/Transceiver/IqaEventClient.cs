@@ -86,6 +86,12 @@ namespace Gardezo.BpimCore.Transceiver
         {
             try
             {
+                if (m_mainThread != null && m_mainThread.IsAlive)
+                {
+                    m_stop = true;
+                    m_mainResetEvent.Set();
+                    m_mainThread.Join();
+                }
                 m_clientStream = new PdpStream($"Host={m_ipAddress};Port={m_port}");
                 m_clientStream.Closed += OnServerClosed;
                 m_clientStream.DataReceived += OnServerDataReceived;
