@@ -158,7 +158,7 @@ namespace Mirotix.Shared.Report.Original
                     sb.AppendFormat("<th>{0}</th>", Strings.T("PeakPIM"));
                     sb.AppendFormat("<th>{0}</th></tr>\n", Strings.T("Result"));
 
-                    foreach(Result result in test.Results)
+                    foreach(Result result in test.Results ?? Enumerable.Empty<Result>())
                     {
                         string resultStatus;
                         if(result.Pass)
