@@ -1438,7 +1438,12 @@ namespace Mirotix.Shared.Report.Version2
             finally
             {
                 if (!result)
+                {
+                    Devices.Clear();
+                    States.Clear();
+                    Reports.Clear();
                     Init(true);
+                }
             }
         }
 
