@@ -148,7 +148,7 @@ namespace Mirotix.Shared.Report.Version2
                     var distance_ft = UnitExtensions.Convert(Unit.Miles, distance_mi, Unit.Feet);
                     var dmimx = Math.Abs(x - distance_mi);
                     var dftmx = Math.Abs(x - distance_ft);
-                    xUnits = (dmimx <= dftmx) ? Unit.Feet : Unit.Miles;
+                    xUnits = (dmimx < dftmx) ? Unit.Miles : Unit.Feet;
                 }
                 else {
                     var x = oldTraceData.Points.FirstOrDefault().X;
@@ -185,7 +185,10 @@ namespace Mirotix.Shared.Report.Version2
                 }
 
                 // Min and Max throw on an empty sequence, so a header followed by no parsable rows
-                // stops the whole conversion.
+                // is skipped as a trace.
+                if (!oldTraceData.Points.Any()) {
+                    continue;
+                }
                 var zoomX = new Range(oldTraceData.Points.Min(p => p.X), oldTraceData.Points.Max(p => p.X));
                 var zoomY = new Range(oldTraceData.Points.Min(p => p.Y), oldTraceData.Points.Max(p => p.Y));
 
