@@ -139,6 +139,13 @@ namespace Gardezo.IqaLogger
 
             // Unsubscribe to Sweeper events
             m_iqa.Sweeper.Info -= OnSweepInfo;
+
+            // Unsubscribe to Ranger events
+            try
+            {
+                m_iqa.Ranger.Info -= OnRangerInfo;
+            }
+            catch (InvalidOperationException) { }
         }
 
 
