@@ -62,19 +62,31 @@ namespace Gardezo.UnifyApi
 
         private void AcceptCallback(IAsyncResult ar)
         {
+            Socket socket = null;
             try
             {
-                var socket = m_listener.EndAccept(ar);
+                socket = m_listener.EndAccept(ar);
                 var session = new TcpSession(socket);
                 OnConnected(session);
                 session.Disconnected += (s, e) => OnDisconnected(s, e);
                 session.MessageReceived += (s, m) => OnMessageReceived(s, m);
                 session.Receive();
-                Accept();
+            }
+            catch (ObjectDisposedException) when (socket == null)
+            {
+                return;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                socket?.Close();
+            }
+            try
+            {
+                Accept();
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
 
