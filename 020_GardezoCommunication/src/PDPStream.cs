@@ -445,6 +445,7 @@ namespace Gardezo.Communication
                 {
                     Log("Receive - Exception: {0}", ex);
                     // Any other receive failure tears down the connection.
+                    m_exception = ex;
                     CloseConnection();
                     break;
                 }
