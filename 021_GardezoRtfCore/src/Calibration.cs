@@ -726,7 +726,7 @@ namespace Gardezo.RtfCore
                 {
                     foreach ( double freq in m_data[m].Keys )
                     {
-                        ushort f = (ushort)freq;
+                        double f = freq;
                         for ( int pi = 0; pi < m_powers[m].Count; pi++ )
                         {
                             s.WriteLine("{0}\t{1}\t{2}\t{3}", m, f, m_powers[m][pi], m_data[m][f][pi]);
@@ -751,7 +751,7 @@ namespace Gardezo.RtfCore
                     ReadOnlyCollection<double> otherPowers = other.GetPowers( m );
                     foreach ( double freq in m_data[m].Keys )
                     {
-                        ushort f = (ushort)freq;
+                        double f = freq;
                         if ( !otherData.ContainsKey( f ) || m_powers[m].Count != otherPowers.Count )
                         {
                             return false;
@@ -872,7 +872,7 @@ namespace Gardezo.RtfCore
                 s.WriteLine("\nReference Receiver\nFrequency (MHz)\tPower (dBm)\tRSSI");
                 foreach ( double freq in m_data.Keys )
                 {
-                    ushort f = (ushort)freq;
+                    double f = freq;
                     for ( int pi = 0; pi < m_powers.Count; pi++ )
                     {
                         s.WriteLine("{0}\t{1}\t{2}", f, m_powers[pi], m_data[f][pi]);
@@ -890,7 +890,7 @@ namespace Gardezo.RtfCore
                 ReadOnlyCollection<double> otherPowers = other.GetPowers();
                 foreach ( double freq in m_data.Keys )
                 {
-                    ushort f = (ushort)freq;
+                    double f = freq;
                     if ( !otherData.ContainsKey( f ) || m_powers.Count != otherPowers.Count )
                     {
                         return false;
