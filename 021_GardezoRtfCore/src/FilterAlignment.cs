@@ -259,7 +259,13 @@ namespace Gardezo.RtfCore
             }
 
             //Restore mode control state
-            m_rtf.Receiver.ModeControl = rlMode;
+            try
+            {
+                m_rtf.Receiver.ModeControl = rlMode;
+            }
+            catch
+            {
+            }
 
             // Cleared before Stopped is raised, so a Stopped handler may start another sweep.
             m_sweeping = false;
