@@ -81,11 +81,11 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 
 		public bool CheckPower()
 		{
-			// Replaces _Core without subscribing to its events, so after this call the request
-			// methods get no replies until Open is called again.
-			_Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
+			// Uses a Core of its own, so _Core and the request methods that rely on it are left
+			// untouched.
+			Core core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
 			lock (_Lock) {
-				return _Core.CheckPower();
+				return core.CheckPower();
 			}
 		}
 
@@ -563,6 +563,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 			if (_Exception != null) {
 				Exception tempException = _Exception;
 				_Exception = null;
+				_Event.Reset();
 				throw tempException;
 			}
 
