@@ -73,12 +73,12 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
 
         public virtual bool CheckPower()
         {
-            // Replaces _Core without subscribing to its events, so later requests through this
-            // core get no reply signal.
-            _Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
+            // Uses a Core of its own, so _Core and the requests that rely on it are left
+            // untouched.
+            Core core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
             lock (_Lock)
             {
-                return _Core.CheckPower();
+                return core.CheckPower();
             }
         }
 
