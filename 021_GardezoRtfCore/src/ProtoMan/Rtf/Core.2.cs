@@ -137,6 +137,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 			// CLOSED case.
 			m_state = State.VERSION_INFO_WAIT;
 			m_versionInfo = null;
+			m_openResetEvent.Reset();
 			m_link.Open();
 			if (m_link.IsOpen()) {
 				// Waits only if the link opened; otherwise m_versionInfo is still null and null is
