@@ -142,6 +142,7 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
 			// message can arrive while Open is still running.
 			m_state = State.VERSION_INFO_WAIT;
 			m_versionInfo = null;
+			m_openResetEvent.Reset();
 
 			m_link.Open();
 			// Only wait when the link opened; otherwise no message or close would ever set the
