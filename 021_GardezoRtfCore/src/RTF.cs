@@ -577,7 +577,7 @@ namespace Gardezo.RtfCore
 		{
 			lock (m_powerLock)
 			{
-				var newPower = PowerStatus;
+				var newPower = inf.Voltage12V > 8000 ? PowerState.On : PowerState.Off;
 				if (m_prevPower != newPower)
 				{
 					this.PowerChanged?.Invoke(this, newPower);
@@ -944,6 +944,7 @@ namespace Gardezo.RtfCore
 					// and so on.
 					if (position >= fd.Data.Length)
 					{
+						fd.EndBlock = i == buffer.Length - 1;
 						int retries = 0;
 						// SendData returning false means the unit is not ready. The loop tries the
 						// first send, then up to three retries with a 100 ms sleep between them,
