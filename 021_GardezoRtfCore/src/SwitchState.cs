@@ -113,12 +113,12 @@ namespace Gardezo.RtfCore
                 (SwitchRL == target.SwitchRL) && (SwitchRLBias == target.SwitchRLBias);
         }
         /// <summary>
-        /// Uses the reference-based hash, so two equal states can give different hashes; keep this
-        /// in mind before using the type as a dictionary key.
+        /// Hashes the ten flags, so two equal states give the same hash; keep in mind that the
+        /// flags are mutable before using the type as a dictionary key.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ToString().GetHashCode();
         }
     }
 }
