@@ -471,6 +471,11 @@ namespace Gardezo.IpaCommon
                 return null;
             }
 
+            if (data.Count == 1)
+            {
+                return GetValueFromPoints(outProperty, inProperty, inValue, data.Values[0]);
+            }
+
             if (data.ContainsKey(freq_kHz))
             {
                 return GetValueFromPoints(outProperty, inProperty, inValue, data[freq_kHz]);
