@@ -177,6 +177,7 @@ namespace Wellebex.IpaHub
             m_userClose = false;
             m_activeOpen = activeOpen;
             m_stop = false;
+            m_OpenCloseSignal.Reset();
 
             m_mainThread = new Thread(Main);
             m_mainThread.Name = "SerialLinkThread";
@@ -253,6 +254,7 @@ namespace Wellebex.IpaHub
                 m_smoothedRoundTripTime = RTO_UPPER_BOUND;
                 m_retransmissionTimeout = RTO_UPPER_BOUND;
                 m_readyToSendFin = false;
+                m_readyToSendData = false;
                 m_stop = true;
                 m_mainSignal.Set();
                 m_serialStream.Close();
