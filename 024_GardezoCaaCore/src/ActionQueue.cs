@@ -17,9 +17,11 @@ namespace Gardezo.CaaCore
 
         public ActionQueue()
         {
+            var actions = m_actions;
+            var weakSelf = new WeakReference<ActionQueue>(this);
             Task.Run(() =>
             {
-                foreach (var action in m_actions.GetConsumingEnumerable())
+                foreach (var action in actions.GetConsumingEnumerable())
                 {
                     try
                     {
@@ -29,7 +31,8 @@ namespace Gardezo.CaaCore
                     {
                         // A throwing action is reported and then skipped, so later actions still
                         // run; a throwing handler is swallowed to keep the loop alive.
-                        try { UnhandledException?.Invoke(this,
+                        ActionQueue self;
+                        try { if (weakSelf.TryGetTarget(out self)) self.UnhandledException?.Invoke(self,
                                          new UnhandledExceptionEventArgs(ex, false)); }
                         catch { }
                     }
