@@ -40,6 +40,7 @@ namespace Gardezo.CaaCore
         private double m_hpbwSum;
 
         private double m_progress = 0;
+        private int m_sweepCount;
 
         public BandwidthCalibrator(Caa caa)
         {
@@ -55,6 +56,7 @@ namespace Gardezo.CaaCore
             return Observable.FromAsync( async() =>
             {
                 m_logger = logger;
+                m_sweepCount = 0;
 
                 var synthOps = new Dictionary<SynthType, SynthOperation>
                 {
@@ -101,10 +103,10 @@ namespace Gardezo.CaaCore
                     .Select(data => Process(data))
                 .AsyncFinally(async () =>
                 {
-                    // Always divides by NumberOfSweeps, not by the sweeps actually processed, so a
-                    // cut-short run gives a smaller average.
-                    var ifbwAvg = m_ifbwSum / NumberOfSweeps;
-                    var hpbwAvg = m_hpbwSum / NumberOfSweeps;
+                    // Divides by the sweeps actually processed, so a cut-short run still gives the
+                    // average of its sweeps.
+                    var ifbwAvg = m_ifbwSum / Math.Max(m_sweepCount, 1);
+                    var hpbwAvg = m_hpbwSum / Math.Max(m_sweepCount, 1);
 
                     Console.WriteLine($"Average IFBW: {ifbwAvg:0.000}kHz, IFBW Range: {m_ifbwMax - m_ifbwMin:0.000}kHz");
                     Console.WriteLine($"Average HPBW: {hpbwAvg:0.000}kHz, HPBW Range: {m_hpbwMax - m_hpbwMin:0.000}kHz");
@@ -146,6 +148,7 @@ namespace Gardezo.CaaCore
 
             // Added after the reset, so the first sweep's values are counted in the sum.
             m_ifbwSum += ifbw;
+            m_sweepCount++;
             m_hpbwSum += hpbw;
 
             if (m_logger != null)
