@@ -34,7 +34,7 @@ public class CRC64
             for (byte j = 0; j < 2; ++j)
             {
                 byte b = (byte)(p[i] >> (4 * j));
-                CRC = TABLE[(((byte)CRC >> (4 * j)) ^ b) & 0x0F] ^ (CRC >> 4);
+                CRC = TABLE[(((byte)CRC) ^ b) & 0x0F] ^ (CRC >> 4);
             }
         }
         return CRC;
