@@ -164,7 +164,7 @@ namespace Gardezo.CaaCore
             // Validate identifier
             if (string.IsNullOrEmpty(identifier) || (connectionType != ConnectionType.BluetoothLowEnergy && !Regex.IsMatch(identifier, GARDEZO_DEVICE_NAME_REGEX)))
             {
-                Log("Invalid device identifier '" + identifier + "'. Ignoring.");
+                Log("Invalid device identifier '{0}'. Ignoring.", identifier);
                 return;
             }
 
