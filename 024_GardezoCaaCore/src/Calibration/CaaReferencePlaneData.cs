@@ -267,18 +267,23 @@ namespace Gardezo.CaaCore.Calibration
                     ComplexNumber complexA = ComplexNumber.Parse(point.Attribute("a").Value);
                     ComplexNumber complexB = ComplexNumber.Parse(point.Attribute("b").Value);
                     ComplexNumber complexC = ComplexNumber.Parse(point.Attribute("c").Value);
-                    // Points are merged into Data, not replacing it. Data and the cache are not
-                    // cleared first, so earlier points survive and cached constants may be stale.
+                    // Points are merged into Data, not replacing it. Data is not cleared first, so
+                    // earlier points survive; the cache is cleared once all points are read.
                     Data[loInjectionSide][freq] = new RefCalConstants(complexA, complexB, complexC);
                 }
             }
+            ClearCache();
         }
 
         public void Write(String fileName)
         {
             // The directory is created first because FileMode.Create does not create missing
             // folders.
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+            var directory = Path.GetDirectoryName(fileName);
+            if (!string.IsNullOrEmpty(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
             using (Stream stream = File.Open(fileName, FileMode.Create, FileAccess.Write))
             {
                 Write(stream);
