@@ -38,6 +38,7 @@ namespace Gardezo.CaaCore.Calibration
 
         public async Task CalibrateAsync(CancellationToken cancellationToken, List<Caa>? syncCaas = null)
         {
+            var driftCompensationStopped = false;
             try
             {
                 if (syncCaas == null)
@@ -53,8 +54,10 @@ namespace Gardezo.CaaCore.Calibration
 
                 var initialStartTime = DateTime.Now;
                 var startTime = DateTime.Now;
-                // Drift compensation stays off while the clocks are measured. It is restarted only
-                // after the drift values and timer adjustment are applied.
+                // Drift compensation stays off while the clocks are measured. It is restarted
+                // after the drift values and timer adjustment are applied, or, if it was running,
+                // when the calibration fails or is cancelled.
+                driftCompensationStopped = Syncer.DriftCompensating;
                 Syncer.StopDriftCompensation();
                 var syncError_ms = -1.0;
                 var syncOk = true;
@@ -191,6 +194,7 @@ namespace Gardezo.CaaCore.Calibration
                 // 1.25 ms gives Math.Round(-12.5) = -12, since the default rounding goes to even.
                 await Caa0!.SyncAdjustTimerAsync((int) Math.Round(-time2_ms * 10));
                 Syncer.StartDriftCompensation();
+                driftCompensationStopped = false;
 
                 m_totalProgress_pc = m_nextProgress_pc;
                 m_nextProgress_pc = 100;
@@ -220,6 +224,10 @@ namespace Gardezo.CaaCore.Calibration
             {
                 // Always returns to Stopped, whatever the outcome, and then publishes a last
                 // progress report for that state.
+                if (driftCompensationStopped)
+                {
+                    Syncer.StartDriftCompensation();
+                }
                 State = TransometerCalState.Stopped;
                 FireProgress(new ProgressEventArgs(0, 1, ""));
             }
