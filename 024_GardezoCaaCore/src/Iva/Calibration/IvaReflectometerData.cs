@@ -213,10 +213,11 @@ namespace Gardezo.CaaCore.Iva.Calibration
                 TemperatureCoefficients.Add(0, 60.5); // The value recommended in Nov 2016.
             }
 
-            // High is read before Low, matching the write order. Data is replaced, but m_cache is
-            // not cleared here.
+            // High is read before Low, matching the write order. Data is replaced, and m_cache is
+            // cleared afterwards.
             Data[LoInjectionSide.High] = Serializer.Deserialize<SerializableSortedList<double, SixPortConstants>>(bytes, ref index, new Queue<Precision>(m_dataPrecisions), version);
             Data[LoInjectionSide.Low] = Serializer.Deserialize<SerializableSortedList<double, SixPortConstants>>(bytes, ref index, new Queue<Precision>(m_dataPrecisions), version);
+            ClearCache();
 
             // Change in 3.4 data format: Set ForwardPowerAvailable to true
             //                            if any of the Kpwr constants are non zero.
