@@ -25,6 +25,11 @@ namespace Gardezo.CaaCore.Iva
         /// start offset of later sweeps.
         /// </summary>
         private int m_outOfSyncCount = 0;
+
+        /// <summary>
+        /// Per-receiver position in m_forwardPower for time-mode normalisation.
+        /// </summary>
+        private Dictionary<string, int> m_rxTimeIndex = new Dictionary<string, int>();
         #endregion
 
         #region -- Constructors --
@@ -46,6 +51,7 @@ namespace Gardezo.CaaCore.Iva
                     // Index into m_forwardPower for time-mode normalisation; advances once per
                     // received time point.
                     m_timeIndex = 0;
+                    m_rxTimeIndex = new Dictionary<string, int>();
                     m_forwardPower = new Dictionary<double, double?>();
                     m_txDataProcessed = new List<double>();
                     m_txDataOutOfSync = new Dictionary<double, bool>();
@@ -153,6 +159,8 @@ namespace Gardezo.CaaCore.Iva
                 {
                     m_forwardPower = new Dictionary<double, double?>();
                     m_sweepIteration = m_rxDataQueue.First().Value.Peek().SweepIteration;
+                    m_timeIndex = 0;
+                    m_rxTimeIndex = new Dictionary<string, int>();
                     m_txDataProcessed = new List<double>();
                     m_txDataOutOfSync = new Dictionary<double, bool>();
                 }
@@ -235,6 +243,13 @@ namespace Gardezo.CaaCore.Iva
                                 m_sweepLogOpened = true;
                             }
 
+                            if (rxData.TimeMode)
+                            {
+                                // Each receiver resumes from its own position in m_forwardPower.
+                                int rxTimeIndex;
+                                m_rxTimeIndex.TryGetValue(rxData.Identifier, out rxTimeIndex);
+                                m_timeIndex = rxTimeIndex;
+                            }
                             var i = 0;
                             var xData = rxData.TimeMode ? rxData.Times_ms : rxData.Frequencies_kHz;
                             foreach (var x in xData)
@@ -247,8 +262,11 @@ namespace Gardezo.CaaCore.Iva
                                     // points beyond the available count stay unnormalised.
                                     if (m_timeIndex < m_forwardPower.Count)
                                     {
-                                        power = (double)m_forwardPower.ElementAt(m_timeIndex).Value;
-                                        rxData.CalibratedValues[i][0] -= power.Value;
+                                        power = m_forwardPower.ElementAt(m_timeIndex).Value;
+                                        if (power != null)
+                                        {
+                                            rxData.CalibratedValues[i][0] -= power.Value;
+                                        }
                                         m_timeIndex++;
                                     }
                                 }
@@ -279,7 +297,8 @@ namespace Gardezo.CaaCore.Iva
                             {
                                 // Time mode checks Tx points earlier than this block's last time,
                                 // then discards them so the next block only sees newer Tx data.
-                                rxData.OutOfSync = m_txDataOutOfSync.Any(a => a.Key < xData.Max() && a.Value);
+                                m_rxTimeIndex[rxData.Identifier] = m_timeIndex;
+                                rxData.OutOfSync |= m_txDataOutOfSync.Any(a => a.Key < xData.Max() && a.Value);
                                 m_txDataProcessed.RemoveAll(x => x < xData.Max());
                                 var toRemove = m_txDataOutOfSync.Keys.Where(r => r < xData.Max()).ToList();
                                 foreach (var key1 in toRemove)
