@@ -41,7 +41,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
         }
 
         /// <summary>
-        /// Created by OpenAsync or CheckPowerAsync. It stays null until one of them runs, so
+        /// Created by OpenAsync. It stays null until it runs, so
         /// IsOpen, CloseAsync and TerminateAsync check it for null.
         /// </summary>
         private Core _Core;
@@ -127,13 +127,13 @@ namespace Gardezo.CaaCore.IvaProtoMan
         {
             return Task.Run(async () =>
                 {
-                    // Replaces _Core without attaching the Closed and MessageReceived handlers.
+                    // Uses a temporary core of its own, so _Core and its handlers stay as they are.
                     // Only CheckPower's direct result is used here.
-                    _Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
                     await _Semaphore.WaitAsync().ConfigureAwait(false);
                     try
                     {
-                        return _Core.CheckPower();
+                        Core core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
+                        return core.CheckPower();
                     }
                     finally
                     {
