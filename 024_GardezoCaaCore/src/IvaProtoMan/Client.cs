@@ -98,10 +98,11 @@ namespace Gardezo.CaaCore.IvaProtoMan
         {
             // This builds a new Core from the same stream but attaches neither handler. No command
             // reply can wake _Event through this Core.
-            _Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null)); //Set up client from stream
+            var core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null)); //Set up client from stream
+            if (!IsOpen()) _Core = core;
             lock (_Lock)
             {
-                return _Core.CheckPower(); //Return true if device is powered
+                return core.CheckPower(); //Return true if device is powered
             }
         }
 
