@@ -998,7 +998,7 @@ namespace Gardezo.CaaCore.Iwa
                     // This gives polling time to stop before the test thread uses the client.
                     Thread.Sleep(500);
 
-                    m_throughputTestingThread = new System.Threading.Thread(async () => await ContinuousThroughputTest());
+                    m_throughputTestingThread = new System.Threading.Thread(async () => { try { await ContinuousThroughputTest(); } catch (Exception ex) { FireError("Throughput testing exception", ex); } });
                     m_throughputTestingThread.IsBackground = true;
                     m_throughputTestingThread.Name = "IwaThroughputTestThread_" + Identifier;
                     m_throughputTestingThread.Start();
@@ -1419,8 +1419,8 @@ namespace Gardezo.CaaCore.Iwa
                             throw new Exception($"Invalid NCP firmware block size. {index} is not a multiple of 4");
                         }
 
-                        // The full 128-byte array is sent for every block.
-                        dfuStatus = await Client.BtLeNcpDfuUploadDataAsync(dfuData);
+                        // Only the bytes read for this block are sent.
+                        dfuStatus = await Client.BtLeNcpDfuUploadDataAsync(index == dfuData.Length ? dfuData : dfuData.Take(index).ToArray());
 
                         // Each block must return status 0 or the update stops.
                         if (dfuStatus != 0)
