@@ -112,19 +112,18 @@ namespace Gardezo.CaaCore.IwaProtoMan
 			});
 		}
 		/// <summary>
-		/// Replaces _Core with a new Core that has no Closed or MessageReceived handlers attached.
-		/// Commands sent through it afterwards are never woken by those events; OpenAsync builds
-		/// and wires a new Core.
+		/// Checks power through a temporary Core of its own, so _Core, its handlers and an open
+		/// session stay as they are; OpenAsync builds and wires a new Core.
 		/// </summary>
 		public Task<bool> CheckPowerAsync()
 		{
 			return Task.Run(async () =>
 			{
-				_Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
 				await _Semaphore.WaitAsync().ConfigureAwait(false);
 				try
 				{
-					bool retVal = _Core.CheckPower();
+					Core core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
+					bool retVal = core.CheckPower();
 					return retVal;
 				}
 				finally
