@@ -107,11 +107,11 @@ namespace Gardezo.CaaCore.IwaProtoMan
 
 		public bool CheckPower()
 		{
-			// Replaces _Core with a Core that has no Closed or MessageReceived handlers attached,
-			// so the request/reply methods cannot rely on it afterwards.
-			_Core = new Core( new Link( _Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null ) );
+			// Uses a separate Core that has no Closed or MessageReceived handlers attached, so
+			// _Core and the request/reply methods that rely on it are left untouched.
+			Core core = new Core( new Link( _Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null ) );
 			lock ( _Lock ) {
-				return _Core.CheckPower();
+				return core.CheckPower();
 			}
 		}
 
