@@ -288,6 +288,14 @@ namespace Gardezo.CaaCore.IwaProtoMan
         {
             _UserClose = false;
             _ActiveOpen = activeOpen;
+            _RxState = RxState.DetectSynch;
+            _RxPos = 0;
+            _EscapePending = false;
+            _MsgQueue = null;
+            _ReadyToSendData = false;
+            _ReadyToSendAck = false;
+            _RetransmissionTimerEnabled = false;
+            _OpenCloseResetEvent.Reset();
             _Stop = false;
             _MainThread = new Thread(new ThreadStart(Main));
             _MainThread.Name = "LinkThread";
@@ -310,6 +318,9 @@ namespace Gardezo.CaaCore.IwaProtoMan
             // Blocks until the handshake reaches ESTABLISHED or the connection closes. There is no
             // timeout here, so a passive open waits until a peer connects or the stream is lost.
             _OpenCloseResetEvent.WaitOne();
+
+            if (activeOpen && !IsOpen())
+                throw new Exception("Connection could not be opened");
         }
 
 
@@ -488,6 +499,9 @@ namespace Gardezo.CaaCore.IwaProtoMan
                 // been taken by the main thread before sending another.
                 if (_MsgQueue != null)
                     throw new Exception("Not ready to send message");
+
+                if (message != null && message.Length > MAX_LENGTH)
+                    throw new ArgumentException("Message too long", nameof(message));
 
                 _MsgQueue = message;
                 _MainResetEvent.Set();
