@@ -196,7 +196,7 @@ public static partial class CaaManager
                 },
                 () =>
                 {
-                    System.Diagnostics.Debug.Assert(false, "Scanning obersver completed before scanning was turned off.");
+                    System.Diagnostics.Debug.WriteLine($"CaaManager:: Scanning observer completed : {DateTime.UtcNow}");
                 }));
 
         IObservable<Unit> GetDevicesO() => Observable.Create<Unit>(o =>
@@ -205,8 +205,8 @@ public static partial class CaaManager
             {
                 System.Diagnostics.Debug.WriteLine($"CaaManager:: Scanning Started : {DateTime.UtcNow}");
 
-                using var d0 = GetDevicesA();
-                ct.WaitHandle.WaitOne(updateInterval);
+                var d0 = GetDevicesA();
+                Task.Delay(updateInterval, ct).ContinueWith(_ => d0.Dispose());
 
                 System.Diagnostics.Debug.WriteLine($"CaaManager:: Scanning Ended : {DateTime.UtcNow}");
             });
@@ -255,7 +255,7 @@ public static partial class CaaManager
     {
         var cts = new System.Threading.CancellationTokenSource();
         var ct = cts.Token;
-        var d = new SingleAssignmentDisposable();
+        var d = new SerialDisposable();
 
         void loop(Action self)
         {
@@ -287,7 +287,8 @@ public static partial class CaaManager
                 d.Dispose();
         }
 
-        loop(() => loop(() => { }));
+        void run() => loop(run);
+        run();
 
         return new CompositeDisposable(cts, d);
     }
