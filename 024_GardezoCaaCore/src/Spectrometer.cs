@@ -85,13 +85,17 @@ namespace Gardezo.CaaCore
                 ranges_kHz = new List<Range>();
                 // Overlapping measurement ranges are merged and sorted, so the loop can walk them
                 // in order with pmr.
-                var mergedPowerMeasurementRanges_kHz = MergeRanges(powerMeasurements.Select(pm => pm.Range_kHz).ToList());
+                var mergedPowerMeasurementRanges_kHz = MergeRanges(powerMeasurements.Select(pm => pm.Range_kHz).ToList()).Where(m => m.End >= r.Start && m.Start <= r.End).ToList();
+                if (mergedPowerMeasurementRanges_kHz.Count == 0)
+                {
+                    ranges_kHz.Add(r);
+                }
 
                 var freq = r.Start;
                 int pmr = 0;
                 var rangeStart = r.Start;
 
-                while (true)
+                while (mergedPowerMeasurementRanges_kHz.Count > 0)
                 {
                     var nextFreq = freq + r.Step;
                     // The plain step range stops at the last point before a measurement range; the
