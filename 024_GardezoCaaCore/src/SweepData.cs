@@ -136,13 +136,13 @@ namespace Gardezo.CaaCore
                     rawValues[i] = data.Data[index + i];
                 RawValues.Add(rawValues);
 
-                var byteIndex = new byte[data.NumberPorts];
+                var byteIndex = new int[data.NumberPorts];
                 var bitIndex = new byte[data.NumberPorts];
                 for (int i = 0; i < data.NumberPorts; i++)
                 {
                     // InjectionSide packs one bit per sample, eight samples per byte: sample 10
-                    // sits in byte 1, bit 2. The inner byte cast wraps sample indexes at 256.
-                    byteIndex[i] = (byte)((byte)(index + i) / 8);
+                    // sits in byte 1, bit 2.
+                    byteIndex[i] = (index + i) / 8;
                     bitIndex[i] = (byte)(index + i - byteIndex[i] * 8);
                 }
 
@@ -220,6 +220,7 @@ namespace Gardezo.CaaCore
                     Times_ms.Clear();
 					RawValues.Clear();
                     CalibratedValues.Clear();
+                    LoInjectionSide.Clear();
 					// A new iteration starts with a fresh out-of-sync flag; within an iteration
 					// the flag stays sticky, as below.
 					OutOfSync = false;
@@ -235,6 +236,10 @@ namespace Gardezo.CaaCore
 					RawValues.Add(val);
                 foreach (var val in data.CalibratedValues)
                     CalibratedValues.Add(val);
+                foreach (var side in data.LoInjectionSide)
+                    LoInjectionSide.Add(side);
+                TimeMode = data.TimeMode;
+                NumberPorts = data.NumberPorts;
 				Complete = data.Complete;
                 SweepDataStart_ms = data.SweepDataStart_ms;
                 SweepDataDuration_ms = data.SweepDataDuration_ms;
@@ -286,12 +291,12 @@ namespace Gardezo.CaaCore
 			foreach ( var sample in root.Elements("Sample") )
 			{
 				// Every Sample must have a Frequency_kHz element, or the Value read throws; this
-				// parse uses the current culture, unlike the values below.
-				freqs.Add(Convert.ToDouble(sample.Element("Frequency_kHz").Value));
+				// parse uses the invariant culture, like the values below.
+				freqs.Add(Convert.ToDouble(sample.Element("Frequency_kHz").Value, System.Globalization.CultureInfo.InvariantCulture));
 
                 elem = sample.Element("Time_ms");
                 if (elem != null)
-                    times.Add(Convert.ToDouble(elem.Value));
+                    times.Add(Convert.ToDouble(elem.Value, System.Globalization.CultureInfo.InvariantCulture));
 
 				elem = sample.Element("RawValues");
 				if ( elem != null )
