@@ -140,7 +140,7 @@ namespace Gardezo.CaaCore
                             await ReferenceSyncAsync(SYNC_TARGET_ACCURACY_FAST_ms, SYNC_ADJUSTMENT_FACTOR, caas, cancellationToken);
                             break;
                         }
-                        catch (TaskCanceledException)
+                        catch (OperationCanceledException)
                         {
                             // Cancellation returns quietly, but the finally block still raises
                             // Synced.
@@ -163,7 +163,7 @@ namespace Gardezo.CaaCore
                             await ReferenceSyncAsync(SYNC_TARGET_ACCURACY_SLOW_ms, SYNC_ADJUSTMENT_FACTOR, caas, cancellationToken);
                             break;
                         }
-                        catch (TaskCanceledException)
+                        catch (OperationCanceledException)
                         {
                             return;
                         }
@@ -174,6 +174,10 @@ namespace Gardezo.CaaCore
                         }
                     }
                 }
+
+                // A loop left by cancellation has not synced, so the devices keep the empty id.
+                if (cancellationToken.IsCancellationRequested)
+                    return;
 
                 // The sync time and the clock table are set only after success; drift elapsed time
                 // is measured from here.
