@@ -112,6 +112,8 @@ namespace Gardezo.FtdiSharp
             // again. The flag is a plain bool, not taken under the lock.
             if (m_scanning) return m_usbDevices.Count;
             m_scanning = true;
+            try
+            {
 
             Console.WriteLine("Starting USB scan");
             
@@ -219,6 +221,11 @@ namespace Gardezo.FtdiSharp
             Console.WriteLine("USB scan complete");
 
             return m_usbDevices.Count;
+            }
+            finally
+            {
+                m_scanning = false;
+            }
         }
 
         #region Event handlers
