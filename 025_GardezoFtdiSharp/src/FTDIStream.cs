@@ -85,16 +85,18 @@ namespace Gardezo.FtdiSharp
             {
                 if (offset != 0)
                 {
-                    var tempData = new byte[count];
-                    Array.Copy(buffer, offset, tempData, 0,  count);
-                    // A nonzero offset copies count bytes starting at offset and sends them; count
-                    // itself is passed unchanged.
-                    FTUSB.Write(tempData, (uint)count, ref bytesWritten);
+                    var tempData = new byte[count - tempCount];
+                    Array.Copy(buffer, offset, tempData, 0,  count - tempCount);
+                    // A nonzero offset copies the bytes still unwritten, starting at offset, and
+                    // sends them.
+                    FTUSB.Write(tempData, (uint)(count - tempCount), ref bytesWritten);
                 }
                 else
                 {
-                    FTUSB.Write(buffer, (uint)count, ref bytesWritten);
+                    FTUSB.Write(buffer, (uint)(count - tempCount), ref bytesWritten);
                 }
+                if (bytesWritten == 0)
+                    throw new IOException("No bytes were written to the device.");
                 tempCount += (int)bytesWritten;
                 offset += (int)bytesWritten;
             }
