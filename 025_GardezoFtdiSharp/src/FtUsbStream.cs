@@ -182,6 +182,12 @@ namespace Gardezo.FtdiSharp
 					// A driver error abandons the rest of the buffer without telling the caller.
 					return;
 				}
+
+				if (bytesWritten == 0)
+				{
+					// A timed out chunk with nothing written abandons the rest of the buffer too.
+					return;
+				}
 			}
 		}
 
