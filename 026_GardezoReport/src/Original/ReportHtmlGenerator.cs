@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Globalization;
+using System.Net;
 using NodaTime;
 using System.IO;
 using iTextSharp.text.pdf;
@@ -116,7 +117,7 @@ namespace Gardezo.Report.Original
 
          if (!string.IsNullOrEmpty(reportModel.Company))
          {
-            html.AppendFormat("<h4><center>{0}</center></h4>\n", reportModel.Company);
+            html.AppendFormat("<h4><center>{0}</center></h4>\n", WebUtility.HtmlEncode(reportModel.Company));
          }
 
          html.AppendFormat("<h3>{0}</h3>\n", Strings.T("Report_SiteDetails").ToUpper());
@@ -127,7 +128,7 @@ namespace Gardezo.Report.Original
          html.AppendFormat("<th>{0}</th>", Strings.T("Feeder"));
          html.AppendFormat("<th>{0}</th></tr>\n", Strings.T("Operator"));
          
-         html.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>\n", reportModel.Site??  Strings.T("Report_SiteNotSet"), reportModel.Sector??  Strings.T("Report_SectorNotSet"), reportModel.Feeder?? Strings.T("Report_FeederNotSet"), reportModel.Operator ?? Strings.T("Report_OperatorNotSet"));
+         html.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>\n", WebUtility.HtmlEncode(reportModel.Site)??  Strings.T("Report_SiteNotSet"), WebUtility.HtmlEncode(reportModel.Sector)??  Strings.T("Report_SectorNotSet"), WebUtility.HtmlEncode(reportModel.Feeder)?? Strings.T("Report_FeederNotSet"), WebUtility.HtmlEncode(reportModel.Operator) ?? Strings.T("Report_OperatorNotSet"));
    
          html.Append("</table>\n");
          
@@ -135,7 +136,7 @@ namespace Gardezo.Report.Original
          {
             html.Append("<table border=\"3\" width=\"60%\" >\n");
             html.AppendFormat("<tr style=\"text-align:center\"><th>{0}</th></tr>\n", Strings.T("Remarks"));
-            html.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td></tr>\n", reportModel.Remarks);
+            html.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td></tr>\n", WebUtility.HtmlEncode(reportModel.Remarks));
             html.Append("</table>\n");
          }
 
@@ -195,7 +196,7 @@ namespace Gardezo.Report.Original
                html.AppendFormat("<th>{0}</th>", Strings.T("PeakPIM"));
                html.AppendFormat("<th>{0}</th></tr>\n", Strings.T("Result"));
 
-               foreach (Result measurement in test.Results)
+               foreach (Result measurement in test.Results ?? Enumerable.Empty<Result>())
                {
                   string descriptionHtml;
 
@@ -210,7 +211,7 @@ namespace Gardezo.Report.Original
 
                   string zonedTimestampString = Instant.FromDateTimeUtc(measurement.Time).InZone(timeZone).ToString("yyyy-MM-dd\nHH:mm", culture.DateTimeFormat);
 
-                  html.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1:yyyy-MMMM-dd HH:mm}</td><td>{2:0.0}<br/>{3:0.0}</td>", measurement.Description, zonedTimestampString, measurement.P1_dBm, measurement.P2_dBm);
+                  html.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1:yyyy-MMMM-dd HH:mm}</td><td>{2:0.0}<br/>{3:0.0}</td>", WebUtility.HtmlEncode(measurement.Description), zonedTimestampString, measurement.P1_dBm, measurement.P2_dBm);
 
                   if (RLCount == 2)
                   {
