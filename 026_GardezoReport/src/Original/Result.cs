@@ -49,12 +49,12 @@ namespace Gardezo.Report.Original
 			{
 				// A stored description is used only when there are no tags; otherwise one is built
 				// from the tags and location.
-				if (!string.IsNullOrEmpty(m_description) && Tags.Count == 0)
+				if (!string.IsNullOrEmpty(m_description) && (Tags == null || Tags.Count == 0))
 				{
 					return m_description;
 				}
 				System.Text.StringBuilder description = new System.Text.StringBuilder();
-				description.Append(string.Join(" ", Tags));
+				description.Append(string.Join(" ", Tags ?? new List<string>()));
 				if (Location != null)
 				{
 					if (description.Length > 0)
