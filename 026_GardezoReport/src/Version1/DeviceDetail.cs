@@ -38,7 +38,7 @@ namespace Gardezo.Report.Version1
 
 		public override int GetHashCode()
 		{
-			return SoftwareVersions.GetHashCode() + CalibrationDueDate.GetHashCode();
+			return (SoftwareVersions == null ? 0 : SoftwareVersions.GetHashCode()) + (CalibrationDueDate == null ? 0 : CalibrationDueDate.GetHashCode());
 		}
 	}
 }
