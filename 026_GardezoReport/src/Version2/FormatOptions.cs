@@ -47,6 +47,7 @@ namespace Gardezo.Report.Version2
                 (this.TimeUnit             == f.TimeUnit            ) &&
                 (this.PowerUnit            == f.PowerUnit           ) &&
                 (this.LossGainUnit         == f.LossGainUnit        ) &&
+                (this.PIMUnit              == f.PIMUnit             ) &&
                 (this.NullValueLabel       == f.NullValueLabel      ) &&
                 (this.DecimalPlaces        == f.DecimalPlaces       ) &&
                 (this.TimeZone             == f.TimeZone            ) &&
