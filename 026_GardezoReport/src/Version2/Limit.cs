@@ -82,7 +82,7 @@ namespace Gardezo.Report.Version2
             {
                 case LimitType.Minimum  : return this.Reference.HasValue;
                 case LimitType.Maximum  : return this.Reference.HasValue;
-                case LimitType.Ripple   : return this.Tolerance.HasValue;
+                case LimitType.Ripple   : return this.Ripple.HasValue;
                 case LimitType.Tolerance: return this.Reference.HasValue && this.Tolerance.HasValue;
             }
             return false;
