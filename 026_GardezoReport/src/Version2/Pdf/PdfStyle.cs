@@ -362,10 +362,10 @@ namespace Gardezo.Report.Version2.Pdf
 			{
 				phrase.Add(Chunk.Newline);
 				// N6 uses the current thread culture, so the shown coordinates may use a comma as
-				// the decimal separator. The link below uses default formatting, which also
-				// follows that culture.
+				// the decimal separator. The link below is formatted with the invariant culture,
+				// so it always uses a dot.
 				var chunk = new Chunk(String.Format("({0:N6},{1:N6})", location.Latitude, location.Longitude), Subscript);
-                chunk.SetAction(new PdfAction(String.Format("http://maps.google.com/?q={0}%2C{1}", location.Latitude, location.Longitude)));
+                chunk.SetAction(new PdfAction(String.Format(CultureInfo.InvariantCulture, "http://maps.google.com/?q={0}%2C{1}", location.Latitude, location.Longitude)));
 				phrase.Add(chunk);
 			}
             return phrase;
