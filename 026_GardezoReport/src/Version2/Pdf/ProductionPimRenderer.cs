@@ -63,7 +63,7 @@ namespace Gardezo.Report.Version2.Pdf
     }
 
     /// <summary>
-    /// Drops the Response column, not the P1/P2 column, when no test in the group has a measured P1
+    /// Drops the P1/P2 column when no test in the group has a measured P1
     /// or P2; GetTestData detects this by a column count of 4.
     /// </summary>
     protected override Tuple<object[], float[]> GetTestColumns(State state, PdfStyle style, StringFormatter sf, List<TestPoint> testPoints)
@@ -80,7 +80,7 @@ namespace Gardezo.Report.Version2.Pdf
       // all five columns.
       if (testPoints.Find(t => t is Test && ((Test)t).Results.Find(r => r.P1_dBm.HasValue || r.P2_dBm.HasValue) != null) == null)
       {
-        titles.RemoveAt(1);
+        titles.RemoveAt(2);
       }
       return new Tuple<object[], float[]>(
         titles.ToArray(),
@@ -128,13 +128,12 @@ namespace Gardezo.Report.Version2.Pdf
         sf.T("Threshold"),
         sf.T("Result")
       };
-      // Eleven widths against ten titles; index 6 is removed alongside title 6 when no powers were
+      // One width per title; index 6 is removed alongside title 6 when no powers were
       // measured.
       var widths = new List<float>
       {
         0.5f,
-        0f,
-        5f,
+        0.5f,
         0.5f,
         1.16f,
         0.6f,
