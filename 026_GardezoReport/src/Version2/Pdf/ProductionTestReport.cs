@@ -209,13 +209,12 @@ namespace Gardezo.Report.Version2.Pdf
           {
             maxStimulus = state.F2_kHz.FirstOrDefault().End;
           }
-          // The first test always sets maxP1, so if its setpoint is null the null-forgiving Value
-          // throws.
-          if (!maxP1.HasValue || (state.P1SP_dBm.HasValue && state.P1SP_dBm.Value > maxP1.Value))
+          // Tests without a setpoint are skipped, so the maximum comes only from set values.
+          if (state.P1SP_dBm.HasValue && (!maxP1.HasValue || state.P1SP_dBm.Value > maxP1.Value))
           {
             maxP1 = state.P1SP_dBm!.Value;
           }
-          if (!maxP2.HasValue || (state.P2SP_dBm.HasValue && state.P2SP_dBm.Value > maxP2.Value))
+          if (state.P2SP_dBm.HasValue && (!maxP2.HasValue || state.P2SP_dBm.Value > maxP2.Value))
           {
             maxP2 = state.P2SP_dBm!.Value;
           }
