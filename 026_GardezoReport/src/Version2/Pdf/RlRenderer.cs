@@ -84,8 +84,10 @@ namespace Gardezo.Report.Version2.Pdf
 
 			if (state.Limits.Count == 0)
 			{
-				// With no limits only the sweep range is written, even when the header also gets a
-				// band column.
+				// With no limits the band is written when the header gets a band column, then the
+				// sweep range.
+				if (ShowBandColumn( state ))
+					values.Add(state.Band);
 				values.Add(sf.FormatRxFrequency(null, state, null));
 			}
 			else
