@@ -101,8 +101,8 @@ namespace Gardezo.Report.Version2.Pdf
 			PointD? maxPIM = test.Results.FirstOrDefault(r => r.MeasurementType == MeasurementType.Power)?.Maximum;  
 			PointD? maxRL = test.Results.FirstOrDefault(r => r.MeasurementType == MeasurementType.LossGain)?.Maximum; 
 
-			// With neither peak present, the branch shows RL and GetTestData would dereference a
-			// null peakRL.
+			// With neither peak present, the branch shows RL; GetTestData leaves that cell empty
+			// when the test has no RL result.
 			if( maxPIM == null )
 				return new Tuple<object[], float[]>(new object[] { sf.T("Time"), sf.T("PeakRL") }, null);
 			else if( maxRL == null )
@@ -117,6 +117,9 @@ namespace Gardezo.Report.Version2.Pdf
 			TestResult peakRL = test.Results.FirstOrDefault(r => r.MeasurementType == MeasurementType.LossGain);
 			PointD? maxPIM = peakPIM?.Maximum;
 			PointD? maxRL = peakRL?.Maximum;
+
+			if( maxPIM == null && peakRL == null )
+				return new object[] { sf.FormatDateTime( test.Time, " "), String.Empty };
 
 			if( maxPIM == null )
 				return new object[] { sf.FormatDateTime( test.Time, " "), String.Format( "{0}\n{1}", sf.FormatRefCo( maxRL, peakRL.Unit, state.TestType, peakRL.Unit, true ), sf.FormatDistance( maxRL ) ) };
