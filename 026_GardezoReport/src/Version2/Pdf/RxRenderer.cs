@@ -370,9 +370,9 @@ namespace Gardezo.Report.Version2.Pdf
 
         protected override object[,] GetTestData_Landscape(State state, PdfStyle style, StringFormatter sf, Test test, object[] columns)
         {
-            // One row per limit, with at least one row when there are none; shared values such as
+            // One row per limit that has a result, with at least one row; shared values such as
             // time and tones fill only row 0.
-            int rows = Math.Max(1, state.Limits.Count);
+            int rows = Math.Max(1, Math.Min(state.Limits.Count, test.Results.Count));
             // This count must match the columns built in GetTestColumns_Landscape, or writes into
             // data will go out of range. For example, no limits, a band and tones gives 1 + 2 + 3
             // = 6, which is time, band, sweep, two tone columns and peak.
@@ -442,7 +442,7 @@ namespace Gardezo.Report.Version2.Pdf
             else
             {
                 int firstCol = col;
-                for (; i < state.Limits.Count; i++)
+                for (; i < state.Limits.Count && i < test.Results.Count; i++)
                 {
                     // Each limit row starts again at the first per-limit column.
                     col = firstCol;
@@ -459,9 +459,8 @@ namespace Gardezo.Report.Version2.Pdf
                     );
                 }
 
-                // After the loop, col points at the last spare column, so pass/fail goes in row 0
-                // only.
-                data[0, col] = new Phrase(sf.FormatPassFailString(test.Results, true), style.H1);
+                // Pass/fail goes in the last column, in row 0 only.
+                data[0, cols - 1] = new Phrase(sf.FormatPassFailString(test.Results, true), style.H1);
             }
 
             return data;
