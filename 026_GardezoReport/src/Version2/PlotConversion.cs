@@ -88,7 +88,10 @@ namespace Gardezo.Report.Version2
                         }
                         catch { }
                     }
-                    traces.Add(trace);
+                    if (trace.Points.Count > 0)
+                    {
+                        traces.Add(trace);
+                    }
                 }
             }
 
@@ -186,8 +189,8 @@ namespace Gardezo.Report.Version2
                     points.Add(p.X, new ComplexNumber(p.Y, 0));
                 }
 
-                // Min and Max throw on an empty trace. A title block with no points therefore
-                // stops the whole read.
+                // Min and Max throw on an empty trace. A title block with no points is therefore
+                // not added to the traces above.
                 var xRange = new Range(trace.Points.Min(p => p.X), trace.Points.Max(p => p.X));
                 var yRange = new Range(trace.Points.Min(p => p.Y), trace.Points.Max(p => p.Y));
 
