@@ -31,7 +31,7 @@ namespace Gardezo.Report.Version2
 
         /// <summary>
         /// Time is stored as passed; its DateTimeKind is not changed here, but GenerateLabels
-        /// treats it as UTC.
+        /// converts it to UTC, as Serialize does.
         /// </summary>
         public TestPoint(Guid id, IDictionary<string, string> assets, DateTime time, Location location, string comment, IEnumerable<string> tags) : base(id, assets)
         {
@@ -102,11 +102,11 @@ namespace Gardezo.Report.Version2
                 try
                 {
                     displayZone = DateTimeUtil.GetTimeZoneFromID(format.TimeZone);
-                    labels[Label.Time] = Instant.FromDateTimeUtc(Time.Value).InZone(displayZone).ToString("yyyy-MM-dd HH:mm", format.Culture.DateTimeFormat);
+                    labels[Label.Time] = Instant.FromDateTimeUtc(Time.Value.ToUniversalTime()).InZone(displayZone).ToString("yyyy-MM-dd HH:mm", format.Culture.DateTimeFormat);
                 }
                 catch
                 {
-                    labels[Label.Time] = string.Format(@"{0} (UTC)", Instant.FromDateTimeUtc(Time.Value).InUtc().ToString("yyyy-MM-dd HH:mm", format.Culture.DateTimeFormat));
+                    labels[Label.Time] = string.Format(@"{0} (UTC)", Instant.FromDateTimeUtc(Time.Value.ToUniversalTime()).InUtc().ToString("yyyy-MM-dd HH:mm", format.Culture.DateTimeFormat));
                 }
             }
             if (Location != null)
