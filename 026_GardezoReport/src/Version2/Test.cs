@@ -66,7 +66,7 @@ namespace Gardezo.Report.Version2
             Results.AddRange(element.Elements("Results").Elements().Select(el => new TestResult(el)));
             PowerMeasurementResults.Clear();
             foreach (var parameterValue in element.Elements("PowerMeasurementResults"))
-                PowerMeasurementResults.Add(Convert.ToDouble(parameterValue.Value));
+                PowerMeasurementResults.Add(Convert.ToDouble(parameterValue.Value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Gardezo.Report.Version2
                             // below the current peak is skipped, and so is one with no Maximum
                             // while a peak is already set. The first trace is always taken, even
                             // if its Maximum is null.
-                            if (result.Maximum.HasValue && trace.Maximum.HasValue && !(trace.Maximum.Value.Y > result.Maximum.Value.Y))
+                            if (result.Maximum.HasValue && (!trace.Maximum.HasValue || !(trace.Maximum.Value.Y > result.Maximum.Value.Y)))
                                 continue;
 
                             // PIM or time domain
@@ -373,9 +373,9 @@ namespace Gardezo.Report.Version2
             var strings = new List<string>();
             for (var i = 0; i < limits.Count; i++)
             {
-                // Limits and Results are paired by index, so results must be at least as long as
-                // limits. Limit i is reported with the Pass flag of result i.
-                var result = results[i];
+                // Limits and Results are paired by index. Limit i is reported with the Pass flag
+                // of result i, and a limit with no matching result shows no Pass/Fail text.
+                var result = i < results.Count ? results[i] : null;
                 var limit = limits[i];
                 var b = new StringBuilder();
 
@@ -479,7 +479,7 @@ namespace Gardezo.Report.Version2
                     b.Append(freqUnit.ConvertAndFormat(limit.Range, inFreqUnit, GetDecimalPlaces(freqUnit, format), format.T, format.Culture));
                 }
 
-                if (result.Pass.HasValue)
+                if (result != null && result.Pass.HasValue)
                     b.AppendFormat(" ({0})", result.Pass.Value ? format.T("Pass") : format.T("Fail"));
 
                 strings.Add(b.ToString());
