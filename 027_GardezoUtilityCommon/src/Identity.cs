@@ -357,6 +357,7 @@ namespace Gardezo.UtilityCommon
 			if (payload.ValidTo - DateTime.UtcNow < TimeSpan.FromSeconds(60)) { // Access token expired or expiring soon
 				var refresh = await Authenticator.RefreshToken(m_refreshToken);
 				AccessToken = refresh.AccessToken ?? m_accessToken;
+				RefreshToken = refresh.RefreshToken ?? m_refreshToken;
 			}
 			// The header is set on every call, even without a refresh, so a token restored from
 			// JSON is also sent on the shared client.
@@ -523,7 +524,7 @@ namespace Gardezo.UtilityCommon
 			var userPermissions = new HashSet<UserPermission>((identityPair["userPermissions"] ?? new JArray()).TrySelect(t => t.ToEnum<UserPermission>(), _ => { })!);
 			var devicePreviewFeatures = ((JObject?)identityPair["devicePreviewFeatures"])?.Properties().ToDictionary(p => p.Name, p => new HashSet<Feature>(p.Value.TrySelect(t => t.ToEnum<Feature>(), _ => { })!) as ISet<Feature>);
 			var devicePurchasedFeatures = ((JObject?)identityPair["devicePurchasedFeatures"])?.Properties().ToDictionary(p => p.Name, p => new HashSet<Feature>(p.Value.TrySelect(t => t.ToEnum<Feature>(), _ => { })!) as ISet<Feature>);
-			var appVersions = ((JObject?)identityPair["appVersions"])?.Properties().ToDictionary(p => p.Name, p => p.Value.ToString());
+			var appVersions = ((JObject?)identityPair["appVersions"])?.Properties().ToDictionary(p => p.Name, p => p.Value.ToString()) ?? new Dictionary<string, string>();
 			// lastUpdate is required and throws if it is absent. This keeps the 31-day expiry from
 			// counting against a missing date.
 			var lastUpdate = identityPair["lastUpdate"]!.ToObject<DateTime>();
