@@ -22,19 +22,22 @@ namespace Gardezo.Platform
             var midpowerdb = (power.Min() + power.Max()) / 2;
 
             int i;
-            // The scan starts at 1 so that i - 1 is always valid. If no point reaches the level, i
-            // ends at Length and frequency[i] throws, but the maximum always reaches it, so the
-            // loop always stops.
+            // The scan starts at 1 so that i - 1 is always valid. If only the first point reaches
+            // the level, i ends at Length and is set back to 1, so the crossing after the first
+            // point is used.
             for(i = 1; i < frequency.Length; ++i)
             {
                 if(power[i] >= midpowerdb)
                     break;
             }
+            if(i == frequency.Length)
+                i = 1;
             var xaLow = Interpolate(frequency[i - 1], power[i - 1], frequency[i], power[i], midpowerdb);
 
             int j;
-            // This scans down from the second-to-last point so that j + 1 is always in range; the
-            // maximum guarantees a stop at 0 or above.
+            // This scans down from the second-to-last point so that j + 1 is always in range; if
+            // only the last point reaches the level, j ends at -1 and is set to the second-to-last
+            // point.
             for(j = frequency.Length - 2; j >= 0; j--)
             {
                 if(power[j] >= midpowerdb)
@@ -42,6 +45,8 @@ namespace Gardezo.Platform
             }
             // The points are passed high-first, so the interpolation runs from the outer point
             // back toward the passband.
+            if(j < 0)
+                j = frequency.Length - 2;
             var xaHigh = Interpolate(frequency[j + 1], power[j + 1], frequency[j], power[j], midpowerdb);
 
             return (xaLow + xaHigh) / 2;
