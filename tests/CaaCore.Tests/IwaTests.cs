@@ -60,4 +60,22 @@ public class IwaTests
             await caa.DisconnectAsync();
         }
     }
+
+    [Fact]
+    public async Task CheckingPowerOfAConnectedIwaLeavesItsSessionAnswering()
+    {
+        var id = SimulatedAnalyser.NextIdentifier();
+        var device = new SimulatedIwa(id) { Calibration = CalibrationFile() };
+        var caa = await SimulatedAnalyser.ConnectAsync(id, DeviceType.Iwa, device.Listen);
+        var client = Assert.IsType<Iwa>(caa).Client;
+        try
+        {
+            Assert.True(await client.CheckPowerAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal("7654321", await client.GetSerialNumberAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            await caa.DisconnectAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        }
+    }
 }
