@@ -53,4 +53,24 @@ public class SyncerTests
             await caaB.DisconnectAsync();
         }
     }
+
+    [Fact]
+    public async Task SyncCancelledBeforeItStartsLeavesTheDevicesUnsynced()
+    {
+        var a = new SimulatedAnalyser();
+        var b = new SimulatedAnalyser();
+        var caaA = await a.ConnectAsync();
+        var caaB = await b.ConnectAsync();
+        try
+        {
+            await Syncer.SyncAsync(new List<Caa> { caaA, caaB }, new CancellationToken(true)).WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(Guid.Empty.ToByteArray(), a.Device.SyncGuid);
+            Assert.Equal(Guid.Empty.ToByteArray(), b.Device.SyncGuid);
+        }
+        finally
+        {
+            await caaA.DisconnectAsync();
+            await caaB.DisconnectAsync();
+        }
+    }
 }
