@@ -53,4 +53,26 @@ public class UtilityTests
         Assert.Equal(3, average.Count);
         Assert.Equal(5m, average.Average);
     }
+
+    [Fact]
+    public void SavedSweepReadsItsFrequenciesAndTimesUnderACommaDecimalCulture()
+    {
+        const string xml = "<SweepData><Sample><Frequency_kHz>1500000.5</Frequency_kHz><Time_ms>12.5</Time_ms></Sample></SweepData>";
+        var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = comma;
+        try
+        {
+            var data = new SweepData();
+            data.Read(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
+            Assert.Equal(new[] { 1500000.5 }, data.Frequencies_kHz);
+            Assert.Equal(new[] { 12.5 }, data.Times_ms);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
 }
