@@ -113,4 +113,26 @@ public class CalibrationMathsTests
         Assert.False(data.AddPoint(2000, few, LoInjectionSide.High));
         Assert.Null(data.GetMeasuredConstants(2000, LoInjectionSide.High));
     }
+
+    [Fact]
+    public void ReferencePlaneFileReadIntoDataAlreadyUsedGivesTheNewCorrection()
+    {
+        var std = new Dictionary<OslStandard, ComplexNumber> { [OslStandard.Open] = new(1, 0), [OslStandard.Short] = new(-1, 0), [OslStandard.Load] = new(0, 0) };
+        var measured = std.ToDictionary(kv => kv.Key, kv => Measure(kv.Value));
+        var data = new CaaReferencePlaneData();
+        data.AddPoint(1000, std, measured, LoInjectionSide.LO_ABOVE_RF);
+        data.AddPoint(3000, std, measured, LoInjectionSide.LO_ABOVE_RF);
+        var dut = new ComplexNumber(0.3, -0.2);
+        AssertClose(dut, data.GetReflectionCoefficient(2000, Measure(dut), LoInjectionSide.LO_ABOVE_RF));
+
+        // A new calibration at the same frequencies, of a port with no error, read into it.
+        var ideal = new CaaReferencePlaneData();
+        ideal.AddPoint(1000, std, std, LoInjectionSide.LO_ABOVE_RF);
+        ideal.AddPoint(3000, std, std, LoInjectionSide.LO_ABOVE_RF);
+        var stream = new MemoryStream();
+        ideal.Write(stream);
+        stream.Position = 0;
+        data.Read(stream);
+        AssertClose(Measure(dut), data.GetReflectionCoefficient(2000, Measure(dut), LoInjectionSide.LO_ABOVE_RF), 1e-6);
+    }
 }
