@@ -175,6 +175,14 @@ namespace Gardezo.CaaCore.IvaProtoMan
         {
             _UserClose = false;
             _ActiveOpen = activeOpen;
+            _RxState = RxState.DetectSynch;
+            _RxPos = 0;
+            _EscapePending = false;
+            _MsgQueue = null;
+            _ReadyToSendData = false;
+            _ReadyToSendAck = false;
+            _RetransmissionTimerEnabled = false;
+            _OpenCloseResetEvent.Reset ();
             _Stop = false;
             // A new thread is created on every open. Close joins it and clears _MainThread, so
             // Open must not be called while a previous thread is still running.
