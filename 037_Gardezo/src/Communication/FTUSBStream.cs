@@ -147,6 +147,9 @@ namespace Gardezo.Communication
                 {
                     break;
                 }
+                // A timed out chunk with nothing written stops the loop too.
+                if (bytesWrittenSegment == 0)
+                    break;
                 bytesWrittenTotal += bytesWrittenSegment;
             }
         }
