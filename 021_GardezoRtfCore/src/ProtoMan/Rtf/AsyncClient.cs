@@ -90,13 +90,13 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 		/// <returns>True if any RTF module is ready.</returns>
 		public Task<bool> CheckPowerAsync()
 		{	return Task.Run(async () =>
-			{	_Core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
+			{	// Uses a Core of its own, so _Core and the requests that rely on it are left
+				// untouched.
+				Core core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null));
 
-				// Unlike OpenAsync, no Closed or MessageReceived handlers are attached to this
-				// core, so request calls made after this alone would never be woken by a reply.
 				await _Semaphore.WaitAsync().ConfigureAwait(false);
 				try
-				{	return _Core.CheckPower();
+				{	return core.CheckPower();
 				}
 				finally
 				{	_Semaphore.Release();
