@@ -675,7 +675,13 @@ namespace Gardezo.RtfCore
                 }
             }
 
-            m_rtf.Receiver.ModeControl = modeControl;
+            try
+            {
+                m_rtf.Receiver.ModeControl = modeControl;
+            }
+            catch
+            {
+            }
             // Cleared before Stopped fires, so a handler may start a new sweep from inside
             // OnStopped.
             m_sweeping = false;
