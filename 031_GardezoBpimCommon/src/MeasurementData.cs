@@ -90,6 +90,14 @@ namespace Gardezo.BpimCommon
                 EnhancedPoints.Clear();
                 PronyPoints.Clear();
                 RtfSweepPoints.Clear();
+                // Products that the new metadata no longer holds belong to the previous
+                // measurement; a reset that keeps the metadata keeps their peaks, which the modes
+                // read afterwards.
+                var products = new HashSet<Product>(m.Metadata.Values.Select(md => md.Product));
+                foreach (Product product in Peak.Keys.Where(p => !products.Contains(p)).ToList())
+                    Peak.Remove(product);
+                foreach (Product product in Lead.Keys.Where(p => !products.Contains(p)).ToList())
+                    Lead.Remove(product);
                 PeakRL = null;
                 SpectrumPeak = null;
                 SpectrumLead = null;
