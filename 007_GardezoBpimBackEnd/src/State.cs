@@ -81,7 +81,15 @@ namespace Gardezo.BpimBackEnd
 
         public void Close()
         {
-            lock (m_lock) { m_fileName = null; }
+            lock (m_lock)
+            {
+                // A save still pending would find no file name, so it is written now.
+                if (!string.IsNullOrEmpty(m_fileName) && Volatile.Read(ref m_ignoreChanges) != 0)
+                {
+                    try { Export(m_fileName); } catch (System.Exception) { }
+                }
+                m_fileName = null;
+            }
         }
 
         public void Import(string fileName)
