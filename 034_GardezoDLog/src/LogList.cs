@@ -16,8 +16,8 @@ public class LogList<T>
     /// </summary>
     private readonly Dictionary<string, T> m_fields;
     /// <summary>
-    /// One entry per Add call, parallel to the field keys; the indexer setter never touches this
-    /// list.
+    /// One entry per Add call, parallel to the field keys; the indexer setter adds a new field
+    /// through Add.
     /// </summary>
     private readonly List<DataType> m_types;
     private readonly DataType m_defaultType;
@@ -49,9 +49,13 @@ public class LogList<T>
     public T this[string index]
     {
         get => m_fields[index];
-        // Setting an unknown field adds it to the dictionary without adding a type, after which
-        // Fields and Types differ in length.
-        set => m_fields[index] = value;
+        set
+        {
+            if (m_fields.ContainsKey(index))
+                m_fields[index] = value;
+            else
+                Add(index, value);
+        }
     }
 
     /// <summary>
