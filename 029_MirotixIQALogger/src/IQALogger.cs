@@ -77,6 +77,13 @@ namespace Mirotix.IQALogger
             this.m_iqa.Receiver.LO1.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Receiver.LO2.Info -= new Synth.InfoEventHandler(this.OnSynthInfo);
             this.m_iqa.Sweeper.Info -= new Mirotix.IQACore.Sweeping.Sweeper.InfoEventHandler(this.OnSweepInfo);
+            try
+            {
+                m_iqa.Ranger.Info -= new Ranger.InfoEventHandler(this.OnRangerInfo);
+            }
+            catch (System.InvalidOperationException)
+            {
+            }
         }
 
         private void OnIQAInfo(Object sender, IQAInfo info)
