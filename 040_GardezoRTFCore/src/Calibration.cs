@@ -858,10 +858,7 @@ namespace Gardezo.RTFCore
                 {
                     foreach (double f in m_data[mode].Keys)
                     {
-                        // The frequency is truncated to a whole MHz for printing and for the
-                        // lookup, so a key with a fractional part is looked up under its whole-MHz
-                        // value.
-                        ushort freq = (ushort)f;
+                        double freq = f;
                         for (int powerIndex = 0; powerIndex < m_powers[mode].Count; powerIndex++)
                             s.WriteLine("{0}\t{1}\t{2}\t{3}",
                                 mode, freq, m_powers[mode][powerIndex],
@@ -885,9 +882,7 @@ namespace Gardezo.RTFCore
                     ReadOnlyCollection<double> powers = other.GetPowers(mode);
                     foreach (double d in m_data[mode].Keys)
                     {
-                        // Frequencies are matched after truncation to whole MHz, which is the same
-                        // key form Dump uses.
-                        ushort f = (ushort)d;
+                        double f = d;
                         if (!others.ContainsKey(f) || // Compare contents of double arrays
                             m_powers[mode].Count != powers.Count)
                             return false;
@@ -1011,9 +1006,7 @@ namespace Gardezo.RTFCore
                 s.WriteLine("\nReference Receiver\nFrequency (MHz)\tPower (dBm)\tRSSI");
                 foreach (double f in m_data.Keys)
                 {
-                    // Truncated to whole MHz for printing and lookup, the same as in
-                    // PriRxData.Dump.
-                    ushort freq = (ushort)f;
+                    double freq = f;
                     for (int powerIndex = 0; powerIndex < m_powers.Count; powerIndex++)
                         s.WriteLine("{0}\t{1}\t{2}",
                             freq, m_powers[powerIndex],
@@ -1032,9 +1025,8 @@ namespace Gardezo.RTFCore
                 ReadOnlyCollection<double> powers = other.GetPowers();
                 foreach (double d in m_data.Keys)
                 {
-                    // Compares under the whole-MHz key, with the power lists compared element by
-                    // element.
-                    ushort f = (ushort)d;
+                    // The power lists are compared element by element.
+                    double f = d;
                     if (!others.ContainsKey(f) || // Compare contents of double arrays
                         m_powers.Count != powers.Count)
                         return false;
