@@ -660,7 +660,7 @@ namespace Gardezo.RTFCore
         {
             lock (m_powerLock)
             {
-                PowerState currentPower = PowerStatus;
+                PowerState currentPower = inf.Voltage12V <= 8000 ? PowerState.Off : PowerState.On;
                 if (m_prevPower != currentPower)
                 {
                     PowerChanged?.Invoke(this, currentPower);
@@ -904,6 +904,7 @@ namespace Gardezo.RTFCore
                 count++;
                 if (count >= fileData.Data.Length)
                 {
+                    fileData.EndBlock = i == (buffer.Length - 1);
                     m_client.SendData(fileData);
                     fileData.Offset += (uint)count;
                     count = 0;
