@@ -138,12 +138,11 @@ namespace Gardezo.RTFCore
         }
 
         /// <summary>
-        /// The hash is per reference, so two equal instances usually hash differently and will not
-        /// match as dictionary or set keys.
+        /// Hashes the ten flags, so two equal instances give the same hash.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ToString().GetHashCode();
         }
     }
 }
