@@ -53,6 +53,21 @@ public class CalibrationTests : IDisposable
     }
 
     [Fact]
+    public void AFractionalMhzFrequencyComparesAndDumps()
+    {
+        var cal = Make();
+        cal.PriRx.AddPoint(RtfMode.PIM_1, 1900500, -100.0, 130);
+        cal.RefRx.AddPoint(1900500, -50.0, 210);
+        var read = new Calibration();
+        read.Open(cal.Save(Path.Combine(m_dir, "half.rcf")));
+        var file = Path.Combine(m_dir, "half.txt");
+
+        Assert.True(cal.Equals(read));
+        read.Dump(file);
+        Assert.Contains("PIM_1\t1900.5\t-100\t130", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void OpenRefusesAFileOfAnotherType()
     {
         var file = new FileInfo(Path.Combine(m_dir, "other.rcf"));
