@@ -64,11 +64,12 @@ namespace Gardezo.AisgLibrary.Internal.Hdlc
 			            if ( data[i] == HDLCConstants.HDLC_FLAG )
 			            {
 				            // Four bytes is the smallest useful frame: address, control and a
-				            // two-byte CRC. A flag on an empty buffer also lands here, so
-				            // back-to-back flags are treated as a short frame.
+				            // two-byte CRC. A flag on an empty buffer also lands here: that is a
+				            // frame's own opening flag after a closing flag, not an error.
 				            if ( _StoredData.Length < 4 )
 				            {
-					            _Log.LogErrorMessage( DateTime.Now, "HDLC Frame too short", "The receiver detected a frame which was too short to be a valid HDLC frame.", _StoredData.ToArray() );
+					            if ( _StoredData.Length > 0 )
+						            _Log.LogErrorMessage( DateTime.Now, "HDLC Frame too short", "The receiver detected a frame which was too short to be a valid HDLC frame.", _StoredData.ToArray() );
 
 					            ResetBuffer();
 					            // The state stays ReadingFrame because this closing flag may also
@@ -94,9 +95,8 @@ namespace Gardezo.AisgLibrary.Internal.Hdlc
 
 					            // Start waiting for the next frame
 					            ResetBuffer();
-					            // After a completed frame the receiver waits for a fresh opening
-					            // flag, so a shared closing and opening flag loses the next frame.
-					            _State = RXState.WaitForFlag;
+					            // The closing flag may also be the opening flag of the next frame.
+					            _State = RXState.ReadingFrame;
 				            }
 			            }
 			            else if ( data[i] == HDLCConstants.HDLC_ESCAPE )
