@@ -49,6 +49,26 @@ public class HdlcFrameTests
     }
 
     [Fact]
+    public void Receiver_keeps_a_frame_that_shares_its_opening_flag()
+    {
+        var log = new AISGLog();
+        var errors = new List<string>();
+        log.ErrorMessage += (_, title, _, _) => errors.Add(title);
+        var receiver = new FrameReceiver(log);
+        var frames = new List<byte[]>();
+        receiver.HDLCFrameReceived += (_, data) => frames.Add(data);
+
+        var second = new byte[] { 0x03, 0x73 };
+        // The second frame reuses the first one's closing flag; the third brings its own.
+        var stream = Hdlc.Encode(Frame).Concat(Hdlc.Encode(second).Skip(1)).Concat(Hdlc.Encode(Frame)).ToArray();
+        receiver.ProcessReceivedData(stream, stream.Length);
+
+        Assert.Equal(3, frames.Count);
+        Assert.Equal(second, frames[1].Take(frames[1].Length - 2));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void Xid_parameters_survive_a_round_trip()
     {
         var set = new ParameterSet();
