@@ -106,6 +106,18 @@ namespace Mirotix.AISG.Library.AISG11
 			else if ((int)AISG11ReturnCode.CommandCompleted != returnCode)
 				throw new AISGException(String.Format("Command failed: Invalid ReturnCode = {0}", returnCode));
 		}
+
+		/// <summary>
+		/// On a command timeout, releases a reply arriving now, then clears the awaited ID so a
+		/// later reply does not block the receive thread. Returns the exception to throw.
+		/// </summary>
+		protected AISGException CommandTimeout()
+		{
+			while (!Monitor.TryEnter(_MessageLock, 10)) _MessageEvent.Set();
+			_ResponseID = -1;
+			Monitor.Exit(_MessageLock);
+			return new AISGException("Command timeout.");
+		}
 		#endregion
 		
 		#region Public Methods
@@ -126,15 +138,7 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-					{
-						// Releases a reply arriving now, then clears the awaited ID so a later
-						// reply does not block the receive thread.
-						while (!Monitor.TryEnter(_MessageLock, 10)) _MessageEvent.Set();
-						_ResponseID = -1;
-						Monitor.Exit(_MessageLock);
-						throw new AISGException("Command timeout.");
-					}
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 					
 					ReadByte();	//command id
@@ -164,7 +168,7 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 
 					ReadByte();	//command id
@@ -211,7 +215,7 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 
 					ReadByte();	//command id
@@ -256,7 +260,7 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 
 					ReadByte();	//command id
@@ -326,7 +330,7 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 
 					ReadByte();	//command id
@@ -357,7 +361,7 @@ namespace Mirotix.AISG.Library.AISG11
 
 				try
 				{
-					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(CMD_TIMEOUT)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 
 					ReadByte();	//command id
@@ -459,7 +463,7 @@ namespace Mirotix.AISG.Library.AISG11
 				{
 					// Ending a download is allowed 5 seconds, not the usual 1-second command
 					// timeout.
-					if (!_CommandEvent.WaitOne(5000)) throw new AISGException("Command timeout.");
+					if (!_CommandEvent.WaitOne(5000)) throw CommandTimeout();
 					ThrowExceptionIfErrorReceived();
 
 					ReadByte();	//command id
