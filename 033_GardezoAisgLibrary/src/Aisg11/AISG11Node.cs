@@ -114,6 +114,19 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
         }
     }
 
+    /// <summary>
+    /// On a command timeout, releases a reply arriving now, then clears the awaited ID so a later
+    /// reply does not block the receive thread while it holds _MessageLock. Returns the exception
+    /// to throw.
+    /// </summary>
+    protected AISGException CommandTimeout()
+    {
+        while (!Monitor.TryEnter(_MessageLock, 10)) _MessageEvent.Set();
+        _ResponseID = -1;
+        Monitor.Exit(_MessageLock);
+        return new AISGException("Command timeout.");
+    }
+
     public void ResetSoftware()
     {
         lock (_CommandLock)
@@ -134,7 +147,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(CMD_TIMEOUT))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
 
                 ThrowExceptionIfErrorReceived();
@@ -176,7 +189,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(CMD_TIMEOUT))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
 
                 ThrowExceptionIfErrorReceived();
@@ -234,7 +247,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(CMD_TIMEOUT))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
                 ThrowExceptionIfErrorReceived();
 
@@ -292,7 +305,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(CMD_TIMEOUT))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
                 ThrowExceptionIfErrorReceived();
 
@@ -382,7 +395,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(CMD_TIMEOUT))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
 
                 ThrowExceptionIfErrorReceived();
@@ -426,7 +439,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(CMD_TIMEOUT))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
 
                 ThrowExceptionIfErrorReceived();
@@ -543,7 +556,7 @@ public class AISG11Node : AISG11Protocol, IBaseNode, IScheduledCommunicationCons
             {
                 if (false == _CommandEvent.WaitOne(5 * 1000))
                 {
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
                 }
 
                 ThrowExceptionIfErrorReceived();

@@ -60,7 +60,7 @@ namespace Gardezo.AisgLibrary.Aisg11
                 {
                     if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
 
@@ -98,7 +98,7 @@ namespace Gardezo.AisgLibrary.Aisg11
                 {
                     if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
 
@@ -140,7 +140,7 @@ namespace Gardezo.AisgLibrary.Aisg11
                 {
                     if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
 
@@ -174,7 +174,7 @@ namespace Gardezo.AisgLibrary.Aisg11
                 {
                     if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
 
@@ -220,7 +220,7 @@ namespace Gardezo.AisgLibrary.Aisg11
                 {
                     if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
 
@@ -255,7 +255,7 @@ namespace Gardezo.AisgLibrary.Aisg11
                 {
                     if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
 

@@ -96,7 +96,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -128,7 +128,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -162,7 +162,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -228,7 +228,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -270,7 +270,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -309,7 +309,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -346,7 +346,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -382,7 +382,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -419,7 +419,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -464,7 +464,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -499,7 +499,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -532,7 +532,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -561,7 +561,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -601,7 +601,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -635,7 +635,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -688,7 +688,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -727,7 +727,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -780,7 +780,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -814,7 +814,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -859,7 +859,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 try
                 {
                     if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
 
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -894,7 +894,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ThrowExceptionIfBadVendorCommandStatus();
@@ -935,7 +935,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 // False means the device reported a failed test. Any other bad status throws
@@ -975,7 +975,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -1007,7 +1007,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ReadByte(); // Command ID
@@ -1047,7 +1047,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ReadByte(); // Command ID
@@ -1078,7 +1078,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ReadByte(); // Command ID
@@ -1123,7 +1123,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -1155,7 +1155,7 @@ public class AISG11TMA : AISG11Node, ITMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
                 ReadByte(); // Command ID

@@ -126,6 +126,19 @@ namespace Gardezo.AisgLibrary.Aisg20
 			}
 		}
 
+		/// <summary>
+		/// On a command timeout, releases a reply arriving now, then clears the awaited id so a
+		/// later reply does not block the receive thread while it holds _MessageLock. Returns the
+		/// exception to throw.
+		/// </summary>
+		protected AISGException CommandTimeout()
+		{
+			while (!Monitor.TryEnter(_MessageLock, 10)) _MessageEvent.Set();
+			_ResponseID = -1;
+			Monitor.Exit(_MessageLock);
+			return new AISGException("Command timeout.");
+		}
+
 		public void ResetSoftware()
 		{
 			lock (_CommandLock)
@@ -147,7 +160,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 				try
 				{
 					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-						throw new AISGException("Command timeout.");
+						throw CommandTimeout();
 
 					ThrowExceptionIfErrorReceived();
 
@@ -202,7 +215,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 				try
 				{
 					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-						throw new AISGException("Command timeout.");
+						throw CommandTimeout();
 
 					ThrowExceptionIfErrorReceived();
 
@@ -259,7 +272,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 				try
 				{
 					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-						throw new AISGException("Command timeout.");
+						throw CommandTimeout();
 
 					ThrowExceptionIfErrorReceived();
 
@@ -317,7 +330,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 				try
 				{
 					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-						throw new AISGException("Command timeout.");
+						throw CommandTimeout();
 
 					ThrowExceptionIfErrorReceived();
 
@@ -376,7 +389,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 				try
 				{
 					if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-						throw new AISGException("Command timeout.");
+						throw CommandTimeout();
 
 					ThrowExceptionIfErrorReceived();
 
@@ -483,7 +496,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 				try
 				{
 					if (!_CommandEvent.WaitOne(5000))
-						throw new AISGException("Command timeout.");
+						throw CommandTimeout();
 
 					ThrowExceptionIfErrorReceived();
 

@@ -108,7 +108,7 @@ public class AISG20RET : AISG20Node, IRETNode
                 // Tilt uses the long timeout because the unit answers only after the movement
                 // finishes.
                 if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -155,7 +155,7 @@ public class AISG20RET : AISG20Node, IRETNode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -206,7 +206,7 @@ public class AISG20RET : AISG20Node, IRETNode
             {
                 // Calibration can take as long as a full movement, hence the long timeout.
                 if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -249,7 +249,7 @@ public class AISG20RET : AISG20Node, IRETNode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_LONGTIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -322,7 +322,7 @@ public class AISG20RET : AISG20Node, IRETNode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -367,7 +367,7 @@ public class AISG20RET : AISG20Node, IRETNode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 

@@ -93,7 +93,7 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -155,7 +155,7 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
                 // Unlike the single-antenna tilt, this waits only the normal timeout for the
                 // movement to finish.
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -203,7 +203,7 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -270,7 +270,7 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 
@@ -320,7 +320,7 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
             try
             {
                 if (!_CommandEvent.WaitOne(CMD_TIMEOUT))
-                    throw new AISGException("Command timeout.");
+                    throw CommandTimeout();
 
                 ThrowExceptionIfErrorReceived();
 

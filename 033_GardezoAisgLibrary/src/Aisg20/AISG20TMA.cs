@@ -133,7 +133,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -166,7 +166,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -200,7 +200,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -275,7 +275,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -322,7 +322,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -364,7 +364,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -404,7 +404,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -445,7 +445,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -485,7 +485,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -527,7 +527,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -564,7 +564,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -599,7 +599,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -630,7 +630,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -670,7 +670,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -725,7 +725,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -777,7 +777,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -812,7 +812,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -854,7 +854,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -885,7 +885,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -931,7 +931,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -976,7 +976,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     TestI2CEEPROM = ThrowExceptionIfBadVendorCommandStatus();
@@ -1004,7 +1004,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     // The configuration reply has two length bytes before the return code. The
@@ -1042,7 +1042,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -1090,7 +1090,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     {
                         if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                         {
-                            throw new AISGException("Command timeout.");
+                            throw CommandTimeout();
                         }
                         ThrowExceptionIfErrorReceived();
                         ThrowExceptionIfBadVendorCommandStatus();
@@ -1126,7 +1126,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ThrowExceptionIfBadVendorCommandStatus();
@@ -1166,7 +1166,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ReadByte(); // Length
@@ -1199,7 +1199,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ReadByte(); // Length
@@ -1238,7 +1238,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ReadByte(); // Length
@@ -1271,7 +1271,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ReadByte(); // Length
@@ -1327,7 +1327,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     ReadByte(); // Length
@@ -1361,7 +1361,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                 {
                     if (_CommandEvent.WaitOne(AISG20Node.CMD_TIMEOUT) == false)
                     {
-                        throw new AISGException("Command timeout.");
+                        throw CommandTimeout();
                     }
                     ThrowExceptionIfErrorReceived();
                     UInt16 DataLength;
