@@ -169,8 +169,8 @@ public static class ComplexMath
 
     /// <summary>
     /// Closed form from the half-sum and half-difference of the distances to +1 and -1. r2 &gt;= 1
-    /// by the triangle inequality, so the log argument stays real. The imaginary part is never
-    /// negative, so inputs with negative Imag land on the non-principal branch.
+    /// by the triangle inequality, so the log argument stays real. The imaginary part takes the
+    /// sign of the input's Imag.
     /// </summary>
     public static ComplexNumber ArcSin(ComplexNumber x)
     {
@@ -185,7 +185,7 @@ public static class ComplexMath
         r1 = (Math.Sqrt((1.0 + xr) * (1.0 + xr) + xi * xi) - Math.Sqrt((1.0 - xr) * (1.0 - xr) + xi * xi)) * 0.5;
         r2 = (Math.Sqrt((1.0 + xr) * (1.0 + xr) + xi * xi) + Math.Sqrt((1.0 - xr) * (1.0 - xr) + xi * xi)) * 0.5;
         res.Real = Math.Asin(r1);
-        res.Imag = Math.Log(r2 + Math.Sqrt(r2 * r2 - 1.0));
+        res.Imag = (xi < 0 ? -1 : 1) * Math.Log(r2 + Math.Sqrt(r2 * r2 - 1.0));
         return res;
     }
 
@@ -201,10 +201,10 @@ public static class ComplexMath
         xi = x.Imag;
         r1 = (Math.Sqrt((1.0 + xr) * (1.0 + xr) + xi * xi) - Math.Sqrt((1.0 - xr) * (1.0 - xr) + xi * xi)) * 0.5;
         r2 = (Math.Sqrt((1.0 + xr) * (1.0 + xr) + xi * xi) + Math.Sqrt((1.0 - xr) * (1.0 - xr) + xi * xi)) * 0.5;
-        // Shares r1/r2 with ArcSin. The imaginary part is the negated log term, so it is never
-        // positive.
+        // Shares r1/r2 with ArcSin. The imaginary part is the log term with the opposite sign to
+        // the input's Imag.
         res.Real = Math.Acos(r1);
-        res.Imag = -Math.Log(r2 + Math.Sqrt(r2 * r2 - 1.0));
+        res.Imag = (xi < 0 ? 1 : -1) * Math.Log(r2 + Math.Sqrt(r2 * r2 - 1.0));
         return res;
     }
 
@@ -497,9 +497,8 @@ public static class ComplexMath
     }
 
     /// <summary>
-    /// Differs from the other overloads: a single point is accepted and returned for any x. There
-    /// is no N == 2 linear branch, and in the windowing below N == 2 reaches xv[-1] on the last
-    /// interval. x equal to xv[0] goes through the search instead of the clamp.
+    /// Differs from the other overloads: a single point is accepted and returned for any x. x
+    /// equal to xv[0] goes through the search instead of the clamp.
     /// </summary>
     public static ComplexNumber Interpolate(double xpt, IList<double> xv, System.Collections.IList yv, Func<object, ComplexNumber> cn)
     {
@@ -525,6 +524,10 @@ public static class ComplexMath
         else if (xpt >= xv[N - 1])
         {
             res = cn(yv[N - 1]);
+        }
+        else if (N == 2)
+        {
+            res = (xpt - xv[0]) / (xv[1] - xv[0]) * (cn(yv[1]) - cn(yv[0])) + cn(yv[0]);
         }
         else
         {
