@@ -29,7 +29,7 @@ namespace Gardezo.Platform
         /// </summary>
         public static bool FixOrientation(string imageFilename)
         {
-            using (var i = Image.FromFile(imageFilename))
+            using (var i = Image.FromStream(new MemoryStream(File.ReadAllBytes(imageFilename))))
             {
                 try
                 {
@@ -76,8 +76,8 @@ namespace Gardezo.Platform
                         // Orientation 1 and unknown values still rotate by nothing and re-save the
                         // file.
                         i.RotateFlip(r);
-                        // Saves over the file that Image.FromFile still holds open, so this can
-                        // fail and return false.
+                        // The image was read from a copy in memory, so the file is not held open
+                        // and can be saved over.
                         i.Save(imageFilename);
                     }
                 }
