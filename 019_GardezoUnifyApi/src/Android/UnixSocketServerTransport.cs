@@ -24,12 +24,18 @@ namespace Gardezo.UnifyApi.Android
                     for(;;) {
                         var session = new UnixSocketSession(await m_localServerSocket.AcceptAsync());
 
-                        OnConnected(session);
+                        // A failing connection is closed; the loop goes on accepting.
+                        try {
+                            OnConnected(session);
 
-                        session.Disconnected += (s, e) => OnDisconnected(s, e);
-                        session.MessageReceived += (s, m) => OnMessageReceived(s, m);
+                            session.Disconnected += (s, e) => OnDisconnected(s, e);
+                            session.MessageReceived += (s, m) => OnMessageReceived(s, m);
 
-                        session.Receive();
+                            session.Receive();
+                        } catch (Exception e) {
+                            Console.WriteLine(e);
+                            session.Close();
+                        }
                     }
                 } catch (Exception e) {
                     Console.WriteLine(e);
