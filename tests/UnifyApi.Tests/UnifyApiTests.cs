@@ -152,6 +152,16 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
+    public void ThrowingConnectHandler_DoesNotStopAccepting()
+    {
+        int connects = 0;
+        m_server.Transport.Connected += (_, _) => { if (Interlocked.Increment(ref connects) == 1) throw new InvalidOperationException("handler failed"); };
+        using var failed = new TestClient(m_server.Transport.BoundPort);
+        using var next = new TestClient(m_server.Transport.BoundPort);
+        Assert.Equal(0, (int)next.Receive()[0]);
+    }
+
+    [Fact]
     public void Call_ReturnsResultForItsCallId()
     {
         m_client.Send(1, "c1", "GetDevice", "SN42");
