@@ -12,6 +12,7 @@ sealed class LoopModem : AISGModem
 {
     public bool Echo { get; set; }
     public Func<byte, byte> Corrupt { get; set; } = b => b;
+    public int EchoBytes { get; set; } = int.MaxValue;
     public bool Good { get; set; }
     public List<byte> Written { get; } = new();
     public List<InterfaceMode> Modes { get; } = new();
@@ -46,7 +47,7 @@ sealed class LoopModem : AISGModem
             var data = buffer.Skip(offset).Take(count).ToArray();
             lock (modem.Written) modem.Written.AddRange(data);
             if (!modem.Echo) return;
-            lock (modem._received) foreach (var b in data) modem._received.Enqueue(modem.Corrupt(b));
+            lock (modem._received) foreach (var b in data.Take(modem.EchoBytes)) modem._received.Enqueue(modem.Corrupt(b));
             ThreadPool.QueueUserWorkItem(_ => modem.FireDataAvailable());
         }
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
@@ -71,6 +72,17 @@ public class ModemTestControllerTests
         Assert.Equal(level == LoopBackTestController.TestLevel.Minus12dBm ? InterfaceMode.Loop12dBm : InterfaceMode.Loop18dBm, modem.Mode);
         Assert.Equal(new byte[] { 0x55, 0x55, 0x55, 0x01, 0x02, 0x04, 0x08, 0x10, 0x20, 0x40, 0x80, 0x00, 0x00, 0x00 }, modem.Written);
         Assert.False(modem.IsOpen);
+    }
+
+    [Fact]
+    public void LoopBack_judges_each_run_on_its_own_full_echo()
+    {
+        var modem = new LoopModem { Echo = true };
+        Assert.True(new LoopBackTestController().Test(modem, LoopBackTestController.TestLevel.Minus12dBm, NewLog()));
+        // A second run on the same modem reads its own echo, not the first run's handler.
+        Assert.True(new LoopBackTestController().Test(modem, LoopBackTestController.TestLevel.Minus12dBm, NewLog()));
+        modem.EchoBytes = 4; // only the start of the pattern comes back
+        Assert.False(new LoopBackTestController().Test(modem, LoopBackTestController.TestLevel.Minus12dBm, NewLog()));
     }
 
     [Fact]
