@@ -63,6 +63,19 @@ public class CalibrationTests
     }
 
     [Fact]
+    public void Cal_WithOneFrequency_AnswersAtOtherFrequencies()
+    {
+        var cal = new CalData();
+        var rx = new CalData.Receiver();
+        var rxCal = new CalData.RxCalData();
+        rxCal.Data[728000] = new List<CalData.CalPoint> { new(0, 100, -60), new(0, 200, -40) };
+        rx.RxCal["Port1"] = rxCal;
+        cal.Rx[CalStrings.RxName(TransceiverId.Tr1)] = rx;
+
+        Assert.Equal(-50, cal.GetCalibratedRxPower_dBm("Tr1,Rx", "Port1", 740000, 150));
+    }
+
+    [Fact]
     public void CalXml_Version1_ReadsUnderTheGivenPath_AndRejectsOtherVersions()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
