@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Resources;
 using System.Globalization;
+using System.Net;
 using NodaTime;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -91,7 +92,7 @@ namespace Mirotix.Shared.Report.Original
             sb.AppendFormat("<h2><center>{0}</center></h2>\n", Strings.T("Report_Title"));
 
             if(!string.IsNullOrEmpty(reportModel.Company))
-                sb.AppendFormat("<h4><center>{0}</center></h4>\n", reportModel.Company);
+                sb.AppendFormat("<h4><center>{0}</center></h4>\n", WebUtility.HtmlEncode(reportModel.Company));
 
             sb.AppendFormat("<h3>{0}</h3>\n", Strings.T("Report_SiteDetails").ToUpper());
             sb.Append("<table border=\"3\" width=\"60%\" >\n");
@@ -100,14 +101,14 @@ namespace Mirotix.Shared.Report.Original
             sb.AppendFormat("<th>{0}</th>", Strings.T("Sector"));
             sb.AppendFormat("<th>{0}</th>", Strings.T("Feeder"));
             sb.AppendFormat("<th>{0}</th></tr>\n", Strings.T("Operator"));
-            sb.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>\n", reportModel.Site ?? Strings.T("Report_SiteNotSet"), reportModel.Sector ?? Strings.T("Report_SectorNotSet"), reportModel.Feeder ?? Strings.T("Report_FeederNotSet"), reportModel.Operator ?? Strings.T("Report_OperatorNotSet"));
+            sb.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td></tr>\n", WebUtility.HtmlEncode(reportModel.Site) ?? Strings.T("Report_SiteNotSet"), WebUtility.HtmlEncode(reportModel.Sector) ?? Strings.T("Report_SectorNotSet"), WebUtility.HtmlEncode(reportModel.Feeder) ?? Strings.T("Report_FeederNotSet"), WebUtility.HtmlEncode(reportModel.Operator) ?? Strings.T("Report_OperatorNotSet"));
             sb.Append("</table>\n");
 
             if (!string.IsNullOrEmpty(reportModel.Remarks))
             {
                 sb.Append("<table border=\"3\" width=\"60%\" >\n");
                 sb.AppendFormat("<tr style=\"text-align:center\"><th>{0}</th></tr>\n", Strings.T("Remarks"));
-                sb.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td></tr>\n", reportModel.Remarks);
+                sb.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td></tr>\n", WebUtility.HtmlEncode(reportModel.Remarks));
                 sb.Append("</table>\n");
             }
             
@@ -171,7 +172,7 @@ namespace Mirotix.Shared.Report.Original
                         }
 
                         string timestampString = Instant.FromDateTimeUtc(result.Time).InZone(timeZone).ToString("yyyy-MM-dd\nHH:mm", culture.DateTimeFormat);
-                        sb.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1:yyyy-MMMM-dd HH:mm}</td><td>{2:0.0}<br/>{3:0.0}</td>", result.Description, timestampString, result.P1_dBm, result.P2_dBm);
+                        sb.AppendFormat("<tr style=\"text-align:center\"><td>{0}</td><td>{1:yyyy-MMMM-dd HH:mm}</td><td>{2:0.0}<br/>{3:0.0}</td>", WebUtility.HtmlEncode(result.Description), timestampString, result.P1_dBm, result.P2_dBm);
 
                         if(rlCount == 2)
                         {
