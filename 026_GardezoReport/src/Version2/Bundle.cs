@@ -1726,10 +1726,15 @@ namespace Gardezo.Report.Version2
 			}
 			finally
 			{
-				// Init(true) deletes Root and writes one empty report. A failed open therefore
-				// never leaves a half-loaded bundle behind.
+				// Init(true) deletes Root and writes one empty report. The lists are cleared first,
+				// so a failed open never leaves a half-loaded bundle behind.
 				if (!success)
+				{
+					Devices.Clear();
+					States.Clear();
+					Reports.Clear();
 					Init(true); // Reset everything to default
+				}
 			}
 		}
 
