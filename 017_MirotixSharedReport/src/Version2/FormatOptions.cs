@@ -33,6 +33,7 @@ namespace Mirotix.Shared.Report.Version2
                 && this.FrequencyUnit == other.FrequencyUnit
                 && this.PowerUnit == other.PowerUnit
                 && this.LossGainUnit == other.LossGainUnit
+                && this.PIMUnit == other.PIMUnit
                 && this.NullValueLabel == other.NullValueLabel
                 && this.DecimalPlaces == other.DecimalPlaces
                 && this.TimeZone == other.TimeZone
