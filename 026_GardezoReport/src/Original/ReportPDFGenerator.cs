@@ -337,7 +337,7 @@ namespace Gardezo.Report.Original
                         if (result.Location != null)
                         {
                             Chunk locationChunk = new Chunk(string.Format("\n{0}\n{1}", result.Location.Latitude, result.Location.Longitude), fontMicro);
-                            locationChunk.SetAction(new PdfAction(string.Format("http://maps.google.com/?q={0}%2C{1}", result.Location.Latitude, result.Location.Longitude)));
+                            locationChunk.SetAction(new PdfAction(string.Format(CultureInfo.InvariantCulture, "http://maps.google.com/?q={0}%2C{1}", result.Location.Latitude, result.Location.Longitude)));
                             locationPhrase.Add(locationChunk);
                         }
 						table.AddCell(locationPhrase);
