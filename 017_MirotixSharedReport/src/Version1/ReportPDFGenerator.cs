@@ -805,7 +805,7 @@ namespace Mirotix.Shared.Report.Version1
                                 if (ritem.Location != null)
                                 {
                                     Chunk chunk = new Chunk(string.Format("\n{0}\n{1}", ritem.Location.Latitude, ritem.Location.Longitude), font_smalltext1);
-                                    chunk.SetAction(new PdfAction(string.Format("http://maps.google.com/?q={0}%2C{1}", ritem.Location.Latitude, ritem.Location.Longitude)));
+                                    chunk.SetAction(new PdfAction(string.Format(CultureInfo.InvariantCulture, "http://maps.google.com/?q={0}%2C{1}", ritem.Location.Latitude, ritem.Location.Longitude)));
                                     column1.Add(chunk);
                                 }
                                 reportTable1.AddCell(column1);
