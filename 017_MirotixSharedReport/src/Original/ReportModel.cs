@@ -244,12 +244,12 @@ namespace Mirotix.Shared.Report.Original
             get
             {
                 // Use the raw description if it's set and there are no tags - it was created by V1
-                if (!String.IsNullOrEmpty(m_description) && Tags.Count == 0)
+                if (!String.IsNullOrEmpty(m_description) && (Tags == null || Tags.Count == 0))
                     return m_description;
 
                 StringBuilder sb = new StringBuilder();
 
-                sb.Append(String.Join(" ", Tags));
+                sb.Append(String.Join(" ", Tags ?? new List<string>()));
 
                 if (Location != null)
                 {
