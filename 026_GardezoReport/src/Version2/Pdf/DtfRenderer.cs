@@ -245,7 +245,7 @@ namespace Gardezo.Report.Version2.Pdf
 
         protected override object[,] GetTestData_Landscape(State state, PdfStyle style, StringFormatter sf, Test test, object[] columns)
         {
-            var rows = Math.Max(1, state.Limits.Count);
+            var rows = Math.Max(1, Math.Min(state.Limits.Count, test.Results.Count));
             // Seven base columns with limits (Time, SweepRange, VF, Range, Threshold, results,
             // Result), five without; each optional column adds one. Example: limits, cable loss
             // and names give 9, matching the column list.
@@ -275,7 +275,7 @@ namespace Gardezo.Report.Version2.Pdf
                 var startCol = col;
                 // One row per limit; only the row-independent columns and the pass/fail cell are
                 // filled in row 0, leaving the other rows blank there.
-                for (row = 0; row < state.Limits.Count; row++)
+                for (row = 0; row < state.Limits.Count && row < test.Results.Count; row++)
                 {
                     col = startCol;
                     var limit = state.Limits[row];
@@ -290,7 +290,7 @@ namespace Gardezo.Report.Version2.Pdf
                 }
                 // Pass/fail goes in the last column of the first row only, since it sums up all
                 // the results.
-                data[0, col] = new Phrase(sf.FormatPassFailString(test.Results, true), style.H1);
+                data[0, cols - 1] = new Phrase(sf.FormatPassFailString(test.Results, true), style.H1);
             }
 
             return data;
