@@ -163,9 +163,9 @@ namespace Gardezo.Report.Version2.Pdf
             var hasLimitNames = state.Limits.Any(l => !String.IsNullOrEmpty(l.Name));
             var hasResults = test.Results.Any();
 
-			// There is one grid row per limit, and cells left null below row 0 become row spans in
-			// AddTableRow.
-			int rows = Math.Max(1, state.Limits.Count);
+			// There is one grid row per limit that has a result, and cells left null below row 0
+			// become row spans in AddTableRow.
+			int rows = Math.Max(1, Math.Min(state.Limits.Count, test.Results.Count));
             // The column count must match GetTestColumns_Landscape: 5 fixed columns, plus one
             // result column when there are no limits, plus name, threshold, result and pass/fail
             // when there are limits.
@@ -192,15 +192,14 @@ namespace Gardezo.Report.Version2.Pdf
     			else
     			{
     			    int fixedColumns = c;
-        			for(; r < state.Limits.Count; ++r)
+        			for(; r < state.Limits.Count && r < test.Results.Count; ++r)
         			{
         			    // Each limit row restarts after the five shared columns. Afterwards c
         			    // points at the last column, where the pass/fail cell goes in row 0 and
         			    // spans all limit rows.
         			    c = fixedColumns;
         				var limit = state.Limits[r];
-        				// Results are read by limit index, so there must be a result for every
-        				// limit.
+        				// Results are read by limit index; a limit without a result is left out.
         				var result = test.Results[r];
                         if(hasLimitNames)
                             cells[r, c++] = limit.Name;
