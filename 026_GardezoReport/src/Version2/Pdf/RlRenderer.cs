@@ -222,8 +222,8 @@ namespace Gardezo.Report.Version2.Pdf
 
 		protected override object[,] GetTestData_Landscape(State state, PdfStyle style, StringFormatter sf, Test test, object[] columns)
 		{
-			// At least one row, even when there are no limits.
-			int rows = Math.Max( state.Limits.Count, 1 );
+			// One row per limit that has a result, and at least one row, even when there are no limits.
+			int rows = Math.Max( Math.Min( state.Limits.Count, test.Results.Count ), 1 );
 			// Base counts: time, points, range, result with no limits; time, points, range,
 			// threshold, result, verdict with limits. One more when the band column shows.
 			int cols = state.Limits.Count > 0 ? 6 : 4;
@@ -247,7 +247,7 @@ namespace Gardezo.Report.Version2.Pdf
 				else
 				{
 					int startCol = col;
-					for (; row < state.Limits.Count; ++row)
+					for (; row < state.Limits.Count && row < test.Results.Count; ++row)
 					{
 						// Each limit row starts at the same column; time and points are filled on
 						// row 0 only.
@@ -262,9 +262,8 @@ namespace Gardezo.Report.Version2.Pdf
 						values[row, col++] = sf.FormatRefCoThreshold(limit, state.TestType, limit.Unit);
 						values[row, col++] = style.CreateSuperSub(sf.FormatRefCoResult(limit, result, state.TestType).Split('\n'), (IsTimeMode(state) ? sf.FormatTime(limit, result) : sf.FormatFrequency(limit, result)).Split('\n'));
 					}
-					// col now points just past the last result column, so the verdict lands in the
-					// final column of the first row.
-					values[0, col] = new Phrase(sf.FormatPassFailString(test.Results, true), style.H1);
+					// The verdict goes in the final column of the first row.
+					values[0, cols - 1] = new Phrase(sf.FormatPassFailString(test.Results, true), style.H1);
 				}
 			}
 			return values;
