@@ -40,6 +40,20 @@ public class ProductionTests
     }
 
     [Fact]
+    public void ProductionTestReport_Landscape_PrintsEachStep()
+    {
+        using var dir = new TempDir();
+        var bundle = ProductionFixtures.ProductionBundle(dir["p"]);
+        bundle.GenerateProductionTestReport(0, dir["prod.pdf"], Orientation.Landscape, En, "Europe/London", 2, null, Unit.s, Unit.MHz, Unit.m);
+
+        string text = Fixtures.PdfText(dir["prod.pdf"]);
+        Assert.Contains("Test Step 1", text);
+        Assert.Contains("-160.25", text);     // the peak of step 1
+        Assert.Contains("Test Step 2", text);
+        Assert.Contains("905 MHz", text);     // the IM5L frequency of step 2
+    }
+
+    [Fact]
     public void ProductionTestReport_UnsignedCalibration_ShowsInvalidCalibration()
     {
         using var dir = new TempDir();
