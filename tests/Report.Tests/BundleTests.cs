@@ -76,6 +76,21 @@ public class BundleTests
         Assert.Contains("0.03 kilometre", text);
         Assert.Contains("100 kHz", text);
     }
+
+    [Fact]
+    public void SiteTestReport_PrintsDtfCableLossPerFoot()
+    {
+        using var dir = new TempDir();
+        var bundle = new Bundle(dir["a"]);
+        bundle.Init();
+        bundle.AddDtfResult(bundle.Report, "SN2002", "IVA-100", "FW 1.0", null, null, null, null, null, null, null, null,
+            new Gardezo.Platform.Range(1700000, 1800000), 201, 30, 0.82, "HANN", 0.5, null, null, null,
+            null, Fixtures.Time, null, new List<string>(), null, new Gardezo.Platform.PointD(12, -20), Gardezo.Platform.Units.Unit.dB);
+        bundle.GenerateSiteTestReport(0, dir["site.pdf"], Orientation.Portrait, null, new FormatOptions());
+
+        string text = Fixtures.PdfText(dir["site.pdf"]);
+        Assert.Contains("0.15 dB/ft", text);   // 0.5 dB/m
+    }
 }
 
 public class SignatureTests
