@@ -61,6 +61,32 @@ public class UpgradeTests
     }
 
     [Fact]
+    public async Task Version1Plot_WithTracesOfDifferentLengths_KeepsItsData()
+    {
+        using var dir = new TempDir();
+        var v1 = new V1.ReportBundle(dir["v1"]);
+        var swept = new V1.State { PIMThreshold_dBm = -158, Tx1FrequencyRange_kHz = new Gardezo.Platform.Range(1930000, 1950000), Tx2FrequencyRange_kHz = new Gardezo.Platform.Range(1990000, 1990000), Product = 3, Band = "PCS", PowerSetpoint1_dBm = 43, PowerSetpoint2_dBm = 43, Tx1Enabled = true, Tx2Enabled = true };
+        var plot = new Plot();
+        var longTrace = new PlotTrace { Title = "PIM", XAxis = "Frequency (MHz)", YAxis = "PIM (dBm)" };
+        var shortTrace = new PlotTrace { Title = "PIM 2", XAxis = "Frequency (MHz)", YAxis = "PIM (dBm)" };
+        for (int i = 0; i < 5; i++)
+            longTrace.Points.Add(new PointD(1850 + i, -160 + i));
+        for (int i = 0; i < 2; i++)
+            shortTrace.Points.Add(new PointD(1850 + i, -165 + i));
+        plot.Traces.Add(longTrace);
+        plot.Traces.Add(shortTrace);
+        v1.AddPlot(v1.Reports[0], "IQA-77", "iQA", "3.1", "2025-01-01", swept, "PIM", new List<string>(), null, Time, "sweep", new byte[] { 0x89, 0x50, 0x4E, 0x47 }, plot);
+        v1.SaveBackup();
+
+        var bundle = new Bundle(dir["v1"]);
+        Assert.True(await bundle.DeserializeAsync());
+        var test = Assert.IsType<Test>(bundle.Report.Items.Single());
+        Assert.Equal(-156, test.Results[0].Maximum.Value.Y);   // the peak of the longer trace
+        var data = bundle.FindPlotData(bundle.Report, test.ID);
+        Assert.Equal(new[] { 5, 2 }, data.Traces.Select(t => t.Data.Points.Count));
+    }
+
+    [Fact]
     public async Task Version1Bundle_DeclinedUpgrade_LeavesBundleEmpty()
     {
         using var dir = new TempDir();
