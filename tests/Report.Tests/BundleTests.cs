@@ -1,3 +1,4 @@
+using System.Globalization;
 using Gardezo.Report.Version2;
 using Gardezo.Report.Version2.Pdf;
 using Gardezo.Report.Version2;
@@ -29,6 +30,32 @@ public class BundleTests
         Assert.True(File.Exists(Path.Combine(reopened.Root, pim.Assets["Plot"])));
         Assert.Equal("Hilltop 7", reopened.Report.Site);
         Assert.NotNull(reopened.FindPlotData(reopened.Report, items[1].ID));
+    }
+
+    [Fact]
+    public async Task PowerMeasurement_ReadBackOnCommaDecimalMachine_KeepsItsValue()
+    {
+        using var dir = new TempDir();
+        var bundle = new Bundle(dir["a"]);
+        bundle.Init();
+        var cw = new PowerMeasurement(PowerMeasurementType.CW, Gardezo.Platform.Units.Unit.dBm);
+        bundle.AddRxResult(bundle.Report, "SN2002", "IVA-100", "FW 1.0", null, null, null, new Gardezo.Platform.Range(1930000, 1935000), null, 100,
+            null, null, null, null, Fixtures.Time, null, new List<string>(), null, new Gardezo.Platform.PointD(1932, -98), Gardezo.Platform.Units.Unit.dBm,
+            new List<Tuple<PowerMeasurement, double>> { Tuple.Create(cw, -43.5) });
+        bundle.Serialize();
+
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var reopened = new Bundle(dir["a"]);
+            Assert.True(await reopened.DeserializeAsync());
+            Assert.Equal(-43.5, Assert.IsType<Test>(reopened.Report.Items.Single()).PowerMeasurementResults.Single());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
     }
 
     [Fact]
