@@ -753,9 +753,8 @@ namespace Mirotix.IQACore {
                 // The losses are added to the requested power because the table is in internal
                 // power. For example, 40 dBm with a 1.5 dB loss looks up 41.5 dBm.
                 double? att = Calibration.GetValueFromData(AttnToDbmPoint.Property.Att, AttnToDbmPoint.Property.Power, power_dBm + loss, freq_kHz, AttnToDbmData, maxPower);
-                // A negative result is clamped to 0. A null result also becomes 0, because the
-                // comparison with null is false.
-                return att > 0 ? att : (double?)0;
+                // A negative result is clamped to 0. A null result (no calibration data) stays null.
+                return (att == null || att > 0) ? att : 0;
             }
 
             /// <summary>
