@@ -74,10 +74,12 @@ namespace ProtoMan.IQA_4 {
 			if (null == _Stream) {
 				throw new ConnectionException("No communications layer provided");
 			}
-			// Replaces _Core without subscribing to its events, so after CheckPower, commands on
-			// this client get no response signal until Open is called again.
-			_Core = new Core(new Link(_Stream, _Debug ? _Logger : null));
+			// An open Core is kept, so commands go on being answered on it. Any other Core is
+			// replaced without subscribing to its events; Open has to be called afterwards.
 			lock (_Lock) {
+				if (!IsOpen()) {
+					_Core = new Core(new Link(_Stream, _Debug ? _Logger : null));
+				}
 				return _Core.CheckPower();
 			}
 		}
@@ -471,6 +473,7 @@ namespace ProtoMan.IQA_4 {
 			if (null != _Exception) {
 				Exception e = _Exception;
 				_Exception = null;
+				_Event.Reset();
 				throw e;
 			}
 			if (_Closed) {
