@@ -100,6 +100,7 @@ namespace ProtoMan.IQA_4 {
 		public VersionInfo Open() {
 			m_state = State.VERSION_INFO_WAIT;
 			m_versionInfo = null;
+			m_openResetEvent.Reset();
 			m_link.Open();
 			if (m_link.IsOpen()) {
 				// Without an open link, no handshake wait happens and null is returned.
