@@ -592,6 +592,9 @@ namespace Mirotix.IQACore
             if (oldInfo == null)
                 oldInfo = new ReceiverInfo(0);
 
+            // Flags other than the bias alarms (AttenuatorChanging) are kept as set before.
+            const ReceiverAlarmID biasIds = ReceiverAlarmID.Amp1ABias | ReceiverAlarmID.Amp1BBias | ReceiverAlarmID.Amp2ABias | ReceiverAlarmID.Amp2BBias;
+            ReceiverAlarmID otherFlags = m_info.AlarmFlags & ~biasIds;
             ReceiverAlarmID flags = ReceiverAlarmID.None;
 
             // Check bias voltage alarms
@@ -610,14 +613,14 @@ namespace Mirotix.IQACore
             flags = (ReceiverAlarmID)m_alarmFilter.Flags;
 
             // Any change?
-            if (flags != oldInfo.AlarmFlags)
+            if (flags != (oldInfo.AlarmFlags & biasIds))
             {
                 // Expand dictionary copy
                 Dictionary<ReceiverAlarmID, Alarm> alarms = new Dictionary<ReceiverAlarmID, Alarm>(oldInfo.Alarms);
                 bool flagsChanged = false;
 
                 // Find out which flags changed
-                long changedFlags = (long)flags ^ (long)oldInfo.AlarmFlags;
+                long changedFlags = (long)flags ^ (long)(oldInfo.AlarmFlags & biasIds);
 
                 // Manage Amp1ABias
                 if ((changedFlags & (long)ReceiverAlarmID.Amp1ABias) != 0)
@@ -664,14 +667,14 @@ namespace Mirotix.IQACore
                 }
 
                 // Store new info to be sent up via OnApplicationMessage
-                m_info.AlarmFlags = flags;
+                m_info.AlarmFlags = flags | otherFlags;
                 m_info.Alarms = new ReadOnlyDictionary<ReceiverAlarmID, Alarm>(alarms);
                 m_info.AlarmsChanged = flagsChanged;
             }
             else
             {
                 // Take state from previous info
-                m_info.AlarmFlags = oldInfo.AlarmFlags;
+                m_info.AlarmFlags = flags | otherFlags;
                 m_info.Alarms = oldInfo.Alarms;
                 m_info.AlarmsChanged = false;
             }
