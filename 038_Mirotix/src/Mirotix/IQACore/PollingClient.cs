@@ -512,8 +512,8 @@ namespace Mirotix.IQACore
 						// start only from the second pass, once getMeas is set.
 						if ( !m_dataReady )
 						{
-							m_polledResetEvent.Set(); //only triggers once since AutoReset
 							m_dataReady = true;
+							m_polledResetEvent.Set(); //only triggers once since AutoReset
 							Thread.Sleep(0); //ensure non-busy loop
 							continue;
 						}
@@ -608,7 +608,7 @@ namespace Mirotix.IQACore
 			m_pollStop = false;
 			m_pollThread.Start();
 			// Wait for a connection
-			if ( !m_polledResetEvent.WaitOne(DATA_TIMEOUT_ms, true) )
+			if ( !m_polledResetEvent.WaitOne(DATA_TIMEOUT_ms, true) || !m_dataReady )
 			{
 				// On timeout the client is closed before throwing so the poll thread is stopped
 				// and joined.
