@@ -877,8 +877,9 @@ namespace Mirotix.IQACore
                 if ((m_powerPort == null) && (!string.IsNullOrEmpty(powerPort)))
                 {
                     Logger.Log("[IQA] Turning on transceiver power");
-                    m_powerPort = new SerialPort(powerPort, 2400);
-                    m_powerPort.Open();
+                    var powerSerialPort = new SerialPort(powerPort, 2400);
+                    powerSerialPort.Open();
+                    m_powerPort = powerSerialPort;
                     // DTR and RTS are raised to switch the transceiver supply on, and they are
                     // dropped again in Close.
                     m_powerPort.DtrEnable = true;
