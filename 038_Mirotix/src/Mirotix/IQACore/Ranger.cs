@@ -312,9 +312,9 @@ namespace Mirotix.IQACore
           // changes.
           if (Status == State.PowerOn) 
           { 
-            // An exception from XPandaControl here escapes the event handler before Status is
-            // updated.
-            XPandaControl(XPandaCommand.OFF_12V);
+            // An exception from XPandaControl is reported, and Status is still updated.
+            try { XPandaControl(XPandaCommand.OFF_12V); }
+            catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
           }
           Status = State.PowerDisconnected;
           break;
@@ -323,11 +323,15 @@ namespace Mirotix.IQACore
           // once through EnablePower.
           if (Status == State.PowerOn)
           {
-            XPandaControl(XPandaCommand.OFF_12V);
+            try { XPandaControl(XPandaCommand.OFF_12V); }
+            catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
             Status = State.PowerFail;
           }
           else if (Status == State.PowerDisconnected)
-            EnablePower();
+          {
+            try { EnablePower(); }
+            catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
+          }
           break;
 
         case RTF.PowerState.OFF:
