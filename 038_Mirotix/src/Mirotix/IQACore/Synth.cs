@@ -287,16 +287,17 @@ namespace Mirotix.IQACore
             // exception sets m_exception and ends the wait early.
             do
             {
-                m_setFreqResetEvent.WaitOne();
+                if (!m_setFreqResetEvent.WaitOne(RemainingLockWait_ms(start)))
+                    break;
             } while (++count < 2 && m_exception == null);
 
             // TickCount is subtracted as an int, so the elapsed time stays correct when the
-            // counter wraps. The check runs only between SynthInfo arrivals, so with no traffic
-            // the wait can outlast LockTimeout_ms.
+            // counter wraps. Each wait is limited to the time left, so the check also runs when no
+            // SynthInfo arrives.
             while ((!IsLocked) && m_exception == null &&
                    (Environment.TickCount - start) < m_iqa.Configuration.Synth.LockTimeout_ms)
             {
-                m_setFreqResetEvent.WaitOne();
+                m_setFreqResetEvent.WaitOne(RemainingLockWait_ms(start));
             }
 
             // A connection or firmware failure reported during the wait takes precedence over a
@@ -306,6 +307,11 @@ namespace Mirotix.IQACore
 
             if (!IsLocked)
                 throw new SynthFirmwareException(string.Format("Synth {0} lock failed at {1} kHz ({2}mV).", m_id, freq_kHz, LockDetectVoltage), null, m_id);
+        }
+
+        private int RemainingLockWait_ms(int start)
+        {
+            return Math.Max(0, m_iqa.Configuration.Synth.LockTimeout_ms - (Environment.TickCount - start));
         }
 
         private void OnL0CoreMessage(IMessage o)
