@@ -112,9 +112,13 @@ namespace Gardezo.Bluetooth.Android
         public override bool RemoveDiscoveredDevice(ProtoMan.ConnectionParameters parameters)
         {
             string name = parameters.GetString("SerialNumber", false, null);
-            // m_discovered is read here without m_lock, while the receiver updates it under the
-            // lock.
-            if (m_discovered.Remove(name))
+            bool removed;
+            // The receiver updates m_discovered under the same lock.
+            lock (m_lock)
+            {
+                removed = m_discovered.Remove(name);
+            }
+            if (removed)
             {
                 Console.WriteLine("BluetoothStreamFactory: Removing device " + name);
                 FireDeviceUndiscovered(name, ProtoMan.ConnectionType.Bluetooth);
