@@ -360,7 +360,11 @@ namespace Gardezo.Pdp
                 {
                     _logger.Error(e, "Receive error");
                     // Any other socket error ends the connection and wakes a blocked Accept or
-                    // Open.
+                    // Open; a blocked Open rethrows it.
+                    if (_protocolState == ProtocolState.SYN_SENT)
+                    {
+                        _exception = e;
+                    }
                     CloseConnection();
                     break;
                 }
