@@ -27,6 +27,21 @@ public class ConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void PowerDeadZoneIsCheckedAgainstTheMergedVariance()
+    {
+        File.WriteAllText(Path.Combine(m_dir, "base.xml"),
+            "<Configuration><Version>2</Version><Tx><PowerDeadZone_dB>0.5</PowerDeadZone_dB></Tx></Configuration>");
+        var file = Path.Combine(m_dir, "unit.xml");
+        File.WriteAllText(file,
+            "<Configuration><Include>base.xml</Include><Version>2</Version><Tx><PowerVariance_dB>1</PowerVariance_dB></Tx></Configuration>");
+
+        var config = new Configuration(file);
+
+        Assert.Equal(0.5, config.Tx.PowerDeadZone_dB);
+        Assert.Equal(1, config.Tx.PowerVariance_dB);
+    }
+
+    [Fact]
     public void ConfigurationOfOtherFormatIsRefused()
     {
         var file = Path.Combine(m_dir, "old.xml");
