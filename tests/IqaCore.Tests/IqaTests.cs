@@ -39,6 +39,27 @@ public class IqaTests
         }
     }
 
+    [Fact]
+    public void CommandsAreAnsweredAfterAPowerCheckOnAnOpenClient()
+    {
+        FakeIqa.Start("iqa-power-check");
+        var client = new Gardezo.IqaCore.ProtoMan.Iqa.Client(new SimulatedStream("Host=iqa-power-check"), false, 1, null);
+        client.Open();
+        try
+        {
+            Assert.True(client.CheckPower());
+
+            var partNumber = Task.Run(client.GetPartNumber);
+
+            Assert.True(partNumber.Wait(5000), "no reply after CheckPower");
+            Assert.Equal("iQA-TEST", partNumber.Result);
+        }
+        finally
+        {
+            client.Close();
+        }
+    }
+
     private static void WaitFor(Func<bool> condition)
     {
         var start = Environment.TickCount;
