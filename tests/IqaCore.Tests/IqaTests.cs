@@ -153,6 +153,34 @@ public class IqaTests
     }
 
     [Fact]
+    public void ReadingWhileTheRxAttenuatorSettlesIsFlagged()
+    {
+        var dir = Directory.CreateTempSubdirectory("iqaatt").FullName;
+        var config = Path.Combine(dir, "iqa.xml");
+        File.WriteAllText(config, "<Configuration><Version>2</Version><Rx><LowBand_kHz Start=\"1700000\" End=\"2000000\" /><LowBandIFSign>Plus</LowBandIFSign><AttSettlingTime_ms>60000</AttSettlingTime_ms></Rx></Configuration>");
+        var device = FakeIqa.Start("iqa-att");
+        device.SynthFrequency_Hz[(int)Gardezo.IqaCore.ProtoMan.Iqa.Synth.RxLO1] = 1780000000;
+        var iqa = new Iqa(config, null!, null!);
+        iqa.Open("Stream=IqaSim;Host=iqa-att");
+        try
+        {
+            // 1000 mV reads -60 dBm at 1870 MHz, above the -68 dBm switch point, so the attenuator switches in.
+            iqa.Calibration.Port[FrontPort.Port1].Rx.Data[0] = new Gardezo.Platform.Collections.XmlSerializableDictionary<string, Gardezo.Platform.Collections.XmlSerializableSortedList<double, Calibration.Point[]>>
+            {
+                { "model", new Gardezo.Platform.Collections.XmlSerializableSortedList<double, Calibration.Point[]>
+                    { { 1870000, new[] { new Calibration.Point(0, 500, -80), new Calibration.Point(0, 1500, -40) } } } },
+            };
+
+            WaitFor(() => (iqa.Receiver.AlarmFlags & ReceiverAlarmId.AttenuatorChanging) != 0);
+        }
+        finally
+        {
+            iqa.Close();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void RxSweepPointIsMeasuredThroughTheCalibration()
     {
         var dir = Directory.CreateTempSubdirectory("iqasweep").FullName;
