@@ -114,6 +114,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 await ResetPeaks();
             }
 
+            m_transceiver.Tx[TransmitterID.Tx1].StateChanged -= OnTransmitterStateChanged;
+            m_transceiver.Tx[TransmitterID.Tx2].StateChanged -= OnTransmitterStateChanged;
+            m_transceiver.PimUpdated -= OnPimUpdated;
             m_transceiver.Tx[TransmitterID.Tx1].StateChanged += OnTransmitterStateChanged;
             m_transceiver.Tx[TransmitterID.Tx2].StateChanged += OnTransmitterStateChanged;
             m_transceiver.PimUpdated += OnPimUpdated;
