@@ -206,9 +206,9 @@ namespace Gardezo.BpimCore.FrontEnd
 
                     if (frontEnd != null)
                     {
-                        // Two files with the same serial number make Add throw, which aborts the
-                        // refresh and leaves FrontEnds unchanged.
-                        sFrontEnds.Add(serialNumber, frontEnd);
+                        // Of two files with the same serial number the first one read is kept,
+                        // as IqaTransceiverManager keeps it.
+                        sFrontEnds.TryAdd(serialNumber, frontEnd);
                     }
                 }
 
