@@ -589,7 +589,9 @@ namespace Gardezo.BPIM.Transceiver
 					// each event twice after repeated refreshes.
 					transceiver.EventClient.OnEventDataReceived -= IQATransceiver_OnEventDataReceived;
 					transceiver.EventClient.OnEventDataReceived += IQATransceiver_OnEventDataReceived;
-					transceivers.Add(serialNumber, transceiver);
+					// Of two instrument files with the same serial the last one read is kept, as
+					// in IQAFrontEndManager.Refresh.
+					transceivers[serialNumber] = transceiver;
 				}
 				if (transceiver != null && transceiver.IQAEventSupport == IQATransceiver.EventSupport.FALSE && transceiver.EventClient.IsEventServerEnabled())
 				{ Transceivers[serialNumber].IQAEventSupport = IQATransceiver.EventSupport.TRUE; }                                          // try connecting to event server again
