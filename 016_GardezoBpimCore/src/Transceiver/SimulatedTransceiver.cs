@@ -528,10 +528,16 @@ namespace Gardezo.BpimCore.Transceiver
 					m_sweepWait.WaitOne();
 					if (!m_open)
 						break;
-					int sweepNumber = m_sweepNumber;
-					if (m_sweep is PimSweep)
+					int sweepNumber;
+					Sweep sweep;
+					lock (m_lock)
 					{
-						PimSweep pimSweep = m_sweep as PimSweep;
+						sweepNumber = m_sweepNumber;
+						sweep = m_sweep;
+					}
+					if (sweep is PimSweep)
+					{
+						PimSweep pimSweep = sweep as PimSweep;
 						m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] Creating PIM sweep: {pimSweep}");
 						// The swept transmitter moves away from the fixed one: Tx One starts at
 						// the range start and steps up, Tx Two starts at the end and steps down.
@@ -584,9 +590,9 @@ namespace Gardezo.BpimCore.Transceiver
 						}
 						m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] PIM Sweep finished: {pimSweep}");
 					}
-					else if (m_sweep is MultiSweep)
+					else if (sweep is MultiSweep)
 					{
-						MultiSweep multiSweep = m_sweep as MultiSweep;
+						MultiSweep multiSweep = sweep as MultiSweep;
 						try
 						{
 							double progPC = 0.0;
@@ -599,21 +605,23 @@ namespace Gardezo.BpimCore.Transceiver
 							{ TransmitterID.Tx2, m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value } };
 							Dictionary<TransmitterID, double> txFreqs = new Dictionary<TransmitterID, double>() {{TransmitterID.Tx1, multiSweep.Tx1Freq_kHz},
 							 {TransmitterID.Tx2, multiSweep.Tx2Freq_kHz}};
-							// The MultiSweep runs every repetition without checking m_running, so
-							// StopSweep does not cut it short. It reports finished only on the
-							// last point of the last repetition.
-							for (int rep = 0; rep < ((RxSweep)multiSweep).Repetitions; rep++)
+							// StopSweep or a newer StartSweep ends the MultiSweep at the next point.
+							// It reports finished only on the last point of the last repetition.
+							for (int rep = 0; rep < ((RxSweep)multiSweep).Repetitions && m_running && sweepNumber == m_sweepNumber; rep++)
 							{
 								pointCount = 0;
 								foreach (double freq in ((RxSweep)multiSweep).Points_kHz)
 								{
+									if (!m_running || sweepNumber != m_sweepNumber)
+										break;
 									power = (m_transceiver.Tx[TransmitterID.Tx1].DutPower_dBm.Value + m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value) / 2.0;
 									nf = -130.0 + (power * 1.5) + rand.NextDouble();
 									// Progress restarts from 0 each repetition. Example: 4 points
 									// give 25, 50, 75, 100 in every repetition.
 									progPC = ((double)(pointCount + 1) / ((Sweep)multiSweep).PointCount) * 100;
 									finished = (rep + 1 == ((RxSweep)multiSweep).Repetitions && pointCount + 1 == ((Sweep)multiSweep).PointCount);
-									m_running = !finished;
+									if (finished)
+										m_running = false;
 									Result?.Invoke(this, new MultiSweepEventArgs(m_sweepNumber, progPC, finished, pointCount, multiSweep.Measurements[pointCount],
 										freq, nf, 0.0, txPowers_dBm, txFreqs));
 									pointCount++;
@@ -627,9 +635,9 @@ namespace Gardezo.BpimCore.Transceiver
 							m_transceiver.Logger?.LogError("MultiSweep Exception.", ex);
 						}
 					}
-					else if (m_sweep is RxSweep)
+					else if (sweep is RxSweep)
 					{
-                        RxSweep rxSweep = m_sweep as RxSweep;
+                        RxSweep rxSweep = sweep as RxSweep;
                         m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] Creating Rx sweep: {rxSweep}");
                         var finished = false;
                         double rxFreq = rxSweep.RxRange_kHz.Start;
