@@ -173,11 +173,20 @@ internal partial class WellebexBpimSourceGenerationContext : global::System.Text
         }
 
         writer.WriteStartObject();
-        // WriteNumber throws for NaN or infinity in a double, so a point with an unmeasured power
-        // value fails the whole result serialization.
-        writer.WriteNumber(PropName_Distance_m, value.Distance_m);
-        writer.WriteNumber(PropName_RxPower_dBm, value.RxPower_dBm);
+        // A NaN or infinite double is written as a named literal when the options allow it.
+        writer.WritePropertyName(PropName_Distance_m);
+        WriteDtpPointNumber(writer, value.Distance_m);
+        writer.WritePropertyName(PropName_RxPower_dBm);
+        WriteDtpPointNumber(writer, value.RxPower_dBm);
         writer.WriteEndObject();
+    }
+
+    private void WriteDtpPointNumber(global::System.Text.Json.Utf8JsonWriter writer, double number)
+    {
+        if (!double.IsFinite(number) && (Options.NumberHandling & global::System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals) != 0)
+            writer.WriteStringValue(number.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
+        else
+            writer.WriteNumberValue(number);
     }
 
     /// <summary>
