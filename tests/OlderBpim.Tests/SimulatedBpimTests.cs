@@ -60,4 +60,52 @@ public class SimulatedBpimTests
             try { Directory.Delete(appData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
+
+    [Fact]
+    public void After_a_multi_sweep_a_PIM_sweep_reports_each_point_with_its_own_tones()
+    {
+        string appData = Path.Combine(Path.GetTempPath(), "older-bpim-" + Guid.NewGuid().ToString("N"));
+        string configuration = Path.Combine(AppContext.BaseDirectory, "Configuration", "Core", "iBA-1800F.xml");
+        var tr = new SimulatedTransceiver(configuration, null, appData);
+        var fe = new SimulatedFrontEnd("SIMFE01");
+        var bpim = new BPIM(tr, fe);
+        tr.Start();
+        try
+        {
+            bpim.SetTxOn(TransmitterID.Tx1, true);
+            bpim.SetTxOn(TransmitterID.Tx2, true);
+            var band = fe.Configuration.RxBands["DCS1800"];
+            var measurement = new Measurement(Product.ByName("IM3L"), FrontPort.None, FrontPort.None, band.Switch);
+            var points = new List<(double Rx, double Tx1)>();
+            var finished = new SemaphoreSlim(0);
+            tr.Sweeper.Result += (s, e) =>
+            {
+                if (e is PimSweepEventArgs p)
+                    lock (points)
+                        points.Add((p.RxFrequency_kHz, p.TxFrequency_kHz[TransmitterID.Tx1]));
+                if (e.Finished)
+                    finished.Release();
+            };
+
+            // A multi-sweep that runs to its end frees the sweeper for the next sweep.
+            tr.Sweeper.StartSweep(new MultiSweep(1805000, 1880000, [measurement], 1));
+            Assert.True(finished.Wait(10000));
+            Assert.True(SpinWait.SpinUntil(() => !tr.Sweeper.Running, 5000));
+
+            // Tx1 swept 1805-1809 MHz against Tx2 at 1880 MHz: each point's Rx is 2·F1 − F2 of its
+            // own Tx1, starting at 1805 MHz.
+            tr.Sweeper.StartSweep(new PimSweep(TransmitterID.Tx1, measurement, 1.0, 1880000, new Range(1805000, 1809000), 2000, band.FrequencyRange_kHz));
+            Assert.True(finished.Wait(10000));
+            lock (points)
+            {
+                Assert.Equal(new[] { 1805000.0, 1806000, 1807000, 1808000, 1809000 }, points.Select(p => p.Tx1));
+                Assert.All(points, p => Assert.Equal(2 * p.Tx1 - 1880000, p.Rx));
+            }
+        }
+        finally
+        {
+            tr.Stop();
+            try { Directory.Delete(appData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+    }
 }
