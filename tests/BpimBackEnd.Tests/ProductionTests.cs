@@ -46,4 +46,20 @@ public class ProductionTests : IClassFixture<BackEndFixture>
         Assert.Contains(zip.Entries, e => e.Name == "Report.xml");
         Assert.Empty((await client.Call("GetNotifications"))!.AsArray());
     }
+
+    [Fact]
+    public async Task A_test_step_moved_past_the_last_place_goes_last()
+    {
+        await using var client = await BpimClient.Connect(m_backEnd.WebSocketPort);
+        Assert.True((bool)(await client.Call("Attach", 4))!);           // SIM iBA-1800C
+        Assert.True((bool)(await client.Call("SetMaster", true))!);
+        await client.Call("NewTest", "T2", null);
+        await client.Call("NewTestStep", 0, JsonNode.Parse("{\"Mode\":\"Time\",\"Description\":\"Low band\",\"PIMThreshold_dBm\":-50,\"TestDuration_ms\":1000}"));
+        async Task<int[]> Ids() => (await client.Call("GetProductionState"))!["Test"]!["TestSteps"]!.AsArray().Select(ts => (int)ts!["Id"]!).ToArray();
+        var ids = await Ids();
+        Assert.Equal(2, ids.Length);
+
+        await client.Call("MoveTestStep", ids[0], ids.Length);
+        Assert.Equal(new[] { ids[1], ids[0] }, await Ids());
+    }
 }
