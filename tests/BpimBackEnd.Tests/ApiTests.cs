@@ -79,6 +79,17 @@ public class ApiTests : IClassFixture<BackEndFixture>
         var response = await http.GetAsync($"http://127.0.0.1:{m_backEnd.WebPort}/api/{token}");
         Assert.Equal(System.Net.HttpStatusCode.NoContent, response.StatusCode);
     }
+
+    [Fact]
+    public async Task Setmodesweeptx_answers_the_error_of_a_sweep_the_instrument_rejects()
+    {
+        string token = await Connect();
+        Assert.Empty((await Get($"{token}/setmeasband?Integer=5")).Descendants(NS + "Status"));
+        // Tx1 from 100 MHz and Tx2 up to 100 MHz: no sweep falls inside the front end's bands.
+        var status = (await Get($"{token}/setmodesweeptx?Double=1&Double=100&Double=100")).Descendants(NS + "Status").Single();
+        Assert.StartsWith("No valid sweeps were generated", (string)status.Element(NS + "Message")!);
+        await Get($"{token}/setexit");
+    }
 }
 
 public sealed class BackEndFixture : IDisposable
