@@ -293,11 +293,14 @@ namespace Gardezo.UnifyShared.Sources
             }
 
             //Send progress event
-            ProgressEventArgs progressArgs = new ProgressEventArgs(result.Points.Keys.Last(),
-                result.SweepRange_kHz.Start,
-                result.SweepRange_kHz.End,
-                string.Empty);
-            FireProgress(progressArgs);
+            if (result.Points.Count > 0)
+            {
+                ProgressEventArgs progressArgs = new ProgressEventArgs(result.Points.Keys.Last(),
+                    result.SweepRange_kHz.Start,
+                    result.SweepRange_kHz.End,
+                    string.Empty);
+                FireProgress(progressArgs);
+            }
 
             //Convert to sweep
             TraceData sweep = RxPorts.First().Value.Buffer.Value;
@@ -337,11 +340,14 @@ namespace Gardezo.UnifyShared.Sources
             }
 
             //Send progress event
-            ProgressEventArgs progressArgs = new ProgressEventArgs(result.Points.Keys.Last(),
-                result.SweepRange_kHz.Start,
-                result.SweepRange_kHz.End,
-                string.Empty);
-            FireProgress(progressArgs);
+            if (result.Points.Count > 0)
+            {
+                ProgressEventArgs progressArgs = new ProgressEventArgs(result.Points.Keys.Last(),
+                    result.SweepRange_kHz.Start,
+                    result.SweepRange_kHz.End,
+                    string.Empty);
+                FireProgress(progressArgs);
+            }
 
             //Convert to sweep
             TraceData sweep = RxPorts.First().Value.Buffer.Value;
