@@ -23,9 +23,8 @@ public class PowerMeasurementDecoration : Decoration
 
 		var powerMeasurement = powerResult.Definition;
 		// Spectral density is shortened to "Mod" when the plot is taller than it is wide. The text
-		// is passed to string.Format as the format string, so braces in a label will make it
-		// throw.
-		var GetInfoText = () => string.Format(powerMeasurement.Label + ": " + ((powerResult.Definition.Type == PowerMeasurementType.Modulated && (m_plotDecorator.PlotModel.Width < m_plotDecorator.PlotModel.Height))  ? "Mod" : powerResult.Definition.Type.ToString()) + ": ");
+		// is not used as a format string, so braces in a label appear as typed.
+		var GetInfoText = () => powerMeasurement.Label + ": " + ((powerResult.Definition.Type == PowerMeasurementType.Modulated && (m_plotDecorator.PlotModel.Width < m_plotDecorator.PlotModel.Height))  ? "Mod" : powerResult.Definition.Type.ToString()) + ": ";
 
 		var powerMeasurementChangedHandler = new PropertyChangedEventHandler((s, e)=>
 			{
