@@ -99,6 +99,32 @@ public class DeviceTests
     }
 
     [Fact]
+    public async Task ACommentEditIsKeptWhenThePlotEditorOpens()
+    {
+        var (device, state) = await PimStateOnSimulatorAsync("SIM-EDIT");
+        var trace = state.Modes.SelectMany(m => m.Item1.Channels).SelectMany(c => c.Traces).First(t => t.Type == Gardezo.Platform.MeasurementType.PIM);
+        var points = new SortedList<double, Gardezo.Platform.ComplexNumber>();
+        for (int i = 0; i <= 10; i++)
+            points[(trace.RxRange_kHz.Start + i * trace.RxRange_kHz.Span / 10) * 1e3] = new Gardezo.Platform.ComplexNumber(-120 + i, 0);
+        trace.OutputData = new Gardezo.Platform.Plots.TraceData(Gardezo.Platform.MeasurementType.PIM, Gardezo.Platform.Units.Unit.Hz, Gardezo.Platform.Units.Unit.dBm, points, points, true, true, 43, 43);
+        for (int i = 0; i < 100 && trace.DisplayData == null; i++)
+            await Task.Delay(20);
+        var report = AppResources.ReportModel;
+        report.Clear();
+        report.RecordResult(trace, new List<string>(), "before", null);
+
+        using var edit = new Gardezo.UnifyShared.ViewModels.ReportItemEditViewModel(Assert.Single(report.ItemModels), AppResources.ReportViewModel.FormatOptions);
+        edit.Comment = "after";
+        edit.ToggleEditPlotCommand.Execute(null);
+        for (int i = 0; i < 200 && !edit.EditingPlot; i++)
+            await Task.Delay(25);
+
+        Assert.True(edit.EditingPlot);
+        Assert.True(edit.IsModified);
+        Assert.True(edit.SaveCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task WithNoAccountNoFeatureIsAvailableAndTheLicensedFeaturesAreLocked()
     {
         var (device, state) = await PimStateOnSimulatorAsync("SIM-FEATURES");
