@@ -1023,12 +1023,14 @@ namespace Gardezo.BPIM
             if (command.Inputs.Length >= 3)
             {
                 command.Session.FullSweep = false;
-                Configure(command, new ModeConfiguration
+                var configureResponse = Configure(command, new ModeConfiguration
                                    {
                                        SweepStep_kHz = (double)command.Inputs[0] * 1000.0,
                                        Tx1SweepRange_kHz = new Range((double)command.Inputs[1] * 1000.0, command.Session.Instrument.ProductionState.Tx[TransmitterID.Tx1].SweepRange_kHz.End),
                                        Tx2SweepRange_kHz = new Range(command.Session.Instrument.ProductionState.Tx[TransmitterID.Tx2].SweepRange_kHz.Start, (double)command.Inputs[2] * 1000.0),
                                    });
+                if (configureResponse.Outputs.OfType<Status>().Any())
+                    return configureResponse;
             }
 
             // b (Boolean for FullSweep)
