@@ -54,9 +54,10 @@ namespace Gardezo.UnifyShared.Models
                 StateConf = stateVersion
             };
 
-            // Uses the last core file listed for this model. Throws KeyNotFoundException when the
-            // model has no entry, and InvalidOperationException when its list is empty.
-            string fileName = instrumentManager.IpaCoreFiles[model].Last().Value;
+            // Uses the numerically highest core version listed for this model, as InstrumentManager
+            // does. Throws KeyNotFoundException when the model has no entry, and
+            // InvalidOperationException when its list is empty.
+            string fileName = instrumentManager.IpaCoreFiles[model].MaxBy(kv => int.Parse(kv.Key)).Value;
             m_configuration.Read(IpaResources.ResourceProvider, fileName);
         }
 
