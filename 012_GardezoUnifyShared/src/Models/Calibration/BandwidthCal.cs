@@ -17,6 +17,11 @@ namespace Gardezo.UnifyShared.Models.Calibration
         public override void Dispose()
         {
             Ports[0].DeviceChanged -= OnDeviceChanged;
+            if (m_caaDevice != null)
+            {
+                m_caaDevice.PropertyChanged -= OnDevicePropertyChanged;
+                m_caaDevice.Caa.Receiver.BandwidthCalDateChanged -= OnBandwidthCalDateChanged;
+            }
         }
 
         /// <summary>
