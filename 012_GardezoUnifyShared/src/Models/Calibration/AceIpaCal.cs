@@ -16,6 +16,10 @@ namespace Gardezo.UnifyShared.Models.Calibration
         public override void Dispose()
         {
             Ports[0].DeviceChanged -= OnDeviceChanged;
+            if (m_ipaDevice != null)
+            {
+                m_ipaDevice.PropertyChanged -= OnPropertyChanged;
+            }
         }
 
         /// <summary>
