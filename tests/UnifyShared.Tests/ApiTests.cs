@@ -147,6 +147,19 @@ public class ApiTestConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void AFailedLimitModifyLeavesTheStoredLimitAsItWas()
+    {
+        var id = NewLimit(LimitType.Maximum);
+        // A new name with a Y unit that return loss does not take.
+        var change = JObject.FromObject(new Limit { Id = id, Name = "Renamed", YUnit = Unit.dBm, Y = -20 });
+        var reply = m_api.CallPublic("m", "ConfigureLimit", change, (int)ConfigurationMode.Modify);
+        Assert.False((bool)reply[2]["Success"], reply.ToString());
+
+        var stored = AppResources.ConfigurationManager.UserState.Limits.Single(l => l.Id == id);
+        Assert.Equal(("Maximum", Gardezo.Platform.Units.Unit.dB, -15.0), (stored.Label, stored.YUnit, stored.Y1));
+    }
+
+    [Fact]
     public void AnInvalidTraceIsRefused()
     {
         var test = new Test { Name = "Invalid", Traces = new List<Trace> { new() { Id = "Tr1", IsValid = false } } };
