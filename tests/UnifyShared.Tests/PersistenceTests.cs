@@ -1,5 +1,7 @@
 using Gardezo.UnifyShared;
+using Gardezo.UnifyShared.Data;
 using Gardezo.UnifyShared.Notifications;
+using Newtonsoft.Json.Linq;
 
 namespace UnifyShared.Tests;
 
@@ -21,6 +23,25 @@ public class PersistenceTests
         var actual = loaded.Modes.Select(m => m.Item1.Channels.SelectMany(c => c.Traces).Select(t => (t.Type, t.Format)).ToList()).ToList();
         Assert.NotEmpty(expected);
         Assert.Equal(expected, actual);
+    }
+
+    [Fact]
+    public void ARootWriteKeepsAnOlderStoresVersionAndStampsANewStoreLatest()
+    {
+        var older = Path.Combine(App.Root, $"older-{Guid.NewGuid():N}.ivs");
+        using (var store = new SQLiteStore(older))
+            store.Put("root", JObject.Parse("{ 'version': 6, 'appState': null, 'state': null, 'notifications': [] }"));
+        var fresh = Path.Combine(App.Root, $"fresh-{Guid.NewGuid():N}.ivs");
+
+        // A notification is stored (the root is rewritten) before any record is upgraded.
+        foreach (var path in new[] { older, fresh })
+            using (var repository = new Repository(new SQLiteStore(path)))
+                repository.PutNotification(new Notification(NotificationType.Error, "Kept", "error"));
+
+        using (var reopened = new Repository(new SQLiteStore(older)))
+            Assert.Equal(6, reopened.Version);
+        using (var reopened = new Repository(new SQLiteStore(fresh)))
+            Assert.Equal(Repository.LATEST_VERSION, reopened.Version);
     }
 
     [Fact]
