@@ -71,6 +71,20 @@ public class DeviceTests
     }
 
     [Fact]
+    public void AModeWhoseFirstChannelWasRemovedDisposesTheOthers()
+    {
+        var configuration = AppResources.ConfigurationManager;
+        var mode = new ModeModel(configuration.AppState, configuration.CreateBlankUserState(), "Channels");
+        for (int i = 0; i < 3; i++)
+            ConfigurationManager.CreateChannel(mode);
+
+        mode.RemoveChannel(0);
+        Assert.Equal(new[] { 0, 1 }, mode.Channels.Select(c => c.Index));
+        mode.Dispose();
+        Assert.Empty(mode.Channels);
+    }
+
+    [Fact]
     public async Task AMeasuredPimTraceIsRecordedAndPrintedInTheSiteReport()
     {
         var (device, state) = await PimStateOnSimulatorAsync("SIM-REPORT");
