@@ -321,6 +321,19 @@ namespace Gardezo.IqaCore {
       }
     }
 
+    /// <summary>A failed power command is reported, so the caller still updates Status.</summary>
+    private void ReportingErrors(Action command)
+    {
+      try
+      {
+        command();
+      }
+      catch (Exception ex)
+      {
+        this.OnError(this.m_rtf, ex.Message, ex);
+      }
+    }
+
     private void OnPowerChanged(RTF sender, RTF.PowerState powerState)
     {
       switch (powerState)
@@ -333,43 +346,20 @@ namespace Gardezo.IqaCore {
           // Disconnected the state is left as it is.
           if (this.Status == Ranger.State.PowerOn)
           {
-            try
-            {
-              this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
-            }
-            catch (Exception ex)
-            {
-              this.OnError(this.m_rtf, ex.Message, ex);
-            }
+            this.ReportingErrors(() => this.XPandaControl(Ranger.XPandaCommand.OFF_12V));
             this.Status = Ranger.State.PowerFail;
             break;
           }
           // Power came back to the fixture after a disconnect, so the 12 V is switched on again.
           if (this.Status == Ranger.State.PowerDisconnected)
           {
-            try
-            {
-              this.EnablePower();
-            }
-            catch (Exception ex)
-            {
-              this.OnError(this.m_rtf, ex.Message, ex);
-            }
+            this.ReportingErrors(() => this.EnablePower());
             break;
           }
           break;
         case RTF.PowerState.Floating:
           if (this.Status == Ranger.State.PowerOn)
-          {
-            try
-            {
-              this.XPandaControl(Ranger.XPandaCommand.OFF_12V);
-            }
-            catch (Exception ex)
-            {
-              this.OnError(this.m_rtf, ex.Message, ex);
-            }
-          }
+            this.ReportingErrors(() => this.XPandaControl(Ranger.XPandaCommand.OFF_12V));
           this.Status = Ranger.State.PowerDisconnected;
           break;
       }

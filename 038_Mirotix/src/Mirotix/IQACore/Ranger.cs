@@ -300,6 +300,13 @@ namespace Mirotix.IQACore
       }
     }
 
+    /// <summary>A failed power command is reported, so the caller still updates Status.</summary>
+    private void ReportingErrors(Action command)
+    {
+      try { command(); }
+      catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
+    }
+
     ////////////////////////////////////////////
     // OnPowerChanged is called when the RTF power has changed.
     ////////////////////////////////////////////
@@ -312,9 +319,7 @@ namespace Mirotix.IQACore
           // changes.
           if (Status == State.PowerOn) 
           { 
-            // An exception from XPandaControl is reported, and Status is still updated.
-            try { XPandaControl(XPandaCommand.OFF_12V); }
-            catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
+            ReportingErrors(() => XPandaControl(XPandaCommand.OFF_12V));
           }
           Status = State.PowerDisconnected;
           break;
@@ -323,15 +328,11 @@ namespace Mirotix.IQACore
           // once through EnablePower.
           if (Status == State.PowerOn)
           {
-            try { XPandaControl(XPandaCommand.OFF_12V); }
-            catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
+            ReportingErrors(() => XPandaControl(XPandaCommand.OFF_12V));
             Status = State.PowerFail;
           }
           else if (Status == State.PowerDisconnected)
-          {
-            try { EnablePower(); }
-            catch (Exception ex) { OnError(m_rtf, ex.Message, ex); }
-          }
+            ReportingErrors(() => EnablePower());
           break;
 
         case RTF.PowerState.OFF:
