@@ -28,12 +28,7 @@ public class HdlcFrameTests
     [Fact]
     public void Receiver_returns_good_frames_and_drops_bad_fcs()
     {
-        var log = new AISGLog();
-        var errors = new List<string>();
-        log.ErrorMessage += (_, title, _, _) => errors.Add(title);
-        var receiver = new FrameReceiver(log);
-        var frames = new List<byte[]>();
-        receiver.HDLCFrameReceived += (_, data) => frames.Add(data);
+        var (receiver, frames, errors) = ReceiverWithLogs();
 
         var good = Hdlc.Encode(Frame);
         var bad = Hdlc.Encode(new byte[] { 0x03, 0x73 });
@@ -51,12 +46,7 @@ public class HdlcFrameTests
     [Fact]
     public void Receiver_keeps_a_frame_that_shares_its_opening_flag()
     {
-        var log = new AISGLog();
-        var errors = new List<string>();
-        log.ErrorMessage += (_, title, _, _) => errors.Add(title);
-        var receiver = new FrameReceiver(log);
-        var frames = new List<byte[]>();
-        receiver.HDLCFrameReceived += (_, data) => frames.Add(data);
+        var (receiver, frames, errors) = ReceiverWithLogs();
 
         var second = new byte[] { 0x03, 0x73 };
         // The second frame reuses the first one's closing flag; the third brings its own.
@@ -66,6 +56,18 @@ public class HdlcFrameTests
         Assert.Equal(3, frames.Count);
         Assert.Equal(second, frames[1].Take(frames[1].Length - 2));
         Assert.Empty(errors);
+    }
+
+    /// <summary>A frame receiver with the frames it hands on and the error titles it logs.</summary>
+    private static (FrameReceiver, List<byte[]>, List<string>) ReceiverWithLogs()
+    {
+        var log = new AISGLog();
+        var errors = new List<string>();
+        log.ErrorMessage += (_, title, _, _) => errors.Add(title);
+        var receiver = new FrameReceiver(log);
+        var frames = new List<byte[]>();
+        receiver.HDLCFrameReceived += (_, data) => frames.Add(data);
+        return (receiver, frames, errors);
     }
 
     [Fact]

@@ -16,16 +16,8 @@ public class SimulatedBpimTests
     [Fact]
     public void Tones_and_a_PIM_sweep_run_on_the_simulated_BPIM()
     {
-        string appData = Path.Combine(Path.GetTempPath(), "older-bpim-" + Guid.NewGuid().ToString("N"));
-        string configuration = Path.Combine(AppContext.BaseDirectory, "Configuration", "Core", "iBA-1800F.xml");
-        var tr = new SimulatedTransceiver(configuration, null, appData);
-        var fe = new SimulatedFrontEnd("SIMFE01");
-        var bpim = new BPIM(tr, fe);
-        tr.Start();
-        try
+        OnSimulatedBpim((tr, fe) =>
         {
-            bpim.SetTxOn(TransmitterID.Tx1, true);
-            bpim.SetTxOn(TransmitterID.Tx2, true);
             Assert.True(tr.Tx[TransmitterID.Tx1].On && tr.Tx[TransmitterID.Tx2].On);
 
             var product = Product.ByName("IM3L");
@@ -53,27 +45,14 @@ public class SimulatedBpimTests
                 Assert.Equal(new[] { 1730000.0, 1732000, 1734000, 1736000 }, points.Take(points.Count - 1).Select(p => p.RxFrequency_kHz));
                 Assert.All(points, p => Assert.Equal(1880000, p.TxFrequency_kHz[TransmitterID.Tx2]));
             }
-        }
-        finally
-        {
-            tr.Stop();
-            try { Directory.Delete(appData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
+        });
     }
 
     [Fact]
     public void After_a_multi_sweep_a_PIM_sweep_reports_each_point_with_its_own_tones()
     {
-        string appData = Path.Combine(Path.GetTempPath(), "older-bpim-" + Guid.NewGuid().ToString("N"));
-        string configuration = Path.Combine(AppContext.BaseDirectory, "Configuration", "Core", "iBA-1800F.xml");
-        var tr = new SimulatedTransceiver(configuration, null, appData);
-        var fe = new SimulatedFrontEnd("SIMFE01");
-        var bpim = new BPIM(tr, fe);
-        tr.Start();
-        try
+        OnSimulatedBpim((tr, fe) =>
         {
-            bpim.SetTxOn(TransmitterID.Tx1, true);
-            bpim.SetTxOn(TransmitterID.Tx2, true);
             var band = fe.Configuration.RxBands["DCS1800"];
             var measurement = new Measurement(Product.ByName("IM3L"), FrontPort.None, FrontPort.None, band.Switch);
             var points = new List<(double Rx, double Tx1)>();
@@ -101,6 +80,26 @@ public class SimulatedBpimTests
                 Assert.Equal(new[] { 1805000.0, 1806000, 1807000, 1808000, 1809000 }, points.Select(p => p.Tx1));
                 Assert.All(points, p => Assert.Equal(2 * p.Tx1 - 1880000, p.Rx));
             }
+        });
+    }
+
+    /// <summary>
+    /// Runs <paramref name="test"/> on a started simulated BPIM with both tones on, then stops it
+    /// and removes its app-data folder.
+    /// </summary>
+    private static void OnSimulatedBpim(Action<SimulatedTransceiver, SimulatedFrontEnd> test)
+    {
+        string appData = Path.Combine(Path.GetTempPath(), "older-bpim-" + Guid.NewGuid().ToString("N"));
+        string configuration = Path.Combine(AppContext.BaseDirectory, "Configuration", "Core", "iBA-1800F.xml");
+        var tr = new SimulatedTransceiver(configuration, null, appData);
+        var fe = new SimulatedFrontEnd("SIMFE01");
+        var bpim = new BPIM(tr, fe);
+        tr.Start();
+        try
+        {
+            bpim.SetTxOn(TransmitterID.Tx1, true);
+            bpim.SetTxOn(TransmitterID.Tx2, true);
+            test(tr, fe);
         }
         finally
         {
