@@ -743,9 +743,10 @@ namespace Gardezo.Report.Version2.Pdf
         #region Cable Loss methods
         public string FormatCableLoss(double? value)
         {
+			// The value is stored in dB/m and printed in dB/ft (times the metres in a foot).
 			// The number is formatted with the current thread culture rather than m_culture, and
 			// it uses group separators with up to m_lossDecimalPlaces optional decimals.
-			return string.Format("{0} {1}/{2}", value.HasValue ? (value.Value * 0.3048).ToString("#,0." + new string('#', m_lossDecimalPlaces)) : "---", T(Unit.dB.ToString()), T(Unit.ft.ToString()));
+			return string.Format("{0} {1}/{2}", value.HasValue ? (value.Value * Unit.m.Convert(1.0, Unit.ft)).ToString("#,0." + new string('#', m_lossDecimalPlaces)) : "---", T(Unit.dB.ToString()), T(Unit.ft.ToString()));
         }
 
 	    public string FormatCableLoss(State state)
