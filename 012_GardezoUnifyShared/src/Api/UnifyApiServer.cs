@@ -439,14 +439,8 @@ namespace Gardezo.UnifyShared.Api
                     {
                         // The view model writes straight into its model, so it edits a copy;
                         // EditLimit below copies the edit into the stored limit only on success.
-                        var edited = new Limit(limitModel.Id)
-                        {
-                            Type = limitModel.Type, Label = limitModel.Label, MeasurementType = limitModel.MeasurementType,
-                            X1 = limitModel.X1, X2 = limitModel.X2, Y1 = limitModel.Y1, Y2 = limitModel.Y2,
-                            XUnit = limitModel.XUnit, YUnit = limitModel.YUnit, Ripple = limitModel.Ripple, Tolerance = limitModel.Tolerance,
-                            AudioMinToneYOffset = limitModel.AudioMinToneYOffset, AudioMaxToneYOffset = limitModel.AudioMaxToneYOffset,
-                            AudioSquelchYPosition = limitModel.AudioSquelchYPosition
-                        };
+                        var edited = new Limit(limitModel.Id);
+                        edited.CopyFrom(limitModel);
                         using (var vm = new LimitViewModel(edited))
                         {
                             if (limit.MeasurementType.HasValue)

@@ -577,23 +577,7 @@ namespace Gardezo.UnifyShared.Models
             // changed in place, so its PropertyChanged events reach LimitPropertyChanged.
             var currentLimit = m_limits.FirstOrDefault(l => l.Id == id);
 
-            currentLimit.Type = newLimit.Type;
-            currentLimit.Label = newLimit.Label;
-            currentLimit.X1 = newLimit.X1;
-            currentLimit.X2 = newLimit.X2;
-            currentLimit.Y1 = newLimit.Y1;
-            currentLimit.Y2 = newLimit.Y2;
-           
-            currentLimit.MeasurementType = newLimit.MeasurementType;
-            currentLimit.XUnit = newLimit.XUnit;
-            currentLimit.YUnit = newLimit.YUnit;
-
-            currentLimit.Ripple = newLimit.Ripple;
-            currentLimit.Tolerance = newLimit.Tolerance;
-
-            currentLimit.AudioMinToneYOffset = newLimit.AudioMinToneYOffset;
-            currentLimit.AudioMaxToneYOffset = newLimit.AudioMaxToneYOffset;
-            currentLimit.AudioSquelchYPosition = newLimit.AudioSquelchYPosition;
+            currentLimit.CopyFrom(newLimit);
         }
 
         /// <summary>

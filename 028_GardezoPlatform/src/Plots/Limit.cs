@@ -243,6 +243,31 @@ namespace Gardezo.Platform.Plots
 			}
 		}
 
+		/// <summary>
+		/// Copies every setting of <paramref name="other"/> but its Id into this limit, through
+		/// the properties, so each change raises PropertyChanged.
+		/// </summary>
+		public void CopyFrom( Limit other )
+		{
+			Type = other.Type;
+			Label = other.Label;
+			X1 = other.X1;
+			X2 = other.X2;
+			Y1 = other.Y1;
+			Y2 = other.Y2;
+
+			MeasurementType = other.MeasurementType;
+			XUnit = other.XUnit;
+			YUnit = other.YUnit;
+
+			Ripple = other.Ripple;
+			Tolerance = other.Tolerance;
+
+			AudioMinToneYOffset = other.AudioMinToneYOffset;
+			AudioMaxToneYOffset = other.AudioMaxToneYOffset;
+			AudioSquelchYPosition = other.AudioSquelchYPosition;
+		}
+
 		public bool IsValid
 		{
 			get
