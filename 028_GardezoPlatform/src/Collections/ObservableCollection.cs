@@ -49,9 +49,8 @@ public class ObservableCollection<T> : Collection<T>, IObservableCollection<T>, 
 			// The starting index is read under the lock, so it matches where the first new item
 			// lands.
 			index = Count;
-			// Enumerates the source a second time, so a source that yields different items on each
-			// pass can differ from the reported items.
-			foreach (T value in collection)
+			// Adds the items from the snapshot, so the stored items match the reported items.
+			foreach (T value in toAdd)
 			{
 				base.Add(value);
 			}
@@ -113,11 +112,9 @@ public class ObservableCollection<T> : Collection<T>, IObservableCollection<T>, 
 	public void RemoveItem(int index)
 	{
 		IList toRemove = new List<T>(1);
-		// The item is read before the lock is taken, so the reported item could differ if another
-		// thread changes the list at the same time.
-		toRemove.Add(this[index]);
 		lock (m_syncRoot)
 		{
+			toRemove.Add(this[index]);
 			base.RemoveItem(index);
 		}
 		OnCollectionChanged(NotifyCollectionChangedAction.Remove, null, -1, toRemove, index);
@@ -127,13 +124,12 @@ public class ObservableCollection<T> : Collection<T>, IObservableCollection<T>, 
 
 	public void MoveItem(int oldIndex, int newIndex)
 	{
-		T removedItem = this[oldIndex];
-		IList toMove = new List<T>(1)
-		{
-			removedItem
-		};
+		T removedItem;
+		IList toMove = new List<T>(1);
 		lock (m_syncRoot)
 		{
+			removedItem = this[oldIndex];
+			toMove.Add(removedItem);
 			// Removing first shifts the later indices, so newIndex refers to the position after
 			// the removal.
 			base.RemoveItem(oldIndex);
