@@ -77,7 +77,7 @@ public class CsvUtils
 					csv.AppendFormat(TABLE_TAG_FORMAT, t.Name);
 
 					// Headings as first row
-					csv.AppendFormat(string.Join(",", t.Columns));
+					csv.Append(string.Join(",", t.Columns));
 					csv.AppendLine();
 
 					// Rows
