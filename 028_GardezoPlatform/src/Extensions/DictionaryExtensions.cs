@@ -3,14 +3,13 @@ namespace Gardezo.Platform.Extensions;
 public static class DictionaryExtensions
 {
     /// <summary>
-    /// If the key is missing, TryGetValue sets value to default(VT), which discards defaultValue,
-    /// so the fallback is not the argument.
+    /// If the key is missing, TryGetValue sets value to default(VT),
+    /// so defaultValue is returned explicitly in that case.
     /// </summary>
     public static VT GetOrDefault<KT, VT>(this IDictionary<KT, VT> dict, KT key, VT defaultValue)
     {
         VT value = defaultValue;
-        dict.TryGetValue(key, out value);
-        return value;
+        return dict.TryGetValue(key, out value) ? value : defaultValue;
     }
 
     /// <summary>
