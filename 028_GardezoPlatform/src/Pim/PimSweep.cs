@@ -9,8 +9,8 @@ namespace Gardezo.Platform.Pim
     public class PimSweep : RxSweep
     {
         /// <summary>
-        /// Sweeps the given rx range directly with no tx range. TxRange_kHz stays unset, which the
-        /// fixed-tone branch of Init reads.
+        /// Sweeps the given rx range directly with no tx range. On a fixed-tone sweep TxRange_kHz
+        /// stays null.
         /// </summary>
         public PimSweep(TransmitterID txSweepID, Measurement measurement, double frequencyResolution_kHz, double txFixed_kHz,
             Range rxRange_kHz, double rxStep_kHz) :
@@ -95,7 +95,7 @@ namespace Gardezo.Platform.Pim
             {
                 TxStep_kHz = 0;
                 RxStep_kHz = 0;
-                TxRange_kHz = new Range(TxRange_kHz.Start, TxRange_kHz.Start);
+                TxRange_kHz = TxRange_kHz == null ? null : new Range(TxRange_kHz.Start, TxRange_kHz.Start);
                 RxRange_kHz = new Range(rxStart_kHz, rxStart_kHz);
                 return;
             }
@@ -198,10 +198,16 @@ namespace Gardezo.Platform.Pim
             {
                 Range txRange = new Range(TxRange_kHz.Start, TxRange_kHz.End);
 
+                if (TxStep_kHz == 0)
+                {
+                    throw new TxRangeException(
+                        $"The fixed tx range ({txRange}) cannot be moved clear of a guard band of {guardBand_kHz} kHz around txFixed_kHz ({TxFixed_kHz}).",
+                        txRange);
+                }
+
                 if (TxFixed_kHz - TxRange_kHz.Start < TxRange_kHz.End - TxFixed_kHz)
                 {
-                    // A TxStep_kHz of 0, which the fixed-tone case sets, would leave this loop,
-                    // and the one below, running forever.
+                    // A TxStep_kHz of 0, which the fixed-tone case sets, is rejected above.
                     while (TxFixed_kHz > txRange.Start - guardBand_kHz && txRange.Start <= txRange.End)
                     {
                         txRange.Start += TxStep_kHz;
@@ -224,11 +230,10 @@ namespace Gardezo.Platform.Pim
                 }
 
                 TxRange_kHz = txRange;
-                // The rx range is recomputed without ordering, so on products with a reversed
-                // mapping Start may end up above End.
-                RxRange_kHz = new Range(
-                    Measurement.Product.GetRxFrequency_kHz(TxSweepID, TxFixed_kHz, TxRange_kHz.Start),
-                    Measurement.Product.GetRxFrequency_kHz(TxSweepID, TxFixed_kHz, TxRange_kHz.End));
+                // The product mapping may run in reverse, so the ends are ordered.
+                double rxA_kHz = Measurement.Product.GetRxFrequency_kHz(TxSweepID, TxFixed_kHz, TxRange_kHz.Start);
+                double rxB_kHz = Measurement.Product.GetRxFrequency_kHz(TxSweepID, TxFixed_kHz, TxRange_kHz.End);
+                RxRange_kHz = new Range(Math.Min(rxA_kHz, rxB_kHz), Math.Max(rxA_kHz, rxB_kHz));
             }
         }
 
