@@ -122,12 +122,13 @@ namespace Gardezo.Platform.Plots
 					// Interpolate the data to give us trapezoidal shape within bandwidth
 					List<PointD> interpPoints = new List<PointD>();
 					PointD prev = new PointD();
+					bool hasPrev = false;
 					foreach (PointD opoint in convPoints)
 					{
 						if (Definition.Range_kHz.Contains(opoint.X))
 						{
 							// Add a point at the start of the bandwidth if we are moving into it
-							if (!Definition.Range_kHz.Contains(prev.X) && opoint.X != Definition.Range_kHz.Start)
+							if (hasPrev && !Definition.Range_kHz.Contains(prev.X) && opoint.X != Definition.Range_kHz.Start)
 							{
 								double freq = Definition.Range_kHz.Start;
 								// Linear interpolation in dB between the previous and current
@@ -170,6 +171,7 @@ namespace Gardezo.Platform.Plots
 						}
 
 						prev = opoint;
+						hasPrev = true;
 					}
 
 					// Now compute the noise bandwidth power (trapezium integration)
