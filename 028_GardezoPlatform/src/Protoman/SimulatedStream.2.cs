@@ -159,8 +159,20 @@ namespace Gardezo.Platform.ProtoMan
         public override void Close()
         {
             if (m_connecting) m_connecting = false;
-            // Only this side is detached; the shared socket stays connected for the peer.
-            m_socket.GetReadStream(m_mode).DataReceived -= OnDataReceived;
+            if (m_socket != null)
+            {
+                if (m_mode == Mode.Server)
+                {
+                    lock (m_discoverable)
+                    {
+                        Socket waiting;
+                        if (m_discoverable.TryGetValue(m_host, out waiting) && waiting == m_socket)
+                            m_discoverable.Remove(m_host);
+                    }
+                }
+                // Only this side is detached; the shared socket stays connected for the peer.
+                m_socket.GetReadStream(m_mode).DataReceived -= OnDataReceived;
+            }
             m_socket = null;
             OnClosed(EventArgs.Empty);
         }
