@@ -196,7 +196,18 @@ namespace Gardezo.Platform.Protoman
 			
 			// Unsubscribing stops callbacks to this closed instance. The socket object itself
 			// stays shared with the peer.
-			m_socket!.GetReadStream(m_mode).DataReceived -= OnDataReceived;
+			if ( m_socket != null )
+			{
+				if ( m_mode == Mode.Server )
+				{
+					lock ( m_discoverable )
+					{
+						if ( !m_socket.Connected() && m_discoverable.TryGetValue( m_host, out var registered ) && registered == m_socket )
+							m_discoverable.Remove( m_host );
+					}
+				}
+				m_socket.GetReadStream(m_mode).DataReceived -= OnDataReceived;
+			}
 			m_socket = null;
 			OnClosed( EventArgs.Empty );
 		}
