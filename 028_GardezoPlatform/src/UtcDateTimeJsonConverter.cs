@@ -9,12 +9,15 @@ namespace Gardezo.Platform
 	public class UtcDateTimeJsonConverter : JsonConverter<DateTime>
 	{
 		/// <summary>
-		/// Any offset or kind in the JSON is dropped and the value is labelled UTC without
-		/// adjustment.
+		/// A value with an offset in the JSON is converted to UTC; a value without one is
+		/// labelled UTC without adjustment.
 		/// </summary>
 		public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
 		{
-			return DateTime.SpecifyKind(reader.GetDateTime(), DateTimeKind.Utc);
+			var value = reader.GetDateTime();
+			if (value.Kind == DateTimeKind.Local)
+				return reader.GetDateTimeOffset().UtcDateTime;
+			return DateTime.SpecifyKind(value, DateTimeKind.Utc);
 		}
 
 		public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
