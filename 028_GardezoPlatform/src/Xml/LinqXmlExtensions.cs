@@ -205,6 +205,8 @@ namespace Gardezo.Platform.Xml
 			string stringValue = value switch
 			{
 				TimeSpan a => a.ToString("c", CultureInfo.InvariantCulture),
+				DateTime a => a.ToString("o", CultureInfo.InvariantCulture),
+				DateTimeOffset a => a.ToString("o", CultureInfo.InvariantCulture),
 				Location a => a.ToString(),
 				PointD a => a.ToString(),
 				Range a => a.ToString(),
