@@ -7,7 +7,7 @@ namespace Gardezo.AISGModem
         public event EventHandler PowerStateChanged;
         public event EventHandler OverCurrentStateChanged;
 
-        public const uint VID = 0x2179;
+        public const uint VID = 0x2159;
         public const uint PID = 0x0007;
         public const int DEVICE_ID = 0x21590007;
 
