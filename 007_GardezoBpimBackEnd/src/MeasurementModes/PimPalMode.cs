@@ -246,8 +246,8 @@ public class PimPalMode : Mode
             // StandardType.Source; StartPimPalStep later requires an ACE-2000 model for both.
             var portSteps = new Dictionary<CalStepId, PimPalStep>
             {
-                {CalStepId.Load1, new(port, CalStepId.Load1, StandardType.None)},
-                {CalStepId.Load2, new(port, CalStepId.Load2, StandardType.None)},
+                {CalStepId.Load1, new(port, CalStepId.Load1, StandardType.Load)},
+                {CalStepId.Load2, new(port, CalStepId.Load2, StandardType.Load)},
                 {CalStepId.Source1, new(port, CalStepId.Source1, StandardType.Source)},
                 {CalStepId.Source2, new(port, CalStepId.Source2, StandardType.Source)}
             };

@@ -23,10 +23,10 @@ public class PimPalStep(FrontPort port, CalStepId stepId, StandardType standard)
     public string? AceModel { get; set; } = null;
 
     /// <summary>
-    /// Calibration steps collect residual PIM results; other standards collect standard PIM and
+    /// Load steps collect residual PIM results; other standards collect standard PIM and
     /// noise floor results.
     /// </summary>
-    public ResultCollection Results { get; } = standard == StandardType.Calibration
+    public ResultCollection Results { get; } = standard == StandardType.Load
         ? new ResultCollection { ResidualPimResults = new() }
         : new ResultCollection { StandardPimResults = new(), NoiseFloorResults = new() };
 
