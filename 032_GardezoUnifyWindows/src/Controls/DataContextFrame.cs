@@ -22,6 +22,12 @@ namespace Gardezo.UnifyWindows.Controls
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            this.DataContextChanged -= OnDataContextChanged;
+            this.DataContextChanged += OnDataContextChanged;
+            this.Navigated -= OnNavigated;
+            this.Navigated += OnNavigated;
+            this.Unloaded -= OnUnloaded;
+            this.Unloaded += OnUnloaded;
             UpdateContentDataContext();
         }
 
@@ -37,9 +43,8 @@ namespace Gardezo.UnifyWindows.Controls
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            // Handlers are removed on unload and never re-added, so after the frame unloads and
-            // loads again, DataContext changes no longer reach the page.
-            this.Loaded -= OnLoaded;
+            // Handlers other than Loaded are removed on unload and re-added when the frame
+            // loads again.
             this.DataContextChanged -= OnDataContextChanged;
             this.Navigated -= OnNavigated;
             this.Unloaded -= OnUnloaded;
