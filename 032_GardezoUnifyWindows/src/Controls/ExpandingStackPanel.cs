@@ -64,11 +64,11 @@ namespace Gardezo.UnifyWindows.Controls
             }
             m_visibleElementsCount = visibleChildren.Count;
             m_mainSize = mainSize;
-            // The panel asks for all of the available length, so it needs a finite size along that
-            // axis to lay out.
+            // The panel asks for all of the available length, or for the children's total length
+            // when that axis is unbounded.
             return orientation == Orientation.Horizontal
-                ? new Size(availableSize.Width, orthogonalSize)
-                : new Size(orthogonalSize, availableSize.Height);
+                ? new Size(double.IsInfinity(availableSize.Width) ? mainSize : availableSize.Width, orthogonalSize)
+                : new Size(orthogonalSize, double.IsInfinity(availableSize.Height) ? mainSize : availableSize.Height);
         }
 
         protected override Size ArrangeOverride(Size finalSize)
