@@ -48,7 +48,7 @@ namespace Gardezo.UnifyWindows.Controls
             // Escape and Enter are handled only while the text box has focus; they map to the
             // cancel-like and accept-like answers of the current button set. For example, YesNo
             // maps Escape to No and Enter to Yes.
-            m_textbox.KeyUp += (s, e) =>
+            m_textbox.PreviewKeyDown += (s, e) =>
             {
                 switch (e.Key)
                 {
