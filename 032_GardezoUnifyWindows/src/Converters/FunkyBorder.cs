@@ -11,19 +11,19 @@ namespace Gardezo.UnifyWindows.Converters;
 public class FunkyBorder : Decorator {
   public static readonly DependencyProperty BorderBrushProperty =
       DependencyProperty.Register("BorderBrush", typeof(Brush), typeof(FunkyBorder),
-          new UIPropertyMetadata(Brushes.Transparent));
+          new FrameworkPropertyMetadata(Brushes.Transparent, FrameworkPropertyMetadataOptions.AffectsRender));
 
   public static readonly DependencyProperty FillProperty =
       DependencyProperty.Register("Fill", typeof(Brush), typeof(FunkyBorder),
-          new UIPropertyMetadata(Brushes.Transparent));
+          new FrameworkPropertyMetadata(Brushes.Transparent, FrameworkPropertyMetadataOptions.AffectsRender));
 
   public static readonly DependencyProperty CornerRadiusProperty =
       DependencyProperty.Register("CornerRadius", typeof(double), typeof(FunkyBorder),
-          new UIPropertyMetadata(0.0));
+          new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender));
 
   public static readonly DependencyProperty BorderThicknessProperty =
       DependencyProperty.Register("BorderThickness", typeof(double), typeof(FunkyBorder),
-          new UIPropertyMetadata(0.0));
+          new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender));
 
   public Brush BorderBrush {
     get { return (Brush)GetValue(BorderBrushProperty); }
