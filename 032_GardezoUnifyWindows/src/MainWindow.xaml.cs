@@ -189,6 +189,7 @@ namespace Gardezo.UnifyWindows
                     // With no mode selected, the taskbar buttons are removed and the per-mode
                     // configuration dialogs are hidden rather than closed, so they can be shown
                     // again later.
+                    this.SelectedMode = null;
                     this.TaskbarItemInfo = null;
                     this.ChannelsDialog?.Hide();
                     this.TracesDialog?.Hide();
