@@ -142,8 +142,8 @@ namespace Gardezo.UnifyWindows
                 Owner = this.Owner
             };
             // The result is set only from Closed, so the task finishes after the dialog has
-            // closed; with OK, a non-null validator message shows an error box and no result is
-            // set.
+            // closed; with OK, a non-null validator message shows an error box and the result is
+            // null.
             dialog.Closed += (s, e) =>
             {
                 if (dialog.MessageBoxResult == MessageBoxResult.OK)
@@ -164,9 +164,10 @@ namespace Gardezo.UnifyWindows
                             MessageText = Strings.T(errorMessage),
                             MessageBoxType = MessageBoxButton.OK,
                             OkButtonText = Strings.T("Ok"),
-                            Owner = dialog
+                            Owner = this.Owner
                         };
                         errorBox.ShowDialog();
+                        tcs.SetResult(null);
                     }
                 }
                 else
