@@ -10,7 +10,15 @@ namespace Gardezo.UnifyWindows.Validators
     {
         public ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            double val = Convert.ToDouble(value);
+            double val;
+            try
+            {
+                val = Convert.ToDouble(value, cultureInfo);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return new ValidationResult(false, ex.Message);
+            }
             // Zero is accepted; only values below zero are rejected.
             if (val < 0)
                 return new ValidationResult(false, Strings.T("Warning_ValueCannotBeNegative"));
