@@ -148,6 +148,9 @@ public class WindowsSerialConnectionFactory : IConnectionFactory
                             removedPorts.Add(portName);
                         }
                     }
+                    catch (UnauthorizedAccessException)
+                    {
+                    }
                 }
             }
 
