@@ -262,6 +262,7 @@ namespace Gardezo.AisgLibrary
             // This must run before m_modem is cleared, because the setter returns early when there
             // is no IBA modem. It also reports any connected node as disconnected.
             ModemChannelPower = ModemPowerChannel.Off;
+            StopScan(DateTime.Now);
             m_aisgController?.Stop();
             m_openedDevice = null;
 
@@ -455,6 +456,12 @@ namespace Gardezo.AisgLibrary
         /// </summary>
         public void StopScan(DateTime dt)
         {
+            StopAisg11Scan(dt);
+            StopAisg20Scan(dt);
+        }
+
+        private void StopAisg11Scan(DateTime dt)
+        {
             if(m_aisg11Scanner != null)
             {
                 m_aisg11Scanner.ScanComplete -= OnScanCompleteAISG11;
@@ -464,7 +471,10 @@ namespace Gardezo.AisgLibrary
                 m_aisg11Scanner = null;
                 AISGDeviceScanComplete?.Invoke(dt);
             }
+        }
 
+        private void StopAisg20Scan(DateTime dt)
+        {
             if(m_aisg20Scanner != null)
             {
 
@@ -480,7 +490,7 @@ namespace Gardezo.AisgLibrary
         private void OnScanCompleteAISG11(DateTime scanCompleted)
         {
             LogEvent(scanCompleted, LogEventType.Info, AISGProtocolVersion.AISG11, CommunicationDirection.Unknown, "Scan Complete", "AISG 1.1 Device Scan complete.", null);
-            StopScan(scanCompleted);
+            StopAisg11Scan(scanCompleted);
         }
 
         private void OnNodeDiscoveredAISG11(DateTime deviceDiscovered, byte[] uniqueIdentifier, byte address, AISGDeviceType type)
@@ -526,7 +536,7 @@ namespace Gardezo.AisgLibrary
         private void OnScanCompleteAISG20(DateTime scanCompleted)
         {
             LogEvent(scanCompleted, LogEventType.Info, AISGProtocolVersion.AISG20, CommunicationDirection.Unknown, "Scan Complete", "AISG 2.0 Device Scan complete.", null);
-            StopScan(scanCompleted);
+            StopAisg20Scan(scanCompleted);
         }
 
         /// <summary>
