@@ -151,9 +151,9 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_EEPROM_READ);
                 WriteByte(0x00); //Low byte of the EEPROM address.
                 WriteByte(0x00); //High byte of the EEPROM address.
-                // Six bytes cover the largest known header, which is the version word plus two
+                // Ten bytes cover the largest known header, which is the version word plus two
                 // 32-bit IDs for version 0x0300.
-                WriteByte(6); //Length in bytes
+                WriteByte(10); //Length in bytes
                 WriteVendorCommandEnd();
                 _ResponseID = 0xFF;
                 _CommandEvent.Reset();
