@@ -288,14 +288,15 @@ namespace Gardezo.AisgLibrary.Aisg11
             }
 
             /// <summary>
-            /// In this state a timeout or an invalid frame is only logged, and the state never
-            /// changes. The link stays here until a UA arrives.
+            /// In this state an invalid frame is only logged. A timeout after the assignment was
+            /// sent is logged and moves to TimedOut.
             /// </summary>
             public override void OnReceiveTimeout(AISG11Transport n)
             {
                 if (_StartupPollsCount < 0)
                 {
                     n._Log.LogErrorMessage(DateTime.Now, "Receive Timeout", "AISG11AssignAddress.OnReceiveTimeout()", null);
+                    n.ChangeState(new AISG11TimedOut());
                 }
             }
 
