@@ -168,9 +168,8 @@ public class AISG20RET : AISG20Node, IRETNode
                 byte m = ReadByte();
 
                 // Reply is tenths of a degree, low byte first, e.g. 0x2E 0x00 gives 4.6; it is
-                // read unsigned, so a negative tilt from the unit comes back as a large positive
-                // value.
-                return (l + (m << 8)) / (double)10;
+                // read as a signed two's-complement value, so a negative tilt comes back negative.
+                return unchecked((Int16)(l | (m << 8))) / (double)10;
             }
             finally
             {
