@@ -34,7 +34,7 @@ namespace Gardezo.AisgLibrary
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ID?.GetHashCode() ?? 0;
         }
     }
 }
