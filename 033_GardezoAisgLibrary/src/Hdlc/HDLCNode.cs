@@ -53,9 +53,9 @@ namespace Gardezo.AisgLibrary.Hdlc {
                 {
                     if ( _FrameToTransmit != null && _FrameTransmitted)
                     {
-                       // RNR advances the sequence number but keeps the frame queued. That frame
-                       // is then retransmitted under the new N(s).
-                       if(bAck) _FrameToTransmit = null;
+                       // An acknowledging N(r), whether from RR or RNR, releases the frame and
+                       // advances the sequence number.
+                       _FrameToTransmit = null;
                        _SendSequenceNumber = IncrementMod8( _SendSequenceNumber );
                        _FrameTransmitted = false;
                        return true;
@@ -128,6 +128,10 @@ namespace Gardezo.AisgLibrary.Hdlc {
 
                 // N(s) is handled before N(r), so our receive count is already updated when a
                 // reply is built.
+                bool bInSequence;
+                lock( _Lock ) {
+                    bInSequence = ( sendSequenceNumber == _ReceiveSequenceNumber );
+                }
                 ProcessSendSequenceNumber(sendSequenceNumber);
                 if( !ProcessReceiveSequenceNumber(receiveSequenceNumber, true ) ) {
                     _Log.LogErrorMessage( frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null );
@@ -137,7 +141,7 @@ namespace Gardezo.AisgLibrary.Hdlc {
                 else {
                     byte[] iFieldLocalCopy = HDLCFrameBase.ParseIField( frameData );
 
-                    OnInformationFrame( frameReceived, iFieldLocalCopy );
+                    if( bInSequence ) OnInformationFrame( frameReceived, iFieldLocalCopy );
                 }
             }
             else {
