@@ -15,6 +15,7 @@ namespace Gardezo.PimServer {
     public partial class SettingsDialog : Window {
         private BpimServer m_pimServer = null;
         private MainWindow m_mainWindow = null;
+        private bool m_restartRequired = false;
 
         /// <summary>
         /// Defaults applied by Reset to Defaults. The three ports must stay distinct, or Save
@@ -155,7 +156,7 @@ namespace Gardezo.PimServer {
         private void Button_save_Click(object sender, RoutedEventArgs e) { 
             // Set when a changed value needs the servers rebuilt: logging, simulated instruments
             // or any of the three ports.
-            bool restartRequired = false;
+            bool restartRequired = m_restartRequired;
 
             // General tab
             if(checkBox_enableLogging.IsChecked != null) {
@@ -201,6 +202,8 @@ namespace Gardezo.PimServer {
                 m_pimServer.SystemConfigurationManager.EnableSimulatedInstruments = (bool)checkBox_enableSimulatedInstruments.IsChecked;
                 
             }
+            // Kept across a Save that a bad value below stops, as the settings above are already set.
+            m_restartRequired = restartRequired;
 
             // Network tab
             int newWebServerPort = DEFAULT_WEBSERVERPORT;
@@ -255,6 +258,7 @@ namespace Gardezo.PimServer {
                 (m_pimServer.SystemConfiguration.ServerPorts.FastCgiServer != newFastCgiServerPort)) {
                 restartRequired = true;
             }
+            m_restartRequired = restartRequired;
             m_pimServer.SystemConfiguration.ServerPorts.WebServer = newWebServerPort;
             m_pimServer.SystemConfiguration.ServerPorts.WebSocketServer = newWebSocketServerPort;
             m_pimServer.SystemConfiguration.ServerPorts.FastCgiServer = newFastCgiServerPort;
