@@ -660,20 +660,19 @@ namespace Gardezo.Lapack
 			//Both ncc & nrr can be approximated by N. The block size is used in place of smlsiz.
 			//nlvl = max[0, INT(LOG(MINMN/(SMLSIZ+1))/Log(2)) + 1]; where MINMN = MIN(M,N).
 			blocksize = 50;	//CPU-specific blocksize value.  Value = 50 is a reasonable default.
-			// This uses a base-10 log and rounds to nearest, not the base-2 floor in the formula
-			// above. Example: min(M,N)=200 gives log10(200/51)≈0.59, which rounds to 1, so nlvl is
-			// 2.
-			nlvl = Math.Max(0, Convert.ToInt32(Math.Log10(Convert.ToDouble(Math.Min(M, N)) / Convert.ToDouble(blocksize + 1))) + 1);
+			// This uses the base-2 log truncated toward zero, as in the formula above. Example:
+			// min(M,N)=200 gives log2(200/51)≈1.97, which truncates to 1, so nlvl is 2.
+			nlvl = Math.Max(0, (int)Math.Log(Convert.ToDouble(Math.Min(M, N)) / Convert.ToDouble(blocksize + 1), 2) + 1);
 			if (M >= N)
 			{
-				// The rwork estimate grows with min(M,N) and nrhs, and with a constant
-				// (blocksize+1)^2 term. Example: N=10, nrhs=1, nlvl=1 gives 100+1000+80+150+2601 =
+				// The rwork estimate grows with min(M,N) and nrhs, and with the larger of
+				// (blocksize+1)^2 and N*(1+nrhs)+2*nrhs. Example: N=10, nrhs=1, nlvl=1 gives 100+1000+80+150+2601 =
 				// 3931.
-				sizearray_rwork = 10 * N + 2 * N * blocksize + 8 * N * nlvl + 3 * blocksize * nrhs + (blocksize + 1) * (blocksize + 1);
+				sizearray_rwork = 10 * N + 2 * N * blocksize + 8 * N * nlvl + 3 * blocksize * nrhs + Math.Max((blocksize + 1) * (blocksize + 1), N * (1 + nrhs) + 2 * nrhs);
 			}
 			else
 			{
-				sizearray_rwork = 10 * M + 2 * M * blocksize + 8 * M * nlvl + 3 * blocksize * nrhs + (blocksize + 1) * (blocksize + 1);
+				sizearray_rwork = 10 * M + 2 * M * blocksize + 8 * M * nlvl + 3 * blocksize * nrhs + Math.Max((blocksize + 1) * (blocksize + 1), N * (1 + nrhs) + 2 * nrhs);
 			}
 			rwork = new double[sizearray_rwork];
 
