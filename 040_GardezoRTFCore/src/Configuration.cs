@@ -286,6 +286,12 @@ namespace Gardezo.RTFCore
 				rx.LOFrequencyOffset_kHz = Convert.ToInt32(node.InnerText);
 			}
 
+			node = (XmlElement)root.SelectSingleNode("PIMMonotonicLimit_dBm");
+			if (node != null)
+			{
+				rx.PIMMonotonicLimit_dBm = Convert.ToDouble(node.InnerText, CultureInfo.InvariantCulture);
+			}
+
 			node = (XmlElement)root.SelectSingleNode("PIMSwitchPoint_dBm");
 			if (node != null)
 			{
