@@ -1,6 +1,7 @@
 using System.Text;
 using Gardezo.Platform;
 using Gardezo.Platform.Calibration;
+using Gardezo.Platform.Csv;
 using Gardezo.Platform.Pim;
 using Gardezo.Platform.Plots;
 using Gardezo.Platform.Protoman;
@@ -40,6 +41,32 @@ public class UnitsAndPimTests
         Assert.NotEmpty(sweeps);
         Assert.True(rxRange.Start >= 880000 && rxRange.End <= 915000);
     }
+
+    [Fact]
+    public void FixedToneSweepsBuildAndAGuardBandCollisionEnds()
+    {
+        // Tx2 does not move an F1H2 product, so a Tx2 sweep is a single fixed point.
+        var f1h2 = new Measurement(Product.ByName("F1H2"), FrontPort.Port1, FrontPort.Port1, RxSwitch.None);
+        var byRx = new PimSweep(TransmitterID.Tx2, f1h2, 100, 930000, new Range(1860000, 1900000), 200);
+        Assert.Equal(1860000, byRx.RxRange_kHz.End);
+
+        var byTx = new PimSweep(TransmitterID.Tx2, f1h2, 100, 930000, new Range(930100, 960000), 200, null);
+        var collision = Task.Run(() => Record.Exception(() => byTx.AvoidTxCollisions(200)));
+        Assert.True(collision.Wait(TimeSpan.FromSeconds(10)), "AvoidTxCollisions did not return");
+        Assert.IsType<PimSweep.TxRangeException>(collision.Result);
+    }
+
+    [Fact]
+    public void AvoidingACollisionKeepsTheRxRangeAscending()
+    {
+        // IM3L with Tx2 swept maps the tx range onto the rx range in reverse.
+        var sweep = new PimSweep(TransmitterID.Tx2, new Measurement(Product.ByName("IM3L"), FrontPort.Port1, FrontPort.Port1, RxSwitch.None),
+            100, 930000, new Range(930000, 960000), 200, null);
+        sweep.AvoidTxCollisions(200);
+        Assert.Equal(930200, sweep.TxRange_kHz.Start);
+        Assert.Equal(900000, sweep.RxRange_kHz.Start);
+        Assert.Equal(929800, sweep.RxRange_kHz.End);
+    }
 }
 
 public class PlotAndFileTests
@@ -54,6 +81,18 @@ public class PlotAndFileTests
         Assert.Single(back.Traces);
         Assert.Equal(new[] { 1000.0, 2000.0 }, back.Traces[0].Data.Points.Keys);
         Assert.Equal(-25, back.Traces[0].Data.Points[2000].Real, 6);
+    }
+
+    [Fact]
+    public void CsvTableHeadingsWithBracesAreWrittenAsTheyAre()
+    {
+        var table = new CsvTable { Name = "Data" };
+        table.Columns.AddRange(new[] { "Frequency {kHz}", "Level {dBm}" });
+        table.Data.Add(new[] { "1800", "-110" });
+        var group = new CsvGroup();
+        group.Items.Add(table);
+        var back = (CsvTable)CsvUtils.Deserialize(CsvUtils.Serialize(new List<CsvGroup> { group }))[0].Items[0];
+        Assert.Equal(table.Columns, back.Columns);
     }
 
     [Fact]
@@ -129,6 +168,20 @@ public class CalibrationTests
         Assert.False(feature.FeatureIsValid);
         Assert.False(Gardezo.Platform.SignUtilities.VerifyCalibrationSignature("KXX-1234", DateTime.UtcNow, DateTime.UtcNow.AddYears(1),
             Gardezo.Platform.SignUtilities.ProductionCalibrationPublicKey, Convert.ToBase64String(new byte[128])));
+    }
+}
+
+public class CollectionTests
+{
+    [Fact]
+    public void AddRangeStoresTheItemsItReports()
+    {
+        var list = new Gardezo.Platform.Collections.ObservableCollection<object>();
+        System.Collections.IList? reported = null;
+        list.CollectionChanged += (s, e) => reported = e.NewItems;
+        // Each pass of this sequence makes new objects.
+        list.AddRange(Enumerable.Range(0, 3).Select(_ => new object()));
+        Assert.Equal(reported!.Cast<object>(), list);
     }
 }
 
