@@ -155,15 +155,16 @@ namespace Mirotix.Platform {
                     }
 
                     List<PointD> selectedPoints = new List<PointD>();
-                    // Points must arrive in ascending X. previousPoint starts at (0, 0) and takes
-                    // part in the first edge test.
+                    // Points must arrive in ascending X. The first point has no previous point, so
+                    // no Start point is interpolated before it.
                     var previousPoint = new PointD();
+                    bool hasPrevious = false;
                     foreach (var point in points) {
                         if (Definition.Range_kHz.Contains(Frequency.Convert(Unit.kHz, point.X, xUnit))) {
                             // Entering the range: unless the point lies exactly on Start, a point
                             // at Start is added, interpolated linearly in dB. Example: (90 kHz,
                             // -20) to (110 kHz, -10) with Start 100 gives -15 dBm.
-                            if (!Definition.Range_kHz.Contains(Frequency.Convert(Unit.kHz, previousPoint.X, xUnit)) && Frequency.Convert(Unit.kHz, point.X, xUnit) != Definition.Range_kHz.Start) {
+                            if (hasPrevious && !Definition.Range_kHz.Contains(Frequency.Convert(Unit.kHz, previousPoint.X, xUnit)) && Frequency.Convert(Unit.kHz, point.X, xUnit) != Definition.Range_kHz.Start) {
                                 // Range edges are converted from kHz into trace units before
                                 // interpolating.
                                 double x = Frequency.Convert(xUnit, Definition.Range_kHz.Start, Unit.kHz);
@@ -191,6 +192,7 @@ namespace Mirotix.Platform {
                             selectedPoints.Add(new PointD(x, y));
                         }
                         previousPoint = point;
+                        hasPrevious = true;
                     }
 
                     // Trapezoid rule over linear power: each pair adds (p_i + p_i+1) times its
