@@ -96,6 +96,20 @@ public class PlotAndFileTests
     }
 
     [Fact]
+    public void ModulatedPowerOfASweepStartingInsideTheRangeIntegratesFromItsFirstPoint()
+    {
+        // Flat -30 dBm from 150 to 200 kHz inside 100..200 kHz: 0.001 mW x 50 kHz, over a 1 kHz IF bandwidth.
+        var expected = 10 * Math.Log10(0.05) + 2.34;
+        var points = new[] { new PointD(150, -30), new PointD(200, -30), new PointD(250, -30) };
+        var result = new PowerMeasurementResult(new PowerMeasurement("p", new Range(100, 200)) { Type = PowerMeasurementType.Modulated });
+        result.Update(points, Unit.kHz, Unit.dBm, 1, 1);
+        Assert.Equal(expected, result.Power_dBm, 6);
+        var older = new Mirotix.Platform.PowerMeasurementResult(new Mirotix.Platform.PowerMeasurement("p", new Mirotix.Platform.Range(100, 200)) { Type = Mirotix.Platform.PowerMeasurementType.Modulated });
+        older.Update(points, Mirotix.Platform.Units.Unit.kHz, Mirotix.Platform.Units.Unit.dBm, 1, 1);
+        Assert.Equal(expected, older.Power_dBm, 6);
+    }
+
+    [Fact]
     public void TouchstoneReadsOnePortRealImaginaryData()
     {
         var text = "! cal kit\n# MHZ S RI R 50\n100 0.5 -0.5\n200 0.25 0\n";
@@ -208,6 +222,42 @@ public class SerialisationAndStreamTests
         XmlUtilities.Serialise(new Range(1, 5, 2), root);
         var back = XmlUtilities.Deserialise<Range>(root);
         Assert.Equal(new Range(1, 5, 2).ToString(), back.ToString());
+    }
+
+    [Fact]
+    public void LinqXmlDatesRoundTripWithKindAndFractions()
+    {
+        var when = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc).AddMilliseconds(123);
+        var element = new System.Xml.Linq.XElement("Device");
+        Gardezo.Platform.Xml.LinqXmlExtensions.TryAdd(element, "CalDate", when);
+        Gardezo.Platform.Xml.LinqXmlExtensions.TryAdd(element, "Checked", new DateTimeOffset(when).ToOffset(TimeSpan.FromHours(2)));
+        var back = Gardezo.Platform.Xml.LinqXmlExtensions.Convert<DateTime>(element.Attribute("CalDate")!);
+        Assert.Equal(when, back);
+        Assert.Equal(DateTimeKind.Utc, back.Kind);
+        Assert.Equal(new DateTimeOffset(when), Gardezo.Platform.Xml.LinqXmlExtensions.Convert<DateTimeOffset>(element.Attribute("Checked")!));
+    }
+
+    [Fact]
+    public void ClosingSimulatedStreamsFreesTheHostAndNeedsNoPeer()
+    {
+        var host = "host-" + Guid.NewGuid();
+        var server = new SimulatedStream($"Host={host}");
+        server.Accept();
+        server.Close();
+        var again = new SimulatedStream($"Host={host}");
+        again.Accept();
+        new SimulatedStream($"Host={host}").Open();
+        Assert.True(again.IsOpen());
+        new SimulatedStream($"Host={host}").Close();
+
+        var older = new Gardezo.Platform.ProtoMan.SimulatedStream(new Gardezo.Platform.ProtoMan.ConnectionParameters($"Host={host}"));
+        older.Accept();
+        older.Close();
+        var olderAgain = new Gardezo.Platform.ProtoMan.SimulatedStream(new Gardezo.Platform.ProtoMan.ConnectionParameters($"Host={host}"));
+        olderAgain.Accept();
+        new Gardezo.Platform.ProtoMan.SimulatedStream(new Gardezo.Platform.ProtoMan.ConnectionParameters($"Host={host}")).Open();
+        Assert.True(olderAgain.IsOpen());
+        new Gardezo.Platform.ProtoMan.SimulatedStream(new Gardezo.Platform.ProtoMan.ConnectionParameters($"Host={host}")).Close();
     }
 
     [Fact]
