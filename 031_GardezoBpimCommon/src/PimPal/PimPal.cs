@@ -42,7 +42,7 @@ namespace Gardezo.BpimCommon.PimPal
             // Only the result lists matching the standard are created. A residual step leaves the
             // standard and noise floor lists null, and any other step leaves the residual list
             // null.
-            if (Standard == StandardType.Calibration)
+            if (Standard == StandardType.Load)
             {
                 Results.ResidualPimResults = new List<PimPalClient.ResidualPimResult> { };
             }
