@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Gardezo.BpimCommon.PimPal;
+using Gardezo.Platform.Pim;
 
 namespace BpimBackEnd.Tests;
 
@@ -103,5 +105,20 @@ public class ModeWebSocketTests : IClassFixture<BackEndFixture>
         for (int i = 0; !(notifications = (await c.Call("GetNotifications"))!.AsArray()).Any(Failed) && i < 100; i++)
             await Task.Delay(100);
         Assert.Contains(notifications, Failed);
+    }
+
+    [Fact]
+    public async Task PimPal_load_steps_collect_residual_pim_results()
+    {
+        await using var c = await Control(5);
+        await c.Call("SetMode", "PimPal");
+        // A band with no points fits every band combination, so each port gets its four steps.
+        const string configuration = """<CharacterisationConfiguration Name="Test"><ProductOrders><Order>3</Order></ProductOrders><Bands><Band Name="B"><Points /></Band></Bands></CharacterisationConfiguration>""";
+        Assert.True((bool)(await c.Call("InitialisePimPalFieldSteps", configuration, "1.0", null!))!);
+        // Read in the process: GetPimPalFieldSteps over the protocol sends no reply for steps not
+        // yet run (their Current sweep and AllResults throw when serialised).
+        var steps = m_backEnd.Server.GetPimPalFieldSteps(c.ConnectionId)[FrontPort.Port1];
+        Assert.NotNull(steps[CalStepId.Load1].Results.ResidualPimResults);
+        Assert.NotNull(steps[CalStepId.Source1].Results.StandardPimResults);
     }
 }
