@@ -78,6 +78,26 @@ public class ClapackTests
     }
 
     [Fact]
+    public void SolveLinearLeastSquares_ManyColumnsAndRightHandSides()
+    {
+        // 400 columns and 400 right-hand sides (B = I, so x is A's inverse): ZGELSD's real
+        // workspace must hold the N*(1+NRHS) term; a shorter one is overrun and the process dies.
+        const int n = 400;
+        var A = new ComplexMatrix(n, n);
+        var B = new ComplexMatrix(n, n);
+        for (int i = 0; i < n; i++)
+        {
+            A[i, i] = C(2);
+            B[i, i] = C(1);
+            if (i + 1 < n)
+                A[i, i + 1] = C(0, 1);
+        }
+        ComplexMatrix x = CLAPACK.SolveLinearLeastSquares(A, B, -1);
+        GC.Collect();
+        AssertClose(C(0.5), x[n - 1, n - 1]);
+    }
+
+    [Fact]
     public void SingularValueDecomposition_AndLowRankApproximation()
     {
         // diag(3, 4) has singular values 4 and 3; keeping one leaves diag(0, 4).
