@@ -15,13 +15,5 @@ public enum StandardType
     /// <summary>
     /// Source standard.
     /// </summary>
-    Source,
-    /// <summary>
-    /// Residual PIM step: collects residual PIM results.
-    /// </summary>
-    Calibration,
-    /// <summary>
-    /// No standard fitted (noise floor steps).
-    /// </summary>
-    None
+    Source
 }
