@@ -16,6 +16,7 @@ namespace Gardezo.BPIM
     {
         BPIMServer m_pimServer;
         MainWindow m_mainWindow;
+        bool m_serverSettingChanged;
 
         readonly string DEFAULT_REPORTSFOLDER =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal),
@@ -127,7 +128,7 @@ namespace Gardezo.BPIM
 
         private void button_save_Click(object sender, RoutedEventArgs e)
         {
-            bool serverSettingChanged = false;
+            bool serverSettingChanged = m_serverSettingChanged;
             // IsChecked is a nullable bool, so a null state leaves the stored value untouched.
             if (checkBox_enableLogging.IsChecked.HasValue)
             {
@@ -141,6 +142,8 @@ namespace Gardezo.BPIM
                 m_pimServer.SystemConfiguration.EnableLogging
                      = checkBox_enableLogging.IsChecked.Value;
             }
+            // Kept across a Save that a bad value below stops, as the logging flag is already set.
+            m_serverSettingChanged = serverSettingChanged;
             if (checkBox_lowNoiseStandby.IsChecked.HasValue)
             {
                 m_pimServer.SystemConfiguration.LowNoiseStandby
@@ -223,6 +226,7 @@ namespace Gardezo.BPIM
             {
                 serverSettingChanged = true;
             }
+            m_serverSettingChanged = serverSettingChanged;
             m_pimServer.SystemConfiguration.Ports.WebServer = webServerPort;
             m_pimServer.SystemConfiguration.Ports.WebSocketServer = webSocketServerPort;
             m_pimServer.SystemConfiguration.Ports.FastCgiServer = fastCgiPort;
