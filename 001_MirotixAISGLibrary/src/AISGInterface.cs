@@ -287,6 +287,7 @@ namespace Mirotix.AISG.Library
 
             // turn off power to port
             ModemChannelPower = ModemPowerChannel.Off;
+            this.StopScan(DateTime.Now);
 
 
             //Stop the device and discard all pending message.
@@ -429,7 +430,7 @@ namespace Mirotix.AISG.Library
             if (aisg11)
             {
                 // Does nothing while a 1.1 scan is already running, or when no modem is open. The
-                // scanner field is only set back to null in StopScan.
+                // scanner field is set back to null when its scan completes, in StopScan and Close.
                 if (m_aisg11Scanner == null && m_aisgController != null)
                 {
                     //Clear the previous list of node values
@@ -489,6 +490,12 @@ namespace Mirotix.AISG.Library
         /// </summary>
         public void StopScan(DateTime dt)
         {
+            StopAisg11Scan(dt);
+            StopAisg20Scan(dt);
+        }
+
+        private void StopAisg11Scan(DateTime dt)
+        {
             if (m_aisg11Scanner != null)
             {
                 m_aisg11Scanner.ScanComplete -= OnScanCompleteAISG11;
@@ -504,7 +511,10 @@ namespace Mirotix.AISG.Library
                     AISGDeviceScanComplete(dt);
                 }
             }
+        }
 
+        private void StopAisg20Scan(DateTime dt)
+        {
             if (m_aisg20Scanner != null)
             {
                 m_aisg20Scanner.ScanComplete -= OnScanCompleteAISG20;
@@ -520,7 +530,6 @@ namespace Mirotix.AISG.Library
                     AISGDeviceScanComplete(dt);
                 }
             }
-
         }
 
         #region AISG 1.1 Methods
@@ -529,7 +538,7 @@ namespace Mirotix.AISG.Library
         {
             LogEvent(scanCompleted, LogEventType.Info, AISGProtocolVersion.AISG11, CommunicationDirection.Unknown, "Scan Complete", "AISG 1.1 Device Scan complete.", null);
             //finished with 1.1 scanner
-            this.StopScan(scanCompleted);
+            StopAisg11Scan(scanCompleted);
         }
 
         private void OnNodeDiscoveredAISG11(
@@ -624,7 +633,7 @@ namespace Mirotix.AISG.Library
         {
             LogEvent(scanCompleted, LogEventType.Info, AISGProtocolVersion.AISG20, CommunicationDirection.Unknown, "Scan Complete", "AISG 2.0 Device Scan complete.", null);
             //finished with 2.0 scanner
-            this.StopScan(scanCompleted);
+            StopAisg20Scan(scanCompleted);
         }
 
 
