@@ -12,7 +12,7 @@ public class OlderInterfaceTests
     /// Open() makes a serial or USB modem itself; the test's bus modem goes to the controller the
     /// way Open hands its modem on.
     /// </summary>
-    private static void StartOn(AISGInterface iface, Gardezo.AisgModem.AISGModem modem)
+    internal static void StartOn(AISGInterface iface, Gardezo.AisgModem.AISGModem modem)
     {
         var type = typeof(AISGLog).Assembly.GetType("Gardezo.AisgLibrary.AISGController", true)!;
         var controller = Activator.CreateInstance(type, nonPublic: true)!;
@@ -57,6 +57,30 @@ public class OlderInterfaceTests
             Assert.Same(node, iface.ConnectedNode);
             Assert.True(device.Connected);
             Assert.False(iface.Connect("GZNOSUCH"));
+        }
+        finally { iface.Close(); }
+    }
+}
+
+public class OlderInterfaceScanTests
+{
+    [Fact]
+    public void Close_during_a_scan_ends_it_so_a_scan_after_reopening_starts()
+    {
+        var iface = new AISGInterface(initUSB: false, initFTDI: false);
+        OlderInterfaceTests.StartOn(iface, new BusModem());
+        iface.StartScan();
+        iface.Close();
+        Assert.False(iface.Scanning);
+
+        OlderInterfaceTests.StartOn(iface, new BusModem());
+        var started = 0;
+        iface.AISGDeviceScanStarted += _ => started++;
+        try
+        {
+            iface.StartScan();
+            Assert.Equal(1, started);
+            Assert.True(iface.Scanning);
         }
         finally { iface.Close(); }
     }
