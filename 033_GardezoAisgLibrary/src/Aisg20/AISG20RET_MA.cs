@@ -216,8 +216,8 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
                 byte l = ReadByte();
                 byte m = ReadByte();
 
-                // Unsigned low-byte-first tenths, e.g. 0x78 0x00 gives 12.0.
-                return (l + (m << 8)) / (double)10;
+                // Signed low-byte-first tenths, e.g. 0x78 0x00 gives 12.0.
+                return unchecked((Int16)(l | (m << 8))) / (double)10;
             }
             finally
             {
