@@ -105,13 +105,11 @@ namespace Gardezo.AisgLibrary.Aisg11
                     ReadByte();
                     ReadByte();
                     ThrowExceptionIfBadReturnCode(ReadByte());
-                    // The tilt comes back as a little-endian unsigned count of tenths of a degree,
+                    // The tilt comes back as a little-endian signed count of tenths of a degree,
                     // for example 0x7B 0x00 gives 12.3.
                     var low = ReadByte();
                     var high = ReadByte();
-                    // Because the bytes are combined as unsigned, values over 0x7FFF come back as
-                    // large positive angles rather than negative ones.
-                    return (double)((low + (high << 8)) / 10.0);
+                    return (double)(unchecked((short)(low | (high << 8))) / 10.0);
                 }
                 finally
                 {
