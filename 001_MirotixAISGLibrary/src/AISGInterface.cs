@@ -54,7 +54,7 @@ namespace Mirotix.AISG.Library
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ID?.GetHashCode() ?? 0;
         }
     }
 
