@@ -128,12 +128,9 @@ namespace Mirotix.AISG.Library.HDLC
                     // This is the next frame
                     if (_FrameToTransmit != null && _FrameTransmitted)
                     {
-                        // implicit ack = next rx frame; expilcit ack has a dedicicated respond frame
-                        if (bAck == true)
-                        {
-                            // This packet has been acknowledged, so stop transmitting it
-                            _FrameToTransmit = null;
-                        }
+                        // This packet has been acknowledged, whether by RR or RNR, so stop
+                        // transmitting it
+                        _FrameToTransmit = null;
 
                         //increment local node's N(S) where N(S) is used by other node as N(R)
                         _SendSequenceNumber = IncrementMod8(_SendSequenceNumber);
@@ -220,8 +217,7 @@ namespace Mirotix.AISG.Library.HDLC
             if (SupervisoryFrame.ControlByteIsSupervisoryFrame(control))
             {
                 SupervisoryFrame.SupervisoryFunction function = SupervisoryFrame.ParseFunction(control);
-                // Every supervisory function except RNR releases the pending frame; RNR
-                // acknowledges the sequence number but keeps the frame queued.
+                // Every supervisory function, RNR too, releases an acknowledged pending frame.
                 bool impliedAck = true;
 
                 if (function == SupervisoryFrame.SupervisoryFunction.RNR)
@@ -249,8 +245,15 @@ namespace Mirotix.AISG.Library.HDLC
             else if (InformationFrame.ControlByteIsInformationFrame(control))
             {
                 // N(S) is handled first so the receive count is already advanced before the
-                // handler runs and before the next frame is built.
-                ProcessSendSequenceNumber(InformationFrame.ParseSendSequenceNumber(control));
+                // handler runs and before the next frame is built. A repeated frame is not
+                // handed on again.
+                byte sendSequenceNumber = InformationFrame.ParseSendSequenceNumber(control);
+                bool inSequence;
+                lock (_Lock)
+                {
+                    inSequence = (sendSequenceNumber == _ReceiveSequenceNumber);
+                }
+                ProcessSendSequenceNumber(sendSequenceNumber);
                 if (!ProcessReceiveSequenceNumber(InformationFrame.ParseReceiveSequenceNumber(control), true))
                 {
                     _Log.LogErrorMessage(frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null);
@@ -258,7 +261,10 @@ namespace Mirotix.AISG.Library.HDLC
                     return;
                 }
                 byte[] payload = HDLCFrameBase.ParseIField(frameData);
-                OnInformationFrame(frameReceived, payload);
+                if (inSequence)
+                {
+                    OnInformationFrame(frameReceived, payload);
+                }
             }
             else
             {
@@ -313,8 +319,7 @@ namespace Mirotix.AISG.Library.HDLC
                         _FrameTransmitted = true;
                     }
 
-                    // Sequence numbers are stamped at send time, so a resend after an RNR carries
-                    // the updated N(S).
+                    // Sequence numbers are stamped at send time.
                     return res.GetBytes(_Address, _SendSequenceNumber, _ReceiveSequenceNumber);
                 }
                 else
