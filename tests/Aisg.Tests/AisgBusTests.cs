@@ -65,6 +65,10 @@ public class AisgBusTests(ConnectedRet bus) : IClassFixture<ConnectedRet>
         ret.SetTilt(4.5);
         Assert.Equal(45, bus.Device.Tilt);
         Assert.Equal(4.5, ret.GetTilt());
+        // A negative tilt is read back signed.
+        ret.SetTilt(-2.5);
+        Assert.Equal(-25, bus.Device.Tilt);
+        Assert.Equal(-2.5, ret.GetTilt());
     }
 
     [Fact]
