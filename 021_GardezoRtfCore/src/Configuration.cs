@@ -126,6 +126,12 @@ namespace Gardezo.RtfCore
                 rx.LOFrequencyOffset_kHz = Convert.ToInt32(el.InnerText);
             }
 
+            el = (XmlElement)root.SelectSingleNode("PIMMonotonicLimit_dBm");
+            if(el != null)
+            {
+                rx.PIMMonotonicLimit_dBm = Convert.ToDouble(el.InnerText, CultureInfo.InvariantCulture);
+            }
+
             el = (XmlElement)root.SelectSingleNode("PIMSwitchPoint_dBm");
             if(el != null)
             {
@@ -216,9 +222,8 @@ namespace Gardezo.RtfCore
         }
 
         /// <summary>
-        /// Writes every public field, including PIMMonotonicLimit_dBm, which Read never loads. An
-        /// Include element is not written, so the saved file stands alone. An existing file is
-        /// overwritten.
+        /// Writes every public field. An Include element is not written, so the saved file stands
+        /// alone. An existing file is overwritten.
         /// </summary>
         public void Write(string fileName)
         {
