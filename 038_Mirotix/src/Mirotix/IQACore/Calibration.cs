@@ -251,10 +251,10 @@ namespace Mirotix.IQACore {
                             // Add a point to the range and replace the calibration table.
                             Point[] new_points = new Point[points.Length - i + 1];
                             Array.Copy(points, i, new_points, 1, points.Length - i);
-                            // The new first point has Raw 0, with power taken down from points[1]
+                            // The new first point has Raw 0, with power taken down from points[i]
                             // at FixedSlope. With Power -30, Raw 200 and FixedSlope 20 it lands at
                             // -30 - 200/20 = -40 dBm. Points before index i are dropped.
-                            new_points[0] = new Point(0, 0, points[1].Power - points[1].Raw / Configuration.Rx.FixedSlope);
+                            new_points[0] = new Point(0, 0, points[i].Power - points[i].Raw / Configuration.Rx.FixedSlope);
                             points_of_freq[freq_MHz] = new_points;
                         }
                     }
