@@ -297,7 +297,7 @@ namespace Gardezo.IqaCore
                     {
                         Point[] newPoints = new Point[points.Length - i + 1];
                         Array.Copy(points, i, newPoints, 1, points.Length - i);
-                        newPoints[0] = new Point(0, 0, points[1].Power - points[1].Raw / Configuration.Rx.FixedSlope);
+                        newPoints[0] = new Point(0, 0, points[i].Power - points[i].Raw / Configuration.Rx.FixedSlope);
                         frequencies[freq] = newPoints;
                     }
                 }
