@@ -57,4 +57,22 @@ public class CalibrationTests : IDisposable
 
         Assert.Throws<InvalidOperationException>(() => new Calibration(file, new Configuration()));
     }
+
+    [Fact]
+    public void RxReadingBelowTheTableFollowsTheFixedSlopeFromTheFirstKeptPoint()
+    {
+        var cal = new Calibration(null, new Configuration());
+        // The first range with a significant slope (at least 2 raw per dB) starts at -70 dBm, index 2.
+        cal.Port[FrontPort.Port1].Rx.Data[0]["model"] = new Gardezo.Platform.Collections.XmlSerializableSortedList<double, Calibration.Point[]>
+        {
+            { 1870000, new[] { new Calibration.Point(0, 100, -90), new Calibration.Point(0, 105, -80), new Calibration.Point(0, 110, -70), new Calibration.Point(0, 140, -60), new Calibration.Point(0, 300, -50) } },
+        };
+        var file = Path.Combine(m_dir, "rx.xml");
+        cal.Write(file, Calibration.LATEST_VERSION, new DateTime(2030, 1, 2, 0, 0, 0, DateTimeKind.Utc), new DateTime(2031, 1, 2, 0, 0, 0, DateTimeKind.Utc));
+
+        var read = new Calibration(file, new Configuration());
+
+        // FixedSlope 10: raw 55 lies 5.5 dB below the point at raw 110, -70 dBm.
+        Assert.Equal(-75.5, read.Port[FrontPort.Port1].Rx.GetPower_dBm(1870000, 0, 55)!.Value, 6);
+    }
 }

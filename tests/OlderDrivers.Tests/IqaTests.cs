@@ -70,6 +70,25 @@ public sealed class IqaTests : IDisposable
     }
 
     [Fact]
+    public void RxReadingBelowTheTableFollowsTheFixedSlopeFromTheFirstKeptPoint()
+    {
+        var config = new Configuration();
+        var cal = new Calibration(null, config);
+        // The first range with a significant slope (at least 2 raw per dB) starts at -70 dBm, index 2.
+        cal.Port[FrontPort.Port1].Rx.Data[0]["model"] = new XmlSerializableSortedList<double, Calibration.Point[]>
+        {
+            { 1870000, new[] { new Calibration.Point(0, 100, -90), new Calibration.Point(0, 105, -80), new Calibration.Point(0, 110, -70), new Calibration.Point(0, 140, -60), new Calibration.Point(0, 300, -50) } },
+        };
+        string file = Path.Combine(m_dir, "rx.xml");
+        cal.Write(file, Calibration.LATEST_VERSION);
+
+        var read = new Calibration(file, config);
+
+        // FixedSlope 10: raw 55 lies 5.5 dB below the point at raw 110, -70 dBm.
+        Assert.Equal(-75.5, read.Port[FrontPort.Port1].Rx.GetPower_dBm(1870000, 0, 55)!.Value, 6);
+    }
+
+    [Fact]
     public void SweeperPlansASweepForEachFixedToneThatGivesAValidProduct()
     {
         var iqa = new IQA(null, null, null, null, null);

@@ -88,6 +88,15 @@ public class RtfTests : IDisposable
     }
 
     [Fact]
+    public void ConfigurationReadsThePimMonotonicLimit()
+    {
+        var file = Path.Combine(m_dir, "limit.xml");
+        File.WriteAllText(file, "<RTF><Version>1</Version><Rx><PIMMonotonicLimit_dBm>-62.5</PIMMonotonicLimit_dBm></Rx></RTF>");
+
+        Assert.Equal(-62.5, new Gardezo.RtfCore.Configuration(file).Rx.PIMMonotonicLimit_dBm);
+    }
+
+    [Fact]
     public void ConfigurationOfNewerVersionIsRefused()
     {
         var file = Path.Combine(m_dir, "newer.xml");
