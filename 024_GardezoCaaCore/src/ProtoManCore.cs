@@ -121,6 +121,7 @@ internal class ProtoManCore
         // quickly, is handled as the handshake.
         this.m_state = State.VERSION_INFO_WAIT;
         this.m_versionInfo = null;
+        this.m_openResetEvent.Reset();
         this.m_link.Open();
         if (this.m_link.IsOpen())
         {
