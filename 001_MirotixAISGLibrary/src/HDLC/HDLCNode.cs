@@ -157,7 +157,8 @@ namespace Mirotix.AISG.Library.HDLC
         /// and N(S) control fields.. and the count is incremented.
         /// </summary>
         /// <param name="newNs">The Ns of the packet received.</param>
-        private void ProcessSendSequenceNumber(byte newNs)
+        /// <returns>TRUE if the N(s) was the one expected, so the frame is new.</returns>
+        private bool ProcessSendSequenceNumber(byte newNs)
         {
             lock (_Lock)
             {
@@ -166,7 +167,9 @@ namespace Mirotix.AISG.Library.HDLC
                 if (newNs == _ReceiveSequenceNumber)
                 {
                     _ReceiveSequenceNumber = IncrementMod8(_ReceiveSequenceNumber);
+                    return true;
                 }
+                return false;
             }
         }
 
@@ -247,13 +250,7 @@ namespace Mirotix.AISG.Library.HDLC
                 // N(S) is handled first so the receive count is already advanced before the
                 // handler runs and before the next frame is built. A repeated frame is not
                 // handed on again.
-                byte sendSequenceNumber = InformationFrame.ParseSendSequenceNumber(control);
-                bool inSequence;
-                lock (_Lock)
-                {
-                    inSequence = (sendSequenceNumber == _ReceiveSequenceNumber);
-                }
-                ProcessSendSequenceNumber(sendSequenceNumber);
+                bool inSequence = ProcessSendSequenceNumber(InformationFrame.ParseSendSequenceNumber(control));
                 if (!ProcessReceiveSequenceNumber(InformationFrame.ParseReceiveSequenceNumber(control), true))
                 {
                     _Log.LogErrorMessage(frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null);

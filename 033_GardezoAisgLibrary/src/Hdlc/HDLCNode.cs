@@ -66,13 +66,18 @@ namespace Gardezo.AisgLibrary.Hdlc {
             }
         }
 
-        private void ProcessSendSequenceNumber(byte newNs) {
+        /// <summary>
+        /// Returns true when N(s) was the one expected, so the frame is new.
+        /// </summary>
+        private bool ProcessSendSequenceNumber(byte newNs) {
            lock( _Lock ) {
                 // Only an in-sequence N(s) advances our N(r). Duplicates and out-of-order frames
                 // leave it unchanged, so the peer sees an unchanged acknowledgement.
                 if (newNs == _ReceiveSequenceNumber) {
                    _ReceiveSequenceNumber = IncrementMod8(_ReceiveSequenceNumber);
+                   return true;
                 }
+                return false;
             }
         }
 
@@ -128,11 +133,7 @@ namespace Gardezo.AisgLibrary.Hdlc {
 
                 // N(s) is handled before N(r), so our receive count is already updated when a
                 // reply is built.
-                bool bInSequence;
-                lock( _Lock ) {
-                    bInSequence = ( sendSequenceNumber == _ReceiveSequenceNumber );
-                }
-                ProcessSendSequenceNumber(sendSequenceNumber);
+                bool bInSequence = ProcessSendSequenceNumber(sendSequenceNumber);
                 if( !ProcessReceiveSequenceNumber(receiveSequenceNumber, true ) ) {
                     _Log.LogErrorMessage( frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null );
 
