@@ -107,9 +107,8 @@ namespace Mirotix.AISG.Library.HDLC
         /// message that has been acknowledged.
         /// </summary>
         /// <param name="newNr">The Nr of the packet received</param>
-        /// <param name="bAck">if implicit acknowledgement is supported</param>
         /// <returns>TRUE if the presented N(s) is expected or implicitly acknowledged, FALSE if the N(s) is incorrect.</returns>
-        private bool ProcessReceiveSequenceNumber(byte newNr, bool bAck)
+        private bool ProcessReceiveSequenceNumber(byte newNr)
         {
             lock (_Lock)
             {
@@ -221,13 +220,7 @@ namespace Mirotix.AISG.Library.HDLC
             {
                 SupervisoryFrame.SupervisoryFunction function = SupervisoryFrame.ParseFunction(control);
                 // Every supervisory function, RNR too, releases an acknowledged pending frame.
-                bool impliedAck = true;
-
-                if (function == SupervisoryFrame.SupervisoryFunction.RNR)
-                {
-                    impliedAck = false;
-                }
-                if (!ProcessReceiveSequenceNumber(SupervisoryFrame.ParseReceiveSequenceNumber(control), impliedAck))
+                if (!ProcessReceiveSequenceNumber(SupervisoryFrame.ParseReceiveSequenceNumber(control)))
                 {
                     _Log.LogErrorMessage(frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null);
                     OnResetRequiredBecauseOfHDLCError();
@@ -251,7 +244,7 @@ namespace Mirotix.AISG.Library.HDLC
                 // handler runs and before the next frame is built. A repeated frame is not
                 // handed on again.
                 bool inSequence = ProcessSendSequenceNumber(InformationFrame.ParseSendSequenceNumber(control));
-                if (!ProcessReceiveSequenceNumber(InformationFrame.ParseReceiveSequenceNumber(control), true))
+                if (!ProcessReceiveSequenceNumber(InformationFrame.ParseReceiveSequenceNumber(control)))
                 {
                     _Log.LogErrorMessage(frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null);
                     OnResetRequiredBecauseOfHDLCError();

@@ -44,7 +44,7 @@ namespace Gardezo.AisgLibrary.Hdlc {
         /// one ahead, the pending frame has been acknowledged, but only if that frame was actually
         /// sent. Any other value is a sequence error.
         /// </summary>
-        private bool ProcessReceiveSequenceNumber( byte newNr, bool bAck ) {
+        private bool ProcessReceiveSequenceNumber( byte newNr ) {
             lock( _Lock ) {
                 if( _SendSequenceNumber == newNr ) {
                     return true;
@@ -108,9 +108,7 @@ namespace Gardezo.AisgLibrary.Hdlc {
                 // other info within the control byte
                 byte receiveSequenceNumber = SupervisoryFrame.ParseReceiveSequenceNumber(controlByte);
                 
-                bool bAck = true;
-                if ( function == SupervisoryFrame.SupervisoryFunction.RNR) bAck = false;
-				if( !ProcessReceiveSequenceNumber(receiveSequenceNumber, bAck ) ) {
+				if( !ProcessReceiveSequenceNumber(receiveSequenceNumber ) ) {
 					_Log.LogErrorMessage( frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null );
                    
 					OnResetRequiredBecauseOfHDLCError();
@@ -134,7 +132,7 @@ namespace Gardezo.AisgLibrary.Hdlc {
                 // N(s) is handled before N(r), so our receive count is already updated when a
                 // reply is built.
                 bool bInSequence = ProcessSendSequenceNumber(sendSequenceNumber);
-                if( !ProcessReceiveSequenceNumber(receiveSequenceNumber, true ) ) {
+                if( !ProcessReceiveSequenceNumber(receiveSequenceNumber ) ) {
                     _Log.LogErrorMessage( frameReceived, "N(r) Error", "The N(r) sequence number in the received frame is invalid. Disconnecting Node", null );
 
                     OnResetRequiredBecauseOfHDLCError();
