@@ -1710,6 +1710,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
                 Exception e = _Exception;
                 // Cleared before throwing, so the same error is not raised again on the next call.
                 _Exception = null;
+                _Event.Reset();
                 throw e;
             }
             // This is checked after the stored error. A closed link reports its specific cause

@@ -189,6 +189,7 @@ namespace Gardezo.CaaCore.IwaProtoMan
 			if( _Exception != null ) {
 				Exception tmp = _Exception;
 				_Exception = null;
+				_Event.Reset();
 				throw tmp;
 			}
 			if( _Closed ) {

@@ -587,6 +587,7 @@ namespace Gardezo.RtfCore.ProtoMan.Rtf
             {
                 Exception e = _Exception;
                 _Exception = null;
+                _Event.Reset();
                 throw e;
             }
             else if (_Closed)
