@@ -96,10 +96,9 @@ namespace Gardezo.CaaCore.IvaProtoMan
 
         public bool CheckPower()
         {
-            // This builds a new Core from the same stream but attaches neither handler. No command
-            // reply can wake _Event through this Core.
+            // Uses a separate Core that has no Closed or MessageReceived handlers attached, so
+            // _Core and the commands that rely on it are left untouched.
             var core = new Core(new Link(_Stream, _MainLoopSleepTime_ms, _Debug ? _Logger : null)); //Set up client from stream
-            if (!IsOpen()) _Core = core;
             lock (_Lock)
             {
                 return core.CheckPower(); //Return true if device is powered
