@@ -142,18 +142,28 @@ namespace Gardezo.IqaCore
         #region Read/Write Operations
 
         /// <summary>
-        /// Depth of the current include chain during Read, 0 for the top-level file
-        /// </summary>
-        [NonSerialized]
-        private int readDepth;
-
-        /// <summary>
         /// Initialises the configuration object using the supplied configuration XML file
         /// </summary>
         /// <param name="fileName">Configuration file to use</param>
         public void Read(string fileName)
         {
-            // Read is also called recursively for include files, so this check applies to each
+            ReadFile(fileName);
+
+            // This check runs only after all parents and this file are merged, so the rule applies
+            // to the final pair of values. It does not apply to each file on its own. The defaults
+            // are 0.1 and 0.3, so they pass.
+            if (Tx.PowerDeadZone_dB > Tx.PowerVariance_dB)
+            {
+                throw new Exception(string.Format("Tx.PowerDeadZone_dB ({0}) is larger than Tx.PowerVariance_dB ({1})", Tx.PowerDeadZone_dB, Tx.PowerVariance_dB));
+            }
+        }
+
+        /// <summary>
+        /// Merges one file of an include chain, after its parents, into this object
+        /// </summary>
+        private void ReadFile(string fileName)
+        {
+            // ReadFile is also called recursively for include files, so this check applies to each
             // path in the chain.
             if (String.IsNullOrEmpty(fileName))
             {
@@ -176,15 +186,7 @@ namespace Gardezo.IqaCore
                 // The include path is resolved against the directory of the including file, not
                 // the working directory. Parent files can themselves include further parents, so
                 // the same rules apply at each level.
-                readDepth++;
-                try
-                {
-                    Read(Path.Combine(Path.GetDirectoryName(fileName), snTemp.InnerText));
-                }
-                finally
-                {
-                    readDepth--;
-                }
+                ReadFile(Path.Combine(Path.GetDirectoryName(fileName), snTemp.InnerText));
             }
 
             // Every file in an include chain must carry a Version element equal to LATEST_VERSION.
@@ -584,14 +586,6 @@ namespace Gardezo.IqaCore
                 // This replaces the whole RTF dictionary, including any entries inherited from a
                 // parent file. Entries are not merged key by key.
                 RTF = XmlUtilities.Deserialise<XmlSerializableDictionary<string, RTFData>>(snTemp);
-            }
-
-            // This check runs only after all parents and this file are merged, so the rule applies
-            // to the final pair of values. It does not apply to each file on its own. The defaults
-            // are 0.1 and 0.3, so they pass.
-            if (readDepth == 0 && Tx.PowerDeadZone_dB > Tx.PowerVariance_dB)
-            {
-                throw new Exception(string.Format("Tx.PowerDeadZone_dB ({0}) is larger than Tx.PowerVariance_dB ({1})", Tx.PowerDeadZone_dB, Tx.PowerVariance_dB));
             }
         }
 
