@@ -577,7 +577,7 @@ namespace Gardezo.RtfCore
 		{
 			lock (m_powerLock)
 			{
-				var newPower = inf.Voltage12V > 8000 ? PowerState.On : PowerState.Off;
+				var newPower = PowerOf(inf);
 				if (m_prevPower != newPower)
 				{
 					this.PowerChanged?.Invoke(this, newPower);
@@ -618,12 +618,17 @@ namespace Gardezo.RtfCore
 		{
 			get
 			{
-				// Voltage12V above 8000 counts as On. Anything else is Off. Floating is never
-				// returned here.
-				if (Info.Voltage12V > 8000)
-					return PowerState.On;
-				return PowerState.Off;
+				return PowerOf(Info);
 			}
+		}
+
+		private static PowerState PowerOf(RTFInfo info)
+		{
+			// Voltage12V above 8000 counts as On. Anything else is Off. Floating is never
+			// returned here.
+			if (info.Voltage12V > 8000)
+				return PowerState.On;
+			return PowerState.Off;
 		}
 
 		/// <summary>
