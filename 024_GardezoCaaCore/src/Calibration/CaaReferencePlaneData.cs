@@ -279,11 +279,7 @@ namespace Gardezo.CaaCore.Calibration
         {
             // The directory is created first because FileMode.Create does not create missing
             // folders.
-            var directory = Path.GetDirectoryName(fileName);
-            if (!string.IsNullOrEmpty(directory))
-            {
-                Directory.CreateDirectory(directory);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
             using (Stream stream = File.Open(fileName, FileMode.Create, FileAccess.Write))
             {
                 Write(stream);
