@@ -159,7 +159,6 @@ namespace Gardezo.CaaCore.Iva
                 {
                     m_forwardPower = new Dictionary<double, double?>();
                     m_sweepIteration = m_rxDataQueue.First().Value.Peek().SweepIteration;
-                    m_timeIndex = 0;
                     m_rxTimeIndex = new Dictionary<string, int>();
                     m_txDataProcessed = new List<double>();
                     m_txDataOutOfSync = new Dictionary<double, bool>();
