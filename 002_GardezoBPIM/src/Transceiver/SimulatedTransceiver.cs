@@ -447,9 +447,6 @@ namespace Gardezo.BPIM.Transceiver
                                 {
                                     if (Result != null)
                                         Result(this, new PIMSweepEventArgs(m_sweepNumber, progressPct, complete, currentRx_kHz, pim_dBm, 0.0, currentTxPowers_dBm, currentTxs_kHz));
-
-                                    currentTxs_kHz[sweep.TxSweepID] = currentSweeptFreq_kHz;
-                                    m_transceiver.Tx[sweep.TxSweepID].Frequency_kHz = currentSweeptFreq_kHz;
                                 }
                                 else
                                 {
