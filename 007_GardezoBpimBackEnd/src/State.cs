@@ -84,9 +84,9 @@ namespace Gardezo.BpimBackEnd
             lock (m_lock)
             {
                 // A save still pending would find no file name, so it is written now.
-                if (!string.IsNullOrEmpty(m_fileName) && Volatile.Read(ref m_ignoreChanges) != 0)
+                if (Volatile.Read(ref m_ignoreChanges) != 0)
                 {
-                    try { Export(m_fileName); } catch (System.Exception) { }
+                    Save();
                 }
                 m_fileName = null;
             }

@@ -49,8 +49,8 @@ namespace Gardezo.BPIM {
     public void Close() {
       // A delayed save that runs after Close does nothing, because Save skips a null file name.
       lock (m_lock) {
-        if (m_fileName != null && Volatile.Read(ref m_ignoreChanges) != 0) {
-          Export(m_fileName);
+        if (Volatile.Read(ref m_ignoreChanges) != 0) {
+          Save();
         }
         m_fileName = null;
       }
