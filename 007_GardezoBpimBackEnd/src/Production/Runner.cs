@@ -992,11 +992,9 @@ namespace Gardezo.BpimBackEnd.Production
 						else if (s.Mode == ModeId.Pim)
 						{
 							// Without a reset event giving the totals, a division by zero is
-							// avoided by treating the step as complete.
+							// avoided by treating the step as complete (below).
 							if (m_totalPoints[s.Id] == 0)
 							{
-								r.Progress = 1.0;
-								r.Status = StepStatus.Complete;
 								LogWarningToInstrument($"[Runner.OnMeasurement] PIM Sweep measurement with totalPoints == 0.");
 							}
 							m_pointCount[s.Id]++;
