@@ -692,8 +692,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
                 foreach (var rxBand in m_instrument.Bpim.FrontEnd.Configuration.RxBands)
                 {
-                    if (rxBand.Value.FrequencyRange_kHz.Contains(imFrequency_kHz) && m.RxPorts.TryGetValue(rxBand.Key, out rxPort) && rxBand.Value.Ports.Contains(rxPort))
+                    if (rxBand.Value.FrequencyRange_kHz.Contains(imFrequency_kHz) && m.RxPorts.TryGetValue(rxBand.Key, out FrontPort bandRxPort) && rxBand.Value.Ports.Contains(bandRxPort))
                     {
+                        rxPort = bandRxPort;
                         if (!rxPorts.Contains(rxPort))
                         {
                             rxPorts.Add(rxPort);
