@@ -441,23 +441,24 @@ namespace Gardezo.BPIM
 		{
 			get
 			{
-				ModeID m;
-				Enum.TryParse(m_defaults.Get<string>("Mode", "Time"), true, out m);
+				// Without a defaults store the result is Time.
+				ModeID m = ModeID.Time;
+				if (m_defaults != null) Enum.TryParse(m_defaults.Get<string>("Mode", "Time"), true, out m);
 				return m;
 			}
 		}
 		public double DefaultSweepStep_kHz
 		{
-			get { return m_defaults.Get<double>("SweepStep_kHz", 200); }
+			get { return m_defaults == null ? 200 : m_defaults.Get<double>("SweepStep_kHz", 200); }
 		}
 		public int DefaultSamples
 		{
-			get { return m_defaults.Get<int>("Samples", 3000); }
+			get { return m_defaults == null ? 3000 : m_defaults.Get<int>("Samples", 3000); }
 		}
 
 		public bool DefaultLowNoiseSpectrumMonitor
 		{
-			get { return m_defaults.Get<bool>("LowNoiseSpectrumMonitor", false); }
+			get { return m_defaults == null ? false : m_defaults.Get<bool>("LowNoiseSpectrumMonitor", false); }
 		}
 
 		RxState m_defaultRx;
