@@ -480,6 +480,18 @@ public class ApiSession
             catch (Exception ex)
             {
                 m_logger?.LogError ($"Instrument ({m_instrument?.Id}), API OnMeasurement Event Exception:", ex);
+                // A failure on the last event still ends the queues, so a waiting trigger returns
+                // and reports the exception.
+                if (e.Data != null && e.Data.Finished)
+                {
+                    MeasurementException = ex;
+                    if (e.ModeID == ModeId.Rtf)
+                    {
+                        if (RtfSamples != null && !RtfSamples.IsAddingCompleted) RtfSamples.CompleteAdding();
+                        if (DtpSweepSamples != null && !DtpSweepSamples.IsAddingCompleted) DtpSweepSamples.CompleteAdding();
+                    }
+                    else if (Samples != null && !Samples.IsAddingCompleted) Samples.CompleteAdding();
+                }
             }
         }
     }
