@@ -71,6 +71,14 @@ namespace Gardezo.BPIM.Transceiver
 		{
 			try
 			{
+				// A reader thread left from an earlier connection is stopped first, so that two
+				// threads never share the receive buffer and position.
+				if (m_mainThread != null && m_mainThread.IsAlive)
+				{
+					m_stop = true;
+					m_mainResetEvent.Set();
+					m_mainThread.Join();
+				}
 				Gardezo.Platform.ProtoMan.ConnectionParameters parms = new Gardezo.Platform.ProtoMan.ConnectionParameters(string.Format("Host={0};Port={1}",
 					m_ipAddress, m_port));
 				m_clientStream = new Communication.PDPStream(parms);
