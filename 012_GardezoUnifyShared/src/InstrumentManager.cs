@@ -122,7 +122,7 @@ public class InstrumentManager
         List<string> models = IvaCoreFiles.Keys.ToList();
         foreach (string model in models)
         {
-            var (modelName, coreFile) = IvaCoreFiles[model].MaxBy(kv => int.Parse(kv.Key));
+            var (modelName, coreFile) = LatestVersion(IvaCoreFiles[model]);
 
             Instrument instrument = CreateIvaInstrument(model, coreFile);
             InstrumentsByModel.Add(model, instrument);
@@ -150,8 +150,8 @@ public class InstrumentManager
         models = IpaCoreFiles.Keys.ToList();
         foreach (string model in models)
         {
-            var (modelName, coreFile) = IpaCoreFiles[model].MaxBy(kv => int.Parse(kv.Key));
-            var (modelName2, stateFile) = IpaStateFiles[model].MaxBy(kv => int.Parse(kv.Key));
+            var (modelName, coreFile) = LatestVersion(IpaCoreFiles[model]);
+            var (modelName2, stateFile) = LatestVersion(IpaStateFiles[model]);
 
             Instrument instrument = CreateIpaInstrument(model, coreFile, stateFile);
             InstrumentsByModel.Add(model, instrument);
@@ -167,6 +167,16 @@ public class InstrumentManager
         }
 
         InstrumentsByType.Add(combinedIpa.Type, combinedIpa);
+    }
+
+    /// <summary>
+    /// The version and file of the numerically highest version in one model's list, so "10" wins
+    /// over "9" although the list sorts "10" first. Throws InvalidOperationException when the list
+    /// is empty.
+    /// </summary>
+    public static KeyValuePair<string, string> LatestVersion(SortedList<string, string> versions)
+    {
+        return versions.MaxBy(kv => int.Parse(kv.Key));
     }
 
     /// <summary>

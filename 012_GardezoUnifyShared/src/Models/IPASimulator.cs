@@ -57,7 +57,7 @@ namespace Gardezo.UnifyShared.Models
             // Uses the numerically highest core version listed for this model, as InstrumentManager
             // does. Throws KeyNotFoundException when the model has no entry, and
             // InvalidOperationException when its list is empty.
-            string fileName = instrumentManager.IpaCoreFiles[model].MaxBy(kv => int.Parse(kv.Key)).Value;
+            string fileName = InstrumentManager.LatestVersion(instrumentManager.IpaCoreFiles[model]).Value;
             m_configuration.Read(IpaResources.ResourceProvider, fileName);
         }
 
