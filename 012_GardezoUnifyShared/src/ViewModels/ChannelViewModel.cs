@@ -132,10 +132,9 @@ namespace Gardezo.UnifyShared.ViewModels
                 validator.Validate();
             }
 
-            // This plot replaces the one created while the traces were replayed; the old plot is
-            // disposed before it is reassigned.
-            Plot?.Dispose();
-            Plot = new PlotViewModel(this);
+            // This plot replaces the one created while the traces were replayed; OnPlotChanged
+            // disposes the old plot before it is reassigned.
+            OnPlotChanged();
         }
 
         public Boolean LiveSource
