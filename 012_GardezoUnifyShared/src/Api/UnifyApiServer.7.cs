@@ -513,8 +513,6 @@ namespace Gardezo.UnifyShared.Api
                     var xAxis = m_transLogVm.StimPlotViewModel.AxisVms.FirstOrDefault(a => a.Model.IsXAxis && a.Traces.Any(t => t.Model.Id == id));
                     var yAxis = m_transLogVm.StimPlotViewModel.AxisVms.FirstOrDefault(a => !a.Model.IsXAxis && a.Traces.Any(t => t.Model.Id == id));
 
-                    result = new TraceData();
-
                     var trace = m_tests.Values.Select(t => t.GetTrace(traceVm.Model)).FirstOrDefault(t => t != null);
                     if (trace is null)
                     {
