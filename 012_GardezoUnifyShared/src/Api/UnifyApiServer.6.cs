@@ -1095,10 +1095,11 @@ public partial class UnifyApiServer : Server
 
                 // The valid range is 1 through the number of traces. For example, 3 traces allow
                 // 1, 2 or 3. An out-of-range value is reported but still applied.
-                if (test.Subplots.Value < 1 || test.Subplots.Value > (test.Traces?.Count ?? channel.Traces.Count))
+                int traceCount = test.Traces?.Count ?? channel.Traces.Count;
+                if (test.Subplots.Value < 1 || test.Subplots.Value > traceCount)
                 {
                     result.ErrorMessages.Add(
-                        $"subplots: This value must be between 1 and the number of traces for this test ({(test.Traces?.Count ?? channel.Traces.Count)})");
+                        $"subplots: This value must be between 1 and the number of traces for this test ({traceCount})");
                 }
 
                 channel.Model.Subplots = test.Subplots.Value;
