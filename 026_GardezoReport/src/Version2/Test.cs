@@ -66,7 +66,7 @@ namespace Gardezo.Report.Version2
             Results.AddRange(element.Elements("Results").Elements().Select(el => new TestResult(el)));
             PowerMeasurementResults.Clear();
             foreach (var parameterValue in element.Elements("PowerMeasurementResults"))
-                PowerMeasurementResults.Add(Convert.ToDouble(parameterValue.Value, System.Globalization.CultureInfo.InvariantCulture));
+                PowerMeasurementResults.Add(parameterValue.Convert<double>());
         }
 
         /// <summary>
