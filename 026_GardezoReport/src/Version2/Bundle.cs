@@ -1631,6 +1631,11 @@ namespace Gardezo.Report.Version2
 					new DirectoryInfo(Root).DeleteReadOnlyRecursive();
 			}
 
+			// The lists are cleared too, so only the blank report is written, not what an earlier
+			// load left in memory.
+			this.Devices.Clear();
+			this.States.Clear();
+			this.Reports.Clear();
 			Directory.CreateDirectory(Root);
 			Directory.CreateDirectory(Path.Combine(Root, THUMBNAIL_DIR));
 			this.Reports.Add(new Report());
@@ -1726,15 +1731,10 @@ namespace Gardezo.Report.Version2
 			}
 			finally
 			{
-				// Init(true) deletes Root and writes one empty report. The lists are cleared first,
-				// so a failed open never leaves a half-loaded bundle behind.
+				// Init(true) clears the lists, deletes Root and writes one empty report. A failed
+				// open therefore never leaves a half-loaded bundle behind.
 				if (!success)
-				{
-					Devices.Clear();
-					States.Clear();
-					Reports.Clear();
 					Init(true); // Reset everything to default
-				}
 			}
 		}
 
