@@ -110,9 +110,8 @@ namespace Gardezo.Report.Version2.Pdf
                 // results
                 var results = style.CreateTable(new float[] { 2, 1.5f });
 
-                // Limits and results are paired by index, so Results must hold at least as many
-                // entries as Limits, or the lookup throws.
-                for (var i = 0; i < test.Results.Count; i++)
+                // Limits and results are paired by index; a result without a limit is left out.
+                for (var i = 0; i < state.Limits.Count && i < test.Results.Count; i++)
                 {
                     var limit = state.Limits[i];
                     var result = test.Results[i];
