@@ -84,10 +84,10 @@ namespace Gardezo.Report.Version2.Pdf
             else if(state.Limits.Any(l => !String.IsNullOrEmpty(l.Name)))
             {
                var resultTable = style.CreateTable(new float[] { 2f, 1.5f });
-                // Limits and results are paired by index, so there must be at least as many limits
-                // as results. Border removal uses the limit count, so the bottom border is removed
-                // only when the two counts match.
-                for(int i = 0; i < test.Results.Count; ++i)
+                // Limits and results are paired by index; a result without a limit is left out.
+                // Border removal uses the limit count, so the bottom border is removed only when
+                // the two counts match.
+                for(int i = 0; i < state.Limits.Count && i < test.Results.Count; ++i)
                 {
                     Limit l = state.Limits[i];
                     TestResult r = test.Results[i];
@@ -109,7 +109,7 @@ namespace Gardezo.Report.Version2.Pdf
             else
             {
                 var resultTable = style.CreateTable(new float[] { 1f });
-                for (int i = 0; i < test.Results.Count; ++i)
+                for (int i = 0; i < state.Limits.Count && i < test.Results.Count; ++i)
                 {
                     Limit l = state.Limits[i];
                     TestResult r = test.Results[i];
