@@ -130,9 +130,9 @@ namespace Gardezo.Report.Version2.Pdf
 			{
 				var table = style.CreateTable(new float[] { 2f, 1.5f });
 				
-				// Assumes test.Results and state.Limits are index-aligned, and that there are no
-				// more results than limits.
-				for (int i = 0; i < test.Results.Count; ++i)
+				// test.Results and state.Limits are index-aligned; a result without a limit is left
+				// out.
+				for (int i = 0; i < state.Limits.Count && i < test.Results.Count; ++i)
 				{
 					Limit limit = state.Limits[i];
 					TestResult result = test.Results[i];
