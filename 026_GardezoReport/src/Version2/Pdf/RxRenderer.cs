@@ -248,9 +248,8 @@ namespace Gardezo.Report.Version2.Pdf
             {
                 PdfPTable table = style.CreateTable(new float[] { 2, 1.7f });
 
-                // Results and limits are matched by index, so test.Results must never be longer
-                // than state.Limits.
-                for (int i = 0; i < test.Results.Count; i++)
+                // Results and limits are matched by index; a result without a limit is left out.
+                for (int i = 0; i < state.Limits.Count && i < test.Results.Count; i++)
                 {
                     Limit limit = state.Limits[i];
                     TestResult result = test.Results[i];
