@@ -36,7 +36,7 @@ public class NotificationTests
         Beeper.Beep(Beeper.BeepType.FiveBeeps);
 
         Assert.Contains("fail-5beeps.wav", App.Host.Played);
-        var sounds = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "032_GardezoUnifyWindows", "Sounds");
+        var sounds = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "Gardezo.UnifyWindows", "Sounds");
         Assert.True(File.Exists(Path.Combine(sounds, "fail-5beeps.wav")));
     }
 }
