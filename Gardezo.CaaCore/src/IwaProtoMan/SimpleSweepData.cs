@@ -18,7 +18,7 @@ namespace Gardezo.CaaCore.IwaProtoMan
         public byte Alarms;
         public bool PollDataUpdated;
 
-        #region Enhancement #73, Sweep Synchronization - growing protocol file in increments of 4 and adding elements to the end of the class/struct definition
+        #region Sweep Synchronization - growing protocol file in increments of 4 and adding elements to the end of the class/struct definition
         public bool OutOfSync;
         public InstrumentState State;
         public SweepState SwState;
