@@ -1497,7 +1497,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
                 // At most 16 bytes are allowed. An empty array sends a zero count and no bytes.
                 if (guid.Length > 16) throw new Exception($"Sent array length of {guid.Length} for guid exceeds maximum size of 16");
                 _Core.WriteUInt16((ushort)guid.Length);
-                for (var i = 0; i < guid.Length; i++) _Core.WriteByte((byte)guid[i]);
+                for (var i = 0; i < guid.Length; i++) _Core.WriteByte(guid[i]);
                 _Core.WriteMessageEnd();
                 _Event.WaitOne();
                 CheckForErrors();
