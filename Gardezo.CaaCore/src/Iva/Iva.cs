@@ -931,7 +931,7 @@ namespace Gardezo.CaaCore.Iva
                         Console.WriteLine($"CAL: iVA busy, retrying.");
                         await Task.Delay(2000);
                     }
-                    fd.Offset += (uint)rowPos;
+                    fd.Offset += rowPos;
                     rowPos = 0;
                     FireStatusUpdate(status, 100 * i / buffer.Length);
                 }
