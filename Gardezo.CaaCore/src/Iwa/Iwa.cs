@@ -1259,7 +1259,7 @@ namespace Gardezo.CaaCore.Iwa
 
                     // Progress uses the index of the last byte in the row. For example, byte 511
                     // of 1024 gives 49 %.
-                    FireStatusUpdate(status, (int)((100 * i) / buffer.Length));
+                    FireStatusUpdate(status, (100 * i) / buffer.Length);
                 }
             }
             // The final partial row is zero padded. The true length is stored in calData.Size
