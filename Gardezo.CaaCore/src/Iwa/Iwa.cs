@@ -1522,7 +1522,7 @@ namespace Gardezo.CaaCore.Iwa
                 }
 
                 // Figure out the current partion so we can update the correct firmware section
-                var partition = (byte)await Client.A1_GetProgramPartitionAsync();
+                var partition = await Client.A1_GetProgramPartitionAsync();
 
                 // Get the filename of the program code to replace
                 string imageFirmwareVersion = null;
