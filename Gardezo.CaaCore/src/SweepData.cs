@@ -149,7 +149,7 @@ namespace Gardezo.CaaCore
                 var injectionSide = new CaaCommon.LoInjectionSide[data.NumberPorts];
                 // A clear bit means low-side LO injection and a set bit means high-side.
                 for (int i = 0; i < data.NumberPorts; i++)
-                    injectionSide[i] = ((data.InjectionSide[byteIndex[i]] & (1 << bitIndex[i])) == (int)0) ? CaaCommon.LoInjectionSide.LowSide : CaaCommon.LoInjectionSide.HighSide;
+                    injectionSide[i] = ((data.InjectionSide[byteIndex[i]] & (1 << bitIndex[i])) == 0) ? CaaCommon.LoInjectionSide.LowSide : CaaCommon.LoInjectionSide.HighSide;
                 LoInjectionSide.Add(injectionSide);
 
                 index += data.NumberPorts;
