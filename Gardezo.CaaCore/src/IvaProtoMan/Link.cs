@@ -1217,7 +1217,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
             if (!IsRxSet (Flags.ACK))
             {
                 // Acknowledge Pings
-                if (IsRxSet (Flags.SO) && 0x07 == _RxBuffer[2])
+                if (IsRxSet (Flags.SO) && PING == _RxBuffer[2])
                 {
                     _AckNumber = !IsRxSet (Flags.SN);
                     _ReadyToSendAck = true;
