@@ -1244,7 +1244,7 @@ namespace Gardezo.CaaCore.IwaProtoMan
             if (!IsRxSet(Flags.ACK))
             {
                 // Acknowledges a peer ping without passing it on as a message.
-                if (IsRxSet(Flags.SO) && 0x07 == _RxBuffer[2])   // only ping from Xscale
+                if (IsRxSet(Flags.SO) && PING == _RxBuffer[2])   // only ping from Xscale
                 {
                     _AckNumber = !IsRxSet(Flags.SN);
                     _ReadyToSendAck = true;
