@@ -210,7 +210,7 @@ namespace Gardezo.CaaCore.Iva.Calibration
                 TemperatureCoefficients.Clear();
                 // Files before version 5 get a single coefficient at key 0. With one entry,
                 // TemperatureCompensation applies it at every frequency.
-                TemperatureCoefficients.Add(0, 60.5); // The value recommended in Nov 2016.
+                TemperatureCoefficients.Add(0, IvaFactoryCalibration.FORWARD_POWER_DEFAULT_TEMPERATURE_COEFFICIENT); // The value recommended in Nov 2016.
             }
 
             // High is read before Low, matching the write order. Data is replaced, and m_cache is
