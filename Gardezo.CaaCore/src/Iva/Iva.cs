@@ -347,26 +347,26 @@ namespace Gardezo.CaaCore.Iva
 
         public override async Task<ConfigurationVersions> GetConfigurationVersionsAsync()
         {
-            var v = await Client.GetConfigVersionsAsync();
+            var versions = await Client.GetConfigVersionsAsync();
 
             return new ConfigurationVersions()
             {
-                Core = v.Core,
-                State = v.State,
-                Calibration = v.Calibration
+                Core = versions.Core,
+                State = versions.State,
+                Calibration = versions.Calibration
             };
         }
 
         public override Task SetConfigurationVersionsAsync(ConfigurationVersions value)
         {
-            var v = new IvaProtoMan.ConfigurationVersions()
+            var versions = new IvaProtoMan.ConfigurationVersions()
             {
                 Core = value.Core,
                 State = value.State,
                 Calibration = value.Calibration
             };
 
-            return Client.SetConfigVersionsAsync(v);
+            return Client.SetConfigVersionsAsync(versions);
         }
 
         protected override async Task DoConnectAsync(Version coreFirmwareVersion = null, bool updateIfNewer = false)
