@@ -832,7 +832,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
         /// </summary>
         ushort GetDataChecksum (byte[] buffer)
         {
-            var temp = (ushort) 0;
+            var word = (ushort) 0;
             var sum = (uint) 0;
             var length = GetLength (buffer);
 
@@ -852,8 +852,8 @@ namespace Gardezo.CaaCore.IvaProtoMan
 
             for (var i = 5; i < length + 5 + 2; i += 2)
             {
-                temp = (ushort) (((buffer[i] << 8) & 0xFF00) + buffer[i + 1]);
-                sum += (uint) temp;
+                word = (ushort) (((buffer[i] << 8) & 0xFF00) + buffer[i + 1]);
+                sum += (uint) word;
             }
 
             while ((sum >> 16) != 0)
