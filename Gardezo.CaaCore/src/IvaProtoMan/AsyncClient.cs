@@ -3144,9 +3144,9 @@ namespace Gardezo.CaaCore.IvaProtoMan
             if (_Exception != null) {
                 // The field is copied before clearing so that the exception thrown is the one that
                 // was stored.
-                Exception temp = _Exception;
+                Exception e = _Exception;
                 _Exception = null;
-                throw temp;
+                throw e;
             }
 
             if (_Closed)
