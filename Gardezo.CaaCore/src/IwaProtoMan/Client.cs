@@ -187,10 +187,10 @@ namespace Gardezo.CaaCore.IwaProtoMan
 			// The stored exception takes priority over the closed flag, so a closure is reported
 			// with the device's message rather than the generic text.
 			if( _Exception != null ) {
-				Exception tmp = _Exception;
+				Exception e = _Exception;
 				_Exception = null;
 				_Event.Reset();
-				throw tmp;
+				throw e;
 			}
 			if( _Closed ) {
 				throw new Gardezo.Platform.ConnectionException( "Connection closed" );
