@@ -138,7 +138,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
                 // capability in bit 7. For example, 0x80 | 0x43 means core version 0x43 with large
                 // packets.
                 var coreVersion = (byte) (version & 0x7F);
-                var packetSize = (version & LARGE_PACKETS) == LARGE_PACKETS;
+                var largePackets = (version & LARGE_PACKETS) == LARGE_PACKETS;
 
                 // A reply of zero is never counted by GetProtomanVersion, so zero means nothing
                 // arrived in any of the attempts.
@@ -150,7 +150,7 @@ namespace Gardezo.CaaCore.IvaProtoMan
                 {
                     error = $"ProtoMan version on server ({coreVersion}) does not match client ({VersionInfo.CoreVersion}).";
                 }
-                else if (!packetSize)
+                else if (!largePackets)
                 {
                     error = "Packet size on server (small) does not match client (large).";
                 }

@@ -262,13 +262,13 @@ namespace Gardezo.CaaCore.IwaProtoMan
                 // Low 7 bits are the core version and the top bit marks large packets. A 0 means
                 // no reply was seen.
                 byte serverVersion = (byte)(coreVer & 0x7f);
-                bool myIsLgPckt = (coreVer & LARGE_PACKETS) == LARGE_PACKETS;
+                bool largePackets = (coreVer & LARGE_PACKETS) == LARGE_PACKETS;
 
                 if (coreVer == 0)
                     msg = "ProtoMan version could not be verified. Please check that the device is connected and powered up";
                 else if (serverVersion != (byte)VersionInfo.CoreVersion)
                     msg = $"ProtoMan version on server ({serverVersion}) does not match client ({VersionInfo.CoreVersion}).";
-                else if (myIsLgPckt == false)
+                else if (largePackets == false)
                     msg = "Packet size on server (small) does not match client (large).";
             }
             else
