@@ -116,9 +116,9 @@ namespace Gardezo.UnifyApi
                 if (_connections.TryRemove(session, out var connectionId))
                 {
                     OnDisconnected(connectionId, error);
-                    foreach (var x in _events)
+                    foreach (var eventSubscribers in _events)
                     {
-                        x.Value.TryRemove(connectionId, out var a);
+                        eventSubscribers.Value.TryRemove(connectionId, out var _);
                     }
                 }
             });
