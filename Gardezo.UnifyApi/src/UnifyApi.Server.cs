@@ -485,19 +485,19 @@ namespace Gardezo.UnifyApi
                 // Enumerating a ConcurrentDictionary while other threads subscribe or unsubscribe
                 // does not throw, so a client that changes its subscription during a send may or
                 // may not receive this event.
-                foreach (var x in _events[name])
+                foreach (var subscriber in _events[name])
                 {
-                    x.Value.Item1.Send(x.Value.Item2, data);
+                    subscriber.Value.Item1.Send(subscriber.Value.Item2, data);
                 }
             }
             else
             {
-                var m = _events[name];
+                var subscribers = _events[name];
                 foreach (var connectionId in connectionIds)
                 {
-                    if (m.TryGetValue(connectionId, out var x))
+                    if (subscribers.TryGetValue(connectionId, out var subscriber))
                     {
-                        x.Item1.Send(x.Item2, data);
+                        subscriber.Item1.Send(subscriber.Item2, data);
                     }
                 }
             }
