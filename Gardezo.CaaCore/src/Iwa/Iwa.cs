@@ -861,9 +861,7 @@ namespace Gardezo.CaaCore.Iwa
 
         public async Task<IwaDebugData> DebugPollAsync()
         {
-            var debugData = new IwaDebugData(await Client.DebugPollAsync());
-
-            return debugData;
+            return new IwaDebugData(await Client.DebugPollAsync());
         }
 
         /// <inheritdoc cref="Iva.Iva.BluetoothLeInitAsync"/>
