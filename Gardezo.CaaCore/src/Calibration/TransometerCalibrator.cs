@@ -178,10 +178,9 @@ namespace Gardezo.CaaCore.Calibration
                 m_nextProgress_pc = 99;
                 FireProgress(new ProgressEventArgs(0, 1, ""));
                 var syncErrorAfter_ms = await Syncer.VerifyAsync(caasToSync, cancellationToken, 1600, 1e6);
-                var time2_ms = syncErrorAfter_ms;
                 // Drift is the change in clock error over elapsed minutes. For example, going from
                 // 1.0 ms to 3.0 ms over 4 min gives 0.5 ms/min.
-                var syncErrorDelta_ms = time2_ms - syncError_ms;
+                var syncErrorDelta_ms = syncErrorAfter_ms - syncError_ms;
                 var timePeriod_min = new TimeSpan(DateTime.Now.Ticks - startTime.Ticks).TotalMinutes;
                 var driftRate_ms_min = (float) (syncErrorDelta_ms / timePeriod_min);
                 Console.WriteLine("{0}, {1}, {2}ms/min", syncErrorDelta_ms, timePeriod_min, driftRate_ms_min);
@@ -192,7 +191,7 @@ namespace Gardezo.CaaCore.Calibration
                 Caa1!.TransometerCalibration.GetOrAddReceiver(Caa0!.Identifier).Drift_ms_min = driftRate_ms_min;
                 // The timer adjustment is applied in tenths of a millisecond. A remaining error of
                 // 1.25 ms gives Math.Round(-12.5) = -12, since the default rounding goes to even.
-                await Caa0!.SyncAdjustTimerAsync((int) Math.Round(-time2_ms * 10));
+                await Caa0!.SyncAdjustTimerAsync((int) Math.Round(-syncErrorAfter_ms * 10));
                 Syncer.StartDriftCompensation();
                 driftCompensationStopped = false;
 
