@@ -111,8 +111,8 @@ namespace Gardezo.Bluetooth.Android
 			try {
 				// Reflection call with channel 1 is tried before the service-record socket; any
 				// failure falls through to the UUID lookup.
-				var m = device.Class.GetMethod("createRfcommSocket", new Java.Lang.Class[] { Java.Lang.Integer.Type });
-				m_socket = (BluetoothSocket)m.Invoke(device, 1);
+				var createRfcommSocket = device.Class.GetMethod("createRfcommSocket", new Java.Lang.Class[] { Java.Lang.Integer.Type });
+				m_socket = (BluetoothSocket)createRfcommSocket.Invoke(device, 1);
 			} catch (Exception e) {
 				// No reflection socket, fail over to the actual call
 				// Use an insecure socket 
