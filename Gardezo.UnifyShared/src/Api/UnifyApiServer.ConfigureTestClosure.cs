@@ -67,7 +67,7 @@ public partial class UnifyApiServer : Server
 
                     // The generated id is written back into the request so callers receive it and
                     // later lookups by test.Id match.
-                    modeModel = new(dfc.m_configurationManager.AppState, dfc.m_userState, test.Name);
+                    modeModel = new(server.m_configurationManager.AppState, server.m_userState, test.Name);
                     test.Id = modeModel.Id;
                     channelModel = new ChannelModel(modeModel);
                     foreach (var trace in test.Traces)
@@ -91,8 +91,8 @@ public partial class UnifyApiServer : Server
                         }
 
                         newTraceModel = new TraceModel(channelModel,
-                            dfc.m_userState.GetPort("Port 1", true),
-                            dfc.m_userState.GetPort("Port 2", true));
+                            server.m_userState.GetPort("Port 1", true),
+                            server.m_userState.GetPort("Port 2", true));
                         // The new trace id is written back into the request so the settings loop
                         // below can find this trace's view model.
                         trace.Id = newTraceModel.Id;
@@ -100,7 +100,7 @@ public partial class UnifyApiServer : Server
                     }
 
                     modeModel.AddChannel(channelModel);
-                    modeViewModel = dfc.m_userState.AddMode(modeModel);
+                    modeViewModel = server.m_userState.AddMode(modeModel);
                 }
                 else if (configurationMode == ConfigurationMode.Recycle)
                 {
@@ -108,16 +108,16 @@ public partial class UnifyApiServer : Server
                     {
                         // With no id given, a test to recycle is picked only when exactly one test
                         // exists.
-                        if (dfc.m_userState.ModeIds.Count > 1)
+                        if (server.m_userState.ModeIds.Count > 1)
                         {
                             result.ErrorMessages.Add("Test Id required when recycling a test and multiple tests are available.");
                             return;
                         }
 
-                        if (dfc.m_userState.ModeIds.Count == 1)
+                        if (server.m_userState.ModeIds.Count == 1)
                         {
-                            (modeModel, modeViewModel) = dfc.m_userState.Modes.First();
-                            dfc.RecycleTest(modeViewModel);
+                            (modeModel, modeViewModel) = server.m_userState.Modes.First();
+                            server.RecycleTest(modeViewModel);
                         }
                         else
                         {
@@ -126,14 +126,14 @@ public partial class UnifyApiServer : Server
                     }
                     else
                     {
-                        if (!dfc.m_userState.ModeIds.Contains(test.Id))
+                        if (!server.m_userState.ModeIds.Contains(test.Id))
                         {
                             result.ErrorMessages.Add($"Invalid Test Id ({test.Id}).");
                             return;
                         }
 
-                        (modeModel, modeViewModel) = dfc.m_userState.Modes.First(x => x.Item1.Id == test.Id);
-                        dfc.RecycleTest(modeViewModel);
+                        (modeModel, modeViewModel) = server.m_userState.Modes.First(x => x.Item1.Id == test.Id);
+                        server.RecycleTest(modeViewModel);
                     }
                 }
                 else if (configurationMode == ConfigurationMode.Modify)
@@ -142,15 +142,15 @@ public partial class UnifyApiServer : Server
                     {
                         // With no id given, a test to modify is picked only when exactly one test
                         // exists.
-                        if (dfc.m_userState.ModeIds.Count > 1)
+                        if (server.m_userState.ModeIds.Count > 1)
                         {
                             result.ErrorMessages.Add("Test Id required when modifying a test and multiple tests are available.");
                             return;
                         }
 
-                        if (dfc.m_userState.ModeIds.Count == 1)
+                        if (server.m_userState.ModeIds.Count == 1)
                         {
-                            (modeModel, modeViewModel) = dfc.m_userState.Modes.First();
+                            (modeModel, modeViewModel) = server.m_userState.Modes.First();
                         }
                         else
                         {
@@ -159,13 +159,13 @@ public partial class UnifyApiServer : Server
                     }
                     else
                     {
-                        if (!dfc.m_userState.ModeIds.Contains(test.Id))
+                        if (!server.m_userState.ModeIds.Contains(test.Id))
                         {
                             result.ErrorMessages.Add($"Invalid Test Id ({test.Id}).");
                             return;
                         }
 
-                        (modeModel, modeViewModel) = dfc.m_userState.Modes.First(x => x.Item1.Id == test.Id);
+                        (modeModel, modeViewModel) = server.m_userState.Modes.First(x => x.Item1.Id == test.Id);
                     }
                 }
 
@@ -189,7 +189,7 @@ public partial class UnifyApiServer : Server
                     foreach (var tag in test.Tags)
                     {
                         modeModel.Tags.Add(tag);
-                        dfc.m_userState.AddTagsetTag(tag);
+                        server.m_userState.AddTagsetTag(tag);
                     }
                 }
 
@@ -233,7 +233,7 @@ public partial class UnifyApiServer : Server
                                 var requestedTrace = channel.Traces.FirstOrDefault(x => x.Model.Id == trace.Id);
                                 if (requestedTrace != null)
                                 {
-                                    dfc.RecycleTrace(requestedTrace);
+                                    server.RecycleTrace(requestedTrace);
                                 }
                                 else
                                 {
@@ -251,7 +251,7 @@ public partial class UnifyApiServer : Server
                                             var unusedTrace = channel.Traces.First(x => x.Model.Id == traceId);
                                             if (unusedTrace != null)
                                             {
-                                                dfc.RecycleTrace(unusedTrace);
+                                                server.RecycleTrace(unusedTrace);
                                                 // Writing the reused id back into the request does
                                                 // two things. It keeps this trace out of the removal
                                                 // pass below, and it lets the settings loop find its
@@ -277,8 +277,8 @@ public partial class UnifyApiServer : Server
                                         return;
                                     }
 
-                                    var traceModel = new TraceModel(channel.Model, dfc.m_userState.GetPort("Port 1", true),
-                                        dfc.m_userState.GetPort("Port 2", true));
+                                    var traceModel = new TraceModel(channel.Model, server.m_userState.GetPort("Port 1", true),
+                                        server.m_userState.GetPort("Port 2", true));
                                     trace.Id = traceModel.Id;
                                     channel.Model.AddTrace(traceModel);
                                 }
@@ -330,7 +330,7 @@ public partial class UnifyApiServer : Server
                                             var unusedTrace = channel.Traces.First(x => x.Model.Id == traceId);
                                             if (unusedTrace != null)
                                             {
-                                                dfc.RecycleTrace(unusedTrace);
+                                                server.RecycleTrace(unusedTrace);
                                                 trace.Id = traceId;
                                                 matchedTraceIds.Add(traceId);
                                                 break;
@@ -355,8 +355,8 @@ public partial class UnifyApiServer : Server
                                     return;
                                 }
 
-                                var traceModel = new TraceModel(channel.Model, dfc.m_userState.GetPort("Port 1", true),
-                                    dfc.m_userState.GetPort("Port 2", true));
+                                var traceModel = new TraceModel(channel.Model, server.m_userState.GetPort("Port 1", true),
+                                    server.m_userState.GetPort("Port 2", true));
                                 trace.Id = traceModel.Id;
                                 channel.Model.AddTrace(traceModel);
                             }
@@ -655,7 +655,7 @@ public partial class UnifyApiServer : Server
                                 {
                                     if (timeUnits.Contains(trace.XAxis.Unit.Value))
                                     {
-                                        dfc.m_configurationManager.AppState.TimeUnit = trace.XAxis.Unit.Value;
+                                        server.m_configurationManager.AppState.TimeUnit = trace.XAxis.Unit.Value;
                                     }
                                     else
                                     {
@@ -668,7 +668,7 @@ public partial class UnifyApiServer : Server
                                 {
                                     if (distanceUnits.Contains(trace.XAxis.Unit.Value))
                                     {
-                                        dfc.m_configurationManager.AppState.DistanceUnit = trace.XAxis.Unit.Value;
+                                        server.m_configurationManager.AppState.DistanceUnit = trace.XAxis.Unit.Value;
                                     }
                                     else
                                     {
@@ -678,7 +678,7 @@ public partial class UnifyApiServer : Server
                                 }
                                 else if (frequencyUnits.Contains(trace.XAxis.Unit.Value))
                                 {
-                                    dfc.m_configurationManager.AppState.FrequencyUnit = trace.XAxis.Unit.Value;
+                                    server.m_configurationManager.AppState.FrequencyUnit = trace.XAxis.Unit.Value;
                                 }
                                 else
                                 {
@@ -774,7 +774,7 @@ public partial class UnifyApiServer : Server
                             foreach (var tag in trace.Tags)
                             {
                                 traceViewModel.Model.Tags.Add(tag);
-                                dfc.m_userState.AddTagsetTag(tag);
+                                server.m_userState.AddTagsetTag(tag);
                             }
                         }
 
@@ -786,10 +786,10 @@ public partial class UnifyApiServer : Server
                                 // it is then run through Modify using the found id, so every field
                                 // of the request is applied.
                                 var limitViewModel =
-                                    dfc.FindMatchingLimit(traceLimit.Limit, traceViewModel);
+                                    server.FindMatchingLimit(traceLimit.Limit, traceViewModel);
                                 if (limitViewModel == null)
                                 {
-                                    var newLimitResult = dfc.ConfigureLimit(connectionId,
+                                    var newLimitResult = server.ConfigureLimit(connectionId,
                                         traceLimit.Limit, ConfigurationMode.New);
                                     if (newLimitResult.Success)
                                     {
@@ -818,7 +818,7 @@ public partial class UnifyApiServer : Server
                                 if (limitViewModel != null)
                                 {
                                     traceLimit.Limit.Id = limitViewModel.Model.Id;
-                                    var limitConfigurationResult = dfc.ConfigureLimit(connectionId,
+                                    var limitConfigurationResult = server.ConfigureLimit(connectionId,
                                         traceLimit.Limit, ConfigurationMode.Modify);
                                     if (!limitConfigurationResult.Success)
                                     {
