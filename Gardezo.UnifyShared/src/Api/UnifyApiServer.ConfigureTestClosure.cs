@@ -29,7 +29,7 @@ namespace Gardezo.UnifyShared.Api;
 
 public partial class UnifyApiServer : Server
 {
-    private sealed partial class nv
+    private sealed partial class ConfigureTestClosure
     {
         /// <summary>
         /// Applies the request in `test` to a test in one of three modes: New builds a fresh test,
