@@ -39,7 +39,7 @@ public partial class UnifyApiServer : Server
         /// type, return at once. Value problems are recorded, and processing goes on with the next
         /// setting.
         /// </summary>
-        internal void dff()
+        internal void ConfigureTest()
         {
             try
             {
