@@ -9,8 +9,8 @@ using OxyPlot;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using WearableDevice = Gardezo.UnifyShared.Models.DeviceModel;
-using WearablePort = Gardezo.UnifyShared.Models.PortModel;
+using DeviceModel = Gardezo.UnifyShared.Models.DeviceModel;
+using PortModel = Gardezo.UnifyShared.Models.PortModel;
 
 namespace Gardezo.UnifyShared.Api
 {
@@ -94,9 +94,9 @@ namespace Gardezo.UnifyShared.Api
         /// Looks up a connected device by serial number; an unknown serial throws ArgumentException
         /// rather than returning null.
         /// </summary>
-        private WearableDevice GetDeviceModel(string serialNumber)
+        private DeviceModel GetDeviceModel(string serialNumber)
         {
-            if (m_deviceManager.Devices.TryGetValue(serialNumber, out WearableDevice ret)) return ret;
+            if (m_deviceManager.Devices.TryGetValue(serialNumber, out DeviceModel ret)) return ret;
             throw new ArgumentException("Device '" + serialNumber + "' not found.");
         }
 
