@@ -24,9 +24,8 @@ namespace Gardezo.UnifyShared.Api
             AppResources.ReportModel.Save(tempFileName);
             // The delete callback removes the temp file once the upload stream is done; if Save
             // throws, no file is streamed and this cleanup is never registered.
-            IStreamSource<byte[]> ret = Blob.UploadFromFile(tempFileName, new Dictionary<string, string> { { "content-type", "application/zip" } },
+            return Blob.UploadFromFile(tempFileName, new Dictionary<string, string> { { "content-type", "application/zip" } },
                 () => File.Delete(tempFileName));
-            return ret;
         }
 
         public override IStreamSource<byte[]> PrintReport(string connectionId)
@@ -34,9 +33,8 @@ namespace Gardezo.UnifyShared.Api
             // Same temp-file pattern as SaveReport, with a PDF extension and content type.
             string fileName = Path.Combine(AppResources.TempDirectory, Guid.NewGuid().ToString() + ".pdf");
             AppResources.ReportModel.GenerateTestReport(fileName);
-            IStreamSource<byte[]> ret = Blob.UploadFromFile(fileName, new Dictionary<string, string> { { "content-type", "application/pdf" } },
+            return Blob.UploadFromFile(fileName, new Dictionary<string, string> { { "content-type", "application/pdf" } },
                 () => File.Delete(fileName));
-            return ret;
         }
 
         public override IStreamSource<byte[]> PrintTrace(string connectionId, string traceId, int width, int height)
