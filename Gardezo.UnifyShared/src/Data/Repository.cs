@@ -1550,7 +1550,7 @@ namespace Gardezo.UnifyShared.Data
         {
             var obj = (JObject)m_store.Get(id)["notification"];
 
-            //#59747 - We should use the app version that was current when notification was recorded, but new IAs don't include verson number
+            //We should use the app version that was current when notification was recorded, but new IAs don't include verson number
             var notification = new Notification(
                 id, 
                 (DateTime)obj["created"],
