@@ -33,8 +33,8 @@ namespace Gardezo.UnifyShared.Api
         ModeViewModel m_selectedMode;
         List<TraceViewModel> m_runningTraces;
         Gardezo.UnifyApi.Calibration m_currentCalibration;
-        int[] m_timeIndex = new int[8];
-        TraceData[] m_previousData = new TraceData[8];
+        int[] m_timeIndex = new int[UserStateModel.MaxOpenTraces];
+        TraceData[] m_previousData = new TraceData[UserStateModel.MaxOpenTraces];
 
         public UnifyApiServer(DeviceManager deviceManager, ConfigurationManager configurationManager, InstrumentManager instrumentManager)
         {
