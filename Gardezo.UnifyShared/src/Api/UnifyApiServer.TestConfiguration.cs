@@ -336,7 +336,7 @@ namespace Gardezo.UnifyShared.Api
                 return result;
             }
             // More than 8 traces is rejected before any test is created.
-            if (test.Traces != null && test.Traces.Count > 8)
+            if (test.Traces != null && test.Traces.Count > UserStateModel.MaxOpenTraces)
             {
                 result.ErrorMessages.Add("A test may not contain more than 8 measurements.");
                 return result;
