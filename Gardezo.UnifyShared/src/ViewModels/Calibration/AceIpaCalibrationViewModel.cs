@@ -380,9 +380,9 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration
 
             // Steps are refused below 70 percent battery. The same threshold is passed into the
             // message.
-            if (m_ipa.BatteryPercentage < 70)
+            if (m_ipa.BatteryPercentage < MIN_BATTERY_PERCENTAGE)
             {
-                await AppResources.Popupper.Alert("PimPalBatteryLow", Strings.T("PimPalBatteryLowMessage", 70), "Ok");
+                await AppResources.Popupper.Alert("PimPalBatteryLow", Strings.T("PimPalBatteryLowMessage", MIN_BATTERY_PERCENTAGE), "Ok");
             }
             else if (Calibrator.StandardsMatch(step, Calibrator.StandardModel) 
                      || await AppResources.Popupper.Prompt("PimPalMatchingStandardsTitle", "PimPalMatchingStandardsMessage", "Continue", "Abort"))
