@@ -693,10 +693,10 @@ namespace Gardezo.UnifyShared.ViewModels.Calibration {
             // Battery charge is read after IdentifyAsync so the percentage is current. Below 70
             // the step is refused before any sweep starts, and the message is given the same
             // threshold value.
-            if (m_ipa.BatteryPercentage < 70) {
+            if (m_ipa.BatteryPercentage < MIN_BATTERY_PERCENTAGE) {
                 await AppResources.Popupper.Alert(
                     "PimPalBatteryLow",
-                    Strings.T("PimPalBatteryLowMessage", 70),
+                    Strings.T("PimPalBatteryLowMessage", MIN_BATTERY_PERCENTAGE),
                     "Ok");
                 return;
             }
