@@ -677,9 +677,9 @@ namespace Gardezo.UnifyShared.ViewModels
                     Y1 = LimitValue,
                     Y2 = LimitValue,
                     Tolerance = LimitTolerance,
-                    AudioMinToneYOffset = 8.0,
-                    AudioMaxToneYOffset = 15.0,
-                    AudioSquelchYPosition = -120.0,
+                    AudioMinToneYOffset = LimitViewModel.DEFAULT_AUDIO_MIN_TONE_Y_OFFSET,
+                    AudioMaxToneYOffset = LimitViewModel.DEFAULT_AUDIO_MAX_TONE_Y_OFFSET,
+                    AudioSquelchYPosition = LimitViewModel.DEFAULT_AUDIO_SQUELCH_Y_POSITION,
                     MeasurementType = trace.Type,
                     XUnit = trace.TimeMode ? Unit.s : trace.Type.GetDomainBaseUnit(),
                     YUnit = trace.Format
