@@ -492,7 +492,7 @@ namespace Gardezo.UnifyShared.Api
                     if (test.Traces[outIter].InstrumentType != null) traceViewModel.InstrumentType = Enum.TryParse<Gardezo.UnifyShared.Enums.InstrumentType>(((Gardezo.UnifyApi.InstrumentType)test.Traces[outIter].InstrumentType).ToString(), out var instrumentType) ? instrumentType : traceViewModel.InstrumentType;
                     if (test.Traces[outIter].InstrumentModel != null) traceViewModel.InstrumentModel = test.Traces[outIter].InstrumentModel;
                     if (test.Traces[outIter].MeasurementType != null) traceViewModel.Type = ((Gardezo.UnifyApi.MeasurementType)test.Traces[outIter].MeasurementType).FromUnifyApi();
-                    if (test.Traces[outIter].Color != null) traceViewModel.Color = ((Gardezo.UnifyApi.Color)test.Traces[outIter].Color).PlatformFromUnifyApi();
+                    if (test.Traces[outIter].Color != null) traceViewModel.Color = test.Traces[outIter].Color.PlatformFromUnifyApi();
                     // Incoming tags are placed ahead of existing tags. Existing tags are kept, and
                     // duplicates are not removed.
                     if (test.Traces[outIter].Tags != null) traceViewModel.Tags = traceViewModel.Tags == null ? test.Traces[outIter].Tags.ToObservableCollection() : test.Traces[outIter].Tags.Concat(traceViewModel.Tags).ToObservableCollection();
@@ -827,7 +827,7 @@ namespace Gardezo.UnifyShared.Api
                     if (test.Traces[outIter].Tx2PowerSetpoint_dBm != null) traceViewModel.PowerSetpoint2_dBm = (System.Double)test.Traces[outIter].Tx2PowerSetpoint_dBm;
                     if (test.Traces[outIter].TimeMode != null) traceViewModel.TimeMode = (System.Boolean)test.Traces[outIter].TimeMode;
                     if (test.Traces[outIter].Offset_dB != null) traceViewModel.Offset_dB = (System.Double)test.Traces[outIter].Offset_dB;
-                    if (test.Traces[outIter].RxBandName != null) traceViewModel.RxBand = (System.String)test.Traces[outIter].RxBandName;
+                    if (test.Traces[outIter].RxBandName != null) traceViewModel.RxBand = test.Traces[outIter].RxBandName;
                     if (test.Traces[outIter].RxFrequencyStep_kHz != null) traceViewModel.RxSweepStep = (System.Double)test.Traces[outIter].RxFrequencyStep_kHz;
                     // A range that is present but missing Start or End throws at the cast.
                     if (test.Traces[outIter].RxFrequencyRange_kHz != null) traceViewModel.SetRxFrequencyRange((System.Double)test.Traces[outIter].RxFrequencyRange_kHz.Start, (System.Double)test.Traces[outIter].RxFrequencyRange_kHz.End);
