@@ -368,18 +368,18 @@ namespace Gardezo.UnifyShared.ViewModels
                             return;
                         }
                     }
-                    int num1 = 0;
+                    int selectedIndex = 0;
                     foreach (MarkerViewModel markerViewModel in markers)
                     {
                         if (markerViewModel.IsSelected)
                             break;
-                        ++num1;
+                        ++selectedIndex;
                     }
                     // Moves to the marker after the selected one and wraps to the first. When none
                     // is selected, the loop counts every marker, so the result is (Count + 1) %
                     // Count, which is the second marker.
-                    int num2 = (num1 + 1) % markers.Count;
-                    markers[num2].FireSelected();
+                    int nextIndex = (selectedIndex + 1) % markers.Count;
+                    markers[nextIndex].FireSelected();
                 }));
             }
         }
