@@ -406,16 +406,16 @@ namespace Gardezo.UnifyShared.ViewModels
                             list[0].FireSelected();
                             return;
                         }
-                        int num1 = 0;
+                        int selectedIndex = 0;
                         foreach (LimitViewModel limitViewModel in list)
                         {
                             if (limitViewModel == this.SelectedChannel.SelectedTrace.SelectedLimit)
                                 break;
-                            ++num1;
+                            ++selectedIndex;
                         }
                         // Steps to the next limit and wraps at the end of the filtered list.
-                        int num2 = (num1 + 1) % list.Count;
-                        list[num2].FireSelected();
+                        int nextIndex = (selectedIndex + 1) % list.Count;
+                        list[nextIndex].FireSelected();
                     }
                 }));
             }
