@@ -586,15 +586,15 @@ namespace Gardezo.UnifyShared.ViewModels
             get
             {
                 TraceHoldFunction traceHoldFunction = TraceHoldFunction.Max;
-                bool flag = false;
+                bool holdEnabled = false;
                 if (this.SelectedChannel != null && this.SelectedChannel.SelectedTrace != null)
                 {
                     traceHoldFunction = this.SelectedChannel.SelectedTrace.Model.HoldFunction;
-                    flag = this.SelectedChannel.SelectedTrace.Model.HoldEnabled;
+                    holdEnabled = this.SelectedChannel.SelectedTrace.Model.HoldEnabled;
                 }
-                string str1 = traceHoldFunction.ToString();
-                string str2 = flag ? "On" : "Off";
-                return string.Format("icon{0}Hold{1}", (object)str1, (object)str2);
+                string holdFunctionName = traceHoldFunction.ToString();
+                string holdState = holdEnabled ? "On" : "Off";
+                return string.Format("icon{0}Hold{1}", (object)holdFunctionName, (object)holdState);
             }
         }
 
