@@ -761,43 +761,43 @@ namespace Gardezo.UnifyShared.ViewModels
                             // One wheel unit moves the limit by one fiftieth of the visible Y
                             // span, or by 1.0 while the axis range is still unset (NaN). Example:
                             // an axis from -80 to 20 gives a step of 2.0.
-                            double num1 = 1.0;
+                            double step = 1.0;
                             if (!double.IsNaN(this.SelectedChannel.Model.YAxes[selectedTrace.Model.Subplot][selectedTrace.Format].Range.Start) && !double.IsNaN(this.SelectedChannel.Model.YAxes[selectedTrace.Model.Subplot][selectedTrace.Format].Range.End))
-                                num1 = (this.SelectedChannel.Model.YAxes[selectedTrace.Model.Subplot][selectedTrace.Format].Axis.ActualMaximum - this.SelectedChannel.Model.YAxes[selectedTrace.Model.Subplot][selectedTrace.Format].Axis.ActualMinimum) / 50.0;
-                            double num2 = value * num1;
-                            this.m_wheelCachedChange += num2;
+                                step = (this.SelectedChannel.Model.YAxes[selectedTrace.Model.Subplot][selectedTrace.Format].Axis.ActualMaximum - this.SelectedChannel.Model.YAxes[selectedTrace.Model.Subplot][selectedTrace.Format].Axis.ActualMinimum) / 50.0;
+                            double change = value * step;
+                            this.m_wheelCachedChange += change;
                             // Mask limits are adjusted through their ripple value; every other
                             // type is adjusted through Y1.
-                            double num3 = selectedLimit.Type == LimitType.Ripple ? selectedLimit.Model.Ripple : selectedLimit.Model.Y1;
+                            double currentValue = selectedLimit.Type == LimitType.Ripple ? selectedLimit.Model.Ripple : selectedLimit.Model.Y1;
                             // The divisor sets the rounding grain: 10 means tenths, 2 means
                             // halves, 1 means whole units.
-                            double num4 = num1 < 0.5 ? 10.0 : (num1 < 1.0 ? 2.0 : 1.0);
+                            double divisor = step < 0.5 ? 10.0 : (step < 1.0 ? 2.0 : 1.0);
                             // Snaps the pending value to a step set by the axis scale: 0.1 when
                             // the step is under 0.5, 0.5 when it is under 1, else 1. Example: a
                             // 20-unit axis gives a step of 0.4, so a value of 3.0 with a cached
                             // change of 0.04 rounds to 3.0.
-                            double num5 = Math.Round((num3 + this.m_wheelCachedChange) * num4, 0) / num4;
+                            double newValue = Math.Round((currentValue + this.m_wheelCachedChange) * divisor, 0) / divisor;
                             // This is the snapped distance from the current value; while it rounds
                             // to zero, the wheel ticks keep accumulating in the cache instead of
                             // being lost.
-                            double num6 = Math.Round((num3 - num5) * num4, 0) / num4;
+                            double snappedDistance = Math.Round((currentValue - newValue) * divisor, 0) / divisor;
                             // Small ticks do not change the limit; they stay cached until they add
                             // up to a whole snapping step.
-                            if (num6 == 0.0)
+                            if (snappedDistance == 0.0)
                                 return;
                             // The cache is cleared only once a change is applied, so the next
                             // adjustment starts from the new value.
                             this.m_wheelCachedChange = 0.0;
                             if (selectedLimit.Type == LimitType.Ripple)
                             {
-                                selectedLimit.Model.Ripple = num5;
+                                selectedLimit.Model.Ripple = newValue;
                             }
                             else
                             {
                                 // Linear-unit limits are kept at 1.0 or above.
                                 if (selectedLimit.Model.YUnit == Unit.Mag)
-                                    num5 = Math.Max(num5, 1.0);
-                                selectedLimit.Model.Y = num5;
+                                    newValue = Math.Max(newValue, 1.0);
+                                selectedLimit.Model.Y = newValue;
                             }
                             this.SetMessage(this.SelectedLimitValue, 1500);
                         }
