@@ -817,16 +817,16 @@ namespace Gardezo.UnifyShared.ViewModels
                     return (string)null;
                 // dB and dBm limits show their relative amounts in dBr; all other units show them
                 // in dB.
-                string str = limit.YUnit == Unit.dB || limit.YUnit == Unit.dBm ? Unit.dBr.ToString() : Unit.dB.ToString();
+                string relativeUnit = limit.YUnit == Unit.dB || limit.YUnit == Unit.dBm ? Unit.dBr.ToString() : Unit.dB.ToString();
                 switch (limit.Type)
                 {
                     case LimitType.Maximum:
                     case LimitType.Minimum:
                         return string.Format("{0:0.0} {1}", (object)limit.Y1, (object)limit.YUnit);
                     case LimitType.Tolerance:
-                        return string.Format("{0:0.0} {1} +/-{2:0.0} {3}", (object)limit.Y1, (object)limit.YUnit, (object)limit.Tolerance, (object)str);
+                        return string.Format("{0:0.0} {1} +/-{2:0.0} {3}", (object)limit.Y1, (object)limit.YUnit, (object)limit.Tolerance, (object)relativeUnit);
                     case LimitType.Ripple:
-                        return string.Format("{0:0.0} {1}", (object)limit.Ripple, (object)str);
+                        return string.Format("{0:0.0} {1}", (object)limit.Ripple, (object)relativeUnit);
                     default:
                         return string.Format("{0:0.0} {1}", (object)this.SelectedChannel.SelectedTrace.SelectedLimit.Y, (object)this.SelectedChannel.SelectedTrace.SelectedLimit.YUnit);
                 }
