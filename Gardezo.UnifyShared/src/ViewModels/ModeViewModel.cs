@@ -976,7 +976,7 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             if (string.IsNullOrEmpty(e?.PropertyName))
                 return;
-            string str;
+            string message;
             switch (e.PropertyName)
             {
                 case "CanStart":
@@ -1009,8 +1009,8 @@ namespace Gardezo.UnifyShared.ViewModels
                     break;
                 case "Syncing":
                     // While syncing, the message stays shown until syncing ends, which clears it.
-                    str = this.Model.Syncing ? Strings.T("Syncing") : null;
-                    this.SetMessage(str, -1);
+                    message = this.Model.Syncing ? Strings.T("Syncing") : null;
+                    this.SetMessage(message, -1);
                     break;
             }
         }
