@@ -203,17 +203,17 @@ namespace Gardezo.UnifyShared.Sources
             }
 
             // Test for source properties match
-            Props temp = new Props(trace);
+            Props traceProps = new Props(trace);
             // Every property that changes the measurement must match exactly. A null receive band
             // and a blank one count as the same band; the doubles are compared exactly, with no
             // tolerance.
-            if (m_props.TimeMode == temp.TimeMode &&
-                m_props.Range_kHz.Equals(temp.Range_kHz) &&
-                m_props.NumPoints == temp.NumPoints &&
-                m_props.Duration_ms == temp.Duration_ms &&
-                (m_props.RxBand == temp.RxBand || string.IsNullOrWhiteSpace(m_props.RxBand) && string.IsNullOrWhiteSpace(temp.RxBand)) &&
-                m_props.Range_m == temp.Range_m &&
-                m_props.VelocityFactor == temp.VelocityFactor)
+            if (m_props.TimeMode == traceProps.TimeMode &&
+                m_props.Range_kHz.Equals(traceProps.Range_kHz) &&
+                m_props.NumPoints == traceProps.NumPoints &&
+                m_props.Duration_ms == traceProps.Duration_ms &&
+                (m_props.RxBand == traceProps.RxBand || string.IsNullOrWhiteSpace(m_props.RxBand) && string.IsNullOrWhiteSpace(traceProps.RxBand)) &&
+                m_props.Range_m == traceProps.Range_m &&
+                m_props.VelocityFactor == traceProps.VelocityFactor)
             {
                 trace.Attach(this, rxport.Buffer);
                 logstr += $" SUCCESS!";
