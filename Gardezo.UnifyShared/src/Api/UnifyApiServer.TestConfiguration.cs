@@ -269,13 +269,13 @@ namespace Gardezo.UnifyShared.Api
             // Clear traces limits
             //
 
-            List<LimitViewModel> tempList = new List<LimitViewModel>(traceViewModel.EnabledLimits);
-            foreach (var limit in tempList)
+            List<LimitViewModel> enabledLimits = new List<LimitViewModel>(traceViewModel.EnabledLimits);
+            foreach (var limit in enabledLimits)
             {
-                LimitViewModel temp = traceViewModel.EnabledLimits.First(l => l.Model.Id == limit.Model.Id);
-                if (temp != null)
+                LimitViewModel enabledLimit = traceViewModel.EnabledLimits.First(l => l.Model.Id == limit.Model.Id);
+                if (enabledLimit != null)
                 {
-                    temp.IsEnabled = false;
+                    enabledLimit.IsEnabled = false;
                 }
             }
 
