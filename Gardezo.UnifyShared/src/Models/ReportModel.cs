@@ -824,9 +824,8 @@ namespace Gardezo.UnifyShared.Models
 				}
 			}
 
-			IReadOnlyList<string> list = set.OrderBy(t => t, StringComparer.CurrentCultureIgnoreCase)
+			return set.OrderBy(t => t, StringComparer.CurrentCultureIgnoreCase)
 											.ToList();
-			return list;
 		}
 		
 		/// <summary>
