@@ -17,13 +17,12 @@ public class PowerMeasurementDataAnnotation : StackableAnnotation
 
 	public PowerMeasurementDataAnnotation Clone()
 	{
-		var ann = new PowerMeasurementDataAnnotation
+		return new PowerMeasurementDataAnnotation
 		{
 			Text = Text,
 			Color = Color,
 			YPos = YPos,
 		};
-		return ann;
 	}
 
 	public override void Render(IRenderContext rc)
