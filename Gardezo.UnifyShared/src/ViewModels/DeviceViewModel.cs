@@ -423,19 +423,19 @@ namespace Gardezo.UnifyShared.ViewModels
         {
             get
             {
-                const string u = "iconUSB";
-                const string b = "iconBluetooth";
-                const string w = "iconWiFi";
+                const string usbIcon = "iconUSB";
+                const string bluetoothIcon = "iconBluetooth";
+                const string wifiIcon = "iconWiFi";
                 const string empty = "iconBlank";
-                const string debug1 = "iconSmiley";
+                const string simulationIcon = "iconSmiley";
 
                 switch (m_device.ConnectionType)
                 {
                     case ConnectionType.Simulation:
-                        return debug1;
+                        return simulationIcon;
 
                     case ConnectionType.Usb:
-                        return u;
+                        return usbIcon;
 
                     case ConnectionType.Bluetooth:
                         if (m_device.RSSI is int v)
@@ -447,10 +447,10 @@ namespace Gardezo.UnifyShared.ViewModels
                             quality = Math.Max(0, Math.Min(5, quality));
                             return "blueSignal" + quality;
                         }
-                        return b;
+                        return bluetoothIcon;
 
                     case ConnectionType.Wifi:
-                        return w;
+                        return wifiIcon;
                 }
 
                 return empty;
