@@ -177,11 +177,11 @@ namespace Gardezo.UnifyShared.Models
         {
             lock (m_groups)
             {
-                bool c = false;
+                bool changed = false;
                 while (m_groups.Count <= group)
                 {
                     m_groups.Add(0);
-                    c = true;
+                    changed = true;
                 }
                 m_groups[group]++;
                 // Keeps exactly one empty slot at the end so a new group can always be chosen.
@@ -189,9 +189,9 @@ namespace Gardezo.UnifyShared.Models
                 if (m_groups[m_groups.Count - 1] > 0)
                 {
                     m_groups.Add(0);
-                    c = true;
+                    changed = true;
                 }
-                if (c)
+                if (changed)
                 {
                     RaisePropertyChanged(nameof(Groups));
                 }
@@ -205,15 +205,15 @@ namespace Gardezo.UnifyShared.Models
                 m_groups[group]--;
                 if (m_groups.Count > 1)
                 {
-                    bool c = false;
+                    bool changed = false;
                     // Trims unused trailing slots but always keeps the first two and a single
                     // empty slot at the end. Example: [1,0,0] becomes [1,0].
                     for (int i = m_groups.Count - 1; i > 1 && m_groups[i - 1] == 0; i--)
                     {
                         m_groups.RemoveAt(i);
-                        c = true;
+                        changed = true;
                     }
-                    if (c)
+                    if (changed)
                     {
                         RaisePropertyChanged(nameof(Groups));
                     }
