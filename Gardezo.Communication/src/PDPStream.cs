@@ -138,7 +138,7 @@ namespace Gardezo.Communication
             {
                 IPAddress ipAddress = m_connectionParameters.GetIPAddress("Host", false, null);
 
-                Int32 port = (Int32)m_connectionParameters.GetInt32("Port", false, 0);
+                Int32 port = m_connectionParameters.GetInt32("Port", false, 0);
 
                 m_udpClient = new UdpClient(new IPEndPoint(ipAddress, port));
                 
@@ -198,7 +198,7 @@ namespace Gardezo.Communication
             {
                 IPAddress ipAddress = m_connectionParameters.GetIPAddress("Host", false, null);
 
-                Int32 port = (Int32)m_connectionParameters.GetInt32("Port", false, 0);
+                Int32 port = m_connectionParameters.GetInt32("Port", false, 0);
 
                 m_udpClient = new UdpClient();
 
