@@ -228,7 +228,7 @@ namespace Gardezo.Pdp {
 				// byte) followed by the payload.
 				byte[] segment = new byte[4 + count];
 
-				segment[0] = (byte) PROTOCOL_VERSION;
+				segment[0] = PROTOCOL_VERSION;
 				segment[1] = (byte) segmentType;
 				segment[2] = (byte) (m_txSegNumber >> 8);
 				segment[3] = (byte) (m_txSegNumber);
