@@ -105,7 +105,7 @@ namespace Gardezo.Platform
                     break;
                 case 5:
                     m_registerValues.Reg5.control = (byte)(val & 0xFu);
-                    m_registerValues.Reg5.reserved = (uint)((val & 0xFFFFFFF0u) >> 4);
+                    m_registerValues.Reg5.reserved = (val & 0xFFFFFFF0u) >> 4;
                     m_registerValues.Reg5.Raw = val;
                     break;
                 case 6:
@@ -173,7 +173,7 @@ namespace Gardezo.Platform
                     break;
                 case 8:
                     m_registerValues.Reg8.control = (byte)(val & 0xFu);
-                    m_registerValues.Reg8.reserved = (uint)((val & 0xFFFFFFF0u) >> 4);
+                    m_registerValues.Reg8.reserved = (val & 0xFFFFFFF0u) >> 4;
                     m_registerValues.Reg8.Raw = val;
                     break;
                 case 9:
@@ -190,7 +190,7 @@ namespace Gardezo.Platform
                     m_registerValues.Reg10.adcEnable = ((val & 0x10u) >> 4) != 0;
                     m_registerValues.Reg10.adcConversionEn = ((val & 0x20u) >> 5) != 0;
                     m_registerValues.Reg10.adcClockDiv = (byte)((val & 0x3FC0u) >> 6);
-                    m_registerValues.Reg10.reserved = (uint)((val & 0xFFFFC000u) >> 14);
+                    m_registerValues.Reg10.reserved = (val & 0xFFFFC000u) >> 14;
                     m_registerValues.Reg10.Raw = val;
                     break;
                 case 11:
@@ -204,7 +204,7 @@ namespace Gardezo.Platform
                     m_registerValues.Reg12.control = (byte)(val & 0xFu);
                     m_registerValues.Reg12.reserved = (byte)((val & 0xFF0u) >> 4);
                     // The top twenty bits are shifted down by 12, giving 0 to 1048575.
-                    m_registerValues.Reg12.phaseResyncClock = (uint)((val & 0xFFFFF000u) >> 12);
+                    m_registerValues.Reg12.phaseResyncClock = (val & 0xFFFFF000u) >> 12;
                     m_registerValues.Reg12.Raw = val;
                     break;
                 case 13:
