@@ -278,7 +278,7 @@ namespace Mirotix.Platform
                     m_registerValues.Reg0.integer = (ushort)((val & 0b1111111111111111000000000000000) >> 15);   // 31 -> 15
                     // val is a uint, so once widened to ulong no bit above 31 is set and the mask
                     // keeps only bit 31; reserved is therefore 0 or 1.
-                    m_registerValues.Reg0.reserved = (ushort)(((ulong)(val & 0b1111111111111111111111111111111110000000000000000000000000000000ul)) >> 31);    // 2^16 - 1 -> 31
+                    m_registerValues.Reg0.reserved = (ushort)((val & 0b1111111111111111111111111111111110000000000000000000000000000000ul) >> 31);    // 2^16 - 1 -> 31
                     m_registerValues.Reg0.Raw = val;
                     break;
                 case 1:
@@ -289,7 +289,7 @@ namespace Mirotix.Platform
                     m_registerValues.Reg1.prescaler = (Prescaler)((val & 0b1000000000000000000000000000) >> 27);     // 27
                     // The ulong mask keeps bits 31..28 of the widened uint, so reserved holds
                     // 0..15 after the shift.
-                    m_registerValues.Reg1.reserved = (byte)(((ulong)(val & 0b1111111111111111111111111111111111110000000000000000000000000000ul)) >> 28); //2^5 - 1 -> 28
+                    m_registerValues.Reg1.reserved = (byte)((val & 0b1111111111111111111111111111111111110000000000000000000000000000ul) >> 28); //2^5 - 1 -> 28
                     m_registerValues.Reg1.Raw = val;
                     break;
                 case 2:
@@ -316,7 +316,7 @@ namespace Mirotix.Platform
                     // unnamed enum values.
                     m_registerValues.Reg2.noiseMode = (NoiseMode)((val & 0b1100000000000000000000000000000) >> 29);      // 30 -> 29
                     // Only bit 31 can survive this mask, so reserved is 0 or 1.
-                    m_registerValues.Reg2.reserved = (byte)(((ulong)(val & 0b1111111111111111111111111111111110000000000000000000000000000000ul)) >> 31); // 2^1 - 1 -> 31
+                    m_registerValues.Reg2.reserved = (byte)((val & 0b1111111111111111111111111111111110000000000000000000000000000000ul) >> 31); // 2^1 - 1 -> 31
                     m_registerValues.Reg2.Raw = val;
                     break;
                 case 3:
@@ -328,7 +328,7 @@ namespace Mirotix.Platform
                     m_registerValues.Reg3.cycleSlipReduction = ((val & 0b1000000000000000000) >> 18) == 0 ? false : true;       // 18
                     // The ulong mask keeps bits 31..19 of the widened uint, giving reserved1 a
                     // range of 0..8191.
-                    m_registerValues.Reg3.reserved1 = (ushort)(((ulong)(val & 0b1111111111111111111111110000000000000000000ul)) >> 19); // 2^13 - 1 -> 31
+                    m_registerValues.Reg3.reserved1 = (ushort)((val & 0b1111111111111111111111110000000000000000000ul) >> 19); // 2^13 - 1 -> 31
                     m_registerValues.Reg3.Raw = val;
                     break;
                 case 4:
@@ -348,7 +348,7 @@ namespace Mirotix.Platform
                     m_registerValues.Reg4.fbOutSelect = (OutputSelect)((val & 0b100000000000000000000000) >> 23);        // 23
                     // The ulong mask keeps bits 31..24 of the widened uint, so reserved is 0..255
                     // and the byte cast loses nothing.
-                    m_registerValues.Reg4.reserved = (byte)(((ulong)(val & 0b1111111111111111111111111111111111111111000000000000000000000000ul)) >> 24); // 2^8 - 1 -> 31
+                    m_registerValues.Reg4.reserved = (byte)((val & 0b1111111111111111111111111111111111111111000000000000000000000000ul) >> 24); // 2^8 - 1 -> 31
                     m_registerValues.Reg4.Raw = val;
                     break;
                 case 5:
@@ -361,7 +361,7 @@ namespace Mirotix.Platform
                     m_registerValues.Reg5.ldPinMode = (LDPinMode)((val & 0b110000000000000000000000) >> 22);    // 23 -> 22
                     // The ulong mask keeps bits 31..24 of the widened uint, so reserved1 is 0..255
                     // and the byte cast loses nothing.
-                    m_registerValues.Reg5.reserved1 = (byte)(((ulong)(val & 0b1111111111111111111111111111111111111111000000000000000000000000ul)) >> 24); // 2^8 - 1 -> 31
+                    m_registerValues.Reg5.reserved1 = (byte)((val & 0b1111111111111111111111111111111111111111000000000000000000000000ul) >> 24); // 2^8 - 1 -> 31
                     m_registerValues.Reg5.Raw = val;
                     break;
             }
