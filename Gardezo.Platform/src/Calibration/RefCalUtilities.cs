@@ -40,8 +40,7 @@ namespace Gardezo.Platform.Calibration
 			
 		public static ComplexNumber GetReflectionCoefficient(RefCalConstants c, ComplexNumber rhom)
 		{
-			ComplexNumber rho = (rhom-c.A)/(c.B-c.C*rhom);
-			return rho;
+			return (rhom-c.A)/(c.B-c.C*rhom);
 		}
 		
 		public static RefCalConstants Interpolate(double xpt, IList<double> xv, IList<RefCalConstants> yv)
