@@ -202,7 +202,7 @@ namespace Gardezo.Platform.Xml
 
 		private static string FormatValue(object value)
 		{
-			string stringValue = value switch
+			return value switch
 			{
 				TimeSpan a => a.ToString("c", CultureInfo.InvariantCulture),
 				DateTime a => a.ToString("o", CultureInfo.InvariantCulture),
@@ -213,7 +213,6 @@ namespace Gardezo.Platform.Xml
 				Product a => a.Name,
 				_ => System.Convert.ToString(value, CultureInfo.InvariantCulture) ?? throw new InvalidOperationException($"Could not convert value of type {value.GetType().Name} to string")
 			};
-			return stringValue;
 		}
 	}
 }
