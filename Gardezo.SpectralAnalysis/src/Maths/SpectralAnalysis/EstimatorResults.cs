@@ -226,15 +226,15 @@ namespace Gardezo.Maths.SpectralAnalysis
         /// </summary>
         public Dictionary<double, double> GetPeaks(double limit)
         {
-            var mylimit = new Dictionary<double, double>();
+            var peaksAboveLimit = new Dictionary<double, double>();
             foreach (double key in m_peaks.Keys)
             {
                 if (m_peaks[key] > limit)
                 {
-                    mylimit[key] = m_peaks[key];
+                    peaksAboveLimit[key] = m_peaks[key];
                 }
             }
-            return mylimit;
+            return peaksAboveLimit;
         }
 
         public double DistanceToFault_m
