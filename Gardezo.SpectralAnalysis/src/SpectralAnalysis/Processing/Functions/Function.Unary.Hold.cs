@@ -52,13 +52,13 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
                {
                   // Held points from before the first incoming x are dropped; -1 when the input is
                   // empty keeps all of them.
-                  double fiy = inputTrace.Points.Count > 0 ? inputTrace.Points.Keys.First() : -1;
+                  double firstInputX = inputTrace.Points.Count > 0 ? inputTrace.Points.Keys.First() : -1;
 
                   for (int i = 0; i < outputTrace.Points.Count; i++)
                   {
                      double x = outputTrace.Points.Keys[i];
 
-                     if (x >= fiy)
+                     if (x >= firstInputX)
                      {
                         output.Points[x] = outputTrace.Points.Values[i];
                      }
