@@ -207,17 +207,17 @@ namespace Gardezo.AceDriver
         {
             lock (m_lock)
             {
-                double myVal = 0;
+                double alarmValue = 0;
 
                 if (!SetAlarm(TmpRegisters.HighLimit, setVal))
                 {
                     throw new AceException("Failed to set high alarm");
                 }
-                if (!ReadAlarm(TmpRegisters.HighLimit, ref myVal))
+                if (!ReadAlarm(TmpRegisters.HighLimit, ref alarmValue))
                 {
                     throw new AceException("Failed to read high alarm after setting it");
                 }
-                return myVal;
+                return alarmValue;
             }
         }
 
@@ -231,17 +231,17 @@ namespace Gardezo.AceDriver
         {
             lock (m_lock)
             {
-                double myVal = 0;
+                double alarmValue = 0;
 
                 if (!SetAlarm(TmpRegisters.LowLimit, setVal))
                 {
                     throw new AceException("Failed to set low alarm");
                 }
-                if (!ReadAlarm(TmpRegisters.LowLimit, ref myVal))
+                if (!ReadAlarm(TmpRegisters.LowLimit, ref alarmValue))
                 {
                     throw new AceException("Failed to read low alarm after setting it");
                 }
-                return myVal;
+                return alarmValue;
             }
         }
 
@@ -254,12 +254,12 @@ namespace Gardezo.AceDriver
         {
             lock (m_lock)
             {
-                double myVal = 0;
-                if (!ReadAlarm(TmpRegisters.HighLimit, ref myVal))
+                double alarmValue = 0;
+                if (!ReadAlarm(TmpRegisters.HighLimit, ref alarmValue))
                 {
                     throw new AceException("Failed to read high alarm");
                 }
-                return myVal;
+                return alarmValue;
             }
         }
 
@@ -272,13 +272,13 @@ namespace Gardezo.AceDriver
         {
             lock (m_lock)
             {
-                double myVal = 0;
+                double alarmValue = 0;
 
-                if (!ReadAlarm(TmpRegisters.LowLimit, ref myVal))
+                if (!ReadAlarm(TmpRegisters.LowLimit, ref alarmValue))
                 {
                     throw new AceException("Failed to read low alarm");
                 }
-                return myVal;
+                return alarmValue;
             }
         }
 
