@@ -5,6 +5,7 @@ using Gardezo.AisgLibrary.Hdlc;
 using Gardezo.AisgLibrary.Hdlc.Frames;
 using Gardezo.AisgLibrary.Aisg11.FrameBuilders;
 using Gardezo.AisgLibrary.Hdlc.Parameters;
+using Gardezo.AisgLibrary.Internal.Hdlc;
 using AisgUser = Gardezo.AisgLibrary.Hdlc.Parameters.AisgUser;
 
 namespace Gardezo.AisgLibrary.Aisg11.Scanner
@@ -42,7 +43,7 @@ namespace Gardezo.AisgLibrary.Aisg11.Scanner
         {
             _Log = theLog;
             // The scanner uses the broadcast address.
-            _Address = 255;
+            _Address = HDLCConstants.BROADCAST_ADDRESS;
             _MinimumScheduleDelay = MIN_SCHEDULE_PERIOD;
             _ResponseTimeout = RECEIVE_TIMEOUT;
             startupPollsCount = startPolls;
