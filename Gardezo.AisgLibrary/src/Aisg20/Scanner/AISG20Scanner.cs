@@ -2,6 +2,7 @@ using Gardezo.AisgLibrary.Aisg20.FrameBuilders;
 using Gardezo.AisgLibrary.Hdlc.Frames;
 using Gardezo.AisgLibrary.Hdlc.Parameters;
 using Gardezo.AisgLibrary.Hdlc;
+using Gardezo.AisgLibrary.Internal.Hdlc;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -57,7 +58,7 @@ namespace Gardezo.AisgLibrary.Aisg20.Scanner
            : base(theLog)
         {
             _Log = theLog;
-            _Address = 255;
+            _Address = HDLCConstants.BROADCAST_ADDRESS;
             _SendResetBeforeScan = sendResetBeforeScanning;
             _MinimumScheduleDelay = MIN_SCHEDULE_PERIOD;
             _ResponseTimeout = RECEIVE_TIMEOUT;
