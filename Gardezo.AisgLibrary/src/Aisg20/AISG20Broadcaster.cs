@@ -1,6 +1,7 @@
 using System;
 using Gardezo.AisgLibrary.Hdlc;
 using Gardezo.AisgLibrary.Hdlc.Frames;
+using Gardezo.AisgLibrary.Internal.Hdlc;
 
 namespace Gardezo.AisgLibrary.Aisg20
 {
@@ -35,7 +36,7 @@ namespace Gardezo.AisgLibrary.Aisg20
 
 			m_broadcastMessage = broadcastMessage;
 			// 0xFF is the broadcast address used in place of a device address.
-			this._Address = 0xFF;
+			this._Address = HDLCConstants.BROADCAST_ADDRESS;
 
 			this._MinimumScheduleDelay = MIN_SCHEDULE_PERIOD;
 			this._ResponseTimeout = RECEIVE_TIMEOUT;
