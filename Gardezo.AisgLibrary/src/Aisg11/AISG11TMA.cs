@@ -89,7 +89,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 // 0xFF marks a vendor command reply. It must be set while the message lock is
                 // still held and before the event is reset, so the receive side matches the reply
                 // to this request.
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -121,7 +121,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_DISABLE);
                 WriteByte(0x01); // Vendor ID
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -155,7 +155,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 // 32-bit IDs for version 0x0300.
                 WriteByte(10); //Length in bytes
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -221,7 +221,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_READ_ANALOGUE_VALUE);
                 WriteByte(analogValue);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -263,7 +263,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                     WriteByte(bytes[i]);
 
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -302,7 +302,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                     WriteByte(bytes[i]);
 
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -339,7 +339,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                     WriteByte(bytes[i]);
 
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -375,7 +375,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                     WriteByte(bytes[i]);
 
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -412,7 +412,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                     WriteByte(bytes[i]);
 
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -457,7 +457,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteUInt16(txFmin);
                 WriteUInt16(txFmax);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -492,7 +492,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_SET_GAIN_COMPENSATION);
                 WriteUInt16(voltage_mV);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -525,7 +525,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_SET_GAIN_SLOPE);
                 WriteInt16(slope2);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -554,7 +554,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteVendorCommandBegin();
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_GET_GAIN_COMPENSATION);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -594,7 +594,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)(fetFailOffset_dB * 4));
                 WriteByte((byte)(bypassGain_dB * 4));
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -628,7 +628,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)(max_dB * 4));
                 WriteByte((byte)(resolution_dB * 16));
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -681,7 +681,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte(lna_SwitchOnDelayLow);
                 WriteByte(lna_SwitchOnDelayHigh);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -720,7 +720,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte(twoFET_FailCurrent);
                 WriteByte(hysteresis);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -773,7 +773,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte(offSetHigh);
                 WriteByte(length);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -807,7 +807,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteVendorCommandBegin();
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_GET_FIRMWARE_PART_NUMBER);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -852,7 +852,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                     for (var i = 0; i < BOARD_PART_NUMBER_LENGTH; ++i) WriteByte((byte)stream[i]);
 
                     WriteVendorCommandEnd();
-                    _ResponseID = 0xFF;
+                    _ResponseID = (byte)AISG11Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
 
@@ -887,7 +887,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteVendorCommandBegin();
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_GET_BOARD_PART_NUMBER);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
@@ -928,7 +928,7 @@ public class AISG11TMA : AISG11Node, ITMANode
                 WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_TEST_I2C_EEPROM);
                 WriteByte(eepromAddress);
                 WriteVendorCommandEnd();
-                _ResponseID = 0xFF;
+                _ResponseID = (byte)AISG11Command.VendorCommand;
                 _CommandEvent.Reset();
             }
 
