@@ -126,7 +126,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteVendorCommandEnd();
                     // Vendor replies come under the vendor response ID. The ID is set before the
                     // event is reset so the reply gets matched.
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -159,7 +159,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_DISABLE);
                     WriteByte(0x01);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -193,7 +193,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(0x00);
                     WriteByte(0x0A);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -268,7 +268,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(0x01);
                     WriteByte(analogValue);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -315,7 +315,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                         WriteByte(serialNumberBytes[i]);
                     }
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -357,7 +357,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                         WriteByte(modelNumberBytes[i]);
                     }
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -397,7 +397,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                         WriteByte(hardwareNumberBytes[i]);
                     }
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -438,7 +438,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                         WriteByte(vendorCodeBytes[i]);
                     }
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -478,7 +478,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                         WriteByte(lnaCountBytes[i]);
                     }
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -520,7 +520,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteUInt16(_txFmin_Tenths_MHz);
                     WriteUInt16(_txFmax_Tenths_MHz);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -557,7 +557,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(subunit);
                     WriteUInt16(voltage_mV);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -592,7 +592,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(subunit);
                     WriteInt16(slope4p10);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -623,7 +623,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_GET_GAIN_COMPENSATION);
                     WriteByte(subunit);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -663,7 +663,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     // Measured bypass gain dB is in 1/4 dB
                     WriteByte((byte)(bypassGain_dB * 4));
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -718,7 +718,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     // Resolution dB is in 1/16 dB
                     WriteByte((byte)(resolution_dB * 16));
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -770,7 +770,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(lna_SwitchOnDelay_Lo);
                     WriteByte(lna_SwitchOnDelay_Hi);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -805,7 +805,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(twoFET_FailCurrent);
                     WriteByte(hysteresis);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -847,7 +847,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(lnaSubunit[6]);
                     WriteByte(lnaSubunit[7]);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -878,7 +878,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte((byte)VendorCommand.AISG2_VENDOR_CMD_GET_LNA_SUBUNIT_MAP);
                     WriteByte(0x00);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -924,7 +924,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(offSet_Hi);
                     WriteByte(length);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -969,7 +969,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(0x01);
                     WriteByte(eepromAddress);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1035,7 +1035,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_GET_FIRMWARE_PART_NUMBER);
                     WriteByte(0x00);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1083,7 +1083,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                             WriteByte((byte)boardPartNumberChars[i]);
                         }
                         WriteVendorCommandEnd();
-                        _ResponseID = 0x90;
+                        _ResponseID = (byte)AISG20Command.VendorCommand;
                         _CommandEvent.Reset();
                     }
                     try
@@ -1119,7 +1119,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte((byte)VendorCommand.AISG_VENDOR_CMD_GET_BOARD_PART_NUMBER);
                     WriteByte(0x00);
                     WriteVendorCommandEnd();
-                    _ResponseID = 0x90;
+                    _ResponseID = (byte)AISG20Command.VendorCommand;
                     _CommandEvent.Reset();
                 }
                 try
