@@ -61,7 +61,7 @@ namespace Gardezo.AisgLibrary.Aisg11
         /// </summary>
         protected void WriteVendorCommandBegin()
         {
-            WriteMessageBegin(0xFF);
+            WriteMessageBegin((byte)AISG11Command.VendorCommand);
 
             // Only the first two ASCII bytes of the vendor code are sent, so VendorCode must be at
             // least two characters or indexing fails.
