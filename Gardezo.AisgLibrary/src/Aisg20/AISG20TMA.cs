@@ -997,7 +997,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     _Error = null;
                     WriteMessageBegin(AISGCommand.AISG_INQUIRE_TMA_CONFIGURATION);
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_INQUIRE_TMA_CONFIGURATION;
+                    _ResponseID = AISGCommand.AISG_INQUIRE_TMA_CONFIGURATION;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1159,7 +1159,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     byte gainQuarters = (byte)Math.Round((gain_dB / 0.25), 0);
                     WriteByte(gainQuarters);
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_SET_TMA_GAIN;
+                    _ResponseID = AISGCommand.AISG_SET_TMA_GAIN;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1192,7 +1192,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteMessageBegin(AISGCommand.AISG_GET_TMA_GAIN);
                     WriteByte(subunit);
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_GET_TMA_GAIN;
+                    _ResponseID = AISGCommand.AISG_GET_TMA_GAIN;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1231,7 +1231,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     byte modeByte = (byte)mode;
                     WriteByte(modeByte);
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_SET_TMA_MODE;
+                    _ResponseID = AISGCommand.AISG_SET_TMA_MODE;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1264,7 +1264,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteMessageBegin(AISGCommand.AISG_GET_TMA_MODE);
                     WriteByte(subunit);
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_GET_TMA_MODE;
+                    _ResponseID = AISGCommand.AISG_GET_TMA_MODE;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1320,7 +1320,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                         WriteByte(data[i]);
                     }
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_SET_TMA_DEVICE_DATA;
+                    _ResponseID = AISGCommand.AISG_SET_TMA_DEVICE_DATA;
                     _CommandEvent.Reset();
                 }
                 try
@@ -1354,7 +1354,7 @@ namespace Gardezo.AisgLibrary.Aisg20
                     WriteByte(subunit);
                     WriteByte((byte)field);
                     WriteMessageEnd();
-                    _ResponseID = (byte)AISGCommand.AISG_GET_TMA_DEVICE_DATA;
+                    _ResponseID = AISGCommand.AISG_GET_TMA_DEVICE_DATA;
                     _CommandEvent.Reset();
                 }
                 try
