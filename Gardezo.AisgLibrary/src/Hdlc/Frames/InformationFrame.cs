@@ -76,7 +76,7 @@ namespace Gardezo.AisgLibrary.Hdlc.Frames
 			byte control = (byte)(FRAME_TYPE_VALUE |
 				(byte)(receiveSequenceNumber << 5) |
 				(byte)(sendSequenceNumber << 1) |
-				(byte)POLLBIT_SET);
+				POLLBIT_SET);
 
 			//Build the returned byte array containing the frame's address, control bytes and 
 			//I field information.
