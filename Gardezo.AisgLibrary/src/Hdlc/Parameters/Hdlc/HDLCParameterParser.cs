@@ -74,8 +74,7 @@ namespace Gardezo.AisgLibrary.Hdlc.Parameters.Hdlc
                 // non-matching identifier. ParameterSet then rewinds and tries the user parser.
                 if (parameters.Count > 0)
                 {
-                    ParameterBase[] result = parameters.ToArray();
-                    return result;
+                    return parameters.ToArray();
                 }
                 else
                 {
