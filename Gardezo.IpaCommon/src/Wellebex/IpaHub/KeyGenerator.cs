@@ -18,8 +18,7 @@ namespace Wellebex.IpaHub
             {
                 stringChars[i] = chars[buffer[i] % chars.Length];
             }
-            string str = new string(stringChars);
-            return str;
+            return new string(stringChars);
         }
 
         /// <summary>
