@@ -587,20 +587,20 @@ namespace Gardezo.IpaCommon
                     }
                 }
 
-                var temp1 = points[index2].m_values[(int)inProperty] - points[index1].m_values[(int)inProperty];
+                var inSpan = points[index2].m_values[(int)inProperty] - points[index1].m_values[(int)inProperty];
                 // Equal input values would divide by zero, so the second point's output is used
                 // instead.
-                if (temp1 == 0)
+                if (inSpan == 0)
                 {
                     return points[index2].m_values[(int)outProperty];
                 }
                 else
                 {
-                    var temp2 = points[index1].m_values[(int)outProperty];
-                    var temp3 = points[index2].m_values[(int)outProperty];
+                    var outValue1 = points[index1].m_values[(int)outProperty];
+                    var outValue2 = points[index2].m_values[(int)outProperty];
                     // Example: points (Raw 100, 0 dBm) and (Raw 200, 10 dBm), with input Raw 150,
                     // give 0 + (10/100)*50 = 5 dBm.
-                    return temp2 + ((temp3 - temp2) / temp1 * (inValue - points[index1].m_values[(int)inProperty]));
+                    return outValue1 + ((outValue2 - outValue1) / inSpan * (inValue - points[index1].m_values[(int)inProperty]));
                 }
             }
         }
