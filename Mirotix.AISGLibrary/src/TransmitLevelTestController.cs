@@ -8,9 +8,9 @@ namespace Mirotix.AISG.Library
     /// </summary>
     public class TransmitLevelTestController
     {
-        public bool Test(AISGModem serialPortName, AISGLog theLog)
+        public bool Test(AISGModem modem, AISGLog theLog)
         {
-            AISGModem port = serialPortName;
+            AISGModem port = modem;
 
             try
             {
