@@ -157,25 +157,25 @@ namespace Gardezo.BpimCore.FrontEnd
 
             if (!string.IsNullOrEmpty(options))
             {
-                foreach (char obj in options.ToCharArray())
+                foreach (char option in options.ToCharArray())
                 {
-                    if (obj == 'B')
+                    if (option == 'B')
                     {
                         optionB = true;
                     }
-                    else if (obj == 'D')
+                    else if (option == 'D')
                     {
                         optionD = true;
                     }
-                    else if (obj == 'F')
+                    else if (option == 'F')
                     {
                         optionF = true;
                     }
-                    else if (char.IsDigit(obj))
+                    else if (char.IsDigit(option))
                     {
                         // Only the last digit in the option token counts, e.g. "B23" gives custom
                         // option 3.
-                        customOption = (int)char.GetNumericValue(obj);
+                        customOption = (int)char.GetNumericValue(option);
                     }
                 }
             }
