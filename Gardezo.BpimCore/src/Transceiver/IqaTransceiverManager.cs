@@ -717,8 +717,8 @@ namespace Gardezo.BpimCore.Transceiver
         foreach (string instFile in instrumentFiles)
         {
           FileInfo fileInfo = new FileInfo(instFile);
-          string temp = fileInfo.Name;
-          string ipAddress = temp.Remove(temp.IndexOf("Instrument_"), "Instrument_".Length);
+          string fileName = fileInfo.Name;
+          string ipAddress = fileName.Remove(fileName.IndexOf("Instrument_"), "Instrument_".Length);
           ipAddress = ipAddress.Remove(ipAddress.IndexOf(".xml"));
           PropertyBag instrument = new PropertyBag(instFile);
           if (instrument.Get<string>("SerialNumber", "") == serialNumber)
@@ -747,8 +747,8 @@ namespace Gardezo.BpimCore.Transceiver
           try
           {
             FileInfo fileInfo = new FileInfo(instFile);
-            string temp = fileInfo.Name;
-            string ipAddress = temp.Remove(temp.IndexOf("Instrument_"), "Instrument_".Length);
+            string fileName = fileInfo.Name;
+            string ipAddress = fileName.Remove(fileName.IndexOf("Instrument_"), "Instrument_".Length);
             ipAddress = ipAddress.Remove(ipAddress.IndexOf(".xml"));
 
             // Instantiate a transceiver
