@@ -408,30 +408,30 @@ public abstract class Server {
     string json;
 
     try {
-      // r stays null for operations with no return value, so their CallResult carries a null
+      // returnValue stays null for operations with no return value, so their CallResult carries a null
       // result.
-      object r = null;
+      object returnValue = null;
       // Method names are matched exactly, including case. Args are read by position, so a call
       // with fewer arguments than the method needs throws, and that exception is returned to the
       // client as a CallError. Extra trailing arguments are ignored.
       switch(message.Name) {                        
       case "GetSystemConfiguration":
-        r = GetSystemConfiguration(connectionId);
+        returnValue = GetSystemConfiguration(connectionId);
         break;
       case "AddInstrument":
         // Every argument is deserialized through the source-generated
         // WellebexBpimSourceGenerationContext. Any type passed to typeof here has to be registered
         // in that context, or the call fails at run time instead of at compile time.
-        r = AddInstrument(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[3], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        returnValue = AddInstrument(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[3], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AddIqa":
-        r = AddIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        returnValue = AddIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RenameInstrument":
         RenameInstrument(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetIqaModel":
-        r = GetIqaModel(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetIqaModel(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "RemoveIqa":
         RemoveIqa(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
@@ -445,7 +445,7 @@ public abstract class Server {
       case "AddInstrumentGroup":
         // The group mode and the id list are deserialized in the same positional order as the
         // AddInstrumentGroup parameters.
-        r = AddInstrumentGroup(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (InstrumentGroupMode) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(InstrumentGroupMode), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.Int32>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.Collections.Generic.List<System.Int32>), WellebexBpimSourceGenerationContext.Default));
+        returnValue = AddInstrumentGroup(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (InstrumentGroupMode) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(InstrumentGroupMode), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.Int32>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.Collections.Generic.List<System.Int32>), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AddInstrumentToGroup":
         AddInstrumentToGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
@@ -460,19 +460,19 @@ public abstract class Server {
         RenameInstrumentGroup(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetInstrumentGroupConfiguration":
-        r = GetInstrumentGroupConfiguration(connectionId);
+        returnValue = GetInstrumentGroupConfiguration(connectionId);
         break;
       case "StartInstruments":
         StartInstruments(connectionId);
         break;
       case "Attach":
-        r = Attach(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        returnValue = Attach(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "Detach":
         Detach(connectionId);
         break;
       case "Poll":
-        r = Poll(connectionId);
+        returnValue = Poll(connectionId);
         break;
       case "SetTxOn":
         SetTxOn(connectionId, (TransmitterID) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(TransmitterID), WellebexBpimSourceGenerationContext.Default), (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
@@ -481,7 +481,7 @@ public abstract class Server {
         SetTonesOn(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "CalibrateDTP":
-        r = CalibrateDTP(connectionId);
+        returnValue = CalibrateDTP(connectionId);
         break;
       case "CancelRTFSweep":
         CancelRTFSweep(connectionId);
@@ -490,7 +490,7 @@ public abstract class Server {
         SetPaused(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetMeasurements":
-        r = GetMeasurements(connectionId);
+        returnValue = GetMeasurements(connectionId);
         break;
       case "Reset":
         Reset(connectionId);
@@ -508,10 +508,10 @@ public abstract class Server {
         ResetState(connectionId);
         break;
       case "SetMaster":
-        r = SetMaster(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
+        returnValue = SetMaster(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetUse":
-        r = SetUse(connectionId, (Use) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Use), WellebexBpimSourceGenerationContext.Default));
+        returnValue = SetUse(connectionId, (Use) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Use), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetLocked":
         SetLocked(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
@@ -523,31 +523,31 @@ public abstract class Server {
         SetMode(connectionId, (ModeId) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(ModeId), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetMode":
-        r = GetMode(connectionId);
+        returnValue = GetMode(connectionId);
         break;
       case "Configure":
-        r = Configure(connectionId, (ModeConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(ModeConfiguration), WellebexBpimSourceGenerationContext.Default));
+        returnValue = Configure(connectionId, (ModeConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(ModeConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetProducts":
-        r = GetProducts(connectionId);
+        returnValue = GetProducts(connectionId);
         break;
       case "ExportPlotData":
         ExportPlotData(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetInstrumentConfiguration":
-        r = GetInstrumentConfiguration(connectionId);
+        returnValue = GetInstrumentConfiguration(connectionId);
         break;
       case "SetAllInstrumentsTonesOn":
         SetAllInstrumentsTonesOn(connectionId, (System.Boolean) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Boolean), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GroupPoll":
-        r = GroupPoll(connectionId);
+        returnValue = GroupPoll(connectionId);
         break;
       case "GetGroupedMeasurements":
-        r = GetGroupedMeasurements(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetGroupedMeasurements(connectionId, (System.Int32) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetNotifications":
-        r = GetNotifications(connectionId);
+        returnValue = GetNotifications(connectionId);
         break;
       case "AddNotification":
         AddNotification(connectionId, (Notification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Notification), WellebexBpimSourceGenerationContext.Default));
@@ -559,7 +559,7 @@ public abstract class Server {
         ClearNotifications(connectionId);
         break;
       case "GetProductionState":
-        r = GetProductionState(connectionId);
+        returnValue = GetProductionState(connectionId);
         break;
       case "NewTest":
         NewTest(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
@@ -613,16 +613,16 @@ public abstract class Server {
         CheckConnectedPimPal(connectionId);
         break;
       case "GetConnectedAceSerialNumber":
-        r = GetConnectedAceSerialNumber(connectionId);
+        returnValue = GetConnectedAceSerialNumber(connectionId);
         break;
       case "GetConnectedAceModel":
-        r = GetConnectedAceModel(connectionId);
+        returnValue = GetConnectedAceModel(connectionId);
         break;
       case "GetPimPalFactorySweeps":
-        r = GetPimPalFactorySweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetPimPalFactorySweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetPimPalFieldSweeps":
-        r = GetPimPalFieldSweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetPimPalFieldSweeps(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default));
         break;
       // The band list may be null if the client sends JSON null. It is passed through to the
       // subclass unchanged.
@@ -630,10 +630,10 @@ public abstract class Server {
         SetSupportedAceBands(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Collections.Generic.List<System.String>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Collections.Generic.List<System.String>), WellebexBpimSourceGenerationContext.Default));
         break;
       case "InitialisePimPalFieldSteps":
-        r = InitialisePimPalFieldSteps(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (Verification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
+        returnValue = InitialisePimPalFieldSteps(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (Verification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetPimPalFieldSteps":
-        r = GetPimPalFieldSteps(connectionId);
+        returnValue = GetPimPalFieldSteps(connectionId);
         break;
       case "StartPimPalSweep":
         StartPimPalSweep(connectionId, (CharacterisationConfiguration) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(CharacterisationConfiguration), WellebexBpimSourceGenerationContext.Default), (Sweep) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(Sweep), WellebexBpimSourceGenerationContext.Default), (SweepType) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(SweepType), WellebexBpimSourceGenerationContext.Default));
@@ -645,38 +645,38 @@ public abstract class Server {
         StopPimPalSweep(connectionId);
         break;
       case "GetPimPalFieldResultCollection":
-        r = GetPimPalFieldResultCollection(connectionId);
+        returnValue = GetPimPalFieldResultCollection(connectionId);
         break;
       case "GetLastPimPalVerificationResultMessage":
-        r = GetLastPimPalVerificationResultMessage(connectionId);
+        returnValue = GetLastPimPalVerificationResultMessage(connectionId);
         break;
       case "ClearPimPalFieldResultCollection":
         ClearPimPalFieldResultCollection(connectionId);
         break;
       case "UpdateVerificationResult":
-        r = UpdateVerificationResult(connectionId, (Verification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
+        returnValue = UpdateVerificationResult(connectionId, (Verification) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(Verification), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetCalibrationInfo":
         // The fourth argument is read with typeof(System.Int32) and then cast to a nullable int.
         SetCalibrationInfo(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default), (System.Nullable<System.Int32>) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[3], typeof(System.Int32), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetTransceiverCalibration":
-        r = GetTransceiverCalibration(connectionId);
+        returnValue = GetTransceiverCalibration(connectionId);
         break;
       case "GetFrontEndCalibration":
-        r = GetFrontEndCalibration(connectionId);
+        returnValue = GetFrontEndCalibration(connectionId);
         break;
       case "SetRtfCalibrationDate":
-        r = SetRtfCalibrationDate(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        returnValue = SetRtfCalibrationDate(connectionId, (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.DateTime) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.DateTime), WellebexBpimSourceGenerationContext.Default), (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[2], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "AISGModemOpened":
-        r = AISGModemOpened(connectionId);
+        returnValue = AISGModemOpened(connectionId);
         break;
       case "SetAISGModemPower":
         SetAISGModemPower(connectionId, (AISGModemPowerChannel) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(AISGModemPowerChannel), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAISGModemPower":
-        r = GetAISGModemPower(connectionId);
+        returnValue = GetAISGModemPower(connectionId);
         break;
       case "AISGBroadcastReset":
         AISGBroadcastReset(connectionId);
@@ -685,48 +685,48 @@ public abstract class Server {
         ScanAISG(connectionId);
         break;
       case "GetScanningAISG":
-        r = GetScanningAISG(connectionId);
+        returnValue = GetScanningAISG(connectionId);
         break;
       case "GetAISGDevices":
-        r = GetAISGDevices(connectionId);
+        returnValue = GetAISGDevices(connectionId);
         break;
       case "ConnectAISGNode":
-        r = ConnectAISGNode(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
+        returnValue = ConnectAISGNode(connectionId, (System.String) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.String), WellebexBpimSourceGenerationContext.Default));
         break;
       case "DisconnectAISGNode":
-        r = DisconnectAISGNode(connectionId);
+        returnValue = DisconnectAISGNode(connectionId);
         break;
       case "GetNumberAntennas":
-        r = GetNumberAntennas(connectionId);
+        returnValue = GetNumberAntennas(connectionId);
         break;
       case "SetAntennaTilt":
         // The antenna index must fit in a byte. A JSON number outside 0 to 255 fails to
         // deserialize and is returned to the client as a CallError.
-        r = SetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
+        returnValue = SetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAntennaTilt":
-        r = GetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetAntennaTilt(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAntennaTiltRange":
-        r = GetAntennaTiltRange(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetAntennaTiltRange(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
         break;
       case "SetTMAGain":
-        r = SetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
+        returnValue = SetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default), (System.Double) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[1], typeof(System.Double), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetTMAGain":
-        r = GetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
+        returnValue = GetTMAGain(connectionId, (System.Byte) System.Text.Json.JsonSerializer.Deserialize((JsonNode)message.Args[0], typeof(System.Byte), WellebexBpimSourceGenerationContext.Default));
         break;
       case "GetAISGInfo":
-        r = GetAISGInfo(connectionId);
+        returnValue = GetAISGInfo(connectionId);
         break;
       case "GetAISGDeviceType":
-        r = GetAISGDeviceType(connectionId);
+        returnValue = GetAISGDeviceType(connectionId);
         break;
       case "GetConnectedAISGNode":
-        r = GetConnectedAISGNode(connectionId);
+        returnValue = GetConnectedAISGNode(connectionId);
         break;
       case "ResetAISGNode":
-        r = ResetAISGNode(connectionId);
+        returnValue = ResetAISGNode(connectionId);
         break;
       // An unknown method name takes the same path as a failure inside a handler: the client gets
       // a CallError that carries this message.
@@ -735,7 +735,7 @@ public abstract class Server {
       }
       // CallResult is built only after the handler returns normally, so a partial result is never
       // sent.
-      result = new CallResultMessage(message.CallId, r);
+      result = new CallResultMessage(message.CallId, returnValue);
     } catch (Exception e) {
       _Log(LogLevel.Error, "[wellebex] Error: {0}", e);
       result = new CallErrorMessage(message.CallId, e);
