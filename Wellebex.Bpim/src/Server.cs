@@ -290,8 +290,7 @@ public abstract class Server {
         _connections.TryAdd(session, connectionId);
         // The welcome message carries the new id along with the protocol name, the protocol
         // version and the software version.
-        var w = new WelcomeMessage(connectionId, ProtocolName, ProtocolVersion, SoftwareVersion);
-        transport.Send(session, w.ToJson());
+        transport.Send(session, new WelcomeMessage(connectionId, ProtocolName, ProtocolVersion, SoftwareVersion).ToJson());
         OnConnected(connectionId);
       });
   }
