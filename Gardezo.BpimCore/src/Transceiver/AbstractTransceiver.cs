@@ -201,7 +201,7 @@ namespace Gardezo.BpimCore.Transceiver
                             AddAlarm(currentAlarms, new TxAlarmDefinition((TransmitterID)id, (UInt64)alarm.Key, alarm.Value, Configuration.Tx.OemHpa));
 
                             // InterlockOpen = 0x10000000
-                            if ((long)alarm.Key == 0x10000000)
+                            if ((long)alarm.Key == (long)IqaCore.TransmitterAlarmId.InterlockOpen)
                             {
                                 interlockDoorOpen = true;
                             }
