@@ -558,7 +558,7 @@ namespace Gardezo.BpimCore.Transceiver
 							{
 								m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] PIM Sweep point: {txFreqs_kHz_in[TransmitterID.Tx1]}, {txFreqs_kHz_in[TransmitterID.Tx2]}, {rxFreq_kHz}");
 								Thread.Sleep(100);
-								var progPC = ((double)pointIndex / ((Sweep)pimSweep).PointCount) * 100.0;
+								var progPC = ((double)pointIndex / pimSweep.PointCount) * 100.0;
 								double power = (m_transceiver.Tx[TransmitterID.Tx1].DutPower_dBm.Value + m_transceiver.Tx[TransmitterID.Tx2].DutPower_dBm.Value) / 2.0;
 								double nf = -130 + (power * 1.5) + rand.NextDouble();
 								sweptTxFreq = pimSweep.TxSweepID == TransmitterID.Tx1 ? sweptTxFreq + pimSweep.TxStep_kHz : sweptTxFreq - pimSweep.TxStep_kHz;
@@ -597,7 +597,7 @@ namespace Gardezo.BpimCore.Transceiver
 						{
 							double progPC = 0.0;
 							bool finished = false;
-							double rxFreq_kHz = ((RxSweep)multiSweep).Points_kHz[0];
+							double rxFreq_kHz = multiSweep.Points_kHz[0];
 							double nf = -130;
 							double power = 0;
 							int pointCount = 0;
@@ -607,10 +607,10 @@ namespace Gardezo.BpimCore.Transceiver
 							 {TransmitterID.Tx2, multiSweep.Tx2Freq_kHz}};
 							// StopSweep or a newer StartSweep ends the MultiSweep at the next point.
 							// It reports finished only on the last point of the last repetition.
-							for (int rep = 0; rep < ((RxSweep)multiSweep).Repetitions && m_running && sweepNumber == m_sweepNumber; rep++)
+							for (int rep = 0; rep < multiSweep.Repetitions && m_running && sweepNumber == m_sweepNumber; rep++)
 							{
 								pointCount = 0;
-								foreach (double freq in ((RxSweep)multiSweep).Points_kHz)
+								foreach (double freq in multiSweep.Points_kHz)
 								{
 									if (!m_running || sweepNumber != m_sweepNumber)
 										break;
@@ -618,8 +618,8 @@ namespace Gardezo.BpimCore.Transceiver
 									nf = -130.0 + (power * 1.5) + rand.NextDouble();
 									// Progress restarts from 0 each repetition. Example: 4 points
 									// give 25, 50, 75, 100 in every repetition.
-									progPC = ((double)(pointCount + 1) / ((Sweep)multiSweep).PointCount) * 100;
-									finished = (rep + 1 == ((RxSweep)multiSweep).Repetitions && pointCount + 1 == ((Sweep)multiSweep).PointCount);
+									progPC = ((double)(pointCount + 1) / multiSweep.PointCount) * 100;
+									finished = (rep + 1 == multiSweep.Repetitions && pointCount + 1 == multiSweep.PointCount);
 									if (finished)
 										m_running = false;
 									Result?.Invoke(this, new MultiSweepEventArgs(m_sweepNumber, progPC, finished, pointCount, multiSweep.Measurements[pointCount],
@@ -648,7 +648,7 @@ namespace Gardezo.BpimCore.Transceiver
 							{
 								m_transceiver.Logger?.LogDebug($"[SimulatedSweeper] Rx Sweep point: {rxFreq}");
 								Thread.Sleep(100);
-								var progPC = ((double)pointIndex / ((Sweep)rxSweep).PointCount) * 100.0;
+								var progPC = ((double)pointIndex / rxSweep.PointCount) * 100.0;
 								double nf = -130.0 + rand.NextDouble() * 2.0;
 								// The last reported point is the final start + n × step that still
 								// lies within the range, and that point carries finished.
