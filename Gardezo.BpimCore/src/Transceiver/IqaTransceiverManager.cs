@@ -202,8 +202,7 @@ namespace Gardezo.BpimCore.Transceiver
       string defaultRtfCalibrationFile = Path.Combine(System.IO.Directory.GetParent(m_configPath).ToString(), "RTF", "Default.xml");
 
 
-      IqaTransceiver xcvr = new IqaTransceiver(serialNumber, configFile, calFile, defaultRtfCalibrationFile, m_rtfCalibrationPath, ipAddress, m_ftdiMonitor, m_logPath, m_transceiverLogLevel);
-      return xcvr;
+      return new IqaTransceiver(serialNumber, configFile, calFile, defaultRtfCalibrationFile, m_rtfCalibrationPath, ipAddress, m_ftdiMonitor, m_logPath, m_transceiverLogLevel);
     }
 
     // the GetIqaVersion function will read iQA terminal software version
