@@ -49,8 +49,7 @@ namespace Wellebex.Bpim
         {
             // The order here must match the indexes read by the JsonArray constructor, with the
             // kind number first.
-            var list = new List<object> { (int)MessageTypes.CallError, CallId!, Type!, Summary!, Details! };
-            return list;
+            return new List<object> { (int)MessageTypes.CallError, CallId!, Type!, Summary!, Details! };
         }
     }
 
@@ -130,8 +129,7 @@ namespace Wellebex.Bpim
 
         public override List<object> ToList()
         {
-            var list = new List<object> { (int)MessageTypes.CallResult, CallId!, Result! };
-            return list;
+            return new List<object> { (int)MessageTypes.CallResult, CallId!, Result! };
         } 
     }
 
