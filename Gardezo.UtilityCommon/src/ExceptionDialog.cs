@@ -57,8 +57,8 @@ namespace Gardezo.UtilityCommon
         /// </summary>
         public static void Show(string appName, string message, string reportFilename, string screenshotFilename, bool isTerminating)
         {
-            ExceptionDialog ex = new ExceptionDialog(appName, message, reportFilename, screenshotFilename, isTerminating);
-            ex.ShowDialog();
+            ExceptionDialog dialog = new ExceptionDialog(appName, message, reportFilename, screenshotFilename, isTerminating);
+            dialog.ShowDialog();
         }
 
         private void _ContinueButton_Click(object sender, System.EventArgs e)
