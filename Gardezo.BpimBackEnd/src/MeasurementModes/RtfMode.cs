@@ -64,8 +64,7 @@ internal class RtfMode : Mode
       catch (Exception ex2)
       {
         Exception ex = ex2;
-        ILevelledLogger instrumentLogger = m_instrument.InstrumentLogger;
-        instrumentLogger?.LogError("[RtfMode.Activate]", ex);
+        m_instrument.InstrumentLogger?.LogError("[RtfMode.Activate]", ex);
       }
       ModeConfigurationResult modeConfigurationResult = await Configure(false);
       if (!modeConfigurationResult.Configured && m_resettingState)
@@ -120,8 +119,7 @@ internal class RtfMode : Mode
       catch (Exception ex2)
       {
         Exception ex = ex2;
-        ILevelledLogger instrumentLogger = m_instrument.InstrumentLogger;
-        instrumentLogger?.LogError("[RtfMode.Deactivate]", ex);
+        m_instrument.InstrumentLogger?.LogError("[RtfMode.Deactivate]", ex);
       }
       MeasurementData data = new MeasurementData(true)
       {
@@ -143,8 +141,7 @@ internal class RtfMode : Mode
     }
     else
     {
-      ILevelledLogger instrumentLogger = m_instrument.InstrumentLogger;
-      instrumentLogger?.LogInfo("[RTF Mode] Reset");
+      m_instrument.InstrumentLogger?.LogInfo("[RTF Mode] Reset");
       MeasurementData data = new MeasurementData(true);
       await SetTonesOn(false);
       await StopSweeping();
@@ -167,8 +164,7 @@ internal class RtfMode : Mode
     }
     else
     {
-      ILevelledLogger instrumentLogger = m_instrument.InstrumentLogger;
-      instrumentLogger?.LogInfo("[RTF Mode] Reset Peaks");
+      m_instrument.InstrumentLogger?.LogInfo("[RTF Mode] Reset Peaks");
       MeasurementData data = new MeasurementData(false);
       foreach (Product key in m_data.Peak.Keys)
         data.Peak[key] = null;
@@ -682,8 +678,7 @@ internal class RtfMode : Mode
             DtpSweep optimalSweep = DtpSweep.GetOptimalSweep(measurement, dictionary, monitorPortRangeKhz, dtpSweepResolutionKhz, stateRtf.RtfVelocityFactor, stateRtf.RtfMaxDistance_m, dutPowers_dBm, m_instrument.CustomFeatures.GalvorioPimFinder, m_instrument.CustomFeatures.GalvorioPimFinder);
             ((Sweep) optimalSweep).HardwareAveraging = (ushort) 64;
             dtpSweeps.Add(optimalSweep);
-            ILevelledLogger instrumentLogger = m_instrument.InstrumentLogger;
-            instrumentLogger?.LogInfo($"Created DTPSweep: {optimalSweep}");
+            m_instrument.InstrumentLogger?.LogInfo($"Created DTPSweep: {optimalSweep}");
           }
           catch (AggregateException ex)
           {
@@ -956,8 +951,7 @@ internal class RtfMode : Mode
         if (num1 > num2)
           num1 = 0.0;
         double num3 = source.MagnitudeOfFault_logMag;
-        ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-        instrumentLogger?.LogInfo($"RTF RL Result: distance={num1}, magnitude={num3} ({(enhanced ? "Enhanced" : "Standard")})");
+        rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF RL Result: distance={num1}, magnitude={num3} ({(enhanced ? "Enhanced" : "Standard")})");
         Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> dictionary = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
         foreach (TransmitterID tx in Enum.GetValues(typeof (TransmitterID)))
         {
@@ -968,43 +962,33 @@ internal class RtfMode : Mode
         List<MeasurementPoint> items = new List<MeasurementPoint>();
         foreach (KeyValuePair<double, double> point in rtfMode.m_rlResults[RtfResultsType.Standard].Points)
         {
-          KeyValuePair<double, double> keyValuePair = point;
           double x;
           double y;
-          keyValuePair.Deconstruct(out x, out y);
-          double num5 = x;
-          double num6 = y;
-          items.Add(new MeasurementPoint(num5, num6, dictionary));
+          point.Deconstruct(out x, out y);
+          items.Add(new MeasurementPoint(x, y, dictionary));
         }
         Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
         data.Points.Add(0, segment1);
-        MeasurementPoint measurementPoint1 = new MeasurementPoint(num1, num3, dictionary);
-        data.PeakRL = measurementPoint1;
+        data.PeakRL = new MeasurementPoint(num1, num3, dictionary);
         if (rtfMode.m_rlResults[RtfResultsType.Enhanced] != null)
         {
           items = new List<MeasurementPoint>();
           foreach (KeyValuePair<double, double> point in rtfMode.m_rlResults[RtfResultsType.Enhanced].Points)
           {
-            KeyValuePair<double, double> keyValuePair = point;
             double y;
             double x;
-            keyValuePair.Deconstruct(out x, out y);
-            double num7 = x;
-            double num8 = y;
-            items.Add(new MeasurementPoint(num7, num8, dictionary));
+            point.Deconstruct(out x, out y);
+            items.Add(new MeasurementPoint(x, y, dictionary));
           }
           Segment<MeasurementPoint> segment2 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.EnhancedPoints.Add(0, segment2);
           items = new List<MeasurementPoint>();
           foreach (KeyValuePair<double, double> peak in rtfMode.m_rlResults[RtfResultsType.Enhanced].GetPeaks(state.Rtf.RtfRlReference_dB))
           {
-            KeyValuePair<double, double> keyValuePair = peak;
             double x;
             double y;
-            keyValuePair.Deconstruct(out x, out y);
-            double num9 = x;
-            double num10 = y;
-            items.Add(new MeasurementPoint(num9, num10, dictionary));
+            peak.Deconstruct(out x, out y);
+            items.Add(new MeasurementPoint(x, y, dictionary));
           }
           Segment<MeasurementPoint> segment3 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.PeakPoints.Add(0, segment3);
@@ -1014,13 +998,10 @@ internal class RtfMode : Mode
           items = new List<MeasurementPoint>();
           foreach (KeyValuePair<double, double> point in rtfMode.m_rlResults[RtfResultsType.Prony].Points)
           {
-            KeyValuePair<double, double> keyValuePair = point;
             double x;
             double y;
-            keyValuePair.Deconstruct(out x, out y);
-            double num11 = x;
-            double num12 = y;
-            items.Add(new MeasurementPoint(num11, num12, dictionary));
+            point.Deconstruct(out x, out y);
+            items.Add(new MeasurementPoint(x, y, dictionary));
           }
           Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.PronyPoints.Add(0, segment);
@@ -1067,8 +1048,7 @@ internal class RtfMode : Mode
     }
     else
     {
-      ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-      instrumentLogger?.LogInfo($"[RTFMode] OnRangerRLStopped. Cancelled = {e.Canceled}");
+      rtfMode.m_instrument.InstrumentLogger?.LogInfo($"[RTFMode] OnRangerRLStopped. Cancelled = {e.Canceled}");
       // The state is cleared before the log copy is awaited, so StopSweeping seen meanwhile takes
       // the IM path rather than trying to stop the RL sweep again.
       rtfMode.SweepState = RtfSweepState.Idle;
@@ -1198,8 +1178,7 @@ internal class RtfMode : Mode
           if (distanceToFaultM > num1)
             distanceToFaultM = 0.0;
           double fault = estimatorResults.MagnitudeOfFault_logMag;
-          ILevelledLogger instrumentLogger1 = rtfMode.m_instrument.InstrumentLogger;
-          instrumentLogger1?.LogInfo($"RTF DTP Result: distance={distanceToFaultM}, magnitude={fault} ({(enhanced ? "Enhanced" : "Standard")})");
+          rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF DTP Result: distance={distanceToFaultM}, magnitude={fault} ({(enhanced ? "Enhanced" : "Standard")})");
           Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> dictionary = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
           foreach (TransmitterID tx in Enum.GetValues(typeof (TransmitterID)))
           {
@@ -1210,13 +1189,10 @@ internal class RtfMode : Mode
           MeasurementPoint peak = new MeasurementPoint(distanceToFaultM, fault, dictionary);
           foreach (KeyValuePair<double, double> point in rtfMode.m_pimResults[RtfResultsType.Standard].Points)
           {
-            KeyValuePair<double, double> keyValuePair = point;
             double x;
             double y;
-            keyValuePair.Deconstruct(out x, out y);
-            double num3 = x;
-            double num4 = y;
-            items.Add(new MeasurementPoint(num3, num4, dictionary));
+            point.Deconstruct(out x, out y);
+            items.Add(new MeasurementPoint(x, y, dictionary));
           }
           Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           // Key 0 holds the RL trace, so IM sweep i is stored under key i + 1, matching the
@@ -1228,26 +1204,20 @@ internal class RtfMode : Mode
             items = new List<MeasurementPoint>();
             foreach (KeyValuePair<double, double> point in rtfMode.m_pimResults[RtfResultsType.Enhanced].Points)
             {
-              KeyValuePair<double, double> keyValuePair = point;
               double x;
               double y;
-              keyValuePair.Deconstruct(out x, out y);
-              double num5 = x;
-              double num6 = y;
-              items.Add(new MeasurementPoint(num5, num6, dictionary));
+              point.Deconstruct(out x, out y);
+              items.Add(new MeasurementPoint(x, y, dictionary));
             }
             Segment<MeasurementPoint> segment2 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
             data.EnhancedPoints.Add(rtfMode.m_sweepIndex + 1, segment2);
             items = new List<MeasurementPoint>();
             foreach (KeyValuePair<double, double> peak1 in rtfMode.m_pimResults[RtfResultsType.Enhanced].GetPeaks(state.Rtf.RtfPimReference_dBm))
             {
-              KeyValuePair<double, double> keyValuePair = peak1;
               double y;
               double x;
-              keyValuePair.Deconstruct(out x, out y);
-              double num7 = x;
-              double num8 = y;
-              items.Add(new MeasurementPoint(num7, num8, dictionary));
+              peak1.Deconstruct(out x, out y);
+              items.Add(new MeasurementPoint(x, y, dictionary));
             }
             Segment<MeasurementPoint> segment3 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
             data.PeakPoints.Add(rtfMode.m_sweepIndex + 1, segment3);
@@ -1257,13 +1227,10 @@ internal class RtfMode : Mode
             items = new List<MeasurementPoint>();
             foreach (KeyValuePair<double, double> point in rtfMode.m_pimResults[RtfResultsType.Prony].Points)
             {
-              KeyValuePair<double, double> keyValuePair = point;
               double x;
               double y;
-              keyValuePair.Deconstruct(out x, out y);
-              double num9 = x;
-              double num10 = y;
-              items.Add(new MeasurementPoint(num9, num10, dictionary));
+              point.Deconstruct(out x, out y);
+              items.Add(new MeasurementPoint(x, y, dictionary));
             }
             Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
             data.PronyPoints.Add(rtfMode.m_sweepIndex + 1, segment);
@@ -1324,8 +1291,7 @@ internal class RtfMode : Mode
     }
     else
     {
-      ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-      instrumentLogger?.LogError("[RTFMode] Sweep Failed.", ex);
+      rtfMode.m_instrument.InstrumentLogger?.LogError("[RTFMode] Sweep Failed.", ex);
       try
       {
         await rtfMode.SetTonesOn(false);
@@ -1496,13 +1462,11 @@ internal class RtfMode : Mode
         string withoutExtension = Path.GetFileNameWithoutExtension(rtfMode.m_transceiver.Sweeper.LogFileName);
         string destFileName = calibrationSweep ? $"{withoutExtension}_Calibration_{name}_{DateTimeFilename.Now}.txt" : $"{withoutExtension}_{name}_{DateTimeFilename.Now}.txt";
         File.Copy(rtfMode.m_transceiver.Sweeper.LogFileName, Path.Combine(directoryName, destFileName));
-        ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-        instrumentLogger?.LogInfo("Copying DTP log file from " + rtfMode.m_transceiver.Sweeper.LogFileName + " to " + Path.Combine(directoryName, destFileName));
+        rtfMode.m_instrument.InstrumentLogger?.LogInfo("Copying DTP log file from " + rtfMode.m_transceiver.Sweeper.LogFileName + " to " + Path.Combine(directoryName, destFileName));
       }
       catch (Exception ex)
       {
-        ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-        instrumentLogger?.LogError("Failed to copy DTP log file.", ex);
+        rtfMode.m_instrument.InstrumentLogger?.LogError("Failed to copy DTP log file.", ex);
       }
     }
   }
@@ -1523,13 +1487,11 @@ internal class RtfMode : Mode
         string directoryName = Path.GetDirectoryName(rtfMode.m_transceiver.ReturnLossLogFileName);
         string str = Path.GetFileNameWithoutExtension(rtfMode.m_transceiver.ReturnLossLogFileName) + "_" + DateTimeFilename.Now + ".txt";
         File.Copy(rtfMode.m_transceiver.ReturnLossLogFileName, Path.Combine(directoryName, str));
-        ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-        instrumentLogger?.LogInfo("Copying RL log file from " + rtfMode.m_transceiver.ReturnLossLogFileName + " to " + Path.Combine(directoryName, str));
+        rtfMode.m_instrument.InstrumentLogger?.LogInfo("Copying RL log file from " + rtfMode.m_transceiver.ReturnLossLogFileName + " to " + Path.Combine(directoryName, str));
       }
       catch (Exception ex)
       {
-        ILevelledLogger instrumentLogger = rtfMode.m_instrument.InstrumentLogger;
-        instrumentLogger?.LogError("Failed to copy RL log file.", ex);
+        rtfMode.m_instrument.InstrumentLogger?.LogError("Failed to copy RL log file.", ex);
       }
     }
   }
