@@ -914,26 +914,26 @@ internal class RtfMode : Mode
           // Example: standard -32 dB and modified covariance -45 dB differ by 13 dB, so the
           // enhanced trace is rejected. The RL path rejects exactly 10 dB, because it uses a
           // strict less-than.
-          double num = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
-          if (num < 10.0)
+          double difference_dB = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+          if (difference_dB < 10.0)
             rtfMode.m_rlResults[RtfResultsType.Enhanced] = rlResult.Results[EstimatorResultsType.ModifiedCovariance];
           else
           {
-            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
-            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
+            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {difference_dB}dB"));
+            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of ModifiedCovarience Error {difference_dB}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {rlResult.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
           }
         }
         // The second enhanced trace is only produced when the GalvorioPimFinder feature is on, and
         // it is subject to the same 10 dB agreement check against the standard result.
         if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && rlResult.Results.ContainsKey(EstimatorResultsType.Prony))
         {
-          double num = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
-          if (num < 10.0)
+          double difference_dB = Math.Abs(rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
+          if (difference_dB < 10.0)
             rtfMode.m_rlResults[RtfResultsType.Prony] = rlResult.Results[EstimatorResultsType.Prony];
           else
           {
-            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
-            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {num}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
+            rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", "Return Loss enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {difference_dB}dB"));
+            rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnRangerRLResult] Magnitude of Prony Error {difference_dB}. Standard - {rlResult.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {rlResult.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
           }
         }
         MeasurementData data = new MeasurementData(false);
@@ -943,21 +943,21 @@ internal class RtfMode : Mode
           source = rtfMode.m_rlResults[RtfResultsType.Standard];
           enhanced = false;
         }
-        double num1 = source.DistanceToFault_m;
+        double distanceToFaultM = source.DistanceToFault_m;
         // Faults reported in the last 1% of the configured range are treated as aliasing and moved
         // to distance 0. Example: with RtfMaxDistance_m = 200, anything beyond 200 - 200*0.01 =
         // 198 m is reported at 0 m.
-        double num2 = state.Rtf.RtfMaxDistance_m - state.Rtf.RtfMaxDistance_m * ALIAS_WINDOW;
-        if (num1 > num2)
-          num1 = 0.0;
-        double num3 = source.MagnitudeOfFault_logMag;
-        rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF RL Result: distance={num1}, magnitude={num3} ({(enhanced ? "Enhanced" : "Standard")})");
+        double aliasLimitM = state.Rtf.RtfMaxDistance_m - state.Rtf.RtfMaxDistance_m * ALIAS_WINDOW;
+        if (distanceToFaultM > aliasLimitM)
+          distanceToFaultM = 0.0;
+        double fault = source.MagnitudeOfFault_logMag;
+        rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF RL Result: distance={distanceToFaultM}, magnitude={fault} ({(enhanced ? "Enhanced" : "Standard")})");
         Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> dictionary = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
         foreach (TransmitterID tx in Enum.GetValues(typeof (TransmitterID)))
         {
           // The measured DUT power is used when available, otherwise the set point.
-          double num4 = rtfMode.m_transceiver.Tx[tx].DutPower_dBm ?? rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm;
-          dictionary.Add(tx, new MeasurementPoint.MeasurementTxData(rtfMode.m_transceiver.Tx[tx].On, rtfMode.m_transceiver.Tx[tx].Frequency_kHz, num4, rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm, rtfMode.m_transceiver.Tx[tx].Temperature_degC, rtfMode.m_transceiver.Tx[tx].PowerOk));
+          double dutPower_dBm = rtfMode.m_transceiver.Tx[tx].DutPower_dBm ?? rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm;
+          dictionary.Add(tx, new MeasurementPoint.MeasurementTxData(rtfMode.m_transceiver.Tx[tx].On, rtfMode.m_transceiver.Tx[tx].Frequency_kHz, dutPower_dBm, rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm, rtfMode.m_transceiver.Tx[tx].Temperature_degC, rtfMode.m_transceiver.Tx[tx].PowerOk));
         }
         List<MeasurementPoint> items = new List<MeasurementPoint>();
         foreach (KeyValuePair<double, double> point in rtfMode.m_rlResults[RtfResultsType.Standard].Points)
@@ -969,7 +969,7 @@ internal class RtfMode : Mode
         }
         Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
         data.Points.Add(0, segment1);
-        data.PeakRL = new MeasurementPoint(num1, num3, dictionary);
+        data.PeakRL = new MeasurementPoint(distanceToFaultM, fault, dictionary);
         if (rtfMode.m_rlResults[RtfResultsType.Enhanced] != null)
         {
           items = new List<MeasurementPoint>();
@@ -1145,24 +1145,24 @@ internal class RtfMode : Mode
           {
             // The DTP path accepts a difference of exactly 10 dB (<=), unlike the RL path, which
             // uses a strict less-than.
-            double num = Math.Abs(e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
-            if (num <= 10.0)
+            double difference_dB = Math.Abs(e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+            if (difference_dB <= 10.0)
               rtfMode.m_pimResults[RtfResultsType.Enhanced] = e1.Results[EstimatorResultsType.ModifiedCovariance];
             else
             {
-              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {num}dB"));
-              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {num}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
+              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced result and standard result differ by {difference_dB}dB"));
+              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {difference_dB}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Modified Covariance - {e1.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag}");
             }
           }
           if (rtfMode.m_instrument.CustomFeatures.GalvorioPimFinder && e1.Results.ContainsKey(EstimatorResultsType.Prony))
           {
-            double num = Math.Abs(e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
-            if (num <= 10.0)
+            double difference_dB = Math.Abs(e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
+            if (difference_dB <= 10.0)
               rtfMode.m_pimResults[RtfResultsType.Prony] = e1.Results[EstimatorResultsType.Prony];
             else
             {
-              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {num}dB"));
-              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of Prony Error {num}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
+              rtfMode.m_instrument.NotificationManager.AddNotification(new Notification(NotificationType.Warning, "Enhanced trace unavailable", product.Name + " enhanced data is unavailable for this measurement", $"Enhanced mode 2 result and standard result differ by {difference_dB}dB"));
+              rtfMode.m_instrument.InstrumentLogger?.LogWarning($"[RTF Mode - OnDTPResult] Magnitude of Prony Error {difference_dB}. Standard - {e1.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag}, Prony - {e1.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag}");
             }
           }
           IEstimatorResults estimatorResults = rtfMode.m_pimResults[RtfResultsType.Enhanced];
@@ -1174,16 +1174,16 @@ internal class RtfMode : Mode
           double distanceToFaultM = estimatorResults.DistanceToFault_m;
           // Same alias window as the RL path: with RtfMaxDistance_m = 500, a fault beyond 495 m is
           // shown at 0 m.
-          double num1 = state.Rtf.RtfMaxDistance_m - state.Rtf.RtfMaxDistance_m * ALIAS_WINDOW;
-          if (distanceToFaultM > num1)
+          double aliasLimitM = state.Rtf.RtfMaxDistance_m - state.Rtf.RtfMaxDistance_m * ALIAS_WINDOW;
+          if (distanceToFaultM > aliasLimitM)
             distanceToFaultM = 0.0;
           double fault = estimatorResults.MagnitudeOfFault_logMag;
           rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF DTP Result: distance={distanceToFaultM}, magnitude={fault} ({(enhanced ? "Enhanced" : "Standard")})");
           Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> dictionary = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
           foreach (TransmitterID tx in Enum.GetValues(typeof (TransmitterID)))
           {
-            double num2 = rtfMode.m_transceiver.Tx[tx].DutPower_dBm ?? rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm;
-            dictionary.Add(tx, new MeasurementPoint.MeasurementTxData(rtfMode.m_transceiver.Tx[tx].On, rtfMode.m_transceiver.Tx[tx].Frequency_kHz, num2, rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm, rtfMode.m_transceiver.Tx[tx].Temperature_degC, rtfMode.m_transceiver.Tx[tx].PowerOk));
+            double dutPower_dBm = rtfMode.m_transceiver.Tx[tx].DutPower_dBm ?? rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm;
+            dictionary.Add(tx, new MeasurementPoint.MeasurementTxData(rtfMode.m_transceiver.Tx[tx].On, rtfMode.m_transceiver.Tx[tx].Frequency_kHz, dutPower_dBm, rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm, rtfMode.m_transceiver.Tx[tx].Temperature_degC, rtfMode.m_transceiver.Tx[tx].PowerOk));
           }
           List<MeasurementPoint> items = new List<MeasurementPoint>();
           MeasurementPoint peak = new MeasurementPoint(distanceToFaultM, fault, dictionary);
@@ -1485,9 +1485,9 @@ internal class RtfMode : Mode
       try
       {
         string directoryName = Path.GetDirectoryName(rtfMode.m_transceiver.ReturnLossLogFileName);
-        string str = Path.GetFileNameWithoutExtension(rtfMode.m_transceiver.ReturnLossLogFileName) + "_" + DateTimeFilename.Now + ".txt";
-        File.Copy(rtfMode.m_transceiver.ReturnLossLogFileName, Path.Combine(directoryName, str));
-        rtfMode.m_instrument.InstrumentLogger?.LogInfo("Copying RL log file from " + rtfMode.m_transceiver.ReturnLossLogFileName + " to " + Path.Combine(directoryName, str));
+        string destFileName = Path.GetFileNameWithoutExtension(rtfMode.m_transceiver.ReturnLossLogFileName) + "_" + DateTimeFilename.Now + ".txt";
+        File.Copy(rtfMode.m_transceiver.ReturnLossLogFileName, Path.Combine(directoryName, destFileName));
+        rtfMode.m_instrument.InstrumentLogger?.LogInfo("Copying RL log file from " + rtfMode.m_transceiver.ReturnLossLogFileName + " to " + Path.Combine(directoryName, destFileName));
       }
       catch (Exception ex)
       {
