@@ -1226,13 +1226,13 @@ namespace Gardezo.BpimBackEnd.Production
             string reportsPath = m_instrument?.ReportsPath ?? m_instrumentGroup?.ReportsPath;
 			// The instrument or group id, used to name the report folder when instrument folders
 			// are off.
-			int? todo = m_instrument?.Id ?? m_instrumentGroup?.Id;
+			int? instrumentOrGroupId = m_instrument?.Id ?? m_instrumentGroup?.Id;
 
 			SettingsModel settings = new SettingsModel()
 			{
 				Language = language,
 				PimUnit = (pimUnits == "dBm") ? Gardezo.Platform.Units.Unit.dBm : Gardezo.Platform.Units.Unit.dBc,
-				ReportPath = reportsUseInstrumentFolders ? Path.Combine(reportsPath, "CurrentReport") : Path.Combine(reportsPath, $"CurrentReport - {todo}"),
+				ReportPath = reportsUseInstrumentFolders ? Path.Combine(reportsPath, "CurrentReport") : Path.Combine(reportsPath, $"CurrentReport - {instrumentOrGroupId}"),
 				ZipPath = (generateZipFile) ? Path.Combine(reportsPath, GetSafeFilename(outputFilename + ".zip")) : null,
 				PdfPath = Path.Combine(reportsPath, GetSafeFilename(outputFilename + ".pdf")),
 				XlsxPath = Path.Combine(reportsPath, $"Reports - {test.TestName}.xlsx"),
