@@ -89,7 +89,7 @@ namespace Gardezo.BpimBackEnd
             // Port used for every network RTF reported through this event.
             string port = "9997";
             string serialNumber;
-            string reception = "RTF";
+            string rtfDescription = "RTF";
             if (e.Value.Message.Contains("RTFConnected"))
             {
                 // The message is expected as "<event>|<value>". A message without a '|' throws
@@ -98,7 +98,7 @@ namespace Gardezo.BpimBackEnd
                 string[] message = e.Value.Message.Split('|');
                 if (message[1] != null)
                 {
-                    FTDIDeviceInfo rtfDevice = new FTDIDeviceInfo(message[1], reception, reception, ipAddress);
+                    FTDIDeviceInfo rtfDevice = new FTDIDeviceInfo(message[1], rtfDescription, rtfDescription, ipAddress);
                     serialNumber = rtfDevice.SerialNumber;
                     if (serialNumber != null)
                     {
@@ -116,7 +116,7 @@ namespace Gardezo.BpimBackEnd
                 string[] message = e.Value.Message.Split('|');
                 if (message[1] != null)
                 {
-                    FTDIDeviceInfo rtfDevice = new FTDIDeviceInfo(message[1], reception, reception, ipAddress);
+                    FTDIDeviceInfo rtfDevice = new FTDIDeviceInfo(message[1], rtfDescription, rtfDescription, ipAddress);
                     serialNumber = rtfDevice.SerialNumber;
                     if (serialNumber != null)
                     {
