@@ -287,16 +287,16 @@ namespace Gardezo.BpimBackEnd
 
                 // Each handler reads instr.Clients at the moment the event fires, so clients that
                 // connect later still receive forwarded events.
-                instr.NotificationManager.NotificationAdded += (s, e) => { OnNotificationAdded((Notification)e.Notification, instr.Clients); };
-                instr.NotificationManager.NotificationRemoved += (s, e) => { OnNotificationRemoved((int)e.ID, instr.Clients); };
+                instr.NotificationManager.NotificationAdded += (s, e) => { OnNotificationAdded(e.Notification, instr.Clients); };
+                instr.NotificationManager.NotificationRemoved += (s, e) => { OnNotificationRemoved(e.ID, instr.Clients); };
                 instr.NotificationManager.NotificationsCleared += (s, e) => { OnNotificationsCleared(instr.Clients); };
-                instr.Runner.TestChanged += (s, e) => { OnTestChanged((ProductionState)e.Value, instr.Clients); };
-                instr.Runner.TestManager.TestStepEvent += (s, e) => { OnTestStepEvent((TestStepEvent)e.Value, instr.Clients); };
-                instr.Runner.TestManager.StepEvent += (s, e) => { OnStepEvent((StepEvent)e.Value, instr.Clients); };
-                instr.Runner.TestManager.TestMetadataChanged += (s, e) => { OnTestMetadataChanged((Metadata)e.Value, instr.Clients); };
-                instr.Runner.TestComplete += (s, e) => { OnTestComplete((TestResult)e.Value, instr.Clients); };
+                instr.Runner.TestChanged += (s, e) => { OnTestChanged(e.Value, instr.Clients); };
+                instr.Runner.TestManager.TestStepEvent += (s, e) => { OnTestStepEvent(e.Value, instr.Clients); };
+                instr.Runner.TestManager.StepEvent += (s, e) => { OnStepEvent(e.Value, instr.Clients); };
+                instr.Runner.TestManager.TestMetadataChanged += (s, e) => { OnTestMetadataChanged(e.Value, instr.Clients); };
+                instr.Runner.TestComplete += (s, e) => { OnTestComplete(e.Value, instr.Clients); };
                 instr.Runner.TestStepComplete += (s, e) => { OnTestStepComplete(e.Value, instr.Clients); };
-                instr.Runner.TestStepStarted += (s, e) => { OnTestStepStarted((int)e.Value, instr.Clients); };
+                instr.Runner.TestStepStarted += (s, e) => { OnTestStepStarted(e.Value, instr.Clients); };
                 instr.Runner.ResultChanged += (s, e) => { OnStepResultChanged(e, instr.Clients); };
                 instr.AisgModemConnected += (id) => { OnAISGModemConnectionChanged(id, true, instr.Clients); };
                 instr.AisgModemDisconnected += (id) => { OnAISGModemConnectionChanged(id, false, instr.Clients); };
@@ -424,17 +424,17 @@ namespace Gardezo.BpimBackEnd
                 group.GroupTestingStatusChanged += (s, e) => { OnGroupTestingStatusChanged(e.Value, group.Clients); };
                 group.GroupTestProgress += (s, e) => { OnGroupTestProgress(e.Value, group.Clients); };
 
-                group.NotificationManager.NotificationAdded += (s, e) => { OnNotificationAdded((Notification)e.Notification, group.Clients); };
-                group.NotificationManager.NotificationRemoved += (s, e) => { OnNotificationRemoved((int)e.ID, group.Clients); };
+                group.NotificationManager.NotificationAdded += (s, e) => { OnNotificationAdded(e.Notification, group.Clients); };
+                group.NotificationManager.NotificationRemoved += (s, e) => { OnNotificationRemoved(e.ID, group.Clients); };
                 group.NotificationManager.NotificationsCleared += (s, e) => { OnNotificationsCleared(group.Clients); };
 
-                group.Runner.TestChanged += (s, e) => { OnTestChanged((ProductionState)e.Value, group.Clients); };
-                group.Runner.TestManager.TestStepEvent += (s, e) => { OnTestStepEvent((TestStepEvent)e.Value, group.Clients); };
-                group.Runner.TestManager.StepEvent += (s, e) => { OnStepEvent((StepEvent)e.Value, group.Clients); };
-                group.Runner.TestManager.TestMetadataChanged += (s, e) => { OnTestMetadataChanged((Metadata)e.Value, group.Clients); };
-                group.Runner.TestComplete += (s, e) => { OnTestComplete((TestResult)e.Value, group.Clients); };
+                group.Runner.TestChanged += (s, e) => { OnTestChanged(e.Value, group.Clients); };
+                group.Runner.TestManager.TestStepEvent += (s, e) => { OnTestStepEvent(e.Value, group.Clients); };
+                group.Runner.TestManager.StepEvent += (s, e) => { OnStepEvent(e.Value, group.Clients); };
+                group.Runner.TestManager.TestMetadataChanged += (s, e) => { OnTestMetadataChanged(e.Value, group.Clients); };
+                group.Runner.TestComplete += (s, e) => { OnTestComplete(e.Value, group.Clients); };
                 group.Runner.TestStepComplete += (s, e) => { OnTestStepComplete(e.Value, group.Clients); };
-                group.Runner.TestStepStarted += (s, e) => { OnTestStepStarted((int)e.Value, group.Clients); };
+                group.Runner.TestStepStarted += (s, e) => { OnTestStepStarted(e.Value, group.Clients); };
                 group.Runner.ResultChanged += (s, e) => { OnStepResultChanged(e, group.Clients); };
 
                 InstrumentGroups.TryAdd(groupId, group);
