@@ -83,7 +83,7 @@ namespace Gardezo.BpimBackEnd
 
         private int CommandHandler(FastCgiServer server, FastCGIRequest request)
         {
-            StreamWriter sw = new StreamWriter((Stream)request.OutputStream);
+            StreamWriter sw = new StreamWriter(request.OutputStream);
             sw.Write("Content-Type: application/xml; charset=UTF-8\r\n\r\n");
             try
             {
