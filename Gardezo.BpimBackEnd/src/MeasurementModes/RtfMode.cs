@@ -860,7 +860,7 @@ internal class RtfMode : Mode
     RtfMode rtfMode = this;
     if (rtfMode.InvokeRequired)
     {
-      await rtfMode.RunOnInstrumentThread((Func<Task>) new Func<Task>(rtfMode.StopSweeping));
+      await rtfMode.RunOnInstrumentThread(new Func<Task>(rtfMode.StopSweeping));
     }
     else
     {
