@@ -12,11 +12,11 @@ namespace Gardezo.BpimBackEnd
         static public void Main(string[] args)
         {
             // 如果存在舊的 logs 目錄，先刪除
-            var devicesPath = $"Log";
+            var oldLogPath = $"Log";
             // The relative "Log" path resolves against the current working directory, so the
             // folder removed depends on where the process is launched.
-            if (System.IO.Directory.Exists(devicesPath))
-                System.IO.Directory.Delete(devicesPath, true);
+            if (System.IO.Directory.Exists(oldLogPath))
+                System.IO.Directory.Delete(oldLogPath, true);
 
 
             // The app-data folder comes from the command line, else a default under the user's folder.
