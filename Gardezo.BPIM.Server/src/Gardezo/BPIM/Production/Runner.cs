@@ -1013,13 +1013,11 @@ namespace Gardezo.BPIM.Production
                                         m_testing = false;
                                 }
 
-                                // This is the allowed power deviation in dB, despite the
-                                // variable's name.
-                                double voltage = ((Gardezo.IqaCore.Configuration)m_instrument.BPIM.Transceiver.Configuration).Tx.PowerVariance_dB;
+                                double txVariance = ((Gardezo.IqaCore.Configuration)m_instrument.BPIM.Transceiver.Configuration).Tx.PowerVariance_dB;
 
                                 //Check that power control has applied all Tx power in spec
-                                if ((Math.Abs(step.Configuration.Tx1Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx1].Power_dBm)) > voltage ||
-                                    (Math.Abs(step.Configuration.Tx2Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx2].Power_dBm)) > voltage)
+                                if ((Math.Abs(step.Configuration.Tx1Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx1].Power_dBm)) > txVariance ||
+                                    (Math.Abs(step.Configuration.Tx2Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx2].Power_dBm)) > txVariance)
                                 {
                                     result.Pass = false;
                                     result.Status = Status.Aborted;
