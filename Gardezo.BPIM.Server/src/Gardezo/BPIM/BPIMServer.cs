@@ -2195,17 +2195,17 @@ namespace Gardezo.BPIM
                         throw new InvalidOperationException("[CreateInstrument] The FrontEnd module was not found.");
                     }
                     if (!m_ibaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber,
-                            out Transceiver.IBATransceiver Transceiver2))
+                            out Transceiver.IBATransceiver ibaTransceiver))
                     {
                         throw new InvalidOperationException("[CreateInstrument] The Transceiver module was not found.");
                     }
 
-                    if (string.IsNullOrEmpty(Transceiver2.Calibration.CalFile))
+                    if (string.IsNullOrEmpty(ibaTransceiver.Calibration.CalFile))
                     {
                         throw new InvalidOperationException(string.Format("iBA Transceiver ({0}) calibration file was not found.", instrument.TransceiverSerialNumber));
                     }
 
-                    var iba = new BPIM(Transceiver2, ibaFrontEnd);
+                    var iba = new BPIM(ibaTransceiver, ibaFrontEnd);
 
                     newInstrument = new Instrument(instrumentID, name, iba, this, m_logger, InstrumentType.IBA);
 
