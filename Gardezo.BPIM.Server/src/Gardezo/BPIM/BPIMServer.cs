@@ -2220,17 +2220,17 @@ namespace Gardezo.BPIM
                         throw new InvalidOperationException("[CreateInstrument] The FrontEnd module was not found.");
                     }
                     if (!m_iqaTransceiverManager.Transceivers.TryGetValue(instrument.TransceiverSerialNumber,
-                            out Transceiver.IQATransceiver Transceiver3))
+                            out Transceiver.IQATransceiver iqaTransceiver))
                     {
                         throw new InvalidOperationException("[CreateInstrument] The Transceiver module was not found.");
                     }
 
-                    if (string.IsNullOrEmpty(Transceiver3.Calibration.CalFile))
+                    if (string.IsNullOrEmpty(iqaTransceiver.Calibration.CalFile))
                     {
                         throw new InvalidOperationException(string.Format("iQA Transceiver ({0}) calibration file was not found.", instrument.TransceiverSerialNumber));
                     }
 
-                    var iqa = new BPIM(Transceiver3, iqaFrontEnd);
+                    var iqa = new BPIM(iqaTransceiver, iqaFrontEnd);
 
                     newInstrument = new Instrument(instrumentID, name, iqa, this, m_logger, InstrumentType.IQA);
 
