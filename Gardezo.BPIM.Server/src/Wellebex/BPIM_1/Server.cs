@@ -90,23 +90,23 @@ namespace Wellebex.BPIM_1
 
 			try
 			{
-				JArray a = JArray.Parse(message);
+				JArray array = JArray.Parse(message);
 				// A message is a JSON array whose first element is the numeric message type. Types
 				// other than Call, Subscribe and Unsubscribe are ignored without a reply.
-				MessageTypes msgTy = (MessageTypes)(int)a[0];
+				MessageTypes msgTy = (MessageTypes)(int)array[0];
 
 				switch (msgTy)
 				{
 					case MessageTypes.Call:
-						this._OnCallMessage(new CallMessage(a), session);
+						this._OnCallMessage(new CallMessage(array), session);
 						break;
 
 					case MessageTypes.Subscribe:
-						this._OnSubscribeMessage(new SubscribeMessage(a), session);
+						this._OnSubscribeMessage(new SubscribeMessage(array), session);
 						break;
 
 					case MessageTypes.Unsubscribe:
-						this._OnUnsubscribeMessage(new UnsubscribeMessage(a), session);
+						this._OnUnsubscribeMessage(new UnsubscribeMessage(array), session);
 						break;
 				}
 			}
