@@ -1065,7 +1065,7 @@ namespace Gardezo.BPIM
             // m_sweepIndex even for stopped sweeps.
             CopySweeperLog(false);
 
-            DTPSweepEventArgs pimSweepEventArgs = e as DTPSweepEventArgs;
+            DTPSweepEventArgs pimSweepEventArgs = e;
             
             if (pimSweepEventArgs == null)
             {
