@@ -441,7 +441,7 @@ namespace Gardezo.BPIM
             // The RL range is checked only when no DTP sweep validated above.
             if (m.RTFPerformRLSweep != null && (bool)m.RTFPerformRLSweep)
             {
-                if (!Instrument.InstrumentConfiguration.Rtf.TxFrequencyRange_kHz.Contains((Range)m.RTFRLFrequencyRange_kHz))
+                if (!Instrument.InstrumentConfiguration.Rtf.TxFrequencyRange_kHz.Contains(m.RTFRLFrequencyRange_kHz))
                 {
                     rtn.Configured = false;
                     rtn.ConfigurationErrorMessage = string.Format("RL Sweep frequency range ({0}kHz) is invalid. Valid sweeps are within the range ({1}kHz)", m.RTFRLFrequencyRange_kHz, Instrument.InstrumentConfiguration.Rtf.TxFrequencyRange_kHz);
