@@ -536,7 +536,7 @@ namespace Gardezo.BPIM {
                                                 if (kvpTx.Value.Ports.Contains(txPort)) {
                                                     Range validTx1Range = kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(tx1.SweepRange_kHz);
                                                     if (!validTx1Range.IsEmpty) {
-                                                        Console.WriteLine("TX1 Sweep - TX BAND: {0}. {1}. Tx Range: {2}", kvpTx.Key, (object)kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx1], (object)validTx1Range);
+                                                        Console.WriteLine("TX1 Sweep - TX BAND: {0}. {1}. Tx Range: {2}", kvpTx.Key, kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx1], validTx1Range);
                                                         validTx1Segments.Add(validTx1Range);
                                                     }
                                                     if (kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(tx2.SweepRange_kHz.End)) {
@@ -587,7 +587,7 @@ namespace Gardezo.BPIM {
                                                 if (kvpTx.Value.Ports.Contains(txPort)) {
                                                     Range validTx2Range = kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(tx2.SweepRange_kHz);
                                                     if (!validTx2Range.IsEmpty) {
-                                                        Console.WriteLine("TX2 Sweep - TX BAND: {0}. {1}. Tx Range: {2}", kvpTx.Key, (object)kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx2].ToString(), (object)validTx2Range);
+                                                        Console.WriteLine("TX2 Sweep - TX BAND: {0}. {1}. Tx Range: {2}", kvpTx.Key, kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx2].ToString(), validTx2Range);
                                                         validTx2Segments.Add(validTx2Range);
                                                     }
                                                     if (kvpTx.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(tx1.SweepRange_kHz.Start)) {
