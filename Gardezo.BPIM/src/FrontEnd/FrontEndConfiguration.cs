@@ -84,7 +84,7 @@ namespace Gardezo.BPIM.FrontEnd
             doc.XmlResolver = null;
             doc.Load(fileName);
 
-            XmlElement root = (XmlElement)doc.DocumentElement;
+            XmlElement root = doc.DocumentElement;
 
             // Look for include of another file
             XmlElement include = (XmlElement)root.SelectSingleNode("Include");
