@@ -1681,8 +1681,7 @@ namespace Gardezo.BPIM
 
         public InstrumentConfiguration GetConfiguration(string connectionId, bool includeBands)
         {
-            InstrumentConfiguration configuration = new InstrumentConfiguration(m_instrumentName, m_bpim, includeBands);
-            return configuration;
+            return new InstrumentConfiguration(m_instrumentName, m_bpim, includeBands);
         }
 
         public List<Notification> GetNotifications(string connectionId)
