@@ -1399,8 +1399,7 @@ namespace Gardezo.BPIM
         /// </summary>
         private double CalculateMaxDistance_m(double range_m)
         {
-            double returnValue = Math.Max(range_m + 20, 120);
-            return returnValue;
+            return Math.Max(range_m + 20, 120);
         }
 
         private void CopySweeperLog(bool calibrationSweep)
