@@ -1050,8 +1050,7 @@ namespace Gardezo.BPIM.Production
                                 if (next != null)
                                 {
                                     m_step = next;
-                                    var s = Test.Steps[(int)next];
-                                    StartMeasurement(s);
+                                    StartMeasurement(Test.Steps[(int)next]);
                                 }
                                 else
                                 {
