@@ -565,7 +565,7 @@ namespace Gardezo.BPIM {
                                                         // AvoidTxCollisions is called with 200.0 kHz, the
                                                         // same value for every sweep type. A sweep that
                                                         // throws here is dropped as well.
-                                                        pimSweep1.AvoidTxCollisions(200.0);
+                                                        pimSweep1.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                                         Console.WriteLine("F1 PIMSweep: {0}", pimSweep1);
                                                         pimSweeps.Add(pimSweep1);
                                                     } catch (Exception) {
@@ -608,7 +608,7 @@ namespace Gardezo.BPIM {
                                                                                     tx2Range,
                                                                                     tx2Step,
                                                                                     kvp.Value.FrequencyRange_kHz);
-                                                        pimSweep2.AvoidTxCollisions(200.0);
+                                                        pimSweep2.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                                         Console.WriteLine("F2 PIMSweep: {0}", pimSweep2);
                                                         pimSweeps.Add(pimSweep2);
                                                     } catch (Exception) {
@@ -626,7 +626,7 @@ namespace Gardezo.BPIM {
                                                                          tx1.SweepRange_kHz,
                                                                          tx1HStep,
                                                                          kvp.Value.FrequencyRange_kHz);
-                                            pimSweep1.AvoidTxCollisions(200.0);
+                                            pimSweep1.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                             Console.WriteLine("F1H PIMSweep: {0}", pimSweep1);
                                             pimSweeps.Add(pimSweep1);
                                         } catch (Exception ex) {
@@ -642,7 +642,7 @@ namespace Gardezo.BPIM {
                                                                          tx2.SweepRange_kHz,
                                                                          tx2HStep,
                                                                          kvp.Value.FrequencyRange_kHz);
-                                            pimSweep2.AvoidTxCollisions(200.0);
+                                            pimSweep2.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                             Console.WriteLine("F2H PIMSweep: {0}", pimSweep2);
                                             pimSweeps.Add(pimSweep2);
                                         } catch (Exception ex) {
