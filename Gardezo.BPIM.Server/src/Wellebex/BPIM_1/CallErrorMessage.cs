@@ -39,7 +39,7 @@ namespace Wellebex.BPIM_1
 		public override object[] ToArray()
 		{
 			// Type code 3 marks an error reply to the call with the same CallId.
-			return new object[] { 3, CallId, Type, Summary, Details, };
+			return new object[] { (int)MessageTypes.CallError, CallId, Type, Summary, Details, };
 		}
 	}
 }
