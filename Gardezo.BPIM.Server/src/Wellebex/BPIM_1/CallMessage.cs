@@ -41,7 +41,7 @@ namespace Wellebex.BPIM_1
 		{
 			object[] array = new object[Args.Length + 3];
 			// Type code 1 marks a call; two args give a five-element array.
-			array[0] = 1;
+			array[0] = (int)MessageTypes.Call;
 			array[1] = CallId;
 			array[2] = Name;
 			for (int i = 0; i < Args.Length; ++i)
