@@ -31,7 +31,7 @@ namespace Wellebex.BPIM_1
 
 		public override object[] ToArray()
 		{
-			return new object[] { 2, CallId, Result, };
+			return new object[] { (int)MessageTypes.CallResult, CallId, Result, };
 		}
 	}
 }
