@@ -38,7 +38,7 @@ namespace Wellebex.BPIM_1
 		{
 			object[] array = new object[Args.Length + 2];
 			// Type code 6 marks an event.
-			array[0] = 6;
+			array[0] = (int)MessageTypes.Event;
 			array[1] = Name;
 			for (int i = 0; i < Args.Length; ++i)
 			{
