@@ -135,12 +135,12 @@ namespace Gardezo.BPIM.Production
                     if ((metaNode != null))
                     {
                         configuration.TxPorts = new Dictionary<String, FrontPort>();
-                        var nodes1 = metaNode.SelectNodes("Band");
-                        foreach (XmlElement node1 in nodes1)
+                        var bandNodes = metaNode.SelectNodes("Band");
+                        foreach (XmlElement bandNode in bandNodes)
                         {
                             // Dictionary.Add throws when two Band elements share a Name, and a
                             // Band with no Name attribute is stored under an empty key.
-                            configuration.TxPorts.Add(node1.GetAttribute("Name"), (FrontPort)Enum.Parse(typeof(FrontPort), node1.InnerText));
+                            configuration.TxPorts.Add(bandNode.GetAttribute("Name"), (FrontPort)Enum.Parse(typeof(FrontPort), bandNode.InnerText));
                         }
                     }
 
@@ -148,10 +148,10 @@ namespace Gardezo.BPIM.Production
                     if ((metaNode != null))
                     {
                         configuration.RxPorts = new Dictionary<String, FrontPort>();
-                        var nodes1 = metaNode.SelectNodes("Band");
-                        foreach (XmlElement node1 in nodes1)
+                        var bandNodes = metaNode.SelectNodes("Band");
+                        foreach (XmlElement bandNode in bandNodes)
                         {
-                            configuration.RxPorts.Add(node1.GetAttribute("Name"), (FrontPort)Enum.Parse(typeof(FrontPort), node1.InnerText));
+                            configuration.RxPorts.Add(bandNode.GetAttribute("Name"), (FrontPort)Enum.Parse(typeof(FrontPort), bandNode.InnerText));
                         }
                     }
 
@@ -159,14 +159,14 @@ namespace Gardezo.BPIM.Production
                     if (metaNode != null)
                     {
                         configuration.TestPortCableLosses_dB = new Dictionary<FrontPort, Double>();
-                        var nodes1 = metaNode.SelectNodes("Port");
-                        foreach (XmlElement node1 in nodes1)
+                        var portNodes = metaNode.SelectNodes("Port");
+                        foreach (XmlElement portNode in portNodes)
                         {
                             // Here the port goes in the Name attribute and the loss in the text,
                             // the other way round from the Band entries.
                             configuration.TestPortCableLosses_dB.Add(
-                                (FrontPort)Enum.Parse(typeof(FrontPort), node1.GetAttribute("Name")),
-                                Convert.ToDouble(node1.InnerText, System.Globalization.CultureInfo.InvariantCulture));
+                                (FrontPort)Enum.Parse(typeof(FrontPort), portNode.GetAttribute("Name")),
+                                Convert.ToDouble(portNode.InnerText, System.Globalization.CultureInfo.InvariantCulture));
                         }
                     }
 
@@ -316,10 +316,10 @@ namespace Gardezo.BPIM.Production
                     elem = xml.CreateElement("TxPorts");
                     foreach (var pair in configuration.TxPorts)
                     {
-                        XmlElement node1 = xml.CreateElement("Band");
-                        node1.SetAttribute("Name", pair.Key);
-                        node1.InnerText = pair.Value.ToString();
-                        elem.AppendChild(node1);
+                        XmlElement bandNode = xml.CreateElement("Band");
+                        bandNode.SetAttribute("Name", pair.Key);
+                        bandNode.InnerText = pair.Value.ToString();
+                        elem.AppendChild(bandNode);
                     }
                     stepNode.AppendChild(elem);
                 }
@@ -328,10 +328,10 @@ namespace Gardezo.BPIM.Production
                     elem = xml.CreateElement("RxPorts");
                     foreach (var pair in configuration.RxPorts)
                     {
-                        XmlElement node1 = xml.CreateElement("Band");
-                        node1.SetAttribute("Name", pair.Key);
-                        node1.InnerText = pair.Value.ToString();
-                        elem.AppendChild(node1);
+                        XmlElement bandNode = xml.CreateElement("Band");
+                        bandNode.SetAttribute("Name", pair.Key);
+                        bandNode.InnerText = pair.Value.ToString();
+                        elem.AppendChild(bandNode);
                     }
                     stepNode.AppendChild(elem);
                 }
@@ -341,10 +341,10 @@ namespace Gardezo.BPIM.Production
                     elem = xml.CreateElement("TestPortCableLosses_dB");
                     foreach (var pair in configuration.TestPortCableLosses_dB)
                     {
-                        XmlElement node1 = xml.CreateElement("Port");
-                        node1.SetAttribute("Name", pair.Key.ToString());
-                        node1.InnerText = pair.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        elem.AppendChild(node1);
+                        XmlElement portNode = xml.CreateElement("Port");
+                        portNode.SetAttribute("Name", pair.Key.ToString());
+                        portNode.InnerText = pair.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        elem.AppendChild(portNode);
                     }
                     stepNode.AppendChild(elem);
                 }
