@@ -712,12 +712,12 @@ namespace Gardezo.BPIM
 
                 if (m_sweeps.Count > 0)
                 {
-                    FrontPort rxPort2 = m_sweeps[0].Measurement.RxPort;
+                    FrontPort firstRxPort = m_sweeps[0].Measurement.RxPort;
 
                     // Verify all Rx Ports are the same
                     foreach (DTPSweep sweep in m_sweeps)
                     {
-                        if (sweep.Measurement.RxPort != rxPort2)
+                        if (sweep.Measurement.RxPort != firstRxPort)
                         {
                             rtn.Configured = false;
                             rtn.ConfigurationErrorMessage = "Invalid port configuration. Only one receive port can be used at a time. Please ensure all receive bands are set to the same port";
