@@ -616,7 +616,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                                     rxFrequencyStep_kHz, kvp.Value.FrequencyRange_kHz);
                                             // Every sweep is built with the same argument, 200, to
                                             // AvoidTxCollisions.
-                                            sweep.AvoidTxCollisions(200);
+                                            sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
 
                                             // Single-point sweeps are only kept when both tones
                                             // are fixed. Otherwise a sweep needs at least two
@@ -714,7 +714,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                                     tx1Frequency_kHz,
                                                     rxRange,
                                                     rxFrequencyStep_kHz, kvp.Value.FrequencyRange_kHz);
-                                            sweep.AvoidTxCollisions(200);
+                                            sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                             if (sweep.PointCount > 1)
                                             {
                                                 validSweeps.Add(sweep);
@@ -762,7 +762,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                     m_transceiver.Configuration.Synth.FrequencyResolution_kHz,
                                     m.Tx2SweepRange_kHz.End, m.Tx1SweepRange_kHz, rxFrequencyStep_kHz,
                                     kvp.Value.FrequencyRange_kHz);
-                                sweep.AvoidTxCollisions(200);
+                                sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                 Console.WriteLine($"F1H PimSweep: {sweep}");
 
                                 if (sweep.PointCount > 1)
@@ -792,7 +792,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                     m_transceiver.Configuration.Synth.FrequencyResolution_kHz,
                                     m.Tx1SweepRange_kHz.Start, m.Tx2SweepRange_kHz, rxFrequencyStep_kHz,
                                     kvp.Value.FrequencyRange_kHz);
-                                sweep.AvoidTxCollisions(200);
+                                sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                 Console.WriteLine($"F2H PimSweep: {sweep}");
 
                                 if (sweep.PointCount > 1)
@@ -1049,7 +1049,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                                     tx2Frequency_kHz,
                                                     rxRange,
                                                     rxFrequencyStep_kHz, kvp.Value.FrequencyRange_kHz);
-                                            sweep.AvoidTxCollisions(200);
+                                            sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
 
                                             if (sweep.PointCount > 1 || areBothFixed)
                                             {
@@ -1136,7 +1136,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                                     tx1Frequency_kHz,
                                                     rxRange,
                                                     rxFrequencyStep_kHz, kvp.Value.FrequencyRange_kHz);
-                                            sweep.AvoidTxCollisions(200);
+                                            sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                             if (sweep.PointCount > 1)
                                             {
                                                 validSweeps.Add(sweep);
@@ -1181,7 +1181,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                     m_transceiver.Configuration.Synth.FrequencyResolution_kHz,
                                     tx2.SweepRange_kHz.End, tx1.SweepRange_kHz, rxFrequencyStep_kHz,
                                     kvp.Value.FrequencyRange_kHz);
-                                sweep.AvoidTxCollisions(200);
+                                sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                 Console.WriteLine($"F1H PimSweep: {sweep}");
 
                                 if (sweep.PointCount > 1)
@@ -1212,7 +1212,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                     m_transceiver.Configuration.Synth.FrequencyResolution_kHz,
                                     tx1.SweepRange_kHz.Start, tx2.SweepRange_kHz, rxFrequencyStep_kHz,
                                     kvp.Value.FrequencyRange_kHz);
-                                sweep.AvoidTxCollisions(200);
+                                sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
                                 Console.WriteLine($"F2H PimSweep: {sweep}");
 
                                 if (sweep.PointCount > 1)

@@ -1288,7 +1288,7 @@ public class PimPalMode : Mode
                                            rxBand.FrequencyRange_kHz);
             // Skips Tx points that come within 200 of the other tone, going by the call's name and
             // argument. The unit is not shown here.
-            masterSweep.AvoidTxCollisions(200);
+            masterSweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
             m_sweeps.Add(masterSweep);
         }
         catch (Exception)
@@ -1304,7 +1304,7 @@ public class PimPalMode : Mode
                                           tx2Band.FrequencyRange_kHz[TransmitterID.Tx2],
                                           configuration.ResidualPimRxStepSize_kHz, 
                                           rxBand.FrequencyRange_kHz);
-            slaveSweep.AvoidTxCollisions(200);
+            slaveSweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
             m_sweeps.Add(slaveSweep);
         }
         catch (Exception)
