@@ -309,7 +309,7 @@ namespace Gardezo.IqaCore {
             this.Status = Ranger.State.PowerDisconnected;
             break;
         }
-        this.m_iqa.Logger.LogInfo(string.Format("[Ranger] RTF opened - {0}. State - {1}. Version - {2}", (object) sender.SerialNumber, (object) sender.PowerStatus, (object) remoteVersion));
+        this.m_iqa.Logger.LogInfo(string.Format("[Ranger] RTF opened - {0}. State - {1}. Version - {2}", sender.SerialNumber, sender.PowerStatus, remoteVersion));
         EventHandler opened = this.Opened;
         if (opened == null)
           return;
@@ -363,7 +363,7 @@ namespace Gardezo.IqaCore {
           this.Status = Ranger.State.PowerDisconnected;
           break;
       }
-      this.m_iqa.Logger.LogInfo(string.Format("[Ranger] RTF ({0}) Power State Changed - {1}", (object) sender.SerialNumber, (object) powerState));
+      this.m_iqa.Logger.LogInfo(string.Format("[Ranger] RTF ({0}) Power State Changed - {1}", sender.SerialNumber, powerState));
     }
 
     /// <summary>
@@ -432,7 +432,7 @@ namespace Gardezo.IqaCore {
         }
         // A read timeout keeps response at -1 or at a stale earlier value; only an exact echo
         // counts as success.
-        if (response == (int) (byte) command)
+        if (response == (byte) command)
           return;
       }
       while (retries++ < 3);
@@ -467,7 +467,7 @@ namespace Gardezo.IqaCore {
             {
               // InvalidOperationException from the queue is ignored, so a queue that can't accept
               // the message doesn't break alarm handling.
-              this.m_iqa.MessageQueue.QueueApplicationMessage((IMessage) this.m_info);
+              this.m_iqa.MessageQueue.QueueApplicationMessage(this.m_info);
             }
             catch (InvalidOperationException)
             {
@@ -476,7 +476,7 @@ namespace Gardezo.IqaCore {
         }
         catch (ConnectionException ex)
         {
-          this.m_iqa.Logger.LogError("[Ranger] RTF Connection Exception", (Exception) ex);
+          this.m_iqa.Logger.LogError("[Ranger] RTF Connection Exception", ex);
         }
       }
       else
@@ -551,7 +551,7 @@ namespace Gardezo.IqaCore {
         // XOR marks the changed bits: old 0b0001 and new 0b1001 give 0b1000, so only Temperature
         // is updated.
         long num = (long) alarmFlags ^ (long) oldInfo.AlarmFlags;
-        Dictionary<RangerAlarmId, Alarm> alarms1 = new Dictionary<RangerAlarmId, Alarm>((IDictionary<RangerAlarmId, Alarm>) oldInfo.Alarms);
+        Dictionary<RangerAlarmId, Alarm> alarms1 = new Dictionary<RangerAlarmId, Alarm>(oldInfo.Alarms);
         bool flag = false;
         // Bits 1, 2, 4 and 8 are tested by value and must match the RangerAlarmId values used in
         // each branch.
@@ -595,7 +595,7 @@ namespace Gardezo.IqaCore {
             alarms1.Remove(RangerAlarmId.Temperature);
         }
         this.m_info.AlarmFlags = alarmFlags;
-        this.m_info.Alarms = new ReadOnlyDictionary<RangerAlarmId, Alarm>((IDictionary<RangerAlarmId, Alarm>) alarms1);
+        this.m_info.Alarms = new ReadOnlyDictionary<RangerAlarmId, Alarm>(alarms1);
         this.m_info.AlarmsChanged = flag;
       }
     }
@@ -614,18 +614,18 @@ namespace Gardezo.IqaCore {
       if (!this.IsOpened)
         throw new InvalidOperationException("RTF must be opened to set the calibration data.");
       if (this.SerialNumber != rtfSerialNumber)
-        throw new InvalidOperationException(string.Format("Connected RTF serial number ({0}) does not match {1}.", (object) this.SerialNumber, (object) rtfSerialNumber));
+        throw new InvalidOperationException(string.Format("Connected RTF serial number ({0}) does not match {1}.", this.SerialNumber, rtfSerialNumber));
       if (this.Calibration.CalDate > calDate)
-        this.m_iqa.Logger.LogDebug(string.Format("RTF {0} - New calibration date ({1}) is older than existing date ({2})", (object) this.m_rtf.SerialNumber, (object) calDate, (object) this.Calibration.CalDate));
+        this.m_iqa.Logger.LogDebug(string.Format("RTF {0} - New calibration date ({1}) is older than existing date ({2})", this.m_rtf.SerialNumber, calDate, this.Calibration.CalDate));
       if (this.Calibration.DueDate > calDueDate)
-        this.m_iqa.Logger.LogDebug(string.Format("RTF {0} - New calibration due date ({1}) is older than existing due date ({2})", (object) this.m_rtf.SerialNumber, (object) calDueDate, (object) this.Calibration.DueDate));
+        this.m_iqa.Logger.LogDebug(string.Format("RTF {0} - New calibration due date ({1}) is older than existing due date ({2})", this.m_rtf.SerialNumber, calDueDate, this.Calibration.DueDate));
       this.m_updatingCalibration = true;
       this.Calibration.CalDate = calDate;
       this.Calibration.DueDate = calDueDate;
       // Saves a local copy under the serial number before storing to the fixture.
       this.Calibration.Save(this.AceFilename);
       this.Calibration.Store();
-      this.m_iqa.Logger.LogDebug(string.Format("RTF {0} - New calibration date saved {1}", (object) this.m_rtf.SerialNumber, (object) calDate));
+      this.m_iqa.Logger.LogDebug(string.Format("RTF {0} - New calibration date saved {1}", this.m_rtf.SerialNumber, calDate));
       return true;
     }
 
@@ -657,12 +657,12 @@ namespace Gardezo.IqaCore {
     {
       if (exception != null)
         this.m_iqa.Logger.LogError("RTF Calibration Verify Exception.", exception);
-      this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Verify Complete. Success: {0}", (object) result));
+      this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Verify Complete. Success: {0}", result));
       // Verify results are only passed on when this class started the verify after its own date
       // update.
       if (!this.m_verifyingCalibration)
         return;
-      this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Update Complete. Success: {0}", (object) result));
+      this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Update Complete. Success: {0}", result));
       this.m_updatingCalibration = false;
       this.m_verifyingCalibration = false;
       Ranger.RTFCalibrationUpdatedHandler calibrationUpdated = this.RTFCalibrationUpdated;
@@ -675,7 +675,7 @@ namespace Gardezo.IqaCore {
     {
       if (exception != null)
         this.m_iqa.Logger.LogError("RTF Calibration Transfer Exception.", exception);
-      this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Transfer Complete. Mode: {0}", (object) mode));
+      this.m_iqa.Logger.LogDebug(string.Format("RTF Calibration Transfer Complete. Mode: {0}", mode));
       // Only a VERIFY-mode transfer during an update moves on to the verify phase; other transfers
       // are only logged.
       if (!this.m_updatingCalibration || mode != RtfCore.Calibration.TransferMode.Store)
