@@ -222,7 +222,7 @@ namespace Gardezo.IqaCore
                 // An empty separator array makes Split break on whitespace, so the ports may be
                 // separated by spaces or new lines. For example, "FRONT_PORT_1 FRONT_PORT_2" gives
                 // two entries.
-                foreach (string port in snTemp.InnerText.Split((char[])new char[] { }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string port in snTemp.InnerText.Split(new char[] { }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Enum.Parse matches names case-sensitively and throws on a name that is not a
                     // FrontPort member.
