@@ -301,7 +301,7 @@ public class Client
             CheckForErrors();
             // The count comes from the device as a single byte (0 to 255). It is checked only
             // after the array has been allocated.
-            float[]? retVal = new float[((byte)this._Core.ReadByte())];
+            float[]? retVal = new float[this._Core.ReadByte()];
             if (retVal.Length > 5)
             {
                 throw new Exception(string.Format("Received array length of {0} for retVal exceeds maximum size of 5", (retVal.Length)));
