@@ -239,8 +239,8 @@ namespace Gardezo.IqaCore.Sweeping
                     // receive settle delay, and every other sweep uses the general one.
                     sweep.SettleDelay = 
                         m_sweep is RxSweep ? 
-                        (uint) m_iqa.Configuration.Sweep.SettleDelayRx_ms : 
-                        (uint) m_iqa.Configuration.Sweep.SettleDelay_ms;
+                        m_iqa.Configuration.Sweep.SettleDelayRx_ms : 
+                        m_iqa.Configuration.Sweep.SettleDelay_ms;
 
                     DtpSweep dtpSweep = m_sweep as DtpSweep;
 
