@@ -289,7 +289,7 @@ public class Synth
 
     private int RemainingLockWait_ms(int start)
     {
-        return Math.Max(0, (int)(m_iqa.Configuration.Synth.LockTimeout_ms - (Environment.TickCount - start)));
+        return Math.Max(0, m_iqa.Configuration.Synth.LockTimeout_ms - (Environment.TickCount - start));
     }
 
     private void OnL0CoreMessage(IMessage o)
