@@ -302,7 +302,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 
 		public ushort ReadUInt16() { return (ushort)((m_read[m_readPos++] << 8) | (m_read[m_readPos++] << 0)); }
 
-		public int ReadInt32() { return (int)((m_read[m_readPos++] << 24) | (m_read[m_readPos++] << 16) | (m_read[m_readPos++] << 8) | (m_read[m_readPos++] << 0)); }
+		public int ReadInt32() { return (m_read[m_readPos++] << 24) | (m_read[m_readPos++] << 16) | (m_read[m_readPos++] << 8) | (m_read[m_readPos++] << 0); }
 
 		public uint ReadUInt32() { return (uint)((m_read[m_readPos++] << 24) | (m_read[m_readPos++] << 16) | (m_read[m_readPos++] << 8) | (m_read[m_readPos++] << 0)); }
 
