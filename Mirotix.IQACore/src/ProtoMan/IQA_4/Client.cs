@@ -128,7 +128,7 @@ namespace ProtoMan.IQA_4 {
 					throw new Exception(string.Format("Sent string length of {0} for pnum exceeds maximum size of 16", pnume.Length));
 				}
 				for (int aa = 0; aa < pnume.Length; ++aa) {
-					_Core.WriteByte((byte)pnume[aa]);
+					_Core.WriteByte(pnume[aa]);
 				}
 				// Zero terminator; at most 16 characters plus this byte are sent.
 				_Core.WriteByte(0);
@@ -166,7 +166,7 @@ namespace ProtoMan.IQA_4 {
 				_ResponseID = 10;
 				_Core.WriteMessageBegin((byte)10);
 				_Core.WriteBool(on);
-				_Core.WriteUInt16((ushort)interval);
+				_Core.WriteUInt16(interval);
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
 				CheckForErrors();
@@ -230,7 +230,7 @@ namespace ProtoMan.IQA_4 {
 				for (int aa = 0; aa < factor.Length; ++aa) {
 					// Floats use the host's byte order from BitConverter, while integers are
 					// written big-endian.
-					_Core.WriteSingle((float)factor[aa]);
+					_Core.WriteSingle(factor[aa]);
 				}
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
@@ -253,7 +253,7 @@ namespace ProtoMan.IQA_4 {
 					throw new Exception(string.Format("Received array length of {0} for retVal exceeds maximum size of 5", vals.Length));
 				}
 				for (int vals_i = 0; vals_i < vals.Length; ++vals_i) {
-					vals[vals_i] = (float)_Core.ReadSingle();
+					vals[vals_i] = _Core.ReadSingle();
 				}
 				return vals;
 			}
@@ -276,7 +276,7 @@ namespace ProtoMan.IQA_4 {
 				_ResponseID = 9;
 				_Core.WriteMessageBegin((byte)9);
 				_Core.WriteByte((byte)device);
-				_Core.WriteUInt16((ushort)value);
+				_Core.WriteUInt16(value);
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
 				CheckForErrors();
@@ -300,7 +300,7 @@ namespace ProtoMan.IQA_4 {
 				_ResponseID = 12;
 				_Core.WriteMessageBegin((byte)12);
 				_Core.WriteByte((byte)device);
-				_Core.WriteUInt64((ulong)freq);
+				_Core.WriteUInt64(freq);
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
 				CheckForErrors();
@@ -312,7 +312,7 @@ namespace ProtoMan.IQA_4 {
 				_ResponseID = 13;
 				_Core.WriteMessageBegin((byte)13);
 				_Core.WriteByte((byte)device);
-				_Core.WriteUInt32((uint)fstep);
+				_Core.WriteUInt32(fstep);
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
 				CheckForErrors();
@@ -336,7 +336,7 @@ namespace ProtoMan.IQA_4 {
 				_ResponseID = 5;
 				_Core.WriteMessageBegin((byte)5);
 				_Core.WriteByte((byte)device);
-				_Core.WriteByte((byte)reg);
+				_Core.WriteByte(reg);
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
 				CheckForErrors();
@@ -359,7 +359,7 @@ namespace ProtoMan.IQA_4 {
 				CheckForErrors();
 				_ResponseID = 15;
 				_Core.WriteMessageBegin((byte)15);
-				_Core.WriteByte((byte)att);
+				_Core.WriteByte(att);
 				_Core.WriteMessageEnd();
 				_Event.WaitOne();
 				CheckForErrors();
