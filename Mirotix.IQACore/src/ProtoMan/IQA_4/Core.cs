@@ -142,7 +142,7 @@ namespace ProtoMan.IQA_4 {
 			m_write[m_writePos++] = (byte)(b ? 1 : 0);
 		}
 		public void WriteByte(byte b) {
-			m_write[m_writePos++] = (byte)b;
+			m_write[m_writePos++] = b;
 		}
 		public void WriteSByte(sbyte sb) {
 			m_write[m_writePos++] = (byte)sb;
@@ -238,7 +238,7 @@ namespace ProtoMan.IQA_4 {
 			return ui16;
 		}
 		public int ReadInt32() {
-			int i32 = (int)(m_read[m_readPos++] << 24 |
+			int i32 = (m_read[m_readPos++] << 24 |
 							m_read[m_readPos++] << 16 |
 							m_read[m_readPos++] << 8 |
 							m_read[m_readPos++]);
