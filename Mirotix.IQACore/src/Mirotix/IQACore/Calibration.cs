@@ -276,28 +276,28 @@ namespace Mirotix.IQACore {
             XmlDocument document = new XmlDocument();
             document.AppendChild(document.CreateXmlDeclaration("1.0", null, null));
 
-            XmlElement el_calibration = (XmlElement)document.CreateElement("Calibration");
+            XmlElement el_calibration = document.CreateElement("Calibration");
             document.AppendChild(el_calibration);
 
             if (version == 3) {
-                XmlElement el = (XmlElement)document.CreateElement("Version");
+                XmlElement el = document.CreateElement("Version");
                 // This writes the Version field and not the version argument, unlike the version 2
                 // branch.
                 el.InnerText = Convert.ToString(Version);
                 el_calibration.AppendChild(el);
 
-                el = (XmlElement)document.CreateElement("CalDate");
+                el = document.CreateElement("CalDate");
                 // CalDate is always stamped with the time of writing, not with the CalDate field.
                 el.InnerText = DateTime.Now.ToUniversalTime().ToString("u");
                 el_calibration.AppendChild(el);
 
-                el = (XmlElement)document.CreateElement("DueDate");
+                el = document.CreateElement("DueDate");
                 // Stored in UTC with the "u" format. Read converts it back to local time.
                 el.InnerText = this.DueDate.ToUniversalTime().ToString("u");
                 el_calibration.AppendChild(el);
 
                 if (Offset_dB != null) {
-                    el = (XmlElement)document.CreateElement("Offset_dB");
+                    el = document.CreateElement("Offset_dB");
                     el.InnerText = Convert.ToString(Offset_dB, CultureInfo.InvariantCulture);
                     el_calibration.AppendChild(el);
                 }
@@ -305,17 +305,17 @@ namespace Mirotix.IQACore {
                 // Each port is written with all of its transmitters and its receiver. Read expects
                 // this same Port, Transmitter and Receiver layout.
                 foreach (FrontPort port in Port.Keys) {
-                    XmlElement p = (XmlElement)document.CreateElement("Port");
+                    XmlElement p = document.CreateElement("Port");
                     p.SetAttribute("ID", port.ToString());
 
                     foreach (TransmitterID id in Port[port].Tx.Keys) {
-                        XmlElement el_tx = (XmlElement)document.CreateElement("Transmitter");
+                        XmlElement el_tx = document.CreateElement("Transmitter");
                         el_tx.SetAttribute("ID", id.ToString());
                         XmlUtilities.Serialise(Port[port].Tx[id], el_tx);
                         p.AppendChild(el_tx);
                     }
                     
-                    XmlElement el_rx = (XmlElement)document.CreateElement("Receiver");
+                    XmlElement el_rx = document.CreateElement("Receiver");
                     XmlUtilities.Serialise(Port[port].Rx, el_rx);
                     p.AppendChild(el_rx);
 
@@ -326,32 +326,32 @@ namespace Mirotix.IQACore {
                 // wrapper. The configuration must contain RF1.
                 if (Port.Count > 1) { throw new ArgumentException("Cannot save a calibration file with more than one port in the v2 Cal file format"); }
 
-                XmlElement el = (XmlElement)document.CreateElement("Version");
+                XmlElement el = document.CreateElement("Version");
                 el.InnerText = Convert.ToString(version);
                 el_calibration.AppendChild(el);
 
-                el = (XmlElement)document.CreateElement("CalDate");
+                el = document.CreateElement("CalDate");
                 el.InnerText = DateTime.Now.ToUniversalTime().ToString("u");
                 el_calibration.AppendChild(el);
 
-                el = (XmlElement)document.CreateElement("DueDate");
+                el = document.CreateElement("DueDate");
                 el.InnerText = this.DueDate.ToUniversalTime().ToString("u");
                 el_calibration.AppendChild(el);
 
                 if (Offset_dB != null) {
-                    el = (XmlElement)document.CreateElement("Offset_dB");
+                    el = document.CreateElement("Offset_dB");
                     el.InnerText = Convert.ToString(Offset_dB, CultureInfo.InvariantCulture);
                     el_calibration.AppendChild(el);
                 }
 
                 foreach (TransmitterID id in Port[FrontPort.Port1].Tx.Keys) {
-                    XmlElement el_tx = (XmlElement)document.CreateElement("Transmitter");
+                    XmlElement el_tx = document.CreateElement("Transmitter");
                     el_tx.SetAttribute("ID", id.ToString());
                     XmlUtilities.Serialise(Port[FrontPort.Port1].Tx[id], el_tx);
                     el_calibration.AppendChild(el_tx);
                 }
 
-                XmlElement el_rx = (XmlElement)document.CreateElement("Receiver");
+                XmlElement el_rx = document.CreateElement("Receiver");
                 XmlUtilities.Serialise(Port[FrontPort.Port1].Rx, el_rx);
                 el_calibration.AppendChild(el_rx);
             }
