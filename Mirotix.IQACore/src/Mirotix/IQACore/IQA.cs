@@ -263,7 +263,7 @@ namespace Mirotix.IQACore
                     // A repeat of the held exception is marked handled instead of replacing it.
                     // Replacing it would drop the handled state and re-raise the same fault over
                     // and over.
-                    if (firmwareException.Equals((object)m_exception))
+                    if (firmwareException.Equals(m_exception))
 					{
 						// mark this exception as handled and do not resave in order to retain
 						// the handle/unhandle flags and avoid spurious repeated exceptions
