@@ -113,7 +113,7 @@ namespace Mirotix.IQALogger
         {
             // The full exception text, including its stack trace, goes to the "Core Errors"
             // category. No timestamp is taken from the exception.
-            this.m_messagesLog.Append("Core Errors", (Object)exception.ToString());
+            this.m_messagesLog.Append("Core Errors", exception.ToString());
         }
 
         private void OnCommandInfo(IQA iqa, CommandInfo info)
@@ -180,7 +180,7 @@ namespace Mirotix.IQALogger
                  // The data logs form a flat array with five slots per transmitter. For example,
                  // transmitter index 1 with FET 2 uses slot 1*5+2 = 7. Two transmitters need ten
                  // entries.
-                 m_hpaDataLog[i * 5 + j].TimeStampedAppend(info.TimeStamp, (double)(info.FET[(FETID)j].VGS_mV / 1000.0),
+                 m_hpaDataLog[i * 5 + j].TimeStampedAppend(info.TimeStamp, info.FET[(FETID)j].VGS_mV / 1000.0,
                                                          info.FET[(FETID)j].IDS1_mA,
                                                          info.FET[(FETID)j].IDS2_mA);
             }
