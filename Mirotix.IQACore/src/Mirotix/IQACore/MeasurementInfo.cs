@@ -93,10 +93,10 @@ namespace Mirotix.IQACore
       try { m_alarmsChanged |= iqa.Receiver.LO2.AlarmsChanged; } catch { }
       // Only transmitter indices 0 and 1 are polled here, whatever the transmitter collection
       // holds.
-      try { m_alarmsChanged |= iqa.Transmitter[(TransmitterID)0].AlarmsChanged; } catch { }
-      try { m_alarmsChanged |= iqa.Transmitter[(TransmitterID)1].AlarmsChanged; } catch { }
-      try { m_alarmsChanged |= iqa.Transmitter[(TransmitterID)0].Synth.AlarmsChanged; } catch { }
-      try { m_alarmsChanged |= iqa.Transmitter[(TransmitterID)1].Synth.AlarmsChanged; } catch { }
+      try { m_alarmsChanged |= iqa.Transmitter[TransmitterID.Tx1].AlarmsChanged; } catch { }
+      try { m_alarmsChanged |= iqa.Transmitter[TransmitterID.Tx2].AlarmsChanged; } catch { }
+      try { m_alarmsChanged |= iqa.Transmitter[TransmitterID.Tx1].Synth.AlarmsChanged; } catch { }
+      try { m_alarmsChanged |= iqa.Transmitter[TransmitterID.Tx2].Synth.AlarmsChanged; } catch { }
 
       // Counts add up across sources, and a source that throws adds nothing, so the total can
       // undercount.
@@ -104,10 +104,10 @@ namespace Mirotix.IQACore
       try { m_alarmsCount += iqa.Receiver.Alarms.Count; } catch { }
       try { m_alarmsCount += iqa.Receiver.LO1.Alarms.Count; } catch { }
       try { m_alarmsCount += iqa.Receiver.LO2.Alarms.Count; } catch { }
-      try { m_alarmsCount += iqa.Transmitter[(TransmitterID)0].Alarms.Count; } catch { }
-      try { m_alarmsCount += iqa.Transmitter[(TransmitterID)1].Alarms.Count; } catch { }
-      try { m_alarmsCount += iqa.Transmitter[(TransmitterID)0].Synth.Alarms.Count; } catch { }
-      try { m_alarmsCount += iqa.Transmitter[(TransmitterID)1].Synth.Alarms.Count; } catch { }
+      try { m_alarmsCount += iqa.Transmitter[TransmitterID.Tx1].Alarms.Count; } catch { }
+      try { m_alarmsCount += iqa.Transmitter[TransmitterID.Tx2].Alarms.Count; } catch { }
+      try { m_alarmsCount += iqa.Transmitter[TransmitterID.Tx1].Synth.Alarms.Count; } catch { }
+      try { m_alarmsCount += iqa.Transmitter[TransmitterID.Tx2].Synth.Alarms.Count; } catch { }
 
     }
 
