@@ -496,7 +496,7 @@ namespace Gardezo.IqaCore {
         {
           Transmitter transmitter = this.m_iqa.Transmitter[key];
           // RF counts as on if any transmitter has a tone or reads more than 100 mV raw.
-          if (transmitter.ToneOn || transmitter.RawPower_mV > 100.0)
+          if (transmitter.ToneOn || transmitter.RawPower_mV > RF_LED_LEVEL)
           {
             flag = true;
             break;
