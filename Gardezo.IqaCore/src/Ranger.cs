@@ -491,23 +491,23 @@ namespace Gardezo.IqaCore {
     {
       try
       {
-        bool flag = false;
+        bool isRfOn = false;
         foreach (TransmitterID key in Enum.GetValues(typeof (TransmitterID)))
         {
           Transmitter transmitter = this.m_iqa.Transmitter[key];
           // RF counts as on if any transmitter has a tone or reads more than 100 mV raw.
           if (transmitter.ToneOn || transmitter.RawPower_mV > RF_LED_LEVEL)
           {
-            flag = true;
+            isRfOn = true;
             break;
           }
         }
         // The indicator is written only on a change and only while open. If the RTF is not open,
         // m_rfOn stays stale and the write is retried on a later message.
-        if (this.m_rfOn == flag || !this.IsOpened)
+        if (this.m_rfOn == isRfOn || !this.IsOpened)
           return;
-        this.m_rfOn = flag;
-        this.m_rtf.RFIndicatorOn = flag;
+        this.m_rfOn = isRfOn;
+        this.m_rtf.RFIndicatorOn = isRfOn;
       }
       catch (Exception ex)
       {
