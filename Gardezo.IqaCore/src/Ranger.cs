@@ -550,12 +550,12 @@ namespace Gardezo.IqaCore {
       {
         // XOR marks the changed bits: old 0b0001 and new 0b1001 give 0b1000, so only Temperature
         // is updated.
-        long num = (long) alarmFlags ^ (long) oldInfo.AlarmFlags;
+        long changedBits = (long) alarmFlags ^ (long) oldInfo.AlarmFlags;
         Dictionary<RangerAlarmId, Alarm> alarms1 = new Dictionary<RangerAlarmId, Alarm>(oldInfo.Alarms);
         bool flag = false;
         // Bits 1, 2, 4 and 8 are tested by value and must match the RangerAlarmId values used in
         // each branch.
-        if ((num & 1L) != 0L)
+        if ((changedBits & 1L) != 0L)
         {
           flag = true;
           if ((alarmFlags & RangerAlarmId.Iqa12vLow) != RangerAlarmId.None)
@@ -563,7 +563,7 @@ namespace Gardezo.IqaCore {
           else
             alarms1.Remove(RangerAlarmId.Iqa12vLow);
         }
-        if ((num & 2L) != 0L)
+        if ((changedBits & 2L) != 0L)
         {
           flag = true;
           if ((alarmFlags & RangerAlarmId.Iqa12vHigh) != RangerAlarmId.None)
@@ -571,7 +571,7 @@ namespace Gardezo.IqaCore {
           else
             alarms1.Remove(RangerAlarmId.Iqa12vHigh);
         }
-        if ((num & 4L) != 0L)
+        if ((changedBits & 4L) != 0L)
         {
           flag = true;
           if ((alarmFlags & RangerAlarmId.SwitchFail) != RangerAlarmId.None)
@@ -579,7 +579,7 @@ namespace Gardezo.IqaCore {
           else
             alarms1.Remove(RangerAlarmId.SwitchFail);
         }
-        if ((num & 8L) != 0L)
+        if ((changedBits & 8L) != 0L)
         {
           flag = true;
           if ((alarmFlags & RangerAlarmId.Temperature) != RangerAlarmId.None)
