@@ -534,7 +534,7 @@ namespace Gardezo.IqaCore {
     private void ProcessAlarms(RangerInfo oldInfo)
     {
       IqaConfiguration.RTFAlarmData alarms = ((Dictionary<string, IqaConfiguration.RTFData>) this.m_iqa.Configuration.RTF)[this.m_rtf.Model].Alarms;
-      // On the first poll the baseline is an empty info, so every active flag counts as new.
+      // On the first poll the baseline is an empty info, so every active alarmsChanged counts as new.
       if (oldInfo == null)
         oldInfo = new RangerInfo();
       RangerAlarmId alarmFlags = this.m_info.AlarmFlags;
@@ -552,12 +552,12 @@ namespace Gardezo.IqaCore {
         // is updated.
         long changedBits = (long) alarmFlags ^ (long) oldInfo.AlarmFlags;
         Dictionary<RangerAlarmId, Alarm> alarms1 = new Dictionary<RangerAlarmId, Alarm>(oldInfo.Alarms);
-        bool flag = false;
+        bool alarmsChanged = false;
         // Bits 1, 2, 4 and 8 are tested by value and must match the RangerAlarmId values used in
         // each branch.
         if ((changedBits & 1L) != 0L)
         {
-          flag = true;
+          alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.Iqa12vLow) != RangerAlarmId.None)
             alarms1.Add(RangerAlarmId.Iqa12vLow, Alarm.Null);
           else
@@ -565,7 +565,7 @@ namespace Gardezo.IqaCore {
         }
         if ((changedBits & 2L) != 0L)
         {
-          flag = true;
+          alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.Iqa12vHigh) != RangerAlarmId.None)
             alarms1.Add(RangerAlarmId.Iqa12vHigh, Alarm.Null);
           else
@@ -573,7 +573,7 @@ namespace Gardezo.IqaCore {
         }
         if ((changedBits & 4L) != 0L)
         {
-          flag = true;
+          alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.SwitchFail) != RangerAlarmId.None)
             alarms1.Add(RangerAlarmId.SwitchFail, Alarm.Null);
           else
@@ -581,7 +581,7 @@ namespace Gardezo.IqaCore {
         }
         if ((changedBits & 8L) != 0L)
         {
-          flag = true;
+          alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.Temperature) != RangerAlarmId.None)
           {
             double? nullable1 = new double?();
@@ -596,7 +596,7 @@ namespace Gardezo.IqaCore {
         }
         this.m_info.AlarmFlags = alarmFlags;
         this.m_info.Alarms = new ReadOnlyDictionary<RangerAlarmId, Alarm>(alarms1);
-        this.m_info.AlarmsChanged = flag;
+        this.m_info.AlarmsChanged = alarmsChanged;
       }
     }
 
