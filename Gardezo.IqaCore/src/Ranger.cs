@@ -551,7 +551,7 @@ namespace Gardezo.IqaCore {
         // XOR marks the changed bits: old 0b0001 and new 0b1001 give 0b1000, so only Temperature
         // is updated.
         long changedBits = (long) alarmFlags ^ (long) oldInfo.AlarmFlags;
-        Dictionary<RangerAlarmId, Alarm> alarms1 = new Dictionary<RangerAlarmId, Alarm>(oldInfo.Alarms);
+        Dictionary<RangerAlarmId, Alarm> newAlarms = new Dictionary<RangerAlarmId, Alarm>(oldInfo.Alarms);
         bool alarmsChanged = false;
         // Bits 1, 2, 4 and 8 are tested by value and must match the RangerAlarmId values used in
         // each branch.
@@ -559,25 +559,25 @@ namespace Gardezo.IqaCore {
         {
           alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.Iqa12vLow) != RangerAlarmId.None)
-            alarms1.Add(RangerAlarmId.Iqa12vLow, Alarm.Null);
+            newAlarms.Add(RangerAlarmId.Iqa12vLow, Alarm.Null);
           else
-            alarms1.Remove(RangerAlarmId.Iqa12vLow);
+            newAlarms.Remove(RangerAlarmId.Iqa12vLow);
         }
         if ((changedBits & 2L) != 0L)
         {
           alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.Iqa12vHigh) != RangerAlarmId.None)
-            alarms1.Add(RangerAlarmId.Iqa12vHigh, Alarm.Null);
+            newAlarms.Add(RangerAlarmId.Iqa12vHigh, Alarm.Null);
           else
-            alarms1.Remove(RangerAlarmId.Iqa12vHigh);
+            newAlarms.Remove(RangerAlarmId.Iqa12vHigh);
         }
         if ((changedBits & 4L) != 0L)
         {
           alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.SwitchFail) != RangerAlarmId.None)
-            alarms1.Add(RangerAlarmId.SwitchFail, Alarm.Null);
+            newAlarms.Add(RangerAlarmId.SwitchFail, Alarm.Null);
           else
-            alarms1.Remove(RangerAlarmId.SwitchFail);
+            newAlarms.Remove(RangerAlarmId.SwitchFail);
         }
         if ((changedBits & 8L) != 0L)
         {
@@ -589,13 +589,13 @@ namespace Gardezo.IqaCore {
             double? nullable3 = new double?(this.m_info.Temperature_degC);
             // The alarm records no lower limit, the configured maximum as the upper limit, and the
             // measured temperature.
-            alarms1.Add(RangerAlarmId.Temperature, new Alarm(nullable1, nullable2, nullable3));
+            newAlarms.Add(RangerAlarmId.Temperature, new Alarm(nullable1, nullable2, nullable3));
           }
           else
-            alarms1.Remove(RangerAlarmId.Temperature);
+            newAlarms.Remove(RangerAlarmId.Temperature);
         }
         this.m_info.AlarmFlags = alarmFlags;
-        this.m_info.Alarms = new ReadOnlyDictionary<RangerAlarmId, Alarm>(alarms1);
+        this.m_info.Alarms = new ReadOnlyDictionary<RangerAlarmId, Alarm>(newAlarms);
         this.m_info.AlarmsChanged = alarmsChanged;
       }
     }
