@@ -584,12 +584,9 @@ namespace Gardezo.IqaCore {
           alarmsChanged = true;
           if ((alarmFlags & RangerAlarmId.Temperature) != RangerAlarmId.None)
           {
-            double? nullable1 = new double?();
-            double? nullable2 = new double?(alarms.MaxTemperature_degC);
-            double? nullable3 = new double?(this.m_info.Temperature_degC);
             // The alarm records no lower limit, the configured maximum as the upper limit, and the
             // measured temperature.
-            newAlarms.Add(RangerAlarmId.Temperature, new Alarm(nullable1, nullable2, nullable3));
+            newAlarms.Add(RangerAlarmId.Temperature, new Alarm(null, alarms.MaxTemperature_degC, this.m_info.Temperature_degC));
           }
           else
             newAlarms.Remove(RangerAlarmId.Temperature);
