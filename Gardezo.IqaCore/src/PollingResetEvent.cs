@@ -48,10 +48,10 @@ namespace Gardezo.IqaCore {
         return;
       // The remaining delay counts from Reset, not from the wake-up: with time_ms 500 and 320 ms
       // already gone since Reset, it sleeps 180 ms more.
-      int num = time_ms - (Environment.TickCount - this.m_ticks);
-      if (num <= 0)
+      int remaining_ms = time_ms - (Environment.TickCount - this.m_ticks);
+      if (remaining_ms <= 0)
         return;
-      Thread.Sleep(num);
+      Thread.Sleep(remaining_ms);
     }
 
     private void OnL1CoreMessage(IMessage o)
