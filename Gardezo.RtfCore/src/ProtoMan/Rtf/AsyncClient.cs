@@ -151,8 +151,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					CheckForErrors();
 					// The payload is read only after CheckForErrors, since a Status or mismatched
 					// reply leaves other bytes in the message.
-					var result = new Info().Read(_Core);
-					return result;
+					return new Info().Read(_Core);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -213,8 +212,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					if (i == tmp.Length)
 					{	throw new Exception("Received string length for retVal exceeds maximum size of 15");
 					}
-					var ret = System.Text.Encoding.ASCII.GetString(tmp, 0, i);
-					return ret;
+					return System.Text.Encoding.ASCII.GetString(tmp, 0, i);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -271,8 +269,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					if (i == tmp.Length)
 					{	throw new Exception("Received string length for retVal exceeds maximum size of 5");
 					}
-					var ret = System.Text.Encoding.ASCII.GetString(tmp, 0, i);
-					return ret;
+					return System.Text.Encoding.ASCII.GetString(tmp, 0, i);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -329,8 +326,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					if (i == tmp.Length)
 					{	throw new Exception("Received string length for retVal exceeds maximum size of 12");
 					}
-					var ret = System.Text.Encoding.ASCII.GetString(tmp, 0, i);
-					return ret;
+					return System.Text.Encoding.ASCII.GetString(tmp, 0, i);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -368,8 +364,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var result = new CalData().Read(_Core);
-					return result;
+					return new CalData().Read(_Core);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -407,8 +402,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var ret = _Core.ReadBool();
-					return ret;
+					return _Core.ReadBool();
 				}
 				finally
 				{	_Semaphore.Release();
@@ -429,8 +423,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var ret = _Core.ReadUInt32();
-					return ret;
+					return _Core.ReadUInt32();
 				}
 				finally
 				{	_Semaphore.Release();
@@ -452,8 +445,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var result = new FileData().Read(_Core);
-					return result;
+					return new FileData().Read(_Core);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -491,8 +483,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var ret = _Core.ReadBool();
-					return ret;
+					return _Core.ReadBool();
 				}
 				finally
 				{	_Semaphore.Release();
@@ -514,8 +505,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var ret = new SynthInfo().Read(_Core);
-					return ret;
+					return new SynthInfo().Read(_Core);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -640,8 +630,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var ret = new RxInfo().Read(_Core);
-					return ret;
+					return new RxInfo().Read(_Core);
 				}
 				finally
 				{	_Semaphore.Release();
@@ -660,8 +649,7 @@ namespace Gardezo.RtfCore.Protoman.Rtf
 					_Core.WriteMessageEnd();
 					await _ResponseReceived.Task.ConfigureAwait(false);
 					CheckForErrors();
-					var ret = new SwitchState().Read(_Core);
-					return ret;
+					return new SwitchState().Read(_Core);
 				}
 				finally
 				{	_Semaphore.Release();
