@@ -92,8 +92,7 @@ namespace ProtoMan.IQA_4 {
 			m_link.Accept();
 			if (m_link.IsOpen()) {
 				string msg = string.Format("{0};{1};{2}", versionInfo.ProtocolName, versionInfo.ProtocolVersion, versionInfo.SoftwareVersion);
-				byte[] msgb = Encoding.ASCII.GetBytes(msg);
-				m_link.SendMessage(msgb);
+				m_link.SendMessage(Encoding.ASCII.GetBytes(msg));
 				m_state = State.ESTABLISHED;
 			}
 		}
