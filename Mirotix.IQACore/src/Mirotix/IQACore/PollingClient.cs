@@ -192,21 +192,21 @@ namespace Mirotix.IQACore
 		/// </summary>
 		static void RearrangeFETs( ref Dictionary<FETID, FETInfo> fets )
 		{
-			ushort ids1b = fets[FETID.AmpB].IDS2_mA;
-			ushort ids1c = fets[FETID.AmpC].IDS2_mA;
-			ushort ids2c = fets[FETID.AmpD].IDS2_mA;
-			ushort ids2e = fets[FETID.AmpE].IDS2_mA;
+			ushort ampB_ids2 = fets[FETID.AmpB].IDS2_mA;
+			ushort ampC_ids2 = fets[FETID.AmpC].IDS2_mA;
+			ushort ampD_ids2 = fets[FETID.AmpD].IDS2_mA;
+			ushort ampE_ids2 = fets[FETID.AmpE].IDS2_mA;
 			foreach ( FETID i in fets.Keys )
 			{
 				switch ( i )
 				{
 				case FETID.AmpB:
-					fets[i].IDS2_mA = ids1c;
-					fets[i].IDS1_mA = ids1b;
+					fets[i].IDS2_mA = ampC_ids2;
+					fets[i].IDS1_mA = ampB_ids2;
 					break;
 				case FETID.AmpC:
-					fets[i].IDS2_mA = ids2e;
-					fets[i].IDS1_mA = ids2c;
+					fets[i].IDS2_mA = ampE_ids2;
+					fets[i].IDS1_mA = ampD_ids2;
 					break;
 				case FETID.AmpD:
 					fets[i].IDS2_mA = 0;
