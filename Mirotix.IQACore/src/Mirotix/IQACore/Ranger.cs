@@ -506,13 +506,13 @@ namespace Mirotix.IQACore
       Configuration.RTFAlarmData alarms = m_iqa.Configuration.RTF[m_rtf.Model].Alarms;
 
       if (oldInfo == null) oldInfo = new RangerInfo();
-      RangerAlarmID a = m_info.AlarmFlags;
+      RangerAlarmID alarmFlags = m_info.AlarmFlags;
 
       // IQA Alarms
-      if (m_info.Temperature_degC > alarms.MaxTemperature_degC) { a |= RangerAlarmID.Temperature; }
+      if (m_info.Temperature_degC > alarms.MaxTemperature_degC) { alarmFlags |= RangerAlarmID.Temperature; }
 
       // Quickly return if no alarms have changed
-      if (a == oldInfo.AlarmFlags)
+      if (alarmFlags == oldInfo.AlarmFlags)
       {
         // Reuses the previous dictionary when nothing changed, so Alarm objects keep their
         // identity across polls.
@@ -523,7 +523,7 @@ namespace Mirotix.IQACore
       }
 
       // Some alarm bits are different, so calculate which alarms have changed
-      long changedBits = (long)a ^ (long)oldInfo.AlarmFlags;
+      long changedBits = (long)alarmFlags ^ (long)oldInfo.AlarmFlags;
 
       // Start creating new alarms based on the old alarms
       Dictionary<RangerAlarmID, Alarm> di = new Dictionary<RangerAlarmID, Alarm>(oldInfo.Alarms);
@@ -531,15 +531,15 @@ namespace Mirotix.IQACore
 
       // Each changed bit either adds or removes its entry; the masks 1, 2, 4 and 8 are assumed to
       // match the enum members named on each line.
-      if ((changedBits & 0x00000001) != 0) { ac = true; if ((a & RangerAlarmID.IQA12vLow)             != 0) { di.Add(RangerAlarmID.IQA12vLow,         Alarm.Null);                                                                   } else { di.Remove(RangerAlarmID.IQA12vLow); } }
-      if ((changedBits & 0x00000002) != 0) { ac = true; if ((a & RangerAlarmID.IQA12vHigh)            != 0) { di.Add(RangerAlarmID.IQA12vHigh,        Alarm.Null);                                                                   } else { di.Remove(RangerAlarmID.IQA12vHigh); } }
-      if ((changedBits & 0x00000004) != 0) { ac = true; if ((a & RangerAlarmID.SwitchFail)           != 0) { di.Add(RangerAlarmID.SwitchFail,        Alarm.Null);                                                                   } else { di.Remove(RangerAlarmID.SwitchFail); } }
+      if ((changedBits & 0x00000001) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.IQA12vLow)             != 0) { di.Add(RangerAlarmID.IQA12vLow,         Alarm.Null);                                                                   } else { di.Remove(RangerAlarmID.IQA12vLow); } }
+      if ((changedBits & 0x00000002) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.IQA12vHigh)            != 0) { di.Add(RangerAlarmID.IQA12vHigh,        Alarm.Null);                                                                   } else { di.Remove(RangerAlarmID.IQA12vHigh); } }
+      if ((changedBits & 0x00000004) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.SwitchFail)           != 0) { di.Add(RangerAlarmID.SwitchFail,        Alarm.Null);                                                                   } else { di.Remove(RangerAlarmID.SwitchFail); } }
       // The temperature alarm records the limit and the reading at the moment it was raised, and
       // this entry is not updated while the alarm stays active.
-      if ((changedBits & 0x00000008) != 0) { ac = true; if ((a & RangerAlarmID.Temperature)          != 0) { di.Add(RangerAlarmID.Temperature,       new Alarm(null, alarms.MaxTemperature_degC, m_info.Temperature_degC));      } else { di.Remove(RangerAlarmID.Temperature); } }
+      if ((changedBits & 0x00000008) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.Temperature)          != 0) { di.Add(RangerAlarmID.Temperature,       new Alarm(null, alarms.MaxTemperature_degC, m_info.Temperature_degC));      } else { di.Remove(RangerAlarmID.Temperature); } }
 
 
-      m_info.AlarmFlags = a;
+      m_info.AlarmFlags = alarmFlags;
       m_info.Alarms = new ReadOnlyDictionary<RangerAlarmID, Alarm>(di);
       m_info.AlarmsChanged = ac;
 
