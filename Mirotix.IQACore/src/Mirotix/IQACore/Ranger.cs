@@ -527,21 +527,21 @@ namespace Mirotix.IQACore
 
       // Start creating new alarms based on the old alarms
       Dictionary<RangerAlarmID, Alarm> newAlarms = new Dictionary<RangerAlarmID, Alarm>(oldInfo.Alarms);
-      bool ac = false;
+      bool alarmsChanged = false;
 
       // Each changed bit either adds or removes its entry; the masks 1, 2, 4 and 8 are assumed to
       // match the enum members named on each line.
-      if ((changedBits & 0x00000001) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.IQA12vLow)             != 0) { newAlarms.Add(RangerAlarmID.IQA12vLow,         Alarm.Null);                                                                   } else { newAlarms.Remove(RangerAlarmID.IQA12vLow); } }
-      if ((changedBits & 0x00000002) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.IQA12vHigh)            != 0) { newAlarms.Add(RangerAlarmID.IQA12vHigh,        Alarm.Null);                                                                   } else { newAlarms.Remove(RangerAlarmID.IQA12vHigh); } }
-      if ((changedBits & 0x00000004) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.SwitchFail)           != 0) { newAlarms.Add(RangerAlarmID.SwitchFail,        Alarm.Null);                                                                   } else { newAlarms.Remove(RangerAlarmID.SwitchFail); } }
+      if ((changedBits & 0x00000001) != 0) { alarmsChanged = true; if ((alarmFlags & RangerAlarmID.IQA12vLow)             != 0) { newAlarms.Add(RangerAlarmID.IQA12vLow,         Alarm.Null);                                                                   } else { newAlarms.Remove(RangerAlarmID.IQA12vLow); } }
+      if ((changedBits & 0x00000002) != 0) { alarmsChanged = true; if ((alarmFlags & RangerAlarmID.IQA12vHigh)            != 0) { newAlarms.Add(RangerAlarmID.IQA12vHigh,        Alarm.Null);                                                                   } else { newAlarms.Remove(RangerAlarmID.IQA12vHigh); } }
+      if ((changedBits & 0x00000004) != 0) { alarmsChanged = true; if ((alarmFlags & RangerAlarmID.SwitchFail)           != 0) { newAlarms.Add(RangerAlarmID.SwitchFail,        Alarm.Null);                                                                   } else { newAlarms.Remove(RangerAlarmID.SwitchFail); } }
       // The temperature alarm records the limit and the reading at the moment it was raised, and
       // this entry is not updated while the alarm stays active.
-      if ((changedBits & 0x00000008) != 0) { ac = true; if ((alarmFlags & RangerAlarmID.Temperature)          != 0) { newAlarms.Add(RangerAlarmID.Temperature,       new Alarm(null, alarms.MaxTemperature_degC, m_info.Temperature_degC));      } else { newAlarms.Remove(RangerAlarmID.Temperature); } }
+      if ((changedBits & 0x00000008) != 0) { alarmsChanged = true; if ((alarmFlags & RangerAlarmID.Temperature)          != 0) { newAlarms.Add(RangerAlarmID.Temperature,       new Alarm(null, alarms.MaxTemperature_degC, m_info.Temperature_degC));      } else { newAlarms.Remove(RangerAlarmID.Temperature); } }
 
 
       m_info.AlarmFlags = alarmFlags;
       m_info.Alarms = new ReadOnlyDictionary<RangerAlarmID, Alarm>(newAlarms);
-      m_info.AlarmsChanged = ac;
+      m_info.AlarmsChanged = alarmsChanged;
 
 
     }
