@@ -29,7 +29,7 @@ namespace Gardezo.IqaLogger
 
         // Receiver logs
         private ILog m_receiverLog;
-        private ILog m_receiveILog;
+        private ILog m_receiverPowerLog;
 
         // Iqa logs
         private ILog m_variablesLog;
@@ -330,7 +330,7 @@ namespace Gardezo.IqaLogger
                 m_iqa.Receiver.HighBand);
 
             // 9999 stands in for a missing power reading, so the column always holds a number.
-            m_receiveILog.TimeStampedAppend(info.TimeStamp, (info.RawPower), info.Power_dBm.HasValue ? info.Power_dBm : 9999);
+            m_receiverPowerLog.TimeStampedAppend(info.TimeStamp, (info.RawPower), info.Power_dBm.HasValue ? info.Power_dBm : 9999);
 
             if (info.AlarmsChanged)
             {

@@ -60,7 +60,7 @@ namespace Mirotix.IQALogger
             m_receiverLog = m_logManager.GetLog("Receiver",
                 new[] { "Amp1ABias_V", "Amp1BBias_V", "Amp2ABias_V", "Amp2BBias_V", "AttenuatorOutValue", "AttenuatorValue", "HighBand" },
                 new[] { DataType.REAL, DataType.REAL, DataType.REAL, DataType.REAL, DataType.INTEGER });
-            m_receiveILog = m_logManager.GetLog("Receiver.Power",
+            m_receiverPowerLog = m_logManager.GetLog("Receiver.Power",
                 new[] { "RawPower", "Power_dBm" },
                 new[] { DataType.REAL });
             m_receiverAlarms = ReadOnlyDictionary<ReceiverAlarmID, Alarm>.Empty;

@@ -255,7 +255,7 @@ namespace Mirotix.IQALogger
                                             m_iqa.Receiver.HighBand);
 
 
-            m_receiveILog.TimeStampedAppend(info.TimeStamp,
+            m_receiverPowerLog.TimeStampedAppend(info.TimeStamp,
                                             info.RawPower,
                                             info.Power_dBm.HasValue ? info.Power_dBm : 9999);
             // Same rule as for the other alarm sources: only newly raised alarms are logged. The
@@ -363,7 +363,7 @@ namespace Mirotix.IQALogger
         private ILog[] m_transmitterLog;
         private ILog[] m_transmitterDebugLog;
         private ILog m_receiverLog;
-        private ILog m_receiveILog;
+        private ILog m_receiverPowerLog;
         private ILog m_variablesLog;
         private ILog m_messagesLog;
         private ILog m_commandsLog;
