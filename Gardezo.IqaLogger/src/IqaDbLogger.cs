@@ -258,7 +258,7 @@ namespace Gardezo.IqaLogger
             // divide by 19.47, then add the fixed offsets (-52.4 + 20.4 - 3.15 = -35.15). Example:
             // 1947 mV gives 50 - 35.15 = 14.85 dBm. The same formula converts the synthesizer
             // output level.
-            double preAmp_dBm = (info.PreAmpLevel_mV * 0.5) / (19.47) + -52.4 + 20.4 - 3.15;
+            double preAmp_dBm = (info.PreAmpLevel_mV * 0.5) / (Ad8312.Slope_mV_per_dB) + Ad8312.Intercept_dBm + Pad.detectors - Pad.output;
             // Two detector conversions, chosen by the configured amplifier type. For an OEM
             // amplifier the reading is scaled by 2500/1024, offset by 875, and mapped at 20 dB per
             // 1125 onto a 30 dBm base, so 358.4 mV gives 875 - 875 = 0, which is 30 dBm. Otherwise
@@ -353,7 +353,7 @@ namespace Gardezo.IqaLogger
         {
             // Same detector-to-dBm mapping as the transmitter pre-amp level: 1947 mV gives 14.85
             // dBm.
-            double outputlevel = (info.OutputLevelVoltage_mV * 0.5) / (19.47) + -52.4 + 20.4 - 3.15;
+            double outputlevel = (info.OutputLevelVoltage_mV * 0.5) / (Ad8312.Slope_mV_per_dB) + Ad8312.Intercept_dBm + Pad.detectors - Pad.output;
             m_synthLog[(int)info.ID].TimeStampedAppend(info.TimeStamp,
                 info.Frequency_kHz / 1000.0,
                 info.FreqStep_kHz,
