@@ -188,7 +188,7 @@ namespace Mirotix.IQALogger
 
             // For example, a pre-amp level of 1947 mV gives 1947*0.5/19.47 = 50. Then 50 - 52.4 +
             // 20.4 - 3.15 = 14.85 dBm.
-            double power_dBm = info.PreAmpLevel_mV * 0.5 / 19.47 + -52.4 + 20.4 - 3.15;
+            double power_dBm = info.PreAmpLevel_mV * 0.5 / 19.47 + -52.4 + PAD.detectors - PAD.output;
             // This is a linear map: 204.8 mV gives 20 dBm, and each further 819.2 mV adds 35 dB.
             // So 1024 mV gives 55 dBm.
             double rawpower_dBm = (info.RawPower_mV - 204.8) * 35 / 819.2 + 20 ;
@@ -275,7 +275,7 @@ namespace Mirotix.IQALogger
         {
             // This uses the same level-to-dBm conversion as the transmitter pre-amp. For example,
             // 1947 mV gives 14.85 dBm.
-            double power_dBm = info.OutputLevelVoltage_mV * 0.5 / 19.47 + -52.4 + 20.4 - 3.15;
+            double power_dBm = info.OutputLevelVoltage_mV * 0.5 / 19.47 + -52.4 + PAD.detectors - PAD.output;
 
             // One handler serves both transmitter synths and both receiver LOs. Each is told apart
             // only by info.ID, which picks both the log and the alarm snapshot.
