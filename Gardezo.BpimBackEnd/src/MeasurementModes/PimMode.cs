@@ -614,8 +614,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                                                     tx2Frequency_kHz,
                                                     rxRange,
                                                     rxFrequencyStep_kHz, kvp.Value.FrequencyRange_kHz);
-                                            // Every sweep is built with the same argument, 200, to
-                                            // AvoidTxCollisions.
+                                            // Every sweep is built with the same guard band,
+                                            // TX_GUARD_BAND_KHZ, to AvoidTxCollisions.
                                             sweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
 
                                             // Single-point sweeps are only kept when both tones

@@ -1286,8 +1286,7 @@ public class PimPalMode : Mode
                                            tx1Band.FrequencyRange_kHz[TransmitterID.Tx1], 
                                            configuration.ResidualPimRxStepSize_kHz,
                                            rxBand.FrequencyRange_kHz);
-            // Skips Tx points that come within 200 of the other tone, going by the call's name and
-            // argument. The unit is not shown here.
+            // Skips Tx points that come within the guard band (200 kHz) of the other tone.
             masterSweep.AvoidTxCollisions(TX_GUARD_BAND_KHZ);
             m_sweeps.Add(masterSweep);
         }

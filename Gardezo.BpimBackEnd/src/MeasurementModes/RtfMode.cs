@@ -950,8 +950,8 @@ internal class RtfMode : Mode
         double aliasLimitM = state.Rtf.RtfMaxDistance_m - state.Rtf.RtfMaxDistance_m * ALIAS_WINDOW;
         if (distanceToFaultM > aliasLimitM)
           distanceToFaultM = 0.0;
-        double fault = source.MagnitudeOfFault_logMag;
-        rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF RL Result: distance={distanceToFaultM}, magnitude={fault} ({(enhanced ? "Enhanced" : "Standard")})");
+        double faultMagnitude = source.MagnitudeOfFault_logMag;
+        rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF RL Result: distance={distanceToFaultM}, magnitude={faultMagnitude} ({(enhanced ? "Enhanced" : "Standard")})");
         Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> dictionary = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
         foreach (TransmitterID tx in Enum.GetValues(typeof (TransmitterID)))
         {
@@ -969,7 +969,7 @@ internal class RtfMode : Mode
         }
         Segment<MeasurementPoint> segment1 = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
         data.Points.Add(0, segment1);
-        data.PeakRL = new MeasurementPoint(distanceToFaultM, fault, dictionary);
+        data.PeakRL = new MeasurementPoint(distanceToFaultM, faultMagnitude, dictionary);
         if (rtfMode.m_rlResults[RtfResultsType.Enhanced] != null)
         {
           items = new List<MeasurementPoint>();
@@ -1177,8 +1177,8 @@ internal class RtfMode : Mode
           double aliasLimitM = state.Rtf.RtfMaxDistance_m - state.Rtf.RtfMaxDistance_m * ALIAS_WINDOW;
           if (distanceToFaultM > aliasLimitM)
             distanceToFaultM = 0.0;
-          double fault = estimatorResults.MagnitudeOfFault_logMag;
-          rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF DTP Result: distance={distanceToFaultM}, magnitude={fault} ({(enhanced ? "Enhanced" : "Standard")})");
+          double faultMagnitude = estimatorResults.MagnitudeOfFault_logMag;
+          rtfMode.m_instrument.InstrumentLogger?.LogInfo($"RTF DTP Result: distance={distanceToFaultM}, magnitude={faultMagnitude} ({(enhanced ? "Enhanced" : "Standard")})");
           Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> dictionary = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
           foreach (TransmitterID tx in Enum.GetValues(typeof (TransmitterID)))
           {
@@ -1186,7 +1186,7 @@ internal class RtfMode : Mode
             dictionary.Add(tx, new MeasurementPoint.MeasurementTxData(rtfMode.m_transceiver.Tx[tx].On, rtfMode.m_transceiver.Tx[tx].Frequency_kHz, dutPower_dBm, rtfMode.m_transceiver.Tx[tx].DutPowerSetpoint_dBm, rtfMode.m_transceiver.Tx[tx].Temperature_degC, rtfMode.m_transceiver.Tx[tx].PowerOk));
           }
           List<MeasurementPoint> items = new List<MeasurementPoint>();
-          MeasurementPoint peak = new MeasurementPoint(distanceToFaultM, fault, dictionary);
+          MeasurementPoint peak = new MeasurementPoint(distanceToFaultM, faultMagnitude, dictionary);
           foreach (KeyValuePair<double, double> point in rtfMode.m_pimResults[RtfResultsType.Standard].Points)
           {
             double x;
