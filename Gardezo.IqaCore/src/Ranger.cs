@@ -534,7 +534,7 @@ namespace Gardezo.IqaCore {
     private void ProcessAlarms(RangerInfo oldInfo)
     {
       IqaConfiguration.RTFAlarmData alarms = ((Dictionary<string, IqaConfiguration.RTFData>) this.m_iqa.Configuration.RTF)[this.m_rtf.Model].Alarms;
-      // On the first poll the baseline is an empty info, so every active alarmsChanged counts as new.
+      // On the first poll the baseline is an empty info, so every active flag counts as new.
       if (oldInfo == null)
         oldInfo = new RangerInfo();
       RangerAlarmId alarmFlags = this.m_info.AlarmFlags;
