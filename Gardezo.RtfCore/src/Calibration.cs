@@ -102,7 +102,7 @@ namespace Gardezo.RtfCore
 				throw new InvalidOperationException("RTF must be opened to save calibration.");
 			}
 			// save to disk
-			System.Threading.ThreadPool.QueueUserWorkItem( delegate(object b)
+			System.Threading.ThreadPool.QueueUserWorkItem( delegate(object notUsed)
 			{
 				Exception exception = null;
 				try
@@ -241,7 +241,7 @@ namespace Gardezo.RtfCore
 			{
 				throw new InvalidOperationException("RTF must be opened to load calibration.");
 			}
-			System.Threading.ThreadPool.QueueUserWorkItem(delegate(object b)
+			System.Threading.ThreadPool.QueueUserWorkItem(delegate(object notUsed)
 			{
 				Exception exception = null;
 				try
@@ -463,7 +463,7 @@ namespace Gardezo.RtfCore
 			// Reads the instrument's file into a temporary file and compares it with this
 			// instance. result stays false whenever an exception occurs, and the exception goes to
 			// VerifyComplete. The temporary file is deleted only when the comparison completes.
-			System.Threading.ThreadPool.QueueUserWorkItem(delegate (object b)
+			System.Threading.ThreadPool.QueueUserWorkItem(delegate (object notUsed)
 			{
 				Exception exception = null;
 				bool result = false;
