@@ -1586,9 +1586,9 @@ namespace Gardezo.RtfCore
                 return outVals[high];
             }
 
-            double low2 = outVals[low];
-            double high2 = outVals[high];
-            return low2 + ( ( high2 - low2 ) / deltaRaw * ( raw - inVals[low] ) );
+            double lowOut = outVals[low];
+            double highOut = outVals[high];
+            return lowOut + ( ( highOut - lowOut ) / deltaRaw * ( raw - inVals[low] ) );
         }
 
         #endregion
