@@ -999,7 +999,7 @@ namespace Gardezo.RtfCore
 				// The real size and date are written only after every block has been accepted.
 				// This header is what marks the stored calibration as valid.
 				calData.Size = (uint)calFile.Length;
-				var dt = new DateTimeT
+				calData.Date = new DateTimeT
 				{
 					Year = (ushort)calibrationDate.Year,
 					Month = (byte)calibrationDate.Month,
@@ -1008,7 +1008,6 @@ namespace Gardezo.RtfCore
 					Minute = (byte)calibrationDate.Minute,
 					Second = (byte)calibrationDate.Second
 				};
-				calData.Date = dt;
 				m_client.SetCalData(calData);
 			}
 			finally
