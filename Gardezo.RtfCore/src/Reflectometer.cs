@@ -549,7 +549,7 @@ namespace Gardezo.RtfCore
                     List<RtfSweepPoint> sweepPointsData = new List<RtfSweepPoint>();
                     List<ComplexNumber> cnValues = new List<ComplexNumber>();
 
-                    int mem_i = 0;
+                    int completedPoints = 0;
                     for (int i = 0; i < freqs_kHz.Count && !m_cancelled; i++)
                     {
                         double freq_kHz = freqs_kHz[i];
@@ -607,12 +607,12 @@ namespace Gardezo.RtfCore
 
                         // Counts completed points so that progress reaches 100 only on the last
                         // point.
-                        mem_i++;
+                        completedPoints++;
 
                         // Percent is computed in integer arithmetic before the implicit conversion
                         // to double, so progress reports whole percentages, e.g. 7 of 30 points
                         // gives 23, not 23.33. The next frequency is -1 on the last point.
-                        OnProgress(new ReflectometerProgress(sweepNumber, ((mem_i) * 100) / numPoints, "Reflectometer sweeping", freq_kHz, (i+1 < freqs_kHz.Count) ? freqs_kHz[i + 1] : -1));
+                        OnProgress(new ReflectometerProgress(sweepNumber, ((completedPoints) * 100) / numPoints, "Reflectometer sweeping", freq_kHz, (i+1 < freqs_kHz.Count) ? freqs_kHz[i + 1] : -1));
                     }
 
                     // exit early to avoid an unnecessary time-consuming parse of the measurements
