@@ -143,7 +143,7 @@ namespace Gardezo.RtfCore
 
             // Mode control is forced on for the sweep and restored at the end, even after a
             // failure.
-            bool rlMode = m_rtf.Receiver.ModeControl;  //Save the mode control state
+            bool modeControl = m_rtf.Receiver.ModeControl;  //Save the mode control state
             m_rtf.Receiver.ModeControl = true;
 
             int numPoints = freqList.Count;
@@ -261,7 +261,7 @@ namespace Gardezo.RtfCore
             //Restore mode control state
             try
             {
-                m_rtf.Receiver.ModeControl = rlMode;
+                m_rtf.Receiver.ModeControl = modeControl;
             }
             catch
             {
