@@ -584,10 +584,10 @@ namespace Gardezo.RtfCore
                     s++;
                 }
 
-                double[] c2 = lsPolyFit.CalculateLeastSquaresPolyFit(rejectionSample);
+                double[] coefficients = lsPolyFit.CalculateLeastSquaresPolyFit(rejectionSample);
                 // Vertex of the fitted quadratic c0 + c1·x + c2·x². For c1 = 40 and c2 = -2 the
                 // peak lies at -40/(2*-2) = 10 kHz from the fixed frequency.
-                return -c2[1] / (2 * c2[2]);
+                return -coefficients[1] / (2 * coefficients[2]);
             }
 
             /// <summary>
