@@ -1222,10 +1222,10 @@ namespace Gardezo.Platform.Protoman
             LogValid( "RECEIVED", _RxBuffer, count );
         }
 
-        private void LogValid( string s, byte[] buffer, int count )
+        private void LogValid( string direction, byte[] buffer, int count )
         {
             var flags = (Flags)buffer[ 1 ];
-            Log( "{0} <CTL={1}> {2}, {3}", s, flags.ToString(), BitConverter.ToString( buffer, 0, count ), _ProtocolState.ToString() );
+            Log( "{0} <CTL={1}> {2}, {3}", direction, flags.ToString(), BitConverter.ToString( buffer, 0, count ), _ProtocolState.ToString() );
         }
 
         private void LogReceivedInvalid( int count )
