@@ -221,18 +221,18 @@ namespace Gardezo.Platform.Plots
 
 					// Traces
 					bool? visible = null;
-					CsvProperty visibleProp = csvGroup.Items.Find(gk => gk.Name == TAG_VISIBLE) as CsvProperty;
+					CsvProperty visibleProp = csvGroup.Items.Find(item => item.Name == TAG_VISIBLE) as CsvProperty;
 					if (visibleProp != null)
 						visible = visibleProp.Value == "True";
 					// Whitespace is stripped before parsing, so a spaced-out type name still maps
 					// to the enum member. A missing Type property throws a NullReferenceException.
-					MeasurementType type = Enum.Parse<MeasurementType>(Regex.Replace((csvGroup.Items.Find(gk => gk.Name == TAG_TYPE) as CsvProperty).Value, @"\s+", ""));
-					CsvProperty propXUnit = csvGroup.Items.Find(gk => gk.Name == TAG_XUNIT) as CsvProperty;
-					CsvProperty propYUnit = csvGroup.Items.Find(gk => gk.Name == TAG_YUNIT) as CsvProperty;
+					MeasurementType type = Enum.Parse<MeasurementType>(Regex.Replace((csvGroup.Items.Find(item => item.Name == TAG_TYPE) as CsvProperty).Value, @"\s+", ""));
+					CsvProperty propXUnit = csvGroup.Items.Find(item => item.Name == TAG_XUNIT) as CsvProperty;
+					CsvProperty propYUnit = csvGroup.Items.Find(item => item.Name == TAG_YUNIT) as CsvProperty;
 					Unit xUnit = Enum.Parse<Unit>(propXUnit.Value.Trim());
 					Unit yUnit = Enum.Parse<Unit>(propYUnit.Value.Trim());
-					var P1_dBm = csvGroup.Items.Find(gp => gp.Name == TAG_P1_DBM) as CsvProperty;
-					var P2_dBm = csvGroup.Items.Find(gk => gk.Name == TAG_P2_DBM) as CsvProperty;
+					var P1_dBm = csvGroup.Items.Find(item => item.Name == TAG_P1_DBM) as CsvProperty;
+					var P2_dBm = csvGroup.Items.Find(item => item.Name == TAG_P2_DBM) as CsvProperty;
 					double? p1_dbm = null;
 					double? p2_dBm = null;
 
@@ -244,20 +244,20 @@ namespace Gardezo.Platform.Plots
 					if (P2_dBm != null && string.IsNullOrWhiteSpace(P2_dBm.Value) == false)
 						p2_dBm = double.Parse(P2_dBm.Value, CultureInfo.InvariantCulture);
 
-					var ifBandwidth = csvGroup.Items.Find(gq => gq.Name == TAG_IF_BANDWIDTH_KHZ) as CsvProperty;
+					var ifBandwidth = csvGroup.Items.Find(item => item.Name == TAG_IF_BANDWIDTH_KHZ) as CsvProperty;
 					double? ifBandwidth_kHz = null;
 					if (ifBandwidth != null && string.IsNullOrWhiteSpace(ifBandwidth.Value) == false)
 						ifBandwidth_kHz = double.Parse(ifBandwidth.Value, CultureInfo.InvariantCulture);
 
-					var hpBandwidth = csvGroup.Items.Find(gr => gr.Name == TAG_HP_BANDWIDTH_KHZ) as CsvProperty;
+					var hpBandwidth = csvGroup.Items.Find(item => item.Name == TAG_HP_BANDWIDTH_KHZ) as CsvProperty;
 					double? hpBandwidth_kHz = null;
 					if (hpBandwidth != null && string.IsNullOrWhiteSpace(hpBandwidth.Value) == false)
 						hpBandwidth_kHz = double.Parse(hpBandwidth.Value, CultureInfo.InvariantCulture);
 
 					Range zoomX = null;
 					Range zoomY = null;
-					var xProp = csvGroup.Items.Find(gs => gs.Name == TAG_ZOOMX) as CsvProperty;
-					var yProp = csvGroup.Items.Find(gt => gt.Name == TAG_ZOOMY) as CsvProperty;
+					var xProp = csvGroup.Items.Find(item => item.Name == TAG_ZOOMX) as CsvProperty;
+					var yProp = csvGroup.Items.Find(item => item.Name == TAG_ZOOMY) as CsvProperty;
 					// A malformed zoom leaves the range null instead of failing the whole load.
 					if (xProp?.Value != null)
 					{
@@ -281,7 +281,7 @@ namespace Gardezo.Platform.Plots
 					// References are collected by index alongside the markers and resolved only
 					// after all rows are read, so a marker can refer to one listed later.
 					List<string> refs = new List<string>();
-					CsvTable markerData = csvGroup.Items.Find(gu => gu.Name == TAG_MARKERS) as CsvTable;
+					CsvTable markerData = csvGroup.Items.Find(item => item.Name == TAG_MARKERS) as CsvTable;
 					if (markerData != null)
 					{
 						foreach (CsvTable.Row row in markerData.Rows)
@@ -309,7 +309,7 @@ namespace Gardezo.Platform.Plots
 
 					// Power measurements
 					List<PowerMeasurement> measurements = new List<PowerMeasurement>();
-					CsvTable pmData = csvGroup.Items.Find(gv => gv.Name == TAG_POWER_MEASUREMENTS) as CsvTable;
+					CsvTable pmData = csvGroup.Items.Find(item => item.Name == TAG_POWER_MEASUREMENTS) as CsvTable;
 					if (pmData != null)
 					{
 						foreach (CsvTable.Row row in pmData.Rows)
@@ -335,7 +335,7 @@ namespace Gardezo.Platform.Plots
 
 					// Trace Data
 					TraceData data = null;
-					CsvTable dataTable = csvGroup.Items.Find(gw => gw.Name == TAG_DATA) as CsvTable;
+					CsvTable dataTable = csvGroup.Items.Find(item => item.Name == TAG_DATA) as CsvTable;
 					// SortedList.Add throws on a duplicate X value, so a file with repeated X
 					// values fails to load.
 					SortedList<double, ComplexNumber> points = new SortedList<double, ComplexNumber>();
