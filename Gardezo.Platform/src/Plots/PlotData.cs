@@ -231,18 +231,18 @@ namespace Gardezo.Platform.Plots
 					CsvProperty propYUnit = csvGroup.Items.Find(item => item.Name == TAG_YUNIT) as CsvProperty;
 					Unit xUnit = Enum.Parse<Unit>(propXUnit.Value.Trim());
 					Unit yUnit = Enum.Parse<Unit>(propYUnit.Value.Trim());
-					var P1_dBm = csvGroup.Items.Find(item => item.Name == TAG_P1_DBM) as CsvProperty;
-					var P2_dBm = csvGroup.Items.Find(item => item.Name == TAG_P2_DBM) as CsvProperty;
+					var p1Prop = csvGroup.Items.Find(item => item.Name == TAG_P1_DBM) as CsvProperty;
+					var p2Prop = csvGroup.Items.Find(item => item.Name == TAG_P2_DBM) as CsvProperty;
 					double? p1_dbm = null;
 					double? p2_dBm = null;
 
 					// Empty values are the placeholders ToCsv writes when only one power level is
 					// set.
-					if (P1_dBm != null && string.IsNullOrWhiteSpace(P1_dBm.Value) == false)
-						p1_dbm = double.Parse(P1_dBm.Value, CultureInfo.InvariantCulture);
+					if (p1Prop != null && string.IsNullOrWhiteSpace(p1Prop.Value) == false)
+						p1_dbm = double.Parse(p1Prop.Value, CultureInfo.InvariantCulture);
 
-					if (P2_dBm != null && string.IsNullOrWhiteSpace(P2_dBm.Value) == false)
-						p2_dBm = double.Parse(P2_dBm.Value, CultureInfo.InvariantCulture);
+					if (p2Prop != null && string.IsNullOrWhiteSpace(p2Prop.Value) == false)
+						p2_dBm = double.Parse(p2Prop.Value, CultureInfo.InvariantCulture);
 
 					var ifBandwidth = csvGroup.Items.Find(item => item.Name == TAG_IF_BANDWIDTH_KHZ) as CsvProperty;
 					double? ifBandwidth_kHz = null;
