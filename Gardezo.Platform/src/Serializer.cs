@@ -292,9 +292,9 @@ namespace Gardezo.Platform
         public static string DeserializeString(byte[] bytes, ref int index)
         {
             var size = Serializer.Deserialize<int>(bytes, ref index);
-            var strBytes = System.Text.Encoding.UTF8.GetString(bytes, index, size);
+            var text = System.Text.Encoding.UTF8.GetString(bytes, index, size);
             index += size;
-            return strBytes;
+            return text;
         }
 
         #region SerializeFixedPoint
