@@ -117,16 +117,16 @@ namespace Gardezo.Platform.Pim
                     return Losses_dB[0];
                 }
 
-                int s, e;
+                int below, above;
                 if (freq_kHz <= Frequencies_kHz[0])
                 {
-                    s = 0;
-                    e = 1;
+                    below = 0;
+                    above = 1;
                 }
                 else if (freq_kHz >= Frequencies_kHz[Count - 1])
                 {
-                    s = Count - 2;
-                    e = Count - 1;
+                    below = Count - 2;
+                    above = Count - 1;
                 }
                 else
                 {
@@ -140,21 +140,21 @@ namespace Gardezo.Platform.Pim
                             break;
                         }
                     }
-                    s = i - 1;
-                    e = i;
+                    below = i - 1;
+                    above = i;
                 }
 
-                double span = Frequencies_kHz[e] - Frequencies_kHz[s];
+                double span = Frequencies_kHz[above] - Frequencies_kHz[below];
                 // Keys are unique, so this only guards against a zero span in the subtraction.
                 if (span == 0)
                 {
-                    return Losses_dB[e];
+                    return Losses_dB[above];
                 }
 
-                double loss_dB0 = Losses_dB[s];
-                double loss_dB1 = Losses_dB[e];
+                double loss_dB0 = Losses_dB[below];
+                double loss_dB1 = Losses_dB[above];
 
-                return loss_dB0 + (loss_dB1 - loss_dB0) / span * (freq_kHz - Frequencies_kHz[s]);
+                return loss_dB0 + (loss_dB1 - loss_dB0) / span * (freq_kHz - Frequencies_kHz[below]);
             }
 
             public void SetLoss(double freq_kHz, double loss_dB)
