@@ -11,6 +11,6 @@ public enum EstimatorResultsType
 	Periodogram,
 	Prony,
 	ModifiedCovariance,
-	// The older iQA core (038) asks for a combined result first.
+	// The older iQA core (Mirotix.IQACore) asks for a combined result first.
 	Combined
 }
