@@ -20,14 +20,14 @@ public static class PimSweepGenerator
 
         var validity = PimSweepValidity.Unknown;
         var rxRange = Range.Empty;
-        foreach (var (x, sweep) in pimSweeps)
+        foreach (var (sweepValidity, sweep) in pimSweeps)
         {
             // Flags are OR-ed, so the caller sees every reason a sweep failed, not only the first
             // one.
-            validity |= x;
+            validity |= sweepValidity;
             // Sweeps with too few points still widen the reported receive range, but they are left
             // out of the returned list.
-            if (sweep is not null && x is PimSweepValidity.Valid or PimSweepValidity.NotEnoughPoints)
+            if (sweep is not null && sweepValidity is PimSweepValidity.Valid or PimSweepValidity.NotEnoughPoints)
                 rxRange = rxRange.Combine(sweep.RxRange_kHz);
         }
         return (validity, rxRange, [.. pimSweeps.Where(x => x is { Item1: PimSweepValidity.Valid, Item2: not null }).Select(x => x.Item2)]);
