@@ -17,10 +17,10 @@ namespace Gardezo.Maths.SpectralAnalysis
         /// </summary>
         public static void SaveToFile(string filename, string path, StringBuilder data)
         {
-            using StreamWriter sr = new StreamWriter(Path.Combine(path, filename), false, Encoding.ASCII);
-            sr.Write(data.ToString());
-            sr.Flush();
-            sr.Close();
+            using StreamWriter sw = new StreamWriter(Path.Combine(path, filename), false, Encoding.ASCII);
+            sw.Write(data.ToString());
+            sw.Flush();
+            sw.Close();
         }
 
         public static void SaveToFile(string filename, string path, ComplexNumber[] Vect)
