@@ -196,11 +196,11 @@ public class PeriodogramEstimator
         // freq_kHz element should represent the propagating minimum measurement frequency.
         var numPts = freq_kHz.Count;
         // Only the first and last frequencies are used, so the spacing is assumed uniform. The
-        // result is in MHz, despite the _GHz name, since kHz / 1000 is MHz.
-        var bandwidth_GHz = (freq_kHz[freq_kHz.Count - 1] - freq_kHz[0]) / 1000.0;
+        // result is in MHz, since kHz / 1000 is MHz.
+        var bandwidth_MHz = (freq_kHz[freq_kHz.Count - 1] - freq_kHz[0]) / 1000.0;
 
         // Equal or descending end frequencies are rejected here; interior ordering is not checked.
-        if (bandwidth_GHz <= 0.0)
+        if (bandwidth_MHz <= 0.0)
             throw new ArgumentException(
                 "Input arrays must be arranged in increasing order of frequency.");
 
@@ -260,7 +260,7 @@ public class PeriodogramEstimator
         Results.ZeroPadFactor = zeroPadFactor;
         Results.VelocityFactor = Settings.VelocityFactor;
         // Stores the same MHz value computed above.
-        Results.SweepBandwidth_MHz = bandwidth_GHz;
+        Results.SweepBandwidth_MHz = bandwidth_MHz;
 
         var peaks = new Dictionary<double, ComplexNumber>(spectrumLength);
 
@@ -269,7 +269,7 @@ public class PeriodogramEstimator
             // Compute the distance relative to the perceived position of the
             // instrument accessport.
             double distance = Convert.ToDouble(idx) * (150.0 *
-                Settings.VelocityFactor / bandwidth_GHz) * Convert.ToDouble(numPts - 1) /
+                Settings.VelocityFactor / bandwidth_MHz) * Convert.ToDouble(numPts - 1) /
                 Convert.ToDouble(spectrumLength);
 
             // Keys are unique because distance rises strictly with idx.
