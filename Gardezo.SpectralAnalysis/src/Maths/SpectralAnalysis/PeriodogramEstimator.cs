@@ -507,16 +507,16 @@ public class PeriodogramEstimator
                     // NOTE: Performing interpolation on the amplitude is unstable, so this method
                     // parameterizes the distance magnitude pairs then interpolates on each
                     // parameter separately.
-                    var y0 = x[idx] - stepSize_m;
-                    var y1 = x[idx];
-                    var y2 = x[idx] + stepSize_m;
+                    var x0 = x[idx] - stepSize_m;
+                    var x1 = x[idx];
+                    var x2 = x[idx] + stepSize_m;
                     a = y[idx1];
                     b = y[idx];
                     c = y[idx2];
                     // With uniform steps f0 is -1 and f1 is 1, so r is 2 and the parabola is
                     // fitted on the normalized x range -1, 0, 1.
-                    f0 = 2 * ((y0 - y1) / (y2 - y0));
-                    f1 = 2 * ((y2 - y1) / (y2 - y0));
+                    f0 = 2 * ((x0 - x1) / (x2 - x0));
+                    f1 = 2 * ((x2 - x1) / (x2 - x0));
 
                     r = f1 * f0 * (f1 - f0);
                     var aa = ((f1 * (b - a)) + (f0 * (c - b))) / r;
@@ -529,7 +529,7 @@ public class PeriodogramEstimator
                     ypos[j] = (aa * Math.Pow(xpos[j], 2)) + (bb * xpos[j]) + cc;
                     // Maps the normalized vertex back to metres: the offset times one step plus
                     // the centre distance.
-                    xpos[j] = (xpos[j] * (y2 - y0) / 2.0) + y1;
+                    xpos[j] = (xpos[j] * (x2 - x0) / 2.0) + x1;
 
                     // Wrap a negative distance back to the end of the profile.
                     if (xpos[j] < 0.0)
