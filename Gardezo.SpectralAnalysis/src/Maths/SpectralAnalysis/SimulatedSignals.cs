@@ -34,16 +34,15 @@ namespace Gardezo.Maths.SpectralAnalysis
       for (int i = 0; i < Freqs; ++i)
         omegaVec[i] = 2.0 * System.Math.PI * Math.Pow(10.0, 6.0) * PIMFreq_MHz[i];
 
-      double[] PIMLevels_dBm = new double[nf];
+      double[] PIMLevels_W = new double[nf];
       double[] A = new double[nf];
       for (int i = 0; i < nf; ++i)
       {
-        // Despite its name, this array holds watts. For example, 10 dBm gives 10^(10/10)/1000 =
-        // 0.01 W.
-        PIMLevels_dBm[i] = System.Math.Pow(10.0, (PIMLevel_dBm[i] / 10.0)) / 1000.0;
+        // This array holds watts. For example, 10 dBm gives 10^(10/10)/1000 = 0.01 W.
+        PIMLevels_W[i] = System.Math.Pow(10.0, (PIMLevel_dBm[i] / 10.0)) / 1000.0;
         // Peak voltage from power, V = sqrt(2·Zo·P). This is the inverse of the estimator's
         // |h|²·1000/(2·Zo). For example, 0.01 W at 50 Ω gives 1 V.
-        A[i] = System.Math.Sqrt(2.0 * Zo * PIMLevels_dBm[i]);
+        A[i] = System.Math.Sqrt(2.0 * Zo * PIMLevels_W[i]);
       }
 
       double[] delta = new double[nf];
