@@ -138,12 +138,12 @@ namespace Gardezo.Maths.SpectralAnalysis
                 // The log magnitudes are rebuilt from m_measDataType and m_zo, so those must be
                 // set before this; a later change to them leaves Points stale.
                 m_complexPoints = value;
-                var tmp = new Dictionary<double, double>(m_complexPoints.Count);
+                var logMagPoints = new Dictionary<double, double>(m_complexPoints.Count);
                 foreach(KeyValuePair<double, ComplexNumber> entry in m_complexPoints)
                 {
-                    tmp[entry.Key] = GetLogMag(entry.Value);
+                    logMagPoints[entry.Key] = GetLogMag(entry.Value);
                 }
-                m_points = tmp;
+                m_points = logMagPoints;
             }
 		}
 
@@ -213,12 +213,12 @@ namespace Gardezo.Maths.SpectralAnalysis
         /// </summary>
         internal void SetPeaks(double[] dist, double[] mag)
         {
-            var tmp = new Dictionary<double, double>(dist.Length);
+            var peaks = new Dictionary<double, double>(dist.Length);
             for (int i = 0; i < dist.Length;  i++)
             {
-                tmp[dist[i]] = mag[i];
+                peaks[dist[i]] = mag[i];
             }
-            Peaks = tmp;
+            Peaks = peaks;
         }
 
         /// <summary>
