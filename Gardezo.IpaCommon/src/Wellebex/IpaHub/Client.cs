@@ -1635,10 +1635,10 @@ namespace Wellebex.IpaHub
             {
                 // The count is taken before adding: only a change from no handlers to some
                 // handlers needs a Subscribe.
-                bool flag = _RtfSweepResult == null;
+                bool hadNoHandlers = _RtfSweepResult == null;
                 _RtfSweepResult += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("RtfSweepResult").ToJson());
                 }
@@ -1671,10 +1671,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _PimPalSweepProgress == null;
+                bool hadNoHandlers = _PimPalSweepProgress == null;
                 _PimPalSweepProgress += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("PimPalSweepProgress").ToJson());
                 }
@@ -1702,10 +1702,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _PimPalSweepResult == null;
+                bool hadNoHandlers = _PimPalSweepResult == null;
                 _PimPalSweepResult += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("PimPalSweepResult").ToJson());
                 }
@@ -1733,10 +1733,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _PimPalConnected == null;
+                bool hadNoHandlers = _PimPalConnected == null;
                 _PimPalConnected += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("PimPalConnected").ToJson());
                 }
@@ -1764,10 +1764,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _PimPalDisconnected == null;
+                bool hadNoHandlers = _PimPalDisconnected == null;
                 _PimPalDisconnected += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("PimPalDisconnected").ToJson());
                 }
@@ -1795,10 +1795,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _RlCheckFailed == null;
+                bool hadNoHandlers = _RlCheckFailed == null;
                 _RlCheckFailed += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("RlCheckFailed").ToJson());
                 }
@@ -1826,10 +1826,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ShuttingDown == null;
+                bool hadNoHandlers = _ShuttingDown == null;
                 _ShuttingDown += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ShuttingDown").ToJson());
                 }
@@ -1857,10 +1857,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _SettingsChanged == null;
+                bool hadNoHandlers = _SettingsChanged == null;
                 _SettingsChanged += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("SettingsChanged").ToJson());
                 }
@@ -1892,10 +1892,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _SweepProgress == null;
+                bool hadNoHandlers = _SweepProgress == null;
                 _SweepProgress += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("SweepProgress").ToJson());
                 }
@@ -1923,10 +1923,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _TxPowerSweepProgress == null;
+                bool hadNoHandlers = _TxPowerSweepProgress == null;
                 _TxPowerSweepProgress += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("TxPowerSweepProgress").ToJson());
                 }
@@ -1954,10 +1954,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _BandPortPairChanged == null;
+                bool hadNoHandlers = _BandPortPairChanged == null;
                 _BandPortPairChanged += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("BandPortPairChanged").ToJson());
                 }
@@ -1985,10 +1985,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _TagsLoaded == null;
+                bool hadNoHandlers = _TagsLoaded == null;
                 _TagsLoaded += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("TagsLoaded").ToJson());
                 }
@@ -2016,10 +2016,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _TagsSet == null;
+                bool hadNoHandlers = _TagsSet == null;
                 _TagsSet += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("TagsSet").ToJson());
                 }
@@ -2047,10 +2047,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _TagAdded == null;
+                bool hadNoHandlers = _TagAdded == null;
                 _TagAdded += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("TagAdded").ToJson());
                 }
@@ -2078,10 +2078,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _TagRemoved == null;
+                bool hadNoHandlers = _TagRemoved == null;
                 _TagRemoved += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("TagRemoved").ToJson());
                 }
@@ -2109,10 +2109,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _CurrentTagsSet == null;
+                bool hadNoHandlers = _CurrentTagsSet == null;
                 _CurrentTagsSet += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("CurrentTagsSet").ToJson());
                 }
@@ -2140,10 +2140,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _CurrentTagAdded == null;
+                bool hadNoHandlers = _CurrentTagAdded == null;
                 _CurrentTagAdded += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("CurrentTagAdded").ToJson());
                 }
@@ -2171,10 +2171,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _CurrentTagRemoved == null;
+                bool hadNoHandlers = _CurrentTagRemoved == null;
                 _CurrentTagRemoved += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("CurrentTagRemoved").ToJson());
                 }
@@ -2202,10 +2202,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _CurrentTagMoved == null;
+                bool hadNoHandlers = _CurrentTagMoved == null;
                 _CurrentTagMoved += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("CurrentTagMoved").ToJson());
                 }
@@ -2233,10 +2233,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _CurrentTagsCleared == null;
+                bool hadNoHandlers = _CurrentTagsCleared == null;
                 _CurrentTagsCleared += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("CurrentTagsCleared").ToJson());
                 }
@@ -2267,10 +2267,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _NotificationAdded == null;
+                bool hadNoHandlers = _NotificationAdded == null;
                 _NotificationAdded += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("NotificationAdded").ToJson());
                 }
@@ -2298,10 +2298,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _NotificationRemoved == null;
+                bool hadNoHandlers = _NotificationRemoved == null;
                 _NotificationRemoved += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("NotificationRemoved").ToJson());
                 }
@@ -2329,10 +2329,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _NotificationsCleared == null;
+                bool hadNoHandlers = _NotificationsCleared == null;
                 _NotificationsCleared += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("NotificationsCleared").ToJson());
                 }
@@ -2360,10 +2360,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ReportItemAdded == null;
+                bool hadNoHandlers = _ReportItemAdded == null;
                 _ReportItemAdded += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ReportItemAdded").ToJson());
                 }
@@ -2391,10 +2391,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ReportItemUpdated == null;
+                bool hadNoHandlers = _ReportItemUpdated == null;
                 _ReportItemUpdated += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ReportItemUpdated").ToJson());
                 }
@@ -2422,10 +2422,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ReportItemRemoved == null;
+                bool hadNoHandlers = _ReportItemRemoved == null;
                 _ReportItemRemoved += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ReportItemRemoved").ToJson());
                 }
@@ -2453,10 +2453,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ReportItemMoved == null;
+                bool hadNoHandlers = _ReportItemMoved == null;
                 _ReportItemMoved += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ReportItemMoved").ToJson());
                 }
@@ -2484,10 +2484,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ReportSiteDetailsChanged == null;
+                bool hadNoHandlers = _ReportSiteDetailsChanged == null;
                 _ReportSiteDetailsChanged += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ReportSiteDetailsChanged").ToJson());
                 }
@@ -2515,10 +2515,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ReportOpened == null;
+                bool hadNoHandlers = _ReportOpened == null;
                 _ReportOpened += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ReportOpened").ToJson());
                 }
@@ -2546,10 +2546,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _ContractorLogoChanged == null;
+                bool hadNoHandlers = _ContractorLogoChanged == null;
                 _ContractorLogoChanged += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("ContractorLogoChanged").ToJson());
                 }
@@ -2577,10 +2577,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _RtfCalibrationUpdated == null;
+                bool hadNoHandlers = _RtfCalibrationUpdated == null;
                 _RtfCalibrationUpdated += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("RtfCalibrationUpdated").ToJson());
                 }
@@ -2608,10 +2608,10 @@ namespace Wellebex.IpaHub
         {
             add
             {
-                bool flag = _RtfCalUpdateProgress == null;
+                bool hadNoHandlers = _RtfCalUpdateProgress == null;
                 _RtfCalUpdateProgress += value;
 
-                if (flag && _transport.IsConnected)
+                if (hadNoHandlers && _transport.IsConnected)
                 {
                     _transport.Send(new SubscribeMessage("RtfCalUpdateProgress").ToJson());
                 }
