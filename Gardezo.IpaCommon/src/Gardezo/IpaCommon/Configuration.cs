@@ -961,8 +961,8 @@ namespace Gardezo.IpaCommon
         if (xmlNode == null || string.IsNullOrWhiteSpace(xmlNode.InnerText)) throw new Exception("PortConfiguration missing TxPathLoss_dB element.");
         TxPathLoss_dB = Convert.ToDouble(xmlNode.InnerText, CultureInfo.InvariantCulture);
 
-        XmlNodeList xmlNode2 = root.SelectNodes("Band");
-        foreach (XmlElement elem in xmlNode2)
+        XmlNodeList bandNodes = root.SelectNodes("Band");
+        foreach (XmlElement elem in bandNodes)
         {
           if (elem != null && !String.IsNullOrEmpty(elem.InnerText))
           {
