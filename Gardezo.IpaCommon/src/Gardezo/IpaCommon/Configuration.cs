@@ -961,7 +961,7 @@ namespace Gardezo.IpaCommon
         if (xmlNode == null || string.IsNullOrWhiteSpace(xmlNode.InnerText)) throw new Exception("PortConfiguration missing TxPathLoss_dB element.");
         TxPathLoss_dB = Convert.ToDouble(xmlNode.InnerText, CultureInfo.InvariantCulture);
 
-        XmlNodeList bandNodes = root.SelectNodes("Band");
+        XmlNodeList bandNodes = root.SelectNodes(BAND_TAG);
         foreach (XmlElement elem in bandNodes)
         {
           if (elem != null && !String.IsNullOrEmpty(elem.InnerText))
