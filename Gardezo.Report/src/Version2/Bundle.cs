@@ -76,11 +76,11 @@ namespace Gardezo.Report.Version2
 		/// </summary>
 		State GetOrAddState(State state)
 		{
-			State s = States.Find(x => x.Matches(state));
-			if (s == null)
+			State existingState = States.Find(x => x.Matches(state));
+			if (existingState == null)
 				States.Add(state);
 			else
-				state = s;
+				state = existingState;
 
 			return state;
 
