@@ -93,17 +93,17 @@ namespace Gardezo.Report.Version2
 		/// </summary>
 		DeviceDetails GetOrAddDevice(Device device, DeviceDetails details)
 		{
-			Device d = Devices.FirstOrDefault(x => x.Matches(device));
-			if (d == null)
+			Device existingDevice = Devices.FirstOrDefault(x => x.Matches(device));
+			if (existingDevice == null)
 				Devices.Add(device);
 			else
-				device = d;
+				device = existingDevice;
 
-			DeviceDetails dd = device.Details.FirstOrDefault(x => x.Matches(details));
-			if (dd == null)
+			DeviceDetails existingDetails = device.Details.FirstOrDefault(x => x.Matches(details));
+			if (existingDetails == null)
 				device.Details.Add(details);
 			else
-				details = dd;
+				details = existingDetails;
 			return details;
 		}
 
