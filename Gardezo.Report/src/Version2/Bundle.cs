@@ -1826,7 +1826,7 @@ namespace Gardezo.Report.Version2
 					this.Reports.Clear();
 					foreach (Gardezo.Report.Version1.Report bundleReport in bundle.Reports)
 					{
-						Report r = new Report(bundleReport, Root);
+						Report report = new Report(bundleReport, Root);
 
 						//add items next
 						foreach (Gardezo.Report.Version1.AbstractReportItem item in bundleReport.Items)
@@ -1849,7 +1849,7 @@ namespace Gardezo.Report.Version2
 									this.GetOrAddDevice(new Device(item.DeviceDetail.Device), new DeviceDetails(item.DeviceDetail))
 								};
 
-								r.Items.Add(new Test(state, details, tp));
+								report.Items.Add(new Test(state, details, tp));
 							}
 							else if (item is Gardezo.Report.Version1.PlotImage)
 							{
@@ -1885,7 +1885,7 @@ namespace Gardezo.Report.Version2
 
 								if (testType == null)
 								{
-									r.Items.Add(new Plot(plotImage));
+									report.Items.Add(new Plot(plotImage));
 								}
 								else
 								{
@@ -1927,16 +1927,16 @@ namespace Gardezo.Report.Version2
 										this.GetOrAddDevice(new Device(item.DeviceDetail.Device), new DeviceDetails(item.DeviceDetail))
 									};
 
-									r.Items.Add(new Test(state, details, item as Gardezo.Report.Version1.PlotImage, plotData));
+									report.Items.Add(new Test(state, details, item as Gardezo.Report.Version1.PlotImage, plotData));
 								}
 							}
 							else if (item is Gardezo.Report.Version1.Image)
 							{
-								r.Items.Add(new Image(item as Gardezo.Report.Version1.Image));
+								report.Items.Add(new Image(item as Gardezo.Report.Version1.Image));
 							}
 						}
 
-						this.Reports.Add(r);
+						this.Reports.Add(report);
 					}
 					break;
 
