@@ -359,12 +359,12 @@ namespace Gardezo.Report.Version2.Pdf
             string tx1;
             string tx2;
 
-            var forcedUnits = m_forcedUnits.ContainsKey(state.TestType);
+            var hasForcedUnit = m_forcedUnits.ContainsKey(state.TestType);
 
             // When a forced unit exists for the test type, the requested set is ignored so that
             // the forced unit is applied. An empty or null set also falls back to the default of
             // one unit for each transmitter.
-            if (forcedUnits || requestedUnits == null || requestedUnits.Count == 0)
+            if (hasForcedUnit || requestedUnits == null || requestedUnits.Count == 0)
             {
                 tx1 = FormatPower(state.P1SP_dBm, Unit.dBm, state.TestType, null, true);
                 tx2 = FormatPower(state.P2SP_dBm, Unit.dBm, state.TestType, null, true);
@@ -496,12 +496,12 @@ namespace Gardezo.Report.Version2.Pdf
 
         public string FormatPimThreshold(State state, Limit limit, HashSet<Unit> limitUnits, string delim = WHITE_SPACE)
         {
-            var forcedUnits = m_forcedUnits.ContainsKey(state.TestType);
+            var hasForcedUnit = m_forcedUnits.ContainsKey(state.TestType);
 
             // Ripple and tolerance limits are always shown once, in the limit's own unit. Only
             // min/max limits without a forced unit are repeated for each requested unit, joined by
             // delim.
-            if (forcedUnits || limit.Type == LimitType.Ripple || limit.Type == LimitType.Tolerance)
+            if (hasForcedUnit || limit.Type == LimitType.Ripple || limit.Type == LimitType.Tolerance)
             {
                 return FormatPimThreshold(state, limit, limit.Unit);
             }
@@ -586,10 +586,10 @@ namespace Gardezo.Report.Version2.Pdf
 
         public string FormatRefCoThreshold(Limit limit, HashSet<Unit> limitUnits, TestType testType, string delim = WHITE_SPACE)
         {
-            var forcedUnits = m_forcedUnits.ContainsKey(testType);
+            var hasForcedUnit = m_forcedUnits.ContainsKey(testType);
             // This follows the same rule as the PIM threshold: there is a single rendering for
             // forced units, ripple and tolerance, and one rendering per unit otherwise.
-            if (forcedUnits || limit.Type == LimitType.Ripple || limit.Type == LimitType.Tolerance)
+            if (hasForcedUnit || limit.Type == LimitType.Ripple || limit.Type == LimitType.Tolerance)
             {
                 return FormatRefCoThreshold(limit, testType, limit.Unit);
             }
