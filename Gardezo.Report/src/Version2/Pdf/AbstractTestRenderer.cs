@@ -155,8 +155,7 @@ namespace Gardezo.Report.Version2.Pdf
 					Image tpImage;
 					if ((tp = testPoint as Test) != null)
 					{
-						var trowWidths = test_column_widths_portrait;
-						var data_cols = style.CreateTable(trowWidths);
+						var data_cols = style.CreateTable(test_column_widths_portrait);
 						// The location cell spans the data row, plus the plot/helper row when
 						// there is a plot or a calibration note, plus the comment row when there
 						// is a comment.
