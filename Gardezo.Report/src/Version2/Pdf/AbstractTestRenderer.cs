@@ -141,11 +141,11 @@ namespace Gardezo.Report.Version2.Pdf
 				// Scales the data columns so they add up to 3. For example, widths 1, 2, 1 give
 				// 0.75, 1.5, 0.75. Next to a location width of 1, the data takes three quarters of
 				// the row.
-				var ctColWidths = testDataTable_Width / orig_test_col_widths.Sum();
+				var widthScale = testDataTable_Width / orig_test_col_widths.Sum();
 
 				for (var i = 0; i < orig_test_col_widths.Length; i++)
 				{
-					test_column_widths_portrait[i + 1] = orig_test_col_widths[i] * ctColWidths;
+					test_column_widths_portrait[i + 1] = orig_test_col_widths[i] * widthScale;
 				}
 
 				var testsTable = style.CreateTable(tc_array_portrait, test_column_widths_portrait);
@@ -360,11 +360,11 @@ namespace Gardezo.Report.Version2.Pdf
 						// The landscape data columns are scaled to a total of 6 against a location
 						// width of 1.
 						var testDataTable_Width = 6f;
-						var ctColWidths = testDataTable_Width / orig_test_col_widths.Sum();
+						var widthScale = testDataTable_Width / orig_test_col_widths.Sum();
 
 						for (var i = 0; i < orig_test_col_widths.Length; i++)
 						{
-							test_column_widths_landscape[i + 1] = orig_test_col_widths[i] * ctColWidths;
+							test_column_widths_landscape[i + 1] = orig_test_col_widths[i] * widthScale;
 						}
 
 						var testData = GetTestData_Landscape(state, style, sf, tp, columns_landscape.Item1);
