@@ -549,8 +549,8 @@ namespace Gardezo.Report.Version2.Pdf
 		{
 			// A single frequency range with equal start and end counts as time mode. An empty list
 			// is not time mode.
-			var r = state.Rx_kHz.FirstOrDefault();
-			return r != null && r.Start == r.End;
+			var rxRange = state.Rx_kHz.FirstOrDefault();
+			return rxRange != null && rxRange.Start == rxRange.End;
 		}
 	}
 }
