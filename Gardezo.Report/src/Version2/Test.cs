@@ -377,7 +377,7 @@ namespace Gardezo.Report.Version2
                 // of result i, and a limit with no matching result shows no Pass/Fail text.
                 var result = i < results.Count ? results[i] : null;
                 var limit = limits[i];
-                var b = new StringBuilder();
+                var limitText = new StringBuilder();
 
                 Unit unit;
                 switch (limit.MeasurementType)
@@ -434,8 +434,8 @@ namespace Gardezo.Report.Version2
 
                 if (limit.Name != null)
                 {
-                    b.Append(limit.Name);
-                    b.Append(": ");
+                    limitText.Append(limit.Name);
+                    limitText.Append(": ");
                 }
 
                 switch (limit.Type)
@@ -454,17 +454,17 @@ namespace Gardezo.Report.Version2
                             value = unit.ConvertAndFormat(limit.Reference.Value, limit.Unit,
                                 GetDecimalPlaces(limit.Unit, format), format.T, format.Culture);
 
-                        b.AppendFormat("{0} {1}", format.T(unitStr), value);
+                        limitText.AppendFormat("{0} {1}", format.T(unitStr), value);
                         break;
                     // Ripple and Tolerance are always shown in the limit's own unit, with no
                     // conversion to the display unit.
                     case LimitType.Ripple:
-                        b.AppendFormat("{0} {1}",
+                        limitText.AppendFormat("{0} {1}",
                             limit.Unit.ConvertAndFormat(limit.Ripple.Value, limit.Unit, GetDecimalPlaces(limit.Unit, format), format.T, format.Culture),
                             format.T("Ripple"));
                         break;
                     case LimitType.Tolerance:
-                        b.AppendFormat("{0} ± {1} {2}",
+                        limitText.AppendFormat("{0} ± {1} {2}",
                             limit.Unit.ConvertAndFormat(limit.Reference.Value, limit.Unit, GetDecimalPlaces(limit.Unit, format), s => "", format.Culture, ""),
                             limit.Unit.ConvertAndFormat(limit.Tolerance.Value, limit.Unit, GetDecimalPlaces(limit.Unit, format), s => "", format.Culture, ""),
                             format.T(limit.Unit.ToString()));
@@ -475,14 +475,14 @@ namespace Gardezo.Report.Version2
 
                 if (!Range.IsNullOrEmpty(limit.Range))
                 {
-                    b.Append(", ");
-                    b.Append(freqUnit.ConvertAndFormat(limit.Range, inFreqUnit, GetDecimalPlaces(freqUnit, format), format.T, format.Culture));
+                    limitText.Append(", ");
+                    limitText.Append(freqUnit.ConvertAndFormat(limit.Range, inFreqUnit, GetDecimalPlaces(freqUnit, format), format.T, format.Culture));
                 }
 
                 if (result != null && result.Pass.HasValue)
-                    b.AppendFormat(" ({0})", result.Pass.Value ? format.T("Pass") : format.T("Fail"));
+                    limitText.AppendFormat(" ({0})", result.Pass.Value ? format.T("Pass") : format.T("Fail"));
 
-                strings.Add(b.ToString());
+                strings.Add(limitText.ToString());
             }
 
             return string.Join("\n", strings);
