@@ -443,7 +443,7 @@ namespace Gardezo.Report.Version2
                     case LimitType.Minimum:
                     case LimitType.Maximum:
                         string value;
-                        string unitStr = limit.Type == LimitType.Minimum ? "Min" : "Max";
+                        string typeLabel = limit.Type == LimitType.Minimum ? "Min" : "Max";
 
                         // Min and Max limits need a Reference value; a null Reference throws
                         // InvalidOperationException at .Value.
@@ -454,7 +454,7 @@ namespace Gardezo.Report.Version2
                             value = unit.ConvertAndFormat(limit.Reference.Value, limit.Unit,
                                 GetDecimalPlaces(limit.Unit, format), format.T, format.Culture);
 
-                        limitText.AppendFormat("{0} {1}", format.T(unitStr), value);
+                        limitText.AppendFormat("{0} {1}", format.T(typeLabel), value);
                         break;
                     // Ripple and Tolerance are always shown in the limit's own unit, with no
                     // conversion to the display unit.
