@@ -403,30 +403,30 @@ namespace Gardezo.Report.Version2
                         throw new NotSupportedException("Unsupported measurement type " + limit.MeasurementType);
                 }
 
-                Unit freqUnit;
-                Unit inFreqUnit;
+                Unit rangeUnit;
+                Unit inRangeUnit;
                 // PIM tests show the limit range as time in milliseconds, swept tests as frequency
                 // and distance tests as distance. Any other test type throws.
                 switch (state.TestType)
                 {
                     case TestType.PIM:
                     case TestType.PIMFinder:
-                        freqUnit = Unit.ms;
-                        inFreqUnit = Bundle.BaseTimeUnit;
+                        rangeUnit = Unit.ms;
+                        inRangeUnit = Bundle.BaseTimeUnit;
                         break;
                     case TestType.SweptPIM:
                     case TestType.Rx:
                     case TestType.RL:
                     case TestType.Tx:
                     case TestType.CableLoss:
-                        freqUnit = format.FrequencyUnit;
-                        inFreqUnit = Bundle.BaseFreqUnit;
+                        rangeUnit = format.FrequencyUnit;
+                        inRangeUnit = Bundle.BaseFreqUnit;
                         break;
                     case TestType.RTF:
                     case TestType.DTF:
                     case TestType.DTP:
-                        freqUnit = format.DistanceUnit;
-                        inFreqUnit = Bundle.BaseDistUnit;
+                        rangeUnit = format.DistanceUnit;
+                        inRangeUnit = Bundle.BaseDistUnit;
                         break;
                     default:
                         throw new NotSupportedException("Unsupported test type " + state.TestType);
@@ -476,7 +476,7 @@ namespace Gardezo.Report.Version2
                 if (!Range.IsNullOrEmpty(limit.Range))
                 {
                     limitText.Append(", ");
-                    limitText.Append(freqUnit.ConvertAndFormat(limit.Range, inFreqUnit, GetDecimalPlaces(freqUnit, format), format.T, format.Culture));
+                    limitText.Append(rangeUnit.ConvertAndFormat(limit.Range, inRangeUnit, GetDecimalPlaces(rangeUnit, format), format.T, format.Culture));
                 }
 
                 if (result != null && result.Pass.HasValue)
