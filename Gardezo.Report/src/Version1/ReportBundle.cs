@@ -596,10 +596,10 @@ namespace Gardezo.Report.Version1
 			}
 
 			ReportBundle returnValue = null;
-			using (TextReader wr = new StreamReader(reportxml))
+			using (TextReader reader = new StreamReader(reportxml))
 			{
 				XmlSerializer s = new XmlSerializer(typeof(ReportBundle));
-				returnValue = (ReportBundle)s.Deserialize(wr);
+				returnValue = (ReportBundle)s.Deserialize(reader);
 			}
 
 			// Set up open directory
