@@ -123,7 +123,7 @@ namespace Gardezo.Report.Version1
 			DeviceDetail detail = GetDeviceDetail(serialNumber, model, softwareVersions, calibrationDueDate);
 			State s = GetUniqueState(state);
 
-			Image r = new Image
+			Image image = new Image
 			{
 				DeviceDetail = detail,
 				State = s,
@@ -134,8 +134,8 @@ namespace Gardezo.Report.Version1
 				Filename = filename,
 			};
 
-			report.Items.Add(r);
-			return r;
+			report.Items.Add(image);
+			return image;
 		}
 
 		/// <summary>
@@ -163,7 +163,7 @@ namespace Gardezo.Report.Version1
 			DeviceDetail detail = GetDeviceDetail(serialNumber, model, softwareVersions, calibrationDueDate);
 			State s = GetUniqueState(state);
 
-			Image r = new Image
+			Image image = new Image
 			{
 				DeviceDetail = detail,
 				State = s,
@@ -174,8 +174,8 @@ namespace Gardezo.Report.Version1
 				Filename = filename,
 			};
 
-			report.Items.Add(r);
-			return r;
+			report.Items.Add(image);
+			return image;
 		}
 
 		public PlotImage AddPlot(Report report, string serialNumber, string model, string softwareVersions,
@@ -190,7 +190,7 @@ namespace Gardezo.Report.Version1
 			DeviceDetail detail = GetDeviceDetail(serialNumber, model, softwareVersions, calibrationDueDate);
 			State s = GetUniqueState(state);
 
-			PlotImage r = new PlotImage
+			PlotImage plotImage = new PlotImage
 			{
 				DeviceDetail = detail,
 				State = s,
@@ -223,8 +223,8 @@ namespace Gardezo.Report.Version1
 				stream.Write(data, 0, data.Length);
 			}
 
-			report.Items.Add(r);
-			return r;
+			report.Items.Add(plotImage);
+			return plotImage;
 		}
 
 		public TestPoint AddTestPoint(Report report, string serialNumber, string model, string softwareVersions,
@@ -236,7 +236,7 @@ namespace Gardezo.Report.Version1
 			DeviceDetail detail = GetDeviceDetail(serialNumber, model, softwareVersions, calibrationDueDate);
 			State s = GetUniqueState(state);
 
-			TestPoint r = new TestPoint
+			TestPoint testPoint = new TestPoint
 			{
 				DeviceDetail = detail,
 				State = s,
@@ -254,8 +254,8 @@ namespace Gardezo.Report.Version1
 				Mode = mode
 			};
 
-			report.Items.Add(r);
-			return r;
+			report.Items.Add(testPoint);
+			return testPoint;
 		}
 
 		private DeviceDetail GetDeviceDetail(string serialNumber, string model, string softwareVersions, string calibrationDueDate)
