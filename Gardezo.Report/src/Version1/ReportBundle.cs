@@ -324,9 +324,9 @@ namespace Gardezo.Report.Version1
 		/// </summary>
 		public Report NewReport()
 		{
-			Report r = new Report();
-			Reports.Add(r);
-			return r;
+			Report report = new Report();
+			Reports.Add(report);
+			return report;
 		}
 
 		/// <summary>
@@ -684,14 +684,14 @@ namespace Gardezo.Report.Version1
 		public static ReportBundle ConvertToBundle(Original.ReportModel model)
 		{
 			ReportBundle rb = new ReportBundle();
-			Report r = new Version1.Report();
-			rb.Reports.Add(r);
+			Report report = new Version1.Report();
+			rb.Reports.Add(report);
 
 			//copy over the global information
-			r.Site = model.Site;
-			r.Operator = model.Operator;
-			r.Contractor = model.Company;
-			r.Comments = model.Remarks;
+			report.Site = model.Site;
+			report.Operator = model.Operator;
+			report.Contractor = model.Company;
+			report.Comments = model.Remarks;
 
 			//copy over all the test points by making a state out of the test, and adding that to the array of states for
 			// this report.
@@ -719,7 +719,7 @@ namespace Gardezo.Report.Version1
 						RTFRange_m = 0
 					};
 
-					rb.AddTestPoint(r, model.SerialNumber, model.InstrumentName, model.SoftwareVersion, model.CalibrationDueDate, state, "Time",
+					rb.AddTestPoint(report, model.SerialNumber, model.InstrumentName, model.SoftwareVersion, model.CalibrationDueDate, state, "Time",
 						res.Tags, res.Location, res.Time, null, res.P1_dBm, res.P2_dBm, res.Pass, res.PIM_dBm, res.PIMPeak_dBm, null, null);
 				}
 			}
