@@ -571,10 +571,10 @@ namespace Gardezo.Report.Version1
 			{
 				//convert from old version.
 				Original.ReportModel reportModel = Original.ReportModel.Read(filename);
-				ReportBundle r = ConvertToBundle(reportModel);
-				r.OpenDirectory = openDirectory;
-				r.SaveBackup();
-				return r;
+				ReportBundle bundle = ConvertToBundle(reportModel);
+				bundle.OpenDirectory = openDirectory;
+				bundle.SaveBackup();
+				return bundle;
 			}
 			else
 			{
