@@ -272,10 +272,10 @@ namespace Gardezo.Report.Version1
 						}
 					}
 
-					DeviceDetail _dd = new DeviceDetail() { SoftwareVersions = softwareVersions, CalibrationDueDate = calibrationDueDate };
-					_dd.Device = d;
-					d.Details.Add(_dd);
-					return _dd;
+					DeviceDetail newDetail = new DeviceDetail() { SoftwareVersions = softwareVersions, CalibrationDueDate = calibrationDueDate };
+					newDetail.Device = d;
+					d.Details.Add(newDetail);
+					return newDetail;
 				}
 			}
 
