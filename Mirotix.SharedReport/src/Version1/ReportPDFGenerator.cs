@@ -138,7 +138,7 @@ namespace Mirotix.Shared.Report.Version1
             }
 
             // Standard numeric format string, for example "N2" when decimalPlaces is 2.
-            String n2 = "N" + decimalPlaces;
+            String numberFormat = "N" + decimalPlaces;
             // This format has no group separator, so 1805.2 MHz prints as "1805.20" and not
             // "1,805.20". A new NumberFormatInfo also uses "." as the decimal point, whatever the
             // report culture.
@@ -661,32 +661,32 @@ namespace Mirotix.Shared.Report.Version1
                             if (mode == "Time")
                             {
                                 partTable0.AddCell(new Phrase(string.Format("{0} MHz\n{1} MHz",
-                                    (state.Tx1Frequency_kHz / 1000d).ToString(n2, noCommaNumbers),
-                                    (state.Tx2Frequency_kHz / 1000d).ToString(n2, noCommaNumbers)), font_partheading_highlight));
+                                    (state.Tx1Frequency_kHz / 1000d).ToString(numberFormat, noCommaNumbers),
+                                    (state.Tx2Frequency_kHz / 1000d).ToString(numberFormat, noCommaNumbers)), font_partheading_highlight));
                             }
                             else
                             {
                                 partTable0.AddCell(new Phrase(string.Format("{0}-{1} MHz\n{2}-{3} MHz",
-                                    (state.Tx1FrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                    (state.Tx1FrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers),
-                                    (state.Tx2FrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                    (state.Tx2FrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers)), font_partheading_highlight));
+                                    (state.Tx1FrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                    (state.Tx1FrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers),
+                                    (state.Tx2FrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                    (state.Tx2FrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers)), font_partheading_highlight));
                             }
 
                             partTable0.AddCell(new Phrase(string.Format("{0} dBm\n{1} dBm",
-                                state.PowerSetpoint1_dBm.ToString(n2, noCommaNumbers),
-                                state.PowerSetpoint2_dBm.ToString(n2, noCommaNumbers)), font_partheading_highlight));
+                                state.PowerSetpoint1_dBm.ToString(numberFormat, noCommaNumbers),
+                                state.PowerSetpoint2_dBm.ToString(numberFormat, noCommaNumbers)), font_partheading_highlight));
 
                             if (mode == "Time")
                             {
                                 partTable0.AddCell(new Phrase(string.Format("{0} MHz",
-                                    (state.IMFrequency_kHz / 1000d).ToString(n2, noCommaNumbers)), font_partheading_highlight));
+                                    (state.IMFrequency_kHz / 1000d).ToString(numberFormat, noCommaNumbers)), font_partheading_highlight));
                             }
                             else
                             {
                                 partTable0.AddCell(new Phrase(string.Format("{0}-{1} MHz",
-                                    (state.RxFrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                    (state.RxFrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers)), font_partheading_highlight));
+                                    (state.RxFrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                    (state.RxFrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers)), font_partheading_highlight));
                             }
                             document.Add(partTable0);
                         }
@@ -732,8 +732,8 @@ namespace Mirotix.Shared.Report.Version1
                                 reportTable1.AddCell(new Phrase(string.Format("{0} {1}", Strings.T("Port"), state.RxPort), font_partheading_highlight));
                                 // A disabled tone shows "---" in place of its measured power.
                                 reportTable1.AddCell(new Phrase(string.Format("{0} dBm\n{1} dBm",
-                                    state.Tx1Enabled ? pt.P1_dBm.ToString(n2, noCommaNumbers) : "---",
-                                    state.Tx2Enabled ? pt.P2_dBm.ToString(n2, noCommaNumbers) : "---"), font_partheading_highlight));
+                                    state.Tx1Enabled ? pt.P1_dBm.ToString(numberFormat, noCommaNumbers) : "---",
+                                    state.Tx2Enabled ? pt.P2_dBm.ToString(numberFormat, noCommaNumbers) : "---"), font_partheading_highlight));
                                 reportTable1.AddCell(new Phrase(FormatPIM(decimalPlaces, pimUnits, pt.PeakPIM_dBm, state.PowerSetpoint1_dBm, state.PowerSetpoint2_dBm, state.Tx1Enabled, state.Tx2Enabled), font_partheading_highlight));
                                 reportTable1.AddCell(new Phrase(Strings.T(pt.Pass ? "Pass" : "Fail"), font_partheading_highlight));
 
@@ -831,8 +831,8 @@ namespace Mirotix.Shared.Report.Version1
                                     subTable.AddCell(new Phrase(dateTime, font_partheading_highlight));
 
                                     subTable.AddCell(new Phrase(string.Format("{0} dBm\n{1} dBm",
-                                        state.Tx1Enabled ? tpt.P1_dBm.ToString(n2, noCommaNumbers) : "---",
-                                        state.Tx2Enabled ? tpt.P2_dBm.ToString(n2, noCommaNumbers) : "---"), font_partheading_highlight));
+                                        state.Tx1Enabled ? tpt.P1_dBm.ToString(numberFormat, noCommaNumbers) : "---",
+                                        state.Tx2Enabled ? tpt.P2_dBm.ToString(numberFormat, noCommaNumbers) : "---"), font_partheading_highlight));
                                     subTable.AddCell(new Phrase(FormatPIM(decimalPlaces, pimUnits, tpt.PIM_dBm, state.PowerSetpoint1_dBm, state.PowerSetpoint2_dBm, state.Tx1Enabled, state.Tx2Enabled), font_partheading_highlight));
                                     if (hasMinPIM)
                                     {
@@ -846,7 +846,7 @@ namespace Mirotix.Shared.Report.Version1
                                     }
                                     if (hasPeakRL)
                                     {
-                                        subTable.AddCell(new Phrase(string.Format("{0} dB", tpt.PeakRL_dB.Value.ToString(n2, noCommaNumbers)), font_partheading_highlight));
+                                        subTable.AddCell(new Phrase(string.Format("{0} dB", tpt.PeakRL_dB.Value.ToString(numberFormat, noCommaNumbers)), font_partheading_highlight));
                                     }
                                     subTable.AddCell(new Phrase(Strings.T(tpt.Pass ? "Pass" : "Fail"), font_partheading_highlight));
                                 }
@@ -912,11 +912,11 @@ namespace Mirotix.Shared.Report.Version1
                                         cell = new PdfPCell(new Phrase(
                                             string.Format("{0}: {1} - {2} MHz, {3}: {4} - {5} MHz",
                                             Strings.T("Tx1"),
-                                            (ritem.State.Tx1FrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                            (ritem.State.Tx1FrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers),
+                                            (ritem.State.Tx1FrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                            (ritem.State.Tx1FrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers),
                                             Strings.T("Tx2"),
-                                            (ritem.State.Tx2FrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                            (ritem.State.Tx2FrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers)),
+                                            (ritem.State.Tx2FrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                            (ritem.State.Tx2FrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers)),
                                             font_smalltext1));
                                         cell.Colspan = columns.Length;
                                         cell.Padding = 0;
@@ -930,11 +930,11 @@ namespace Mirotix.Shared.Report.Version1
                                         cell = new PdfPCell(new Phrase(
                                             string.Format("{0}: {1} - {2} MHz, {3}: {4} - {5} MHz, {6}: {7}, {8}: {9}",
                                             Strings.T("Tx1"),
-                                            (ritem.State.Tx1FrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                            (ritem.State.Tx1FrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers),
+                                            (ritem.State.Tx1FrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                            (ritem.State.Tx1FrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers),
                                             Strings.T("Tx2"),
-                                            (ritem.State.Tx2FrequencyRange_kHz.Start / 1000d).ToString(n2, noCommaNumbers),
-                                            (ritem.State.Tx2FrequencyRange_kHz.End / 1000d).ToString(n2, noCommaNumbers),
+                                            (ritem.State.Tx2FrequencyRange_kHz.Start / 1000d).ToString(numberFormat, noCommaNumbers),
+                                            (ritem.State.Tx2FrequencyRange_kHz.End / 1000d).ToString(numberFormat, noCommaNumbers),
                                             Strings.T("RTFRange"),
                                             FormatDistance(decimalPlaces, distanceUnits, ritem.State.RTFRange_m),
                                             Strings.T("Product"),
