@@ -24,8 +24,7 @@ namespace Mirotix.Shared.Report.Original
         }
         public ReportModel(string fileName) : this()
         {
-            ReportModel reportModel = Read(fileName);
-            LoadReport(reportModel);
+            LoadReport(Read(fileName));
         }
 
         public static ReportModel Read(string fileName)
