@@ -1486,10 +1486,10 @@ namespace Gardezo.CaaCore.IvaProtoMan
             LogValid ("RECEIVED", _RxBuffer, count);
         }
 
-        void LogValid (string s, byte[] buffer, int count)
+        void LogValid (string direction, byte[] buffer, int count)
         {
             var flags = (Flags) buffer[1];
-            Log ("{0} <CTL={1}> {2}, {3}", s, flags.ToString (),
+            Log ("{0} <CTL={1}> {2}, {3}", direction, flags.ToString (),
                 BitConverter.ToString (buffer, 0, count),
                 _ProtocolState.ToString ());
         }

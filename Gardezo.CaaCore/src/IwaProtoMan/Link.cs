@@ -1506,10 +1506,10 @@ namespace Gardezo.CaaCore.IwaProtoMan
         }
 
 
-        void LogValid(string s, byte [] buffer, int count)
+        void LogValid(string direction, byte [] buffer, int count)
         {
             Flags flags = (Flags)buffer[1];
-            Log("{0} <CTL={1}> {2}, {3}", s, flags.ToString(), BitConverter.ToString(buffer, 0, count), _ProtocolState.ToString());
+            Log("{0} <CTL={1}> {2}, {3}", direction, flags.ToString(), BitConverter.ToString(buffer, 0, count), _ProtocolState.ToString());
         }
         
 

@@ -1272,12 +1272,12 @@ namespace Wellebex.IpaHub
             LogValid("RECEIVED", m_rxBuffer, count);
         }
 
-        private void LogValid(string s, byte[] buffer, int count)
+        private void LogValid(string direction, byte[] buffer, int count)
         {
             if (m_loggingEnabled)
             {
                 Flags flags = (Flags)buffer[1];
-                Log("{0} <CTL={1}> {2}, {3}", s, flags.ToString(), BitConverter.ToString(buffer, 0, count), m_protocolState.ToString());
+                Log("{0} <CTL={1}> {2}, {3}", direction, flags.ToString(), BitConverter.ToString(buffer, 0, count), m_protocolState.ToString());
             }
         }
 
