@@ -22,8 +22,7 @@ namespace Gardezo.Report.Original
       public ReportModel(string fileName)
          : this()
       {
-         ReportModel newModel = Read(fileName);
-         LoadReport(newModel);
+         LoadReport(Read(fileName));
       }
 
       /// <summary>
