@@ -441,9 +441,9 @@ namespace Gardezo.CaaCore.Iva
 
                     m_features = (Enums.Features)await Client.GetFeaturesAsync();
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    Log($"Error connecting to iVA: {x}");
+                    Log($"Error connecting to iVA: {ex}");
                     Client = null;
                     State = CaaState.Disconnected;
                     throw;
@@ -477,9 +477,9 @@ namespace Gardezo.CaaCore.Iva
                             oslCal.Read(oslFileName);
                             ReferencePlane = oslCal;
                         }
-                        catch (Exception x)
+                        catch (Exception ex)
                         {
-                            Log("Failed to load reference plane data from {0}. {1}", oslFileName, x);
+                            Log("Failed to load reference plane data from {0}. {1}", oslFileName, ex);
                         }
                     }
 
@@ -490,23 +490,23 @@ namespace Gardezo.CaaCore.Iva
                         {
                             TransometerCalibration.Read(transometerFileName);
                         }
-                        catch (Exception x)
+                        catch (Exception ex)
                         {
-                            Log("Failed to load transometer calibration data from {0}. {1}", transometerFileName, x);
+                            Log("Failed to load transometer calibration data from {0}. {1}", transometerFileName, ex);
                         }
                     }
 
                     Log("Connected");
                     State = CaaState.Connected;
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
                     // Calibration errors do not fail the connect. The factory calibration is
                     // reset, State is set to ConfigurationError, and the finally block still
                     // starts polling.
                     m_factoryCalibration = new IvaFactoryCalibration();
                     State = CaaState.ConfigurationError;
-                    Log($"Error loading calibration: {x}");
+                    Log($"Error loading calibration: {ex}");
                 }
                 finally
                 {
@@ -535,9 +535,9 @@ namespace Gardezo.CaaCore.Iva
                 {
                     await Client.SetChargingModeAsync(m_chargeMode.ToIvaProtoman());
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    Log("Error setting charging mode: {0}", x);
+                    Log("Error setting charging mode: {0}", ex);
                 }
             }
         }
@@ -563,9 +563,9 @@ namespace Gardezo.CaaCore.Iva
                 if (turnOff) await Client.TurnOffAsync();
                 if (closeClient) await Client.CloseAsync();
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Log("Exception thrown while disconnecting from {0}. Ignoring.\n{1}", Identifier, x);
+                Log("Exception thrown while disconnecting from {0}. Ignoring.\n{1}", Identifier, ex);
             }
             finally
             {
@@ -595,9 +595,9 @@ namespace Gardezo.CaaCore.Iva
 
                     m_pollThread.Start();
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    FireError("Failed to start polling thread", x);
+                    FireError("Failed to start polling thread", ex);
                 }
             }
         }
@@ -614,9 +614,9 @@ namespace Gardezo.CaaCore.Iva
                     m_pollThread.Join(5000);
                 }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Log("Exception thrown while attempting to stop polling thread from {0}. Ignoring.\n{1}", Identifier, x);
+                Log("Exception thrown while attempting to stop polling thread from {0}. Ignoring.\n{1}", Identifier, ex);
             }
         }
 
@@ -680,10 +680,10 @@ namespace Gardezo.CaaCore.Iva
                     catch (ConnectionException)
                     {
                     }
-                    catch (Exception x)
+                    catch (Exception ex)
                     {
                         m_pollErrors++;
-                        FireError("Polling exception", x);
+                        FireError("Polling exception", ex);
                         // After 5 consecutive failures the instrument is disconnected, which also
                         // stops this loop. Any success resets the count to 0.
                         if (m_pollErrors >= 5)
@@ -720,9 +720,9 @@ namespace Gardezo.CaaCore.Iva
 
                     m_throughputTestingThread.Start();
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    FireError("Failed to start throughput testing thread", x);
+                    FireError("Failed to start throughput testing thread", ex);
                 }
             }
         }
@@ -737,9 +737,9 @@ namespace Gardezo.CaaCore.Iva
                     {
                     }
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    FireError("Failed to stop throughput testing thread", x);
+                    FireError("Failed to stop throughput testing thread", ex);
                 }
                 finally
                 {
@@ -770,10 +770,10 @@ namespace Gardezo.CaaCore.Iva
                         await ThroughputTestReceiveAsync();
                         rxTime_s += new TimeSpan(DateTime.Now.Ticks - t_start.Ticks).TotalSeconds;
                     }
-                    catch (Exception x)
+                    catch (Exception ex)
                     {
                         m_throughputTesting = false;
-                        FireError("Throughput test failed", x);
+                        FireError("Throughput test failed", ex);
                         break;
                     }
                 }
@@ -865,9 +865,9 @@ namespace Gardezo.CaaCore.Iva
                     // stay after the write.
                     File.SetLastWriteTimeUtc(cacheFile.FullName, calInfo.CalibrationStoredDate);
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    throw new Exception("The calibration on the unit is not valid.", x);
+                    throw new Exception("The calibration on the unit is not valid.", ex);
                 }
             }
             else
@@ -1113,9 +1113,9 @@ namespace Gardezo.CaaCore.Iva
                 }
                 catch { }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                FireError("Update Failed", x);
+                FireError("Update Failed", ex);
                 // A failure is reported through FireError and not thrown, so callers never see an
                 // exception from this method.
                 return;
