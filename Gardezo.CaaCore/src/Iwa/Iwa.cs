@@ -1108,13 +1108,13 @@ namespace Gardezo.CaaCore.Iwa
         /// <returns>Calibration information structure</returns>
         public override async Task<Gardezo.CaaCore.Calibration.CalibrationInfo> GetCalibrationInfoAsync()
         {
-            var cd = await Client.GetCalDataAsync();
+            var calData = await Client.GetCalDataAsync();
 
             return new Gardezo.CaaCore.Calibration.CalibrationInfo()
             {
-                Size_bytes = cd.Size,
-                CalibrationStoredDate = (cd.Date.Year > 0) ? new DateTime(cd.Date.Year, cd.Date.Month, cd.Date.Day, cd.Date.Hour, cd.Date.Minute, cd.Date.Second, DateTimeKind.Utc) : new DateTime(2000, 01, 01, 0, 0, 0, DateTimeKind.Utc),
-                FileFormatId = cd.FileFormatID,
+                Size_bytes = calData.Size,
+                CalibrationStoredDate = (calData.Date.Year > 0) ? new DateTime(calData.Date.Year, calData.Date.Month, calData.Date.Day, calData.Date.Hour, calData.Date.Minute, calData.Date.Second, DateTimeKind.Utc) : new DateTime(2000, 01, 01, 0, 0, 0, DateTimeKind.Utc),
+                FileFormatId = calData.FileFormatID,
             };
         }
 
