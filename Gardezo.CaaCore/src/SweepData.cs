@@ -93,9 +93,9 @@ namespace Gardezo.CaaCore
             if (data.NumberPorts == 0)
                 throw new ArgumentException("NumberPorts must be non-zero", "NumberPorts");
 
-            // Converts the Hz range to kHz, e.g. a 1000 Hz step becomes 1 kHz; the variable name
-            // aside, this holds the whole frequency range.
-            var start_Hz = new Range(data.DataRange_Hz.Start / 1000.0, data.DataRange_Hz.End / 1000.0, data.DataRange_Hz.Step / 1000.0);
+            // Converts the Hz range to kHz, e.g. a 1000 Hz step becomes 1 kHz; this holds the whole
+            // frequency range.
+            var frequencyRange_kHz = new Range(data.DataRange_Hz.Start / 1000.0, data.DataRange_Hz.End / 1000.0, data.DataRange_Hz.Step / 1000.0);
             // Spreads the duration over Length - 1 gaps, so for example 1000 ms over 11 samples
             // gives 100 ms per sample; a single sample gets a step of zero.
             var timePerPoint_ms = data.Length > 1 ? (double)data.SweepDataDuration_ms / (data.Length - 1) : 0.0;
@@ -112,7 +112,7 @@ namespace Gardezo.CaaCore
             InstrumentState = data.State;
             MaxDataSize = data.Data.Length;
 
-            Frequencies_kHz = start_Hz.GetValues(start_Hz.Step, true, 3);
+            Frequencies_kHz = frequencyRange_kHz.GetValues(frequencyRange_kHz.Step, true, 3);
 
             Times_ms = new List<double>();
             // One time entry per point: the loop steps by NumberPorts, but the offset uses the raw
@@ -122,7 +122,7 @@ namespace Gardezo.CaaCore
 
             // A zero frequency step means a fixed-frequency sweep over time, so points are keyed
             // by time and not by frequency.
-            TimeMode = ((start_Hz.Step == 0) ? true : false);
+            TimeMode = ((frequencyRange_kHz.Step == 0) ? true : false);
 
             // The point count follows Times_ms or Frequencies_kHz, and each point consumes
             // NumberPorts values from Data.
