@@ -99,7 +99,7 @@ namespace Gardezo.CaaCore
             // Spreads the duration over Length - 1 gaps, so for example 1000 ms over 11 samples
             // gives 100 ms per sample; a single sample gets a step of zero.
             var timePerPoint_ms = data.Length > 1 ? (double)data.SweepDataDuration_ms / (data.Length - 1) : 0.0;
-            var start_ms = new Range(data.SweepDataStartTime_ms, (double)data.SweepDataStartTime_ms + data.SweepDataDuration_ms, timePerPoint_ms);
+            var timeRange_ms = new Range(data.SweepDataStartTime_ms, (double)data.SweepDataStartTime_ms + data.SweepDataDuration_ms, timePerPoint_ms);
 
 			Complete = data.Complete;
 			SweepIteration = data.SweepIteration;
@@ -118,7 +118,7 @@ namespace Gardezo.CaaCore
             // One time entry per point: the loop steps by NumberPorts, but the offset uses the raw
             // sample index i times the per-sample step.
             for (int i = 0; i < data.Length; i += NumberPorts)
-                Times_ms.Add(start_ms.Start + start_ms.Step * i);
+                Times_ms.Add(timeRange_ms.Start + timeRange_ms.Step * i);
 
             // A zero frequency step means a fixed-frequency sweep over time, so points are keyed
             // by time and not by frequency.
