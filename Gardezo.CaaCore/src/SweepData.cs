@@ -316,14 +316,14 @@ namespace Gardezo.CaaCore
                 elem = sample.Element("CalibratedValues");
                 if (elem != null)
                 {
-                    var caldVals2 = new double[((int)mode == 0 ? 4 : 1)];
+                    var calibratedVals = new double[((int)mode == 0 ? 4 : 1)];
                     var index = 0;
                     foreach (var val in elem.Elements("double"))
                     {
-                        caldVals2[index] = Convert.ToDouble(val.Value, System.Globalization.CultureInfo.InvariantCulture);
+                        calibratedVals[index] = Convert.ToDouble(val.Value, System.Globalization.CultureInfo.InvariantCulture);
                         index++;
                     }
-                    caldVals.Add(caldVals2);
+                    caldVals.Add(calibratedVals);
                 }
 			}
 
