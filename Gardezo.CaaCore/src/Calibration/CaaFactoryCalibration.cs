@@ -417,12 +417,12 @@ namespace Gardezo.CaaCore.Calibration
                 stream.CopyTo(ms);
             }
 
-            byte[] b = ms.ToArray();
+            byte[] bytes = ms.ToArray();
             int index = 0;
-            uint calFileType = Serializer.Deserialize<uint>(b, ref index);
+            uint calFileType = Serializer.Deserialize<uint>(bytes, ref index);
             // The version is read as uint but written from an int LatestVersion, so both fields
             // take the serializer's unsigned encoding.
-            uint fileVersion = Serializer.Deserialize<uint>(b, ref index);
+            uint fileVersion = Serializer.Deserialize<uint>(bytes, ref index);
 
             // A wrong file id, or a version outside the supported range, is rejected before any
             // field is changed.
@@ -430,7 +430,7 @@ namespace Gardezo.CaaCore.Calibration
             {
                 throw new InvalidDataException("Invalid calibration file format.");
             }
-            Deserialize(b, ref index, (int)fileVersion);
+            Deserialize(bytes, ref index, (int)fileVersion);
             // The event fires before Loaded is set, so handlers still see Loaded as false on a
             // first load.
             FireCalibrationUpdated();
