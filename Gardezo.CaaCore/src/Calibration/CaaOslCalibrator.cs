@@ -215,7 +215,7 @@ public class CaaOslCalibrator
                                 if (percent != threshold)
                                 {
                                     percent = threshold;
-                                    obs.OnNext(new((double)ProcessingProgress));
+                                    obs.OnNext(new(ProcessingProgress));
                                 }
                             }
                         }
