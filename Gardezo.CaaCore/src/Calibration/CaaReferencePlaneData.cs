@@ -101,8 +101,8 @@ namespace Gardezo.CaaCore.Calibration
         public Tuple<RefCalConstants, ComplexNumber> GetReflectionCoefficientAndDiagnostics(double frequency_kHz, ComplexNumber measurement, LoInjectionSide loInjectionSide)
         {
             RefCalConstants constants = GetConstants(frequency_kHz, loInjectionSide);
-            var rhom = RefCalUtilities.GetReflectionCoefficient(constants, measurement);
-            return new Tuple<RefCalConstants, ComplexNumber>(constants, rhom);
+            var reflectionCoefficient = RefCalUtilities.GetReflectionCoefficient(constants, measurement);
+            return new Tuple<RefCalConstants, ComplexNumber>(constants, reflectionCoefficient);
         }
 
         /// <summary>
