@@ -193,12 +193,12 @@ namespace Gardezo.CaaCore.Iva.Calibration
             // instead of keeping the values from the previous load.
             CalibrationTemperature_C = CaaFactoryCalibration.DEFAULT_TEMPERATURE;
             ForwardPowerCalibrationTemperature = CaaFactoryCalibration.DEFAULT_TEMPERATURE;
-            if (version >= 3)
+            if (version >= IvaFactoryCalibration.VERSION_3)
             {
                 CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Signed_32bit_3DP);
                 ForwardPowerCalibrationTemperature = Serializer.Deserialize<double>(bytes, ref index, Precision.Signed_32bit_3DP);
             }
-            if (version >= 5)
+            if (version >= IvaFactoryCalibration.VERSION_5)
             {
                 TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions));
                 // The second coefficient list is read and discarded, only to advance index past
