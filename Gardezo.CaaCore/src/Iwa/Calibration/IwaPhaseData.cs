@@ -116,7 +116,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
                 // The intercept shift is in phase units, so it is scaled by the raw-per-degree
                 // slope before being applied to raw.
                 double thisInt = rawCalIntercept - newIntercept * rawCalSlope;
-                List<IwaPhaseCalPoint> sweepData = new List<IwaPhaseCalPoint>()
+                List<IwaPhaseCalPoint> correctedPoints = new List<IwaPhaseCalPoint>()
                 {
                     new IwaPhaseCalPoint()
                     {
@@ -133,7 +133,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
                         Temperature = temperature
                     }
                 };
-                calibratedPhase = CaaFactoryCalibration.GetValueFromPoints<IwaPhaseCalPoint>(CalPoint.Property.Calibrated, CalPoint.Property.Raw, raw, sweepData).GetValueOrDefault();
+                calibratedPhase = CaaFactoryCalibration.GetValueFromPoints<IwaPhaseCalPoint>(CalPoint.Property.Calibrated, CalPoint.Property.Raw, raw, correctedPoints).GetValueOrDefault();
             }
 
             // Output is always in [0, 360); for example -30 becomes 330 and 370 becomes 10.
