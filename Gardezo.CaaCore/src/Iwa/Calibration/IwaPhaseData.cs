@@ -184,7 +184,7 @@ namespace Gardezo.CaaCore.Iwa.Calibration
             CalibrationTemperature_C = Serializer.Deserialize<double>(bytes, ref index, Precision.Millionths);
             // Streams before version 9 hold one sorted coefficient table; it is read only to
             // advance the index and is discarded, leaving both coefficient lists unchanged.
-            if (version < 9)
+            if (version < IwaFactoryCalibration.VERSION_9)
             {
                 SerializableSortedList<double, double> old_TemperatureCoefficients = Serializer.Deserialize<SerializableSortedList<double, double>>(bytes, ref index, new Queue<Precision>(m_temperatureCoefficientPrecisions)); 
                 // no longer used
