@@ -172,10 +172,10 @@ public abstract class Caa
         // The file name is built as <dir>/<model>-<core version>.xml; for model "12-345" with core
         // version 3 that is "12-345-3.xml".
         string configModelNumber = await GetConfigModelNumberAsync();
-        ConfigurationVersions iva_versions = await GetConfigurationVersionsAsync();
+        ConfigurationVersions configVersions = await GetConfigurationVersionsAsync();
         string coreConfigFile = coreConfigDir
             + Path.DirectorySeparatorChar + configModelNumber
-            + "-" + iva_versions.Core + ".xml";
+            + "-" + configVersions.Core + ".xml";
 
         // ConfigOverride is reset to false right before the check, so the configuration file is
         // always read here.
