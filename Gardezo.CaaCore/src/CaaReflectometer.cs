@@ -292,7 +292,7 @@ namespace Gardezo.CaaCore
                         freq_kHz,
                         20 * Math.Log10(ComplexMath.Mag(refCo)),
                         Gardezo.Platform.Maths.ToDegrees(ComplexMath.Phase(refCo)),
-                        fwdPower.HasValue ? (double)fwdPower.Value : double.NaN,
+                        fwdPower.HasValue ? fwdPower.Value : double.NaN,
                         rawADCValues[0],
                         rawADCValues[1],
                         rawADCValues[2],
