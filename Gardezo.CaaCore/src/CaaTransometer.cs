@@ -126,12 +126,12 @@ public abstract class CaaTransometer
         SortedList<double, double> results = new SortedList<double, double>();
         SortedList<double, double> calibratedResults = new SortedList<double, double>();
         // In time mode, all points share the first frequency, and the keys are times.
-        List<double> times = data.TimeMode ? data.Times_ms : data.Frequencies_kHz;
-        for (int i = 0; i < times.Count; ++i)
+        List<double> keys = data.TimeMode ? data.Times_ms : data.Frequencies_kHz;
+        for (int i = 0; i < keys.Count; ++i)
         {
             double freq_kHz = (data.TimeMode ? data.Frequencies_kHz[0] : data.Frequencies_kHz[i]);
             // SortedList.Add throws on a duplicate key.
-            results.Add(times[i], data.RawValues[i][0]);
+            results.Add(keys[i], data.RawValues[i][0]);
             // A calibrated entry is added only where the calibrated row exists and is not null.
             // Because of this, calibratedResults can have fewer points than results.
             if (data.CalibratedValues.Count > i && data.CalibratedValues[i] != null)
@@ -142,7 +142,7 @@ public abstract class CaaTransometer
                 // has status Valid; otherwise the calibrated value is used as is.
                 if (rxCalibrationData.IsValid && rxCalibrationData.Status == CalStatus.Valid)
                     calValue -= rxCalibrationData.GetPoint(freq_kHz);
-                calibratedResults.Add(times[i], calValue);
+                calibratedResults.Add(keys[i], calValue);
             }
         }
         // The start time is converted from ms to s.
