@@ -190,14 +190,14 @@ namespace Gardezo.CaaCore.Iva
 
                         // Only the first injection side entry of each point is used for the
                         // forward power lookup.
-                        var ls = txData.LoInjectionSide[i][0];
+                        var injectionSide = txData.LoInjectionSide[i][0];
 
                         // If forward power is available, storing forward power for measurements
                         if (calibration.ReflectometerData.ForwardPowerAvailable)
                         {
                             // Keyed by x (time or frequency), so a repeated x overwrites the
                             // earlier forward power.
-                            m_forwardPower[x] = calibration.ReflectometerData.GetForwardPower_dBm(y, ls, processedData[i]);
+                            m_forwardPower[x] = calibration.ReflectometerData.GetForwardPower_dBm(y, injectionSide, processedData[i]);
                         }
 
                         m_txDataProcessed.Add(x);
