@@ -674,8 +674,7 @@ namespace Gardezo.IqaCore
 					// starts from a known level.
 					if(PowerControlEnabled && AttenuatorValue_mV != m_iqa.Configuration.Tx.AttenuatorRange_mV.Start)
 					{
-						double correctedStart = m_iqa.Configuration.Tx.AttenuatorRange_mV.Start;
-						AttenuatorValue_mV = correctedStart;
+						AttenuatorValue_mV = m_iqa.Configuration.Tx.AttenuatorRange_mV.Start;
 					}
 
 					return true;
