@@ -527,8 +527,7 @@ namespace Mirotix.IQACore
 
                     if (PowerControlEnabled && AttenuatorValue_mV != m_iqa.Configuration.Tx.AttenuatorRange_mV.Start)
                     {
-                        double att_mV = m_iqa.Configuration.Tx.AttenuatorRange_mV.Start;
-                        AttenuatorValue_mV = att_mV;
+                        AttenuatorValue_mV = m_iqa.Configuration.Tx.AttenuatorRange_mV.Start;
                     }
 
                     return true;
