@@ -286,8 +286,8 @@ namespace Gardezo.IqaCore
                     {
                         Point current = points[i];
                         Point after   = points[i + 2];
-                        Double s = (after.Raw - current.Raw) / (after.Power - current.Power);
-                        if ((current.Power >= Configuration.Rx.FixedSlopeStart) || (s >= Configuration.Rx.MinValidSlope))
+                        Double slope = (after.Raw - current.Raw) / (after.Power - current.Power);
+                        if ((current.Power >= Configuration.Rx.FixedSlopeStart) || (slope >= Configuration.Rx.MinValidSlope))
                         {
                             found = true;
                             break;
