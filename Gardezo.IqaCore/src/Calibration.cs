@@ -959,13 +959,11 @@ namespace Gardezo.IqaCore
             public Double? GetPower_raw(Double freq_kHz, Double power_dBm)
             {
                 Double losses = m_parent.FrontEndLosses.Tx[m_id].GetLoss_dB(freq_kHz);
-                Double? value = Calibration.GetValueFromData(RawToDbmPoint.Property.Raw, 
-                                                             RawToDbmPoint.Property.Power, 
-                                                             power_dBm + losses, 
-                                                             freq_kHz, 
-                                                             this.RawToDbmData);
-
-                return value;
+                return Calibration.GetValueFromData(RawToDbmPoint.Property.Raw, 
+                                                    RawToDbmPoint.Property.Power, 
+                                                    power_dBm + losses, 
+                                                    freq_kHz, 
+                                                    this.RawToDbmData);
             }
 
             /// <summary>
