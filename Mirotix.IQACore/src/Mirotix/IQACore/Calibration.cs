@@ -147,8 +147,8 @@ namespace Mirotix.IQACore {
                             // AttnToDbmData is created by the TxData field initialiser, so only
                             // the key needs adding here.
                             if (txv2.AttnToDbmData.ContainsKey(key) == false) { txv2.AttnToDbmData.Add(key, new XmlSerializableSortedList<double, XmlSerializableSortedDictionary<int, AttnToDbmPoint[]>>()); }
-                            foreach (double freq_MHz in tx.Data[key].Keys) {
-                                Point[] old_points = tx.Data[key][freq_MHz];
+                            foreach (double freq_kHz in tx.Data[key].Keys) {
+                                Point[] old_points = tx.Data[key][freq_kHz];
                                 RawToDbmPoint[] new_points = new RawToDbmPoint[old_points.Length];
                                 AttnToDbmPoint[] atten_points = new AttnToDbmPoint[old_points.Length];
                                 int i = 0;
@@ -161,10 +161,10 @@ namespace Mirotix.IQACore {
                                     i++;
                                 }
                                 // Add throws if the same frequency appears twice under one key.
-                                txv2.RawToDbmData[key].Add(freq_MHz, new_points);
+                                txv2.RawToDbmData[key].Add(freq_kHz, new_points);
 
-                                if (txv2.AttnToDbmData[key].ContainsKey(freq_MHz) == false) { txv2.AttnToDbmData[key].Add(freq_MHz, new XmlSerializableSortedDictionary<int, AttnToDbmPoint[]>()); }
-                                txv2.AttnToDbmData[key][freq_MHz].Add(DEFAULT_BIAS_MODE, atten_points);
+                                if (txv2.AttnToDbmData[key].ContainsKey(freq_kHz) == false) { txv2.AttnToDbmData[key].Add(freq_kHz, new XmlSerializableSortedDictionary<int, AttnToDbmPoint[]>()); }
+                                txv2.AttnToDbmData[key][freq_kHz].Add(DEFAULT_BIAS_MODE, atten_points);
 
                             }
                         }
@@ -221,11 +221,11 @@ namespace Mirotix.IQACore {
         private void Extrapolate(RxData rx) {
             foreach (IDictionary<double, Point[]> points_of_freq in rx.Data[0b0000].Values) {
                 // For each frequency slope...
-                foreach (double freq_MHz in new List<double>(points_of_freq.Keys)) {
+                foreach (double freq_kHz in new List<double>(points_of_freq.Keys)) {
                     // For each frequency...
 
                     // Change significant data in the current calibration file, which is attenuation (att), RAW and power.
-                    Point[] points = points_of_freq[freq_MHz];
+                    Point[] points = points_of_freq[freq_kHz];
 
                     // There is no need for extrapolation if the calibration table is too short.
                     if (points.Length > 2 && points[0].Raw != 0) {
@@ -255,7 +255,7 @@ namespace Mirotix.IQACore {
                             // at FixedSlope. With Power -30, Raw 200 and FixedSlope 20 it lands at
                             // -30 - 200/20 = -40 dBm. Points before index i are dropped.
                             new_points[0] = new Point(0, 0, points[i].Power - points[i].Raw / Configuration.Rx.FixedSlope);
-                            points_of_freq[freq_MHz] = new_points;
+                            points_of_freq[freq_kHz] = new_points;
                         }
                     }
                 }
