@@ -186,30 +186,30 @@ namespace Mirotix.IQACore {
                     // FrontPort member makes Enum.Parse throw and stops the load.
                     FrontPort id = (FrontPort)Enum.Parse(typeof(FrontPort), el_port.GetAttribute("ID"), true);
                     
-                    PortData po;
+                    PortData portData;
                     // A port in the file but not in the configuration still gets data, and it is
                     // added to Port below.
-                    if (!Port.TryGetValue(id, out po)) {
-                        po = new PortData(this);
+                    if (!Port.TryGetValue(id, out portData)) {
+                        portData = new PortData(this);
                     }
                     
                     foreach (XmlElement el_tx in el_port.SelectNodes("Transmitter")) {
                         TransmitterID id_tx = el_tx.GetAttribute("ID").EndsWith("1") ? TransmitterID.Tx1 : TransmitterID.Tx2;
 
-                        po.Tx[id_tx] = XmlUtilities.Deserialise<TxData>(el_tx);
-                        po.Tx[id_tx].ID = id_tx;
-                        po.Tx[id_tx].Parent = this;
+                        portData.Tx[id_tx] = XmlUtilities.Deserialise<TxData>(el_tx);
+                        portData.Tx[id_tx].ID = id_tx;
+                        portData.Tx[id_tx].Parent = this;
                     }
 
                     // Each port must have a Receiver element. Only the first one is used.
                     XmlElement el_rx = (XmlElement)el_port.SelectSingleNode("Receiver");
-                    po.Rx = XmlUtilities.Deserialise<RxData>(el_rx);
-                    po.Rx.Parent = this;
-                    Extrapolate(po.Rx);
+                    portData.Rx = XmlUtilities.Deserialise<RxData>(el_rx);
+                    portData.Rx.Parent = this;
+                    Extrapolate(portData.Rx);
 
                     // Replacing the entry here keeps a port from the configuration, when the file
                     // does not mention it, at its empty default data.
-                    Port[id] = po;
+                    Port[id] = portData;
 
                 }
             }
