@@ -305,21 +305,21 @@ namespace Mirotix.IQACore {
                 // Each port is written with all of its transmitters and its receiver. Read expects
                 // this same Port, Transmitter and Receiver layout.
                 foreach (FrontPort port in Port.Keys) {
-                    XmlElement p = document.CreateElement("Port");
-                    p.SetAttribute("ID", port.ToString());
+                    XmlElement el_port = document.CreateElement("Port");
+                    el_port.SetAttribute("ID", port.ToString());
 
                     foreach (TransmitterID id in Port[port].Tx.Keys) {
                         XmlElement el_tx = document.CreateElement("Transmitter");
                         el_tx.SetAttribute("ID", id.ToString());
                         XmlUtilities.Serialise(Port[port].Tx[id], el_tx);
-                        p.AppendChild(el_tx);
+                        el_port.AppendChild(el_tx);
                     }
                     
                     XmlElement el_rx = document.CreateElement("Receiver");
                     XmlUtilities.Serialise(Port[port].Rx, el_rx);
-                    p.AppendChild(el_rx);
+                    el_port.AppendChild(el_rx);
 
-                    el_calibration.AppendChild(p);
+                    el_calibration.AppendChild(el_port);
                 }
             } else if (version == 2) {
                 // The version 2 format has no Port element, so only RF1 is written, without a port
