@@ -429,10 +429,9 @@ namespace Mirotix.IQACore {
                 return default(double?);
             }
 
-            double? output = low_frequency_output;
             // This interpolates linearly in frequency. With outputs -10 at 200 and -12 at 300,
             // frequency 250 gives -11.
-            return output + (high_frequency_output - low_frequency_output) / (high_frequency - low_frequency) * (freq_kHz - low_frequency);
+            return low_frequency_output + (high_frequency_output - low_frequency_output) / (high_frequency - low_frequency) * (freq_kHz - low_frequency);
         }
 
         /// <summary>
@@ -481,8 +480,7 @@ namespace Mirotix.IQACore {
                 return default(double?);
             }
 
-            double? output = low_frequency_output;
-            return output + (high_frequency_output - low_frequency_output) / (high_frequency - low_frequency) * (freq_kHz - low_frequency);
+            return low_frequency_output + (high_frequency_output - low_frequency_output) / (high_frequency - low_frequency) * (freq_kHz - low_frequency);
         }
 
         private static double? GetValueFromData(RawToDbmPoint.Property outProperty, RawToDbmPoint.Property inProperty, double inValue, double freq_kHz, XmlSerializableDictionary<string, XmlSerializableSortedList<double, RawToDbmPoint[]>> data) {
@@ -527,8 +525,7 @@ namespace Mirotix.IQACore {
                 return default(double?);
             }
 
-            double? output = low_frequency_output;
-            return output + (high_frequency_output - low_frequency_output) / (high_frequency - low_frequency) * (freq_kHz - low_frequency);
+            return low_frequency_output + (high_frequency_output - low_frequency_output) / (high_frequency - low_frequency) * (freq_kHz - low_frequency);
         }
 
         /// <summary>
