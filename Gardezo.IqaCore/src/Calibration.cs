@@ -688,9 +688,9 @@ namespace Gardezo.IqaCore
             }
             else
             {
-                Double valueAbove = points[maxPower][first].m_values[(Int32)outProperty];
-                Double valueBelow = points[maxPower][second].m_values[(Int32)outProperty];
-                return valueAbove + (valueBelow - valueAbove) / denominator * (inValue - points[maxPower][first].m_values[(Int32)inProperty]);
+                Double lowOutVal = points[maxPower][first].m_values[(Int32)outProperty];
+                Double highOutVal = points[maxPower][second].m_values[(Int32)outProperty];
+                return lowOutVal + (highOutVal - lowOutVal) / denominator * (inValue - points[maxPower][first].m_values[(Int32)inProperty]);
             }
         }
 
@@ -812,12 +812,12 @@ namespace Gardezo.IqaCore
             if (denominator == 0)
                 return points[second].m_values[(Int32)outProperty];
 
-            var valueAbove = points[first].m_values[(Int32) outProperty];
-            var valueBelow = points[second].m_values[(Int32) outProperty];
+            var lowOutVal = points[first].m_values[(Int32) outProperty];
+            var highOutVal = points[second].m_values[(Int32) outProperty];
 
-            var slopeValue = valueAbove + (valueBelow - valueAbove)/denominator*(inValue - points[first].m_values[(Int32) inProperty]);
+            var slopeValue = lowOutVal + (highOutVal - lowOutVal)/denominator*(inValue - points[first].m_values[(Int32) inProperty]);
 
-            if (slopeValue >= valueAbove && slopeValue <= valueBelow || slopeValue >= valueBelow && slopeValue <= valueAbove)
+            if (slopeValue >= lowOutVal && slopeValue <= highOutVal || slopeValue >= highOutVal && slopeValue <= lowOutVal)
             {
                 //Requested point is within the range described by our calibration point available
                 return slopeValue;
@@ -825,13 +825,13 @@ namespace Gardezo.IqaCore
             else
             {
                 //Requested point is outside the range described. Clip at the boundaries.
-                if (valueBelow > valueAbove)
+                if (highOutVal > lowOutVal)
                 {
-                    return slopeValue >= valueBelow ? valueBelow : valueAbove;
+                    return slopeValue >= highOutVal ? highOutVal : lowOutVal;
                 }
                 else
                 {
-                    return slopeValue >= valueAbove ? valueAbove : valueBelow;
+                    return slopeValue >= lowOutVal ? lowOutVal : highOutVal;
                 }
             }
         }
