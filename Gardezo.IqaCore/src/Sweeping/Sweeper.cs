@@ -1100,11 +1100,11 @@ namespace Gardezo.IqaCore.Sweeping
 
             foreach (Transmitter tx in m_iqa.Transmitter.Values)
             {
-                double offset_kHz;
+                double txFreq_kHz;
 
                 // The hack path only runs for transmitters whose synth ID was filled into
                 // sweepPoint by SetFrequency above. On an Rx-only sweep that may be none of them.
-                if (sweepPoint.Frequency_kHz.TryGetValue(tx.Synth.ID, out offset_kHz) && tx.Synth.IsSynthHackRequired(offset_kHz))
+                if (sweepPoint.Frequency_kHz.TryGetValue(tx.Synth.ID, out txFreq_kHz) && tx.Synth.IsSynthHackRequired(txFreq_kHz))
                 {                    
                     // The state is Fixing while the stepped hops are sent, and Running still
                     // reports true. OnL1CoreMessage only accepts readings in the Sweeping state,
@@ -1118,11 +1118,11 @@ namespace Gardezo.IqaCore.Sweeping
                     // Worked example: a start of 1.98e6 kHz and a target of 2.015e6 kHz gives hops
                     // to 1.99e6, 2.0e6, 2.01e6 and 2.015e6, which is four SetSweepPoint calls. If
                     // the start is already at or above the target, no hop is sent.
-                    while (refFreq_kHz < offset_kHz)
+                    while (refFreq_kHz < txFreq_kHz)
                     {
                         // The Math.Min clamp makes the last hop land exactly on the target, never
                         // past it.
-                        refFreq_kHz = Math.Min(refFreq_kHz + 10000, offset_kHz); // Hop by 10MHz
+                        refFreq_kHz = Math.Min(refFreq_kHz + 10000, txFreq_kHz); // Hop by 10MHz
 
                         finalSweepPoint.Frequency_kHz[tx.Synth.ID] = refFreq_kHz;
                         m_iqa.Client.SetSweepPoint(finalSweepPoint); // Set baseband and A-C frequencies.
