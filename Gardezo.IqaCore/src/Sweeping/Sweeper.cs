@@ -1113,7 +1113,7 @@ namespace Gardezo.IqaCore.Sweeping
                     // Below 1.99e6 kHz the walk starts at 1.98e6 kHz; otherwise it starts at the
                     // transmitter's current frequency. Each pass of the loop then raises it by at
                     // most 10000 kHz.
-                    double refFreq_kHz = tx.Frequency_kHz < 1.99e6 ? 1.98e6 : tx.Frequency_kHz; // Start from synth reference frequency.
+                    double refFreq_kHz = tx.Frequency_kHz < Synth.SYNTH_HACK_START_kHz ? 1.98e6 : tx.Frequency_kHz; // Start from synth reference frequency.
 
                     // Worked example: a start of 1.98e6 kHz and a target of 2.015e6 kHz gives hops
                     // to 1.99e6, 2.0e6, 2.01e6 and 2.015e6, which is four SetSweepPoint calls. If
@@ -1122,7 +1122,7 @@ namespace Gardezo.IqaCore.Sweeping
                     {
                         // The Math.Min clamp makes the last hop land exactly on the target, never
                         // past it.
-                        refFreq_kHz = Math.Min(refFreq_kHz + 10000, txFreq_kHz); // Hop by 10MHz
+                        refFreq_kHz = Math.Min(refFreq_kHz + Synth.SYNTH_HACK_STEP_kHz, txFreq_kHz); // Hop by 10MHz
 
                         finalSweepPoint.Frequency_kHz[tx.Synth.ID] = refFreq_kHz;
                         m_iqa.Client.SetSweepPoint(finalSweepPoint); // Set baseband and A-C frequencies.
