@@ -989,13 +989,13 @@ namespace Mirotix.IQACore.Sweeping
 
 						// Start stepping from the current Tx frequency, but never from below
 						// 1.98e6 kHz; a Tx at 1.5e6 kHz starts at 1.98e6.
-						double safLowerBound_kHz = tx.Frequency_kHz < 1.99e6 ? 1.98e6 : tx.Frequency_kHz;
+						double safLowerBound_kHz = tx.Frequency_kHz < Synth.SYNTH_HACK_START_kHz ? 1.98e6 : tx.Frequency_kHz;
 						// Walks the synth up in steps of at most 10000 kHz before the real point
 						// is sent. From 1.98e6 to 2.005e6 kHz it sends 1.99e6, 2.0e6 and 2.005e6;
 						// the last step is clipped to the target.
 						while ( safLowerBound_kHz < txFreq_kHz )
 						{
-							safLowerBound_kHz = Math.Min( safLowerBound_kHz + 10000.0, txFreq_kHz );
+							safLowerBound_kHz = Math.Min( safLowerBound_kHz + Synth.SYNTH_HACK_STEP_kHz, txFreq_kHz );
 
 							hackPointInfo.Frequency_kHz[tx.Synth.ID] = safLowerBound_kHz;
 							m_iqa.Client.SetSweepPoint( hackPointInfo );
