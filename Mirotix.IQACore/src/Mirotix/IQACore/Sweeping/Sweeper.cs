@@ -109,13 +109,13 @@ namespace Mirotix.IQACore.Sweeping
 
 		public List<PIMSweep> GetSweeps( Measurement measurement, double rxStep_kHz )
 		{
-            var o = this.m_iqa.Configuration;
+            var configuration = this.m_iqa.Configuration;
 		    return this.GetSweeps( measurement, 
-                                   o.Synth.FrequencyResolution_kHz,
-								   o.Tx.LowBand_kHz[TransmitterID.Tx1], 
-								   o.Tx.HighBand_kHz[TransmitterID.Tx1], 
-								   o.Rx.LowBand_kHz, 
-								   o.Rx.HighBand_kHz, 
+                                   configuration.Synth.FrequencyResolution_kHz,
+								   configuration.Tx.LowBand_kHz[TransmitterID.Tx1], 
+								   configuration.Tx.HighBand_kHz[TransmitterID.Tx1], 
+								   configuration.Rx.LowBand_kHz, 
+								   configuration.Rx.HighBand_kHz, 
 								   rxStep_kHz
 								 );
 		}
