@@ -203,8 +203,7 @@ namespace Gardezo.IqaCore.Sweeping
 
             try
             {                
-                PimSweep sweep = new PimSweep (txSweepId, measurement, frequencyResolution_kHz, txFixed_kHz, txRange_kHz, rxStep_kHz, rxRange_kHz);
-                sweeps.Add (sweep);
+                sweeps.Add (new PimSweep (txSweepId, measurement, frequencyResolution_kHz, txFixed_kHz, txRange_kHz, rxStep_kHz, rxRange_kHz));
             }
             catch (ArgumentException) { }
         }
