@@ -188,8 +188,7 @@ namespace Mirotix.IQACore.Sweeping
 			{
 				// PIMSweep throws ArgumentException for a combination it cannot use, and that
 				// sweep is left out.
-				PIMSweep sweep = new PIMSweep(txSweepID, measurement, frequencyResolution_kHz, txFixed_kHz, txRange_kHz, rxStep_kHz, rxRange_kHz);
-				sweeps.Add(sweep);
+				sweeps.Add(new PIMSweep(txSweepID, measurement, frequencyResolution_kHz, txFixed_kHz, txRange_kHz, rxStep_kHz, rxRange_kHz));
 			}
 			catch (ArgumentException)
 			{
