@@ -593,11 +593,11 @@ namespace Mirotix.IQACore.Sweeping
 								}
 								// The reference power must be in the configured range for every
 								// DTP point, both while calibrating and while measuring.
-								double pimReferenceDelta_dBm = rtfInfo.PowerReference_dBm.Value;
-								if ( !pimReferenceRange_dBm.Contains( pimReferenceDelta_dBm ) )
+								double pimReferencePower_dBm = rtfInfo.PowerReference_dBm.Value;
+								if ( !pimReferenceRange_dBm.Contains( pimReferencePower_dBm ) )
 								{
 									string msg = String.Format( "Try increasing the transmitter powers.\r\nRTF PIM reference ({0:0.00} dBm) is out of range ({1} to {2} dBm).",
-											pimReferenceDelta_dBm, pimReferenceRange_dBm.Start, pimReferenceRange_dBm.End );
+											pimReferencePower_dBm, pimReferenceRange_dBm.Start, pimReferenceRange_dBm.End );
 									Fail( new CoreException( msg ) );
 									return;
 								}
