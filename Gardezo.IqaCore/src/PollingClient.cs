@@ -569,8 +569,7 @@ namespace Gardezo.IqaCore
                             try
                             {
                                 var txInfo = new TransmitterInfo(id, CacheNumber);
-                                var pmInfo = m_client.TxPoll(pmId);
-                                MapTxInfo(txInfo, pmInfo, m_iqa.Configuration.Tx.AlternateFETConfiguration, m_iqa.Configuration.Tx.OemHpa);
+                                MapTxInfo(txInfo, m_client.TxPoll(pmId), m_iqa.Configuration.Tx.AlternateFETConfiguration, m_iqa.Configuration.Tx.OemHpa);
                                 m_iqa.MessageQueue.QueueCoreMessage(txInfo);
                             }
                             catch (PmIqa.ProtomanException e)
