@@ -170,13 +170,11 @@ namespace Gardezo.IqaCore
             {
                 if (c == Component.Transmitter && o is TransmitterID)
                 {
-                    var dev = (TransmitterID)o;
-                    return new TxFirmwareException(e.Message, e, dev);
+                    return new TxFirmwareException(e.Message, e, (TransmitterID)o);
                 }
                 else if (c == Component.Synth && o is SynthId)
                 {
-                    var dev = (SynthId)o;
-                    return new SynthFirmwareException(e.Message, e, dev);
+                    return new SynthFirmwareException(e.Message, e, (SynthId)o);
                 }
                 else
                 {
