@@ -459,9 +459,9 @@ namespace Gardezo.IqaCore
                             // anything.
                             if (pmsInfo.Ready == true)
                             {
-                                SweepInfo s = new SweepInfo();
-                                MapSweepInfo(s, pmsInfo);
-                                m_iqa.MessageQueue.QueueCoreMessage(s);
+                                SweepInfo sweepInfo = new SweepInfo();
+                                MapSweepInfo(sweepInfo, pmsInfo);
+                                m_iqa.MessageQueue.QueueCoreMessage(sweepInfo);
                             }
                         }
                         catch (PmIqa.ProtomanException e)
