@@ -523,14 +523,14 @@ namespace Mirotix.IQACore
 						}
 					}
 
-					int mulTime = (int)sw.ElapsedMilliseconds;
-					if ( mulTime > longestLoopTime )
+					int time_ms = (int)sw.ElapsedMilliseconds;
+					if ( time_ms > longestLoopTime )
 					{
-						longestLoopTime = mulTime;
+						longestLoopTime = time_ms;
 					}
 					// Pads each loop out to POLL_INTERVAL_ms; a loop taking 35 ms sleeps 15 ms,
 					// one taking 60 ms sleeps 0. While a sweep runs there is no padding at all.
-					Thread.Sleep(m_iqa.Sweeper.Running ? 0 : Math.Max(0, POLL_INTERVAL_ms - mulTime)); //ensure polling interval
+					Thread.Sleep(m_iqa.Sweeper.Running ? 0 : Math.Max(0, POLL_INTERVAL_ms - time_ms)); //ensure polling interval
 				}
 			}
 			catch ( ConnectionException conn )
