@@ -82,14 +82,14 @@ namespace Gardezo.IqaCore
             m_rxPort = FrontPort.Port1;
             m_txPort = FrontPort.Port1;
 
-            var d = new Dictionary<TransmitterID, Transmitter>();
+            var transmitters = new Dictionary<TransmitterID, Transmitter>();
             // Exactly one transmitter is created for each TransmitterID value, so lookups in the
             // dictionary never miss.
             foreach(TransmitterID id in Enum.GetValues(typeof(TransmitterID)))
             {
-                d.Add(id, new Transmitter(this, id));
+                transmitters.Add(id, new Transmitter(this, id));
             }
-            m_transmitters = new ReadOnlyDictionary<TransmitterID, Transmitter>(d);
+            m_transmitters = new ReadOnlyDictionary<TransmitterID, Transmitter>(transmitters);
 
             m_receiver = new Receiver(this);
 
