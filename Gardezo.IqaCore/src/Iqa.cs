@@ -984,14 +984,13 @@ namespace Gardezo.IqaCore
                 var firmwareException = o as FirmwareException;
                 if((firmwareException != null) && (firmwareException.Component == Component.Iqa))
                 {
-                    var fe = firmwareException;
-                    if(fe.Equals(m_exception))
+                    if(firmwareException.Equals(m_exception))
                     {
-                        fe.Handled = true;
+                        firmwareException.Handled = true;
                     }
                     else
                     {
-                        m_exception = fe;
+                        m_exception = firmwareException;
                     }
                 }
             }
