@@ -367,8 +367,7 @@ namespace Mirotix.IQACore
                 var _MeasurementComplete = MeasurementComplete;
                 if (_MeasurementComplete != null)
                 {
-                    MeasurementInfo e = (MeasurementInfo)o;
-                    _MeasurementComplete(this, e);
+                    _MeasurementComplete(this, (MeasurementInfo)o);
                 }
             }
             else if (o is Exception)
