@@ -364,10 +364,10 @@ namespace Mirotix.IQACore
             }
             else if (o is MeasurementInfo)
             {
-                var _MeasurementComplete = MeasurementComplete;
-                if (_MeasurementComplete != null)
+                var handler = MeasurementComplete;
+                if (handler != null)
                 {
-                    _MeasurementComplete(this, (MeasurementInfo)o);
+                    handler(this, (MeasurementInfo)o);
                 }
             }
             else if (o is Exception)
