@@ -868,8 +868,7 @@ namespace Gardezo.UnifyShared.Ace
                 if (Verification != null)
                 {
                     m_pimPalClient.AccessToken = AppResources.ConfigurationManager.AppState.Identity.AccessToken;
-                    var results = await m_pimPalClient.PostFieldVerification(rc, Verification.Id);
-                    verification = results;
+                    verification = await m_pimPalClient.PostFieldVerification(rc, Verification.Id);
                 }
                 if (verification != null && verification.ResultCode == VerificationResultCode.Success)
                 {
