@@ -1200,9 +1200,9 @@ namespace Gardezo.UnifyShared
                         m_portAssignment[port.Device.Identifier] = emptyPort.Name;
                     }
 
-                    var d = port.Device;
+                    var movedDevice = port.Device;
                     port.Device = null;
-                    emptyPort.Device = d;
+                    emptyPort.Device = movedDevice;
                     UserState.ReleasePort(port);
                 }
                 else
