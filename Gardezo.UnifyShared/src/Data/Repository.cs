@@ -238,9 +238,7 @@ namespace Gardezo.UnifyShared.Data
             // enumerated.
             foreach (var limitId in (IEnumerable<JToken>)obj["limits"])
             {
-                var id2 = (string)limitId;
-
-                var limit = GetLimit(id2);
+                var limit = GetLimit((string)limitId);
 
                 // Version 2 limits were single ended for PIM, but could be specified as double ended and therefore mismatch Y displayed values
                 if (Version < 3 && (limit.Type == LimitType.Minimum || limit.Type == LimitType.Maximum) &&
@@ -257,14 +255,12 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var tag in (IEnumerable<JToken>)obj["tagset"])
             {
-                var tag2 = (string)tag;
-                state.AddTagsetTag(tag2);
+                state.AddTagsetTag((string)tag);
             }
 
             foreach (var tag in (IEnumerable<JToken>)obj["tags"])
             {
-                var tag2 = (string)tag;
-                state.Tags.Add(tag2);
+                state.Tags.Add((string)tag);
             }
 
             // Workspaces saved before ports existed have no "ports" key.
@@ -272,10 +268,9 @@ namespace Gardezo.UnifyShared.Data
             {
                 foreach (var portId in (IEnumerable<JToken>)obj["ports"])
                 {
-                    var id2 = (string)portId;
                     // A port id whose record is gone is skipped, so one dangling id does not stop
                     // the workspace from loading.
-                    if (TryGetPort(id2, state, out var port))
+                    if (TryGetPort((string)portId, state, out var port))
                     {
                         state.AddPort(port);
                     }
@@ -605,8 +600,7 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var tag in (IEnumerable<JToken>)obj["tags"])
             {
-                var tag2 = (string)tag;
-                port.Tags.Add(tag2);
+                port.Tags.Add((string)tag);
             }
 
             return true;
@@ -658,14 +652,12 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var tag in (IEnumerable<JToken>)obj["tags"])
             {
-                var tag2 = (string)tag;
-                mode.Tags.Add(tag2);
+                mode.Tags.Add((string)tag);
             }
 
             foreach (var channelId in (IEnumerable<JToken>)obj["channels"])
             {
-                var id2 = (string)channelId;
-                var channel = GetChannel(mode, id2);
+                var channel = GetChannel(mode, (string)channelId);
 
                 // Older files kept tags on channels. They are moved onto the mode and removed from
                 // the channel, so after the next save they live only on the mode.
@@ -833,8 +825,7 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var tag in (IEnumerable<JToken>)obj["tags"])
             {
-                var tag2 = (string)tag;
-                channel.Tags.Add(tag2);
+                channel.Tags.Add((string)tag);
             }
 
             // Holds one entry per trace, in the same order as channel.Traces, because the loop
@@ -845,8 +836,7 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var traceId in (IEnumerable<JToken>)obj["traces"])
             {
-                var id2 = (string)traceId;
-                channel.AddTrace(GetTrace(channel, id2, out var traceMath));
+                channel.AddTrace(GetTrace(channel, (string)traceId, out var traceMath));
 
                 mathTypes.Add(traceMath);
             }
@@ -1089,8 +1079,7 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var markerId in (IEnumerable<JToken>)obj["markers"])
             {
-                var id2 = (string)markerId;
-                trace.AddMarker(GetMarker(id2));
+                trace.AddMarker(GetMarker((string)markerId));
             }
 
             trace.LimitResults = new List<LimitResult>();
@@ -1108,8 +1097,7 @@ namespace Gardezo.UnifyShared.Data
 
             foreach (var tag in (IEnumerable<JToken>)obj["tags"])
             {
-                var tag2 = (string)tag;
-                trace.Tags.Add(tag2);
+                trace.Tags.Add((string)tag);
             }
 
             if ((obj["limitWarnings"] is not null))
