@@ -1104,12 +1104,12 @@ namespace Gardezo.UnifyShared.Data
             {
                 foreach (var notificationId in (IEnumerable<JToken>)obj["limitWarnings"])
                 {
-                    var id2 = (string)notificationId;
+                    var warningId = (string)notificationId;
                     // A failure while looking up one warning is logged and skipped, so the rest of
                     // the trace still loads. Ids with no matching notification are dropped.
                     try
                     {
-                        var notification = AppResources.NotificationManager.Notifications.FirstOrDefault(notification => notification.Id == id2);
+                        var notification = AppResources.NotificationManager.Notifications.FirstOrDefault(notification => notification.Id == warningId);
                         if (notification is not null)
                         {
                             trace.LimitWarnings.Add(notification);
