@@ -1692,17 +1692,17 @@ namespace Gardezo.UnifyShared.Data
             // A missing dictionary stays null rather than empty. IdentityModel must accept null
             // for these three.
             var appVersionsObj = (JObject)obj["appVersions"];
-            var appVersions = appVersionsObj is null ? null : (Dictionary<string, string>)appVersionsObj.Properties().ToDictionary(
+            var appVersions = appVersionsObj is null ? null : appVersionsObj.Properties().ToDictionary(
                 p => p.Name,
                 p => p.Value.ToString());
             var devicePreviewFeatures = (JObject)obj["devicePreviewFeatures"];
-            var previewFeaturesForDevices = devicePreviewFeatures is null ? null : (Dictionary<string, ISet<Feature>>)devicePreviewFeatures.Properties().ToDictionary(
+            var previewFeaturesForDevices = devicePreviewFeatures is null ? null : devicePreviewFeatures.Properties().ToDictionary(
                 p => p.Name,
                 p => (ISet<Feature>)new HashSet<Feature>(p.Value.TrySelect(
                     t => t.ToEnum<Feature>(),
                     e => { })));
             var devicePurchasedFeatures = (JObject)obj["devicePurchasedFeatures"];
-            var purchasedFeaturesForDevices = devicePurchasedFeatures is null ? null : (Dictionary<string, ISet<Feature>>)devicePurchasedFeatures.Properties().ToDictionary(
+            var purchasedFeaturesForDevices = devicePurchasedFeatures is null ? null : devicePurchasedFeatures.Properties().ToDictionary(
                 p => p.Name,
                 p => (ISet<Feature>)new HashSet<Feature>(p.Value.TrySelect(
                     t => t.ToEnum<Feature>(),
