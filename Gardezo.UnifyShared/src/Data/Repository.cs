@@ -1708,9 +1708,8 @@ namespace Gardezo.UnifyShared.Data
                     t => t.ToEnum<Feature>(),
                     e => { })));
 
-            var identity = new Models.IdentityModel(id, accessToken, refreshToken, userId, userName, fullName, organisationId, organisationName, picture, availableFeaturesSet, userFeaturesSet, userPermissionsSet,
+            return new Models.IdentityModel(id, accessToken, refreshToken, userId, userName, fullName, organisationId, organisationName, picture, availableFeaturesSet, userFeaturesSet, userPermissionsSet,
                 appVersions, previewFeaturesForDevices, purchasedFeaturesForDevices, (DateTime?)obj["lastUpdate"]);
-            return identity;
         }
 
         public void PutIdentity(Models.IdentityModel identity, string propertyName = null)
