@@ -433,13 +433,13 @@ namespace Gardezo.UnifyShared.Models
                             sw.Restart();
 
                             // Poll iPA for updated data 
-                            IpaMeasurementData d = m_client.Poll();
+                            IpaMeasurementData pollData = m_client.Poll();
 
-                            testing = d.Data.Testing;
-                            interruption = d.Data.Interruption;
+                            testing = pollData.Data.Testing;
+                            interruption = pollData.Data.Interruption;
 
                             // Did we track a valid measurement type?
-                            if (d.Measurements.TryGetValue(mode, out var m))
+                            if (pollData.Measurements.TryGetValue(mode, out var m))
                             {
                                 // Get any new X Values that have occurred since the last time this function was called
                                 if (m.XRange != null)
@@ -666,19 +666,19 @@ namespace Gardezo.UnifyShared.Models
                             sw.Restart();
 
                             // Poll iPA for updated data 
-                            IpaMeasurementData d = m_client.Poll();
+                            IpaMeasurementData pollData = m_client.Poll();
 
                             // A session ID that differs from this client's means another session
                             // has taken over the instrument. This is reported as an explicit
                             // interruption.
-                            if (d.Data.CCID != m_client.SessionId)
+                            if (pollData.Data.CCID != m_client.SessionId)
                             {
                                 // iPA overrode our session
                                 throw new SweepInterruptedException(Interruption.User);
                             }
 
                             // Did we track a valid measurement type?
-                            if (d.Measurements.TryGetValue(config.Mode, out var m))
+                            if (pollData.Measurements.TryGetValue(config.Mode, out var m))
                             {
                                 // Get any new X Values that have occurred since the last time this function was called
                                 if (m.XRange != null)
@@ -1112,12 +1112,12 @@ namespace Gardezo.UnifyShared.Models
                                 sw.Restart();
 
                                 // Poll iPA for updated data 
-                                IpaMeasurementData d = m_client.Poll();
+                                IpaMeasurementData pollData = m_client.Poll();
 
-                                state = d.Data.Rtf.State;
+                                state = pollData.Data.Rtf.State;
 
                                 // Did we track a valid measurement type?
-                                if (d.Measurements.TryGetValue(ModeId.Dtp, out var m))
+                                if (pollData.Measurements.TryGetValue(ModeId.Dtp, out var m))
                                 {
                                     // Point sets 1 and 3 feed the standard and enhanced traces in
                                     // reflectometer mode. The PIM RTF sweep uses sets 0 and 2.
@@ -1136,10 +1136,10 @@ namespace Gardezo.UnifyShared.Models
                                     }
                                 }
 
-                                interruption = d.Data.Interruption;
+                                interruption = pollData.Data.Interruption;
 
                                 obs.OnNext(new RTFReflectometerResult(
-                                    progress: d.Data.Rtf.Progress,
+                                    progress: pollData.Data.Rtf.Progress,
                                     rtfSweepPoints: null,
                                     standardPoints: null,
                                     enhancedPoints: null));
@@ -1329,14 +1329,14 @@ namespace Gardezo.UnifyShared.Models
                                 sw.Restart();
 
                                 // Poll iPA for updated data 
-                                IpaMeasurementData d = m_client.Poll();
+                                IpaMeasurementData pollData = m_client.Poll();
 
-                                state = d.Data.Rtf.State;
+                                state = pollData.Data.Rtf.State;
 
-                                interruption = d.Data.Interruption;
+                                interruption = pollData.Data.Interruption;
 
                                 obs.OnNext(new RTFCalibrationResult(
-                                    progress: d.Data.Rtf.Progress,
+                                    progress: pollData.Data.Rtf.Progress,
                                     rtfSweepPoints: null));
                             }
 
@@ -1460,12 +1460,12 @@ namespace Gardezo.UnifyShared.Models
                                 sw.Restart();
 
                                 // Poll iPA for updated data 
-                                IpaMeasurementData d = m_client.Poll();
+                                IpaMeasurementData pollData = m_client.Poll();
 
-                                state = d.Data.Rtf.State;
+                                state = pollData.Data.Rtf.State;
 
                                 // Did we track a valid measurement type?
-                                if (d.Measurements.TryGetValue(ModeId.Dtp, out var m))
+                                if (pollData.Measurements.TryGetValue(ModeId.Dtp, out var m))
                                 {
                                     if (m.Points.TryGetValue(0, out var inputPoints))
                                     {
@@ -1482,10 +1482,10 @@ namespace Gardezo.UnifyShared.Models
                                     }
                                 }
 
-                                interruption = d.Data.Interruption;
+                                interruption = pollData.Data.Interruption;
 
                                 obs.OnNext(new RTFPimometerResult(
-                                    progress: d.Data.Rtf.Progress,
+                                    progress: pollData.Data.Rtf.Progress,
                                     rtfSweepPoints: null,
                                     standardPoints: null,
                                     enhancedPoints: null));
@@ -1704,34 +1704,34 @@ namespace Gardezo.UnifyShared.Models
                 {
                     try
                     {
-                        IpaMeasurementData d = m_client.Poll();
+                        IpaMeasurementData pollData = m_client.Poll();
 
-                        Charging = d.Data.Battery.Charging;
-                        BatteryPercentage = d.Data.Battery.Percentage;
-                        PortConfigurationId = d.Data.PortConfigurationId;
+                        Charging = pollData.Data.Battery.Charging;
+                        BatteryPercentage = pollData.Data.Battery.Percentage;
+                        PortConfigurationId = pollData.Data.PortConfigurationId;
 
                         // Every RTF state other than NotConnected counts as connected.
-                        bool rtfConnected = d.Data.Rtf.State != DtpState.Disconnected;
+                        bool rtfConnected = pollData.Data.Rtf.State != DtpState.Disconnected;
 
                         // Set raises a change notification only when a value differs, so unchanged
                         // RTF data each second raises nothing.
-                        Set(nameof(IRTF.Model), ref m_rtfModel, d.Data.Rtf.Model);
-                        Set(nameof(IRTF.SerialNumber), ref m_rtfSerialNumber, d.Data.Rtf.SerialNumber);
-                        Set(nameof(IRTF.FirmwareVersion), ref m_rtfFirmwareVersion, d.Data.Rtf.FwVersion);
-                        Set(nameof(IRTF.CalDate), ref m_rtfCalDate, rtfConnected ? d.Data.Rtf.CalibrationDate : (DateTime?)null);
+                        Set(nameof(IRTF.Model), ref m_rtfModel, pollData.Data.Rtf.Model);
+                        Set(nameof(IRTF.SerialNumber), ref m_rtfSerialNumber, pollData.Data.Rtf.SerialNumber);
+                        Set(nameof(IRTF.FirmwareVersion), ref m_rtfFirmwareVersion, pollData.Data.Rtf.FwVersion);
+                        Set(nameof(IRTF.CalDate), ref m_rtfCalDate, rtfConnected ? pollData.Data.Rtf.CalibrationDate : (DateTime?)null);
                         // A due date with zero ticks (unset) is replaced by the calibration date
                         // plus one year. For example, a calibration on 2 March gives a due date of
                         // 2 March of the following year. When no RTF is connected, every
                         // calibration field is published as null.
-                        Set(nameof(IRTF.CalDueDate), ref m_rtfCalDueDate, rtfConnected ? (d.Data.Rtf.CalibrationDueDate.Ticks == 0L ? d.Data.Rtf.CalibrationDate.AddYears(1) : d.Data.Rtf.CalibrationDueDate) : (DateTime?)null);
-                        Set(nameof(IRTF.CalEventId), ref m_rtfCalEventId, rtfConnected ? d.Data.Rtf.CalibrationEventId : null);
+                        Set(nameof(IRTF.CalDueDate), ref m_rtfCalDueDate, rtfConnected ? (pollData.Data.Rtf.CalibrationDueDate.Ticks == 0L ? pollData.Data.Rtf.CalibrationDate.AddYears(1) : pollData.Data.Rtf.CalibrationDueDate) : (DateTime?)null);
+                        Set(nameof(IRTF.CalEventId), ref m_rtfCalEventId, rtfConnected ? pollData.Data.Rtf.CalibrationEventId : null);
                         Set(nameof(IRTF.Connected), ref m_rtfConnected, rtfConnected);
 
                         // Calibration keys are compared by content, not by reference. The first
                         // poll always publishes them.
-                        if (m_rtfCalibrationKeys == null || !d.Data.Rtf.CalibrationKeys.SequenceEqual(m_rtfCalibrationKeys))
+                        if (m_rtfCalibrationKeys == null || !pollData.Data.Rtf.CalibrationKeys.SequenceEqual(m_rtfCalibrationKeys))
                         {
-                            m_rtfCalibrationKeys = d.Data.Rtf.CalibrationKeys;
+                            m_rtfCalibrationKeys = pollData.Data.Rtf.CalibrationKeys;
                             RaisePropertyChanged(nameof(IRTF.CalibrationKeys));
                         }
                     }
