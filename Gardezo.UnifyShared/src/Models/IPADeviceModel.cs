@@ -439,13 +439,13 @@ namespace Gardezo.UnifyShared.Models
                             interruption = pollData.Data.Interruption;
 
                             // Did we track a valid measurement type?
-                            if (pollData.Measurements.TryGetValue(mode, out var m))
+                            if (pollData.Measurements.TryGetValue(mode, out var measurement))
                             {
                                 // Get any new X Values that have occurred since the last time this function was called
-                                if (m.XRange != null)
-                                    sweepRange_kHz = m.XRange;
+                                if (measurement.XRange != null)
+                                    sweepRange_kHz = measurement.XRange;
 
-                                foreach (var inputPoints in m.Points.Values)
+                                foreach (var inputPoints in measurement.Points.Values)
                                 {
                                     //
                                     // For PIM measurements, the data is indexed by rx frequency.
@@ -678,14 +678,14 @@ namespace Gardezo.UnifyShared.Models
                             }
 
                             // Did we track a valid measurement type?
-                            if (pollData.Measurements.TryGetValue(config.Mode, out var m))
+                            if (pollData.Measurements.TryGetValue(config.Mode, out var measurement))
                             {
                                 // Get any new X Values that have occurred since the last time this function was called
-                                if (m.XRange != null)
-                                    sweepRange_kHz = m.XRange;
+                                if (measurement.XRange != null)
+                                    sweepRange_kHz = measurement.XRange;
 
                                 // Only point set 0 is read in spectrometer mode.
-                                if (m.Points.TryGetValue(0, out var inputPoints))
+                                if (measurement.Points.TryGetValue(0, out var inputPoints))
                                 {
                                     SortedList<double, double> outputPoints = null;
 
@@ -1117,18 +1117,18 @@ namespace Gardezo.UnifyShared.Models
                                 state = pollData.Data.Rtf.State;
 
                                 // Did we track a valid measurement type?
-                                if (pollData.Measurements.TryGetValue(ModeId.Dtp, out var m))
+                                if (pollData.Measurements.TryGetValue(ModeId.Dtp, out var measurement))
                                 {
                                     // Point sets 1 and 3 feed the standard and enhanced traces in
                                     // reflectometer mode. The PIM RTF sweep uses sets 0 and 2.
-                                    if (m.Points.TryGetValue(1, out var inputPoints))
+                                    if (measurement.Points.TryGetValue(1, out var inputPoints))
                                     {
                                         standardPoints = new SortedList<double, double>();
                                         foreach (var p in inputPoints)
                                             standardPoints[p.X] = p.Y;
                                     }
 
-                                    if (m.Points.TryGetValue(3, out inputPoints))
+                                    if (measurement.Points.TryGetValue(3, out inputPoints))
                                     {
                                         enhancedPoints = new SortedList<double, double>();
                                         foreach (var p in inputPoints)
@@ -1465,16 +1465,16 @@ namespace Gardezo.UnifyShared.Models
                                 state = pollData.Data.Rtf.State;
 
                                 // Did we track a valid measurement type?
-                                if (pollData.Measurements.TryGetValue(ModeId.Dtp, out var m))
+                                if (pollData.Measurements.TryGetValue(ModeId.Dtp, out var measurement))
                                 {
-                                    if (m.Points.TryGetValue(0, out var inputPoints))
+                                    if (measurement.Points.TryGetValue(0, out var inputPoints))
                                     {
                                         standardPoints = new SortedList<double, double>();
                                         foreach (var p in inputPoints)
                                             standardPoints[p.X] = p.Y;
                                     }
 
-                                    if (m.Points.TryGetValue(2, out inputPoints))
+                                    if (measurement.Points.TryGetValue(2, out inputPoints))
                                     {
                                         enhancedPoints = new SortedList<double, double>();
                                         foreach (var p in inputPoints)
