@@ -1559,9 +1559,9 @@ namespace Gardezo.UnifyShared.Models
             SortedList<double, double> standardPoints = null;
             SortedList<double, double> enhancedPoints = null;
 
-            List<double> frequencyPoints_kHz = rtfSweepPoints.Select(p => (double)p.Frequency_kHz).ToList();
-            List<double> powerPoints_dBm = rtfSweepPoints.Select(p => (double)p.PrimaryPower_dBm).ToList();
-            List<double> phasePoints_deg = rtfSweepPoints.Select(p => (double)p.Phase_deg).ToList();
+            List<double> frequencyPoints_kHz = rtfSweepPoints.Select(p => p.Frequency_kHz).ToList();
+            List<double> powerPoints_dBm = rtfSweepPoints.Select(p => p.PrimaryPower_dBm).ToList();
+            List<double> phasePoints_deg = rtfSweepPoints.Select(p => p.Phase_deg).ToList();
 
             //
             // Modified Covariance Method
@@ -1620,7 +1620,7 @@ namespace Gardezo.UnifyShared.Models
         {
             (SortedList<double, double> standardPoints, SortedList<double, double> enhancedPoints) results;
 
-            List<double> frequencyPoints_kHz = rtfSweepPoints.Select(p => (double)p.Frequency_kHz).ToList();
+            List<double> frequencyPoints_kHz = rtfSweepPoints.Select(p => p.Frequency_kHz).ToList();
             // Each point's reflection magnitude in dB and phase in degrees become one complex
             // value.
             List<ComplexNumber> complexPoints = rtfSweepPoints.Select(p => EstimatorUtils.ToComplexRL(p.RefCoMagnitude_dB, p.RefCoPhase_deg)).ToList();
