@@ -237,7 +237,7 @@ namespace Gardezo.UnifyShared.Models
 			var plotDataToPreserve = false;
 			var validatePlotData = false;
 			var rxRangeChanged = false;
-			TraceData tempData = null;
+			TraceData inputToReplay = null;
 
 			if (InstrumentType1 != instrumentType1)
 			{
@@ -263,7 +263,7 @@ namespace Gardezo.UnifyShared.Models
                     (type == MeasurementType.ReturnLoss || type == MeasurementType.CableLoss || type == MeasurementType.DTF))
 				{
 					// The raw input is captured here, before the input source is cleared below.
-					tempData = m_inputBuffer.Value;
+					inputToReplay = m_inputBuffer.Value;
 				}
 
                 Type = type;
@@ -431,9 +431,9 @@ namespace Gardezo.UnifyShared.Models
 			// The captured input is replayed only at the very end, after the pipeline, axes,
 			// limits and calibration match the new settings. Replaying earlier would format it
 			// with the old chain.
-			if (tempData != null)
+			if (inputToReplay != null)
 			{
-				m_inputBuffer.OnNext(tempData);
+				m_inputBuffer.OnNext(inputToReplay);
 			}
 		}
 
