@@ -1571,20 +1571,20 @@ namespace Gardezo.UnifyShared.Models
 				var function = m_mathFunctions[TraceMath.Operation];
 				function.SourceA = m_outputBuffer;
 				function.SourceB = operandBuffer;
-				Function format;
+				Function displaySource;
 				// In degree format, adding or subtracting phases can leave the ±180 range. The
 				// result is wrapped again before it reaches the display buffer.
 				if (Format == Unit.deg)
 				{
 					var wrapPhase = new WrapPhaseFunction();
 					wrapPhase.Source = function;
-					format = wrapPhase;
+					displaySource = wrapPhase;
 				}
 				else
 				{
-					format = function;
+					displaySource = function;
 				}
-				m_mathBuffer.Source = format;
+				m_mathBuffer.Source = displaySource;
 				// The operand's current value is re-emitted so the operator sees both inputs
 				// immediately, instead of waiting for the next sweep of the operand.
 				operandBuffer.OnNext(operandBuffer.Value);
