@@ -1672,11 +1672,11 @@ namespace Gardezo.UnifyShared.Models
 
         public void UpdateTraceMathWarnings()
         {
-            var notifications2 = new List<Notification>();
+            var warnings = new List<Notification>();
             switch (TraceMath.SourceCompatibility)
             {
                 case BinarySourceCompatibility.PartialRange:
-                    notifications2.Add(new Notification(NotificationType.ConfigurationWarning,
+                    warnings.Add(new Notification(NotificationType.ConfigurationWarning,
 						Strings.T("Notification_TargetedConfigurationWarning", "Trace"),
 						Strings.T("Notification_TraceMathPartialMatch_Message", TraceMath.Expression, XAxisUnit.ConvertAndFormat(TraceMath.CompatibleRange, XAxisUnit)))
 						{
@@ -1684,7 +1684,7 @@ namespace Gardezo.UnifyShared.Models
 						});
                     break;
                 case BinarySourceCompatibility.Nill:
-                    notifications2.Add(new Notification(NotificationType.ConfigurationWarning,
+                    warnings.Add(new Notification(NotificationType.ConfigurationWarning,
 						Strings.T("Notification_TargetedConfigurationWarning", "Trace"),
 						Strings.T("Notification_TraceMathInvalid_Message", TraceMath.Expression))
 						{
@@ -1693,7 +1693,7 @@ namespace Gardezo.UnifyShared.Models
                     break;
             }
 
-            TraceMathWarnings = notifications2;
+            TraceMathWarnings = warnings;
         }
 		#endregion
 
