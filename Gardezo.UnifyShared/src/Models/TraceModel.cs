@@ -2286,10 +2286,10 @@ namespace Gardezo.UnifyShared.Models
         {
 			if (Cal != null)
 			{
-				DateTime? d = Cal.Date;
+				DateTime? calDate = Cal.Date;
                 // The age of the calibration is reported only while calibration is on and its date
                 // is known. Otherwise it is null.
-                Calibrated = Cal.Status == CalStatus.Valid && d.HasValue ? DateTime.UtcNow.Subtract(d.Value) : (TimeSpan?) null;
+                Calibrated = Cal.Status == CalStatus.Valid && calDate.HasValue ? DateTime.UtcNow.Subtract(calDate.Value) : (TimeSpan?) null;
 			}
 
 			DataIsSideLoaded = false;
