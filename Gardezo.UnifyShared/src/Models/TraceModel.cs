@@ -2489,16 +2489,16 @@ namespace Gardezo.UnifyShared.Models
 
         private void UpdateDynamicAudioLimits()
         {
-            var validPimLimitIds = LimitResults.Where(lr => lr.Definition.MeasurementType == MeasurementType.PIMFinder &&
+            var validPimLimitResults = LimitResults.Where(lr => lr.Definition.MeasurementType == MeasurementType.PIMFinder &&
                                                             lr.Definition.Type == Platform.Plots.LimitType.Maximum &&
                                                             lr.IsValid).ToList();
             // A selected valid upper PIMDFBack limit is preferred. Failing that, the first valid
             // one is used. With none, all three audio bounds become null, and that silences the
             // tone.
-            var dynamicAudioLimit = validPimLimitIds?.FirstOrDefault(lr => lr.IsSelected)?.Definition;
+            var dynamicAudioLimit = validPimLimitResults?.FirstOrDefault(lr => lr.IsSelected)?.Definition;
             if (dynamicAudioLimit == null)
             {
-                dynamicAudioLimit = validPimLimitIds?.FirstOrDefault()?.Definition;
+                dynamicAudioLimit = validPimLimitResults?.FirstOrDefault()?.Definition;
             }
 
             if (dynamicAudioLimit == null)
