@@ -2945,8 +2945,8 @@ namespace Gardezo.UnifyShared.Models
             ScreenPoint lastOfPixel = firstData;
             foreach (var p in input)
             {
-                int pixelDelta = (int)p.X;
-                if (pixelDelta == currentPixelX)
+                int pixelX = (int)p.X;
+                if (pixelX == currentPixelX)
                 {
                     // firstOfPixel tracks the largest Y seen in the column, and lastOfPixel tracks
                     // the smallest.
@@ -2979,7 +2979,7 @@ namespace Gardezo.UnifyShared.Models
                     output.Add(lastOfPixel);
                 }
 
-                currentPixelX = pixelDelta;
+                currentPixelX = pixelX;
                 firstOfPixel = p;
                 lastOfPixel = p;
             }
