@@ -397,13 +397,13 @@ namespace Gardezo.UnifyShared.ViewModels
                         {
                             return;
                         }
-                        var products = Gardezo.Platform.Pim.Product.ByName(m_product);
-                        if (products != null)
+                        var product = Gardezo.Platform.Pim.Product.ByName(m_product);
+                        if (product != null)
                         {
                             if (IsTypePIM)
                             {
                                 var rxRange = Instrument.RxBands[RxBand].FrequencyRange_kHz;
-                                var rx = products.GetRxFrequency_kHz(m_txStartFrequency1_kHz, m_txStartFrequency2_kHz);
+                                var rx = product.GetRxFrequency_kHz(m_txStartFrequency1_kHz, m_txStartFrequency2_kHz);
                                 if (!rxRange.Contains(rx))
                                 {
                                     emitError(ValidationError.InvalidRx);
@@ -419,7 +419,7 @@ namespace Gardezo.UnifyShared.ViewModels
                             {
                                 var rxRange = Instrument.RxBands[RxBand].FrequencyRange_kHz;
                                 var (sweepValidity, correctedRx) = TraceValidator.IsProductValid(
-                                    products,
+                                    product,
                                     Instrument.FrequencyResolution_kHz,
                                     m_rxSweepStep_kHz,
                                     rxRange,
@@ -447,7 +447,7 @@ namespace Gardezo.UnifyShared.ViewModels
                                 try
                                 {
                                     DtpSweep.GetOptimalSweep(
-                                        new Measurement(products, FrontPort.Port1, FrontPort.Port1, RxSwitch.None),
+                                        new Measurement(product, FrontPort.Port1, FrontPort.Port1, RxSwitch.None),
                                         new Dictionary<TransmitterID, Range>
                                         {
                                             [TransmitterID.Tx1] = new Range(m_txStartFrequency1_kHz, m_txStopFrequency1_kHz),
