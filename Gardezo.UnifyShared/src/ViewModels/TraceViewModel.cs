@@ -1809,8 +1809,7 @@ namespace Gardezo.UnifyShared.ViewModels
                 var keys = instrument.RxBands.Keys.ToList();
                 // A single empty entry stands in when the instrument has no bands, so the list is
                 // never empty.
-                List<string> rxBands = keys.Count > 0 ? keys : new List<string>() { "" };
-                return rxBands;
+                return keys.Count > 0 ? keys : new List<string>() { "" };
             }
         }
         public string RxBand
@@ -1857,8 +1856,7 @@ namespace Gardezo.UnifyShared.ViewModels
                     instrument = AppResources.InstrumentManager.InstrumentsByType[m_instrumentType];
                 }
                 var keys = instrument.TxBands.Keys.ToList();
-                List<string> txBands = keys.Count > 0 ? keys : new List<string>() { "" };
-                return txBands;
+                return keys.Count > 0 ? keys : new List<string>() { "" };
             }
         }
         public string TxBand1
