@@ -151,8 +151,7 @@ namespace Gardezo.BpimBackEnd
 
         private static XDocument CreateErrorResponse(Exception ex)
         {
-            var errorResponse = BatchResponseToXml(new BatchResponse(new Response("", "", new Status(true, 0, ex.Message))));
-            return errorResponse;
+            return BatchResponseToXml(new BatchResponse(new Response("", "", new Status(true, 0, ex.Message))));
         }
 
         #endregion
@@ -757,9 +756,7 @@ namespace Gardezo.BpimBackEnd
             Response checkResponse = CheckInstrumentMaster(command);
             if (checkResponse != null) return checkResponse;
 
-            var response = m_bpimServer.ResetAISGNode(command.Session.Token);
-
-            return new Response(command.Action, "", response);
+            return new Response(command.Action, "", m_bpimServer.ResetAISGNode(command.Session.Token));
         }
 
         #endregion AISG Commands
@@ -768,8 +765,7 @@ namespace Gardezo.BpimBackEnd
 
         private static Response GetVersion(Command command)
         {
-            var version = Platform.SoftwareInfo.Version;
-            return new Response(command.Action, "", version);
+            return new Response(command.Action, "", Platform.SoftwareInfo.Version);
         }
 
         /// <summary>
