@@ -791,13 +791,13 @@ namespace Gardezo.BpimBackEnd
             }
 
             //Check if the instrument is there
-            if (m_bpimServer.Instruments.TryGetValue(instrumentId, out Instrument i))
+            if (m_bpimServer.Instruments.TryGetValue(instrumentId, out Instrument liveInstrument))
             {
                 try
                 {
                     return new InstrumentDefinition(m_bpimServer.SystemConfiguration.Instruments[instrumentId].Name,
-                                                                    i.Model, i.SerialNumber, i.FirmwareVersion, i.Bpim.Transceiver.Configuration,
-                                                                    i.Bpim.FrontEnd.Configuration);
+                                                                    liveInstrument.Model, liveInstrument.SerialNumber, liveInstrument.FirmwareVersion, liveInstrument.Bpim.Transceiver.Configuration,
+                                                                    liveInstrument.Bpim.FrontEnd.Configuration);
                 }
                 catch (Exception ex)
                 {
@@ -865,9 +865,9 @@ namespace Gardezo.BpimBackEnd
                 try
                 {
                     int id = 0;
-                    var t = command.Inputs[0].GetType();
+                    var inputType = command.Inputs[0].GetType();
 
-                    if (t.Name == "String")
+                    if (inputType.Name == "String")
                     {
                         // assume we have been given the instrument name
                         var node = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.Name == (string)command.Inputs[0]);
@@ -877,14 +877,14 @@ namespace Gardezo.BpimBackEnd
                         }
                         id = node.Key;
                     }
-                    else if (t.Name == "Int32")
+                    else if (inputType.Name == "Int32")
                     {
                         // assume we have been given an instrument ID
                         id = (int)command.Inputs[0];
                     }
                     else
                     {
-                        throw new ArgumentException($"The input type ({t.Name}) of {command.Inputs[0]} is not supported. Valid Types are Integer (Band Index) or String (Instrument Name)");
+                        throw new ArgumentException($"The input type ({inputType.Name}) of {command.Inputs[0]} is not supported. Valid Types are Integer (Band Index) or String (Instrument Name)");
                     }
 
                     instrumentDef = GetInstrumentDefinition(id);
@@ -1164,9 +1164,9 @@ namespace Gardezo.BpimBackEnd
                     int instrumentID = 0;
                     SystemConfiguration.Instrument instrument = null;
 
-                    var t = command.Inputs[0].GetType();
+                    var inputType = command.Inputs[0].GetType();
 
-                    if (t.Name == "Int32")
+                    if (inputType.Name == "Int32")
                     {
                         instrumentID = (int)command.Inputs[0];
 
@@ -1177,7 +1177,7 @@ namespace Gardezo.BpimBackEnd
 
                         m_bpimServer.RenameInstrument(command.Session.Token, instrumentID, instrumentName);
                     }
-                    else if (t.Name == "String")
+                    else if (inputType.Name == "String")
                     {
                         // this could be the front-end Serial Number and Transceiver Serial Number or just the Transceiver Serial Number
                         string[] serialNumbers = ((string)command.Inputs[0]).Split(',');
@@ -1239,9 +1239,9 @@ namespace Gardezo.BpimBackEnd
                 int instrumentID = 0;
                 SystemConfiguration.Instrument instrument = null;
 
-                var t = command.Inputs[0].GetType();
+                var inputType = command.Inputs[0].GetType();
 
-                if (t.Name == "Int32")
+                if (inputType.Name == "Int32")
                 {
                     instrumentID = (int)command.Inputs[0];
 
@@ -1250,7 +1250,7 @@ namespace Gardezo.BpimBackEnd
                         throw new KeyNotFoundException($"The instrument with ID {instrumentID} was not found");
                     }
                 }
-                else if (t.Name == "String")
+                else if (inputType.Name == "String")
                 {
                     // this could be the front-end Serial Number and Transceiver Serial Number or just the Transceiver Serial Number
                     string[] serialNumbers = ((string)command.Inputs[0]).Split(',');
@@ -1300,11 +1300,11 @@ namespace Gardezo.BpimBackEnd
 
                 if (instrumentID > 0)
                 {
-                    if (m_bpimServer.Instruments.TryGetValue(instrumentID, out Instrument i))
+                    if (m_bpimServer.Instruments.TryGetValue(instrumentID, out Instrument liveInstrument))
                     {
-                        rfOn = i.Bpim.Transceiver.RfOn;
-                        tx1Power_dBm = i.Bpim.Transceiver.Tx[Platform.Pim.TransmitterID.Tx1].DutPower_dBm ?? default;
-                        tx2Power_dBm = i.Bpim.Transceiver.Tx[Platform.Pim.TransmitterID.Tx2].DutPower_dBm ?? default;
+                        rfOn = liveInstrument.Bpim.Transceiver.RfOn;
+                        tx1Power_dBm = liveInstrument.Bpim.Transceiver.Tx[Platform.Pim.TransmitterID.Tx1].DutPower_dBm ?? default;
+                        tx2Power_dBm = liveInstrument.Bpim.Transceiver.Tx[Platform.Pim.TransmitterID.Tx2].DutPower_dBm ?? default;
                     }
                 }
 
@@ -3133,7 +3133,7 @@ namespace Gardezo.BpimBackEnd
 
         #region Common Commands..
 
-        private Response Configure(Command command, ModeConfiguration m)
+        private Response Configure(Command command, ModeConfiguration configuration)
         {
             Response checkResponse = CheckInstrumentMaster(command);
             if (checkResponse != null) return checkResponse;
@@ -3142,7 +3142,7 @@ namespace Gardezo.BpimBackEnd
             SweepStopping(command.Session);
 
             // Apply the configuration and wait for configuration to end...
-            var result = m_bpimServer.Configure(command.Session.Token, m);
+            var result = m_bpimServer.Configure(command.Session.Token, configuration);
             m_bpimServer.WaitForPowerOk(command.Session.Token);
 
             if (result.Configured)
