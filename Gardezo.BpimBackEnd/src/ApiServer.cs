@@ -531,10 +531,10 @@ namespace Gardezo.BpimBackEnd
             //Create a new instrument group definition to keep track of the instruments
             var instrumentGroupDef = new InstrumentGroupDefinition(name);
 
-            foreach (var instruments in m_bpimServer.SystemConfiguration.InstrumentGroups[instrumentGroupId].InstrumentIds)
+            foreach (var instrumentId in m_bpimServer.SystemConfiguration.InstrumentGroups[instrumentGroupId].InstrumentIds)
             {
                 //Get the definition for each instrument in a group
-                var instrumentDef = GetInstrumentDefinition(instruments);
+                var instrumentDef = GetInstrumentDefinition(instrumentId);
 
                 instrumentGroupDef.Instruments.Add(instrumentDef);
             }
@@ -1197,26 +1197,26 @@ namespace Gardezo.BpimBackEnd
                             feDeviceId = fe.Key;
                             trSerial = serialNumbers[1];
 
-                            var transceiver = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial && i.Value.FrontEndDeviceId == feDeviceId);
-                            if (transceiver.Value == null)
+                            var instrumentEntry = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial && i.Value.FrontEndDeviceId == feDeviceId);
+                            if (instrumentEntry.Value == null)
                             {
                                 throw new KeyNotFoundException($"The instrument with SerialNumber {(string)command.Inputs[0]} was not found");
                             }
 
-                            instrumentID = transceiver.Key;
+                            instrumentID = instrumentEntry.Key;
                             m_bpimServer.RenameInstrument(command.Session.Token, instrumentID, instrumentName);
                         }
                         else
                         {
                             trSerial = serialNumbers[0];
 
-                            var transceiver = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial);
-                            if (transceiver.Value == null)
+                            var instrumentEntry = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial);
+                            if (instrumentEntry.Value == null)
                             {
                                 throw new KeyNotFoundException($"The instrument with SerialNumber {(string)command.Inputs[0]} was not found");
                             }
 
-                            instrumentID = transceiver.Key;
+                            instrumentID = instrumentEntry.Key;
                             m_bpimServer.RenameInstrument(command.Session.Token, instrumentID, instrumentName);
                         }
                     }
@@ -1270,27 +1270,27 @@ namespace Gardezo.BpimBackEnd
                         feDeviceId = fe.Key;
                         trSerial = serialNumbers[1];
 
-                        var tr = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial && i.Value.FrontEndDeviceId == feDeviceId);
-                        if (tr.Value == null)
+                        var instrumentEntry = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial && i.Value.FrontEndDeviceId == feDeviceId);
+                        if (instrumentEntry.Value == null)
                         {
                             throw new KeyNotFoundException($"The instrument with SerialNumber {(string)command.Inputs[0]} was not found");
                         }
 
-                        instrumentID = tr.Key;
-                        instrument = tr.Value;
+                        instrumentID = instrumentEntry.Key;
+                        instrument = instrumentEntry.Value;
                     }
                     else // 1 serial number was given so check it against the transceiver list
                     {
                         trSerial = serialNumbers[0];
 
-                        var tr = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial);
-                        if (tr.Value == null)
+                        var instrumentEntry = m_bpimServer.SystemConfiguration.Instruments.FirstOrDefault(i => i.Value.TransceiverSerialNumber == trSerial);
+                        if (instrumentEntry.Value == null)
                         {
                             throw new KeyNotFoundException($"The instrument with SerialNumber {(string)command.Inputs[0]} was not found");
                         }
 
-                        instrumentID = tr.Key;
-                        instrument = tr.Value;
+                        instrumentID = instrumentEntry.Key;
+                        instrument = instrumentEntry.Value;
                     }
                 }
 
@@ -2273,10 +2273,10 @@ namespace Gardezo.BpimBackEnd
             Response checkResponse = CheckInstrumentConnection(command);
             if (checkResponse != null) return checkResponse;
 
-            var products = command.Session.Instrument.ProductionState.Products[0];
+            var product = command.Session.Instrument.ProductionState.Products[0];
 
             //Return both IM Order and name of Product for backwards compatibility
-            return new Response(command.Action, "", products.Order, products.Name);
+            return new Response(command.Action, "", product.Order, product.Name);
         }
 
         private Response GetImPower(Command command)
@@ -2298,8 +2298,8 @@ namespace Gardezo.BpimBackEnd
             {
                 try
                 {
-                    var pair = measurement.Metadata.Where(pair => pair.Value.Product == product).Select(pair => pair.Key).First();
-                    var point = measurement.Points[pair].Items[measurement.Points[pair].Head];
+                    var productKey = measurement.Metadata.Where(pair => pair.Value.Product == product).Select(pair => pair.Key).First();
+                    var point = measurement.Points[productKey].Items[measurement.Points[productKey].Head];
                     power_dBm.Add(point.Y);
                 }
                 catch
@@ -2330,8 +2330,8 @@ namespace Gardezo.BpimBackEnd
             {
                 try
                 {
-                    var pair = measurement.Metadata.Where(pair => pair.Value.Product == product).Select(pair => pair.Key).First();
-                    var point = measurement.Points[pair].Items[measurement.Points[pair].Head];
+                    var productKey = measurement.Metadata.Where(pair => pair.Value.Product == product).Select(pair => pair.Key).First();
+                    var point = measurement.Points[productKey].Items[measurement.Points[productKey].Head];
                     power_dBc.Add(Platform.Pim.PimUnitConverter.ToDBc(point.Y, point.Tx[Platform.Pim.TransmitterID.Tx1].Power_dBm, point.Tx[Platform.Pim.TransmitterID.Tx2].Power_dBm));
                 }
                 catch
@@ -2739,18 +2739,18 @@ namespace Gardezo.BpimBackEnd
             var tx1On = tx1.On;
             var tx2On = tx2.On;
 
-            var tx1PowerError = tx1.DutPower_dBm;
-            var tx2PowerError = tx2.DutPower_dBm;
+            var tx1Power_dBm = tx1.DutPower_dBm;
+            var tx2Power_dBm = tx2.DutPower_dBm;
 
             var tx1PowerSetpoint_dBm = tx1.DutPowerSetpoint_dBm;
             var tx2PowerSetpoint_dBm = tx2.DutPowerSetpoint_dBm;
 
-            return new Response(command.Action, "", tx1On && tx1PowerError.HasValue && Math.Abs(tx1PowerError.Value - tx1PowerSetpoint_dBm) > 2.0,
-                                                     tx1On && tx1PowerError.HasValue && Math.Abs(tx1PowerError.Value - tx1PowerSetpoint_dBm) > 0.35,
-                                                     tx1On && tx1PowerError.HasValue && tx1PowerError.Value < 20.0 && tx1PowerSetpoint_dBm < 20.0,
-                                                     tx2On && tx2PowerError.HasValue && Math.Abs(tx2PowerError.Value - tx2PowerSetpoint_dBm) > 2.0,
-                                                     tx2On && tx2PowerError.HasValue && Math.Abs(tx2PowerError.Value - tx2PowerSetpoint_dBm) > 0.35,
-                                                     tx2On && tx2PowerError.HasValue && tx2PowerError.Value < 20.0 && tx2PowerSetpoint_dBm < 20.0);
+            return new Response(command.Action, "", tx1On && tx1Power_dBm.HasValue && Math.Abs(tx1Power_dBm.Value - tx1PowerSetpoint_dBm) > 2.0,
+                                                     tx1On && tx1Power_dBm.HasValue && Math.Abs(tx1Power_dBm.Value - tx1PowerSetpoint_dBm) > 0.35,
+                                                     tx1On && tx1Power_dBm.HasValue && tx1Power_dBm.Value < 20.0 && tx1PowerSetpoint_dBm < 20.0,
+                                                     tx2On && tx2Power_dBm.HasValue && Math.Abs(tx2Power_dBm.Value - tx2PowerSetpoint_dBm) > 2.0,
+                                                     tx2On && tx2Power_dBm.HasValue && Math.Abs(tx2Power_dBm.Value - tx2PowerSetpoint_dBm) > 0.35,
+                                                     tx2On && tx2Power_dBm.HasValue && tx2Power_dBm.Value < 20.0 && tx2PowerSetpoint_dBm < 20.0);
         }
 
         private Response GetTxRange(Command command)
@@ -3105,15 +3105,15 @@ namespace Gardezo.BpimBackEnd
                 var associatedAnalyzers = analyzers.Analyzers.Where(a => group.Value.InstrumentIds.Contains(a.BandIndex));
 
                 //set the group state according to the state of the analysers within the group..
-                if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.NotConnected))
+                if (associatedAnalyzers.Any(analyzer => analyzer.InstrumentState == ModuleStatus.NotConnected))
                 {
                     instrumentGroupState = ModuleStatus.NotConnected;
                 }
-                else if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.InUse))
+                else if (associatedAnalyzers.Any(analyzer => analyzer.InstrumentState == ModuleStatus.InUse))
                 {
                     instrumentGroupState = ModuleStatus.InUse;
                 }
-                else if (associatedAnalyzers.Any(analyzers => analyzers.InstrumentState == ModuleStatus.NoPower))
+                else if (associatedAnalyzers.Any(analyzer => analyzer.InstrumentState == ModuleStatus.NoPower))
                 {
                     instrumentGroupState = ModuleStatus.NoPower;
                 }
@@ -3609,14 +3609,14 @@ namespace Gardezo.BpimBackEnd
 
                     foreach (var band in frontEndConfiguration.RxBands)
                     {
-                        RxBand bandName = new RxBand
+                        RxBand rxBand = new RxBand
                         {
                             Name = band.Key,
                             Fstart_MHz = band.Value.FrequencyRange_kHz.Start / 1000,
                             Fstop_MHz = band.Value.FrequencyRange_kHz.End / 1000,
                             Ports = new List<Platform.Pim.FrontPort>(band.Value.Ports)
                         };
-                        Bands.Add(bandName);
+                        Bands.Add(rxBand);
                     }
                 }
 
@@ -3640,7 +3640,7 @@ namespace Gardezo.BpimBackEnd
                     //Get a list of all the available Tx Bands
                     foreach (var band in frontEndConfiguration.TxBands)
                     {
-                        TxBand bandName = new TxBand
+                        TxBand txBand = new TxBand
                         {
                             Name = band.Key,
                             Tx1Fstart_MHz = band.Value.FrequencyRange_kHz[Platform.Pim.TransmitterID.Tx1].Start / 1000,
@@ -3649,7 +3649,7 @@ namespace Gardezo.BpimBackEnd
                             Tx2Fstop_MHz = band.Value.FrequencyRange_kHz[Platform.Pim.TransmitterID.Tx2].End / 1000,
                             Ports = new List<Platform.Pim.FrontPort>(band.Value.Ports)
                         };
-                        Bands.Add(bandName);
+                        Bands.Add(txBand);
                     }
                 }
 
