@@ -529,12 +529,12 @@ namespace Gardezo.BpimBackEnd
                         //only trigger if this is the first time
                         if (m_bpim.Transceiver.RfCommandedOn && !m_interlockDoorOpen)
                         {
-                            var n = new Notification(NotificationType.Alarm, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), "");
-                            m_notificationManager.AddNotification(n);
+                            var notification = new Notification(NotificationType.Alarm, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), "");
+                            m_notificationManager.AddNotification(notification);
                             // Dictionary.Add throws on a duplicate name. That exception is caught
                             // below and logged, so a repeated alarm name produces no second
                             // notification.
-                            m_alarmNotifications.Add(e.AlarmDefinition.Name, n);
+                            m_alarmNotifications.Add(e.AlarmDefinition.Name, notification);
                             await SetTonesOn(null, false);
                         }
                         if (m_bpim.Transceiver.Sweeper.Running)
@@ -551,9 +551,9 @@ namespace Gardezo.BpimBackEnd
                 //everything else
                 {
                     var msg = GenerateAlarmSummary(e.AlarmDefinition.Name, e.AlarmDefinition.Alarm);
-                    var n = new Notification(NotificationType.Alarm, "TR Module Alarm", msg, "");
-                    m_notificationManager.AddNotification(n);
-                    m_alarmNotifications.Add(e.AlarmDefinition.Name, n);
+                    var notification = new Notification(NotificationType.Alarm, "TR Module Alarm", msg, "");
+                    m_notificationManager.AddNotification(notification);
+                    m_alarmNotifications.Add(e.AlarmDefinition.Name, notification);
                     m_instrumentLogger?.LogWarning("[Instrument] New Alarm - " + msg);
                 }
             }
@@ -936,12 +936,12 @@ namespace Gardezo.BpimBackEnd
                             m_state.Tx[id].Frequency_kHz = m_state.DefaultTx[id].Frequency_kHz;
                         }
 
-                        var d = m_state.Tx[id].PowerSetpoint_dBm;
+                        var powerSetpoint_dBm = m_state.Tx[id].PowerSetpoint_dBm;
                         // The power range comes from the first band in the configuration only.
-                        if(!InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[id.ToString()].PowerRange_dBm.Contains(d))
+                        if(!InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[id.ToString()].PowerRange_dBm.Contains(powerSetpoint_dBm))
                         {
                             var defaultSetpoint = m_state.DefaultTx[id].PowerSetpoint_dBm;
-                            m_serverLogger?.LogInfo($"{m_bpim.Transceiver.SerialNumber} - Transmitter {id} Power Setpoint {d}dBm is invalid. " +
+                            m_serverLogger?.LogInfo($"{m_bpim.Transceiver.SerialNumber} - Transmitter {id} Power Setpoint {powerSetpoint_dBm}dBm is invalid. " +
                                           $"Reset to default value of {defaultSetpoint}dBm");
                             m_state.Tx[id].PowerSetpoint_dBm = defaultSetpoint;
                         }
@@ -1231,9 +1231,9 @@ namespace Gardezo.BpimBackEnd
                 {
                     return RunOnInstrumentThread( () => AisgModemOpened );
                 }
-                if (m_bpim.Transceiver is IbaTransceiver t)
+                if (m_bpim.Transceiver is IbaTransceiver trController)
                 {
-                    return t.AISGModemOpened;
+                    return trController.AISGModemOpened;
                 }
                 if (m_bpim.Transceiver is SimulatedTransceiver tr)
                 {
@@ -2132,8 +2132,8 @@ namespace Gardezo.BpimBackEnd
                 // exception, and without arming the timer.
                 if (m_interlockDoorOpen)
                 {
-                    var n = new Notification(NotificationType.Alarm, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), "");
-                    m_notificationManager.AddNotification(n);
+                    var notification = new Notification(NotificationType.Alarm, Strings.T("InterlockOpen_Title"), Strings.T("InterlockOpen_Message"), "");
+                    m_notificationManager.AddNotification(notification);
                     m_bpim.SetTxOn(TransmitterID.Tx1, false);
                     m_bpim.SetTxOn(TransmitterID.Tx2, false);
                     return;
@@ -2410,22 +2410,22 @@ namespace Gardezo.BpimBackEnd
             return (m_mode == mode) && m_modes[mode].Active;
         }
 
-        public async Task<ModeConfigurationResult> Configure(string connectionId, ModeConfiguration m)
+        public async Task<ModeConfigurationResult> Configure(string connectionId, ModeConfiguration configuration)
         {
             if (InvokeRequired)
             {
-                return await RunOnInstrumentThread(() => Configure(connectionId, m));
+                return await RunOnInstrumentThread(() => Configure(connectionId, configuration));
             }
 
-            m_instrumentLogger?.LogInfo($"[Instrument] Configure Mode - {m}");
+            m_instrumentLogger?.LogInfo($"[Instrument] Configure Mode - {configuration}");
             if (!HasControl(connectionId))
                 throw new Exception(CONTROL_ERROR);
             
             // Machine use restores the saved mode and starts it straight away under single
             // trigger. Production use forces Time mode unless the mode is Time or PIM.
-            if (m.Use != null)
+            if (configuration.Use != null)
             {
-                if (m.Use == Use.Engineering)
+                if (configuration.Use == Use.Engineering)
                 {
                     await SetMode(connectionId, m_state.Mode);
 
@@ -2438,24 +2438,24 @@ namespace Gardezo.BpimBackEnd
                 else
                 {
                     //enforce Time/PIM mode for any SpecMon or RTF settings when user is production
-                    if (m.Use == Use.Production && (m_mode != ModeId.Time && m_mode != ModeId.Pim))
+                    if (configuration.Use == Use.Production && (m_mode != ModeId.Time && m_mode != ModeId.Pim))
                     {
-                        Use = m.Use.Value;
+                        Use = configuration.Use.Value;
                         await SetMode(connectionId, ModeId.Time);
                     }
                 }
             }
 
-            var result = await m_modes[m_mode].Configure(m);
+            var result = await m_modes[m_mode].Configure(configuration);
 
             if (Use == Use.Engineering && !result.Configured)
             {
-                var n = new Notification(NotificationType.Error,
+                var notification = new Notification(NotificationType.Error,
                                          "Invalid Configuration",
                                          $"Unable to perform measurement",
                                          result.ConfigurationErrorMessage);
 
-                NotificationManager.AddNotification(n);
+                NotificationManager.AddNotification(notification);
                 m_instrumentLogger?.LogWarning("[Instrument] Invalid Configuration - "+result.ConfigurationErrorMessage);
             }
             return result;
@@ -2556,17 +2556,17 @@ namespace Gardezo.BpimBackEnd
             return m_notificationManager.Notifications;
         }
 
-        public void AddNotification(string connectionId, Notification n)
+        public void AddNotification(string connectionId, Notification notification)
         {
             if (InvokeRequired)
             {
-                RunOnInstrumentThread(() => AddNotification(connectionId, n));
+                RunOnInstrumentThread(() => AddNotification(connectionId, notification));
                 return;
             }
             if (!HasControl(connectionId))
                 throw new Exception(CONTROL_ERROR);
 
-            m_notificationManager.AddNotification(n);
+            m_notificationManager.AddNotification(notification);
         }
 
         public void RemoveNotification(string connectionId, int id)
@@ -2793,8 +2793,8 @@ namespace Gardezo.BpimBackEnd
                         }
                         catch (Exception e)
                         {
-                            var n = new Notification(NotificationType.Error,"Failed to copy calibration file to instrument",e.Message,e.ToString());
-                            NotificationManager.AddNotification(n);
+                            var notification = new Notification(NotificationType.Error,"Failed to copy calibration file to instrument",e.Message,e.ToString());
+                            NotificationManager.AddNotification(notification);
                         }
                         break;
                     }
@@ -3225,9 +3225,9 @@ namespace Gardezo.BpimBackEnd
 
             m_runner.ContinueStepMeasurement();
         }
-        public ModeConfigurationResult ValidateConfiguration(ModeId mode, ModeConfiguration m)
+        public ModeConfigurationResult ValidateConfiguration(ModeId mode, ModeConfiguration configuration)
         {
-            return m_modes[mode].ValidateConfiguration(m);
+            return m_modes[mode].ValidateConfiguration(configuration);
         }
 
         public void PrintTestReport(string connectionId, string pimUnits, string language,  bool detailedFilename, bool generateZipFile)
