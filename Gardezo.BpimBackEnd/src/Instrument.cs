@@ -1598,15 +1598,15 @@ namespace Gardezo.BpimBackEnd
         {
             lock (m_measurementLock)
             {
-                foreach (var kvp in m_measurements.Values)
+                foreach (var clientMeasurements in m_measurements.Values)
                 {
-                    if (kvp.TryGetValue(e.ModeID, out var md))
+                    if (clientMeasurements.TryGetValue(e.ModeID, out var md))
                     {
                         md.Update(e.Data);
                     }
                     else
                     {
-                        kvp.Add(e.ModeID, e.Data);
+                        clientMeasurements.Add(e.ModeID, e.Data);
                     }
                 }
             }
@@ -3252,9 +3252,9 @@ namespace Gardezo.BpimBackEnd
         {
             lock (m_testResultLock)
             {
-                foreach (var kvp in m_testResults.Values)
+                foreach (var clientResults in m_testResults.Values)
                 {
-                    kvp[e.Id] = e.Result;
+                    clientResults[e.Id] = e.Result;
                 }
             }
         }
