@@ -1922,9 +1922,7 @@ namespace Gardezo.BpimBackEnd
                 ret.Measurements = new Dictionary<ModeId, MeasurementData>();
                 foreach (var kvp in m_measurements[connectionId])
                 {
-                    var id = kvp.Key;
-                    var md = kvp.Value;
-                    ret.Measurements.Add(id,new MeasurementData(md));
+                    ret.Measurements.Add(kvp.Key,new MeasurementData(kvp.Value));
                 }
                 m_measurements[connectionId] = new Dictionary<ModeId, MeasurementData>();
             }
