@@ -194,10 +194,10 @@ namespace Gardezo.BpimBackEnd
         }
 
         // convert an array of "Key:Value" pairs to a dictionary of port/port pairs
-        private static Dictionary<String, Platform.Pim.FrontPort> ArrayToPorts(String[] a)
+        private static Dictionary<String, Platform.Pim.FrontPort> ArrayToPorts(String[] entries)
         {
             Dictionary<String, Platform.Pim.FrontPort> dict = new Dictionary<String, Platform.Pim.FrontPort>();
-            foreach(var entry in a)
+            foreach(var entry in entries)
             {
                 // Splitting on every colon means any extra colon gives more than two parts and
                 // fails the length check below.
@@ -222,10 +222,10 @@ namespace Gardezo.BpimBackEnd
         }
 
         // convert an array of "Key:Value" pairs to a dictionary of port/double pairs
-        private static Dictionary<Platform.Pim.FrontPort, Double> ArrayToPortCableLosses(String[] a)
+        private static Dictionary<Platform.Pim.FrontPort, Double> ArrayToPortCableLosses(String[] entries)
         {
             Dictionary<Platform.Pim.FrontPort, Double> dict = new Dictionary<Platform.Pim.FrontPort, Double>();
-            foreach(var entry in a)
+            foreach(var entry in entries)
             {
                 String[] pair = entry.Split(new Char[]{':'});
                 if(pair.Length != 2)
