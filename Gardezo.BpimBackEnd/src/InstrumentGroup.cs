@@ -604,14 +604,14 @@ public class InstrumentGroup : IDisposable
 
     public bool CalibrationIsValid => m_instruments.Values.All(i => i.CalibrationIsValid);
 
-    public async Task<ModeConfigurationResult> Configure(string connectionId, ModeConfiguration m)
+    public async Task<ModeConfigurationResult> Configure(string connectionId, ModeConfiguration configuration)
     {
         if (InvokeRequired)
         {
-            return await RunOnInstrumentGroupThread(() => Configure(connectionId, m));
+            return await RunOnInstrumentGroupThread(() => Configure(connectionId, configuration));
         }
 
-        m_logger?.LogInfo($"[InstrumentGroup] Configure Mode - {m}");
+        m_logger?.LogInfo($"[InstrumentGroup] Configure Mode - {configuration}");
 
         if (!HasControl(connectionId))
         {
@@ -620,14 +620,14 @@ public class InstrumentGroup : IDisposable
 
         // if an empty configuration is given, then it is applied to the current measurement mode.
         // this can happen when a client connects
-        var result = await m_modes[m_mode].Configure(m);
+        var result = await m_modes[m_mode].Configure(configuration);
         // The invalid-configuration notification is raised only while Use is Off.
         if (this.Use == Use.Engineering)
         {
             if (!result.Configured)
             {
-                Notification n = new Notification(NotificationType.Error, "Invalid Configuration", "Unable to perform measurement", result.ConfigurationErrorMessage);
-                this.NotificationManager.AddNotification(n);
+                Notification notification = new Notification(NotificationType.Error, "Invalid Configuration", "Unable to perform measurement", result.ConfigurationErrorMessage);
+                this.NotificationManager.AddNotification(notification);
                 m_logger?.LogWarning("[Instrument] Invalid Configuration - " + result.ConfigurationErrorMessage);
             }
         }
@@ -950,9 +950,9 @@ public class InstrumentGroup : IDisposable
         }
         // The result is written into every stored result map under the step id, replacing any
         // earlier value.
-        foreach (var dic in m_testResults.Values)
+        foreach (var clientResults in m_testResults.Values)
         {
-            dic[e.Id] = e.Result;
+            clientResults[e.Id] = e.Result;
         }
     }
     #endregion
@@ -971,18 +971,18 @@ public class InstrumentGroup : IDisposable
         return m_notificationManager.Notifications;
     }
 
-    public void AddNotification(string connectionId, Notification n) 
+    public void AddNotification(string connectionId, Notification notification) 
     {
         if (InvokeRequired)
         {
-            RunOnInstrumentGroupThread(() => AddNotification(connectionId, n));
+            RunOnInstrumentGroupThread(() => AddNotification(connectionId, notification));
             return;
         }
         if (!HasControl(connectionId))
         {
             throw new Exception(CONTROL_ERROR);
         }
-        m_notificationManager.AddNotification(n);
+        m_notificationManager.AddNotification(notification);
     }
     public void RemoveNotification(string connectionId, int id) 
     { if (InvokeRequired)
