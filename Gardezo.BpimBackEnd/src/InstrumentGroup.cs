@@ -338,8 +338,7 @@ public class InstrumentGroup : IDisposable
     {
         // Instruments start concurrently with the Combined flag set only for Combined groups. The
         // result is true only if all succeed; an empty group returns true.
-        bool ok = (await Task.WhenAll((m_instruments.Values.Select(instrument => instrument.Start(m_groupMode == InstrumentGroupMode.Combined, false))).ToList())).All(r => r);
-        return ok;
+        return (await Task.WhenAll((m_instruments.Values.Select(instrument => instrument.Start(m_groupMode == InstrumentGroupMode.Combined, false))).ToList())).All(r => r);
     }
 
     public async Task Pause()
