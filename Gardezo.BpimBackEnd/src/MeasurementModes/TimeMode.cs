@@ -609,9 +609,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             if (!(txPowerRange.Contains(m.Tx1Power_dBm.Value + cableLoss) && tx2PowerRange.Contains(m.Tx2Power_dBm.Value + cableLoss)))
             {
                 double transmitPower_dBm = m.Tx1Power_dBm > m.Tx2Power_dBm ? m.Tx1Power_dBm.Value : m.Tx2Power_dBm.Value;
-                Range V = m.Tx1Power_dBm > m.Tx2Power_dBm ? txPowerRange : tx2PowerRange;
+                Range powerRange = m.Tx1Power_dBm > m.Tx2Power_dBm ? txPowerRange : tx2PowerRange;
                 result.Configured = false;
-                result.ConfigurationErrorMessage = $"Transmit power ({transmitPower_dBm}dBm) plus test port cable loss ({cableLoss}dB) is outside the valid range of {V}dBm";
+                result.ConfigurationErrorMessage = $"Transmit power ({transmitPower_dBm}dBm) plus test port cable loss ({cableLoss}dB) is outside the valid range of {powerRange}dBm";
                 return result;
             }
 
@@ -849,8 +849,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 double cableLoss = state.TestPortCableLosses_dB[txPort];
                 // The range named in this message is always the Tx1 range, even when Tx2 is out of
                 // range.
-                Range V = m_instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm;
-                configurationResult.ConfigurationErrorMessage = $"Transmit power ({transmitPower_dBm}dBm) plus test port cable loss ({cableLoss}dB) is outside the valid range of {V}dBm";
+                Range powerRange = m_instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm;
+                configurationResult.ConfigurationErrorMessage = $"Transmit power ({transmitPower_dBm}dBm) plus test port cable loss ({cableLoss}dB) is outside the valid range of {powerRange}dBm";
                 ConfigurationStatus = configurationResult;
                 return configurationResult;
             }
@@ -861,22 +861,22 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             int bias1 = m_transceiver.Tx[TransmitterID.Tx1].BiasMode;
             // This relies on CalibrationBiasModes being in ascending order for the lowest mode
             // above the power to be chosen.
-            foreach (int b in m_transceiver.Tx[TransmitterID.Tx1].CalibrationBiasModes)
+            foreach (int biasMode in m_transceiver.Tx[TransmitterID.Tx1].CalibrationBiasModes)
             {
-                if (tx1Power < b)
+                if (tx1Power < biasMode)
                 {
-                    bias1 = b;
+                    bias1 = biasMode;
                     break;
                 }
             }
 
             double tx2Power = tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort];
             int bias2 = m_transceiver.Tx[TransmitterID.Tx2].BiasMode;
-            foreach (int b in m_transceiver.Tx[TransmitterID.Tx2].CalibrationBiasModes)
+            foreach (int biasMode in m_transceiver.Tx[TransmitterID.Tx2].CalibrationBiasModes)
             {
-                if (tx2Power < b)
+                if (tx2Power < biasMode)
                 {
-                    bias2 = b;
+                    bias2 = biasMode;
                     break;
                 }
             }
@@ -1067,18 +1067,18 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 // Keeps the existing single trace over a reconfigure. If the sample count changed,
                 // the buffer is resized and writing goes on after the kept items, or from 0 when
                 // they fill the new size.
-                if (m_data.Points.TryGetValue(0, out var b))
+                if (m_data.Points.TryGetValue(0, out var trace))
                 {
                     if (m_samples != state.Samples)
                     {
-                        data.Points.Add(0, b.Resized(state.Samples));
+                        data.Points.Add(0, trace.Resized(state.Samples));
                         // E.g. 40 kept points with 100 new samples resumes at slot 40; 150 kept
                         // points with 100 samples restarts at 0.
-                        pointIndex[0] = b.Items.Count < state.Samples ? b.Items.Count : 0;
+                        pointIndex[0] = trace.Items.Count < state.Samples ? trace.Items.Count : 0;
                     }
                     else
                     {
-                        data.Points.Add(0, b);
+                        data.Points.Add(0, trace);
                         // Same sample count: the write position goes on where it stopped.
                         pointIndex = m_pointIndex;
                     }
@@ -1123,16 +1123,16 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                         // previous sweep, so a product that moved position keeps its history under
                         // its new index.
                         int index = m_sweep.Measurements.IndexOf(measurements[i]);
-                        if (index >= 0 && m_data.Points.TryGetValue(index, out var b))
+                        if (index >= 0 && m_data.Points.TryGetValue(index, out var trace))
                         {
                             if (m_samples != state.Samples)
                             {
-                                data.Points.Add(i, b.Resized(state.Samples));
-                                pointIndex[i] = b.Items.Count < state.Samples ? b.Items.Count : 0;
+                                data.Points.Add(i, trace.Resized(state.Samples));
+                                pointIndex[i] = trace.Items.Count < state.Samples ? trace.Items.Count : 0;
                             }
                             else
                             {
-                                data.Points.Add(i, b);
+                                data.Points.Add(i, trace);
                                 pointIndex[i] = m_pointIndex[index];
                             }
                         }
@@ -1310,22 +1310,22 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             {
                 MeasurementData data = new MeasurementData(false);
 
-                int m_tickCount = Environment.TickCount;
+                int tickCount = Environment.TickCount;
 
                 if (m_startTime_ms == null)
                 {
-                    m_startTime_ms = m_tickCount;
+                    m_startTime_ms = tickCount;
                 }
 
                 // Elapsed seconds from the first result. Environment.TickCount is a wrapping int,
                 // and the subtraction still gives the right interval across one wrap.
-                double time_s = (m_tickCount - m_startTime_ms.Value) / 1000.0;
+                double time_s = (tickCount - m_startTime_ms.Value) / 1000.0;
 
                 int index = multiSweepEventArgs.ProductIndex;
-                m_data.Points.TryGetValue(index, out var data2);
+                m_data.Points.TryGetValue(index, out var trace);
                 // Ring-buffer head: advances only once the trace holds m_samples items; before
                 // that the head stays 0. E.g. 100 samples, full buffer, Head 99 gives head 0.
-                int headIndex = data2 is not null && data2.Items.Count == m_samples ? (data2.Head + 1) % m_samples : 0;
+                int headIndex = trace is not null && trace.Items.Count == m_samples ? (trace.Head + 1) % m_samples : 0;
 
                 Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData> Tx = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>();
                 foreach (TransmitterID id in Enum.GetValues(typeof(TransmitterID)))
@@ -1459,10 +1459,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     point.X = (e.TickCount - m_startTime_ms.Value) / 1000.0;
                     point.Y = Math.Round(point.Y, 2);
 
-                    m_data.Points.TryGetValue(0, out var data2);
+                    m_data.Points.TryGetValue(0, out var trace);
                     // Same ring-buffer rule as the multi-product path: the head moves only once
                     // trace 0 is full.
-                    int headIndex = data2 is not null && data2.Items.Count == m_samples ? (data2.Head + 1) % m_samples : 0;
+                    int headIndex = trace is not null && trace.Items.Count == m_samples ? (trace.Head + 1) % m_samples : 0;
 
                     data.Points[0] = new Segment<MeasurementPoint>(point, m_pointIndex[0], headIndex);
 
