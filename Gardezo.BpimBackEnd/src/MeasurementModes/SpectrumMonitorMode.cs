@@ -482,8 +482,8 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
         /// <summary>
         /// Builds one RxSweep per receive band that overlaps the requested range and applies the
         /// transmit settings. It returns at the first failure, storing the result in
-        /// ConfigurationStatus. On success m_sweeps is replaced. Failures before the check on line
-        /// 671 leave the previous sweeps in place.
+        /// ConfigurationStatus. On success m_sweeps is replaced. Failures before the sweeps.Count
+        /// check leave the previous sweeps in place.
         /// </summary>
         protected override async Task<ModeConfigurationResult> Configure(bool startSweeping)
         {
