@@ -59,9 +59,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
 
             try
             {
-                var s = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
+                var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
                 m_transceiver.EnableRxSynths(true);
-                if (s.LowNoiseSpectrumMonitor)
+                if (state.LowNoiseSpectrumMonitor)
                 {
                     m_instrument.ShutDownTransmitters();
                 }
@@ -262,9 +262,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 return;
             }
 
-            var s = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
+            var state = m_instrument.Use == Use.Engineering ? m_instrument.State : m_instrument.ProductionState;
 
-            if (!s.LowNoiseSpectrumMonitor)
+            if (!state.LowNoiseSpectrumMonitor)
             {
                 await m_instrument.SetTxOn(null, m_tx1On, m_tx2On);
             }
