@@ -669,8 +669,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     sb.Append(range).Append("kHz, ");
                 string combined = sb.ToString();
                 combined = combined.TrimEnd(',', ' '); // remove trailing comma and space
-                string errorOut = $"The selected Tone 1 frequency {tx1.Frequency_kHz}kHz does not fall in the available transmitter bands {combined}";
-                configurationResult.ConfigurationErrorMessage = errorOut;
+                configurationResult.ConfigurationErrorMessage = $"The selected Tone 1 frequency {tx1.Frequency_kHz}kHz does not fall in the available transmitter bands {combined}";
             }
 
             if (!tx2FreqValid)
@@ -680,8 +679,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     sb.Append(range).Append("kHz, ");
                 string combined = sb.ToString();
                 combined = combined.TrimEnd(',', ' '); // remove trailing comma and space
-                string errorOut = $"The selected Tone 2 frequency {tx2.Frequency_kHz} does not fall in the available transmitter bands {combined}";
-                configurationResult.ConfigurationErrorMessage = errorOut;
+                configurationResult.ConfigurationErrorMessage = $"The selected Tone 2 frequency {tx2.Frequency_kHz} does not fall in the available transmitter bands {combined}";
             }
 
             // Both messages were built above, but if both tones are invalid the Tone 2 message
