@@ -371,14 +371,14 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 // Any unit string other than "dBc" is exported as dBm. The column headers still
                 // use the string exactly as passed in.
-                Unit u = pimUnits == "dBc" ? Unit.dBc : Unit.dBm;
+                Unit unit = pimUnits == "dBc" ? Unit.dBc : Unit.dBm;
 
                 List<CsvGroup> csv = [];
 
-                CsvGroup g = new();
-                g.Items.Add(new CsvProperty() { Name = "MeasurementType", Value = "Swept PIM" });
-                g.Items.Add(new CsvProperty() { Name = "Instrument", Value = m_instrument.Model + " (" + serialNumber + ")" });
-                csv.Add(g);
+                CsvGroup header = new();
+                header.Items.Add(new CsvProperty() { Name = "MeasurementType", Value = "Swept PIM" });
+                header.Items.Add(new CsvProperty() { Name = "Instrument", Value = m_instrument.Model + " (" + serialNumber + ")" });
+                csv.Add(header);
 
                 foreach (KeyValuePair<int, Segment<MeasurementPoint>> seg in data.Points)
                 {
@@ -387,7 +387,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                         continue;
                     }
 
-                    CsvGroup gr = new() { Name = $"{data.Metadata[seg.Key].Product} Trace" };
+                    CsvGroup group = new() { Name = $"{data.Metadata[seg.Key].Product} Trace" };
 
                     var peakTable = new CsvTable() { Name = "Peak" };
                     peakTable.Columns.Add("IM Frequency (MHz)");
@@ -408,7 +408,7 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     {
                         // Stored values are in dBm. For dBc output, the conversion is given both
                         // tone power setpoints as reference.
-                        double y = Platform.Units.Units.Convert(u, p.Y, Unit.dBm, p.Tx[TransmitterID.Tx1].PowerSetPoint_dBm, p.Tx[TransmitterID.Tx2].PowerSetPoint_dBm);
+                        double y = Platform.Units.Units.Convert(unit, p.Y, Unit.dBm, p.Tx[TransmitterID.Tx1].PowerSetPoint_dBm, p.Tx[TransmitterID.Tx2].PowerSetPoint_dBm);
                         // Frequencies are stored in kHz and written in MHz, for example 1805000
                         // kHz becomes "1805". The invariant culture keeps "." as the decimal
                         // separator in the CSV.
@@ -425,9 +425,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                     }
 
                     peakTable.Data.Add([(peak.X / 1000.0).ToString(CultureInfo.InvariantCulture), peak.Y.ToString(CultureInfo.InvariantCulture)]);
-                    gr.Items.Add(peakTable);
-                    gr.Items.Add(dataTable);
-                    csv.Add(gr);
+                    group.Items.Add(peakTable);
+                    group.Items.Add(dataTable);
+                    csv.Add(group);
                 }
 
                 string result = CsvUtils.Serialize(csv);
