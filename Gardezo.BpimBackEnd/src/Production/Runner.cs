@@ -185,19 +185,19 @@ namespace Gardezo.BpimBackEnd.Production
 		/// </summary>
 		public Test Test => string.IsNullOrWhiteSpace(m_name)
 				? null
-				: (m_testManager.Tests.TryGetValue(m_name, out Test t))
-					? t
+				: (m_testManager.Tests.TryGetValue(m_name, out Test test))
+					? test
 					: throw new KeyNotFoundException($"Test {m_name} is not valid.");
 
 		/// <summary>
 		/// Every step in the reconfigured test step goes back to Idle with no progress, peak or
 		/// lead, so results from the old configuration aren't shown against the new one.
 		/// </summary>
-		public void ConfigureTestStep(int id, StepConfiguration c)
+		public void ConfigureTestStep(int id, StepConfiguration configuration)
 		{
 			if (Testing) throw new InvalidOperationException("Cannot configure a test step while a test is running.");
 
-			m_testManager.ConfigureTestStep(m_name, id, c, true)
+			m_testManager.ConfigureTestStep(m_name, id, configuration, true)
 				.Steps.ForEach(step =>
 				{
 					if (Results.TryGetValue(step.Id, out StepResult sr))
@@ -213,11 +213,11 @@ namespace Gardezo.BpimBackEnd.Production
 				});
 		}
 
-		public void ConfigureStep(int id, StepConfiguration c)
+		public void ConfigureStep(int id, StepConfiguration configuration)
 		{
 			if (Testing) throw new InvalidOperationException("Cannot configure a test step while a test is running.");
 
-			Step s = m_testManager.ConfigureStep(m_name, id, c, true);
+			Step s = m_testManager.ConfigureStep(m_name, id, configuration, true);
 			if (Results.TryGetValue(s.Id, out StepResult sr))
 			{
                 sr.Status = StepStatus.Waiting;
@@ -260,21 +260,21 @@ namespace Gardezo.BpimBackEnd.Production
 			m_testManager.SetTestPimUnits(m_name, pimUnits);
         }
 
-        public async Task NewTestStep(int position, StepConfiguration c)
+        public async Task NewTestStep(int position, StepConfiguration configuration)
 		{
 			if (Testing) throw new InvalidOperationException("Cannot add a test step while a test is running.");
 
 			LogInfoToInstrument($"[Runner] Creating New Test Step - {position}");
-			Gardezo.BpimCommon.Production.TestStep ts = m_testManager.AddNewTestStep(m_name, position, c);
+			Gardezo.BpimCommon.Production.TestStep ts = m_testManager.AddNewTestStep(m_name, position, configuration);
 			Results.TryAdd(ts.Steps[0].Id, new StepResult());
 			await ClearTestResults();
 		}
 
-		public async Task NewStep(int testStepId, int position, StepConfiguration c)
+		public async Task NewStep(int testStepId, int position, StepConfiguration configuration)
 		{
 			if (Testing) throw new InvalidOperationException("Cannot add a test step while a test is running.");
 
-			Step s = m_testManager.AddNewStep(m_name, testStepId, position, c);
+			Step s = m_testManager.AddNewStep(m_name, testStepId, position, configuration);
 			Results.TryAdd(s.Id, new StepResult());
 			await ClearTestResults();
 		}
