@@ -654,9 +654,9 @@ namespace Gardezo.BPIM
 									}
 
 									// Copy over previous Peak value. If this doesn't exist, operator will not see any PIM reading while the unit sweeps
-									MeasurementPoint m;
-									if (m_data.Peak.TryGetValue(pimList[0].Product, out m))
-										data.Peak.Add(pimList[0].Product, m);
+									MeasurementPoint previousPeak;
+									if (m_data.Peak.TryGetValue(pimList[0].Product, out previousPeak))
+										data.Peak.Add(pimList[0].Product, previousPeak);
 
 									data.Metadata.Add(0, new MeasurementMetadata(MeasurementType.PIM, pimList[0].Product, 0, false, null));
 									// Reset the instruments peak measurement for the product
@@ -717,10 +717,10 @@ namespace Gardezo.BPIM
 											// Copy over previous Peak value
 											// Current selection will always be triggered on by previous measurements
 											{
-												MeasurementPoint m;
-												if (m_data.Peak.TryGetValue(pimList[i].Product, out m))
+												MeasurementPoint previousPeak;
+												if (m_data.Peak.TryGetValue(pimList[i].Product, out previousPeak))
 												{
-													data.Peak.Add(pimList[i].Product, m);
+													data.Peak.Add(pimList[i].Product, previousPeak);
 												}
 											}
 										}
