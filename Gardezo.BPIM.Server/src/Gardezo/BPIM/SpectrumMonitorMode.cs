@@ -317,11 +317,11 @@ namespace Gardezo.BPIM
                 return result;
             }
 
-            foreach (KeyValuePair<string, FrontEnd.FrontEndConfiguration.RxBand> b in Instrument.BPIM.FrontEnd.Configuration.RxBands)
+            foreach (KeyValuePair<string, FrontEnd.FrontEndConfiguration.RxBand> rxBand in Instrument.BPIM.FrontEnd.Configuration.RxBands)
             {
                 // One receive band overlapping the sweep range is enough for the configuration to
                 // be valid.
-                if (!b.Value.FrequencyRange_kHz.Intersect(m.RxSweepRange_kHz).IsEmpty)
+                if (!rxBand.Value.FrequencyRange_kHz.Intersect(m.RxSweepRange_kHz).IsEmpty)
                 {
                     result.Configured = true;
                     return result;
@@ -364,16 +364,16 @@ namespace Gardezo.BPIM
                     state.Rx.SweepRange_kHz = new Range(defaultRxBand.Value.FrequencyRange_kHz);
                 }
 
-                foreach (KeyValuePair<string, FrontEnd.FrontEndConfiguration.RxBand> b in Instrument.BPIM.FrontEnd.Configuration.RxBands)
+                foreach (KeyValuePair<string, FrontEnd.FrontEndConfiguration.RxBand> rxBand in Instrument.BPIM.FrontEnd.Configuration.RxBands)
                 {
-                    Range intersection = b.Value.FrequencyRange_kHz.Intersect(state.Rx.SweepRange_kHz);
+                    Range intersection = rxBand.Value.FrequencyRange_kHz.Intersect(state.Rx.SweepRange_kHz);
                     if (!intersection.IsEmpty)
                     {
                         RxSweep rxSweep = new RxSweep(intersection, state.Rx.SweepStep_kHz);
                         sweeps.Add(rxSweep);
                         // rxSwitches stays parallel to sweeps. Only rxSwitches[0] is applied, so
                         // every band uses the switch of the first matching band.
-                        rxSwitches.Add(b.Value.Switch);
+                        rxSwitches.Add(rxBand.Value.Switch);
                     }
                 }
 
