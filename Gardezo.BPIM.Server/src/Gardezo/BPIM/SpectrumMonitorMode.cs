@@ -481,8 +481,7 @@ namespace Gardezo.BPIM
                     // only that separator is removed.
                     bands = bands.TrimEnd(',', ' ');
                     bands = bands.TrimEnd(',', ' ');
-                    string message = string.Format("The selected Tone 1 frequency {0}kHz does not fall in the available transmitter bands {1}", tx1.Frequency_kHz, bands);
-                    result.ConfigurationErrorMessage = message;
+                    result.ConfigurationErrorMessage = string.Format("The selected Tone 1 frequency {0}kHz does not fall in the available transmitter bands {1}", tx1.Frequency_kHz, bands);
 
                 }
 
@@ -497,8 +496,7 @@ namespace Gardezo.BPIM
                     string bands = sb.ToString();
                     bands = bands.TrimEnd(',', ' ');
                     bands = bands.TrimEnd(',', ' ');
-                    string message = string.Format("The selected Tone 2 frequency {0} does not fall in the available transmitter bands {1}", tx2.Frequency_kHz, bands);
-                    result.ConfigurationErrorMessage = message;
+                    result.ConfigurationErrorMessage = string.Format("The selected Tone 2 frequency {0} does not fall in the available transmitter bands {1}", tx2.Frequency_kHz, bands);
                 }
                 if (!tone1found || !tone2found)
                 {
