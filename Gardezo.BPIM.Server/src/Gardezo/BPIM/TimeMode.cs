@@ -531,8 +531,7 @@ namespace Gardezo.BPIM
 							string bandList = availBands.ToString().TrimEnd(new[] {',', ' '});
 
 							var msg = "The selected Tone 1 frequency {0}kHz does not fall in the available transmitter bands {1}";
-							var errorMessage = String.Format(msg, tx1.Frequency_kHz, bandList);
-							result.ConfigurationErrorMessage = errorMessage;
+							result.ConfigurationErrorMessage = String.Format(msg, tx1.Frequency_kHz, bandList);
 						}
 						if (!tx2BandFound)
 						{
@@ -542,8 +541,7 @@ namespace Gardezo.BPIM
 							string bandList = availBands.ToString().TrimEnd(new[] {',', ' '});
 
 							var msg = "The selected Tone 2 frequency {0} does not fall in the available transmitter bands {1}";
-							var errorMessage = String.Format(msg, tx2.Frequency_kHz, bandList);
-							result.ConfigurationErrorMessage = errorMessage;
+							result.ConfigurationErrorMessage = String.Format(msg, tx2.Frequency_kHz, bandList);
 						}
 						if (!tx1BandFound || !tx2BandFound)
 						{
