@@ -65,16 +65,16 @@ namespace Gardezo.BPIM.Production
 
             Tests.Clear();
 
-            var tests = Directory.GetFiles(m_testDataPath, "*.xml");
+            var testFiles = Directory.GetFiles(m_testDataPath, "*.xml");
             m_instrument.LogToInstrument($"[Runner] Scanning {m_testDataPath} for Production Tests");
 
-            foreach (var test in tests)
+            foreach (var testFile in testFiles)
             {
                 try
                 {
-                    var t = new Test();
-                    t.Read(test);
-                    foreach (var step in t.Steps)
+                    var test = new Test();
+                    test.Read(testFile);
+                    foreach (var step in test.Steps)
                     {
                         // Ids come from one counter across all loaded tests, so Results can be
                         // keyed by step Id without collisions.
@@ -88,15 +88,15 @@ namespace Gardezo.BPIM.Production
                         var result = m_instrument.ValidateConfiguration(step.Mode, step.Configuration);
                         step.IsValid = result.Configured;
                     }
-                    m_instrument.LogToInstrument($"[Runner] Adding Test - {test}");
+                    m_instrument.LogToInstrument($"[Runner] Adding Test - {testFile}");
                     // The key is the file name without .xml. A test that fails to load is logged
                     // and left out, and the rest still load.
-                    Tests.Add(Path.GetFileNameWithoutExtension(test), t);
+                    Tests.Add(Path.GetFileNameWithoutExtension(testFile), test);
                 }
                 catch (Exception e)
                 {
-                    m_instrument.LogToInstrument($"[Runner] Invalid Test - {test}. {e.ToString()}");
-                    Log("Invalid test " + test);
+                    m_instrument.LogToInstrument($"[Runner] Invalid Test - {testFile}. {e.ToString()}");
+                    Log("Invalid test " + testFile);
                 }
             }
         }
