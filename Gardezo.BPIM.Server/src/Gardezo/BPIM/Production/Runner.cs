@@ -174,12 +174,12 @@ namespace Gardezo.BPIM.Production
                     return null;
                 }
 
-                Test t;
-                if (!Tests.TryGetValue(m_name, out t))
+                Test test;
+                if (!Tests.TryGetValue(m_name, out test))
                 {
                     throw new KeyNotFoundException($"Test {m_name} is not valid.");
                 }
-                return t;
+                return test;
             }
         }
 
