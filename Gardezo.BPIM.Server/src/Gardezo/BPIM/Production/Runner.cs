@@ -534,19 +534,19 @@ namespace Gardezo.BPIM.Production
         private void ClearTestResults()
         {
             m_instrument.ResetPeaks(null);
-            foreach (Step s in Test.Steps)
+            foreach (Step step in Test.Steps)
             {
-                Result r = Results[s.Id];
-                if (r.Pass != null || r.Status != Status.Waiting || r.Progress != 0.0 || r.Lead != null || r.Peak != null)
+                Result result = Results[step.Id];
+                if (result.Pass != null || result.Status != Status.Waiting || result.Progress != 0.0 || result.Lead != null || result.Peak != null)
                 {
-                    r.Pass = null;
-                    r.Status = Status.Waiting;
-                    r.Progress = 0.0;
-                    r.Lead = null;
-                    r.Peak = null;
-                    r.RxRanges_kHz.Clear();
-                    r.MeasurementPoints.Clear();
-                    OnResultChanged(new ResultEventArgs(s.Id, r));
+                    result.Pass = null;
+                    result.Status = Status.Waiting;
+                    result.Progress = 0.0;
+                    result.Lead = null;
+                    result.Peak = null;
+                    result.RxRanges_kHz.Clear();
+                    result.MeasurementPoints.Clear();
+                    OnResultChanged(new ResultEventArgs(step.Id, result));
                 }
             }
         }
