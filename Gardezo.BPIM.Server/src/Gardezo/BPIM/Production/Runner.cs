@@ -842,62 +842,62 @@ namespace Gardezo.BPIM.Production
                 {
                     m_totalPoints = 0;
                     result.RxRanges_kHz.Clear();
-                    foreach (var d in e.Data.Metadata.Values)
+                    foreach (var metadata in e.Data.Metadata.Values)
                     {
-                        m_totalPoints += d.PointCount;
-                        result.RxRanges_kHz.Add(d.XRange);
+                        m_totalPoints += metadata.PointCount;
+                        result.RxRanges_kHz.Add(metadata.XRange);
                     }
                 }
                 else
                 {
                     try
                     {
-                        MeasurementPoint p;
-                        if (e.Data.Lead.TryGetValue(product, out p))
+                        MeasurementPoint point;
+                        if (e.Data.Lead.TryGetValue(product, out point))
                         {
-                            if (p != null)
+                            if (point != null)
                             {
                                 if (step.Mode == ModeID.Time)
                                 {
                                     // In Time mode the X value is overwritten with the seconds
                                     // since the step was triggered. All points go into series 0,
                                     // while PIM mode keys each series by its sweep number.
-                                    p.X = m_stopwatch.ElapsedMilliseconds / 1e3;
-                                    result.Lead = p;
+                                    point.X = m_stopwatch.ElapsedMilliseconds / 1e3;
+                                    result.Lead = point;
 
                                     List<MeasurementPoint> points;
                                     if (!result.MeasurementPoints.TryGetValue(0, out points))
                                     {
                                         result.MeasurementPoints.Add(0, new List<MeasurementPoint>());
                                     }
-                                    result.MeasurementPoints[0].Add(p);
+                                    result.MeasurementPoints[0].Add(point);
                                 }
                                 else if (step.Mode == ModeID.PIM)
                                 {
-                                    result.Lead = p;
+                                    result.Lead = point;
 
                                     List<MeasurementPoint> points;
                                     if (!result.MeasurementPoints.TryGetValue(e.SweepNumber, out points))
                                     {
                                         result.MeasurementPoints.Add(e.SweepNumber, new List<MeasurementPoint>());
                                     }
-                                    result.MeasurementPoints[e.SweepNumber].Add(p);
+                                    result.MeasurementPoints[e.SweepNumber].Add(point);
                                 }
                             }
                         }
 
-                        if (e.Data.Peak.TryGetValue(product, out p))
+                        if (e.Data.Peak.TryGetValue(product, out point))
                         {
-                            if (p != null)
+                            if (point != null)
                             {
                                 // The peak is only replaced by a higher reading taken while both
                                 // transmitters were on. Readings from the ramp-up or shutdown
                                 // therefore never become the judged peak.
-                                if ((result.Peak == null) || (result.Peak.Y < p.Y))
+                                if ((result.Peak == null) || (result.Peak.Y < point.Y))
                                 {
-                                    if ((p.Tx[TransmitterID.Tx1].On == true) && (p.Tx[TransmitterID.Tx2].On == true))
+                                    if ((point.Tx[TransmitterID.Tx1].On == true) && (point.Tx[TransmitterID.Tx2].On == true))
                                     {
-                                        result.Peak = p;
+                                        result.Peak = point;
                                     }
                                 }
                             }
