@@ -143,9 +143,9 @@ namespace Gardezo.BPIM
             // only logs and stops the timer.
             if (e.Value.Error)
             {
-                Notification n = new Notification(NotificationType.Error, "Connection Error", $"Connection to {m_instrumentType} ({m_instrumentName}) has been lost", "");
+                Notification notification = new Notification(NotificationType.Error, "Connection Error", $"Connection to {m_instrumentType} ({m_instrumentName}) has been lost", "");
 
-                m_notificationManager.AddNotification(n);
+                m_notificationManager.AddNotification(notification);
 
                 try
                 {
@@ -196,12 +196,12 @@ namespace Gardezo.BPIM
             }
 
             msg = string.Format(msg, e.Name, e.Alarm.Value, e.Alarm.Minimum, e.Alarm.Maximum);
-            Notification n = new Notification(NotificationType.Alarm, "TR Module Alarm", msg, "");
+            Notification notification = new Notification(NotificationType.Alarm, "TR Module Alarm", msg, "");
 
-            m_notificationManager.AddNotification(n);
+            m_notificationManager.AddNotification(notification);
             // The alarm name is the key linking this notification to its later removal. A second
             // alarm with the same name throws from Dictionary.Add.
-            m_alarmNotifications.Add(e.Name, n);
+            m_alarmNotifications.Add(e.Name, notification);
 
             LogToInstrument($"[Instrument] New Alarm - {msg}");
         }
