@@ -1152,9 +1152,9 @@ namespace Gardezo.BPIM
                 // polled is merged through Update; otherwise the new data is stored as is.
                 foreach (Dictionary<ModeID, MeasurementData> data in m_measurements.Values)
                 {
-                    if (data.TryGetValue(e.ModeID, out MeasurementData d))
+                    if (data.TryGetValue(e.ModeID, out MeasurementData pendingData))
                     {
-                        d.Update(e.Data);
+                        pendingData.Update(e.Data);
                     }
                     else
                     {
