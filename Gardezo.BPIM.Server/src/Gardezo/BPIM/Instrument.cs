@@ -1890,11 +1890,11 @@ namespace Gardezo.BPIM
         {
             lock (m_lock)
             {
-                foreach (var d in m_testResults.Values)
+                foreach (var clientResults in m_testResults.Values)
                 {
                     // Results are keyed by step id, so a newer result for the same step overwrites
                     // the unpolled one for every client.
-                    d[e.Id] = e.Result;
+                    clientResults[e.Id] = e.Result;
                 }
             }
         }
