@@ -1605,18 +1605,18 @@ namespace Gardezo.BPIM
                 SetPaused(connectionId, false);
             }
 
-            ModeConfigurationResult r = m_modes[m_mode].Configure(m);
+            ModeConfigurationResult result = m_modes[m_mode].Configure(m);
 
             // A failed configuration is reported as a notification only in Engineering use; other
             // uses only get the result back.
-            if (Use == Use.Engineering && !r.Configured)
+            if (Use == Use.Engineering && !result.Configured)
             {
-                NotificationManager.AddNotification(new Notification(NotificationType.Error, "Invalid Configuration", "Unable to perform measurement", r.ConfigurationErrorMessage));
+                NotificationManager.AddNotification(new Notification(NotificationType.Error, "Invalid Configuration", "Unable to perform measurement", result.ConfigurationErrorMessage));
 
-                LogToInstrument($"[Instrument] Invalid Configuration - {r.ConfigurationErrorMessage}");
+                LogToInstrument($"[Instrument] Invalid Configuration - {result.ConfigurationErrorMessage}");
             }
 
-            return r;
+            return result;
         }
 
         public List<Product> GetProducts(string connectionId)
