@@ -1252,7 +1252,7 @@ namespace Gardezo.BPIM
             {
                 // The power change runs on its own thread so the caller returns at once.
                 // m_powerLock serialises overlapping requests so they cannot interleave.
-                Thread t = new Thread(() =>
+                Thread powerThread = new Thread(() =>
                 {
 
                     lock (m_powerLock)
@@ -1287,8 +1287,8 @@ namespace Gardezo.BPIM
                     }
                 });
 
-                t.SetApartmentState(ApartmentState.STA);
-                t.Start();
+                powerThread.SetApartmentState(ApartmentState.STA);
+                powerThread.Start();
             }
 
         }
@@ -1859,7 +1859,7 @@ namespace Gardezo.BPIM
             // The caller blocks until the report thread signals, even when the thread fails.
             ManualResetEvent reportFinished = new ManualResetEvent(false);
 
-            Thread t = new Thread(() =>
+            Thread reportThread = new Thread(() =>
                 {
                     try
                     {
@@ -1877,8 +1877,8 @@ namespace Gardezo.BPIM
 
             // The report runs on its own STA thread. Failures are turned into notifications rather
             // than thrown to the caller.
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
+            reportThread.SetApartmentState(ApartmentState.STA);
+            reportThread.Start();
             reportFinished.WaitOne();
 
         }
