@@ -654,13 +654,13 @@ namespace Gardezo.BPIM
 
             if (e.Value.Message.Contains("RTFConnected"))
             {
-                string[] dev = e.Value.Message.Split('|');
+                string[] message = e.Value.Message.Split('|');
 
-                if (dev[1] != null)
+                if (message[1] != null)
                 {
                     // The payload describes an RTF attached to the iQA. The iQA's IP is passed
                     // along with it, so the RTF is tied to that network parent.
-                    var rtf = new FtdiSharp.FTDIDeviceInfo(dev[1], deviceType, deviceType, iqaIP);
+                    var rtf = new FtdiSharp.FTDIDeviceInfo(message[1], deviceType, deviceType, iqaIP);
 
                     if (rtf.SerialNumber != null)
                     {
@@ -678,11 +678,11 @@ namespace Gardezo.BPIM
             }
             else if (e.Value.Message.Contains("RTFDisconnected"))
             {
-                string[] dev = e.Value.Message.Split('|');
+                string[] message = e.Value.Message.Split('|');
 
-                if (dev[1] != null)
+                if (message[1] != null)
                 {
-                    var rtf = new FtdiSharp.FTDIDeviceInfo(dev[1], deviceType, deviceType, iqaIP);
+                    var rtf = new FtdiSharp.FTDIDeviceInfo(message[1], deviceType, deviceType, iqaIP);
 
                     if (rtf.SerialNumber != null)
                     {
