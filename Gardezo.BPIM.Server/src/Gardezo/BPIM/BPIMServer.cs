@@ -700,9 +700,9 @@ namespace Gardezo.BPIM
             }
             else if (e.Value.Message.Contains("IQAPowerStatus"))
             {
-                string[] state = e.Value.Message.Split('|');
+                string[] message = e.Value.Message.Split('|');
 
-                if (state[1] != null)
+                if (message[1] != null)
                 {
                     foreach (var pair in m_iqaTransceiverManager.Transceivers)
                     {
@@ -714,7 +714,7 @@ namespace Gardezo.BPIM
                                 // "0" means powered off. The transceiver becomes NoPower and the
                                 // front end stays Available. Listeners are notified only on the
                                 // transition, not on every repeated report.
-                                if (state[1] == "0")
+                                if (message[1] == "0")
                                 {
                                     Console.WriteLine("IQA: {0} Powered OFF", pair.Value.IPAddress); ;
 
@@ -729,7 +729,7 @@ namespace Gardezo.BPIM
                                     }
 
                                 }
-                                else if (state[1] == "1")
+                                else if (message[1] == "1")
                                 {
                                     Console.WriteLine("IQA: {0} Powered ON", pair.Value.IPAddress); ;
 
