@@ -803,11 +803,11 @@ namespace Gardezo.BPIM
                     if (device.SerialNumber == e.Value &&
                         device.Description.ToUpper().StartsWith("SI-"))
                     {
-                        foreach (FtdiSharp.FTDIDeviceInfo d in m_ftdiMonitor.UsbDevices)
+                        foreach (FtdiSharp.FTDIDeviceInfo usbDevice in m_ftdiMonitor.UsbDevices)
                         {
-                            if (d.SerialNumber == e.Value)
+                            if (usbDevice.SerialNumber == e.Value)
                             {
-                                dev = d;
+                                dev = usbDevice;
                                 break;
                             }
                         }
