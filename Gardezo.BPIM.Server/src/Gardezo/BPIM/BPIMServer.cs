@@ -1115,12 +1115,12 @@ namespace Gardezo.BPIM
             // Production folders are named "<instrumentId>-<model>". Example: "12-M" belongs to
             // instrument 12 when that instrument's model contains "M". Each folder's Tests
             // subfolder lists the tests as *.xml files.
-            string progInstruments = Path.Combine(m_appDataPath, "Production");
+            string productionFolder = Path.Combine(m_appDataPath, "Production");
 
             //Prod folders
-            Directory.CreateDirectory(progInstruments);
+            Directory.CreateDirectory(productionFolder);
 
-            foreach (string modelFolder in Directory.GetDirectories(progInstruments))
+            foreach (string modelFolder in Directory.GetDirectories(productionFolder))
             {
                 try
                 {
@@ -1138,7 +1138,7 @@ namespace Gardezo.BPIM
                             Console.WriteLine($"Production folder {dirName} model type does not match instrument model {instrument.Model}");
                             continue;
                         }
-                        string[] tests = Directory.GetFiles(Path.Combine(progInstruments, modelFolder, "Tests"), "*.xml");
+                        string[] tests = Directory.GetFiles(Path.Combine(productionFolder, modelFolder, "Tests"), "*.xml");
                         List<string> trimmedtests = new List<string>();
 
                         foreach (string s in tests)
