@@ -1141,9 +1141,9 @@ namespace Gardezo.BPIM
                         string[] tests = Directory.GetFiles(Path.Combine(productionFolder, modelFolder, "Tests"), "*.xml");
                         List<string> trimmedtests = new List<string>();
 
-                        foreach (string s in tests)
+                        foreach (string testFile in tests)
                         {
-                            trimmedtests.Add(Path.GetFileNameWithoutExtension(s));
+                            trimmedtests.Add(Path.GetFileNameWithoutExtension(testFile));
                         }
 
                         instrument.Tests = trimmedtests;
