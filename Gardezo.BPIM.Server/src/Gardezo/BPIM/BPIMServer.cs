@@ -2154,17 +2154,17 @@ namespace Gardezo.BPIM
                 case InstrumentType.BPIM:
                     #region Create BPIM                   
 
-                    FrontEnd.BPIMFrontEnd iFrontEnd = null;
+                    FrontEnd.BPIMFrontEnd bpimFrontEnd = null;
                     foreach (KeyValuePair<string, FrontEnd.BPIMFrontEnd> pair in m_bpimFrontEndManager.FrontEnds)
                     {
                         if (pair.Value.DeviceID == (instrument.FrontEndDeviceID))
                         {
-                            iFrontEnd = pair.Value;
+                            bpimFrontEnd = pair.Value;
                             break;
                         }
                     }
 
-                    if (iFrontEnd == null)
+                    if (bpimFrontEnd == null)
                     {
                         throw new InvalidOperationException(string.Format("Unable to create the BPIM instrument. The FrontEnd module ({0}) was not found.", instrument.FrontEndDeviceID));
                     }
@@ -2182,7 +2182,7 @@ namespace Gardezo.BPIM
                         throw new InvalidOperationException(string.Format("BPIM Transceiver module ({0}) calibration file was not found.", instrument.TransceiverSerialNumber));
                     }
 
-                    var bpim = new BPIM(Transceiver, iFrontEnd);
+                    var bpim = new BPIM(Transceiver, bpimFrontEnd);
                     newInstrument = new Instrument(instrumentID, name, bpim, this, m_logger, InstrumentType.BPIM);
                     break;
                 #endregion
