@@ -1061,11 +1061,11 @@ namespace Gardezo.BPIM
 
         private Response AddIQA(Command command)
         {
-            string module = (string)command.Inputs[0];
-            string filename = (string)command.Inputs[1];
-            string iqa = (string)command.Inputs[2];
+            string ipAddress = (string)command.Inputs[0];
+            string model = (string)command.Inputs[1];
+            string name = (string)command.Inputs[2];
 
-            m_bpimServer.AddIQA(command.Session.Token, module, filename, iqa);
+            m_bpimServer.AddIQA(command.Session.Token, ipAddress, model, name);
             return new Response(command.Action, "");
         }
 
