@@ -1071,9 +1071,9 @@ namespace Gardezo.BPIM
 
         private Response RemoveIQA(Command command)
         {
-            string module = (string)command.Inputs[0];
+            string ipAddress = (string)command.Inputs[0];
 
-            m_bpimServer.RemoveIQA(command.Session.Token, module);
+            m_bpimServer.RemoveIQA(command.Session.Token, ipAddress);
             return new Response(command.Action, "");
         }
 
