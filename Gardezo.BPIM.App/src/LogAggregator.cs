@@ -200,9 +200,9 @@ namespace Gardezo.BPIM
             {
                 // Preventively mark each file as Normal to make sure that it can be deleted. In case System.IO.FileAttributes.Temporary is set,
                 // see issue #369.  Since .NET 3.5 SP1, setting File.Attributes won't remove the Temporary flag (but FileInfo.Attributes will).
-                foreach (string p in Directory.GetFiles(outputPath))
+                foreach (string filePath in Directory.GetFiles(outputPath))
                 {
-                    FileInfo info = new FileInfo(p);
+                    FileInfo info = new FileInfo(filePath);
                     info.Attributes = System.IO.FileAttributes.Normal;
                     info.Delete();
                 }
