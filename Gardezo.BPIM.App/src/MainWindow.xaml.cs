@@ -101,7 +101,7 @@ namespace Gardezo.BPIM
 			m_notifyIcon.Visible = showIcon;
 		}
 
-		private void ContextMenuNotifyOpening( Object obj, CancelEventArgs cea )
+		private void ContextMenuNotifyOpening( Object sender, CancelEventArgs cea )
 		{
 			// The single menu item toggles, so its label is set each time the menu opens to match
 			// the current window state.
@@ -111,7 +111,7 @@ namespace Gardezo.BPIM
 				m_notifyRestore.Text = "Minimize";
 		}
 
-		private void MenuNotifyRestoreOnClick( Object obj, System.EventArgs ea )
+		private void MenuNotifyRestoreOnClick( Object sender, System.EventArgs ea )
 		{
 			if ( WindowState == WindowState.Minimized )
 			{
@@ -125,7 +125,7 @@ namespace Gardezo.BPIM
 			}
 		}
 
-		private void NotifyIconOnClick( Object obj, System.EventArgs ea )
+		private void NotifyIconOnClick( Object sender, System.EventArgs ea )
 		{
 			// Only show on left click
 			if ( ( ea as MouseEventArgs ).Button != MouseButtons.Left )
