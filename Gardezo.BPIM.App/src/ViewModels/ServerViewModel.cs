@@ -26,10 +26,8 @@ namespace Gardezo.BPIM.ViewModels
 
         public ServerViewModel(BPIMServer pimServer, AppLog appLogger)
         {
-            Dictionary<int, InstrumentViewModel> dict = new Dictionary<int, InstrumentViewModel>();
-
             // Assigned before any subscriber exists, so this notification reaches no one.
-            this.Instruments = dict;
+            this.Instruments = new Dictionary<int, InstrumentViewModel>();
 
             m_pimServer = pimServer;
             m_pimServer.PropertyChanged += OnPimServerPropertyChanged;
