@@ -320,9 +320,9 @@ namespace Gardezo.BPIM
         /// </summary>
         private void button_resetToDefaults_Click(object sender, RoutedEventArgs e)
         {
-            checkBox_enableLogging.IsChecked = false;
-            checkBox_lowNoiseStandby.IsChecked = false;
-            checkBox_minimizesystemtray.IsChecked = true;
+            checkBox_enableLogging.IsChecked = DEFAULT_ENABLE_LOGGING;
+            checkBox_lowNoiseStandby.IsChecked = DEFAULT_LOWNOISE_STANDBY;
+            checkBox_minimizesystemtray.IsChecked = DEFAULT_MINIMIZE_SYSTEM_TRAY;
             textBox_reportsFolder.Text = DEFAULT_REPORTSFOLDER;
             textBox_webServerPort.Text = DEFAULT_WEBSERVERPORT.ToString();
             textBox_webSocketServerPort.Text = DEFAULT_WEBSOCKETSERVERPORT.ToString();
