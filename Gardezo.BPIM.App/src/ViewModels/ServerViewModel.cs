@@ -41,23 +41,23 @@ namespace Gardezo.BPIM.ViewModels
             m_text = DateTime.Now.ToString() + "   Log created - " + Gardezo.Platform.SoftwareInfo.GetText() + "\r\n";
         }
 
-        private void OnPimServerSystemConfigurationChanged(IEnumerable<string> connectionIds, SystemConfiguration c)
+        private void OnPimServerSystemConfigurationChanged(IEnumerable<string> connectionIds, SystemConfiguration configuration)
         {
             // Compared as text and set only on change, so ServerIPPort notifies only when the web
             // server port differs.
-            if (m_serverIpPort != c.Ports.WebServer.ToString())
+            if (m_serverIpPort != configuration.Ports.WebServer.ToString())
             {
-                ServerIPPort = c.Ports.WebServer.ToString();
+                ServerIPPort = configuration.Ports.WebServer.ToString();
             }
 
             // Copy the current dictionary to be modified
             Dictionary<int, InstrumentViewModel> newInstruments = new Dictionary<int, InstrumentViewModel>(this.Instruments);
 
             // iterate through all instruments in the configuration
-            foreach (KeyValuePair<int, SystemConfiguration.Instrument> kvpInstrument in c.Instruments)
+            foreach (KeyValuePair<int, SystemConfiguration.Instrument> kvpInstrument in configuration.Instruments)
             {
-                ModuleStatus tranceiverStatus = c.Transceivers[kvpInstrument.Value.TransceiverSerialNumber].Status;
-                ModuleStatus frontEndStatus = c.FrontEnds[kvpInstrument.Value.FrontEndDeviceID].Status;
+                ModuleStatus tranceiverStatus = configuration.Transceivers[kvpInstrument.Value.TransceiverSerialNumber].Status;
+                ModuleStatus frontEndStatus = configuration.FrontEnds[kvpInstrument.Value.FrontEndDeviceID].Status;
 
                 // Precedence: both Available gives "Available"; either InUse gives "In Use";
                 // otherwise a Powered transceiver gives "No Power". Example: transceiver Available
@@ -115,7 +115,7 @@ namespace Gardezo.BPIM.ViewModels
             // remove any removed instruments from the newInstruments dictionary
             foreach (int instrumentId in new List<int>(newInstruments.Keys))
             {
-                if (c.Instruments.ContainsKey(instrumentId) == false)
+                if (configuration.Instruments.ContainsKey(instrumentId) == false)
                 {
                     newInstruments.Remove(instrumentId);
                 }
