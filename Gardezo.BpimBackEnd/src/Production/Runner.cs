@@ -363,21 +363,21 @@ namespace Gardezo.BpimBackEnd.Production
 
             foreach (Gardezo.BpimCommon.Production.TestStep ts in Test.TestSteps)
 			{
-				foreach (Step s in ts.Steps)
+				foreach (Step step in ts.Steps)
 				{
 					// Indexes Results directly. Every step of the test must have an entry, or this
 					// throws KeyNotFoundException.
-					StepResult r = Results[s.Id];
-					if (r.Pass != null || r.Status != StepStatus.Waiting || r.Progress != 0.0 || r.Lead != null || r.Peak != null)
+					StepResult result = Results[step.Id];
+					if (result.Pass != null || result.Status != StepStatus.Waiting || result.Progress != 0.0 || result.Lead != null || result.Peak != null)
 					{
-						r.Pass = null;
-						r.Status = StepStatus.Waiting;
-						r.Progress = 0.0;
-						r.Lead = null;
-						r.Peak = null;
-						r.RxRanges_kHz.Clear();
-						r.MeasurementPoints.Clear();
-						OnResultChanged(new ResultEventArgs(s.Id, s.TestStepId, r));
+						result.Pass = null;
+						result.Status = StepStatus.Waiting;
+						result.Progress = 0.0;
+						result.Lead = null;
+						result.Peak = null;
+						result.RxRanges_kHz.Clear();
+						result.MeasurementPoints.Clear();
+						OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, result));
 					}
 				}
 			}
@@ -445,12 +445,12 @@ namespace Gardezo.BpimBackEnd.Production
 			{
 				if (m_testStepIndex != null)
 				{
-					foreach (Step s in Test.TestSteps[m_testStepIndex.Value].Steps)
+					foreach (Step step in Test.TestSteps[m_testStepIndex.Value].Steps)
 					{
-						StepResult r = Results[s.Id];
-						r.Status = StepStatus.Aborted;
-						r.Pass = false;
-						OnResultChanged(new ResultEventArgs(s.Id, s.TestStepId, r));
+						StepResult result = Results[step.Id];
+						result.Status = StepStatus.Aborted;
+						result.Pass = false;
+						OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, result));
 					}
 				}
 				try
