@@ -1362,7 +1362,7 @@ namespace Gardezo.BpimBackEnd.Production
 				}
 			}
 
-			Thread t = new Thread(() =>
+			Thread reportThread = new Thread(() =>
 			{
 				try
 				{
@@ -1382,8 +1382,8 @@ namespace Gardezo.BpimBackEnd.Production
             { Name = "ReportPrinterThread" };
             // Apartments exist only on Windows; elsewhere the thread runs as it is.
             if (OperatingSystem.IsWindows())
-                t.SetApartmentState(ApartmentState.STA);
-			t.Start();
+                reportThread.SetApartmentState(ApartmentState.STA);
+			reportThread.Start();
 
 		}
 
