@@ -379,8 +379,7 @@ namespace Mirotix.IQACore
 				CommandInfoEventHandler handler = CommandInfo;
 				if (handler != null)
 				{
-					CommandInfo eventInfo = (CommandInfo)o;
-					handler(this, eventInfo);
+					handler(this, (CommandInfo)o);
 				}
 			}
         }
