@@ -448,11 +448,11 @@ namespace Gardezo.IqaCore
 
                 // The attenuator decision uses the internal power from calibration, not the power
                 // at the test port.
-                double? powerLoss_dB = m_iqa.Calibration.Port[m_iqa.RxPort].Rx.GetInternalPower_dBm(m_info.Frequency_kHz, m_info.Power_dBm);
+                double? internalPower = m_iqa.Calibration.Port[m_iqa.RxPort].Rx.GetInternalPower_dBm(m_info.Frequency_kHz, m_info.Power_dBm);
 
                 // On a switch, the power from before the switch is kept so that it can be reported
                 // while the attenuator settles.
-                if (AttenuatorControl(powerLoss_dB))
+                if (AttenuatorControl(internalPower))
                 {
                     m_powerCache = m_info.Power_dBm;
                     m_attTimer.Restart();
@@ -517,9 +517,9 @@ namespace Gardezo.IqaCore
                     return;
                 }
 
-                double? loss = m_iqa.Calibration.Port[m_iqa.RxPort].Rx.GetInternalPower_dBm(m_info.Frequency_kHz, m_info.Power_dBm);
+                double? internalPower = m_iqa.Calibration.Port[m_iqa.RxPort].Rx.GetInternalPower_dBm(m_info.Frequency_kHz, m_info.Power_dBm);
 
-                if (AttenuatorControl(loss))
+                if (AttenuatorControl(internalPower))
                 {
                     m_attTimer.Restart();
                 }
@@ -548,17 +548,17 @@ namespace Gardezo.IqaCore
                 return;
             }
 
-            RxFirmwareException? e2 = o as RxFirmwareException;
-            if (e2 != null)
+            RxFirmwareException? firmwareException = o as RxFirmwareException;
+            if (firmwareException != null)
             {
                 // A repeat of the current exception is marked handled and is not stored again.
-                if (e2.Equals(m_exception))
+                if (firmwareException.Equals(m_exception))
                 {
-                    e2.Handled = true;
+                    firmwareException.Handled = true;
                     return;
                 }
 
-                m_exception = e2;
+                m_exception = firmwareException;
             }
         }
 
@@ -577,32 +577,32 @@ namespace Gardezo.IqaCore
             // Select alarm id's only. Flags other than the bias alarms are kept as reported.
             const ReceiverAlarmId biasIds = ReceiverAlarmId.Amp1ABias | ReceiverAlarmId.Amp1BBias | ReceiverAlarmId.Amp2ABias | ReceiverAlarmId.Amp2BBias;
             ReceiverAlarmId otherFlags = m_info!.AlarmFlags & ~biasIds;
-            ReceiverAlarmId alarmId = ReceiverAlarmId.None;
+            ReceiverAlarmId flags = ReceiverAlarmId.None;
 
             // Add auxiliary alarms
             if (!limits.BiasVoltageRange_mV.Contains(m_info!.Amp1ABias_mV))
-                alarmId |= ReceiverAlarmId.Amp1ABias;
+                flags |= ReceiverAlarmId.Amp1ABias;
 
             if (!limits.BiasVoltageRange_mV.Contains(m_info!.Amp1BBias_mV))
-                alarmId |= ReceiverAlarmId.Amp1BBias;
+                flags |= ReceiverAlarmId.Amp1BBias;
 
             if (!limits.BiasVoltageRange_mV.Contains(m_info!.Amp2ABias_mV))
-                alarmId |= ReceiverAlarmId.Amp2ABias;
+                flags |= ReceiverAlarmId.Amp2ABias;
 
             if (!limits.BiasVoltageRange_mV.Contains(m_info!.Amp2BBias_mV))
-                alarmId |= ReceiverAlarmId.Amp2BBias;
+                flags |= ReceiverAlarmId.Amp2BBias;
 
             // Filter alarms.
-            m_alarmFilter.Filter((ulong)alarmId);
-            alarmId = (ReceiverAlarmId)m_alarmFilter.Flags;
-            if (alarmId == (oldInfo.AlarmFlags & biasIds))
+            m_alarmFilter.Filter((ulong)flags);
+            flags = (ReceiverAlarmId)m_alarmFilter.Flags;
+            if (flags == (oldInfo.AlarmFlags & biasIds))
             {
-                m_info.AlarmFlags = alarmId | otherFlags;
+                m_info.AlarmFlags = flags | otherFlags;
                 m_info.Alarms = oldInfo.Alarms;
                 m_info.AlarmsChanged = false;
                 return;
             }
-            ulong flagsChanged = (ulong)alarmId ^ (ulong)(oldInfo.AlarmFlags & biasIds);
+            ulong flagsChanged = (ulong)flags ^ (ulong)(oldInfo.AlarmFlags & biasIds);
             // A copy is made so that the ReadOnlyDictionary held by oldInfo is never modified.
             Dictionary<ReceiverAlarmId, Alarm> alarms = new Dictionary<ReceiverAlarmId, Alarm>(oldInfo.Alarms);
             bool alarmsChanged = false;
@@ -612,7 +612,7 @@ namespace Gardezo.IqaCore
                 alarmsChanged = true;
                 // Add throws on a duplicate key. That relies on an alarm being present exactly
                 // when its bit was set in oldInfo.AlarmFlags.
-                if ((alarmId & ReceiverAlarmId.Amp1ABias) != 0)
+                if ((flags & ReceiverAlarmId.Amp1ABias) != 0)
                     alarms.Add(ReceiverAlarmId.Amp1ABias, new Alarm(limits.BiasVoltageRange_mV.Start, limits.BiasVoltageRange_mV.End, m_info.Amp1ABias_mV));
                 else
                     alarms.Remove(ReceiverAlarmId.Amp1ABias);
@@ -620,7 +620,7 @@ namespace Gardezo.IqaCore
             if ((flagsChanged & (ulong)ReceiverAlarmId.Amp1BBias) != 0)
             {
                 alarmsChanged = true;
-                if ((alarmId & ReceiverAlarmId.Amp1BBias) != 0)
+                if ((flags & ReceiverAlarmId.Amp1BBias) != 0)
                     alarms.Add(ReceiverAlarmId.Amp1BBias, new Alarm(limits.BiasVoltageRange_mV.Start, limits.BiasVoltageRange_mV.End, m_info.Amp1BBias_mV));
                 else
                     alarms.Remove(ReceiverAlarmId.Amp1BBias);
@@ -628,7 +628,7 @@ namespace Gardezo.IqaCore
             if ((flagsChanged & (ulong)ReceiverAlarmId.Amp2ABias) != 0)
             {
                 alarmsChanged = true;
-                if ((alarmId & ReceiverAlarmId.Amp2ABias) != 0)
+                if ((flags & ReceiverAlarmId.Amp2ABias) != 0)
                     alarms.Add(ReceiverAlarmId.Amp2ABias, new Alarm(limits.BiasVoltageRange_mV.Start, limits.BiasVoltageRange_mV.End, m_info.Amp2ABias_mV));
                 else
                     alarms.Remove(ReceiverAlarmId.Amp2ABias);
@@ -636,13 +636,13 @@ namespace Gardezo.IqaCore
             if ((flagsChanged & (ulong)ReceiverAlarmId.Amp2BBias) != 0)
             {
                 alarmsChanged = true;
-                if ((alarmId & ReceiverAlarmId.Amp2BBias) != 0)
+                if ((flags & ReceiverAlarmId.Amp2BBias) != 0)
                     alarms.Add(ReceiverAlarmId.Amp2BBias, new Alarm(limits.BiasVoltageRange_mV.Start, limits.BiasVoltageRange_mV.End, m_info.Amp2BBias_mV));
                 else
                     alarms.Remove(ReceiverAlarmId.Amp2BBias);
             }
 
-            m_info.AlarmFlags = alarmId | otherFlags;
+            m_info.AlarmFlags = flags | otherFlags;
             m_info.Alarms = new ReadOnlyDictionary<ReceiverAlarmId, Alarm>(alarms);
             m_info.AlarmsChanged = alarmsChanged;
         }
