@@ -289,7 +289,7 @@ namespace Gardezo.CaaCore
             foreach (var caa in caas)
                 caa.StopPolling();
 
-            var task = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 try
                 {
@@ -319,8 +319,6 @@ namespace Gardezo.CaaCore
                     }
                 }
             });
-
-            return task;
         }
 
         public static bool DriftCompensating { get; private set; }
