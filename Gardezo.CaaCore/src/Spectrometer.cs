@@ -64,9 +64,9 @@ namespace Gardezo.CaaCore
                 numPoints = 1;
             }
 
-            Range r = numPoints == 1 ? new Range((range_kHz.Start + range_kHz.End) / 2, (range_kHz.Start + range_kHz.End) / 2) :  new Range(range_kHz);
+            Range sweepRange_kHz = numPoints == 1 ? new Range((range_kHz.Start + range_kHz.End) / 2, (range_kHz.Start + range_kHz.End) / 2) :  new Range(range_kHz);
             // For example 0 to 100 kHz with 5 points gives a step of 25 kHz.
-            r.Step = numPoints == 1 ? 0 : r.Span / (numPoints - 1);
+            sweepRange_kHz.Step = numPoints == 1 ? 0 : sweepRange_kHz.Span / (numPoints - 1);
 
             m_halfPowerBandwidth_kHz = await m_caa.Receiver.GetHalfPowerBandwidthAsync_kHz();
             m_ifBandwidth_kHz = await m_caa.Receiver.GetIFBandwidthAsync_kHz();
@@ -85,19 +85,19 @@ namespace Gardezo.CaaCore
                 ranges_kHz = new List<Range>();
                 // Overlapping measurement ranges are merged and sorted, so the loop can walk them
                 // in order with pmr.
-                var mergedPowerMeasurementRanges_kHz = MergeRanges(powerMeasurements.Select(pm => pm.Range_kHz).ToList()).Where(m => m.End >= r.Start && m.Start <= r.End).ToList();
+                var mergedPowerMeasurementRanges_kHz = MergeRanges(powerMeasurements.Select(pm => pm.Range_kHz).ToList()).Where(m => m.End >= sweepRange_kHz.Start && m.Start <= sweepRange_kHz.End).ToList();
                 if (mergedPowerMeasurementRanges_kHz.Count == 0)
                 {
-                    ranges_kHz.Add(r);
+                    ranges_kHz.Add(sweepRange_kHz);
                 }
 
-                var freq = r.Start;
+                var freq = sweepRange_kHz.Start;
                 int pmr = 0;
-                var rangeStart = r.Start;
+                var rangeStart = sweepRange_kHz.Start;
 
                 while (mergedPowerMeasurementRanges_kHz.Count > 0)
                 {
-                    var nextFreq = freq + r.Step;
+                    var nextFreq = freq + sweepRange_kHz.Step;
                     // The plain step range stops at the last point before a measurement range; the
                     // measurement range is then swept at the half-power bandwidth step, and plain
                     // stepping resumes at the first point past its end.
@@ -106,7 +106,7 @@ namespace Gardezo.CaaCore
                         // if we have time that does not match a power measurement, add it to the sweep ranges
                         if (rangeStart < mergedPowerMeasurementRanges_kHz[pmr].Start)
                         {
-                            ranges_kHz.Add(new Range(rangeStart, freq, rangeStart == freq ? 0 : r.Step));
+                            ranges_kHz.Add(new Range(rangeStart, freq, rangeStart == freq ? 0 : sweepRange_kHz.Step));
                             rangeStart = 0;
                         }
 
@@ -117,10 +117,10 @@ namespace Gardezo.CaaCore
                         // so the points it covers are not swept twice.
                         while (freq <= mergedPowerMeasurementRanges_kHz[pmr].End)
                         {
-                            freq += r.Step;
+                            freq += sweepRange_kHz.Step;
                         }
 
-                        if (freq > r.End)
+                        if (freq > sweepRange_kHz.End)
                         {
                             break;
                         }
@@ -129,14 +129,14 @@ namespace Gardezo.CaaCore
                         {
                             // no more power measurements to deal with, add the last range segment that happens after the last power
                             // measurement to the sweep
-                            ranges_kHz.Add(new Range(freq, r.End, freq == r.End ? 0 : r.Step));
+                            ranges_kHz.Add(new Range(freq, sweepRange_kHz.End, freq == sweepRange_kHz.End ? 0 : sweepRange_kHz.Step));
                             break;
                         }
                         rangeStart = freq;
                     }
                     else
                     {
-                        freq += r.Step;
+                        freq += sweepRange_kHz.Step;
                     }
                 }
             }
@@ -146,7 +146,7 @@ namespace Gardezo.CaaCore
             }
             else
             {
-                ranges_kHz = new List<Range>() { r };
+                ranges_kHz = new List<Range>() { sweepRange_kHz };
             }
 
             // -1 turns decimation off; otherwise points are grouped into bins of span /
