@@ -216,23 +216,23 @@ namespace Gardezo.CaaCore
         /// Without decimation each point maps one-to-one; keys in SortedList must be unique, so a
         /// repeated frequency or time throws.
         /// </summary>
-        SpectrometerResult Process(SweepData e)
+        SpectrometerResult Process(SweepData data)
         {
             SortedList<double, double> results = new SortedList<double, double>();
             if (m_decimatedStepSize == -1)
             {
-                if (e.TimeMode)
+                if (data.TimeMode)
                 {
-                    for (var i = 0; i < e.CalibratedValues.Count; ++i)
+                    for (var i = 0; i < data.CalibratedValues.Count; ++i)
                     {
-                        results.Add(e.Times_ms[i], e.CalibratedValues[i][0]);
+                        results.Add(data.Times_ms[i], data.CalibratedValues[i][0]);
                     }
                 }
                 else
                 {
-                    for (var i = 0; i < e.CalibratedValues.Count; ++i)
+                    for (var i = 0; i < data.CalibratedValues.Count; ++i)
                     {
-                        results.Add(e.Frequencies_kHz[i], e.CalibratedValues[i][0]);
+                        results.Add(data.Frequencies_kHz[i], data.CalibratedValues[i][0]);
                     }
                 }
             }
@@ -240,14 +240,14 @@ namespace Gardezo.CaaCore
             {
                 // A block starting at the range start is a new sweep, so the bin boundary is
                 // reset; power gathered so far still carries into the first bin.
-                if (e.Frequencies_kHz[0] == m_currentSweepRange_kHz.Start)
+                if (data.Frequencies_kHz[0] == m_currentSweepRange_kHz.Start)
                 {
                     m_decimatedFreq = m_currentSweepRange_kHz.Start + m_decimatedStepSize / 2;
                 }
 
-                for (var i = 0; i < e.CalibratedValues.Count; ++i)
+                for (var i = 0; i < data.CalibratedValues.Count; ++i)
                 {
-                    if (e.Frequencies_kHz[i] > m_decimatedFreq)
+                    if (data.Frequencies_kHz[i] > m_decimatedFreq)
                     {
                         // Powers are summed in linear units and converted back to dB per bin; for
                         // example two points at -10 dBm each sum to 0.2 mW, about -7 dBm.
@@ -258,23 +258,23 @@ namespace Gardezo.CaaCore
                         m_decimatedFreq += m_decimatedStepSize;
                         m_aggregatePower = 0;
                     }
-                    m_aggregatePower += Math.Pow(10, e.CalibratedValues[i][0] / 10);
+                    m_aggregatePower += Math.Pow(10, data.CalibratedValues[i][0] / 10);
                 }
 
-                if (e.Complete)
+                if (data.Complete)
                 {
                     // A partly filled last bin is emitted at the last frequency rather than at its
                     // centre.
                     if (m_aggregatePower != 0)
                     {
                         m_aggregatePower = 10 * Math.Log10(m_aggregatePower);
-                        results.Add(e.Frequencies_kHz.Last(), m_aggregatePower);
+                        results.Add(data.Frequencies_kHz.Last(), m_aggregatePower);
                         m_aggregatePower = 0;
                     }
                 }
             }
 
-            return new SpectrometerResult(e.SweepDataStart_ms / 1000d, e.SweepIteration, e.SweepRange_kHz, e.Complete, results, m_halfPowerBandwidth_kHz, m_ifBandwidth_kHz);
+            return new SpectrometerResult(data.SweepDataStart_ms / 1000d, data.SweepIteration, data.SweepRange_kHz, data.Complete, results, m_halfPowerBandwidth_kHz, m_ifBandwidth_kHz);
         }
 
         void Log(string message, params object[] args)
