@@ -164,18 +164,18 @@ namespace Gardezo.CaaCore
             double CentrePower = 0;
             for (int i = 0; i < sweepData.Frequencies_kHz.Count; i++) { if (sweepData.Frequencies_kHz[i] == freq_kHz) { CentrePower = sweepData.CalibratedValues[i][0]; } }
 
-            Dictionary<double, double> Offset_dB = new Dictionary<double, double>();
-            Dictionary<double, double> Offsetmw = new Dictionary<double, double>();
+            Dictionary<double, double> lowerHalf_dB = new Dictionary<double, double>();
+            Dictionary<double, double> upperHalf_dB = new Dictionary<double, double>();
             for (int n = 0; n < sweepData.Frequencies_kHz.Count; n++)
             {
                 double Power_dB = sweepData.CalibratedValues[n][0] - CentrePower;
-                if (n < FrequencyCentreIndex) { Offset_dB.Add(sweepData.Frequencies_kHz[n], Power_dB); } else { Offsetmw.Add(sweepData.Frequencies_kHz[n], Power_dB); }
+                if (n < FrequencyCentreIndex) { lowerHalf_dB.Add(sweepData.Frequencies_kHz[n], Power_dB); } else { upperHalf_dB.Add(sweepData.Frequencies_kHz[n], Power_dB); }
             }
 
-            double NegativeTarget = ComplexMath.Interpolate(-3.0103, Offset_dB.Values.ToList(), Offset_dB.Keys.ToList());
+            double NegativeTarget = ComplexMath.Interpolate(-3.0103, lowerHalf_dB.Values.ToList(), lowerHalf_dB.Keys.ToList());
             // The upper half is reversed so its values run from the outer edge inward, matching
             // the order of the lower half passed above.
-            double PositiveTarget = ComplexMath.Interpolate(-3.0103, Offsetmw.Values.Reverse().ToList(), Offsetmw.Keys.Reverse().ToList());
+            double PositiveTarget = ComplexMath.Interpolate(-3.0103, upperHalf_dB.Values.Reverse().ToList(), upperHalf_dB.Keys.Reverse().ToList());
             double HPBW = PositiveTarget - NegativeTarget;
 
             return HPBW;
