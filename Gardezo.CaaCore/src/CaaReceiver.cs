@@ -176,9 +176,7 @@ namespace Gardezo.CaaCore
             // The upper half is reversed so its values run from the outer edge inward, matching
             // the order of the lower half passed above.
             double PositiveTarget = ComplexMath.Interpolate(-3.0103, upperHalf_dB.Values.Reverse().ToList(), upperHalf_dB.Keys.Reverse().ToList());
-            double HPBW = PositiveTarget - NegativeTarget;
-
-            return HPBW;
+            return PositiveTarget - NegativeTarget;
         }
         #endregion
     }
