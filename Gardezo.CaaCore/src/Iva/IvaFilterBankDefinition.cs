@@ -82,15 +82,13 @@ namespace Gardezo.CaaCore.Iva
         /// </summary>
         internal FilterBankDefinition ToIvaProtoman()
         {
-            FilterBankDefinition ret = new FilterBankDefinition
+            return new FilterBankDefinition
             {
                 RangeMin_kHz = this.RangeMin_kHz,
                 RangeMax_kHz = this.RangeMax_kHz,
                 SwitchState = this.SwitchState.ToIvaProtoman(),
                 Power = this.Power.ToIvaProtoman()
             };
-
-            return ret;
         }
     }
 }
