@@ -56,7 +56,7 @@ namespace Gardezo.CaaCore.Iwa
         {
             // Each switch converter must be the inverse of the matching FromIwaProtoman so that a
             // read, edit and write cycle returns the same positions.
-            FilterBankSwitchState state = new FilterBankSwitchState()
+            return new FilterBankSwitchState()
             {
                 StimulusInputSwitch = this.StimulusInputSwitch.ToIwaProtoman(),
                     StimulusOutputSwitch = this.StimulusOutputSwitch.ToIwaProtoman(),
@@ -66,8 +66,6 @@ namespace Gardezo.CaaCore.Iwa
                     Lo1RfHighLowSwitch = this.Lo1RfHighLowSwitch,
                     Lo1SynthAmp = (IwaProtoMan.Lo1SynthAmplifier)this.Lo1SynthAmp
             };
-
-            return state;
         }
     }
 }
