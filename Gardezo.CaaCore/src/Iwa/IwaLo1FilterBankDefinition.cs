@@ -61,7 +61,7 @@ namespace Gardezo.CaaCore.Iwa
         /// </summary>
         internal Lo1FilterBankDefinition ToIwaProtoman()
         {
-            Lo1FilterBankDefinition definition = new Lo1FilterBankDefinition()
+            return new Lo1FilterBankDefinition()
                 {
                     RangeMin_kHz = this.RangeMin_kHz,
                     RangeMax_kHz = this.RangeMax_kHz,
@@ -74,9 +74,6 @@ namespace Gardezo.CaaCore.Iwa
 
                     Enabled = this.Enabled,
                 };
-
-                return definition;
-
         }
 
         public byte ID;
