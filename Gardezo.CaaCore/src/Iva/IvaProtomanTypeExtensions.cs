@@ -17,12 +17,11 @@ namespace Gardezo.CaaCore.Iva
         /// </summary>
         public static IvaProtoMan.ADCParams ToIvaProtoman(this CaaCommon.AdcParams p)
         {
-            var ivaP = new IvaProtoMan.ADCParams()
+            return new IvaProtoMan.ADCParams()
             {
                 AverageFactor = p.AverageFactor,
                 DelaySamples = p.DelaySamples
             };
-            return ivaP;
         }
 
         /// <summary>
