@@ -70,20 +70,20 @@ namespace Gardezo.CaaCore.Iva
         /// </summary>
         internal EnableState ToIvaProtoman()
         {
-            EnableState e = new EnableState();
+            EnableState state = new EnableState();
 
-            e.Synth1CE = this.Synth1CE;
-            e.Synth2CE = this.Synth2CE;
-            e.Master5V3En = this.Master5V3En;
-            e.Master3V6En = this.Master3V6En;
-            e.External3V6En = this.External3V6En;
-            e.RelayEn = this.RelayEn;
-            e.DownConvEN = this.DownConvEN;
-            e.RxLNA_EN = this.RxLNA_EN;
-            e.SixPortLNA_EN = this.SixPortLNA_EN;
-            e.DriverAmp_EN = this.DriverAmp_EN;
+            state.Synth1CE = this.Synth1CE;
+            state.Synth2CE = this.Synth2CE;
+            state.Master5V3En = this.Master5V3En;
+            state.Master3V6En = this.Master3V6En;
+            state.External3V6En = this.External3V6En;
+            state.RelayEn = this.RelayEn;
+            state.DownConvEN = this.DownConvEN;
+            state.RxLNA_EN = this.RxLNA_EN;
+            state.SixPortLNA_EN = this.SixPortLNA_EN;
+            state.DriverAmp_EN = this.DriverAmp_EN;
 
-            return e;
+            return state;
         }
     }
 }
