@@ -29,12 +29,12 @@ namespace Gardezo.CaaCore.Iva
         /// </summary>
         internal FilterBankSwitches ToIvaProtoman()
         {
-            FilterBankSwitches s = new FilterBankSwitches();
+            FilterBankSwitches switches = new FilterBankSwitches();
 
-            s.FiltBankSwitchA = this.FiltBankSwitchA;
-            s.FiltBankSwitchB = this.FiltBankSwitchB;
+            switches.FiltBankSwitchA = this.FiltBankSwitchA;
+            switches.FiltBankSwitchB = this.FiltBankSwitchB;
 
-            return s;
+            return switches;
         }
     }
 }
