@@ -24,8 +24,7 @@ namespace Gardezo.CaaCore.Iva
         public override Task SetFrequencyAsync_kHz(double value)
         {
             // Rounded to the nearest Hz, the same way as the receiver.
-            var freq = (ulong)Math.Round(value * 1000.0);
-            return m_iva.Client.SetTransmitterFrequencyAsync(freq);
+            return m_iva.Client.SetTransmitterFrequencyAsync((ulong)Math.Round(value * 1000.0));
         }
     }
 }
