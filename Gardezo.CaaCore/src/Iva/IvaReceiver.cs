@@ -40,8 +40,7 @@ namespace Gardezo.CaaCore.Iva
         {
             // Rounded to whole Hz, e.g. 1550000.0004 kHz becomes 1 550 000 000 Hz; fractions below
             // 1 Hz are lost.
-            var freq = (ulong)Math.Round(value * 1000.0);
-            await m_iva.Client.SetReceiverFrequencyAsync(freq);
+            await m_iva.Client.SetReceiverFrequencyAsync((ulong)Math.Round(value * 1000.0));
         }
 
         public override async Task<LoInjectionSide> GetLoInjectionSideAsync(LocalOscillator localOsc)
