@@ -42,8 +42,7 @@ namespace Gardezo.CaaCore.Iva
 
         public override async Task PollInfoAsync()
         {
-            var info = await m_iva.Client.SynthPollAsync(m_type.ToIvaProtoman());
-            m_info = new SynthInfo(info);
+            m_info = new SynthInfo(await m_iva.Client.SynthPollAsync(m_type.ToIvaProtoman()));
         }
 
         public override async Task<double> GetFrequencyAsync_kHz()
