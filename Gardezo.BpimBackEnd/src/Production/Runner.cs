@@ -200,13 +200,13 @@ namespace Gardezo.BpimBackEnd.Production
 			m_testManager.ConfigureTestStep(m_name, id, configuration, true)
 				.Steps.ForEach(step =>
 				{
-					if (Results.TryGetValue(step.Id, out StepResult sr))
+					if (Results.TryGetValue(step.Id, out StepResult result))
 					{
-						sr.Status = StepStatus.Waiting;
-                        sr.Progress = 0.0;
-                        sr.Peak = null;
-                        sr.Lead = null;
-                        OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, sr));
+						result.Status = StepStatus.Waiting;
+                        result.Progress = 0.0;
+                        result.Peak = null;
+                        result.Lead = null;
+                        OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, result));
                     }
 					else
 						Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Waiting });
@@ -217,17 +217,17 @@ namespace Gardezo.BpimBackEnd.Production
 		{
 			if (Testing) throw new InvalidOperationException("Cannot configure a test step while a test is running.");
 
-			Step s = m_testManager.ConfigureStep(m_name, id, configuration, true);
-			if (Results.TryGetValue(s.Id, out StepResult sr))
+			Step step = m_testManager.ConfigureStep(m_name, id, configuration, true);
+			if (Results.TryGetValue(step.Id, out StepResult result))
 			{
-                sr.Status = StepStatus.Waiting;
-                sr.Progress = 0.0;
-                sr.Peak = null;
-                sr.Lead = null;
-                OnResultChanged(new ResultEventArgs(s.Id, s.TestStepId, sr));
+                result.Status = StepStatus.Waiting;
+                result.Progress = 0.0;
+                result.Peak = null;
+                result.Lead = null;
+                OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, result));
             }
 			else
-				Results.TryAdd(s.Id, new StepResult() { Status = StepStatus.Waiting });
+				Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Waiting });
 		}
 
 		public void NewTest(string name)
@@ -274,8 +274,8 @@ namespace Gardezo.BpimBackEnd.Production
 		{
 			if (Testing) throw new InvalidOperationException("Cannot add a test step while a test is running.");
 
-			Step s = m_testManager.AddNewStep(m_name, testStepId, position, configuration);
-			Results.TryAdd(s.Id, new StepResult());
+			Step step = m_testManager.AddNewStep(m_name, testStepId, position, configuration);
+			Results.TryAdd(step.Id, new StepResult());
 			await ClearTestResults();
 		}
 
