@@ -246,11 +246,11 @@ namespace Gardezo.BpimBackEnd.Production
                 await SelectTest(null, initFirstStep:false);
 		}
 
-		public void SetTestMetadata(Metadata m, bool triggerEvent)
+		public void SetTestMetadata(Metadata metadata, bool triggerEvent)
 		{
 			if (Testing) throw new InvalidOperationException("Cannot add a test step while a test is running.");
 
-			m_testManager.SetTestMetadata(m_name, m);
+			m_testManager.SetTestMetadata(m_name, metadata);
         }
 
 		public void SetTestPimUnits(string pimUnits)
