@@ -154,9 +154,9 @@ namespace Gardezo.BpimBackEnd.Production
 					if (Test.TestSteps.Count == 0)
 						m_testManager.AddNewTestStep(m_name, 0, new StepConfiguration());
 
-					foreach (Gardezo.BpimCommon.Production.TestStep ts in Test.TestSteps)
+					foreach (Gardezo.BpimCommon.Production.TestStep testStep in Test.TestSteps)
 					{
-						foreach (Step step in ts.Steps)
+						foreach (Step step in testStep.Steps)
 							Results.TryAdd(step.Id, new StepResult() { Status = StepStatus.Waiting });
 					}
 					LogInfoToInstrument($"[Runner] Test selected: {m_name}");
@@ -265,8 +265,8 @@ namespace Gardezo.BpimBackEnd.Production
 			if (Testing) throw new InvalidOperationException("Cannot add a test step while a test is running.");
 
 			LogInfoToInstrument($"[Runner] Creating New Test Step - {position}");
-			Gardezo.BpimCommon.Production.TestStep ts = m_testManager.AddNewTestStep(m_name, position, configuration);
-			Results.TryAdd(ts.Steps[0].Id, new StepResult());
+			Gardezo.BpimCommon.Production.TestStep testStep = m_testManager.AddNewTestStep(m_name, position, configuration);
+			Results.TryAdd(testStep.Steps[0].Id, new StepResult());
 			await ClearTestResults();
 		}
 
@@ -286,14 +286,14 @@ namespace Gardezo.BpimBackEnd.Production
 			// The Results entries are removed before the delete is attempted. If the delete then
 			// fails, the steps stay in the test without Results entries, and ClearTestResults will
 			// throw on them.
-			Gardezo.BpimCommon.Production.TestStep ts = Test.TestSteps.Where(ts => ts.Id == id).FirstOrDefault();
-			if (ts == null)
+			Gardezo.BpimCommon.Production.TestStep testStep = Test.TestSteps.Where(ts => ts.Id == id).FirstOrDefault();
+			if (testStep == null)
 			{
 				LogWarningToInstrument($"[Runner] Test step {id} not found.");
 				return;
             }
 
-			foreach (Step s in ts.Steps)
+			foreach (Step s in testStep.Steps)
 				Results.TryRemove(s.Id, out var _);
 
 			try { m_testManager.DeleteTestStep(m_name, id); }
@@ -361,9 +361,9 @@ namespace Gardezo.BpimBackEnd.Production
 			if (Test == null)
 				return;
 
-            foreach (Gardezo.BpimCommon.Production.TestStep ts in Test.TestSteps)
+            foreach (Gardezo.BpimCommon.Production.TestStep testStep in Test.TestSteps)
 			{
-				foreach (Step step in ts.Steps)
+				foreach (Step step in testStep.Steps)
 				{
 					// Indexes Results directly. Every step of the test must have an entry, or this
 					// throws KeyNotFoundException.
@@ -414,9 +414,9 @@ namespace Gardezo.BpimBackEnd.Production
 				if (m_testStepIndex != null)
 				{
 					await ResetTestState();
-					Gardezo.BpimCommon.Production.TestStep ts = Test.TestSteps[m_testStepIndex.Value];
+					Gardezo.BpimCommon.Production.TestStep testStep = Test.TestSteps[m_testStepIndex.Value];
 					m_testResult = TestResult.Passed;
-					await StartMeasurement(ts);
+					await StartMeasurement(testStep);
 				}
 				else
 				{
@@ -1033,15 +1033,15 @@ namespace Gardezo.BpimBackEnd.Production
 							bool startMeasurements = true;
 							if (nextStep != null)
 							{
-								Gardezo.BpimCommon.Production.TestStep ts = Test.TestSteps[nextStep.Value];
-								Step nextStepSameInstrument = ts.Steps.Where(s => s.InstrumentSerialNumber == instrument.SerialNumber).FirstOrDefault();
+								Gardezo.BpimCommon.Production.TestStep nextTestStep = Test.TestSteps[nextStep.Value];
+								Step nextStepSameInstrument = nextTestStep.Steps.Where(s => s.InstrumentSerialNumber == instrument.SerialNumber).FirstOrDefault();
 								if (nextStepSameInstrument != null)
 								{
 									// If the next step on this instrument needs the same mode,
 									// powers, first Tx port and first Rx port, and shows no
 									// prompt, measurement keeps running, which avoids a stop/start
 									// gap.
-									if (!ts.ShowPrompt && nextStepSameInstrument.Mode == s.Mode &&
+									if (!nextTestStep.ShowPrompt && nextStepSameInstrument.Mode == s.Mode &&
 										nextStepSameInstrument.Configuration.Tx1Power_dBm == s.Configuration.Tx1Power_dBm && 
 										nextStepSameInstrument.Configuration.Tx2Power_dBm == s.Configuration.Tx2Power_dBm &&
 										nextStepSameInstrument.Configuration.TxPorts.Values.FirstOrDefault() == s.Configuration.TxPorts.Values.FirstOrDefault() &&
