@@ -293,8 +293,8 @@ namespace Gardezo.BpimBackEnd.Production
 				return;
             }
 
-			foreach (Step s in testStep.Steps)
-				Results.TryRemove(s.Id, out var _);
+			foreach (Step step in testStep.Steps)
+				Results.TryRemove(step.Id, out var _);
 
 			try { m_testManager.DeleteTestStep(m_name, id); }
 			catch (Exception ex) { NotificationManager?.AddNotification(new Notification(NotificationType.Alarm, "Cannot delete test step", "An error occurred while deleting the test step", ex.Message)); }
@@ -336,9 +336,9 @@ namespace Gardezo.BpimBackEnd.Production
 			if (Test == null || m_testStepIndex == null)
 				return null;
 
-			Step s = Test.TestSteps[m_testStepIndex.Value].Steps.Where(s => s.InstrumentSerialNumber == instrumentSerialNumber).FirstOrDefault();
+			Step step = Test.TestSteps[m_testStepIndex.Value].Steps.Where(s => s.InstrumentSerialNumber == instrumentSerialNumber).FirstOrDefault();
 
-			return s?.Id;
+			return step?.Id;
 		}
 
 		/// <summary>
@@ -645,13 +645,13 @@ namespace Gardezo.BpimBackEnd.Production
 				try
 				{
 					m_invalidTxPowerSampleCount.Clear();
-					foreach (Step s in testStep.Steps)
+					foreach (Step step in testStep.Steps)
 					{
-						m_pointCount[s.Id] = 0;
-						m_totalPoints[s.Id] = 0;
-						m_sweepCount[s.Id] = 0;
-						m_invalidTxPowerSampleCount[s.Id] = 0;
-						Results[s.Id].MeasurementPoints.Clear();
+						m_pointCount[step.Id] = 0;
+						m_totalPoints[step.Id] = 0;
+						m_sweepCount[step.Id] = 0;
+						m_invalidTxPowerSampleCount[step.Id] = 0;
+						Results[step.Id].MeasurementPoints.Clear();
 					}
 
 					OnTestStepStarted(new Gardezo.Platform.EventArgs<int>(m_testStepIndex.Value));
