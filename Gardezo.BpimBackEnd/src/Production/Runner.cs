@@ -835,24 +835,24 @@ namespace Gardezo.BpimBackEnd.Production
 						int testStepIndex = m_testStepIndex.Value;
 						Gardezo.BpimCommon.Production.TestStep testStep = Test.TestSteps[testStepIndex];
 
-						Step s = testStep.Steps.Where(s => s.InstrumentSerialNumber == instrument.SerialNumber).FirstOrDefault();
-						if (s == null)
+						Step step = testStep.Steps.Where(s => s.InstrumentSerialNumber == instrument.SerialNumber).FirstOrDefault();
+						if (step == null)
 						{
 							LogWarningToInstrument($"[Runner.OnMeasurement] Step not found for instrument {instrument.SerialNumber}");
 							return;
 						}
 
-						if (e.ProductionStepId != s.Id)
+						if (e.ProductionStepId != step.Id)
 						{
-							LogWarningToInstrument($"[Runner.OnMeasurement] ProductionStepId {e.ProductionStepId} does not match step {s.Id}");
+							LogWarningToInstrument($"[Runner.OnMeasurement] ProductionStepId {e.ProductionStepId} does not match step {step.Id}");
 							return;
 						}
 							
-						StepResult r = Results[s.Id];
-						Gardezo.Platform.Pim.Product product = s.Configuration.Products[0];
+						StepResult result = Results[step.Id];
+						Gardezo.Platform.Pim.Product product = step.Configuration.Products[0];
 
 						//do not process the measurement event if the step result is not measuring
-						if (r.Status != StepStatus.Running)
+						if (result.Status != StepStatus.Running)
 						{
 							return;
 						}
@@ -861,16 +861,16 @@ namespace Gardezo.BpimBackEnd.Production
 						// expected total points and Rx ranges of the sweep.
 						if (e.Data.Reset)
 						{
-							LogDebugToInstrument($"[Runner.OnMeasurement] Data reset - Step {s.Id}");
-							m_pointCount[s.Id] = 0;
-							m_sweepCount[s.Id] = 0;
-							m_totalPoints[s.Id] = 0;
-							r.RxRanges_kHz.Clear();
+							LogDebugToInstrument($"[Runner.OnMeasurement] Data reset - Step {step.Id}");
+							m_pointCount[step.Id] = 0;
+							m_sweepCount[step.Id] = 0;
+							m_totalPoints[step.Id] = 0;
+							result.RxRanges_kHz.Clear();
 
 							foreach (MeasurementMetadata mm in e.Data.Metadata.Values)
 							{
-								m_totalPoints[s.Id] += mm.PointCount;
-								r.RxRanges_kHz.Add(mm.XRange);
+								m_totalPoints[step.Id] += mm.PointCount;
+								result.RxRanges_kHz.Add(mm.XRange);
 							}
 							return;
 						}
@@ -901,46 +901,46 @@ namespace Gardezo.BpimBackEnd.Production
 						{
 							m_cts?.Token.ThrowIfCancellationRequested();
 
-							if (!m_invalidTxPowerSampleCount.ContainsKey(s.Id))
-								m_invalidTxPowerSampleCount.Add(s.Id, 0);
+							if (!m_invalidTxPowerSampleCount.ContainsKey(step.Id))
+								m_invalidTxPowerSampleCount.Add(step.Id, 0);
 
-                            LogDebugToInstrument($"[Runner.OnMeasurement] Step {s.Id}, P: ({value.X}, {value.Y}), Power ({value.Tx[TransmitterID.Tx1].Power_dBm}, {value.Tx[TransmitterID.Tx2].Power_dBm})");
+                            LogDebugToInstrument($"[Runner.OnMeasurement] Step {step.Id}, P: ({value.X}, {value.Y}), Power ({value.Tx[TransmitterID.Tx1].Power_dBm}, {value.Tx[TransmitterID.Tx2].Power_dBm})");
 
 							if (!value.Tx[TransmitterID.Tx1].On || !value.Tx[TransmitterID.Tx2].On)
 							{
-								LogWarningToInstrument($"[Runner]. Skipping point data in test {m_name}, step {s.Id}. Tx Tones on: Tx1 {value.Tx[TransmitterID.Tx1].On}, Tx2 {value.Tx[TransmitterID.Tx2].On}");
-                                if (m_invalidTxPowerSampleCount[s.Id]++ > 10)
+								LogWarningToInstrument($"[Runner]. Skipping point data in test {m_name}, step {step.Id}. Tx Tones on: Tx1 {value.Tx[TransmitterID.Tx1].On}, Tx2 {value.Tx[TransmitterID.Tx2].On}");
+                                if (m_invalidTxPowerSampleCount[step.Id]++ > 10)
 		                            throw new Exception("Power Control Failed. Tones are off");
                                 return;
 							}
 
 	                        double txVariance = instrument.Bpim.Transceiver.Configuration.Tx.PowerVariance_dB;
-		                    if (Math.Abs(s.Configuration.Tx1Power_dBm.Value - value.Tx[TransmitterID.Tx1].Power_dBm) > txVariance ||
-			                    Math.Abs(s.Configuration.Tx2Power_dBm.Value - value.Tx[TransmitterID.Tx2].Power_dBm) > txVariance)
+		                    if (Math.Abs(step.Configuration.Tx1Power_dBm.Value - value.Tx[TransmitterID.Tx1].Power_dBm) > txVariance ||
+			                    Math.Abs(step.Configuration.Tx2Power_dBm.Value - value.Tx[TransmitterID.Tx2].Power_dBm) > txVariance)
 		                    {
-								LogWarningToInstrument($"[Runner]. Skipping point data in test {m_name}, step {s.Id}. " +
+								LogWarningToInstrument($"[Runner]. Skipping point data in test {m_name}, step {step.Id}. " +
 									$"Step point Power out of range ({txVariance}dB). " +
-									$"Tx1 Target {s.Configuration.Tx1Power_dBm.Value}dBm, Actual {value.Tx[TransmitterID.Tx1].Power_dBm}dBm; " +
-									$"Tx2 Target {s.Configuration.Tx2Power_dBm.Value}dBm, Actual {value.Tx[TransmitterID.Tx2].Power_dBm}dBm");
-                                if (m_invalidTxPowerSampleCount[s.Id]++ > 10)
+									$"Tx1 Target {step.Configuration.Tx1Power_dBm.Value}dBm, Actual {value.Tx[TransmitterID.Tx1].Power_dBm}dBm; " +
+									$"Tx2 Target {step.Configuration.Tx2Power_dBm.Value}dBm, Actual {value.Tx[TransmitterID.Tx2].Power_dBm}dBm");
+                                if (m_invalidTxPowerSampleCount[step.Id]++ > 10)
                                     throw new Exception("Power Control Failed. Tx power is out of range");
                                 return;
 		                    }
 
-                            m_invalidTxPowerSampleCount[s.Id] = 0;
+                            m_invalidTxPowerSampleCount[step.Id] = 0;
 
                             // Time-domain points all go under sweep 0. Sweep points are grouped by
                             // sweep number.
-                            int sweep = (s.Mode == ModeId.Pim) ? e.SweepNumber : 0;
-							if (!r.MeasurementPoints.ContainsKey(sweep))
+                            int sweep = (step.Mode == ModeId.Pim) ? e.SweepNumber : 0;
+							if (!result.MeasurementPoints.ContainsKey(sweep))
 							{
-								r.MeasurementPoints.Add(sweep, new List<MeasurementPoint>());
+								result.MeasurementPoints.Add(sweep, new List<MeasurementPoint>());
 							}
-							r.MeasurementPoints[sweep].Add(value);
+							result.MeasurementPoints[sweep].Add(value);
 							
-							r.Lead = value;
+							result.Lead = value;
 							
-							if (s.Mode == ModeId.Time)
+							if (step.Mode == ModeId.Time)
 							{
 								// In time-domain mode, X is elapsed time in seconds. Example: X =
 								// 3 with TestDuration_ms = 6000 gives progress 1000 × 3 / 6000 =
@@ -954,16 +954,16 @@ namespace Gardezo.BpimBackEnd.Production
 							// The peak is kept only if it is higher and was taken with both tones
 							// on and power ok. A higher peak taken with bad power is logged and
 							// dropped.
-							if (r.Peak == null || r.Peak.Y < value.Y)
+							if (result.Peak == null || result.Peak.Y < value.Y)
 							{
 								if (value.Tx[TransmitterID.Tx1].On && value.Tx[TransmitterID.Tx2].On &&
 									value.Tx[TransmitterID.Tx1].PowerOk && value.Tx[TransmitterID.Tx2].PowerOk)
 								{
-									r.Peak = value;
+									result.Peak = value;
 								}
 								else
 								{
-									LogWarningToInstrument($"[Runner]. Skipping peak point data in test {m_name}, step {s.Id}. Step point Power not ok");
+									LogWarningToInstrument($"[Runner]. Skipping peak point data in test {m_name}, step {step.Id}. Step point Power not ok");
 								}
 							}
 						}
@@ -973,60 +973,60 @@ namespace Gardezo.BpimBackEnd.Production
                         
                         if (testStep.ManualMode)
 						{
-							r.Progress = m_next ? 1.0 : 0.0;
-							r.Status = m_next ? StepStatus.Complete : StepStatus.Running;
+							result.Progress = m_next ? 1.0 : 0.0;
+							result.Status = m_next ? StepStatus.Complete : StepStatus.Running;
 						}
-						else if (s.Mode == ModeId.Time)
+						else if (step.Mode == ModeId.Time)
 						{
-							if (s.TestDuration_ms == 0)
+							if (step.TestDuration_ms == 0)
 							{
-								r.Progress = 1.0;
-								r.Status = StepStatus.Complete;
+								result.Progress = 1.0;
+								result.Status = StepStatus.Complete;
 							}
 							else
 							{
-								r.Progress = Math.Min(1.0, (1000.0 * tempProgress / s.TestDuration_ms));
-								r.Status = (r.Progress < 1.0) ? StepStatus.Running : StepStatus.Complete;
+								result.Progress = Math.Min(1.0, (1000.0 * tempProgress / step.TestDuration_ms));
+								result.Status = (result.Progress < 1.0) ? StepStatus.Running : StepStatus.Complete;
 							}						
 						}
-						else if (s.Mode == ModeId.Pim)
+						else if (step.Mode == ModeId.Pim)
 						{
 							// Without a reset event giving the totals, a division by zero is
 							// avoided by treating the step as complete (below).
-							if (m_totalPoints[s.Id] == 0)
+							if (m_totalPoints[step.Id] == 0)
 							{
 								LogWarningToInstrument($"[Runner.OnMeasurement] PIM Sweep measurement with totalPoints == 0.");
 							}
-							m_pointCount[s.Id]++;
-							if (e.Data.Finished) m_sweepCount[s.Id]++;
+							m_pointCount[step.Id]++;
+							if (e.Data.Finished) m_sweepCount[step.Id]++;
 
-							if (m_totalPoints[s.Id] == 0 || m_sweepCount[s.Id] >= s.SweepCount)
+							if (m_totalPoints[step.Id] == 0 || m_sweepCount[step.Id] >= step.SweepCount)
 							{
-								r.Progress = 1.0;
-								r.Status = StepStatus.Complete;
+								result.Progress = 1.0;
+								result.Status = StepStatus.Complete;
 							}
 							else
 							{
-								totalPoints = m_totalPoints[s.Id];
+								totalPoints = m_totalPoints[step.Id];
 								// Example: 50 of 200 points in sweep 1 of 3 gives (0.25 + 1) / 3 ≈
 								// 0.42. The point count is not reset between sweeps, so the
 								// partial term builds up across sweeps.
-								r.Progress = ((m_pointCount[s.Id] / totalPoints) + (m_sweepCount[s.Id])) / s.SweepCount;
-								r.Status = StepStatus.Running;
+								result.Progress = ((m_pointCount[step.Id] / totalPoints) + (m_sweepCount[step.Id])) / step.SweepCount;
+								result.Status = StepStatus.Running;
 							}
 						}
 
-						OnTestProgress(testStepIndex, r.Progress);
+						OnTestProgress(testStepIndex, result.Progress);
 
                         m_cts?.Token.ThrowIfCancellationRequested();
 
-						if (r.Status == StepStatus.Complete)
+						if (result.Status == StepStatus.Complete)
 						{
 							// Unsubscribes at once, so events arriving after completion can't
 							// update this step's result.
 							instrument.Measurement -= OnMeasurement;
 
-						    LogDebugToInstrument($"Step {s.Id} Complete");
+						    LogDebugToInstrument($"Step {step.Id} Complete");
 
                             int? nextStep = GetNextValidTestStepIndex(testStepIndex);
 
@@ -1041,11 +1041,11 @@ namespace Gardezo.BpimBackEnd.Production
 									// powers, first Tx port and first Rx port, and shows no
 									// prompt, measurement keeps running, which avoids a stop/start
 									// gap.
-									if (!nextTestStep.ShowPrompt && nextStepSameInstrument.Mode == s.Mode &&
-										nextStepSameInstrument.Configuration.Tx1Power_dBm == s.Configuration.Tx1Power_dBm && 
-										nextStepSameInstrument.Configuration.Tx2Power_dBm == s.Configuration.Tx2Power_dBm &&
-										nextStepSameInstrument.Configuration.TxPorts.Values.FirstOrDefault() == s.Configuration.TxPorts.Values.FirstOrDefault() &&
-										nextStepSameInstrument.Configuration.RxPorts.Values.FirstOrDefault() == s.Configuration.RxPorts.Values.FirstOrDefault())
+									if (!nextTestStep.ShowPrompt && nextStepSameInstrument.Mode == step.Mode &&
+										nextStepSameInstrument.Configuration.Tx1Power_dBm == step.Configuration.Tx1Power_dBm && 
+										nextStepSameInstrument.Configuration.Tx2Power_dBm == step.Configuration.Tx2Power_dBm &&
+										nextStepSameInstrument.Configuration.TxPorts.Values.FirstOrDefault() == step.Configuration.TxPorts.Values.FirstOrDefault() &&
+										nextStepSameInstrument.Configuration.RxPorts.Values.FirstOrDefault() == step.Configuration.RxPorts.Values.FirstOrDefault())
 									{
 										// Skip stop and restart measurement - this will quicken the data-capture (pause) time between Time Domain production tests.
 										startMeasurements = false;
@@ -1065,17 +1065,17 @@ namespace Gardezo.BpimBackEnd.Production
                             
 							m_cts?.Token.ThrowIfCancellationRequested();
 
-							if (r.Peak != null)
+							if (result.Peak != null)
 							{
 								// Pass means the peak is at or below the threshold. A failure
 								// marks the whole run Bad and stops the run only when
 								// StopTestOnFail is set.
-								r.Pass = (r.Peak.Y <= s.PimThreshold_dBm);
+								result.Pass = (result.Peak.Y <= step.PimThreshold_dBm);
 
-                                if (!r.Pass.Value)
+                                if (!result.Pass.Value)
 								{
 									m_testResult = TestResult.Failed;
-									if (s.StopTestOnFail)
+									if (step.StopTestOnFail)
 									{
 										try { await StopTesting(); } catch (Exception ex) { LogErrorToInstrument("[Runner] Error stopping test", ex); }
 
@@ -1086,11 +1086,11 @@ namespace Gardezo.BpimBackEnd.Production
 								double txVariance = instrument.Bpim.Transceiver.Configuration.Tx.PowerVariance_dB;
 								// A peak taken off the power setpoint makes the step an error, and
 								// the run becomes Aborted rather than Bad.
-								if (Math.Abs(s.Configuration.Tx1Power_dBm.Value - r.Peak.Tx[TransmitterID.Tx1].Power_dBm) > txVariance ||
-									Math.Abs(s.Configuration.Tx2Power_dBm.Value - r.Peak.Tx[TransmitterID.Tx2].Power_dBm) > txVariance)
+								if (Math.Abs(step.Configuration.Tx1Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx1].Power_dBm) > txVariance ||
+									Math.Abs(step.Configuration.Tx2Power_dBm.Value - result.Peak.Tx[TransmitterID.Tx2].Power_dBm) > txVariance)
 								{
-									r.Pass = false;
-									r.Status = StepStatus.Aborted;
+									result.Pass = false;
+									result.Status = StepStatus.Aborted;
 									m_testResult = TestResult.Aborted;
 									try { await StopTesting(); } catch (Exception ex) { LogErrorToInstrument("[Runner] Error stopping test", ex); }
 									NotificationManager?.AddNotification(new Notification(NotificationType.Alarm, "Aborting Test", "Power Control failed", ""));
@@ -1099,8 +1099,8 @@ namespace Gardezo.BpimBackEnd.Production
 							}
 							else
 							{
-								r.Pass = false;
-								r.Status = StepStatus.Aborted;
+								result.Pass = false;
+								result.Status = StepStatus.Aborted;
 								m_testResult = TestResult.Aborted;
 								try { await StopTesting(); } catch (Exception ex) { LogErrorToInstrument("[Runner] Error stopping test", ex); }
 								NotificationManager?.AddNotification(new Notification(NotificationType.Alarm, "Aborting Test", "Test step peak has no value on completion", ""));
@@ -1109,17 +1109,17 @@ namespace Gardezo.BpimBackEnd.Production
 
 
 							// fire off event that a step completed. Report can be printed asynchronously while the next step continues measuring
-							OnStepComplete(new Gardezo.Platform.EventArgs<bool>(r.Pass.Value));
+							OnStepComplete(new Gardezo.Platform.EventArgs<bool>(result.Pass.Value));
 
 							// instrument will not respond to SCPI while processing triggers (meas off), only start after turning tx off.
 							if (startMeasurements)
 							{
 								await instrument.Bpim.Transceiver.WaitForTonesOff();
-								LogDebugToInstrument($"Production Test Step {s.Id} complete. Tx is off");
+								LogDebugToInstrument($"Production Test Step {step.Id} complete. Tx is off");
 							}
 						}
 
-                        OnResultChanged(new ResultEventArgs(s.Id, s.TestStepId, r));
+                        OnResultChanged(new ResultEventArgs(step.Id, step.TestStepId, result));
 
                         if (Testing)
 						{
@@ -1128,7 +1128,7 @@ namespace Gardezo.BpimBackEnd.Production
 							// Moves on only when every step in this test step is complete. The
 							// index comparison keeps events from two instruments finishing
 							// together from both advancing the run.
-							if (r.Status == StepStatus.Complete && testStep.Steps.All(s => Results[s.Id].Status == StepStatus.Complete))
+							if (result.Status == StepStatus.Complete && testStep.Steps.All(s => Results[s.Id].Status == StepStatus.Complete))
 							{
 								int? nextStep = GetNextValidTestStepIndex(testStepIndex);
 
