@@ -1293,7 +1293,7 @@ namespace Gardezo.BpimBackEnd.Production
 						};
 					}
 
-					StepResult r = Results[step.Id];
+					StepResult result = Results[step.Id];
 
                     ReportItemModel item = step.Mode switch
 					{
@@ -1316,15 +1316,15 @@ namespace Gardezo.BpimBackEnd.Production
 					item.PimThreshold_dBm = step.PimThreshold_dBm;
 					item.Description = step.Description;
 					item.CreatePlot = step.CreatePlot;
-					item.Pass = r.Pass;
-					item.Peak = new MeasurementPoint(r.Peak);
-                    item.MeasurementPoints = r.MeasurementPoints.Values.Select(m => m.ToList()).ToList();
+					item.Pass = result.Pass;
+					item.Peak = new MeasurementPoint(result.Peak);
+                    item.MeasurementPoints = result.MeasurementPoints.Values.Select(m => m.ToList()).ToList();
 
 					if (item is PimModeModel sweepItem)
 					{
 						sweepItem.Tx1SweepRange_kHz = new Gardezo.Platform.Range(step.Configuration.Tx1SweepRange_kHz);
 						sweepItem.Tx2SweepRange_kHz = new Gardezo.Platform.Range(step.Configuration.Tx2SweepRange_kHz);
-						sweepItem.RxRanges_kHz = r.RxRanges_kHz.Select(r => new Gardezo.Platform.Range(r)).ToList();
+						sweepItem.RxRanges_kHz = result.RxRanges_kHz.Select(r => new Gardezo.Platform.Range(r)).ToList();
 
 						List<string> bands = new List<string>();
 						// Lists every instrument band whose range contains a recorded Rx range,
