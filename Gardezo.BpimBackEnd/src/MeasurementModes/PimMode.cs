@@ -937,11 +937,11 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             // assumes CalibrationBiasModes is in ascending order. If no mode is above it, the
             // current mode is kept. For example, with modes 40 and 46, a 43 dBm output gives mode
             // 46.
-            foreach (int v in m_transceiver.Tx[TransmitterID.Tx1].CalibrationBiasModes)
+            foreach (int biasMode in m_transceiver.Tx[TransmitterID.Tx1].CalibrationBiasModes)
             {
-                if (tx1Power_dBm < v)
+                if (tx1Power_dBm < biasMode)
                 {
-                    tx1RequiredBiasMode = v;
+                    tx1RequiredBiasMode = biasMode;
                     break;
                 }
             }
@@ -949,11 +949,11 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             double tx2Power_dBm = tx2.PowerSetpoint_dBm + state.TestPortCableLosses_dB[txPort];
             int tx2RequiredBiasMode = m_transceiver.Tx[TransmitterID.Tx2].BiasMode;
 
-            foreach (int v in m_transceiver.Tx[TransmitterID.Tx2].CalibrationBiasModes)
+            foreach (int biasMode in m_transceiver.Tx[TransmitterID.Tx2].CalibrationBiasModes)
             {
-                if (tx2Power_dBm < v)
+                if (tx2Power_dBm < biasMode)
                 {
-                    tx2RequiredBiasMode = v;
+                    tx2RequiredBiasMode = biasMode;
                     break;
                 }
             }
