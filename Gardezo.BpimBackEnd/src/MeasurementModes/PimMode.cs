@@ -560,34 +560,34 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             List<Range> frontEndTx1Ranges = [];
                             List<double> frontEndTx2Frequencies_kHz = []; // 2 Values used to define PimSweep
                             List<PimSweep> validSweeps = [];
-                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> kvp2 in txBands)
+                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> txBand in txBands)
                             {
-                                if (!kvp2.Value.Ports.Contains(txPort))
+                                if (!txBand.Value.Ports.Contains(txPort))
                                 {
                                     continue;
                                 }
-                                Range frontEndTx1Range = kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(m.Tx1SweepRange_kHz);
+                                Range frontEndTx1Range = txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(m.Tx1SweepRange_kHz);
                                 if (!frontEndTx1Range.IsEmpty && !frontEndTx1Ranges.Contains(frontEndTx1Range))
                                 {
                                     frontEndTx1Ranges.Add(frontEndTx1Range);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(m.Tx2SweepRange_kHz.End) && !(frontEndTx2Frequencies_kHz.Contains(m.Tx2SweepRange_kHz.End)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(m.Tx2SweepRange_kHz.End) && !(frontEndTx2Frequencies_kHz.Contains(m.Tx2SweepRange_kHz.End)))
                                 {
                                     frontEndTx2Frequencies_kHz.Add(m.Tx2SweepRange_kHz.End);
                                 }
-                                else if (m.Tx2SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].End) && !(frontEndTx2Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].End)))
+                                else if (m.Tx2SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].End) && !(frontEndTx2Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].End)))
                                 {
-                                    frontEndTx2Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].End);
+                                    frontEndTx2Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].End);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(m.Tx2SweepRange_kHz.Start) && !(frontEndTx2Frequencies_kHz.Contains(m.Tx2SweepRange_kHz.Start)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(m.Tx2SweepRange_kHz.Start) && !(frontEndTx2Frequencies_kHz.Contains(m.Tx2SweepRange_kHz.Start)))
                                 {
                                     frontEndTx2Frequencies_kHz.Add(m.Tx2SweepRange_kHz.Start);
                                 }
-                                else if (m.Tx2SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start) && !(frontEndTx2Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start)))
+                                else if (m.Tx2SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start) && !(frontEndTx2Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start)))
                                 {
-                                    frontEndTx2Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start);
+                                    frontEndTx2Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start);
                                 }
                             }
 
@@ -663,34 +663,34 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             List<Range> frontEndTx2Ranges = [];
                             List<double> frontEndTx1Frequencies_kHz = []; // 2 Values used to define PimSweep
                             List<PimSweep> validSweeps = [];
-                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> kvp2 in txBands)
+                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> txBand in txBands)
                             {
-                                if (!kvp2.Value.Ports.Contains(txPort))
+                                if (!txBand.Value.Ports.Contains(txPort))
                                 {
                                     continue;
                                 }
-                                Range frontEndTx2Range = kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(m.Tx2SweepRange_kHz);
+                                Range frontEndTx2Range = txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(m.Tx2SweepRange_kHz);
                                 if (!frontEndTx2Range.IsEmpty && !frontEndTx2Ranges.Contains(frontEndTx2Range))
                                 {
                                     frontEndTx2Ranges.Add(frontEndTx2Range);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(m.Tx1SweepRange_kHz.Start) && !(frontEndTx1Frequencies_kHz.Contains(m.Tx1SweepRange_kHz.Start)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(m.Tx1SweepRange_kHz.Start) && !(frontEndTx1Frequencies_kHz.Contains(m.Tx1SweepRange_kHz.Start)))
                                 {
                                     frontEndTx1Frequencies_kHz.Add(m.Tx1SweepRange_kHz.Start);
                                 }
-                                else if (m.Tx1SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start) && !(frontEndTx1Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start)))
+                                else if (m.Tx1SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start) && !(frontEndTx1Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start)))
                                 {
-                                    frontEndTx1Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start);
+                                    frontEndTx1Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(m.Tx1SweepRange_kHz.End) && !(frontEndTx1Frequencies_kHz.Contains(m.Tx1SweepRange_kHz.End)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(m.Tx1SweepRange_kHz.End) && !(frontEndTx1Frequencies_kHz.Contains(m.Tx1SweepRange_kHz.End)))
                                 {
                                     frontEndTx1Frequencies_kHz.Add(m.Tx1SweepRange_kHz.End);
                                 }
-                                else if (m.Tx1SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].End) && !(frontEndTx1Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].End)))
+                                else if (m.Tx1SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].End) && !(frontEndTx1Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].End)))
                                 {
-                                    frontEndTx1Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].End);
+                                    frontEndTx1Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].End);
                                 }
                             }
 
@@ -881,15 +881,15 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             List<FrontPort> frontEndTxPorts = [];
             // A Tx port counts only if its band overlaps either tone's sweep range. More than one
             // such port is rejected, because a measurement uses one Tx port.
-            foreach (var b in txBands)
+            foreach (var txBand in txBands)
             {
-                Range rangeTx1 = b.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(tx1.SweepRange_kHz);
-                Range rangeTx2 = b.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(tx2.SweepRange_kHz);
+                Range rangeTx1 = txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(tx1.SweepRange_kHz);
+                Range rangeTx2 = txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(tx2.SweepRange_kHz);
                 if (!rangeTx1.IsEmpty || !rangeTx2.IsEmpty)
                 {
                     foreach (var kvp in state.TxPorts)
                     {
-                        if (b.Key == kvp.Key)
+                        if (txBand.Key == kvp.Key)
                         {
                             if (!frontEndTxPorts.Contains(kvp.Value))
                             {
@@ -999,34 +999,34 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             List<Range> frontEndTx1Ranges = [];
                             List<double> frontEndTx2Frequencies_kHz = []; // 2 Values used to define PimSweep
                             List<PimSweep> validSweeps = [];
-                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> kvp2 in txBands)
+                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> txBand in txBands)
                             {
-                                if (!kvp2.Value.Ports.Contains(txPort))
+                                if (!txBand.Value.Ports.Contains(txPort))
                                 {
                                     continue;
                                 }
-                                Range frontEndTx1Range = kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(tx1.SweepRange_kHz);
+                                Range frontEndTx1Range = txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Intersect(tx1.SweepRange_kHz);
                                 if (!frontEndTx1Range.IsEmpty && !frontEndTx1Ranges.Contains(frontEndTx1Range))
                                 {
                                     frontEndTx1Ranges.Add(frontEndTx1Range);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(tx2.SweepRange_kHz.End) && !(frontEndTx2Frequencies_kHz.Contains(tx2.SweepRange_kHz.End)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(tx2.SweepRange_kHz.End) && !(frontEndTx2Frequencies_kHz.Contains(tx2.SweepRange_kHz.End)))
                                 {
                                     frontEndTx2Frequencies_kHz.Add(tx2.SweepRange_kHz.End);
                                 }
-                                else if (tx2.SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].End) && !(frontEndTx2Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].End)))
+                                else if (tx2.SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].End) && !(frontEndTx2Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].End)))
                                 {
-                                    frontEndTx2Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].End);
+                                    frontEndTx2Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].End);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(tx2.SweepRange_kHz.Start) && !(frontEndTx2Frequencies_kHz.Contains(tx2.SweepRange_kHz.Start)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Contains(tx2.SweepRange_kHz.Start) && !(frontEndTx2Frequencies_kHz.Contains(tx2.SweepRange_kHz.Start)))
                                 {
                                     frontEndTx2Frequencies_kHz.Add(tx2.SweepRange_kHz.Start);
                                 }
-                                else if (tx2.SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start) && !(frontEndTx2Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start)))
+                                else if (tx2.SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start) && !(frontEndTx2Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start)))
                                 {
-                                    frontEndTx2Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start);
+                                    frontEndTx2Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Start);
                                 }
                             }
 
@@ -1087,34 +1087,34 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                             List<Range> frontEndTx2Ranges = [];
                             List<double> frontEndTx1Frequencies_kHz = []; // 2 Values used to define PimSweep
                             List<PimSweep> validSweeps = [];
-                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> kvp2 in txBands)
+                            foreach (KeyValuePair<string, FrontEndConfiguration.TxBand> txBand in txBands)
                             {
-                                if (!kvp2.Value.Ports.Contains(txPort))
+                                if (!txBand.Value.Ports.Contains(txPort))
                                 {
                                     continue;
                                 }
-                                Range frontEndTx2Range = kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(tx2.SweepRange_kHz);
+                                Range frontEndTx2Range = txBand.Value.FrequencyRange_kHz[TransmitterID.Tx2].Intersect(tx2.SweepRange_kHz);
                                 if (!frontEndTx2Range.IsEmpty && !frontEndTx2Ranges.Contains(frontEndTx2Range))
                                 {
                                     frontEndTx2Ranges.Add(frontEndTx2Range);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(tx1.SweepRange_kHz.Start) && !(frontEndTx1Frequencies_kHz.Contains(tx1.SweepRange_kHz.Start)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(tx1.SweepRange_kHz.Start) && !(frontEndTx1Frequencies_kHz.Contains(tx1.SweepRange_kHz.Start)))
                                 {
                                     frontEndTx1Frequencies_kHz.Add(tx1.SweepRange_kHz.Start);
                                 }
-                                else if (tx1.SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start) && !(frontEndTx1Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start)))
+                                else if (tx1.SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start) && !(frontEndTx1Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start)))
                                 {
-                                    frontEndTx1Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start);
+                                    frontEndTx1Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Start);
                                 }
 
-                                if (kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(tx1.SweepRange_kHz.End) && !(frontEndTx1Frequencies_kHz.Contains(tx1.SweepRange_kHz.End)))
+                                if (txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].Contains(tx1.SweepRange_kHz.End) && !(frontEndTx1Frequencies_kHz.Contains(tx1.SweepRange_kHz.End)))
                                 {
                                     frontEndTx1Frequencies_kHz.Add(tx1.SweepRange_kHz.End);
                                 }
-                                else if (tx1.SweepRange_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].End) && !(frontEndTx1Frequencies_kHz.Contains(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].End)))
+                                else if (tx1.SweepRange_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].End) && !(frontEndTx1Frequencies_kHz.Contains(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].End)))
                                 {
-                                    frontEndTx1Frequencies_kHz.Add(kvp2.Value.FrequencyRange_kHz[TransmitterID.Tx1].End);
+                                    frontEndTx1Frequencies_kHz.Add(txBand.Value.FrequencyRange_kHz[TransmitterID.Tx1].End);
                                 }
                             }
 
