@@ -1319,29 +1319,29 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             bool isTx2WithinRange = false;
             // The synthesizers and receiver are only retuned when their current frequency lies
             // outside every band that serves the selected ports. This avoids needless retuning.
-            foreach (var b in m_instrument.InstrumentConfiguration.Bands)
+            foreach (var instrumentBand in m_instrument.InstrumentConfiguration.Bands)
             {
-                if (b.Value.Stimulus.Ports != null && b.Value.Stimulus.Ports.Contains(m_sweeps[0].Measurement.Tx1Port))
+                if (instrumentBand.Value.Stimulus.Ports != null && instrumentBand.Value.Stimulus.Ports.Contains(m_sweeps[0].Measurement.Tx1Port))
                 {
-                    if (b.Value.Stimulus.Tx != null)
+                    if (instrumentBand.Value.Stimulus.Tx != null)
                     {
-                        if (b.Value.Stimulus.Tx[nameof(TransmitterID.Tx1)].FrequencyBand_kHz.Contains(currentTx1Frequency_kHz))
+                        if (instrumentBand.Value.Stimulus.Tx[nameof(TransmitterID.Tx1)].FrequencyBand_kHz.Contains(currentTx1Frequency_kHz))
                             isTx1WithinRange = true;
                     }
                 }
 
-                if (b.Value.Stimulus.Ports != null && b.Value.Stimulus.Ports.Contains(m_sweeps[0].Measurement.Tx2Port))
+                if (instrumentBand.Value.Stimulus.Ports != null && instrumentBand.Value.Stimulus.Ports.Contains(m_sweeps[0].Measurement.Tx2Port))
                 {
-                    if (b.Value.Stimulus.Tx != null)
+                    if (instrumentBand.Value.Stimulus.Tx != null)
                     {
-                        if (b.Value.Stimulus.Tx[nameof(TransmitterID.Tx2)].FrequencyBand_kHz.Contains(currentTx2Frequency_kHz))
+                        if (instrumentBand.Value.Stimulus.Tx[nameof(TransmitterID.Tx2)].FrequencyBand_kHz.Contains(currentTx2Frequency_kHz))
                             isTx2WithinRange = true;
                     }
                 }
 
-                if (b.Value.Response.Ports != null && b.Value.Response.Ports.Contains(m_sweeps[0].Measurement.RxPort))
+                if (instrumentBand.Value.Response.Ports != null && instrumentBand.Value.Response.Ports.Contains(m_sweeps[0].Measurement.RxPort))
                 {
-                    if (b.Value.Response.FrequencyRange_kHz != null && b.Value.Response.FrequencyRange_kHz.Contains(rxFrequency_kHz))
+                    if (instrumentBand.Value.Response.FrequencyRange_kHz != null && instrumentBand.Value.Response.FrequencyRange_kHz.Contains(rxFrequency_kHz))
                         isRxWithinRange = true;
                 }
             }
