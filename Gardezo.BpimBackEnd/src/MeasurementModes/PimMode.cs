@@ -819,10 +819,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             // The port checks are repeated against the ports that the generated sweeps actually
             // use.
             txPort = sweeps[0].Measurement.Tx1Port;
-            foreach (PimSweep s in sweeps)
+            foreach (PimSweep sweep in sweeps)
             {
-                Console.WriteLine($"Sweep configured: {s}");
-                if (s.Measurement.Tx1Port != txPort)
+                Console.WriteLine($"Sweep configured: {sweep}");
+                if (sweep.Measurement.Tx1Port != txPort)
                 {
                     result.Configured = false;
                     result.ConfigurationErrorMessage = "Only one transmit port can be used at a time. Please ensure all transmit bands are set to the same port";
@@ -831,9 +831,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             rxPort = sweeps[0].Measurement.RxPort;
-            foreach (PimSweep s in sweeps)
+            foreach (PimSweep sweep in sweeps)
             {
-                if (s.Measurement.RxPort != rxPort)
+                if (sweep.Measurement.RxPort != rxPort)
                 {
                     result.Configured = false;
                     result.ConfigurationErrorMessage = "Only one receive port can be used at a time. Please ensure all receive bands are set to the same port";
@@ -1242,10 +1242,10 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             txPort = m_sweeps[0].Measurement.Tx1Port;
-            foreach (PimSweep s in m_sweeps)
+            foreach (PimSweep sweep in m_sweeps)
             {
-                Console.WriteLine($"Sweep configured: {s}");
-                if (s.Measurement.Tx1Port != txPort)
+                Console.WriteLine($"Sweep configured: {sweep}");
+                if (sweep.Measurement.Tx1Port != txPort)
                 {
                     configurationResult.Configured = false;
                     configurationResult.ConfigurationErrorMessage = "Only one transmit port can be used at a time. Please ensure all transmit bands are set to the same port";
@@ -1255,9 +1255,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             }
 
             rxPort = m_sweeps[0].Measurement.RxPort;
-            foreach (PimSweep s in m_sweeps)
+            foreach (PimSweep sweep in m_sweeps)
             {
-                if (s.Measurement.RxPort != rxPort)
+                if (sweep.Measurement.RxPort != rxPort)
                 {
                     configurationResult.Configured = false;
                     configurationResult.ConfigurationErrorMessage = "Only one receive port can be used at a time. Please ensure all receive bands are set to the same port";
