@@ -1637,9 +1637,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
             {
                 await SetTonesOn(false);
             }
-            catch (Exception ex2)
+            catch (Exception tonesOffException)
             {
-                m_instrument.InstrumentLogger?.LogError("Sweep failed.", ex2);
+                m_instrument.InstrumentLogger?.LogError("Sweep failed.", tonesOffException);
             }
 
             try
@@ -1670,9 +1670,9 @@ namespace Gardezo.BpimBackEnd.MeasurementModes
                 // notified.
                 StopSweeping(true);
             }
-            catch (Exception ex1)
+            catch (Exception reportException)
             {
-                m_instrument.InstrumentLogger?.LogError("Sweep failed.", ex1);
+                m_instrument.InstrumentLogger?.LogError("Sweep failed.", reportException);
             }
         }
     }
