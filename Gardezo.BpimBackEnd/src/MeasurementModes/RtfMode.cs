@@ -61,9 +61,8 @@ internal class RtfMode : Mode
           m_instrument.PowerAndBiasTransmitters();
         await SetTonesOn(tonesOn: false);
       }
-      catch (Exception ex2)
+      catch (Exception ex)
       {
-        Exception ex = ex2;
         m_instrument.InstrumentLogger?.LogError("[RtfMode.Activate]", ex);
       }
       ModeConfigurationResult modeConfigurationResult = await Configure(false);
@@ -116,9 +115,8 @@ internal class RtfMode : Mode
         await SetTonesOn(false);
         await StopSweeping();
       }
-      catch (Exception ex2)
+      catch (Exception ex)
       {
-        Exception ex = ex2;
         m_instrument.InstrumentLogger?.LogError("[RtfMode.Deactivate]", ex);
       }
       MeasurementData data = new MeasurementData(true)
@@ -1298,10 +1296,9 @@ internal class RtfMode : Mode
         await Task.Delay(20);
         rtfMode.m_transceiver.EnableSynths(false);
       }
-      catch (Exception ex1)
+      catch (Exception tonesOffException)
       {
-        ILevelledLogger levelledLogger = rtfMode.m_instrument.InstrumentLogger;
-        levelledLogger?.LogError("Sweep failed.", ex1);
+        rtfMode.m_instrument.InstrumentLogger?.LogError("Sweep failed.", tonesOffException);
       }
       // Marked finished, so listeners end the measurement; the exception is attached to the event
       // as well as shown in a notification.
