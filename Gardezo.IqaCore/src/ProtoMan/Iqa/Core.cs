@@ -86,7 +86,7 @@ internal class Core
                 {
                     // The exception is stored rather than thrown because this runs on the link's
                     // thread. Open rethrows it.
-                    this.m_versionInfo = new Exception("Invalid version info '" + versionInfo + "'.".ToString(), ex);
+                    this.m_versionInfo = new Exception("Invalid version info '" + versionInfo + "'.", ex);
                 }
                 this.m_openResetEvent.Set();
                 break;
