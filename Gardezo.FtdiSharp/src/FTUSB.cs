@@ -189,16 +189,16 @@ namespace Gardezo.FtdiSharp
 			// Retries the open every 100 ms until it succeeds or timeout_ms passes; the first
 			// attempt runs without delay.
 			var deadline = Environment.TickCount + timeout_ms;
-			var first = false;
+			var retrying = false;
 			do
 			{
-				if (first)
+				if (retrying)
 				{
 					Thread.Sleep(100);
 				}
 				else
 				{
-					first = true;
+					retrying = true;
 				}
 
 				// A negative device index means the device is opened by serial number rather than

@@ -205,18 +205,17 @@ namespace Gardezo.FTDISharp
             // Compares against a TickCount deadline; for example, with the default of 1000 ms, up
             // to about ten attempts are made.
             int timeoutTicks = Environment.TickCount + timeout_ms;
-            // Despite its name, this becomes true after the first pass so that only later attempts
-            // sleep first.
-            bool firstAttempt = false;
+            // Becomes true after the first pass so that only later attempts sleep first.
+            bool retrying = false;
             do
             {
-                if (firstAttempt)
+                if (retrying)
                 {
                     Thread.Sleep(100);
                 }
                 else
                 {
-                    firstAttempt = true;
+                    retrying = true;
                 }
                 if (m_device < 0)
                 {
