@@ -451,7 +451,7 @@ namespace Gardezo.FtdiSharp
 			Console.WriteLine($"[FTUSB] Run ({m_device}, {m_serialNumber}) - Thread Started");
 
 			// Registers the event so the driver signals it when characters arrive.
-			m_ftdi.SetEventNotification(1, m_resetEvent);
+			m_ftdi.SetEventNotification(FT.FTDI.FT_EVENTS.FT_EVENT_RXCHAR, m_resetEvent);
 
 			while (!m_stop)
 			{
