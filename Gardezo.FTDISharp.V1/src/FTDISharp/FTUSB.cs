@@ -417,13 +417,13 @@ namespace Gardezo.FTDISharp
         public byte GetBitMode(byte mask = 0)
         {
             FT_STATUS status = FT_STATUS.FT_OK;
-            byte _mask = mask;
-            status = (FT_STATUS)m_ftdi.GetPinStates(ref _mask);
+            byte pinStates = mask;
+            status = (FT_STATUS)m_ftdi.GetPinStates(ref pinStates);
             if (status != FT_STATUS.FT_OK)
             {
                 ThrowFTDIException(status, "FT_GetBitMode", m_serialNumber);
             }
-            return _mask;
+            return pinStates;
         }
 
         public bool IsOpen()
