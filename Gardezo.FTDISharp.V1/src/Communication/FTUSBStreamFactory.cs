@@ -60,39 +60,39 @@ namespace Gardezo.Communication
                             List<string> nonDiscoveredDevices = null;
                             // Removals are gathered first and applied after the loop because the
                             // dictionary cannot be changed while its keys are being enumerated.
-                            foreach (string devicePath in m_discovered.Keys)
+                            foreach (string serialNumber in m_discovered.Keys)
                             {
-                                if (!devices.Contains(devicePath))
+                                if (!devices.Contains(serialNumber))
                                 {
                                     if (nonDiscoveredDevices == null)
                                         nonDiscoveredDevices = new List<string>();
 
-                                    nonDiscoveredDevices.Add(devicePath);
+                                    nonDiscoveredDevices.Add(serialNumber);
                                 }
                             }
 
                             if (nonDiscoveredDevices != null)
                             {
-                                foreach (var devicePath in nonDiscoveredDevices)
+                                foreach (var serialNumber in nonDiscoveredDevices)
                                 {
-                                    var connectionParameters = m_discovered[devicePath];
-                                    m_discovered.Remove(devicePath);
-                                    FireDeviceUndiscovered(devicePath, ConnectionType.Serial, connectionParameters);
+                                    var connectionParameters = m_discovered[serialNumber];
+                                    m_discovered.Remove(serialNumber);
+                                    FireDeviceUndiscovered(serialNumber, ConnectionType.Serial, connectionParameters);
                                 }
                             }
 
                             // update devices that aren't known yet
-                            foreach (var devicePath in devices)
+                            foreach (var serialNumber in devices)
                             {
-                                if (!m_discovered.ContainsKey(devicePath))
+                                if (!m_discovered.ContainsKey(serialNumber))
                                 {
-                                    var connectionParameters = string.Format("Stream={0};SerialNumber={1}", Name, devicePath);
+                                    var connectionParameters = string.Format("Stream={0};SerialNumber={1}", Name, serialNumber);
                                     if (m_baudRate > 0)
                                     {
                                         connectionParameters += string.Format(";BaudRate={0}", m_baudRate);
                                     }
-                                    m_discovered[devicePath] = connectionParameters;
-                                    FireDeviceDiscovered(devicePath, ConnectionType.Serial, connectionParameters);
+                                    m_discovered[serialNumber] = connectionParameters;
+                                    FireDeviceDiscovered(serialNumber, ConnectionType.Serial, connectionParameters);
                                 }
                             }
                         }
