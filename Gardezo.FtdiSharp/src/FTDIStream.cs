@@ -78,26 +78,26 @@ namespace Gardezo.FtdiSharp
                 throw new ArgumentOutOfRangeException();
 
             uint bytesWritten = 0;
-            int tempCount = 0;
+            int totalWritten = 0;
             // Repeats until count bytes have been reported written, adding bytesWritten to the
             // total on each pass.
-            while (tempCount < count)
+            while (totalWritten < count)
             {
                 if (offset != 0)
                 {
-                    var tempData = new byte[count - tempCount];
-                    Array.Copy(buffer, offset, tempData, 0,  count - tempCount);
+                    var tempData = new byte[count - totalWritten];
+                    Array.Copy(buffer, offset, tempData, 0,  count - totalWritten);
                     // A nonzero offset copies the bytes still unwritten, starting at offset, and
                     // sends them.
-                    FTUSB.Write(tempData, (uint)(count - tempCount), ref bytesWritten);
+                    FTUSB.Write(tempData, (uint)(count - totalWritten), ref bytesWritten);
                 }
                 else
                 {
-                    FTUSB.Write(buffer, (uint)(count - tempCount), ref bytesWritten);
+                    FTUSB.Write(buffer, (uint)(count - totalWritten), ref bytesWritten);
                 }
                 if (bytesWritten == 0)
                     throw new IOException("No bytes were written to the device.");
-                tempCount += (int)bytesWritten;
+                totalWritten += (int)bytesWritten;
                 offset += (int)bytesWritten;
             }
         }
