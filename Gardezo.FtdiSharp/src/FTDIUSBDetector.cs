@@ -85,10 +85,10 @@ namespace Gardezo.FtdiSharp
             {
                 lock (m_listenerLock)
                 {
-                    foreach (KeyValuePair<string, Listener> l in m_listeners)
+                    foreach (KeyValuePair<string, Listener> entry in m_listeners)
                     {
-                        string name = l.Key;
-                        Listener listener = l.Value;
+                        string name = entry.Key;
+                        Listener listener = entry.Value;
 
                         if (!listener.Active)
                             continue;
