@@ -166,14 +166,14 @@ namespace Gardezo.Lapack
 			// The routine does in-place calculations.
 			int ldb_bv = ncol_bv;
 
-			string str;
+			string message;
 
 			// Am must hold exactly n*n elements. This checks the total count only, so a 2-by-8
 			// array would pass for n = 4.
 			if (Am.Length != ncol_bv * ncol_bv)
 			{
-				str = "dgesv_: Coefficient matrix and constant vector have incompatible dimensions.";
-				throw new CLAPACKException(str);
+				message = "dgesv_: Coefficient matrix and constant vector have incompatible dimensions.";
+				throw new CLAPACKException(message);
 			}
 
 			// SGESV computes the solution to a real system of n linear equations A*X = B, where A is an n-by-n matrix and B is an nrhs constants vector.
@@ -224,13 +224,13 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "dgesv_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "dgesv_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
-					str = "dgesv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero. The factorization has been completed, but the factor U is exactly singular, so the solution could not be computed.";
+					message = "dgesv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero. The factorization has been completed, but the factor U is exactly singular, so the solution could not be computed.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			// On success the copied right-hand side holds the solution x.
@@ -261,15 +261,15 @@ namespace Gardezo.Lapack
 			// Set up array of integer pivot indices.
 			int[] ipiv = new int[ncol_bv];
 
-			string str;
+			string message;
 
 			ComplexMatrix x;
 
 			// Make sure Am is square.
 			if (Am.NumRows != Am.NumCols || Am.NumCols != bv.NumRows)
 			{
-				str = "zgesv_: Coefficient matrix and constant vector have incompatible dimensions.";
-				throw new CLAPACKException(str);
+				message = "zgesv_: Coefficient matrix and constant vector have incompatible dimensions.";
+				throw new CLAPACKException(message);
 			}
 
 			// SGESV computes the solution to a real system of n linear equations A*X = B, where A is an n-by-n matrix and B is an nrhs constants vector.
@@ -317,13 +317,13 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "zgesv_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "zgesv_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
-					str = "zgesv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero. The factorization has been completed, but the factor U is exactly singular, so the solution could not be computed.";
+					message = "zgesv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero. The factorization has been completed, but the factor U is exactly singular, so the solution could not be computed.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			// The solution is returned as an n-by-1 column matrix, matching the shape of the
@@ -388,7 +388,7 @@ namespace Gardezo.Lapack
 			// The routine does in-place calculations.
 			int ldb_bv = ncol_bv;
 
-			string str;
+			string message;
 
 			int info;
 
@@ -449,37 +449,37 @@ namespace Gardezo.Lapack
 			// Check inputs.
 			if (N<0)
 			{
-				str = "dgbsv_: Matrix order must be greater than or equal to zero.";
-				throw new CLAPACKException(str);
+				message = "dgbsv_: Matrix order must be greater than or equal to zero.";
+				throw new CLAPACKException(message);
 			}
 			if (KL < 0)
 			{
-				str = "dgbsv_: Number of subdiagonals must be greater than or equal to zero.";
-				throw new CLAPACKException(str);
+				message = "dgbsv_: Number of subdiagonals must be greater than or equal to zero.";
+				throw new CLAPACKException(message);
 			}
 			if (KU < 0)
 			{
-				str = "dgbsv_: Number of superdiagonals must be greater than or equal to zero.";
-				throw new CLAPACKException(str);
+				message = "dgbsv_: Number of superdiagonals must be greater than or equal to zero.";
+				throw new CLAPACKException(message);
 			}
 			// N is checked against bv, but the local n above is taken from bv.Length. The two
 			// agree only once this check passes.
 			if (bv.Length != N)
 			{
-				str = "dgbsv_: The stated number of linear equations N is not equal to length of RHS vector bv.";
-				throw new CLAPACKException(str);
+				message = "dgbsv_: The stated number of linear equations N is not equal to length of RHS vector bv.";
+				throw new CLAPACKException(message);
 			}
 			// Am must already be in LAPACK band layout, with rows KL+1 to 2*KL+KU+1 filled. It is
 			// not a dense N-by-N matrix.
 			if (Am.GetLength(0) != 2*KL + KU + 1)
 			{
-				str = "dgbsv_: Coefficient matrix has wrong number of rows.";
-				throw new CLAPACKException(str);
+				message = "dgbsv_: Coefficient matrix has wrong number of rows.";
+				throw new CLAPACKException(message);
 			}
 			if (Am.GetLength(1) != N)
 			{
-				str = "dgbsv_: Coefficient matrix has wrong number of columns.";
-				throw new CLAPACKException(str);
+				message = "dgbsv_: Coefficient matrix has wrong number of columns.";
+				throw new CLAPACKException(message);
 			}
 
 			// Set up doubles arrays to pass to DGBSV.
@@ -496,13 +496,13 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "dgbsv_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "dgbsv_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
-					str = "dgbsv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero. The factorization has been completed, but the factor U is exactly singular, and the solution has not been computed.";
+					message = "dgbsv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero. The factorization has been completed, but the factor U is exactly singular, and the solution has not been computed.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			return bvect;
@@ -531,25 +531,25 @@ namespace Gardezo.Lapack
 			nrhs = 1;
 			int info;
 
-			string str;
+			string message;
 
 			int ldb = N;
 
 			// Both off-diagonals must have N-1 entries. For N = 4, each needs 3.
 			if (subDiag.Length != N-1)
 			{
-				str = "dgtsv_: Subdiagonal vector is the wrong length.";
-				throw new CLAPACKException(str);
+				message = "dgtsv_: Subdiagonal vector is the wrong length.";
+				throw new CLAPACKException(message);
 			}
 			if (superDiag.Length != N-1)
 			{
-				str = "dgtsv_: Superdiagonal vector is the wrong length.";
-				throw new CLAPACKException(str);
+				message = "dgtsv_: Superdiagonal vector is the wrong length.";
+				throw new CLAPACKException(message);
 			}
 			if (bv.Length != N)
 			{
-				str = "dgtsv_: Length of main diagonal vector is not equal to length of RHS vector bv.";
-				throw new CLAPACKException(str);
+				message = "dgtsv_: Length of main diagonal vector is not equal to length of RHS vector bv.";
+				throw new CLAPACKException(message);
 			}
 
 			ldb_bv = N;
@@ -591,15 +591,15 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "dgtsv_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "dgtsv_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
 					// For dgtsv a positive info means the solve stopped at the first zero pivot.
 					// The wording differs from dgesv for this reason.
-					str = "dgtsv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero, and the solution has not been computed. The factorization has not been completed unless i = N.";
+					message = "dgtsv_: U(" + info.ToString() + "," + info.ToString() + ") is exactly zero, and the solution has not been computed. The factorization has not been completed unless i = N.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			return b;
@@ -628,7 +628,7 @@ namespace Gardezo.Lapack
 			double[] s, rwork;
 			int M, N, nrhs, lda, ldb, resultRank, lwork;
 			int info;
-			string str;
+			string message;
 
 			//Variables for rwork and iwork.
 			int blocksize, nlvl;
@@ -713,13 +713,13 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "zgelsd_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "zgelsd_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
-					str = "zgelsd_: The algorithm for computing the SVD failed to converge.  " + info.ToString() + " off-diagonal elements of an intermediate bidiagonal form did not converge to zero.";
+					message = "zgelsd_: The algorithm for computing the SVD failed to converge.  " + info.ToString() + " off-diagonal elements of an intermediate bidiagonal form did not converge to zero.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			// The whole ldb-by-nrhs buffer is rebuilt as a matrix. Only its first N rows are the
@@ -762,7 +762,7 @@ namespace Gardezo.Lapack
 			Sv = new double[minMN];
 			Avect = MatrixToVector(Am, CBLAS_ORDER.CblasColMajor);
 			int[] iwork;
-			string str;
+			string message;
 
 			// ucol and vtcol are the column counts of the U and VT buffers, and ldu and ldvt are
 			// their leading dimensions. An unused output gets a leading dimension of 1 and zero
@@ -816,8 +816,8 @@ namespace Gardezo.Lapack
 					lrwork = 7 * minMN;
 					break;
 				default:
-					str = "zgesdd_: Invalid job parameter.";
-					throw new CLAPACKException(str);
+					message = "zgesdd_: Invalid job parameter.";
+					throw new CLAPACKException(message);
 			}
 
 			Uvect = new ComplexNumber[ldu * ucol];
@@ -835,13 +835,13 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "zgesdd_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "zgesdd_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
-					str = "zgesdd_: The updating process of DBDSDC did not converge.";
+					message = "zgesdd_: The updating process of DBDSDC did not converge.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			// An empty factor becomes a matrix with zero columns, not null.
@@ -917,7 +917,7 @@ namespace Gardezo.Lapack
 			ComplexNumber[] a, vl, vr;
 			ComplexNumber[] work;
 			double[] rwork;
-			string str;
+			string message;
 
 			int lwork;
 			int info;
@@ -925,8 +925,8 @@ namespace Gardezo.Lapack
 			// zgeev needs a square matrix. This check runs before any native call.
 			if (Am.NumRows != Am.NumCols)
 			{
-				str = "Eigensystem:  Input matrix must be square.";
-				throw new CLAPACKException(str);
+				message = "Eigensystem:  Input matrix must be square.";
+				throw new CLAPACKException(message);
 			}
 
 			n = Am.NumRows;
@@ -981,16 +981,16 @@ namespace Gardezo.Lapack
 			{
 				if (info < 0)
 				{
-					str = "zgeev_: Argument #" + (-info).ToString() + " had an illegal value.";
+					message = "zgeev_: Argument #" + (-info).ToString() + " had an illegal value.";
 				}
 				else
 				{
 					// When info > 0, only eigenvalues info+1 to n have converged, and Eigv holds
 					// them at those 1-based positions.
-					str = "zgeev_: The QR algorithm failed to compute all the eigenvalues, and no eigenvectors have been computed; ";
-					str = str + "elements and " + (info + 1).ToString() + ":" + n.ToString() + " of W contain eigenvalues which have converged.";
+					message = "zgeev_: The QR algorithm failed to compute all the eigenvalues, and no eigenvectors have been computed; ";
+					message = message + "elements and " + (info + 1).ToString() + ":" + n.ToString() + " of W contain eigenvalues which have converged.";
 				}
-				throw new CLAPACKException(str);
+				throw new CLAPACKException(message);
 			}
 
 			if (jobvl == 'V')
