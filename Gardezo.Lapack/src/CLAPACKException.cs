@@ -15,12 +15,12 @@ namespace Gardezo.Lapack
 			: base()
 		{
 		}
-		public CLAPACKException(string str)
-			: base(str)
+		public CLAPACKException(string message)
+			: base(message)
 		{
 		}
-		public CLAPACKException(string str, Exception inner)
-			: base(str, inner)
+		public CLAPACKException(string message, Exception inner)
+			: base(message, inner)
 		{
 		}
 	}
