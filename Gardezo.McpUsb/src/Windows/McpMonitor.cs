@@ -113,9 +113,9 @@ namespace Gardezo.McpUsb.Windows
         /// Accepts only DeviceIDs of the form USB\VID_xxxx&amp;PID_xxxx\serial, e.g.
         /// "USB\VID_04D8&amp;PID_00DD\0001234" gives VID 0x4D8, PID 0xDD, serial "0001234".
         /// </summary>
-        private static bool TryParse(ManagementBaseObject? m, out McpDevice device)
+        private static bool TryParse(ManagementBaseObject? managementObject, out McpDevice device)
         {
-            if (m == null)
+            if (managementObject == null)
             {
                 device = null;
                 return false;
@@ -124,7 +124,7 @@ namespace Gardezo.McpUsb.Windows
             // The serial must be word characters only; IDs with '&' or other symbols in that part,
             // as for devices without a serial, are skipped.
             var reg = new Regex("^USB\\\\VID_([0-9A-Fa-f]{4})&PID_([0-9A-Fa-f]{4})\\\\(\\w+)$");
-            var match = reg.Match(((string)m.GetPropertyValue("DeviceID")));
+            var match = reg.Match(((string)managementObject.GetPropertyValue("DeviceID")));
             if (match.Success)
             {
                 device = new McpDevice(Convert.ToInt32(match.Groups[1].Value, 16),
