@@ -42,16 +42,16 @@ namespace Gardezo.Platform
 			}
 			// Example: "trace.s1p" already present becomes "trace(2).s1p", then "trace(3).s1p" and
 			// so on.
-			string f = System.IO.Path.GetFileNameWithoutExtension(fileName);
-			string f2 = System.IO.Path.GetExtension(fileName);
+			string baseName = System.IO.Path.GetFileNameWithoutExtension(fileName);
+			string extension = System.IO.Path.GetExtension(fileName);
 			// Each candidate costs a file-system check, and a name free now may be taken before
 			// the caller uses it.
 			for (int n = 2; n <= 2147483647; n++)
 			{
-				string f3 = $"{f}({n}){f2}";
-				if (!System.IO.File.Exists(System.IO.Path.Combine(directory, f3)))
+				string candidate = $"{baseName}({n}){extension}";
+				if (!System.IO.File.Exists(System.IO.Path.Combine(directory, candidate)))
 				{
-					return f3;
+					return candidate;
 				}
 			}
 			throw new System.FormatException($"Cannot find a unique file name for '{fileName}' in '{directory}'. All alternative names have been taken.");
