@@ -21,7 +21,7 @@ namespace Gardezo.Platform
         /// Used only by the date reader; it swaps the first two colons of the capture date for
         /// dashes so DateTime.Parse can read it.
         /// </summary>
-        private static Regex r = new Regex(":");
+        private static Regex colonRegex = new Regex(":");
 
         /// <summary>
         /// Returns false when the file has no orientation tag or the rotation or save fails, and
@@ -29,56 +29,56 @@ namespace Gardezo.Platform
         /// </summary>
         public static bool FixOrientation(string imageFilename)
         {
-            using (var i = Image.FromStream(new MemoryStream(File.ReadAllBytes(imageFilename))))
+            using (var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(imageFilename))))
             {
                 try
                 {
                     // 0x0112 is the EXIF Orientation tag; GetPropertyItem throws when the tag is
                     // absent, which lands in the catch.
-                    PropertyItem p = i.GetPropertyItem(0x0112);
-                    if (p != null)
+                    PropertyItem propertyItem = image.GetPropertyItem(0x0112);
+                    if (propertyItem != null)
                     {
                         // Only the first byte is read, which holds the whole value for
                         // orientations 1 to 8.
-                        int orientation = (int)p.Value[0];
-                        RotateFlipType r = 0;
+                        int orientation = (int)propertyItem.Value[0];
+                        RotateFlipType rotateFlip = 0;
                         switch (orientation)
                         {
                             case 1:
-                                r = RotateFlipType.RotateNoneFlipNone;
+                                rotateFlip = RotateFlipType.RotateNoneFlipNone;
                                 break;
                             case 2:
-                                r = RotateFlipType.RotateNoneFlipX;
+                                rotateFlip = RotateFlipType.RotateNoneFlipX;
                                 break;
                             case 3:
-                                r = RotateFlipType.Rotate180FlipNone;
+                                rotateFlip = RotateFlipType.Rotate180FlipNone;
                                 break;
                             case 4:
-                                r = RotateFlipType.Rotate180FlipX;
+                                rotateFlip = RotateFlipType.Rotate180FlipX;
                                 break;
                             case 5:
-                                r = RotateFlipType.Rotate90FlipX;
+                                rotateFlip = RotateFlipType.Rotate90FlipX;
                                 break;
                             case 6:
-                                r = RotateFlipType.Rotate90FlipNone;
+                                rotateFlip = RotateFlipType.Rotate90FlipNone;
                                 break;
                             case 7:
-                                r = RotateFlipType.Rotate270FlipX;
+                                rotateFlip = RotateFlipType.Rotate270FlipX;
                                 break;
                             case 8:
-                                r = RotateFlipType.Rotate270FlipNone;
+                                rotateFlip = RotateFlipType.Rotate270FlipNone;
                                 break;
                             default:
-                                r = RotateFlipType.RotateNoneFlipNone;
+                                rotateFlip = RotateFlipType.RotateNoneFlipNone;
                                 break;
                         }
 
                         // Orientation 1 and unknown values still rotate by nothing and re-save the
                         // file.
-                        i.RotateFlip(r);
+                        image.RotateFlip(rotateFlip);
                         // The image was read from a copy in memory, so the file is not held open
                         // and can be saved over.
-                        i.Save(imageFilename);
+                        image.Save(imageFilename);
                     }
                 }
                 catch
@@ -106,7 +106,7 @@ namespace Gardezo.Platform
                     var propItem = myImage.GetPropertyItem(36867);
                     // With a count of 2, "2020:05:01 10:20:30" becomes "2020-05-01 10:20:30" and
                     // the time colons stay.
-                    var dateTaken = r.Replace(Encoding.UTF8.GetString(propItem.Value!), "-", 2);
+                    var dateTaken = colonRegex.Replace(Encoding.UTF8.GetString(propItem.Value!), "-", 2);
                     // The tag carries no time zone, so the value is marked as local time.
                     return DateTime.SpecifyKind(DateTime.Parse(dateTaken), DateTimeKind.Local);
                 }
@@ -118,10 +118,10 @@ namespace Gardezo.Platform
 
         public static void GetDimensions(string imageFilename, out int width, out int height)
         {
-            using (Image i = Image.FromFile(imageFilename))
+            using (Image image = Image.FromFile(imageFilename))
             {
-                width = i.Width;
-                height = i.Height;
+                width = image.Width;
+                height = image.Height;
             }
         }
 
