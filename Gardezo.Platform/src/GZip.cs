@@ -15,11 +15,11 @@ public class GZip
     {
         FileStream sourceFile = new FileStream(srcFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
         GZipStream destFile = new GZipStream(new FileStream(destFilename, FileMode.Create, FileAccess.Write, FileShare.None), CompressionMode.Compress);
-        byte[] b = new byte[32768];
+        byte[] buffer = new byte[32768];
         int prior = 0;
         while (true)
         {
-            int bytesRead = sourceFile.Read(b, 0, b.Length);
+            int bytesRead = sourceFile.Read(buffer, 0, buffer.Length);
             if (bytesRead <= 0)
             {
                 // 100 is always raised at the end, including for an empty source, where the loop
@@ -28,7 +28,7 @@ public class GZip
                 break;
             }
 
-            destFile.Write(b, 0, bytesRead);
+            destFile.Write(buffer, 0, bytesRead);
 
             // Raised only when the whole-number percentage changes. For example, 32 KB of a 1 MB
             // file gives 3. Exceptions leave both streams open.
