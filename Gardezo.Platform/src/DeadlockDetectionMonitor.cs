@@ -120,18 +120,18 @@ internal class DeadlockDetectionMonitor
     {
         FileStream fs = new FileStream(fileName + DateTime.Now.Ticks + ".txt", FileMode.Create,
             FileAccess.Write, FileShare.Read, 4096, false);
-        StreamWriter m_sw = new StreamWriter(fs);
+        StreamWriter writer = new StreamWriter(fs);
         string strIntendSpace = "";
         for (int i = 0; i < st.FrameCount; ++i)
         {
             StackFrame sf = st.GetFrame(i);
-            m_sw.WriteLine();
-            m_sw.WriteLine(strIntendSpace + " Method: {0}", sf.GetMethod());
-            m_sw.WriteLine(strIntendSpace + " File: {0}", sf.GetFileName());
-            m_sw.WriteLine(strIntendSpace + " Line Number: {0}", sf.GetFileLineNumber());
+            writer.WriteLine();
+            writer.WriteLine(strIntendSpace + " Method: {0}", sf.GetMethod());
+            writer.WriteLine(strIntendSpace + " File: {0}", sf.GetFileName());
+            writer.WriteLine(strIntendSpace + " Line Number: {0}", sf.GetFileLineNumber());
             strIntendSpace += "  ";
         }
-        m_sw.Close();
+        writer.Close();
         fs.Close();
     }
 
