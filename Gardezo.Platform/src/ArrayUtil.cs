@@ -78,9 +78,7 @@ namespace Gardezo.Platform
         /// <returns>A new array with each element converted to an object.</returns>
         public static object[] ToObjectArray(ICollection<T> source)
         {
-            object[] result = ToObjectArray(Create(source));
-
-            return result;
+            return ToObjectArray(Create(source));
         }
     }
 }
