@@ -73,10 +73,10 @@ namespace Gardezo.Platform.Xml
 			ArgumentNullException.ThrowIfNull(element);
 			ArgumentNullException.ThrowIfNull(attributeName);
 
-			XAttribute? a = element.Attribute(attributeName);
-			if (a is not null)
+			XAttribute? attribute = element.Attribute(attributeName);
+			if (attribute is not null)
 			{
-				return TryConvert(a, out t);
+				return TryConvert(attribute, out t);
 			}
 			else
 			{
