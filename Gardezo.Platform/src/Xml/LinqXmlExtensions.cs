@@ -144,8 +144,7 @@ namespace Gardezo.Platform.Xml
 				return;
 			}
 
-			string stringValue = FormatValue(value);
-			element.Add(new XAttribute(property, stringValue));
+			element.Add(new XAttribute(property, FormatValue(value)));
 		}
 
 		public static void Insert(this XElement element, int index, XAttribute attribute)
