@@ -39,20 +39,20 @@ namespace Gardezo.Platform.Resources
             m_files = new List<string>();
 
             // Load file list
-            foreach (var k in m_assembly.GetManifestResourceNames())
+            foreach (var resourceName in m_assembly.GetManifestResourceNames())
             {
                 // Verify resource root (security)
-                if (k.StartsWith(m_root))
+                if (resourceName.StartsWith(m_root))
                 {
                     // Convert resource name back to filename
-                    int i = k.LastIndexOf('.');
+                    int i = resourceName.LastIndexOf('.');
                     // The last dot is taken as the extension dot. A name with no dot past the root
                     // and its separator is skipped.
                     if (i > m_root.Length)
                     {
                         // "Root.a.b.txt" becomes "a/b.txt" (using the platform separator). Dots
                         // inside directory names cannot be recovered.
-                        var f = k.Substring(m_root.Length + 1, i - (m_root.Length + 1)).Replace('.', Path.DirectorySeparatorChar) + k.Substring(i);
+                        var f = resourceName.Substring(m_root.Length + 1, i - (m_root.Length + 1)).Replace('.', Path.DirectorySeparatorChar) + resourceName.Substring(i);
                         m_files.Add(f);
                     }
                 }
