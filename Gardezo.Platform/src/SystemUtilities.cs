@@ -46,7 +46,7 @@ namespace Gardezo.Platform
 			string extension = System.IO.Path.GetExtension(fileName);
 			// Each candidate costs a file-system check, and a name free now may be taken before
 			// the caller uses it.
-			for (int n = 2; n <= 2147483647; n++)
+			for (int n = 2; n <= int.MaxValue; n++)
 			{
 				string candidate = $"{baseName}({n}){extension}";
 				if (!System.IO.File.Exists(System.IO.Path.Combine(directory, candidate)))
