@@ -35,8 +35,8 @@ namespace Gardezo.SpectralAnalysis.Processing.Functions
                                                 traceA.CompleteSweep && traceB.CompleteSweep,
                                                 traceA.P1_dBm, traceA.P2_dBm, traceA.IFBandwidth_kHz, traceA.HPBandwidth_kHz);
                // Extra points on the longer trace are dropped.
-               int i = Math.Min(traceA.Points.Count, traceB.Points.Count);
-               for (int j = 0; j < i; j++)
+               int pointCount = Math.Min(traceA.Points.Count, traceB.Points.Count);
+               for (int j = 0; j < pointCount; j++)
                {
                   double key = traceA.Points.Keys[j];
                   ComplexNumber value1 = Compute(traceA.Points.Values[j], traceB.Points.Values[j]);
