@@ -9,7 +9,7 @@ using System.Text;
 
 namespace Mirotix.Platform {
     public class ImageUtilities {
-        private static Regex r = new Regex(":");
+        private static Regex colonRegex = new Regex(":");
 
         /// <summary>
         /// Rotates and flips the pixels by the EXIF orientation value, then writes the result back
@@ -53,7 +53,7 @@ namespace Mirotix.Platform {
                         PropertyItem propItem = myImage.GetPropertyItem(36867);
                         // EXIF writes 'YYYY:MM:DD hh:mm:ss'. Replacing only the first two colons
                         // gives 'YYYY-MM-DD hh:mm:ss', which DateTime.Parse accepts.
-                        string dateTaken = r.Replace(Encoding.UTF8.GetString(propItem.Value), "-", 2);
+                        string dateTaken = colonRegex.Replace(Encoding.UTF8.GetString(propItem.Value), "-", 2);
                         return DateTime.SpecifyKind(DateTime.Parse(dateTaken), DateTimeKind.Local);
                     } catch {
                         return File.GetCreationTime(path);
