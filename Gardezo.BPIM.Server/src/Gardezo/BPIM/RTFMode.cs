@@ -1065,16 +1065,14 @@ namespace Gardezo.BPIM
             // m_sweepIndex even for stopped sweeps.
             CopySweeperLog(false);
 
-            DTPSweepEventArgs dtpSweepEventArgs = e;
-            
-            if (dtpSweepEventArgs == null)
+            if (e == null)
             {
                 return;
             }
 
-            if (dtpSweepEventArgs.Exception != null)
+            if (e.Exception != null)
             {
-                SweepFailed(dtpSweepEventArgs.Exception);
+                SweepFailed(e.Exception);
                 return;
             }
             
@@ -1082,7 +1080,7 @@ namespace Gardezo.BPIM
 
 
 
-            Instrument.LogToInstrument("[OnDTPResult] Sweep finished - {0}", dtpSweepEventArgs.SweepNumber);
+            Instrument.LogToInstrument("[OnDTPResult] Sweep finished - {0}", e.SweepNumber);
             try
             {
                 MeasurementData outData = new MeasurementData(false);
@@ -1103,7 +1101,7 @@ namespace Gardezo.BPIM
                     // sweep that produced this result. Any other number belongs to an earlier
                     // sweep that was stopped and is dropped. Tx and synths were already switched
                     // off above, before this return.
-                    if (dtpSweepEventArgs.SweepNumber != Instrument.BPIM.Transceiver.Sweeper.SweepNumber - 1)
+                    if (e.SweepNumber != Instrument.BPIM.Transceiver.Sweeper.SweepNumber - 1)
                     {
                         //Can ignore an old sweep that was stopped
                         return;
@@ -1116,41 +1114,41 @@ namespace Gardezo.BPIM
 
                     bool isEnhanced = true;
                     // Update peak data
-                    m_pimResults[RtfResultsType.Standard] = dtpSweepEventArgs.Results[EstimatorResultsType.Periodogram];
+                    m_pimResults[RtfResultsType.Standard] = e.Results[EstimatorResultsType.Periodogram];
                     m_pimResults[RtfResultsType.Enhanced] = null;
                     m_pimResults[RtfResultsType.Prony] = null;
 
                     // Hack alert:
                     // If the two processing results differ by more than 10dB, then something went wrong with the processing
                     // ignore the enhanced track for this data. "ModifiedCovariance" should really be "Enhanced", but for backwards compatibility, it can't be changed
-                    if (dtpSweepEventArgs.Results.ContainsKey(EstimatorResultsType.ModifiedCovariance))
+                    if (e.Results.ContainsKey(EstimatorResultsType.ModifiedCovariance))
                     {
-                        double rlOffset = Math.Abs(dtpSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - dtpSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
+                        double rlOffset = Math.Abs(e.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag);
                         // The limit is inclusive here (<= 10 dB), while OnRangerRLResult uses a
                         // strict < 10. A 10 dB difference keeps the enhanced PIM track but drops
                         // the enhanced RL track.
                         if (rlOffset <= 10)
                         {
-                            m_pimResults[RtfResultsType.Enhanced] = dtpSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance];
+                            m_pimResults[RtfResultsType.Enhanced] = e.Results[EstimatorResultsType.ModifiedCovariance];
                         }
                         else
                         {
                             Instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, "Enhanced trace unavailable", string.Format("{0} enhanced data is unavailable for this measurement", p.Name) , string.Format("Enhanced result and standard result differ by {0}dB", rlOffset)));
-                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {0}. Standard - ", rlOffset) + string.Format("{0}, Modified Covariance - ", dtpSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", dtpSweepEventArgs.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag));
+                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of ModifiedCovarience Error {0}. Standard - ", rlOffset) + string.Format("{0}, Modified Covariance - ", e.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", e.Results[EstimatorResultsType.ModifiedCovariance].MagnitudeOfFault_logMag));
                         }
                     }
 
-                    if (Instrument.CustomFeatures.GalvorioPimFinder && dtpSweepEventArgs.Results.ContainsKey(EstimatorResultsType.Prony))
+                    if (Instrument.CustomFeatures.GalvorioPimFinder && e.Results.ContainsKey(EstimatorResultsType.Prony))
                     {
-                        double rlOffset = Math.Abs(dtpSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - dtpSweepEventArgs.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
+                        double rlOffset = Math.Abs(e.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag - e.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag);
                         if (rlOffset <= 10)
                         {
-                            m_pimResults[RtfResultsType.Prony] = dtpSweepEventArgs.Results[EstimatorResultsType.Prony];
+                            m_pimResults[RtfResultsType.Prony] = e.Results[EstimatorResultsType.Prony];
                         }
                         else
                         {
                             Instrument.NotificationManager.AddNotification(new Notification(NotificationType.Message, "Enhanced trace unavailable", string.Format("{0} enhanced data is unavailable for this measurement", p.Name), string.Format("Enhanced mode 2 result and standard result differ by {0}dB", rlOffset)));
-                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of Prony Error {0}.Standard - ", rlOffset) + string.Format("{0}, Prony - ", dtpSweepEventArgs.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", dtpSweepEventArgs.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag));
+                            Instrument.LogToInstrument(string.Format("[RTF Mode - OnDTPResult] Magnitude of Prony Error {0}.Standard - ", rlOffset) + string.Format("{0}, Prony - ", e.Results[EstimatorResultsType.Periodogram].MagnitudeOfFault_logMag) + string.Format("{0}", e.Results[EstimatorResultsType.Prony].MagnitudeOfFault_logMag));
                         }
                     }
 
