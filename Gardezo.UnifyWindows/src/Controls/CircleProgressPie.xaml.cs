@@ -108,13 +108,6 @@ namespace Gardezo.UnifyWindows.Controls
 
         private void OnProgressChanged(DependencyPropertyChangedEventArgs e)
         {
-            // A null Progress leaves the arc and the spin unchanged, even if IsIndeterminate has
-            // just changed.
-            if (!Progress.HasValue)
-            {
-                return;
-            }
-
             if (IsIndeterminate)
             {
                 IndeterminateImageRotationStoryboard.Begin();
@@ -123,6 +116,13 @@ namespace Gardezo.UnifyWindows.Controls
             {
                 // Stopping resets the rotation to its start angle.
                 IndeterminateImageRotationStoryboard.Stop(); // Stops at 0 degrees, basically
+            }
+
+            // A null Progress leaves the arc unchanged; the spin above still follows
+            // IsIndeterminate.
+            if (!Progress.HasValue)
+            {
+                return;
             }
 
             // Progress is a percentage of a full turn, so 25 gives π/2 and 50 gives π; the value
