@@ -93,9 +93,18 @@ namespace Gardezo.FtdiSharp
                         if (!listener.Active)
                             continue;
 
-                        // Reads the listener's Devices count, so the comparison below sees the
-                        // same value it just read.
-                        uint numdevs = listener.Devices;
+                        // Asks the driver how many devices with the listener's vendor and product
+                        // id are attached; a driver error skips the listener until the next poll.
+                        uint numdevs;
+                        try
+                        {
+                            numdevs = (uint)FTDIUtil.GetDeviceList((int)(listener.Vid << 16 | listener.Pid)).Count;
+                        }
+                        catch (FTDIException ex)
+                        {
+                            Console.WriteLine("[FTDIUSBDetector.cs] Run(): device count exception: {0}", ex);
+                            continue;
+                        }
 
                         // call back
                         if (numdevs != 0)
