@@ -96,4 +96,17 @@ public sealed class LogManagerV1Tests : IDisposable
         Assert.Empty(Directory.GetFiles(archive, "*.db"));
         Assert.True(new FileInfo(file).Length < 1024 * 1024);
     }
+
+    [Fact]
+    public void RolloverWhileTheQueueIsFullKeepsAppendsFlowing()
+    {
+        var manager = new LogManager(Path.Combine(_dir, "app.db")) { ItemsPerTransaction = 4999, MaxDatabaseSize_megabytes = 1 };
+        ILog log = manager.GetLog("Trace", "Data", DataType.TEXT);
+        string chunk = new('x', 300);
+        // The Session row and 4998 rows fill the 4999-slot queue and start one batch; the database
+        // then passes 1 MB and rolls over while the queue is still full.
+        Task appends = Task.Run(() => { for (int i = 0; i < 5000; i++) log.Append(chunk); });
+        Assert.True(appends.Wait(TimeSpan.FromSeconds(10)), "appends stalled");
+        manager.Dispose();
+    }
 }
