@@ -420,8 +420,8 @@ public class LogManager
             throw;
         }
 
-        // Every new database starts with one session row; Modified is written as 0 and the
-        // remaining fields default to TEXT.
+        // Every new database starts with one session row, unless the queue is full; Modified is
+        // written as 0 and the remaining fields default to TEXT.
         ILog sessionLog = GetLog("Session", s_sessionFields, new[] {DataType.INTEGER, DataType.TEXT});
         var sessionInfo = new SessionInfo();
 
@@ -589,9 +589,13 @@ public class LogManager
             lock (m_itemLock)
             {
                 // Waits while the buffer is full; gives up quietly if logging is disabled
-                // meanwhile.
+                // meanwhile, and at once if this thread holds the database lock (the session row
+                // of a new connection): only the writer thread frees slots, and it needs that lock.
                 while (Count == m_items.Length - 1)
                 {
+                    if (Monitor.IsEntered(m_databaseLock))
+                        return;
+
                     Monitor.Wait(m_itemLock);
 
                     if (!Enabled)

@@ -115,4 +115,17 @@ public sealed class LogManagerTests : IDisposable
         string active = Directory.GetFiles(_dir, "app-*.db").Single();
         Assert.True(new FileInfo(active).Length < 1024 * 1024);
     }
+
+    [Fact]
+    public void RolloverWhileTheQueueIsFullKeepsAppendsFlowing()
+    {
+        var manager = new LogManager(Path.Combine(_dir, "app.db")) { ItemsPerTransaction = 4999, MaxDatabaseSize_megabytes = 1 };
+        ILog log = manager.GetLog("Trace", "Data", DataType.TEXT);
+        string chunk = new('x', 300);
+        // The Session row and 4998 rows fill the 4999-slot queue and start one batch; the database
+        // then passes 1 MB and rolls over while the queue is still full.
+        Task appends = Task.Run(() => { for (int i = 0; i < 5000; i++) log.Append(chunk); });
+        Assert.True(appends.Wait(TimeSpan.FromSeconds(10)), "appends stalled");
+        manager.Dispose();
+    }
 }
