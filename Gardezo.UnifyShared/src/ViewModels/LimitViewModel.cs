@@ -244,6 +244,38 @@ namespace Gardezo.UnifyShared.ViewModels
 		/// </summary>
 		private void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
 		{
+			// The throttled values are held at once (their event still waits for the throttle), so
+			// a setter below that writes the model back within the 0.5 s keeps the new value.
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "Y1")
+			{
+				m_y = double.IsNaN(Model.Y1) ? LimitViewModel.DEFAULT_Y_VALUE : Model.Y1;
+			}
+
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "Tolerance")
+			{
+				m_tolerance = double.IsNaN(Model.Tolerance) ? LimitViewModel.DEFAULT_TOLERANCE_VALUE : Model.Tolerance;
+			}
+
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "AudioMinToneYOffset")
+			{
+				m_audioMinToneYOffset = double.IsNaN(Model.AudioMinToneYOffset) ? LimitViewModel.DEFAULT_AUDIO_MIN_TONE_Y_OFFSET : Model.AudioMinToneYOffset;
+			}
+
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "AudioMaxToneYOffset")
+			{
+				m_audioMaxToneYOffset = double.IsNaN(Model.AudioMaxToneYOffset) ? LimitViewModel.DEFAULT_AUDIO_MAX_TONE_Y_OFFSET : Model.AudioMaxToneYOffset;
+			}
+
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "AudioSquelchYPosition")
+			{
+				m_audioSquelchYPosition = double.IsNaN(Model.AudioSquelchYPosition) ? LimitViewModel.DEFAULT_AUDIO_SQUELCH_Y_POSITION : Model.AudioSquelchYPosition;
+			}
+
+			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "Ripple")
+			{
+				m_ripple = double.IsNaN(Model.Ripple) ? LimitViewModel.DEFAULT_RIPPLE_VALUE : Model.Ripple;
+			}
+
 			if (string.IsNullOrEmpty(e?.PropertyName) || e.PropertyName == "Type")
 			{
 				Type = Model.Type;
