@@ -197,6 +197,18 @@ public class CollectionTests
         list.AddRange(Enumerable.Range(0, 3).Select(_ => new object()));
         Assert.Equal(reported!.Cast<object>(), list);
     }
+
+    [Fact]
+    public void AssigningThroughTheIndexerRaisesReplace()
+    {
+        var list = new Gardezo.Platform.Collections.ObservableCollection<string>(new[] { "a", "b" });
+        Gardezo.Platform.Collections.NotifyCollectionChangedEventArgs? args = null;
+        list.CollectionChanged += (s, e) => args = e;
+        list[1] = "c";
+        Assert.Equal(Gardezo.Platform.Collections.NotifyCollectionChangedAction.Replace, args!.Action);
+        Assert.Equal("b", args.OldItems![0]);
+        Assert.Equal(new[] { "a", "c" }, list);
+    }
 }
 
 public class SerialisationAndStreamTests

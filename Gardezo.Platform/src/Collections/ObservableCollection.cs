@@ -138,6 +138,11 @@ public class ObservableCollection<T> : Collection<T>, IObservableCollection<T>, 
 		OnCollectionChanged(NotifyCollectionChangedAction.Move, null, newIndex, toMove, oldIndex);
 	}
 
+	/// <summary>
+	/// Assigning through the indexer goes through SetItem, so it raises one Replace event.
+	/// </summary>
+	public new T this[int index] { get => base[index]; set => SetItem(index, value); }
+
 	public void SetItem(int index, T value)
 	{
 		IList toRemove = new List<T>(1);
