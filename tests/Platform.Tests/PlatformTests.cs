@@ -160,6 +160,14 @@ public class CalibrationTests
         Assert.Equal(0.05, mid.C.Real, 9);
     }
 
+    [Theory]
+    [InlineData("RFS SCF12-50", 1250000, 1400000, 1500000)]
+    public void CableLossBetweenTwoRowsLiesBetweenTheirLosses(string id, double below_kHz, double freq_kHz, double above_kHz)
+    {
+        var cable = CableSpecification.All.First(c => c.Id == id);
+        Assert.InRange(cable.CalculateAttenuation(freq_kHz), cable.CalculateAttenuation(below_kHz), cable.CalculateAttenuation(above_kHz));
+    }
+
     [Fact]
     public void Adf4350DecodesRegisterFields()
     {
