@@ -162,6 +162,8 @@ public class CalibrationTests
 
     [Theory]
     [InlineData("RFS SCF12-50", 1250000, 1400000, 1500000)]
+    [InlineData("Trilogy AT012J50", 1500000, 1700000, 1920000)]
+    [InlineData("Trilogy AT078J50", 50000, 88000, 100000)]
     public void CableLossBetweenTwoRowsLiesBetweenTheirLosses(string id, double below_kHz, double freq_kHz, double above_kHz)
     {
         var cable = CableSpecification.All.First(c => c.Id == id);
