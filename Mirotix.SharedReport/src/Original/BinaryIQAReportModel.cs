@@ -52,6 +52,8 @@ namespace Mirotix.Shared.Report.Original
     /// <summary>
     /// Resolves the types named in a binary report file: the report itself becomes
     /// BinaryIQAReportModel, and the others are looked up in this namespace by their short name.
+    /// Elsewhere only the system value and collection types of these are resolved; any other type
+    /// is refused.
     /// </summary>
     public class BinarySerializationBinder : SerializationBinder
     {
@@ -60,8 +62,21 @@ namespace Mirotix.Shared.Report.Original
             string shortName = typeName.Substring(typeName.LastIndexOf('.') + 1);
             if (shortName == "ReportModel" || shortName == nameof(BinaryIQAReportModel))
                 return typeof(BinaryIQAReportModel);
-            return typeof(BinaryIQAReportModel).Assembly.GetType(typeof(BinaryIQAReportModel).Namespace + "." + shortName)
+            Type type = typeof(BinaryIQAReportModel).Assembly.GetType(typeof(BinaryIQAReportModel).Namespace + "." + shortName)
                 ?? Type.GetType(typeName + ", " + assemblyName);
+            if (type == null || !IsReportType(type))
+                throw new SerializationException("Unsupported type in report file: " + typeName);
+            return type;
+        }
+
+        private static bool IsReportType(Type type)
+        {
+            if (type.IsArray)
+                return IsReportType(type.GetElementType());
+            if (type.IsGenericType && (type.GetGenericTypeDefinition() == typeof(List<>) || type.GetGenericTypeDefinition() == typeof(Nullable<>)))
+                return Array.TrueForAll(type.GetGenericArguments(), IsReportType);
+            return (type.Assembly == typeof(BinaryIQAReportModel).Assembly && type.Namespace == typeof(BinaryIQAReportModel).Namespace)
+                || type.IsPrimitive || type == typeof(string) || type == typeof(DateTime) || type == typeof(decimal);
         }
     }
 }
