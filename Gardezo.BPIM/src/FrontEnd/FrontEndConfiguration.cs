@@ -197,8 +197,8 @@ namespace Gardezo.BPIM.FrontEnd
                     }
                 }
 
-                // A band with only Tx1 or only Tx2 is read without error, but Write later needs
-                // both entries.
+                // A band with only Tx1 or only Tx2 is read without error, and Write writes back
+                // only the entries it holds.
                 TxBands.Add(name, cfg);
             }
 
@@ -286,15 +286,21 @@ namespace Gardezo.BPIM.FrontEnd
 
                 element.SetAttribute("Name", band.Key);
 
-                xml = doc.CreateElement("Tx1_kHz");
-                // Both TX1 and TX2 must be present in every Tx band, otherwise the indexer throws
-                // KeyNotFoundException.
-                XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.Tx1], xml);
-                element.AppendChild(xml);
+                // Only the transmitter ranges the band holds are written, as Read accepts a band
+                // with Tx1, Tx2 or both.
+                if (band.Value.FrequencyRange_kHz.ContainsKey(TransmitterID.Tx1))
+                {
+                    xml = doc.CreateElement("Tx1_kHz");
+                    XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.Tx1], xml);
+                    element.AppendChild(xml);
+                }
 
-                xml = doc.CreateElement("Tx2_kHz");
-                XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.Tx2], xml);
-                element.AppendChild(xml);
+                if (band.Value.FrequencyRange_kHz.ContainsKey(TransmitterID.Tx2))
+                {
+                    xml = doc.CreateElement("Tx2_kHz");
+                    XmlUtilities.Serialise<Range>(band.Value.FrequencyRange_kHz[TransmitterID.Tx2], xml);
+                    element.AppendChild(xml);
+                }
 
                 xml = doc.CreateElement("Ports");
                 xml.InnerText = string.Join(" ", band.Value.Ports);
