@@ -38,6 +38,23 @@ public class FrontEndFileTests
         Assert.Equal(config.Products, read.Products);
     }
 
+    [Fact]
+    public void ConfigurationWithOneTransmitterRangeInATxBandWritesAndReadsBack()
+    {
+        using var folder = new TempFolder();
+        var config = new FrontEndConfiguration { TxPowerRange_dBm = new Range(20, 46) };
+        var tx = new FrontEndConfiguration.TxBand();
+        tx.FrequencyRange_kHz[TransmitterID.Tx1] = new Range(1805000, 1880000);
+        config.TxBands.Add("1800", tx);
+        string file = Path.Combine(folder.Path, "fe.xml");
+
+        config.Write(file);
+        var read = new FrontEndConfiguration(file);
+
+        Assert.Equal(1880000, read.TxBands["1800"].FrequencyRange_kHz[TransmitterID.Tx1].End);
+        Assert.False(read.TxBands["1800"].FrequencyRange_kHz.ContainsKey(TransmitterID.Tx2));
+    }
+
     private static FrontEndCalibration Calibration()
     {
         var cal = new FrontEndCalibration { SerialNumber = "FE1234", Model = "BPIM-1800-FE", OptionD = true, Operator = "op" };

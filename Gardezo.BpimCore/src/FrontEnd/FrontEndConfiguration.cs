@@ -270,15 +270,21 @@ namespace Gardezo.BpimCore.FrontEnd
 
                 band_xml.SetAttribute("Name", pair.Key);
 
-                xml = cfg.CreateElement("Tx1_kHz");
-                // Both transmitter ranges are always indexed, so writing a TxBand that is missing
-                // F1 or F2 throws KeyNotFoundException.
-                XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.Tx1], xml);
-                band_xml.AppendChild(xml);
+                // Only the transmitter ranges the band holds are written, as Read accepts a band
+                // with F1, F2 or both.
+                if (pair.Value.FrequencyRange_kHz.ContainsKey(TransmitterID.Tx1))
+                {
+                    xml = cfg.CreateElement("Tx1_kHz");
+                    XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.Tx1], xml);
+                    band_xml.AppendChild(xml);
+                }
 
-                xml = cfg.CreateElement("Tx2_kHz");
-                XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.Tx2], xml);
-                band_xml.AppendChild(xml);
+                if (pair.Value.FrequencyRange_kHz.ContainsKey(TransmitterID.Tx2))
+                {
+                    xml = cfg.CreateElement("Tx2_kHz");
+                    XmlUtilities.Serialise<Range>(pair.Value.FrequencyRange_kHz[TransmitterID.Tx2], xml);
+                    band_xml.AppendChild(xml);
+                }
 
                 xml = cfg.CreateElement("Ports");
                 xml.InnerText = String.Join(" ", pair.Value.Ports);
