@@ -462,12 +462,12 @@ namespace Gardezo.BPIM.Transceiver
                     double max;
                     double min;
                     var rawValue = anIRETMANode.GetDeviceData(antenna, AISGDeviceDataField.MinimumElectricalTilt);
-                    // The raw field is a little-endian 16-bit value in tenths of a degree, e.g.
-                    // bytes 0x2C,0x01 give 300, which is 30.0. The value is read as unsigned, so a
-                    // negative limit shows up as a large positive tilt.
-                    min = (rawValue[0] | rawValue[1] << 8) / 10.0;
+                    // The raw field is a little-endian signed 16-bit value in tenths of a degree,
+                    // e.g. bytes 0x2C,0x01 give 300, which is 30.0, and 0x38,0xFF give -200, which
+                    // is -20.0.
+                    min = (short)(rawValue[0] | rawValue[1] << 8) / 10.0;
                     rawValue = anIRETMANode.GetDeviceData(antenna, AISGDeviceDataField.MaximumElectricalTilt);
-                    max = (rawValue[0] | rawValue[1] << 8) / 10.0;
+                    max = (short)(rawValue[0] | rawValue[1] << 8) / 10.0;
                     return new Range(min, max);
                 }
                 else if (AISGInterface.ConnectedNode is IRETNode)
@@ -476,9 +476,9 @@ namespace Gardezo.BPIM.Transceiver
                     double max;
                     double min;
                     var rawValue = anIRETNode.GetDeviceData(AISGDeviceDataField.MinimumElectricalTilt);
-                    min = (rawValue[0] | rawValue[1] << 8) / 10.0;
+                    min = (short)(rawValue[0] | rawValue[1] << 8) / 10.0;
                     rawValue = anIRETNode.GetDeviceData(AISGDeviceDataField.MaximumElectricalTilt);
-                    max = (rawValue[0] | rawValue[1] << 8) / 10.0;
+                    max = (short)(rawValue[0] | rawValue[1] << 8) / 10.0;
                     return new Range(min, max);
                 }
             }
