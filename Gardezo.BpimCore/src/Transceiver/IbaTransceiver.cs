@@ -569,16 +569,15 @@ namespace Gardezo.BpimCore.Transceiver
                     // external reference reading becomes the upper bound. Nothing here checks that
                     // min does not exceed max.
                     data = node.GetDeviceData(antenna, AISGDeviceDataField.MinimumElectricalTilt);
-                    // Two bytes, low byte first, give an unsigned count of tenths of a degree. For
-                    // example, data[0]=0x2C and data[1]=0x01 give 300, which is 30.0 degrees. The
-                    // UInt16 casts keep the value in 0 to 65535, so it can never come out
-                    // negative.
-                    min = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
+                    // Two bytes, low byte first, give a signed count of tenths of a degree. For
+                    // example, data[0]=0x2C and data[1]=0x01 give 300, which is 30.0 degrees, and
+                    // data[0]=0x38 and data[1]=0xFF give -200, which is -20.0 degrees.
+                    min = (((Int16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
                     
                     data = node.GetDeviceData(antenna, AISGDeviceDataField.MaximumElectricalTilt);
                     // Decoded the same way as the lower bound, in tenths of a degree, low byte
                     // first. For example, bytes 0x64 and 0x00 give 100, which is 10.0 degrees.
-                    max = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
+                    max = (((Int16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
 
                     return new Gardezo.Platform.Range(min, max);
                 }
@@ -594,10 +593,10 @@ namespace Gardezo.BpimCore.Transceiver
                     data = node.GetDeviceData(AISGDeviceDataField.MinimumElectricalTilt);
                     // Same little-endian, tenths-of-a-degree decoding as the multi-antenna branch.
                     // A single-antenna node takes no antenna index.
-                    min = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
+                    min = (((Int16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
 
                     data = node.GetDeviceData(AISGDeviceDataField.MaximumElectricalTilt);
-                    max = (((UInt16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
+                    max = (((Int16)(data[0] | (UInt16)(data[1] << 8)))) / 10.0;
 
                     return new Gardezo.Platform.Range(min, max);
                 }
