@@ -89,6 +89,20 @@ public class FrontEndFileTests
     }
 
     [Fact]
+    public void CalibrationInfoWithUnspecifiedDatesIsRefusedAndTheFileKept()
+    {
+        using var folder = new TempFolder();
+        string file = Path.Combine(folder.Path, "FE1234.xml");
+        Calibration().Write(file, null, new DateTime(2019, 5, 1, 12, 0, 0, DateTimeKind.Utc), new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Utc));
+        string written = File.ReadAllText(file);
+        var read = new FrontEndCalibration(file);
+
+        Assert.Throws<ArgumentException>(() => read.SetCalibrationInfo(new DateTime(2019, 6, 1), new DateTime(2020, 6, 1), null, null, null));
+        Assert.Equal(written, File.ReadAllText(file));
+        Assert.Single(Directory.GetFiles(folder.Path));
+    }
+
+    [Fact]
     public void CalibrationWithUnverifiableSignatureIsRefused()
     {
         using var folder = new TempFolder();

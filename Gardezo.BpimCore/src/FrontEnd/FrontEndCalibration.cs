@@ -903,6 +903,11 @@ namespace Gardezo.BpimCore.FrontEnd
             if (!File.Exists(CalFile))
                 throw new System.IO.FileNotFoundException("FrontEnd Calibration file not found", CalFile);
 
+            // The CalDate and DueDate setters refuse an Unspecified kind; refuse it here, before
+            // the original file is moved away.
+            if (calDate.Kind == DateTimeKind.Unspecified || calDueDate.Kind == DateTimeKind.Unspecified)
+                throw new System.ArgumentException("DateTime kind must be specified.");
+
             // Rename the old file for backup
             var filename = CalFile.Contains(".") ? CalFile.Substring(0, CalFile.LastIndexOf('.')) : CalFile;
             // The "hh" and "tt" format uses a 12-hour clock, so two backups made in the same
@@ -914,8 +919,7 @@ namespace Gardezo.BpimCore.FrontEnd
             // CalFile.
             File.Move(CalFile, filename);
 
-            // These setters throw on an Unspecified kind, and they do so only after the move has
-            // happened.
+            // An Unspecified kind was refused before the move, so these setters do not throw.
             this.CalDate = calDate;
             DueDate = calDueDate;
             Signature = signature;
