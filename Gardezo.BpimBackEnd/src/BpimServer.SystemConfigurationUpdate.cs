@@ -51,6 +51,9 @@ namespace Gardezo.BpimBackEnd
                                 "Unable to update SystemConfiguration",
                                 "The SystemConfiguration has not yet been created"
                             ));
+                        IbaTransceiverManager?.EnableCheckPowerTimer();
+                        BpimTransceiverManager?.EnableCheckPowerTimer();
+                        IqaTransceiverManager?.EnableCheckPowerTimer();
                         return;
                     }
 
