@@ -1262,13 +1262,12 @@ namespace Gardezo.BpimBackEnd
 
                 return ModemPowerChannel.Off;
             }
-            // The setter has no return after the thread hop, so it also writes the value on the
-            // calling thread.
             set
             {
                 if (InvokeRequired)
                 {
                     RunOnInstrumentThread(() => AisgModemPowerChannel = value);
+                    return;
                 }
 
                 if (m_bpim.Transceiver is IbaTransceiver trController)
