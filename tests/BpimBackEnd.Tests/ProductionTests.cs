@@ -1,6 +1,10 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
+using Gardezo.BpimBackEnd.Production.Reports;
+using Gardezo.BpimCommon;
+using Gardezo.Platform.Pim;
+using Gardezo.Platform.Units;
 
 namespace BpimBackEnd.Tests;
 
@@ -61,5 +65,47 @@ public class ProductionTests : IClassFixture<BackEndFixture>
 
         await client.Call("MoveTestStep", ids[0], ids.Length);
         Assert.Equal(new[] { ids[1], ids[0] }, await Ids());
+    }
+}
+
+/// <summary>
+/// The report printed straight from its models, in the carrier-relative PIM unit.
+/// </summary>
+public class ReportPrinterTests
+{
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Peak_marker_is_in_the_chosen_pim_unit_like_its_trace(bool swept)
+    {
+        string reports = Path.Combine(Path.GetTempPath(), "bpim-report-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var tx = new Dictionary<TransmitterID, MeasurementPoint.MeasurementTxData>
+            {
+                [TransmitterID.Tx1] = new(true, 1805000, 43, 43, 25, true),
+                [TransmitterID.Tx2] = new(true, 1880000, 43, 43, 25, true),
+            };
+            double k = swept ? 1000 : 1;                                // swept X is kHz (shown in MHz), timed X is s
+            ReportItemModel item = swept
+                ? new PimModeModel { Tx1SweepRange_kHz = new(1805000, 1825000), Tx2SweepRange_kHz = new(1880000, 1880000), RxRanges_kHz = [new(1730000, 1770000)] }
+                : new TimeModeModel { Tx1Freq_kHz = 1805000, Tx2Freq_kHz = 1880000, RxFreq_kHz = 1730000 };
+            item.Instrument = new InstrumentModel { TransceiverSerialNumber = "1", TransceiverModel = "iBA", TransceiverSoftwareVersions = "" };
+            item.StepNumber = 1; item.Product = Product.All[2]; item.TxPortNumber = 1; item.RxPortNumber = 1; item.Band = "1800";
+            item.Tx1Power_dBm = 43; item.Tx2Power_dBm = 43; item.PimThreshold_dBm = -100; item.CreatePlot = true; item.Pass = true;
+            item.Peak = new(1730 * k, -110, tx);
+            item.MeasurementPoints = [[new(1720 * k, -120), new(1730 * k, -110), new(1740 * k, -115)]];
+            var settings = new SettingsModel { Language = "en", PimUnit = Unit.dBc, ReportPath = reports };
+
+            ReportPrinter.PrintTestReport(settings, new TestModel { TestName = "T", DateUtc = DateTime.UtcNow }, [item], out _);
+
+            string[] csv = File.ReadAllLines(Directory.GetFiles(reports, "*.csv", SearchOption.AllDirectories).Single());
+            string peakY = csv.Single(l => l.StartsWith("Peak,")).Split(',')[3];
+            Assert.Contains(csv, l => l == "1730," + peakY);
+        }
+        finally
+        {
+            Directory.Delete(reports, true);
+        }
     }
 }

@@ -404,11 +404,10 @@ public static class ReportPrinter
             {
                 new(id: "Peak")
                 {
-                    // Peak marker X is shown in MHz, while Y stays in dBm though the trace is in
-                    // pimUnit.
+                    // Peak marker X is shown in MHz and Y in pimUnit, like the trace.
                     Type = MarkerType.Value,
                     X = model.Peak.X / Constants.KHZ_PER_MHZ,
-                    Y = model.Peak.Y,
+                    Y = Units.Convert(pimUnit, model.Peak.Y, Unit.dBm, model.Tx1Power_dBm, model.Tx2Power_dBm),
                 },
             };
 
@@ -538,10 +537,10 @@ public static class ReportPrinter
             {
                 new(id: "Peak")
                 {
-                    // Marker Y is unconverted dBm, the same as in the swept plot.
+                    // Marker Y is in pimUnit, the same as in the swept plot.
                     Type = MarkerType.Value,
                     X = model.Peak.X,
-                    Y = model.Peak.Y,
+                    Y = Units.Convert(pimUnit, model.Peak.Y, Unit.dBm, model.Tx1Power_dBm, model.Tx2Power_dBm),
                 },
             };
 
