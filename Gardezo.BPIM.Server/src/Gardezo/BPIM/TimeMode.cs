@@ -216,8 +216,8 @@ namespace Gardezo.BPIM
 								sortedData.Add(point.X, new ComplexNumber(Units.Convert(pimUnit, point.Y, Unit.dBm,
 									Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm,
 									Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm), 0));
-							// The peak marker uses the raw dBm values, while the trace holds
-							// converted values, so in dBc the marker may not lie on the trace.
+							// The peak is found on the raw dBm values and converted like the
+							// trace when the marker is made.
 							if (point.Y > maxPoint.Y)
 							{
 								maxPoint.X = point.X;
@@ -231,7 +231,9 @@ namespace Gardezo.BPIM
 
 						var markers = new List<Marker>
 						{
-							new Marker("Peak") { Type = MarkerType.Value, X = maxPoint.X, Y = maxPoint.Y }
+							new Marker("Peak") { Type = MarkerType.Value, X = maxPoint.X, Y = Units.Convert(pimUnit, maxPoint.Y, Unit.dBm,
+								Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm,
+								Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm) }
 						};
 						var limits = new List<PowerMeasurement>();
 						plotData.Traces.Add(new Gardezo.Platform.Plots.Trace(trace, markers, limits));
