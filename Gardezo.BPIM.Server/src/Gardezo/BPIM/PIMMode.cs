@@ -187,7 +187,7 @@ namespace Gardezo.BPIM {
 
             // Any value other than "dBc" exports in dBm.
             if (pimUnits == "dBc") {
-                targetUnit = Unit.dB;
+                targetUnit = Unit.dBc;
             } else {
                 targetUnit = Unit.dBm;
             }
@@ -227,8 +227,8 @@ namespace Gardezo.BPIM {
                                 sl.Add(point.X / 1e3, new ComplexNumber(Units.Convert(targetUnit, point.Y, Unit.dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm), 0d));
                             }
 
-                            // The peak marker keeps the raw dBm value and X in kHz, unlike the
-                            // converted, scaled trace values.
+                            // The peak is found on the raw dBm values; its marker is scaled and
+                            // converted like the trace when it is made.
                             if (point.Y > peak.Y) {
                                 peak.X = point.X;
                                 peak.Y = point.Y;
@@ -236,7 +236,7 @@ namespace Gardezo.BPIM {
                         }
 
                         var t = new TraceData(Gardezo.Platform.MeasurementType.PIM, Unit.s, targetUnit, sl, new SortedList<double, ComplexNumber>(), true, true, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm);
-                        var m = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Arrow, X = peak.X, Y = peak.Y } };
+                        var m = new List<Marker>() { new Marker("Peak") { Type = MarkerType.Arrow, X = peak.X / 1e3, Y = Units.Convert(targetUnit, peak.Y, Unit.dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx1].PowerSetpoint_dBm, Instrument.BPIM.Transceiver.Tx[TransmitterID.Tx2].PowerSetpoint_dBm) } };
                         var pm = new List<PowerMeasurement>();
 
                         plots[prodName].Traces.Add(new Trace(t, m, pm));
