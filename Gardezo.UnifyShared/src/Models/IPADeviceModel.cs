@@ -1087,6 +1087,8 @@ namespace Gardezo.UnifyShared.Models
 
                             m_client.SetSetting("TestDuration_ms", 300000); // 5 mins
 
+                            m_rlCheckFailedException = null;
+
                             // The result event is reset before the sweep starts so that a result
                             // or RL failure left over from an earlier sweep is not taken for this
                             // one.
@@ -1158,6 +1160,9 @@ namespace Gardezo.UnifyShared.Models
                             // this event, so the wait returns early in that case.
                             if (!m_rtfSweepResultEvent.WaitOne(RTF_SWEEP_RESULT_EVENT_TIMEOUT_MS))
                                 throw new SweepInterruptedException(Interruption.Error, "Sweep timed out");
+
+                            if (m_rlCheckFailedException != null)
+                                throw m_rlCheckFailedException;
 
                             if (m_rtfSweepResultEventArgs.Error != null)
                                 throw new Exception(m_rtfSweepResultEventArgs.Error);

@@ -1,0 +1,43 @@
+using System.Reflection;
+using Gardezo.Platform;
+using Gardezo.IpaCommon;
+using Gardezo.Platform.Pim;
+using Gardezo.Platform.Units;
+using Gardezo.UnifyShared;
+using Gardezo.UnifyShared.Capabilities;
+using Gardezo.UnifyShared.Enums;
+using Gardezo.UnifyShared.Models;
+using Gardezo.UnifyShared.Plotting;
+using OxyPlot;
+using OxyPlot.Annotations;
+
+namespace UnifyShared.Tests;
+
+public class ModelFaults42A
+{
+    public ModelFaults42A() => App.Start();
+
+    [Fact]
+    public async Task AnRlCheckFailureDuringAReflectometerSweepIsReported()
+    {
+        var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
+        var simulator = new IPASimulator(AppResources.InstrumentManager, "SIM-RL", model, "1", "1");
+        var device = new IPADeviceModel("SIM-RL", model, simulator);
+        AppResources.DeviceManager.AddDevice(device);
+        await AppResources.DeviceManager.ConnectAsync("SIM-RL");
+        for (int i = 0; i < 100 && device.State != DeviceState.Connected; i++)
+            await Task.Delay(50);
+
+        // The iPA reports a failed RL check while the sweep runs, as it does in place of a result.
+        var rlCheckFailed = (Delegate)typeof(IPASimulator).GetField("RlCheckFailed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(simulator);
+        var failed = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var bandPortPair = device.Configuration.BandPortPairs.Keys.First();
+        ((IRTF)device).ReflectometerSweep(false, bandPortPair, 100, 0.85, true, true, CancellationToken.None).Subscribe(
+            r => { if (r.Progress >= 0) rlCheckFailed.DynamicInvoke(RlFailureSource.Ipa, new List<FrontPort> { FrontPort.Port1 }); },
+            e => failed.TrySetResult(e),
+            () => failed.TrySetResult(null));
+
+        var error = await failed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal("RlCheckFailedException", error?.GetType().Name);
+    }
+}
