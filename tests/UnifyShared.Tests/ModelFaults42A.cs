@@ -8,6 +8,7 @@ using Gardezo.UnifyShared.Capabilities;
 using Gardezo.UnifyShared.Enums;
 using Gardezo.UnifyShared.Models;
 using Gardezo.UnifyShared.Plotting;
+using Gardezo.SpectralAnalysis.Processing.Functions;
 using OxyPlot;
 using OxyPlot.Annotations;
 
@@ -39,5 +40,24 @@ public class ModelFaults42A
 
         var error = await failed.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("RlCheckFailedException", error?.GetType().Name);
+    }
+
+    [Fact]
+    public void TraceMathOverPartlyOverlappingFrequencyRangesKeepsTheSharedRangeInTheAxisUnit()
+    {
+        var configuration = AppResources.ConfigurationManager;
+        var mode = new ModeModel(configuration.AppState, configuration.CreateSweepTestingUserState(), "Math");
+        var channel = ConfigurationManager.CreateChannel(mode);
+        var source = ConfigurationManager.CreateReturnLossTrace(channel);
+        var operand = ConfigurationManager.CreateReturnLossTrace(channel);
+        source.Range_kHz = new Gardezo.Platform.Range(700000, 800000);
+        operand.Range_kHz = new Gardezo.Platform.Range(750000, 850000);
+
+        source.TraceMath = source.TraceMathOptions.First(m => m.Operand == operand && m.Operation == TraceMathOperation.Subtract);
+
+        var shared = source.XAxisUnit.Convert(new Gardezo.Platform.Range(750000, 800000), Unit.kHz);
+        Assert.Equal(BinarySourceCompatibility.PartialRange, source.TraceMath.SourceCompatibility);
+        Assert.Equal((shared.Start, shared.End), (source.TraceMath.CompatibleRange.Start, source.TraceMath.CompatibleRange.End));
+        source.ClearTraceMath();
     }
 }

@@ -291,9 +291,9 @@ namespace Gardezo.UnifyShared.Models
                                 {
                                     // The source range comes from Range_kHz when the instrument
                                     // type is IVA and from RxRange_kHz otherwise, converted from
-                                    // hertz into the trace's X unit.
-                                    rangeSource = Model.XAxisUnit.Convert(Model.InstrumentType1 == InstrumentType.IVA ? Model.Range_kHz : Model.RxRange_kHz, Unit.Hz);
-                                    rangeOperand = Model.XAxisUnit.Convert(Operand.InstrumentType1 == InstrumentType.IVA ? Operand.Range_kHz : Operand.RxRange_kHz, Unit.Hz);
+                                    // kilohertz into the trace's X unit.
+                                    rangeSource = Model.XAxisUnit.Convert(Model.InstrumentType1 == InstrumentType.IVA ? Model.Range_kHz : Model.RxRange_kHz, Unit.kHz);
+                                    rangeOperand = Model.XAxisUnit.Convert(Operand.InstrumentType1 == InstrumentType.IVA ? Operand.Range_kHz : Operand.RxRange_kHz, Unit.kHz);
                                 }
                                 else
                                 {
