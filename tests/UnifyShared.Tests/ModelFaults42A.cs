@@ -2,6 +2,7 @@ using System.Reflection;
 using Gardezo.Platform;
 using Gardezo.IpaCommon;
 using Gardezo.Platform.Pim;
+using Gardezo.Platform.Plots;
 using Gardezo.Platform.Units;
 using Gardezo.UnifyShared;
 using Gardezo.UnifyShared.Capabilities;
@@ -59,5 +60,20 @@ public class ModelFaults42A
         Assert.Equal(BinarySourceCompatibility.PartialRange, source.TraceMath.SourceCompatibility);
         Assert.Equal((shared.Start, shared.End), (source.TraceMath.CompatibleRange.Start, source.TraceMath.CompatibleRange.End));
         source.ClearTraceMath();
+    }
+
+    [Fact]
+    public void APowerMeasurementShadesItsRangeOnAFrequencyAxisAndFollowsItsChanges()
+    {
+        var plot = new PlotModel();
+        var decorator = new PlotDecorator(plot, "x", "y") { XDisplayUnit = Unit.MHz };
+        var power = new PowerMeasurement("power", new Gardezo.Platform.Range(700000, 710000)) { Label = "P", Type = PowerMeasurementType.CW };
+        decorator.BindPowerMeasurementResult(new PowerMeasurementResult(power));
+        var region = Assert.Single(plot.Annotations.OfType<RectangleAnnotation>());
+        Assert.Equal((700.0, 710.0), (region.MinimumX, region.MaximumX));
+
+        power.Range_kHz = new Gardezo.Platform.Range(720000, 730000);
+
+        Assert.Equal((720.0, 730.0), (region.MinimumX, region.MaximumX));
     }
 }

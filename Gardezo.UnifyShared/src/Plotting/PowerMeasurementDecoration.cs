@@ -36,9 +36,9 @@ public class PowerMeasurementDecoration : Decoration
 						break;
 
 					case nameof(powerMeasurement.Range_kHz):
-						// The range is repositioned only when the X display unit is a time unit.
+						// The range is repositioned only when the X display unit is a frequency unit.
 						// Otherwise the region keeps its previous bounds.
-						if (m_plotDecorator.XDisplayUnit.GetCategory() == UnitCategory.Time)
+						if (m_plotDecorator.XDisplayUnit.GetCategory() == UnitCategory.Frequency)
 						{
 							var lowerX = m_plotDecorator.XDisplayUnit.Convert(Math.Min(powerMeasurement.Range_kHz.Start, powerMeasurement.Range_kHz.End), Unit.kHz, m_plotDecorator.PowerSetpoint1_dBm, m_plotDecorator.PowerSetpoint2_dBm);
 	                        var upperX = m_plotDecorator.XDisplayUnit.Convert(Math.Max(powerMeasurement.Range_kHz.Start, powerMeasurement.Range_kHz.End), Unit.kHz, m_plotDecorator.PowerSetpoint1_dBm, m_plotDecorator.PowerSetpoint2_dBm);
