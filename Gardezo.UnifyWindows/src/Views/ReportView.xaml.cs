@@ -146,6 +146,7 @@ namespace Gardezo.UnifyWindows.Views
             //drag and drop
             DragDrop.DoDragDrop(item, new DataObject("dragIndex", m_vm.Items.IndexOf(vm)), DragDropEffects.Move);
             //drag ended
+            IsDragging = false;
 
             //un-hook drag over event
             m_reportItemList.PreviewDragOver -= OnListPreviewDragOver;
