@@ -122,6 +122,26 @@ public class AisgNodeTests
     }
 
     [Fact]
+    public void RetMa_GetDeviceData_reads_the_field_after_the_antenna_echo()
+    {
+        var device = new AisgDevice("GZ", "RTM0004", AISGDeviceType.MultiAntennaRemoteElecticalTiltUnit);
+        var (controller, _) = Bus(device);
+        try
+        {
+            var ret = new AISG20RET_MA(controller.Log, "GZ", "RTM0004", 4);
+            var connected = new ManualResetEventSlim();
+            ret.Connected += (_, _) => connected.Set();
+            controller.AddCommunicationConsumer(ret);
+            ret.Connect();
+            Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
+
+            Assert.Equal(new byte[] { 0x38, 0xFF }, ret.GetDeviceData(2, AISGDeviceDataField.MinimumElectricalTilt));
+            Assert.Equal(new byte[] { 0x84, 0x02, 0x00, 0x02, 0x07 }, device.Procedures[^1]);
+        }
+        finally { controller.Stop(); }
+    }
+
+    [Fact]
     public void Silent_device_gives_ConnectTimeout()
     {
         var device = new AisgDevice("GZ", "RET0003", AISGDeviceType.RemoteElecticalTiltUnit) { Silent = true };

@@ -173,6 +173,7 @@ sealed class AisgDevice
             case 0x05: data = new byte[] { 0x00 }.Concat(Text("GZ")).Concat(Text("RET-1")).Concat(Text("PN-7")).Concat(Text("2.1")).ToArray(); break;
             case 0x72: Gain = body[1]; data = new byte[] { body[0], 0x00 }; break;
             case 0x73: data = new byte[] { body[0], 0x00, Gain }; break;
+            case 0x84: data = new byte[] { body[0], 0x00, 0x38, 0xFF }; break; // multi-antenna device data: -20.0 degrees
             default: data = new byte[] { 0x0B, 0x19 }; break; // FAIL, UnknownProcedure
         }
         return new[] { id, (byte)data.Length, (byte)(data.Length >> 8) }.Concat(data).ToArray();

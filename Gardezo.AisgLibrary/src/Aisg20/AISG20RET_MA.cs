@@ -306,14 +306,13 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
             {
                 _Error = null;
 
-                // The request and expected response use the single-antenna message IDs, with the
-                // antenna byte placed before the field.
-                WriteMessageBegin((byte)AISGMessageID.ControlDeviceDataQuery);
+                // The antenna byte is placed before the field.
+                WriteMessageBegin((byte)AISGMessageID_MA.MAControlDeviceDataQuery);
                 WriteByte(antenna);
                 WriteByte((byte)field);
                 WriteMessageEnd();
 
-                _ResponseID = (byte)AISGMessageID.ControlDeviceDataQueryResponse;
+                _ResponseID = (byte)AISGMessageID_MA.MAControlDeviceDataQueryResponse;
                 _CommandEvent.Reset();
             }
 
@@ -327,14 +326,14 @@ public class AISG20RET_MA : AISG20Node, IRETMANode
                 UInt16 length = ReadByte();
                 length |= (UInt16)(ReadByte() << 8);
 
-                ThrowExceptionIfBadReturnCode(ReadByte());
-
-                // The length covers the return code and the echoed antenna byte, so both are
-                // subtracted before sizing the data; a length under 2 wraps and the reads below
-                // throw.
+                ReadByte(); // antenna
                 length--;
 
-                ReadByte(); // antenna
+                ThrowExceptionIfBadReturnCode(ReadByte());
+
+                // The length covers the echoed antenna byte and the return code, so both are
+                // subtracted before sizing the data; a length under 2 wraps and the reads below
+                // throw.
                 length--;
 
                 byte[] data = new byte[length];

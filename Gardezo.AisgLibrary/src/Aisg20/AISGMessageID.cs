@@ -31,6 +31,8 @@ namespace Gardezo.AisgLibrary.Aisg20
         MATiltQueryResponse = AISG20Command.MultiAntennaRETGetTilt,
         MAControlDeviceDataCommand = AISG20Command.MultiAntennaRETSetDeviceData,
         MAControlDeviceDataResponse = AISG20Command.MultiAntennaRETSetDeviceData,
+        MAControlDeviceDataQuery = AISG20Command.MultiAntennaRETGetDeviceData,
+        MAControlDeviceDataQueryResponse = AISG20Command.MultiAntennaRETGetDeviceData,
         MANumberOfAntennasQuery = AISG20Command.MultiAntennaRETGetNumAntennas,
         MANumberOfAntennasQueryResponse = AISG20Command.MultiAntennaRETGetNumAntennas
     }
