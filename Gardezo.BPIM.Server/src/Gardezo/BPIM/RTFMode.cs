@@ -378,8 +378,6 @@ namespace Gardezo.BPIM
             {
                 rtn.Configured = false;
                 rtn.ConfigurationErrorMessage = string.Format("Transmit power plus test port cable loss must be within the range {0}dBm", Instrument.InstrumentConfiguration.Bands.FirstOrDefault().Value.Stimulus.Tx[TransmitterID.Tx1.ToString()].PowerRange_dBm);
-                // Only this check also stores the result as ConfigurationStatus.
-                ConfigurationStatus = rtn;
                 return rtn;
             }
 
