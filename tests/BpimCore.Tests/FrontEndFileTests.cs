@@ -55,6 +55,23 @@ public class FrontEndFileTests
         Assert.False(read.TxBands["1800"].FrequencyRange_kHz.ContainsKey(TransmitterID.Tx2));
     }
 
+    [Fact]
+    public void SupportedProductsComeFromTxBandsThatHoldOneTransmitterRangeEach()
+    {
+        var config = new FrontEndConfiguration();
+        config.RxBands.Add("1800", new FrontEndConfiguration.RxBand { FrequencyRange_kHz = new Range(1710000, 1785000) });
+        var f1 = new FrontEndConfiguration.TxBand();
+        f1.FrequencyRange_kHz[TransmitterID.Tx1] = new Range(1805000, 1880000);
+        config.TxBands.Add("F1", f1);
+        var f2 = new FrontEndConfiguration.TxBand();
+        f2.FrequencyRange_kHz[TransmitterID.Tx2] = new Range(1805000, 1880000);
+        config.TxBands.Add("F2", f2);
+
+        config.UpdateSupportedProducts();
+
+        Assert.Contains(Product.ByName("IM3L"), config.Products);
+    }
+
     private static FrontEndCalibration Calibration()
     {
         var cal = new FrontEndCalibration { SerialNumber = "FE1234", Model = "BPIM-1800-FE", OptionD = true, Operator = "op" };

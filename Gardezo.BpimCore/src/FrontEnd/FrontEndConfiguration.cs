@@ -317,14 +317,21 @@ namespace Gardezo.BpimCore.FrontEnd
                     {
                         break;
                     }
-                    Range range_t1 = f1band.Value.FrequencyRange_kHz[TransmitterID.Tx1];
+                    // A band that holds only one transmitter range serves only that transmitter.
+                    if (!f1band.Value.FrequencyRange_kHz.TryGetValue(TransmitterID.Tx1, out Range range_t1))
+                    {
+                        continue;
+                    }
                     foreach (KeyValuePair<string, TxBand> f2band in TxBands)
                     {
                         if (addededProduct)
                         {
                             break;
                         }
-                        Range range_t2 = f2band.Value.FrequencyRange_kHz[TransmitterID.Tx2];
+                        if (!f2band.Value.FrequencyRange_kHz.TryGetValue(TransmitterID.Tx2, out Range range_t2))
+                        {
+                            continue;
+                        }
 
                         foreach (KeyValuePair<string, RxBand> rxBand in RxBands)
                         {
