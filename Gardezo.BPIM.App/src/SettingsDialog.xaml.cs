@@ -227,9 +227,6 @@ namespace Gardezo.BPIM
                 serverSettingChanged = true;
             }
             m_serverSettingChanged = serverSettingChanged;
-            m_pimServer.SystemConfiguration.Ports.WebServer = webServerPort;
-            m_pimServer.SystemConfiguration.Ports.WebSocketServer = webSocketServerPort;
-            m_pimServer.SystemConfiguration.Ports.FastCgiServer = fastCgiPort;
 
 
             string reportsFolder = textBox_reportsFolder.Text;
@@ -269,6 +266,10 @@ namespace Gardezo.BPIM
                 System.Windows.Forms.MessageBox.Show("Invalid Tx Timeout selection. Valid values are integers in the range 10 to 1000 seconds");
                 return;
             }
+            // The ports are stored only after the last check, so a Save that stops keeps the running ports.
+            m_pimServer.SystemConfiguration.Ports.WebServer = webServerPort;
+            m_pimServer.SystemConfiguration.Ports.WebSocketServer = webSocketServerPort;
+            m_pimServer.SystemConfiguration.Ports.FastCgiServer = fastCgiPort;
             m_pimServer.SystemConfiguration.TxTimeout_s = txTimeout_s;
 
             // if any "Server" settings have been modified requiring re-configuration of the server...

@@ -259,9 +259,6 @@ namespace Gardezo.PimServer {
                 restartRequired = true;
             }
             m_restartRequired = restartRequired;
-            m_pimServer.SystemConfiguration.ServerPorts.WebServer = newWebServerPort;
-            m_pimServer.SystemConfiguration.ServerPorts.WebSocketServer = newWebSocketServerPort;
-            m_pimServer.SystemConfiguration.ServerPorts.FastCgiServer = newFastCgiServerPort;
 
             // Production tab
             string reportsFolder = textBox_reportsFolder.Text;
@@ -294,6 +291,10 @@ namespace Gardezo.PimServer {
                 System.Windows.Forms.MessageBox.Show("Invalid Tx Timeout selection. Valid values are integers in the range 10 to 1000 seconds");
                 return;
             }
+            // The ports are stored only after the last check, so a Save that stops keeps the running ports.
+            m_pimServer.SystemConfiguration.ServerPorts.WebServer = newWebServerPort;
+            m_pimServer.SystemConfiguration.ServerPorts.WebSocketServer = newWebSocketServerPort;
+            m_pimServer.SystemConfiguration.ServerPorts.FastCgiServer = newFastCgiServerPort;
             m_pimServer.SystemConfigurationManager.TxTimeout_s = newTimeoutS;
 
             // Order matters: stop the servers, wait, save, then create and start new servers from
