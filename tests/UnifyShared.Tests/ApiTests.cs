@@ -147,6 +147,18 @@ public class ApiTestConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void ATraceWithNoIdIsConfigured()
+    {
+        var name = "Api test " + Guid.NewGuid().ToString("N")[..6];
+        var test = new Test { Name = name, Traces = new List<Trace> { new() { MeasurementType = MeasurementType.ReturnLoss } } };
+        var configured = m_api.CallPublic("c", "ConfigureTest", JObject.FromObject(test), (int)ConfigurationMode.Create);
+        Assert.Equal(2, (int)configured[0]);
+
+        var read = m_api.CallPublic("g", "GetTests")[2].Single(t => (string)t["Test"]["Name"] == name)["Test"];
+        Assert.Equal(nameof(MeasurementType.ReturnLoss), (string)read["Traces"][0]["MeasurementType"]);
+    }
+
+    [Fact]
     public void AFailedLimitModifyLeavesTheStoredLimitAsItWas()
     {
         var id = NewLimit(LimitType.Maximum);

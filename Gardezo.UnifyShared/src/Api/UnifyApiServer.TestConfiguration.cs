@@ -429,10 +429,10 @@ namespace Gardezo.UnifyShared.Api
                 for (int i = 0; i < modeViewModel.Channels[0].Traces.Count; ++i)
                 {
                     bool isUnassigned = test.Traces == null || i >= test.Traces.Count;
-                    // Only entries whose Id starts with "Tr" are treated as API traces. Any other
-                    // Id, or a slot past the end of the incoming list, is reset to defaults and
-                    // keeps its position index as its Id.
-                    bool isUnassignedApiTrace = isUnassigned || !test.Traces[i].Id.StartsWith("Tr");
+                    // Only entries whose Id starts with "Tr", or that have no Id, are treated as API
+                    // traces. Any other Id, or a slot past the end of the incoming list, is reset to
+                    // defaults and keeps its position index as its Id.
+                    bool isUnassignedApiTrace = isUnassigned || !(test.Traces[i].Id?.StartsWith("Tr") ?? true);
                     // A trace flagged IsValid false adds an error and is neither configured nor
                     // reset.
                     if (!isUnassigned && test.Traces[i].IsValid != null && !((bool)test.Traces[i].IsValid))
@@ -459,7 +459,7 @@ namespace Gardezo.UnifyShared.Api
                 foreach (var traceViewModel in modeViewModel.Channels[0].Traces)
                 {
                     bool isUnassigned = test.Traces == null || outIter >= test.Traces.Count;
-                    bool isUnassignedApiTrace = isUnassigned || !test.Traces[outIter].Id.StartsWith("Tr");
+                    bool isUnassignedApiTrace = isUnassigned || !(test.Traces[outIter].Id?.StartsWith("Tr") ?? true);
 
                     if (isUnassignedApiTrace)
                     {
