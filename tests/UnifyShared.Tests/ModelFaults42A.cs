@@ -43,6 +43,52 @@ public class ModelFaults42A
         Assert.Equal("RlCheckFailedException", error?.GetType().Name);
     }
 
+    /// <summary>
+    /// The iPA's client, recording what each RTF sweep start asks for.
+    /// </summary>
+    public class RecordingClient : DispatchProxy
+    {
+        public Wellebex.IpaHub.IClient Target;
+        public readonly TaskCompletionSource<bool> RtfSweepCheckRl = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args)
+        {
+            if (targetMethod.Name == nameof(Wellebex.IpaHub.IClient.StartRtfSweep))
+                RtfSweepCheckRl.TrySetResult((bool)args[2]);
+            return targetMethod.Invoke(Target, args);
+        }
+    }
+
+    [Fact]
+    public async Task AnRtfPimometerSweepWithoutRlCheckingDoesNotAskTheIpaForIt()
+    {
+        var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
+        var simulator = new IPASimulator(AppResources.InstrumentManager, "SIM-DTP", model, "1", "1");
+        var device = new IPADeviceModel("SIM-DTP", model, simulator);
+        AppResources.DeviceManager.AddDevice(device);
+        await AppResources.DeviceManager.ConnectAsync("SIM-DTP");
+        for (int i = 0; i < 100 && device.State != DeviceState.Connected; i++)
+            await Task.Delay(50);
+        var client = DispatchProxy.Create<Wellebex.IpaHub.IClient, RecordingClient>();
+        var recorder = (RecordingClient)(object)client;
+        recorder.Target = simulator;
+        typeof(IPADeviceModel).GetField("m_client", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(device, client);
+
+        var props = new RTFPimometerProps
+        {
+            Product = Product.ByName("IM3L"), BandPortPairName = device.Configuration.BandPortPairs.Keys.First(), Range_m = 100, VelocityFactor = 0.85,
+            TxRange1_kHz = new Gardezo.Platform.Range(0, 1e9), TxRange2_kHz = new Gardezo.Platform.Range(0, 1e9), PowerSetpoint1_dBm = 43, PowerSetpoint2_dBm = 43
+        };
+        using var cts = new CancellationTokenSource();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        ((IRTF)device).PimometerSweep(false, props, true, false, cts.Token).Subscribe(_ => { }, _ => done.TrySetResult(), () => done.TrySetResult());
+
+        var checkRl = await recorder.RtfSweepCheckRl.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        cts.Cancel();
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.False(checkRl);
+    }
+
     [Fact]
     public void TraceMathOverPartlyOverlappingFrequencyRangesKeepsTheSharedRangeInTheAxisUnit()
     {

@@ -1445,9 +1445,7 @@ namespace Gardezo.UnifyShared.Models
                             m_rlCheckFailedException = null;
 
                             m_rtfSweepResultEvent.Reset();
-                            // RL checking is always requested for this sweep, whatever the checkRl
-                            // argument says.
-                            m_client.StartRtfSweep(MeasurementType.DTP, calculateDistanceOnIpa, true);
+                            m_client.StartRtfSweep(MeasurementType.DTP, calculateDistanceOnIpa, checkRl);
 
                             DtpState? state = null;
                             Interruption? interruption = null;
