@@ -32,6 +32,24 @@ public class ReportTests
     }
 
     [Fact]
+    public void AnItemLoadedInPlaceOfAnImageShowsNoneOfTheImagesValues()
+    {
+        var report = AppResources.ReportModel;
+        report.Clear();
+        report.RecordImage(Png, ".png", "mast", new[] { "mast" }, null);
+        var itemModel = Assert.Single(report.ItemModels);
+        // A test whose plot was never drawn: no plot asset, and no state in this bundle.
+        var test = new Gardezo.Report.Version2.Test(Guid.NewGuid(), new Dictionary<string, string>(), DateTime.UtcNow, null, "no plot", new string[0], Guid.NewGuid(), new List<Guid>());
+        itemModel.Bundle.Report.Items.Add(test);
+
+        itemModel.LoadItem(test.ID);
+
+        Assert.Null(itemModel.ImageFileName);
+        Assert.Null(itemModel.ThumbnailFileName);
+        Assert.Equal("", itemModel.TypeDescriptor);
+    }
+
+    [Fact]
     public void FindReplaceRefusesAReplacementThatOnlyChangesCaseWhenCaseIsIgnored()
     {
         var report = AppResources.ReportModel;

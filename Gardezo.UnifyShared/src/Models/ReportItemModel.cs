@@ -112,6 +112,15 @@ namespace Gardezo.UnifyShared.Models
             Item = item;
             Bundle = bundle;
 
+            // LoadItem reuses this model, so what the previous item set is cleared first.
+            ImageFileName = null;
+            ThumbnailFileName = null;
+            Devices = null;
+            State = null;
+            IsPassing = false;
+            HasLimits = false;
+            TypeDescriptor = String.Empty;
+
             if (item is Test test)
             {               
                 // Results without a pass value are ignored; with no judged results at all, All
