@@ -90,6 +90,28 @@ public class ModelFaults42A
     }
 
     [Fact]
+    public async Task ATransmissionSweepIsPlottedAtItsFrequencies()
+    {
+        var configuration = AppResources.ConfigurationManager;
+        var mode = new ModeModel(configuration.AppState, configuration.CreateSweepTestingUserState(), "Transmission");
+        var trace = ConfigurationManager.CreateReturnLossTrace(ConfigurationManager.CreateChannel(mode));
+        trace.Set(Gardezo.UnifyShared.Enums.InstrumentType.IVA, MeasurementType.Transmission, Unit.dB);
+        var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
+        trace.Port2.Device = new IPADeviceModel("SIM-RX", model, new IPASimulator(AppResources.InstrumentManager, "SIM-RX", model, "1", "1"));
+        var source = new Gardezo.UnifyShared.Sources.TransometerSource(trace);
+
+        // The receiver's calibrated points are keyed by frequency in kHz.
+        var points = new SortedList<double, double> { [700000] = -3, [800000] = -4 };
+        var result = new CaaTransometerResult("SIM-RX", new Gardezo.Platform.Range(700000, 800000), true, 0, points);
+        typeof(Gardezo.UnifyShared.Sources.TransometerSource).GetMethod("Process", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(source, new object[] { false, result, false });
+
+        for (int i = 0; i < 100 && trace.DisplayData == null; i++)
+            await Task.Delay(20);
+        Assert.Equal(new[] { trace.XAxisUnit.Convert(700000, Unit.kHz), trace.XAxisUnit.Convert(800000, Unit.kHz) }, trace.DisplayData.Points.Keys);
+        source.Dispose();
+    }
+
+    [Fact]
     public void TraceMathOverPartlyOverlappingFrequencyRangesKeepsTheSharedRangeInTheAxisUnit()
     {
         var configuration = AppResources.ConfigurationManager;

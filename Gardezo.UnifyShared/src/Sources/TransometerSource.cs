@@ -320,9 +320,9 @@ namespace Gardezo.UnifyShared.Sources
                 // In time mode the progress position is the sweep start frequency, because keys
                 // are times and not frequencies.
                 start_kHz = m_props.TimeMode ? result.SweepRange_kHz.Start : p.Key;
-                // Time-mode keys are divided by 1000, e.g. 2500 becomes 2.5 on the seconds axis;
-                // frequency keys are used as they stand.
-                var freqMHz = m_props.TimeMode ? p.Key / 1000d : p.Key;
+                // Keys are divided by 1000: time-mode keys in ms, e.g. 2500 becomes 2.5 on the
+                // seconds axis; frequency keys in kHz, e.g. 700000 becomes 700 on the MHz axis.
+                var freqMHz = p.Key / 1000d;
                 buffer.Points[freqMHz] = new ComplexNumber(p.Value, 0);
                 buffer.NewPoints[freqMHz] = new ComplexNumber(p.Value, 0);
             }
