@@ -347,6 +347,13 @@ namespace Mirotix.IQACore.Sweeping
 						// Any failure while setting up the hardware stops the sweep before the
 						// exception reaches the caller.
 						StopSweep();
+						// StopSweep closes the log only once the sweep is running, which a
+						// failed start may not have reached.
+						if ( m_log != null )
+						{
+							m_log.Close();
+							m_log = null;
+						}
 						throw;
 				    }
 			    }
