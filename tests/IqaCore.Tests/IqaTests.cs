@@ -214,4 +214,35 @@ public class IqaTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void DtpCalibrationThatFailsBeforeItsFirstPointClosesItsLog()
+    {
+        var dir = Directory.CreateTempSubdirectory("iqadtp").FullName;
+        var rtfConfig = Path.Combine(dir, "rtf.xml");
+        File.WriteAllText(rtfConfig, "<RTF><Version>1</Version></RTF>");
+        Gardezo.RtfCore.RTF.UsbDetectionEnabled = false;
+        using var rtfDevice = new RtfCore.Tests.RtfDevice("iqa-dtp-rtf");
+        var iqa = new Iqa(null!, null!, rtfConfig);
+        var rtf = iqa.Ranger._rtf;
+        rtf.AddStreamFactory(new SimulatedStreamFactory("sim"));
+        rtf.Connect("Stream=sim;Host=iqa-dtp-rtf");
+        try
+        {
+            iqa.Sweeper.LogFileName = Path.Combine(dir, "dtp.log");
+            var measurement = new Measurement(Product.ByName("IM3L"), FrontPort.Port1, FrontPort.Port1, RxSwitch.Unspecified);
+            var sweep = new DtpSweep(TransmitterID.Tx2, measurement, 100, 925000, new Gardezo.Platform.Range(925000, 960000), 1000,
+                new Gardezo.Platform.Range(880000, 915000), 0.88, new Dictionary<TransmitterID, double>());
+
+            // The iQA is not open, so enabling its first synth throws before any point is set.
+            Assert.Throws<Gardezo.Platform.ConnectionException>(() => iqa.Sweeper.StartDTPCalibration(sweep));
+
+            new FileStream(iqa.Sweeper.LogFileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+        finally
+        {
+            rtf.Close();
+            Directory.Delete(dir, true);
+        }
+    }
 }

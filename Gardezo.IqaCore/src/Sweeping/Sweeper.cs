@@ -370,6 +370,10 @@ namespace Gardezo.IqaCore.Sweeping
                     catch //On Error, Stop Sweep ... then rethrow exception.
                     {
                         StopSweep ();
+                        // StopSweep closes the log only once the sweep is running, which a failed
+                        // start may not have reached.
+                        m_log?.Close();
+                        m_log = null;
                         throw;
                     }
                 }
