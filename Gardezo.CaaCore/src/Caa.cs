@@ -244,17 +244,17 @@ public abstract class Caa
             {
                 m_referencePlane.StatusChanged -= OnReferencePlaneStatusChanged;
             }
-            else
-            {
-                // Only when replacing a null reference plane is an Empty-to-Empty change raised,
-                // so clients refresh after the plane was cleared.
-                OnReferencePlaneStatusChanged(this, new ChangeEventArgs<CalStatus>(CalStatus.Empty, CalStatus.Empty));
-            }
 
             m_referencePlane = value;
             if (m_referencePlane != null)
             {
                 m_referencePlane.StatusChanged += OnReferencePlaneStatusChanged;
+            }
+            else
+            {
+                // Clearing the plane (null) leaves no instance to raise its status, so an
+                // Empty-to-Empty change is raised here and clients refresh.
+                OnReferencePlaneStatusChanged(this, new ChangeEventArgs<CalStatus>(CalStatus.Empty, CalStatus.Empty));
             }
         }
     }

@@ -83,4 +83,19 @@ public class ReflectometerTests
             await caa.DisconnectAsync();
         }
     }
+
+    [Fact]
+    public void ClearingTheReferencePlaneRaisesAnEmptyStatusAndReplacingItRaisesNone()
+    {
+        var caa = new Gardezo.CaaCore.Iva.Iva(SimulatedAnalyser.NextIdentifier());
+        var raised = new List<CalStatus>();
+        caa.ReferencePlaneStatusChanged += (s, e) => raised.Add(e.To);
+
+        caa.ReferencePlane = null;
+        Assert.Equal(new[] { CalStatus.Empty }, raised);
+
+        // A new plane raises its own status when next validated.
+        caa.ReferencePlane = new CaaReferencePlaneData();
+        Assert.Equal(new[] { CalStatus.Empty }, raised);
+    }
 }
