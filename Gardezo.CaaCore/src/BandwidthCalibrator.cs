@@ -52,7 +52,8 @@ namespace Gardezo.CaaCore
             Measure(ILogger logger, CancellationToken cancellationToken)
         {
             // Polling stops and the ADC settings are switched before the sweep is configured; the
-            // settings read first are kept in originalParams.
+            // settings read first are kept in originalParams and restored at the end.
+            AdcParams originalParams = null;
             return Observable.FromAsync( async() =>
             {
                 m_logger = logger;
@@ -65,7 +66,7 @@ namespace Gardezo.CaaCore
                 };
 
                 m_caa.StopPolling();
-                var originalParams = await m_caa.GetAdcParamsAsync();
+                originalParams = await m_caa.GetAdcParamsAsync();
                 await m_caa.SetAdcParamsAsync(m_caa.Configuration.Reflectometer.ADC);
 
                 // 60 / 2 = 30, so the sweep runs from 1,499,970 to 1,500,030 in steps of 1.
@@ -115,6 +116,16 @@ namespace Gardezo.CaaCore
                     await m_caa.Receiver.SetHalfPowerBandwidthAsync_kHz((float)hpbwAvg);
                     await m_caa.Receiver.SetBandwidthCalDateAsync(DateTime.UtcNow);
                 });
+            })
+            .AsyncFinally(async () =>
+            {
+                // Runs whether the setup or the sweep failed or not. The sweep restarts polling
+                // itself; a second start does nothing.
+                if (originalParams != null)
+                {
+                    await m_caa.SetAdcParamsAsync(originalParams);
+                }
+                m_caa.StartPolling();
             });
         }
 

@@ -40,6 +40,7 @@ sealed class SimulatedIva : Server
     public short Temperature_C = 28;
     public ChargingMode ChargeMode;
     public byte[] Calibration = Array.Empty<byte>();
+    public ADCParams Adc = new() { AverageFactor = 16, DelaySamples = 3 };
 
     /// <summary>Port readings (raw ADC counts of ports 3..6) for a frequency in kHz and LO side.</summary>
     public Func<double, LOInjectionSide, ushort[]> Reading = (f, side) => new ushort[4];
@@ -141,8 +142,8 @@ sealed class SimulatedIva : Server
     protected override void GetRawADCValues() { Unsupported(); }
     protected override void SetADCMode(ADC_Mode mode) { SetADCModeReturn(); }
     protected override void GetADCMode() { Unsupported(); }
-    protected override void GetADCParams() { Unsupported(); }
-    protected override void SetADCParams(ADCParams adcParams) { SetADCParamsReturn(); }
+    protected override void GetADCParams() { GetADCParamsReturn(Adc); }
+    protected override void SetADCParams(ADCParams adcParams) { Adc = adcParams; SetADCParamsReturn(); }
     protected override void SynthPoll(Synth device) { SynthPollReturn(new SynthInfo { Status = SynthStatus.Locked, Mode = SynthMode.RfEnabled, Frequency_Hz = 1_000_000_000, Power = SynthPower.Pos2, Lock = true }); }
     protected override void SetSynthFrequency(Synth device, ulong freq_Hz) { SetSynthFrequencyReturn(); }
     protected override void SetSynthResolution(Synth device, uint freq_Hz) { SetSynthResolutionReturn(); }
