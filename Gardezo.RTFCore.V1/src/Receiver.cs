@@ -107,9 +107,9 @@ namespace Gardezo.RTFCore
             // If the signal phase is dithering, replace the instantaneous value with a calibrated average
             if (ret.VPhaseMax - ret.VPhaseMin > m_rtf.Configuration.Rx.MaxVPhaseDelta)
             {
-                // Uses VPhaseMin rather than VPhase for a phase that still varies beyond
-                // MaxVPhaseDelta after the retries.
-                ret.Phase_deg = m_rtf.Calibration.PhaseDet.GetCalibratedPhase_deg(ret.VPhaseMin);
+                // Uses the midpoint of VPhaseMin and VPhaseMax rather than VPhase for a phase that
+                // still varies beyond MaxVPhaseDelta after the retries.
+                ret.Phase_deg = m_rtf.Calibration.PhaseDet.GetCalibratedPhase_deg((ret.VPhaseMin + ret.VPhaseMax) / 2);
             }
 
             // If we're in PIM mode, replace the pre-distorter phase with (hopefully) a signal phase only
