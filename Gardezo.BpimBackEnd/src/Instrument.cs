@@ -2672,10 +2672,16 @@ namespace Gardezo.BpimBackEnd
 
         public async Task StopPimPalSweep(string connectionId)
         {
+            if (InvokeRequired)
+            {
+                await RunOnInstrumentThread(() => StopPimPalSweep(connectionId));
+                return;
+            }
+
             if (!HasControl(connectionId))
                 throw new Exception(CONTROL_ERROR);
 
-            await (m_modes[m_mode] as MeasurementModes.PimPalMode)?.StopPimPalSweep();
+            await ((m_modes[m_mode] as MeasurementModes.PimPalMode)?.StopPimPalSweep() ?? Task.CompletedTask);
         }
 
         public async Task StartPimPalStep(string connectionId, FrontPort port, CalStepId calStep)

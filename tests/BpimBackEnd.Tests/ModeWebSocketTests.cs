@@ -108,6 +108,14 @@ public class ModeWebSocketTests : IClassFixture<BackEndFixture>
     }
 
     [Fact]
+    public async Task Stopping_the_PimPal_sweep_outside_PimPal_mode_stops_nothing()
+    {
+        await using var c = await Control(2);
+        Assert.NotEqual("PimPal", (string)(await c.Call("GetMode"))!);
+        await c.Call("StopPimPalSweep");                                            // threw NullReferenceException
+    }
+
+    [Fact]
     public async Task PimPal_load_steps_collect_residual_pim_results()
     {
         await using var c = await Control(5);
