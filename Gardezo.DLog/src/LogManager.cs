@@ -172,6 +172,12 @@ public class LogManager
                 }
 
                 CreateTable(log);
+
+                // CreateTable refused a different layout, so a log already registered under this
+                // name has the same one: hand that log back rather than register a second.
+                if (m_logs.TryGetValue(name, out Log registered))
+                    return registered;
+
                 CreateInsertCommand(log);
 
                 // The session log is kept out of m_logs so it is not recreated on reconnect; each

@@ -91,6 +91,23 @@ public sealed class LogManagerTests : IDisposable
     }
 
     [Fact]
+    public void GettingALogTwiceWithTheSameLayoutWritesThroughBoth()
+    {
+        var manager = new LogManager(Path.Combine(_dir, "app.db")) { ItemsPerTransaction = 1 };
+        var errors = new List<Exception>();
+        manager.Exception += errors.Add;
+        ILog first = manager.GetLog("Power", new[] { "Tx", "Level" }, new[] { DataType.INTEGER, DataType.REAL });
+        ILog second = manager.GetLog("Power", new[] { "Tx", "Level" }, new[] { DataType.INTEGER, DataType.REAL });
+        Assert.Empty(errors);
+
+        first.Append(1, -10.5);
+        second.Append(2, -20.25);
+        string file = Directory.GetFiles(_dir, "app-*.db").Single();
+        WaitFor(() => Query(file, "SELECT Tx FROM Power").Count == 2);
+        manager.Dispose();
+    }
+
+    [Fact]
     public void FullDatabaseRotatesIntoGzippedArchiveAndOldestArchiveIsPruned()
     {
         string archive = Directory.CreateDirectory(Path.Combine(_dir, "app-archive")).FullName;
