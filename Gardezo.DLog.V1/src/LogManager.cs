@@ -177,6 +177,12 @@ namespace Gardezo.DLog
                     }
 
                     CreateTable(log);
+
+                    // CreateTable refused a different layout, so a log already registered under
+                    // this name has the same one: hand that log back rather than register a second.
+                    if (m_logs.TryGetValue(name, out Log registered))
+                        return registered;
+
                     CreateInsertCommand(log);
 
                     // Session is left out of m_logs. It is not re-pointed on rollover, because

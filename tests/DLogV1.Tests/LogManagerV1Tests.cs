@@ -75,6 +75,23 @@ public sealed class LogManagerV1Tests : IDisposable
     }
 
     [Fact]
+    public void GettingALogTwiceWithTheSameLayoutWritesThroughBoth()
+    {
+        string file = Path.Combine(_dir, "app.db");
+        var manager = new LogManager(file) { ItemsPerTransaction = 1 };
+        var errors = new List<Exception>();
+        manager.Exception += errors.Add;
+        ILog first = manager.GetLog("Power", new[] { "Tx", "Level" }, new[] { DataType.INTEGER, DataType.REAL });
+        ILog second = manager.GetLog("Power", new[] { "Tx", "Level" }, new[] { DataType.INTEGER, DataType.REAL });
+        Assert.Empty(errors);
+
+        first.Append(1, -10.5);
+        second.Append(2, -20.25);
+        WaitFor(() => Query(file, "SELECT Tx FROM Power").Count == 2);
+        manager.Dispose();
+    }
+
+    [Fact]
     public void FullDatabaseMovesIntoGzippedArchiveAndOldestArchiveIsPruned()
     {
         string archive = Directory.CreateDirectory(Path.Combine(_dir, "app-archive")).FullName;
