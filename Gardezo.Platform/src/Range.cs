@@ -89,9 +89,11 @@ public class Range
 
     public bool Contains(double value)
     {
-        // A value is contained only if snapping leaves it unchanged. With 0:10:2, the value 3
-        // snaps to 4, so it is not contained.
-        return value == GetClosestValueInRange(value);
+        // A value is contained only if snapping leaves it unchanged, within a millionth of Step for
+        // rounding error (0:1:0.1 holds 0.3). With 0:10:2, the value 3 snaps to 4, so it is not
+        // contained.
+        double closest = GetClosestValueInRange(value);
+        return value == closest || Math.Abs(value - closest) <= Math.Abs(Step) * 1e-6;
     }
 
     public bool Contains(Range range)

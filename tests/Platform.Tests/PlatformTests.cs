@@ -33,6 +33,14 @@ public class UnitsAndPimTests
     }
 
     [Fact]
+    public void RangeContainsValuesOnItsStepGrid()
+    {
+        var range = new Range(0, 1, 0.1);
+        Assert.True(range.Contains(0.3));
+        Assert.False(range.Contains(0.35));
+    }
+
+    [Fact]
     public void SweepGeneratorFindsSweepsInsideTheReceiveBand()
     {
         var (validity, rxRange, sweeps) = PimSweepGenerator.GenerateSweeps(Product.ByName("IM3L"),
