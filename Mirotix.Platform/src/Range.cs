@@ -83,12 +83,12 @@ namespace Mirotix.Platform {
 
         /// <summary>
         /// True only for values the range can hold: within Start to End and, with a non-zero Step,
-        /// on the grid from Start. Example: 0:10:2 holds 4 but not 5. A range with Start above End
-        /// holds nothing.
+        /// on the grid from Start, within a millionth of Step for rounding error. Example: 0:10:2
+        /// holds 4 but not 5, and 0:1:0.1 holds 0.3. A range with Start above End holds nothing.
         /// </summary>
         public bool Contains(double value) {
             var closest = GetClosestValueInRange(value);
-            return value == closest;
+            return value == closest || Math.Abs(value - closest) <= Math.Abs(m_step) * 1e-6;
         }
 
         public bool Contains(Range range) {

@@ -322,4 +322,12 @@ public class MirotixPlatformTests
     {
         Assert.Equal(2000, Mirotix.Platform.Units.Frequency.Convert(Mirotix.Platform.Units.Unit.kHz, 2, Mirotix.Platform.Units.Unit.MHz), 6);
     }
+
+    [Fact]
+    public void OlderRangeContainsValuesOnItsStepGrid()
+    {
+        var range = new Mirotix.Platform.Range(0, 1, 0.1);
+        Assert.True(range.Contains(0.3));
+        Assert.False(range.Contains(0.35));
+    }
 }
