@@ -775,7 +775,7 @@ namespace Gardezo.Lapack
 					vtcol = N;
 					ldvt = N;
 					lwork = minMN * minMN + 2 * minMN + maxMN;
-					lrwork = 5 * minMN * minMN + 5 * minMN;
+					lrwork = Math.Max(5 * minMN * minMN + 5 * minMN, 2 * maxMN * minMN + 2 * minMN * minMN + minMN);
 					break;
 				case 'S':
 					ucol = minMN;
@@ -784,7 +784,7 @@ namespace Gardezo.Lapack
 					vtcol = N;
 					ldvt = minMN;
 					lwork = minMN * minMN + 2 * minMN + maxMN;
-					lrwork = 5 * minMN * minMN + 5 * minMN;
+					lrwork = Math.Max(5 * minMN * minMN + 5 * minMN, 2 * maxMN * minMN + 2 * minMN * minMN + minMN);
 					break;
 				// With 'O', the smaller factor overwrites A inside LAPACK and is not copied back.
 				// Only the other factor returns, and the skipped one comes back with zero columns.
@@ -804,7 +804,7 @@ namespace Gardezo.Lapack
 						ldvt = N;
 					}
 					lwork = 2 * minMN * minMN + 2 * minMN + maxMN;
-					lrwork = 5 * minMN * minMN + 5 * minMN;
+					lrwork = Math.Max(5 * minMN * minMN + 5 * minMN, 2 * maxMN * minMN + 2 * minMN * minMN + minMN);
 					break;
 				case 'N':
 					ucol = 0;
