@@ -19,16 +19,22 @@ public class ModelFaults42A
 {
     public ModelFaults42A() => App.Start();
 
+    private static async Task<(IPASimulator, IPADeviceModel)> ConnectSimulatedIpa(string name)
+    {
+        var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
+        var simulator = new IPASimulator(AppResources.InstrumentManager, name, model, "1", "1");
+        var device = new IPADeviceModel(name, model, simulator);
+        AppResources.DeviceManager.AddDevice(device);
+        await AppResources.DeviceManager.ConnectAsync(name);
+        for (int i = 0; i < 100 && device.State != DeviceState.Connected; i++)
+            await Task.Delay(50);
+        return (simulator, device);
+    }
+
     [Fact]
     public async Task AnRlCheckFailureDuringAReflectometerSweepIsReported()
     {
-        var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
-        var simulator = new IPASimulator(AppResources.InstrumentManager, "SIM-RL", model, "1", "1");
-        var device = new IPADeviceModel("SIM-RL", model, simulator);
-        AppResources.DeviceManager.AddDevice(device);
-        await AppResources.DeviceManager.ConnectAsync("SIM-RL");
-        for (int i = 0; i < 100 && device.State != DeviceState.Connected; i++)
-            await Task.Delay(50);
+        var (simulator, device) = await ConnectSimulatedIpa("SIM-RL");
 
         // The iPA reports a failed RL check while the sweep runs, as it does in place of a result.
         var rlCheckFailed = (Delegate)typeof(IPASimulator).GetField("RlCheckFailed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(simulator);
@@ -62,13 +68,7 @@ public class ModelFaults42A
     [Fact]
     public async Task AnRtfPimometerSweepWithoutRlCheckingDoesNotAskTheIpaForIt()
     {
-        var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
-        var simulator = new IPASimulator(AppResources.InstrumentManager, "SIM-DTP", model, "1", "1");
-        var device = new IPADeviceModel("SIM-DTP", model, simulator);
-        AppResources.DeviceManager.AddDevice(device);
-        await AppResources.DeviceManager.ConnectAsync("SIM-DTP");
-        for (int i = 0; i < 100 && device.State != DeviceState.Connected; i++)
-            await Task.Delay(50);
+        var (simulator, device) = await ConnectSimulatedIpa("SIM-DTP");
         var client = DispatchProxy.Create<Wellebex.IpaHub.IClient, RecordingClient>();
         var recorder = (RecordingClient)(object)client;
         recorder.Target = simulator;
