@@ -159,6 +159,16 @@ public class ApiTestConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void ATraceLimitWithNoLimitIsReportedAndTheTestStillConfigured()
+    {
+        var test = new Test { Name = "Api test " + Guid.NewGuid().ToString("N")[..6], Traces = new List<Trace>
+            { new() { Id = "Tr1", MeasurementType = MeasurementType.ReturnLoss, TraceLimits = new List<TraceLimit> { new() { Enabled = true } } } } };
+        var configured = m_api.CallPublic("c", "ConfigureTest", JObject.FromObject(test), (int)ConfigurationMode.Create);
+        Assert.Equal(2, (int)configured[0]);
+        Assert.Contains("Unable to find matching limit.\n", configured[2]["ErrorMessages"].Select(m => (string)m));
+    }
+
+    [Fact]
     public void AFailedLimitModifyLeavesTheStoredLimitAsItWas()
     {
         var id = NewLimit(LimitType.Maximum);

@@ -523,7 +523,7 @@ namespace Gardezo.UnifyShared.Api
                         {
                             var traceLimit = limitsList[i3];
                             if (traceLimit == null) continue;
-                            if (string.IsNullOrEmpty(traceLimit.Limit.Id)) continue;
+                            if (string.IsNullOrEmpty(traceLimit.Limit?.Id)) continue;
                             try
                             {
                                 modeModel.Limits.IfFirst(l => l.Id == traceLimit.Limit.Id, limitModel =>
@@ -546,7 +546,8 @@ namespace Gardezo.UnifyShared.Api
                             }
                             // Every entry that reaches this point is removed, including ones whose
                             // lookup threw. Entries skipped above for being null or having an
-                            // empty Limit.Id stay in limitsList for the type-matching pass below.
+                            // empty or missing Limit.Id stay in limitsList for the type-matching
+                            // pass below.
                             // The decrement keeps i3 on the element that shifted into the removed
                             // slot.
                             limitsList.RemoveAt(i3);
