@@ -58,7 +58,7 @@ public class PowerMeasurementDecoration : Decoration
 				switch (e.PropertyName)
 				{
 					case nameof(powerResult.IsValid):
-						upperShadedRegion.Fill = m_plotDecorator.LimitValidColorTransparent;
+						upperShadedRegion.Fill = powerResult.IsValid ? m_plotDecorator.LimitValidColorTransparent : m_plotDecorator.LimitInvalidColorTransparent;
 						powerMeasurementChangedHandler(null, new PropertyChangedEventArgs(nameof(powerMeasurement.Label)));
 						powerMeasurementChangedHandler(null, new PropertyChangedEventArgs(nameof(powerMeasurement.Range_kHz)));
 						break;
