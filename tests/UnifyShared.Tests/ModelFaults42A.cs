@@ -158,4 +158,19 @@ public class ModelFaults42A
         var region = Assert.Single(decorator.PlotModel.Annotations.OfType<RectangleAnnotation>());
         Assert.Equal(decorator.LimitInvalidColorTransparent, region.Fill);
     }
+
+    [Fact]
+    public void APowerMeasurementLabelShowsTheInvalidColorWhileItsResultIsInvalid()
+    {
+        var decorator = new PlotDecorator(new PlotModel(), "x", "y") { XDisplayUnit = Unit.MHz, YDisplayUnit = Unit.dBm };
+        var result = new PowerMeasurementResult(new PowerMeasurement("power", new Gardezo.Platform.Range(700000, 710000)) { Label = "P", Type = PowerMeasurementType.CW });
+        decorator.BindPowerMeasurementResult(result);
+        result.Update(new[] { new PointD(705, -10) }, Unit.MHz, Unit.dBm, null, null);
+        var label = Assert.Single(decorator.PlotModel.Annotations.OfType<PowerMeasurementDataAnnotation>());
+        Assert.Equal(decorator.LimitValidColorSolid, label.Color);
+
+        result.IsValid = false;
+
+        Assert.Equal(decorator.LimitInvalidColorSolid, label.Color);
+    }
 }

@@ -59,6 +59,7 @@ public class PowerMeasurementDecoration : Decoration
 				{
 					case nameof(powerResult.IsValid):
 						upperShadedRegion.Fill = powerResult.IsValid ? m_plotDecorator.LimitValidColorTransparent : m_plotDecorator.LimitInvalidColorTransparent;
+						textLabel.Color = powerResult.IsValid ? m_plotDecorator.LimitValidColorSolid : m_plotDecorator.LimitInvalidColorSolid;
 						powerMeasurementChangedHandler(null, new PropertyChangedEventArgs(nameof(powerMeasurement.Label)));
 						powerMeasurementChangedHandler(null, new PropertyChangedEventArgs(nameof(powerMeasurement.Range_kHz)));
 						break;
@@ -68,8 +69,8 @@ public class PowerMeasurementDecoration : Decoration
 						// two decimals, and any other unit uses "E2" scientific notation, for
 						// example 1.23E-004 followed by the unit.
 						textLabel.Text = GetInfoText() + " " + (double.IsInfinity(powerResult.Power_dBm) ?  "---" : Power.Convert(m_plotDecorator.YDisplayUnit, powerResult.Power_dBm, Unit.dBm).ToString(m_plotDecorator.YDisplayUnit != Unit.dBm ? "E2" : "0.00") + m_plotDecorator.YDisplayUnit.ToString());
-						upperShadedRegion.Fill = m_plotDecorator.LimitValidColorTransparent;
-						textLabel.Color = m_plotDecorator.LimitValidColorSolid;
+						upperShadedRegion.Fill = powerResult.IsValid ? m_plotDecorator.LimitValidColorTransparent : m_plotDecorator.LimitInvalidColorTransparent;
+						textLabel.Color = powerResult.IsValid ? m_plotDecorator.LimitValidColorSolid : m_plotDecorator.LimitInvalidColorSolid;
 						m_plotDecorator.InvalidatePlot();
 						break;
 				}
