@@ -27,4 +27,20 @@ public class ViewModelFaults42B
         Assert.Equal(-20, limit.Y1);
         Assert.Equal(-20, vm.Y);
     }
+
+    [Fact]
+    public void ATimeLimitOverItsDefault300NsRangeIsValidAndUpdatesTheModel()
+    {
+        var limit = new Limit("time")
+        {
+            Type = LimitType.Maximum, MeasurementType = MeasurementType.PIMFinder,
+            X1 = 0, X2 = 300, XUnit = Unit.Nanoseconds, Y1 = -80, Y2 = -80, Tolerance = 10, Ripple = 1, YUnit = Unit.dBm
+        };
+        using var vm = new LimitViewModel(limit);
+
+        vm.Y = -70;
+
+        Assert.True(vm.EndXValidator.IsValid);
+        Assert.Equal(-70, limit.Y1);
+    }
 }

@@ -894,7 +894,7 @@ namespace Gardezo.UnifyShared.ViewModels
                         {
 							if (XUnit.CanConvert(Unit.Nanoseconds))
 							{
-								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.Nanoseconds));
+								range = new Range(0, Units.Convert(XUnit, 300, Unit.Nanoseconds));
 							}
 						}
 						else
@@ -949,7 +949,7 @@ namespace Gardezo.UnifyShared.ViewModels
                         {
 							if (XUnit.CanConvert(Unit.Nanoseconds))
 							{
-								range = new Range(0, Units.Convert(XUnit, LimitViewModel.DEFAULT_TOLERANCE_VALUE, Unit.Nanoseconds));
+								range = new Range(0, Units.Convert(XUnit, 300, Unit.Nanoseconds));
 							}
 						}
 						else
