@@ -594,9 +594,10 @@ public class LogManager
 
             lock (m_itemLock)
             {
-                // Waits while the buffer is full; gives up quietly if logging is disabled
-                // meanwhile, and at once if this thread holds the database lock (the session row
-                // of a new connection): only the writer thread frees slots, and it needs that lock.
+                // Waits while the buffer is full; gives up quietly if logging is disabled or the
+                // manager disposed meanwhile (the writer stops after one last batch), and at once
+                // if this thread holds the database lock (the session row of a new connection):
+                // only the writer thread frees slots, and it needs that lock.
                 while (Count == m_items.Length - 1)
                 {
                     if (Monitor.IsEntered(m_databaseLock))
@@ -604,7 +605,7 @@ public class LogManager
 
                     Monitor.Wait(m_itemLock);
 
-                    if (!Enabled)
+                    if (!Enabled || m_disposed)
                         return;
                 }
 
