@@ -575,9 +575,9 @@ namespace Gardezo.DLog
                 lock (m_items)
                 {
                     // The writer blocks while the buffer is full. It gives up if logging is
-                    // disabled while it waits, and at once if it holds the database lock (the
-                    // Session row of a new connection): only the worker frees slots, and it needs
-                    // that lock.
+                    // disabled or the manager disposed while it waits (the worker stops after one
+                    // last batch), and at once if it holds the database lock (the Session row of a
+                    // new connection): only the worker frees slots, and it needs that lock.
                     while (Count == m_items.Length - 1)
                     {
                         if (Monitor.IsEntered(m_databaseLock))
@@ -587,7 +587,7 @@ namespace Gardezo.DLog
                         Monitor.Wait(m_items);
                         Console.WriteLine("DLog Wait {0} ms {1} items", Environment.TickCount - start, Count);
 
-                        if (!Enabled)
+                        if (!Enabled || m_disposed)
                             return;
                     }
 

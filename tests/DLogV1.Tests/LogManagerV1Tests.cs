@@ -126,4 +126,19 @@ public sealed class LogManagerV1Tests : IDisposable
         Assert.True(appends.Wait(TimeSpan.FromSeconds(10)), "appends stalled");
         manager.Dispose();
     }
+
+    [Fact]
+    public void DisposeReleasesAppendersWaitingOnAFullQueue()
+    {
+        var manager = new LogManager(Path.Combine(_dir, "app.db")) { ItemsPerTransaction = 1 };
+        ILog log = manager.GetLog("Trace", "Data", DataType.TEXT);
+        // Two appenders outrun the worker's one-row transactions and wait on the full queue; the
+        // worker's last batch after Dispose frees one slot, so the other appender finds it full.
+        Task[] appenders = Enumerable.Range(0, 2)
+            .Select(_ => Task.Run(() => { for (int i = 0; i < 1_000_000; i++) log.Append("x"); }))
+            .ToArray();
+        Thread.Sleep(500);
+        manager.Dispose();
+        Assert.True(Task.WaitAll(appenders, TimeSpan.FromSeconds(10)), "appenders stalled");
+    }
 }
