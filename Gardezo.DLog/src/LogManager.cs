@@ -235,8 +235,8 @@ public class LogManager
                 if (m_disposed)
                     break;
 
-                // Sleeps until an append fills a batch or a previous pass asks for more; items
-                // below ItemsPerTransaction wait for later appends.
+                // Sleeps until an append fills a batch or the buffer, or a previous pass asks for
+                // more; items below ItemsPerTransaction wait for later appends.
                 if (!m_processing)
                     Monitor.Wait(m_itemLock);
 
@@ -612,9 +612,9 @@ public class LogManager
                 m_items[m_writePos] = new Item(log, values, timeStamp.Ticks);
                 m_writePos = (m_writePos + 1) % m_items.Length;
 
-                // Only a full batch wakes the writer, so fewer than ItemsPerTransaction items can
-                // stay queued.
-                if (Count >= ItemsPerTransaction && !m_processing)
+                // Only a full batch or a full buffer wakes the writer, so fewer than
+                // ItemsPerTransaction items can stay queued.
+                if ((Count >= ItemsPerTransaction || Count == m_items.Length - 1) && !m_processing)
                 {
                     m_processing = true;
                     Monitor.Pulse(m_itemLock);
