@@ -210,8 +210,8 @@ namespace Gardezo.DLog
         #region Private Methods
 
         /// <summary>
-        /// The worker sleeps until a full batch is queued or Dispose pulses, then writes at most
-        /// ItemsPerTransaction items in one transaction.
+        /// The worker sleeps until a full batch is queued, the buffer is full or Dispose pulses,
+        /// then writes at most ItemsPerTransaction items in one transaction.
         /// </summary>
         private void ProcessItems()
         {
@@ -315,7 +315,7 @@ namespace Gardezo.DLog
 
                         // Processing stays on while at least a full batch remains, so the worker
                         // loops without waiting. Once the queue drops below a batch, the next
-                        // append that fills a batch wakes it again.
+                        // append that fills a batch or the buffer wakes it again.
                         if (Count < ItemsPerTransaction || !Enabled)
                             m_processing = false;
 
@@ -594,9 +594,9 @@ namespace Gardezo.DLog
                     m_items[m_writePos] = new Item(log, values, timeStamp.Ticks);
                     m_writePos = (m_writePos + 1) % m_items.Length;
 
-                    // The worker is woken only once a full batch is waiting. Smaller amounts stay
-                    // queued until more arrive.
-                    if (Count >= ItemsPerTransaction && !m_processing)
+                    // The worker is woken only once a full batch is waiting or the buffer is full.
+                    // Smaller amounts stay queued until more arrive.
+                    if ((Count >= ItemsPerTransaction || Count == m_items.Length - 1) && !m_processing)
                     {
                         m_processing = true;
                         Monitor.Pulse(m_items);

@@ -141,4 +141,15 @@ public sealed class LogManagerV1Tests : IDisposable
         manager.Dispose();
         Assert.True(Task.WaitAll(appenders, TimeSpan.FromSeconds(10)), "appenders stalled");
     }
+
+    [Fact]
+    public void ABatchLargerThanTheQueueStillGetsWritten()
+    {
+        var manager = new LogManager(Path.Combine(_dir, "app.db")) { ItemsPerTransaction = 5000 };
+        ILog log = manager.GetLog("Trace", "Data", DataType.TEXT);
+        // The queue holds 4999 rows, so a 5000-row batch never fills: the worker must still be woken.
+        Task appends = Task.Run(() => { for (int i = 0; i < 5000; i++) log.Append("x"); });
+        Assert.True(appends.Wait(TimeSpan.FromSeconds(10)), "appends stalled");
+        manager.Dispose();
+    }
 }
