@@ -290,9 +290,11 @@ namespace Gardezo.CaaCore
 
 			foreach ( var sample in root.Elements("Sample") )
 			{
-				// Every Sample must have a Frequency_kHz element, or the Value read throws; this
-				// parse uses the invariant culture, like the values below.
-				freqs.Add(Convert.ToDouble(sample.Element("Frequency_kHz").Value, System.Globalization.CultureInfo.InvariantCulture));
+				// A time sweep holds one frequency for many times, so later samples may have no
+				// Frequency_kHz; this parse uses the invariant culture, like the values below.
+				elem = sample.Element("Frequency_kHz");
+				if (elem != null)
+					freqs.Add(Convert.ToDouble(elem.Value, System.Globalization.CultureInfo.InvariantCulture));
 
                 elem = sample.Element("Time_ms");
                 if (elem != null)

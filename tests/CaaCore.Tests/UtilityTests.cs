@@ -75,4 +75,20 @@ public class UtilityTests
             System.Globalization.CultureInfo.CurrentCulture = culture;
         }
     }
+
+    [Fact]
+    public void SavedTimeSweepWithOneFrequencyReadsBackInTimeMode()
+    {
+        // A time sweep keeps one frequency (Frequencies_kHz[0]) and one time per point.
+        const string xml = "<SweepData><ADCMode>Port3</ADCMode>"
+            + "<Sample><Frequency_kHz>1800000</Frequency_kHz><Time_ms>0</Time_ms><RawValues><double>1</double></RawValues></Sample>"
+            + "<Sample><Time_ms>100</Time_ms><RawValues><double>2</double></RawValues></Sample>"
+            + "<Sample><Time_ms>200</Time_ms><RawValues><double>3</double></RawValues></Sample></SweepData>";
+        var data = new SweepData();
+        data.Read(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
+        Assert.True(data.TimeMode);
+        Assert.Equal(3, data.Count);
+        Assert.Equal(new[] { 1800000.0 }, data.Frequencies_kHz);
+        Assert.Equal(new[] { 0.0, 100, 200 }, data.Times_ms);
+    }
 }
