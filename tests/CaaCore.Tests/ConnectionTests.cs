@@ -56,6 +56,50 @@ public class ConnectionTests
         }
     }
 
+    static void WriteSection(BinaryWriter w, string name, byte[] data)
+    {
+        w.Write((byte)name.Length);
+        w.Write(System.Text.Encoding.ASCII.GetBytes(name));
+        w.Write(0UL);
+        w.Write((ulong)data.Length);
+        w.Write((byte)1);
+        w.Write(data);
+    }
+
+    [Fact]
+    public async Task BootloaderThatNeverVerifiesIsGivenUpAndTheProgramImageStillUpdates()
+    {
+        var image = new MemoryStream();
+        using (var w = new BinaryWriter(image, System.Text.Encoding.ASCII, leaveOpen: true))
+        {
+            var header = new byte[20];
+            System.Text.Encoding.ASCII.GetBytes("iVA-0727").CopyTo(header, 4);
+            WriteSection(w, "Header", header);
+            WriteSection(w, "BootData", new byte[] { 0, 0, (byte)'1', (byte)'.', (byte)'2', 0xff });
+            WriteSection(w, "Boot", new byte[] { 1, 2, 3 });
+            WriteSection(w, "ProgramCode2", new byte[] { 4, 5, 6 });
+        }
+        image.Position = 0;
+
+        var sim = new SimulatedAnalyser();
+        sim.Device.BadChecksum.Add(Gardezo.CaaCore.IvaProtoMan.MemorySection.Bootloader);
+        var caa = await sim.ConnectAsync();
+        var uploaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        caa.FirmwareUploaded += (s, e) => uploaded.TrySetResult();
+        caa.Error += (s, e) => uploaded.TrySetException(e.Exception);
+        try
+        {
+            await caa.FirmwareUploadAsync(image, reconnect: false, updateBootloader: true).WaitAsync(TimeSpan.FromSeconds(90));
+            await uploaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(12, sim.Device.Verified.Count(s => s == Gardezo.CaaCore.IvaProtoMan.MemorySection.Bootloader));
+            Assert.Contains(Gardezo.CaaCore.IvaProtoMan.MemorySection.IVTJump, sim.Device.Verified);
+        }
+        finally
+        {
+            await caa.DisconnectAsync();
+        }
+    }
+
     [Fact]
     public void DiscoveryIgnoresForeignNamesAndReportsUnknownDevices()
     {

@@ -84,9 +84,13 @@ sealed class SimulatedIva : Server
 
     void Unsupported() => ProtoManException(Gardezo.CaaCore.IvaProtoMan.ProtoManException.ExceptionType.InvalidOperation);
 
-    protected override void A1_GetProgramPartition() { Unsupported(); }
-    protected override void A2_SendData(FileData data) { Unsupported(); }
-    protected override void A3_VerifyData(MemorySection section, ulong checksum, ulong iLength) { Unsupported(); }
+    /// <summary>Firmware sections whose verify answers a wrong checksum, and every section verified.</summary>
+    public readonly HashSet<MemorySection> BadChecksum = new();
+    public readonly System.Collections.Concurrent.ConcurrentQueue<MemorySection> Verified = new();
+
+    protected override void A1_GetProgramPartition() { A1_GetProgramPartitionReturn(0); }
+    protected override void A2_SendData(FileData data) { A2_SendDataReturn(true); }
+    protected override void A3_VerifyData(MemorySection section, ulong checksum, ulong iLength) { Verified.Enqueue(section); A3_VerifyDataReturn(BadChecksum.Contains(section) ? ~checksum : checksum); }
     protected override void A4_GetFirmwareBootVersion() { A4_GetFirmwareBootVersionReturn(BootVersion); }
     protected override void Poll() { PollReturn(new Info { BatteryVoltage_mV = 7400, BatteryPercentage = 80, PollInterval_ms = 500, ChargeMode = ChargingMode.Standard, ControlBoardTemp_C = new ValidatedInt16 { Value = Temperature_C, Updated = true }, ReceiverTemp_C = new ValidatedInt16 { Value = Temperature_C, Updated = true } }); }
     protected override void DiagnosticsPoll() { DiagnosticsPollReturn(new DiagnosticsInfo { ADCValues = new RawADCValues(), HWEnableState = new EnableState(), HWSwitchState = new SwitchState(), FBSwitchState = new FilterBankSwitches(), SPRSwitchState = new SixPortSwitches() }); }

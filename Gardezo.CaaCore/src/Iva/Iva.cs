@@ -1059,8 +1059,9 @@ namespace Gardezo.CaaCore.Iva
                     try
                     {
                         bool valid = false;
-                        // This loop repeats until the bootloader CRC matches, with no retry limit.
-                        // Only an exception ends it early, and that exception is swallowed below.
+                        // The retry counter applies only to CRC mismatches; after 12 attempts the
+                        // throw ends the loop, and that exception is swallowed below.
+                        int retries = 0;
                         while (!valid)
                         {
                             var section = "Boot";
@@ -1073,6 +1074,10 @@ namespace Gardezo.CaaCore.Iva
                             else
                             {
                                 Console.WriteLine($"{section} - invalid checksum, retrying...");
+                                if (retries++ > 10)
+                                {
+                                    throw new Exception("Failed to validate " + section);
+                                }
                             }
                         }
                     }
