@@ -371,8 +371,8 @@ namespace Gardezo.BpimBackEnd
 
                                     if (feSysInfo.Status == ModuleStatus.Uncalibrated)
                                     {
-                                        // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
-                                        throw new SystemException($"The front end module for instrument {instrument.Id} is not calibrated.");
+                                        // Not a BAD ERROR for producing an instrument list for user: a warning, so the other instruments are still checked
+                                        m_logger?.LogWarning($"The front end module for instrument {instrument.Id} is not calibrated.");
                                     }
 
                                     if (feSysInfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
