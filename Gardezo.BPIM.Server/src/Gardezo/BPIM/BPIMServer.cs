@@ -1333,7 +1333,7 @@ namespace Gardezo.BPIM
             Console.WriteLine("[BPIMServer.UpdateSystemConfiguration] Checking instruments in use. {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
             // Running instruments claim their modules as InUse. Meeting a module that is already
             // InUse means a second running instrument uses it, which throws. Uncalibrated modules
-            // also throw, except the iBA transceiver, which is only logged.
+            // also throw, except the BPIM front end and the iBA transceiver, which are only logged.
             foreach (Instrument instrument in Instruments.Values)
             {
                 string fe_devID = "";
@@ -1353,7 +1353,7 @@ namespace Gardezo.BPIM
                                 }
                                 else if (fe_config.Status == ModuleStatus.Uncalibrated)
                                 {
-                                    throw new SystemException(string.Format("The front end module for instrument {0} is not calibrated.", instrument.ID));
+                                    Log(string.Format("The front end module for instrument {0} is not calibrated.", instrument.ID));
                                 }
                                 else if (fe_config.Status == ModuleStatus.NotConnected &&
                                     instrument.Status != InstrumentStatus.Stopped)
