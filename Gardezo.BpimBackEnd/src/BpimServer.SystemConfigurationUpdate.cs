@@ -399,8 +399,8 @@ namespace Gardezo.BpimBackEnd
 
                                     if (tsysinfo.Status == ModuleStatus.Uncalibrated)
                                     {
-                                        // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
-                                        throw new SystemException($"The transceiver module for instrument {instrument.Id} is not calibrated.");
+                                        // Not a BAD ERROR for producing an instrument list for user: a warning, so the other instruments are still checked
+                                        m_logger?.LogWarning($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
                                     if (tsysinfo.Status == ModuleStatus.NotConnected && instrument.Status != InstrumentStatus.Stopped)
@@ -460,8 +460,8 @@ namespace Gardezo.BpimBackEnd
 
                                     if (iqaTsysinfo.Status == ModuleStatus.Uncalibrated)
                                     {
-                                        // Not a BAD ERROR for producing an instrument list for user, but maybe should log a warning
-                                        throw new SystemException($"The transceiver module for instrument {instrument.Id} is not calibrated.");
+                                        // Not a BAD ERROR for producing an instrument list for user: a warning, so the other instruments are still checked
+                                        m_logger?.LogWarning($"The transceiver module for instrument {instrument.Id} is not calibrated.");
                                     }
 
                                     // DISABLED is when the transceiver support file is not found
