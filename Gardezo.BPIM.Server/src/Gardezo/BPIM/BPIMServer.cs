@@ -1332,8 +1332,8 @@ namespace Gardezo.BPIM
 
             Console.WriteLine("[BPIMServer.UpdateSystemConfiguration] Checking instruments in use. {0}", DateTime.Now.ToString("HH:mm:ss.fff"));
             // Running instruments claim their modules as InUse. Meeting a module that is already
-            // InUse means a second running instrument uses it, which throws. Uncalibrated modules
-            // also throw, except the BPIM front end and the iBA transceiver, which are only logged.
+            // InUse means a second running instrument uses it, which throws. An uncalibrated iQA or
+            // iBA front end also throws; the other uncalibrated modules are only logged.
             foreach (Instrument instrument in Instruments.Values)
             {
                 string fe_devID = "";
@@ -1379,7 +1379,7 @@ namespace Gardezo.BPIM
                                 }
                                 else if (tran_config.Status == ModuleStatus.Uncalibrated)
                                 {
-                                    throw new SystemException(string.Format("The transceiver module for instrument {0} is not calibrated.", instrument.ID));
+                                    Log(string.Format("The transceiver module for instrument {0} is not calibrated.", instrument.ID));
 
                                 }
                                 else if (tran_config.Status == ModuleStatus.NotConnected &&
@@ -1431,7 +1431,7 @@ namespace Gardezo.BPIM
                                 }
                                 else if (tran_config.Status == ModuleStatus.Uncalibrated)
                                 {
-                                    throw new SystemException(string.Format("The transceiver module for instrument {0} is not calibrated.", instrument.ID));
+                                    Log(string.Format("The transceiver module for instrument {0} is not calibrated.", instrument.ID));
 
                                 }
                                 else if (tran_config.Status == ModuleStatus.NotConnected &&
