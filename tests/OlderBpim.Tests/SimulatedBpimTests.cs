@@ -1,3 +1,4 @@
+using System.Reflection;
 using Gardezo.BPIM;
 using Gardezo.BPIM.FrontEnd;
 using Gardezo.BPIM.Transceiver;
@@ -83,11 +84,88 @@ public class SimulatedBpimTests
         });
     }
 
+    [Fact]
+    public void An_rtf_rl_result_with_an_enhanced_track_gives_the_s11_track_point_count()
+    {
+        OnSimulatedBpim((tr, fe, appData) =>
+        {
+            var rtf = RtfModeOf(tr, fe, appData);
+            var rlResult = typeof(Gardezo.RtfCore.Reflectometer.ReflectometerResult)
+                .GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single(c => c.GetParameters().Length == 3)
+                .Invoke([TrackWithTwoPeaks(), null, null]);
+
+            var metadata = MetadataSent(rtf, () => Invoke(rtf, "OnRangerRLResult", null, rlResult));
+
+            // Five S11 points; the enhanced track has only two peaks above the reference.
+            Assert.Equal(5, metadata[0].PointCount);
+        });
+    }
+
+    /// <summary>
+    /// A standard and an enhanced track of five points each, of which two of the enhanced points
+    /// are peaks.
+    /// </summary>
+    private static Dictionary<EstimatorResultsType, IEstimatorResults> TrackWithTwoPeaks() => new()
+    {
+        [EstimatorResultsType.Periodogram] = new Track(),
+        [EstimatorResultsType.ModifiedCovariance] = new Track(),
+    };
+
+    private sealed class Track : IEstimatorResults
+    {
+        public double DistanceToFault_m => 20;
+        public double MagnitudeOfFault_logMag => -30;
+        public Dictionary<double, double> Points { get; } = new() { [0] = -60, [10] = -50, [20] = -30, [30] = -55, [40] = -40 };
+        public Dictionary<double, double> Peaks => GetPeaks(double.MinValue);
+        public Dictionary<double, double> GetPeaks(double limitLine_logMag) => new() { [20] = -30, [40] = -40 };
+    }
+
+    /// <summary>
+    /// The RTF mode of an older-server instrument (003) built over the simulated BPIM.
+    /// </summary>
+    private static object RtfModeOf(SimulatedTransceiver tr, SimulatedFrontEnd fe, string appData)
+    {
+        // The instrument reads its default state for its model, e.g. Configuration/State/000-iBA-1800F.xml.
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        fe.Configuration.Model = "iBA-1800F";
+        var server = new BPIMServer(appData, null, new Gardezo.Platform.Logger());
+        var instrumentType = typeof(BPIMServer).Assembly.GetType("Gardezo.BPIM.Instrument")!;
+        var instrument = Activator.CreateInstance(instrumentType, BindingFlags.Public | BindingFlags.Instance, null,
+            [1, "SIM", new BPIM(tr, fe), server, null, InstrumentType.BPIM], null)!;
+        var modes = (System.Collections.IDictionary)instrumentType.GetField("m_modes", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(instrument)!;
+        return modes[ModeID.RTF]!;
+    }
+
+    private static void Invoke(object target, string method, params object?[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, args);
+
+    /// <summary>
+    /// The metadata of the last measurement that <paramref name="mode"/> sends to its listeners
+    /// while <paramref name="trigger"/> runs.
+    /// </summary>
+    private static Dictionary<int, MeasurementMetadata> MetadataSent(object mode, Action trigger)
+    {
+        var sent = new List<MeasurementData>();
+        var measurement = mode.GetType().GetEvent("Measurement")!;
+        Action<object?, EventArgs> record = (_, e) => sent.Add((MeasurementData)e.GetType().GetProperty("Data")!.GetValue(e)!);
+        var handler = Delegate.CreateDelegate(measurement.EventHandlerType!, record.Target, record.Method);
+        measurement.AddEventHandler(mode, handler);
+        trigger();
+        measurement.RemoveEventHandler(mode, handler);
+        return sent.Last().Metadata;
+    }
+
     /// <summary>
     /// Runs <paramref name="test"/> on a started simulated BPIM with both tones on, then stops it
     /// and removes its app-data folder.
     /// </summary>
-    private static void OnSimulatedBpim(Action<SimulatedTransceiver, SimulatedFrontEnd> test)
+    private static void OnSimulatedBpim(Action<SimulatedTransceiver, SimulatedFrontEnd> test) =>
+        OnSimulatedBpim((tr, fe, _) => test(tr, fe));
+
+    /// <summary>
+    /// As above, also handing <paramref name="test"/> the app-data folder.
+    /// </summary>
+    private static void OnSimulatedBpim(Action<SimulatedTransceiver, SimulatedFrontEnd, string> test)
     {
         string appData = Path.Combine(Path.GetTempPath(), "older-bpim-" + Guid.NewGuid().ToString("N"));
         string configuration = Path.Combine(AppContext.BaseDirectory, "Configuration", "Core", "iBA-1800F.xml");
@@ -99,7 +177,7 @@ public class SimulatedBpimTests
         {
             bpim.SetTxOn(TransmitterID.Tx1, true);
             bpim.SetTxOn(TransmitterID.Tx2, true);
-            test(tr, fe);
+            test(tr, fe, appData);
         }
         finally
         {

@@ -996,9 +996,9 @@ namespace Gardezo.BPIM
                     outData.PronyPoints.Add(0, s11);
                 }
 
-                // points holds whichever list was filled last (standard, enhanced peaks, or
-                // Prony), so this count follows that last list.
-                outData.Metadata[0] = new MeasurementMetadata(MeasurementType.RL, null, points.Count, isEnhanced, new Range(0, state.RTF.RTFMaxDistance_m), null, null);
+                // The point count is that of the S11 track, not of the peak or Prony list built
+                // after it.
+                outData.Metadata[0] = new MeasurementMetadata(MeasurementType.RL, null, outData.Points[0].Items.Count, isEnhanced, new Range(0, state.RTF.RTFMaxDistance_m), null, null);
 
                 outData.Finished = false;
                 // With no PIM sweeps configured, the RL result ends the measurement. Otherwise
