@@ -101,6 +101,25 @@ public class SimulatedBpimTests
         });
     }
 
+    [Fact]
+    public void An_rtf_dtp_result_with_an_enhanced_track_gives_the_pim_track_point_count()
+    {
+        OnSimulatedBpim((tr, fe, appData) =>
+        {
+            var rtf = RtfModeOf(tr, fe, appData);
+            var band = fe.Configuration.RxBands["DCS1800"];
+            var measurement = new Measurement(Product.ByName("IM3L"), FrontPort.None, FrontPort.None, band.Switch);
+            var sweep = new DtpSweep(TransmitterID.Tx1, measurement, 1.0, 1880000, new Range(1805000, 1809000), 2000, band.FrequencyRange_kHz, 0.88,
+                new Dictionary<TransmitterID, double> { [TransmitterID.Tx1] = 43, [TransmitterID.Tx2] = 43 });
+            rtf.GetType().GetField("m_sweeps", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(rtf, new List<DtpSweep> { sweep });
+
+            // The result of the sweep before the sweeper's current number, as a finished sweep gives.
+            var metadata = MetadataSent(rtf, () => Invoke(rtf, "OnDTPResult", null, new DtpSweepEventArgs(tr.Sweeper.SweepNumber - 1, TrackWithTwoPeaks())));
+
+            Assert.Equal(5, metadata[1].PointCount);
+        });
+    }
+
     /// <summary>
     /// A standard and an enhanced track of five points each, of which two of the enhanced points
     /// are peaks.

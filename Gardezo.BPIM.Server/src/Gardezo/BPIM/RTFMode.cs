@@ -1223,10 +1223,9 @@ namespace Gardezo.BPIM
                     }
 
 
-                    // points is the last list built above: the peak list or Prony list when those
-                    // exist, otherwise the standard track. The count written here follows that
-                    // list.
-                    outData.Metadata[m_sweepIndex + 1] = new MeasurementMetadata(MeasurementType.PIM, p, points.Count, isEnhanced, new Range(0, state.RTF.RTFMaxDistance_m), m_sweeps[m_sweepIndex].TxSweepID, m_sweeps[m_sweepIndex].TxStep_kHz);
+                    // The point count is that of the PIM track, not of the peak or Prony list
+                    // built after it.
+                    outData.Metadata[m_sweepIndex + 1] = new MeasurementMetadata(MeasurementType.PIM, p, outData.Points[m_sweepIndex + 1].Items.Count, isEnhanced, new Range(0, state.RTF.RTFMaxDistance_m), m_sweeps[m_sweepIndex].TxSweepID, m_sweeps[m_sweepIndex].TxStep_kHz);
                     // After the last sweep the run is marked finished. Otherwise the next sweep is
                     // chained from this handler, taking its calibration and switching the
                     // transmitters on again.
