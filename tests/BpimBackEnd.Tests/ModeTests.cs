@@ -1,4 +1,12 @@
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Reflection;
 using System.Xml.Linq;
+using Gardezo.BpimBackEnd;
+using Gardezo.BpimBackEnd.MeasurementModes;
+using Gardezo.BpimCommon;
+using Gardezo.Platform.Pim;
+using Range = Gardezo.Platform.Range;
 
 namespace BpimBackEnd.Tests;
 
@@ -121,5 +129,76 @@ public class ModeTests : IClassFixture<BackEndFixture>
         Assert.Null(await s.Error("setmodertf"));
         Assert.Equal("The current mode configuration is invalid. Unable to Trigger.", await s.Error("settrigger"));
         Assert.Equal("DTP Calibration not started successfully, Please check settings", await s.Error("rtf.calibrate"));
+    }
+
+    [Fact]
+    public async Task Rtf_rl_result_with_an_enhanced_track_gives_the_s11_track_point_count()
+    {
+        var rtf = await RtfModeOf(2);
+        var rlResult = typeof(Gardezo.RtfCore.Reflectometer.ReflectometerResult)
+            .GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single(c => c.GetParameters().Length == 3)
+            .Invoke([TrackWithTwoPeaks(), null, null]);
+
+        var data = await SentBy(rtf, () => Invoke(rtf, "OnTransceiverRangerRlResult", null, rlResult));
+
+        // Five S11 points; the enhanced track has only two peaks above the reference.
+        Assert.Equal(5, data.Metadata[0].PointCount);
+    }
+
+    /// <summary>
+    /// A standard and an enhanced track of five points each, of which two of the enhanced points
+    /// are peaks.
+    /// </summary>
+    private static Dictionary<EstimatorResultsType, IEstimatorResults> TrackWithTwoPeaks() => new()
+    {
+        [EstimatorResultsType.Periodogram] = new Track(),
+        [EstimatorResultsType.ModifiedCovariance] = new Track(),
+    };
+
+    private sealed class Track : IEstimatorResults
+    {
+        public double DistanceToFault_m => 20;
+        public double MagnitudeOfFault_logMag => -30;
+        public Dictionary<double, double> Points { get; } = new() { [0] = -60, [10] = -50, [20] = -30, [30] = -55, [40] = -40 };
+        public Dictionary<double, double> Peaks => GetPeaks(double.MinValue);
+        public Dictionary<double, double> GetPeaks(double limitLine_logMag) => new() { [20] = -30, [40] = -40 };
+    }
+
+    /// <summary>
+    /// The RTF mode of a simulated instrument, attached over the API unless another test of this
+    /// class has attached it already.
+    /// </summary>
+    private async Task<Mode> RtfModeOf(int instrumentId)
+    {
+        if (!Instruments().ContainsKey(instrumentId))
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+            await Attach(http, instrumentId);
+        }
+        var modes = (IDictionary)typeof(Instrument).GetField("m_modes", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Instruments()[instrumentId])!;
+        return (Mode)modes[ModeId.Rtf]!;
+    }
+
+    private ConcurrentDictionary<int, Instrument> Instruments() =>
+        (ConcurrentDictionary<int, Instrument>)typeof(BpimServer).GetProperty("Instruments", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(m_backEnd.Server)!;
+
+    private static void Invoke(object target, string method, params object?[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, args);
+
+    /// <summary>The first measurement that <paramref name="mode"/> sends after <paramref name="trigger"/>.</summary>
+    private static async Task<MeasurementData> SentBy(Mode mode, Action trigger)
+    {
+        var sent = new TaskCompletionSource<MeasurementData>(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler<MeasurementEventArgs> record = (_, e) => sent.TrySetResult(e.Data);
+        mode.Measurement += record;
+        try
+        {
+            trigger();
+            return await sent.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            mode.Measurement -= record;
+        }
     }
 }

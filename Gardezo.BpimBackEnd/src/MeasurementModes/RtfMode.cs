@@ -1004,9 +1004,9 @@ internal class RtfMode : Mode
           Segment<MeasurementPoint> segment = new Segment<MeasurementPoint>(items, 0, items.Count - 1, 0);
           data.PronyPoints.Add(0, segment);
         }
-        // items holds whichever list was filled last here (the standard, peak or second enhanced
-        // points), so the count recorded is that list's length.
-        data.Metadata[0] = new MeasurementMetadata(MeasurementType.RL, (Product) null, items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m));
+        // The point count is that of the S11 trace, not of the peak or second enhanced points
+        // built after it.
+        data.Metadata[0] = new MeasurementMetadata(MeasurementType.RL, (Product) null, data.Points[0].Items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m));
         data.Finished = false;
         // With no IM sweeps configured, the RL result is the whole measurement. Otherwise
         // OnTransceiverRangerRlStopped goes on to start the IM sweeps and they finish it.
