@@ -145,6 +145,22 @@ public class ModeTests : IClassFixture<BackEndFixture>
         Assert.Equal(5, data.Metadata[0].PointCount);
     }
 
+    [Fact]
+    public async Task Rtf_dtp_result_with_an_enhanced_track_gives_the_pim_track_point_count()
+    {
+        var rtf = await RtfModeOf(2);
+        var measurement = new Measurement(Product.ByName("IM3L"), FrontPort.None, FrontPort.None, RxSwitch.None);
+        var sweep = new DtpSweep(TransmitterID.Tx1, measurement, 1.0, 1880000, new Range(1805000, 1809000), 2000, new Range(1710000, 1785000), 0.88,
+            new Dictionary<TransmitterID, double> { [TransmitterID.Tx1] = 43, [TransmitterID.Tx2] = 43 });
+        rtf.GetType().GetField("m_sweeps", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(rtf, new List<DtpSweep> { sweep });
+        int sweepNumber = Instruments()[2].Bpim.Transceiver.Sweeper.SweepNumber;
+
+        // The result of the sweep before the sweeper's current number, as a finished sweep gives.
+        var data = await SentBy(rtf, () => Invoke(rtf, "OnTransceiverSweeperDtpResult", null, new DtpSweepEventArgs(sweepNumber - 1, TrackWithTwoPeaks())));
+
+        Assert.Equal(5, data.Metadata[1].PointCount);
+    }
+
     /// <summary>
     /// A standard and an enhanced track of five points each, of which two of the enhanced points
     /// are peaks.

@@ -1238,9 +1238,9 @@ internal class RtfMode : Mode
             Segment<RtfSweepPoint> segment = new Segment<RtfSweepPoint>(e1.RtfSweepPoints, 0, e1.RtfSweepPoints.Count - 1, 0);
             data.RtfSweepPoints.Add(rtfMode.m_sweepIndex + 1, segment);
           }
-          // items is the last list filled here, so the count is that of the peak or second
-          // enhanced points when they exist, otherwise that of the standard points.
-          data.Metadata[rtfMode.m_sweepIndex + 1] = new MeasurementMetadata(MeasurementType.PIM, product, items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m), new TransmitterID?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxSweepID), new double?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxStep_kHz));
+          // The point count is that of the IM trace, not of the peak or second enhanced points
+          // built after it.
+          data.Metadata[rtfMode.m_sweepIndex + 1] = new MeasurementMetadata(MeasurementType.PIM, product, data.Points[rtfMode.m_sweepIndex + 1].Items.Count, enhanced, new Gardezo.Platform.Range(0.0, state.Rtf.RtfMaxDistance_m), new TransmitterID?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxSweepID), new double?(rtfMode.m_sweeps[rtfMode.m_sweepIndex].TxStep_kHz));
           if (rtfMode.m_sweepIndex == rtfMode.m_sweeps.Count - 1)
           {
             data.Finished = true;
