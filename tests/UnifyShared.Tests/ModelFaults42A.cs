@@ -146,21 +146,7 @@ public class ModelFaults42A
     }
 
     [Fact]
-    public void APowerMeasurementResultThatTurnsInvalidShadesItsRangeInTheInvalidColor()
-    {
-        var decorator = new PlotDecorator(new PlotModel(), "x", "y") { XDisplayUnit = Unit.MHz, YDisplayUnit = Unit.dBm };
-        var result = new PowerMeasurementResult(new PowerMeasurement("power", new Gardezo.Platform.Range(700000, 710000)) { Label = "P", Type = PowerMeasurementType.CW });
-        decorator.BindPowerMeasurementResult(result);
-        result.Update(new[] { new PointD(705, -10) }, Unit.MHz, Unit.dBm, null, null);
-
-        result.IsValid = false;
-
-        var region = Assert.Single(decorator.PlotModel.Annotations.OfType<RectangleAnnotation>());
-        Assert.Equal(decorator.LimitInvalidColorTransparent, region.Fill);
-    }
-
-    [Fact]
-    public void APowerMeasurementLabelShowsTheInvalidColorWhileItsResultIsInvalid()
+    public void APowerMeasurementResultThatTurnsInvalidShowsItsRangeAndLabelInTheInvalidColors()
     {
         var decorator = new PlotDecorator(new PlotModel(), "x", "y") { XDisplayUnit = Unit.MHz, YDisplayUnit = Unit.dBm };
         var result = new PowerMeasurementResult(new PowerMeasurement("power", new Gardezo.Platform.Range(700000, 710000)) { Label = "P", Type = PowerMeasurementType.CW });
@@ -171,6 +157,8 @@ public class ModelFaults42A
 
         result.IsValid = false;
 
+        var region = Assert.Single(decorator.PlotModel.Annotations.OfType<RectangleAnnotation>());
+        Assert.Equal(decorator.LimitInvalidColorTransparent, region.Fill);
         Assert.Equal(decorator.LimitInvalidColorSolid, label.Color);
     }
 }
