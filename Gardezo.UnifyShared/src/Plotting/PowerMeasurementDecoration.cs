@@ -53,13 +53,19 @@ public class PowerMeasurementDecoration : Decoration
 				}
 			});
 
+		// The region and the label take the valid or invalid colours of the result.
+		var ShowValidity = () =>
+			{
+				upperShadedRegion.Fill = powerResult.IsValid ? m_plotDecorator.LimitValidColorTransparent : m_plotDecorator.LimitInvalidColorTransparent;
+				textLabel.Color = powerResult.IsValid ? m_plotDecorator.LimitValidColorSolid : m_plotDecorator.LimitInvalidColorSolid;
+			};
+
 		var ResultChangeHandler = new PropertyChangedEventHandler((s, e)=>
 			{
 				switch (e.PropertyName)
 				{
 					case nameof(powerResult.IsValid):
-						upperShadedRegion.Fill = powerResult.IsValid ? m_plotDecorator.LimitValidColorTransparent : m_plotDecorator.LimitInvalidColorTransparent;
-						textLabel.Color = powerResult.IsValid ? m_plotDecorator.LimitValidColorSolid : m_plotDecorator.LimitInvalidColorSolid;
+						ShowValidity();
 						powerMeasurementChangedHandler(null, new PropertyChangedEventArgs(nameof(powerMeasurement.Label)));
 						powerMeasurementChangedHandler(null, new PropertyChangedEventArgs(nameof(powerMeasurement.Range_kHz)));
 						break;
@@ -69,8 +75,7 @@ public class PowerMeasurementDecoration : Decoration
 						// two decimals, and any other unit uses "E2" scientific notation, for
 						// example 1.23E-004 followed by the unit.
 						textLabel.Text = GetInfoText() + " " + (double.IsInfinity(powerResult.Power_dBm) ?  "---" : Power.Convert(m_plotDecorator.YDisplayUnit, powerResult.Power_dBm, Unit.dBm).ToString(m_plotDecorator.YDisplayUnit != Unit.dBm ? "E2" : "0.00") + m_plotDecorator.YDisplayUnit.ToString());
-						upperShadedRegion.Fill = powerResult.IsValid ? m_plotDecorator.LimitValidColorTransparent : m_plotDecorator.LimitInvalidColorTransparent;
-						textLabel.Color = powerResult.IsValid ? m_plotDecorator.LimitValidColorSolid : m_plotDecorator.LimitInvalidColorSolid;
+						ShowValidity();
 						m_plotDecorator.InvalidatePlot();
 						break;
 				}
