@@ -20,10 +20,12 @@ public sealed class HubPeer : IDisposable
 
     public async Task AcceptAsync()
     {
-        var stream = (await m_listener.AcceptTcpClientAsync()).GetStream();
+        // A client that never sends its handshake fails the test in seconds, not at the run's end.
+        var timeout = new CancellationTokenSource(5000).Token;
+        var stream = (await m_listener.AcceptTcpClientAsync(timeout)).GetStream();
         var request = new StringBuilder();
         var buffer = new byte[1];
-        while (!request.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(buffer) == 1)
+        while (!request.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(buffer, timeout) == 1)
             request.Append((char)buffer[0]);
         var key = request.ToString().Split("\r\n").First(l => l.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase)).Split(':')[1].Trim();
         var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
@@ -50,11 +52,15 @@ public sealed class HubPeer : IDisposable
 
 public class ClientTests
 {
+    // "localhost", not "127.0.0.1": the socket engine under WebSocket4Net drops a connect to an IP address that
+    // completes at once (about one loopback connect in a hundred here), so it never sends its handshake.
+    private const string HubHost = "localhost";
+
     [Fact]
     public async Task Client_OpensCallsAndReceivesErrorsAndEvents()
     {
         using var hub = new HubPeer();
-        var client = new Client(new WebSocketClientTransport { Host = "127.0.0.1", Port = hub.Port }) { Timeout_ms = 5000 };
+        var client = new Client(new WebSocketClientTransport { Host = HubHost, Port = hub.Port }) { Timeout_ms = 5000 };
         var tags = new TaskCompletionSource<string>();
         client.TagAdded += tag => tags.TrySetResult(tag);
 
@@ -89,7 +95,7 @@ public class ClientTests
     public async Task Client_RejectsOlderMinorProtocol()
     {
         using var hub = new HubPeer();
-        var client = new Client(new WebSocketClientTransport { Host = "127.0.0.1", Port = hub.Port }) { Timeout_ms = 5000 };
+        var client = new Client(new WebSocketClientTransport { Host = HubHost, Port = hub.Port }) { Timeout_ms = 5000 };
         var accepted = hub.AcceptAsync();
         var open = Task.Run(client.Open);
         await accepted;
