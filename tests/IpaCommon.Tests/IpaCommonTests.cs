@@ -205,10 +205,13 @@ public class LinkAndDiscoveryTests
         }
         Assert.Equal(new[] { "A;SN7", "A;SN7;Model=iPA-0703" }, answers);
 
-        // A query for another serial number gets no answer.
-        udp.Send(Encoding.UTF8.GetBytes("Q;SN8"), finderEndPoint);
+        // A query for another serial number gets no answer. It goes from a socket of its own, which
+        // late answers to the repeated queries above cannot reach.
+        using var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        other.Client.ReceiveTimeout = 200;
+        other.Send(Encoding.UTF8.GetBytes("Q;SN8"), finderEndPoint);
         var any = new IPEndPoint(IPAddress.Any, 0);
-        Assert.Throws<SocketException>(() => udp.Receive(ref any));
+        Assert.Throws<SocketException>(() => other.Receive(ref any));
 
         udp.Send(Encoding.UTF8.GetBytes("A;SN9;Model=iPA%2D1;bad"), finderEndPoint);
         Assert.True(found.TryTake(out var announcement, 5000));

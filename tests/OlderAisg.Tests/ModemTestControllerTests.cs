@@ -48,7 +48,8 @@ sealed class LoopModem : AISGModem
             lock (modem.Written) modem.Written.AddRange(data);
             if (!modem.Echo) return;
             lock (modem._received) foreach (var b in data.Take(modem.EchoBytes)) modem._received.Enqueue(modem.Corrupt(b));
-            ThreadPool.QueueUserWorkItem(_ => modem.FireDataAvailable());
+            // A thread of its own, as a busy thread pool could hold the echo past the controller's 500 ms window.
+            new Thread(modem.FireDataAvailable).Start();
         }
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
