@@ -37,13 +37,17 @@ public class ModeWebSocketTests : IClassFixture<BackEndFixture>
         await c.Call("Configure", NarrowRxSweep);
         await c.Call("SetMode", "SpectrumMonitor");
 
+        // A poll holds the latest point at each of the trace's 11 places, so a poll that a busy
+        // machine delays past a whole sweep sees later points in place of earlier ones.
         var points = new List<double>();
-        while (points.Count < 15)                                                   // more than one 11-point sweep
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        while (points.Count(x => x == 1720000) < 2)                                 // the sweep starts again
         {
-            await Task.Delay(200);
+            await Task.Delay(200, deadline.Token);
             points.AddRange(Points((await c.Call("Poll"))!).Select(p => (double)p!["X"]!));
         }
-        Assert.Equal(Enumerable.Range(0, 15).Select(i => 1720000.0 + 1000 * (i % 11)), points.Take(15));
+        Assert.Equal(1720000, points[0]);
+        Assert.Equal(Enumerable.Range(0, 11).Select(i => 1720000.0 + 1000 * i), points.Distinct().Order());
         var metadata = (await c.Call("GetMeasurements"))!["SpectrumMonitor"]!["Metadata"]!["0"]!;
         Assert.Equal("Spectrum", (string)metadata["Type"]!);
         Assert.Equal(11, (int)metadata["PointCount"]!);
