@@ -60,7 +60,9 @@ public class DeviceTests
 
         var done = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
         mode.MeasurementSucceeded += (s, e) => done.TrySetResult(null);
-        mode.MeasurementFailed += (s, e) => done.TrySetResult(e);
+        // A source update that lands during the run (the set-up's own, on a busy machine) pauses
+        // it, which is reported the same way but keeps the mode running; the stop is awaited.
+        mode.MeasurementFailed += (s, e) => { if (!mode.Running) done.TrySetResult(e); };
         mode.Start(false);
 
         // The mode is configured on the simulated iPA and its test started; the simulator reports
