@@ -25,11 +25,12 @@ sealed class SimulatedIva : Server
     public Task Listen()
     {
         m_stream.Accept();
-        return Task.Run(() =>
+        // A thread of its own: a busy thread pool could start the device after the client has given up.
+        return Task.Factory.StartNew(() =>
         {
             while (!m_stream.IsOpen()) Thread.Sleep(1);
             Accept();
-        });
+        }, TaskCreationOptions.LongRunning);
     }
 
     public string SerialNumber = "1234567";

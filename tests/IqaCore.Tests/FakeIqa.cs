@@ -30,12 +30,13 @@ sealed class FakeIqa : Server
         var stream = new SimulatedStream("Host=" + host);
         var device = new FakeIqa(stream);
         stream.Accept();
-        Task.Run(() =>
+        // A thread of its own: a busy thread pool could start the device after the client has given up.
+        Task.Factory.StartNew(() =>
         {
             // The link reads the stream at once, so it starts only after the client has attached.
             while (!stream.IsOpen()) Thread.Sleep(1);
             device.Accept();
-        });
+        }, TaskCreationOptions.LongRunning);
         return device;
     }
 

@@ -15,13 +15,14 @@ public class LinkTests
         var atClient = new BlockingCollection<byte[]>();
         client.MessageReceived += m => atClient.Add(m);
         Link? server = null;
-        var accepted = Task.Run(() =>
+        // A thread of its own: a busy thread pool could start the device after the client has given up.
+        var accepted = Task.Factory.StartNew(() =>
         {
             while (!serverStream.IsOpen()) Thread.Sleep(1);
             server = new Link(serverStream, 0, null);
             server.MessageReceived += m => atServer.Add(m);
             server.Accept();
-        });
+        }, TaskCreationOptions.LongRunning);
 
         client.Open();
         Assert.True(accepted.Wait(5000));

@@ -21,7 +21,8 @@ sealed class RtfDevice : IDisposable
     {
         m_stream = new SimulatedStream("Host=" + host);
         m_stream.Accept();
-        Task.Run(() =>
+        // A thread of its own: a busy thread pool could start the device after the client has given up.
+        Task.Factory.StartNew(() =>
         {
             // The link's loop reads the stream at once, so it starts only after the client has
             // attached.
@@ -30,7 +31,7 @@ sealed class RtfDevice : IDisposable
             m_link.MessageReceived += OnMessage;
             m_link.Accept();
             m_link.SendMessage(Encoding.ASCII.GetBytes(version));
-        });
+        }, TaskCreationOptions.LongRunning);
     }
 
     private void OnMessage(byte[] message)
