@@ -95,9 +95,15 @@ public class ModelFaults42A
         var configuration = AppResources.ConfigurationManager;
         var mode = new ModeModel(configuration.AppState, configuration.CreateSweepTestingUserState(), "Transmission");
         var trace = ConfigurationManager.CreateReturnLossTrace(ConfigurationManager.CreateChannel(mode));
+        // The mode attaches a source of its own to a new or changed trace on a pool thread; each
+        // step waits for it, as the trace's input is not to be set from two threads at once.
+        for (int i = 0; i < 100 && trace.Source == null; i++)
+            await Task.Delay(20);
         trace.Set(Gardezo.UnifyShared.Enums.InstrumentType.IVA, MeasurementType.Transmission, Unit.dB);
         var model = AppResources.InstrumentManager.IpaCoreFiles.Keys.First();
         trace.Port2.Device = new IPADeviceModel("SIM-RX", model, new IPASimulator(AppResources.InstrumentManager, "SIM-RX", model, "1", "1"));
+        for (int i = 0; i < 100 && trace.Source is not Gardezo.UnifyShared.Sources.TransometerSource; i++)
+            await Task.Delay(20);
         var source = new Gardezo.UnifyShared.Sources.TransometerSource(trace);
 
         // The receiver's calibrated points are keyed by frequency in kHz.
